@@ -1,0 +1,26 @@
+using UnityEngine;
+using Backend;
+using Backend.Civilizations;
+using Backend.Requirements;
+using Backend.World;
+using Backend.Settlements;
+using Backend.Components;
+
+namespace AI
+{
+    [GameDataAttribute]
+    public class MilitaryPlanner : Planner
+    {
+        /// <summary>
+        /// Kept as fields although nothing in this class reads them.
+        /// </summary>
+        public Civilization DEPRECATED_focusEnemy;
+        public int DEPRECATED_focusEnemyTimer;
+
+        /// <summary>
+        /// Only the player constructor gives the base planner its "Military" name.
+        /// </summary>
+        public MilitaryPlanner() { }
+        public MilitaryPlanner(AIPlayer player) : base(player, "Military") { }
+    }
+}

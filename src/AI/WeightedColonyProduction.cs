@@ -1,0 +1,31 @@
+using Backend;
+using Backend.Civilizations;
+using Backend.Settlements;
+using Backend.ThemeEditor;
+using Game;
+using Game.Visual;
+
+namespace AI
+{
+    //=================================================================================
+
+    public class WeightedColonyProduction
+    {
+        /// <summary>
+        /// Plain data holder with no defaults, so every field starts at zero until a caller fills
+        /// it.
+        /// </summary>
+        public int base_score;
+        public int early;
+        public int developed;
+        public int mature;
+        public int current;
+
+        public WeightedColonyProduction()
+        {
+
+        }
+    }
+
+    //=================================================================================
+}

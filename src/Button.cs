@@ -1,0 +1,9 @@
+using GameCore;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.SceneManagement;
+
+/// <summary>
+/// The param is untyped object; each callback must cast it itself.
+/// </summary>
+public delegate void ButtonCallback(object param);

@@ -1,0 +1,27 @@
+using UnityEngine;
+
+public class DebugResearchManagementGUI : MonoBehaviour
+{
+    private static DebugResearchManagementGUI _instance;
+
+    /// <summary>
+    /// The first access creates a new GameObject holding the component. Later accesses reuse it
+    /// while it is alive.
+    /// </summary>
+    public static DebugResearchManagementGUI Instance
+    {
+        get
+        {
+            if (_instance == null)
+            {
+                GameObject obj = new GameObject();
+                _instance = obj.AddComponent<DebugResearchManagementGUI>();
+            }
+            return _instance;
+        }
+    }
+
+    private void Start()
+    {
+    }
+}

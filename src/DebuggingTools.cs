@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class DebuggingTools : MonoBehaviour
+{
+	/// <summary>
+	/// Empty component with no behaviour.
+	/// </summary>
+	public DebuggingTools() { }
+}

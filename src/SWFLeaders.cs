@@ -1,0 +1,452 @@
+using Backend;
+using Backend.Civilizations;
+using Backend.Core;
+using Backend.Fleets;
+using Backend.Galaxy;
+using Backend.Leaders;
+using Backend.Settlements;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+/// <summary>
+/// Screen listing the local player's leaders and a minimap of stars and lanes. Button presses are
+/// forwarded through the callback, which acts on the last selected leader.
+/// </summary>
+public class SWFLeaders : SWFMovie
+{
+	public interface ILeadersEvents
+	{
+		void OnLeaderAssignRequest(Leader leader);
+
+		void OnLeaderHireRequest(Leader leader);
+
+		void OnLeaderRecallRequest(Leader leader);
+
+		void OnLeaderDismissRequest(Leader leader);
+	}
+
+	/// <summary>
+	/// Set by SelectLeader, OnLeaderSelected and OnMiniMapStarClicked; the button handlers do
+	/// nothing while it is null.
+	/// </summary>
+	private Leader selectedLeader;
+
+	/// <summary>
+	/// Left null, every button click is silently ignored.
+	/// </summary>
+	public SWFLeaders.ILeadersEvents callback;
+
+	public SWFLeaders(string swfPath) : base(swfPath, Scaleform.ScaleModeType.MODE_SHOW_ALL)
+	{
+	}
+
+	public void PopulateInfo()
+	{
+		this.PopulateLeaders();
+		this.FillMinimap();
+	}
+
+	/// <summary>
+	/// Builds one struct per leader in a fixed field order that the Flash side reads by position,
+	/// so adding, removing or reordering an Append shifts every later field.
+	/// </summary>
+	public void PopulateLeaders()
+	{
+		Civilization localPlayerCivilization = Client.GetLocalPlayerCivilization();
+		this.FlashString.Clear();
+		foreach (Leader current in localPlayerCivilization.Leaders)
+		{
+			Leader.RankInfo currentRankInfo = current.GetCurrentRankInfo();
+			this.FlashString.PushStruct();
+			this.FlashString.Append(current.ID);
+			this.FlashString.Append(current.Name);
+			this.FlashString.Append(current.Portrait);
+			this.FlashString.Append(current.Title);
+			this.FlashString.Append(current.Level);
+			this.FlashString.Append(current.GetCurrentLevelProgress());
+			// Encodes the post type as 0 for colony leaders and 1 for every other type.
+			this.FlashString.Append((current.PostTypeAllowed == LeaderPost.Colony) ? 0 : 1);
+			this.FlashString.Append(currentRankInfo.icon);
+			this.FlashString.Append(currentRankInfo.Name);
+			this.FlashString.PushStruct();
+			foreach (string current2 in current.AllBonuses)
+			{
+				LeaderBonus ldrBonus = SerializedData<LeaderBonus>.Get(current2);
+				this.FlashString.PushStruct();
+				this.FlashString.Append(ldrBonus.Icon);
+				// Desc is a format string whose {0} receives the leader's value for that bonus.
+				this.FlashString.Append(string.Format(ldrBonus.Desc, current.GetBonusValue(current2)));
+				this.FlashString.Append(ldrBonus.Name);
+				this.FlashString.PopStruct();
+			}
+			// An empty string closes the bonus list; the same terminator follows every
+			// variable-length list in this file.
+			this.FlashString.Append(string.Empty);
+			this.FlashString.PopStruct();
+			this.FlashString.Append(current.GetSalary(localPlayerCivilization, string.Empty));
+			this.FlashString.PushStruct();
+			// Unhired leaders get recall, dismiss and hire in that order; hired ones get recall,
+			// dismiss and assign. Recall is disabled here, dismiss always enabled, and hire needs
+			// credits at least equal to the cost.
+			if (!current.Hired)
+			{
+				this.DoPushLeaderBtnAction("recall", "OnRecallClicked", false, string.Empty);
+				this.DoPushLeaderBtnAction("dismiss", "OnDismissClicked", true, string.Empty);
+				this.DoPushLeaderBtnAction("hire", "OnHireClicked", localPlayerCivilization.billionCredits >= current.GetCost(localPlayerCivilization), "TOOLTIP_LEADER_NOT_ENOUGH_MONEY");
+			}
+			else
+			{
+				bool flag = false;
+				if (current.PostTypeAllowed == LeaderPost.Colony)
+				{
+					// A colony leader has targets only when some colony reports it can take this
+					// leader; other leaders count any fleet as a target.
+					flag = (localPlayerCivilization.Colonies.Where((Colony p) => p.CanLeaderBeAssigned(current) == true).ToList<Colony>().Count > 0);
+				}
+				else
+				{
+					flag = (localPlayerCivilization.fleets.Count > 0);
+				}
+				// With targets available, the only remaining reasons to block assignment are
+				// travel or a post that refuses reassignment, so the travelling tooltip is shown
+				// for those.
+				string text = (!flag) ? "TOOLTIP_LEADER_NO_TARGETS" : "TOOLTIP_LEADER_IS_TRAVELLING";
+				// Assign requires not travelling, a target, and either no current post or one that
+				// allows reassignment.
+				bool enabled = !current.IsTravelling && (!current.HasPostAssigned || current.PostAssigned.CanLeaderBeReassigned()) && flag;
+				this.DoPushLeaderBtnAction("recall", "OnRecallClicked", current.HasPostAssigned && !current.IsTravelling, "TOOLTIP_HAS_NO_ASSIGNMENT");
+				this.DoPushLeaderBtnAction("dismiss", "OnDismissClicked", !current.IsTravelling, "TOOLTIP_LEADER_IS_TRAVELLING");
+				this.DoPushLeaderBtnAction("assign", "OnAssignClicked", enabled, text);
+			}
+			this.FlashString.Append(string.Empty);
+			this.FlashString.PopStruct();
+			// Exactly one of four tails follows the three flags: cost when unhired, colony
+			// icon/name/turns, ship icon/name/turns, or two blanks plus turns. Each tail is three
+			// fields except the unhired case, which is one.
+			bool flag2 = !current.Hired;
+			bool flag3 = current.HasPostAssigned && current.PostAssigned is Colony;
+			bool flag4 = current.HasPostAssigned && current.PostAssigned is Ship;
+			this.FlashString.Append(flag2);
+			this.FlashString.Append(flag3);
+			this.FlashString.Append(flag4);
+			if (flag2)
+			{
+				this.FlashString.Append(current.GetCost(localPlayerCivilization));
+			}
+			else if (flag3)
+			{
+				Colony colony = current.PostAssigned as Colony;
+				this.FlashString.Append(colony.ColonizedPlanet.Biome.icon);
+				this.FlashString.Append(colony.ColonizedPlanet.Name);
+				if (current.IsTravelling)
+				{
+					this.FlashString.Append(current.TurnsToArrive);
+				}
+				else
+				{
+					this.FlashString.Append(string.Empty);
+				}
+			}
+			else if (flag4)
+			{
+				ShipInfo shipInfo = new ShipInfo(current.PostAssigned as Ship);
+				this.FlashString.Append(shipInfo.GetIcon());
+				this.FlashString.Append(shipInfo.Blueprint.GetName());
+				if (current.IsTravelling)
+				{
+					this.FlashString.Append(current.TurnsToArrive);
+				}
+				else
+				{
+					this.FlashString.Append(string.Empty);
+				}
+			}
+			else
+			{
+				this.FlashString.Append(string.Empty);
+				this.FlashString.Append(string.Empty);
+				if (current.IsTravelling)
+				{
+					this.FlashString.Append(current.TurnsToArrive);
+				}
+				else
+				{
+					this.FlashString.Append(string.Empty);
+				}
+			}
+			this.FlashString.PopStruct();
+		}
+		this.FlashString.Append(string.Empty);
+		// The second argument is the count-over-maximum label, e.g. 3 leaders with a maximum of 5
+		// gives "3/5".
+		this.CallSWFMethod("FillLeaders", new object[]
+		{
+			this.FlashString.ToString(),
+			localPlayerCivilization.Leaders.ToList<Leader>().Count + "/" + Client.GetUniverse().LeadersMatchMax
+		});
+	}
+
+	/// <summary>
+	/// Pushes one button as callback name, icon, label, enabled flag and tooltip. When disabled,
+	/// the tooltip key replaces the action name as the label.
+	/// </summary>
+	private void DoPushLeaderBtnAction(string id, string callback, bool enabled, string tooltip)
+	{
+		Leader.ActionInfo actionInfo = Leader.GetActionInfo(id);
+		this.FlashString.PushStruct();
+		this.FlashString.Append(callback);
+		this.FlashString.Append(actionInfo.icon);
+		this.FlashString.Append((!enabled) ? tooltip : actionInfo.Name);
+		this.FlashString.Append(enabled);
+		this.FlashString.Append(tooltip);
+		this.FlashString.PopStruct();
+	}
+
+	/// <summary>
+	/// Highlights the leader in Flash first, then caches it for the button handlers. An unknown ID
+	/// leaves whatever GetLeader returns.
+	/// </summary>
+	public void SelectLeader(int leaderID)
+	{
+		this.CallSWFMethod("SelectLeader", new object[]
+		{
+			leaderID
+		});
+		Civilization localPlayerCivilization = Client.GetLocalPlayerCivilization();
+		this.selectedLeader = localPlayerCivilization.GetLeader(leaderID);
+	}
+
+	/// <summary>
+	/// Called from Flash. Moves the minimap selection to the star holding the leader's post;
+	/// travelling or unposted leaders leave it unchanged.
+	/// </summary>
+	public void OnLeaderSelected(int leaderID)
+	{
+		Civilization localPlayerCivilization = Client.GetLocalPlayerCivilization();
+		this.selectedLeader = localPlayerCivilization.GetLeader(leaderID);
+		if (this.selectedLeader != null && this.selectedLeader.HasPostAssigned)
+		{
+			NavigationNode node = this.selectedLeader.PostAssigned.GetNode();
+			if (node != null)
+			{
+				Star star = node.GetStar();
+				if (star != null)
+				{
+					this.SelectStar(star.ID);
+				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// Sends three blocks in order: galaxy size, every star in the universe, then lanes between
+	/// explored stars.
+	/// </summary>
+	private void FillMinimap()
+	{
+		Star[] galaxyStars = Client.GetUniverse().Stars.ToArray<Star>();
+		// The cast is not null-checked, so a local civilization that is not a MajorCivilization
+		// makes mapViewer null and the later calls through it throw.
+		MajorCivilization mapViewer = Client.GetLocalPlayerCivilization() as MajorCivilization;
+		MajorCivilization targetEmpire = mapViewer;
+		this.FlashString.Clear();
+		this.FlashString.PushStruct();
+		this.FlashString.Append(Client.GetUniverse().sizeX);
+		this.FlashString.Append(Client.GetUniverse().sizeY);
+		this.FlashString.PopStruct();
+		this.FlashString.PushStruct();
+		foreach (Star current in galaxyStars)
+		{
+			this.SerializeStarData(current, mapViewer, targetEmpire);
+		}
+		this.FlashString.Append(string.Empty);
+		this.FlashString.PopStruct();
+		Star[] array = mapViewer.ExploredStars.ToArray<Star>();
+		List<Star[]> list = new List<Star[]>();
+		Star[] array2 = array;
+		for (int i = 0; i < array2.Length; i++)
+		{
+			Star star = array2[i];
+			Star[] array3 = star.GetNaturalInterstellarConnections().ToArray<Star>();
+			for (int j = 0; j < array3.Length; j++)
+			{
+				// Lanes joining two black holes are skipped; a lane with only one black hole end
+				// is kept.
+				if (!star.IsBlackHole() || !array3[j].IsBlackHole())
+				{
+					// Each pair is kept once whichever end was seen first, e.g. A–B found from A
+					// hides B–A found later from B. The linear search makes this quadratic in the
+					// lane count.
+					if (!list.Any((Star[] lane) => (lane[0] == star && lane[1] == array3[j]) || (lane[0] == array3[j] && lane[1] == star)))
+					{
+						list.Add(new Star[]
+						{
+							star,
+							array3[j]
+						});
+					}
+				}
+			}
+		}
+		this.FlashString.PushStruct();
+		foreach (Star[] current2 in list)
+		{
+			this.SerializeLaneData(current2[0], current2[1]);
+		}
+		this.FlashString.Append(string.Empty);
+		this.FlashString.PopStruct();
+		this.CallSWFMethod("FillMinimap", new object[]
+		{
+			this.FlashString.ToString()
+		});
+	}
+
+	/// <summary>
+	/// Unknown stars still send their position and ID, so they are drawn but carry no colour or
+	/// leader flags.
+	/// </summary>
+	private void SerializeStarData(Star star, MajorCivilization mapViewer, MajorCivilization targetEmpire)
+	{
+		Civilization localPlayerCivilization = Client.GetLocalPlayerCivilization();
+		this.FlashString.PushStruct();
+		this.FlashString.Append(star.Position.x);
+		this.FlashString.Append(star.Position.y);
+		this.FlashString.PushStruct();
+		this.FlashString.Append(star.ID);
+		if (mapViewer.IsStarKnown(star))
+		{
+			bool flag = false;
+			bool flag2 = false;
+			bool flag3 = Leader.HasColonyLeadersInSystem(star, localPlayerCivilization, out flag2);
+			bool flag4 = Leader.HasShipLeadersInSystem(star, localPlayerCivilization, out flag);
+			// A colony leader sets the colour ahead of a fleet leader; 0 means no colour.
+			if (flag2)
+			{
+				this.FlashString.Append(Leader.MINIMAP_COLOR_COLONY);
+			}
+			else if (flag)
+			{
+				this.FlashString.Append(Leader.MINIMAP_COLOR_FLEET);
+			}
+			else
+			{
+				this.FlashString.Append(0);
+			}
+			// The first flag reports the out value of either check, the second either check's
+			// return value.
+			this.FlashString.Append(flag || flag2);
+			this.FlashString.Append(flag4 || flag3);
+		}
+		else
+		{
+			this.FlashString.Append(0);
+			this.FlashString.Append(false);
+			this.FlashString.Append(false);
+		}
+		this.FlashString.PopStruct();
+		this.FlashString.PopStruct();
+	}
+
+	/// <summary>
+	/// Each lane is sent as two nested coordinate pairs taken from each node's Root.
+	/// </summary>
+	private void SerializeLaneData(NavigationNode nodeA, NavigationNode nodeB)
+	{
+		this.FlashString.PushStruct();
+		this.FlashString.PushStruct();
+		this.FlashString.Append(nodeA.Root.Position.x);
+		this.FlashString.Append(nodeA.Root.Position.y);
+		this.FlashString.PopStruct();
+		this.FlashString.PushStruct();
+		this.FlashString.Append(nodeB.Root.Position.x);
+		this.FlashString.Append(nodeB.Root.Position.y);
+		this.FlashString.PopStruct();
+		this.FlashString.PopStruct();
+	}
+
+	/// <summary>
+	/// Picks the system leader first and falls back to a fleet leader in that system; if neither
+	/// exists the selection is left unchanged.
+	/// </summary>
+	public void OnMiniMapStarClicked(int starID)
+	{
+		Civilization localPlayerCivilization = Client.GetLocalPlayerCivilization();
+		Star @object = Client.GetUniverse().GetObject<Star>(starID);
+		this.selectedLeader = localPlayerCivilization.GetStarSystemLeader(@object);
+		if (this.selectedLeader == null)
+		{
+			this.selectedLeader = localPlayerCivilization.GetFleetLeaderInStarSystem(@object);
+			if (this.selectedLeader == null)
+			{
+				return;
+			}
+		}
+		this.SelectLeader(this.selectedLeader.ID);
+	}
+
+	public void OnRecallClicked()
+	{
+		if (this.selectedLeader != null && this.callback != null)
+		{
+			this.callback.OnLeaderRecallRequest(this.selectedLeader);
+		}
+	}
+
+	public void OnAssignClicked()
+	{
+		if (this.selectedLeader != null && this.callback != null)
+		{
+			this.callback.OnLeaderAssignRequest(this.selectedLeader);
+		}
+	}
+
+	public void OnDismissClicked()
+	{
+		if (this.selectedLeader != null && this.callback != null)
+		{
+			this.callback.OnLeaderDismissRequest(this.selectedLeader);
+		}
+	}
+
+	public void OnHireClicked()
+	{
+		if (this.selectedLeader != null && this.callback != null)
+		{
+			this.callback.OnLeaderHireRequest(this.selectedLeader);
+		}
+	}
+
+	public void SelectStar(int starID)
+	{
+		this.CallSWFMethod("SelectStar", new object[]
+		{
+			starID
+		});
+	}
+
+	public void OnBtnBackClicked()
+	{
+		UIManager.Get().GetCurrentState().OnEscape();
+	}
+
+	public void DisableGuidedTutorial()
+	{
+		this.CallSWFMethod("DisabledTutorial", new object[0]);
+	}
+
+	/// <summary>
+	/// When the escape-style input event arrives on the human player's turn with this screen
+	/// visible and taking mouse input, it is marked handled so no other screen also reacts, then
+	/// the screen closes.
+	/// </summary>
+	public override void OnUpdate()
+	{
+		base.OnUpdate();
+		if (this.AcceptMouseEvents() != SWFMouseButton.None && base.Visible && VelnotoGame.Get().IsHumanPlayersTurn && GameInput.Get().OnUCPEvent("SWFLeaders::OnUpdate"))
+		{
+			GameInput.Get().setUCPEventHandled();
+			this.OnBtnBackClicked();
+		}
+	}
+}

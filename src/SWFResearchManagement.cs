@@ -1,0 +1,371 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Backend;
+using Backend.Civilizations;
+using Backend.Core;
+using Backend.Research;
+using AI;
+
+/// <summary>
+/// Research screen: sends the tree's researchable nodes, advisor recommendations and tutorial steps
+/// to Flash.
+/// </summary>
+public class SWFResearchManagement : SWFMovie
+{
+	private Civilization civ;
+
+	private bool showTooltip;
+
+	public string areaKey;
+
+	public List<TechApplication> techApps = new List<TechApplication>();
+
+	private Technology militaryRecommendation;
+
+	private Technology productionRecommendation;
+
+	private Technology scientificRecommendation;
+
+	private Technology socialRecommendation;
+
+	private List<string> techs = new List<string>();
+
+	public SWFResearchManagement(string swfPath) : base(swfPath, Scaleform.ScaleModeType.MODE_SHOW_ALL)
+	{
+	}
+
+	/// <summary>
+	/// Always reports hover input, so the input checks in OnUpdate always run.
+	/// </summary>
+	public override SWFMouseButton AcceptMouseEvents()
+	{
+		return SWFMouseButton.Hover;
+	}
+
+	/// <summary>
+	/// Clears techs first, because SerializeNode refills it in send order and the tutorial uses its
+	/// indexes.
+	/// </summary>
+	public void SendResearchData(bool isRefresh = false)
+	{
+		this.techs.Clear();
+		this.civ = Client.GetUniverse().GetLocalPlayerCivilization();
+		StageResearchView stage = GameStage.Ref.GetStage<StageResearchView>();
+		Technology[] rootNodes = Technology.GetRootNodes();
+		this.militaryRecommendation = Advisor.GetResercheableRecommendation(this.civ, Advisor.ADVISOR_TYPE.MILITARY);
+		this.productionRecommendation = Advisor.GetResercheableRecommendation(this.civ, Advisor.ADVISOR_TYPE.ECONOMIC);
+		this.scientificRecommendation = Advisor.GetResercheableRecommendation(this.civ, Advisor.ADVISOR_TYPE.SCIENTIFIC);
+		this.socialRecommendation = Advisor.GetResercheableRecommendation(this.civ, Advisor.ADVISOR_TYPE.SOCIAL);
+		// Clear runs on every pass, so only the block for the last root node remains when
+		// FillResearchScreen is called.
+		for (uint num = 0u; num < rootNodes.Length; num += 1u)
+		{
+			List<Technology> list = (from tech in this.civ.research.GetResearchableTechnologies()
+			orderby tech.y, tech.y
+			select tech).ToList<Technology>();
+			this.FlashString.Clear();
+			// True when research is already under way or nothing is researchable.
+			this.FlashString.Append(this.civ.research.CurrentResearch != null || this.civ.research.GetResearchableTechnologies().Count == 0);
+			this.FlashString.Append(GameStage.Ref.GetStage<StageResearchView>().HasRecentDiscovery());
+			this.FlashString.PushStruct();
+			foreach (Technology current in list)
+			{
+				if (current.GetRootTech().key == rootNodes[(int)num].key)
+				{
+					this.SerializeNode(current);
+				}
+			}
+			this.FlashString.Append(string.Empty);
+			this.FlashString.PopStruct();
+		}
+		this.CallSWFMethod("FillResearchScreen", new object[]
+		{
+			this.FlashString.ToString(),
+			isRefresh
+		});
+	}
+
+	/// <summary>
+	/// The tree opens the node, and the research action is sent with branch -1. Both are skipped
+	/// while automatic play is on.
+	/// </summary>
+	public void OnTechInvestigate(string area)
+	{
+		if (!Client.GetLocalPlayer().automaticPlay)
+		{
+			GameStage.Ref.GetStage<StageResearchView>().OnTechStartToInvestigate(area, true);
+			Technology tech = SerializedData<Technology>.Get(area);
+			int branchIndex = -1;
+			Client.Send(new ActionResearch(tech, branchIndex, Client.GetLocalCivilizationID(), false));
+		}
+	}
+
+	/// <summary>
+	/// branchIndex is unused; the research is always sent with branch -1.
+	/// </summary>
+	public void SelectBranch(string key, int branchIndex)
+	{
+		if (!Client.GetLocalPlayer().automaticPlay)
+		{
+			Technology tech = SerializedData<Technology>.Get(key);
+			GameStage.Ref.GetStage<StageResearchView>().OnTechStartToInvestigate(key, true);
+			Client.Send(new ActionResearch(tech, -1, Client.GetLocalCivilizationID(), false));
+		}
+	}
+
+	public override void OnMessage(Message message)
+	{
+		if (message.IsType<MessageRefreshResearch>() && (message as MessageRefreshResearch).civID == Client.GetUniverse().GetLocalPlayerCivilizationID())
+		{
+			this.SendResearchData(true);
+		}
+	}
+
+	/// <summary>
+	/// Tutorial step 1 points at the tech selection, and the other step points at the done button.
+	/// </summary>
+	public void StartGuidedTutorial(bool justChooseTech)
+	{
+		string text = Localization.Get().GetText((!justChooseTech) ? "FE_GUIDED_TUT_TITLE_GO_BACK_SYSTEM" : "FE_BASIC_TUTORIAL_TITLE_STEP_11");
+		string text2 = Localization.Get().GetText((!justChooseTech) ? "FE_GUIDED_TUT_DESC_GO_BACK_SYSTEM" : "FE_BASIC_TUTORIAL_STEP_11");
+		this.FlashString.Clear();
+		this.FlashString.PushStruct();
+		this.FlashString.Append("view");
+		if (justChooseTech)
+		{
+			this.FlashString.Append("back");
+		}
+		else
+		{
+			this.FlashString.Append("technologies");
+		}
+		this.FlashString.PopStruct();
+		this.FlashString.PushStruct();
+		this.FlashString.Append((!justChooseTech) ? "stage_2" : "stage_1");
+		this.FlashString.PushStruct();
+		this.FlashString.Append((!justChooseTech) ? "doneBtn" : "selectTech");
+		this.FlashString.Append((!justChooseTech) ? 1 : 4);
+		this.FlashString.Append(text);
+		this.FlashString.Append(text2);
+		this.FlashString.PopStruct();
+		// Gives the position of technode_physics among the nodes sent last, or -1 when it was not
+		// sent.
+		this.FlashString.Append((!justChooseTech) ? string.Empty : ("" + this.techs.IndexOf("technode_physics")));
+		this.FlashString.PopStruct();
+		this.CallSWFMethod("SetTutorialState", new object[]
+		{
+			this.FlashString.ToString()
+		});
+	}
+
+	public void GuidedTutorialEnableDoneButton()
+	{
+		this.CallSWFMethod("SetTutorialObjectState", new object[]
+		{
+			"back",
+			true
+		});
+	}
+
+	public void DisableGuidedTutotial()
+	{
+		this.CallSWFMethod("DisabledTutotial", new object[0]);
+	}
+
+	/// <summary>
+	/// Sends one node. Future techs report progress -1 and ETA "0".
+	/// </summary>
+	private void SerializeNode(Technology tech)
+	{
+		ResearchComponent research = Client.GetLocalPlayerCivilization().research;
+		bool flag = tech.IsBranchedNode();
+		float num = Client.GetLocalPlayerCivilization().GetTechProjectedProgress(tech);
+		string text = Client.GetLocalPlayerCivilization().GetTechResearchETA(tech).ToString();
+		if (tech.isFutureTech)
+		{
+			num = -1f;
+			text = "0";
+		}
+		this.techs.Add(tech.key);
+		this.FlashString.PushStruct();
+		this.FlashString.Append(tech.key);
+		this.FlashString.Append(tech.Name);
+		this.FlashString.Append((int)research.GetTechState(tech));
+		this.FlashString.Append(tech.x);
+		this.FlashString.Append(tech.y);
+		this.FlashString.Append(research.GetTechCurrentProgress(tech));
+		this.FlashString.Append(num);
+		this.FlashString.Append(text);
+		this.FlashString.Append(tech.icon);
+		this.FlashString.PushStruct();
+		// Plain nodes send a flat icon list, with one blank entry when there are no unlocks.
+		// Branched nodes send base unlocks flagged true, then branch unlocks flagged false, and
+		// each group marks its last entry.
+		if (!flag)
+		{
+			TechApplication[] unlocks = tech.GetUnlocks(Client.GetLocalPlayerCivilization(), -1, true, false);
+			if (unlocks.Length > 0)
+			{
+				for (int i = 0; i < unlocks.Length; i++)
+				{
+					this.FlashString.Append(unlocks[i].icon);
+				}
+			}
+			else
+			{
+				this.FlashString.Append(string.Empty);
+			}
+		}
+		else
+		{
+			List<TechApplication> baseUnlocks = tech.GetBaseUnlocks(Client.GetLocalPlayerCivilization());
+			for (int j = 0; j < baseUnlocks.Count; j++)
+			{
+				this.FlashString.PushStruct();
+				this.FlashString.Append(true);
+				this.FlashString.Append(baseUnlocks[j].icon);
+				this.FlashString.Append(j == baseUnlocks.Count - 1);
+				this.FlashString.PopStruct();
+			}
+			for (int k = 0; k < tech.branches.Count; k++)
+			{
+				TechApplication[] unlocks = tech.GetUnlocks(Client.GetLocalPlayerCivilization(), k, false, false);
+				for (int i = 0; i < unlocks.Length; i++)
+				{
+					this.FlashString.PushStruct();
+					this.FlashString.Append(false);
+					this.FlashString.Append(unlocks[i].icon);
+					this.FlashString.Append(i == unlocks.Length - 1);
+					this.FlashString.PopStruct();
+				}
+			}
+		}
+		this.FlashString.Append(string.Empty);
+		this.FlashString.PopStruct();
+		this.FlashString.Append(tech.GetCost(Client.GetUniverse()));
+		this.FlashString.Append(flag);
+		if (flag)
+		{
+			this.FlashString.PushStruct();
+			List<TechApplication> baseUnlocks = tech.GetBaseUnlocks(Client.GetLocalPlayerCivilization());
+			for (int l = 0; l < baseUnlocks.Count; l++)
+			{
+				// Each base unlock reports whether the whole tech is completed, so these entries
+				// are all equal.
+				this.FlashString.Append(research.completedResearch.Contains(tech));
+			}
+			for (int m = 0; m < tech.branches.Count; m++)
+			{
+				this.FlashString.Append(research.IsBranchKnown(tech, m));
+			}
+			this.FlashString.Append(string.Empty);
+			this.FlashString.PopStruct();
+		}
+		else
+		{
+			this.FlashString.Append(string.Empty);
+		}
+		// Four slots in the order military, economic, scientific, social; a slot holds its index
+		// 0–3 when this tech is that advisor's pick and -1 otherwise.
+		List<int> list = new List<int>();
+		list.Add((tech == this.militaryRecommendation) ? 0 : -1);
+		list.Add((tech == this.productionRecommendation) ? 1 : -1);
+		list.Add((tech == this.scientificRecommendation) ? 2 : -1);
+		list.Add((tech == this.socialRecommendation) ? 3 : -1);
+		this.FlashString.PushStruct();
+		for (int n = 0; n < list.Count; n++)
+		{
+			this.FlashString.Append(list[n]);
+		}
+		this.FlashString.Append(string.Empty);
+		this.FlashString.PopStruct();
+		this.FlashString.PopStruct();
+	}
+
+	public override void OnShowTooltip(string tooltip, params object[] additionalData)
+	{
+		UIManager.Get().ShowTooltip(TooltipGenerator.Get().GetTooltip(tooltip, Client.GetUniverse().GetLocalPlayerCivilization(), additionalData), this, -1f);
+	}
+
+	public void OnTechInvestigateOver(string area)
+	{
+	}
+
+	public void ShowUnlocksInfo(string area)
+	{
+	}
+
+	public void OnRecomendationMouseOver(int index)
+	{
+		GameStage.Ref.GetStage<StageResearchView>().OnRecomendationMouseOver(index);
+	}
+
+	public void onRecomendationMouseOut(int index)
+	{
+		GameStage.Ref.GetStage<StageResearchView>().OnRecomendationMouseOut(index);
+	}
+
+	public void OnTechInvestigateOut(string area)
+	{
+		this.showTooltip = false;
+	}
+
+	public bool ShowTechTooltip()
+	{
+		return this.showTooltip;
+	}
+
+	public void OnSWFLoaded()
+	{
+		GameStage.Ref.GetStage<StageResearchView>().TriggerMentat();
+	}
+
+	public void OnBtnBackClicked()
+	{
+		this.DisableGuidedTutotial();
+		UIManager.Get().GetCurrentState().OnEscape();
+	}
+
+	public void OnBtnViewTechTreeClicked()
+	{
+		UIManager.Get().GetState<UIStateResearch>(0, string.Empty).ShowTechTree();
+	}
+
+	public void OnBackToDiscovery()
+	{
+		UIStateResearch uIStateResearch = UIManager.Get().GetCurrentState() as UIStateResearch;
+		uIStateResearch.RemoveScreen();
+		GameStage.Ref.GetStage<StageResearchView>().ShowDiscoveryScreen(false);
+	}
+
+	/// <summary>
+	/// In the tree view only CONFIRM is handled. ADVANCE opens the tree only when the escape-style
+	/// event did not fire that frame.
+	/// </summary>
+	public override void OnUpdate()
+	{
+		base.OnUpdate();
+		if (this.AcceptMouseEvents() != SWFMouseButton.None)
+		{
+			if (!(UIManager.Get().GetCurrentState() is UIStateTechTree))
+			{
+				if (this.Visible && VelnotoGame.Get().IsHumanPlayersTurn && GameInput.Get().OnUCPEvent("SWFResearchManagement::OnUpdate"))
+				{
+					GameInput.Get().setUCPEventHandled();
+					this.OnBtnBackClicked();
+					return;
+				}
+				else if (GameInput.Get().GetActionDown("ADVANCE"))
+				{
+					this.OnBtnViewTechTreeClicked();
+				}
+			}
+			if (GameInput.Get().GetActionDown("CONFIRM") && GameStage.Ref.GetStage<StageResearchView>().HasRecentDiscovery())
+			{
+				this.OnBackToDiscovery();
+			}
+		}
+	}
+}
