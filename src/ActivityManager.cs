@@ -2,17 +2,10 @@ using UnityEngine;
 using Backend;
 using Backend.Core;
 using Backend.Civilizations;
-using Backend.Enums;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Math;
-using Backend.Messaging;
-using Game;
-using Game.Manipulators;
 using System.Collections.Generic;
 using System.Linq;
-using Zios;
-using Zios.Extensions.Reflection;
 
 /// <summary>
 /// Shows orbiting traffic and satellites around the selected colonised planet, scaled by how full

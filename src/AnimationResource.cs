@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using GameDB;
 
 /// <summary>
 /// Typed handle to an Animation asset loaded by id.

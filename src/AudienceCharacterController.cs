@@ -746,7 +746,7 @@ public class AudienceCharacterController : MonoBehaviour
 		{
 
 
-			if (currentDiplomaticTone == DiplomaticTone.NEUTRAL ||
+			if (currentDiplomaticTone == DiplomaticTone.HATE ||
 			    currentDiplomaticTone == DiplomaticTone.HOSTILE ||
 			    currentDiplomaticTone == DiplomaticTone.TENSE ||
 			    currentDiplomaticTone == DiplomaticTone.GUARDED ||
@@ -833,7 +833,7 @@ public class AudienceCharacterController : MonoBehaviour
     {
         currentDiplomaticTone = diplomaticTone;
         string tone = currentDiplomaticTone.ToString().ToTitleCase();
-		if (currentDiplomaticTone == DiplomaticTone.NEUTRAL ||
+		if (currentDiplomaticTone == DiplomaticTone.HATE ||
 			    currentDiplomaticTone == DiplomaticTone.HOSTILE ||
 			    currentDiplomaticTone == DiplomaticTone.TENSE ||
 			    currentDiplomaticTone == DiplomaticTone.GUARDED ||

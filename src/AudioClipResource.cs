@@ -1,6 +1,5 @@
 using UnityEngine;
 using System;
-using GameDB;
 
 /// <summary>
 /// Typed handle to an AudioClip asset loaded by id.

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using GameCore.Utils;
 using UnityEngine;
-using Vec3i = Backend.Galaxy.Vec3i;
 
 public class Bezier
 {

@@ -1,4 +1,3 @@
-using SWNetwork;
 using System;
 using System.Collections.Generic;
 using System.Linq;

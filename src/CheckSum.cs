@@ -1,23 +1,13 @@
 using Backend;
 using Backend.Civilizations;
-using Backend.Colonization;
 using Backend.Core;
 using Backend.Fleets;
-using Backend.Fleets.Sections;
 using Backend.Galaxy;
 using Backend.Leaders;
-using Backend.LongTermEvents;
-using Backend.LongTermEvents.DiplomaticLTE;
-using Backend.MessageSystem;
-using Backend.MultiPlayer;
 using Backend.Notifications;
-using Backend.Politics;
-using Backend.Politics.Missions;
-using Backend.Production;
 using Backend.Research;
 using Backend.Settlements;
 using GameCore.Utils;
-using GameCore.Utils.YAML;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -40,8 +30,8 @@ public class CheckSum
     /// </summary>
     public float precision = 1000;
 
-    public static string value = Jalviria.Security.FC.FCCFEnc.RetourneSuite();
-    public static string value_ccheck = Jalviria.Security.CC.CCCFEnc.RetourneSuite();
+    public static string value;
+    public static string value_ccheck;
 
     /// <summary>
     /// Only public instance fields are found, because GetField(name) uses the default binding. Any

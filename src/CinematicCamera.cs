@@ -1,10 +1,8 @@
 using UnityEngine;
 using Backend;
-using Backend.Data;
 using System.Collections.Generic;
 using System;
 using GameCore;
-using Backend.Protocol;
 using Backend.Tactical;
 using System.Linq;
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Backend.Tactical;
-using Backend.Tactical.TaskForce;
+using static Backend.Tactical.TaskForce;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

@@ -1,6 +1,5 @@
 using Backend.Core;
 using Backend.Fleets;
-using Backend.Space;
 
     /// <summary>
     /// A combatant or projectile in combat; author links to the item that produced it.

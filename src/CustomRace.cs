@@ -5,11 +5,9 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
 using Backend.Leaders;
-using Backend.MatchSetup.ConfigGame;
-using Backend.Particles;
+using static Backend.MatchSetup.ConfigGame;
 using ProtoBuf;
 using QiHe.Yaml.Grammar;
-using QiHe.Yaml.Grammar.Compiler;
 using UnityEngine;
 
 [GameData]

@@ -119,6 +119,17 @@ partial class DistanceBlendingManager : MonoBehaviour
     }
 
     /// <summary>
+    /// The UV animator on the renderer's object and its scroll per second; null and zero without
+    /// one.
+    /// </summary>
+    static Component GetUVAnimator(Renderer r, out Vector2 increment)
+    {
+        UVAnimator animator = r.GetComponent<UVAnimator>();
+        increment = animator != null ? animator.UVSpeed : Vector2.zero;
+        return animator;
+    }
+
+    /// <summary>
     /// Returns the material of the first config that made this key; later equal configs are thrown
     /// away and only add their component as a target.
     /// </summary>

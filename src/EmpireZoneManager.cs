@@ -32,12 +32,12 @@ public class EmpireZoneManager : MonoBehaviour, IMessageReceiver
 		Client.Get().RegisterMessageObserver<MessageDiplomaticDeclaration>(this);
 		Client.Get().RegisterMessageObserver<MessageAudienceFrontend>(this);
 		Client.Get().RegisterMessageObserver<MessageCivilizationDestroyed>(this);
-		VelnotoGame.Get().MsgSink.RegisterObserver<Backend.Core.MessageServerStatusChanged>(this);
+		VelnotoGame.Get().MsgSink.RegisterObserver<MessageServerStatusChanged>(this);
 	}
 
 	public void OnDestroy()
 	{
-		VelnotoGame.Get().MsgSink.UnregisterObserver<Backend.Core.MessageServerStatusChanged>(this);
+		VelnotoGame.Get().MsgSink.UnregisterObserver<MessageServerStatusChanged>(this);
 		Client.Get().UnregisterMessageObserver<MessageDiplomaticDeclaration>(this);
 		Client.Get().UnregisterMessageObserver<MessageAudienceFrontend>(this);
 		Client.Get().UnregisterMessageObserver<MessageCivilizationDestroyed>(this);
@@ -77,7 +77,7 @@ public class EmpireZoneManager : MonoBehaviour, IMessageReceiver
 		{
 			MessageDiplomaticDeclaration diplomacyMsg = msg as MessageDiplomaticDeclaration;
 			
-			if (diplomacyMsg.type == Backend.Diplomacy.DiplomaticTreaty.TreatyType.WAR)
+			if (diplomacyMsg.type == Backend.Diplomacy.Relationship.DiplomaticStatus.ATWAR)
 			{
 				RefreshAll();
 			}
@@ -86,7 +86,7 @@ public class EmpireZoneManager : MonoBehaviour, IMessageReceiver
 		{
 			MessageAudienceFrontend frontEndMsg = msg as MessageAudienceFrontend;
 			if ((frontEndMsg.GetAudienceEventData() != null) &&
-				(frontEndMsg.GetAudienceEventData().GetEventKey() == Backend.Diplomacy.Audience.EventKey.JOINED_WAR))
+				(frontEndMsg.GetAudienceEventData().GetEventKey() == Backend.Diplomacy.AudienceEvent.EventKey.AUDIENCE_WAR_DECLARATION))
 			{
 				RefreshAll();
 			}

@@ -48,7 +48,7 @@ public class FleetIconBHTraveller : MonoBehaviour, IMessageReceiver
     {
         // Clear the old course before the position check below, so the new path is built from
         // where the icon actually starts.
-        Common.coursePath.Reset(bClear: true);
+        Common.coursePath.Reset(true);
 
         // Set fleet to start of current travel edge if no edge has been set
         if(transform.position == Vector3.zero){

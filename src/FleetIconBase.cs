@@ -1,5 +1,4 @@
 using UnityEngine;
-using VelbeVik;
 using Backend;
 using Backend.Galaxy;
 using AI;

@@ -3,7 +3,7 @@ using Backend.Galaxy;
 using Backend.Civilizations;
 using Backend.Fleets;
 using System.Collections.Generic;
-using Backend.Utils.Tuples;
+using Backend.Core;
 
 /// <summary>
 /// Keeps a fleet icon parked around a node, moves it between orbit slots, and owns the route lines

@@ -1,4 +1,3 @@
-using VelbeVik;
 using UnityEngine;
 
 /// <summary>

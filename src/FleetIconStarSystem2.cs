@@ -210,7 +210,7 @@ public class FleetIconStarSystem2 : MonoBehaviour
         Common.OnShipsConstitutionChanged(FocusedShips);
 
         //notify about the changes in the fleet system (showfleet)
-        DispatcherSubject dispatcher = VelnotoGame.Get().MsgSink;
+        MessageSink dispatcher = VelnotoGame.Get().MsgSink;
         dispatcher.Dispatch(new MessageFleetIconVisibilityChanged(this, MessageFleetIconVisibilityChanged.ChangeType.Changed));
     }
 
@@ -233,7 +233,7 @@ public class FleetIconStarSystem2 : MonoBehaviour
         if (Common.TrackedFleets.Count > 0)
         {
             Common.Manager.ReportFleetHovering(this, isOver);
-            UIStateGalaxy t = UIManager.Get().GetState<UIStateGalaxy>(UI_State.GALAXY);
+            UIStateGalaxy t = UIManager.Get().GetState<UIStateGalaxy>();
             // Hovering adds 0.1 to the ship icon scale of the first tracked fleet; leaving resets
             // the extra to 0.
             t.UpdateShipIconScale(this.Common.TrackedFleet.ID,  isOver ? 0.1f : 0f );
@@ -378,7 +378,7 @@ public class FleetIconStarSystem2 : MonoBehaviour
         Common.OnShipsConstitutionChanged(FocusedShips);
         
         //notify about the changes in the fleet system (showfleet)
-        DispatcherSubject dispatcher2 = VelnotoGame.Get().MsgSink;
+        MessageSink dispatcher2 = VelnotoGame.Get().MsgSink;
         dispatcher2.Dispatch(new MessageFleetIconVisibilityChanged(this, MessageFleetIconVisibilityChanged.ChangeType.Changed));
     }
 

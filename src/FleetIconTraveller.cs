@@ -2,14 +2,10 @@ using UnityEngine;
 using UnityEngine.UI;
 using System;
 using System.Collections.Generic;
-using VelbeVik;
 using AI;
 using Backend;
-using Factories;
 using Backend.Civilizations;
 using Backend.Galaxy;
-using Assets.VelbeVik.Scripts.TaskMan;
-using Assets.VelbeVik.Scripts.Factories;
 
 /// <summary>
 /// Drives one fleet marker along its course path each frame, easing speed near nodes and toggling

@@ -3,8 +3,6 @@ using UnityEngine.Rendering;
 using Backend;
 using Backend.Civilizations;
 using GameCore;
-using GameCore.Linq;
-using Backend.Diagnostic;
 
 /// <summary>
 /// Implementers must provide all four callbacks, since the interface gives no default bodies.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using GameCore;
-using Serenity;
 using UnityEngine;
 
 /// <summary>

@@ -1,10 +1,6 @@
 using Backend;
 using Backend.Civilizations;
 using Backend.Galaxy;
-using Cloud.Telemetry;
-using GalaxyUtils;
 using GameCore;
 using GameCore.Utils;
-using Serenity;
 using UnityEngine;
-using Backend.Diagnostic;

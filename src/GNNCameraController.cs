@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Components.Pairs;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Events;

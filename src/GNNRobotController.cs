@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Backend.Civilizations.GNNEvent;
+using static Backend.Civilizations.GNNEvent;
 
 [UnityEngine.RequireComponent(typeof(UnityEngine.AudioSource))]
 [UnityEngine.RequireComponent(typeof(UnityEngine.Animator))]

@@ -1,12 +1,8 @@
 using Backend.Core;
-using Backend.Adventures;
 using Backend.Settlements;
 using Backend.Civilizations;
 using Backend.Galaxy;
-using Backend.Universes;
 using Backend.Galaxy.GalaxyModels;
-using Backend.Combat;
-using Backend.Consts;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
@@ -1667,7 +1663,7 @@ public class GalaxyCamera : MonoBehaviour, IMessageReceiver
     {
 
         bool allowZoom = allowZoomInteraction && !UIManager.Get().GetCurrentState().ContainsSWF<SWFCombat>();
-        float wheel = allowZoom ? GameInput.Get().Wheel(byLine: false, byPage: true, normalize: false) : 0;  
+        float wheel = allowZoom ? GameInput.Get().Wheel(false, true, false) : 0;  
 
         if (wheel != 0)
         {

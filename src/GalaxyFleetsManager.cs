@@ -7,7 +7,6 @@ using Backend.Core;
 using Backend.Galaxy;
 using Backend.Fleets;
 using Backend.Diplomacy;
-using Backend.Events;
 using System.Linq;
 
 public class GalaxyFleetsManager : UnityEngine.MonoBehaviour, IFleetManagerListener, IMessageReceiver, IParkingProvider

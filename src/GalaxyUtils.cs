@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Economy;
-using Backend.Events;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Leaders;

@@ -867,11 +867,11 @@ public class GalaxyViewUserInput : MonoBehaviour, IMessageReceiver {
             // With Shift held on an own planet, the rally point is toggled. The previous rally is
             // cleared first, and shift-clicking the same planet again leaves it cleared.
             if(Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) {
-                CelestialBody previousTarget = Client.GetLocalPlayerCivilization().lastPlanetDestination;
+                NavigationNode previousTarget = Client.GetLocalPlayerCivilization().lastPlanetDestination;
                 if(previousTarget != null) {
-                    // INVALID_ID clears the rally point; the old node is refreshed so its marker
+                    // An id of -1 clears the rally point; the old node is refreshed so its marker
                     // disappears.
-                    Client.Send (new ActionRallyPoint (Client.GetLocalPlayerCivilization().ID, VisualManager.INVALID_ID, false));
+                    Client.Send (new ActionRallyPoint (Client.GetLocalPlayerCivilization().ID, -1, false));
 		            sgv.OnNodeVisibilityChanged (sgv.galaxyManager.Get<VisualPlanetData> (previousTarget.ID));
                     if(previousTarget.ID == target.Body.ID) {
                         return;

@@ -1,8 +1,6 @@
-using MessagingSystem;
 using Rewired;
 using Scaleform;
 using SDL2Wrapper;
-using Services;
 using System;
 using System.Collections.Generic;
 using Tobii.EyeTracking;
@@ -957,7 +955,7 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 		{
 			MessageGuidedTutorial.Step currentStep = message.Cast<MessageGuidedTutorial>().CurrentStep;
 			MessageGuidedTutorial.Step step = currentStep;
-			if (step != MessageGuidedTutorial.Step.NONE)
+			if (step != MessageGuidedTutorial.Step.S00_NoTutorial)
 			{
 				this.SetMapStatesById(false, "TACTICAL_ACTIONS");
 				this.SetMapStatesById(false, "STRATEGY_ACTIONS");

@@ -1,8 +1,5 @@
 using Backend.Core;
-using Backend.Diagnostic;
 using Backend.MatchSetup;
-using Backend.Rand;
-using GameCore.Linq.Extensions;
 using GameCore.Utils;
 using UnityEngine;
 using UnityEngine.SceneManagement;

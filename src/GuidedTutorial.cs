@@ -8,18 +8,13 @@ using Backend.Galaxy;
 using Backend.Civilizations;
 using Backend;
 using Backend.Fleets;
-using Backend.ConstructionSubsystem;
 using Backend.Core;
 using Backend.Research;
 using Backend.Settlements;
-using Backend.Planets;
-using Backend.Economy;
-using Backend.Combat;
 using Backend.Tutorials;
 
 using GameCore.Utils;
 
-using MessagingSystem;
 
 /// <summary>
 /// Guided Tutorial.
@@ -2379,19 +2374,19 @@ public class GuidedTutorial : MonoBehaviour, IMessageReceiver
     /// Removal waits until the end of the frame, so it never changes the sink's observer list
     /// during the dispatch that triggered the step change.
     /// </summary>
-    private IEnumerator DelayedUnregisterMessageObserver<T>() where T : MessagingSystem.Message
+    private IEnumerator DelayedUnregisterMessageObserver<T>() where T : Message
     {
         yield return new WaitForEndOfFrame();
         hg.MsgSink.UnregisterObserver<T>(this);
     }
 
-    private IEnumerator DelayedUnregisterLateMessageObserver<T>() where T : MessagingSystem.Message
+    private IEnumerator DelayedUnregisterLateMessageObserver<T>() where T : Message
     {
         yield return new WaitForEndOfFrame();
         hg.LateMsgSink.UnregisterObserver<T>(this);
     }
 
-    private IEnumerator DelayedUnregisterClientMessageObserver<T>() where T : MessagingSystem.Message
+    private IEnumerator DelayedUnregisterClientMessageObserver<T>() where T : Message
     {
         yield return new WaitForEndOfFrame();
         Backend.Core.Client.Get().UnregisterMessageObserver<T>(this);

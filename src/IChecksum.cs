@@ -1,12 +1,8 @@
 using System.Collections.Generic;
 using Backend;
-using Cloud.Telemetry;
 using GameCore;
-using GameCore.Linq;
-using LZ4s;
 using ProtoBuf;
 using Avro;
-using Avro.Specific;
 using Avro.File;
 
 [GameData]

@@ -34,7 +34,7 @@ public interface IFleetManagerListener
 
 	void OnFleetRedirected(VisualFleet fleetRedirected);
 
-	void OnFleetMoving(VisualFleet fleetMoved, bool reaching, GameCore.BitField visibilitySrc, GameCore.BitField visibilityDst);
+	void OnFleetMoving(VisualFleet fleetMoved, bool reaching, BitField visibilitySrc, BitField visibilityDst);
 
 	void OnFleetTeleport(VisualFleet fleetMoved);
 

@@ -1,4 +1,3 @@
-using CommonPropertyView;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -26,6 +25,20 @@ LinkTable.Get().GetLinkAsBool(key);         // "1", "yes" or "true" returns true
 
 public class LinkTable
 {
+    /// <summary>
+    /// Columns of a galaxy indicator row, counted after the key: icon path, then the flags.
+    /// </summary>
+    public enum IndicatorData
+    {
+        Icon,
+        NationColor,
+        ShowFromFar,
+        KeepOffScreen,
+        KeepOnScreen,
+        Persistent,
+        HideOnNotifClick
+    }
+
     public static LinkTable self;
     private Dictionary<string, List<string>> links = new Dictionary<string, List<string>>();
 

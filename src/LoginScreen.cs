@@ -1,6 +1,5 @@
 using Backend;
 using System;
-using Unity.Linq;
 using System.Collections;
 using System.Linq;
 using UnityEngine;

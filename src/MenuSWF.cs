@@ -6,7 +6,7 @@ using Backend.Research;
 using UnityEngine;
 using Backend.Core;
 using System;
-using Backend.ScriptableObjects;
+using Scaleform;
 
 public class SWFTechTree : SWFMovie
 {
@@ -354,7 +354,7 @@ public class SWFTechTree : SWFMovie
         {
             connection.state = Connection.ConnectionState.Queued;
         }
-        else if (destinationState == TechState.STATE_AVAILABLE || destinationState == TechState.STATE_RESEARCHING)
+        else if (destinationState == TechState.STATE_NORMAL || destinationState == TechState.STATE_RESEARCHING)
         {
             connection.state = Connection.ConnectionState.Available;
         }

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using GameDB;
 
 /// <summary>
 /// Typed handle to a Mesh asset loaded by id.

@@ -1,5 +1,5 @@
 using Backend.Core;
-using Backend.Diplomacy.AudienceEvent;
+using static Backend.Diplomacy.AudienceEvent;
 
 public class MessageAntaranEventFrontend : MessageQueueable
 {

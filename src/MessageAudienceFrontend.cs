@@ -60,9 +60,9 @@ public class MessageAudienceFrontend : MessageQueueable
 	{
 		EventKey eventKey = EventKey.AUDIENCE_PROPOSE_DEAL;
 
-		// DEFAULT is rejected before any field is set, so such a message has null event data and
+		// INVALID is rejected before any field is set, so such a message has null event data and
 		// GetLocalizatedDialog would throw on it.
-		if (dealProposalType == Relationship.DealProposalType.DEFAULT) {
+		if (dealProposalType == Relationship.DealProposalType.INVALID) {
 			Client.LogError("INVALID DEAL PROPOSAL TYPE!");
 			return;
 		}
@@ -189,9 +189,9 @@ public class MessageAudienceFrontend : MessageQueueable
 	public MessageAudienceFrontend(Civilization sender, Civilization target, 
 	                               Relationship.DealResponseType dealResponseType, Deal deal, bool response) : base(true)
 	{
-		EventKey eventKey = response ? EventKey.AUDIENCE_ACCEPT : EventKey.AUDIENCE_REJECT;
+		EventKey eventKey = response ? EventKey.AUDIENCE_ACCEPT : EventKey.AUDIENCE_DECLINE;
 
-		if (dealResponseType == Relationship.DealResponseType.DEFAULT) {
+		if (dealResponseType == Relationship.DealResponseType.INVALID) {
 			Client.LogError("INVALID DEAL RESPONSE TYPE!");
 			return;
 		}
@@ -306,9 +306,9 @@ public class MessageAudienceFrontend : MessageQueueable
 	{
 		// Reaction messages keep the default negotiation action type and never attach a deal, so
 		// IsReaction is always false for them.
-		EventKey eventKey = response ? EventKey.AUDIENCE_REACT_TO_RESPONCE_ACCEPTED : EventKey.AUDIENCE_REACT_TO_RESPONCE_REJECTED;
+		EventKey eventKey = response ? EventKey.AUDIENCE_REACT_TO_PROPOSAL_ACCEPT : EventKey.AUDIENCE_REACT_TO_PROPOSAL_DECLINE;
 
-		if (dealResponseReactionType == Relationship.DealResponseReactionType.DEFAULT) {
+		if (dealResponseReactionType == Relationship.DealResponseReactionType.INVALID) {
 			Client.LogError("INVALID DEAL RESPONSE REACTION TYPE!");
 			return;
 		}
@@ -462,7 +462,7 @@ public class MessageAudienceFrontend : MessageQueueable
 			return;
 		}
 
-		if (warDeclarationReactionType == Relationship.WarDeclarationReactionType.DEFAULT) 
+		if (warDeclarationReactionType == Relationship.WarDeclarationReactionType.INVALID) 
 		{
 			Client.LogError("INVALID DEAL RESPONSE REACTION TYPE!");
 			return;

@@ -7,7 +7,7 @@ using Backend.Core;
 public class MessageCameraFocuser : MessageQueueable
 {
 	ObjectBase focusedObject = null;
-	GameCore.Utils.Vec3 focusedPos = null;
+	GameCore.Utils.Vec3 focusedPos;
 	float focusedZoom = 0f;
 
 	/// <summary>

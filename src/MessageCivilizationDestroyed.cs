@@ -2,11 +2,8 @@ using ProtoBuf;
 
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Core.Messages;
 using Backend.Galaxy;
 using Backend.Leaders;
-using Backend.Particles;
-using Backend.Parties;
 using Backend.Research;
 using Backend.Settlements;
 

@@ -14,7 +14,7 @@ public class MessageEnterPlanetView : MessageQueueable
         this.planet = planet;
         // Adding the camera system as a target makes the message wait for that system.
         if (waitForCamera) {
-            targets.Add((int)GameSystemId.CAMERA_MAN);
+            targets.Add(-13);
         }
     }
 }

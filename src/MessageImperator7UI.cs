@@ -50,7 +50,7 @@ public class UIStatePopup : UIState
     public void Fill(string title, string message, string headerPath, string audioKey, params ButtonData[] buttons)
     {
         // Hyperlinks are inserted before localisation, so the localised text keeps them.
-        message = HyperLinkHelper.ToHyperLink(message);
+        message = HyperLinkHelper.ToHyperLink(message, -1);
 		message = StringEnrichment.Get().GetLoc(message);
         swfPopup.Fill(title, message, headerPath, audioKey, buttons);
     }

@@ -1,8 +1,3 @@
-using Backend.Enums;
-using Backend.Systems;
-using Backend.Env;
-using Zios;
-using Game.Stages;
 
 /// <summary>
 /// Carries a visual fleet and the galaxy view state taken when the action started.

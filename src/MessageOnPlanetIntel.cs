@@ -1,5 +1,4 @@
 using Backend;
-using Backend.Inventions;
 using Backend.Research;
 using Backend.Civilizations;
 using Backend.Galaxy;

@@ -8,7 +8,7 @@ public class MessageOnStarRenamed : MessageOnNodeChanged {
 	/// <summary>
 	/// The name is copied when the message is created, so later renames do not change it.
 	/// </summary>
-	public MessageOnStarRenamed(NavigationNode node) : base(node, null) {
+	public MessageOnStarRenamed(NavigationNode node) : base(node) {
 		name = node.Name;
 	}
 }

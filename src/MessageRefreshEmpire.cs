@@ -1,4 +1,3 @@
-using Backend.MessageSystem;
 
 
 /// <summary>

@@ -18,7 +18,7 @@ public class MessageShowIndependentPlanet : Backend.Core.MessageQueueable
         this.civ = civ;
         if (waitForCamera)
         {
-            targets.Add((int)T_CAMERA.WAIT_FOR_CAMERA_WORLD);
+            targets.Add(-13);
         }
         this.showViewPlanet = showViewPlanet;
     }

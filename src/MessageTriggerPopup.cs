@@ -91,7 +91,3 @@ public class MessagePopup : Backend.Core.MessageQueueable
     }
 }
 
-/// <summary>
-/// Signature for button callbacks; param is the button's callbackParam.
-/// </summary>
-public delegate void ButtonCallback(object param);

@@ -1,12 +1,8 @@
 using System;
 using Backend.Civilizations;
-using Backend.Combat;
-using Backend.Db;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Galaxy.ExternalSources;
 using Backend.Research;
-using Backend.Int;
 
 /// <summary>
 /// Message that tells listeners a visual node changed, with the kind of change.

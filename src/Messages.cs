@@ -4,7 +4,6 @@ using System.Linq;
 using Backend.Core;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Space;
 
 /// <summary>
 /// Status snapshot taken at construction, with the orbited node as a target when there is one.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Backend.Core;
 using Backend.Espionage;
-using Backend.Events;
 using Backend.Fleets;
 using Backend.Settlements;
 using GameCore;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Backend.Galaxy;
-using Backend.Data;
 
 /// <summary>
 /// Encapsulates galaxy planet settings migth be considered too.

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using Backend.Biomes;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Settlements;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using GameDB;
 
 /// <summary>
 /// Instantiates a prefab as a child at the chosen lifecycle step, then removes itself.

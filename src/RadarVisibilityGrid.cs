@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Backend.Core;
 using UnityEngine;
-using Util;
 
 /// <summary>
 /// Bitmap of radar coverage over the universe: pings fill circles of cells, and queries test cells

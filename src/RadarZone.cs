@@ -61,7 +61,7 @@ public class RadarZone : MonoBehaviour, IMessageReceiver
 	{
 		galaxyCamera = (GameStage.Ref.GetStage<StageGalaxyView>()).galaxyCameraController;
 
-		Backend.Core.Client.Get().RegisterMessageObserver<Backend.Core.MessageServerStatusChanged>(this);
+		Backend.Core.Client.Get().RegisterMessageObserver<MessageServerStatusChanged>(this);
 		Backend.Core.Client.Get().RegisterMessageObserver<Backend.Core.MessageFleetAnimEnded>(this);
 	}
 
@@ -82,11 +82,11 @@ public class RadarZone : MonoBehaviour, IMessageReceiver
 	/// The OnMessage for the RadarZone
 	/// </summary>
 	/// <param name="msg"></param>
-	public void OnMessage(Backend.Core.Message msg)
+	public void OnMessage(Message msg)
 	{
-		if (msg is Backend.Core.MessageServerStatusChanged)
+		if (msg is MessageServerStatusChanged)
 		{
-			Backend.Core.MessageServerStatusChanged msgStarted = msg.Cast<Backend.Core.MessageServerStatusChanged>();
+			MessageServerStatusChanged msgStarted = msg.Cast<MessageServerStatusChanged>();
 			if (msgStarted.newServerStage == Backend.Core.Universe.ServerStatus.TurnComplete)
 			{
 				RefreshAll();
@@ -96,10 +96,10 @@ public class RadarZone : MonoBehaviour, IMessageReceiver
 		if (msg is Backend.Core.MessageFleetAnimEnded)
 		{
 			Backend.Core.MessageFleetAnimEnded animMsg = msg as Backend.Core.MessageFleetAnimEnded;
-			if ((animMsg.fleetChangedMsg is Backend.Core.MessageOnFleetCreated) ||
-				(animMsg.fleetChangedMsg is Backend.Core.MessageOnFleetDestroyed) ||
-				(animMsg.fleetChangedMsg is Backend.Core.MessageOnFleetMoved) ||
-				(animMsg.fleetChangedMsg is Backend.Core.MessageOnFleetReaching))
+			if ((animMsg.fleetChangedMsg is MessageOnFleetCreated) ||
+				(animMsg.fleetChangedMsg is MessageOnFleetDestroyed) ||
+				(animMsg.fleetChangedMsg is MessageOnFleetMoved) ||
+				(animMsg.fleetChangedMsg is MessageOnFleetReaching))
 			{
 				// Only the local player's fleets change this player's radar; the refresh is
 				// deferred to LateUpdate so several messages in one frame cause one rebuild.
@@ -297,7 +297,7 @@ public class RadarZone : MonoBehaviour, IMessageReceiver
 			}
 
 			// seals the outline renderer, since we know the position, and we know it's width
-			zoneRenderer.Build(zonePosition, setup.radarBorderWidth);
+			zoneRenderer.Build(zonePosition, setup.radarBorderWidth, setup.radarBorderWidth * 0.5f);
 			zones.Add(zoneRenderer.gameObject);
 			if (!zoneRenderer.gameObject.activeSelf) 
 				zoneRenderer.gameObject.SetActive (true);

@@ -1,5 +1,4 @@
 using System;
-using GameDB;
 using UnityEngine;
 
 
@@ -37,7 +36,7 @@ public class Resource
         {
             id = value;
             // Uses the virtual type, so subclasses load their own asset type.
-            reference = AssetManager.Get().Resource(GetResourceType(), ID, true);
+            reference = AssetManager.Get().Resource(GetResourceType(), ID, true) as UnityEngine.Object;
             dirty = false;
         }
     }
@@ -53,7 +52,7 @@ public class Resource
         // A dirty handle reloads by id before returning.
         if (dirty)
         {
-            reference = AssetManager.Get().Resource(GetResourceType(), ID, true); ;
+            reference = AssetManager.Get().Resource(GetResourceType(), ID, true) as UnityEngine.Object; ;
             dirty = false;
         }
         return reference;

@@ -1,4 +1,5 @@
 using UnityEngine;
+using Scaleform;
 
 public class SWFAdvisorPopup : SWFMovie
 {

@@ -5,14 +5,12 @@ using Scaleform;
 using UnityEngine;
 
 using Backend.Core;
-using Backend.Universe;
 using Backend.Civilizations;
 using Backend.Diplomacy;
 using Backend.Settlements;
 using Backend.Espionage;
 using Backend.Research;
 
-using UI;
 
 public class SWFAudience : SWFMovie
 {

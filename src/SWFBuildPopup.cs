@@ -10,7 +10,6 @@ using Backend.Core;
 using Scaleform;
 using Backend.Research;
 using Backend.Civilizations;
-using Hephaestus;
 using Backend.Diplomacy;
 
 public class SWFBuildPopup : SWFMovie
@@ -212,7 +211,7 @@ public class SWFBuildPopup : SWFMovie
 	{
 		if( isClosing )
 			return;
-		availableBuildables.Clear();
+		this.availableBuildables.Clear();
 		militaryBuildeableRecomendation = AI.Advisor.GetMilitaryRecomendationForColony( col );
 		productionBuildeableRecomendation = AI.Advisor.GetProductionRecomendationForColony( col );
 		scientificBuildeableRecomendation = AI.Advisor.GetScientificRecomendationForColony( col );

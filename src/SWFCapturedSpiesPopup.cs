@@ -80,8 +80,8 @@ public class SWFCapturedSpiesPopup : SWFMovie
 		FlashString.Append(NEGOTIATE_TOOLTIP_ID);
 		// Trading is disabled when either the agent's race or the owner of its location has the
 		// treaty-repulsing perk.
-		if (agent.Alegiance.GetRacialPerkValue("perk_diplomacy_repulse_treaties")
-		    || (agent.GetLocationOwner() != null && agent.GetLocationOwner().GetRacialPerkValue("perk_diplomacy_repulse_treaties")))
+		if ((bool)agent.Alegiance.GetRacialPerkValue("perk_diplomacy_repulse_treaties")
+		    || (agent.GetLocationOwner() != null && (bool)agent.GetLocationOwner().GetRacialPerkValue("perk_diplomacy_repulse_treaties")))
 		{
 			FlashString.Append(false);
 		}

@@ -3,9 +3,7 @@ using System.Text;
 using UnityEngine;
 using Backend;
 using Backend.Core;
-using Backend.Assets;
 using Backend.Civilizations;
-using Backend.Utils;
 using Scaleform;
 
 /// <summary>
@@ -78,7 +76,7 @@ public class SWFChatWidget : SWFMovie
         // panel is what releases it.
         if (!hasFocus && GameInput.Get().IsKeyboardDisabled())
         {
-            if (GameInput.Get().GetMouseButtonDown(MouseButton.Left))
+            if (GameInput.Get().GetMouseButtonDown(0))
             {
                 CallSWFMethod("RemoveChatFocus");
             }

@@ -1,8 +1,5 @@
 using Backend;
-using Backend.Assets;
-using Backend.Utils;
 using Backend.Core;
-using SimpleJSON;
 using Scaleform;
 
 public class SWFColonization : SWFMovie

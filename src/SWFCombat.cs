@@ -3,10 +3,8 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Diplomacy;
 using Backend.Fleets;
-using Backend.Fleets.Ships;
 using Backend.Galaxy;
 using Backend.Settlements;
-using Thought;
 using UnityEngine;
 
 public class SWFCombat : SWFMovie

@@ -456,7 +456,7 @@ public class SWFCombatColony : SWFCombat
 	private void ShowColonyblockadedWarningPopup()
 	{
 		string text = Localization.Get().GetText("FE_BACK");
-		ButtonData item = new ButtonData(text, "Back", OnSWFPopupButton, SendRowsState, isBack: true);
+		ButtonData item = new ButtonData(text, "Back", OnSWFPopupButton, (Action)SendRowsState, escapeDefault: true);
 		UIManager.Get().ShowPopup("FE_INVALID_ATTACK_COLONY_BLOCKADED_TITLE", "FE_INVALID_ATTACK_COLONY_BLOCKADED_DESC", item);
 	}
 
@@ -649,7 +649,7 @@ public class SWFCombatColony : SWFCombat
 		string text2 = Localization.Get().GetText("FE_BACK");
 		List<ButtonData> list = new List<ButtonData>();
 		list.Add(new ButtonData(text, "Ok", OnSWFPopupButton, onActionOK));
-		list.Add(new ButtonData(text2, "Back", OnSWFPopupButton, onActionBack, isBack: true));
+		list.Add(new ButtonData(text2, "Back", OnSWFPopupButton, onActionBack, escapeDefault: true));
 		UIManager.Get().ShowPopup(title, message, list.ToArray());
 	}
 
@@ -672,7 +672,7 @@ public class SWFCombatColony : SWFCombat
 		string text3 = Localization.Get().GetText("FE_BACK");
 		List<ButtonData> list = new List<ButtonData>();
 		list.Add(new ButtonData(text2, "Ok", OnSWFPopupButton, actionOk));
-		list.Add(new ButtonData(text3, "Back", OnSWFPopupButton, actionBack, isBack: true));
+		list.Add(new ButtonData(text3, "Back", OnSWFPopupButton, actionBack, escapeDefault: true));
 		UIManager.Get().ShowPopup(title, message, list.ToArray());
 	}
 
@@ -697,7 +697,7 @@ public class SWFCombatColony : SWFCombat
 			text2 = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_NON_AGGRESSION_MESSAGE");
 		}
 		string text3 = Localization.Get().GetText("FE_BACK");
-		ButtonData button = new ButtonData(text3, "Back", OnSWFPopupButton, onActionBack, isBack: true);
+		ButtonData button = new ButtonData(text3, "Back", OnSWFPopupButton, onActionBack, escapeDefault: true);
 		UIManager.Get().ShowPopup(title, text2, button);
 	}
 
@@ -752,7 +752,7 @@ public class SWFCombatColony : SWFCombat
 			list.Add(new ButtonData(text3, "Ok", OnSWFPopupButton, onActionOK));
 		}
 		string text4 = Localization.Get().GetText("FE_BACK");
-		list.Add(new ButtonData(text4, "Back", OnSWFPopupButton, onActionBack, isBack: true));
+		list.Add(new ButtonData(text4, "Back", OnSWFPopupButton, onActionBack, escapeDefault: true));
 		// The popup appears only when the attack would declare war. Otherwise the action runs
 		// directly, even under a truce or pact.
 		if (relationship.GetInverseRelationship().AttackImpliesWarDeclaration(Settlement))

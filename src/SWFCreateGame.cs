@@ -4,7 +4,6 @@ using Backend;
 using Backend.Core;
 using Backend.Galaxy;
 using Backend.Galaxy.GalaxyModels;
-using Backend.MatchSetup.ConfigGame;
 using Scaleform;
 
 /// <summary>

@@ -1,6 +1,7 @@
 using Backend;
 using Backend.Achievements;
 using UnityEngine;
+using Backend.Core;
 
 /// <summary>
 /// Credits screen: plays the credits music while shown and fills the scroll from credits.txt in the

@@ -4,8 +4,9 @@ using Backend;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.MatchSetup;
-using Backend.MatchSetup.ConfigGame;
+using static Backend.MatchSetup.ConfigGame;
 using UnityEngine;
+using Scaleform;
 
 
 /// <summary>
@@ -255,7 +256,7 @@ public class SWFCustomRacePopup : SWFMovie
             settingValue += key + "|" + value + "|";
         }
 
-        UserSettings settings = UserSettings.GetSettings(UserSettings.Type.UCP);
+        SettingsGroup settings = UserSettings.GetSettings(UserSettings.Type.UCP);
         settings.Set("custom_race", settingValue);
     }
     

@@ -79,7 +79,7 @@ public partial class SWFEmpireManagement : SWFMovie
 				{
 					bool flag = civ.flaggedColonies.Find((Colony p) => p.ID == col.ID) != null;
 					this.UpdateSpecificColony(civ, col, flag);
-					UIManager.Get().GetState<UIStateEmpireManagement>(UIStates.EMPIRE_MANAGEMENT, string.Empty).UpdateBuildPopup(col);
+					UIManager.Get().GetState<UIStateEmpireManagement>(0, string.Empty).UpdateBuildPopup(col);
 				}
 			}
 			if ((msgR.refreshType & MessageRefreshPlanet.RefreshType.ColonyFocus) == MessageRefreshPlanet.RefreshType.ColonyFocus)
@@ -101,18 +101,18 @@ public partial class SWFEmpireManagement : SWFMovie
 
 	public void FillTaxesDropDown()
 	{
-		this.FlashString.Clear();
+		FlashString.Clear();
 		// Six entries, 0 to 5, are listed; the index in the dropdown is cast directly to a
 		// taxation level in onTaxChanged, so this count and the order must match that enum.
 		for (int i = 0; i <= 5; i++)
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append(i + " " + Localization.Get().GetText("FE_BC_PER_CITIZEN"));
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append(i + " " + Localization.Get().GetText("FE_BC_PER_CITIZEN"));
+			FlashString.PopStruct();
 		}
 		this.CallSWFMethod("FillTaxesDropDown", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -124,28 +124,28 @@ public partial class SWFEmpireManagement : SWFMovie
 		GameInput.Get().DisableMouseWheel(true);
 		this.FillColonyFocusOptions();
 		this.FillColonyBuildOptions();
-		this.FlashString.Clear();
+		FlashString.Clear();
 		Civilization localPlayerCivilization = Client.GetLocalPlayerCivilization();
-		this.FlashString.Append(localPlayerCivilization.race.logo);
-		this.FlashString.Append(localPlayerCivilization.Name);
-		this.FlashString.Append(localPlayerCivilization.race.color);
+		FlashString.Append(localPlayerCivilization.race.logo);
+		FlashString.Append(localPlayerCivilization.Name);
+		FlashString.Append(localPlayerCivilization.race.color);
 		if (localPlayerCivilization.capitalColony == null)
 		{
-			this.FlashString.Append("None");
+			FlashString.Append("None");
 		}
 		else
 		{
-			this.FlashString.Append(localPlayerCivilization.capitalColony.ColonizedPlanet.Name);
+			FlashString.Append(localPlayerCivilization.capitalColony.ColonizedPlanet.Name);
 		}
-		this.FlashString.Append(localPlayerCivilization.colonies.Sum((Colony c) => c.Population));
-		this.FlashString.Append(localPlayerCivilization.colonies.Sum((Colony c) => c.Strikers));
-		this.FlashString.Append(localPlayerCivilization.colonies.Count);
-		this.FlashString.Append((int)localPlayerCivilization.billionCredits);
+		FlashString.Append(localPlayerCivilization.colonies.Sum((Colony c) => c.Population));
+		FlashString.Append(localPlayerCivilization.colonies.Sum((Colony c) => c.Strikers));
+		FlashString.Append(localPlayerCivilization.colonies.Count);
+		FlashString.Append((int)localPlayerCivilization.billionCredits);
 		// Upkeep is added rather than subtracted, so CalculateTotalUpkeep is taken to return a
 		// negative value; for income 120 and upkeep -45 the net shown is 75.
-		this.FlashString.Append(localPlayerCivilization.CalculateTotalIncome() + localPlayerCivilization.CalculateTotalUpkeep());
-		this.FlashString.Append((int)localPlayerCivilization.taxation);
-		this.FlashString.Append(localPlayerCivilization.CalculateResearchPoints() + localPlayerCivilization.diplomacy.GetResearchTreatyIncome());
+		FlashString.Append(localPlayerCivilization.CalculateTotalIncome() + localPlayerCivilization.CalculateTotalUpkeep());
+		FlashString.Append((int)localPlayerCivilization.taxation);
+		FlashString.Append(localPlayerCivilization.CalculateResearchPoints() + localPlayerCivilization.diplomacy.GetResearchTreatyIncome());
 		Technology technology = null;
 		if (localPlayerCivilization.HasActiveResearch)
 		{
@@ -154,15 +154,15 @@ public partial class SWFEmpireManagement : SWFMovie
 		// Every research field is still appended with a blank or zero value when nothing is being
 		// researched, because the movie reads fields by position and a missing field would shift
 		// all later ones.
-		this.FlashString.Append((!(technology != null)) ? string.Empty : technology.icon);
-		this.FlashString.Append((!(technology != null)) ? string.Empty : localPlayerCivilization.research.GetCurrentResearchName());
-		this.FlashString.Append((!(technology != null)) ? 0 : localPlayerCivilization.GetTechResearchETA(technology));
-		this.FlashString.Append((technology == null) ? 0f : localPlayerCivilization.GetTechCurrentProgress(technology));
-		this.FlashString.Append((technology == null) ? 0f : localPlayerCivilization.GetTechProjectedProgress(technology));
-		this.FlashString.Append((int)localPlayerCivilization.empireFocus);
+		FlashString.Append((!(technology != null)) ? string.Empty : technology.icon);
+		FlashString.Append((!(technology != null)) ? string.Empty : localPlayerCivilization.research.GetCurrentResearchName());
+		FlashString.Append((!(technology != null)) ? 0 : localPlayerCivilization.GetTechResearchETA(technology));
+		FlashString.Append((technology == null) ? 0f : localPlayerCivilization.GetTechCurrentProgress(technology));
+		FlashString.Append((technology == null) ? 0f : localPlayerCivilization.GetTechProjectedProgress(technology));
+		FlashString.Append((int)localPlayerCivilization.empireFocus);
 		// The resource list is a nested struct ended by an empty entry, which the movie uses as
 		// the end marker of the list.
-		this.FlashString.PushStruct();
+		FlashString.PushStruct();
 		SerializedData<PlanetaryResourceType>.ToArray(out var resources);
 		PlanetaryResourceType[] array = resources;
 		foreach (PlanetaryResourceType planetaryResourceType in array)
@@ -182,25 +182,25 @@ public partial class SWFEmpireManagement : SWFMovie
 			// zero row.
 			if (tradeableResourceCount != 0)
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append(planetaryResourceType.icon);
-				this.FlashString.Append(tradeableResourceCount);
-				this.FlashString.Append(rawTradeableResourceProduction);
-				this.FlashString.Append(tradeableResourceImports);
-				this.FlashString.Append(value);
-				this.FlashString.Append(planetaryResourceType.name);
-				this.FlashString.Append(description);
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append(planetaryResourceType.icon);
+				FlashString.Append(tradeableResourceCount);
+				FlashString.Append(rawTradeableResourceProduction);
+				FlashString.Append(tradeableResourceImports);
+				FlashString.Append(value);
+				FlashString.Append(planetaryResourceType.name);
+				FlashString.Append(description);
+				FlashString.PopStruct();
 			}
 		}
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
 		string value2 = "assets/planet/worker/" + localPlayerCivilization.race.filename + "/1_off.png";
-		this.FlashString.Append(value2);
-		this.FlashString.Append((!(technology != null)) ? string.Empty : technology.key);
+		FlashString.Append(value2);
+		FlashString.Append((!(technology != null)) ? string.Empty : technology.key);
 		this.CallSWFMethod("FillEmpireData", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 		base.Owner.ApplyKeyboardSchemeEx();
 	}
@@ -229,7 +229,7 @@ public partial class SWFEmpireManagement : SWFMovie
 		IOrderedEnumerable<Colony> orderedEnumerable = from c in localPlayerCivilization.Colonies
 		orderby c.TurnOfFoundation
 		select c;
-		this.FlashString.Clear();
+		FlashString.Clear();
 		foreach (Colony c2 in orderedEnumerable)
 		{
 			bool flag = (localPlayerCivilization as MajorCivilization).flaggedColonies.Find((Colony p) => p.ID == c2.ID) != null;
@@ -241,25 +241,25 @@ public partial class SWFEmpireManagement : SWFMovie
 				{
 					this.currentColony = c2;
 				}
-				this.FlashString.PushStruct();
-				this.FlashString.Append(localPlayerCivilization.Colonies.IndexOf(c2));
-				this.FlashString.Append(c2.ColonizedPlanet.Biome.icon);
-				this.FlashString.Append(c2.ColonizedPlanet.Size.scaleFactor);
-				this.FlashString.Append(c2.ColonizedPlanet.Name);
-				this.FlashString.Append(c2.ColonizedPlanet.Size.name);
-				this.FlashString.Append(Localization.Get().GetText(c2.ColonizedPlanet.Biome.classType) + " - " + Localization.Get().GetText(c2.ColonizedPlanet.Biome.name));
-				this.FlashString.Append(c2.ColonizedPlanet.MineralRichness.name);
-				this.FlashString.Append(c2.Population);
-				this.FlashString.Append(c2.MaxPopulation);
-				this.FlashString.Append(c2.Morale * 100f + string.Empty);
-				this.FlashString.Append(c2.Strikers);
-				this.FlashString.Append((int)c2.Focus);
+				FlashString.PushStruct();
+				FlashString.Append(localPlayerCivilization.Colonies.IndexOf(c2));
+				FlashString.Append(c2.ColonizedPlanet.Biome.icon);
+				FlashString.Append(c2.ColonizedPlanet.Size.scaleFactor);
+				FlashString.Append(c2.ColonizedPlanet.Name);
+				FlashString.Append(c2.ColonizedPlanet.Size.name);
+				FlashString.Append(Localization.Get().GetText(c2.ColonizedPlanet.Biome.classType) + " - " + Localization.Get().GetText(c2.ColonizedPlanet.Biome.name));
+				FlashString.Append(c2.ColonizedPlanet.MineralRichness.name);
+				FlashString.Append(c2.Population);
+				FlashString.Append(c2.MaxPopulation);
+				FlashString.Append(c2.Morale * 100f + string.Empty);
+				FlashString.Append(c2.Strikers);
+				FlashString.Append((int)c2.Focus);
 				// Net credits are scaled down by the blockade penalty only while blockaded; with
 				// output 50, upkeep 10 and a BLOCKADE_INCOME_HIT of 0.25 the row shows 30.
-				this.FlashString.Append((int)((c2.GetCreditOutput(false) - c2.GetUpkeepValue()) * (1f - ((!c2.IsBlockaded) ? 0f : Colony.BLOCKADE_INCOME_HIT))));
-				this.FlashString.Append(c2.GetNetFoodPoints());
-				this.FlashString.Append(c2.GetResearchPoints());
-				this.FlashString.Append(c2.GetProductionPoints());
+				FlashString.Append((int)((c2.GetCreditOutput(false) - c2.GetUpkeepValue()) * (1f - ((!c2.IsBlockaded) ? 0f : Colony.BLOCKADE_INCOME_HIT))));
+				FlashString.Append(c2.GetNetFoodPoints());
+				FlashString.Append(c2.GetResearchPoints());
+				FlashString.Append(c2.GetProductionPoints());
 				IBuildable value = c2.GetCurrentProductionBuildable();
 				// The first queue item is dropped because it is the item currently in production,
 				// already sent separately; the remaining items form the waiting queue.
@@ -268,38 +268,38 @@ public partial class SWFEmpireManagement : SWFMovie
 				{
 					list.RemoveAt(0);
 				}
-				this.FlashString.Append((value != null) ? value.GetIcon(c2.Owner.race.filename, "holographic") : string.Empty);
-				this.FlashString.Append((value != null) ? value.GetName() : string.Empty);
+				FlashString.Append((value != null) ? value.GetIcon(c2.Owner.race.filename, "holographic") : string.Empty);
+				FlashString.Append((value != null) ? value.GetName() : string.Empty);
 				int currentProductionETA = c2.GetCurrentProductionETA();
 				// An ETA of zero is shown as a dash rather than as the number zero.
-				this.FlashString.Append((currentProductionETA != 0) ? currentProductionETA.ToString() : "-");
-				this.FlashString.Append((value != null) ? value.GetIdentifierAsString() : string.Empty);
-				this.FlashString.PushStruct();
+				FlashString.Append((currentProductionETA != 0) ? currentProductionETA.ToString() : "-");
+				FlashString.Append((value != null) ? value.GetIdentifierAsString() : string.Empty);
+				FlashString.PushStruct();
 				for (int i = 0; i < list.Count; i++)
 				{
 					value = list[i].Buildable;
-					this.FlashString.PushStruct();
-					this.FlashString.Append((value != null) ? value.GetIcon(c2.Owner.race.filename, "holographic") : string.Empty);
-					this.FlashString.Append((value != null) ? value.GetName() : string.Empty);
-					this.FlashString.Append((value != null) ? value.GetIdentifierAsString() : string.Empty);
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append((value != null) ? value.GetIcon(c2.Owner.race.filename, "holographic") : string.Empty);
+					FlashString.Append((value != null) ? value.GetName() : string.Empty);
+					FlashString.Append((value != null) ? value.GetIdentifierAsString() : string.Empty);
+					FlashString.PopStruct();
 				}
 				// The empty entry ends the queue list so the movie can tell where the nested items
 				// stop.
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
 				Fleet value2 = (c2.ColonizedPlanet == null) ? null : c2.ColonizedPlanet.HasAnyOrbitingFleet(localPlayerCivilization);
 				// Only the first ship's blueprint supplies the fleet icon; -1 as the fleet ID
 				// tells the movie there is no orbiting fleet.
-				this.FlashString.Append((value2 != null) ? value2.Ships[0].blueprint.GetIcon(localPlayerCivilization.race.filename, "holographic") : string.Empty);
-				this.FlashString.Append((value2 != null) ? value2.ID : -1);
-				this.FlashString.Append((!c2.IsBlockaded) ? string.Empty : "blocked");
-				this.FlashString.Append(flag);
-				this.FlashString.Append(this.currentColony.ID == c2.ID);
+				FlashString.Append((value2 != null) ? value2.Ships[0].blueprint.GetIcon(localPlayerCivilization.race.filename, "holographic") : string.Empty);
+				FlashString.Append((value2 != null) ? value2.ID : -1);
+				FlashString.Append((!c2.IsBlockaded) ? string.Empty : "blocked");
+				FlashString.Append(flag);
+				FlashString.Append(this.currentColony.ID == c2.ID);
 				string value3 = "assets/planet/worker/" + localPlayerCivilization.race.filename + "/1_off.png";
-				this.FlashString.Append(value3);
-				this.FlashString.Append(string.Format("{0}/{1}", c2.ColonizedPlanet.Pollution, c2.ColonizedPlanet.Size.pollutionCapacity));
-				this.FlashString.Append(c2.ColonizedPlanet.GetGravityLevel().ToString());
+				FlashString.Append(value3);
+				FlashString.Append(string.Format("{0}/{1}", c2.ColonizedPlanet.Pollution, c2.ColonizedPlanet.Size.pollutionCapacity));
+				FlashString.Append(c2.ColonizedPlanet.GetGravityLevel().ToString());
 				string text = string.Empty;
 				// Resource names and the moon tag are joined with commas; when neither is present
 				// the untranslated key FE_NONE is sent for the movie to localize.
@@ -326,129 +326,129 @@ public partial class SWFEmpireManagement : SWFMovie
 				{
 					text = "FE_NONE";
 				}
-				this.FlashString.Append(text);
-				this.FlashString.Append(c2.MarinesCount + "/" + c2.GetMarinesCapacity());
-				this.FlashString.Append((c2.GetSecurityRating() * 100f).ToString("0"));
+				FlashString.Append(text);
+				FlashString.Append(c2.MarinesCount + "/" + c2.GetMarinesCapacity());
+				FlashString.Append((c2.GetSecurityRating() * 100f).ToString("0"));
 				// Buying needs a non-empty queue; the price is that of the first item, and zero is
 				// sent when the queue is empty.
-				this.FlashString.Append(c2.ProductionQueue.Length > 0 && c2.CanBuy());
-				this.FlashString.Append((c2.ProductionQueue.Length <= 0) ? 0f : c2.GetBuyingPrice(c2.ProductionQueue[0].Buildable));
-				this.FlashString.PushStruct();
+				FlashString.Append(c2.ProductionQueue.Length > 0 && c2.CanBuy());
+				FlashString.Append((c2.ProductionQueue.Length <= 0) ? 0f : c2.GetBuyingPrice(c2.ProductionQueue[0].Buildable));
+				FlashString.PushStruct();
 				// The -0.5 value only decides whether the gravity event is shown; the number
 				// itself is not sent.
 				float num = (!c2.RequiresGravityGenerators()) ? 0f : -0.5f;
 				if (num != 0f)
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/gravity.png");
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/gravity.png");
 					string value4 = "TOOLTIP_COLONY_EVENT_GRAVITY_" + c2.ColonizedPlanet.GetGravityLevel().ToString().ToUpper();
-					this.FlashString.Append(value4);
-					this.FlashString.PopStruct();
+					FlashString.Append(value4);
+					FlashString.PopStruct();
 				}
 				if (c2.blockader != null)
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/blockaded.png");
-					this.FlashString.Append("UCP_TOOLTIP_COLONY_BLOCKADE");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/blockaded.png");
+					FlashString.Append("UCP_TOOLTIP_COLONY_BLOCKADE");
+					FlashString.PopStruct();
 				}
 				// Each event below is a two-field struct of icon path and tooltip key; their order
 				// sets the order of icons in the row.
 				if (c2.Owner == Client.GetLocalPlayerCivilization() && c2.ColonizedPlanet.IsPollutionOverRelevanceThreshold())
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/pollution.png");
-					this.FlashString.Append("UCP_EMPIRE_EVENT_DEGRADED_FOOD");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/pollution.png");
+					FlashString.Append("UCP_EMPIRE_EVENT_DEGRADED_FOOD");
+					FlashString.PopStruct();
 				}
 				if (c2.GetPlagueModifier() != 1f)
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/plague.png");
-					this.FlashString.Append("TOOLTIP_COLONY_EVENT_PLAGUE");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/plague.png");
+					FlashString.Append("TOOLTIP_COLONY_EVENT_PLAGUE");
+					FlashString.PopStruct();
 				}
 				if (c2.isStarSupernova())
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/supernova.png");
-					this.FlashString.Append("TOOLTIP_SYSTEM_EVENT_SUPERNOVA");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/supernova.png");
+					FlashString.Append("TOOLTIP_SYSTEM_EVENT_SUPERNOVA");
+					FlashString.PopStruct();
 				}
 				if (c2.inTimeAnomaly())
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/time_anomaly.png");
-					this.FlashString.Append("TOOLTIP_SYSTEM_EVENT_TIME_ANOMALY");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/time_anomaly.png");
+					FlashString.Append("TOOLTIP_SYSTEM_EVENT_TIME_ANOMALY");
+					FlashString.PopStruct();
 				}
 				if (c2.isCometDestination())
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/comet.png");
-					this.FlashString.Append("TOOLTIP_SYSTEM_EVENT_COMET");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/comet.png");
+					FlashString.Append("TOOLTIP_SYSTEM_EVENT_COMET");
+					FlashString.PopStruct();
 				}
 				if (c2.GetPopulationGrowthMultiplierBonusFromEvents() != 0f)
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/population_boost.png");
-					this.FlashString.Append("TOOLTIP_COLONY_EVENT_POPULATION");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/population_boost.png");
+					FlashString.Append("TOOLTIP_COLONY_EVENT_POPULATION");
+					FlashString.PopStruct();
 				}
 				if (c2.IsAssimilatingCitizens())
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/assimilation.png");
-					this.FlashString.Append("TOOLTIP_COLONY_EVENT_ASSIMILATION");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/assimilation.png");
+					FlashString.Append("TOOLTIP_COLONY_EVENT_ASSIMILATION");
+					FlashString.PopStruct();
 				}
 				if (c2.IsInRevolt)
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/revolt.png");
-					this.FlashString.Append("TOOLTIP_COLONY_EVENT_REVOLT");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/revolt.png");
+					FlashString.Append("TOOLTIP_COLONY_EVENT_REVOLT");
+					FlashString.PopStruct();
 				}
 				if (c2.HasEffect(MissionEffect.SabotateResearch))
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/icon_hacking.png");
-					this.FlashString.Append("TOOLTIP_COLONY_EVENT_HACKING");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/icon_hacking.png");
+					FlashString.Append("TOOLTIP_COLONY_EVENT_HACKING");
+					FlashString.PopStruct();
 				}
 				if (c2.HasEffect(MissionEffect.SabotageFoodSurplus))
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/icon_famine.png");
-					this.FlashString.Append("TOOLTIP_COLONY_EVENT_FAMINE");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/icon_famine.png");
+					FlashString.Append("TOOLTIP_COLONY_EVENT_FAMINE");
+					FlashString.PopStruct();
 				}
 				if (c2.HasEffect(MissionEffect.SabotageProduction))
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("assets/icons/icon_strike.png");
-					this.FlashString.Append("TOOLTIP_COLONY_EVENT_STRIKE");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("assets/icons/icon_strike.png");
+					FlashString.Append("TOOLTIP_COLONY_EVENT_STRIKE");
+					FlashString.PopStruct();
 				}
 				// The empty entry closes the event list, as with the queue list.
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
-				this.FlashString.Append(c2.Autobuild);
-				this.FlashString.Append(c2.MarinesCount);
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
+				FlashString.Append(c2.Autobuild);
+				FlashString.Append(c2.MarinesCount);
 				// Pollution as a whole percentage of capacity, floored; 37 of 120 gives 30.
-				this.FlashString.Append(Mathf.FloorToInt((float)c2.ColonizedPlanet.Pollution / (float)c2.ColonizedPlanet.Size.pollutionCapacity * 100f));
+				FlashString.Append(Mathf.FloorToInt((float)c2.ColonizedPlanet.Pollution / (float)c2.ColonizedPlanet.Size.pollutionCapacity * 100f));
 				value = c2.GetCurrentProductionBuildable();
-				this.FlashString.Append((value != null) ? value.CanBuy() : false);
-				this.FlashString.Append((c2.GetCurrentProduction() != null) ? c2.GetCurrentProduction().IsBought : false);
-				this.FlashString.Append(c2.autoCleanupPollution > 0f);
-				this.FlashString.Append(c2.buildKey);
-				this.FlashString.PopStruct();
+				FlashString.Append((value != null) ? value.CanBuy() : false);
+				FlashString.Append((c2.GetCurrentProduction() != null) ? c2.GetCurrentProduction().IsBought : false);
+				FlashString.Append(c2.autoCleanupPollution > 0f);
+				FlashString.Append(c2.buildKey);
+				FlashString.PopStruct();
 			}
 		}
 		this.CallSWFMethod("FillColoniesData", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -459,60 +459,60 @@ public partial class SWFEmpireManagement : SWFMovie
 	/// </summary>
 	private void UpdateSpecificColony(Civilization civ, Colony colony, bool colonyFlagged)
 	{
-		this.FlashString.Clear();
-		this.FlashString.Append(civ.Colonies.IndexOf(colony));
-		this.FlashString.PushStruct();
-		this.FlashString.Append(civ.Colonies.IndexOf(colony));
-		this.FlashString.Append(colony.ColonizedPlanet.Biome.icon);
-		this.FlashString.Append(colony.ColonizedPlanet.Size.scaleFactor);
-		this.FlashString.Append(colony.ColonizedPlanet.Name);
-		this.FlashString.Append(colony.ColonizedPlanet.Size.name);
-		this.FlashString.Append(Localization.Get().GetText(colony.ColonizedPlanet.Biome.classType) + " - " + Localization.Get().GetText(colony.ColonizedPlanet.Biome.name));
-		this.FlashString.Append(colony.ColonizedPlanet.MineralRichness.name);
-		this.FlashString.Append(colony.Population);
-		this.FlashString.Append(colony.MaxPopulation);
-		this.FlashString.Append(colony.Morale * 100f + string.Empty);
-		this.FlashString.Append(colony.Strikers);
-		this.FlashString.Append((int)colony.Focus);
-		this.FlashString.Append((int)((colony.GetCreditOutput(false) - colony.GetUpkeepValue()) * (1f - ((!colony.IsBlockaded) ? 0f : Colony.BLOCKADE_INCOME_HIT))));
-		this.FlashString.Append(colony.GetNetFoodPoints());
-		this.FlashString.Append(colony.GetResearchPoints());
-		this.FlashString.Append(colony.GetProductionPoints());
+		FlashString.Clear();
+		FlashString.Append(civ.Colonies.IndexOf(colony));
+		FlashString.PushStruct();
+		FlashString.Append(civ.Colonies.IndexOf(colony));
+		FlashString.Append(colony.ColonizedPlanet.Biome.icon);
+		FlashString.Append(colony.ColonizedPlanet.Size.scaleFactor);
+		FlashString.Append(colony.ColonizedPlanet.Name);
+		FlashString.Append(colony.ColonizedPlanet.Size.name);
+		FlashString.Append(Localization.Get().GetText(colony.ColonizedPlanet.Biome.classType) + " - " + Localization.Get().GetText(colony.ColonizedPlanet.Biome.name));
+		FlashString.Append(colony.ColonizedPlanet.MineralRichness.name);
+		FlashString.Append(colony.Population);
+		FlashString.Append(colony.MaxPopulation);
+		FlashString.Append(colony.Morale * 100f + string.Empty);
+		FlashString.Append(colony.Strikers);
+		FlashString.Append((int)colony.Focus);
+		FlashString.Append((int)((colony.GetCreditOutput(false) - colony.GetUpkeepValue()) * (1f - ((!colony.IsBlockaded) ? 0f : Colony.BLOCKADE_INCOME_HIT))));
+		FlashString.Append(colony.GetNetFoodPoints());
+		FlashString.Append(colony.GetResearchPoints());
+		FlashString.Append(colony.GetProductionPoints());
 		IBuildable value = colony.GetCurrentProductionBuildable();
 		List<ProductionQueueItem> list = colony.GetProductionQueueItems();
 		if (list.Count > 0)
 		{
 			list.RemoveAt(0);
 		}
-		this.FlashString.Append((value != null) ? value.GetIcon(colony.Owner.race.filename, "holographic") : string.Empty);
-		this.FlashString.Append((value != null) ? value.GetName() : string.Empty);
+		FlashString.Append((value != null) ? value.GetIcon(colony.Owner.race.filename, "holographic") : string.Empty);
+		FlashString.Append((value != null) ? value.GetName() : string.Empty);
 		int currentProductionETA = colony.GetCurrentProductionETA();
-		this.FlashString.Append((currentProductionETA != 0) ? currentProductionETA.ToString() : "-");
-		this.FlashString.Append((value != null) ? value.GetIdentifierAsString() : string.Empty);
-		this.FlashString.PushStruct();
+		FlashString.Append((currentProductionETA != 0) ? currentProductionETA.ToString() : "-");
+		FlashString.Append((value != null) ? value.GetIdentifierAsString() : string.Empty);
+		FlashString.PushStruct();
 		for (int i = 0; i < list.Count; i++)
 		{
 			value = list[i].Buildable;
-			this.FlashString.PushStruct();
-			this.FlashString.Append((value != null) ? value.GetIcon(colony.Owner.race.filename, "holographic") : string.Empty);
-			this.FlashString.Append((value != null) ? value.GetName() : string.Empty);
-			this.FlashString.Append((value != null) ? value.GetIdentifierAsString() : string.Empty);
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append((value != null) ? value.GetIcon(colony.Owner.race.filename, "holographic") : string.Empty);
+			FlashString.Append((value != null) ? value.GetName() : string.Empty);
+			FlashString.Append((value != null) ? value.GetIdentifierAsString() : string.Empty);
+			FlashString.PopStruct();
 		}
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
 		Fleet value2 = (colony.ColonizedPlanet == null) ? null : colony.ColonizedPlanet.HasAnyOrbitingFleet(civ);
-		this.FlashString.Append((value2 != null) ? value2.Ships[0].blueprint.GetIcon(civ.race.filename, "holographic") : string.Empty);
-		this.FlashString.Append((value2 != null) ? value2.ID : -1);
-		this.FlashString.Append((!colony.IsBlockaded) ? string.Empty : "blocked");
-		this.FlashString.Append(colonyFlagged);
+		FlashString.Append((value2 != null) ? value2.Ships[0].blueprint.GetIcon(civ.race.filename, "holographic") : string.Empty);
+		FlashString.Append((value2 != null) ? value2.ID : -1);
+		FlashString.Append((!colony.IsBlockaded) ? string.Empty : "blocked");
+		FlashString.Append(colonyFlagged);
 		// currentColony must already be set, which LoadColoniesData ensures the first time it
 		// runs.
-		this.FlashString.Append(this.currentColony.ID == colony.ID);
+		FlashString.Append(this.currentColony.ID == colony.ID);
 		string value3 = "assets/planet/worker/" + civ.race.filename + "/1_off.png";
-		this.FlashString.Append(value3);
-		this.FlashString.Append(string.Format("{0}/{1}", colony.ColonizedPlanet.Pollution, colony.ColonizedPlanet.Size.pollutionCapacity));
-		this.FlashString.Append(colony.ColonizedPlanet.GetGravityLevel().ToString());
+		FlashString.Append(value3);
+		FlashString.Append(string.Format("{0}/{1}", colony.ColonizedPlanet.Pollution, colony.ColonizedPlanet.Size.pollutionCapacity));
+		FlashString.Append(colony.ColonizedPlanet.GetGravityLevel().ToString());
 		string text = string.Empty;
 		if (colony.ColonizedPlanet.planetaryResources.Keys.Count > 0)
 		{
@@ -532,119 +532,119 @@ public partial class SWFEmpireManagement : SWFMovie
 		{
 			text = "FE_NONE";
 		}
-		this.FlashString.Append(text);
-		this.FlashString.Append(colony.MarinesCount + "/" + colony.GetMarinesCapacity());
-		this.FlashString.Append((colony.GetSecurityRating() * 100f).ToString("0"));
-		this.FlashString.Append(colony.ProductionQueue.Length > 0 && colony.CanBuy());
-		this.FlashString.Append((colony.ProductionQueue.Length <= 0) ? 0f : colony.GetBuyingPrice(colony.ProductionQueue[0].Buildable));
-		this.FlashString.PushStruct();
+		FlashString.Append(text);
+		FlashString.Append(colony.MarinesCount + "/" + colony.GetMarinesCapacity());
+		FlashString.Append((colony.GetSecurityRating() * 100f).ToString("0"));
+		FlashString.Append(colony.ProductionQueue.Length > 0 && colony.CanBuy());
+		FlashString.Append((colony.ProductionQueue.Length <= 0) ? 0f : colony.GetBuyingPrice(colony.ProductionQueue[0].Buildable));
+		FlashString.PushStruct();
 		float num = (!colony.RequiresGravityGenerators()) ? 0f : -0.5f;
 		if (num != 0f)
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/gravity.png");
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/gravity.png");
 			string value4 = "TOOLTIP_COLONY_EVENT_GRAVITY_" + colony.ColonizedPlanet.GetGravityLevel().ToString().ToUpper();
-			this.FlashString.Append(value4);
-			this.FlashString.PopStruct();
+			FlashString.Append(value4);
+			FlashString.PopStruct();
 		}
 		if (colony.blockader != null)
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/blockaded.png");
-			this.FlashString.Append("UCP_TOOLTIP_COLONY_BLOCKADE");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/blockaded.png");
+			FlashString.Append("UCP_TOOLTIP_COLONY_BLOCKADE");
+			FlashString.PopStruct();
 		}
 		if (colony.Owner == Client.GetLocalPlayerCivilization() && colony.ColonizedPlanet.IsPollutionOverRelevanceThreshold())
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/pollution.png");
-			this.FlashString.Append("TOOLTIP_COLONY_EVENT_POLLUTION");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/pollution.png");
+			FlashString.Append("TOOLTIP_COLONY_EVENT_POLLUTION");
+			FlashString.PopStruct();
 		}
 		if (colony.GetPlagueModifier() != 1f)
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/plague.png");
-			this.FlashString.Append("TOOLTIP_COLONY_EVENT_PLAGUE");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/plague.png");
+			FlashString.Append("TOOLTIP_COLONY_EVENT_PLAGUE");
+			FlashString.PopStruct();
 		}
 		if (colony.GetPopulationGrowthMultiplierBonusFromEvents() != 0f)
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/population_boost.png");
-			this.FlashString.Append("TOOLTIP_COLONY_EVENT_POPULATION");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/population_boost.png");
+			FlashString.Append("TOOLTIP_COLONY_EVENT_POPULATION");
+			FlashString.PopStruct();
 		}
 		if (colony.isStarSupernova())
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/supernova.png");
-			this.FlashString.Append("TOOLTIP_SYSTEM_EVENT_SUPERNOVA");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/supernova.png");
+			FlashString.Append("TOOLTIP_SYSTEM_EVENT_SUPERNOVA");
+			FlashString.PopStruct();
 		}
 		if (colony.inTimeAnomaly())
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/time_anomaly.png");
-			this.FlashString.Append("TOOLTIP_SYSTEM_EVENT_TIME_ANOMALY");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/time_anomaly.png");
+			FlashString.Append("TOOLTIP_SYSTEM_EVENT_TIME_ANOMALY");
+			FlashString.PopStruct();
 		}
 		if (colony.isCometDestination())
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/comet.png");
-			this.FlashString.Append("TOOLTIP_SYSTEM_EVENT_COMET");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/comet.png");
+			FlashString.Append("TOOLTIP_SYSTEM_EVENT_COMET");
+			FlashString.PopStruct();
 		}
 		if (colony.IsAssimilatingCitizens())
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/assimilation.png");
-			this.FlashString.Append("TOOLTIP_COLONY_EVENT_ASSIMILATION");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/assimilation.png");
+			FlashString.Append("TOOLTIP_COLONY_EVENT_ASSIMILATION");
+			FlashString.PopStruct();
 		}
 		if (colony.IsInRevolt)
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/revolt.png");
-			this.FlashString.Append("TOOLTIP_COLONY_EVENT_REVOLT");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/revolt.png");
+			FlashString.Append("TOOLTIP_COLONY_EVENT_REVOLT");
+			FlashString.PopStruct();
 		}
 		if (colony.HasEffect(MissionEffect.SabotateResearch))
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/icon_hacking.png");
-			this.FlashString.Append("TOOLTIP_COLONY_EVENT_HACKING");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/icon_hacking.png");
+			FlashString.Append("TOOLTIP_COLONY_EVENT_HACKING");
+			FlashString.PopStruct();
 		}
 		if (colony.HasEffect(MissionEffect.SabotageFoodSurplus))
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/icon_famine.png");
-			this.FlashString.Append("TOOLTIP_COLONY_EVENT_FAMINE");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/icon_famine.png");
+			FlashString.Append("TOOLTIP_COLONY_EVENT_FAMINE");
+			FlashString.PopStruct();
 		}
 		if (colony.HasEffect(MissionEffect.SabotageProduction))
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("assets/icons/icon_strike.png");
-			this.FlashString.Append("TOOLTIP_COLONY_EVENT_STRIKE");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("assets/icons/icon_strike.png");
+			FlashString.Append("TOOLTIP_COLONY_EVENT_STRIKE");
+			FlashString.PopStruct();
 		}
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
-		this.FlashString.Append(colony.Autobuild);
-		this.FlashString.Append(colony.MarinesCount);
-		this.FlashString.Append(Mathf.FloorToInt((float)colony.ColonizedPlanet.Pollution / (float)colony.ColonizedPlanet.Size.pollutionCapacity * 100f));
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
+		FlashString.Append(colony.Autobuild);
+		FlashString.Append(colony.MarinesCount);
+		FlashString.Append(Mathf.FloorToInt((float)colony.ColonizedPlanet.Pollution / (float)colony.ColonizedPlanet.Size.pollutionCapacity * 100f));
 		value = colony.GetCurrentProductionBuildable();
-		this.FlashString.Append((value != null) ? value.CanBuy() : false);
-		this.FlashString.Append((colony.GetCurrentProduction() != null) ? colony.GetCurrentProduction().IsBought : false);
-		this.FlashString.Append(colony.autoCleanupPollution > 0f);
-		this.FlashString.Append(colony.buildKey);
-		this.FlashString.PopStruct();
+		FlashString.Append((value != null) ? value.CanBuy() : false);
+		FlashString.Append((colony.GetCurrentProduction() != null) ? colony.GetCurrentProduction().IsBought : false);
+		FlashString.Append(colony.autoCleanupPollution > 0f);
+		FlashString.Append(colony.buildKey);
+		FlashString.PopStruct();
 		this.CallSWFMethod("updateSpecificColony", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -660,7 +660,7 @@ public partial class SWFEmpireManagement : SWFMovie
 		buildables = (from b in buildables
 		orderby b.GetStructureType(0) descending
 		select b).ToList<IBuildable>();
-		this.FlashString.Clear();
+		FlashString.Clear();
 		int num = -1;
 		int value = -1;
 		IBuildable buildable = null;
@@ -675,31 +675,31 @@ public partial class SWFEmpireManagement : SWFMovie
 				num = value;
 				if (i > 0)
 				{
-					this.FlashString.PopStruct();
+					FlashString.PopStruct();
 				}
-				this.FlashString.PushStruct();
-				this.FlashString.Append(num);
+				FlashString.PushStruct();
+				FlashString.Append(num);
 			}
-			this.FlashString.PushStruct();
-			this.FlashString.Append(buildable.GetIdentifierAsString());
-			this.FlashString.Append(buildable.GetName());
-			this.FlashString.Append(buildable.GetTypeAsString());
-			this.FlashString.Append(buildable.GetIcon(string.Empty, "holographic"));
-			this.FlashString.Append(buildable.GetDescription());
-			this.FlashString.Append(buildable.GetMaintenanceCost());
-			this.FlashString.Append(buildable.GetProductionCost(Client.GetUniverse()));
-			this.FlashString.Append((!buildable.GetWorkingStatus()) ? "no" : "yes");
+			FlashString.PushStruct();
+			FlashString.Append(buildable.GetIdentifierAsString());
+			FlashString.Append(buildable.GetName());
+			FlashString.Append(buildable.GetTypeAsString());
+			FlashString.Append(buildable.GetIcon(string.Empty, "holographic"));
+			FlashString.Append(buildable.GetDescription());
+			FlashString.Append(buildable.GetMaintenanceCost());
+			FlashString.Append(buildable.GetProductionCost(Client.GetUniverse()));
+			FlashString.Append((!buildable.GetWorkingStatus()) ? "no" : "yes");
 			int num2 = -1;
 			Technology technology = ResearchComponent.FindUnlockingTechnology(buildable.GetIdentifierAsString(), Client.GetLocalPlayerCivilization(), out num2);
-			this.FlashString.Append((technology == null) ? string.Empty : technology.Name);
-			this.FlashString.PopStruct();
+			FlashString.Append((technology == null) ? string.Empty : technology.Name);
+			FlashString.PopStruct();
 		}
 		// This closes the last group; it assumes at least one buildable exists, since with none
 		// there is no group open.
-		this.FlashString.PopStruct();
+		FlashString.PopStruct();
 		this.CallSWFMethod("SetBuildings", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -707,32 +707,32 @@ public partial class SWFEmpireManagement : SWFMovie
 	{
 		ColonyStructureType[] array = SerializedData<ColonyStructureType>.ToArray();
 		ColonyProject[] array2 = SerializedData<ColonyProject>.ToArray();
-		this.FlashString.Clear();
+		FlashString.Clear();
 		for (int i = 0; i < array.Length; i++)
 		{
 			// Lists the buildables the selected colony cannot build, with their type, so the movie
 			// can hide them; it needs currentColony set.
 			if (!this.currentColony.IBuildableRequirementsMet(array[i]))
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append(array[i].key);
-				this.FlashString.Append(array[i].GetStructureType(0));
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append(array[i].key);
+				FlashString.Append(array[i].GetStructureType(0));
+				FlashString.PopStruct();
 			}
 		}
 		for (int j = 0; j < array2.Length; j++)
 		{
 			if (!this.currentColony.IBuildableRequirementsMet(array2[j]))
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append(array2[j].key);
-				this.FlashString.Append(array2[j].GetStructureType(0));
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append(array2[j].key);
+				FlashString.Append(array2[j].GetStructureType(0));
+				FlashString.PopStruct();
 			}
 		}
 		this.CallSWFMethod("HideBuildings", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -743,7 +743,7 @@ public partial class SWFEmpireManagement : SWFMovie
 			return;
 		}
 		IBuildable[] array = this.currentColony.GetAvailableShips(false).ToArray<IBuildable>();
-		this.FlashString.Clear();
+		FlashString.Clear();
 		int num = array.Length;
 		IBuildable buildable = null;
 		for (int i = 0; i < num; i++)
@@ -752,22 +752,22 @@ public partial class SWFEmpireManagement : SWFMovie
 			// The structure type is written once, taken from the first ship, for the whole list.
 			if (i == 0)
 			{
-				this.FlashString.Append(buildable.GetStructureType(0));
+				FlashString.Append(buildable.GetStructureType(0));
 			}
-			this.FlashString.PushStruct();
-			this.FlashString.Append(buildable.GetIdentifierAsString());
-			this.FlashString.Append(buildable.GetName());
-			this.FlashString.Append(buildable.GetTypeAsString());
-			this.FlashString.Append(buildable.GetIcon(this.currentColony.Owner.race.filename, "holographic"));
-			this.FlashString.Append(buildable.GetDescription());
-			this.FlashString.Append(buildable.GetMaintenanceCost());
-			this.FlashString.Append(buildable.GetProductionCost(this.currentColony.universe));
-			this.FlashString.Append((!buildable.GetWorkingStatus()) ? "no" : "yes");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append(buildable.GetIdentifierAsString());
+			FlashString.Append(buildable.GetName());
+			FlashString.Append(buildable.GetTypeAsString());
+			FlashString.Append(buildable.GetIcon(this.currentColony.Owner.race.filename, "holographic"));
+			FlashString.Append(buildable.GetDescription());
+			FlashString.Append(buildable.GetMaintenanceCost());
+			FlashString.Append(buildable.GetProductionCost(this.currentColony.universe));
+			FlashString.Append((!buildable.GetWorkingStatus()) ? "no" : "yes");
+			FlashString.PopStruct();
 		}
 		this.CallSWFMethod("SetShips", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -781,7 +781,7 @@ public partial class SWFEmpireManagement : SWFMovie
 		array = (from b in array
 		orderby b.GetStructureType(0) descending
 		select b).ToArray<IBuildable>();
-		this.FlashString.Clear();
+		FlashString.Clear();
 		int num = -1;
 		int num2 = -1;
 		int num3 = array.Length;
@@ -795,22 +795,22 @@ public partial class SWFEmpireManagement : SWFMovie
 				num = num2;
 				if (i > 0)
 				{
-					this.FlashString.PopStruct();
+					FlashString.PopStruct();
 				}
-				this.FlashString.PushStruct();
-				this.FlashString.Append(num);
+				FlashString.PushStruct();
+				FlashString.Append(num);
 			}
-			this.FlashString.Append(buildable.GetIdentifierAsString());
+			FlashString.Append(buildable.GetIdentifierAsString());
 		}
 		// The final group is closed only when one was opened, so an empty array sends an empty
 		// string.
 		if (array.Length > 0)
 		{
-			this.FlashString.PopStruct();
+			FlashString.PopStruct();
 		}
 		this.CallSWFMethod("UpdateAvailableBuildables", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -838,6 +838,24 @@ public partial class SWFEmpireManagement : SWFMovie
 		// the numbers.
 		string value = 1.ToString() + '^' + "FE_FOOD" + '|' + 2.ToString() + '^' + "FE_RESEARCH" + '|' + 0.ToString() + '^' + "FE_PRODUCTION" + '|' + 3.ToString() + '^' + "FE_BALANCED" + '|' + 10.ToString() + '^' + "FE_CLEAN_PRODUCTION" + '|' + 7.ToString() + '^' + "FE_GROWTH" + '|' + 4.ToString() + '^' + "FE_MANUAL";
 		this.CallSWFMethod("SetColonyFocusOptions", new object[]
+		{
+			value
+		});
+	}
+
+	/// <summary>
+	/// Auto-build choices, sent like the focus options: 0 lets each colony choose, then one entry
+	/// per auto-build queue in data order, numbered from 1 as a colony's buildKey.
+	/// </summary>
+	public void FillColonyBuildOptions()
+	{
+		string value = 0.ToString() + '^' + "FE_DEFAULT";
+		AutoBuildQueue[] queues = SerializedData<AutoBuildQueue>.ToArray();
+		for (int i = 0; i < queues.Length; i++)
+		{
+			value += "|" + (i + 1).ToString() + '^' + queues[i].name;
+		}
+		this.CallSWFMethod("SetColonyBuildOptions", new object[]
 		{
 			value
 		});
@@ -907,7 +925,7 @@ public partial class SWFEmpireManagement : SWFMovie
 		}
 		Civilization localPlayerCivilization = Client.GetUniverse().GetLocalPlayerCivilization();
 		Colony c = localPlayerCivilization.Colonies[indexInColonyList];
-		UIManager.Get().GetState<UIStateEmpireManagement>(UIStates.EMPIRE_MANAGEMENT, string.Empty).OpenBuildPopup(c);
+		UIManager.Get().GetState<UIStateEmpireManagement>(0, string.Empty).OpenBuildPopup(c);
 	}
 
 	public void OnColonyFocusChanged(int indexInColonyList, int newFocus)
@@ -1015,19 +1033,19 @@ public partial class SWFEmpireManagement : SWFMovie
 
 	public void GetInvestmentPercentualIncrement(int amount)
 	{
-		this.FlashString.Clear();
-		this.FlashString.PushStruct();
-		this.FlashString.Append(10);
-		this.FlashString.PopStruct();
+		FlashString.Clear();
+		FlashString.PushStruct();
+		FlashString.Append(10);
+		FlashString.PopStruct();
 		this.CallSWFMethod("UpdateInvestmentPercentual", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
 	public void Invest()
 	{
-		UIManager.Get().GetState<UIStateEmpireManagement>(UIStates.EMPIRE_MANAGEMENT, string.Empty).OpenInvestPopup();
+		UIManager.Get().GetState<UIStateEmpireManagement>(0, string.Empty).OpenInvestPopup();
 	}
 
 	public string GetInterstellarStockExchangeDescription()
@@ -1043,18 +1061,18 @@ public partial class SWFEmpireManagement : SWFMovie
 			// The exchange data is looked up by the local civilization ID and only while the
 			// exchange is active.
 			InterstellarStockExchange interstellarStockExchange = universe.interstellarStockExchanges[Client.GetLocalCivilizationID()];
-			this.FlashString.Clear();
-			this.FlashString.Append(universe.GetGEOValue());
+			FlashString.Clear();
+			FlashString.Append(universe.GetGEOValue());
 			// With no shares in circulation the percentage is shown as 0% instead of being
 			// computed from the share ratio.
 			string value = (universe.GetGSMTotalShares() <= 0f) ? "0%" : ((int)Mathf.Round(universe.GetGSMSharesPercentage(Client.GetLocalPlayerCivilization()) * 100f) + "%");
-			this.FlashString.Append(interstellarStockExchange.gmfShares + " (" + value + ")");
-			this.FlashString.Append(Mathf.Round(interstellarStockExchange.GetGDP()) + " (" + (int)Mathf.Round(universe.GetGEOPercentage(Client.GetLocalPlayerCivilization()) * 100f) + "%)");
-			this.FlashString.Append(universe.GetGEOPercentage(Client.GetLocalPlayerCivilization()));
-			this.FlashString.Append(Client.GetLocalPlayerCivilization().race.color);
+			FlashString.Append(interstellarStockExchange.gmfShares + " (" + value + ")");
+			FlashString.Append(Mathf.Round(interstellarStockExchange.GetGDP()) + " (" + (int)Mathf.Round(universe.GetGEOPercentage(Client.GetLocalPlayerCivilization()) * 100f) + "%)");
+			FlashString.Append(universe.GetGEOPercentage(Client.GetLocalPlayerCivilization()));
+			FlashString.Append(Client.GetLocalPlayerCivilization().race.color);
 			this.CallSWFMethod("UpdateInterstellarStockExchangeData", new object[]
 			{
-				this.FlashString.ToString()
+				FlashString.ToString()
 			});
 		}
 	}
@@ -1089,19 +1107,19 @@ public partial class SWFEmpireManagement : SWFMovie
 
 	public void StartGuidedTutorial(MessageGuidedTutorial msgGuidedTutorial)
 	{
-		this.FlashString.Clear();
-		this.FlashString.Append(msgGuidedTutorial.widgetToFocusKey);
-		this.FlashString.PushStruct();
-		this.FlashString.Append(msgGuidedTutorial.widgetToFocusKey);
+		FlashString.Clear();
+		FlashString.Append(msgGuidedTutorial.widgetToFocusKey);
+		FlashString.PushStruct();
+		FlashString.Append(msgGuidedTutorial.widgetToFocusKey);
 		// The widget key is sent twice: once as the focus target and again inside the struct of
 		// help content.
-		this.FlashString.Append(1);
-		this.FlashString.Append(Localization.Get().GetText(msgGuidedTutorial.keyHelpTitle));
-		this.FlashString.Append(Localization.Get().GetText(msgGuidedTutorial.keyHelpDescription));
-		this.FlashString.PopStruct();
+		FlashString.Append(1);
+		FlashString.Append(Localization.Get().GetText(msgGuidedTutorial.keyHelpTitle));
+		FlashString.Append(Localization.Get().GetText(msgGuidedTutorial.keyHelpDescription));
+		FlashString.PopStruct();
 		this.CallSWFMethod("SetTutorialState", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 

@@ -4,8 +4,6 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Diplomacy;
 using Backend.Galaxy;
-using Backend.Scripts.Galaxy.GalaxyPlanets;
-using GalaxyCSharp;
 
 /// <summary>
 /// Popup listing rival empires as spying targets; selection is forwarded to the espionage UI state,
@@ -32,40 +30,40 @@ public class SWFEmpireSelectionPopup : SWFMovie
 	{
 		// The buffer is shared across calls, so it must be emptied before building a new list;
 		// each empire then appends one struct.
-		this.FlashString.Clear();
+		FlashString.Clear();
 		for (int i = 0; i < empires.Length; i++)
 		{
 			MajorCivilization targetEmpire = empires[i];
 			this.FillEmpireData(targetEmpire);
 		}
-		this.FlashString.Append(string.Empty);
+		FlashString.Append(string.Empty);
 		this.CallSWFMethod("SetData", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
 	public void FillEmpireData(MajorCivilization targetEmpire)
 	{
 		MajorCivilization localCiv = UIManager.Get().GetState<UIStateEspionage>(0, string.Empty).LocalCiv;
-		this.FlashString.PushStruct();
-		this.FlashString.Append(targetEmpire.ID);
-		this.FlashString.Append(targetEmpire.race.logo);
-		this.FlashString.Append(targetEmpire.race.color);
-		this.FlashString.Append(targetEmpire.Name);
+		FlashString.PushStruct();
+		FlashString.Append(targetEmpire.ID);
+		FlashString.Append(targetEmpire.race.logo);
+		FlashString.Append(targetEmpire.race.color);
+		FlashString.Append(targetEmpire.Name);
 		float num = -1f;
 		// Maps disposition from -1..1 onto 0..1, floored at 0.07 so the bar never vanishes.
 		// Example: disposition 0.5 gives (1.5)*0.5 = 0.75; -1 gives 0, raised to 0.07.
 		num = Math.Max((targetEmpire.GetRelationshipWith(localCiv).GetCurrentDisposition() + 1f) * 0.5f, 0.07f);
-		this.FlashString.Append(num);
+		FlashString.Append(num);
 		Relationship relationshipWith = targetEmpire.GetRelationshipWith(localCiv);
-		this.FlashString.Append(this.GetDiplomaticStatus(targetEmpire));
+		FlashString.Append(this.GetDiplomaticStatus(targetEmpire));
 		// Each entry ends with a nested struct holding one empty string; the order of appends must
 		// match what the Flash side reads.
-		this.FlashString.PushStruct();
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
+		FlashString.PopStruct();
 	}
 
 	internal void OpenPopup()

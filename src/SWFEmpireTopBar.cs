@@ -1,10 +1,8 @@
 using Backend;
 using Backend.Core;
-using Backend.Int;
 using Backend.Civilizations;
 using Backend.Galaxy;
 using Backend.Research;
-using Backend.Math;
 using System;
 using UnityEngine;
 using UnityEngine.UI;
@@ -563,15 +561,15 @@ public class SWFEmpireTopBar : SWFMovie
             // tech with open branches opens branch selection.
             if (current_tech == null || !local_civ.research.FindTreeNode(current_tech).IsComplete(local_civ.universe))
             {
-                GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_INVESTIGATION, string.Empty);
+                GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_INVESTIGATION, string.Empty, -1);
             }
             else if (Client.GetLocalPlayerCivilization().research.GetAvailableBranches(current_tech).Count > 0)
             {
-                GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_SELECT_BRANCH, current_tech.key);
+                GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_SELECT_BRANCH, current_tech.key, -1);
             }
             else
             {
-                GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_INVESTIGATION, string.Empty);                
+                GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_INVESTIGATION, string.Empty, -1);                
             }
         }
     }
@@ -690,7 +688,7 @@ public class SWFEmpireTopBar : SWFMovie
         {
             UIManager.Get().PushState(new UIState("inGameSave"));
             // Clean all the stack, except for the options screen
-            UIManager.Get().GetCurrentState().ClearUntil<UIStateInGameOptions>(inclusive: true);
+            UIManager.Get().GetCurrentState().ClearUntil<UIStateInGameOptions>(true);
             UIManager.Get().PushState<UIStateInGameSave>();
         }
     }
@@ -734,7 +732,7 @@ public class SWFEmpireTopBar : SWFMovie
                 UIManager.Get().GetCurrentState().OnEscape();
 
             GameStage.Ref.SetCurrent<StageResearchView>();
-            GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_TECHTREE, string.Empty);
+            GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_TECHTREE, string.Empty, -1);
         }
             
     }

@@ -58,14 +58,14 @@ public class SWFEspionage : SWFMovie {
 		if (Client.Get() != null) {
 			// Observers registered here must be removed in OnRemoved with the same cache type, or
 			// messages keep arriving after the screen closes.
-			Client.Get().RegisterMessageObserver<MessageOnSpyTrainingStarted>(this, CacheType.NONE);
+			Client.Get().RegisterMessageObserver<MessageOnSpyTrainingStarted>(this, -1);
 		}
 	}
 
 	public override void OnRemoved(UIState byState) {
 		base.OnRemoved(byState);
 		if (Client.Get() != null) {
-			Client.Get().UnregisterMessageObserver<MessageOnSpyTrainingStarted>(this, CacheType.NONE);
+			Client.Get().UnregisterMessageObserver<MessageOnSpyTrainingStarted>(this, -1);
 		}
 	}
 

@@ -1,21 +1,15 @@
-using Fabric;
-using RenderHeads.Media.AVProVideo;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-using Backend.Engines;
-using Backend.Enums;
 using Backend.Fleets;
 using Backend.Settlements;
 using Backend.Galaxy;
-using Backend.Colonization;
 using Backend.Diplomacy;
-using Backend.Operations;
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Messaging;
+using Scaleform;
 
 
 /*
@@ -494,7 +488,7 @@ public class SWFFleetControl : SWFMovie {
         bool hasTravelDest = selectedFleet.HasTravelDestination;
         List<ShipBlueprint> shipBlueprints = FleetHelper.ExtractBlueprints(SelectedShips);
 
-        bool canAttack = localPlayerOwnsSelectedFleet && FleetHelper.HasAnyWithProperty(shipBlueprints, ShipBlueprint.Property.BOMB | ShipBlueprint.Property.ATTACK | ShipBlueprint.Property.INVADE);
+        bool canAttack = localPlayerOwnsSelectedFleet && FleetHelper.HasAnyWithProperty(shipBlueprints, ShipBlueprint.Property.BOMBARD | ShipBlueprint.Property.ATTACK | ShipBlueprint.Property.INVADE);
         bool hasMilitaryShips = localPlayerOwnsSelectedFleet && FleetHelper.HasAnyWithProperty(shipBlueprints, ShipBlueprint.Property.ATTACK);
 
         bool canEngageCombat = canAttack && FleetHelper.HasActionEngageCombatAtNode(selectedFleet.Owner, selectedFleet.Orbiting, shipBlueprints, FleetHelper.CollectStatusFlagsAll(SelectedShips));
@@ -679,7 +673,7 @@ public class SWFFleetControl : SWFMovie {
         }
     }
 
-    private TooltipData ucpTooltip;
+    private TooltipDataBase ucpTooltip;
     public void UCPShipInfo(int shipID, int action)
     { 
        // A nonzero action stores the tooltip, which OnUpdate shows only while Control is held.

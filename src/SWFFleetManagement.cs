@@ -6,6 +6,7 @@ using Backend.Galaxy;
 using Backend.Settlements;
 using System.Collections.Generic;
 using System.Linq;
+using Scaleform;
 
 /// <summary>
 /// Fleet list for the local player. It reloads on fleet movement messages and on the

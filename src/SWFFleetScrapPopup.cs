@@ -1,5 +1,5 @@
 using UnityEngine;
-using Fabric;
+using Scaleform;
 
 /// <summary>
 /// Confirmation popup for scrapping ships of one blueprint from a fleet.

@@ -76,23 +76,23 @@ public class SWFGalaxyEvents : SWFMovie
             return;
 
         StageGalaxyView stage = GameStage.Ref.GetStage<StageGalaxyView>();
-        this.FlashString.Clear();
+        FlashString.Clear();
         foreach (string hash in this.events.Keys)
         {
             MessageOnGalaxyEvent msg = this.events[hash];
             bool visible = stage.galaxyCameraController.IsZoomShowingGalaxy() || msg.Is2DFeedbackVisibleOnStarSystem();
 
-            this.FlashString.PushStruct();
-            this.FlashString.Append(hash);
+            FlashString.PushStruct();
+            FlashString.Append(hash);
             Vector2 pos = msg.GetPos(msg.contextA);
-            this.FlashString.Append(pos.x);
-            this.FlashString.Append(pos.y);
-            this.FlashString.Append(visible);
-            this.FlashString.PopStruct();
+            FlashString.Append(pos.x);
+            FlashString.Append(pos.y);
+            FlashString.Append(visible);
+            FlashString.PopStruct();
         }
         float scale = 1f;
         CallSWFMethod("SetPositions", new object[] {
-            this.FlashString.ToString(),
+            FlashString.ToString(),
             scale
         });
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Backend.Core;
-using I2.Loc;
 using Scaleform;
 using UnityEngine;
 using Backend.Fleets;

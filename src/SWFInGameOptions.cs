@@ -292,7 +292,7 @@ public class SWFInGameOptions : SWFMovie
     {
         UIManager.Get().PushState(new UIState("inGameBugReport"));
 
-        bool success = UIManager.Get().GetCurrentState().ClearUntil<UIStateInGameOptions>();
+        UIManager.Get().GetCurrentState().ClearUntil<UIStateInGameOptions>();
         UIManager.Get().PushState<UIStateInGameBugReport>();
     }
 	
@@ -300,7 +300,7 @@ public class SWFInGameOptions : SWFMovie
 	{
         UIManager.Get().PushState(new UIState("inGameSave"));
 
-        bool success = UIManager.Get().GetCurrentState().ClearUntil<UIStateInGameOptions>();
+        UIManager.Get().GetCurrentState().ClearUntil<UIStateInGameOptions>();
         UIManager.Get().PushState<UIStateInGameSave>();
 	}
 

@@ -5,6 +5,7 @@ using System.Linq;
 
 using Backend;
 using Backend.Core;
+using Scaleform;
 
 /// <summary>
 /// Save screen for the running game. A save whose file already exists is written only after the

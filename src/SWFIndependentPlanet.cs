@@ -5,6 +5,7 @@ using Backend.Settlements;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Scaleform;
 
 /// <summary>
 /// Popup for one independent civilization. It stays above other screens and blurs everything else

@@ -1,6 +1,5 @@
 using System;
 using Backend.Core;
-using I2.Loc;
 using Scaleform;
 using UnityEngine;
 
@@ -207,7 +206,7 @@ public class SWFInvestPopup : SWFMovie {
 	}
 
 	public override void OnShowTooltip( string tooltip, params object[] additionalData ) {
-		string tipString;
+		TooltipDataBase tipString;
 		tipString = TooltipGenerator.Get().GetTooltip( tooltip, Client.GetUniverse().GetLocalPlayerCivilization(), additionalData );
 		UIManager.Get().ShowTooltip( tipString, this );
 	}

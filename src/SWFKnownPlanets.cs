@@ -6,10 +6,10 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Galaxy;
 using Backend.Fleets;
-using Backend.Common;
 
 using UnityEngine;
 using GameCore.Utils;
+using Scaleform;
 
 public class SWFKnownPlanets : SWFMovie
 {
@@ -151,6 +151,28 @@ public class SWFKnownPlanets : SWFMovie
 		// The second argument reflects the unfiltered list, so it stays true even when the flag
 		// filter leaves no rows.
 		CallSWFMethod("FillColonizablePlanetsScreen", FlashString.ToString(), planets.Count > 0);
+	}
+
+	/// <summary>
+	/// The civilizations the local player has met, itself included, as the owners a planet row can
+	/// show: race key, name, logo and color.
+	/// </summary>
+	public void FillCivsData()
+	{
+		Civilization civ = Client.GetUniverse().GetLocalPlayerCivilization();
+		FlashString.Clear();
+		foreach (MajorCivilization other in Client.GetUniverse().MajorCivilizations)
+		{
+			if (!civ.HasRelationshipWith(other) && !other.IsLocal(true))
+				continue;
+			FlashString.PushStruct();
+			FlashString.Append(other.race.key);
+			FlashString.Append(other.Name);
+			FlashString.Append(other.race.logo);
+			FlashString.Append((int)other.race.color);
+			FlashString.PopStruct();
+		}
+		CallSWFMethod("FillCivsData", FlashString.ToString());
 	}
 
 	/// <summary>

@@ -7,7 +7,6 @@ using Scaleform;
 using Backend;
 using Backend.Core;
 using Backend.Civilizations;
-using LeaderDevice = Backend.Leaders.LeaderDevice;
 using Leader = Backend.Leaders.Leader;
 using LeaderBonus = Backend.Leaders.LeaderBonus;
 
@@ -84,8 +83,8 @@ public class SWFLeaderPopup : SWFMovie
         FlashString.Append(leader.Portrait);
         FlashString.Append(leader.Level);
         FlashString.Append(leader.GetCurrentLevelProgress());
-        // Flash gets 0 when the leader can hold no post and 1 otherwise.
-        FlashString.Append((leader.PostTypeAllowed == Leader.PostType.NOT_ALLOWED) ? 0 : 1);
+        // Flash gets 0 for a colony leader and 1 for a ship leader.
+        FlashString.Append((leader.PostTypeAllowed == Leader.PostType.Colony) ? 0 : 1);
         FlashString.Append(rank.icon);
         FlashString.Append(rank.Name);
         FlashString.Append(leader.GetSalary(civ));

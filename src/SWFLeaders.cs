@@ -8,6 +8,7 @@ using Backend.Settlements;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using Scaleform;
 
 /// <summary>
 /// Screen listing the local player's leaders and a minimap of stars and lanes. Button presses are
@@ -54,38 +55,38 @@ public class SWFLeaders : SWFMovie
 	public void PopulateLeaders()
 	{
 		Civilization localPlayerCivilization = Client.GetLocalPlayerCivilization();
-		this.FlashString.Clear();
+		FlashString.Clear();
 		foreach (Leader current in localPlayerCivilization.Leaders)
 		{
 			Leader.RankInfo currentRankInfo = current.GetCurrentRankInfo();
-			this.FlashString.PushStruct();
-			this.FlashString.Append(current.ID);
-			this.FlashString.Append(current.Name);
-			this.FlashString.Append(current.Portrait);
-			this.FlashString.Append(current.Title);
-			this.FlashString.Append(current.Level);
-			this.FlashString.Append(current.GetCurrentLevelProgress());
+			FlashString.PushStruct();
+			FlashString.Append(current.ID);
+			FlashString.Append(current.Name);
+			FlashString.Append(current.Portrait);
+			FlashString.Append(current.Title);
+			FlashString.Append(current.Level);
+			FlashString.Append(current.GetCurrentLevelProgress());
 			// Encodes the post type as 0 for colony leaders and 1 for every other type.
-			this.FlashString.Append((current.PostTypeAllowed == LeaderPost.Colony) ? 0 : 1);
-			this.FlashString.Append(currentRankInfo.icon);
-			this.FlashString.Append(currentRankInfo.Name);
-			this.FlashString.PushStruct();
+			FlashString.Append((current.PostTypeAllowed == Backend.Leaders.Leader.PostType.Colony) ? 0 : 1);
+			FlashString.Append(currentRankInfo.icon);
+			FlashString.Append(currentRankInfo.Name);
+			FlashString.PushStruct();
 			foreach (string current2 in current.AllBonuses)
 			{
 				LeaderBonus ldrBonus = SerializedData<LeaderBonus>.Get(current2);
-				this.FlashString.PushStruct();
-				this.FlashString.Append(ldrBonus.Icon);
+				FlashString.PushStruct();
+				FlashString.Append(ldrBonus.Icon);
 				// Desc is a format string whose {0} receives the leader's value for that bonus.
-				this.FlashString.Append(string.Format(ldrBonus.Desc, current.GetBonusValue(current2)));
-				this.FlashString.Append(ldrBonus.Name);
-				this.FlashString.PopStruct();
+				FlashString.Append(string.Format(ldrBonus.Desc, current.GetBonusValue(current2)));
+				FlashString.Append(ldrBonus.Name);
+				FlashString.PopStruct();
 			}
 			// An empty string closes the bonus list; the same terminator follows every
 			// variable-length list in this file.
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
-			this.FlashString.Append(current.GetSalary(localPlayerCivilization, string.Empty));
-			this.FlashString.PushStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
+			FlashString.Append(current.GetSalary(localPlayerCivilization, string.Empty));
+			FlashString.PushStruct();
 			// Unhired leaders get recall, dismiss and hire in that order; hired ones get recall,
 			// dismiss and assign. Recall is disabled here, dismiss always enabled, and hire needs
 			// credits at least equal to the cost.
@@ -98,7 +99,7 @@ public class SWFLeaders : SWFMovie
 			else
 			{
 				bool flag = false;
-				if (current.PostTypeAllowed == LeaderPost.Colony)
+				if (current.PostTypeAllowed == Backend.Leaders.Leader.PostType.Colony)
 				{
 					// A colony leader has targets only when some colony reports it can take this
 					// leader; other leaders count any fleet as a target.
@@ -119,70 +120,70 @@ public class SWFLeaders : SWFMovie
 				this.DoPushLeaderBtnAction("dismiss", "OnDismissClicked", !current.IsTravelling, "TOOLTIP_LEADER_IS_TRAVELLING");
 				this.DoPushLeaderBtnAction("assign", "OnAssignClicked", enabled, text);
 			}
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
 			// Exactly one of four tails follows the three flags: cost when unhired, colony
 			// icon/name/turns, ship icon/name/turns, or two blanks plus turns. Each tail is three
 			// fields except the unhired case, which is one.
 			bool flag2 = !current.Hired;
 			bool flag3 = current.HasPostAssigned && current.PostAssigned is Colony;
 			bool flag4 = current.HasPostAssigned && current.PostAssigned is Ship;
-			this.FlashString.Append(flag2);
-			this.FlashString.Append(flag3);
-			this.FlashString.Append(flag4);
+			FlashString.Append(flag2);
+			FlashString.Append(flag3);
+			FlashString.Append(flag4);
 			if (flag2)
 			{
-				this.FlashString.Append(current.GetCost(localPlayerCivilization));
+				FlashString.Append(current.GetCost(localPlayerCivilization));
 			}
 			else if (flag3)
 			{
 				Colony colony = current.PostAssigned as Colony;
-				this.FlashString.Append(colony.ColonizedPlanet.Biome.icon);
-				this.FlashString.Append(colony.ColonizedPlanet.Name);
+				FlashString.Append(colony.ColonizedPlanet.Biome.icon);
+				FlashString.Append(colony.ColonizedPlanet.Name);
 				if (current.IsTravelling)
 				{
-					this.FlashString.Append(current.TurnsToArrive);
+					FlashString.Append(current.TurnsToArrive);
 				}
 				else
 				{
-					this.FlashString.Append(string.Empty);
+					FlashString.Append(string.Empty);
 				}
 			}
 			else if (flag4)
 			{
 				ShipInfo shipInfo = new ShipInfo(current.PostAssigned as Ship);
-				this.FlashString.Append(shipInfo.GetIcon());
-				this.FlashString.Append(shipInfo.Blueprint.GetName());
+				FlashString.Append(shipInfo.GetIcon());
+				FlashString.Append(shipInfo.Blueprint.GetName());
 				if (current.IsTravelling)
 				{
-					this.FlashString.Append(current.TurnsToArrive);
+					FlashString.Append(current.TurnsToArrive);
 				}
 				else
 				{
-					this.FlashString.Append(string.Empty);
+					FlashString.Append(string.Empty);
 				}
 			}
 			else
 			{
-				this.FlashString.Append(string.Empty);
-				this.FlashString.Append(string.Empty);
+				FlashString.Append(string.Empty);
+				FlashString.Append(string.Empty);
 				if (current.IsTravelling)
 				{
-					this.FlashString.Append(current.TurnsToArrive);
+					FlashString.Append(current.TurnsToArrive);
 				}
 				else
 				{
-					this.FlashString.Append(string.Empty);
+					FlashString.Append(string.Empty);
 				}
 			}
-			this.FlashString.PopStruct();
+			FlashString.PopStruct();
 		}
-		this.FlashString.Append(string.Empty);
+		FlashString.Append(string.Empty);
 		// The second argument is the count-over-maximum label, e.g. 3 leaders with a maximum of 5
 		// gives "3/5".
 		this.CallSWFMethod("FillLeaders", new object[]
 		{
-			this.FlashString.ToString(),
+			FlashString.ToString(),
 			localPlayerCivilization.Leaders.ToList<Leader>().Count + "/" + Client.GetUniverse().LeadersMatchMax
 		});
 	}
@@ -194,13 +195,13 @@ public class SWFLeaders : SWFMovie
 	private void DoPushLeaderBtnAction(string id, string callback, bool enabled, string tooltip)
 	{
 		Leader.ActionInfo actionInfo = Leader.GetActionInfo(id);
-		this.FlashString.PushStruct();
-		this.FlashString.Append(callback);
-		this.FlashString.Append(actionInfo.icon);
-		this.FlashString.Append((!enabled) ? tooltip : actionInfo.Name);
-		this.FlashString.Append(enabled);
-		this.FlashString.Append(tooltip);
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append(callback);
+		FlashString.Append(actionInfo.icon);
+		FlashString.Append((!enabled) ? tooltip : actionInfo.Name);
+		FlashString.Append(enabled);
+		FlashString.Append(tooltip);
+		FlashString.PopStruct();
 	}
 
 	/// <summary>
@@ -250,18 +251,18 @@ public class SWFLeaders : SWFMovie
 		// makes mapViewer null and the later calls through it throw.
 		MajorCivilization mapViewer = Client.GetLocalPlayerCivilization() as MajorCivilization;
 		MajorCivilization targetEmpire = mapViewer;
-		this.FlashString.Clear();
-		this.FlashString.PushStruct();
-		this.FlashString.Append(Client.GetUniverse().sizeX);
-		this.FlashString.Append(Client.GetUniverse().sizeY);
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
+		FlashString.Clear();
+		FlashString.PushStruct();
+		FlashString.Append(Client.GetUniverse().sizeX);
+		FlashString.Append(Client.GetUniverse().sizeY);
+		FlashString.PopStruct();
+		FlashString.PushStruct();
 		foreach (Star current in galaxyStars)
 		{
 			this.SerializeStarData(current, mapViewer, targetEmpire);
 		}
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
 		Star[] array = mapViewer.ExploredStars.ToArray<Star>();
 		List<Star[]> list = new List<Star[]>();
 		Star[] array2 = array;
@@ -289,16 +290,16 @@ public class SWFLeaders : SWFMovie
 				}
 			}
 		}
-		this.FlashString.PushStruct();
+		FlashString.PushStruct();
 		foreach (Star[] current2 in list)
 		{
 			this.SerializeLaneData(current2[0], current2[1]);
 		}
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
 		this.CallSWFMethod("FillMinimap", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -309,11 +310,11 @@ public class SWFLeaders : SWFMovie
 	private void SerializeStarData(Star star, MajorCivilization mapViewer, MajorCivilization targetEmpire)
 	{
 		Civilization localPlayerCivilization = Client.GetLocalPlayerCivilization();
-		this.FlashString.PushStruct();
-		this.FlashString.Append(star.Position.x);
-		this.FlashString.Append(star.Position.y);
-		this.FlashString.PushStruct();
-		this.FlashString.Append(star.ID);
+		FlashString.PushStruct();
+		FlashString.Append(star.Position.x);
+		FlashString.Append(star.Position.y);
+		FlashString.PushStruct();
+		FlashString.Append(star.ID);
 		if (mapViewer.IsStarKnown(star))
 		{
 			bool flag = false;
@@ -323,29 +324,29 @@ public class SWFLeaders : SWFMovie
 			// A colony leader sets the colour ahead of a fleet leader; 0 means no colour.
 			if (flag2)
 			{
-				this.FlashString.Append(Leader.MINIMAP_COLOR_COLONY);
+				FlashString.Append(Leader.MINIMAP_COLOR_COLONY);
 			}
 			else if (flag)
 			{
-				this.FlashString.Append(Leader.MINIMAP_COLOR_FLEET);
+				FlashString.Append(Leader.MINIMAP_COLOR_FLEET);
 			}
 			else
 			{
-				this.FlashString.Append(0);
+				FlashString.Append(0);
 			}
 			// The first flag reports the out value of either check, the second either check's
 			// return value.
-			this.FlashString.Append(flag || flag2);
-			this.FlashString.Append(flag4 || flag3);
+			FlashString.Append(flag || flag2);
+			FlashString.Append(flag4 || flag3);
 		}
 		else
 		{
-			this.FlashString.Append(0);
-			this.FlashString.Append(false);
-			this.FlashString.Append(false);
+			FlashString.Append(0);
+			FlashString.Append(false);
+			FlashString.Append(false);
 		}
-		this.FlashString.PopStruct();
-		this.FlashString.PopStruct();
+		FlashString.PopStruct();
+		FlashString.PopStruct();
 	}
 
 	/// <summary>
@@ -353,16 +354,16 @@ public class SWFLeaders : SWFMovie
 	/// </summary>
 	private void SerializeLaneData(NavigationNode nodeA, NavigationNode nodeB)
 	{
-		this.FlashString.PushStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append(nodeA.Root.Position.x);
-		this.FlashString.Append(nodeA.Root.Position.y);
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append(nodeB.Root.Position.x);
-		this.FlashString.Append(nodeB.Root.Position.y);
-		this.FlashString.PopStruct();
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.PushStruct();
+		FlashString.Append(nodeA.Root.Position.x);
+		FlashString.Append(nodeA.Root.Position.y);
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append(nodeB.Root.Position.x);
+		FlashString.Append(nodeB.Root.Position.y);
+		FlashString.PopStruct();
+		FlashString.PopStruct();
 	}
 
 	/// <summary>

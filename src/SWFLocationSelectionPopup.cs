@@ -45,11 +45,11 @@ public class SWFLocationSelectionPopup : SWFMovie
         MajorCivilization currentEmpire = UIManager.Get().GetState<UIStateEspionage>(0, string.Empty).SelectedEmpire;
         CelestialBody agentLoc = UIManager.Get().GetState<UIStateEspionage>(0, string.Empty).SelectedAgent.GetLocation() as CelestialBody;
 
-        this.FlashString.Clear();
+        FlashString.Clear();
 
         // The data is three structs in a fixed order: colony list, galaxy map, empire data. The
         // movie reads them by position, so the order must not change.
-        this.FlashString.PushStruct();
+        FlashString.PushStruct();
         foreach (KnownColonyData col in colonies)
         {
             // A colony on the planet where the agent already stands is left out; an agent with no
@@ -61,58 +61,58 @@ public class SWFLocationSelectionPopup : SWFMovie
         }
         // The empty entry closes the list, so the movie sees a terminator even when every colony
         // was filtered out.
-        this.FlashString.Append(string.Empty);
-        this.FlashString.PopStruct();
+        FlashString.Append(string.Empty);
+        FlashString.PopStruct();
 
-        this.FlashString.PushStruct();
+        FlashString.PushStruct();
         this.FillGalaxyMap();
-        this.FlashString.PopStruct();
+        FlashString.PopStruct();
 
-        this.FlashString.PushStruct();
+        FlashString.PushStruct();
         this.FillEmpireData(currentEmpire);
-        this.FlashString.PopStruct();
+        FlashString.PopStruct();
 
-        this.CallSWFMethod("SetData", this.FlashString.ToString());
+        this.CallSWFMethod("SetData", FlashString.ToString());
     }
 
     private void FillColonyData(KnownColonyData targetColony)
     {
-        this.FlashString.PushStruct();
+        FlashString.PushStruct();
 
         {
             // Display fields come first and raw numeric values later; the movie reads fields by
             // position, so any new field must keep this order.
-            this.FlashString.Append(targetColony.ID);
-            this.FlashString.Append(targetColony.ColonizedPlanet.Biome.icon);
-            this.FlashString.Append(false);
+            FlashString.Append(targetColony.ID);
+            FlashString.Append(targetColony.ColonizedPlanet.Biome.icon);
+            FlashString.Append(false);
 
-            this.FlashString.Append(targetColony.ColonizedPlanet.Name);
-            this.FlashString.Append(targetColony.CurrentPopulation + "/" + targetColony.ColonizedPlanet.EstimateMaxPopulation());
-            this.FlashString.Append(targetColony.CreditOutput);
-            this.FlashString.Append("" + this.GetSecurityLevel(targetColony.SecurityRating));
-            this.FlashString.Append(targetColony.Morale * 100 + "%");
+            FlashString.Append(targetColony.ColonizedPlanet.Name);
+            FlashString.Append(targetColony.CurrentPopulation + "/" + targetColony.ColonizedPlanet.EstimateMaxPopulation());
+            FlashString.Append(targetColony.CreditOutput);
+            FlashString.Append("" + this.GetSecurityLevel(targetColony.SecurityRating));
+            FlashString.Append(targetColony.Morale * 100 + "%");
             // Pollution as a floored percentage of the planet size's capacity, e.g. 30 of 120
             // gives 25%.
-            this.FlashString.Append(Mathf.FloorToInt(targetColony.ColonizedPlanet.Pollution / targetColony.ColonizedPlanet.Size.pollutionCapacity * 100) + "%");
+            FlashString.Append(Mathf.FloorToInt(targetColony.ColonizedPlanet.Pollution / targetColony.ColonizedPlanet.Size.pollutionCapacity * 100) + "%");
 
-            this.FlashString.PushStruct();
+            FlashString.PushStruct();
             // Missions without a type have no icon and are skipped.
             foreach (Mission actM in targetColony.ActiveMissions.Where(mission => mission.MissionType != null))
             {
-                this.FlashString.Append(actM.MissionType.Icon);
+                FlashString.Append(actM.MissionType.Icon);
             }
-            this.FlashString.Append(string.Empty);
-            this.FlashString.PopStruct();
+            FlashString.Append(string.Empty);
+            FlashString.PopStruct();
 
-            this.FlashString.Append(targetColony.CurrentPopulation);
-            this.FlashString.Append(targetColony.Morale);
-            this.FlashString.Append(targetColony.ColonizedPlanet.Pollution);
-            this.FlashString.Append(targetColony.SecurityRating);
+            FlashString.Append(targetColony.CurrentPopulation);
+            FlashString.Append(targetColony.Morale);
+            FlashString.Append(targetColony.ColonizedPlanet.Pollution);
+            FlashString.Append(targetColony.SecurityRating);
 
             // True when the local player has no activity at this planet.
-            this.FlashString.Append((Client.GetLocalPlayerCivilization() as MajorCivilization).GetActivityAtUCP(targetColony.ColonizedPlanet.PlanetBase) ? false : true);
+            FlashString.Append((Client.GetLocalPlayerCivilization() as MajorCivilization).GetActivityAtUCP(targetColony.ColonizedPlanet.PlanetBase) ? false : true);
         }
-        this.FlashString.PopStruct();
+        FlashString.PopStruct();
     }
 
     private void FillGalaxyMap()
@@ -123,19 +123,19 @@ public class SWFLocationSelectionPopup : SWFMovie
 
         // Universe size is sent ahead of the star list so the movie can scale star positions to
         // the mini map.
-        this.FlashString.Append(Client.GetUniverse().sizeX);
-        this.FlashString.Append(Client.GetUniverse().sizeY);
+        FlashString.Append(Client.GetUniverse().sizeX);
+        FlashString.Append(Client.GetUniverse().sizeY);
 
         // star objects
-        this.FlashString.PushStruct();
+        FlashString.PushStruct();
 
         foreach (Star star in starsInUniverse)
         {
             this.SerializeStarData(star, localMajorCiv, targetCiv);
         }
 
-        this.FlashString.Append(string.Empty);
-        this.FlashString.PopStruct();
+        FlashString.Append(string.Empty);
+        FlashString.PopStruct();
 
         // node Arcs
         Star[] exploredStars = localMajorCiv.ExploredStars.ToArray();
@@ -163,15 +163,15 @@ public class SWFLocationSelectionPopup : SWFMovie
         }
 
         // nodes
-        this.FlashString.PushStruct();
+        FlashString.PushStruct();
 
         foreach (Star[] lane in lanes)
         {
             this.SerializeLaneData(lane[0], lane[1]);
         }
 
-        this.FlashString.Append(string.Empty);
-        this.FlashString.PopStruct();
+        FlashString.Append(string.Empty);
+        FlashString.PopStruct();
     }
 
     /// <summary>
@@ -180,17 +180,17 @@ public class SWFLocationSelectionPopup : SWFMovie
     /// </summary>
     private void SerializeStarData(Star star, MajorCivilization mapViewer, MajorCivilization targetEmpire)
     {
-        this.FlashString.PushStruct();
+        FlashString.PushStruct();
         {
             bool isEmpireComposition;
             bool isTarget;
 
-            this.FlashString.Append(star.Position.x);
-            this.FlashString.Append(star.Position.y);
+            FlashString.Append(star.Position.x);
+            FlashString.Append(star.Position.y);
 
-            this.FlashString.PushStruct();
+            FlashString.PushStruct();
             {
-                this.FlashString.Append(star.ID);
+                FlashString.Append(star.ID);
 
                 // if star not known -> don't bother to check below.
                 if (mapViewer.IsStarKnown(star))
@@ -201,56 +201,56 @@ public class SWFLocationSelectionPopup : SWFMovie
                     // in the same system.
                     if (isTarget)
                     {
-                        this.FlashString.Append(targetEmpire.race.color);
+                        FlashString.Append(targetEmpire.race.color);
                     }
                     else if (isEmpireComposition)
                     {
-                        this.FlashString.Append(mapViewer.race.color);
+                        FlashString.Append(mapViewer.race.color);
                     }
                     else
                     {
-                        this.FlashString.Append(0);
+                        FlashString.Append(0);
                     }
 
-                    this.FlashString.Append(isEmpireComposition);
-                    this.FlashString.Append(isTarget);
+                    FlashString.Append(isEmpireComposition);
+                    FlashString.Append(isTarget);
                 }
                 else
                 {
                     // color is set to 0 => see as black.
-                    this.FlashString.Append(0);
+                    FlashString.Append(0);
 
-                    this.FlashString.Append(false);
-                    this.FlashString.Append(false);
+                    FlashString.Append(false);
+                    FlashString.Append(false);
                 }
             }
-            this.FlashString.PopStruct();
+            FlashString.PopStruct();
         }
-        this.FlashString.PopStruct();
+        FlashString.PopStruct();
     }
 
     private void SerializeLaneData(NavigationNode nodeA, NavigationNode nodeB)
     {
-        this.FlashString.PushStruct();
+        FlashString.PushStruct();
         {
-            this.FlashString.PushStruct();
-            this.FlashString.Append(nodeA.Root.Position.x);
-            this.FlashString.Append(nodeA.Root.Position.y);
-            this.FlashString.PopStruct();
+            FlashString.PushStruct();
+            FlashString.Append(nodeA.Root.Position.x);
+            FlashString.Append(nodeA.Root.Position.y);
+            FlashString.PopStruct();
 
-            this.FlashString.PushStruct();
-            this.FlashString.Append(nodeB.Root.Position.x);
-            this.FlashString.Append(nodeB.Root.Position.y);
-            this.FlashString.PopStruct();
+            FlashString.PushStruct();
+            FlashString.Append(nodeB.Root.Position.x);
+            FlashString.Append(nodeB.Root.Position.y);
+            FlashString.PopStruct();
         }
-        this.FlashString.PopStruct();
+        FlashString.PopStruct();
     }
 
     private void FillEmpireData(MajorCivilization targetEmpire)
     {
-        this.FlashString.Append(targetEmpire.race.logo);
-        this.FlashString.Append(targetEmpire.Name);
-        this.FlashString.Append(targetEmpire.race.color);
+        FlashString.Append(targetEmpire.race.logo);
+        FlashString.Append(targetEmpire.Name);
+        FlashString.Append(targetEmpire.race.color);
     }
 
     public void OpenPopup()

@@ -1,12 +1,6 @@
 using UnityEngine;
-using Server.Shared.State.Visitors;
-using Server.Shared.State;
-using Server.Shared.Extensions;
-using Server.Shared.Info;
-using Server.Shared.Messages;
-using Server.Shared.Messages.Login;
-using PlayerMatchInfo = Server.Shared.Info.PlayerMatchInfo;
 using Backend.Core;
+using Scaleform;
 
 public class SWFMainMenu : SWFMovie
 {

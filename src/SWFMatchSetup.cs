@@ -5,7 +5,6 @@ using System.Linq;
 using Scaleform;
 using Backend;
 using Backend.Core;
-using Galaxy = Backend.Galaxy;
 using GalaxyModels = Backend.Galaxy.GalaxyModels;
 using Backend.Civilizations;
 
@@ -15,7 +14,7 @@ public class SWFMatchSetup : SWFMovie
 {
     private const string TUTORIAL_STARTING_POINT = "guided_tutorial";
     private const string TUTORIAL_GALAXY_TYPE = "galaxy_tutorial";
-    private Galaxy.GalaxyAge[] galaxyAges; //sorted list
+    private Backend.Galaxy.GalaxyAge[] galaxyAges; //sorted list
     private List<GalaxyModels.GalaxyType> newGalaxyModels;
     private List<GalaxyModels.ModelledGalaxyData> galaxySizes;
     public bool bShowPlayerUpdates = true;
@@ -31,7 +30,7 @@ public class SWFMatchSetup : SWFMovie
     private List<GameStartPoint> startingPoints;
     private List<TimelineSaveMode> timelineSaveModes;
     private List<GameSpeed> gameSpeeds;
-    private List<Galaxy.PlanetDensityPackage> planetaryDensities;
+    private List<Backend.Galaxy.PlanetDensityPackage> planetaryDensities;
 
     public SWFMatchSetup(string swfPath)
         : base(swfPath, ScaleModeType.SHOW_ALL)
@@ -88,7 +87,7 @@ public class SWFMatchSetup : SWFMovie
         SetCallbacks(true);
         Connected = true;
 
-        galaxyAges = SerializedData<Galaxy.GalaxyAge>.ToArray().OrderBy(m => m.displayOrder).ToArray();
+        galaxyAges = SerializedData<Backend.Galaxy.GalaxyAge>.ToArray().OrderBy(m => m.displayOrder).ToArray();
         newGalaxyModels = new List<GalaxyModels.GalaxyType>();
         newGalaxyModels.AddRange(SerializedData<GalaxyModels.GalaxyType>.ToArray().Where(m => m.key != TUTORIAL_GALAXY_TYPE));
 
@@ -116,8 +115,8 @@ public class SWFMatchSetup : SWFMovie
         gameSpeeds = new List<GameSpeed>();
         gameSpeeds.AddRange(SerializedData<GameSpeed>.ToArray());
 
-        planetaryDensities = new List<Galaxy.PlanetDensityPackage>();
-        planetaryDensities.AddRange(SerializedData<Galaxy.PlanetDensityPackage>.ToArray().OrderBy(m => m.displayOrder));
+        planetaryDensities = new List<Backend.Galaxy.PlanetDensityPackage>();
+        planetaryDensities.AddRange(SerializedData<Backend.Galaxy.PlanetDensityPackage>.ToArray().OrderBy(m => m.displayOrder));
         // Remove with a null result from Find (no tutorial entry) is a no-op. The tutorial
         // density, galaxy type and starting point are kept out of the lobby choices.
         planetaryDensities.Remove(planetaryDensities.Find(package=> package.key == "tutorial_planetary_density"));
@@ -237,7 +236,6 @@ public class SWFMatchSetup : SWFMovie
     }
     public void FillRaces()
     {
-        var FlashString = FlashStringStatic;
         FlashString.Clear();
 
         if (Connected)
@@ -1277,7 +1275,7 @@ public class SWFMatchSetup : SWFMovie
         {
             int missing = Mathf.Max(1, numberOfHumanPlayers - numberOfHumanReadyPlayers);
             ButtonData okButton = new ButtonData("POPUP_OK_BUTTON", "POPUP_OK_BUTTON");
-            UIManager.Get().ShowPopup(Localization.Get().GetText("FE_START_GAME_ERROR"), Localization.Get().GetText("FE_NO_PLAYER_POPUP_MESSAGE").Format(missing), okButton);
+            UIManager.Get().ShowPopup(Localization.Get().GetText("FE_START_GAME_ERROR"), string.Format(Localization.Get().GetText("FE_NO_PLAYER_POPUP_MESSAGE"), missing), okButton);
         }
         else
         {
@@ -1569,7 +1567,7 @@ public class SWFMatchSetup : SWFMovie
 
     public void OnPlanetaryDensityChanged(string value)
     {
-        if (Client.Config.planetaryDensity == value || !SerializedData<Galaxy.PlanetDensityPackage>.Has(value))
+        if (Client.Config.planetaryDensity == value || !SerializedData<Backend.Galaxy.PlanetDensityPackage>.Has(value))
         {
             return;
         }

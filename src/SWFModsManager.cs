@@ -1,7 +1,6 @@
 using UnityEngine;
 using Backend;
 using Backend.Core;
-using Backend.Game;
 
 public class SWFModsManager : SWFMovie
 {

@@ -4,11 +4,7 @@ using System.Linq;
 using Backend;
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Game;
-using Backend.Lobby;
 using UnityEngine;
-using Backend.Utility.Localization;
-using Backend.Utility.Tooltip;
 
 public class SWFMultiplayerLoading : SWFMovie
 {

@@ -73,36 +73,36 @@ public class SWFOptions : SWFMovie
 
 	private void FillScreen()
 	{
-		this.FlashString.Clear();
-		this.FlashString.Append("UPPER:FE_OPTIONS_TITLE_SCREEN");
-		this.FlashString.Append("FE_OPTIONS_SUBTITLE_SCREEN");
-		this.FlashString.Append("UPPER:FE_OPTIONS_GRAPHIC_SETTINGS");
-		this.FlashString.Append("UPPER:FE_OPTIONS_CONTROL_SETTINGS");
-		this.FlashString.Append("UPPER:FE_OPTIONS_SOUND_SETTINGS");
-		this.FlashString.Append("UPPER:FE_OPTIONS_GRAPHICS");
-		this.FlashString.Append("UPPER:FE_OPTIONS_CONTROLS");
-		this.FlashString.Append("UPPER:FE_OPTIONS_SOUND");
-		this.FlashString.Append("UPPER:FE_OPTIONS_INTERFACE");
-		this.FlashString.Append("UPPER:FE_OPTIONS_DORMEVIK_SETTINGS");
-		this.FlashString.Append("UPPER:FE_OPTIONS_CONTENT_SETTINGS");
-		this.FlashString.Append("UPPER:FE_OPTIONS_GAMEPLAY");
-		this.FlashString.Append("FE_OPTIONS_DISCLAIMER");
-		this.FlashString.Append("UPPER:FE_CONTROLS_PRESS_KEY");
-		this.FlashString.Append("UPPER:FE_DORMEVIK_OPTIONS_TITLE");
-		this.FlashString.Append("UPPER:FE_OPTIONS_GAMEPLAY_SETTINGS");
-		this.FlashString.Append("UPPER:FE_OPTIONS_CONTROL_SETTINGS_TITLE");
-		this.FlashString.Append(true);
-		this.FlashString.Append(true);
-		this.FlashString.Append(true);
-		this.FlashString.Append(true);
-		this.FlashString.Append(true);
-		this.FlashString.Append(true);
+		FlashString.Clear();
+		FlashString.Append("UPPER:FE_OPTIONS_TITLE_SCREEN");
+		FlashString.Append("FE_OPTIONS_SUBTITLE_SCREEN");
+		FlashString.Append("UPPER:FE_OPTIONS_GRAPHIC_SETTINGS");
+		FlashString.Append("UPPER:FE_OPTIONS_CONTROL_SETTINGS");
+		FlashString.Append("UPPER:FE_OPTIONS_SOUND_SETTINGS");
+		FlashString.Append("UPPER:FE_OPTIONS_GRAPHICS");
+		FlashString.Append("UPPER:FE_OPTIONS_CONTROLS");
+		FlashString.Append("UPPER:FE_OPTIONS_SOUND");
+		FlashString.Append("UPPER:FE_OPTIONS_INTERFACE");
+		FlashString.Append("UPPER:FE_OPTIONS_DORMEVIK_SETTINGS");
+		FlashString.Append("UPPER:FE_OPTIONS_CONTENT_SETTINGS");
+		FlashString.Append("UPPER:FE_OPTIONS_GAMEPLAY");
+		FlashString.Append("FE_OPTIONS_DISCLAIMER");
+		FlashString.Append("UPPER:FE_CONTROLS_PRESS_KEY");
+		FlashString.Append("UPPER:FE_DORMEVIK_OPTIONS_TITLE");
+		FlashString.Append("UPPER:FE_OPTIONS_GAMEPLAY_SETTINGS");
+		FlashString.Append("UPPER:FE_OPTIONS_CONTROL_SETTINGS_TITLE");
+		FlashString.Append(true);
+		FlashString.Append(true);
+		FlashString.Append(true);
+		FlashString.Append(true);
+		FlashString.Append(true);
+		FlashString.Append(true);
 		// The last flag tells the Flash side whether the screen is opened from inside a game
 		// rather than the main menu.
-		this.FlashString.Append(VelnotoGame.Get().GetState() != GameState.Menu);
+		FlashString.Append(VelnotoGame.Get().GetState() != GameState.Menu);
 		this.CallSWFMethod("FillScreen", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -110,43 +110,43 @@ public class SWFOptions : SWFMovie
 	{
 		SettingsGroup contentSettings = UserSettings.GetSettings(UserSettings.Type.Content);
 		bool retroFleetsAvailable = Backend.Core.Client.Get().RetroFleetsAvailable();
-		this.FlashString.Clear();
+		FlashString.Clear();
 		// Pixel fleets row. Its availability flag comes from the client rather than a constant, so
 		// the toggle can be greyed out.
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_PIXEL_SHIPS");
+		FlashString.PushStruct();
+		FlashString.Append("FE_PIXEL_SHIPS");
 		// The stored choice is shown on only while retro fleets are still available, so a saved
 		// true reads as off once availability is lost.
-		this.FlashString.Append(contentSettings.GetBool("UseRetroFleets", false) && retroFleetsAvailable);
-		this.FlashString.Append(Backend.Core.Client.Get().RetroFleetsAvailable());
-		this.FlashString.Append("OnPixelOptionClicked");
-		this.FlashString.Append("FE_NEED_TALTAZA_GOG");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_MAINTAIN_ZOOM_WHILE_PANNING");
-		this.FlashString.Append(contentSettings.GetBool("MaintainZoomDuringCameraMove", false));
-		this.FlashString.Append(true);
-		this.FlashString.Append("OnMaintainZoomDuringCameraMoveClicked");
-		this.FlashString.Append("FE_NEED_TALTAZA_GOG");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_SHOW_COLONY_CINEMATIC");
-		this.FlashString.Append(contentSettings.GetBool("ShowColonyCinematic", true));
-		this.FlashString.Append(true);
-		this.FlashString.Append("OnColonyCinimaticOptionClicked");
-		this.FlashString.Append("FE_NEED_TALTAZA_GOG");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_SHOW_TACTICAL_CINEMATIC");
-		this.FlashString.Append(contentSettings.GetBool("ShowTacticalCinematic", true));
-		this.FlashString.Append(true);
-		this.FlashString.Append("OnTacticalCinimaticOptionClicked");
-		this.FlashString.Append("FE_NEED_TALTAZA_GOG");
-		this.FlashString.PopStruct();
-		this.FlashString.Append(string.Empty);
+		FlashString.Append(contentSettings.GetBool("UseRetroFleets", false) && retroFleetsAvailable);
+		FlashString.Append(Backend.Core.Client.Get().RetroFleetsAvailable());
+		FlashString.Append("OnPixelOptionClicked");
+		FlashString.Append("FE_NEED_TALTAZA_GOG");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_MAINTAIN_ZOOM_WHILE_PANNING");
+		FlashString.Append(contentSettings.GetBool("MaintainZoomDuringCameraMove", false));
+		FlashString.Append(true);
+		FlashString.Append("OnMaintainZoomDuringCameraMoveClicked");
+		FlashString.Append("FE_NEED_TALTAZA_GOG");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_SHOW_COLONY_CINEMATIC");
+		FlashString.Append(contentSettings.GetBool("ShowColonyCinematic", true));
+		FlashString.Append(true);
+		FlashString.Append("OnColonyCinimaticOptionClicked");
+		FlashString.Append("FE_NEED_TALTAZA_GOG");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_SHOW_TACTICAL_CINEMATIC");
+		FlashString.Append(contentSettings.GetBool("ShowTacticalCinematic", true));
+		FlashString.Append(true);
+		FlashString.Append("OnTacticalCinimaticOptionClicked");
+		FlashString.Append("FE_NEED_TALTAZA_GOG");
+		FlashString.PopStruct();
+		FlashString.Append(string.Empty);
 		this.CallSWFMethod("FillContentOptions", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -219,12 +219,12 @@ public class SWFOptions : SWFMovie
 	/// </summary>
 	private void FillDORMEVIKOptions(string emailLabel = "FE_NONE", string buttonLabel = "FE_LINK")
 	{
-		this.FlashString.Clear();
-		this.FlashString.Append(emailLabel);
-		this.FlashString.Append(buttonLabel);
+		FlashString.Clear();
+		FlashString.Append(emailLabel);
+		FlashString.Append(buttonLabel);
 		this.CallSWFMethod("FillDORMEVIKOptions", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 		if (!DravazaLogin.Instance.IsReedemCodeFlowEnabled())
 		{
@@ -240,95 +240,95 @@ public class SWFOptions : SWFMovie
 	private void FillAccessibilityOptions()
 	{
 		SettingsGroup accessibilitySettings = UserSettings.GetSettings(UserSettings.Type.Accessibility);
-		this.FlashString.Clear();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_TOBII");
-		this.FlashString.PushStruct();
+		FlashString.Clear();
+		FlashString.PushStruct();
+		FlashString.Append("FE_TOBII");
+		FlashString.PushStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_BUNGEE_AT_GAZE");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(accessibilitySettings.GetBool("BungeeAtGaze", true));
-		this.FlashString.Append("OnBungeeAtGazeChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_BUNGEE_AT_GAZE");
+		FlashString.Append("bool");
+		FlashString.Append(accessibilitySettings.GetBool("BungeeAtGaze", true));
+		FlashString.Append("OnBungeeAtGazeChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_CENTER_AT_GAZE");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(accessibilitySettings.GetBool("CenterAtGaze", true));
-		this.FlashString.Append("OnCenterAtGazeChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_CENTER_AT_GAZE");
+		FlashString.Append("bool");
+		FlashString.Append(accessibilitySettings.GetBool("CenterAtGaze", true));
+		FlashString.Append("OnCenterAtGazeChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_BUNGEE_AT_GAZE_ACTIVATION_DELAY");
-		this.FlashString.Append("slider");
+		FlashString.PushStruct();
+		FlashString.Append("FE_BUNGEE_AT_GAZE_ACTIVATION_DELAY");
+		FlashString.Append("slider");
 		float activationDelay = accessibilitySettings.GetFloat("BungeeAtGazeActivationDelay", 0.3f);
 		// The stored delay of 0.1 to 0.5 s is mapped onto a 0-100 slider: 0.3 s gives
 		// (0.3-0.1)/0.4*100 = 50. OnBungeeAtGazeActivationDelayChanged does the inverse.
-		this.FlashString.Append((activationDelay - 0.1f) / 0.4f * 100f);
-		this.FlashString.Append("OnBungeeAtGazeActivationDelayChanged");
-		this.FlashString.PopStruct();
+		FlashString.Append((activationDelay - 0.1f) / 0.4f * 100f);
+		FlashString.Append("OnBungeeAtGazeActivationDelayChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_EXTENDED_VIEW");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(accessibilitySettings.GetBool("ExtendedViewEnabled", true));
-		this.FlashString.Append("OnExtendedViewChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_EXTENDED_VIEW");
+		FlashString.Append("bool");
+		FlashString.Append(accessibilitySettings.GetBool("ExtendedViewEnabled", true));
+		FlashString.Append("OnExtendedViewChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_EXTENDED_VIEW_RANGE");
-		this.FlashString.Append("slider");
+		FlashString.PushStruct();
+		FlashString.Append("FE_EXTENDED_VIEW_RANGE");
+		FlashString.Append("slider");
 		// Range and sensitivity are stored as 0-1 and shown as 0-100, so 0.5 shows as 50.
-		this.FlashString.Append(accessibilitySettings.GetFloat("ExtendedViewRange", 0.5f) * 100f);
-		this.FlashString.Append("OnExtendedViewRangeChanged");
-		this.FlashString.PopStruct();
+		FlashString.Append(accessibilitySettings.GetFloat("ExtendedViewRange", 0.5f) * 100f);
+		FlashString.Append("OnExtendedViewRangeChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_EXTENDED_VIEW_SENSITIVITY");
-		this.FlashString.Append("slider");
-		this.FlashString.Append(accessibilitySettings.GetFloat("ExtendedViewSensitivity", 0.5f) * 100f);
-		this.FlashString.Append("OnExtendedViewSensitivityChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_EXTENDED_VIEW_SENSITIVITY");
+		FlashString.Append("slider");
+		FlashString.Append(accessibilitySettings.GetFloat("ExtendedViewSensitivity", 0.5f) * 100f);
+		FlashString.Append("OnExtendedViewSensitivityChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_ZOOM_AT_GAZE");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(accessibilitySettings.GetBool("ZoomAtGaze", true));
-		this.FlashString.Append("OnZoomAtGazeChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_ZOOM_AT_GAZE");
+		FlashString.Append("bool");
+		FlashString.Append(accessibilitySettings.GetBool("ZoomAtGaze", true));
+		FlashString.Append("OnZoomAtGazeChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_GAMEPAD_WRAP_ON_MOVE");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(accessibilitySettings.GetBool("GamepadWarpOnMove", true));
-		this.FlashString.Append("OnGamepadWarpOnMoveChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_GAMEPAD_WRAP_ON_MOVE");
+		FlashString.Append("bool");
+		FlashString.Append(accessibilitySettings.GetBool("GamepadWarpOnMove", true));
+		FlashString.Append("OnGamepadWarpOnMoveChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_GAZE_BUTTON_PRIMARY");
-		this.FlashString.Append("keyBinding");
+		FlashString.PushStruct();
+		FlashString.Append("FE_GAZE_BUTTON_PRIMARY");
+		FlashString.Append("keyBinding");
 		// These two gaze rows show fixed text with controller type 1, not the live bindings.
-		this.FlashString.Append("Left Shift");
-		this.FlashString.Append(1);
-		this.FlashString.PopStruct();
+		FlashString.Append("Left Shift");
+		FlashString.Append(1);
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_GAZE_BUTTON_SECONDARY");
-		this.FlashString.Append("keyBinding");
-		this.FlashString.Append("Mouse 3");
-		this.FlashString.Append(1);
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_GAZE_BUTTON_SECONDARY");
+		FlashString.Append("keyBinding");
+		FlashString.Append("Mouse 3");
+		FlashString.Append(1);
+		FlashString.PopStruct();
 
 		// Each nested list ends with an empty string and then closes its struct; the Flash parser
 		// relies on this pairing.
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
 		this.CallSWFMethod("FillAccessibilityOptions", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -417,34 +417,34 @@ public class SWFOptions : SWFMovie
 		bool showSubtitles = interfaceSettings.GetBool("ShowSubtitles", false);
 		bool showIntroCinematic = interfaceSettings.GetBool("ShowIntroCinematic", false);
 
-		this.FlashString.Clear();
-		this.FlashString.PushStruct();
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PushStruct();
+		FlashString.Clear();
+		FlashString.PushStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PushStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_LANGUAGE");
-		this.FlashString.Append("dropDown");
-		this.FlashString.PushStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_LANGUAGE");
+		FlashString.Append("dropDown");
+		FlashString.PushStruct();
 		// Dropdown item values are list indices, which onLanguageOk uses to look the language up
 		// again.
 		for (int i = 0; i < Localization.Get().GetLanguageList().Count; i++)
 		{
 			Language language = Localization.Get().GetLanguageList()[i];
-			this.FlashString.PushStruct();
-			this.FlashString.Append(language.NativeName);
-			this.FlashString.Append(i);
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append(language.NativeName);
+			FlashString.Append(i);
+			FlashString.PopStruct();
 		}
-		this.FlashString.PopStruct();
-		this.FlashString.Append("OnLanguageChanged");
-		this.FlashString.Append(Localization.Get().CurrentLanguageIndex);
-		this.FlashString.PopStruct();
+		FlashString.PopStruct();
+		FlashString.Append("OnLanguageChanged");
+		FlashString.Append(Localization.Get().CurrentLanguageIndex);
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_VOICE_LANGUAGE");
-		this.FlashString.Append("dropDown");
-		this.FlashString.PushStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_VOICE_LANGUAGE");
+		FlashString.Append("dropDown");
+		FlashString.PushStruct();
 		for (int i = 0; i < Localization.Get().GetVoiceLanguageList().Count; i++)
 		{
 			Language voiceLanguage = Localization.Get().GetVoiceLanguageList()[i];
@@ -454,20 +454,20 @@ public class SWFOptions : SWFMovie
 			{
 				return;
 			}
-			this.FlashString.PushStruct();
-			this.FlashString.Append(voiceLanguage.NativeName);
-			this.FlashString.Append(i);
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append(voiceLanguage.NativeName);
+			FlashString.Append(i);
+			FlashString.PopStruct();
 		}
-		this.FlashString.PopStruct();
-		this.FlashString.Append("ShowVoiceLanguageChangedConfirmPopup");
-		this.FlashString.Append(Localization.Get().CurrentVoiceLanguageIndex);
-		this.FlashString.PopStruct();
+		FlashString.PopStruct();
+		FlashString.Append("ShowVoiceLanguageChangedConfirmPopup");
+		FlashString.Append(Localization.Get().CurrentVoiceLanguageIndex);
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_SUBTITLE_LANGUAGE");
-		this.FlashString.Append("dropDown");
-		this.FlashString.PushStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_SUBTITLE_LANGUAGE");
+		FlashString.Append("dropDown");
+		FlashString.PushStruct();
 		for (int i = 0; i < Localization.Get().GetLanguageList().Count; i++)
 		{
 			Language subtitleLanguage = Localization.Get().GetLanguageList()[i];
@@ -475,84 +475,84 @@ public class SWFOptions : SWFMovie
 			{
 				return;
 			}
-			this.FlashString.PushStruct();
-			this.FlashString.Append(subtitleLanguage.NativeName);
-			this.FlashString.Append(i);
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append(subtitleLanguage.NativeName);
+			FlashString.Append(i);
+			FlashString.PopStruct();
 		}
-		this.FlashString.PopStruct();
-		this.FlashString.Append("ShowSubtitleLanguageChangedConfirmPopup");
-		this.FlashString.Append(Localization.Get().CurrentSubtitleLanguageIndex);
-		this.FlashString.PopStruct();
+		FlashString.PopStruct();
+		FlashString.Append("ShowSubtitleLanguageChangedConfirmPopup");
+		FlashString.Append(Localization.Get().CurrentSubtitleLanguageIndex);
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_SHOW_SUBTITLES");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(showSubtitles);
-		this.FlashString.Append("OnShowSubtitleChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_SHOW_SUBTITLES");
+		FlashString.Append("bool");
+		FlashString.Append(showSubtitles);
+		FlashString.Append("OnShowSubtitleChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_SHOW_INTRO_CINEMATIC");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(showIntroCinematic);
-		this.FlashString.Append("OnShowIntroCinematicChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_SHOW_INTRO_CINEMATIC");
+		FlashString.Append("bool");
+		FlashString.Append(showIntroCinematic);
+		FlashString.Append("OnShowIntroCinematicChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_SHOW_ENEMY_FAST_ANIMATION");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(disableOthersFleetAnimations);
-		this.FlashString.Append("OnEnemyFastAnimationChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_SHOW_ENEMY_FAST_ANIMATION");
+		FlashString.Append("bool");
+		FlashString.Append(disableOthersFleetAnimations);
+		FlashString.Append("OnEnemyFastAnimationChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_SHOW_PLAYER_FAST_ANIMATION");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(disablePlayerFleetAnimations);
-		this.FlashString.Append("OnPlayerFastAnimationChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_SHOW_PLAYER_FAST_ANIMATION");
+		FlashString.Append("bool");
+		FlashString.Append(disablePlayerFleetAnimations);
+		FlashString.Append("OnPlayerFastAnimationChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("UPPER:FE_TACTICAL_COMBAT");
-		this.FlashString.PushStruct();
+		FlashString.PushStruct();
+		FlashString.Append("UPPER:FE_TACTICAL_COMBAT");
+		FlashString.PushStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_SHOW_FLOATING_TEXT");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(showFloatingText);
-		this.FlashString.Append("OnFloatingTextChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_SHOW_FLOATING_TEXT");
+		FlashString.Append("bool");
+		FlashString.Append(showFloatingText);
+		FlashString.Append("OnFloatingTextChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_SHOW_HEALTH_BAR");
-		this.FlashString.Append("dropDown");
-		this.FlashString.PushStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OFF");
-		this.FlashString.Append(0);
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_ON");
-		this.FlashString.Append(1);
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_BARS_ONLY_SELECTED");
-		this.FlashString.Append(2);
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_BARS_ONLY_DAMAGED");
-		this.FlashString.Append(3);
-		this.FlashString.PopStruct();
-		this.FlashString.PopStruct();
-		this.FlashString.Append("OnShowHealthBarChanged");
-		this.FlashString.Append(showHealthBar);
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_SHOW_HEALTH_BAR");
+		FlashString.Append("dropDown");
+		FlashString.PushStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OFF");
+		FlashString.Append(0);
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_ON");
+		FlashString.Append(1);
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_BARS_ONLY_SELECTED");
+		FlashString.Append(2);
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_BARS_ONLY_DAMAGED");
+		FlashString.Append(3);
+		FlashString.PopStruct();
+		FlashString.PopStruct();
+		FlashString.Append("OnShowHealthBarChanged");
+		FlashString.Append(showHealthBar);
+		FlashString.PopStruct();
 
 		// One dropdown per tactical notification type. The setting key is the camel-cased key, and
 		// the Flash callback name is "OnNotificationChanged" plus that key, which must match one
@@ -562,35 +562,35 @@ public class SWFOptions : SWFMovie
 			string settingKey = Utils.ToCamelCase(notificationType.key, true).Trim();
 			// Notification modes are 0 on, 1 on and pause, 2 off, with on as the fallback.
 			int notificationMode = gameplaySettings.GetInt(settingKey, 0);
-			this.FlashString.PushStruct();
-			this.FlashString.Append(notificationType.name);
-			this.FlashString.Append("dropDown");
-			this.FlashString.PushStruct();
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_ON");
-			this.FlashString.Append(0);
-			this.FlashString.PopStruct();
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_ON_AND_PAUSE");
-			this.FlashString.Append(1);
-			this.FlashString.PopStruct();
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_OFF");
-			this.FlashString.Append(2);
-			this.FlashString.PopStruct();
-			this.FlashString.PopStruct();
-			this.FlashString.Append("OnNotificationChanged" + settingKey);
-			this.FlashString.Append(notificationMode);
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append(notificationType.name);
+			FlashString.Append("dropDown");
+			FlashString.PushStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_ON");
+			FlashString.Append(0);
+			FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_ON_AND_PAUSE");
+			FlashString.Append(1);
+			FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_OFF");
+			FlashString.Append(2);
+			FlashString.PopStruct();
+			FlashString.PopStruct();
+			FlashString.Append("OnNotificationChanged" + settingKey);
+			FlashString.Append(notificationMode);
+			FlashString.PopStruct();
 		}
 
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
 		this.CallSWFMethod("FillInterfaceOptions", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -609,136 +609,136 @@ public class SWFOptions : SWFMovie
 		int startCameraMode = gameplaySettings.GetInt("StartCameraMode", -1);
 		int resetCameraMode = gameplaySettings.GetInt("ResetCameraMode", -1);
 
-		this.FlashString.Clear();
-		this.FlashString.PushStruct();
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PushStruct();
+		FlashString.Clear();
+		FlashString.PushStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PushStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_GNN");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(disableGnn);
-		this.FlashString.Append("OnGnnChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_GNN");
+		FlashString.Append("bool");
+		FlashString.Append(disableGnn);
+		FlashString.Append("OnGnnChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_ADVISOR");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(disableAdvisor);
-		this.FlashString.Append("OnAdvisorChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_ADVISOR");
+		FlashString.Append("bool");
+		FlashString.Append(disableAdvisor);
+		FlashString.Append("OnAdvisorChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_RESEARCH_ADVISOR");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(disableResearchAdvisor);
-		this.FlashString.Append("OnResearchAdvisorChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_RESEARCH_ADVISOR");
+		FlashString.Append("bool");
+		FlashString.Append(disableResearchAdvisor);
+		FlashString.Append("OnResearchAdvisorChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_DISABLE_CAMERA_FOCUS");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(disableCameraFocus);
-		this.FlashString.Append("OnDisableCameraFocusChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_DISABLE_CAMERA_FOCUS");
+		FlashString.Append("bool");
+		FlashString.Append(disableCameraFocus);
+		FlashString.Append("OnDisableCameraFocusChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_CAMERA_BORDER_PAN");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(cameraBorderPan);
-		this.FlashString.Append("OnCameraBorderPanChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_CAMERA_BORDER_PAN");
+		FlashString.Append("bool");
+		FlashString.Append(cameraBorderPan);
+		FlashString.Append("OnCameraBorderPanChanged");
+		FlashString.PopStruct();
 
 		// Auto turn is left out of the list in multiplayer.
 		if (!NetworkLayer.Get().IsMultiplayer())
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_AUTO_TURN");
-			this.FlashString.Append("bool");
-			this.FlashString.Append(autoTurn);
-			this.FlashString.Append("OnAutoTurnChanged");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_AUTO_TURN");
+			FlashString.Append("bool");
+			FlashString.Append(autoTurn);
+			FlashString.Append("OnAutoTurnChanged");
+			FlashString.PopStruct();
 		}
 
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
 		// This gameplay group closes without the empty string between its two PopStruct calls that
 		// the other tabs use.
-		this.FlashString.PopStruct();
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("UPPER:FE_TACTICAL_COMBAT");
-		this.FlashString.PushStruct();
+		FlashString.PushStruct();
+		FlashString.Append("UPPER:FE_TACTICAL_COMBAT");
+		FlashString.PushStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_PAUSE_ON_START_TEXT");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(pauseOnStart);
-		this.FlashString.Append("OnStartPausedTextChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_PAUSE_ON_START_TEXT");
+		FlashString.Append("bool");
+		FlashString.Append(pauseOnStart);
+		FlashString.Append("OnStartPausedTextChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_TACTICAL_CAMERA_START");
-		this.FlashString.Append("dropDown");
-		this.FlashString.PushStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_TACTICAL_CAMERA_TOPDOWN");
-		this.FlashString.Append(1);
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_TACTICAL_CAMERA_ISOMETRIC");
-		this.FlashString.Append(2);
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_TACTICAL_CAMERA_CINEMATIC");
-		this.FlashString.Append(3);
-		this.FlashString.PopStruct();
-		this.FlashString.PopStruct();
-		this.FlashString.Append("OnStartCameraMode");
-		this.FlashString.Append(startCameraMode);
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_TACTICAL_CAMERA_START");
+		FlashString.Append("dropDown");
+		FlashString.PushStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_TACTICAL_CAMERA_TOPDOWN");
+		FlashString.Append(1);
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_TACTICAL_CAMERA_ISOMETRIC");
+		FlashString.Append(2);
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_TACTICAL_CAMERA_CINEMATIC");
+		FlashString.Append(3);
+		FlashString.PopStruct();
+		FlashString.PopStruct();
+		FlashString.Append("OnStartCameraMode");
+		FlashString.Append(startCameraMode);
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_TACTICAL_CAMERA_ON_PAUSE");
-		this.FlashString.Append("dropDown");
-		this.FlashString.PushStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_TACTICAL_CAMERA_RESET_NONE");
-		this.FlashString.Append(0);
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_TACTICAL_CAMERA_TOPDOWN");
-		this.FlashString.Append(1);
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_TACTICAL_CAMERA_ISOMETRIC");
-		this.FlashString.Append(2);
-		this.FlashString.PopStruct();
-		this.FlashString.PopStruct();
-		this.FlashString.Append("OnPauseResetCameraMode");
-		this.FlashString.Append(resetCameraMode);
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_TACTICAL_CAMERA_ON_PAUSE");
+		FlashString.Append("dropDown");
+		FlashString.PushStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_TACTICAL_CAMERA_RESET_NONE");
+		FlashString.Append(0);
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_TACTICAL_CAMERA_TOPDOWN");
+		FlashString.Append(1);
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_TACTICAL_CAMERA_ISOMETRIC");
+		FlashString.Append(2);
+		FlashString.PopStruct();
+		FlashString.PopStruct();
+		FlashString.Append("OnPauseResetCameraMode");
+		FlashString.Append(resetCameraMode);
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_ENABLE_AI_TEXT");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(enableAI);
-		this.FlashString.Append("OnEnableAITextChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_ENABLE_AI_TEXT");
+		FlashString.Append("bool");
+		FlashString.Append(enableAI);
+		FlashString.Append("OnEnableAITextChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_FIRST_BATTLE_POPUP");
-		this.FlashString.Append("bool");
-		this.FlashString.Append(showFirstBattlePopup);
-		this.FlashString.Append("OnShowFirstBattlePopupChanged");
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_FIRST_BATTLE_POPUP");
+		FlashString.Append("bool");
+		FlashString.Append(showFirstBattlePopup);
+		FlashString.Append("OnShowFirstBattlePopupChanged");
+		FlashString.PopStruct();
 
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
-		this.FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
+		FlashString.PopStruct();
 		this.CallSWFMethod("FillGameplayOptions", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -907,7 +907,7 @@ public class SWFOptions : SWFMovie
 	private void OnDravazaNetLoginSuccess()
 	{
 		this.ShowDravazaNetLoginOptions(true);
-		DravazaLoginFrontend.Instance.CloseRequest();
+		WargamingLoginFrontend.Instance.CloseRequest();
 	}
 
 	private void ShowDravazaNetLoginOptions(bool accountBinded)
@@ -929,20 +929,20 @@ public class SWFOptions : SWFMovie
 
 	private void FillGraphicsOptions()
 	{
-		this.FlashString.Clear();
+		FlashString.Clear();
 		// Unity lists resolutions in ascending order, so the last entry is the largest.
 		UnityEngine.Resolution[] resolutions = UnityEngine.Screen.resolutions;
 		int selectedResolution = 0;
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_RESOLUTION");
-		this.FlashString.PushStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_RESOLUTION");
+		FlashString.PushStruct();
 		if (resolutions.Length >= 1)
 		{
 			// In Linux full screen, only the largest resolution is offered, always at index 0.
 			if (UnityEngine.Application.platform == UnityEngine.RuntimePlatform.LinuxPlayer && UnityEngine.Screen.fullScreen)
 			{
 				UnityEngine.Resolution largest = resolutions[resolutions.Length - 1];
-				this.FlashString.Append(largest.width.ToString() + "x" + largest.height.ToString());
+				FlashString.Append(largest.width.ToString() + "x" + largest.height.ToString());
 				selectedResolution = 0;
 			}
 			else
@@ -950,7 +950,7 @@ public class SWFOptions : SWFMovie
 				int index = 0;
 				foreach (UnityEngine.Resolution resolution in resolutions)
 				{
-					this.FlashString.Append(resolution.width.ToString() + "x" + resolution.height.ToString());
+					FlashString.Append(resolution.width.ToString() + "x" + resolution.height.ToString());
 					// The selected entry is the one equal to the current window size; it stays 0
 					// when none matches.
 					if (resolution.width == UnityEngine.Screen.width && resolution.height == UnityEngine.Screen.height)
@@ -965,100 +965,100 @@ public class SWFOptions : SWFMovie
 		{
 			// Fallback list used when Unity reports no resolutions; the first entry is
 			// preselected.
-			this.FlashString.Append("1920x1080");
-			this.FlashString.Append("1440x1050");
-			this.FlashString.Append("1280x720");
-			this.FlashString.Append("1152x864");
+			FlashString.Append("1920x1080");
+			FlashString.Append("1440x1050");
+			FlashString.Append("1280x720");
+			FlashString.Append("1152x864");
 			selectedResolution = 0;
 		}
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
-		this.FlashString.Append(selectedResolution);
-		this.FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
+		FlashString.Append(selectedResolution);
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_FULL_SCREEN");
-		this.FlashString.Append(UnityEngine.Screen.fullScreen);
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_FULL_SCREEN");
+		FlashString.Append(UnityEngine.Screen.fullScreen);
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_QUALITY");
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_QUALITY");
 		string[] qualityNames = UnityEngine.QualitySettings.names;
 		for (int i = 0; i < qualityNames.Length; i++)
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append(i);
+			FlashString.PushStruct();
+			FlashString.Append(i);
 			// Quality names become label keys; for example "Very High" gives "FE_VERY_HIGH".
-			this.FlashString.Append("FE_" + qualityNames[i].Replace(" ", "_").ToUpper());
-			this.FlashString.PopStruct();
+			FlashString.Append("FE_" + qualityNames[i].Replace(" ", "_").ToUpper());
+			FlashString.PopStruct();
 		}
-		this.FlashString.Append(UnityEngine.QualitySettings.GetQualityLevel());
-		this.FlashString.PopStruct();
+		FlashString.Append(UnityEngine.QualitySettings.GetQualityLevel());
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_VSYNC");
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_VSYNC");
 		// Any non-zero vSync count is shown as on.
-		this.FlashString.Append(UnityEngine.QualitySettings.vSyncCount != 0);
-		this.FlashString.PopStruct();
+		FlashString.Append(UnityEngine.QualitySettings.vSyncCount != 0);
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_AA");
-		this.FlashString.PushStruct();
-		this.FlashString.Append(0);
-		this.FlashString.Append("FE_DISABLED");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append(2);
-		this.FlashString.Append("2x");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append(4);
-		this.FlashString.Append("4x");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append(8);
-		this.FlashString.Append("8x");
-		this.FlashString.PopStruct();
-		this.FlashString.Append(UnityEngine.QualitySettings.antiAliasing);
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_AA");
+		FlashString.PushStruct();
+		FlashString.Append(0);
+		FlashString.Append("FE_DISABLED");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append(2);
+		FlashString.Append("2x");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append(4);
+		FlashString.Append("4x");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append(8);
+		FlashString.Append("8x");
+		FlashString.PopStruct();
+		FlashString.Append(UnityEngine.QualitySettings.antiAliasing);
+		FlashString.PopStruct();
 
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_GAMMA");
-		this.FlashString.Append(this.gammaValue);
-		this.FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_GAMMA");
+		FlashString.Append(this.gammaValue);
+		FlashString.PopStruct();
 		this.CallSWFMethod("FillGraphicsOptions", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
 	public void FillSoundOptions()
 	{
-		this.FlashString.Clear();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_SOUND_MASTER");
+		FlashString.Clear();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_SOUND_MASTER");
 		// Volumes are held as 0-1 and shown as 0-100, for example 0.8 shows as 80.
-		this.FlashString.Append(AudioManager.Ref.GetVolume("Master") * 100f);
-		this.FlashString.Append("SetMasterVolume");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_SOUND_SFX");
-		this.FlashString.Append(AudioManager.Ref.GetVolume("SFX") * 100f);
-		this.FlashString.Append("SetSFXVolume");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_SOUND_CHARACTER");
-		this.FlashString.Append(AudioManager.Ref.GetVolume("VO") * 100f);
-		this.FlashString.Append("SetVOVolume");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_SOUND_MUSIC");
-		this.FlashString.Append(AudioManager.Ref.GetVolume("Music") * 100f);
-		this.FlashString.Append("SetMusicrVolume");
-		this.FlashString.PopStruct();
+		FlashString.Append(AudioManager.Ref.GetVolume("Master") * 100f);
+		FlashString.Append("SetMasterVolume");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_SOUND_SFX");
+		FlashString.Append(AudioManager.Ref.GetVolume("SFX") * 100f);
+		FlashString.Append("SetSFXVolume");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_SOUND_CHARACTER");
+		FlashString.Append(AudioManager.Ref.GetVolume("VO") * 100f);
+		FlashString.Append("SetVOVolume");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_SOUND_MUSIC");
+		FlashString.Append(AudioManager.Ref.GetVolume("Music") * 100f);
+		FlashString.Append("SetMusicrVolume");
+		FlashString.PopStruct();
 		this.CallSWFMethod("FillSoundOptions", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -1106,354 +1106,354 @@ public class SWFOptions : SWFMovie
 			System.Collections.Generic.List<Keybinding.ControlMappingCustom.InputFieldData> strategyActions = GameInput.Get().controlMappingCustom.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Keyboard, "STRATEGY_ACTIONS", false);
 			System.Collections.Generic.List<Keybinding.ControlMappingCustom.InputFieldData> tacticalActions = GameInput.Get().controlMappingCustom.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Keyboard, "TACTICAL_ACTIONS", false);
 			System.Collections.Generic.List<Keybinding.ControlMappingCustom.InputFieldData> cameraActions = GameInput.Get().controlMappingCustom.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Keyboard, "CAMERA", false);
-			this.FlashString.Clear();
+			FlashString.Clear();
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_CONTROL_STRAGETGY");
-			this.FlashString.PushStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_CONTROL_STRAGETGY");
+			FlashString.PushStruct();
 			foreach (Keybinding.ControlMappingCustom.InputFieldData data in strategyActions)
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_CONTROLS_" + data.actionName);
-				this.FlashString.Append("keyBinding");
-				this.FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
-				this.FlashString.Append(data.actionName);
-				this.FlashString.Append((int)data.controllerType);
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_CONTROLS_" + data.actionName);
+				FlashString.Append("keyBinding");
+				FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
+				FlashString.Append(data.actionName);
+				FlashString.Append((int)data.controllerType);
+				FlashString.PopStruct();
 			}
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_CONTROL_TACTICAL");
-			this.FlashString.PushStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_CONTROL_TACTICAL");
+			FlashString.PushStruct();
 			foreach (Keybinding.ControlMappingCustom.InputFieldData data in tacticalActions)
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_CONTROLS_" + data.actionName);
-				this.FlashString.Append("keyBinding");
-				this.FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
-				this.FlashString.Append(data.actionName);
-				this.FlashString.Append((int)data.controllerType);
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_CONTROLS_" + data.actionName);
+				FlashString.Append("keyBinding");
+				FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
+				FlashString.Append(data.actionName);
+				FlashString.Append((int)data.controllerType);
+				FlashString.PopStruct();
 			}
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_CAMERA");
-			this.FlashString.PushStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_CAMERA");
+			FlashString.PushStruct();
 			foreach (Keybinding.ControlMappingCustom.InputFieldData data in cameraActions)
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_CAMERA_" + data.actionName);
-				this.FlashString.Append("keyBinding");
-				this.FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
-				this.FlashString.Append(data.actionName);
-				this.FlashString.Append((int)data.controllerType);
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_CAMERA_" + data.actionName);
+				FlashString.Append("keyBinding");
+				FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
+				FlashString.Append(data.actionName);
+				FlashString.Append((int)data.controllerType);
+				FlashString.PopStruct();
 			}
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
 			break;
 		}
 		case SWFOptions.ControlType.GAMEPAD:
 		{
 			SettingsGroup accessibilitySettings = UserSettings.GetSettings(UserSettings.Type.Accessibility);
-			this.FlashString.Clear();
+			FlashString.Clear();
 			// With no pad connected, actions are listed straight from Rewired categories 2, 7 and
 			// 1, labelled by descriptive name and shown as info rows asking to connect a pad; no
 			// binding is shown or editable.
 			if (!GameInput.Get().HasJoystickConnected())
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_CURSOR");
-				this.FlashString.PushStruct();
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_GAMEPAD_SENSITIVITY");
-				this.FlashString.Append("slider");
-				this.FlashString.Append(accessibilitySettings.GetFloat("GamepadSpeed", 50f));
-				this.FlashString.Append("OnGamepadSpeedChanged");
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_CURSOR");
+				FlashString.PushStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_GAMEPAD_SENSITIVITY");
+				FlashString.Append("slider");
+				FlashString.Append(accessibilitySettings.GetFloat("GamepadSpeed", 50f));
+				FlashString.Append("OnGamepadSpeedChanged");
+				FlashString.PopStruct();
 				foreach (Rewired.InputAction action in Rewired.ReInput.mapping.ActionsInCategory(2))
 				{
 					// The scroll wheel action is split into "+" and "-" rows for its two
 					// directions.
 					if (action.name == "MOUSE_SCROLLWHEEL")
 					{
-						this.FlashString.PushStruct();
-						this.FlashString.Append("FE_CURSOR_" + action.descriptiveName + "+");
-						this.FlashString.Append("keyBindingInfo");
-						this.FlashString.Append("FE_CONNECT_TO_ASSIGN");
-						this.FlashString.PopStruct();
-						this.FlashString.PushStruct();
-						this.FlashString.Append("FE_CURSOR_" + action.descriptiveName + "-");
-						this.FlashString.Append("keyBindingInfo");
-						this.FlashString.Append("FE_CONNECT_TO_ASSIGN");
-						this.FlashString.PopStruct();
+						FlashString.PushStruct();
+						FlashString.Append("FE_CURSOR_" + action.descriptiveName + "+");
+						FlashString.Append("keyBindingInfo");
+						FlashString.Append("FE_CONNECT_TO_ASSIGN");
+						FlashString.PopStruct();
+						FlashString.PushStruct();
+						FlashString.Append("FE_CURSOR_" + action.descriptiveName + "-");
+						FlashString.Append("keyBindingInfo");
+						FlashString.Append("FE_CONNECT_TO_ASSIGN");
+						FlashString.PopStruct();
 					}
 					else
 					{
-						this.FlashString.PushStruct();
-						this.FlashString.Append("FE_CURSOR_" + action.descriptiveName);
-						this.FlashString.Append("keyBindingInfo");
-						this.FlashString.Append("FE_CONNECT_TO_ASSIGN");
-						this.FlashString.PopStruct();
+						FlashString.PushStruct();
+						FlashString.Append("FE_CURSOR_" + action.descriptiveName);
+						FlashString.Append("keyBindingInfo");
+						FlashString.Append("FE_CONNECT_TO_ASSIGN");
+						FlashString.PopStruct();
 					}
 				}
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
 
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_CAMERA");
-				this.FlashString.PushStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_CAMERA");
+				FlashString.PushStruct();
 				foreach (Rewired.InputAction action in Rewired.ReInput.mapping.ActionsInCategory(7))
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("FE_CAMERA_" + action.descriptiveName);
-					this.FlashString.Append("keyBindingInfo");
-					this.FlashString.Append("FE_CONNECT_TO_ASSIGN");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("FE_CAMERA_" + action.descriptiveName);
+					FlashString.Append("keyBindingInfo");
+					FlashString.Append("FE_CONNECT_TO_ASSIGN");
+					FlashString.PopStruct();
 				}
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
 
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_NAVIGATION");
-				this.FlashString.PushStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_NAVIGATION");
+				FlashString.PushStruct();
 				foreach (Rewired.InputAction action in Rewired.ReInput.mapping.ActionsInCategory(1))
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("FE_NAVIGATION_" + action.descriptiveName);
-					this.FlashString.Append("keyBindingInfo");
-					this.FlashString.Append("FE_CONNECT_TO_ASSIGN");
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("FE_NAVIGATION_" + action.descriptiveName);
+					FlashString.Append("keyBindingInfo");
+					FlashString.Append("FE_CONNECT_TO_ASSIGN");
+					FlashString.PopStruct();
 				}
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
 			}
 			else
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_CURSOR");
-				this.FlashString.PushStruct();
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_GAMEPAD_SENSITIVITY");
-				this.FlashString.Append("slider");
-				this.FlashString.Append(accessibilitySettings.GetFloat("GamepadSpeed", 50f));
-				this.FlashString.Append("OnGamepadSpeedChanged");
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_CURSOR");
+				FlashString.PushStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_GAMEPAD_SENSITIVITY");
+				FlashString.Append("slider");
+				FlashString.Append(accessibilitySettings.GetFloat("GamepadSpeed", 50f));
+				FlashString.Append("OnGamepadSpeedChanged");
+				FlashString.PopStruct();
 				System.Collections.Generic.List<Keybinding.ControlMappingCustom.InputFieldData> mouseActions = GameInput.Get().controlMappingCustom.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Joystick, "MOUSE", false);
 				foreach (Keybinding.ControlMappingCustom.InputFieldData data in mouseActions)
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("FE_CURSOR_" + data.actionName);
-					this.FlashString.Append("keyBinding");
-					this.FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
-					this.FlashString.Append(data.actionName);
-					this.FlashString.Append((int)data.controllerType);
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("FE_CURSOR_" + data.actionName);
+					FlashString.Append("keyBinding");
+					FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
+					FlashString.Append(data.actionName);
+					FlashString.Append((int)data.controllerType);
+					FlashString.PopStruct();
 				}
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
 
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_CAMERA");
-				this.FlashString.PushStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_CAMERA");
+				FlashString.PushStruct();
 				System.Collections.Generic.List<Keybinding.ControlMappingCustom.InputFieldData> cameraActions = GameInput.Get().controlMappingCustom.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Joystick, "CAMERA", false);
 				foreach (Keybinding.ControlMappingCustom.InputFieldData data in cameraActions)
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("FE_CAMERA_" + data.actionName);
-					this.FlashString.Append("keyBinding");
-					this.FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
-					this.FlashString.Append(data.actionName);
-					this.FlashString.Append((int)data.controllerType);
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("FE_CAMERA_" + data.actionName);
+					FlashString.Append("keyBinding");
+					FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
+					FlashString.Append(data.actionName);
+					FlashString.Append((int)data.controllerType);
+					FlashString.PopStruct();
 				}
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
 
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_NAVIGATION");
-				this.FlashString.PushStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_NAVIGATION");
+				FlashString.PushStruct();
 				System.Collections.Generic.List<Keybinding.ControlMappingCustom.InputFieldData> navigationActions = GameInput.Get().controlMappingCustom.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Joystick, "NAVIGATION", false);
 				foreach (Keybinding.ControlMappingCustom.InputFieldData data in navigationActions)
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append("FE_NAVIGATION_" + data.actionName);
-					this.FlashString.Append("keyBinding");
-					this.FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
-					this.FlashString.Append(data.actionName);
-					this.FlashString.Append((int)data.controllerType);
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append("FE_NAVIGATION_" + data.actionName);
+					FlashString.Append("keyBinding");
+					FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
+					FlashString.Append(data.actionName);
+					FlashString.Append((int)data.controllerType);
+					FlashString.PopStruct();
 				}
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
-				this.FlashString.Append(string.Empty);
-				this.FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
+				FlashString.Append(string.Empty);
+				FlashString.PopStruct();
 			}
 			break;
 		}
 		case SWFOptions.ControlType.TOBII:
 		{
 			SettingsGroup accessibilitySettings = UserSettings.GetSettings(UserSettings.Type.Accessibility);
-			this.FlashString.Clear();
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_TOBII");
-			this.FlashString.PushStruct();
+			FlashString.Clear();
+			FlashString.PushStruct();
+			FlashString.Append("FE_TOBII");
+			FlashString.PushStruct();
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_CENTER_AT_GAZE");
-			this.FlashString.Append("bool");
-			this.FlashString.Append(accessibilitySettings.GetBool("CenterAtGaze", true));
-			this.FlashString.Append("OnCenterAtGazeChanged");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_CENTER_AT_GAZE");
+			FlashString.Append("bool");
+			FlashString.Append(accessibilitySettings.GetBool("CenterAtGaze", true));
+			FlashString.Append("OnCenterAtGazeChanged");
+			FlashString.PopStruct();
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_BUNGEE_AT_GAZE");
-			this.FlashString.Append("bool");
-			this.FlashString.Append(accessibilitySettings.GetBool("BungeeAtGaze", true));
-			this.FlashString.Append("OnBungeeAtGazeChanged");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_BUNGEE_AT_GAZE");
+			FlashString.Append("bool");
+			FlashString.Append(accessibilitySettings.GetBool("BungeeAtGaze", true));
+			FlashString.Append("OnBungeeAtGazeChanged");
+			FlashString.PopStruct();
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_BUNGEE_AT_GAZE_ACTIVATION_DELAY");
-			this.FlashString.Append("slider");
+			FlashString.PushStruct();
+			FlashString.Append("FE_BUNGEE_AT_GAZE_ACTIVATION_DELAY");
+			FlashString.Append("slider");
 			float activationDelay = accessibilitySettings.GetFloat("BungeeAtGazeActivationDelay", 0.3f);
-			this.FlashString.Append((activationDelay - 0.1f) / 0.4f * 100f);
-			this.FlashString.Append("OnBungeeAtGazeActivationDelayChanged");
-			this.FlashString.PopStruct();
+			FlashString.Append((activationDelay - 0.1f) / 0.4f * 100f);
+			FlashString.Append("OnBungeeAtGazeActivationDelayChanged");
+			FlashString.PopStruct();
 
 			// Only the first keyboard and mouse gaze binding is shown, so each list must hold at
 			// least one entry.
 			System.Collections.Generic.List<Keybinding.ControlMappingCustom.InputFieldData> keyboardGaze = GameInput.Get().controlMappingCustom.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Keyboard, "TOBII", false);
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_KEYBOARD_" + keyboardGaze[0].actionName);
-			this.FlashString.Append("keyBinding");
-			this.FlashString.Append(keyboardGaze[0].elementIdentifierName == "None" ? "FE_NONE" : keyboardGaze[0].elementIdentifierName);
-			this.FlashString.Append(keyboardGaze[0].actionName);
-			this.FlashString.Append((int)keyboardGaze[0].controllerType);
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_KEYBOARD_" + keyboardGaze[0].actionName);
+			FlashString.Append("keyBinding");
+			FlashString.Append(keyboardGaze[0].elementIdentifierName == "None" ? "FE_NONE" : keyboardGaze[0].elementIdentifierName);
+			FlashString.Append(keyboardGaze[0].actionName);
+			FlashString.Append((int)keyboardGaze[0].controllerType);
+			FlashString.PopStruct();
 
 			System.Collections.Generic.List<Keybinding.ControlMappingCustom.InputFieldData> mouseGaze = GameInput.Get().controlMappingCustom.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Mouse, "TOBII", false);
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_MOUSE_" + mouseGaze[0].actionName);
-			this.FlashString.Append("keyBinding");
-			this.FlashString.Append(mouseGaze[0].elementIdentifierName == "None" ? "FE_NONE" : mouseGaze[0].elementIdentifierName);
-			this.FlashString.Append(mouseGaze[0].actionName);
-			this.FlashString.Append((int)mouseGaze[0].controllerType);
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_MOUSE_" + mouseGaze[0].actionName);
+			FlashString.Append("keyBinding");
+			FlashString.Append(mouseGaze[0].elementIdentifierName == "None" ? "FE_NONE" : mouseGaze[0].elementIdentifierName);
+			FlashString.Append(mouseGaze[0].actionName);
+			FlashString.Append((int)mouseGaze[0].controllerType);
+			FlashString.PopStruct();
 
 			// The pad list is built with the flag set to true, unlike the others. Index 0 is the
 			// primary gaze button and index 1 the warp button, used only while a pad is connected.
 			System.Collections.Generic.List<Keybinding.ControlMappingCustom.InputFieldData> gamepadGaze = GameInput.Get().controlMappingCustom.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Joystick, "TOBII", true);
 			if (GameInput.Get().HasJoystickConnected())
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_GAMEPAD_" + gamepadGaze[0].actionName);
-				this.FlashString.Append("keyBinding");
-				this.FlashString.Append(gamepadGaze[0].elementIdentifierName == "None" ? "FE_NONE" : gamepadGaze[0].elementIdentifierName);
-				this.FlashString.Append(gamepadGaze[0].actionName);
-				this.FlashString.Append((int)gamepadGaze[0].controllerType);
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_GAMEPAD_" + gamepadGaze[0].actionName);
+				FlashString.Append("keyBinding");
+				FlashString.Append(gamepadGaze[0].elementIdentifierName == "None" ? "FE_NONE" : gamepadGaze[0].elementIdentifierName);
+				FlashString.Append(gamepadGaze[0].actionName);
+				FlashString.Append((int)gamepadGaze[0].controllerType);
+				FlashString.PopStruct();
 			}
 			else
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_GAMEPAD_GAZE_BUTTON_PRIMARY");
-				this.FlashString.Append("keyBindingInfo");
-				this.FlashString.Append("FE_CONNECT_TO_ASSIGN");
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_GAMEPAD_GAZE_BUTTON_PRIMARY");
+				FlashString.Append("keyBindingInfo");
+				FlashString.Append("FE_CONNECT_TO_ASSIGN");
+				FlashString.PopStruct();
 			}
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_ZOOM_AT_GAZE");
-			this.FlashString.Append("bool");
-			this.FlashString.Append(accessibilitySettings.GetBool("ZoomAtGaze", true));
-			this.FlashString.Append("OnZoomAtGazeChanged");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_ZOOM_AT_GAZE");
+			FlashString.Append("bool");
+			FlashString.Append(accessibilitySettings.GetBool("ZoomAtGaze", true));
+			FlashString.Append("OnZoomAtGazeChanged");
+			FlashString.PopStruct();
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_EXTENDED_VIEW");
-			this.FlashString.Append("bool");
-			this.FlashString.Append(accessibilitySettings.GetBool("ExtendedViewEnabled", true));
-			this.FlashString.Append("OnExtendedViewChanged");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_EXTENDED_VIEW");
+			FlashString.Append("bool");
+			FlashString.Append(accessibilitySettings.GetBool("ExtendedViewEnabled", true));
+			FlashString.Append("OnExtendedViewChanged");
+			FlashString.PopStruct();
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_EXTENDED_VIEW_RANGE");
-			this.FlashString.Append("slider");
-			this.FlashString.Append(accessibilitySettings.GetFloat("ExtendedViewRange", 0.5f) * 100f);
-			this.FlashString.Append("OnExtendedViewRangeChanged");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_EXTENDED_VIEW_RANGE");
+			FlashString.Append("slider");
+			FlashString.Append(accessibilitySettings.GetFloat("ExtendedViewRange", 0.5f) * 100f);
+			FlashString.Append("OnExtendedViewRangeChanged");
+			FlashString.PopStruct();
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_EXTENDED_VIEW_SENSITIVITY");
-			this.FlashString.Append("slider");
-			this.FlashString.Append(accessibilitySettings.GetFloat("ExtendedViewSensitivity", 0.5f) * 100f);
-			this.FlashString.Append("OnExtendedViewSensitivityChanged");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_EXTENDED_VIEW_SENSITIVITY");
+			FlashString.Append("slider");
+			FlashString.Append(accessibilitySettings.GetFloat("ExtendedViewSensitivity", 0.5f) * 100f);
+			FlashString.Append("OnExtendedViewSensitivityChanged");
+			FlashString.PopStruct();
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_GAMEPAD_WRAP_ON_MOVE");
-			this.FlashString.Append("bool");
-			this.FlashString.Append(accessibilitySettings.GetBool("GamepadWarpOnMove", true));
-			this.FlashString.Append("OnGamepadWarpOnMoveChanged");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_GAMEPAD_WRAP_ON_MOVE");
+			FlashString.Append("bool");
+			FlashString.Append(accessibilitySettings.GetBool("GamepadWarpOnMove", true));
+			FlashString.Append("OnGamepadWarpOnMoveChanged");
+			FlashString.PopStruct();
 
-			this.FlashString.PushStruct();
-			this.FlashString.Append("FE_GAMEPAD_WARP_ON_PRESS_ENABLED");
-			this.FlashString.Append("bool");
-			this.FlashString.Append(accessibilitySettings.GetBool("GamepadWarpOnPress", true));
-			this.FlashString.Append("OnGamepadWarpOnPressChanged");
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append("FE_GAMEPAD_WARP_ON_PRESS_ENABLED");
+			FlashString.Append("bool");
+			FlashString.Append(accessibilitySettings.GetBool("GamepadWarpOnPress", true));
+			FlashString.Append("OnGamepadWarpOnPressChanged");
+			FlashString.PopStruct();
 
 			if (GameInput.Get().HasJoystickConnected())
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_GAMEPAD_" + gamepadGaze[1].actionName);
-				this.FlashString.Append("keyBinding");
-				this.FlashString.Append(gamepadGaze[1].elementIdentifierName == "None" ? "FE_NONE" : gamepadGaze[1].elementIdentifierName);
-				this.FlashString.Append(gamepadGaze[1].actionName);
-				this.FlashString.Append((int)gamepadGaze[1].controllerType);
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_GAMEPAD_" + gamepadGaze[1].actionName);
+				FlashString.Append("keyBinding");
+				FlashString.Append(gamepadGaze[1].elementIdentifierName == "None" ? "FE_NONE" : gamepadGaze[1].elementIdentifierName);
+				FlashString.Append(gamepadGaze[1].actionName);
+				FlashString.Append((int)gamepadGaze[1].controllerType);
+				FlashString.PopStruct();
 			}
 			else
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append("FE_GAMEPAD_GamepadWarp");
-				this.FlashString.Append("keyBindingInfo");
-				this.FlashString.Append("FE_CONNECT_TO_ASSIGN");
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append("FE_GAMEPAD_GamepadWarp");
+				FlashString.Append("keyBindingInfo");
+				FlashString.Append("FE_CONNECT_TO_ASSIGN");
+				FlashString.PopStruct();
 			}
 
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
 			break;
 		}
 		}
 		this.CallSWFMethod("FillControlsOptions", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -1701,7 +1701,7 @@ public class SWFOptions : SWFMovie
 	public void RefreshOptions()
 	{
 		Keybinding.ControlMappingCustom mapping = GameInput.Get().controlMappingCustom;
-		this.FlashString.Clear();
+		FlashString.Clear();
 		this.RefreshKeybinds(mapping.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Keyboard, "STRATEGY_ACTIONS", false));
 		this.RefreshKeybinds(mapping.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Keyboard, "TACTICAL_ACTIONS", false));
 		this.RefreshKeybinds(mapping.GetActionsAndIdentifiersByCategory(Rewired.ControllerType.Keyboard, "CAMERA", false));
@@ -1716,7 +1716,7 @@ public class SWFOptions : SWFMovie
 		}
 		this.CallSWFMethod("UpdateKeyBindings", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -1728,11 +1728,11 @@ public class SWFOptions : SWFMovie
 	{
 		foreach (Keybinding.ControlMappingCustom.InputFieldData data in inputFieldDataList)
 		{
-			this.FlashString.PushStruct();
-			this.FlashString.Append((int)data.controllerType);
-			this.FlashString.Append(data.actionName);
-			this.FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
-			this.FlashString.PopStruct();
+			FlashString.PushStruct();
+			FlashString.Append((int)data.controllerType);
+			FlashString.Append(data.actionName);
+			FlashString.Append(data.elementIdentifierName == "None" ? "FE_NONE" : data.elementIdentifierName);
+			FlashString.PopStruct();
 		}
 	}
 
@@ -1763,30 +1763,30 @@ public class SWFOptions : SWFMovie
 		this.OnSoundChanged("Music", musicVolume);
 		// The sliders are refilled straight from the 0-100 defaults, skipping a read back from
 		// AudioManager.
-		this.FlashString.Clear();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_SOUND_MASTER");
-		this.FlashString.Append(masterVolume);
-		this.FlashString.Append("SetMasterVolume");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_SOUND_SFX");
-		this.FlashString.Append(sfxVolume);
-		this.FlashString.Append("SetSFXVolume");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_SOUND_CHARACTER");
-		this.FlashString.Append(voiceVolume);
-		this.FlashString.Append("SetVOVolume");
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("FE_OPTIONS_SOUND_MUSIC");
-		this.FlashString.Append(musicVolume);
-		this.FlashString.Append("SetMusicrVolume");
-		this.FlashString.PopStruct();
+		FlashString.Clear();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_SOUND_MASTER");
+		FlashString.Append(masterVolume);
+		FlashString.Append("SetMasterVolume");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_SOUND_SFX");
+		FlashString.Append(sfxVolume);
+		FlashString.Append("SetSFXVolume");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_SOUND_CHARACTER");
+		FlashString.Append(voiceVolume);
+		FlashString.Append("SetVOVolume");
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append("FE_OPTIONS_SOUND_MUSIC");
+		FlashString.Append(musicVolume);
+		FlashString.Append("SetMusicrVolume");
+		FlashString.PopStruct();
 		this.CallSWFMethod("FillSoundOptions", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 

@@ -1,20 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
-using StardriftCommon.DataModel;
-using AssetBundles;
 using Backend;
 using Backend.Core;
 using Backend.Civilizations;
 using Backend.Galaxy;
-using Backend.Platform;
 using Backend.Settlements;
 using Scaleform;
 using UnityEngine;
-using Backend.ScriptInterface;
-using Backend.ScriptInterface.Civilizations;
-using Backend.ScriptInterface.Savegames;
-using Backend.ScriptInterface.Settlements;
-using Backend.ScriptInterface.UI;
 using UnityEngine.EventSystems;
 
 /// <summary>
@@ -191,7 +183,7 @@ public class SWFOverPlanetInfo : SWFMovie
 		FlashString.Clear();
 		FlashString.Append(pos.x);
 		FlashString.Append(pos.y);
-		FlashString.Append((int)Scaleform.SWFMovie.GFX_AlignType.GFX_ALIGN_Center);
+		FlashString.Append((int)Scaleform.GFX_AlignType.GFX_ALIGN_Center);
 
 		if (navNode.ID != lastFocusedID)
 		{
@@ -218,7 +210,7 @@ public class SWFOverPlanetInfo : SWFMovie
 		FlashString.Clear();
 		FlashString.Append(pos.x);
 		FlashString.Append(pos.y);
-		FlashString.Append((int)Scaleform.SWFMovie.GFX_AlignType.GFX_ALIGN_Center);
+		FlashString.Append((int)Scaleform.GFX_AlignType.GFX_ALIGN_Center);
 
 		if (star.ID != lastFocusedID)
 		{
@@ -261,7 +253,7 @@ public class SWFOverPlanetInfo : SWFMovie
 		FlashString.Clear();
 		FlashString.Append(pos.x);
 		FlashString.Append(pos.y);
-		FlashString.Append((int)Scaleform.SWFMovie.GFX_AlignType.GFX_ALIGN_Center);
+		FlashString.Append((int)Scaleform.GFX_AlignType.GFX_ALIGN_Center);
 
 
 		// Relics are treated as known if explored, if the universe shows all planets, or if the
@@ -352,7 +344,7 @@ public class SWFOverPlanetInfo : SWFMovie
 		FlashString.Clear();
 		FlashString.Append(pos.x);
 		FlashString.Append(pos.y);
-		FlashString.Append((int)Scaleform.SWFMovie.GFX_AlignType.GFX_ALIGN_Center);
+		FlashString.Append((int)Scaleform.GFX_AlignType.GFX_ALIGN_Center);
 
 
 		if (known || allKnown)
@@ -585,7 +577,7 @@ public class SWFOverPlanetInfo : SWFMovie
 		FlashString.Clear();
 		FlashString.Append(pos.x);
 		FlashString.Append(pos.y);
-		FlashString.Append((int)Scaleform.SWFMovie.GFX_AlignType.GFX_ALIGN_Center);
+		FlashString.Append((int)Scaleform.GFX_AlignType.GFX_ALIGN_Center);
 
 		CallSWFMethod("SetFocusedPlanetPos", FlashString.ToString());
 	}
@@ -650,7 +642,7 @@ public class SWFOverPlanetInfo : SWFMovie
 					bool isOutpost = structure.IsMilitaryOutpost();
 				
 					FlashString.Append(pos.y);
-					FlashString.Append((int) Scaleform.SWFMovie.GFX_AlignType.GFX_ALIGN_Center);
+					FlashString.Append((int) Scaleform.GFX_AlignType.GFX_ALIGN_Center);
 					string initialName = target.GetDevelopment().GetStructure().GetName();
 
 					// Only the owner of a relic research lab sees its progress, given as a whole
@@ -704,7 +696,7 @@ public class SWFOverPlanetInfo : SWFMovie
 						
 							FlashString.Append(false);
 							FlashString.Append(true);
-							FlashString.Append(StringEnrichment.Get().ToFlashIcon("dot") + Localization.Get().GetText("UPPER:FE_CARACTERISTICS") +"<BR>" + target.GetDevelopment().DevelopmentSource.GetOrbitalDefenseStatus());
+							FlashString.Append(StringEnrichment.Get().ToFlashIcon("dot") + Localization.Get().GetText("UPPER:FE_CARACTERISTICS") +"<BR>" + target.GetDevelopment().DevelopmentSource.GetOrbitalDefenseStatus(null));
 							FlashString.Append("assets/empire_management/banner_military_outpost.png");
 					
 							FlashString.Append(target.GetDevelopment().DevelopmentSource.Owner.race.name);
@@ -743,7 +735,7 @@ public class SWFOverPlanetInfo : SWFMovie
 			}
 
 			FlashString.Append(pos.y);
-			FlashString.Append((int) Scaleform.SWFMovie.GFX_AlignType.GFX_ALIGN_Center);
+			FlashString.Append((int) Scaleform.GFX_AlignType.GFX_ALIGN_Center);
 			CallSWFMethod("SetFocusedPlanetPos", FlashString.ToString());
 		}
 	}

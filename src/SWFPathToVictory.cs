@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 using Backend;
-using UI;
 using Scaleform;
 using Backend.Civilizations;
 using Backend.Settlements;
@@ -44,9 +43,9 @@ public class SWFPathToVictory : SWFMovie
 	/// </summary>
 	public override void OnMatchInitialized()
 	{
-		knownCivs = new int[Core.Client.GetUniverse().MajorCivilizations.Count()];
+		knownCivs = new int[Client.GetUniverse().MajorCivilizations.Count()];
 				
-		var majorCivs = Core.Client.GetUniverse().MajorCivilizations.ToList();
+		var majorCivs = Client.GetUniverse().MajorCivilizations.ToList();
 		
 		for(int i = 0; i < majorCivs.Count; ++i)
 		{	
@@ -67,8 +66,8 @@ public class SWFPathToVictory : SWFMovie
 	/// </summary>
 	public void PopulateVictories(bool isEndGame)
 	{
-		Civilization local = Core.Client.GetUniverse().GetLocalPlayerCivilization();
-		List<MajorCivilization> civs = Core.Client.GetUniverse().MajorCivilizations.ToList();
+		Civilization local = Client.GetUniverse().GetLocalPlayerCivilization();
+		List<MajorCivilization> civs = Client.GetUniverse().MajorCivilizations.ToList();
 		FlashString.Clear();
 		if (civs.Count > 0)
 		{
@@ -375,6 +374,49 @@ public class SWFPathToVictory : SWFMovie
 		GameInput.Get().DisableMouseWheel(false);
 	}
 	
+	/// <summary>
+	/// The local civilization's place in each category of the last PopulateVictories, in the order
+	/// of its lists.
+	/// </summary>
+	public void FillVictoryDetails()
+	{
+		FlashString.Clear();
+		FlashString.Append(excellenceRank);
+		FlashString.Append(militaryRank);
+		FlashString.Append(technologicRank);
+		FlashString.Append(economicRank);
+		FlashString.Append(diplomaticRank);
+		FlashString.Append(antaranRank);
+		CallSWFMethod("FillVictoryDetails", FlashString.ToString());
+	}
+
+	/// <summary>
+	/// One entry per major civilization (name, color, logo, isLocal, isAlive); rivals stay hidden
+	/// until met, except in end-game mode. knownCivs gets each shown civilization's color, -1 for
+	/// the hidden ones, for the keyboard lighting.
+	/// </summary>
+	public void FillCivsData(bool isEndGame)
+	{
+		Civilization local = Client.GetUniverse().GetLocalPlayerCivilization();
+		List<MajorCivilization> civs = Client.GetUniverse().MajorCivilizations.ToList();
+		FlashString.Clear();
+		for (int i = 0; i < civs.Count; ++i)
+		{
+			MajorCivilization civ = civs[i];
+			bool known = local.HasRelationshipWith(civ) || civ.IsLocal() || isEndGame;
+			knownCivs[i] = known ? (int)civ.race.color : -1;
+			FlashString.PushStruct();
+			FlashString.Append(known ? civ.Name : "RACE_TYPE_UNKNOWN");
+			FlashString.Append(known ? civ.race.color.ToString() : "0x666666");
+			FlashString.Append(known ? civ.race.logo : "assets/races/UNKNOWN/logo.png");
+			FlashString.Append(civ.IsLocal());
+			FlashString.Append(civ.IsAlive);
+			FlashString.PopStruct();
+		}
+		showKnownCivs = true;
+		CallSWFMethod("FillCivsData", FlashString.ToString());
+	}
+	
 	public void FillScreen()
 	{
 		GameInput.Get().DisableMouseInput(true);
@@ -383,16 +425,16 @@ public class SWFPathToVictory : SWFMovie
 		string label = "";
 		
 		// This goes negative once the turn passes the limit.
-		int turnsLeft = Core.Client.GetUniverse().ExcellenceVictoryTurnLimit - Core.Client.GetUniverse().turn;
+		int turnsLeft = Client.GetUniverse().ExcellenceVictoryTurnLimit - Client.GetUniverse().turn;
 		label = turnsLeft.ToString();
 		FlashString.Clear();
 		FlashString.Append("FE_REMAINING_TURNS");
 		FlashString.Append(label);
-		FlashString.Append(Core.Client.GetUniverse().turn);
+		FlashString.Append(Client.GetUniverse().turn);
 		FlashString.Append("FE_VIEW_GRAPH");
 		FlashString.Append("FE_HIDE_GRAPH");
 		
-		Universe universe = Core.Client.GetUniverse();
+		Universe universe = Client.GetUniverse();
 		// The six flags are read by position, in this order, which differs from the order of the
 		// lists in PopulateVictories.
 		FlashString.Append(universe.IsVictoryConditionEnabled(Universe.VictoryType.Excellence));
@@ -430,7 +472,7 @@ public class SWFPathToVictory : SWFMovie
 		
 		int numTurns = 0;
 		
-		FlashString.Append(Core.Client.GetUniverse().timelineStep);
+		FlashString.Append(Client.GetUniverse().timelineStep);
 		
 		//Iterate over player_statss
 		FlashString.PushStruct();
@@ -440,7 +482,7 @@ public class SWFPathToVictory : SWFMovie
 			FlashString.PushStruct();
 			// The timeline keys are race keys, and each must resolve to a civilization in the
 			// current universe.
-			Civilization civilization = Core.Client.GetUniverse().GetCivilizationByRaceKey(key);
+			Civilization civilization = Client.GetUniverse().GetCivilizationByRaceKey(key);
 			FlashString.Append(civilization.race.key);
 			
 			//Iterate through each players stats
@@ -513,7 +555,7 @@ public class SWFPathToVictory : SWFMovie
 		foreach(string key in timelineManager.current.timelineStats.Keys)
 		{
 			civStat = timelineManager.current.timelineStats[key];
-			Civilization civilization = Core.Client.GetUniverse().GetCivilizationByRaceKey(key);
+			Civilization civilization = Client.GetUniverse().GetCivilizationByRaceKey(key);
 			FlashString.PushStruct();
 			FlashString.Append(civilization.race.key);
 			

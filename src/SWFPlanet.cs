@@ -39,7 +39,7 @@ public class SWFPlanet : SWFMovie
 
     public SWFPlanet(string swfPath) : base(swfPath, ScaleModeType.SHOW_ALL)
     {
-        Priority = (int)Type.PLANET;
+        Priority = 0;
     }
 
     /// <summary>
@@ -339,7 +339,7 @@ public class SWFPlanet : SWFMovie
         FlashString.PopStruct();
         FlashString.Append(GetSecurityLevel(planet.Colony));
         FlashString.Append(planet.Colony.GetNextPopulationLevel());
-        FlashString.Append((int)LuxuryManager.TYPES.COUNT);
+        FlashString.Append(0);
         }
         CallSWFMethod("UpdateColonyProductionValues", FlashString.ToString(), mineColony);
         UpdateBuildablesETA();
@@ -822,15 +822,32 @@ public class SWFPlanet : SWFMovie
 
         string str = "";
         // Options are sent as value^label pairs separated by '|', with no trailing separator.
-        str += ((int)Colony.FocusType.FOOD).ToString() + '^' + "FE_FOOD" + '|';
-        str += ((int)Colony.FocusType.RESEARCH).ToString() + '^' + "FE_RESEARCH" + '|';
-        str += ((int)Colony.FocusType.PRODUCTION).ToString() + '^' + "FE_PRODUCTION" + '|';
-        str += ((int)Colony.FocusType.BALANCED).ToString() + '^' + "FE_BALANCED" + '|';
-        str += ((int)Colony.FocusType.CLEANPRODUCTION).ToString() + '^' + "FE_CLEAN_PRODUCTION" + '|';
-        str += ((int)Colony.FocusType.GROWTH).ToString() + '^' + "FE_GROWTH" + '|';
-        str += ((int)Colony.FocusType.MANUAL).ToString() + '^' + "FE_MANUAL";
+        str += ((int)Colony.FocusType.Food).ToString() + '^' + "FE_FOOD" + '|';
+        str += ((int)Colony.FocusType.Research).ToString() + '^' + "FE_RESEARCH" + '|';
+        str += ((int)Colony.FocusType.Production).ToString() + '^' + "FE_PRODUCTION" + '|';
+        str += ((int)Colony.FocusType.Balanced).ToString() + '^' + "FE_BALANCED" + '|';
+        str += ((int)Colony.FocusType.CleanProduction).ToString() + '^' + "FE_CLEAN_PRODUCTION" + '|';
+        str += ((int)Colony.FocusType.ProductionEarly).ToString() + '^' + "FE_GROWTH" + '|';
+        str += ((int)Colony.FocusType.Manual).ToString() + '^' + "FE_MANUAL";
 
         CallSWFMethod("SetColonyFocusOptions", str);
+    }
+
+    /// <summary>
+    /// Auto-build choices, sent like the focus options: 0 lets the colony choose, then one entry
+    /// per auto-build queue in data order, numbered from 1 as the colony's buildKey.
+    /// </summary>
+    public void FillColonyBuildOptions()
+    {
+        if (!mineColony)
+            return;
+
+        string str = 0.ToString() + '^' + "FE_DEFAULT";
+        AutoBuildQueue[] queues = SerializedData<AutoBuildQueue>.ToArray();
+        for (int i = 0; i < queues.Length; i++)
+            str += "|" + (i + 1).ToString() + '^' + queues[i].name;
+
+        CallSWFMethod("SetColonyBuildOptions", str);
     }
 
     public void OnColonyFocusChanged(int newFocus)
@@ -864,17 +881,17 @@ public class SWFPlanet : SWFMovie
             FlashString.Append(i);
             int[] saboteurCells = null;
             bool outputDecreasedByEnemies = false;
-            if (i == (int)(ProductionSquare.SquareType.FOOD))
+            if (i == (int)(ProductionSquare.SquareType.Food))
             {
                 saboteurCells = foodCells;
                 outputDecreasedByEnemies = planet.Colony.HasEffect(MissionEffect.SabotageFoodSurplus);
             }
-            if (i == (int)(ProductionSquare.SquareType.RESEARCH))
+            if (i == (int)(ProductionSquare.SquareType.Research))
             {
                 saboteurCells = researchCells;
                 outputDecreasedByEnemies = planet.Colony.HasEffect(MissionEffect.SabotateResearch);
             }
-            if (i == (int)(ProductionSquare.SquareType.PRODUCTION))
+            if (i == (int)(ProductionSquare.SquareType.Industry))
             {
                 saboteurCells = productionCells;
                 outputDecreasedByEnemies = planet.Colony.HasEffect(MissionEffect.SabotageProduction);
@@ -890,12 +907,12 @@ public class SWFPlanet : SWFMovie
             {
                 // Research squares are cut off at the population count, so a colony of 4 shows at
                 // most 4 research squares.
-                if (i == (int)(ProductionSquare.SquareType.RESEARCH) && j == planet.Colony.Population)
+                if (i == (int)(ProductionSquare.SquareType.Research) && j == planet.Colony.Population)
                     break;
                 FlashString.PushStruct();
                 square = squareList[j];
                 FlashString.Append(square.Index);
-                if (i == (int)(ProductionSquare.SquareType.FOOD))
+                if (i == (int)(ProductionSquare.SquareType.Food))
                 {
                     // Under food sabotage, each worked square shows only the part of its output
                     // still needed to cover consumption, or -1 once consumption is covered.
@@ -1297,27 +1314,27 @@ public class SWFPlanet : SWFMovie
                 bool keyHandled = true;
                 if (GameInput.Get().GetKeyDown(KeyCode.P))
                 {
-                        OnColonyFocusChanged((int)Colony.FocusType.PRODUCTION);
+                        OnColonyFocusChanged((int)Colony.FocusType.Production);
                 }
                 else if (GameInput.Get().GetKeyDown(KeyCode.F))
                 {
-                    OnColonyFocusChanged((int)Colony.FocusType.FOOD);
+                    OnColonyFocusChanged((int)Colony.FocusType.Food);
                 }
                 else if (GameInput.Get().GetKeyDown(KeyCode.R))
                 {
-                    OnColonyFocusChanged((int)Colony.FocusType.RESEARCH);
+                    OnColonyFocusChanged((int)Colony.FocusType.Research);
                 }
                 else if (GameInput.Get().GetKeyDown(KeyCode.B))
                 {
-                    OnColonyFocusChanged((int)Colony.FocusType.BALANCED);
+                    OnColonyFocusChanged((int)Colony.FocusType.Balanced);
                 }
                 else if (GameInput.Get().GetKeyDown(KeyCode.C))
                 {
-                    OnColonyFocusChanged((int)Colony.FocusType.CLEANPRODUCTION);
+                    OnColonyFocusChanged((int)Colony.FocusType.CleanProduction);
                 }
                 else if (GameInput.Get().GetKeyDown(KeyCode.G))
                 {
-                    OnColonyFocusChanged((int)Colony.FocusType.GROWTH);
+                    OnColonyFocusChanged((int)Colony.FocusType.ProductionEarly);
                 }
                 else if (GameInput.Get().GetKeyDown(KeyCode.Alpha0))
                 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Backend.Settlements;
+using Scaleform;
 
 public class SWFPlanetBuildingInfo : SWFMovie {
     private Backend.Galaxy.Planet planet;

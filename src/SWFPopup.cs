@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using UI;
 using Scaleform;
 using Backend;
 
@@ -143,7 +142,7 @@ public class SWFPopup : SWFMovie
 		//Go to StageResearchView
 		GameStage.Ref.SetCurrent<StageResearchView>();		
 		// The research stage must be current before the tech tree SWF can be found and focused.
-		GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_TECHTREE);
+		GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_TECHTREE, string.Empty, -1);
 		
 		//focus the node
 		UIManager.Get().GetCurrentState().GetSWF<SWFTechTree>().OnFocusNode(techKey);

@@ -264,7 +264,7 @@ public class UIStateRaceSelection : UIState {
         swfCustomRacePopup.Fill(string.Empty, false);
 
         Blur(true);
-        swfRaceSelection.Blur();
+        swfRaceSelection.Blur(true);
         ApplyKeyboardSchemeEx();
     }
 
@@ -312,9 +312,9 @@ public class UIStateRaceSelection : UIState {
 
         var race = SerializedData<RaceType>.Get(raceKey);
 
-        // Colours the number row keys in the race colour, then Flush sends the change to the
+        // Colours the main key block in the race colour, then Flush sends the change to the
         // device.
-        LogitechKeyboardManager.Get().GetKeys(KeyZone.NumberRow).ForEach(k => k.Set(Utils.IntToColor(race.color), 1));
+        LogitechKeyboardManager.Get().GetKeys(KeyZone.Keypad).ForEach(k => k.Set(Utils.IntToColor(race.color), 1));
 
         LogitechKeyboardManager.Get().Flush();
     }

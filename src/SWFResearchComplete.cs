@@ -1,10 +1,8 @@
 using Backend;
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Exceptions;
 using Backend.Fleets;
 using Backend.Notifications;
-using Backend.Protocol;
 using Backend.Research;
 using LedCSharp;
 using Scaleform;
@@ -33,7 +31,7 @@ public class SWFResearchComplete : SWFMovie
 	/// </summary>
 	public void TechShowingChanged()
 	{
-		this.FlashString.Clear();
+		FlashString.Clear();
 		StageResearchView stage = GameStage.Ref.GetStage<StageResearchView>();
 		Civilization local = Client.GetUniverse().GetLocalPlayerCivilization();
 		// Reset on every call; it only becomes true when a listed application forces an
@@ -45,7 +43,7 @@ public class SWFResearchComplete : SWFMovie
 		if (!string.IsNullOrEmpty(stage.lastCompletedTech))
 		{
 			technology = SerializedData<Technology>.Get(stage.lastCompletedTech);
-			this.FlashString.Append(technology.Name);
+			FlashString.Append(technology.Name);
 			num = stage.lastCompletedTechBranchIndex;
 			bool alreadyResearched = local.research.completedResearch.Contains(technology);
 			// Application keys stored on the stage take precedence over recomputing the unlocks
@@ -62,14 +60,14 @@ public class SWFResearchComplete : SWFMovie
 		}
 		else if (stage.lastCompletedTechApps != null)
 		{
-			this.FlashString.Append(string.Empty);
+			FlashString.Append(string.Empty);
 			list = new List<string>(stage.lastCompletedTechApps);
 		}
 		// An empty or null list writes no application block at all, and the movie then receives
 		// the upgrade flag directly after the name.
 		if (list != null && list.Count > 0)
 		{
-			this.FlashString.PushStruct();
+			FlashString.PushStruct();
 			// Both branches write the same record per application: hologram, name, icon,
 			// description, then two stat lists.
 			if (technology != null && technology.IsBranchedNode())
@@ -81,34 +79,34 @@ public class SWFResearchComplete : SWFMovie
 					{
 						this.shipUpgradesAvailable = true;
 					}
-					this.FlashString.PushStruct();
-					this.FlashString.Append(techApplication.hologram);
-					this.FlashString.Append(techApplication.GetName());
-					this.FlashString.Append(techApplication.icon);
-					this.FlashString.Append(techApplication.GetDescription(Client.GetLocalPlayerCivilization()));
+					FlashString.PushStruct();
+					FlashString.Append(techApplication.hologram);
+					FlashString.Append(techApplication.GetName());
+					FlashString.Append(techApplication.icon);
+					FlashString.Append(techApplication.GetDescription(Client.GetLocalPlayerCivilization()));
 					// Each stat list is closed by an empty string, which also keeps an empty list
 					// from being a zero-length struct.
-					this.FlashString.PushStruct();
+					FlashString.PushStruct();
 					if (techApplication.GetStats(true) != null)
 					{
 						foreach (string str in techApplication.GetStats(true))
 						{
-							this.FlashString.Append(str);
+							FlashString.Append(str);
 						}
 					}
-					this.FlashString.Append(string.Empty);
-					this.FlashString.PopStruct();
-					this.FlashString.PushStruct();
+					FlashString.Append(string.Empty);
+					FlashString.PopStruct();
+					FlashString.PushStruct();
 					if (techApplication.GetStats(false) != null)
 					{
 						foreach (string str2 in techApplication.GetStats(false))
 						{
-							this.FlashString.Append(str2);
+							FlashString.Append(str2);
 						}
 					}
-					this.FlashString.Append(string.Empty);
-					this.FlashString.PopStruct();
-					this.FlashString.PopStruct();
+					FlashString.Append(string.Empty);
+					FlashString.PopStruct();
+					FlashString.PopStruct();
 				}
 			}
 			else
@@ -120,37 +118,37 @@ public class SWFResearchComplete : SWFMovie
 					{
 						this.shipUpgradesAvailable = true;
 					}
-					this.FlashString.PushStruct();
-					this.FlashString.Append(techApplication2.hologram);
-					this.FlashString.Append(techApplication2.GetName());
-					this.FlashString.Append(techApplication2.icon);
-					this.FlashString.Append(techApplication2.GetDescription(Client.GetLocalPlayerCivilization()));
-					this.FlashString.PushStruct();
+					FlashString.PushStruct();
+					FlashString.Append(techApplication2.hologram);
+					FlashString.Append(techApplication2.GetName());
+					FlashString.Append(techApplication2.icon);
+					FlashString.Append(techApplication2.GetDescription(Client.GetLocalPlayerCivilization()));
+					FlashString.PushStruct();
 					if (techApplication2.GetStats(true) != null)
 					{
 						foreach (string str3 in techApplication2.GetStats(true))
 						{
-							this.FlashString.Append(str3);
+							FlashString.Append(str3);
 						}
 					}
-					this.FlashString.Append(string.Empty);
-					this.FlashString.PopStruct();
-					this.FlashString.PushStruct();
+					FlashString.Append(string.Empty);
+					FlashString.PopStruct();
+					FlashString.PushStruct();
 					if (techApplication2.GetStats(false) != null)
 					{
 						foreach (string str4 in techApplication2.GetStats(false))
 						{
-							this.FlashString.Append(str4);
+							FlashString.Append(str4);
 						}
 					}
-					this.FlashString.Append(string.Empty);
-					this.FlashString.PopStruct();
-					this.FlashString.PopStruct();
+					FlashString.Append(string.Empty);
+					FlashString.PopStruct();
+					FlashString.PopStruct();
 				}
 			}
 			// An empty entry ends the application list.
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
 		}
 		// A forced auto-upgrade alone is not enough; the flag stays true only if a current preview
 		// blueprint is upgraded or has an upgraded suggestion.
@@ -158,39 +156,39 @@ public class SWFResearchComplete : SWFMovie
 		{
 			this.shipUpgradesAvailable = local.knownBlueprints.Any((ShipBlueprint sb) => !sb.isObsolete && sb.isPreview && (sb.isUpgraded || (sb.sugestedUpgrade != null && sb.sugestedUpgrade.upgraded)));
 		}
-		this.FlashString.Append(this.shipUpgradesAvailable);
-		this.FlashString.Append(local.research.CurrentResearch != null);
+		FlashString.Append(this.shipUpgradesAvailable);
+		FlashString.Append(local.research.CurrentResearch != null);
 		// An origin not listed here appends no title or description.
 		switch (stage.DiscoveryOrigin)
 		{
 		case ResearchComponent.NewTechOrigin.NORMAL:
-			this.FlashString.Append("FE_RESEARCH_COMPLETE_EXCLAMATION");
-			this.FlashString.Append("FE_RESEARCH_COMPLETE_SUBTITLE");
+			FlashString.Append("FE_RESEARCH_COMPLETE_EXCLAMATION");
+			FlashString.Append("FE_RESEARCH_COMPLETE_SUBTITLE");
 			break;
 		case ResearchComponent.NewTechOrigin.DIPLOMACY:
-			this.FlashString.Append("FE_DISCOVERY_TITLE_TRADE");
-			this.FlashString.Append("FE_DISCOVERY_DESCRIPTION_TRADE");
+			FlashString.Append("FE_DISCOVERY_TITLE_TRADE");
+			FlashString.Append("FE_DISCOVERY_DESCRIPTION_TRADE");
 			break;
 		case ResearchComponent.NewTechOrigin.ANOMALY:
-			this.FlashString.Append("FE_DISCOVERY_TITLE_ANOMALY");
-			this.FlashString.Append("FE_DISCOVERY_DESCRIPTION_ANOMALY");
+			FlashString.Append("FE_DISCOVERY_TITLE_ANOMALY");
+			FlashString.Append("FE_DISCOVERY_DESCRIPTION_ANOMALY");
 			break;
 		case ResearchComponent.NewTechOrigin.ORION:
-			this.FlashString.Append("FE_DISCOVERY_TITLE_ORION");
-			this.FlashString.Append("FE_DISCOVERY_DESCRIPTION_ORION");
+			FlashString.Append("FE_DISCOVERY_TITLE_ORION");
+			FlashString.Append("FE_DISCOVERY_DESCRIPTION_ORION");
 			break;
 		case ResearchComponent.NewTechOrigin.STOLEN:
-			this.FlashString.Append("FE_DISCOVERY_TITLE_ESPIONAGE");
-			this.FlashString.Append("FE_DISCOVERY_DESCRIPTION_ESPIONAGE");
+			FlashString.Append("FE_DISCOVERY_TITLE_ESPIONAGE");
+			FlashString.Append("FE_DISCOVERY_DESCRIPTION_ESPIONAGE");
 			break;
 		case ResearchComponent.NewTechOrigin.SALVAGE:
-			this.FlashString.Append("FE_DISCOVERY_TITLE_SALVAGE");
-			this.FlashString.Append("FE_DISCOVERY_DESCRIPTION_SALVAGE");
+			FlashString.Append("FE_DISCOVERY_TITLE_SALVAGE");
+			FlashString.Append("FE_DISCOVERY_DESCRIPTION_SALVAGE");
 			break;
 		}
 		base.CallSWFMethod("Fill", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 

@@ -7,6 +7,7 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Research;
 using AI;
+using Scaleform;
 
 /// <summary>
 /// Research screen: sends the tree's researchable nodes, advisor recommendations and tutorial steps
@@ -65,11 +66,11 @@ public class SWFResearchManagement : SWFMovie
 			List<Technology> list = (from tech in this.civ.research.GetResearchableTechnologies()
 			orderby tech.y, tech.y
 			select tech).ToList<Technology>();
-			this.FlashString.Clear();
+			FlashString.Clear();
 			// True when research is already under way or nothing is researchable.
-			this.FlashString.Append(this.civ.research.CurrentResearch != null || this.civ.research.GetResearchableTechnologies().Count == 0);
-			this.FlashString.Append(GameStage.Ref.GetStage<StageResearchView>().HasRecentDiscovery());
-			this.FlashString.PushStruct();
+			FlashString.Append(this.civ.research.CurrentResearch != null || this.civ.research.GetResearchableTechnologies().Count == 0);
+			FlashString.Append(GameStage.Ref.GetStage<StageResearchView>().HasRecentDiscovery());
+			FlashString.PushStruct();
 			foreach (Technology current in list)
 			{
 				if (current.GetRootTech().key == rootNodes[(int)num].key)
@@ -77,12 +78,12 @@ public class SWFResearchManagement : SWFMovie
 					this.SerializeNode(current);
 				}
 			}
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
 		}
 		this.CallSWFMethod("FillResearchScreen", new object[]
 		{
-			this.FlashString.ToString(),
+			FlashString.ToString(),
 			isRefresh
 		});
 	}
@@ -130,33 +131,33 @@ public class SWFResearchManagement : SWFMovie
 	{
 		string text = Localization.Get().GetText((!justChooseTech) ? "FE_GUIDED_TUT_TITLE_GO_BACK_SYSTEM" : "FE_BASIC_TUTORIAL_TITLE_STEP_11");
 		string text2 = Localization.Get().GetText((!justChooseTech) ? "FE_GUIDED_TUT_DESC_GO_BACK_SYSTEM" : "FE_BASIC_TUTORIAL_STEP_11");
-		this.FlashString.Clear();
-		this.FlashString.PushStruct();
-		this.FlashString.Append("view");
+		FlashString.Clear();
+		FlashString.PushStruct();
+		FlashString.Append("view");
 		if (justChooseTech)
 		{
-			this.FlashString.Append("back");
+			FlashString.Append("back");
 		}
 		else
 		{
-			this.FlashString.Append("technologies");
+			FlashString.Append("technologies");
 		}
-		this.FlashString.PopStruct();
-		this.FlashString.PushStruct();
-		this.FlashString.Append((!justChooseTech) ? "stage_2" : "stage_1");
-		this.FlashString.PushStruct();
-		this.FlashString.Append((!justChooseTech) ? "doneBtn" : "selectTech");
-		this.FlashString.Append((!justChooseTech) ? 1 : 4);
-		this.FlashString.Append(text);
-		this.FlashString.Append(text2);
-		this.FlashString.PopStruct();
+		FlashString.PopStruct();
+		FlashString.PushStruct();
+		FlashString.Append((!justChooseTech) ? "stage_2" : "stage_1");
+		FlashString.PushStruct();
+		FlashString.Append((!justChooseTech) ? "doneBtn" : "selectTech");
+		FlashString.Append((!justChooseTech) ? 1 : 4);
+		FlashString.Append(text);
+		FlashString.Append(text2);
+		FlashString.PopStruct();
 		// Gives the position of technode_physics among the nodes sent last, or -1 when it was not
 		// sent.
-		this.FlashString.Append((!justChooseTech) ? string.Empty : ("" + this.techs.IndexOf("technode_physics")));
-		this.FlashString.PopStruct();
+		FlashString.Append((!justChooseTech) ? string.Empty : ("" + this.techs.IndexOf("technode_physics")));
+		FlashString.PopStruct();
 		this.CallSWFMethod("SetTutorialState", new object[]
 		{
-			this.FlashString.ToString()
+			FlashString.ToString()
 		});
 	}
 
@@ -189,17 +190,17 @@ public class SWFResearchManagement : SWFMovie
 			text = "0";
 		}
 		this.techs.Add(tech.key);
-		this.FlashString.PushStruct();
-		this.FlashString.Append(tech.key);
-		this.FlashString.Append(tech.Name);
-		this.FlashString.Append((int)research.GetTechState(tech));
-		this.FlashString.Append(tech.x);
-		this.FlashString.Append(tech.y);
-		this.FlashString.Append(research.GetTechCurrentProgress(tech));
-		this.FlashString.Append(num);
-		this.FlashString.Append(text);
-		this.FlashString.Append(tech.icon);
-		this.FlashString.PushStruct();
+		FlashString.PushStruct();
+		FlashString.Append(tech.key);
+		FlashString.Append(tech.Name);
+		FlashString.Append((int)research.GetTechState(tech));
+		FlashString.Append(tech.x);
+		FlashString.Append(tech.y);
+		FlashString.Append(research.GetTechCurrentProgress(tech));
+		FlashString.Append(num);
+		FlashString.Append(text);
+		FlashString.Append(tech.icon);
+		FlashString.PushStruct();
 		// Plain nodes send a flat icon list, with one blank entry when there are no unlocks.
 		// Branched nodes send base unlocks flagged true, then branch unlocks flagged false, and
 		// each group marks its last entry.
@@ -210,12 +211,12 @@ public class SWFResearchManagement : SWFMovie
 			{
 				for (int i = 0; i < unlocks.Length; i++)
 				{
-					this.FlashString.Append(unlocks[i].icon);
+					FlashString.Append(unlocks[i].icon);
 				}
 			}
 			else
 			{
-				this.FlashString.Append(string.Empty);
+				FlashString.Append(string.Empty);
 			}
 		}
 		else
@@ -223,49 +224,49 @@ public class SWFResearchManagement : SWFMovie
 			List<TechApplication> baseUnlocks = tech.GetBaseUnlocks(Client.GetLocalPlayerCivilization());
 			for (int j = 0; j < baseUnlocks.Count; j++)
 			{
-				this.FlashString.PushStruct();
-				this.FlashString.Append(true);
-				this.FlashString.Append(baseUnlocks[j].icon);
-				this.FlashString.Append(j == baseUnlocks.Count - 1);
-				this.FlashString.PopStruct();
+				FlashString.PushStruct();
+				FlashString.Append(true);
+				FlashString.Append(baseUnlocks[j].icon);
+				FlashString.Append(j == baseUnlocks.Count - 1);
+				FlashString.PopStruct();
 			}
 			for (int k = 0; k < tech.branches.Count; k++)
 			{
 				TechApplication[] unlocks = tech.GetUnlocks(Client.GetLocalPlayerCivilization(), k, false, false);
 				for (int i = 0; i < unlocks.Length; i++)
 				{
-					this.FlashString.PushStruct();
-					this.FlashString.Append(false);
-					this.FlashString.Append(unlocks[i].icon);
-					this.FlashString.Append(i == unlocks.Length - 1);
-					this.FlashString.PopStruct();
+					FlashString.PushStruct();
+					FlashString.Append(false);
+					FlashString.Append(unlocks[i].icon);
+					FlashString.Append(i == unlocks.Length - 1);
+					FlashString.PopStruct();
 				}
 			}
 		}
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
-		this.FlashString.Append(tech.GetCost(Client.GetUniverse()));
-		this.FlashString.Append(flag);
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
+		FlashString.Append(tech.GetCost(Client.GetUniverse()));
+		FlashString.Append(flag);
 		if (flag)
 		{
-			this.FlashString.PushStruct();
+			FlashString.PushStruct();
 			List<TechApplication> baseUnlocks = tech.GetBaseUnlocks(Client.GetLocalPlayerCivilization());
 			for (int l = 0; l < baseUnlocks.Count; l++)
 			{
 				// Each base unlock reports whether the whole tech is completed, so these entries
 				// are all equal.
-				this.FlashString.Append(research.completedResearch.Contains(tech));
+				FlashString.Append(research.completedResearch.Contains(tech));
 			}
 			for (int m = 0; m < tech.branches.Count; m++)
 			{
-				this.FlashString.Append(research.IsBranchKnown(tech, m));
+				FlashString.Append(research.IsBranchKnown(tech, m));
 			}
-			this.FlashString.Append(string.Empty);
-			this.FlashString.PopStruct();
+			FlashString.Append(string.Empty);
+			FlashString.PopStruct();
 		}
 		else
 		{
-			this.FlashString.Append(string.Empty);
+			FlashString.Append(string.Empty);
 		}
 		// Four slots in the order military, economic, scientific, social; a slot holds its index
 		// 0–3 when this tech is that advisor's pick and -1 otherwise.
@@ -274,14 +275,14 @@ public class SWFResearchManagement : SWFMovie
 		list.Add((tech == this.productionRecommendation) ? 1 : -1);
 		list.Add((tech == this.scientificRecommendation) ? 2 : -1);
 		list.Add((tech == this.socialRecommendation) ? 3 : -1);
-		this.FlashString.PushStruct();
+		FlashString.PushStruct();
 		for (int n = 0; n < list.Count; n++)
 		{
-			this.FlashString.Append(list[n]);
+			FlashString.Append(list[n]);
 		}
-		this.FlashString.Append(string.Empty);
-		this.FlashString.PopStruct();
-		this.FlashString.PopStruct();
+		FlashString.Append(string.Empty);
+		FlashString.PopStruct();
+		FlashString.PopStruct();
 	}
 
 	public override void OnShowTooltip(string tooltip, params object[] additionalData)

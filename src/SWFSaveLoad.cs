@@ -7,8 +7,8 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Galaxy;
 using Backend.Galaxy.GalaxyModels;
-using Backend.ScriptingManager;
 using UnityEngine;
+using Scaleform;
 
 /// <summary>
 /// Save list screen: lists saves newest first, and loads or deletes one only after confirmation and
@@ -21,7 +21,7 @@ public class SWFSaveLoad : SWFMovie
 	private bool bMultiplayer;
 
 	public SWFSaveLoad(string swfPath)
-		: base(swfPath, 1)
+		: base(swfPath, (ScaleModeType)1)
 	{
 	}
 

@@ -6,8 +6,8 @@ using Backend;
 using Backend.Core;
 using Backend.Civilizations;
 using Backend.Fleets;
-using Backend.Star;
 using Backend.Tactical;
+using Scaleform;
 
 
 /// <summary>
@@ -1364,7 +1364,7 @@ public class SWFShipBlueprintManagement : SWFMovie
         // dronesPerGroup. For example, two cannons at 4 DPS with 3 drones gives 24.
         if (module.weaponType != null && module.weaponType.dronesPerGroup > 0) // drones!
         {
-            if (module.weaponType.GetFighterType() != ShipModuleWeaponType.FighterType.None || module.key == "shipmodule_automated_repair_unit")
+            if (module.weaponType.GetFighterType() != ShipHullType.SquadronType.NONE || module.key == "shipmodule_automated_repair_unit")
             {
                 newDPS = 0;
                 showWeaponDPS = false;
@@ -2236,7 +2236,7 @@ public class SWFShipBlueprintManagement : SWFMovie
 
 	private void SendBlueprintAction(bool isEdit, int bpID)
 	{
-        ActionBlueprintEditor.EditorAction action = isEdit ? ActionBlueprintEditor.EditorAction.Edit : ActionBlueprintEditor.EditorAction.Add;
+        ActionBlueprintEditor.EditorAction action = isEdit ? ActionBlueprintEditor.EditorAction.Upgrade : ActionBlueprintEditor.EditorAction.Build;
         Client.Send(new ActionBlueprintEditor(Client.GetLocalPlayerCivilization(), bpTemp.GetData(), action));
 	}
 

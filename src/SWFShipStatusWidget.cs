@@ -1,5 +1,4 @@
 using Backend;
-using FlashUI;
 using Scaleform;
 using UnityEngine;
 

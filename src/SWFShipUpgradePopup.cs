@@ -3,6 +3,7 @@ using System.Linq;
 using Backend.Civilizations;
 using Backend.Fleets;
 using UnityEngine;
+using Scaleform;
 
 /// <summary>
 /// Popup listing ship blueprints with an upgrade, what the upgrade costs for all matching ships,
@@ -21,7 +22,7 @@ public class SWFShipUpgradePopup : SWFMovie
 	private bool selectFleetAfterUpgrade;
 
 	public SWFShipUpgradePopup(string swfPath)
-		: base(swfPath, 1)
+		: base(swfPath, (ScaleModeType)1)
 	{
 	}
 

@@ -268,21 +268,21 @@ public class SWFShipsIcons : SWFMovie
       {
          Vector2 screenPos = GetShip2DPos(it.transform.position);
 
-         this.FlashString.Clear();
-         this.FlashString.Append(it.FleetIconID);
-         this.FlashString.Append(it.FocusedFleet.Owner.race.color);
-         this.FlashString.Append(it.GetFleetStateName());
+         FlashString.Clear();
+         FlashString.Append(it.FleetIconID);
+         FlashString.Append(it.FocusedFleet.Owner.race.color);
+         FlashString.Append(it.GetFleetStateName());
 
          string type = it.GetShipType();
          // Only the first character of the ship type is sent when an icon is added; refreshes send
          // the full string.
-         this.FlashString.Append(type[0]);
-         this.FlashString.Append("unused");
-         this.FlashString.Append(screenPos.x);
-         this.FlashString.Append(screenPos.y);
+         FlashString.Append(type[0]);
+         FlashString.Append("unused");
+         FlashString.Append(screenPos.x);
+         FlashString.Append(screenPos.y);
 
 
-         this.CallSWFMethod("AddShipIcon", this.FlashString.ToString());
+         this.CallSWFMethod("AddShipIcon", FlashString.ToString());
       }
 
       //Moving added to NotChanged and UpdatePos, not optimal but works
@@ -306,20 +306,20 @@ public class SWFShipsIcons : SWFMovie
 
    private void InternalUpdateFleetIconFlagsPositions()
    {
-      this.FlashString.Clear();
+      FlashString.Clear();
 
       foreach (var it in this.iconFlagsNotChanged)
       {
          Vector2 screenPos = GetShip2DPos(it.transform.position);
 
-         this.FlashString.PushStruct();
-         this.FlashString.Append(it.FleetIconID);
-         this.FlashString.Append(screenPos.x);
-         this.FlashString.Append(screenPos.y);
-         this.FlashString.PopStruct();
+         FlashString.PushStruct();
+         FlashString.Append(it.FleetIconID);
+         FlashString.Append(screenPos.x);
+         FlashString.Append(screenPos.y);
+         FlashString.PopStruct();
       }
 
-      string flashString = this.FlashString.ToString();
+      string flashString = FlashString.ToString();
       // An empty string means there are no icons, so the movie call is skipped.
       if (flashString.Length > 0)
       {
@@ -331,26 +331,26 @@ public class SWFShipsIcons : SWFMovie
 
    private void InternalRefreshFleetIconFlagsInfo()
    {
-      this.FlashString.Clear();
+      FlashString.Clear();
 
       foreach (var it in this.iconFlagsChanged)
       {
          Vector2 screenPos = GetShip2DPos(it.transform.position);
 
-         this.FlashString.PushStruct();
-         this.FlashString.Append(it.FleetIconID);
-         this.FlashString.Append(screenPos.x);
-         this.FlashString.Append(screenPos.y);
-         this.FlashString.Append(it.Owner.race.color);
-         this.FlashString.Append(it.GetFleetStateName());
+         FlashString.PushStruct();
+         FlashString.Append(it.FleetIconID);
+         FlashString.Append(screenPos.x);
+         FlashString.Append(screenPos.y);
+         FlashString.Append(it.Owner.race.color);
+         FlashString.Append(it.GetFleetStateName());
 
          string type = it.GetShipType();
-         this.FlashString.Append(type);
-         this.FlashString.Append(type);
-         this.FlashString.PopStruct();
+         FlashString.Append(type);
+         FlashString.Append(type);
+         FlashString.PopStruct();
       }
 
-      string flashString = this.FlashString.ToString();
+      string flashString = FlashString.ToString();
       if (flashString.Length > 0)
       {
          int aspectRatio = 1;//Formerly used to compensate flash sizing

@@ -38,12 +38,12 @@ public class SWFSinglePlayer : SWFMovie
     {
         this.CheckLoadFiles();
         this.OutputBuildDataUCP();
-        this.FlashString.Clear();
-        this.FlashString.Append("UPPER:FE_SINGLE_PLAYER");
-        this.FlashString.Append("FE_CAMPAIGN_MODE");
-        this.FlashString.Append(this.hasDefaultSave.ToString());
-        this.FlashString.Append(this.hasSavedGames.ToString());
-        this.CallSWFMethod("FillScreen", this.FlashString.ToString());
+        FlashString.Clear();
+        FlashString.Append("UPPER:FE_SINGLE_PLAYER");
+        FlashString.Append("FE_CAMPAIGN_MODE");
+        FlashString.Append(this.hasDefaultSave.ToString());
+        FlashString.Append(this.hasSavedGames.ToString());
+        this.CallSWFMethod("FillScreen", FlashString.ToString());
     }
 
     private void OutputBuildDataUCP()
@@ -72,7 +72,7 @@ public class SWFSinglePlayer : SWFMovie
         {
             TimelineManager.Get().SetCloudUsage(true);            
             List<string> cloudSaves = new List<string>();
-            TimelineManager.Get().GetAvailableSavegames(ref cloudSaves);
+            TimelineManager.Get().GetAvailableSavegames(ref cloudSaves, false);
             this.hasSavedGames = cloudSaves.Count > 0;
             TimelineManager.Get().SetCloudUsage(false);
         }
@@ -92,12 +92,12 @@ public class SWFSinglePlayer : SWFMovie
     public void SkipAnimation()
     {
         this.CheckLoadFiles();
-        this.FlashString.Clear();
-        this.FlashString.Append("UPPER:FE_SINGLE_PLAYER");
-        this.FlashString.Append("FE_CAMPAIGN_MODE");
-        this.FlashString.Append(this.hasDefaultSave.ToString());
-        this.FlashString.Append(this.hasSavedGames.ToString());
-        this.CallSWFMethod("SkipAnimation", this.FlashString.ToString());
+        FlashString.Clear();
+        FlashString.Append("UPPER:FE_SINGLE_PLAYER");
+        FlashString.Append("FE_CAMPAIGN_MODE");
+        FlashString.Append(this.hasDefaultSave.ToString());
+        FlashString.Append(this.hasSavedGames.ToString());
+        this.CallSWFMethod("SkipAnimation", FlashString.ToString());
     }
 
     public void PlayAnimation()
@@ -120,7 +120,7 @@ public class SWFSinglePlayer : SWFMovie
                 new ButtonData("FE_CLOSE", "OnPopupCancel")
             };
 
-            UIManager.Get().ShowPopup("FE_HALL_OF_FAME", TimelineManager.Get().GetHallOfFameData(), buttonDataList);
+            UIManager.Get().ShowPopup("FE_HALL_OF_FAME", TimelineManager.Get().GetHallOfFameData(-1), buttonDataList);
             return;
         }
 
@@ -316,7 +316,7 @@ public class SWFSinglePlayer : SWFMovie
                 return;
             }
 
-            if(!TimelineManager.Get().IsSaveDlcCompatible(TimelineManager.Get().GetDefaultSave()))
+            if(!TimelineManager.Get().IsSaveDlcCompatible(TimelineManager.Get().GetDefaultSave(), false))
             {
                 string errorTitle = Localization.Get().GetText("FE_ERROR");
                 string invalidSaveStr = Localization.Get().GetText("FE_INVALIDSAVEDLC");
@@ -329,7 +329,7 @@ public class SWFSinglePlayer : SWFMovie
                 return;
             }
 
-            if (!TimelineManager.Get().IsSaveModCompatible(TimelineManager.Get().GetDefaultSave()))
+            if (!TimelineManager.Get().IsSaveModCompatible(TimelineManager.Get().GetDefaultSave(), false))
             {
                 string errorTitle = Localization.Get().GetText("FE_ERROR");
                 string invalidSaveStr = Localization.Get().GetText("FE_INVALIDSAVEMOD");

@@ -1,7 +1,5 @@
 using Backend;
-using FlashUI;
 using Scaleform;
-using SimpleJSON;
 using UnityEngine;
 
 /// <summary>

@@ -803,7 +803,7 @@ public class SWFTactical : SWFMovie
     {
         AudioManager.Ref.Play("TACTICAL_BUTTON");
         Client.Send(new ActionTacticalUserOrder(stv.tacticalController.GetSquadronShipsByID(),
-            new TacticalOrderChangeProfile(profile)));
+            new TacticalOrderChangeProfile(profile), false));
     }
 
     public void OnChangeFormation(string formation)
@@ -816,13 +816,13 @@ public class SWFTactical : SWFMovie
             // cached right away, while a fixed shape invalidates the selection so it is redrawn.
             if (formationType.key == "formation_automatic")
             {
-                Client.Send(new ActionTacticalUserOrder(stv.tacticalController.GetSquadronShipsByID(), new TacticalOrderToggleAutoFormation()));
+                Client.Send(new ActionTacticalUserOrder(stv.tacticalController.GetSquadronShipsByID(), new TacticalOrderToggleAutoFormation(), false));
 
                 currentFormation = formationType.key;
             }
             else
             {
-                Client.Send(new ActionTacticalUserOrder(stv.tacticalController.GetSquadronShipsByID(), new TacticalOrderChangeFormation(formationType)));
+                Client.Send(new ActionTacticalUserOrder(stv.tacticalController.GetSquadronShipsByID(), new TacticalOrderChangeFormation(formationType), false));
                 stv.tacticalController.InvalidateSelectedSquadrons();
             }
         }
@@ -952,9 +952,9 @@ public class SWFTactical : SWFMovie
         // Autocast is forced on for the player's task force while the camera is cinematic, and
         // released in any other camera mode.
         if (stv.tacticalController.cameraMode != TacticalController.CameraMode.Cinematic)
-            Client.Send(new ActionTacticalUserOrder(new List<int>(), new TacticalAdmiralOrderForceAutocast(stv.Battlefield.GetPlayerTaskForce(Client.GetLocalPlayer().playerID), false)));
+            Client.Send(new ActionTacticalUserOrder(new List<int>(), new TacticalAdmiralOrderForceAutocast(stv.Battlefield.GetPlayerTaskForce(Client.GetLocalPlayer().playerID), false), false));
         else
-            Client.Send(new ActionTacticalUserOrder(new List<int>(), new TacticalAdmiralOrderForceAutocast(stv.Battlefield.GetPlayerTaskForce(Client.GetLocalPlayer().playerID), true)));
+            Client.Send(new ActionTacticalUserOrder(new List<int>(), new TacticalAdmiralOrderForceAutocast(stv.Battlefield.GetPlayerTaskForce(Client.GetLocalPlayer().playerID), true), false));
 
         // The localization key is built from the mode name in upper case. For example, TopDown
         // gives ID_CAMERA_TOPDOWN.
@@ -1016,7 +1016,7 @@ public class SWFTactical : SWFMovie
         float currentSpeedFrontend = v == 0f ? float.Epsilon : v;
 
         Client.Send(new ActionTacticalUserOrder(stv.tacticalController.GetSquadronShipsByID(),
-            new TacticalOrderChangeSpeed(currentSpeedFrontend)));
+            new TacticalOrderChangeSpeed(currentSpeedFrontend), false));
     }
 
 
@@ -1031,7 +1031,7 @@ public class SWFTactical : SWFMovie
         stv.tacticalOverlay.OnMinMaxRangeChanged();
         currentMaxRange = v;
         Client.Send(new ActionTacticalUserOrder(stv.tacticalController.GetSquadronShipsByID(),
-            new TacticalOrderAttackRange(v * stv.tacticalController.SelectedSquadron.TacticalSquadron.leadShip.weaponsMaxRange, TacticalOrderAttackRange.Type.MAXIMUM)));
+            new TacticalOrderAttackRange(v * stv.tacticalController.SelectedSquadron.TacticalSquadron.leadShip.weaponsMaxRange, TacticalOrderAttackRange.Type.MAXIMUM), false));
     }
 
     public void UpdateMinRange(string value)
@@ -1043,7 +1043,7 @@ public class SWFTactical : SWFMovie
         stv.tacticalOverlay.OnMinMaxRangeChanged();
         currentMinRange = v;
         Client.Send(new ActionTacticalUserOrder(stv.tacticalController.GetSquadronShipsByID(),
-            new TacticalOrderAttackRange(v * stv.tacticalController.SelectedSquadron.TacticalSquadron.leadShip.weaponsMaxRange, TacticalOrderAttackRange.Type.MINIMUM)));
+            new TacticalOrderAttackRange(v * stv.tacticalController.SelectedSquadron.TacticalSquadron.leadShip.weaponsMaxRange, TacticalOrderAttackRange.Type.MINIMUM), false));
 
     }
 
@@ -1132,12 +1132,12 @@ public class SWFTactical : SWFMovie
     {
         AudioManager.Ref.Play("TACTICAL_SPECIALS");
         Client.Send(new ActionTacticalUserOrder(stv.tacticalController.GetSquadronShipsByID(),
-            new TacticalOrderToggleModule(stv.tacticalController.SelectedSquadron.TacticalSquadron, weaponKey, true)));
+            new TacticalOrderToggleModule(stv.tacticalController.SelectedSquadron.TacticalSquadron, weaponKey, true), false));
     }
 
     public void AutocastSlot(int index)
     {
-        Client.Send(new ActionTacticalUserOrder(stv.tacticalController.GetSquadronShipsByID(), new TacticalOrderToggleWeapon(stv.tacticalController.SelectedSquadron.TacticalSquadron, index)));
+        Client.Send(new ActionTacticalUserOrder(stv.tacticalController.GetSquadronShipsByID(), new TacticalOrderToggleWeapon(stv.tacticalController.SelectedSquadron.TacticalSquadron, index), false));
     }
 
     public void SetCinematicMode(bool value)
@@ -1493,7 +1493,7 @@ public class SWFTactical : SWFMovie
 
     public void OnAdmiralButtonClick()
     {
-        Client.Send(new ActionTacticalUserOrder(new List<int>(), new TacticalOrderToggleAdmiral(stv.Battlefield.GetPlayerTaskForce(Client.GetLocalPlayer().playerID))));
+        Client.Send(new ActionTacticalUserOrder(new List<int>(), new TacticalOrderToggleAdmiral(stv.Battlefield.GetPlayerTaskForce(Client.GetLocalPlayer().playerID)), false));
     }
 
     public void FillCommandGroups(List<TacticalShipVisual>[] groups, int idx)

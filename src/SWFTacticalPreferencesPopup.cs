@@ -1,6 +1,5 @@
 using UnityEngine;
 using Scaleform;
-using Backend.Utils;
 
 public class SWFTacticalPreferencesPopup : SWFMovie
 {

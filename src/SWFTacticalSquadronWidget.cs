@@ -1,6 +1,4 @@
 using Backend;
-using Backend.Tactical.Squadrons.New;
-using Game.Tactical;
 using Scaleform;
 using UnityEngine;
 

@@ -63,6 +63,31 @@ public partial class SWFTimeLapse : SWFMovie
         CallSWFMethod("FillData", FlashString.ToString());
     }
 
+    /// <summary>
+    /// Legend of the charts: for each civilization in the timeline its id, as FillData sends it,
+    /// then name, color and logo; civilizations not met are shown as unknown.
+    /// </summary>
+    public void FillCivsData()
+    {
+        Civilization localPlayerCiv = Client.GetUniverse().GetLocalPlayerCivilization();
+        FlashString.Clear();
+
+        foreach (string raceKey in TimelineManager.Get().current.timelineStats.Keys)
+        {
+            Civilization civ = Client.GetUniverse().GetCivilizationByRaceKey(raceKey);
+            bool known = localPlayerCiv.HasRelationshipWith(civ) || civ.IsLocal(true);
+
+            FlashString.PushStruct();
+            FlashString.Append(civ.ID);
+            FlashString.Append(known ? civ.Name : "RACE_TYPE_UNKNOWN");
+            FlashString.Append(known ? civ.race.color.ToString() : "0x666666");
+            FlashString.Append(known ? civ.race.logo : "assets/races/UNKNOWN/logo.png");
+            FlashString.PopStruct();
+        }
+
+        CallSWFMethod("FillCivsData", FlashString.ToString());
+    }
+
     public void SetTurnSelectionEnable()
     {
         // Rewinding is offered only when there is history and the game runs in single-player mode.

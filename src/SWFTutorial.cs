@@ -69,7 +69,7 @@ public class SWFTutorial : SWFMovie
         
         switch (step)
         {
-            case MessageGuidedTutorial.Step.S00_Unknown:
+            case MessageGuidedTutorial.Step.S00_NoTutorial:
             {
                 SetButtonsVisibilityState(true, true, true, true);
                 DisableGuidedTutorial();

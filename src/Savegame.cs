@@ -20,7 +20,7 @@ public class Savegame
     
     public Dictionary<string, CivStats> timelineStats = new Dictionary<string, CivStats>();
     public List<TurnOffset> timelineOffsets = new List<TurnOffset>();
-    public MatchSetup.ConfigGame config;
+    public Backend.MatchSetup.ConfigGame config;
     public List<string> mods = new List<string>();
     public string localRaceKey;
     public TurnData lastTurnData;

@@ -8,10 +8,8 @@ using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.Diplomacy;
 using Backend.Research;
-using Backend.Colors;
 using Backend.Settlements;
 using Backend.MatchSetup;
-using Backend.Tactics;
 using UnityEngine;
 
 /*

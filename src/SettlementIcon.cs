@@ -1,7 +1,6 @@
 using UnityEngine;
 using Backend;
 using Backend.Settlements;
-using Backend.ScriptingCharts;
 
 /// <summary>
 /// Map icon for one settlement. It is shown only while both the proximity flag and the zoom flag

@@ -173,7 +173,7 @@ public class SettlementsManager : MonoBehaviour
             {
                 ChangeConstructionWorkStatus(changedNode);
             }
-            if (msgOnBuildSettlementChanged.status == MessageOnBuildStatusChanged.BuildStatus.WORKER_ARRIVORBIT)
+            if (msgOnBuildSettlementChanged.status == MessageOnBuildStatusChanged.BuildStatus.CONTINUE_STRUCTURE)
             {
                 ChangeConstructionWorkStatus(changedNode);
             }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Backend.Civilizations;
-using Backend.Races;
 
 // Note: This is also a wrapper for the tech that sets the shield
 public class Shield : MonoBehaviour

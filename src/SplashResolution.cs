@@ -1,7 +1,4 @@
 using System;
-using Improbable.Unity.Core.EntityQueries;
-using Improbable.Collections;
-using Improbable.Player;
 using UnityEngine;
 
 public class SplashResolution : MonoBehaviour

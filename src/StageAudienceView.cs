@@ -2,13 +2,12 @@ using System;
 using UnityEngine;
 using Backend;
 using Backend.Diplomacy;
-using Backend.Diplomacy.AudienceEvent;
+using static Backend.Diplomacy.AudienceEvent;
 using System.Collections;
 using System.Linq;
 using System.Collections.Generic;
 using Backend.Core;
 using System.Diagnostics;
-using Telemetry;
 using Backend.Civilizations;
 
 public class StageAudienceView : Stage
@@ -152,7 +151,7 @@ public class StageAudienceView : Stage
             bool announcementAudience = false;
             if(message != null)
             {
-                announcementAudience = message.GetAudienceEventData().GetEventKey() == EventKey.AUDIENCE_ANNOUNCEMENT;
+                announcementAudience = message.GetAudienceEventData().GetEventKey() == EventKey.AUDIENCE_INTRODUCTION;
             }
             if (audienceCamera.gameObject.GetComponent<FOVToCamera>() != null)
             {
@@ -639,7 +638,7 @@ public class StageAudienceView : Stage
         {
             // Telemetry errors are caught so a failure there never drops the message, which was
             // queued before this call.
-            Telemetry.Telemetry.Instance.AddEvent(GetTelemetryClientEventAudience(message));
+            Telemetry.Instance.AddEvent(GetTelemetryClientEventAudience(message));
         }
         catch (Exception e) 
         {
@@ -1301,10 +1300,10 @@ public class StageAudienceView : Stage
 
     public Telemetry.TelemetryEvent GetTelemetryClientEventAudience(MessageAudienceFrontend message)
     {
-        if (!Telemetry.Telemetry.UseTelemetry())
+        if (!Telemetry.UseTelemetry())
             return null;
 
-        var e = Telemetry.Telemetry.CreateTelemetryEvent("Audience");
+        var e = Telemetry.CreateTelemetryEvent("Audience");
         // Only audiences aimed at the local civilisation are logged. Any other audience returns
         // null.
         if (e == null || message == null || message.GetTargetID() != Backend.Core.Client.GetLocalCivilizationID())
@@ -1470,7 +1469,7 @@ public class StageAudienceView : Stage
             }
 
             // A warning with no deal and no negotiate action ends in EXIT.
-            if (message.GetDeal() == null && message.GetNegociateActionType() == MessageAudienceFrontend.AudienceNegociateActionType.NONE)
+            if (message.GetDeal() == null && message.GetNegociateActionType() == MessageAudienceFrontend.AudienceNegociateActionType.SIMPLE)
             {
                 if (message.GetAudienceEventData().GetEventKey() == EventKey.AUDIENCE_WARNING)
                 {
@@ -2160,8 +2159,8 @@ public class StageAudienceView : Stage
                 StageAudienceView.Instance.swfAudience.ChangeState(SWFAudience.SWFAudienceState.EXIT);
 
                 var responseDealNegociationType = response ?
-                    MessageAudienceFrontend.AudienceNegociateActionType.OFFER_ACCEPT :
-                    MessageAudienceFrontend.AudienceNegociateActionType.OFFER_REJECT;
+                    MessageAudienceFrontend.AudienceNegociateActionType.ACCEPT :
+                    MessageAudienceFrontend.AudienceNegociateActionType.DECLINE;
 
                 Client.Send(new ActionPlayerDeal(StageAudienceView.Instance.GetRelationship().GetInverseRelationship(),
                            responseDealNegociationType, deal.GetOffer(), deal.GetDemand()));

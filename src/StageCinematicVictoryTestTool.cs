@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using DUI;
 using Backend.Civilizations;
-using Backend.Core.Universe;
+using static Backend.Core.Universe;
 
 /// <summary>
 /// Test scene for victory cinematics. It stores the subtitle language, voice language, subtitle

@@ -5,7 +5,7 @@ using System.Collections;
 using Backend.Civilizations;
 using System.Collections.Generic;
 using System.Linq;
-using Backend.Core.Universe;
+using static Backend.Core.Universe;
 
 /// <summary>
 /// Stage that plays the winner's victory cinematic. Each Launch first runs CleanUp, so a relaunch
@@ -71,11 +71,11 @@ public class StageCinematicVictoryView : Stage
     private UIStateCinematicVictory uiState;
 
     /// <summary>
-    /// Diplomatic and None victories never get a cinematic; every other type does.
+    /// Diplomatic and Excellence victories never get a cinematic; every other type does.
     /// </summary>
     public static bool MustShowCinematicVictory(VictoryType victoryType)
     {
-        return victoryType != VictoryType.None && victoryType != VictoryType.Diplomatic;
+        return victoryType != VictoryType.Excellence && victoryType != VictoryType.Diplomatic;
     }
 
     void Awake()
@@ -204,7 +204,7 @@ public class StageCinematicVictoryView : Stage
         string placeholderLocator = prefabPath;
         // The race name fills both {0} and {2}. For example, race "Foo" with victory "Military"
         // gives ".../EndGame/Foo/Victory_Military_Foo".
-        placeholderLocator = placeholderLocator.Format(raceName, victoryType, raceName);
+        placeholderLocator = string.Format(placeholderLocator, raceName, victoryType, raceName);
         GameObject pref = AssetManager.Get().Resource<GameObject>(placeholderLocator, false);
         return pref != null;
     }
@@ -227,12 +227,12 @@ public class StageCinematicVictoryView : Stage
 
 		// Instantiate cinematic
 		string placeholderLocator = prefabPath;
-		placeholderLocator = placeholderLocator.Format(race.filename, victoryType, race.filename);
+		placeholderLocator = string.Format(placeholderLocator, race.filename, victoryType, race.filename);
 		GameObject cinematicPrefab = AssetManager.Get().Resource<GameObject>(placeholderLocator, false);
 		if (cinematicPrefab == null)
 		{
 			string placeholderMsg = "[StageVictoryView] Can not find Cinematic Victory from path: [{0}]. Try to load Default Placeholder cinematic from path: [{1}]!";
-			placeholderMsg = placeholderMsg.Format(placeholderLocator, placeHolderPrefabPath);
+			placeholderMsg = string.Format(placeholderMsg, placeholderLocator, placeHolderPrefabPath);
 			Debug.LogWarning(placeholderMsg);
 
 			cinematicPrefab = AssetManager.Get().Resource<GameObject>(placeHolderPrefabPath, false);
@@ -300,7 +300,7 @@ public class StageCinematicVictoryView : Stage
 
 		string id = "{0}_victory";
 		// The id is the victory type lowercased plus "_victory", for example "military_victory".
-		id = id.Format(victoryType);
+		id = string.Format(id, victoryType);
 		id = id.ToLower();
 
         var canvasUI = this.GetComponentsInChildren<Canvas>(true).FirstOrDefault(m => m.gameObject.name == "Canvas");
@@ -387,14 +387,14 @@ public class StageCinematicVictoryView : Stage
 	private void PlayMusic(RaceType race, VictoryType victoryType)
 	{
 		string musicKey = "VICTORY_{0}";
-		musicKey = musicKey.Format(victoryType.ToString().ToUpper());
+		musicKey = string.Format(musicKey, victoryType.ToString().ToUpper());
 		AudioManager.Ref.Play(musicKey, null, false, race.filename);
 	}
 
 	private void PlayAmbienceMusic(RaceType race, VictoryType victoryType)
 	{
 		string ambienceKey = "VICTORY_{0}_AMBIENCE";
-		ambienceKey = ambienceKey.Format(victoryType.ToString().ToUpper());
+		ambienceKey = string.Format(ambienceKey, victoryType.ToString().ToUpper());
 		AudioManager.Ref.Play(ambienceKey, null, false, race.filename);
 	}
 

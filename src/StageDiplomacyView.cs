@@ -187,7 +187,7 @@ public class StageDiplomacyView : Stage {
       // Only the initial greeting aimed at the local civilization marks the sender as met.
       if(messageAudienceFront != null &&
           messageAudienceFront.GetTargetID() == Client.GetUniverse().GetLocalCivID() &&
-          messageAudienceFront.GetAudienceEventData().GetEventKey() == AudienceEventData.AudienceEvents.INITIAL_GREETING
+          messageAudienceFront.GetAudienceEventData().GetEventKey() == AudienceEvent.EventKey.AUDIENCE_INTRODUCTION
         )
       {
         MajorCivilization civ = Client.GetUniverse().GetCivilizationByID(messageAudienceFront.GetSenderID()) as MajorCivilization;

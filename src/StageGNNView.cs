@@ -535,7 +535,7 @@ public class StageGNNView : Stage
         subtitlePlayer.Create("ContentPrefabs/UI/UI Subtitles GNN");
     }
 
-    public void PlaySubtitles(Yaml.GenericSubtitle subtitles)
+    public void PlaySubtitles(GenericSubtitle subtitles)
     {
         if (subtitles == null)
         {

@@ -293,7 +293,7 @@ public class StageGalacticCouncilView : Stage
             
             emperors.Add(sortedVoters[i], obj);
             emperors[sortedVoters[i]].GetComponentInChildren<EmperorController>().Empire = sortedVoters[i];
-            emperors[sortedVoters[i]].GetComponentInChildren<EmperorController>().ResetAnimator();
+            emperors[sortedVoters[i]].GetComponentInChildren<EmperorController>().ResetAnimator(i < sortedVoters.Count / 2);
             emperors[sortedVoters[i]].transform.parent = transform;
 
             // Integer division puts the smaller half on the left: with 5 voters, indices 0 and 1
@@ -328,7 +328,7 @@ public class StageGalacticCouncilView : Stage
         // candidateOffset away.
         RelocateEmperor(candidates[council.candidateA], Vector3.right * candidateOffset);
         candidates[council.candidateA].GetComponentInChildren<EmperorController>().Empire = council.candidateA;
-        candidates[council.candidateA].GetComponentInChildren<EmperorController>().ResetAnimator();
+        candidates[council.candidateA].GetComponentInChildren<EmperorController>().ResetAnimator(false);
         candidates[council.candidateA].SetActive(false);
 
         string shieldPathB = Client.Get().ShieldResource(council.candidateB.race.filename);

@@ -6,22 +6,14 @@ using Backend.Espionage;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Leaders;
-using Backend.Mana;
 using Backend.Notifications;
-using Backend.Populations;
 using Backend.Research;
-using Backend.ScriptingSystem;
 using Backend.Settlements;
-using Amib.Threading;
-using Backend.View3d;
-using Localization;
 using ProtoBuf;
 using QiHe.Yaml.Grammar;
-using QiHe.Yaml.Serialization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Worlds;
 using UnityEngine;
 
 /// <summary>
@@ -198,7 +190,7 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
         VelnotoGame.Get().MsgSink.RegisterObserver<MessageOnAntaranPortalOpened>(this);
         VelnotoGame.Get().MsgSink.RegisterObserver<MessageOnAntaranPortalClosed>(this);
         VelnotoGame.Get().MsgSink.RegisterObserver<MessageServerStatusChanged>(this);
-        Localization.Localization.Get().Messages.RegisterObserver<Localization.MessageOnMainLanguageChanged>(this);
+        Localization.Get().Messages.RegisterObserver<Localization.MessageOnMainLanguageChanged>(this);
 
         base.OnStageLoaded();
 
@@ -261,7 +253,7 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
 
     public override void OnStageDestroyed()
     {
-		Localization.Localization.Get().Messages.UnregisterObserver<Localization.MessageOnMainLanguageChanged>(this);
+		Localization.Get().Messages.UnregisterObserver<Localization.MessageOnMainLanguageChanged>(this);
 		VelnotoGame.Get().MsgSink.UnregisterObserver<MessageServerStatusChanged>(this);
 		VelnotoGame.Get().MsgSink.UnregisterObserver<MessageOnAntaranPortalClosed>(this);
         VelnotoGame.Get().MsgSink.UnregisterObserver<MessageOnAntaranPortalOpened>(this);
@@ -750,7 +742,7 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
             Vector3 localend = Utils.Vec3ToInvVector3(warpgate.GetEndPoint().position) * setup.scaleGalaxy;
             Quaternion lookrot = Quaternion.LookRotation(localend - localstart);
 
-            GameObject gatego = GameObject.Instantiate((warpgate.linkType == Warpgate.WarpgateLinkType.Artificial) ? this.WarpgatePrefab : this.WormholePrefab,
+            GameObject gatego = GameObject.Instantiate((warpgate.linkType == LinkType.Basic) ? this.WarpgatePrefab : this.WormholePrefab,
                 localstart, lookrot) as GameObject;
             WarpGateVisual warpgateVisual = gatego.GetComponent<WarpGateVisual>();
 
@@ -866,11 +858,11 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
             return;
         }
 
-        // A blocked node shows the Blocked marker, otherwise Transit; nodes without a marker are
+        // A blocked node shows the marker, otherwise it is removed; nodes without a marker are
         // skipped.
         bool newState = nodeData.IsBlocked();
 
-        blocker.Set(newState ? BlockMarker.State.Blocked : BlockMarker.State.Transit);
+        blocker.Set(newState ? BlockMarker.State.Enabled : BlockMarker.State.Disabled);
     }
 
     public void CycleToNextFleet(bool centerEvenIfOutOfContext = false)
@@ -1046,7 +1038,6 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
         else if (message.IsType<MessageOnAntaranSpawnPortalDestroyed>())
         {
             MessageOnAntaranSpawnPortalDestroyed msgAntaranSpawnPortalDestroyed = message as MessageOnAntaranSpawnPortalDestroyed;
-            AntaranSpawnPortal antaranSpawnPortalDestroyed = msgAntaranSpawnPortalDestroyed.GetAntaranSpawnPortal();
 
             bool isVisible = msgAntaranSpawnPortalDestroyed.IsVisible(Client.GetLocalPlayerCivilization());
             bool omniscient = Client.GetUniverse().GetLocalPlayerCivilization().IsOmniscient();
@@ -1348,8 +1339,8 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
                 string audio = "VICTORY_" + victoryMessage.victoryType.ToString().ToUpper() + "_AUDIO";
                 if(StageCinematicVictoryView.MustShowCinematicVictory(victoryMessage.victoryType))
                     audio = string.Empty;
-                UIManager.Get().PushState(new UIStateEndGamePopup(Localization.Localization.Get().GetText(victoriousPlayer.race.filename.ToUpper() + "_VICTORY_TITLE")
-                    , Localization.Localization.Get().GetText(victoriousPlayer.race.filename.ToUpper() + "_VICTORY_" + victoryMessage.victoryType.ToString().ToUpper() + "_DESCRIPTION")
+                UIManager.Get().PushState(new UIStateEndGamePopup(Localization.Get().GetText(victoriousPlayer.race.filename.ToUpper() + "_VICTORY_TITLE")
+                    , Localization.Get().GetText(victoriousPlayer.race.filename.ToUpper() + "_VICTORY_" + victoryMessage.victoryType.ToString().ToUpper() + "_DESCRIPTION")
                     , "assets/popup_headers/" + headerIcon + ".png", audio, victoriousPlayer));
             }
 
@@ -1782,7 +1773,7 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
     {
         if (notification is NotificationColonyRevolt)
         {
-            Client.Get().DispatchMessage(new MessageCameraFocuser(Client.GetUniverse().GetObject(((Client.GetUniverse().GetObject((notification as NotificationColonyRevolt).colonyID)) as Colony).ColonizedPlanet.ID), new List<int>()));
+            Client.Get().DispatchMessage(new MessageCameraFocuser(Client.GetUniverse().GetObject<NavigationNode>(((Client.GetUniverse().GetObject((notification as NotificationColonyRevolt).colonyID)) as Colony).ColonizedPlanet.ID), new List<int>()));
         }
         else if (notification is NotificationIndependentPlanetDiscovered)
         {
@@ -2018,7 +2009,7 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
         else if (notification is NotificationScripted)
         {
             NotificationScripted n = notification as NotificationScripted;
-            List<NotificationScripted.ScriptedAction> actions = n.GetActions();
+            IEnumerable<NotificationScripted.ScriptedAction> actions = n.GetActions();
             foreach (NotificationScripted.ScriptedAction sa in actions)
             {
                 // The target is fetched per action. Actions that need a node stop the whole loop
@@ -2824,7 +2815,7 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
 
         if (independentCiv.IsHatedCivilization(civ))
         {
-            ButtonData okButton = new ButtonData(Localization.Localization.Get().GetText("FE_OK"), "OK", null, null, false);
+            ButtonData okButton = new ButtonData(Localization.Get().GetText("FE_OK"), "OK", null, null, false);
             UIManager.Get().ShowPopup("FE_INDEPENDENT_PLANET_MESSAGE_TITLE", "FE_INDEPENDENT_PLANET_MESSAGE_DESCRIPTION", new ButtonData[] { okButton });
         }
         else if (this.queuedIndependentPlanet != planet)

@@ -223,7 +223,7 @@ public class StageShipBlueprintView : Stage {
         ship.GetComponent<TacticalShipVisual>().enabled = false;
         // Hull classes without their own case, frigates among them, use frigateHeightOffset. The
         // offset goes on the container's local X axis.
-        switch(SerializedData<Backend.Fleets.ShipHullType>.Get(hullKey).hullClass){
+        switch((Backend.Fleets.ShipHullType.HullClassification)SerializedData<Backend.Fleets.ShipHullType>.Get(hullKey).hullClass){
             case Backend.Fleets.ShipHullType.HullClassification.DESTROYER:
                 shipContainer.localPosition = new Vector3(destroyerHeightOffset, 0f, 0f);
                 break;

@@ -190,7 +190,7 @@ public partial class StageTacticalView : Stage, IMessageReceiver
 
 		threadActive = true;
 		thread = new Thread(RunTicks);
-		thread.Priority = ThreadPriority.AboveNormal;
+		thread.Priority = System.Threading.ThreadPriority.AboveNormal;
 		thread.Start();
 
 		UnityEngine.Debug.Log("TOTAL LAUNCH OBJECTS: " + Backend.Core.Client.GetUniverse().objectIDIndex + " vs " + Backend.Core.Server.GetUniverse().objectIDIndex);
@@ -1310,7 +1310,7 @@ public partial class StageTacticalView : Stage, IMessageReceiver
 
         if (contentSettings.GetBool("UseRetroFleets", false) && Backend.Core.Client.Get().RetroFleetsAvailable())
         {
-            obj = InstantiateShipVisual(sPath,"PixelShips", sCiv, ShipHullModel.GetModelName(tacticalShip.blueprint.hull.key, ShipHullModel.ModelType.Retro) + "_pixel");
+            obj = InstantiateShipVisual(sPath,"PixelShips", sCiv, ShipHullModel.GetModelName(tacticalShip.blueprint.hull.key, (int)ShipHullModel.ModelType.Retro) + "_pixel");
         }
         if (obj == null)
         {

@@ -1,11 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 
-[System.Serializable]
-public struct RandomPrefab
-{
-	public GameObject[] objs;
-}
 /// <summary>
 /// While a planet is locked, swaps in a tinted ambient light and spawns one random decoration per
 /// prefab group; unlocking restores both.

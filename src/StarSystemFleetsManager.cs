@@ -750,7 +750,7 @@ public class StarSystemFleetsManager : MonoBehaviour, IFleetManagerListener, IMe
 				&& HasActiveReticle(fissMoving))
 				galaxyView.SetTargetPicking(StageGalaxyView.State.None);
 			
-			fissMoving.PrepareAnimation(reaching ? FleetIconCommon.AnimationState.MoveStop : FleetIconCommon.AnimationState.Move);
+			fissMoving.PrepareAnimation(reaching ? FleetIconCommon.AnimationState.Reach : FleetIconCommon.AnimationState.Move);
 
             Civilization local = Client.GetLocalPlayerCivilization();
             bool isVisibleSrc = visibilitySrc.Get(local.index);

@@ -1,12 +1,8 @@
-using Cloud.Diagnostics;
-using GameCore.Linq;
 
 
 using Backend;
 using GameCore;
 using UnityEngine;
-using Avro.IO;
-using Backend.Localization;
 
 #pragma warning disable 660,661
 

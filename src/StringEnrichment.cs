@@ -382,7 +382,7 @@ public class StringEnrichment
     /// <summary>
     /// A bad format string is logged and returned as it is, so one broken translation never throws.
     /// </summary>
-    public static string Format(string text, object[] values)
+    public static string Format(string text, params object[] values)
     {
         string returnString = text;
 

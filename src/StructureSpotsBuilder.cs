@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Scaleform;
 using UnityEngine;
-using Backend.Data;
 using Backend.Galaxy;
 using Backend.Settlements;
 using System.Linq;

@@ -1,5 +1,4 @@
 using Backend;
-using Backend.HW;
 using UnityEngine;
 
 /// <summary>

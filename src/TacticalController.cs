@@ -16,15 +16,11 @@ using Backend.Civilizations;
 using GameCore.Utils;
 
 using Velnoto;
-using Velnoto.Gameplay;
 
-using Velnoto.Space.Coroutines;
 
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 
-using Backend.Tactical.AI;
 
 public class TacticalController : MonoBehaviour, IMessageReceiver {
 	private StageTacticalView stv;
@@ -437,7 +433,7 @@ public class TacticalController : MonoBehaviour, IMessageReceiver {
             } else {
                // Squadron specials
                for (int i = 0; i < 6; i++) {
-                  if (input.GetActionDown((GameInput.TacticalActions)((int)GameInput.TacticalActions.SPECIAL_0 + i))) {
+                  if (input.GetActionDown((GameInput.TacticalActions)((int)GameInput.TacticalActions.SPECIAL_1 + i))) {
                      var slots = SelectedSquadron.TacticalSquadron.leadShip.specialModules.FindAll(p => !p.weaponSlot.module.isPassive);
                      if (i < slots.Count && slots[i].ReadyToFire()) {
                         stv.uiStateTactical.SWFTacticalCombat.UseSlot(slots[i].Module.key);
@@ -446,8 +442,8 @@ public class TacticalController : MonoBehaviour, IMessageReceiver {
                }
                // Squadron formations
                for (int i = 0; i < 4; i++) {
-                  if (input.GetActionDown((GameInput.TacticalActions)((int)GameInput.TacticalActions.FORMATION_CIRCLE + i))) {
-                     if (TacticalFormationType.availableFormationTypes.Contains((SerializedData<Backend.Tactical.TacticalFormationType>.Get(formationStrings[i])))) {
+                  if (input.GetActionDown((GameInput.TacticalActions)((int)GameInput.TacticalActions.FORMATION_1 + i))) {
+                     if (TacticalFormationType.availableFormationTypes.Contains((SerializedData<Backend.Fleets.TacticalFormationType>.Get(formationStrings[i])))) {
                         stv.uiStateTactical.SWFTacticalCombat.HotkeyChangeformation(formationStrings[i]);
                      }
                   }
@@ -882,7 +878,7 @@ public class TacticalController : MonoBehaviour, IMessageReceiver {
                if (shipsIDs.Count > 0) {  
                   ShowTargetReticle(target, target.ownerSquadronVisual.shipVisuals);
                   TacticalSquadronOrder atkOrder = new TacticalOrderAttack(target.Ship.ownerSquadron, target.Ship, 
-                     shouldAskForTargetSwitch: (!Input.GetKey(KeyCode.RightControl) && !Input.GetKey(KeyCode.LeftControl)));
+                     (!Input.GetKey(KeyCode.RightControl) && !Input.GetKey(KeyCode.LeftControl)), null);
                   Backend.Core.Client.Send(new ActionTacticalUserOrder(shipsIDs, atkOrder, isQueued));
                   InvalidateSelectedSquadrons();                  
                }
@@ -900,12 +896,12 @@ public class TacticalController : MonoBehaviour, IMessageReceiver {
                   // weaponToFireIdx to -1 afterward.
                   if(weaponToFireIdx != -1) {
                      focusAtkOrder = new TacticalOrderAttack(target.Ship.ownerSquadron, target.Ship, 
-                        shouldAskForTargetSwitch: false, weaponSlotId: weaponToFireIdx);
+                        false, weaponToFireIdx);
                      stv.uiStateTactical.SWFTacticalCombat.UpdateTargetedWeapon(weaponToFireIdx);
                   }
                   else {
                      focusAtkOrder = new TacticalOrderAttack(target.Ship.ownerSquadron, target.Ship, 
-                        shouldAskForTargetSwitch: true);                     
+                        true, null);                     
                   }
                   Backend.Core.Client.Send(new ActionTacticalUserOrder(shipsIDs, focusAtkOrder, isQueued));
                   InvalidateSelectedSquadrons(); 
@@ -1835,7 +1831,7 @@ public class TacticalController : MonoBehaviour, IMessageReceiver {
                ShipModule module = modules[i];
                if (module.isOnlyCivilian) continue;
                if (module.GetName().Length == 0) continue;
-               if (module.bombType != BombType.None) continue;
+               if (module.bombType != ColonyAttackType.None) continue;
                if (module.slot == null) continue;
                if (module.slot.key != "shipslot_special" && module.slot.key != "shipslot_weapon") continue;
 
@@ -2470,7 +2466,7 @@ public class TacticalController : MonoBehaviour, IMessageReceiver {
       VelnotoGame.Get().MsgSink.Dispatch(new MessageTacticalIntroFinished());
       Backend.Core.Client.Send(new ActionTacticalIntroEnded(settings.GetBool("EnableAI", false)));
 
-      tacticalCamera.SkipIntro(skipMouse: false);
+      tacticalCamera.SkipIntro(false);
 
       if (guidedTutStep != MessageGuidedTutorial.Step.S00_NoTutorial) {
          stv.uiStateTactical.SWFTacticalCombat.Pause(true);

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Backend.HW;
 using Backend;
 using Backend.Tactical;
 

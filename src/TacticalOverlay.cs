@@ -750,7 +750,7 @@ public class TacticalOverlay : MonoBehaviour {
 					var ss = Utils.Vector3ToVec3(moveEndPoints[sv.Ship.ID].Count > 0 ? moveEndPoints[sv.Ship.ID].Last() : pos);
 
 					var to = (order as TacticalOrderMove).destiny;
-					var ang = ss.AngleTo(to);
+					var ang = TacticalHelpers.AngleTo(ss, to);
 					// The destination is moved by the ship's formation offset, turned to face the
 					// direction of travel.
 					var whereMove = to + sv.ownerSquadronVisual.TacticalSquadron.GetRelativeSquadronOffset(sv.Ship) * ang;
@@ -849,7 +849,7 @@ public class TacticalOverlay : MonoBehaviour {
 				// The key is read as an index into the blueprint's weapons. An index out of range
 				// gives the default, which has no state and is skipped.
 				var weapon = weapons.ElementAtOrDefault(int.Parse(weaponRangeIdx));
-				WeaponState ws;
+				TacticalShip.WeaponState ws;
 				sv.Ship.weaponSlotToState.TryGetValue(weapon, out ws);
 				if(ws == null) continue;
 

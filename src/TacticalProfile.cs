@@ -1,5 +1,4 @@
 using UnityEngine;
-using Backend.PropertySystem;
 
 [GameDataAttribute]
 public class TacticalProfile

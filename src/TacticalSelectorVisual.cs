@@ -1,9 +1,7 @@
 using UnityEngine;
 using Backend;
-using Backend.Protocol;
 using System;
 using Backend.Fleets;
-using Backend.Data;
 using GameCore.Utils;
 
 /// <summary>

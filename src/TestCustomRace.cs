@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Backend;
 using Backend.Core;
-using Backend.Network;
 using Backend.MatchSetup;
 
 /// <summary>

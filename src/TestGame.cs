@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Backend.Core;
 using Backend.Civilizations;
-using Backend.ModThings;
-using Backend.Network;
 using UnityEngine;
 using Backend.MatchSetup;
 
@@ -39,7 +37,7 @@ public class TestGame : MonoBehaviour, BaseGame
 			// unlock always runs even if the call throws.
 			client.testRun = true;
 
-            client.CreateSinglePlayer("race_human");
+            client.CreateSinglePlayer("race_humans");
 
             // WaitForLocalPackets after each step lets queued actions reach the server before the
             // next step depends on them.
@@ -154,6 +152,8 @@ public class TestGame : MonoBehaviour, BaseGame
     public void Update()
     {
         client.Update();
+        if (CanPassTurn())
+            client.NextTurn();
     }
 
     public void RequestApplicationQuit(bool calledByOnApplicationQuit = false)

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using Backend.Network;
 using System;
 using Backend.Core;
 using Backend.MatchSetup;

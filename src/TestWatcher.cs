@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using Backend;
 using Backend.Core;
-using Backend.Network;
 using Backend.MatchSetup;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using Backend;
 using UnityEngine;
 using Backend.Core;
-using Backend.Net;
 using Backend.Civilizations;
 using ProtoBuf;
 

@@ -79,12 +79,12 @@ public class TimelineManager
 	bool    usingCloud = false;
 
 	/// <summary>
-	/// Cloud saving is forced off on the GOG build. If the per-user cloud folder cannot be created,
-	/// cloud use is turned back off.
+	/// Cloud saving is forced off on the GOG Galaxy network. If the per-user cloud folder cannot be
+	/// created, cloud use is turned back off.
 	/// </summary>
 	public void SetCloudUsage(bool value)
 	{
-		if (GameVersion.ProductType == ProductType.PRODUCT_TYPE_GALAXY_GOG)
+		if (NetworkLayer.Get().GetNetwork() is NetworkGalaxy)
 			value = false;
 
 		usingCloud = value;
@@ -767,7 +767,7 @@ public class TimelineManager
 		{
 			// overwrite defaultName
 			string title = Localization.Get().GetText("FE_ERROR");
-			string description = Localization.Get().GetText("FE_DIFFERENT_SAVE_NAME").Format(defaultName);
+			string description = string.Format(Localization.Get().GetText("FE_DIFFERENT_SAVE_NAME"), defaultName);
 			UIManager.Get().ShowPopup(title, description, new ButtonData(Localization.Get().GetText("FE_OK"), "OK"));
 			return false;
 		}
@@ -1007,7 +1007,7 @@ public class TimelineManager
 	/// Scores are stored as records joined by '^', each with four '|' fields: name, race key,
 	/// difficulty key, score. If the file cannot be read, a built-in table is used.
 	/// </summary>
-	string ReadHallOfFameData()
+	public string ReadHallOfFameData()
 	{
 		string buffer = "";
 		try

@@ -40,6 +40,152 @@ public class TooltipGenerator
 		return self;
 	}
 
+	public const string SHIP_INFO_TITLE = "ID_SHIP_INFO";
+
+	/// <summary>
+	/// Builds the tooltip whose ID a screen sent. context is what the screen is about (colony,
+	/// planet, civilization, blueprint, relationship, deal or ship), extra holds the values the
+	/// movie added, mostly strings. A racial perk key gets the perk tooltip, and any other ID
+	/// without a builder of its own is a localization key shown as one line, formatted with extra.
+	/// </summary>
+	public TooltipDataBase GetTooltip(string key, object context, params object[] extra)
+	{
+		Backend.Settlements.Colony colony = context as Backend.Settlements.Colony;
+		Backend.Civilizations.Civilization civilization = context as Backend.Civilizations.Civilization;
+		if (civilization == null)
+		{
+			civilization = colony != null ? colony.Owner : Backend.Core.Client.GetLocalPlayerCivilization();
+		}
+		Backend.Fleets.ShipBlueprint blueprint = context as Backend.Fleets.ShipBlueprint;
+		switch (key)
+		{
+		case SHIP_INFO_TITLE: return GetTooltipShipInfo(context as ShipInfo);
+		case "ID_LEADER_LORE": return GetTooltipLeaderLore(int.Parse(extra[0].ToString()));
+		case "ID_TOTAL_HULL_POINTS": return GetTooltipTotalHullPoints();
+		case "ID_ARMOR_RESILIENCE": return GetTooltipArmorResilience();
+		case "ID_TOTAL_SHIELD_POINTS": return GetTooltipTotalShieldPoints();
+		case "ID_SHIELD_ABSORPTION": return GetTooltipTotalShieldAbsorption();
+		case "ID_TRAVEL_SPEED_DOTS": return GetTooltipTravelSpeed();
+		case "ID_COMBAT_SPEED": return GetTooltipCombatSpeed();
+		case "ID_AVERAGE_DAMAGE": return GetTooltipAverageDamage();
+		case "ID_BEAM_ATTACK": return GetTooltipBeamAttack(blueprint);
+		case "ID_BEAM_DEFENSE": return GetTooltipBeamDefense(blueprint);
+		case "ID_MISSILE_DEFENSE": return GetTooltipMissileDefense(blueprint);
+		case "ID_PD_EFFECTIVENESS": return GetTooltipPDEffectiveness(blueprint);
+		case "ID_PAYLOAD_VALUE": return GetTooltipPayloadValue();
+		case "ID_PRODUCTION_COST": return GetTooltipShipDesingProductionCost();
+		case "ID_COMMAND_POINTS": return GetTooltipShipDesingCommandPoint();
+		case "TOOLTIP_COLONY_WIDGET1": return GetTooltipColonyWidgetPopulation(colony, extra);
+		case "TOOLTIP_COLONY_WIDGET2": return GetTooltipColonyWidgetProduction(colony, extra);
+		case "TOOLTIP_COLONY_WIDGET": return GetTooltipColonyWidget(colony, extra);
+		case "ID_CITIZEN_OUTPUT": return GetTooltipCitizenOutput(colony, extra);
+		case "ID_COLONY_SECURITY": return GetTooltipColonySecurity(colony);
+		case "TOOLTIP_COLONY_EVENT_POLLUTION": return GetTooltipColonyPollution(colony);
+		case "ID_COLONY_FOUNDATION": return GetTooltipColonyFoundation(colony);
+		case "ID_COLONY_CREDITS": return GetTooltipColonyCredits(colony);
+		case "ID_COLONY_SCIENCE": return GetTooltipColonyResearch(colony);
+		case "ID_COLONY_FOOD": return GetTooltipColonyFood(colony);
+		case "ID_COLONY_PRODUCTION": return GetTooltipColonyProduction(colony);
+		case "ID_COLONY_MORALE": return GetTooltipColonyMorale(colony);
+		case "ID_COLONY_MARINES": return GetTooltipColonyGroundDefense(colony);
+		case "ID_COLONY_POPULATION": return GetTooltipColonyPopulation(colony);
+		case "ID_COLONY_BLOCKADED": return GetTooltipColonyBlockaded(colony);
+		case "ID_PLANETARY_RESOURCE": return GetTooltipPlanetaryResource(colony != null ? colony.ColonizedPlanet : context as Backend.Galaxy.Planet);
+		case "ID_SHIP_WEAPON_DESCRIPTION": return GetTooltipShipWeaponDescription(extra);
+		case "ID_AUDIENCE_DEAL": return GetTooltipDiplomacyDealItem(extra);
+		case "ID_AUDIENCE_DEAL_TRADE_TABLE": return GetTooltipDiplomacyTradeTable(context as Backend.Diplomacy.Deal, extra);
+		case "ID_DIPLOMATIC_DISPOSITION": return GetTooltipDiplomaticDisposition(context as Backend.Diplomacy.Relationship);
+		case "ID_TRAIT_DESCRIPTION": return GetTooltipTraitDescription(extra);
+		case "ID_EMPIRE_TAXES": return GetTooltipEmpireTaxes(civilization);
+		case "ID_FLEET": return GetFleetTooltip(extra);
+		case "ID_RESEARCH_NODE": return GetTooltipResearchNode(civilization, extra);
+		case "ID_RESEARCH_UNLOCK": return GetTooltipResearchUnlock(civilization, extra);
+		case "ID_MODULE_UPGRADES": return GetTooltipModuleUpgrades(extra);
+		case "ID_EMPIRE_RESOURCES": return GetTooltipEmpireResources(civilization);
+		case "ID_EMPIRE_RESEARCH": return GetTooltipEmpireResearch(civilization);
+		case "ID_EMPIRE_ECONOMY": return GetTooltipEmpireEconomy(civilization);
+		case "ID_EMPIRE_COMMAND_POINTS": return GetTooltipEmpireCommandPoints(civilization);
+		case "ID_EMPIRE_SECURITY": return GetTooltipEmpireSecurity(civilization as Backend.Civilizations.MajorCivilization);
+		case "ID_INDEPENDENT_CIVILIZATION_CLASS": return GetTooltipIndependentCivilizationClass(context as Backend.Civilizations.IndependentCivilization);
+		case "ID_INDEPENDENT_CIVILIZATION_RESOURCE": return GetTooltipIndependentCivilizationResource(context as Backend.Civilizations.IndependentCivilization);
+		case "ID_INDEPENDENT_CIVILIZATION_STATUS": return GetTooltipIndependentCivilizationStatus(context as Backend.Civilizations.IndependentCivilization);
+		case "ID_INDEPENDENT_CIVILIZATION_STATUS_BAR": return GetTooltipIndependentCivilizationStatusBar(context as Backend.Civilizations.IndependentCivilization);
+		case "ID_INDEPENDENT_CIVILIZATION_ALLY_WITH": return GetTooltipIndependentCivilizationAllyWith(context as Backend.Civilizations.IndependentCivilization);
+		case "ID_INDEPENDENT_CIVILIZATION_QUEST": return GetTooltipIndependentCivilizationQuest(context as Backend.Civilizations.IndependentCivilization);
+		case "ID_INDEPENDENT_CIVILIZATION_GIFT": return GetTooltipIndependentCivilizationGift(context as Backend.Civilizations.IndependentCivilization);
+		case "ID_INDEPENDENT_CIVILIZATION_DEMAND": return GetTooltipIndependentCivilizationDemand(context as Backend.Civilizations.IndependentCivilization);
+		case "ID_INDEPENDENT_CIVILIZATION_SHARE_TECH": return GetTooltipIndependentCivilizationShareTech(context as Backend.Civilizations.IndependentCivilization);
+		case "ID_SHIP_MODULE_WEAPON": return GetTooltipShipModuleWeapon(extra);
+		case "ID_EMPTY_SLOT": return GetTooltipEmptySlot(blueprint, extra);
+		case "ID_WEAPONS_POPUP": return GetTooltipWeaponsPopup(extra);
+		case "ID_SHIP_MODULE_ON_SHIP": return GetTooltipShipModuleOnShip(blueprint, extra);
+		case "ID_SHIP_MODULE_ON_LIST": return GetTooltipShipModuleOnList(blueprint, extra);
+		case "ID_SHIP_MODULE": return GetTooltipShipModule(extra);
+		case "ID_SHIP_MODULE_INFO": return GetShipModuleTooltip(extra);
+		case "ID_WEAPON_MODIFIER": return GetTooltipWeaponModifier(extra);
+		case "ID_TACTICAL_WEAPON": return GetTacticalWeaponStats(extra);
+		case "ID_TACTICAL_SPECIAL": return GetTacticalSpecialStats(blueprint, extra);
+		case "ID_TACTICAL_WEAPON_STATE": return GetTacticalWeaponStateStats(extra);
+		case "ID_TACTICAL_COMBAT_SPEED": return GetTacticalCombatSpeedStats(extra);
+		case "ID_TACTICAL_ATTACK_RATING_DETAIL": return GetTacticalAttackRatingStats(blueprint ?? GetBlueprint(extra));
+		case "ID_TACTICAL_DEFENSE_RATING_DETAIL": return GetTacticalDefenseRatingStats(blueprint ?? GetBlueprint(extra));
+		case "ID_TACTICAL_SHIELD": return GetTacticalShieldStats(extra);
+		case "ID_PROFILE": return GetProfileTooltip(extra);
+		case "ID_FORMATION": return GetFormationTooltip(extra);
+		case "ID_PAUSE_PLAY": return GetPlayTooltip();
+		case "ID_SLOW": return GetSlowTooltip();
+		case "ID_FAST": return GetFastTooltip();
+		case "ID_CAMERA": return GetCameraTooltip();
+		case "ID_MATCH_SPEED": return GetMatchSpeedTooltip();
+		case "ID_CEASE_FIRE": return GetCeaseFireTooltip();
+		case "ID_ATTACK": return GetAttackTooltip();
+		case "ID_MOVE": return GetMoveTooltip();
+		case "ID_HOLD_POSITION": return GetHoldPositionTooltip();
+		case "ID_SPEED_SLIDER": return GetSpeedSliderTooltip();
+		case "ID_ENGAGE_SLIDER": return GetEngageSliderTooltip();
+		case "ID_RETREAT": return GetRetreatTooltip(extra);
+		case "ID_AUTO_PAUSE": return GetAutoPauseTooltip();
+		case "ID_STATUS_EFFECT": return GetStatusEffectTooltip(extra);
+		case "ID_ESPIONAGE_MISSION": return GetEspionageMissionTooltip(extra[0].ToString());
+		case "TOOLTIP_ECONOMIC_VICTORY_AVAILABLE": return GetEconomicVictoryTooltip(key);
+		}
+		if (SerializedData<Backend.Civilizations.RacialPerk>.Has(key))
+		{
+			return GetRacialPerkTooltip(key);
+		}
+		TooltipData tooltipData = new TooltipData();
+		tooltipData.PushLine(extra == null || extra.Length == 0 ? StringEnrichment.Get().GetLoc(key) : Localization.Format(key, extra), string.Empty);
+		return tooltipData;
+	}
+
+	/// <summary>
+	/// The blueprint whose ID the movie sent as the first extra value.
+	/// </summary>
+	private Backend.Fleets.ShipBlueprint GetBlueprint(object[] extra)
+	{
+		return Backend.Core.Client.GetUniverse().GetObject<Backend.Fleets.ShipBlueprint>(int.Parse(extra[0].ToString()));
+	}
+
+	/// <summary>
+	/// One ship of a fleet: name, hull left of the design's total, its leader, then each weapon
+	/// with count and mod shorthands.
+	/// </summary>
+	private TooltipData GetTooltipShipInfo(ShipInfo ship)
+	{
+		TooltipData tooltipData = new TooltipData();
+		tooltipData.PushLine("<b>" + ship.Name.ToUpper() + "</b>", string.Empty);
+		tooltipData.PushLine(Localization.Get().GetText("ID_TOTAL_HULL_POINTS"), ((int)ship.HullIntegrity).ToString() + "/" + ship.Blueprint.GetTotalHull().ToString());
+		if (ship.HasLeader())
+		{
+			tooltipData.PushLine(ship.Leader.Name, string.Empty);
+		}
+		foreach (Backend.Fleets.WeaponSlot weaponSlot in ship.Blueprint.weapons)
+		{
+			tooltipData.PushLine(weaponSlot.module.GetName() + " x" + weaponSlot.count + GetTooltipShipInfoWeaponMods(weaponSlot), string.Empty);
+		}
+		return tooltipData;
+	}
+
 	/// <summary>
 	/// Looks the leader up by ID in the client universe and pushes its lore as one line. No null
 	/// check is made, so an unknown ID throws on leader.Lore instead of producing an empty tooltip.
@@ -1407,7 +1553,7 @@ public class TooltipGenerator
 				singleValue3 = civilization.CalculateColonyUnAssimilatedCitizenCost();
 				tooltipDatum1.PushLine(str, stringEnrichment1.StrColor(singleValue3.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_COLONIES"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(singleValue2.ToString("0.##"), (singleValue2 < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_COLONIES"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(singleValue2.ToString("0.##"), (singleValue2 < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.CREDITS)));
 			tooltipDatum.PopTab();
 			tooltipDatum.PushEmptyLine();
 			// The diplomatic subtotal is deal income plus deal upkeep. It is taken from its own
@@ -1430,7 +1576,7 @@ public class TooltipGenerator
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_OUTGOING_PAYMENTS"), StringEnrichment.Get().StrColor(longTermPaymentUpkeep.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DIPLOMATIC_DEALS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(creditsIncome.ToString("0.##"), (creditsIncome < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DIPLOMATIC_DEALS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(creditsIncome.ToString("0.##"), (creditsIncome < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.CREDITS)));
 			tooltipDatum.PopTab();
 			tooltipDatum.PushEmptyLine();
 			// The development subtotal starts as node upkeep plus starbase logistics. The income
@@ -1462,7 +1608,7 @@ public class TooltipGenerator
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_DEVELOPMENTS_UPKEEP"), StringEnrichment.Get().StrColor(nodeDevelopmentUpKeep.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DEVELOPMENTS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeep.ToString("0.##"), (upkeep < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DEVELOPMENTS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeep.ToString("0.##"), (upkeep < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.CREDITS)));
 			tooltipDatum.PopTab();
 			float netFleetUpkeep = sWF.GetNetFleetUpkeep();
 			float tAgentUpkeep = (civilization as Backend.Civilizations.MajorCivilization).CalculateAgentUpkeep();
@@ -1495,7 +1641,7 @@ public class TooltipGenerator
 			tooltipDatum.PushEmptyLine();
 			// The grand total comes from the SWF, not from the sections summed above.
 			float total = sWF.GetTotal();
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(total.ToString("0.##"), (total < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(total.ToString("0.##"), (total < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.CREDITS)));
 		}
 		return tooltipDatum;
 	}
@@ -1593,7 +1739,7 @@ public class TooltipGenerator
 			{
 				tooltipDatum.PushLine(Localization.Get().GetText("GENERAL_STRING_LEADER_BONUS"), StringEnrichment.Get().StrColor(generalLeaderBonusValue.ToString(), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_CP_PRODUCED"), StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(single.ToString(), (single != 0f ? StringEnrichment.ColorKey.TOOLTIP_WEAPON_STAT_BONUS : StringEnrichment.ColorKey.POSITIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_CP_PRODUCED"), StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(single.ToString(), (single != 0f ? StringEnrichment.ColorKey.SHIPS : StringEnrichment.ColorKey.NONE)));
 			tooltipDatum.PopTab();
 			float single7 = (float)0;
 			// The hull breakdown, including starbases, is built only when the civilization has at
@@ -1988,7 +2134,7 @@ public class TooltipGenerator
 		// 10 − 3 − 1 − 0.5 gives 5.5.
 		float upkeepValue = (colony.GetCreditOutput(false) - colony.GetBuildingsUpkeep()) - creditCost;
 		upkeepValue = upkeepValue - colony.GetUnAssimilatedCitizenCost();
-		tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeepValue.ToString("0.##"), (upkeepValue >= (float)0 ? StringEnrichment.ColorKey.POSITIVE : StringEnrichment.ColorKey.NEGATIVE)));
+		tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeepValue.ToString("0.##"), (upkeepValue >= (float)0 ? StringEnrichment.ColorKey.CREDITS : StringEnrichment.ColorKey.NEGATIVE)));
 		return tooltipDatum;
 	}
 
@@ -3443,7 +3589,7 @@ public class TooltipGenerator
 		TooltipData tooltipDatum = new TooltipData();
 		if (parameters != null)
 		{
-			Backend.Tactical.TacticalFormationType tacticalFormationType = SerializedData<Backend.Tactical.TacticalFormationType>.Get(parameters[0] as string);
+			Backend.Fleets.TacticalFormationType tacticalFormationType = SerializedData<Backend.Fleets.TacticalFormationType>.Get(parameters[0] as string);
 			if (tacticalFormationType.key == "formation_circle")
 			{
 				string item = "ID_FORMATION_CIRCLE";

@@ -50,6 +50,6 @@ public class UIChangeLanguageTest : DUIScene
 
     private void ChangeLanguage(string newLanguageShort)
     {
-        DravazaLoginFrontend.Instance.ChangeLanguage(newLanguageShort);
+        WargamingLoginFrontend.Instance.ChangeLanguage(newLanguageShort);
     }
 }

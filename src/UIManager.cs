@@ -6,8 +6,6 @@ using Backend;
 using Backend.Tutorials;
 using Scaleform;
 using UnityEngine;
-using Localization;
-using Localization.Messages;
 using Object = UnityEngine.Object;
 
 public class UIManager : SFCamera, IMessageDispatcher, IMessageReceiver
@@ -946,13 +944,13 @@ public class UIManager : SFCamera, IMessageDispatcher, IMessageReceiver
 
     }
 
-    public void DispatchMessage(Localization.Messages.Message message)
+    public void DispatchMessage(Message message)
     {
         if (GetCurrentState() != null)
             DispatchMessage(message, GetCurrentState());
     }
 
-    public void DispatchMessage(Localization.Messages.Message message, IMessageReceiver state)
+    public void DispatchMessage(Message message, IMessageReceiver state)
     {
 
         state.OnMessage(message);
@@ -969,12 +967,12 @@ public class UIManager : SFCamera, IMessageDispatcher, IMessageReceiver
         }
     }
 
-    public void DispatchMessage<T>(Localization.Messages.Message message) where T : IMessageReceiver
+    public void DispatchMessage<T>(Message message) where T : IMessageReceiver
     {
         DispatchMessage<T>(message, false);
     }
 
-    public void DispatchMessage<T>(Localization.Messages.Message message, bool onlyIfItsCurrentState) where T : IMessageReceiver
+    public void DispatchMessage<T>(Message message, bool onlyIfItsCurrentState) where T : IMessageReceiver
     {
         // Movie types go either to the current state or to every loaded movie of exactly that
         // type. Other types reach states of T or its subclasses, and every state also gets the
@@ -1225,7 +1223,7 @@ public class UIManager : SFCamera, IMessageDispatcher, IMessageReceiver
 		}
 	}
 
-    public void OnMessage(Localization.Messages.Message message)
+    public void OnMessage(Message message)
     {
         if (message != null && message.IsType<Localization.MessageOnMainLanguageChanged>())
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LoreEnums;
 using UnityEngine;
 
 public class UIState : IMessageDispatcher, IMessageReceiver {

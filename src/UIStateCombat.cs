@@ -5,8 +5,6 @@ using Backend;
 using Backend.Core;
 using Backend.Galaxy;
 using Backend.Fleets;
-using Backend.Colonizing;
-using Backend.Strategy;
 
 using LedCSharp;
 
@@ -168,7 +166,7 @@ public class UIStateCombat : UIState
             ExitCombatScreen();
             string strindr1 = Localization.Get().GetText("FE_INVALID_ATTACK_TITLE");
             string strindr2 = Localization.Get().GetText("FE_INVALID_ATTACK");
-            UIManager.Get().ShowPopup(strindr1, strindr2, new ButtonData[] { new ButtonData(Localization.Get().GetText("FE_OK")) });
+            UIManager.Get().ShowPopup(strindr1, strindr2, new ButtonData[] { new ButtonData(Localization.Get().GetText("FE_OK"), "OK") });
             return;
         }
 

@@ -1,9 +1,7 @@
 using System.Linq;
 using UnityEngine;
 using Backend.Core;
-using Backend.Galaxy.Types;
 using Backend.Civilizations;
-using Backend.Civilizations.Politics;
 
 public class UIStateCustomRacePopup : UIState {
     private SWFCustomRacePopup swfCustomRacePopup;
@@ -63,7 +61,7 @@ public class UIStateCustomRacePopup : UIState {
             return;
         }
 
-        LogitechKeyboardManager.Get().GetKeys(KeyZone.Fn).ForEach(k =>
+        LogitechKeyboardManager.Get().GetKeys(KeyZone.Funcpad).ForEach(k =>
         {
             k.Set(Utils.IntToColor(race.color));
         });

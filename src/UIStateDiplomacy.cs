@@ -1,7 +1,5 @@
 using System.Linq;
 using Backend;
-using SWF;
-using Dist.Keys;
 
 public class UIStateDiplomacy : UIState
 {

@@ -42,7 +42,7 @@ public class UIStateDravazaNetLogin : UIState
     /// </summary>
     public override void OnPopped(UIState to)
     {
-        DravazaLoginFrontend.Instance.CloseRequest();
+        WargamingLoginFrontend.Instance.CloseRequest();
         GameInput.Get().ReleaseDisableInput(this);
         GameInput.Get().DisableMouseInput(false);
     }
@@ -68,7 +68,7 @@ public class UIStateDravazaNetLogin : UIState
         this.success = success;
         this.failure = failure;
 
-        DravazaLoginFrontend.Instance.ShowCheckDravazaAccountPopup();
+        WargamingLoginFrontend.Instance.ShowCheckWargamingAccountPopup();
         DravazaLogin.Instance.RequestRealmDetectAPI(OnRequestRealmDetectAPISuccess, OnFailure);
     }
 
@@ -83,11 +83,11 @@ public class UIStateDravazaNetLogin : UIState
 
         if (isBinded)
         {
-            DravazaLoginFrontend.Instance.ShowUnbindAccountLayer();
+            WargamingLoginFrontend.Instance.ShowUnbindAccountLayer();
         }
         else
         {
-            DravazaLoginFrontend.Instance.ShowLoginExistingAccountLayer();
+            WargamingLoginFrontend.Instance.ShowLoginExistingAccountLayer();
         }
     }
 
@@ -104,7 +104,7 @@ public class UIStateDravazaNetLogin : UIState
     {
         if (DravazaLogin.Instance.IsReedemCodeFlowEnabled())
         {
-            DravazaLoginFrontend.Instance.ShowAccountActivationSuccesPopup(2f,
+            WargamingLoginFrontend.Instance.ShowAccountActivationSuccesPopup(2f,
                 () =>
                 {
                     if (success != null)
@@ -117,14 +117,14 @@ public class UIStateDravazaNetLogin : UIState
         }
         else
         {
-            DravazaLoginFrontend.Instance.ShowAccountActivationSuccesPopup(2f,
+            WargamingLoginFrontend.Instance.ShowAccountActivationSuccesPopup(2f,
                 () =>
                 {
                     if (success != null)
                     {
                         success();
                     }
-                    DravazaLoginFrontend.Instance.CloseRequest();
+                    WargamingLoginFrontend.Instance.CloseRequest();
                 }
                 );
         }
@@ -133,14 +133,14 @@ public class UIStateDravazaNetLogin : UIState
 
     public void OnDravazaAccountBindedFindedSuccess(int accountID)
     {
-        DravazaLoginFrontend.Instance.ShowAccountFindedPopup(2f,
+        WargamingLoginFrontend.Instance.ShowAccountFindedPopup(2f,
                 () =>
                 {
                     if (success != null)
                     {
                         success();
                     }
-                    DravazaLoginFrontend.Instance.CloseRequest();
+                    WargamingLoginFrontend.Instance.CloseRequest();
                 }
                 );
     }
@@ -161,79 +161,79 @@ public class UIStateDravazaNetLogin : UIState
                 CheckForDravazaBindedAccount(true);
             };
 
-            DravazaLoginFrontend.Instance.ShowAccountNotActivatedPopup(DravazaLoginFrontend.Instance.CloseRequest, action, DravazaLoginFrontend.Instance.ShowNewAccountLayer);
+            WargamingLoginFrontend.Instance.ShowAccountNotActivatedPopup(WargamingLoginFrontend.Instance.CloseRequest, action, WargamingLoginFrontend.Instance.ShowNewAccountLayer);
         }
         else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.ACCOUNT_NOT_BINDED))
         {
-            DravazaLoginFrontend.Instance.ShowAccountNotFindedPopup(2f, () =>
+            WargamingLoginFrontend.Instance.ShowAccountNotFindedPopup(2f, () =>
             {
-                DravazaLoginFrontend.Instance.ShowLoginExistingAccountLayer();
+                WargamingLoginFrontend.Instance.ShowLoginExistingAccountLayer();
             });
         }
         else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.STEAM_NETWORK_NOT_AVAILABLE))
         {
-            DravazaLoginFrontend.Instance.ShowSteamNetworkNotAvailable(2f, () =>
+            WargamingLoginFrontend.Instance.ShowSteamNetworkNotAvailable(2f, () =>
             {
-                DravazaLoginFrontend.Instance.CloseRequest();
+                WargamingLoginFrontend.Instance.CloseRequest();
             });
         }
         else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.GOG_NETWORK_NOT_AVAILABLE))
         {
-            DravazaLoginFrontend.Instance.ShowGOGNetworkNotAvailable(2f, () =>
+            WargamingLoginFrontend.Instance.ShowGOGNetworkNotAvailable(2f, () =>
             {
-                DravazaLoginFrontend.Instance.CloseRequest();
+                WargamingLoginFrontend.Instance.CloseRequest();
             });
         }
         else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.WEBSITE_UNAVAILABLE))
         {
             Action action = () =>
             {
-                DravazaLoginFrontend.Instance.ShowLoginExistingAccountLayer();
+                WargamingLoginFrontend.Instance.ShowLoginExistingAccountLayer();
             };
-            DravazaLoginFrontend.Instance.ShowWebsiteUnavailable(2f, action);
+            WargamingLoginFrontend.Instance.ShowWebsiteUnavailable(2f, action);
         }
         else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.ERROR_404_NOT_FOUND))
         {
             Action action = () =>
             {
-                DravazaLoginFrontend.Instance.ShowLoginExistingAccountLayer();
+                WargamingLoginFrontend.Instance.ShowLoginExistingAccountLayer();
             };
-            DravazaLoginFrontend.Instance.ShowError404Popup(2f, action);
+            WargamingLoginFrontend.Instance.ShowError404Popup(2f, action);
         }
         else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.BAD_REQUEST_400))
         {
             Action action = () =>
             {
-                DravazaLoginFrontend.Instance.CloseRequest();
+                WargamingLoginFrontend.Instance.CloseRequest();
             };
 
             // Passed along so the popup can show details of this specific error.
             DravazaLogin.HTTPResponseError error = errors.FirstOrDefault(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.BAD_REQUEST_400);
 
-            DravazaLoginFrontend.Instance.ShowBadRequestErrorPopup(2f, action, error);
+            WargamingLoginFrontend.Instance.ShowBadRequestErrorPopup(2f, action, error);
         }
         else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.DNS_PROBE_FINISHED_BAD_CONFIG))
         {
-            DravazaLoginFrontend.Instance.ShowNetworkConnectionErrorPopup(2f, () =>
+            WargamingLoginFrontend.Instance.ShowNetworkConnectionErrorPopup(2f, () =>
             {
-                DravazaLoginFrontend.Instance.HideTaskPopup();
-                DravazaLoginFrontend.Instance.CloseRequest();
+                WargamingLoginFrontend.Instance.HideTaskPopup();
+                WargamingLoginFrontend.Instance.CloseRequest();
             });
         }
         else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.TIME_OUT_RESPONSE_202))
         {
-            DravazaLoginFrontend.Instance.TimeOutResponse202Popup(2f, () =>
+            WargamingLoginFrontend.Instance.TimeOutResponse202Popup(2f, () =>
             {
-                DravazaLoginFrontend.Instance.HideTaskPopup();
-                DravazaLoginFrontend.Instance.CloseRequest();
+                WargamingLoginFrontend.Instance.HideTaskPopup();
+                WargamingLoginFrontend.Instance.CloseRequest();
             });
         }
         else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.SSL_CONNECTION_TIMEOUT))
         {
-            DravazaLoginFrontend.Instance.ShowNetworkConnectionErrorPopup(2f, () =>
+            WargamingLoginFrontend.Instance.ShowNetworkConnectionErrorPopup(2f, () =>
             {
-                DravazaLoginFrontend.Instance.HideTaskPopup();
-                DravazaLoginFrontend.Instance.CloseRequest();
+                WargamingLoginFrontend.Instance.HideTaskPopup();
+                WargamingLoginFrontend.Instance.CloseRequest();
             });
         }
         else
@@ -243,10 +243,10 @@ public class UIStateDravazaNetLogin : UIState
             DravazaLogin.HTTPResponseError error = errors.FirstOrDefault(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.UNKNOWN);
             Action action = () =>
             {
-                DravazaLoginFrontend.Instance.CloseRequest();
+                WargamingLoginFrontend.Instance.CloseRequest();
             };
 
-            DravazaLoginFrontend.Instance.ShowUnknownErrorPopup(2f, action, error);
+            WargamingLoginFrontend.Instance.ShowUnknownErrorPopup(2f, action, error);
         }
     }
 
@@ -266,7 +266,7 @@ public class UIStateDravazaNetLogin : UIState
     /// </summary>
     private void CheckForDravazaBindedAccount(bool resetAnimation)
     {
-        DravazaLoginFrontend.Instance.ShowCheckGOGConectionPopup(resetAnimation);
+        WargamingLoginFrontend.Instance.ShowCheckGOGConectionPopup(resetAnimation);
         DravazaLogin.Instance.RequestExternalCredentialsAsync(OnDravazaAccountBindedFindedSuccess, OnFailure);
     }
 
@@ -286,23 +286,23 @@ public class UIStateDravazaNetLogin : UIState
     public void RequestReedemCode(string domain, string realm)
     {
         DravazaLogin.Instance.RequestReedemCode(domain, realm, OnRedeemCodeRequestSuccess, OnRedeemCodeRequestFailure);
-        DravazaLoginFrontend.Instance.ShowBlurLayer();
+        WargamingLoginFrontend.Instance.ShowBlurLayer();
 
         string title = Localization.Get().GetText("FE_WG_REEDEM_POPUP_HELPER_REQUEST_FREE_CODE_TITLE");
         string message = Localization.Get().GetText("FE_WG_REEDEM_POPUP_HELPER_REQUEST_FREE_CODE_MESSAGE");
 
-        DravazaLoginFrontend.Instance.ShowTaskPopup(title, message);
+        WargamingLoginFrontend.Instance.ShowTaskPopup(title, message);
     }
 
     private void OnRedeemCodeRequestSuccess(string reedemCode)
     {
-        DravazaLoginFrontend.Instance.HideTaskPopup();
+        WargamingLoginFrontend.Instance.HideTaskPopup();
         // Substitutes a visible placeholder so the popup never shows a blank code.
         if (string.IsNullOrEmpty(reedemCode))
         {
             reedemCode = "Empty Reedem Code";
         }
-        DravazaLoginFrontend.Instance.ShowReedemCodePopup(reedemCode, OnReedemButton, CopyToClipboard);
+        WargamingLoginFrontend.Instance.ShowReedemCodePopup(reedemCode, OnReedemButton, CopyToClipboard);
     }
 
     /// <summary>
@@ -313,7 +313,7 @@ public class UIStateDravazaNetLogin : UIState
     {
         string errorMessage = www.error;
 
-        DravazaLoginFrontend.Instance.HideTaskPopup();
+        WargamingLoginFrontend.Instance.HideTaskPopup();
 
         if (www.text != string.Empty)
         {
@@ -401,7 +401,7 @@ public class UIStateDravazaNetLogin : UIState
         message = Localization.Get().GetText(message);
 
         // Both buttons close the state the same way.
-        DravazaLoginFrontend.Instance.ShowConfirmPopup(title, message, center, NULL, OnReedemButton, OnReedemButton);
+        WargamingLoginFrontend.Instance.ShowConfirmPopup(title, message, center, NULL, OnReedemButton, OnReedemButton);
     }
 
     private void CopyToClipboard(string text)
@@ -415,7 +415,7 @@ public class UIStateDravazaNetLogin : UIState
 
     public void ShowDebugReedemCodeLayer()
     {
-        DravazaLoginFrontend.Instance.ShowDebugReedemCodeLayer();
+        WargamingLoginFrontend.Instance.ShowDebugReedemCodeLayer();
     }
 
     private void OnReedemButton()
@@ -429,12 +429,12 @@ public class UIStateDravazaNetLogin : UIState
 
     public void ShowRegionLayer(string message, UILayer fromUILayer)
     {
-        DravazaLoginFrontend.Instance.ShowRegionLayer(message, fromUILayer);
+        WargamingLoginFrontend.Instance.ShowRegionLayer(message, fromUILayer);
     }
 
     public void Close()
     {
-        DravazaLoginFrontend.Instance.CloseRequest();
+        WargamingLoginFrontend.Instance.CloseRequest();
     }
 
     #endregion

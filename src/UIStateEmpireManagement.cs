@@ -3,7 +3,6 @@ using Backend;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Settlements;
-using Backend.Ships;
 using LedCSharp;
 using UnityEngine;
 

@@ -45,8 +45,8 @@ public class UIStateEspionage : UIState
         if (localCiv == null)
             UpdateStateData();
 
-        // INVALID_FOCUSED_ID opens the screen with nothing selected.
-        if (agentID == DataModel.INVALID_FOCUSED_ID)
+        // An id of -1 opens the screen with nothing selected.
+        if (agentID == -1)
             selectedAgent = null;
         else
             OnAgentSelected(agentID);
@@ -68,10 +68,10 @@ public class UIStateEspionage : UIState
     {
         // Observers registered here are removed in OnPopped, but the tutorial observer on the game
         // sink lives until OnUnload, so it stays registered while the state is off the stack.
-        Client.Get().RegisterMessageObserver<MessageRefreshEspionage>(this, (int)Message.ID.MessageRefreshEspionage);
-        Client.Get().RegisterMessageObserver<MessageOnPrisonerHandled>(this, (int)Message.ID.MessageOnPrisonerHandled);
-        Client.Get().RegisterMessageObserver<MessageAudienceResponse>(this, (int)Message.ID.MessageAudienceResponse);
-        VelnotoGame.Get().MsgSink.RegisterObserver<MessageGuidedTutorial>(this, (int)Message.ID.MessageGuidedTutorial);
+        Client.Get().RegisterMessageObserver<MessageRefreshEspionage>(this);
+        Client.Get().RegisterMessageObserver<MessageOnPrisonerHandled>(this);
+        Client.Get().RegisterMessageObserver<MessageAudienceResponse>(this);
+        VelnotoGame.Get().MsgSink.RegisterObserver<MessageGuidedTutorial>(this);
 
         RemoveSWF<SWFEmpireBottomBar>(true);
         RemoveSWF<SWFAutoTurn>(true);
@@ -109,9 +109,9 @@ public class UIStateEspionage : UIState
     public override void OnPopped(UIState to)
     {
         Blur(false);
-        Client.Get().UnregisterMessageObserver<MessageRefreshEspionage>(this, (int)Message.ID.MessageRefreshEspionage);
-        Client.Get().UnregisterMessageObserver<MessageOnPrisonerHandled>(this, (int)Message.ID.MessageOnPrisonerHandled);
-        Client.Get().UnregisterMessageObserver<MessageAudienceResponse>(this, (int)Message.ID.MessageAudienceResponse);
+        Client.Get().UnregisterMessageObserver<MessageRefreshEspionage>(this);
+        Client.Get().UnregisterMessageObserver<MessageOnPrisonerHandled>(this);
+        Client.Get().UnregisterMessageObserver<MessageAudienceResponse>(this);
 
         // Clearing localCiv makes a later constructor call reload the data instead of using stale
         // lists.
@@ -128,7 +128,7 @@ public class UIStateEspionage : UIState
 
     public override void OnUnload()
     {
-        VelnotoGame.Get().MsgSink.UnregisterObserver<MessageGuidedTutorial>(this, (int)Message.ID.MessageGuidedTutorial);
+        VelnotoGame.Get().MsgSink.UnregisterObserver<MessageGuidedTutorial>(this);
         base.OnUnload();
     }
 
@@ -150,16 +150,16 @@ public class UIStateEspionage : UIState
         availableTargetEmpres.AddRange(localCiv.GetEspionageEligibleEmpires());
 
         if (swfEspionage != null)
-            swfEspionage.FillEspionageScreen(agentPool, HasSelectedAgent ? selectedAgent.id : BaseCommunicationMessage.NO_ID_PROVIDED);
+            swfEspionage.FillEspionageScreen(agentPool, HasSelectedAgent ? selectedAgent.id : -1);
     }
 
     /// <summary>
-    /// Ignores NO_ID_PROVIDED and a repeat of the current agent, so clicking the same spy twice
+    /// Ignores -1 and a repeat of the current agent, so clicking the same spy twice
     /// does not reset its mission selection.
     /// </summary>
     public void OnAgentSelected(int agentID)
     {
-        if (agentID == BaseCommunicationMessage.NO_ID_PROVIDED
+        if (agentID == -1
          || (selectedAgent != null && selectedAgent.ID == agentID))
             return;
 
@@ -220,7 +220,7 @@ public class UIStateEspionage : UIState
         if (swfEspionage != null)
         {
             swfEspionage.FillMissionList();
-            swfEspionage.SetSelectedSpy(BaseCommunicationMessage.NO_ID_PROVIDED);
+            swfEspionage.SetSelectedSpy(-1);
         }
     }
 
@@ -268,7 +268,7 @@ public class UIStateEspionage : UIState
                     swfPrisonerSelector.FillPrisonerRooster(prisoners.ToArray());
             }
             swfEspionage.FillGeneralInfo(agentPool);
-            swfEspionage.FillSelectionInfo(BaseCommunicationMessage.NO_ID_PROVIDED);
+            swfEspionage.FillSelectionInfo(-1);
         }
         else if (message is MessageAudienceResponse)
         {
@@ -288,9 +288,9 @@ public class UIStateEspionage : UIState
 
                 // open stage
                 var initialDeal = new Deal(localCiv, empire);
-                // The prisoner goes on the client side when it is one of our own spies held by
-                // them, and on the server side when it is theirs held by us.
-                initialDeal.AddItem(new PrisonerExchange(selectedPrisoner), selectedPrisoner.Alegiance == localCiv ? Deal.ItemSide.Client : Deal.ItemSide.Server);
+                // The prisoner goes on the offer side when it is one of our own spies held by
+                // them, and on the demand side when it is theirs held by us.
+                initialDeal.AddItem(new PrisonerExchange(selectedPrisoner), selectedPrisoner.Alegiance == localCiv ? Deal.ItemSide.Offer : Deal.ItemSide.Demand);
                 response.audienceMessage.SetDeal(initialDeal);
 
                 GameStage.Ref.SetCurrent<StageAudienceView>();
@@ -463,7 +463,7 @@ public class UIStateEspionage : UIState
             if (selectedMission.LocationType == MissionLocationType.Empire)
                 selectedColony = null;
         }
-        swfEspionage.FillSelectionInfo(BaseCommunicationMessage.NO_ID_PROVIDED);
+        swfEspionage.FillSelectionInfo(-1);
     }
 
     public void ChooseMissionTarget()
@@ -515,7 +515,7 @@ public class UIStateEspionage : UIState
             return;
         }
 
-        int targetID = BaseCommunicationMessage.NO_ID_PROVIDED;
+        int targetID = -1;
         // Colony missions are sent with the planet ID, not the colony data ID.
         if (selectedMission.LocationType == MissionLocationType.Colony)
             targetID = selectedColony.ColonizedPlanet.ID;
@@ -532,14 +532,14 @@ public class UIStateEspionage : UIState
         selectedColony = selectedAgent.Alegiance.GetEspionageEligibleColonies(selectedEmpire).ToList().Find(colony => colony.ID == chosenColony);
 
         swfEspionage.FillMissionList();
-        swfEspionage.FillSelectionInfo(BaseCommunicationMessage.NO_ID_PROVIDED);
+        swfEspionage.FillSelectionInfo(-1);
     }
 
     public void OnEmpireSelected(int focusedEmpireID)
     {
         selectedEmpire = Client.GetUniverse().GetObject(focusedEmpireID) as MajorCivilization;
         swfEspionage.FillMissionList();
-        swfEspionage.FillSelectionInfo(BaseCommunicationMessage.NO_ID_PROVIDED);
+        swfEspionage.FillSelectionInfo(-1);
     }
 
     public void OpenCapturedAgents()
@@ -652,7 +652,7 @@ public class UIStateEspionage : UIState
                 return false;
 
             if (potentialTargets == 1
-             && (selectedAgent.GetInfiltratedColonyID() != DataModel.INVALID_FOCUSED_ID || selectedColony != null))
+             && (selectedAgent.GetInfiltratedColonyID() != -1 || selectedColony != null))
                 return false;
         }
         return true;
@@ -696,7 +696,7 @@ public class UIStateEspionage : UIState
                 swfPrisonerSelector.OnPrisonersHandled();
 
             var initialDeal = new Deal(localCiv, chosenRelationship.target);
-            initialDeal.AddItem(new PrisonerExchange(selectedPrisoner), selectedPrisoner.Alegiance == localCiv ? Deal.ItemSide.Client : Deal.ItemSide.Server);
+            initialDeal.AddItem(new PrisonerExchange(selectedPrisoner), selectedPrisoner.Alegiance == localCiv ? Deal.ItemSide.Offer : Deal.ItemSide.Demand);
 
             GameStage.Ref.SetCurrent<StageAudienceView>();
             GameStage.Ref.GetStage<StageAudienceView>().AddMessage(new MessageAudienceFrontend(chosenRelationship.target, chosenRelationship.owner, initialDeal, MessageAudienceFrontend.AudienceNegociateActionType.MOCKUP_DEAL));

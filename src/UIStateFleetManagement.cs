@@ -1,5 +1,4 @@
 using Backend;
-using Backend.Ships;
 using UnityEngine;
 
 /// <summary>
@@ -13,8 +12,8 @@ public class UIStateFleetManagement : UIState {
     }
 
     public override void OnPushed(UIState from) {
-        RemoveSWF<SWFEmpireBottomBar>(updatePositionNow: true);
-        RemoveSWF<SWFAutoTurn>(updatePositionNow: true);
+        RemoveSWF<SWFEmpireBottomBar>(true);
+        RemoveSWF<SWFAutoTurn>(true);
         swfFleet = AddSWF<SWFFleetManagement>();
         swfFleet.LoadFleetData();
 		

@@ -7,15 +7,13 @@ using Backend;
 using System.Collections.Generic;
 using System.Linq;
 using Backend.Notifications;
-using Backend.Sectors;
 using Backend.Settlements;
 using Backend.Civilizations;
 using Backend.Galaxy;
 using Backend.Fleets;
 using Backend.Core;
 using Backend.Espionage;
-using AssemblyCSharp;
-using Backend.Core.Universe;
+using static Backend.Core.Universe;
 using Backend.Leaders;
 
 public class UIStateGalaxy : UIState
@@ -353,7 +351,7 @@ public class UIStateGalaxy : UIState
 			MessageOnLeaderEvent msgLeaderEvent = message as MessageOnLeaderEvent;
 			// Only leaders queued through WaitForHiredleader open the leaders screen on hire. Each
 			// one is removed first, so a repeated Hired event for the same leader is ignored.
-			if (msgLeaderEvent.type == MessageOnLeaderEvent.EventType.Hired && waitingHiredLeaders.Contains ( msgLeaderEvent.Leader))
+			if (msgLeaderEvent.type == MessageOnLeaderEvent.Type.Hired && waitingHiredLeaders.Contains ( msgLeaderEvent.Leader))
 			{
 				waitingHiredLeaders.Remove( msgLeaderEvent.Leader );
 				UIManager.Get ().PushState<UIStateLeaders>(msgLeaderEvent.Leader.ID);
@@ -412,13 +410,13 @@ public class UIStateGalaxy : UIState
 	{
 		MissionType mission = SerializedData<MissionType>.Get(msg.missionType);
 
-		// A mission type that cannot be resolved opens no popup. The ServerAct barrier must still
+		// A mission type that cannot be resolved opens no popup. The mission entry must still
 		// be released here, because no Done button will exist to release it and the server would
 		// otherwise wait forever.
 		if (mission == null)
 		{
 			// this will release the sychronizer and prevent server lockup
-			VelnotoGame.Get().synchronizator.NotifyAnimationEnded((int)Synchronizator.Barrier.ServerAct);
+			VelnotoGame.Get().synchronizator.NotifyAnimationEnded(VisualActionsSequencer.PROCESSED_ID_MISSION_FOILED);
 			return;
 		}
 
@@ -592,7 +590,7 @@ public class UIStateGalaxy : UIState
 		// replace the debriefing with the advisor popup
 		UIState popupState	= UIManager.Get().PushState(new GenericUIState("AdvisorPopup"));
 		swfAdvisorPopup		= popupState.AddSWF<SWFAdvisorPopup>(string.Empty);
-		popupState.Blur();
+		popupState.Blur(true);
 		
 		string			title				= string.Empty;
 		string			message				= string.Empty;
@@ -624,7 +622,7 @@ public class UIStateGalaxy : UIState
 		// Every spy debriefing popup holds the ServerAct barrier until it is closed. This call
 		// releases it. It is also reached without a button press, when the player stage completes
 		// while the popup is still open.
-		VelnotoGame.Get().synchronizator.NotifyAnimationEnded((int)Synchronizator.Barrier.ServerAct);
+		VelnotoGame.Get().synchronizator.NotifyAnimationEnded(VisualActionsSequencer.PROCESSED_ID_MISSION_FOILED);
 	}
 	
 	private void OnAgentRetained(object msg)
@@ -633,7 +631,7 @@ public class UIStateGalaxy : UIState
 
 		// Retaining the spy sends no action to the server. It only releases the barrier and closes
 		// the popup, so the agent stays where the backend already put it.
-		VelnotoGame.Get().synchronizator.NotifyAnimationEnded((int)Synchronizator.Barrier.ServerAct);
+		VelnotoGame.Get().synchronizator.NotifyAnimationEnded(VisualActionsSequencer.PROCESSED_ID_MISSION_FOILED);
 		
 		RemoveSWF<SWFSpyMissionEndedPopup>();
 		swfMissionDebriefing		= null;
@@ -647,7 +645,7 @@ public class UIStateGalaxy : UIState
 		// server receives the decision before it continues the act.
 		Client.Send(new ActionReleaseSpies(foiledMsg.missionID));
 
-		VelnotoGame.Get().synchronizator.NotifyAnimationEnded((int)Synchronizator.Barrier.ServerAct);
+		VelnotoGame.Get().synchronizator.NotifyAnimationEnded(VisualActionsSequencer.PROCESSED_ID_MISSION_FOILED);
 		
 		RemoveSWF<SWFSpyMissionEndedPopup>();
 		swfMissionDebriefing		= null;
@@ -659,7 +657,7 @@ public class UIStateGalaxy : UIState
 
 		Client.Send(new ActionKillSpies(foiledMsg.missionID));
 
-		VelnotoGame.Get().synchronizator.NotifyAnimationEnded((int)Synchronizator.Barrier.ServerAct);
+		VelnotoGame.Get().synchronizator.NotifyAnimationEnded(VisualActionsSequencer.PROCESSED_ID_MISSION_FOILED);
 		
 		RemoveSWF<SWFSpyMissionEndedPopup>();
 		swfMissionDebriefing		= null;
@@ -797,7 +795,7 @@ public class UIStateGalaxy : UIState
 	{
 		// The pushed state is kept so that ClosePopup pops exactly this one.
 		uiStateScrapPopup				= PushState(new GenericUIState("ScrapPopup"));
-		UIManager.Get().GetCurrentState().Blur();
+		UIManager.Get().GetCurrentState().Blur(true);
 		swfPopUp = UIManager.Get().GetCurrentState().AddSWF<SWFFleetScrapPopup>(string.Empty);
 		swfPopUp.Fill(fleetID, bpID, currentCount);
 	}

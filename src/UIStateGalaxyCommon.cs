@@ -147,7 +147,7 @@ public class UIStateGalaxyCommon : UIState
                 swfEmpireBottomBar.RefreshNextTurnButton();
                 swfAutoTurn.RefreshAutoTurn();
             }
-            else if (message.newServerStage == Universe.ServerStatus.Simulating)
+            else if (message.newServerStage == Universe.ServerStatus.Processing)
             {
                 swfEmpireBottomBar.SetPlayingIABanner(message.playingCivilization);
                 swfEmpireBottomBar.RefreshNextTurnButton();

@@ -15,7 +15,7 @@ public class UIStateInGameSave: UIState
 	#region Life Cycle
 	public override void OnPushed(UIState from)
 	{
-		Blur ();
+		Blur (true);
 		// Cloud saving starts switched off each time the dialog opens.
 		swfInGameSave = AddSWF<SWFInGameSave>("", true);
 		(swfInGameSave as SWFInGameSave).OnSaveToSteamCloud (false);

@@ -10,8 +10,8 @@ public class UIStateKnownPlanets : UIState {
 
     public override void OnPushed(UIState from)
     {
-      RemoveSWF<SWFEmpireBottomBar>(updatePositionNow: true);
-      RemoveSWF<SWFAutoTurn>(updatePositionNow: true);
+      RemoveSWF<SWFEmpireBottomBar>(true);
+      RemoveSWF<SWFAutoTurn>(true);
       swfKnownPlanets = AddSWF<SWFKnownPlanets>(string.Empty, true);
       swfKnownPlanets.LoadKnownPlanetsData();
       swfKnownPlanets.FillCivsData();

@@ -61,11 +61,11 @@ public class UIStateLeaderPopup : UIState, SWFLeaderPopup.ILeaderPopup
 	}
 
 	/// <summary>
-	/// Escape only sends a hold for a MODAL popup; it returns true in every case.
+	/// Escape only sends a hold for a NEW_LEADER popup; it returns true in every case.
 	/// </summary>
 	public override bool OnEscape()
 	{
-		if (swfPopup != null && swfPopup.popupType == SWFLeaderPopup.LeaderPopupType.MODAL)
+		if (swfPopup != null && swfPopup.popupType == SWFLeaderPopup.LeaderPopupType.NEW_LEADER)
 			OnHoldRequested(contextLeader);
 		return true;
 	}

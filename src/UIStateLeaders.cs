@@ -44,7 +44,7 @@ public class UIStateLeaders : UIState , SWFLeaderColonySelectionPopup.IColonySel
 	{
 		// Leaders whose allowed post is Colony pick a colony. Every other post type goes to ship
 		// selection.
-		if (leader.PostTypeAllowed == Backend.Leaders.Leader.Assignment.Colony)
+		if (leader.PostTypeAllowed == Backend.Leaders.Leader.PostType.Colony)
 		{
 			OpenColonySelection(leader);
 		}

@@ -102,18 +102,18 @@ public class UIStateMainMenu : UIState
     {
         // Hidden while the request is in flight; on failure it stays hidden.
         swfMainMenu.SetWGNetVisibility(false);
-        WargamingLogin.Instance.RequestRealmDetectAPI(
+        DravazaLogin.Instance.RequestRealmDetectAPI(
             OnRequestRealmDetectAPISuccess,
             OnRequestRealmDetectAPIFailure);
 
     }
 
-    void OnRequestRealmDetectAPIFailure(WWW www, WargamingLogin.HTTPResponseError[] errors)
+    void OnRequestRealmDetectAPIFailure(WWW www, DravazaLogin.HTTPResponseError[] errors)
     { }
 
     void OnRequestRealmDetectAPISuccess(JObject jobject)
     {
-        WargamingLogin.Instance.RequestBindedWargamingAccountIDAsync(WargamingAccountIDResponse);
+        DravazaLogin.Instance.RequestBindedDravazaAccountIDAsync(WargamingAccountIDResponse);
     }
 
 	void OnNetworkLayerLogOn()

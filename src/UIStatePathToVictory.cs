@@ -1,5 +1,4 @@
 using LedCSharp;
-using UI.Logitech;
 using Velnoto;
 
 public class UIStatePathToVictory : UIState
@@ -70,7 +69,7 @@ public class UIStatePathToVictory : UIState
         // Esc to go back to starmap
         LogitechKeyboardManager.Get().GetKeys(LGKey.ESC, 0, 14).ForEach(delegate(LogitechKey k)
         {
-            k.Set(UI.Logitech.LGColors.GENERIC_LightBlue, 1.0f);
+            k.Set(LGColors.GENERIC_LightBlue, 1.0f);
         });
 
         // Civ selected

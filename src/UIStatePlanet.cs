@@ -3,7 +3,6 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Galaxy;
 using Backend.Settlements;
-using HedgehogTeam.EasyTouch;
 using LedCSharp;
 using System.Collections.Generic;
 using System.Linq;
@@ -376,7 +375,7 @@ public class UIStatePlanet : UIState
 		var stage = GameStage.Ref.GetStage<StageGalaxyView>();
 		if (!stage.galaxyCameraController.showFullPlanet)
 		{
-			stage.galaxyCameraController.ToggleShowFullPlanet();
+			stage.galaxyCameraController.ToggleShowFullPlanet(triggeredByCombat);
 		}
 	}
 

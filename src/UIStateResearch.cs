@@ -57,10 +57,10 @@ public class UIStateResearch: UIState
         if (message.IsType<MessageGuidedTutorial>())
         {
             MessageGuidedTutorial tutorialMessage = message.Cast<MessageGuidedTutorial>();
-            if (tutorialMessage.CurrentStep != MessageGuidedTutorial.TutorialStep.Idle)
+            if (tutorialMessage.CurrentStep != MessageGuidedTutorial.Step.S00_NoTutorial)
             {
                 // While the tutorial focuses tech selection, Escape is ignored until the step goes
-                // back to Idle.
+                // back to S00_NoTutorial.
                 canEscape = !(tutorialMessage.focusResearchOnTechSelection); //when show browse techs, we can't go back
                 swfResearch.StartGuidedTutorial(tutorialMessage.focusResearchOnTechSelection);
                 if (!tutorialMessage.focusResearchOnTechSelection)
@@ -221,7 +221,7 @@ public class UIStateResearch: UIState
         base.ApplyKeyboardScheme();
 
         // set keys
-        LogitechKeyboardManager.Get().GetKeys(LGKey.ESC).ForEach(k => k.Set(LGColors.GENERIC_LightBlue, 1));
+        LogitechKeyboardManager.Get().GetKeys(LGKey.ESC, 1, 1).ForEach(k => k.Set(LGColors.GENERIC_LightBlue, 1));
 
         LogitechKeyboardManager.Get().Flush();
     }

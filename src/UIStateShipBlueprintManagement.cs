@@ -1,7 +1,5 @@
 using Backend;
-using Backend.BackendInterface;
 using LedCSharp;
-using Message = Backend.Message;
 
 /// <summary>
 /// UI state for the blueprint screen. Close and escape handling depends on the movie's state
@@ -16,7 +14,8 @@ public class UIStateShipBlueprintManagement : UIState {
 	public override void OnPushed(UIState from) {
 		// Removes states above the starmap before adding the modal blueprint movie.
 		this.ClearUntil<UIStateStarmap>(false);
-		swfShipBlueprintManagement = this.AddSWF<SWFShipBlueprintManagement>(string.Empty, swfIsModal: true);
+		Modal = true;
+		swfShipBlueprintManagement = this.AddSWF<SWFShipBlueprintManagement>(string.Empty);
 		swfShipBlueprintManagement.LoadBlueprintsData();
     }
 
@@ -69,7 +68,7 @@ public class UIStateShipBlueprintManagement : UIState {
 
         // The escape key is lit only in view state, where escape closes the screen.
         if (swfShipBlueprintManagement.state == "view") {
-            LogitechKeyboardManager.Get().GetKeys(LGKey.ESC).ForEach(k => k.Set(LGColors.GENERIC_LightBlue, delay: 1f));
+            LogitechKeyboardManager.Get().GetKeys(LGKey.ESC, 1, 1).ForEach(k => k.Set(LGColors.GENERIC_LightBlue, 1f));
             LogitechKeyboardManager.Get().Flush();
         }
     }

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using Backend.Fleets;
+using Backend.Core;
 
 /// <summary>
 /// Modal popup that lists upgradeable blueprints among the given ships. It blurs the screen and

@@ -1,6 +1,5 @@
 using Backend;
 using Scaleform;
-using UIManagerEnums;
 using UnityEngine;
 
 

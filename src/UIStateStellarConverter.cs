@@ -1,6 +1,4 @@
 using Backend;
-using Backend.Combat;
-using Backend.Simulations.Tactical;
 using System.Linq;
 using UnityEngine;
 

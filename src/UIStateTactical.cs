@@ -1,8 +1,7 @@
-using Com.VelnotoGames.Genesis.Shared;
 using Rewired;
 using System.Collections.Generic;
 using UnityEngine;
-using Backend.Tactical.TaskForce;
+using static Backend.Tactical.TaskForce;
 
 /// <summary>
 /// UI State for showing the tactical screen.

@@ -2,8 +2,6 @@ using System;
 using UnityEngine;
 using Scaleform;
 using Backend.Core;
-using Backend.Utils;
-using Backend.Assets;
 
 public class UIStateTacticalPreferencesPopup : UIState
 {

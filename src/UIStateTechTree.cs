@@ -1,5 +1,4 @@
 using Backend;
-using Backend.Protocol;
 using Backend.Research;
 using LedCSharp;
 using System.Linq;

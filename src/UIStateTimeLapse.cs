@@ -21,7 +21,7 @@ public class UIStateTimeLapse : UIState
 		ClearUntil<UIStateStarmap>();
 
 		AddSWF<SWFTimeLapse>(string.Empty, true);
-		Blur();
+		Blur(true);
 	}
 
 	public override void OnPopped(UIState to)

@@ -161,7 +161,7 @@ public class UIWGDebugReedemCodeLayer : UILayer
         DisableInput();
         DisableButtons();
         DisableInputFields();
-        DravazaLoginFrontend.Instance.HideBlurLayer();
+        WargamingLoginFrontend.Instance.HideBlurLayer();
         PlayAnimation("Exit", delegate (string trigger)
         {
             if (action != null) { action(); }
@@ -214,7 +214,7 @@ public class UIWGDebugReedemCodeLayer : UILayer
     private void RequestUnbindAccount()
     {
         OnExitAction();
-        DravazaLoginFrontend.Instance.ShowUnbindAccountLayer();
+        WargamingLoginFrontend.Instance.ShowUnbindAccountLayer();
     }
 
     private void RequestChangeRealm()
@@ -224,7 +224,7 @@ public class UIWGDebugReedemCodeLayer : UILayer
         // The region layer's close handler is subscribed here and unsubscribes itself when it
         // fires, so repeated realm changes do not stack handlers as long as the region layer is
         // closed each time.
-        DravazaLoginFrontend.Instance.GetUILayer<UIWGRegionLayer>("Region Layer").onCloseButton += OnRegionLayerCloseButton;
+        WargamingLoginFrontend.Instance.GetUILayer<UIWGRegionLayer>("Region Layer").onCloseButton += OnRegionLayerCloseButton;
         state.ShowRegionLayer(Localization.Get().GetText("FE_WG_LOGIN_REGION_LAYER_MESSAGE_DOWN"), this);
     }
 
@@ -237,7 +237,7 @@ public class UIWGDebugReedemCodeLayer : UILayer
 
     void OnRegionLayerCloseButton()
     {
-        DravazaLoginFrontend.Instance.GetUILayer<UIWGRegionLayer>("Region Layer").onCloseButton -= OnRegionLayerCloseButton;
+        WargamingLoginFrontend.Instance.GetUILayer<UIWGRegionLayer>("Region Layer").onCloseButton -= OnRegionLayerCloseButton;
         UIStateDravazaNetLogin state = UIManager.Get().GetState<UIStateDravazaNetLogin>();
         // The state may be absent at this point, so it is null-checked before closing.
         if (state != null) state.Close();

@@ -56,7 +56,7 @@ public class UIWGLoginActivationPopupLayer : UILayer
 		createNewAccountButtonText.text = Localization.Get().GetText("UPPER:FE_WG_CANCEL");
 		string text = Localization.Get().GetText("FE_WG_LOGIN_CONFIRM_POPUP_ACCOUNT_NOT_ACTIVATED_MESSAGE");
 		// The message text is a format string that takes the saved account email as its argument.
-		text = StringEnrichment.Format(text, WargamingLogin.Instance.GetSavedWargamingAccountEmail());
+		text = StringEnrichment.Format(text, DravazaLogin.Instance.GetSavedDravazaAccountEmail());
 		messageText.text = text;
 		base.gameObject.SetActive(true);
 		// A null argument keeps the callback from an earlier Show rather than clearing it, so

@@ -16,7 +16,7 @@ public class UIWGLoginExistingAccountLayer : UILayer, IMessageReceiver
     private bool captchaRequested = false;
 
     /// <summary>
-    /// The keys must match the realm strings from WargamingLogin and the keys of flagMap.
+    /// The keys must match the realm strings from DravazaLogin and the keys of flagMap.
     /// </summary>
     private static Dictionary<string, string> regionMap = new Dictionary<string, string>()
     {
@@ -163,7 +163,7 @@ public class UIWGLoginExistingAccountLayer : UILayer, IMessageReceiver
     {
         // An empty realm means none is chosen; the flags then stay hidden and the button label is
         // left unchanged.
-        var currentRealm = WargamingLogin.Instance.GetRealmURL();
+        var currentRealm = DravazaLogin.Instance.GetRealmURL();
 
         if (currentRealm != String.Empty)
         {
@@ -383,7 +383,7 @@ public class UIWGLoginExistingAccountLayer : UILayer, IMessageReceiver
         WargamingLoginFrontend.Instance.ShowBindingAccountRequestPopup();
 
         // The empty fourth value is passed as is; the captcha answer is the third value.
-        WargamingLogin.Instance.RequestBindAccountAsync(new WargamingLogin.WargamingAccountData(emailTyped, passwordTyped, captchaTyped, string.Empty), OnBindAccountSuccess, OnBindAccountFailed);
+        DravazaLogin.Instance.RequestBindAccountAsync(new DravazaLogin.DravazaAccountData(emailTyped, passwordTyped, captchaTyped, string.Empty), OnBindAccountSuccess, OnBindAccountFailed);
     }
 
     private void OnLogoButton()
@@ -402,7 +402,7 @@ public class UIWGLoginExistingAccountLayer : UILayer, IMessageReceiver
 
     private void OnRegionButton()
     {
-        var parentState = UIManager.Get().GetState<UIStateWargamingNetLogin>();
+        var parentState = UIManager.Get().GetState<UIStateDravazaNetLogin>();
         // This layer is passed so the region layer can call ShowRegionFlag after a choice.
         parentState.ShowRegionLayer(Localization.Get().GetText("FE_WG_LOGIN_REGION_LAYER_MESSAGE_DOWN"), this);
     }
@@ -423,11 +423,11 @@ public class UIWGLoginExistingAccountLayer : UILayer, IMessageReceiver
         WargamingLoginFrontend.Instance.HideBlurLayer();
         // The typed values and field texts are cleared so a later entry starts empty.
         this.Reset();
-        var parentState = UIManager.Get().GetState<UIStateWargamingNetLogin>();
-        parentState.OnWargamingNetAccountBindRequestSuccess();
+        var parentState = UIManager.Get().GetState<UIStateDravazaNetLogin>();
+        parentState.OnDravazaNetAccountBindRequestSuccess();
     }
 
-    private void OnBindAccountFailed(WWW www, WargamingLogin.HTTPResponseError[] errors)
+    private void OnBindAccountFailed(WWW www, DravazaLogin.HTTPResponseError[] errors)
     {
         Debug.LogWarning("[UIWGNewAccountLayer] OnBindAccountFailed(): Got Failure HTTP Request with following errors: ");
         for (int i = 0; i < errors.Length; i ++)
@@ -447,34 +447,34 @@ public class UIWGLoginExistingAccountLayer : UILayer, IMessageReceiver
         this.RefreshCaptchaRequest();
         // Only the first matching branch shows a popup, in this order. Each branch either shows
         // its own popup or hides the task popup opened by OnBindAccountButton.
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.EXTERNAL_ALREADY_BOUND))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.EXTERNAL_ALREADY_BOUND))
         {
             WargamingLoginFrontend.Instance.ShowExternalAlreadyBound(2f, () =>
             {
                 WargamingLoginFrontend.Instance.HideTaskPopup();
             });
         }
-        else if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.GOG_INVALID_ENCRYPTED_SESSION_TICKET))
+        else if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.GOG_INVALID_ENCRYPTED_SESSION_TICKET))
         {
-            WargamingLogin.HTTPResponseError error = errors.FirstOrDefault(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.INVALID_EXTERNAL_PARAMETERS);
+            DravazaLogin.HTTPResponseError error = errors.FirstOrDefault(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.INVALID_EXTERNAL_PARAMETERS);
             WargamingLoginFrontend.Instance.ShowGenericError(2f, () => 
             {
                 WargamingLoginFrontend.Instance.HideTaskPopup();
             }, error);
         }
-        else if (errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.ERROR_405_NOT_ALLOWED))
+        else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.ERROR_405_NOT_ALLOWED))
         {
-            WargamingLogin.HTTPResponseError error = errors.FirstOrDefault(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.ERROR_405_NOT_ALLOWED);
+            DravazaLogin.HTTPResponseError error = errors.FirstOrDefault(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.ERROR_405_NOT_ALLOWED);
             WargamingLoginFrontend.Instance.ShowGenericError(2f, () =>
             {
                 WargamingLoginFrontend.Instance.HideTaskPopup();
             }, error);
         }
-        else if (errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.UNKNOWN))
+        else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.UNKNOWN))
         {
             // An unknown error closes the whole login request when its popup ends, instead of only
             // hiding the popup.
-            WargamingLogin.HTTPResponseError error = errors.FirstOrDefault(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.UNKNOWN);
+            DravazaLogin.HTTPResponseError error = errors.FirstOrDefault(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.UNKNOWN);
             WargamingLoginFrontend.Instance.ShowGenericError(2f, () =>
             {
                 WargamingLoginFrontend.Instance.CloseRequest();
@@ -486,73 +486,73 @@ public class UIWGLoginExistingAccountLayer : UILayer, IMessageReceiver
         }
     }
 
-    private void CheckErrors(WargamingLogin.HTTPResponseError[] errors)
+    private void CheckErrors(DravazaLogin.HTTPResponseError[] errors)
     {
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.EMAIL_INVALID))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.EMAIL_INVALID))
         {
             OnEmailInvalidError();
         }
 
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.EMAIL_MIN_LENGHT))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.EMAIL_MIN_LENGHT))
         {
             OnEmailMinLengthError();
         }
 
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.EMAIL_BLANK))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.EMAIL_BLANK))
         {
             OnEmailBlankError();
         }
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.PASSWORD_MIN_LENGHT))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.PASSWORD_MIN_LENGHT))
         {
             OnPasswordMinLengthError();
         }
         
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.PASSWORD_MAX_LENGHT))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.PASSWORD_MAX_LENGHT))
         {
             OnPasswordMaxLengthError();
         }
         
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.PASSWORD_BLANK))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.PASSWORD_BLANK))
         {
             OnPasswordBlankError();
         }
         
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.NICKNAME_MIN_LENGHT))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.NICKNAME_MIN_LENGHT))
         {
             OnNicknameMinLengthError();
         }
         
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.NICKNAME_MAX_LENGHT))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.NICKNAME_MAX_LENGHT))
         {
             OnNickNameMaxLenghtError();
         }
         
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.NICKNAME_BLANK))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.NICKNAME_BLANK))
         {
             OnBlankNicknameError();
         }
         
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.UID_CONFLICT))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.UID_CONFLICT))
         {
             OnUIDConflict();
         }
         
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.NICKNAME_CONFLICT))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.NICKNAME_CONFLICT))
         {
             OnNicknameConflict();
         }
 
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.CHALLANGE_INVALID))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.CHALLANGE_INVALID))
         {
             OnChallangeRequestFailed();
         }
 
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.CHALLANGE_NOT_FOUND))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.CHALLANGE_NOT_FOUND))
         {
             OnChallangeNotFound();
         }
 
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.INVALID_GRANT))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.INVALID_GRANT))
         {
             OnInvalidGrant();
         }
@@ -656,7 +656,7 @@ public class UIWGLoginExistingAccountLayer : UILayer, IMessageReceiver
         // StopLoadingAnimation.
         PlayAnimation("LoadingCaptcha");
 
-        WargamingLogin.Instance.RequestCaptchaChallangeAsync(RequestCaptchaTextureSuccess, RequestCaptchaTextureFailed);
+        DravazaLogin.Instance.RequestCaptchaChallangeAsync(RequestCaptchaTextureSuccess, RequestCaptchaTextureFailed);
     }
 
     private void OnReloadCaptchaButton()

@@ -32,7 +32,7 @@ public class UIWGLoginRegionInfo : UILayer
         // The flag and the region text both lead to the same picker.
         if(button == flagButton || button == regionTextButton)
         {
-            UIStateWargamingNetLogin wgStateLogin = UIManager.Get().GetState<UIStateWargamingNetLogin>();
+            UIStateDravazaNetLogin wgStateLogin = UIManager.Get().GetState<UIStateDravazaNetLogin>();
 
             wgStateLogin.ShowRegionLayer(Localization.Get().GetText("FE_WG_LOGIN_REGION_LAYER_MESSAGE_DOWN"), this);
         }
@@ -70,7 +70,7 @@ public class UIWGLoginRegionInfo : UILayer
         gameObject.SetActive(true);
 
         // An empty realm means none is stored yet, so the panel keeps whatever it last showed.
-        string preferredRealm = WargamingLogin.Instance.GetRealmURL();
+        string preferredRealm = DravazaLogin.Instance.GetRealmURL();
         if (preferredRealm != string.Empty)
         {
             ChangeRegionSelected(preferredRealm);

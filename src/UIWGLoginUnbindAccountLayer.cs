@@ -224,13 +224,13 @@ public class UIWGLoginUnbindAccountLayer : UILayer
 	private void RequestUnbindAction()
 	{
         string email = emailTyped;
-        WargamingLogin.Instance.RequestUnbindAccount(email, passwordTyped, captchaTyped, OnUnbindAccountSuccess, OnUnbindAccountFailed);
+        DravazaLogin.Instance.RequestUnbindAccount(email, passwordTyped, captchaTyped, OnUnbindAccountSuccess, OnUnbindAccountFailed);
         // The progress popup opens right after the request starts. Each failure path below closes
         // it or replaces it.
         WargamingLoginFrontend.Instance.ShowUnbindingAccountPopup();
 	}
 
-	private void CheckErrors(WargamingLogin.HTTPResponseError[] errors)
+	private void CheckErrors(DravazaLogin.HTTPResponseError[] errors)
 	{
 		Debug.LogWarning("[UIWGNewAccountLayer] OnNewWargamingAccountFailure(): Got Failure HTTP Requrest with following errors: ");
 
@@ -241,47 +241,47 @@ public class UIWGLoginUnbindAccountLayer : UILayer
 
         // Only the first matching type in this order is handled, even when the response lists
         // several errors. Most of the handlers are empty.
-        if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.EMAIL_INVALID))
+        if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.EMAIL_INVALID))
         {
             OnEmailInvalidError();
         }
-        else if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.EMAIL_MIN_LENGHT))
+        else if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.EMAIL_MIN_LENGHT))
         {
             OnEmailMinLengthError();
         }
-        else if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.EMAIL_BLANK))
+        else if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.EMAIL_BLANK))
         {
             OnEmailBlankError();
         }
-        else if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.PASSWORD_MIN_LENGHT))
+        else if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.PASSWORD_MIN_LENGHT))
         {
             OnPasswordMinLengthError();
         }
-        else if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.PASSWORD_BLANK))
+        else if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.PASSWORD_BLANK))
         {
             OnPasswordBlankError();
         }
-        else if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.NICKNAME_MIN_LENGHT))
+        else if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.NICKNAME_MIN_LENGHT))
         {
             OnNicknameMinLengthError();
         }
-        else if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.NICKNAME_BLANK))
+        else if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.NICKNAME_BLANK))
         {
             OnBlankNicknameError();
         }
-        else if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.UID_CONFLICT))
+        else if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.UID_CONFLICT))
         {
             OnUIDConflict();
         }
-        else if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.CHALLANGE_INVALID))
+        else if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.CHALLANGE_INVALID))
 		{
 			OnChallangeRequestFailed();
 		}
-        else if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.CHALLANGE_NOT_FOUND))
+        else if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.CHALLANGE_NOT_FOUND))
 		{
 			OnChallangeNotFound();
 		}
-        else if(errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.INVALID_GRANT))
+        else if(errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.INVALID_GRANT))
 		{
 			OnInvalidGrant();
 		}
@@ -368,7 +368,7 @@ public class UIWGLoginUnbindAccountLayer : UILayer
         WargamingLoginFrontend.Instance.ShowUnbindAccountSuccessPopup(2f, action);
     }
 
-    private void OnUnbindAccountFailed(WargamingLogin.HTTPResponseError[] errors)
+    private void OnUnbindAccountFailed(DravazaLogin.HTTPResponseError[] errors)
     {
         CheckErrors(errors);
 
@@ -382,16 +382,16 @@ public class UIWGLoginUnbindAccountLayer : UILayer
 
         // Invalid client takes priority over unknown errors. Any other failure just closes the
         // progress popup.
-        if (errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.INVALID_CLIENT))
+        if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.INVALID_CLIENT))
         {
             WargamingLoginFrontend.Instance.ShowInvalidClientPopup(2f, () =>
             {
                 WargamingLoginFrontend.Instance.HideTaskPopup();
             });
         }
-        else if (errors.Any(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.UNKNOWN))
+        else if (errors.Any(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.UNKNOWN))
         {
-            WargamingLogin.HTTPResponseError errorUnknow = errors.FirstOrDefault(m => m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.UNKNOWN);
+            DravazaLogin.HTTPResponseError errorUnknow = errors.FirstOrDefault(m => m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.UNKNOWN);
             WargamingLoginFrontend.Instance.ShowGenericError(2f, () =>
             {
                 WargamingLoginFrontend.Instance.CloseRequest();
@@ -417,7 +417,7 @@ public class UIWGLoginUnbindAccountLayer : UILayer
 		loadingCaptcha.gameObject.SetActive(true);
         PlayAnimation("LoadingCaptcha");
 
-		WargamingLogin.Instance.RequestCaptchaChallangeAsync(RequestCaptchaTextureSuccess, RequestCaptchaTextureFailed);
+		DravazaLogin.Instance.RequestCaptchaChallangeAsync(RequestCaptchaTextureSuccess, RequestCaptchaTextureFailed);
 	}
 
 	private void OnReloadCaptchaButton()

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using UnityEngine.EventSystems;
-using UnityStandardAssets.CrossPlatformInput;
 using System.Collections.Generic;
 using System.Linq;
 using System;
@@ -126,7 +125,7 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
     private void SetCurrentRegionFlag()
     {
         // An empty realm leaves every flag hidden and the region text unchanged.
-        var realm = WargamingLogin.Instance.GetRealmURL();
+        var realm = DravazaLogin.Instance.GetRealmURL();
         if(realm!=String.Empty)
         {
             ShowRegionFlag(realm);
@@ -431,7 +430,7 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
     /// layer and asks for the activation status; both outcomes of that request lead to the same
     /// status check.
     /// </summary>
-    private void OnNewWargamingAccountSuccess (WWW www, WargamingLogin.WargamingAccountData newWargamingAccountRequest)
+    private void OnNewWargamingAccountSuccess (WWW www, DravazaLogin.DravazaAccountData newWargamingAccountRequest)
     {
         DisableButtons ();
         DisableInputFields ();
@@ -441,7 +440,7 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
 
         Close (null);
 
-        WargamingLogin.Instance.RequestAccountActivationStatus (OnAccountActivationStatusSuccess, OnAccontActivationStatusFailed);
+        DravazaLogin.Instance.RequestAccountActivationStatus (OnAccountActivationStatusSuccess, OnAccontActivationStatusFailed);
     }
 
     private void OnAccountActivationStatusSuccess (WWW www)
@@ -449,7 +448,7 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
         WargamingLoginFrontend.Instance.CheckCurrentAccountStatus (false);
     }
 
-    private void OnAccontActivationStatusFailed (WWW www, WargamingLogin.HTTPResponseError[] errors)
+    private void OnAccontActivationStatusFailed (WWW www, DravazaLogin.HTTPResponseError[] errors)
     {
         WargamingLoginFrontend.Instance.CheckCurrentAccountStatus (false);
     }
@@ -460,7 +459,7 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
     /// by the fixed order of the else-if chain below. If none of those error types is present, the
     /// progress popup is simply hidden.
     /// </summary>
-    private void OnNewWargamingAccountFailure (WWW www, WargamingLogin.WargamingAccountData newWargamingAccountRequest, WargamingLogin.HTTPResponseError [] errors)
+    private void OnNewWargamingAccountFailure (WWW www, DravazaLogin.DravazaAccountData newWargamingAccountRequest, DravazaLogin.HTTPResponseError [] errors)
     {
         Debug.LogWarning ("[UIWGNewAccountLayer] OnNewWargamingAccountFailure(): Got Failure HTTP Requrest with following errors: ");
         for (int i = 0; i < errors.Length; i++)
@@ -470,77 +469,77 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
 
         // Each lookup scans the whole error array. An empty array only re-enables the form and
         // hides the progress popup.
-        if (errors.Any(m=>(m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.EMAIL_INVALID)))
+        if (errors.Any(m=>(m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.EMAIL_INVALID)))
         {
             OnEmailInvalidErrorMessage ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.EMAIL_MIN_LENGHT)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.EMAIL_MIN_LENGHT)))
         {
             OnEmailMinLengthError ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.EMAIL_BLANK)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.EMAIL_BLANK)))
         {
             OnEmailBlankError ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.PASSWORD_MIN_LENGHT)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.PASSWORD_MIN_LENGHT)))
         {
             OnPasswordMinLengthErrorMessage ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.PASSWORD_MAX_LENGHT)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.PASSWORD_MAX_LENGHT)))
         {
             OnPasswordMaxLengthError ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.PASSWORD_BLANK)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.PASSWORD_BLANK)))
         {
             OnPasswordBlankError ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.PASSWORD_INVALID)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.PASSWORD_INVALID)))
         {
             OnPasswordInvalid ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.NICKNAME_BLANK)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.NICKNAME_BLANK)))
         {
             OnBlankNicknameError ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.UID_CONFLICT)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.UID_CONFLICT)))
         {
             OnUIDConflict ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.NICKNAME_CONFLICT)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.NICKNAME_CONFLICT)))
         {
             OnNicknameConflict ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.NICKNAME_INVALID)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.NICKNAME_INVALID)))
         {
             OnNicknameInvalid ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.NICKNAME_ALREADY_TAKEN)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.NICKNAME_ALREADY_TAKEN)))
         {
             OnNickNameExists ();
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.NICKNAME_MIN_LENGHT)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.NICKNAME_MIN_LENGHT)))
         {
             OnNicknameMinLengthError (true);
         }
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.NICKNAME_MAX_LENGHT)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.NICKNAME_MAX_LENGHT)))
         {
             OnNicknameMaxLengthError ();
         }
 
-        if (errors.Any(m=>(m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.LOGIN_ALREADY_TAKEN)))
+        if (errors.Any(m=>(m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.LOGIN_ALREADY_TAKEN)))
         {
             OnLoginAlreadyTaken ();
         }
@@ -549,14 +548,14 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
         EnableInput ();
         EnableInputFields ();
 
-        if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.EXTERNAL_ALREADY_BOUND)))
+        if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.EXTERNAL_ALREADY_BOUND)))
         {
             WargamingLoginFrontend.Instance.ShowExternalAlreadyBound (WargamingLoginFrontend.CLOSE_POPUP_TIME, () =>
             {
                 WargamingLoginFrontend.Instance.HideTaskPopup (null);
             });
         }
-        else if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.INVALID_EXTERNAL_PARAMETERS)))
+        else if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.INVALID_EXTERNAL_PARAMETERS)))
         {
             WargamingLoginFrontend.Instance.TimeOutResponse202Popup (WargamingLoginFrontend.CLOSE_POPUP_TIME, () =>
             {
@@ -564,30 +563,30 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
                 WargamingLoginFrontend.Instance.CloseRequest ();
             });
         }
-        else if(errors.Any(m=>(m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.GOG_INVALID_ENCRYPTED_SESSION_TICKET)))
+        else if(errors.Any(m=>(m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.GOG_INVALID_ENCRYPTED_SESSION_TICKET)))
         {
-            var tmpError = errors.FirstOrDefault(m=>(m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.GOG_INVALID_ENCRYPTED_SESSION_TICKET));
+            var tmpError = errors.FirstOrDefault(m=>(m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.GOG_INVALID_ENCRYPTED_SESSION_TICKET));
             WargamingLoginFrontend.Instance.ShowGenericError (WargamingLoginFrontend.CLOSE_POPUP_TIME, () =>
             {
                 WargamingLoginFrontend.Instance.HideTaskPopup (null);
             }, tmpError);            
         }
-        else if(errors.Any(m=>(m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.BIND_DENIED)))
+        else if(errors.Any(m=>(m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.BIND_DENIED)))
         {
-            var tmpError = errors.FirstOrDefault(m=>(m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.BIND_DENIED));
+            var tmpError = errors.FirstOrDefault(m=>(m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.BIND_DENIED));
             WargamingLoginFrontend.Instance.ShowGenericError (WargamingLoginFrontend.CLOSE_POPUP_TIME, () =>
             {
                 WargamingLoginFrontend.Instance.HideTaskPopup (null);
             }, tmpError);            
         }
-        else if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.ERROR_404_NOT_FOUND)))
+        else if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.ERROR_404_NOT_FOUND)))
         {
             WargamingLoginFrontend.Instance.ShowError404Popup (WargamingLoginFrontend.CLOSE_POPUP_TIME, () =>
             {
                 WargamingLoginFrontend.Instance.HideTaskPopup (null);
             });
         }
-        else if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.TIME_OUT_RESPONSE_202)))
+        else if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.TIME_OUT_RESPONSE_202)))
         {
             WargamingLoginFrontend.Instance.TimeOutResponse202Popup (WargamingLoginFrontend.CLOSE_POPUP_TIME, () =>
             {
@@ -596,25 +595,25 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
 
             });
         }
-        else if (errors.Any(m=>m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.UNKNOWN))
+        else if (errors.Any(m=>m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.UNKNOWN))
         {
-            var error = errors.FirstOrDefault(m=>m.GetHTTPResponseErrorType() == WargamingLogin.HTTPResponseErrorType.UNKNOWN);
+            var error = errors.FirstOrDefault(m=>m.GetHTTPResponseErrorType() == DravazaLogin.HTTPResponseErrorType.UNKNOWN);
             WargamingLoginFrontend.Instance.ShowGenericError (WargamingLoginFrontend.CLOSE_POPUP_TIME,()=>
             {
                 WargamingLoginFrontend.Instance.CloseRequest();
             },error);
         }
-        else if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.GENERIC)))
+        else if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.GENERIC)))
         {
-            var genericError = errors.FirstOrDefault (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.GENERIC));
+            var genericError = errors.FirstOrDefault (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.GENERIC));
             WargamingLoginFrontend.Instance.ShowGenericError (WargamingLoginFrontend.CLOSE_POPUP_TIME, () =>
                 {
                     WargamingLoginFrontend.Instance.CloseRequest ();
                 }, genericError);
         }
-        else if (errors.Any (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.BAD_REQUEST_400)))
+        else if (errors.Any (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.BAD_REQUEST_400)))
         {
-            var genericError = errors.FirstOrDefault (m => (m.GetHTTPResponseErrorType () == WargamingLogin.HTTPResponseErrorType.BAD_REQUEST_400));
+            var genericError = errors.FirstOrDefault (m => (m.GetHTTPResponseErrorType () == DravazaLogin.HTTPResponseErrorType.BAD_REQUEST_400));
             WargamingLoginFrontend.Instance.ShowGenericError (WargamingLoginFrontend.CLOSE_POPUP_TIME, () =>
                 {
                     WargamingLoginFrontend.Instance.CloseRequest ();
@@ -888,7 +887,7 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
 
     private void OnRegionButton ()
     {
-        UIStateWargamingNetLogin state = UIManager.Get().GetState<UIStateWargamingNetLogin>();
+        UIStateDravazaNetLogin state = UIManager.Get().GetState<UIStateDravazaNetLogin>();
         state.ShowRegionLayer(Localization.Get().GetText("FE_WG_NEW_ACCOUNT_REGION_LAYER_MESSAGE_DOWN"),this);
     }
 
@@ -947,9 +946,9 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
 
         // The third argument is passed as an empty string. It is the only field of the request not
         // taken from the form.
-        WargamingLogin.WargamingAccountData newAccountData = new WargamingLogin.WargamingAccountData (emailTyped,passwordTyped,"",nickNameTyped);
+        DravazaLogin.DravazaAccountData newAccountData = new DravazaLogin.DravazaAccountData (emailTyped,passwordTyped,"",nickNameTyped);
 
-        WargamingLogin.Instance.PerformCreateNewWargamingAccount (newAccountData, OnNewWargamingAccountSuccess, OnNewWargamingAccountFailure);
+        DravazaLogin.Instance.PerformCreateNewDravazaAccount (newAccountData, OnNewWargamingAccountSuccess, OnNewWargamingAccountFailure);
     }
 
     private void OnEULAButton ()

@@ -113,10 +113,10 @@ public class UIWGRegionLayer : UILayer
         SetEncryptedAppSessionTicketDataSize();
         // Send request
         DravazaLogin.Instance.SetRequestedRealm(this.regionURL[lastValueSelected]);
-        DravazaLoginFrontend.Instance.ShowCheckGOGConectionPopup();
-        DravazaLoginFrontend.Instance.CheckCurrentAccountStatus();
-        DravazaLoginFrontend.Instance.HideExistingAccountLayer();
-        DravazaLoginFrontend.Instance.HideNewAccountLayer();
+        WargamingLoginFrontend.Instance.ShowCheckGOGConectionPopup();
+        WargamingLoginFrontend.Instance.CheckCurrentAccountStatus();
+        WargamingLoginFrontend.Instance.HideExistingAccountLayer();
+        WargamingLoginFrontend.Instance.HideNewAccountLayer();
         this.OnExitAction();
     }
 
@@ -185,7 +185,7 @@ public class UIWGRegionLayer : UILayer
         this.DisableButtons();
         this.DisableInput();
 
-        DravazaLoginFrontend.Instance.HideBlurLayer();
+        WargamingLoginFrontend.Instance.HideBlurLayer();
         base.PlayAnimation("Exit", delegate(string trigger)
         {
             if (action != null)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Backend.Civilizations;
 using Backend.Settlements;
-using Backend.Universe.SpaceObjects;
 using Velnoto;
 using Velnoto.UI;
 using UnityEngine;

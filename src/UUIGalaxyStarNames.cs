@@ -1,6 +1,4 @@
 using Backend.Galaxy;
-using Backend.Events;
-using DataStructures;
 using System.Collections.Generic;
 using UnityEngine;
 

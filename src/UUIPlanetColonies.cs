@@ -1,7 +1,6 @@
 using Backend.Galaxy;
 using System.Collections.Generic;
 using UnityEngine;
-using csProto;
 using Backend.Civilizations;
 
 /// <summary>

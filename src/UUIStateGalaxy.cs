@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Backend;
 using Galaxy;
-using Localization;
+using static Localization;
 
 //------------------------------------
 public class UUIStateGalaxy : UUIState, IMessageReceiver

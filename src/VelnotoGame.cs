@@ -571,7 +571,7 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 
 	public void ContinueGame()
 	{
-		Savegame defaultSave = TimelineManager.Get().GetDefaultSave();
+		string defaultSave = TimelineManager.Get().GetDefaultSave();
 		Universe universe = TimelineManager.Get().LoadSinglePlayer(defaultSave);
 		if (universe != null)
 		{

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Backend.HW;
 
 /// <summary>
 /// Places this camera's viewport from a layout given in native-resolution pixels, optionally

@@ -6,11 +6,8 @@ using Backend.Core;
 using Backend.Galaxy;
 using GameCore.Utils;
 using Backend;
-using Backend.MissionSystem;
 using UnityEngine;
 using Backend.Civilizations;
-using Backend.Galaxy.SpacePhenomena;
-using Backend.Galaxy.Stars;
 using Backend.Notifications;
 
 /// <summary>
@@ -397,7 +394,7 @@ public class VisualActionsSequencer : MonoBehaviour, IMessageReceiver
                     // wins and the new debrief is dropped.
                     if (delayedDebriefing != null && delayedDebriefing.GetSpyID() == missionDebriefingMsg.GetSpyID())
                     {
-                        if (delayedDebriefing.agentFate == SpyFate.Victorious)
+                        if (delayedDebriefing.outcome == MessageMissionDebriefing.MissionOutcome.Success)
                         {
                             // Overwrite the queued message it a agent victory debrief is detected
                             delayedMessageQueue.Remove(delayedDebriefing);
@@ -591,7 +588,7 @@ public class VisualActionsSequencer : MonoBehaviour, IMessageReceiver
 
             NavigationNode targetObject = Client.GetUniverse().GetObject(msg.targetNavNode) as NavigationNode;
             // Visibility is indexed by the local civilization's index, not its ID.
-            bool isCombatVisible = msg.visibility[mainPlayerCiv.index];
+            bool isCombatVisible = msg.visibility.Get(mainPlayerCiv.index);
             bool isArmedCiv = (msg.AttackerCivilization is MajorCivilization);
             bool InvadingCiv = (msg.DefenderCivilization is MajorCivilization
                                 || msg.DefenderCivilization is IndependentCivilization
@@ -860,7 +857,7 @@ public class VisualActionsSequencer : MonoBehaviour, IMessageReceiver
             if ( msgGreeting.GetTargetID() != Client.GetUniverse().GetLocalPlayerCivilization().ID )
                 return;
             
-            if( msgGreeting.GetAudienceEventData().GetEventKey() == AudienceEventKey.NewRelation )
+            if( msgGreeting.GetAudienceEventData().GetEventKey() == Backend.Diplomacy.AudienceEvent.EventKey.AUDIENCE_INTRODUCTION )
             {
                 GameStage.Ref.GetStage<StageDiplomacyView>().OnMessage(msg);
             }
@@ -1260,7 +1257,7 @@ public class VisualActionsSequencer : MonoBehaviour, IMessageReceiver
         Fleet fleetSeen = msgFleetDetection.FocusedFleet;
 
         // If the player is not detecting anymore this hostile fleet then remove the galaxy indicator.
-        if (msgFleetDetection.detectStatus[localCiv.index] == false
+        if (msgFleetDetection.detectStatus.Get(localCiv.index) == false
             && msgFleetDetection.civID == localCiv.ID)
         {
             if (fleetSeen.owner.IsMajorCivilization())

@@ -4,7 +4,6 @@ using Backend.Galaxy;
 using Backend.Civilizations;
 using Backend.Diplomacy;
 using Backend.Settlements;
-using Backend.Technologies;
 using Backend.Core;
 using System;
 
@@ -546,7 +545,7 @@ public class VisualFleet
     /// </summary>
     public void RequestSelection(bool forceRefresh = true)
     {
-        VelnotoGame.Get().DispatchMessage(new MessageNestedIconSelected(this, selectMultiple: false, forceRefresh));
+        VelnotoGame.Get().DispatchMessage(new MessageNestedIconSelected(this, false, forceRefresh));
     }
 
     /// <summary>
@@ -554,7 +553,7 @@ public class VisualFleet
     /// </summary>
     public static void RequestUnselectAllVisualFleets()
     {
-        VelnotoGame.Get().DispatchMessage(new MessageNestedIconSelected(null, selectMultiple: false, forceRefresh: false));
+        VelnotoGame.Get().DispatchMessage(new MessageNestedIconSelected(null, false, forceRefresh: false));
     }
 
     #endregion
@@ -803,7 +802,7 @@ public class VisualFleet
 
         // actual attack will trigger the fleet-attack-fleet mixed by combat message to the frontend 
         // that will launch the droneview with proper context and then prompt user with moving into combat. 
-        this.reference.AttackFleet(targetFleet.Fleet.GetFleetGroup());
+        this.reference.AttackFleet(targetFleet.Fleet.GetFleetGroup(), 0, true);
     }
 
     public void DoTurnActionAttack(Settlement targetSettlement)
@@ -821,7 +820,7 @@ public class VisualFleet
             ( targetSettlement.GetDefendingFleets().Count > 0 || targetSettlement.HasOrbitalDefenses()))
         {
             this.waitingPreCombat = true;
-            this.reference.AttackFleet(targetSettlement.GetDefendingFleets());
+            this.reference.AttackFleet(targetSettlement.GetDefendingFleets(), 0, true);
         }
         else if (this.reference.CanAttackSettlement())
         {

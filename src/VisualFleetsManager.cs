@@ -3,9 +3,7 @@ using UnityEngine;
 using System;
 using Backend;
 using Backend.Civilizations;
-using Backend.Combats;
 using Backend.Fleets;
-using DataLayer;
 
 /// <summary>
 /// Backend Fleets visual representation controller.
@@ -66,7 +64,7 @@ public class VisualFleetsManager :  MonoBehaviour, IMessageReceiver
                 showingDebugTrackingScreen = true;
                 UIManager.Get().PushState(new UIState("DebugVisualFleetsManager"));
                 UIManager.Get().GetCurrentState().Clear();
-                GameInput.Get().DisableMouseInput();
+                GameInput.Get().DisableMouseInput(true);
             }
         }
         else
@@ -286,7 +284,7 @@ public class VisualFleetsManager :  MonoBehaviour, IMessageReceiver
     /// </summary>
     public void BuildFromBackend()
     {
-        Backend.Galaxy backendGalaxy = Backend.Core.Client.GetUniverse();
+        Backend.Core.Universe backendGalaxy = Backend.Core.Client.GetUniverse();
         foreach (Backend.Fleets.Fleet backendFleet in backendGalaxy.Fleets)
         {
             // Deleted backend fleets and fleets already tracked are skipped, so calling this again
@@ -679,7 +677,7 @@ public class VisualFleetsManager :  MonoBehaviour, IMessageReceiver
     {
         // The end-of-animation notice is sent before the fleet lookup, so the backend still gets
         // it when the fleet is no longer tracked.
-        Backend.Core.Client.Get().DispatchMessage(new Backend.MessageFleetAnimEnded(msgFleetChanged));
+        Backend.Core.Client.Get().DispatchMessage(new Backend.Core.MessageFleetAnimEnded(msgFleetChanged));
         VisualFleet tFleet = null;
         if ((tFleet = GetVisualFleet(msgFleetChanged.FocusedFleet)) == null)
         {
@@ -748,7 +746,7 @@ public class VisualFleetsManager :  MonoBehaviour, IMessageReceiver
             // Listeners are notified only for fleets whose visibility actually changed.
             if (fleet.RefreshVisibilityFor(!debugModIgnorePlayerSystem ? player : null))
                 foreach (IFleetManagerListener listener in listeners)
-                    listener.OnFleetVisibilityChanged(fleet);
+                    listener.OnFleetVisibilityChanged(fleet, false);
         }
     }
 

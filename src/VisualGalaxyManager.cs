@@ -893,7 +893,7 @@ public class VisualGalaxyManager : MonoBehaviour
 					development.ConstructionCompleted();
 				} else if ( specificMessage.status == MessageOnBuildStatusChanged.BuildStatus.WORKER_CANCELED ) {
 					development.ConstructionStopped();
-				} else if ( specificMessage.status == MessageOnBuildStatusChanged.BuildStatus.RESUME_OR_RESTART_CONSTRUCTION ) {
+				} else if ( specificMessage.status == MessageOnBuildStatusChanged.BuildStatus.CONTINUE_STRUCTURE ) {
 					development.ConstructionResume( specificMessage.eta, specificMessage.nextProgress );
 				} else if ( specificMessage.status == MessageOnBuildStatusChanged.BuildStatus.UPGRADE_STRUCTURE ) {
 					development.ConstructionUpgrade( specificMessage.structToUpgrade, specificMessage.eta, specificMessage.nextProgress );

@@ -4,7 +4,6 @@ using System;
 
 using System.Collections;
 using System.Collections.Generic;
-using Backend.Biomes;
 using Backend.Civilizations;
 using Backend.Galaxy;
 using Backend.Settlements;

@@ -4,9 +4,6 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Espionage;
 using Backend.Galaxy;
-using Backend.Scenarios;
-using Backend.Social;
-using Backend.Utils;
 using UnityEngine;
 
 /// <summary>

@@ -17,11 +17,11 @@ public class VisualStarData : VisualNodeData
     private string name = string.Empty;
 
     public VisualStarData(Star source)
-        : base(source)
+        : base(source, null)
     {
     }
 
-    public VisualStarData(KnownStarData source) : base(source)
+    public VisualStarData(KnownStarData source) : base(source, null)
     {
 
     }

@@ -1,9 +1,6 @@
 using Backend;
 using UnityEngine;
-using Backend.Game;
 using Backend.Galaxy;
-using GameCore.Linq;
-using Backend.Diagnostic;
 
 /// <summary>
 /// Bit 0 is unused (Stars is 2), and no member has the value 0.

@@ -1,10 +1,7 @@
 using Backend.Civilizations;
-using Backend.Combat;
-using Backend.Db;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Research;
-using Backend.Int;
 
 /// <summary>
 /// Node data for a warpgate; the source may be a live Warpgate or a KnownNodeData snapshot.

@@ -3,12 +3,12 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using System;
-using WargamingLogin;
 using Newtonsoft.Json.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using UnityEngine.Events;
+using static DravazaLogin;
 
 /// <summary>
 /// Front end for linking a platform account to an online publisher account; owns every login
@@ -16,6 +16,11 @@ using UnityEngine.Events;
 /// </summary>
 public class WargamingLoginFrontend : MonoBehaviour, IMessageReceiver
 {
+    /// <summary>
+    /// Seconds an error popup stays before it closes itself.
+    /// </summary>
+    public const float CLOSE_POPUP_TIME = 2f;
+
     /// <summary>
     /// Layers keyed by GameObject name; the first layer with a given name wins and later duplicates
     /// are ignored.
@@ -340,12 +345,12 @@ public class WargamingLoginFrontend : MonoBehaviour, IMessageReceiver
     {
         uiLayers.Values.ToList().ForEach(m => m.Close());
 
-        UIManager.Get().PopState<UIStateWargamingNetLogin>();
+        UIManager.Get().PopState<UIStateDravazaNetLogin>();
 
         if (UIManager.Get().GetCurrentState().GetType() == typeof(SWFMainMenu))
         {
             // The main menu entry stays visible while no bound and active account exists.
-            bool wgNetVisibile = !WargamingLogin.Instance.HasBindedAndActiveWargamingAccount();
+            bool wgNetVisibile = !DravazaLogin.Instance.HasBindedAndActiveDravazaAccount();
 
             UIManager.Get().GetState<UIStateMainMenu>().GetSWF<SWFMainMenu>().SetWGNetVisibility(wgNetVisibile);
         }
@@ -353,7 +358,7 @@ public class WargamingLoginFrontend : MonoBehaviour, IMessageReceiver
         HideBlurLayer();
 
         // Stops the pending 202 timer so it cannot fire a timeout popup after the screen is gone.
-        WargamingLogin.Instance.StopResponse202TimeOutTimer();
+        DravazaLogin.Instance.StopResponse202TimeOutTimer();
     }
 
     private void Reset()
@@ -374,7 +379,7 @@ public class WargamingLoginFrontend : MonoBehaviour, IMessageReceiver
 
     private void DeleteSaveDataRequest()
     {
-        WargamingLogin.Instance.DeleteSaveDataRequest();
+        DravazaLogin.Instance.DeleteSaveDataRequest();
     }
 
     #endregion
@@ -384,14 +389,14 @@ public class WargamingLoginFrontend : MonoBehaviour, IMessageReceiver
 
     private void OnAccountBindCheckSuccess(int accountID)
     {
-        UIStateWargamingNetLogin state = UIManager.Get().GetState<UIStateWargamingNetLogin>();
-        state.OnWargamingAccountBindedFindedSuccess(accountID);
+        UIStateDravazaNetLogin state = UIManager.Get().GetState<UIStateDravazaNetLogin>();
+        state.OnDravazaAccountBindedFindedSuccess(accountID);
     }
 
     private void OnAccountActivationCheckSuccess(int accountID)
     {
-        UIStateWargamingNetLogin state = UIManager.Get().GetState<UIStateWargamingNetLogin>();
-        state.OnWargamingNetAccountBindRequestSuccess();
+        UIStateDravazaNetLogin state = UIManager.Get().GetState<UIStateDravazaNetLogin>();
+        state.OnDravazaNetAccountBindRequestSuccess();
     }
 
     /// <summary>
@@ -705,7 +710,7 @@ public class WargamingLoginFrontend : MonoBehaviour, IMessageReceiver
         string titleText = Localization.Get().GetText("FE_WG_LOGIN_POPUP_HELPER_CREATING_ACCOUNT_TITLE");
         string messageText = Localization.Get().GetText("FE_WG_LOGIN_POPUP_HELPER_CREATING_ACCOUNT_MESSAGE");
         // Inserts the saved account email into the localized message.
-        messageText = StringEnrichment.Format(messageText, WargamingLogin.Instance.GetSavedWargamingAccountEmail());
+        messageText = StringEnrichment.Format(messageText, DravazaLogin.Instance.GetSavedDravazaAccountEmail());
         ShowTaskPopup(titleText, messageText);
     }
 
@@ -736,7 +741,7 @@ public class WargamingLoginFrontend : MonoBehaviour, IMessageReceiver
     public void CheckCurrentAccountStatus(bool resetAnimation = true)
     {
         ShowCheckWargamingAccountPopup(resetAnimation);
-        WargamingLogin.Instance.RequestExternalCredentialsAsync(OnAccountBindCheckSuccess, OnAccountBindCheckFailed);
+        DravazaLogin.Instance.RequestExternalCredentialsAsync(OnAccountBindCheckSuccess, OnAccountBindCheckFailed);
     }
 
     public void CheckAccountActivationStatus()
@@ -744,7 +749,7 @@ public class WargamingLoginFrontend : MonoBehaviour, IMessageReceiver
         ShowCheckWargamingAccountPopup();
         // Shares the failure handler with the bind check, so activation failures show the same
         // error popups.
-        WargamingLogin.Instance.RequestExternalCredentialsAsync(OnAccountActivationCheckSuccess, OnAccountBindCheckFailed);
+        DravazaLogin.Instance.RequestExternalCredentialsAsync(OnAccountActivationCheckSuccess, OnAccountBindCheckFailed);
     }
 
     #endregion

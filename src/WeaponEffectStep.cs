@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections;
 using System;
 using Backend.Fleets;
-using Backend.Data;
 
 /// <summary>
 /// Pooled weapon effect piece; instead of being destroyed it disables itself and returns to

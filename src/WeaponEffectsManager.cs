@@ -311,7 +311,8 @@ public class WeaponEffectsManager : MonoBehaviour, IMessageReceiver
 		{
 			return false;
 		}
-		return Utils.IsVisibleOnCamera(pos,stv.tacticalCamera);
+		Rect viewport = new Rect(0f, 0f, 1f, 1f);
+		return Utils.IsVisibleOnCamera(pos, ref viewport, stv.tacticalCamera);
 	}
 
 	public bool ShouldShowEffect()

@@ -5,12 +5,8 @@ using Backend.Core;
 using Backend.Civilizations;
 using Backend;
 using GameCore.Utils;
-using Backend.Planets;
 using Backend.Galaxy;
-using Backend.Game;
-using Backend.Rand;
 using Avro;
-using GameCore.Linq;
 using Backend.AI;
 
 namespace AI

@@ -3,7 +3,6 @@ using System.Linq;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
-using GameCore.Types;
 using GameCore.Utils;
 using Backend;
 
@@ -90,14 +89,14 @@ namespace AI
             if (Server.Get().ShouldLockForCombat(target.owner.player))
             {
                 int lockId = civilization.universe.PushAILock(target.owner.ID);
-                EnqueueAction(new ActionFleetAttackRequest(source, target, lockId));
+                EnqueueAction(new ActionFleetAttackRequest(source, target, lockId, null));
             }
             else
             {
                 Send(new ActionFleetAttack(source,
                     target,
                     null,
-                    originatesFromAI: true));
+                    iaCombat: true));
             }
         }
     }

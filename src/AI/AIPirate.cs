@@ -413,8 +413,8 @@ namespace AI
 
         private void Blockade(Backend.Fleets.Fleet source, Backend.Settlements.Settlement target)
         {
-            // Blockades are issued only while the AI is in its normal state.
-            if (state != AIState.Normal)
+            // Blockades are issued only in the first iteration of the turn.
+            if (state != Backend.AI.AIState.Start)
             {
                 return;
             }

@@ -7,19 +7,13 @@ using Logger = Backend.Core.Client;
 using Backend;
 using Backend.AI;
 using Backend.Civilizations;
-using Backend.Costs;
 using Backend.Diplomacy;
 using Backend.Espionage;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Missions;
 using Backend.Settlements;
 
 using UnityEngine;
-using Backend.Utils;
-using Backend.Defines;
-using Backend.Serialize;
-using Backend.Actions;
 using Newtonsoft.Json;
 
 using System.Diagnostics;
@@ -240,7 +234,7 @@ namespace AI {
         #region Turn management 
 
         /// <summary>
-        /// Full replanning by the planners only happens while the state is INITIALIZED; task
+        /// Full replanning by the planners only happens in the first iteration of a turn (Start); task
         /// execution and the manager updates run on every call.
         /// </summary>
         public override bool Play() {
@@ -248,7 +242,7 @@ namespace AI {
             System.Diagnostics.Stopwatch sw = Logger.UCPStartTimer();
 
             // First turn initialization, performed once on revive
-            if (state == Defines.Enums.AIState.INITIALIZED) {
+            if (state == AIState.Start) {
                 
                 ClearCaches();
                 expansionPlanner.InitTasks();
@@ -270,7 +264,7 @@ namespace AI {
             fleetMan.PreUpdate();
             proMan.PreUpdate();
 
-            if ( state == Defines.Enums.AIState.INITIALIZED) {
+            if ( state == AIState.Start) {
                 strategicPlanner.Run();
                 diplomacyPlanner.Run();
                 expansionPlanner.Run();

@@ -1,10 +1,8 @@
 using System;
 using Backend.Core;
 using Backend.Diplomacy;
-using Backend.Economy;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Politics;
 using ProtoBuf;
 using UnityEngine;
 

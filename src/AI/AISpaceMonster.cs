@@ -3,10 +3,8 @@ using System.Linq;
 using Backend.Fleets;
 using System.Collections.Generic;
 using Backend.AI;
-using Backend.Economy;
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Debugging;
 using Backend.Galaxy;
 using Backend.Settlements;
 

@@ -1,7 +1,5 @@
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Universals;
-using PathFinding;
 
 namespace AI
 {

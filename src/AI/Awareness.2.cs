@@ -12,23 +12,10 @@ using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.AI;
 
-using MessagePacker;
-using MessagePackFormatter;
-using StarshipComponents;
-using Backend.Voting;
-using RPE;
 
-using Backend.Simulations;
 
-using St = LowLevel.Schematic.ExpressionTypeBase;
-using T = LowLevel.Schematic.ExpressionTypeBase.ExpressionSearch;
-using E = LowLevel.Schematic.ExpressionTypeBase.ExpressionCT;
-using TType = LowLevel.Schematic.ExpressionTypeBase.ExpressionType;
-using ExprParams = System.Collections.Generic.Dictionary<LowLevel.Schematic.ExpressionTypeBase.ExpressionParams, string>;
 
 using QiHe.Yaml.Grammar;
-using QiHe.Yaml.Core;
-using Backend.Synchronization;
 using Backend.Diplomacy;
 
 namespace AI {

@@ -7,7 +7,6 @@ using Backend.Civilizations;
 using Backend.Diplomacy;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Political;
 using Backend.Research;
 using Backend.Settlements;
 

@@ -1,10 +1,6 @@
 using UnityEngine;
 using Backend;
-using Backend.Components;
-using Backend.Evaluation;
 using Backend.Settlements;
-using Backend.Thoughts;
-using Backend.World;
 
 namespace AI
 {

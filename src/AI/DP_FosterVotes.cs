@@ -1,6 +1,5 @@
 using UnityEngine;
 using Backend;
-using Backend.Politics;
 using Backend.Civilizations;
 using Backend.Settlements;
 using QiHe.Yaml.Grammar;

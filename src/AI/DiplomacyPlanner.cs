@@ -1,10 +1,8 @@
 using UnityEngine;
 using System.Linq;
-using AI.Components;
 using Backend;
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.World;
 
 namespace AI
 {

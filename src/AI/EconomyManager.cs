@@ -5,19 +5,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Core.Actions;
-using Backend.Core.Actions.Bases;
-using Backend.Core.ProductionItems;
 using Backend.Diplomacy;
-using Backend.Entities;
 using Backend.Fleets;
-using Backend.GameData;
 using Backend.Settlements;
-using Backend.Techs;
-using Backend.Utility;
-using Origins.Core.Localization;
-using Origins.Core.Math;
-using Origins.Utility;
 using AI;
 
 namespace AI

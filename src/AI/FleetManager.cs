@@ -215,7 +215,7 @@ public partial class FleetManager
 		RefreshHostilesFirepowerMap();
 
 		// Clear ETA cache
-		if (player.state == AIState.Diplomacy)
+		if (player.state == Backend.AI.AIState.Start)
 		{
 			ETACache.Clear();
 		}
@@ -1119,8 +1119,8 @@ public partial class FleetManager
 	// Apply blockades with influence
 	private void RunGuard()
 	{
-		// Guard and blockade moves should only occur during the Diplomacy state
-		if (player.state != AIState.Diplomacy)
+		// Guard and blockade moves should only occur in the first iteration of the turn
+		if (player.state != Backend.AI.AIState.Start)
 		{
 			return;
 		}
@@ -1250,7 +1250,7 @@ public partial class FleetManager
 		int eta;
 		Dictionary<NavigationNode, int> etas;
 		// Per fleet, per destination memo. Entries are removed only when the fleet is sent a move
-		// in ApplyMoves, or all at once in PreUpdate during the Diplomacy state. Between those,
+		// in ApplyMoves, or all at once in PreUpdate in the first iteration of the turn. Between those,
 		// stale values can be returned.
 		if (ETACache.TryGetValue(f, out etas))
 		{

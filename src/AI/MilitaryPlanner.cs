@@ -1,10 +1,7 @@
 using UnityEngine;
 using Backend;
 using Backend.Civilizations;
-using Backend.Requirements;
-using Backend.World;
 using Backend.Settlements;
-using Backend.Components;
 
 namespace AI
 {

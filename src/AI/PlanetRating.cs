@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Backend;
 using Backend.Core;
 using Backend.Galaxy;
-using Backend.Stellaris.Assets;
 using System.Linq;
 using QiHe.Yaml.Grammar;
 

@@ -83,9 +83,9 @@ namespace AI
         public void PreUpdate()
         {
             Stopwatch watch = Client.UCPStartTimer();
-            // Requests are rebuilt each turn while the player is in the New state, so stale ones
+            // Requests are rebuilt in the first iteration of each turn, so stale ones
             // do not carry over.
-            if (player.state == PlayerState.New)
+            if (player.state == Backend.AI.AIState.Start)
             {
                 requests.Clear();
                 requestHistory.Clear();
@@ -106,8 +106,8 @@ namespace AI
         public void Update()
         {
             Stopwatch watch = Client.UCPStartTimer();
-            // Production is planned only in the New state, which matches the check in Request.
-            if (player.state != PlayerState.New) return;
+            // Production is planned only in the first iteration of the turn, which matches the check in Request.
+            if (player.state != Backend.AI.AIState.Start) return;
 
             ProcessAllRequests();
 
@@ -190,7 +190,7 @@ namespace AI
 
         public bool Request(IBuildable item, ProductionTag tag, ProductionPriority priority, Colony colony = null)
         {
-            if (player.state != PlayerState.New)
+            if (player.state != Backend.AI.AIState.Start)
                 return false;
 
             // Under any threat or war, peaceful building is capped at BelowNormal so that military
@@ -931,11 +931,6 @@ namespace AI
                     // Top outweighs every other priority by at least a factor of 5, so a Top
                     // request normally wins even with a much longer ETA.
                     result *= 10f;
-                    break;
-                // Emergency and Exp keep the Normal weight of 1.
-                case ProductionPriority.Emergency:
-                    break;
-                case ProductionPriority.Exp:
                     break;
             }
 

@@ -4,12 +4,7 @@ using Backend.Settlements;
 using Backend.Diplomacy;
 using Backend.Galaxy;
 using Backend.Core;
-using Backend.Unknown;
-using Shared.AI;
-using Shared.Fleets;
-using Backend.GameStatistics;
 using Backend.Notifications;
-using Backend.Reference;
 
 namespace AI
 {

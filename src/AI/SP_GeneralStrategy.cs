@@ -2,20 +2,17 @@ namespace AI
 {
     using Backend.Fleets;
     using Backend.Galaxy;
-    using Backend.Reactive;
     using Backend.Settlements;
     using Backend;
     using Backend.Research;
     using Backend.Core;
     using Backend.Civilizations;
     using Backend.Diplomacy;
-    using raldevan.conman;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Linq;
     using UnityEngine;
-    using Backend.Civilizations.Governors;
     using Universe = Backend.Core.Universe;
 
     /// <summary>
@@ -362,12 +359,12 @@ namespace AI
             if (myCiv.diplomacy.AtWarWith(rivalCiv))
             { 
                 List<EngageTarget> targets = player.blackboard.engageTargets;
-                engageTargets = targets.Count(et => et.civ == rivalCiv && et.priority >= Priority.HIGH && et.state == EngageTarget.State.Accepted);
+                engageTargets = targets.Count(et => et.civ == rivalCiv && et.priority >= EngagePriority.High && et.state == EngageTarget.State.Accepted);
             } else
             {
                 PredictEngageTargets pHelper = new PredictEngageTargets(player, rivalCiv, EngageStatus.War);
                 List<EngageTarget> targets = pHelper.EvaluateEngageTargets();
-                engageTargets = targets.Count(et => et.civ == rivalCiv && et.priority >= Priority.HIGH && et.state == EngageTarget.State.Accepted);
+                engageTargets = targets.Count(et => et.civ == rivalCiv && et.priority >= EngagePriority.High && et.state == EngageTarget.State.Accepted);
             }
 
             //(3) how desperate I am?

@@ -6,14 +6,7 @@ using Backend;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Settlements;
-using Backend.Combat;
-using Backend.ThemeEditor;
 using Backend.AI;
-using Game;
-using Game.Animation;
-using Game.Map;
-using p = Backend.Fleets.TravelPlan;
-using Facade;
 
 namespace AI
 {

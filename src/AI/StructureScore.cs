@@ -2,7 +2,6 @@ using Backend.Settlements;
 using Backend.Galaxy;
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Utils;
 
 namespace AI
 {

@@ -6,10 +6,7 @@ using Backend;
 using Backend.Fleets;
 using Backend.Core;
 using Backend.Settlements;
-using Backend.Deposits;
-using Backend.Serialization;
 using Backend.Civilizations;
-using Backend.Economics;
 using Backend.Leaders;
 using QiHe.Yaml.Grammar;
 
@@ -28,11 +25,11 @@ namespace AI
         }
 
         /// <summary>
-        /// Acts only while the player is running and has chosen the Antaran victory.
+        /// Acts only in the first iteration of the turn, and only once the Antaran victory is chosen.
         /// </summary>
         public override void Run()
         {
-            if (planner.player.state != Player.State.Running)
+            if (planner.player.state != Backend.AI.AIState.Start)
             {
                 return;
             }

@@ -4,14 +4,12 @@ using System.Linq;
 using UnityEngine;
 using Backend;
 
-using P22UnityLibrary;
 using Backend.Core;
 using Backend.Fleets;
 using Backend.Research;
 using Backend.Galaxy;
 using Backend.Settlements;
 using Backend.Civilizations;
-using MapUtility;
 
 namespace AI
 {

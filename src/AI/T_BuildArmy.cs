@@ -50,7 +50,7 @@ namespace AI
                 if (!fleet.owner.IsHostileTo(planner.player.civilization))
                     continue;
 
-                var newFirepower = fleet.GetFleetMilitaryFirepower();
+                var newFirepower = FleetCombatHelper.GetFleetMilitaryFirepower(fleet);
                 if (newFirepower > firepower)
                 {
                     firepower = newFirepower;
@@ -196,7 +196,7 @@ namespace AI
         {
             string debugText = "T_BuildArmy :: Run(" + planner.player.state + ") :: " + (planner.player.civilization as MajorCivilization).Name
                 + " :: Requesting:\n";
-            if (planner.player.state == Player.State.Running)
+            if (planner.player.state == Backend.AI.AIState.Start)
             {
                 var myCiv = planner.player.civilization as MajorCivilization;
 
@@ -397,7 +397,7 @@ namespace AI
 
             foreach (var engageTarget in engageTargets)
             {
-                if (engageTarget.priority >= EngageTargetPriority.PriorityTarget && engageTarget.IsBombard())
+                if (engageTarget.priority >= EngagePriority.Top && engageTarget.IsBombard())
                 {
                     return true;
                 }

@@ -247,7 +247,7 @@ namespace AI
         public override void Run()
         {
             
-            if (planner.player.state != Player.State.Alive)
+            if (planner.player.state != Backend.AI.AIState.Start)
                 return;
 
             fm = planner.player.fleetMan;
@@ -255,7 +255,7 @@ namespace AI
             // carry over.
             fm.Reset();
 
-            if (this.planner.player.bNewWarpgateDefenses && this.planner.player.state == Player.State.Alive)
+            if (this.planner.player.bNewWarpgateDefenses && this.planner.player.state == Backend.AI.AIState.Start)
             {
                 this.EliminateUselessSettlements();
             }
@@ -306,7 +306,7 @@ namespace AI
                     if (nodeDevelopment != null && nodeDevelopment.workingShip != null && nodeDevelopment.workingShip.ID != worker.ID)
                         continue;
 
-                    fm.Move(new ShipList(worker), target, global::MoveType.Build, MoveFlags.None, SelectFlags.None, EngageType.None);
+                    fm.Move(new ShipList(worker), target, MoveType.Build, MoveFlags.None, SelectFlags.None, EngageType.None);
                     selectedShips.Add(worker);
                     
                     // The build order is only sent once the worker orbits the target. Otherwise

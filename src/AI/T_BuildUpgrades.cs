@@ -109,7 +109,7 @@ namespace AI
             }
 
             needsScore.morale = 1f - colony.Morale;
-            if (mc.taxation > GovernmentType.Taxes.Low)
+            if (mc.taxation > Civilization.TaxationLevels.Twenty)
             {
                 needsScore.morale += 0.2f;
             }
@@ -301,7 +301,7 @@ namespace AI
                     continue;
                 }
 
-                if (!this.planner.player.proMan.CanEnqueue(c, prodPoints, Backend.ProductionTag.Structure, element, ProductionPriority.Normal))
+                if (!this.planner.player.proMan.CanEnqueue(c, prodPoints, ProductionTag.Structure, element, ProductionPriority.Normal))
                 {
                     continue;
                 }
@@ -330,7 +330,7 @@ namespace AI
                 if ((terraformationProject != null) && (bestRating < (T_BuildUpgrades.weightedColonyProductionDEPRECATED[T_BuildUpgrades.TERRAFORMING_DEPRECATED_DEPRECATED].current / (c.GetProductionETA(terraformationProject) * c.GetProductionCost(terraformationProject)))))
                 {
                     Client.UCPDebugLog("T_BuildUpgrades: Terraforming project is better option.", "AutoExplore");
-                    result = this.planner.player.proMan.Request(terraformationProject, Backend.ProductionTag.Structure, ProductionPriority.Trivial, c);
+                    result = this.planner.player.proMan.Request(terraformationProject, ProductionTag.Structure, ProductionPriority.Trivial, c);
                 }
                 else
                 {
@@ -364,21 +364,21 @@ namespace AI
                         prio = ProductionPriority.Trivial;
                     }
 
-                    result = this.planner.player.proMan.Request(bestStructureType, Backend.ProductionTag.Structure, prio, c);
+                    result = this.planner.player.proMan.Request(bestStructureType, ProductionTag.Structure, prio, c);
                 }
             }
             else if (terraformationProject != null)
             {
                 // Start terraforming at trivial priority since it didn't fit any structure.
                 Client.UCPDebugLog("T_BuildUpgrades: Terraforming project is only option.", "AutoExplore");
-                result = this.planner.player.proMan.Request(terraformationProject, Backend.ProductionTag.Structure, ProductionPriority.Trivial, c);
+                result = this.planner.player.proMan.Request(terraformationProject, ProductionTag.Structure, ProductionPriority.Trivial, c);
             }
 
             // Only requested when the main request failed or nothing was queued. Its result is not
             // checked.
             if (!result && (backupBuilding != null))
             {
-                this.planner.player.proMan.Request(backupBuilding, Backend.ProductionTag.Structure, ProductionPriority.Trivial, c);
+                this.planner.player.proMan.Request(backupBuilding, ProductionTag.Structure, ProductionPriority.Trivial, c);
             }
         }
 
@@ -438,9 +438,9 @@ namespace AI
                     authorizedAmount -= cost;
                     totalCost += cost;
 
-                    if (Client.debugAI)
+                    if (Client.isUCPLogOn())
                     {
-                        Client.UCPDebugLog("Name: " + ship.Name, "Upgrade Ship");
+                        Client.UCPDebugLog("Name: " + ship.blueprint.GetName(), "Upgrade Ship");
                     }
 
                     ship_ids.Add(ship.ID);
@@ -457,13 +457,13 @@ namespace AI
 
         public override void Run()
         {
-            if (this.planner.player.state != Backend.Civilizations.MajorCivilization.States.Play)
+            if (this.planner.player.state != AIState.Start)
             {
                 return;
             }
 
             #region Reset idleness
-            if (this.planner.player.state == Backend.Civilizations.MajorCivilization.States.Play)
+            if (this.planner.player.state == AIState.Start)
             {
                 // ToList snapshots the colonies, so ownership changes during the loop do not
                 // disturb iteration.
@@ -484,7 +484,7 @@ namespace AI
                 }
 
                 // Sets this colony's structure budget to 2 before choosing what to build.
-                this.planner.player.proMan.SetColonyBudget(c, Backend.ProductionTag.Structure, 2);
+                this.planner.player.proMan.SetColonyBudget(c, ProductionTag.Structure, 2);
                 this.BuildUpgrade(c, c.GetAvailableStructures(true), totalFleetSupportCost);
             }
 

@@ -321,7 +321,7 @@ namespace AI {
 				}
 				// Races whose food-consumption perk is below 1 skip planets with less than 1 food
 				// production point, unless the hull's life-support bonus reaches 1.
-				if (planner.player.civilization.GetRacialPerkValue("perk_food_consumption_modifier") < 1f) {
+				if ((float)planner.player.civilization.GetRacialPerkValue("perk_food_consumption_modifier") < 1f) {
 					float totalProductionPoints = ProductionGrid.GetTotalProductionPoints(planetEntry1.kpd.PlanetBase, ProductionSquare.SquareType.Food, planner.player.civilization);
 					if (totalProductionPoints < 1f && single1 < 1f) {
 						continue;

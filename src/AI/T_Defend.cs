@@ -768,7 +768,7 @@ namespace AI
 			{
 				return true;
 			}
-			foreach (EngageTarget engageTarget in this.planner.player.blackboard.engageTargets.Where((EngageTarget m) => m.priority >= EngageTargetPriority.High))
+			foreach (EngageTarget engageTarget in this.planner.player.blackboard.engageTargets.Where((EngageTarget m) => m.priority >= EngagePriority.High))
 			{
 				if (fleet.AI_CanTravelTo(engageTarget.node))
 				{
@@ -815,7 +815,7 @@ namespace AI
 
 		public override void Run()
 		{
-			if (this.planner.player.state != PlayerState.Alive)
+			if (this.planner.player.state != AIState.Start)
 			{
 				return;
 			}

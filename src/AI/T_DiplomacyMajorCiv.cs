@@ -3,16 +3,12 @@ namespace AI
     using Backend;
    using Backend.Civilizations;
    using Backend.Core;
-   using Backend.Design;
    using Backend.Diplomacy;
    using Backend.Espionage;
    using Backend.Fleets;
    using Backend.Galaxy;
-   using Backend.Military;
    using Backend.Research;
    using Backend.Settlements;
-   using Backend.Synchronization;
-    using GoogleAnalyticsUnity;
     using System;
    using System.Collections.Generic;
    using System.Linq;
@@ -407,7 +403,7 @@ namespace AI
 
             // Proposals are only made at the start of the player's turn or on extra iterations.
             // The blackboard entries below are refreshed on every run.
-            if (this.planner.player.state == Player.State.START || this.planner.player.additionalIterations != 0)
+            if (this.planner.player.state == Backend.AI.AIState.Start || this.planner.player.additionalIterations != 0)
             {
                 this.planner.player.Send(new ActionSetDiplomaticTone(this.GetRelationship(), this.GetDiplomaticTone()));
                 // Contact the rival started counts against our delay between deals, so one
@@ -614,7 +610,7 @@ namespace AI
             bool local_invade_hold = this.planner.player.blackboard.InvasionHold 
                 && this.planner.player.blackboard.InvadeTargets.Any(m => m.Owner == this.rivalCiv);
 
-            bool space_battle_hold = this.planner.player.blackboard.engageTargets.Any(m => m.civ == this.rivalCiv && m.executionHold && m.priority >= EngageTargetPriority.MEDIUM
+            bool space_battle_hold = this.planner.player.blackboard.engageTargets.Any(m => m.civ == this.rivalCiv && m.executionHold && m.priority >= EngagePriority.Medium
                 && m.node.HasMilitaryPresence(this.myCiv));
 
             bool attack_hold = local_invade_hold || space_battle_hold;

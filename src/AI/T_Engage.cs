@@ -10,6 +10,7 @@ using Backend.Galaxy;
 using Backend.Civilizations;
 using Backend.Settlements;
 using Backend.Diplomacy;
+using Backend.AI;
 
 namespace AI
 {

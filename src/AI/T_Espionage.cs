@@ -5,7 +5,6 @@ using QiHe.Yaml.Grammar;
 using Backend;
 using Backend.Civilizations;
 using Backend.Settlements;
-using Backend.Economics;
 using Backend.Espionage;
 using Backend.Diplomacy;
 using Backend.Research;
@@ -188,9 +187,9 @@ namespace AI
     {
 
       //build spy center for leader?
-      if (planner.player.state == PlayerState.SelectStartingPositions)
+      if (planner.player.state == Backend.AI.AIState.Start)
       {
-        // During start-position selection, queue a spy center once another major civilization is
+        // Once a turn, queue a spy center when another major civilization is
         // known and the structure is affordable and not yet built.
         ColonyStructureType csSpyCenter = SerializedData<ColonyStructureType>.Get("structure_spy_center");
 

@@ -303,11 +303,11 @@ namespace AI
 		{
 			int exhaustedRefreshes = 0;
 			// The list is sorted in descending order, so the break on the first target below
-			// Normal drops every lower one.
+			// Medium drops every lower one.
 			var engageTargets = planner.player.blackboard.engageTargets.OrderByDescending(m => m.priority);
 			foreach (var et in engageTargets)
 			{
-				if (et.priority < EngagePriority.Normal)
+				if (et.priority < EngagePriority.Medium)
 					break;
 				//engaging a star doesn't mean we don't have to refresh it
 				if (!NodeRequiresRefresh(et.node))
@@ -353,12 +353,12 @@ namespace AI
 		}
 
 		/// <summary>
-		/// Runs only in the Default empire state. Deep-scan and navigation flags are refreshed each
+		/// Runs only in the first iteration of the turn. Deep-scan and navigation flags are refreshed each
 		/// run because they are not serialized.
 		/// </summary>
 		public override void Run()
 		{
-			if (planner.player.state != EmpireAIState.Default)
+			if (planner.player.state != Backend.AI.AIState.Start)
 				return;
 			fm = planner.player.fleetMan;
 			fm.Reset();

@@ -10,10 +10,7 @@ using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.Core;
 using Backend.Settlements;
-using Backend.Politics;
 
-using MapUtility;
-using P22UnityLibrary;
 using Backend.Research;
 
 namespace AI

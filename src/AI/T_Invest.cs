@@ -22,7 +22,7 @@ namespace AI
 
 		public override void Run()
 		{
-			if (planner.player.state != Player.State.Alive)
+			if (planner.player.state != Backend.AI.AIState.Start)
 				return;
 
             // GMF control api

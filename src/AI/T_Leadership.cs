@@ -4,11 +4,9 @@ using System.Linq;
 using System.Diagnostics;
 using QiHe.Yaml.Grammar;
 using Backend;
-using Backend.Utils;
 using Backend.Fleets;
 using Backend.Core;
 using Backend.Settlements;
-using Backend.Serialization;
 using Backend.Civilizations;
 using Backend.Leaders;
 
@@ -41,7 +39,7 @@ namespace AI
             // hire check and the dismiss check both measure against this value.
             var totalincome = planner.player.civilization.CalculateTotalIncome() * UPKEEP_BUDGET_FOR_LEADER;                                      
 
-            if (planner.player.state == Player.State.Running)
+            if (planner.player.state == Backend.AI.AIState.Start)
             {
                 // Hire leaders if any are available
                 var available_leaders = myCiv.Leaders.Where(l => !l.Hired).ToList();
@@ -68,9 +66,9 @@ namespace AI
             {
                 var leader = m;
                 
-                // Administrators go to colonies; every other post type is treated as fleet command
+                // Colony leaders go to colonies; every other post type is treated as fleet command
                 // and goes to a ship.
-                if (leader.PostTypeAllowed == LeaderPostType.Administrator)
+                if (leader.PostTypeAllowed == Backend.Leaders.Leader.PostType.Colony)
                 {
                     // Assign to the colony with the best rating
                     var colony = myCiv.Colonies

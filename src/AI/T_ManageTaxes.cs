@@ -56,7 +56,7 @@ namespace AI {
 
         public override void Run () {
 
-			if (planner.player.state != Player.State.Ready) {
+			if (planner.player.state != Backend.AI.AIState.Start) {
 				return;
 			}
 

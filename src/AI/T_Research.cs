@@ -129,7 +129,7 @@ namespace AI
 
         public override void Run()
         {
-            if (this.planner.player.state != MajorCivilization.States.Play)
+            if (this.planner.player.state != AIState.Start)
             {
                 return;
             }

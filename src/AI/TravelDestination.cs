@@ -1,21 +1,11 @@
 using System;
-using AI.v2;
 using Backend;
-using Backend.ThemeEditor;
-using Backend.Analysis;
-using Backend.Scenario;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Settlements;
 using Backend.Diplomacy;
-using Backend.Combat;
-using Game;
-using Game.Map;
 using UnityEngine;
 using AI;
-using Facade;
-using m = Backend.Fleets.Action;
-using p = Backend.Fleets.TravelPlan;
 
 namespace AI
 {

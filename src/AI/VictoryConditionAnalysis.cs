@@ -2,16 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Backend;
-using Backend.ThemeEditor;
 using Backend.Core;
-using Backend.Analysis;
 using Backend.Settlements;
 using Backend.Research;
 using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Combat;
-using Facade;
 
 namespace AI
 {

@@ -1,9 +1,6 @@
 using Backend;
 using Backend.Civilizations;
 using Backend.Settlements;
-using Backend.ThemeEditor;
-using Game;
-using Game.Visual;
 
 namespace AI
 {

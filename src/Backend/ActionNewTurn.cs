@@ -5,10 +5,8 @@ using Backend.Fleets;
 using Backend.Civilizations;
 using Backend.Settlements;
 using Backend.Diplomacy;
-using Backend.Blockades;
 using Backend.Espionage;
 using Backend.Galaxy;
-using Backend.Wormholes;
 using UnityEngine;
 namespace Backend
 {

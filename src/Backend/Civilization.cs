@@ -247,9 +247,9 @@ namespace Backend
                 if (shipDestroyed.HasAssignedLeader())
                 {
                     
-                    // Losing a ship to an explosion or to being consumed into a colony, freighter
+                    // Losing a ship to a supernova or to being consumed into a colony, freighter
                     // or transport always sends the leader back and never kills them.
-                    if (reason == Fleet.DestroyReason.Explosion || 
+                    if (reason == Fleet.DestroyReason.Supernova || 
                         reason == Fleet.DestroyReason.ColonyConsumption || 
                         reason == Fleet.DestroyReason.FreighterConsumption || 
                         reason == Fleet.DestroyReason.TransportConsumption)
@@ -304,7 +304,7 @@ namespace Backend
                 if (this.IsMajorCivilization() && attacker.IsMajorCivilization())
                 {
                     this.GetRelationshipWith(attacker).AffectDisposition(
-                        OnOurSystem ? Diplomacy.Relationship.DispositionChangeReason.INVASION_ATTACK : Diplomacy.Relationship.DispositionChangeReason.SCOUT_ATTACK, 1f, 0, true);
+                        OnOurSystem ? Diplomacy.Relationship.DispositionChangeReason.FLEET_ATTACKED_IN_MY_SYSTEM : Diplomacy.Relationship.DispositionChangeReason.FLEET_ATTACKED_IN_OTHER_SYSTEM, 1f, 0, true);
                 }
             }
 
@@ -698,7 +698,7 @@ namespace Backend
                 empireIncomeModifier += this.GetCurrencyExchangeModifier();
 
                 //Credits Bonus from leader
-                empireIncomeModifier += GetGeneralLeaderBonusValue(Leaders.LeaderBonus.TYPE_CREDITS, 0f) / 100.0f;
+                empireIncomeModifier += GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_CREDITS, 0f) / 100.0f;
 
                 return empireIncomeModifier;
             }

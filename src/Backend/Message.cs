@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using QuantumUnityLib.MessageQueue;
 using Backend;
 using Backend.Civilizations;
 using Backend.Core;

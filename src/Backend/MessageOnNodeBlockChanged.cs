@@ -1,7 +1,6 @@
 using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.Galaxy;
-using GameCore.Utils.Messaging;
 
 namespace Backend {
 	public class MessageOnNodeBlockChanged : MessageOnNodeChanged {

@@ -14,7 +14,7 @@ namespace Backend
         public Civilization detector;
         public KnownNodeData lastKnownInfo;
 
-        public MessageOnNodeDetection(Civilization detector, NavigationNode node, IPositionScanner scanner) : base(node, null)
+        public MessageOnNodeDetection(Civilization detector, NavigationNode node, IPositionScanner scanner = null) : base(node)
         {
             // Both checks throw before any state is set, so a half-built message never exists.
             if (detector == null)

@@ -9,7 +9,7 @@ namespace Backend
     /// </summary>
     public class MessageOnNodeExplored : MessageOnNodeDetection
     {
-        public MessageOnNodeExplored(Civilization detector, NavigationNode node, IPositionScanner explorer) : base(detector, node, explorer)
+        public MessageOnNodeExplored(Civilization detector, NavigationNode node, IPositionScanner explorer = null) : base(detector, node, explorer)
         {
         }
 

@@ -20,7 +20,7 @@ namespace Backend
         /// Used when no fleet is involved; the fleet is passed as null.
         /// </summary>
         public MessageOnPlanetChanged(Backend.Galaxy.Planet planetChanged)
-            : base(planetChanged, null)
+            : base(planetChanged)
         {
         }
     }

@@ -1,6 +1,5 @@
 using Backend.Galaxy;
 using Backend.Fleets;
-using Backend.Colonization;
 using Backend.Core;
 
 namespace Backend

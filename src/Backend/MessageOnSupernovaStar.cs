@@ -7,7 +7,7 @@ namespace Backend {
 		private bool ended;
 
 		// ended: the supernova event is over for this star
-		public MessageOnSupernovaStar(Star appliedOnStar, bool ended) : base(appliedOnStar, null) {
+		public MessageOnSupernovaStar(Star appliedOnStar, bool ended) : base(appliedOnStar) {
 			// Only the final, ended message blocks the queue.
 			blocking = ended;
 			this.ended = ended;

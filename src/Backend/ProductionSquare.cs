@@ -67,11 +67,11 @@ namespace Backend
                switch (this.type)
                {
                case ProductionSquare.SquareType.Research:
-                  return this.occupant.CalculateResearchOutput((float)this.output);
+                  return this.occupant.CalculateResearchOutput(this.output);
                case ProductionSquare.SquareType.Food:
-                  return this.occupant.CalculateFarmingOutput((float)this.output);
+                  return this.occupant.CalculateFarmingOutput(this.output);
                case ProductionSquare.SquareType.Industry:
-                  return this.occupant.CalculateIndustryOutput((float)this.output);
+                  return this.occupant.CalculateIndustryOutput(this.output);
                default:
                    UnityEngine.Debug.LogError("Tile " + this.index + " has invalid type assigned");
                   return 0f;

@@ -1,5 +1,4 @@
 using Backend;
-using MoonSharp.Interpreter;
 using Backend.Fleets;
 using GameCore.Utils;
 

@@ -1,7 +1,6 @@
 using System;
 using Backend;
 using GameCore.Utils;
-using MoonSharp.Interpreter;
 using Rewired;
 
 namespace Backend

@@ -1,6 +1,5 @@
 using System;
 using Backend;
-using MoonSharp.Interpreter;
 using Backend.Fleets;
 using Rewired;
 using System.Collections.Generic;
@@ -155,6 +154,15 @@ namespace Backend
 			public override bool IsPriorityOrder()
 			{
 				return isInstant;
+			}
+
+			/// <summary>
+			/// A module aimed at a ship waits until that ship is in its range and arc; a module aimed
+			/// at a point (ramming, jumps) limits the point itself.
+			/// </summary>
+			private bool CheckRange(TacticalShip ship, TacticalShip.WeaponState state)
+			{
+				return target == null || state.IsWeaponInRange(target);
 			}
 		}
 	}

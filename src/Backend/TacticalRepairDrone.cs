@@ -2,7 +2,6 @@ using System;
 using Backend;
 using GameCore.Utils;
 using Backend.Fleets;
-using MoonSharp.Interpreter;
 using System.Linq;
 
 namespace Backend

@@ -1,6 +1,5 @@
 using System;
 using Backend;
-using MoonSharp.Interpreter;
 using Backend.Fleets;
 using GameCore.Utils;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using UnityEngine;
 using Geometry.Structures;
 using System;
-using GameCore.Diagnostics;
 using GameCore.Utils;
 
 namespace Geometry

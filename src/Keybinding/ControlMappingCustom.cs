@@ -1,10 +1,8 @@
 using UnityEngine;
-using Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rewired;
-using Rewired.Utils;
 
 namespace Keybinding
 {

@@ -290,7 +290,7 @@ public class NetworkGalaxy : INetwork {
 			return;
 
         try {
-            string lobbyVersion = Client.majorVer + "." + Client.minorVer;
+            string lobbyVersion = GameVersion.MAJOR + "." + GameVersion.MINOR;
 
             // The filters must match the "version" and "state" keys written in OnLobbyEntered, so
             // only open lobbies of the same major.minor version are listed.
@@ -919,7 +919,7 @@ namespace NetworkGalaxyListeners
                     GalaxyInstance.Matchmaking().SetLobbyData(lobbyID, "galaxySize", gog.GameGalaxySize);
                     GalaxyInstance.Matchmaking().SetLobbyData(lobbyID, "galaxyAge", gog.GameGalaxyAge);
                     GalaxyInstance.Matchmaking().SetLobbyData(lobbyID, "state", "open");
-                    string lobbyVersion = Client.majorVer + "." + Client.minorVer;
+                    string lobbyVersion = GameVersion.MAJOR + "." + GameVersion.MINOR;
                     GalaxyInstance.Matchmaking().SetLobbyData(lobbyID, "version", lobbyVersion);
                 }
                 catch (System.Exception e) {

@@ -1,5 +1,4 @@
 using Galaxy.Api;
-using UnionAssets.FLE;
 using System.Collections.Generic;
 using System;
 using System.Timers;

@@ -5,11 +5,9 @@ using Backend.Fleets;
 using Backend.Diplomacy;
 using Backend.Galaxy;
 using Backend.Espionage;
-using Backend.Agents;
 using Backend.Settlements;
 using System.Collections.Generic;
 using Backend.Civilizations;
-using Backend.Techs;
 using AI;
 
 namespace Backend.AI

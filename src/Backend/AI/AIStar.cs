@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Backend.Civilizations;
-using Backend.Economy;
 using Backend.Galaxy;
 using UnityEngine;
 using Object = System.Object;
-using Constants = Backend.Economy.Constants;
 
 namespace Backend.AI
 {

@@ -1,14 +1,11 @@
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Galaxy;
-using Backend.Server;
 using Backend.Settlements;
-using NetworkLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Backend.Units;
 
 namespace Backend.Achievements
 {

@@ -11,6 +11,13 @@ namespace Backend.Cheats
     [GameData]
     public class CheatAction : GameAction
     {
+        public CheatAction()
+        {
+        }
+
+        public CheatAction(ActionType type, int targetID) : base(type, targetID)
+        {
+        }
     }
 
     [GameData]
@@ -21,6 +28,13 @@ namespace Backend.Cheats
     [GameData]
     public class CheatCredits : CheatAction
     {
+        public CheatCredits()
+        {
+        }
+
+        public CheatCredits(int civID) : base(ActionType.CheatCredits, civID)
+        {
+        }
     }
 
     [GameData]
@@ -31,6 +45,13 @@ namespace Backend.Cheats
     [GameData]
     public class CheatResearch : CheatAction
     {
+        public CheatResearch()
+        {
+        }
+
+        public CheatResearch(int civID) : base(ActionType.CheatResearch, civID)
+        {
+        }
     }
 
     [GameData]
@@ -46,16 +67,37 @@ namespace Backend.Cheats
     [GameData]
     public class CheatVisitAll : CheatAction
     {
+        public CheatVisitAll()
+        {
+        }
+
+        public CheatVisitAll(int civID) : base(ActionType.CheatVisitAll, civID)
+        {
+        }
     }
 
     [GameData]
     public class CheatProduction : CheatAction
     {
+        public CheatProduction()
+        {
+        }
+
+        public CheatProduction(Backend.Settlements.Colony colony) : base(ActionType.CheatProduction, colony.ID)
+        {
+        }
     }
 
     [GameData]
     public class CheatLife : CheatAction
     {
+        public CheatLife()
+        {
+        }
+
+        public CheatLife(Backend.Settlements.Colony colony) : base(ActionType.CheatLife, colony.ID)
+        {
+        }
     }
 
     [GameData]

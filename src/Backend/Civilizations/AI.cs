@@ -1,9 +1,7 @@
-using Backend.Combat;
 using Backend.Core;
 using Backend.Diplomacy;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Reporting;
 using Backend.Settlements;
 using UnityEngine;
 
@@ -53,7 +51,7 @@ namespace Backend.Civilizations
                 return null;
             }
 
-            Reporting.Telemetry.TelemetryEvent te = Telemetry.CreateTelemetryEvent("ForceFleetMovement");
+            Telemetry.TelemetryEvent te = Telemetry.CreateTelemetryEvent("ForceFleetMovement");
 
             if (te == null)
             {

@@ -1,6 +1,5 @@
 using Backend.Core;
 using Backend.Fleets;
-using Backend.Utils;
 
 
 namespace Backend.Civilizations

@@ -1,5 +1,4 @@
 using Backend.Core;
-using Backend.Messages;
 using Backend.Settlements;
 
 namespace Backend.Civilizations {

@@ -1,5 +1,5 @@
 using Backend.Core;
-using Telemetry;
+using static Telemetry;
 
 namespace Backend.Civilizations
 {
@@ -40,7 +40,7 @@ namespace Backend.Civilizations
                 return null; // it's not valid
             }
 
-            TelemetryEvent telemetryEvent = Telemetry.Telemetry.CreateTelemetryEvent( "CouncilVote" );
+            TelemetryEvent telemetryEvent = Telemetry.CreateTelemetryEvent( "CouncilVote" );
             if (telemetryEvent == null)
             {
                 return null; // telemetry is disabled

@@ -1,6 +1,5 @@
 using Backend.Core;
 using Backend.Research;
-using Backend.Game;
 
 namespace Backend.Civilizations
 {

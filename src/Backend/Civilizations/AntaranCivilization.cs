@@ -4,12 +4,10 @@ using System.Linq;
 using Backend.AI;
 using Backend.Core;
 using Backend.Diplomacy;
-using Backend.Diplomacy.AudienceEvent;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Research;
 using Backend.Settlements;
-using Backend.System.GameLogic.Descriptions;
 using QiHe.Yaml.Grammar;
 using UnityEngine;
 
@@ -372,7 +370,7 @@ namespace Backend.Civilizations
                 if (!universe.IsServer)
                 {
                     string itemType = "random";
-                    if (previousResult == ActionAntaranAttackEventEnd.AttackResult.FIRST_ATTACK)
+                    if (previousResult == ActionAntaranAttackEventEnd.AttackResult.NONE)
                     {
                         gnnEvtKey = "gnn_event_first_antaran_attack_victory";
                     }
@@ -410,7 +408,7 @@ namespace Backend.Civilizations
                     // not change which event is chosen.
                     var known = universe.antaranSpawnPortal.Visibility.Get(player.index);
                     string itemType = "random";
-                    if (previousResult == ActionAntaranAttackEventEnd.AttackResult.FIRST_ATTACK)
+                    if (previousResult == ActionAntaranAttackEventEnd.AttackResult.NONE)
                     {
                         gnnEvtKey = "gnn_event_first_antaran_attack_defeat";
                     }

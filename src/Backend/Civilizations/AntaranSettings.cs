@@ -1,11 +1,5 @@
-using BackendCommon;
-using GameSettings;
-using BackendCommon.GameSettings;
-using BackendCommon.Ships;
-using Utilities;
 using QiHe.Yaml.Grammar;
 using Backend.Fleets;
-using Assets.Scripts.Utils;
 
 namespace Backend.Civilizations
 {

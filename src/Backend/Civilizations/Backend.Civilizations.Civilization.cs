@@ -10,7 +10,6 @@ using Backend.Diplomacy;
 using Backend.Research;
 using Backend.RandomEvents;
 using Backend.Leaders;
-using Backend.SpecialShipInteractions;
 using Backend.Achievements;
 using AI;
 

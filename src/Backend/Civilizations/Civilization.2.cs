@@ -412,7 +412,7 @@ namespace Backend.Civilizations
             IndependentCivilization.ReevaluateProtectorate(newSettlement.Placement.GetStar());
         }
 
-        public virtual void OnSettlementLost(Settlement lostSettlement, Settlement.LostReason reason, Civilization attacker, List<Fleet> attackers)
+        public virtual void OnSettlementLost(Settlement lostSettlement, Settlement.LostReason reason, Civilization attacker = null, List<Fleet> attackers = null)
         {
             if (lostSettlement is Colony)
             {

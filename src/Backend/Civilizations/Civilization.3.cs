@@ -5,7 +5,6 @@ using Backend.Core;
 using Backend.Diplomacy;
 using Backend.Fleets;
 using Backend.Leaders;
-using Backend.Political;
 using Backend.RandomEvents;
 using Backend.Research;
 using Backend.Settlements;

@@ -162,7 +162,7 @@ namespace Backend.Civilizations
 
                 case ActionType.BlueprintEditor:
                     ActionBlueprintEditor abb = action as ActionBlueprintEditor;
-                    if (abb.editorAction == ActionBlueprintEditor.EditorAction.New)
+                    if (abb.editorAction == ActionBlueprintEditor.EditorAction.Build)
                     {
                         if (!IsBlueprintNameAvailable(abb.blueprintData.name))
                         {
@@ -320,7 +320,7 @@ namespace Backend.Civilizations
                     {
                         if (b.IsObsolete()) continue;
                         //check upgrade should be done only on the clone when is editing the blueprints
-                        b.Upgrade(civ);
+                        b.Upgrade(civ, true);
                         if (b.isUpgraded && b.isPreview)
                         {
                             if (b.ID == upgradeBlueprint.blueprintID || upgradeBlueprint.blueprintID == -1)
@@ -657,7 +657,7 @@ namespace Backend.Civilizations
                         Technology t = SerializedData<Technology>.Get(rewardKey);
                         if (t != null)
                         {
-                            research.UnlockTech(new TreeNode(t, this));
+                            research.UnlockTech(new TreeNode(t, this), -1);
                             // events after unlocking tech
                             if (IsLocal())
                             {

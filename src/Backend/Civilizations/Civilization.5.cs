@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using QiHe.Yaml.Grammar;
 using System.Linq;
 using UnityEngine;
-using Achiever;
+using Backend.Core;
 
 namespace Backend.Civilizations
 {
@@ -17,6 +17,15 @@ namespace Backend.Civilizations
 				if (colony.IsBuildingStructure(structure)) return true;
 			}
 			return false;
+		}
+
+		/// <summary>
+		/// A colony building the structure, or null.
+		/// </summary>
+		public Settlements.Colony IsBuildingStructureAt(string structureKey)
+		{
+			Settlements.ColonyStructureType structure = SerializedData<Settlements.ColonyStructureType>.Get(structureKey);
+			return colonies.FirstOrDefault(m => !m.IsInRevolt && m.IsBuildingStructure(structure));
 		}
 
 		public bool HasBuildableInQueue(string key, Settlements.Colony otherThan)
@@ -45,6 +54,25 @@ namespace Backend.Civilizations
 			return count;
 		}
 
+		/// <summary>
+		/// The first major civilization to reach a colony-count milestone (GNN) makes the news,
+		/// with the colony that took it there.
+		/// </summary>
+		public void CheckGNNColoniesInPlanetsEvent(Settlements.Colony colony)
+		{
+			int count = colonies.Count;
+			if (!IsMajorCivilization() || !universe.gnn.HasAchievementFor(count) || universe.gnn.HasAnyoneAchieved(count))
+				return;
+			universe.gnn.Achieve(count);
+			universe.gnn.triggered = true;
+			GNNEvent.GNNEventContext gnnContext = new GNNEvent.GNNEventContext(this.race, null);
+			gnnContext.SetColonyNameKey(colony.ColonizedPlanet.GetNameKey());
+			gnnContext.SetColonyNameSuffixKey(colony.ColonizedPlanet.GetNameSuffixKey());
+			gnnContext.SetNumberContext(count.ToString());
+			if (!universe.IsServer)
+				universe.DispatchMessage(new MessageGNNEvent(ID, new GNNEvent.GNNEventData(GNNEvent.GNN_EVENT_GROWTH, "random", gnnContext, -1)));
+		}
+
 		public void ScienceBuildingStarted(string buildingKey)
 		{
 			// First time first science building is started
@@ -66,19 +94,17 @@ namespace Backend.Civilizations
 			{
 				startedThirdSciVicBuilding = true;
 
-				// Only the first fleet of the progenitor layer is used; the loop exits after one
+				// Only the first fleet of the Orion guardians is used; the loop exits after one
 				// notification.
-				foreach (Fleets.Fleet fleet in this.universe.GetLayerProgenitor().fleets)
+				foreach (Fleets.Fleet fleet in this.universe.GetOrionCivilization().fleets)
 				{
 					Notifications.NotificationType type =
-						Backend.SerializedData<Notifications.NotificationType>.
+						SerializedData<Notifications.NotificationType>.
 						Get("notification_fleet_location");
 					Notifications.NotificationGNNEvent notificationGNNEvent =
 						new Notifications.NotificationGNNEvent(
-							type, null, this.race.adjective, null, this.race.government.adjective, 
-							"Overlore", US07NotificationTexts.GetSciVicRandomDesc());
-					notificationGNNEvent.location = fleet.orbiting;
-					notificationGNNEvent.priority = -1;
+							fleet.orbiting, type, new GNNEvent.GNNEventContext(this.race, null));
+					notificationGNNEvent.priorityNumber = -1;
 					this.universe.AppendNotification(notificationGNNEvent);
 					this.universe.AnimPointOfInterest(fleet.orbiting);
 					break;
@@ -289,14 +315,14 @@ namespace Backend.Civilizations
 						fleet.travelPath.Add(nextNode);
 						fleet.useFTLEngines = fleet.NextDestination == null ? false : fleet.IsInterstellarTarget(fleet.NextDestination);
 						fleet.automaticPathActive = true;
-						this.universe.DispatchMessage(new Backend.MessageOnFleetRedirect(fleet, node, attacker));
+						this.universe.DispatchMessage(new global::MessageOnFleetRedirect(fleet, node, attacker));
 					}
 					else
 					{
 						// An orbiting fleet has no leg in progress, so its whole path is dropped
 						// and it waits for new orders.
 						fleet.travelPath.Clear();
-						this.universe.DispatchMessage(new Backend.MessageOnFleetRedirect(fleet, node, attacker));
+						this.universe.DispatchMessage(new global::MessageOnFleetRedirect(fleet, node, attacker));
 					}
 				}
 			}
@@ -570,40 +596,40 @@ namespace Backend.Civilizations
 				switch (((Scalar)entry.Key).Text)
 				{
 					case "COLONY_UPKEEP_MIN":
-						COLONY_UPKEEP_MIN = Backend.Utils.ParseFloat(entry.Value.ToString());
+						COLONY_UPKEEP_MIN = Utils.ParseFloat(entry.Value.ToString());
 						break;
 					case "COLONY_UPKEEP_FACTOR":
-						COLONY_UPKEEP_FACTOR = Backend.Utils.ParseFloat(entry.Value.ToString());
+						COLONY_UPKEEP_FACTOR = Utils.ParseFloat(entry.Value.ToString());
 						break;
 					case "STARBASE_UPKEEP_MIN":
-						STARBASE_UPKEEP_MIN = Backend.Utils.ParseFloat(entry.Value.ToString());
+						STARBASE_UPKEEP_MIN = Utils.ParseFloat(entry.Value.ToString());
 						break;
 					case "STARBASE_UPKEEP_FACTOR":
-						STARBASE_UPKEEP_FACTOR = Backend.Utils.ParseFloat(entry.Value.ToString());
+						STARBASE_UPKEEP_FACTOR = Utils.ParseFloat(entry.Value.ToString());
 						break;
 					case "UPKEEP_LOGARITMIC_BASE":
-						UPKEEP_LOGARITMIC_BASE = Backend.Utils.ParseFloat(entry.Value.ToString());
+						UPKEEP_LOGARITMIC_BASE = Utils.ParseFloat(entry.Value.ToString());
 						break;
 					case "PERK_MAX_SCORE":
-						PERK_MAX_SCORE = Backend.Utils.ParseInt(entry.Value.ToString(), 0);
+						PERK_MAX_SCORE = Utils.ParseInt(entry.Value.ToString(), 0);
 						break;
 					case "JUMP_GATE_TRAVEL_FACTOR":
-						JUMP_GATE_TRAVEL_FACTOR = Backend.Utils.ParseFloat(entry.Value.ToString());
+						JUMP_GATE_TRAVEL_FACTOR = Utils.ParseFloat(entry.Value.ToString());
 						break;
 					case "SCRAP_SHIP_VALUE_FACTOR":
-						SCRAP_SHIP_VALUE_FACTOR = Backend.Utils.ParseFloat(entry.Value.ToString());
+						SCRAP_SHIP_VALUE_FACTOR = Utils.ParseFloat(entry.Value.ToString());
 						break;
 					case "SCRAP_STRUCTURE_VALUE_FACTOR":
-						SCRAP_STRUCTURE_VALUE_FACTOR = Backend.Utils.ParseFloat(entry.Value.ToString());
+						SCRAP_STRUCTURE_VALUE_FACTOR = Utils.ParseFloat(entry.Value.ToString());
 						break;
 					case "PRODUCTION_GEO_FACTOR":
-						PRODUCTION_GEO_FACTOR = Backend.Utils.ParseFloat(((Scalar)entry.Value).Text);
+						PRODUCTION_GEO_FACTOR = Utils.ParseFloat(((Scalar)entry.Value).Text);
 						break;
 					case "BASE_FLEET_SUPPORT":
-						BASE_FLEET_SUPPORT = Backend.Utils.ParseFloat(((Scalar)entry.Value).Text);
+						BASE_FLEET_SUPPORT = Utils.ParseFloat(((Scalar)entry.Value).Text);
 						break;
 					case "PLAYER_BLUEPRINT_TEMPLATES":
-						PLAYER_BLUEPRINT_TEMPLATES = ((Sequence)entry.Value).Entries.Select( e => Backend.SerializedData<Backend.Fleets.ShipBlueprintTemplate>.Get(e.ToString())).ToList();
+						PLAYER_BLUEPRINT_TEMPLATES = ((Sequence)entry.Value).Entries.Select( e => SerializedData<Backend.Fleets.ShipBlueprintTemplate>.Get(e.ToString())).ToList();
 						break;
 					case "AUTO_EXPLORE_HOMESTAR":
 						// AUTO_EXPLORE_HOMESTAR falls back to 1 when the value does not parse,

@@ -8,7 +8,6 @@ using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Leaders;
 using Backend.Notifications;
-using Backend.Pop;
 using Backend.Research;
 using Backend.Settlements;
 using Backend.Tutorials;
@@ -26,17 +25,6 @@ namespace Backend.Civilizations
 			Thirty,
 			Fourty,
 			Fifty
-		}
-
-		public enum DifficultyMultiplierType
-		{
-			RESEARCH,
-			CREDITS,
-			COMMAND_POINTS,
-			COLONY_PRODUCTION,
-			FOOD_PRODUCTION,
-			ESPIONAGE,
-			DISPOSITION,
 		}
 
 		public enum TransactionType
@@ -333,7 +321,7 @@ namespace Backend.Civilizations
 					// zero the leader is removed and returned to the universe pool.
 					if (leader.TurnsLeftToLeave == 1)
 					{
-						AppendNotification(new NotificationScripted(SerializedData<NotificationType>.Get("notification_leader_to_leave"), null, leader.Name));
+						AppendNotification(new NotificationScripted(SerializedData<NotificationType>.Get("notification_leader_to_leave"), null, new string[] { leader.Name }));
 					}
 					else if (leader.TurnsLeftToLeave == 0)
 					{
@@ -357,7 +345,7 @@ namespace Backend.Civilizations
 				leaders.Remove(leader);
 				
 				universe.ReturnLeaderToPool(leader);
-				AppendNotification(new NotificationScripted(SerializedData<NotificationType>.Get("notification_leader_left"), null, leader.Name));
+				AppendNotification(new NotificationScripted(SerializedData<NotificationType>.Get("notification_leader_left"), null, new string[] { leader.Name }));
 			}
 
 			// Runs after removals so recalls only consider leaders still kept.
@@ -428,7 +416,7 @@ namespace Backend.Civilizations
 		/// <summary>
 		/// Returns the highest bonus among hired leaders, never lower than defaultValue.
 		/// </summary>
-		public float GetGeneralLeaderBonusValue(string bonusKey, float defaultValue)
+		public float GetGeneralLeaderBonusValue(string bonusKey, float defaultValue = 0)
 		{
 			float bonus = defaultValue;
 			foreach (Leader leader in leaders)
@@ -584,7 +572,7 @@ namespace Backend.Civilizations
 		/// <summary>
 		/// Returns the highest bonus among eligible colony leaders, never lower than defaultValue.
 		/// </summary>
-		public float GetStarSystemLeaderBonusValue(Star star, string bonusKey, float defaultValue)
+		public float GetStarSystemLeaderBonusValue(Star star, string bonusKey, float defaultValue = 0)
 		{
 			float bonus = defaultValue;
 			foreach (Colony colony in star.GetColonies(this))

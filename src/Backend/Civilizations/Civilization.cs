@@ -4,10 +4,8 @@ using Backend.Galaxy;
 using Backend.MatchSetup;
 using Backend.Settlements;
 using Backend.Fleets;
-using Backend.Kpis;
 using Backend.Leaders;
 using Backend.Notifications;
-using Backend.DataSafety;
 using System.Linq;
 using Backend.Research;
 using Backend.Diplomacy;
@@ -70,7 +68,6 @@ namespace Backend.Civilizations
 
 		public List<NavigationNode> jumpNodes = new List<NavigationNode>();
 
-		public enum TaxationLevels {Thirty=30, Forty=40, Fifty=50, Sixty=60, Seventy=70, Eighty=80, Ninety=90, Hundred=100};
 		public TaxationLevels taxation = TaxationLevels.Thirty;
 		public Colony.FocusType empireFocus = Colony.FocusType.Balanced;
 
@@ -427,7 +424,7 @@ namespace Backend.Civilizations
 
 		private OmniscientModule omniscientModule;
 
-		public Leader.Traits traits
+		public Leader.DispositionType traits
 		{
 			get;
 			protected set;

@@ -1,5 +1,5 @@
 using QiHe.Yaml.Grammar;
-using Telemetry;
+using static Telemetry;
 using Backend.Core;
 using Backend.Fleets;
 using Backend.Research;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Backend.Core;
 using Backend.Diplomacy;
-using Backend.Politics;
-using Backend.Serialization;
 using QiHe.Yaml.Grammar;
 using UnityEngine;
 using Random = System.Random;

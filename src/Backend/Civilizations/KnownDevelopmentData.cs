@@ -1,7 +1,5 @@
-using Backend.Combat;
 using Backend.Settlements;
 using GameCore.Utils;
-using StaticData;
 
 namespace Backend.Civilizations
 {

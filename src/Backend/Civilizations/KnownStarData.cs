@@ -1,7 +1,5 @@
 using Backend.Diplomacy;
 using Backend.Galaxy;
-using Backend.Utils;
-using Backend.Diplomacy.Witness;
 
 namespace Backend.Civilizations
 {

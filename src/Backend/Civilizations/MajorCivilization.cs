@@ -7,19 +7,14 @@ using AI;
 using Backend.Achievements;
 using Backend.Core;
 using Backend.Diplomacy;
-using Backend.Espionage.Defs;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Jukebox;
 using Backend.Leaders;
 using Backend.Notifications;
 using Backend.RandomEvents;
-using Backend.RandomEvents.Defs;
 using Backend.Research;
-using Backend.Research.DbModel;
 using Backend.Settlements;
 using QiHe.Yaml.Grammar;
-using QiHe.Yaml;
 using UnityEngine;
 
 
@@ -83,6 +78,38 @@ namespace Backend.Civilizations
 				             groundArmy * GROUND_ARMY_SCORE_FACTOR +
 				             buildings * BUILDINGS_SCORE_FACTOR +
 				             guardianDefeated * GUARDIAN_DEFEATED_SCORE_FACTOR);
+			}
+			// The four parts below count disjoint fields; the excellence score adds the rest.
+			// Parts are compared within one game, so only the total is scaled by planet count.
+			private float MilitaryPoints () {
+				return fleet * FLEET_SCORE_FACTOR + colonies * COLONY_MILITARY_SCORE;
+			}
+			private float ScientificPoints () {
+				return research * RESEARCH_SCORE_FACTOR + techBuilding1 * TECH_BUILDING_1_FACTOR + techBuilding2 * TECH_BUILDING_2_FACTOR +
+				       techBuilding3 * TECH_BUILDING_3_FACTOR + antaranRelicProgress * ANTARAN_RELIC_SCORE_FACTOR + antaranPortalProgress * ANTARAN_PORTAL_SCORE_FACTOR;
+			}
+			private float DiplomaticPoints () {
+				return (population + minorCivVotes) * POPULATION_SCORE_FACTOR;
+			}
+			public int GetMilitaryScore () {
+				return GetModifiedScoreIgnorePlanets ((int)MilitaryPoints ());
+			}
+			public int GetScientificScore () {
+				return GetModifiedScoreIgnorePlanets ((int)ScientificPoints ());
+			}
+			public int GetDiplomaticScore () {
+				return GetModifiedScoreIgnorePlanets ((int)DiplomaticPoints ());
+			}
+			public int GetEconomicScore () {
+				return GetModifiedScoreIgnorePlanets ((int)(credits * CREDITS_SCORE_FACTOR + gmfShares * GMF_SHARE_SCORE_FACTOR));
+			}
+			/// <summary>
+			/// All parts, scaled by difficulty and galaxy size, less the turn penalty, times the
+			/// perk multiplier.
+			/// </summary>
+			public int GetTotalScore () {
+				int points = (int)(MilitaryPoints () + ScientificPoints () + DiplomaticPoints () + gmfShares * GMF_SHARE_SCORE_FACTOR) + GetAdditionalExcellenceScore ();
+				return (GetModifiedScore (points) + GetTurnScoreAdjustment ()) * perkMultiplier;
 			}
 		}
 
@@ -318,7 +345,7 @@ namespace Backend.Civilizations
 		}
 
 		private void OnAntaranRelicsResearchComplete(Planet lastPlanet) {
-			Technology portalTech = SerializedData.Get<Technology>(AntaranCivilization.PORTAL_TECHNOLOGY);
+			Technology portalTech = SerializedData<Technology>.Get(AntaranCivilization.PORTAL_TECHNOLOGY);
 			if (!research.completedResearch.Contains(portalTech)) {
 				Reward(RaceType.RewardTypeEnum.TECH, 1, -1, AntaranCivilization.PORTAL_TECHNOLOGY);
 			}
@@ -796,7 +823,7 @@ namespace Backend.Civilizations
 				if (freighterShip != null) {
 					if (planet.Colony != null && !freighterShip.CanMove () && planet.Colony.Owner.ID == this.ID) {
 						this.AppendNotification (new NotificationScripted (
-							SerializedData.Get<NotificationType> ("notification_transport_arrived"),
+							SerializedData<NotificationType>.Get ("notification_transport_arrived"),
 							node, new string[] { ((Planet)node).Name }) 
 							{ msg = new MessageGoToObject (MessageGoToObject.ObjectType.Fleet, visiter.ID) }, -1);
 					}
@@ -877,7 +904,7 @@ namespace Backend.Civilizations
 		private void PointOfInterestDispatch (NavigationNode interestingLocation, IPositionScanner discoveredBy)
 		{
 			tutorials.ShowAdvice ("advice_point_of_interest", discoveredBy != null ? discoveredBy.GetID () : -1, interestingLocation.ID);
-			AppendNotification (new NotificationScripted (SerializedData.Get<NotificationType> ("notification_point_of_interest"), interestingLocation), -1);
+			AppendNotification (new NotificationScripted (SerializedData<NotificationType>.Get ("notification_point_of_interest"), interestingLocation), -1);
 
 			List<int> dest = new List<int> ();
 
@@ -953,7 +980,7 @@ namespace Backend.Civilizations
 		{
 			float ProductionPointsCost = 0;
 			if (this.HasBuiltStructure (structureKey)) {
-				ColonyStructureType buildingReference = SerializedData.Get<ColonyStructureType> (structureKey);
+				ColonyStructureType buildingReference = SerializedData<ColonyStructureType>.Get (structureKey);
 				ProductionPointsCost += buildingReference.GetProductionCost (universe);
 			}
 			return ProductionPointsCost;
@@ -986,7 +1013,7 @@ namespace Backend.Civilizations
 			float ProductionPointsCost = 0;
 			ColonyStructureType tempBuildingReference;
 			if (this.HasBuiltStructure ("structure_scientific_victory_1")) {
-				tempBuildingReference = SerializedData.Get<ColonyStructureType> ("structure_scientific_victory_1");
+				tempBuildingReference = SerializedData<ColonyStructureType>.Get ("structure_scientific_victory_1");
 				ProductionPointsCost += tempBuildingReference.GetProductionCost (universe);
 			} else {
 				foreach (Colony colony in colonies) {
@@ -997,7 +1024,7 @@ namespace Backend.Civilizations
 				}
 			}
 			if (this.HasBuiltStructure ("structure_scientific_victory_2")) {
-				tempBuildingReference = SerializedData.Get<ColonyStructureType> ("structure_scientific_victory_2");
+				tempBuildingReference = SerializedData<ColonyStructureType>.Get ("structure_scientific_victory_2");
 				ProductionPointsCost += tempBuildingReference.GetProductionCost (universe);
 			} else {
 				foreach (Colony colony in colonies) {
@@ -1008,7 +1035,7 @@ namespace Backend.Civilizations
 				}
 			}
 			if (this.HasBuiltStructure ("structure_scientific_victory_3")) {
-				tempBuildingReference = SerializedData.Get<ColonyStructureType> ("structure_scientific_victory_3");
+				tempBuildingReference = SerializedData<ColonyStructureType>.Get ("structure_scientific_victory_3");
 				ProductionPointsCost += tempBuildingReference.GetProductionCost (universe);
 			} else {
 				foreach (Colony colony in colonies) {
@@ -1104,7 +1131,7 @@ namespace Backend.Civilizations
 			score.groundArmy = GetTotalMarines ();
 			score.buildings = (int)GetTotalBuildingValue ();
 			score.discoveredPlanets = GetDiscoveredPlanetCount ();
-			score.guardianDefeated = (this.research.GetTechState (SerializedData.Get<Technology> ("technode_orion_reward")) == TechState.STATE_COMPLETED) ? 1 : 0;
+			score.guardianDefeated = (this.research.GetTechState (SerializedData<Technology>.Get ("technode_orion_reward")) == TechState.STATE_COMPLETED) ? 1 : 0;
 			// This counts all live colonies in the universe, not just this empire's.
 			score.totalColonies = universe.objects.Values.Count (c => c is Colony && !c.IsDeleted ());
 
@@ -1116,13 +1143,13 @@ namespace Backend.Civilizations
 			score.gmfShares = GetInterstellarStockExchange ().gmfShares;
 			score.firepower = this.GetMilitaryRating ();
 			float researchPoints = this.research.GetTotalAccumulatedResearchPoints ();
-			if (this.research.GetTechState (SerializedData.Get<Technology> ("technode_orion_reward")) == TechState.STATE_COMPLETED) {
+			if (this.research.GetTechState (SerializedData<Technology>.Get ("technode_orion_reward")) == TechState.STATE_COMPLETED) {
 				// Research points granted by the Orion reward and by the portal tech are taken
 				// out, so they do not inflate the research score.
-				researchPoints -= (int)SerializedData.Get<Technology> ("technode_orion_reward").GetCost (universe);
+				researchPoints -= (int)SerializedData<Technology>.Get ("technode_orion_reward").GetCost (universe);
 			}
-			if (this.research.GetTechState (SerializedData.Get<Technology> ("technode_antarans_portal")) == TechState.STATE_COMPLETED) {
-				researchPoints -= (int)SerializedData.Get<Technology> ("technode_antarans_portal").GetCost (universe);
+			if (this.research.GetTechState (SerializedData<Technology>.Get ("technode_antarans_portal")) == TechState.STATE_COMPLETED) {
+				researchPoints -= (int)SerializedData<Technology>.Get ("technode_antarans_portal").GetCost (universe);
 			}
 			score.researchPoints = researchPoints;
 
@@ -2044,7 +2071,7 @@ namespace Backend.Civilizations
 			float offense = GetOffensiveEspionageTechBonus();
 			float val = (float)GetRacialPerkValue ("perk_espionage_leveling_rate");
 
-			RacialPerk levelPerks = SerializedData.Get<RacialPerk> ("perk_espionage_leveling_rate");
+			RacialPerk levelPerks = SerializedData<RacialPerk>.Get ("perk_espionage_leveling_rate");
 
 			// Whether the perk adds to or subtracts from offense depends on the sign of the perk's
 			// highest level.
@@ -2077,7 +2104,7 @@ namespace Backend.Civilizations
 
 		public IEnumerable<MissionType> GetAvailableMissions(MajorCivilization targetCiv)
 		{
-			return SerializedData.ToArray<MissionType>().Where(
+			return SerializedData<MissionType>.ToArray().Where(
 				mission =>
 				mission.LocationType == MissionLocationType.Empire && mission.CanPerformMission(this, targetCiv)).ToArray();
 		}
@@ -2377,7 +2404,7 @@ namespace Backend.Civilizations
 			}
 			exploringByShareCharts = false;
 
-			AppendNotification(new NotificationScripted(SerializedData.Get<NotificationType>("notification_steal_colony_data"), null, new string[]{victim.Name}), -1);
+			AppendNotification(new NotificationScripted(SerializedData<NotificationType>.Get("notification_steal_colony_data"), null, new string[]{victim.Name}), -1);
 			UpdateOverallVisibility();
 		}
 
@@ -2418,7 +2445,7 @@ namespace Backend.Civilizations
 			ChanceRoulette chanceRoulette = new ChanceRoulette(possibleSharingTechs);
 				
 			List<TechApplication> selected = new List<TechApplication>();
-			TechApplication techApply = SerializedData.Get<TechApplication> (chanceRoulette.RollChance(GetRandom(possibleSharingTechs.Count)));
+			TechApplication techApply = SerializedData<TechApplication>.Get (chanceRoulette.RollChance(GetRandom(possibleSharingTechs.Count)));
 			selected.Add (techApply);
 
 			int techAppIndex = -1;
@@ -2457,7 +2484,7 @@ namespace Backend.Civilizations
 			ChanceRoulette chanceRoulette = new ChanceRoulette(possibleSharingTechs);
 				
 			List<TechApplication> selected = new List<TechApplication>();
-			TechApplication techApply = SerializedData.Get<TechApplication> (chanceRoulette.RollChance(GetRandom(possibleSharingTechs.Count)));
+			TechApplication techApply = SerializedData<TechApplication>.Get (chanceRoulette.RollChance(GetRandom(possibleSharingTechs.Count)));
 			selected.Add (techApply);
 
 			int techAppIndex = -1;
@@ -2480,7 +2507,7 @@ namespace Backend.Civilizations
 			if(rel != null)
 			{
 				rel.DiscoverRivalMission(foiledMission);
-				rel.AffectDisposition(Relationship.DispositionChangeReason.SPY_DISCOVERED, 1, showPopup: true);
+				rel.AffectDisposition(Relationship.DispositionChangeReason.SPY_DISCOVERED, 1, dispatch: true);
 			}
 			
 			if (foiledMissions.ContainsKey(foiledMission.alegiance))
@@ -2579,7 +2606,7 @@ namespace Backend.Civilizations
 		{
 			if (!unlockedMissions.ContainsKey(colonyData.ColonyBase.ID))
 				unlockedMissions.Add(colonyData.ColonyBase.ID, new List<MissionType>());
-			MissionType[] spyMissionTypes = SerializedData.ToArray<MissionType>();
+			MissionType[] spyMissionTypes = SerializedData<MissionType>.ToArray();
 			List<MissionType> clean = new List<MissionType>();
 			for (int i = 0; i < spyMissionTypes.Length; i++)
 			{
@@ -2651,7 +2678,7 @@ namespace Backend.Civilizations
 			}
 			if (HasBuiltStructure ("structure_espionage_training_facility")) {
 				startLvl = Math.Max (startLvl,
-					SerializedData.Get<ColonyStructureType> ("structure_espionage_training_facility").startingSpyLvl);
+					SerializedData<ColonyStructureType>.Get ("structure_espionage_training_facility").startingSpyLvl);
 			}
 			return startLvl;
 		}
@@ -2818,13 +2845,13 @@ namespace Backend.Civilizations
 			if (claimer.claimedStars.Count <= 2)
 				return;
 			
-			float myClaimsBaseline = Math.Max(claimedStars.Count, universe.MajorCivilizations.Average(m=> m.claimedStars.Count));
+			float myClaimsBaseline = (float)Math.Max(claimedStars.Count, universe.MajorCivilizations.Average(m=> m.claimedStars.Count));
 			// A claimer is judged against the larger of this empire's claims and the average
 			// claims across all empires. For example, a claimer with 6 systems, this empire with 2
 			// and an average of 3 gives 6/3 = 2. That exceeds 1.5, so disposition changes by 1.
 			float claimormetric = claimer.claimedStars.Count / myClaimsBaseline;
 			if (claimormetric > 1.5f)
-				GetRelationshipWith (claimer).AffectDisposition (Relationship.DispositionChangeReason.EMPIRE_OVERSTRETCH_CLAIMING, claimormetric - 1, showPopup: true);
+				GetRelationshipWith (claimer).AffectDisposition (Relationship.DispositionChangeReason.EMPIRE_OVERSTRETCH_CLAIMING, claimormetric - 1, dispatch: true);
 			return;
 		}
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Yaml;
 using QiHe.Yaml.Grammar;
 
 namespace Backend.Civilizations

@@ -7,7 +7,6 @@ using Backend.Core;
 using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Political;
 
 namespace Backend.Civilizations
 {

@@ -3,7 +3,6 @@ namespace Backend.Civilizations
     using Backend.Core;
     using Backend.Galaxy;
     using Backend.Leaders;
-    using Backend.LongTermEvents;
     using Backend.Notifications;
     using GameCore.Utils;
 

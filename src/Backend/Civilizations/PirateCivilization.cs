@@ -4,14 +4,10 @@ using System.Linq;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.MatchSetup;
-using Backend.OrdersAndEvents;
 using Backend.Settlements;
-using Backend.Technology;
 using Backend.Core;
-using MapDecorationElements;
 using QiHe.Yaml.Grammar;
 using UnityEngine;
-using Utils;
 
 
 namespace Backend.Civilizations

@@ -1,6 +1,5 @@
 using Backend.Core;
 using QiHe.Yaml.Grammar;
-using Backend.Game;
 
 namespace Backend.Civilizations
 {

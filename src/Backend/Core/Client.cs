@@ -8,9 +8,7 @@ using Backend.MatchSetup;
 using Backend.Notifications;
 using Backend.Research;
 using Backend.Settlements;
-using Backend.Ships;
 using Backend.Tactical;
-using Backend.Tasks;
 using System.IO;
 using System.Diagnostics;
 using System.Linq;
@@ -741,6 +739,15 @@ namespace Backend.Core
 		}
 
 		/// <summary>
+		/// The workshop answered a query about the subscribed items: the mod list is collected
+		/// again.
+		/// </summary>
+		public void OnUGCQueryCompleted(SteamUGCQueryCompleted_t data)
+		{
+			CollectMods();
+		}
+
+		/// <summary>
 		/// Clears the whole Mods settings group before writing. Entries for mod folders no longer
 		/// present are removed on save.
 		/// </summary>
@@ -1222,7 +1229,7 @@ namespace Backend.Core
 			GameJustLoaded = false;
 			waitingForNewTurn = false;
 
-			Get().DispatchMessage(new MessageServerStatusChanged(Universe.ServerStatus.TurnComplete));
+			Get().DispatchMessage(new MessageServerStatusChanged(Universe.ServerStatus.TurnComplete, null));
 
 			universe.DispatchMessage(new MessageOnNewTurn(universe.turn));
 			universe.DispatchMessage(new MessageRefreshPlayerList());
@@ -2091,7 +2098,7 @@ namespace Backend.Core
             {
                 Universe universe = Client.GetUniverse();
                 Civilization playerCiv = universe.GetCivilizationByID(Client.GetLocalCivilizationID());
-                HallOfFamePlayer hofPlayer = PlayerAchievements.Get().AddPlayer(playerCiv.EmperorName, playerCiv.PortraitIndex, playerCiv.race.name, playerCiv.race.portraitName, universe.difficulty.key);
+                HallOfFamePlayer hofPlayer = PlayerAchievements.Get().AddPlayer(playerCiv.EmperorName, playerCiv.emperorPortrait, playerCiv.race.name, playerCiv.race.filename, universe.difficulty.key);
                 MajorCivilization.Score playerScore = (playerCiv as MajorCivilization).GetScore();
                 if (PlayerAchievements.Get().PlayerQualifies(playerScore.GetTotalScore()))
                 {

@@ -1,5 +1,5 @@
 using System;
-using Telemetry;
+using static Telemetry;
 
 namespace Backend.Core
 {
@@ -27,7 +27,7 @@ namespace Backend.Core
     {
     }
 
-    public GameAction(ActionType name, int target)
+    public GameAction(ActionType name, int target = 0)
       : base(PacketType.Action)
     {
       this.actionType = name;

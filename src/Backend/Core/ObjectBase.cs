@@ -1,5 +1,4 @@
 using System;
-using Backend.Serialize;
 using UnityEngine;
 
 namespace Backend.Core

@@ -53,9 +53,9 @@ namespace Backend.Core
 
 		public void Replicate(GameAction action)
 		{
-			// Offline players receive nothing, and AI players are skipped too; only
+			// Disconnected players receive nothing, and AI players are skipped too; only
 			// PlayerType.Player goes over the network.
-			if(status == PlayerStatus.Offline)
+			if(status == PlayerStatus.Disconnected)
 			{
 				return;
 			}

@@ -410,7 +410,7 @@ namespace Backend.Core
 
                 foreach (Type t in Assembly.GetAssembly(typeof(Universe)).GetTypes())
                 {
-                    if (t.GetCustomAttributes(typeof(GameDataAttribute), false).Length > 0)
+                    if (!t.IsGenericTypeDefinition && t.GetCustomAttributes(typeof(GameDataAttribute), false).Length > 0)
                     {
                         GameDataAttribute gameDataAttrib = t.GetCustomAttributes(typeof(GameDataAttribute), false)[0] as GameDataAttribute;
                         orderedList.Add(new OrderedTypes(t, gameDataAttrib.order));

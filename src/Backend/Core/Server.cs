@@ -131,7 +131,7 @@ namespace Backend.Core
 
         void StartGame(ActionStartGame asg)
         {
-            if (asg.state == ActionStartGame.State.RequestStarting && state == ServerState.Prematch)
+            if (asg.state == ActionStartGame.State.RequestStart && state == ServerState.Prematch)
             {
                 SetState(ServerState.WaitingForPlayers, true);
 

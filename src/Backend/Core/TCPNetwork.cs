@@ -309,7 +309,7 @@ namespace Backend.Core
 
                         // A string packet with a zero-length body falls through to the zero-size
                         // branch, so an empty SendString never reaches OnPacket.
-                        if(c.packetSize > 0 && c.packetID == (byte)PacketType.StringMessage)
+                        if(c.packetSize > 0 && c.packetID == (byte)PacketType.StringPacket)
                         {
                             str = System.Text.Encoding.UTF8.GetString(packetData, 0, c.packetSize);
                             StringPacket p = new StringPacket(str);
@@ -684,7 +684,7 @@ namespace Backend.Core
                 return false;
             }
 
-            byte prefix = (byte)PacketType.StringMessage;
+            byte prefix = (byte)PacketType.StringPacket;
 
             // A null message is sent as an empty string, which the receiver does not deliver as an
             // event.

@@ -7,7 +7,7 @@ namespace Backend.Core
     /// A named save mode loaded as static data; frequency and isDefault come from the data files.
     /// </summary>
     [GameStaticData]
-    public class TimelineSaveMode : Backend.Core.SerializedData<TimelineSaveMode>
+    public class TimelineSaveMode : SerializedData<TimelineSaveMode>
     {
         public string name;
         public int frequency;

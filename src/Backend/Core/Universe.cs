@@ -8,27 +8,19 @@ using ProtoBuf;
 using AStar;
 using System.Collections.Concurrent;
 using UnityEngine;
-using Backend.Avatars;
-using AI.Strategy;
 using Backend.Research;
 using Backend.Galaxy;
 using Backend.Fleets;
 using Backend.Civilizations;
 using Backend.Settlements;
 using Backend.RandomEvents;
-using Backend.Talents;
 using Backend.MatchSetup;
 using Backend.Tactical;
-using Backend.Victory;
-using Backend.Parties;
 using Backend.Leaders;
 using Backend.Diplomacy;
-using Backend.Avatars.Portraits;
 using Backend.Achievements;
 using Backend.Notifications;
-using Backend.Faith;
 using System.Globalization;
-using Backend.Applications;
 
 namespace Backend.Core
 {
@@ -1486,6 +1478,20 @@ namespace Backend.Core
       civ.turnToNextLeader = turn + (int)(randomizer.Next(Leader.TURNS_TO_NEXT_MIN, Leader.TURNS_TO_NEXT_MAX) * (1f - appearanceBonus) * (1f - gameSpeed.leadersAppearenceSpeed));
     }
 
+    /// <summary>
+    /// Takes from the pool the first leader that would serve the civilization: a loyal leader
+    /// serves its own race, a rebel any other race, a neutral one anybody.
+    /// </summary>
+    private Leader GetNextMatchedLeaderToContact(MajorCivilization civ)
+    {
+      string raceKey = civ.race.isCustom ? civ.race.stereotype : civ.race.key;
+      Leader leader = leadersPool.FirstOrDefault(l =>
+        l.Disposition == Leader.DispositionType.Neutral || (l.Disposition == Leader.DispositionType.Loyal) == (l.Race.key == raceKey));
+      if (leader != null)
+        leadersPool.Remove(leader);
+      return leader;
+    }
+
     public void ReturnLeaderToPool(Leader leader)
     {
       leader.OnArriveToUniversePool();
@@ -2154,6 +2160,22 @@ namespace Backend.Core
       return false;
     }
 
+    /// <summary>
+    /// EXCELLENCE_VICTORY_NOTIFICATION_TURNS_BEFORE_END turns before the excellence limit, tells
+    /// every live major civilization who leads on score.
+    /// </summary>
+    private void CheckExcellenceWinner()
+    {
+      if (!IsVictoryConditionEnabled(VictoryType.Excellence) || turn != ExcellenceVictoryTurnLimit - MajorCivilization.EXCELLENCE_VICTORY_NOTIFICATION_TURNS_BEFORE_END)
+        return;
+
+      MajorCivilization leader = LiveMajorCivs.OrderByDescending(civ => civ.GetScore().GetTotalScore()).FirstOrDefault();
+      if (leader == null)
+        return;
+      foreach (MajorCivilization civ in LiveMajorCivs)
+        civ.AppendNotification(new NotificationExcellenceVictorySoon(civ, leader), -1);
+    }
+
     private bool CheckExcellenceCondition()
     {
       if (!IsVictoryConditionEnabled(VictoryType.Excellence))
@@ -2574,7 +2596,7 @@ namespace Backend.Core
       return true;
     }
 
-    public bool ReportWarning(string message)
+    public bool ReportWarning(string message = "")
     {
       Reporter.LogWarning(message);
       return true;
@@ -3428,6 +3450,47 @@ namespace Backend.Core
       DispatchMessage(new MessageRefreshBorders());
     }
 
+    /// <summary>
+    /// The exchange opens on turn ISE_ACTIVE_TURNS and stays open.
+    /// </summary>
+    private void CheckForInterstellarStockExchange()
+    {
+      if (turn < InterstellarStockExchange.ISE_ACTIVE_TURNS)
+        return;
+      isISEActive = true;
+      foreach (MajorCivilization civ in LiveMajorCivs)
+        civ.AppendNotification(new NotificationISEOpen(this), -1);
+    }
+
+    /// <summary>
+    /// A purchase changes the buyer's share of the fund, so its economic victory is checked again.
+    /// </summary>
+    public void OnSharesBought(Civilization buyer)
+    {
+      interstellarStockExchanges[buyer.ID].CheckEconomicVictoryAccomplishment();
+    }
+
+    /// <summary>
+    /// Gives the notification to every live major civilization.
+    /// </summary>
+    public void AppendNotification(Notification notification, int targetID = -1)
+    {
+      foreach (MajorCivilization civ in LiveMajorCivs)
+        civ.AppendNotification(notification, targetID);
+    }
+
+    /// <summary>
+    /// Shows the node to the local player: the camera goes there and the node is highlighted.
+    /// </summary>
+    public void AnimPointOfInterest(NavigationNode node)
+    {
+      if (IsServer)
+        return;
+      List<int> targets = new List<int> { node.Root.ID };
+      DispatchMessage(new MessageCameraFocuser(node, targets));
+      DispatchMessage(new MessageFirstContactBling(node, targets));
+    }
+
     public void ReportClaimedStar(MajorCivilization claimer, Star star)
     {
       foreach (MajorCivilization mc in this.LiveMajorCivs)
@@ -3507,6 +3570,22 @@ namespace Backend.Core
       }
 
       return level;
+    }
+
+    /// <summary>
+    /// The tech's tier (1 for a tech that requires none, else one more than its highest
+    /// requirement) when it unlocks the application, directly or as the target of one of its
+    /// unlocks; -1 otherwise.
+    /// </summary>
+    private int IsUnlockedBy(List<TechApplication> techApps, List<TechApplication> unlocks, Technology tech, string techApp)
+    {
+      bool unlocked = unlocks.Any(u => u.key == techApp || techApps.Find(p => p.key == u.key).unlocks.Contains(techApp));
+      return unlocked ? GetTechTier(tech) : -1;
+    }
+
+    private static int GetTechTier(Technology tech)
+    {
+      return 1 + (tech.requires.Count == 0 ? 0 : tech.requires.Max(r => GetTechTier(r)));
     }
 
     private uint GetTechTotalCost(Technology tech)

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Backend.Core;
 using Backend.Civilizations;
-using Backend.Serialization;
 
 namespace Backend.Diplomacy {
     /// <summary>

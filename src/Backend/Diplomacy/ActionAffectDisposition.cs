@@ -1,6 +1,5 @@
 using Backend.Core;
 using Backend.Diplomacy;
-using Backend.Diplomacy.Disposition;
 
 namespace Backend.Diplomacy
 {

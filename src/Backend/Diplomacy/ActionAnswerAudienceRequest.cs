@@ -1,5 +1,4 @@
 using Backend.Core;
-using Backend.Utility;
 
 namespace Backend.Diplomacy
 {

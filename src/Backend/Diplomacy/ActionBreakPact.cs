@@ -1,7 +1,7 @@
 using Backend.Core;
 using Backend.Civilizations;
 using System;
-using Telemetry;
+using static Telemetry;
 
 namespace Backend.Diplomacy
 {
@@ -57,7 +57,7 @@ namespace Backend.Diplomacy
 			if (universe.GetLocalPlayerID() <= 0 || relationship.owner.ID != universe.GetLocalCivID())
 				return null;
 
-			TelemetryEvent e = Telemetry.Telemetry.CreateTelemetryEvent("BreakPact");
+			TelemetryEvent e = Telemetry.CreateTelemetryEvent("BreakPact");
 
 			if (e == null)
 				return null;

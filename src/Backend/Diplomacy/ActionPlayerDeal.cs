@@ -3,7 +3,7 @@ using Backend.Core;
 using Backend.Civilizations;
 using System;
 using AudienceNegociateActionType = MessageAudienceFrontend.AudienceNegociateActionType;
-using Telemetry;
+using static Telemetry;
 
 namespace Backend.Diplomacy
 {
@@ -84,7 +84,7 @@ namespace Backend.Diplomacy
             if (universe.GetLocalPlayerID() <= 0 || relationship.owner.ID != universe.GetLocalCivID())
                 return null;
 
-            TelemetryEvent e = Telemetry.Telemetry.CreateTelemetryEvent("PlayerDeal");
+            TelemetryEvent e = Telemetry.CreateTelemetryEvent("PlayerDeal");
 
             if (e == null)
                 return null;

@@ -3,7 +3,7 @@ using Backend.Core;
 using Backend.Civilizations;
 using Backend.Diplomacy;
 using System;
-using Telemetry;
+using static Telemetry;
 
 namespace Backend.Diplomacy
 {
@@ -76,7 +76,7 @@ namespace Backend.Diplomacy
             if (universe.GetLocalPlayerID() <= 0 || relationship.owner.ID != universe.GetLocalCivID())
                 return null;
 
-            TelemetryEvent e = Telemetry.Telemetry.CreateTelemetryEvent("ProposeDeal");
+            TelemetryEvent e = Telemetry.CreateTelemetryEvent("ProposeDeal");
 
             if (e == null)
                 return null;

@@ -1,6 +1,6 @@
 using Backend.Core;
 using Backend.Civilizations;
-using Telemetry;
+using static Telemetry;
 
 namespace Backend.Diplomacy
 {
@@ -31,7 +31,7 @@ namespace Backend.Diplomacy
                 return null;
 
             MajorCivilization majorCivilization = relationship.owner;
-            TelemetryEvent e = Telemetry.Telemetry.CreateTelemetryEvent("RequestAudience");
+            TelemetryEvent e = Telemetry.CreateTelemetryEvent("RequestAudience");
 
             if (e == null)
                 return null;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Backend.Core;
 using Backend.Diplomacy;
 using System;
-using Telemetry;
+using static Telemetry;
 
 namespace Backend.Diplomacy
 {
@@ -56,7 +56,7 @@ namespace Backend.Diplomacy
             if (universe.GetLocalPlayerID() <= 0 || relationship.owner.ID != universe.GetLocalCivID())
                 return null;
 
-            TelemetryEvent e = Telemetry.Telemetry.CreateTelemetryEvent("RequestFeedback");
+            TelemetryEvent e = Telemetry.CreateTelemetryEvent("RequestFeedback");
 
             if (e == null)
                 return null;

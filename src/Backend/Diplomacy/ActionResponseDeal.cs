@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Backend.Core;
 using Backend.Diplomacy;
-using Telemetry;
+using static Telemetry;
 
 namespace Backend.Diplomacy
 {
@@ -58,7 +58,7 @@ namespace Backend.Diplomacy
                 return null; // it's not valid
             }
 
-            TelemetryEvent telemetryEvent = Telemetry.Telemetry.CreateTelemetryEvent( "ResponseDeal" );
+            TelemetryEvent telemetryEvent = Telemetry.CreateTelemetryEvent( "ResponseDeal" );
             if (telemetryEvent == null)
             {
                 return null; // telemetry is disabled

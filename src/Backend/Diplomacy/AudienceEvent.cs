@@ -3,7 +3,6 @@ using Backend.Core;
 using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
-using Qi.UAL;
 using QiHe.Yaml.Grammar;
 
 namespace Backend.Diplomacy

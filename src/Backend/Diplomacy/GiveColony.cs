@@ -42,7 +42,7 @@ namespace Backend.Diplomacy
             if (thisColony == null)
                 throw new NullReferenceException("Could not retrieve the colony to exchange");
 
-            thisColony.ChangeOwner(to, Settlement.LostReason.Gifted);
+            thisColony.ChangeOwner(to, Settlement.LostReason.Gifted, null);
         }
 
         public override void SetParameter(int parameter)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Backend.Core;
 using Backend.Civilizations;
-using Backend.Serialization;
 
 namespace Backend.Diplomacy {
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Backend.Core;
 using Backend.Civilizations;
 using Backend.Fleets;
-using Backend.Serialization;
 using Backend.Espionage;
 
 namespace Backend.Diplomacy {

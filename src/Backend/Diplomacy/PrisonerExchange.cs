@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Backend.Core;
 using Backend.Civilizations;
-using Backend.Serialization;
 using Backend.Espionage;
 
 namespace Backend.Diplomacy {

@@ -577,10 +577,10 @@ namespace Backend.Diplomacy
                         }
                         else if (Client.GetLocalCivilizationID() == owner.ID && !owner.IsAIControlled())
                         {
-                            var deal = new Deal(target, owner);
-                            deal.AddItems(actionProposeDeal.offer, Deal.ItemSide.Offer);
-                            deal.AddItems(actionProposeDeal.demand, Deal.ItemSide.Demand);
-                            var audience = new MessageAudienceFrontend(target, owner, actionProposeDeal.dealProposalType, deal);
+                            var proposedDeal = new Deal(target, owner);
+                            proposedDeal.AddItems(actionProposeDeal.offer, Deal.ItemSide.Offer);
+                            proposedDeal.AddItems(actionProposeDeal.demand, Deal.ItemSide.Demand);
+                            var audience = new MessageAudienceFrontend(target, owner, actionProposeDeal.dealProposalType, proposedDeal);
                             audience.SetAILock(true);
                             universe.DispatchMessage(audience);
                         }
@@ -780,8 +780,8 @@ namespace Backend.Diplomacy
                                 localDeal.AddItems(actionFeedbackResponse.demand, Deal.ItemSide.Demand);
 
                                 var feedbackType = actionFeedbackResponse.response
-                                    ? MessageAudienceFrontend.AudienceNegociateActionType.FEEDBACK_DEAL_ACCEPT
-                                    : MessageAudienceFrontend.AudienceNegociateActionType.FEEDBACK_DEAL_REJECT;
+                                    ? MessageAudienceFrontend.AudienceNegociateActionType.FEEDBACK_ACCEPT
+                                    : MessageAudienceFrontend.AudienceNegociateActionType.FEEDBACK_DECLINE;
                                 if (actionFeedbackResponse.dealUpdated)
                                     feedbackType =
                                         MessageAudienceFrontend.AudienceNegociateActionType.FEEDBACK_DEAL_UPDATED;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Backend.Core;
 using Backend.Civilizations;
-using Backend.Serialization;
 using QiHe.Yaml.Grammar;
 
 namespace Backend.Diplomacy {

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Backend.Core;
-using Backend.Ships;
 using Backend.Civilizations;
-using Backend.Serialization;
 using UnityEngine;
 
 namespace Backend.Diplomacy {

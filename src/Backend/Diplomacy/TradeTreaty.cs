@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Backend.Core;
 using Backend.Leaders;
 using Backend.Civilizations;
-using Backend.Serialization;
 using QiHe.Yaml.Grammar;
 
 namespace Backend.Diplomacy {

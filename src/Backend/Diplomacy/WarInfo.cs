@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Backend.Cards;
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Resources.Minerals;
-using Backend.Resources;
 using Backend.Settlements;
-using Backend.Units.IndividualUnits;
-using Backend.Races.Technologies;
 
 namespace Backend.Diplomacy {
 	/// <summary>

@@ -1,8 +1,6 @@
 using Backend.Core;
 using Backend.Galaxy;
 using Backend.Civilizations;
-using Backend.Components;
-using Backend.Combat;
 
 namespace Backend.Diplomacy
 {

@@ -67,7 +67,7 @@ namespace Backend.Espionage
 							telemetryEvent.Add("target_race_key", "null");
 						}
 					}
-					else if (mission.LocationType == MissionLocationType.Civilization)
+					else if (mission.LocationType == MissionLocationType.Empire)
 					{
 						if (universe.GetObject(espionageTargetID) is MajorCivilization majorCivilization)
 						{

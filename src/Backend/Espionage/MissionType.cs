@@ -1,14 +1,9 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
-using Backend.Analytics;
 using Backend.Civilizations;
 using Backend.Fleets;
-using Backend.PathFinding;
-using Backend.Ships;
-using Backend.Serializer;
 using Backend.Settlements;
-using Backend.Star;
 using QiHe.Yaml.Grammar;
 using System;
 
@@ -209,7 +204,7 @@ namespace Backend.Espionage {
 			}
 			
 			// If mission can target anything we're done here
-			if (this.Target != MissionTarget.All)
+			if (this.Target != MissionTarget.Everyone)
 			{
 				// If mission targets Self only allow targetting self and vice versa
 				if (agency.ID == target.ID)

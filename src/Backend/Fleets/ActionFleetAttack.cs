@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using Backend.AI;
 using Backend.Core;
-using Backend.PropertySystem;
-using Backend.Utils;
 using UnityEngine;
 using System.Linq;
-using Backend.TBS.Actions;
 
 namespace Backend.Fleets
 {
@@ -39,9 +36,9 @@ namespace Backend.Fleets
                 return;
             }
 
-            // The seed is drawn from the first fleet's battle random stream, so the call order on
-            // that stream affects every later draw.
-            this.randomSeed = fleets[0].GetRandom(Context.Battle).Next();
+            // The seed is drawn from the first fleet's random stream, so the call order on that
+            // stream affects every later draw.
+            this.randomSeed = fleets[0].GetRandom().Next();
             bool attackersAreAttacking = FleetCombatHelper.HasAttackingShip(fleets);
             bool defendersCanAttack = FleetCombatHelper.HasAttackingShip(targetFleets) || FleetCombatHelper.CanAttackOrbitalDefenses(fleets);
 

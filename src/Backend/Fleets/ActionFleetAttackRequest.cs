@@ -1,6 +1,5 @@
 using Backend.Core;
 using UnityEngine;
-using Backend.PropertySystem;
 
 namespace Backend.Fleets
 {

@@ -2,8 +2,7 @@ using System.Collections.Generic;
 using System;
 using Backend.Galaxy;
 using Backend.Core;
-using Telemetry;
-using Backend.Locale;
+using static Telemetry;
 using Backend.Civilizations;
 using UnityEngine;
 
@@ -57,7 +56,7 @@ namespace Backend.Fleets
 
             if (universe.GetLocalPlayerID() <= 0 || fleet.owner.ID != universe.GetLocalCivID()) return null;
 
-            TelemetryEvent e = Telemetry.Telemetry.CreateTelemetryEvent("MoveShips");
+            TelemetryEvent e = Telemetry.CreateTelemetryEvent("MoveShips");
             if (e == null) return null;
 
             e.Add("game_id", Client.Get().GetGameID());

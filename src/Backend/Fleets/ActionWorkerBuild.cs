@@ -1,15 +1,11 @@
 using AI;
 using Backend.AI;
-using Backend.AIs;
-using Backend.Artisan;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Rendering;
-using Backend.Reports;
 using Backend.Settlements;
-using Telemetry;
+using static Telemetry;
 using UnityEngine;
 
 namespace Backend.Fleets

@@ -9,8 +9,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Backend.Settlements;
 using Backend.Leaders;
-using Backend.Serialization;
-using Backend.Serialization.Dynamic;
 using System.Linq;
 using Debug = UnityEngine.Debug;
 using Mathf = UnityEngine.Mathf;
@@ -824,7 +822,7 @@ namespace Backend.Fleets
 		/// </summary>
 		void ResetTurnStatus()
 		{
-			ClearStatus(~(FleetStatus.Sleep | FleetStatus.Guard | FleetStatus.Invalid));
+			ClearStatus(~(FleetStatus.Sleep | FleetStatus.Guard));
 		}
 
 		/// <summary>
@@ -2427,7 +2425,7 @@ namespace Backend.Fleets
 			}
 			if (isPreCombat)
 			{
-				combatMessage.attackColonyResult = new ColonyAttackResult(this);
+				combatMessage.attackColonyResult = new ColonyAttackResult(this, null);
 				combatMessage.events = combatMessage.attackColonyResult.destroyedSequence;
 				combatMessage.isPreCombat = true;
 				combatMessage.ParseQueueableTargets();
@@ -3435,7 +3433,7 @@ namespace Backend.Fleets
 		public override string ToString()
 		{
 			string str = StringEnrichment.Format("{0} {1}({2}, {3} {4})",
-				owner.Name, Localization.Get().GetText("GLOBAL_FLEET"), ID, Localization.Get().GetText("FLEET_ALIVE_SINCE"), turnOfCreation);
+				new object[] { owner.Name, Localization.Get().GetText("GLOBAL_FLEET"), ID, Localization.Get().GetText("FLEET_ALIVE_SINCE"), turnOfCreation });
 			if (InTransit())
 			{
 				str = StringEnrichment.Format("{0} is in deep transit to {1}",
@@ -3738,7 +3736,7 @@ namespace Backend.Fleets
 			else if (fleetHasMilitaryShips && FleetHelper.HasActionBlockAtNode(owner, orbiting))
 			{
 				// even the node forbids guard and blocking?
-				if (FleetHelper.areFleetsMine(orbiting.OrbitingFleets, owner))
+				if (FleetHelper.areFleetsMine(orbiting.OrbitingFleets.ToList(), owner))
 				{
 					PrepareToWarAction(orbiting.GetSettlement());
 					orbiting.SetBlocker(owner, this);

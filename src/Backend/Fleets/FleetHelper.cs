@@ -1,10 +1,8 @@
-using Backend.AI.GoalDriven;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Galaxy;
 using Backend.Leaders;
 using Backend.Settlements;
-using Backend.Utils;
 
 using System;
 using System.Collections;

@@ -1,6 +1,5 @@
 using Backend.Galaxy;
 using Backend.Core;
-using Backend.Space;
 
 namespace Backend.Fleets
 {

@@ -1,4 +1,3 @@
-using OrbitalOrigins;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -9,9 +8,7 @@ using Backend.Fleets;
 using Backend.Core;
 using Rewired;
 using AI;
-using AI.Space;
 using Backend.AI;
-using Backend.Networking;
 using Backend.Leaders;
 using System.Diagnostics;
 
@@ -20,6 +17,14 @@ namespace Backend.Fleets
     [GameData()]
     public class Ship : ObjectBase, Backend.Leaders.Leader.IAssignment, IChecksum
     {
+        /// <summary>
+        /// What a combat step was made by (CombatItem.attackType); 1 is a ground invasion.
+        /// </summary>
+        public enum KillReason
+        {
+            UNKNOWN_ENEMY
+        }
+
         #region Fields & constructor
         public ShipBlueprint blueprint;
         public Civilization owner;
@@ -363,7 +368,7 @@ namespace Backend.Fleets
 
         public string GetChecksumName()
         {
-            return "Ship:{0}".Format(ID);
+            return string.Format("Ship:{0}", ID);
         }
 
         public int GetID()

@@ -4,11 +4,9 @@ using System.Linq;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Tactical;
-using GameCore.Types;
 using GameCore.Utils;
 using Newtonsoft.Json;
 using QiHe.CodeLib;
-using QiHe.Yaml.Core;
 using QiHe.Yaml.Grammar;
 using Backend.Fleets;
 

@@ -13,6 +13,15 @@ namespace Backend.Fleets
     [GameStaticData]
     public class ShipHullModel : SerializedData<ShipHullModel>
     {
+        /// <summary>
+        /// Model indexes with a meaning of their own: the retro (pixel) art is drawn from the
+        /// hull's first model.
+        /// </summary>
+        public enum ModelType
+        {
+            Retro
+        }
+
         public string hullType;
         public List<string> models = new List<string>();
 
@@ -27,7 +36,7 @@ namespace Backend.Fleets
             return base.HandleParsing(entry, varName, varValue);
         }
 
-        public static string GetModelName(string hullType, int modelIndex)
+        public static string GetModelName(string hullType, int modelIndex = 0)
         {
             // The first entry with a matching hullType is used; an unknown type or an out-of-range
             // index gives an empty string.

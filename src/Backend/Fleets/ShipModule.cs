@@ -329,6 +329,11 @@ namespace Backend.Fleets
       return this.icon;
     }
 
+    public string GetTechTreeIcon()
+    {
+      return this.techTreeIcon;
+    }
+
     public float GetCost(ShipHullType hull = null)
     {
       float res = this.cost;

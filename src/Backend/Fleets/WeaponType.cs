@@ -3,7 +3,6 @@ using QiHe.Yaml.Grammar;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Yaml;
 
 namespace Backend.Fleets
 {

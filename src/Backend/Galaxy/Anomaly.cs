@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Backend.Civilizations;
+using Backend.Core;
 using Backend.Fleets;
-using Backend.Locale;
 using GameCore.Utils;
 using QiHe.Yaml.Grammar;
 using UnityEngine;
@@ -367,7 +367,7 @@ namespace Backend.Galaxy
 
         public override string GetChecksumName()
         {
-            return "Anomaly:{0}".Format(ToString());
+            return string.Format("Anomaly:{0}", ToString());
         }
 
 

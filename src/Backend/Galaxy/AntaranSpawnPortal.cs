@@ -6,7 +6,6 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
 using Backend.Settlements;
-using GameCore.Types;
 using GameCore.Utils;
 using Backend.Tactical;
 
@@ -234,6 +233,36 @@ namespace Backend.Galaxy
                     }
                 }
                 return result;
+            }
+
+            /// <summary>
+            /// Number of points (0 to 2) where the segment crosses the circle's edge; unused
+            /// points are NaN.
+            /// </summary>
+            public int Intersects(Segment segment, out Vec2 p1, out Vec2 p2)
+            {
+                p1 = p2 = new Vec2(float.NaN, float.NaN);
+                Vec2 d = segment.GetEnd() - segment.GetStart();
+                Vec2 f = segment.GetStart() - center;
+                double a = d * d;
+                double b = 2 * (f * d);
+                double c = f * f - radius * radius;
+                double discriminant = b * b - 4 * a * c;
+                if (a == 0 || discriminant < 0)
+                    return 0;
+                double root = Math.Sqrt(discriminant);
+                int count = 0;
+                foreach (double t in new[] { (-b - root) / (2 * a), (-b + root) / (2 * a) })
+                {
+                    if (t < 0 || t > 1 || (count == 1 && root == 0))
+                        continue;
+                    Vec2 point = segment.GetStart() + d * t;
+                    if (count++ == 0)
+                        p1 = point;
+                    else
+                        p2 = point;
+                }
+                return count;
             }
         }
 

@@ -304,7 +304,7 @@ namespace Backend.Galaxy
         protected virtual void OnSettlementBuilt() { }
 
 
-        public virtual void DestroySettlement(Settlements.Settlement.LostReason reason, Civilizations.Civilization remover, List<Fleets.Fleet> involvedFleets = null)
+        public virtual void DestroySettlement(Settlements.Settlement.LostReason reason, Civilizations.Civilization remover = null, List<Fleets.Fleet> involvedFleets = null)
         {
             if (settlement != null)
             {
@@ -324,7 +324,7 @@ namespace Backend.Galaxy
         }
 
 
-        public void OnSettlementDestroyed(Settlements.Settlement.LostReason reason, Civilizations.Civilization attacker, List<Fleets.Fleet> involvedFleets = null)
+        public void OnSettlementDestroyed(Settlements.Settlement.LostReason reason, Civilizations.Civilization attacker = null, List<Fleets.Fleet> involvedFleets = null)
         {
             if (settlement == null)
             {

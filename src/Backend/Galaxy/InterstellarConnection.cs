@@ -58,14 +58,14 @@ namespace Backend.Galaxy
 
                 // Connect A's warpgate to B
                 Warpgate wg = new Warpgate(nodeA.star, nodeA.star.universe);
-                wg.linkType = (linkType == ConnectionType.StarLane) ? LinkType.StarLane : LinkType.Wormhole;
+                wg.linkType = (linkType == ConnectionType.StarLane) ? LinkType.Basic : LinkType.Advanced;
                 nodeA.star.AddWarpgate(wg);
                 // Gate A sits just beyond the outermost planetary orbit, on the side facing B.
                 wg.position = nodeA.star.position - dir.Normal() * (SolarSystemGenerator.PLANETARY_ORBITS.Last().maxOrbitRadius + SolarSystemGenerator.WARPGATE_ORBIT_RADIUS_OFFSET);
                 
                 // Connect B's warpgate to A
                 Warpgate wg2 = new Warpgate(nodeB.star, nodeB.star.universe);
-                wg2.linkType = (linkType == ConnectionType.StarLane) ? LinkType.StarLane : LinkType.Wormhole;
+                wg2.linkType = (linkType == ConnectionType.StarLane) ? LinkType.Basic : LinkType.Advanced;
                 nodeB.star.AddWarpgate(wg2);
                 // Gate B is mirrored, beyond its own outermost orbit on the side facing A.
                 wg2.position = nodeB.star.position + dir.Normal() * (SolarSystemGenerator.PLANETARY_ORBITS.Last().maxOrbitRadius + SolarSystemGenerator.WARPGATE_ORBIT_RADIUS_OFFSET);

@@ -4,15 +4,11 @@ using System.Linq;
 using Backend.Core;
 using Backend.Settlements;
 using UnityEngine.Assertions;
-using Backend.Planets;
 using Backend.Civilizations;
 using Backend.Fleets;
 using AStar;
-using Backend.Markers;
-using Backend.Player;
 using GameCore.Utils;
 using QiHe.Yaml.Grammar;
-using Backend.Civilizations.Tutorials;
 using UnityEngine;
 
 namespace Backend.Galaxy

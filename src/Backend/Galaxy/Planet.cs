@@ -591,7 +591,7 @@ namespace Backend.Galaxy
 			return false;
 		}
 
-		public void DestroyPlanet(Civilization attackerCiv, Fleet attacker = null)
+		public void DestroyPlanet(Civilization attackerCiv = null, Fleet attacker = null)
 		{
             Planet planet = this; // Convenience for C/Ping AI code
 
@@ -709,7 +709,7 @@ namespace Backend.Galaxy
 			return rating;
 		}
 
-		public float GetRating(Civilization forCiv)
+		public float GetRating(Civilization forCiv = null)
 		{
 			float resourceRating = 0f;
 			
@@ -1243,7 +1243,7 @@ namespace Backend.Galaxy
 			return ret;
 		}
 
-		public override void DestroySettlement(Settlement.LostReason reason, Civilization remover, List<Fleet> involvedFleets = null)
+		public override void DestroySettlement(Settlement.LostReason reason, Civilization remover = null, List<Fleet> involvedFleets = null)
 		{
 			if (this.Settlement == null)
 			{
@@ -1416,7 +1416,7 @@ namespace Backend.Galaxy
 				// settlement makes the attempt fail.
 				if (settlement is NodeDevelopment && settlement.Owner.ID == fleet.owner.ID)
 				{
-					fleet.orbiting.DestroySettlement(Settlement.LostReason.ColonyBuilt, fleet.owner);
+					(fleet.orbiting as CelestialBody).DestroySettlement(Settlement.LostReason.ColonyBuilt, fleet.owner);
 				}
 				else
 				{

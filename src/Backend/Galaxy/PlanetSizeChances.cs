@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Backend.Galaxy.PlanetModels;
 using GameCore.Utils;
 using QiHe.Yaml.Grammar;
 

@@ -112,7 +112,7 @@ namespace Backend.Galaxy
 
         public void DoSupernova()
         {
-            universe.DispatchMessage(new MessageOnSupernovaStar(this, preSuperNova: false));
+            universe.DispatchMessage(new MessageOnSupernovaStar(this, ended: false));
 
             // The ordering is deferred and re-evaluated on every foreach below; each pass re-sorts
             // Childs as they stand at that moment, so later passes see any children removed by
@@ -163,9 +163,9 @@ namespace Backend.Galaxy
                 }
             }
 
-            // The message with preSuperNova true is dispatched last, after all destruction; the
-            // one with false goes out first. The flag values are as the code passes them.
-            universe.DispatchMessage(new MessageOnSupernovaStar(this, preSuperNova: true));
+            // The message with ended true is dispatched last, after all destruction; the one with
+            // false goes out first.
+            universe.DispatchMessage(new MessageOnSupernovaStar(this, ended: true));
         }
 
         public void AddPlanet(Planet planet, int orbitIndex, float orbitDistance)

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 
-using Backend.Scenes;
 
 using System.Collections.Generic;
 using QiHe.Yaml.Grammar;

@@ -1,7 +1,6 @@
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
-using Backend.Game;
 using Backend.Galaxy;
 using Backend.Settlements;
 using QiHe.Yaml.Grammar;

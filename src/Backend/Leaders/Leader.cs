@@ -1,13 +1,10 @@
 using QiHe.Yaml.Grammar;
-using QiHe.Yaml.Serialization;
-using QiHe.Yaml.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Backend.Civilizations;
 using Backend.Galaxy;
 using Backend.Core;
-using Backend.Game;
 using Backend.Fleets;
 using Backend.Settlements;
 

@@ -1,5 +1,4 @@
 using Backend.Civilizations;
-using Backend.Colonization;
 using Backend.Fleets;
 using Backend.Galaxy;
 using System.Globalization;

@@ -1,7 +1,6 @@
 namespace Backend.Leaders
 {
     using Backend.Fleets;
-    using Backend.MessageSystem;
     using Backend.Settlements;
     using System;
 

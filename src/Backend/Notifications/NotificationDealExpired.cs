@@ -61,7 +61,7 @@ namespace Backend.Notifications
 		{
 			this.priority = Notification.Priority.High;
 			this.topic = Notification.Topic.Diplomacy;
-			this.title = Localization.Localization.Get().GetText("NOTIFICATION_DEAL_EXPIRED_TITLE");
+			this.title = Localization.Get().GetText("NOTIFICATION_DEAL_EXPIRED_TITLE");
 			this.soundKey = "NOTIFICATION_DEAL_EXPIRED";
 			this.priorityNumber = 9;
 			this.icon = "deal_expired";
@@ -125,7 +125,7 @@ namespace Backend.Notifications
 		/// </summary>
 		public override string GetDescription()
 		{
-			return Localization.Localization.Format(textKey, this.otherCiv != null ? this.otherCiv.Name : string.Empty, this.resource != null ? Localization.Localization.Get().GetText(this.resource.name) : string.Empty, (int)this.researchPoints);
+			return Localization.Format(textKey, this.otherCiv != null ? this.otherCiv.Name : string.Empty, this.resource != null ? Localization.Get().GetText(this.resource.name) : string.Empty, (int)this.researchPoints);
 		}
 	}
 }

@@ -2,7 +2,6 @@ using Backend.Core;
 using Backend.Galaxy;
 using Backend.Civilizations;
 using Backend.Diplomacy;
-using Backend.Science;
 
 namespace Backend.Notifications
 {
@@ -67,7 +66,7 @@ namespace Backend.Notifications
 			{
 				titleString = accepted ? "NOTIFICATION_AUDIENCE_PLAYER_ACCEPT_DEAL" : "NOTIFICATION_AUDIENCE_PLAYER_REJECT_DEAL";
 			}
-			string tmpTitle = Localization.Localization.Format(titleString, Utils.ToTitleCase(playerName));
+			string tmpTitle = Localization.Format(titleString, Utils.ToTitleCase(playerName));
 
 			// Overwrites title with formatted text, so a second call on a proposition formats the
 			// formatted text again.

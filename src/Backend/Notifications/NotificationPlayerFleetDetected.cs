@@ -19,7 +19,7 @@ namespace Backend.Notifications
 			title = Localization.Get().GetText("NOTIFICATION_PLAYER_FLEET_DETECTED_TITLE");
 			// The icon key carries the owner's race colour after '&', so each race gets its own
 			// fleet icon.
-			icon = "fleet_detected&{0}".Format(fleet.owner.race.color.ToString());
+			icon = string.Format("fleet_detected&{0}", fleet.owner.race.color.ToString());
 			soundKey = "NOTIFICATION_PLAYER_FLEET_DETECTED";
 			priority = Notification.Priority.Low;
 			removeOnClick = true;

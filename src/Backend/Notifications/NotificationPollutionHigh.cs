@@ -31,7 +31,7 @@ namespace Backend.Notifications
 			var colony = universe.GetObject(colonyID) as Colony;
 			if (colony != null && !colony.IsDeleted())
 			{
-				var downgradeIn = colony.GetPollutionETAToDowngradeBiome(global:true);
+				var downgradeIn = colony.GetPollutionETAToDowngradeBiome(applyingCleanup:true);
 				// Valid only inside the warning window: with POLLUTION_WARNING_ON_TURN = 5, an ETA
 				// of 1 to 5 turns shows it, and 0 or 6 hides it. It also hides while the colony is
 				// already building the pollution cleanup project.

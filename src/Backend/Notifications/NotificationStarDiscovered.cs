@@ -1,6 +1,5 @@
 using Backend.Core;
 using Backend.Galaxy;
-using Backend.MessageSystem;
 
 
 namespace Backend.Notifications {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using Backend.Civilizations.AI;
 using Backend.Settlements;
 using Backend.Core;
 using Galaxy;
@@ -38,7 +37,7 @@ namespace Backend.RandomEvents
 
 		public override void ApplyAttributes()
 		{
-			Client.UCPDebugLog("DiplomaticIncidentEvent::ApplyAttributes()::" + this.templateEvent.gnnEventTypeName + "::" + this.targetCiv.Name + " and " + this.otherCiv.Name, Constants.Logging.RANDOM_EVENT);
+			Client.UCPDebugLog("DiplomaticIncidentEvent::ApplyAttributes()::" + this.templateEvent.gnnEventTypeName + "::" + this.targetCiv.Name + " and " + this.otherCiv.Name, "RandomEvent");
 			// The template's disposition-change text must match an enum name, ignoring case, or
 			// Enum.Parse throws.
 			Relationship.DispositionChangeReason dispChangeReason = (Relationship.DispositionChangeReason) Enum.Parse(typeof(Relationship.DispositionChangeReason), templateEvent.attributes[RandomEvent.DISPOSITION_CHANGE], ignoreCase: true);

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using Backend.Civilizations.AI;
 using Backend.Settlements;
 using Galaxy;
 using UnityEngine;

@@ -12,7 +12,7 @@ namespace Backend.RandomEvents
     /// tuning shared by all templates.
     /// </summary>
     [GameStaticData]
-    public class RandomEvent : Backend.Core.SerializedData<RandomEvent>
+    public class RandomEvent : SerializedData<RandomEvent>
     {
         public const string PLAGUE = "randomevent_plague";
         public const string SCIENCE = "randomevent_science";
@@ -46,6 +46,7 @@ namespace Backend.RandomEvents
         private const string POPULATION_PERCENTAGE = "populationPercentage";
         private const string MINIMUM_BUILDINGS_NEEDED = "minimumBuildingsNeeded";
         private const string MINIMUM_POPULATION_NEEDED = "minimumPopulationNeeded";
+        public const string DISPOSITION_CHANGE = "dispositionChange";
 
         public string title;
         public string description;

@@ -1,15 +1,12 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Shared;
-using Backend.Unknown;
 using Backend.Core;
 using Backend.Galaxy;
 using Backend.Notifications;
 using Backend.Fleets;
 using Backend.Civilizations;
 using Backend.Settlements;
-using Backend.Reference;
 using UnityEngine;
 
 namespace Backend.RandomEvents

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Backend.Civilizations.AI;
 using Backend.Settlements;
 using Galaxy;
 using UnityEngine;

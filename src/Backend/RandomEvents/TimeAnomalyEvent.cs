@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using Backend.Civilizations.AI;
 using Backend.Settlements;
 using Backend.Core;
 using Galaxy;

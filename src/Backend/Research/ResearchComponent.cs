@@ -188,7 +188,7 @@ namespace Backend.Research
             this.stockPoints += amount;
         }
 
-        public List<TechApplication> Process(float researchOutput, out uint researchCost, bool unlockAll)
+        public List<TechApplication> Process(float researchOutput, out uint researchCost, bool unlockAll = false)
         {
             List<TechApplication> techApplicationList = new List<TechApplication>();
             this.IncreaseStockPoints(researchOutput);
@@ -357,7 +357,7 @@ namespace Backend.Research
 
 
         // When a technology is completed
-        public List<TechApplication> UnlockTech(TreeNode completedTech, int selectedBranch, bool mustResearch)
+        public List<TechApplication> UnlockTech(TreeNode completedTech, int selectedBranch, bool mustResearch = false)
         {
             List<TechApplication> unlockedApplications = new List<TechApplication>();
             unlockedApplications.AddRange(this.OnUnlockTech(completedTech, selectedBranch, mustResearch));

@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using QiHe.Yaml.Grammar;
 
-using Backend.Utils;
-using Mod;
 using Backend.Civilizations;
+using Backend.Core;
 using UnityEngine;
 
 namespace Backend.Research
@@ -345,7 +344,7 @@ namespace Backend.Research
         /// <summary>
         /// Returns the available unlocks of the selected branch, optionally together with the base unlocks.
         /// </summary>
-        public TechApplication[] GetUnlocks(Civilization forCiv, int selectedBranch, bool includeBaseUnlocks, bool baseUnlocksLast = false)
+        public TechApplication[] GetUnlocks(Civilization forCiv, int selectedBranch, bool includeBaseUnlocks = false, bool baseUnlocksLast = false)
         {
             var localUnlocks = new List<TechApplication>();
             if (includeBaseUnlocks && !baseUnlocksLast)

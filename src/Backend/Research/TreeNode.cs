@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using QiHe.Yaml.Grammar;
-using QiHe.Yaml.Serialization;
-using QiHe.Yaml.Utils;
 
 namespace Backend.Research
 {
@@ -25,7 +23,7 @@ namespace Backend.Research
         /// Caches the node's unlocks: the applications array holds the general unlocks (branch -1),
         /// and branchesApplications holds one entry per branch index.
         /// </summary>
-        public TreeNode(Technology nodeTechnology, Civilizations.Civilization ownerCiv, int branch)
+        public TreeNode(Technology nodeTechnology, Civilizations.Civilization ownerCiv, int branch = -1)
         {
             owner = ownerCiv;
             technology = nodeTechnology;

@@ -1,5 +1,4 @@
 using Backend.Core;
-using Backend.Messages;
 using Backend.Civilizations;
 
 namespace Backend.Settlements {

@@ -5,8 +5,6 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Serialization;
-using Backend.Utils;
 using Galaxy;
 using Newtonsoft.Json;
 using QiHe.Yaml.Grammar;

@@ -7,9 +7,7 @@ using Newtonsoft.Json;
 using UnityEngine;
 using Backend.Settlements;
 using Backend.Civilizations;
-using Backend.Utils;
 using QiHe.Yaml.Grammar;
-using Backend.Serialization;
 
 namespace Backend.Settlements
 {

@@ -7,7 +7,6 @@ using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Leaders;
 using AI;
-using Backend.Technologies;
 using Backend.Espionage;
 using Backend.Notifications;
 using Backend.RandomEvents;
@@ -780,6 +779,24 @@ namespace Backend.Settlements
             return 1f - GetLithovorePopulationShare();
         }
 
+        /// <summary>
+        /// Turns until the next citizen grows at this turn's food rate; negative: turns until a
+        /// citizen starves (-3 = in 3 turns); 0: stagnant or full.
+        /// </summary>
+        public int GetPopulationGrowthETA()
+        {
+            float membersAddition = turnFoodDelta * GetNonLithovorePopulationShare() + GetLithovorePopulationLifePoints();
+            if (membersAddition < 0)
+            {
+                return Population > 0 ? -((int)Math.Floor(accumLifePoints / -membersAddition) + 1) : 0;
+            }
+            if (membersAddition == 0 || Population >= MaxPopulation)
+            {
+                return 0;
+            }
+            return Math.Max(1, (int)Math.Ceiling((GetRequiredLifePoints(Population + 1) - accumLifePoints) / membersAddition));
+        }
+
         public void UpdatePopulation()
         {
             GameRandom random = GetRandom(0);
@@ -826,7 +843,7 @@ namespace Backend.Settlements
                     // FOOD_WARNING_ON_TURN turns at the current rate.
                     if (accumLifePoints + membersAddition * NotificationReduction.FOOD_WARNING_ON_TURN < 0)
                     {
-                        Owner.AppendNotification(new NotificationScripted(NotificationType.Get("notification_starving"), ColonizedPlanet, ColonizedPlanet.Name));
+                        Owner.AppendNotification(new NotificationScripted(NotificationType.Get("notification_starving"), ColonizedPlanet, new string[] { ColonizedPlanet.Name }));
                     }
                 }
             }

@@ -90,12 +90,12 @@ namespace Backend.Settlements
 			{
 				foreach (Colony colony in ColonizedPlanet.GetStar().GetColonies())
 				{
-					colony.UpdateWorkersProduction(decrease: true);
+					colony.UpdateWorkersProduction();
 				}
 			}
 			else
 			{
-				UpdateWorkersProduction(decrease: true);
+				UpdateWorkersProduction();
 			}
 			if (accumLifePoints > (float)GetRequiredLifePoints(Population + 1))
 			{
@@ -166,7 +166,7 @@ namespace Backend.Settlements
 			DemolishStructure(colonyStructureType2.key, LostReason.Sabotaged, saboteur);
 			if (!universe.IsServer && Owner.IsLocal())
 			{
-				universe.DispatchMessage(new MessageEnemyMissionVictim(this, SerializedData<Backend.Espionage.MissionType>.Get("sabotage"), ColonizedPlanet.Name, colonyStructureType2.GetName()));
+				universe.DispatchMessage(new MessageEnemyMissionVictim(this, SerializedData<Backend.Espionage.MissionType>.Get("sabotage"), new object[] { ColonizedPlanet.Name, colonyStructureType2.GetName() }));
 			}
 			return colonyStructureType2.key;
 		}
@@ -218,13 +218,13 @@ namespace Backend.Settlements
 					{
 						base.Owner.empireFocus = FocusType.Manual;
 						UpdateFocusCustom(actionChangeColonyFocus.requiredFarmers, actionChangeColonyFocus.requiredWorkers, actionChangeColonyFocus.requiredResearchers);
-						SetFocus(actionChangeColonyFocus.focus, forceManual: true);
+						SetFocus(actionChangeColonyFocus.focus);
 						universe.DispatchMessage(new MessageRefreshPlanet(ColonizedPlanet.ID, base.Owner, MessageRefreshPlanet.RefreshType.ColonyFocus));
 					}
 					else if (focus != actionChangeColonyFocus.focus)
 					{
 						base.Owner.empireFocus = FocusType.Manual;
-						SetFocus(actionChangeColonyFocus.focus, forceManual: true);
+						SetFocus(actionChangeColonyFocus.focus);
 						universe.DispatchMessage(new MessageRefreshPlanet(ColonizedPlanet.ID, base.Owner, MessageRefreshPlanet.RefreshType.ColonyFocus));
 					}
 					lastColonistAssignment = ProductionSquare.SquareType.None;
@@ -648,7 +648,7 @@ namespace Backend.Settlements
 			return (productionQueueItem != null) ? productionQueue.IndexOf(productionQueueItem) : (-1);
 		}
 
-		public void CancelProduction(int itemIndex)
+		public void CancelProduction(int itemIndex = 0)
 		{
 			if (itemIndex < 0 || itemIndex >= productionQueue.Count)
 			{

@@ -5,14 +5,11 @@ using Avro;
 using Backend.Achievements;
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Diplomacies;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Leaders;
 using Backend.Notifications;
-using Backend.Technologies;
 using Galaxy;
-using Network;
 using UnityEngine;
 
 namespace Backend.Settlements
@@ -442,7 +439,7 @@ namespace Backend.Settlements
         /// returns it. Returns null when no such citizen exists. The grid slot is freed before the
         /// population entry is removed.
         /// </summary>
-        public Citizen RemoveCitizen(RaceType race)
+        public Citizen RemoveCitizen(RaceType race = null)
         {
             List<Citizen> filteredPopulation = null;
             if (race != null)

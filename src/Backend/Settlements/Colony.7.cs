@@ -11,7 +11,6 @@ using Backend.Espionage;
 using Backend.Galaxy;
 using Backend.Leaders;
 using Backend.Notifications;
-using Backend.Resources;
 using Galaxy;
 
 using Newtonsoft.Json;
@@ -317,7 +316,7 @@ namespace Backend.Settlements {
             }
 
             result.morale = 1f - Morale;
-            if ((int)Owner.taxation > (int)TaxationLevel.Normal) {
+            if ((int)Owner.taxation > (int)Civilization.TaxationLevels.Thirty) {
                 result.morale += 0.2f;
             }
             result.morale = Math.Max(result.morale, 0.1f);
@@ -404,7 +403,7 @@ namespace Backend.Settlements {
 
                 // Gravitational bonus
                 string perk = (string)(Owner.universe.allowPerks ? Owner.race.GetRacialPerkValue("perk_gravity_tolerance") : Owner.race.GetDefaultRacialPerkValue("perk_gravity_tolerance"));
-                float gravityLevel = ColonizedPlanet.GetGravityLevel();
+                GravityTable.GravityLevels gravityLevel = ColonizedPlanet.GetGravityLevel();
                 float mod = Owner.race.GetNaturalGravityProductionMultiplier(gravityLevel, perk);
                 if ((mod != 1) && candidate.key == "structure_gravity_generators") {
                     score += 1;
@@ -472,6 +471,25 @@ namespace Backend.Settlements {
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// First item of the buildKey-th auto-build queue (in data order, from 1) that the colony
+        /// can build now; null when there is none.
+        /// </summary>
+        public IBuildable GetBuildableFromAutoBuildQueue() {
+            AutoBuildQueue[] queues = SerializedData<AutoBuildQueue>.ToArray();
+            if (buildKey < 1 || buildKey > queues.Length) {
+                return null;
+            }
+            List<IBuildable> available = GetAvailableStructures().Cast<IBuildable>().Concat(GetAvailableProjects().Cast<IBuildable>()).Concat(GetAvailableShips()).ToList();
+            foreach (string item in queues[buildKey - 1].items) {
+                IBuildable buildable = available.FirstOrDefault(b => b.GetIdentifierAsString() == item);
+                if (buildable != null) {
+                    return buildable;
+                }
+            }
+            return null;
         }
 
         public void Govern() {
@@ -641,12 +659,6 @@ namespace Backend.Settlements {
         /// <returns></returns>
         public bool IsSystemCapitol() {
             return this.HasStructure("structure_interplanetary_administration");
-        }
-
-        public bool IsInRevolt {
-            get {
-                return this.isInRevolt;
-            }
         }
 
         public void StartRevolt(bool startedByEspionage) {

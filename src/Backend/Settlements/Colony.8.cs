@@ -512,7 +512,7 @@ namespace Backend.Settlements
             for (int i = 0; i < productionQueue.Count; i++)
             {
                 Fleets.ShipBlueprint blueprint = productionQueue[i].queueItem.Buildable as Fleets.ShipBlueprint;
-                if (blueprint != null && blueprint.hull.marinesRequired != ShipMarinesLevel.None)
+                if (blueprint != null && blueprint.hull.marinesRequired != 0)
                 {
                     // Only plain blueprints and mass items use marines; race items are not counted
                     // here.
@@ -522,7 +522,7 @@ namespace Backend.Settlements
                 {
                     ShipMassProductionItem shipMassProductionItem = productionQueue[i].queueItem.Buildable as ShipMassProductionItem;
                     blueprint = shipMassProductionItem.Blueprint;
-                    if (blueprint.hull.marinesRequired != ShipMarinesLevel.None)
+                    if (blueprint.hull.marinesRequired != 0)
                     {
                         num += shipMassProductionItem.GetPackSize() * Owner.GetTransportInfantryCapacityBPOnly(blueprint);
                     }
@@ -550,7 +550,7 @@ namespace Backend.Settlements
             }
             else
             {
-                if (Colony.TRANSPORT_MARINES_REQUIRED && blueprint.hull.marinesRequired != ShipMarinesLevel.None)
+                if (Colony.TRANSPORT_MARINES_REQUIRED && blueprint.hull.marinesRequired != 0)
                 {
                     // Integer division of unused marines by one ship's capacity. For example, 25
                     // marines with 5 queued and a capacity of 6 gives 3.
@@ -591,7 +591,7 @@ namespace Backend.Settlements
             return Owner.HasStarSystemLeaderBonus(Placement.GetStar(), bonusKey);
         }
 
-        public float GetLeaderBonusValue(string bonusKey, float defaultValue)
+        public float GetLeaderBonusValue(string bonusKey, float defaultValue = 0)
         {
             if (Owner == null)
             {

@@ -1,13 +1,7 @@
 using Backend.Civilizations;
-using Backend.Common;
 using Backend.Core;
-using Backend.Expressions;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Messages;
-using Backend.Messages.RemoteCalls;
-using Backend.Services;
-using Backend.Settlements.Production;
 using System;
 using UnityEngine;
 

@@ -1,13 +1,7 @@
 using Backend.Civilizations;
-using Backend.Common;
 using Backend.Core;
-using Backend.Expressions;
 using Backend.Galaxy;
-using Backend.Messages;
-using Backend.Network;
 using Backend.Research;
-using Backend.Services;
-using Backend.Settlements.Production;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Backend.Achievements;
-using Backend.BBGParser.Ast;
 using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Influence;
 using Backend.Leaders;
 using Backend.Espionage;
 using UnityEngine;
@@ -100,11 +98,11 @@ public partial class Colony : Settlement, Leader.IAssignment
 			string racialPerkValue;
 			if (owner.universe.allowPerks)
 			{
-				racialPerkValue = population[i].Race.GetRacialPerkValue("perk_gravity_tolerance");
+				racialPerkValue = (string)population[i].Race.GetRacialPerkValue("perk_gravity_tolerance");
 			}
 			else
 			{
-				racialPerkValue = population[i].Race.GetDefaultRacialPerkValue("perk_gravity_tolerance");
+				racialPerkValue = (string)population[i].Race.GetDefaultRacialPerkValue("perk_gravity_tolerance");
 			}
 			string type = racialPerkValue;
 			population[i].GravityEffect = ((!HasStructure("structure_gravity_generators")) ? population[i].Race.GetNaturalGravityProductionMultiplier(ColonizedPlanet.GetGravityLevel(), type) : 1f);
@@ -357,7 +355,7 @@ public partial class Colony : Settlement, Leader.IAssignment
 			{
 				num += Owner.race.moralBlockadedBonus;
 			}
-			num += GetLeaderBonusValue(Leader.LeaderBonus.TYPE_COLONY_MORALE) / 100f;
+			num += GetLeaderBonusValue(LeaderBonus.TYPE_COLONY_MORALE) / 100f;
 			// Result is rounded to three decimals and clamped to the range 0..1, so bonuses can
 			// never push morale above full or below zero.
 			return Math.Max(Math.Min((float)Math.Round((double)num, 3), 1f), 0f);
@@ -390,7 +388,7 @@ public partial class Colony : Settlement, Leader.IAssignment
 		public float GetStructuresShipCostModifier()
 		{
 			float num = 1f;
-			using (List<ColonyStructureType>.Enumerator enumerator = structures.GetEnumerator())
+			using (HashSet<ColonyStructureType>.Enumerator enumerator = structures.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using QiHe.Yaml.Grammar;
 
-using Backend.Utils;
 using UnityEngine;
 using Backend.Core;
 using Backend.Galaxy;

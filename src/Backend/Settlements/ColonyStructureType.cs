@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Backend.Combat;
 using Backend.Core;
 using Backend.Civilizations;
 using Backend.Fleets;

@@ -511,7 +511,7 @@ namespace Backend.Settlements
             return (int)Math.Ceiling(div / divisor);
         }
 
-        protected override void DemolishStructure(string structureKey, LostReason reason, Civilization remover, List<Fleet> attackers = null, RandomEvents.RandomEventBase randomEvent = null)
+        protected override void DemolishStructure(string structureKey, LostReason reason, Civilization remover, List<Fleet> attackers, RandomEvents.RandomEventBase randomEvent)
         {
             //Fix because problems with work in progress structures
             structureInProgress = null;

@@ -1,17 +1,9 @@
 using System;
 using Backend.Fleets;
 using UnityEngine;
-using Backend.Sensors;
-using Shared.Settlements;
 using System.Linq;
-using Backend.Unknown;
 using Backend.Galaxy;
-using Shared;
 using Backend.Diplomacy;
-using Backend.Events;
-using Backend.GameStatistics;
-using Shared.Fleets;
-using Backend.Achievments;
 using Backend.Notifications;
 using Backend.Core;
 

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using UnityEngine;
 using Backend.Settlements;
 using Backend.Civilizations;
-using Backend.Utils;
 using QiHe.Yaml.Grammar;
 
 namespace Backend.Settlements

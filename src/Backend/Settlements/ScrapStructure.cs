@@ -30,7 +30,7 @@ namespace Backend.Settlements
 			}
 			if (ColonyStructureType.Get(structure.key) == null)
 			{
-				throw new NullReferenceException ("Could not retrieve provided structure: {0}".Format(structure.key));
+				throw new NullReferenceException (string.Format("Could not retrieve provided structure: {0}", structure.key));
 			}
 
 			// A node development may scrap a structure still under construction; other settlements

@@ -1,13 +1,10 @@
-using Backend.Serialization;
 using Newtonsoft.Json;
 using Backend.Galaxy;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.RandomEvents;
-using Backend.Utils;
 using Galaxy;
 using QiHe.Yaml.Grammar;
-using Backend.DatabankGraphs;
 
 namespace Backend.Settlements
 {

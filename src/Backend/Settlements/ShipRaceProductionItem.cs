@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using AI.Module;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;

@@ -6,7 +6,7 @@ using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Settlements;
-using Battlefield;
+using static Backend.Tactical.Battlefield;
 
 namespace Backend.Tactical
 {

@@ -1,16 +1,8 @@
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Extensions;
-using Backend.Felidae;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Geometry;
-using Backend.Spatial;
-using Backend.Spatial.Search;
 using GameCore;
-using GameCore.CombatSystem;
-using GameCore.Folk;
-using GameCore.Threading;
 using GameCore.Utils;
 using System;
 using System.Collections.Generic;
@@ -649,8 +641,8 @@ namespace Backend.Tactical
 			// The pieces are spread evenly around a full turn, starting at a random angle, and
 			// each one is jittered by up to a quarter of the spacing either way. For 4 parts the
 			// spacing is TAU/4, so the jitter is at most about ±TAU/16.
-			float sepa = MathUtils.TAU / parts;
-			float start = MathUtils.TAU * battlefield.GetRandomFloat();
+			float sepa = Rot2.PI2 / parts;
+			float start = Rot2.PI2 * battlefield.GetRandomFloat();
 
 			for(int j = 0; j < parts; j++)
 			{

@@ -1,7 +1,6 @@
 namespace Backend.Tactical
 {
 	using System.Collections.Generic;
-	using Utils;
 
 	[GameData]
 	public class TacticalAdmiralOrderMatchSpeed : TacticalAdmiralOrder

@@ -161,7 +161,7 @@ namespace Backend.Tactical
                             column = 0f;
                         }
 
-                        squadron.SetPosition(new Vec3(column, 0, newRowPos), false);
+                        squadron.SetPosition(new Vec3(column, 0, newRowPos));
 
                         if (topCol % 2 == 0)
                         {
@@ -266,7 +266,7 @@ namespace Backend.Tactical
                     foreach (var squadron in row.squadronList)
                     {
                         var newPosZ = squadron.leadShip.position.z - offset;
-                        squadron.SetPosition(new Vec3(squadron.leadShip.position.x, 0, newPosZ), false);
+                        squadron.SetPosition(new Vec3(squadron.leadShip.position.x, 0, newPosZ));
                     }
                 }
             }
@@ -291,7 +291,7 @@ namespace Backend.Tactical
                     continue;
 
                 squadron.CreateFormation(SerializedData<TacticalFormationType>.Get("formation_line"), true);
-                squadron.SetPosition(Vec3.zero, false);
+                squadron.SetPosition(Vec3.zero);
 
                 var hull = squadron.leadShip.blueprint.hull;
 
@@ -365,7 +365,7 @@ namespace Backend.Tactical
                     continue;
 
                 squadron.CreateFormation(SerializedData<TacticalFormationType>.Get("formation_line"), true);
-                squadron.SetPosition(Vec3.zero, false);
+                squadron.SetPosition(Vec3.zero);
 
                 var hull = squadron.leadShip.blueprint.hull;
 

@@ -4,8 +4,6 @@ namespace Backend.Tactical
 	using GameCore;
 	using GameCore.Utils;
 	using Fleets;
-	using Algorithms;
-	using Utils;
 
 	[GameData]
 	[Serializable]

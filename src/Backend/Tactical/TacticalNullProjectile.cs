@@ -2,8 +2,6 @@ namespace Backend.Tactical
 {
 	using GameCore;
 	using Fleets;
-	using Algorithms;
-	using Utils;
 
 	[GameData]
 	public class TacticalNullProjectile : TacticalProjectile

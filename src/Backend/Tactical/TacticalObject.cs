@@ -622,7 +622,7 @@ namespace Backend.Tactical
             return CheckPointCollisionScaled(point, Vec3.one, Vec3.zero, offset, bounds);
         }
 
-        public bool CheckPointCollisionScaled(Vec3 point, Vec3 scaleCollider, Vec3 addSizeCollider,
+        public bool CheckPointCollisionScaled(Vec3 point, Vec3 scaleCollider, Vec3 addSizeCollider = default(Vec3),
             Vec3? offset = null, Vec3? bounds = null)
         {
             Vec3 dif = offset != null ? point - (position - offset.Value) : point - position;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Backend.Civilizations;
 using Backend.Fleets;
-using Backend.Tactical.AI.Minion;
 using GameCore.Utils;
 
 namespace Backend.Tactical
@@ -146,7 +145,7 @@ namespace Backend.Tactical
             this.slotID = slotID;
         }
 
-        public TacticalOrderAttack(TacticalSquadron squadron, TacticalSquadron targetSquadron, TacticalShip baseTarget, bool focusFire, int? slotID) : 
+        public TacticalOrderAttack(TacticalSquadron squadron, TacticalSquadron targetSquadron, TacticalShip baseTarget, bool focusFire, int? slotID = null) : 
             base(squadron, null)
         {
             

@@ -1,6 +1,5 @@
 namespace Backend.Tactical
 {
-	using Utils;
 
 	[GameData]
 	public class TacticalOrderAttackRange : TacticalSquadronOrder

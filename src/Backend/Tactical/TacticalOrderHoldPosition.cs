@@ -1,6 +1,5 @@
 using System;
 using GameCore.Utils;
-using GameData;
 
 namespace Backend.Tactical
 {

@@ -1,7 +1,6 @@
 namespace Backend.Tactical
 {
 	using GameCore.Utils;
-	using Utils;
 
 	[GameData]
 	public class TacticalOrderMove : TacticalSquadronOrder

@@ -109,7 +109,7 @@ namespace Backend.Tactical
             else
             {
                 // Runs once steps reaches zero, which is one Update after the last damage tick.
-                this.DoImpact();
+                this.DoImpact(null);
             }
 
             this.time += deltaTime;

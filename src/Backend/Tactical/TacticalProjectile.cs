@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Backend.Fleets;
 using GameCore.Utils;
 using Backend.Tactical;
-using Backend.Tactical.AI.Minion;
 
 namespace Backend.Tactical
 {
@@ -120,7 +119,7 @@ namespace Backend.Tactical
                 {
                     if (((TacticalShip) owner).hasHightEnergyFocus) //wont be able to be nerfed by disruptors and such, as per design choice
                     {
-                        dmg+=(dmg*"shipmodule_highenergy_focus".Get<ShipModule>().bonusEnergyDamage);
+                        dmg+=(dmg*SerializedData<ShipModule>.Get("shipmodule_highenergy_focus").bonusEnergyDamage);
                     }
                 }
                 //blueprint bonus, ex: Blitzers
@@ -196,7 +195,7 @@ namespace Backend.Tactical
         {
             float accuracyChance = GetAccuracy() / 100f;
             // Special rule for nebulaes!
-            if (this is TacticalMissile && target is TacticalShip && ((TacticalShip) target).HasStatusEffect("weapontype_nebulae".Get<WeaponType>()))
+            if (this is TacticalMissile && target is TacticalShip && ((TacticalShip) target).HasStatusEffect(SerializedData<WeaponType>.Get("weapontype_nebulae")))
             {
                 accuracyChance /= 2; //divide by half the missile accuracy, we had the accuracy bonus on display of UI and the ability
             }

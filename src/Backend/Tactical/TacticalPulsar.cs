@@ -75,7 +75,7 @@ namespace Backend.Tactical
                 owner.battlefield.combatResult.Push(impact);
             }
 
-            DoImpact();
+            DoImpact(null);
         }
 
         // Only enemies will get the fire

@@ -5,8 +5,6 @@ using System.Linq;
 using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.Leaders;
-using Backend.UCP;
-using Backend.Options;
 using GameCore.Utils;
 using UnityEngine;
 using QiHe.Yaml.Grammar;

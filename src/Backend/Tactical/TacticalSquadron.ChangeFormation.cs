@@ -1,4 +1,5 @@
 using GameCore.Utils;
+using Backend.Fleets;
 namespace Backend.Tactical
 {
 	[GameData()]

@@ -1,5 +1,6 @@
 using UnityEngine;
 using GameCore.Utils;
+using Backend.Fleets;
 
 namespace Backend.Tactical
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using GameCore.Utils;
 using Backend.Core;
-using Backend.Events;
+using Backend.Fleets;
 
 namespace Backend.Tactical
 {
@@ -531,7 +531,7 @@ namespace Backend.Tactical
 				CopyOrdersToNewLeader(ship);
 			}
 
-			if (taskforce.battlefield.battleState == TacticalBattle.BattleState.DEPLOYMENT)
+			if (taskforce.battlefield.battleState == Battlefield.BattleState.Deploy)
 			{
 				CreateFormation(currentFormation, reOrder);
 			}

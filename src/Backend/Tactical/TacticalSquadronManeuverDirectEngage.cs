@@ -14,7 +14,7 @@ namespace Backend.Tactical
         }
 
         public TacticalSquadronManeuverDirectEngage(TacticalSquadron squadron, TacticalSquadron target)
-            : base(squadron, target, null)
+            : base(squadron, target)
         { }
 
         public override bool Execute(float deltaTime)

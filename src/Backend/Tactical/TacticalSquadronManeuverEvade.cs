@@ -22,7 +22,7 @@ namespace Backend.Tactical
         }
 
         public TacticalSquadronManeuverEvade(TacticalSquadron squadron, TacticalSquadron target)
-            : base(squadron, target, null)
+            : base(squadron, target)
         { }
 
 		public override void OnEnter()
@@ -78,7 +78,7 @@ namespace Backend.Tactical
 		}
 
 		public TacticalSquadronManeuverFlyAway(TacticalSquadron squadron, TacticalSquadron target)
-			: base(squadron, target, null)
+			: base(squadron, target)
 		{ }
 
 		public override void OnEnter()
@@ -143,7 +143,7 @@ namespace Backend.Tactical
 		}
 
 		public TacticalSquadronManeuverPullOutEscape(TacticalSquadron squadron, TacticalSquadron target)
-			: base(squadron, target, null)
+			: base(squadron, target)
 		{ }
 
 		public override void OnEnter()
@@ -194,7 +194,7 @@ namespace Backend.Tactical
 		}
 
 		public TacticalSquadronManeuverPullOut(TacticalSquadron squadron, TacticalSquadron target)
-			: base(squadron, target, null)
+			: base(squadron, target)
 		{ }
 
 		public override void OnEnter()
@@ -245,7 +245,7 @@ namespace Backend.Tactical
 		}
 
 		public TacticalSquadronManeuverRotateReEntry(TacticalSquadron squadron, TacticalSquadron target)
-			: base(squadron, target, null)
+			: base(squadron, target)
 		{ }
 
 		public override void OnEnter()
@@ -286,7 +286,7 @@ namespace Backend.Tactical
         }
 
         public TacticalSquadronManeuverFighterGroupAdvance(TacticalSquadron squadron, TacticalSquadron target)
-            : base(squadron, target, null)
+            : base(squadron, target)
         { }
 
         public static float RANGE_TO_BREAK = 10.0f;
@@ -349,7 +349,7 @@ namespace Backend.Tactical
         }
 
         public TacticalSquadronManeuverFighterAttack(TacticalSquadron squadron, TacticalSquadron target)
-            : base(squadron, target, null)
+            : base(squadron, target)
         { }
 
 		public override void OnEnter ()
@@ -389,7 +389,7 @@ namespace Backend.Tactical
 		}
 
 		public TacticalSquadronManeuverFighterReturn(TacticalSquadron squadron, TacticalSquadron target)
-			: base(squadron, target, null)
+			: base(squadron, target)
 		{ }
 
 		public override void OnExit()
@@ -465,7 +465,7 @@ namespace Backend.Tactical
         }
 
         public TacticalSquadronManeuverApproachToFlankPosition(TacticalSquadron squadron, TacticalSquadron target)
-            : base(squadron, target, null)
+            : base(squadron, target)
         { }
 
         public override bool Execute(float deltaTime)
@@ -541,7 +541,7 @@ namespace Backend.Tactical
         }
 
         public TacticalSquadronManeuverGoToFlank(TacticalSquadron squadron, TacticalSquadron target)
-            : base(squadron, target, null)
+            : base(squadron, target)
         { }
 
         public override bool Execute(float deltaTime)
@@ -606,7 +606,7 @@ namespace Backend.Tactical
         }
 
         public TacticalSquadronManeuverFlankOrbit(TacticalSquadron squadron, TacticalSquadron target)
-            : base(squadron, target, null)
+            : base(squadron, target)
         { }
 
         public override void OnEnter()

@@ -22,7 +22,7 @@ namespace Backend.Tactical
 		}
 
 		public TacticalSquadronManeuverOrbitFireSupport(TacticalSquadron squadron, TacticalSquadron target)
-			: base(squadron, target, null)
+			: base(squadron, target)
 		{ }
 
 		public override void OnEnter()

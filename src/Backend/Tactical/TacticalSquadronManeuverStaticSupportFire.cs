@@ -28,7 +28,7 @@ namespace Backend.Tactical
 		}
 
 		public TacticalSquadronManeuverStaticSupportFire(TacticalSquadron squadron, TacticalSquadron target)
-			: base(squadron, target, null)
+			: base(squadron, target)
 		{ }
 
 		public override void OnEnter ()

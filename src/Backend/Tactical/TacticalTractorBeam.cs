@@ -27,7 +27,7 @@ namespace Backend.Tactical
             // The slow lasts for the weapon's duration, then the modifier is reset to 0.
             if (this.time >= this.weapon.WeaponType.duration)
             {
-                this.DoImpact();
+                this.DoImpact(null);
                 (target as TacticalShip).tractorBeamModifier = 0f;
             }
             else

@@ -1,4 +1,3 @@
-using GameData;
 using GameCore.Utils;
 using System;
 using System.Collections.Generic;

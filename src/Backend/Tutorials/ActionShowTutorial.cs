@@ -18,7 +18,7 @@ namespace Backend.Tutorials
         {
         }
 
-        public ActionShowTutorial(int civOwnerID, bool queueTutorial, string tutorialKey, int waitForID, params object[] parameters)
+        public ActionShowTutorial(int civOwnerID, bool queueTutorial, string tutorialKey, int waitForID = -1, params object[] parameters)
             : base(Backend.Core.ActionType.ShowTutorial, civOwnerID)
         {
             immediate = true;

@@ -1,11 +1,9 @@
-using App;
 using Backend;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Diplomacy;
 using Backend.Research;
 using Backend.Tutorials;
-using Backend.Stats;
 using UnityEngine;
 using UnityEngine.UI;
 

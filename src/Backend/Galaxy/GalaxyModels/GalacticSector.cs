@@ -8,8 +8,6 @@ using Geometry.Structures;
 using GameCore.Utils;
 using Backend.Core;
 using Backend.Civilizations;
-using Backend.Empires;
-using Backend.Ships.PlayerFleetModel;
 
 using UnityEngine;
 

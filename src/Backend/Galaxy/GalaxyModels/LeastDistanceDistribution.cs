@@ -8,13 +8,10 @@ using Backend;
 using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Engine;
 using Geometry;
 using Geometry.Structures;
 using GameCore.Utils;
-using GameCore.Utils.EventManagement;
 using QiHe.Yaml.Grammar;
-using Engine.Events;
 using UnityEngine;
 
 namespace Backend.Galaxy.GalaxyModels {

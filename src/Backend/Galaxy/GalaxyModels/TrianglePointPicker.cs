@@ -5,13 +5,10 @@ using Geometry.Structures;
 using UnityEngine;
 using Backend;
 using Backend.Galaxy;
-using Engine;
 using Backend.Galaxy.GalaxyModels;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using GameCore.Utils;
-using GameCore.Utils.EventManagement;
-using Engine.Events;
 
 namespace Backend.Galaxy.GalaxyModels {
     /// <summary>

@@ -1,0 +1,112 @@
+// What each scene the code loads holds: the root objects and components the code looks up or dereferences there,
+// with the serialized fields it reads set, and blank placeholders for art. A scene's objects are built under
+// inactive roots and woken together once their fields are set, as a loaded scene would be.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Rewired;
+using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.UI;
+
+static class Scenes
+{
+	public static void Register()
+	{
+		EngineHost.RegisterScene("Startup", Startup);
+		EngineHost.RegisterScene("MainMenu", MainMenu);
+		EngineHost.RegisterScene("Core", Core);
+	}
+
+	// The editor's test scene: MainMenu with the boot root and the game's TestWatcher beside VelnotoGame.
+	public static void MainMenuWithWatcher()
+	{
+		Wake(BootRoot(typeof(TestWatcher)));
+		Application.LoadLevel("MainMenu");
+	}
+
+	static void Startup()
+	{
+		Wake(BootRoot());
+		Wake(Root("Startup", typeof(VelnotoInit), typeof(BuildDebug)));
+	}
+
+	// Kept for the whole run (VelnotoGame.Awake marks it DontDestroyOnLoad).
+	static GameObject BootRoot(params Type[] extra)
+	{
+		GameObject root = Root("VelnotoGame");
+		GameObject canvas = Child(root, "Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
+		Child(canvas, "Version", typeof(UIVersion));
+		GameObject uiCamera = Child(root, "UI Camera", typeof(Camera), typeof(VelnotoBlur), typeof(UIManager));
+		Child(root, "Input", typeof(InputManager), typeof(GameInput), typeof(QuickShortcuts), typeof(Keybinding.ControlMappingCustom));
+		Child(root, "AudioManager", typeof(AudioManager)).GetComponent<AudioManager>().masterMixer = new AudioMixer();
+		Child(root, "CursorManager", typeof(CursorManager)).GetComponent<CursorManager>().Cursors = new List<CursorManager.CursorData> { new CursorManager.CursorData() };
+
+		var game = root.AddComponent<VelnotoGame>();
+		game.scenesToLoad = Stages.SceneList();
+		game.UICamera = uiCamera.GetComponent<Camera>();
+		game.UIRoot = (RectTransform)canvas.transform;
+		game.UICanvas = canvas.GetComponent<Canvas>();
+		game.defaultResources = Placeholders.DefaultResources();
+		game.loadingStyle = new GUIStyle();
+		game.errorStyle = new GUIStyle();
+		foreach (Type t in extra) root.AddComponent(t);
+		return root;
+	}
+
+	static void MainMenu()
+	{
+		GameObject root = Root("MainMenu");
+		var menu = root.AddComponent<MainMenuController>();
+		int count = Enum.GetValues(typeof(MainMenuController.CameraState)).Length;
+		menu.Cameras = new GameObject[count];
+		menu.ShowHideObjects = new GameObject[count];
+		for (int i = 0; i < count; i++)
+		{
+			menu.Cameras[i] = Child(root, "Camera " + (MainMenuController.CameraState)i, typeof(Camera), typeof(DepthOfFieldScatter));
+			menu.ShowHideObjects[i] = Child(root, "Show " + (MainMenuController.CameraState)i);
+		}
+		Set(menu, "mainMenuCamera", Child(root, "Main Menu Camera", typeof(Camera), typeof(DepthOfFieldScatter)).GetComponent<Camera>());
+		menu.emperorContainer = Child(root, "Emperors").transform;
+		Wake(root);
+	}
+
+	static void Core()
+	{
+		GameObject root = Root("GameStage");
+		GameObject cameraObj = Child(root, "MainCameraContainer");
+		GameObject camera = Child(cameraObj, "Main Camera", typeof(Camera), typeof(CustomCameraPostFX), typeof(VelnotoBlur));
+		var stage = root.AddComponent<GameStage>();
+		stage.cameraObj = cameraObj.transform;
+		stage.gameCamera = camera.GetComponent<Camera>();
+		root.AddComponent<VisualActionsSequencer>();
+		root.AddComponent<TutorialSequencer>();
+		Wake(root);
+	}
+
+	// ---- building blocks
+
+	public static GameObject Root(string name, params Type[] components)
+	{
+		var go = new GameObject(name);
+		go.SetActive(false);
+		foreach (Type t in components) go.AddComponent(t);
+		return go;
+	}
+
+	public static GameObject Child(GameObject parent, string name, params Type[] components)
+	{
+		var go = new GameObject(name);
+		go.transform.SetParent(parent.transform, false);
+		foreach (Type t in components) go.AddComponent(t);
+		return go;
+	}
+
+	public static void Wake(GameObject root) { root.SetActive(true); }
+
+	// A serialized field the code keeps private, set as the scene file would.
+	public static void Set(object target, string field, object value)
+	{
+		target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
+	}
+}

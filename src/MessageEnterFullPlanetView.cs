@@ -1,0 +1,17 @@
+using Backend.Core;
+using Backend.Galaxy;
+
+/// <summary>
+/// Queued request to open the full view of a planet, focused on structureKey when it is not empty.
+/// </summary>
+public class MessageEnterFullPlanetView : MessageQueueable
+{
+    public Planet planet;
+    public string structureKey;
+
+    public MessageEnterFullPlanetView(Planet planet, string structureKey = "")
+    {
+        this.planet = planet;
+        this.structureKey = structureKey;
+    }
+}

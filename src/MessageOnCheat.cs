@@ -1,0 +1,6 @@
+/// <summary>
+/// A cheat was applied.
+/// </summary>
+public class MessageOnCheat : Message
+{
+}

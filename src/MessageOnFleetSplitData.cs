@@ -1,0 +1,6 @@
+/// <summary>
+/// The fleet splitting data changed.
+/// </summary>
+public class MessageOnFleetSplitData : Message
+{
+}

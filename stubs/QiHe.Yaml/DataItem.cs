@@ -1,0 +1,8 @@
+// Stand-in for QiHe.Yaml's DataItem, the base of every YAML node.
+namespace QiHe.Yaml.Grammar
+{
+	public abstract class DataItem
+	{
+		public Property Property = new Property();
+	}
+}

@@ -1,0 +1,5 @@
+// Stand-in for the engine (UnityEngine.Events): UnityAction.
+namespace UnityEngine.Events
+{
+	public delegate void UnityAction();
+}
