@@ -16,6 +16,7 @@ static class Scenes
 		EngineHost.RegisterScene("Startup", Startup);
 		EngineHost.RegisterScene("MainMenu", MainMenu);
 		EngineHost.RegisterScene("Core", Core);
+		Stages.Register();
 	}
 
 	// The editor's test scene: MainMenu with the boot root and the game's TestWatcher beside VelnotoGame.
@@ -35,10 +36,10 @@ static class Scenes
 	static GameObject BootRoot(params Type[] extra)
 	{
 		GameObject root = Root("VelnotoGame");
+		Child(root, "Input", typeof(InputManager), typeof(GameInput), typeof(QuickShortcuts), typeof(Keybinding.ControlMappingCustom));
 		GameObject canvas = Child(root, "Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
 		Child(canvas, "Version", typeof(UIVersion));
 		GameObject uiCamera = Child(root, "UI Camera", typeof(Camera), typeof(VelnotoBlur), typeof(UIManager));
-		Child(root, "Input", typeof(InputManager), typeof(GameInput), typeof(QuickShortcuts), typeof(Keybinding.ControlMappingCustom));
 		Child(root, "AudioManager", typeof(AudioManager)).GetComponent<AudioManager>().masterMixer = new AudioMixer();
 		Child(root, "CursorManager", typeof(CursorManager)).GetComponent<CursorManager>().Cursors = new List<CursorManager.CursorData> { new CursorManager.CursorData() };
 
@@ -76,6 +77,8 @@ static class Scenes
 		GameObject root = Root("GameStage");
 		GameObject cameraObj = Child(root, "MainCameraContainer");
 		GameObject camera = Child(cameraObj, "Main Camera", typeof(Camera), typeof(CustomCameraPostFX), typeof(VelnotoBlur));
+		camera.tag = "MainCamera";
+		camera.GetComponent<CustomCameraPostFX>().material = new Material(Shader.Find("PostFX"));
 		var stage = root.AddComponent<GameStage>();
 		stage.cameraObj = cameraObj.transform;
 		stage.gameCamera = camera.GetComponent<Camera>();
@@ -94,11 +97,14 @@ static class Scenes
 		return go;
 	}
 
+	// Components a [RequireComponent] of an earlier one already brought are not added twice.
 	public static GameObject Child(GameObject parent, string name, params Type[] components)
 	{
 		var go = new GameObject(name);
 		go.transform.SetParent(parent.transform, false);
-		foreach (Type t in components) go.AddComponent(t);
+		foreach (Type t in components)
+			if (go.GetComponent(t) == null)
+				go.AddComponent(t);
 		return go;
 	}
 

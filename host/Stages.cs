@@ -3,48 +3,139 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Backend.Fleets;
 using UnityEngine;
 
 static class Stages
 {
-	static readonly Dictionary<string, Func<GameObject>> scenes = new Dictionary<string, Func<GameObject>>
+	static readonly Dictionary<string, Func<GameObject, Stage>> scenes = new Dictionary<string, Func<GameObject, Stage>>
 	{
 		{ "GalaxyView", GalaxyView },
 		{ "DiplomacyView", DiplomacyView },
 	};
 
-	public static VelnotoGame.SceneToLoad[] SceneList()
+	public static void Register()
 	{
 		foreach (var scene in scenes)
 		{
-			Func<GameObject> build = scene.Value;
+			Func<GameObject, Stage> build = scene.Value;
 			EngineHost.RegisterScene(scene.Key, () => Load(build));
 		}
+	}
+
+	public static VelnotoGame.SceneToLoad[] SceneList()
+	{
 		return scenes.Keys.Select(name => new VelnotoGame.SceneToLoad { name = name, skip = false }).ToArray();
 	}
 
-	static void Load(Func<GameObject> build)
+	// The stage's object is saved inactive (GameStage.SetCurrent enables it); the rest of the scene wakes on load.
+	static void Load(Func<GameObject, Stage> build)
 	{
-		GameObject root = build();
-		Scenes.Wake(root);
+		GameObject scene = Scenes.Root("Scene");
+		GameObject stageObject = Scenes.Child(scene, "Stage");
+		stageObject.SetActive(false);
+		Stage stage = build(stageObject);
+		scene.name = stageObject.name + " Scene";
+		Scenes.Wake(scene);
 		GameObject loader = Scenes.Root("Stage Loader");
-		loader.AddComponent<StageloaderEventDispatcher>().stage = root.GetComponent<Stage>();
+		loader.AddComponent<StageloaderEventDispatcher>().stage = stage;
 		Scenes.Wake(loader);
 	}
 
-	static GameObject GalaxyView()
+	static Stage GalaxyView(GameObject stageObject)
 	{
-		GameObject root = Scenes.Root("Stage1 GalaxyView");
-		var stage = root.AddComponent<StageGalaxyView>();
-		return root;
+		stageObject.name = "Stage1 GalaxyView";
+		GameObject scene = stageObject.transform.parent.gameObject;
+		var stage = stageObject.AddComponent<StageGalaxyView>();
+		stage.useMainCamera = true;
+		GameObject camera = Scenes.Child(scene, "CameraController", typeof(GalaxyCamera));
+		stage.controller = camera;
+		stage.galaxyCameraController = camera.GetComponent<GalaxyCamera>();
+		GameObject fleets = Scenes.Child(scene, "Fleets", typeof(VisualFleetsManager), typeof(StarSystemFleetsManager), typeof(GalaxyFleetsManager));
+		stage.fleetsManager = fleets.GetComponent<VisualFleetsManager>();
+		stage.fleetIcons3D = fleets.GetComponent<StarSystemFleetsManager>();
+		stage.fleetIcons2D = fleets.GetComponent<GalaxyFleetsManager>();
+		stage.fleetIcons3D.galaxyView = stage.fleetIcons2D.galaxyView = stage;
+		GameObject icon3D = Placeholders.Prefab("FleetIcon3D", typeof(GalaxyTargeteable), typeof(FleetIconStarSystem2), typeof(FleetIconCommon),
+			typeof(FleetIconOrbiter), typeof(FleetIconTraveller), typeof(FleetIconBHTraveller), typeof(FleetIconLookAt), typeof(FleetIconBlinkFXController));
+		foreach (MonoBehaviour part in icon3D.GetComponentsInChildren<MonoBehaviour>(true))
+			if (!(part is GalaxyTargeteable))
+				Placeholders.FillAll(part);
+		FleetIconSettings iconSetup = icon3D.GetComponent<FleetIconCommon>().setup;
+		Placeholders.FillAll(iconSetup);
+		foreach (PathDrawerSettings path in new[] { iconSetup.pathSetupEstimated, iconSetup.pathSetupPlayer, iconSetup.pathSetupNoPlayer, iconSetup.pathSetupThreat, iconSetup.pathSetupDebug })
+		{
+			Placeholders.FillAll(path);
+			Placeholders.Add(path.dotPrefab, typeof(MeshRenderer));
+		}
+		icon3D.GetComponent<FleetIconOrbiter>().enabled = icon3D.GetComponent<FleetIconTraveller>().enabled = icon3D.GetComponent<FleetIconBHTraveller>().enabled = false;
+		stage.fleetIcons3D.fleetIconPrefab3D = icon3D.GetComponent<FleetIconStarSystem2>();
+		GameObject warp = icon3D.GetComponent<FleetIconTraveller>().visualFXWarp;
+		Scenes.Child(warp, "ShipIcon_Warp_FX_Back");
+		Scenes.Child(warp, "ShipIcon_Warp_FX_Front");
+		Placeholders.Fill(stage.fleetIcons3D, "fleetIconSetup", "visibilityGrid");
+		Placeholders.Fill(stage.fleetIcons2D, "fleetIconSetup");
+		stage.fleetIcons2D.FleetIconPrefab = Placeholders.Prefab("FleetIcon2D", typeof(GalaxyTargeteable), typeof(FleetIconGalaxy));
+		Placeholders.Fill(stage.fleetIcons2D.FleetIconPrefab.GetComponent<FleetIconGalaxy>(), "setup");
+		Placeholders.Fill(stage, "setup", "planetFactory", "combatVisualization", "uuiGalaxy", "settlements", "galaxyManager",
+			"radarZoneManager", "empireZoneManager", "galaxyDecoration", "pathDrawersContainer", "fleetLight");
+		stage.StarSystemPrefab = Placeholders.Prefab("StarSystem", typeof(StarIcon), typeof(StarVisual));
+		Placeholders.Add(Placeholders.Fill(stage.StarSystemPrefab.GetComponent<StarIcon>(), "empireRing"), typeof(MeshRenderer));
+		Placeholders.Fill(stage.StarSystemPrefab.GetComponent<StarVisual>(), "curvedStarName");
+		stage.WarpgatePrefab = stage.WormholePrefab = Placeholders.Prefab("Warpgate", typeof(WarpGateVisual), typeof(CelestialBodyInfo));
+		stage.starLaneWebPrefab = Placeholders.Prefab("StarLaneWeb", typeof(MeshFilter), typeof(MeshRenderer), typeof(UnconnectLine));
+		stage.dottedLanePrefab = Placeholders.Prefab("DottedLane", typeof(StarLaneVisual));
+		stage.galaxyLaneWebPrefab = Placeholders.Prefab("GalaxyLaneWeb", typeof(MeshFilter), typeof(MeshRenderer), typeof(UnconnectLine));
+		stage.dynamicNodePrefab = Placeholders.Prefab("Anomaly", typeof(AnomalyVisual));
+		stage.antaranSpawnPortalConstantPrefab = Placeholders.Prefab("AntaranSpawnPortal", typeof(AntaranSpawnPortalVisual));
+		Placeholders.Fill(stage, "antaranSpawnPortalStartPrefab", "closeGalaxyPrefab", "farGalaxyPrefab");
+		Placeholders.Resource("ContentPrefabs/Galaxy/OutterOrbit", typeof(MeshFilter), typeof(MeshRenderer), typeof(OutterOrbit));
+		Placeholders.Fill(Placeholders.Resource("ContentPrefabs/Galaxy/WarpNodeDot", typeof(WarpNodeDot)).GetComponent<WarpNodeDot>(), "A");
+		var line = Placeholders.Resource("ContentPrefabs/Galaxy/WarpNodeLine", typeof(WarpNodeLine)).GetComponent<WarpNodeLine>();
+		Placeholders.Add(Placeholders.Fill(line, "lineDotted"), typeof(MeshFilter));
+		Placeholders.Add(Placeholders.Fill(line, "lineFull"), typeof(MeshFilter));
+		Placeholders.Fill(stage.galaxyCameraController, "activeMgr");
+		Placeholders.Fill(stage.galaxyCameraController.activeMgr, "ptraffic", "setup", "colonyLights", "outpost", "ships", "satellites");
+		Placeholders.Fill(stage.planetFactory, "setup");
+		stage.planetFactory.planetBasePrefab = Placeholders.Prefab("Planet", typeof(PlanetInfo), typeof(PlanetVisual));
+		stage.planetFactory.satelliteBasePrefab = Placeholders.Prefab("Satellite", typeof(PlanetInfo), typeof(SatelliteVisual));
+		GameObject asteroids = Placeholders.Prefab("Asteroids", typeof(PlanetInfo), typeof(PlanetVisual), typeof(AsteroidField));
+		Placeholders.Fill(asteroids.GetComponent<AsteroidField>(), "setup", "meshRenderer", "meshFilter");
+		stage.planetFactory.asteroidPrefab = stage.planetFactory.antaranRelicPrefab = asteroids;
+		Placeholders.Fill(stage.uuiGalaxy, "galaxyCameraUI", "starsystemCameraUI", "developsController", "fleetFlags", "fleetEtas", "planetColonies", "starNames");
+		Widget(stage.uuiGalaxy.developsController, "progressBarPrefab");
+		var flag = (Velnoto.UI.FleetIconFlags)Placeholders.Fill(stage.uuiGalaxy.fleetFlags, "iconFlagPrefab");
+		flag.borders = flag.backs = Sprites(typeof(FleetHelper.ShipIconState));
+		flag.ranks = Sprites(typeof(FleetHelper.ShipIconRank));
+		Placeholders.FillAll(flag);
+		Widget(stage.uuiGalaxy.planetColonies, "colonyWidgetPrefab");
+		Widget(stage.uuiGalaxy.starNames, "starWidgetPrefab");
+		Placeholders.Fill(stage.radarZoneManager, "setup", "galaxyCamera", "zoneMaterial");
+		Placeholders.Fill(stage.empireZoneManager, "setup", "galaxyCamera");
+		stage.empireZoneManager.civZonePrefab = Placeholders.Prefab("CivZone", typeof(EmpireZone));
+		Placeholders.Fill(stage.empireZoneManager.civZonePrefab.GetComponent<EmpireZone>(), "setup", "zoneMaterial");
+		return stage;
 	}
 
-	static GameObject DiplomacyView()
+	// One sprite per value of the enum that indexes the array.
+	static Sprite[] Sprites(Type indexEnum)
 	{
-		GameObject root = Scenes.Root("DiplomacyView", typeof(SceneInfo));
-		var stage = root.AddComponent<StageDiplomacyView>();
-		stage.emperorContainer = Scenes.Child(root, "Emperors").transform;
-		stage.blackFade = Scenes.Child(root, "Black Fade", typeof(BlackFade)).GetComponent<BlackFade>();
-		return root;
+		return Enum.GetValues(indexEnum).Cast<object>().Select(v => new Sprite()).ToArray();
+	}
+
+	// A UI widget prefab with its images and labels.
+	static void Widget(Component owner, string field)
+	{
+		Placeholders.FillAll((Component)Placeholders.Fill(owner, field));
+	}
+
+	static Stage DiplomacyView(GameObject stageObject)
+	{
+		stageObject.name = "DiplomacyView";
+		stageObject.AddComponent<SceneInfo>();
+		var stage = stageObject.AddComponent<StageDiplomacyView>();
+		Placeholders.Fill(stage, "emperorContainer", "blackFade");
+		stage.blackFade.gameObject.AddComponent<MeshRenderer>();
+		return stage;
 	}
 }

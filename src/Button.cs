@@ -1,7 +1,6 @@
 using GameCore;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
 
 /// <summary>
 /// The param is untyped object; each callback must cast it itself.

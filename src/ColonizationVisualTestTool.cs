@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
+using QiHe.Yaml;
 
 using Backend;
 using Backend.Civilizations;

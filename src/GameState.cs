@@ -2,7 +2,6 @@ using Backend.Core;
 using Backend.MatchSetup;
 using GameCore.Utils;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 /// <summary>
 /// Initial is 0, so an unassigned GameState reads as Initial.

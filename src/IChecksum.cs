@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using Backend;
 using GameCore;
+using LZ4s;
 using ProtoBuf;
 using Avro;
+using Avro.Specific;
 using Avro.File;
 
 [GameData]

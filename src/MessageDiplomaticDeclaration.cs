@@ -6,9 +6,4 @@ using Backend.Diplomacy;
 public class MessageDiplomaticDeclaration : Message
 {
     public Relationship.DiplomaticStatus type;
-
-    public MessageDiplomaticDeclaration(Relationship.DiplomaticStatus type)
-    {
-        this.type = type;
-    }
 }

@@ -8,10 +8,4 @@ public class MessageEnterFullPlanetView : MessageQueueable
 {
     public Planet planet;
     public string structureKey;
-
-    public MessageEnterFullPlanetView(Planet planet, string structureKey = "")
-    {
-        this.planet = planet;
-        this.structureKey = structureKey;
-    }
 }

@@ -11,9 +11,4 @@ public class MessageOnFleetActionTravelAntaranPortal : Message
     {
         this.fleet = fleet;
     }
-
-    public Fleet GetFleet
-    {
-        get { return fleet; }
-    }
 }

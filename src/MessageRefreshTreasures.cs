@@ -7,11 +7,6 @@ public class MessageRefreshTreasures : Message
 {
     public float alpha;
 
-    public MessageRefreshTreasures(List<AnomalyVisual> anomalies, float alpha) : base("RefreshTreasures", anomalies)
-    {
-        this.alpha = alpha;
-    }
-
     public List<AnomalyVisual> Get()
     {
         return Get<List<AnomalyVisual>>();

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Backend.Civilizations;
-using Backend.Fleets;
 
 /// <summary>
 /// Shows the strength comparison of two fleets (and a settlement's defences) next to worldPos; the

@@ -3,6 +3,7 @@
 using Backend;
 using GameCore;
 using UnityEngine;
+using Avro.IO;
 
 #pragma warning disable 660,661
 

@@ -19,6 +19,7 @@ using Velnoto;
 
 
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 
 

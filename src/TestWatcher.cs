@@ -73,7 +73,7 @@ public class TestWatcher : MonoBehaviour
             velnoto.scenesToLoad[0].skip = true;
         }
 
-        velnoto.LaunchGame();
+        velnoto.StartGame();
     }
 
     void OnGameInitialized()
@@ -83,6 +83,14 @@ public class TestWatcher : MonoBehaviour
 
     void StartAutomaticPlay()
     {
+        if (runInAutomaticPlay)
+        {
+            Client.GetLocalPlayer().automaticPlay = true;
+            Client.LockServer();
+            Server.GetUniverse().EnableAutoPlay(Client.GetLocalPlayer().playerID, true);
+            Client.UnlockServer();
+        }
+
         if (runAutoTurn)
         {
             UserSettings.GetSettings(UserSettings.Type.Gameplay).Set("AutoTurn", true);
@@ -129,6 +137,9 @@ public class TestWatcher : MonoBehaviour
 
     void Update()
     {
+        // Auto-turn stops whenever the empire has idle fleets; the watcher passes each turn it can.
+        if (runAutoTurn && velnoto != null && velnoto.GetState() == GameState.Game && velnoto.CanPassTurn())
+            velnoto.DoChangeTurn();
     }
 
     #endregion

@@ -79,12 +79,12 @@ public class TimelineManager
 	bool    usingCloud = false;
 
 	/// <summary>
-	/// Cloud saving is forced off on the GOG Galaxy network. If the per-user cloud folder cannot be
-	/// created, cloud use is turned back off.
+	/// Cloud saving is forced off on the GOG build. If the per-user cloud folder cannot be created,
+	/// cloud use is turned back off.
 	/// </summary>
 	public void SetCloudUsage(bool value)
 	{
-		if (NetworkLayer.Get().GetNetwork() is NetworkGalaxy)
+		if (GameVersion.ProductType == ProductType.PRODUCT_TYPE_GALAXY_GOG)
 			value = false;
 
 		usingCloud = value;

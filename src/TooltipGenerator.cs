@@ -1553,7 +1553,7 @@ public class TooltipGenerator
 				singleValue3 = civilization.CalculateColonyUnAssimilatedCitizenCost();
 				tooltipDatum1.PushLine(str, stringEnrichment1.StrColor(singleValue3.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_COLONIES"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(singleValue2.ToString("0.##"), (singleValue2 < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.CREDITS)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_COLONIES"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(singleValue2.ToString("0.##"), (singleValue2 < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
 			tooltipDatum.PopTab();
 			tooltipDatum.PushEmptyLine();
 			// The diplomatic subtotal is deal income plus deal upkeep. It is taken from its own
@@ -1576,7 +1576,7 @@ public class TooltipGenerator
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_OUTGOING_PAYMENTS"), StringEnrichment.Get().StrColor(longTermPaymentUpkeep.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DIPLOMATIC_DEALS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(creditsIncome.ToString("0.##"), (creditsIncome < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.CREDITS)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DIPLOMATIC_DEALS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(creditsIncome.ToString("0.##"), (creditsIncome < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
 			tooltipDatum.PopTab();
 			tooltipDatum.PushEmptyLine();
 			// The development subtotal starts as node upkeep plus starbase logistics. The income
@@ -1608,7 +1608,7 @@ public class TooltipGenerator
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_DEVELOPMENTS_UPKEEP"), StringEnrichment.Get().StrColor(nodeDevelopmentUpKeep.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DEVELOPMENTS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeep.ToString("0.##"), (upkeep < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.CREDITS)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DEVELOPMENTS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeep.ToString("0.##"), (upkeep < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
 			tooltipDatum.PopTab();
 			float netFleetUpkeep = sWF.GetNetFleetUpkeep();
 			float tAgentUpkeep = (civilization as Backend.Civilizations.MajorCivilization).CalculateAgentUpkeep();
@@ -1641,7 +1641,7 @@ public class TooltipGenerator
 			tooltipDatum.PushEmptyLine();
 			// The grand total comes from the SWF, not from the sections summed above.
 			float total = sWF.GetTotal();
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(total.ToString("0.##"), (total < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.CREDITS)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(total.ToString("0.##"), (total < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
 		}
 		return tooltipDatum;
 	}
@@ -1739,7 +1739,7 @@ public class TooltipGenerator
 			{
 				tooltipDatum.PushLine(Localization.Get().GetText("GENERAL_STRING_LEADER_BONUS"), StringEnrichment.Get().StrColor(generalLeaderBonusValue.ToString(), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_CP_PRODUCED"), StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(single.ToString(), (single != 0f ? StringEnrichment.ColorKey.SHIPS : StringEnrichment.ColorKey.NONE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_CP_PRODUCED"), StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(single.ToString(), (single != 0f ? StringEnrichment.ColorKey.TOOLTIP_WEAPON_STAT_BONUS : StringEnrichment.ColorKey.POSITIVE)));
 			tooltipDatum.PopTab();
 			float single7 = (float)0;
 			// The hull breakdown, including starbases, is built only when the civilization has at
@@ -2134,7 +2134,7 @@ public class TooltipGenerator
 		// 10 − 3 − 1 − 0.5 gives 5.5.
 		float upkeepValue = (colony.GetCreditOutput(false) - colony.GetBuildingsUpkeep()) - creditCost;
 		upkeepValue = upkeepValue - colony.GetUnAssimilatedCitizenCost();
-		tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeepValue.ToString("0.##"), (upkeepValue >= (float)0 ? StringEnrichment.ColorKey.CREDITS : StringEnrichment.ColorKey.NEGATIVE)));
+		tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeepValue.ToString("0.##"), (upkeepValue >= (float)0 ? StringEnrichment.ColorKey.POSITIVE : StringEnrichment.ColorKey.NEGATIVE)));
 		return tooltipDatum;
 	}
 

@@ -288,9 +288,9 @@ public class UIStateEspionage : UIState
 
                 // open stage
                 var initialDeal = new Deal(localCiv, empire);
-                // The prisoner goes on the offer side when it is one of our own spies held by
-                // them, and on the demand side when it is theirs held by us.
-                initialDeal.AddItem(new PrisonerExchange(selectedPrisoner), selectedPrisoner.Alegiance == localCiv ? Deal.ItemSide.Offer : Deal.ItemSide.Demand);
+                // The prisoner goes on the demand side when it is one of our own spies held by
+                // them, and on the offer side when it is theirs held by us.
+                initialDeal.AddItem(new PrisonerExchange(selectedPrisoner), selectedPrisoner.Alegiance == localCiv ? Deal.ItemSide.Demand : Deal.ItemSide.Offer);
                 response.audienceMessage.SetDeal(initialDeal);
 
                 GameStage.Ref.SetCurrent<StageAudienceView>();
@@ -696,7 +696,7 @@ public class UIStateEspionage : UIState
                 swfPrisonerSelector.OnPrisonersHandled();
 
             var initialDeal = new Deal(localCiv, chosenRelationship.target);
-            initialDeal.AddItem(new PrisonerExchange(selectedPrisoner), selectedPrisoner.Alegiance == localCiv ? Deal.ItemSide.Offer : Deal.ItemSide.Demand);
+            initialDeal.AddItem(new PrisonerExchange(selectedPrisoner), selectedPrisoner.Alegiance == localCiv ? Deal.ItemSide.Demand : Deal.ItemSide.Offer);
 
             GameStage.Ref.SetCurrent<StageAudienceView>();
             GameStage.Ref.GetStage<StageAudienceView>().AddMessage(new MessageAudienceFrontend(chosenRelationship.target, chosenRelationship.owner, initialDeal, MessageAudienceFrontend.AudienceNegociateActionType.MOCKUP_DEAL));

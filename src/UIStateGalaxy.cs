@@ -410,7 +410,7 @@ public class UIStateGalaxy : UIState
 	{
 		MissionType mission = SerializedData<MissionType>.Get(msg.missionType);
 
-		// A mission type that cannot be resolved opens no popup. The mission entry must still
+		// A mission type that cannot be resolved opens no popup. The mission-foiled barrier must still
 		// be released here, because no Done button will exist to release it and the server would
 		// otherwise wait forever.
 		if (mission == null)
@@ -619,7 +619,7 @@ public class UIStateGalaxy : UIState
 		RemoveSWF<SWFSpyMissionEndedPopup>();
 		swfMissionDebriefing		= null;
 		
-		// Every spy debriefing popup holds the ServerAct barrier until it is closed. This call
+		// Every spy debriefing popup holds the mission-foiled barrier until it is closed. This call
 		// releases it. It is also reached without a button press, when the player stage completes
 		// while the popup is still open.
 		VelnotoGame.Get().synchronizator.NotifyAnimationEnded(VisualActionsSequencer.PROCESSED_ID_MISSION_FOILED);

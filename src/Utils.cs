@@ -197,6 +197,12 @@ public static class Utils
 		return IsVisibleOnCamera(position, new Rect(0f, 0f, 1f, 1f));
 	}
 
+	public static bool IsVisibleOnCamera(Vector3 position, Camera camera)
+	{
+		Rect viewportBounds = new Rect(0f, 0f, 1f, 1f);
+		return IsVisibleOnCamera(position, ref viewportBounds, camera);
+	}
+
 	public static bool IsVisibleOnCamera(Vector3 position, Rect viewportBounds)
 	{
 		return IsVisibleOnCamera(position, ref viewportBounds, GetGameCamera());

@@ -311,8 +311,7 @@ public class WeaponEffectsManager : MonoBehaviour, IMessageReceiver
 		{
 			return false;
 		}
-		Rect viewport = new Rect(0f, 0f, 1f, 1f);
-		return Utils.IsVisibleOnCamera(pos, ref viewport, stv.tacticalCamera);
+		return Utils.IsVisibleOnCamera(pos,stv.tacticalCamera);
 	}
 
 	public bool ShouldShowEffect()

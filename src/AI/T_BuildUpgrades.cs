@@ -327,7 +327,7 @@ namespace AI
                 Client.UCPDebugLog("T_BuildUpgrades: " + bestStructureType.key + ", rating: " + bestRating + ", eta: " + bestEta + ".", "AutoExplore");
                 // Terraforming wins when the structure rating is below the terraforming weight
                 // divided by the project's ETA times cost.
-                if ((terraformationProject != null) && (bestRating < (T_BuildUpgrades.weightedColonyProductionDEPRECATED[T_BuildUpgrades.TERRAFORMING_DEPRECATED_DEPRECATED].current / (c.GetProductionETA(terraformationProject) * c.GetProductionCost(terraformationProject)))))
+                if ((terraformationProject != null) && (bestRating < (Awareness.WeightedColonyProduction[Awareness.TERRAFORMING].current / (c.GetProductionETA(terraformationProject) * c.GetProductionCost(terraformationProject)))))
                 {
                     Client.UCPDebugLog("T_BuildUpgrades: Terraforming project is better option.", "AutoExplore");
                     result = this.planner.player.proMan.Request(terraformationProject, ProductionTag.Structure, ProductionPriority.Trivial, c);

@@ -1,5 +1,4 @@
 namespace AI {
-	using Backend;
 	using Backend.Fleets;
 	using Backend.Galaxy;
 	using System.Collections.Generic;

@@ -43,7 +43,7 @@ namespace Rewired
 	public enum ControllerType { Keyboard, Mouse, Joystick, Custom }
 	public enum ControllerElementType { Axis, Button }
 	public enum InputActionType { Axis, Button }
-	public enum AxisType { None, Normal, Split }
+	public enum AxisType { Normal, Split }
 	public enum AxisRange { Full, Positive, Negative }
 	public enum Pole { Positive, Negative }
 

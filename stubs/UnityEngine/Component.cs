@@ -1,5 +1,4 @@
 // Stand-in for the engine (UnityEngine): Component, a part of a GameObject.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -12,7 +11,6 @@ namespace UnityEngine
 		public Transform transform { get { return m_GameObject.m_Transform; } }
 
 		public T GetComponent<T>() { return m_GameObject.GetComponent<T>(); }
-		public Component GetComponent(Type type) { return m_GameObject.GetComponent(type); }
 		public T GetComponentInChildren<T>() { return m_GameObject.GetComponentInChildren<T>(); }
 		public T GetComponentInChildren<T>(bool includeInactive) { return m_GameObject.GetComponentInChildren<T>(includeInactive); }
 		public T[] GetComponentsInChildren<T>() { return m_GameObject.GetComponentsInChildren<T>(); }

@@ -56,6 +56,9 @@ namespace UnityEngine
 		/// <summary>The host's set-up for a scene, called when the game loads it by name.</summary>
 		public static void RegisterScene(string name, Action setup) { s_Scenes[name] = setup; }
 
+		/// <summary>An asset (e.g. a placeholder prefab) that Resources.Load returns for a path under Resources.</summary>
+		public static void RegisterResource(string path, Object asset) { Resources.s_Assets[path] = asset; }
+
 		/// <summary>One frame: scene loads, Start, FixedUpdate, Update, coroutines and invokes, LateUpdate,
 		/// end-of-frame coroutines, destroys, quit; then game time advances by FrameStep * Time.timeScale.</summary>
 		public static void RunFrame()
@@ -135,10 +138,54 @@ namespace UnityEngine
 			var mb = c as MonoBehaviour;
 			if ((object)mb != null)
 			{
+				ConstructSerialized(mb, 0);
 				s_Behaviours.Add(mb);
 				if (lifecycle && go.activeInHierarchy) Wake(mb);
 			}
 			return c;
+		}
+
+		// As the engine's serializer does for a script: an unset serialized field of a [Serializable] class gets a new
+		// instance (its own fields likewise, a few levels deep), an unset serialized array or List an empty one.
+		static void ConstructSerialized(object target, int depth)
+		{
+			if (depth > 7) return;
+			for (Type t = target.GetType(); t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					if (f.IsInitOnly || !(f.IsPublic && !f.IsNotSerialized) && !HasAttribute(f, "SerializeField") || f.GetValue(target) != null) continue;
+					Type ft = f.FieldType;
+					object value = null;
+					if (ft.IsArray && ft.GetArrayRank() == 1 && Serializable(ft.GetElementType()))
+						value = Array.CreateInstance(ft.GetElementType(), 0);
+					else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>) && Serializable(ft.GetGenericArguments()[0]))
+						value = Activator.CreateInstance(ft);
+					else if (ft.IsClass && !ft.IsAbstract && Custom(ft) && !typeof(Object).IsAssignableFrom(ft))
+					{
+						// The constructor without arguments, or one that takes only a params array (AnimationCurve).
+						foreach (ConstructorInfo ctor in ft.GetConstructors(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+						{
+							ParameterInfo[] ps = ctor.GetParameters();
+							if (ps.Length == 0) value = ctor.Invoke(null);
+							else if (ps.Length == 1 && ps[0].IsDefined(typeof(ParamArrayAttribute), false)) value = ctor.Invoke(new object[] { Array.CreateInstance(ps[0].ParameterType.GetElementType(), 0) });
+							if (value != null) break;
+						}
+						if (value != null) ConstructSerialized(value, depth + 1);
+					}
+					if (value != null) f.SetValue(target, value);
+				}
+		}
+
+		static bool Serializable(Type t)
+		{
+			return t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || Custom(t);
+		}
+
+		// A [Serializable] non-generic class or struct of the game (not of the runtime's own libraries).
+		static bool Custom(Type t)
+		{
+			return t.IsSerializable && !t.IsGenericType && !typeof(Delegate).IsAssignableFrom(t) && t.Assembly != typeof(object).Assembly
+				&& !t.Assembly.GetName().Name.StartsWith("System");
 		}
 
 		// [RequireComponent(typeof(X))]: any attribute of that name; its Type fields name what to add first.

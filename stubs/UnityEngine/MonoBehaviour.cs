@@ -27,8 +27,6 @@ namespace UnityEngine
 			return CanRunCoroutines ? EngineHost.StartCoroutine(this, routine, null) : null;
 		}
 
-		public Coroutine StartCoroutine(string methodName) { return StartCoroutine(methodName, null); }
-
 		public Coroutine StartCoroutine(string methodName, object value)
 		{
 			object result;

@@ -1,11 +1,10 @@
-// Stand-in for the engine (UnityEngine): ThreadPriority (background loading priority; AboveNormal is a name the game uses).
+// Stand-in for the engine (UnityEngine): ThreadPriority (background loading priority).
 namespace UnityEngine
 {
 	public enum ThreadPriority
 	{
 		Low = 0,
 		BelowNormal = 1,
-		AboveNormal = 3,
 		High = 4
 	}
 }

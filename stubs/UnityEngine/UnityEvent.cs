@@ -1,4 +1,4 @@
-// Stand-in for the engine (UnityEngine.Events): UnityEvent, listeners called in the order added.
+// Stand-in for the engine (UnityEngine.Events): UnityEvent (plain: holds its listeners; no input raises it).
 using System;
 
 namespace UnityEngine.Events
@@ -7,10 +7,5 @@ namespace UnityEngine.Events
 	public class UnityEvent : UnityEventBase
 	{
 		public void AddListener(UnityAction call) { Add(call); }
-
-		public void Invoke()
-		{
-			foreach (Delegate d in Listeners) ((UnityAction)d)();
-		}
 	}
 }

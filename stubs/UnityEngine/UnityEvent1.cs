@@ -7,10 +7,5 @@ namespace UnityEngine.Events
 	public abstract class UnityEvent<T0> : UnityEventBase
 	{
 		public void AddListener(UnityAction<T0> call) { Add(call); }
-
-		public void Invoke(T0 arg0)
-		{
-			foreach (Delegate d in Listeners) ((UnityAction<T0>)d)(arg0);
-		}
 	}
 }

@@ -1,4 +1,4 @@
-// Stand-in for the engine (UnityEngine.Events): UnityEventBase, a list of listeners called in the order added.
+// Stand-in for the engine (UnityEngine.Events): UnityEventBase, the list of listeners added.
 using System;
 using System.Collections.Generic;
 
@@ -10,7 +10,6 @@ namespace UnityEngine.Events
 		readonly List<Delegate> m_Listeners = new List<Delegate>();
 
 		internal void Add(Delegate listener) { m_Listeners.Add(listener); }
-		internal Delegate[] Listeners { get { return m_Listeners.ToArray(); } }
 
 		public void RemoveAllListeners() { m_Listeners.Clear(); }
 	}

@@ -169,6 +169,16 @@ namespace Backend.Civilizations
             }
         }
 
+        /// <summary>
+        /// Votes for its protector when it stands for election, else abstains.
+        /// </summary>
+        public override void RequestVote()
+        {
+            GalacticCouncil council = universe.galacticCouncil;
+            if (universe.IsServer)
+                Server.Get().RunAndBroadcast(new ActionCouncilVote(this, protector == council.candidateA || protector == council.candidateB ? protector : null, council));
+        }
+
         public void OnTerritoryClaimed(Civilization claimer)
         {
             if (claimer != protector && !hatedCivilizations.Contains(claimer))

@@ -15,6 +15,7 @@ using Backend.RandomEvents;
 using Backend.Research;
 using Backend.Settlements;
 using QiHe.Yaml.Grammar;
+using QiHe.Yaml;
 using UnityEngine;
 
 

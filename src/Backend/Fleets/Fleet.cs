@@ -3433,7 +3433,7 @@ namespace Backend.Fleets
 		public override string ToString()
 		{
 			string str = StringEnrichment.Format("{0} {1}({2}, {3} {4})",
-				new object[] { owner.Name, Localization.Get().GetText("GLOBAL_FLEET"), ID, Localization.Get().GetText("FLEET_ALIVE_SINCE"), turnOfCreation });
+				owner.Name, Localization.Get().GetText("GLOBAL_FLEET"), ID, Localization.Get().GetText("FLEET_ALIVE_SINCE"), turnOfCreation);
 			if (InTransit())
 			{
 				str = StringEnrichment.Format("{0} is in deep transit to {1}",

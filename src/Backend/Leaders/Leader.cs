@@ -713,6 +713,30 @@ namespace Backend.Leaders
             return new RankInfo();
         }
 
+        public static void DeSerializeGlobalMapping(Mapping source)
+        {
+            foreach (MappingEntry entry in source.Entries)
+            {
+                string key = ((Scalar)entry.Key).Text;
+                switch (key)
+                {
+                    case "LEADERS_ACTIONS":
+                        LEADERS_ACTIONS = DeSerializeActionsMapping((Sequence)entry.Value);
+                        break;
+                    case "COLONY_RANKS":
+                        COLONY_RANKS = DeSerializeRanksMapping((Sequence)entry.Value);
+                        break;
+                    case "SHIP_RANKS":
+                        SHIP_RANKS = DeSerializeRanksMapping((Sequence)entry.Value);
+                        break;
+                    default:
+                        var field = typeof(Leader).GetField(key);
+                        field.SetValue(null, Convert.ChangeType(((Scalar)entry.Value).Text, field.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+                        break;
+                }
+            }
+        }
+
         public static List<ActionInfo> DeSerializeActionsMapping(Sequence sourceSequence)
         {
             if (sourceSequence == null)
