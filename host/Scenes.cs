@@ -4,12 +4,13 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using Backend.Civilizations;
 using Rewired;
 using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.UI;
 
-static class Scenes
+public static class Scenes
 {
 	public static void Register()
 	{
@@ -70,6 +71,10 @@ static class Scenes
 		Set(menu, "mainMenuCamera", Child(root, "Main Menu Camera", typeof(Camera), typeof(DepthOfFieldScatter)).GetComponent<Camera>());
 		menu.emperorContainer = Child(root, "Emperors").transform;
 		Wake(root);
+		// MainMenuController.Start instantiates each major race's emperor (ContentPrefabs/RaceSelection/<race file>);
+		// the races are known once VelnotoGame has loaded the data.
+		foreach (RaceType race in SerializedData<RaceType>.ToArray())
+			Placeholders.Resource("ContentPrefabs/RaceSelection/" + race.filename, typeof(Animator));
 	}
 
 	static void Core()

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Backend.Civilizations;
 using Backend.Fleets;
 using UnityEngine;
 
@@ -12,6 +13,16 @@ static class Stages
 	{
 		{ "GalaxyView", GalaxyView },
 		{ "DiplomacyView", DiplomacyView },
+		{ "ResearchView", ResearchView },
+		{ "AudienceView", o => o.AddComponent<StageAudienceView>() },
+		{ "ShipBlueprintView", o => o.AddComponent<StageShipBlueprintView>() },
+		{ "TacticalView", o => o.AddComponent<StageTacticalView>() },
+		{ "GalacticCouncilView", o => o.AddComponent<StageGalacticCouncilView>() },
+		{ "GNNView", o => o.AddComponent<StageGNNView>() },
+		{ "CinematicVictoryView", o => o.AddComponent<StageCinematicVictoryView>() },
+		{ "GuardianView", o => o.AddComponent<StageGuardianView>() },
+		{ "StellarConverterView", o => o.AddComponent<StageStellarConverterView>() },
+		{ "ColonizationView", o => o.AddComponent<StageColonizationView>() },
 	};
 
 	public static void Register()
@@ -79,6 +90,9 @@ static class Stages
 		Placeholders.Fill(stage.fleetIcons2D.FleetIconPrefab.GetComponent<FleetIconGalaxy>(), "setup");
 		Placeholders.Fill(stage, "setup", "planetFactory", "combatVisualization", "uuiGalaxy", "settlements", "galaxyManager",
 			"radarZoneManager", "empireZoneManager", "galaxyDecoration", "pathDrawersContainer", "fleetLight");
+		stage.combatVisualization.galaxyEventColonization = Placeholders.Prefab("Colonization", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
+		stage.combatVisualization.galaxyEventInvasion = Placeholders.Prefab("Invasion", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
+		Placeholders.FillAll(stage.combatVisualization);
 		stage.StarSystemPrefab = Placeholders.Prefab("StarSystem", typeof(StarIcon), typeof(StarVisual));
 		Placeholders.Add(Placeholders.Fill(stage.StarSystemPrefab.GetComponent<StarIcon>(), "empireRing"), typeof(MeshRenderer));
 		Placeholders.Fill(stage.StarSystemPrefab.GetComponent<StarVisual>(), "curvedStarName");
@@ -114,6 +128,17 @@ static class Stages
 		Placeholders.Fill(stage.empireZoneManager, "setup", "galaxyCamera");
 		stage.empireZoneManager.civZonePrefab = Placeholders.Prefab("CivZone", typeof(EmpireZone));
 		Placeholders.Fill(stage.empireZoneManager.civZonePrefab.GetComponent<EmpireZone>(), "setup", "zoneMaterial");
+		return stage;
+	}
+
+	// The research stage puts the local race's mentat (ContentPrefabs/Mentats/<race file>_mentat) in its container when
+	// the match starts.
+	static Stage ResearchView(GameObject stageObject)
+	{
+		var stage = stageObject.AddComponent<StageResearchView>();
+		Placeholders.Fill(stage, "Container");
+		foreach (RaceType race in SerializedData<RaceType>.ToArray())
+			Placeholders.Resource("ContentPrefabs/Mentats/" + race.filename + "_mentat", typeof(Animator), typeof(MentatVisual));
 		return stage;
 	}
 

@@ -233,7 +233,7 @@ public class SWFSinglePlayer : SWFMovie
         // adds 3 AIs.
         for (int i = 0; i < maxPlayersForConfig - 1; i++)
         {
-            Client.Send(new ActionAddRemoveAI());
+            Client.Send(new ActionAddRemoveAI(null));
         }
 
         Client.Log("Seed changed from " + Client.Config.galaxySeed + " to " + newGalaxySeed);

@@ -10,7 +10,7 @@ namespace UnityEngine
 		internal string m_MethodName;
 		internal bool m_Done;
 		internal object m_Wait;
-		internal float m_ResumeTime;
+		internal double m_ResumeTime;
 		internal long m_Serial;
 		internal int m_Frame;
 

@@ -19,7 +19,7 @@ namespace UnityEngine
 		static readonly Dictionary<string, Action> s_Scenes = new Dictionary<string, Action>();
 		static readonly Dictionary<(Type, string, int), MethodInfo> s_Methods = new Dictionary<(Type, string, int), MethodInfo>();
 		static long s_Serial;
-		static float s_NextFixedTime;
+		static double s_NextFixedTime;
 		static bool s_InFrame;
 		static bool s_QuitPending;
 		internal static bool s_QuitCancelled;
@@ -67,7 +67,7 @@ namespace UnityEngine
 			Time.frameCount++;
 			ProcessSceneLoads();
 			foreach (MonoBehaviour mb in s_Behaviours.ToArray()) StartIfDue(mb);
-			for (; s_NextFixedTime <= Time.time; s_NextFixedTime += Time.fixedDeltaTime > 0f ? Time.fixedDeltaTime : 0.02f)
+			for (; s_NextFixedTime <= Time.s_Time; s_NextFixedTime += Time.fixedDeltaTime > 0f ? Time.fixedDeltaTime : 0.02f)
 				Broadcast("FixedUpdate");
 			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
 			{
@@ -86,7 +86,7 @@ namespace UnityEngine
 			s_Coroutines.RemoveAll(co => co.m_Done);
 			if (s_QuitPending) DoQuit();
 			Time.s_UnscaledTime += FrameStep;
-			Time.time += Time.deltaTime;
+			Time.s_Time += Time.deltaTime;
 			s_InFrame = false;
 		}
 
@@ -491,7 +491,7 @@ namespace UnityEngine
 			co.m_Serial = ++s_Serial;
 			co.m_Frame = Time.frameCount;
 			var seconds = wait as WaitForSeconds;
-			if (seconds != null) co.m_ResumeTime = Time.time + seconds.m_Seconds;
+			if (seconds != null) co.m_ResumeTime = Time.s_Time + seconds.m_Seconds;
 		}
 
 		// After Update (endOfFrame false) or after LateUpdate (true): steps every coroutine whose wait is over.
@@ -513,7 +513,7 @@ namespace UnityEngine
 			if (wait is WaitForEndOfFrame) return endOfFrame;
 			if (endOfFrame) return false;
 			bool earlierFrame = co.m_Frame < Time.frameCount;
-			if (wait is WaitForSeconds) return earlierFrame && Time.time >= co.m_ResumeTime;
+			if (wait is WaitForSeconds) return earlierFrame && Time.s_Time >= co.m_ResumeTime;
 			var nested = wait as Coroutine;
 			if (nested != null) return nested.m_Done;
 			var custom = wait as CustomYieldInstruction;

@@ -6,14 +6,14 @@ namespace UnityEngine
 	public static class Time
 	{
 		static readonly Stopwatch s_Clock = Stopwatch.StartNew();
-		internal static float s_UnscaledTime;
+		internal static double s_UnscaledTime, s_Time;
 		internal static float s_LevelLoadTime;
 		internal static int frameCount;
 
-		public static float time { get; internal set; }
+		public static float time { get { return (float)s_Time; } }
 		public static float deltaTime { get { return unscaledDeltaTime * timeScale; } }
 		public static float smoothDeltaTime { get { return deltaTime; } }
-		public static float unscaledTime { get { return s_UnscaledTime; } }
+		public static float unscaledTime { get { return (float)s_UnscaledTime; } }
 		public static float unscaledDeltaTime { get { return EngineHost.FrameStep; } }
 		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static float timeScale { get; set; } = 1f;

@@ -8,25 +8,25 @@ public class EngineTests
 	class Probe : MonoBehaviour
 	{
 		public readonly List<string> Log = new List<string>();
-		float started;
+		int updates;
 
 		void Awake() { Log.Add("Awake"); }
 
 		void Start()
 		{
 			Log.Add("Start");
-			started = Time.time;
 			StartCoroutine(Wait());
 		}
 
-		void Update() { Log.Add("Update"); }
+		void Update() { Log.Add("Update"); updates++; }
 		void OnDestroy() { Log.Add("OnDestroy"); }
 
 		IEnumerator Wait()
 		{
 			Log.Add("wait");
 			yield return new WaitForSeconds(0.05f);
-			Log.Add("waited " + (Time.time - started >= 0.05f));
+			// frames of 1/30 s: 0.05 s have passed after the third frame's Update
+			Log.Add("waited " + updates);
 		}
 	}
 
@@ -38,9 +38,9 @@ public class EngineTests
 		EngineHost.RunFrame();
 		Assert.Equal(new[] { "Awake", "Start", "wait", "Update" }, probe.Log);
 		EngineHost.RunFrame();
-		Assert.DoesNotContain("waited True", probe.Log);
+		Assert.DoesNotContain(probe.Log, entry => entry.StartsWith("waited"));
 		EngineHost.RunFrame();
-		Assert.Equal(new[] { "Awake", "Start", "wait", "Update", "Update", "Update", "waited True" }, probe.Log);
+		Assert.Equal(new[] { "Awake", "Start", "wait", "Update", "Update", "Update", "waited 3" }, probe.Log);
 		Object.Destroy(probe.gameObject);
 		EngineHost.RunFrame();
 	}

@@ -31,6 +31,7 @@ public class SimulationMatch : IDisposable
 		TimelineManager.JenkinsFolder = Path.Combine(temp, "Saves");
 		Directory.CreateDirectory(TimelineManager.JenkinsFolder);
 
+		FrontEnd.NewProcess();
 		game = new GameObject("TestGame");
 		game.AddComponent<TestGame>();
 		Start = GameSerializer.Clone(Client.GetUniverse());
@@ -101,6 +102,7 @@ public class SimulationTests : IClassFixture<SimulationMatch>
 		Assert.All(Majors(u), civ =>
 		{
 			MajorCivilization before = Majors(match.Start).Single(c => c.ID == civ.ID);
+			Assert.Contains(civ.colonies, c => c.ID == before.colonies[0].ID);
 			Assert.True(civ.research.CurrentResearch != null, civ.Name + " chose no research");
 			Assert.True(civ.GetKnownPlanets().Count() > before.GetKnownPlanets().Count(), civ.Name + " explored nothing");
 		});

@@ -342,7 +342,7 @@ namespace Backend.Core
 
                             Client.Log(" -- Begin Debug Universe for player ID: " + p.playerID + " name: " + debugUniversePlayerName + " -- ");
 
-                            int difCount = CheckSum.CompareChecksum((action as ActionDebugUniverse).universe, universe, "Server Universe", "Player-Remote Universe");
+                            int difCount = CheckSum.CompareChecksum((action as ActionDebugUniverse).universe, universe, "Player-Remote Universe", "Server Universe");
                             if (difCount > 0)
                             {
                                 Client.LogError("A total of " + difCount + " were found");

@@ -731,7 +731,10 @@ namespace Backend.Leaders
                         break;
                     default:
                         var field = typeof(Leader).GetField(key);
-                        field.SetValue(null, Convert.ChangeType(((Scalar)entry.Value).Text, field.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+                        if (field == null)
+                            UnityEngine.Debug.LogWarning("Unknown property " + key + " in " + typeof(Leader).FullName);
+                        else
+                            field.SetValue(null, Convert.ChangeType(((Scalar)entry.Value).Text, field.FieldType, System.Globalization.CultureInfo.InvariantCulture));
                         break;
                 }
             }

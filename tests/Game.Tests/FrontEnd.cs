@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Backend.Core;
+using UnityEngine;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+// The program booted as the host boots it (Startup: the boot root and VelnotoInit, then MainMenu) up to the main
+// menu; the tests click through the screens by calling their callbacks and run frames until the result shows.
+public class FrontEnd : IDisposable
+{
+	readonly string temp = Path.Combine(Path.GetTempPath(), "front-end-" + Process.GetCurrentProcess().Id);
+
+	public FrontEnd()
+	{
+		EngineHost.SetPaths(Path.GetFullPath(Path.Combine(Here(), "../../data")), temp);
+		TimelineManager.JenkinsFolder = Path.Combine(temp, "Saves");
+		Directory.CreateDirectory(TimelineManager.JenkinsFolder);
+		NewProcess();
+		Application.logMessageReceivedThreaded += OnLog;
+		Scenes.Register();
+		EngineHost.RegisterScene("Empty", () => { });
+		Application.LoadLevel("Startup");
+		if (!RunUntil(InMainMenu))
+			throw new InvalidOperationException("the boot did not reach the main menu");
+	}
+
+	// A test class starts the program as a new process would: VelnotoGame.Awake and TestGame.Awake make the process's
+	// one client (a client an earlier class left would shut the new one's network down in its finalizer), and the
+	// save manager takes its folder (TimelineManager.JenkinsFolder) when it is first used.
+	public static void NewProcess()
+	{
+		typeof(TimelineManager).GetField("self", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+		if (Client.Get() == null)
+			return;
+		GC.SuppressFinalize(Client.Get());
+		typeof(Client).GetField("bClientCreated", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+	}
+
+	// Errors and exceptions the game logged (both threads).
+	public static readonly List<string> Errors = new List<string>();
+
+	static void OnLog(string message, string trace, LogType type)
+	{
+		if (type == LogType.Error || type == LogType.Exception)
+			lock (Errors) Errors.Add(message);
+	}
+
+	public static UIState Top { get { return UIManager.Get() == null ? null : UIManager.Get().GetCurrentState(); } }
+
+	// The newest movie of that screen on the stage.
+	public static T Screen<T>() where T : SWFMovie
+	{
+		return UIManager.Get().GetSFManager().GetMovieList().OfType<T>().LastOrDefault();
+	}
+
+	// What the game handed the movie in its calls of that method (the arguments of each call).
+	public static List<object[]> Calls(SWFMovie movie, string method)
+	{
+		return movie.GetRoot().Calls.Where(c => c.Key == method).Select(c => c.Value).ToList();
+	}
+
+	public static bool RunUntil(Func<bool> condition, double seconds = 30)
+	{
+		var clock = Stopwatch.StartNew();
+		while (!condition())
+		{
+			if (clock.Elapsed.TotalSeconds > seconds)
+				return false;
+			EngineHost.RunFrame();
+		}
+		return true;
+	}
+
+	static bool InMainMenu()
+	{
+		return Top is UIStateMainMenu && VelnotoGame.Get() != null && VelnotoGame.Get().GetState() == GameState.Menu && MainMenuController.Get() != null;
+	}
+
+	// Back to the main menu the way the game goes there: leaving a match ends in the handler of the camera's fade-out,
+	// Endframe (nothing is rendered here, so the fade itself never ends).
+	public static void MainMenu()
+	{
+		if (VelnotoGame.Get().GetState() == GameState.Game)
+			VelnotoGame.Get().RequestLeaveGame();
+		MainMenuController before = MainMenuController.Get();
+		VelnotoGame.Get().Endframe();
+		if (!RunUntil(() => InMainMenu() && MainMenuController.Get() != before))
+			throw new InvalidOperationException("not back in the main menu");
+	}
+
+	public void Dispose()
+	{
+		Application.logMessageReceivedThreaded -= OnLog;
+		Client.Get().ShutdownClient();
+		Application.LoadLevel("Empty");
+		if (VelnotoGame.Get() != null)
+			UnityEngine.Object.Destroy(VelnotoGame.Get().gameObject);
+		EngineHost.RunFrame();
+		EngineHost.RunFrame();
+		Directory.Delete(temp, true);
+	}
+
+	static string Here([CallerFilePath] string path = "") { return Path.GetDirectoryName(path); }
+}
+
+// The tests of a class in the order they are written (a story through the menus on one booted program).
+public class WrittenOrder : ITestCaseOrderer
+{
+	public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+	{
+		return testCases.OrderBy(t => ((IReflectionMethodInfo)t.TestMethod.Method).MethodInfo.MetadataToken);
+	}
+}

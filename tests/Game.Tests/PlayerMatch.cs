@@ -1,0 +1,136 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Backend.Civilizations;
+using Backend.Core;
+using Backend.MatchSetup;
+using UnityEngine;
+using Xunit;
+
+// A single-player match started as TestGame starts it (the human, three AIs, the Orion civilization), but the
+// human is not under auto-play: the test plays it, sending actions with the Client and ending turns.
+public class PlayerMatch : IDisposable
+{
+	readonly GameObject game;
+	readonly string temp = Path.Combine(Path.GetTempPath(), "player-match-" + Process.GetCurrentProcess().Id);
+
+	public PlayerMatch()
+	{
+		EngineHost.SetPaths(Path.GetFullPath(Path.Combine(Here(), "../../data")), temp);
+		TimelineManager.JenkinsFolder = Path.Combine(temp, "Saves");
+		Directory.CreateDirectory(TimelineManager.JenkinsFolder);
+		FrontEnd.NewProcess();
+		Errors.Clear();
+		Application.logMessageReceivedThreaded += OnLog;
+		game = new GameObject("PlayerMatch");
+		game.AddComponent<Game>();
+		EngineHost.RunFrame();
+		Errors.Clear();
+	}
+
+	// Errors and exceptions the game logged (both threads) since the match started.
+	public static readonly List<string> Errors = new List<string>();
+
+	static void OnLog(string message, string trace, LogType type)
+	{
+		if (type == LogType.Error || type == LogType.Exception)
+			lock (Errors) Errors.Add(message);
+	}
+
+	public static Universe Universe { get { return Client.GetUniverse(); } }
+
+	public static MajorCivilization Civ { get { return (MajorCivilization)Client.GetLocalPlayerCivilization(); } }
+
+	// Runs frames until the condition holds (true) or the timeout passes (false).
+	public static bool RunUntil(Func<bool> condition, double seconds = 30)
+	{
+		var clock = Stopwatch.StartNew();
+		while (!condition())
+		{
+			if (clock.Elapsed.TotalSeconds > seconds)
+				return false;
+			EngineHost.RunFrame();
+		}
+		return true;
+	}
+
+	// Sends the action as a screen would and runs frames until the client universe shows the result.
+	public static void Send(Packet action, Func<bool> done, double seconds = 30)
+	{
+		Client.Send(action);
+		Assert.True(RunUntil(done, seconds), "no result of " + action.GetType().Name);
+	}
+
+	// Ends the local player's turn (as the next-turn button does) and waits for the next one.
+	public static void EndTurn()
+	{
+		int turn = Universe.turn;
+		Assert.True(Client.Get().NextTurn(), "the turn could not be ended");
+		Assert.True(RunUntil(() => Universe.turn > turn && Client.Get().ClientCanPassTurn(), 60), "no new turn after " + turn);
+	}
+
+	public void Dispose()
+	{
+		Application.logMessageReceivedThreaded -= OnLog;
+		Client.Get().ShutdownClient();
+		UnityEngine.Object.Destroy(game);
+		EngineHost.RunFrame();
+		Directory.Delete(temp, true);
+	}
+
+	static string Here([CallerFilePath] string path = "") { return Path.GetDirectoryName(path); }
+
+	class Game : MonoBehaviour, BaseGame
+	{
+		Client client;
+
+		void Awake()
+		{
+			// One client per process (a second one throws): a later match reuses it, as the game does for its next match.
+			client = Client.Get();
+			if (client == null)
+			{
+				Universe.InitializeGameData();
+				ProtoBufModelBuilder.Build();
+				client = new Client(this);
+			}
+			else
+			{
+				client.Rebind(this);
+				client.ResetGame();
+			}
+			client.CreateSinglePlayer("race_humans");
+			NetworkLayer.Get().WaitForLocalPackets();
+			Client.Send(new ActionAddRemoveAI("race_alkari"));
+			Client.Send(new ActionAddRemoveAI("race_bulrathi"));
+			Client.Send(new ActionAddRemoveAI("race_psilons"));
+			NetworkLayer.Get().WaitForLocalPackets();
+			Client.LockServer();
+			try { Server.Get().CreateAIPlayer(OrionCivilization.RACE_KEY, true); }
+			finally { Client.UnlockServer(); }
+			NetworkLayer.Get().WaitForLocalPackets();
+			// internal: TestGame, in the game's assembly, calls it directly
+			typeof(Client).GetMethod("CreateUniverse", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(client, null);
+			client.InitializeUniverse();
+			client.Start();
+			Client.LockServer();
+			try { Server.GetUniverse().isStarted = true; }
+			finally { Client.UnlockServer(); }
+			NetworkLayer.Get().WaitForLocalPackets();
+		}
+
+		void Update() { client.Update(); }
+
+		public bool CanPassTurn() { return client.ClientCanPassTurn(); }
+		public void OnConnectionFailed() { }
+		public void DoChangeTurn() { }
+		public void OnMigrationComplete() { }
+		public void OnEnteredPlayersStage() { }
+		public void RequestApplicationQuit(bool calledByOnApplicationQuit = false) { }
+		public IEnumerator Load(Universe u, ConfigGame config) { return null; }
+	}
+}
