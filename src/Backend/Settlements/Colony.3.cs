@@ -490,6 +490,17 @@ namespace Backend.Settlements
 				case ActionType.UnshipPopulation:
 					RunUnshipPopulation(action as ActionUnshipPopulation);
 					break;
+				case ActionType.CheatProduction:
+					// As the research cheat: the current item gets what it still needs and is done at the turn's end.
+					if (CurrentProductionItem != null)
+						CurrentProductionItem.Item.ApplyProduction(GetProductionCost(CurrentProductionItem.Buildable), this);
+					universe.DispatchMessage(new MessageRefreshPlanet(ColonizedPlanet.ID, Owner, MessageRefreshPlanet.RefreshType.ProductionItem | MessageRefreshPlanet.RefreshType.ProductionValues));
+					break;
+				case ActionType.CheatLife:
+					// The life points the next citizen needs: the colony grows at the turn's end.
+					if (accumLifePoints < GetRequiredLifePoints(Population + 1))
+						accumLifePoints = GetRequiredLifePoints(Population + 1);
+					break;
 				default:
 					Client.LogError(StringEnrichment.Format("{0} received an action it cannot handle! : {1}", ColonizedPlanet.Name, action.GetType().ToString()));
 					break;
