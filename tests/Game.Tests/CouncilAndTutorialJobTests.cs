@@ -81,6 +81,7 @@ public class CouncilAndTutorialJobTests : IClassFixture<PlayerMatch>
 		Star home = PlayerMatch.Civ.homeStar;
 		PlayerMatch.Send(new ActionRenameSystem("Nova Prime", home.ID), () => home.Name == "Nova Prime");
 		Assert.Equal("Nova Prime", ((Star)ServerUniverse.GetObject(home.ID)).Name);
+		Assert.All(home.planets, planet => Assert.StartsWith("Nova Prime ", planet.Name));
 	}
 
 	// Last: the vote may end the match with a diplomatic victory.
