@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Backend.Civilizations;
 using Backend.Fleets;
+using Backend.Galaxy.GalaxyModels;
 using UnityEngine;
 
 static class Stages
@@ -103,6 +104,10 @@ static class Stages
 		stage.dynamicNodePrefab = Placeholders.Prefab("Anomaly", typeof(AnomalyVisual));
 		stage.antaranSpawnPortalConstantPrefab = Placeholders.Prefab("AntaranSpawnPortal", typeof(AntaranSpawnPortalVisual));
 		Placeholders.Fill(stage, "antaranSpawnPortalStartPrefab", "closeGalaxyPrefab", "farGalaxyPrefab");
+		// The galaxy model's own decoration (VelnotoGame.SetGalaxyPrefabs loads it by the names in the galaxy data).
+		foreach (ModelledGalaxyData size in SerializedData<GalaxyType>.ToArray().SelectMany(g => g.GalaxySizes))
+			foreach (string prefab in new[] { size.CloseGalaxyPrefab, size.FarGalaxyPrefab }.Where(p => p != string.Empty))
+				Placeholders.Resource(prefab);
 		Placeholders.Resource("ContentPrefabs/Galaxy/OutterOrbit", typeof(MeshFilter), typeof(MeshRenderer), typeof(OutterOrbit));
 		Placeholders.Fill(Placeholders.Resource("ContentPrefabs/Galaxy/WarpNodeDot", typeof(WarpNodeDot)).GetComponent<WarpNodeDot>(), "A");
 		var line = Placeholders.Resource("ContentPrefabs/Galaxy/WarpNodeLine", typeof(WarpNodeLine)).GetComponent<WarpNodeLine>();

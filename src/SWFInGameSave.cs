@@ -96,9 +96,8 @@ public class SWFInGameSave : SWFMovie
 
     public void OnSaveClicked(string saveName)
     {
-        // The path is built with a backslash separator and a ".save" extension; the existence
-        // check must use the same form that Save writes.
-        string filePath = TimelineManager.Get().GetSavesFolder() + @"\" + saveName + ".save";
+        // The existence check must use the same form that Save writes.
+        string filePath = TimelineManager.Get().GetSavesFolder() + "/" + saveName + ".save";
 
         if (System.IO.File.Exists(filePath))
         {

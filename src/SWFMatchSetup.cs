@@ -167,7 +167,7 @@ public class SWFMatchSetup : SWFMovie
 
     public void CustomizeRace()
     {
-        UIManager.Get().GetState<UIStateMatchSetup>().OpenCustomRacePopup(Client.GetLocalPlayer().raceKey);
+        UIManager.Get().GetState<UIStateMatchSetup>().OpenCustomRacePopup(Client.GetLocalPlayer().raceKey, true);
     }
 
     public void OnStartingGame()

@@ -85,9 +85,22 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>, IDisposabl
 	[Fact]
 	public void ResearchChosenOnTheScreenIsLearnedOverTurns()
 	{
-		Technology tech = Research("technode_physics");
-		Assert.Contains(PlayerMatch.Civ.research.availableTechnologies, n => n.technology.key == "technode_fusion_physics");
-		Assert.Contains(tech, ((MajorCivilization)ServerCiv).research.completedResearch);
+		MajorCivilization civ = PlayerMatch.Civ;
+		ResearchComponent research = civ.research;
+		if (civ.empireFocus != Colony.FocusType.Research)
+			PlayerMatch.Send(new ActionChangeEmpireFocus(civ, Colony.FocusType.Research), () => civ.empireFocus == Colony.FocusType.Research);
+		// a tech that is not open yet: the screen makes it the goal, and its requirement is researched first
+		Technology goal = Technology.Get("technode_fusion_physics");
+		PlayerMatch.Send(new ActionResearch(goal, -1, civ.ID, false), () => research.FutureResearch == goal);
+		Assert.Equal(Technology.Get("technode_physics"), research.CurrentResearch);
+		for (int turn = 0; turn < 60 && !research.completedResearch.Contains(goal); turn++)
+			PlayerMatch.EndTurn();
+		Assert.Contains(goal, ((MajorCivilization)ServerCiv).research.completedResearch);
+
+		// the goal reached is let go
+		PlayerMatch.EndTurn();
+		Assert.Null(research.FutureResearch);
+		Assert.DoesNotContain(PlayerMatch.Errors, e => e.Contains("as active research"));
 	}
 
 	[Fact]

@@ -31,11 +31,14 @@ public class FrontEnd : IDisposable
 	}
 
 	// A test class starts the program as a new process would: VelnotoGame.Awake and TestGame.Awake make the process's
-	// one client (a client an earlier class left would shut the new one's network down in its finalizer), and the
-	// save manager takes its folder (TimelineManager.JenkinsFolder) when it is first used.
+	// one client (a client an earlier class left would shut the new one's network down in its finalizer), the
+	// save manager takes its folder (TimelineManager.JenkinsFolder) when it is first used, and VelnotoGame.Awake gives
+	// the asset manager its default resources once.
 	public static void NewProcess()
 	{
 		typeof(TimelineManager).GetField("self", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+		typeof(AssetManager).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+		typeof(AssetManager).GetField("assetsCache", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 		if (Client.Get() == null)
 			return;
 		GC.SuppressFinalize(Client.Get());

@@ -610,9 +610,9 @@ namespace Backend.Research
                 if (this.futureResearch == null)
                     return;
                 List<Technology> techChain = this.GetRequiredTechnologies(this.futureResearch);
-                // Throws if the target is null; otherwise the chain always holds at least the
-                // target, so index 0 exists. It is the one with the lowest x (then y), which is
-                // taken as the tree position.
+                // Throws if the target is null; otherwise the chain holds at least the target
+                // while it is not completed. Index 0 is the one with the lowest x (then y), which
+                // is taken as the tree position.
                 this.CurrentResearch = techChain[0];
             }
         }
@@ -631,8 +631,8 @@ namespace Backend.Research
         }
 
         /// <summary>
-        /// Returns the target plus all of its uncompleted transitive requirements, ordered by tree
-        /// position. Completed techs are skipped, but their own requirements are still walked.
+        /// Returns the target, unless completed, plus all of its uncompleted transitive requirements,
+        /// ordered by tree position. Completed techs are skipped, but their own requirements are still walked.
         /// </summary>
         public List<Technology> GetRequiredTechnologies(Technology targetTech)
         {
@@ -640,7 +640,8 @@ namespace Backend.Research
                 throw new InvalidOperationException("NULL argument");
             List<Technology> techList1 = new List<Technology>();
             List<Technology> requires = targetTech.requires;
-            techList1.Add(targetTech);
+            if (!completedResearch.Contains(targetTech))
+                techList1.Add(targetTech);
             while (requires.Count > 0)
             {
                 List<Technology> techList2 = new List<Technology>();

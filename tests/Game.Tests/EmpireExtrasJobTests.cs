@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Backend.Civilizations;
+using Backend.Core;
+using Backend.Espionage;
+using Backend.Fleets;
+using Backend.Galaxy;
+using Backend.Leaders;
+using Backend.Research;
+using Backend.Settlements;
+using Xunit;
+
+[TestCaseOrderer("WrittenOrder", "Game.Tests")]
+public class EmpireExtrasJobTests : IClassFixture<PlayerMatch>
+{
+	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
+
+	static MajorCivilization ServerCiv { get { return (MajorCivilization)Server.GetUniverse().GetCivilizationByID(Civ.ID); } }
+
+	[Fact]
+	public void FlagsOnAPlanetAndAColonyAreRemoved()
+	{
+		Planet planet = Civ.homePlanet.homeStar.planets.First(p => p.Colony == null);
+		Colony colony = Civ.homePlanet.Colony;
+		PlayerMatch.Send(new ActionFlagPlanet(Civ.ID, planet.ID), () => Civ.flaggedPlanets.Contains(planet));
+		PlayerMatch.Send(new ActionFlagPlanet(Civ.ID, colony.ColonizedPlanet.ID), () => Civ.flaggedColonies.Contains(colony));
+		// SWFUncolonizedPlanet.OnPlanetFlagged(false), SWFEmpireManagement's unflag of a colony
+		PlayerMatch.Send(new ActionUnflagPlanet(Civ.ID, planet.ID), () => !Civ.flaggedPlanets.Contains(planet));
+		PlayerMatch.Send(new ActionUnflagPlanet(Civ.ID, colony.ColonizedPlanet.ID), () => !Civ.flaggedColonies.Contains(colony));
+		Assert.DoesNotContain(ServerCiv.flaggedPlanets, p => p.ID == planet.ID);
+		Assert.DoesNotContain(ServerCiv.flaggedColonies, c => c.ID == colony.ID);
+	}
+
+	[Fact]
+	public void BranchOfANodeNotUnderResearchIsRefused()
+	{
+		Technology future = Technology.Get("technode_future");
+		Assert.NotEqual(future, Civ.research.CurrentResearch);
+		PlayerMatch.Errors.Clear();
+		// refused on the server and on the client
+		PlayerMatch.Send(new ActionSelectNodeBranch(future, 0, Civ.ID), () => { lock (PlayerMatch.Errors) return PlayerMatch.Errors.Count(e => e.StartsWith("Can't select branch")) == 2; });
+		Assert.DoesNotContain(future, Civ.research.completedResearch);
+		Assert.False(Civ.research.branchesSelection.ContainsKey(future));
+		PlayerMatch.Errors.Clear();
+	}
+
+	[Fact]
+	public void BranchChosenOnTheScreenCompletesTheNode()
+	{
+		Technology planetology = Technology.Get("technode_planetology");
+		if (Civ.empireFocus != Colony.FocusType.Research)
+			PlayerMatch.Send(new ActionChangeEmpireFocus(Civ, Colony.FocusType.Research), () => Civ.empireFocus == Colony.FocusType.Research);
+		foreach (Technology tech in new[] { Technology.Get("technode_biology"), planetology })
+		{
+			PlayerMatch.Send(new ActionResearch(tech, -1, Civ.ID, false), () => Civ.research.CurrentResearch == tech);
+			for (int turn = 0; turn < 30 && !Civ.research.completedResearch.Contains(tech) && !Civ.research.FindTreeNode(tech).IsComplete(PlayerMatch.Universe); turn++)
+				PlayerMatch.EndTurn();
+		}
+		// learned, the node waits for the player's choice (the select-branch screen)
+		Assert.Equal(planetology, Civ.research.CurrentResearch);
+		Assert.DoesNotContain(planetology, Civ.research.completedResearch);
+
+		// as SWFResearchSelectBranch.SelectBranch(1): the second offered branch
+		int branch = Civ.research.GetAvailableBranches(planetology)[1];
+		PlayerMatch.Send(new ActionSelectNodeBranch(planetology, branch, Civ.ID), () => Civ.research.completedResearch.Contains(planetology));
+		Assert.Contains(TechApplication.Get("techapp_terraforming"), Civ.research.knownApplications);
+		Assert.DoesNotContain(TechApplication.Get("techapp_gravity_generators"), Civ.research.knownApplications);
+		Assert.Contains(planetology, ServerCiv.research.completedResearch);
+		Assert.Equal(new[] { 0 }, Civ.research.GetAvailableBranches(planetology));
+		Assert.Empty(PlayerMatch.Errors);
+	}
+
+	[Fact]
+	public void RaceShipIsQueuedAndAShipPackBuiltAsSeveralShips()
+	{
+		Colony colony = Civ.homePlanet.Colony;
+		if (colony.ProductionQueue.Length > 0)
+			PlayerMatch.Send(new ClearQueue(colony), () => colony.ProductionQueue.Length == 0);
+		ShipBlueprint frigate = Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.key == "hull_frigate");
+		Func<int> frigates = () => Civ.fleets.SelectMany(f => f.Ships).Count(s => s.blueprint == frigate);
+		int before = frigates();
+		// SWFBuildPopup.OnBuildItem(SHIP_RACE, "<blueprint id>_race_humans"): queued; no hull of the data is built per race
+		// (a civilian transport that does not colonize), so the turn would drop it: taken off again
+		ShipBlueprint colonyShip = Civ.knownBlueprints.First(b => b.hull.key == "hull_colony_ship");
+		PlayerMatch.Send(new QueueRaceShip(colony, colonyShip, Civ.race), () => colony.ProductionQueue.Length == 1);
+		Assert.Equal(Civ.race, ((ShipRaceProductionItem)colony.ProductionQueue[0].Buildable).Race);
+		PlayerMatch.Send(new CancelProduction(colony, 0), () => colony.ProductionQueue.Length == 0);
+		// as SWFBuildPopup.OnBuildItemBulk(SHIP_PACK, "<blueprint id>", 2)
+		PlayerMatch.Send(new QueueMassProduction(colony, frigate, 2, string.Empty), () => colony.ProductionQueue.Length == 1);
+		Assert.Equal(frigate.GetProductionCost(PlayerMatch.Universe) * 2, colony.ProductionQueue[0].Buildable.GetProductionCost(PlayerMatch.Universe));
+		for (int turn = 0; turn < 40 && colony.ProductionQueue.Any(q => q.Buildable is ShipMassProductionItem); turn++)
+			PlayerMatch.EndTurn();
+		Assert.Equal(before + 2, frigates());
+		Assert.Empty(PlayerMatch.Errors);
+	}
+
+	[Fact]
+	public void NewLeaderIsHeldAndABonusRaised()
+	{
+		for (int turn = 0; turn < 40 && Civ.contactedLeaders.Count == 0; turn++)
+			PlayerMatch.EndTurn();
+		Leader leader = Civ.contactedLeaders.First();
+		float credits = Civ.billionCredits;
+		// UIStateLeaderPopup.OnHoldRequested (also its escape on a new leader)
+		PlayerMatch.Send(new ActionLeaderBase(Civ, leader, ActionType.LeaderHold), () => !Civ.contactedLeaders.Contains(leader));
+		Assert.Contains(leader, Civ.leaders);
+		Assert.True(leader.OnHold);
+		Assert.Equal(credits, Civ.billionCredits);
+
+		PlayerMatch.Send(new ActionLeaderBase(Civ, leader, ActionType.LeaderHire), () => leader.Hired);
+		string bonus = leader.AllBonuses.First(leader.CanBonusBeUpgraded);
+		int level = leader.GetCurrentBonusLevel(bonus);
+		// UIStateLeaderPopup.OnBonusLevelUpRequested with the index the level-up popup gives
+		PlayerMatch.Send(new ActionLeaderBonusLevelUp(leader, leader.GetBonusIndex(bonus)), () => leader.GetCurrentBonusLevel(bonus) == level + 1);
+		Assert.Equal(level + 1, ServerCiv.leaders.Single(l => l.ID == leader.ID).GetCurrentBonusLevel(bonus));
+	}
+}
+
+// On a match of its own, from the start (about 20 turns): see EmpireExtrasSpyJobTests.
+public class EmpireExtrasMinorCivJobTests : IClassFixture<PlayerMatch>
+{
+	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
+
+	[Fact]
+	public void ProtectorInvestsInTheMinorCivilization()
+	{
+		Fleet home = Civ.fleets.First(f => f.orbiting == Civ.homePlanet && f.GetColonyShip() != null);
+		Ship colonyShip = home.GetColonyShip();
+		Func<Planet, int> eta = p => home.GetTotalETA(home.PlotPath(p, false, false, true));
+		var sites = from m in PlayerMatch.Universe.IndependentCivilizations
+			from p in m.CapitalColony.Placement.GetStar().planets
+			where p.Settlement == null && p.IsColonizable(Civ) && home.CanTravelTo(p, true)
+			orderby eta(p)
+			select new { minor = m, planet = p };
+		// the scouts discover the way: each goes on to the reachable unexplored star nearest the minor civilizations
+		List<Star> minorStars = PlayerMatch.Universe.IndependentCivilizations.Select(m => m.CapitalColony.Placement.GetStar()).ToList();
+		for (int turn = 0; turn < 80 && !sites.Any(); turn++)
+		{
+			foreach (Ship scout in Civ.fleets.SelectMany(f => f.Ships).Where(sh => sh.blueprint.hull.key == "hull_scout" && !sh.GetFleet().InTransit()).ToList())
+			{
+				Fleet f = scout.GetFleet();
+				Star next = PlayerMatch.Universe.stars.Where(st => !st.WasExploredBy(Civ) && f.CanTravelTo(st, true)).OrderBy(st => minorStars.Min(m => (m.position - st.position).Length())).FirstOrDefault();
+				if (next != null)
+					Client.Send(new ActionFleetMoveShips(f, next, new List<ShipInfo> { new ShipInfo(scout) }, true));
+			}
+			PlayerMatch.EndTurn();
+		}
+		var site = sites.First();
+		PlayerMatch.Send(new ActionFleetMoveShips(home, site.planet, new List<ShipInfo> { new ShipInfo(colonyShip) }, true), () => colonyShip.GetFleet() != home);
+		for (int turn = 0; turn < 30 && colonyShip.GetFleet().orbiting != site.planet; turn++)
+			PlayerMatch.EndTurn();
+		PlayerMatch.Send(new ActionColonize(colonyShip, site.planet), () => site.planet.Colony != null);
+		PlayerMatch.EndTurn();
+		Assert.True(site.minor.IsProtector(Civ));
+
+		float cost = site.minor.GetInvestRequiredCredits();
+		for (int turn = 0; turn < 30 && Civ.billionCredits < cost; turn++)
+			PlayerMatch.EndTurn();
+		float credits = Civ.billionCredits;
+		// SWFIndependentPlanet.OnInvestClicked
+		PlayerMatch.Send(new ActionMinorCivInvestment(site.minor), () => site.minor.CurrentInvestLevel == 1);
+		Assert.Equal(credits - cost, Civ.billionCredits);
+		Assert.Equal(1, ((IndependentCivilization)Server.GetUniverse().GetCivilizationByID(site.minor.ID)).CurrentInvestLevel);
+	}
+}
+
+// On a match of its own: meeting an AI takes some 45 turns; played on with the other tests, the match stalled at
+// turn 56 on an AI lock on the player (awaiting an answer the tests do not give).
+public class EmpireExtrasSpyJobTests : IClassFixture<PlayerMatch>
+{
+	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
+
+	// No AI of this match trains agents (none in 250 turns), so the caught agent is made here: an AI
+	// agent is trained on both universes at once and sent on a mission against the player as the AI
+	// would, and on arrival the player's security roll is set to foil it the next turn.
+	static SpyAgent CaughtAgent()
+	{
+		for (int turn = 0; turn < 80 && Civ.diplomacy.relationships.Count == 0; turn++)
+			PlayerMatch.EndTurn();
+		MajorCivilization ai = Civ.diplomacy.relationships.Values.First().target;
+		Action<Universe> train = u => { MajorCivilization c = (MajorCivilization)u.GetCivilizationByID(ai.ID); c.GenerateAgent(c.CapitalColony); };
+		Client.LockServer();
+		try { train(Server.GetUniverse()); }
+		finally { Client.UnlockServer(); }
+		train(PlayerMatch.Universe);
+		SpyAgent agent = ai.GetSpyAgents().Last();
+		PlayerMatch.Send(new ActionAssignMission(agent, new AvailableAssignment(Civ.ID, MissionType.Get("basic_intelligence"))), () => agent.GetAgentState() == SpyState.InTransit);
+		Assert.True(PlayerMatch.RunUntil(() => { PlayerMatch.EndTurn(); return agent.GetAgentState() != SpyState.InTransit; }, 30), "the agent did not arrive");
+		Assert.Equal(Civ.ID, agent.GetLocationID());
+		Action<Universe> foil = u => { Mission m = ((SpyAgent)u.GetObject(agent.ID)).CurrentAssignment; m.turnOfFail = m.GetETA() - 1; };
+		Client.LockServer();
+		try { foil(Server.GetUniverse()); }
+		finally { Client.UnlockServer(); }
+		foil(PlayerMatch.Universe);
+		PlayerMatch.EndTurn();
+		Assert.Contains(agent, Civ.GetCapturedAgents());
+		return agent;
+	}
+
+	[Fact]
+	public void CaughtAgentsAreKilledOrReleased()
+	{
+		SpyAgent doomed = CaughtAgent();
+		// SWFCapturedSpiesPopup.OnKillPrisoner → UIStateEspionage.OnKillPrisoner
+		PlayerMatch.Send(new ActionKillSpies(doomed.CurrentAssignment.ID), () => doomed.IsDeleted());
+		Assert.DoesNotContain(doomed, Civ.GetCapturedAgents());
+		Assert.Null(Server.GetUniverse().GetObject(doomed.ID));
+
+		SpyAgent freed = CaughtAgent();
+		MajorCivilization home = freed.Alegiance;
+		// SWFCapturedSpiesPopup.OnReleasePrisoner → UIStateEspionage.OnReleasePrisoner
+		PlayerMatch.Send(new ActionReleaseSpies(freed.CurrentAssignment.ID), () => !Civ.GetCapturedAgents().Contains(freed));
+		Assert.False(freed.IsDeleted());
+		Assert.Contains(freed, home.GetSpyAgents());
+		Assert.Empty(((MajorCivilization)Server.GetUniverse().GetCivilizationByID(Civ.ID)).GetCapturedAgents());
+	}
+}

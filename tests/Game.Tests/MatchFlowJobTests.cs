@@ -1,0 +1,249 @@
+using System;
+using System.IO;
+using System.Linq;
+using Backend;
+using Backend.Civilizations;
+using Backend.Core;
+using Backend.Fleets;
+using Backend.MatchSetup;
+using Backend.Research;
+using Backend.Settlements;
+using UnityEngine;
+using Xunit;
+
+// A single-player match through the program's screens on the booted program, in the order written: a custom race
+// in the match set-up, a quick match started, turns ended by hand and by auto-turn, saved, rewound, loaded, left,
+// continued, and the quit last.
+[TestCaseOrderer("WrittenOrder", "Game.Tests")]
+public class MatchFlowJobTests : IClassFixture<FrontEnd>
+{
+	const string SaveName = "match-flow";
+
+	static T Open<T>(Func<bool> inState) where T : SWFMovie
+	{
+		Assert.True(FrontEnd.RunUntil(() => inState() && FrontEnd.Screen<T>() != null), "no " + typeof(T).Name + ", on top: " + FrontEnd.Top.GetType().Name);
+		return FrontEnd.Screen<T>();
+	}
+
+	// The title of the popup on top (its movie gets its Flash root a frame after it is made).
+	static string PopupTitle()
+	{
+		SWFPopup popup = FrontEnd.Screen<SWFPopup>();
+		Assert.True(FrontEnd.RunUntil(() => popup.GetRoot() != null));
+		return (string)FrontEnd.Calls(popup, "SetData").Last()[0];
+	}
+
+	static void ClickPopup(string button)
+	{
+		FrontEnd.Screen<SWFPopup>().OnPopupButtonClicked(button);
+	}
+
+	// The server answers the new match while the menu camera glides to the match set-up (the placeholder cameras stand
+	// at one spot, so here the glide would end at the next frame).
+	static void WhileTheCameraGlides()
+	{
+		System.Threading.Thread.Sleep(500);
+	}
+
+	static int Turn { get { return Client.GetUniverse().turn; } }
+
+	static bool InGame()
+	{
+		return VelnotoGame.Get().GetState() == GameState.Game && FrontEnd.Top is UIStateGalaxy && Client.Get().IsPlayerTurn();
+	}
+
+	static void InGameAt(int turn)
+	{
+		Assert.True(FrontEnd.RunUntil(() => InGame() && Turn == turn, 60), "turn " + Turn + ", on top: " + FrontEnd.Top.GetType().Name);
+	}
+
+	static void EndTurn()
+	{
+		int turn = Turn;
+		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
+		InGameAt(turn + 1);
+	}
+
+	static SWFInGameOptions InGameOptions()
+	{
+		FrontEnd.Screen<SWFEmpireTopBar>().OnOptions(true);
+		return Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions);
+	}
+
+	[Fact]
+	public void CustomRaceTakesThePlayersSeatInTheMatchSetup()
+	{
+		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
+		Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
+		SWFRaceSelection races = Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection);
+		races.OnRaceSelected("race_klackon", string.Empty);
+		races.OnNextClicked();
+		WhileTheCameraGlides();
+		SWFMatchSetup setup = Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetLocalPlayer().raceKey == "race_klackon"));
+
+		setup.CustomizeRace();
+		SWFCustomRacePopup popup = Open<SWFCustomRacePopup>(() => FrontEnd.Top is UIStateCustomRacePopup);
+		RacialPerk perk = SerializedData<RacialPerk>.ToArray().First(p => p.levels.Count > 1 && !p.isHiddenPerk);
+		popup.SetPerk(perk.key, 1);
+		popup.OnDoneClicked("Tester", "race_klackon", 1);
+
+		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer().raceKey == "race_klackon_custom"));
+		Client.LockServer();
+		try
+		{
+			ConfigGame.ConfigCustomRace race = Server.Get().config.customRaces.Single();
+			Assert.Equal("Tester", race.emperorName);
+			Assert.Equal(1, race.racialPerksConfig[perk.key]);
+		}
+		finally
+		{
+			Client.UnlockServer();
+		}
+		Assert.True(SerializedData<RaceType>.Get("race_klackon_custom").isCustom);
+	}
+
+	[Fact]
+	public void QuickMatchStartsAndEntersTheGame()
+	{
+		FrontEnd.MainMenu();
+		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
+		Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).OnQuickMatchClicked(false);
+
+		// the player presses a key once the loading is done and the server's player list naming the civilizations is in
+		SWFLoadingScreen loading = Open<SWFLoadingScreen>(() => FrontEnd.Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1);
+		loading.OnKeyPressed();
+
+		InGameAt(0);
+		Assert.Equal(Client.GetRecommendedPlayersForCurrentConfig() - 1, Client.GetUniverse().GetPlayers().Values.Count(p => p.type == PlayerType.AI && SerializedData<RaceType>.Get(p.raceKey).type == MajorCivilization.TYPE));
+		Assert.NotEmpty(Client.GetLocalPlayerCivilization().Colonies);
+	}
+
+	[Fact]
+	public void EndTurnButtonPassesTheTurn()
+	{
+		EndTurn();
+	}
+
+	[Fact]
+	public void AutoTurnPassesTurnsUntilSwitchedOff()
+	{
+		// what stops the auto-turn dealt with first: every fleet put to sleep, a research and a production chosen
+		// (the dearest, so none ends soon)
+		MajorCivilization civ = (MajorCivilization)Client.GetLocalPlayerCivilization();
+		foreach (Fleet fleet in civ.fleets.ToArray())
+			Client.Send(new ActionFleetFlags(fleet, FleetStatus.Sleep, fleet.Ships.Select(s => new ShipInfo(s)).ToList()));
+		Technology tech = civ.research.availableTechnologies.Where(t => !t.technology.IsBranchedNode()).OrderByDescending(t => t.technology.GetCost(Client.GetUniverse())).First().technology;
+		Client.Send(new ActionResearch(tech, -1, civ.ID, false));
+		foreach (Colony colony in civ.Colonies)
+			Client.Send(new QueueStructure(colony, colony.GetAvailableStructures().OrderByDescending(t => t.GetProductionCost(Client.GetUniverse())).First()));
+		Assert.True(FrontEnd.RunUntil(() => FleetHelper.GetIdleFleets(civ).Count == 0 && civ.research.CurrentResearch == tech && civ.Colonies.All(c => c.ProductionQueue.Length > 0)));
+		SWFAutoTurn autoTurn = FrontEnd.Screen<SWFAutoTurn>();
+
+		autoTurn.OnAutoTurnClicked(true);
+		int turn = Turn;
+		EndTurn();
+		InGameAt(turn + 2);
+
+		autoTurn.OnAutoTurnClicked(false);
+		Assert.True(FrontEnd.RunUntil(() => InGame() && Client.Get().ClientCanPassTurn()));
+		turn = Turn;
+		var clock = System.Diagnostics.Stopwatch.StartNew();
+		FrontEnd.RunUntil(() => clock.Elapsed.TotalSeconds > 5);
+		Assert.Equal(turn, Turn);
+	}
+
+	[Fact]
+	public void SaveWritesTheMatchAndAsksBeforeOverwriting()
+	{
+		SWFInGameOptions options = InGameOptions();
+		options.OnOptionClicked(0);
+		SWFInGameSave save = Open<SWFInGameSave>(() => FrontEnd.Top is UIStateInGameSave);
+
+		save.OnSaveClicked(SaveName);
+		Assert.Equal(Turn, TimelineManager.Get().GetSaveGame(SaveName).lastTurn);
+		Assert.IsType<UIStateInGameOptions>(FrontEnd.Top);
+
+		// an existing name: the popup asks first (cancelled: nothing written)
+		options.OnOptionClicked(0);
+		save = Open<SWFInGameSave>(() => FrontEnd.Top is UIStateInGameSave);
+		string file = Path.Combine(TimelineManager.JenkinsFolder, SaveName + ".save");
+		DateTime written = File.GetLastWriteTimeUtc(file);
+		save.OnSaveClicked(SaveName);
+		Assert.Equal("POPUP_CONFIRMATION_TITLE", PopupTitle());
+		ClickPopup("OnPopupCancel");
+		Assert.Equal(written, File.GetLastWriteTimeUtc(file));
+
+		// the working save (it exists: the overwrite is confirmed) is refused
+		save.OnSaveClicked(TimelineManager.Get().GetDefaultSave());
+		ClickPopup("OnPopupOk");
+		Assert.Equal("FE_ERROR", PopupTitle());
+		ClickPopup("OnPopupOk");
+		save.OnCancelClicked();
+		options.OnDoneClicked();
+		Assert.True(FrontEnd.RunUntil(InGame));
+	}
+
+	[Fact]
+	public void TimelineRewindsToAnEarlierTurn()
+	{
+		EndTurn();
+		FrontEnd.Screen<SWFEmpireTopBar>().OnTimelineClicked();
+		SWFTimeLapse timeLapse = Open<SWFTimeLapse>(() => FrontEnd.Top is UIStateTimeLapse);
+
+		timeLapse.SelectTurn(1);
+		ClickPopup("OnPopupOk");
+
+		InGameAt(1);
+		Assert.False(TimelineManager.Get().CanRewindTo(2));
+	}
+
+	[Fact]
+	public void LoadInTheMatchReplacesItWithTheSave()
+	{
+		int saved = TimelineManager.Get().GetSaveGame(SaveName).lastTurn;
+		InGameOptions().OnOptionClicked(1);
+		SWFSaveLoad load = Open<SWFSaveLoad>(() => FrontEnd.Top is UIStateSaveLoad);
+
+		load.OnLoadSavegame(SaveName);
+		ClickPopup("OnPopupOk");
+
+		InGameAt(saved);
+	}
+
+	[Fact]
+	public void ExitToMenuLeavesTheMatch()
+	{
+		EndTurn();
+		InGameOptions().OnOptionClicked(4);
+		ClickPopup("OnPopupOk");
+
+		// the camera fades out, and the fade's end handler Endframe loads the menu (nothing is rendered here, so the
+		// fade itself never ends)
+		Assert.True(GameStage.Ref.gameCamera.GetComponent<CustomCameraPostFX>().isFadeOut);
+		VelnotoGame.Get().Endframe();
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu && VelnotoGame.Get().GetState() == GameState.Menu && MainMenuController.Get() != null));
+		Assert.Equal(ClientState.Initial, Client.Get().GetState());
+	}
+
+	[Fact]
+	public void ContinueResumesTheLastTurn()
+	{
+		int last = TimelineManager.Get().GetSaveGame(TimelineManager.Get().GetDefaultSave()).lastTurn;
+		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
+		Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).OnContinueMatchClicked();
+
+		InGameAt(last);
+	}
+
+	[Fact]
+	public void QuitEndsTheProgramAfterTheShutdown()
+	{
+		FrontEnd.MainMenu();
+		FrontEnd.Screen<SWFMainMenu>().onExitGameClicked();
+
+		Assert.False(EngineHost.QuitRequested);
+		Assert.True(FrontEnd.RunUntil(() => EngineHost.QuitRequested));
+		Assert.False(UIManager.Get());
+	}
+}
