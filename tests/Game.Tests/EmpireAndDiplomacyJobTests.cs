@@ -282,15 +282,11 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>, IDisposabl
 		return civ.GetSpyAgents().First();
 	}
 
-	// Plays turns until an AI empire has met the player and is willing to talk (the screen refuses while it is
-	// tired of the player); returns the relationship of the player with it.
+	// An AI empire that has met the player and is willing to talk (the screen refuses while it is tired of the player);
+	// returns the relationship of the player with it.
 	static Relationship Contact()
 	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		for (int turn = 0; turn < 80 && civ.diplomacy.relationships.Count == 0; turn++)
-			PlayerMatch.EndTurn();
-		Assert.NotEmpty(civ.diplomacy.relationships);
-		Relationship rel = civ.diplomacy.relationships.Values.First();
+		Relationship rel = PlayerMatch.Meet();
 		while (rel.GetInverseRelationship().IsOwnerFatiguedAgainstTarget())
 			PlayerMatch.EndTurn();
 		return rel;

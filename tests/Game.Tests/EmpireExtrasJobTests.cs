@@ -176,9 +176,7 @@ public class EmpireExtrasSpyJobTests : IClassFixture<PlayerMatch>
 	// would, and on arrival the player's security roll is set to foil it the next turn.
 	static SpyAgent CaughtAgent()
 	{
-		for (int turn = 0; turn < 80 && Civ.diplomacy.relationships.Count == 0; turn++)
-			PlayerMatch.EndTurn();
-		MajorCivilization ai = Civ.diplomacy.relationships.Values.First().target;
+		MajorCivilization ai = PlayerMatch.Meet().target;
 		Action<Universe> train = u => { MajorCivilization c = (MajorCivilization)u.GetCivilizationByID(ai.ID); c.GenerateAgent(c.CapitalColony); };
 		Client.LockServer();
 		try { train(Server.GetUniverse()); }

@@ -3,10 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Backend.Civilizations;
 using Backend.Core;
+using Backend.Diplomacy;
 using Backend.MatchSetup;
 using UnityEngine;
 using Xunit;
@@ -44,6 +46,22 @@ public class PlayerMatch : IDisposable
 	public static Universe Universe { get { return Client.GetUniverse(); } }
 
 	public static MajorCivilization Civ { get { return (MajorCivilization)Client.GetLocalPlayerCivilization(); } }
+
+	// The first contact with an AI empire, made as DiplomacyComponent.OnTurn makes it once both know each other (the AIs
+	// explore too little for a test to wait for it); returns the player's relationship with it.
+	public static Relationship Meet()
+	{
+		if (Civ.diplomacy.relationships.Count == 0)
+		{
+			int me = Civ.ID, ai = Universe.MajorCivilizations.First(c => c != Civ && c.IsAlive).ID;
+			Action<Universe> meet = u => ((MajorCivilization)u.GetCivilizationByID(me)).diplomacy.ContactCivilization((MajorCivilization)u.GetCivilizationByID(ai));
+			Client.LockServer();
+			try { meet(Server.GetUniverse()); }
+			finally { Client.UnlockServer(); }
+			meet(Universe);
+		}
+		return Civ.diplomacy.relationships.Values.First();
+	}
 
 	// Runs frames until the condition holds (true) or the timeout passes (false).
 	public static bool RunUntil(Func<bool> condition, double seconds = 30)
