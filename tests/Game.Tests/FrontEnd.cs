@@ -70,14 +70,7 @@ public class FrontEnd : IDisposable
 
 	public static bool RunUntil(Func<bool> condition, double seconds = 30)
 	{
-		var clock = Stopwatch.StartNew();
-		while (!condition())
-		{
-			if (clock.Elapsed.TotalSeconds > seconds)
-				return false;
-			EngineHost.RunFrame();
-		}
-		return true;
+		return PlayerMatch.RunUntil(condition, seconds);
 	}
 
 	static bool InMainMenu()
