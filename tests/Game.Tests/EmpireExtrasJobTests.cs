@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Backend.Cheats;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Espionage;
@@ -133,7 +134,8 @@ public class EmpireExtrasMinorCivJobTests : IClassFixture<PlayerMatch>
 			where p.Settlement == null && p.IsColonizable(Civ) && home.CanTravelTo(p, true)
 			orderby eta(p)
 			select new { minor = m, planet = p };
-		// the scouts discover the way: each goes on to the reachable unexplored star nearest the minor civilizations
+		// the map made known with the single-player cheat (Alt+I), so the paths are plotted; the scouts go on exploring
+		PlayerMatch.Send(new CheatVisitAll(Civ.ID), () => Civ.IsOmniscient());
 		List<Star> minorStars = PlayerMatch.Universe.IndependentCivilizations.Select(m => m.CapitalColony.Placement.GetStar()).ToList();
 		for (int turn = 0; turn < 80 && !sites.Any(); turn++)
 		{
