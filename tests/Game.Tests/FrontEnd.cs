@@ -14,13 +14,10 @@ using Xunit.Sdk;
 // menu; the tests click through the screens by calling their callbacks and run frames until the result shows.
 public class FrontEnd : IDisposable
 {
-	readonly string temp = Path.Combine(Path.GetTempPath(), "front-end-" + Process.GetCurrentProcess().Id);
+	readonly string temp = FrontEnd.Folders("front-end");
 
 	public FrontEnd()
 	{
-		EngineHost.SetPaths(Path.GetFullPath(Path.Combine(Here(), "../../data")), temp);
-		TimelineManager.JenkinsFolder = Path.Combine(temp, "Saves");
-		Directory.CreateDirectory(TimelineManager.JenkinsFolder);
 		NewProcess();
 		Application.logMessageReceivedThreaded += OnLog;
 		Scenes.Register();
@@ -28,6 +25,17 @@ public class FrontEnd : IDisposable
 		Application.LoadLevel("Startup");
 		if (!RunUntil(InMainMenu))
 			throw new InvalidOperationException("the boot did not reach the main menu");
+	}
+
+	// The engine stand-in's folders for a test class: the repository's data, and a persistent folder of its own
+	// (returned), with the saves in it.
+	public static string Folders(string name)
+	{
+		string temp = Path.Combine(Path.GetTempPath(), name + "-" + Process.GetCurrentProcess().Id);
+		EngineHost.SetPaths(Path.GetFullPath(Path.Combine(Here(), "../../data")), temp);
+		TimelineManager.JenkinsFolder = Path.Combine(temp, "Saves");
+		Directory.CreateDirectory(TimelineManager.JenkinsFolder);
+		return temp;
 	}
 
 	// A test class starts the program as a new process would: VelnotoGame.Awake and TestGame.Awake make the process's

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Diplomacy;
@@ -18,13 +17,10 @@ using Xunit;
 public class PlayerMatch : IDisposable
 {
 	readonly GameObject game;
-	readonly string temp = Path.Combine(Path.GetTempPath(), "player-match-" + Process.GetCurrentProcess().Id);
+	readonly string temp = FrontEnd.Folders("player-match");
 
 	public PlayerMatch()
 	{
-		EngineHost.SetPaths(Path.GetFullPath(Path.Combine(Here(), "../../data")), temp);
-		TimelineManager.JenkinsFolder = Path.Combine(temp, "Saves");
-		Directory.CreateDirectory(TimelineManager.JenkinsFolder);
 		FrontEnd.NewProcess();
 		Errors.Clear();
 		Application.logMessageReceivedThreaded += OnLog;
@@ -99,8 +95,6 @@ public class PlayerMatch : IDisposable
 		EngineHost.RunFrame();
 		Directory.Delete(temp, true);
 	}
-
-	static string Here([CallerFilePath] string path = "") { return Path.GetDirectoryName(path); }
 
 	class Game : MonoBehaviour, BaseGame
 	{

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
@@ -23,14 +22,10 @@ public class SimulationMatch : IDisposable
 	public readonly Universe Start;
 	public readonly List<string> Errors = new List<string>();
 	readonly GameObject game;
-	readonly string temp = Path.Combine(Path.GetTempPath(), "sim-tests-" + Process.GetCurrentProcess().Id);
+	readonly string temp = FrontEnd.Folders("sim-tests");
 
 	public SimulationMatch()
 	{
-		EngineHost.SetPaths(Path.GetFullPath(Path.Combine(Here(), "../../data")), temp);
-		TimelineManager.JenkinsFolder = Path.Combine(temp, "Saves");
-		Directory.CreateDirectory(TimelineManager.JenkinsFolder);
-
 		FrontEnd.NewProcess();
 		game = new GameObject("TestGame");
 		game.AddComponent<TestGame>();
@@ -63,8 +58,6 @@ public class SimulationMatch : IDisposable
 		EngineHost.RunFrame();
 		Directory.Delete(temp, true);
 	}
-
-	static string Here([CallerFilePath] string path = "") { return Path.GetDirectoryName(path); }
 }
 
 public class SimulationTests : IClassFixture<SimulationMatch>
