@@ -5,40 +5,19 @@ using Backend;
 using Backend.Cheats;
 using Backend.Civilizations;
 using Backend.Core;
-using Backend.Diplomacy;
 using Backend.Fleets;
+using Backend.Galaxy;
 using Backend.Tactical;
 using GameCore.Utils;
 using Xunit;
 
-public class CombatJobTests : IClassFixture<PlayerMatch>, IDisposable, IMessageReceiver
+public class CombatJobTests : IClassFixture<PlayerMatch>
 {
 	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
-	readonly List<MessageAudienceFrontend> proposals = new List<MessageAudienceFrontend>();
 
-	public CombatJobTests() { Client.Get().RegisterMessageObserver<MessageAudienceFrontend>(this); }
-	public void Dispose() { Client.Get().UnregisterMessageObserver<MessageAudienceFrontend>(this); }
-	public void OnMessage(Message message) { lock (proposals) proposals.Add((MessageAudienceFrontend)message); }
-
-	// Ends the turn; a deal an AI proposes meanwhile holds its turn until the player answers: accepted, as on the audience screen.
-	void EndTurn()
-	{
-		int turn = PlayerMatch.Universe.turn;
-		Assert.True(Client.Get().NextTurn(), "the turn could not be ended");
-		Assert.True(PlayerMatch.RunUntil(() =>
-		{
-			lock (proposals)
-			{
-				foreach (MessageAudienceFrontend m in proposals.Where(m => m.IsAILocked() && m.IsDealProposal()))
-					Client.Send(new ActionResponseDeal(Civ.GetRelationshipWith(PlayerMatch.Universe.GetCivilizationByID(m.GetSenderID())).GetInverseRelationship(), m.dealProposalType, Relationship.DealResponseType.GENERIC, m.GetDeal().GetOffer(), m.GetDeal().GetDemand(), true));
-				proposals.Clear();
-			}
-			return PlayerMatch.Universe.turn > turn && Client.Get().ClientCanPassTurn();
-		}, 60), "no new turn after " + turn);
-	}
-
-	// The player's frigates fly to an unarmed AI fleet (scout, outpost or colony ship) and stop beside it. The map is made
-	// known first with the single-player cheat (Alt+I, GalaxyViewUserInput), so the paths to the AIs are plotted at once.
+	// The player's frigates fly to an unarmed AI fleet (scout, outpost or colony ship, with no warship of its owner beside
+	// it: all its owner's fleets there defend it) and stop beside it. The map is made known first with the single-player
+	// cheat (Alt+I, GalaxyViewUserInput), so the paths to the AIs are plotted at once.
 	Fleet ReachUnarmedAIFleet(out Fleet target)
 	{
 		PlayerMatch.Send(new CheatVisitAll(Civ.ID), () => PlayerMatch.Universe.MajorCivilizations.All(c => c.homePlanet.WasDiscovered(Civ)));
@@ -46,19 +25,22 @@ public class CombatJobTests : IClassFixture<PlayerMatch>, IDisposable, IMessageR
 		for (int turn = 0; ; turn++)
 		{
 			Fleet mine = frigate.GetFleet();
-			Func<Fleet, bool> unarmed = f => f.owner is MajorCivilization && f.owner != Civ && f.orbiting != null && f.Ships.Count > 0 && !f.HasMilitaryShips();
+			Func<Fleet, bool> unarmed = f => f.owner is MajorCivilization && f.owner != Civ && f.orbiting != null && f.Ships.Count > 0 && !f.GetFleetGroup().Any(g => g.HasMilitaryShips());
 			target = mine.orbiting == null ? null : mine.orbiting.OrbitingFleets.FirstOrDefault(unarmed);
 			if (target != null)
 				return mine;
 			Assert.True(turn < 40, "no unarmed AI fleet reached");
-			Func<Fleet, int> eta = f => mine.GetTotalETA(mine.PlotPath(f.orbiting, false, false, true));
-			Fleet next = mine.orbiting == null ? null : PlayerMatch.Universe.MajorCivilizations.SelectMany(c => c.fleets).Where(unarmed).Where(f => mine.CanTravelTo(f.orbiting, true)).OrderBy(eta).FirstOrDefault();
-			if (next != null && next.orbiting != mine.FinalDestination)
+			// a fleet on its way is awaited where it stops
+			Func<Fleet, NavigationNode> stop = f => f.FinalDestination ?? f.orbiting;
+			Func<Fleet, int> eta = f => mine.GetTotalETA(mine.PlotPath(stop(f), false, false, true));
+			Fleet next = mine.orbiting == null ? null : PlayerMatch.Universe.MajorCivilizations.SelectMany(c => c.fleets).Where(unarmed).Where(f => mine.CanTravelTo(stop(f), true)).OrderBy(eta).FirstOrDefault();
+			if (next != null && stop(next) != mine.FinalDestination && stop(next) != mine.orbiting)
 			{
+				NavigationNode node = stop(next);
 				List<ShipInfo> frigates = mine.Ships.Where(s => s.blueprint.hull.key == "hull_frigate").Select(s => new ShipInfo(s)).ToList();
-				PlayerMatch.Send(new ActionFleetMoveShips(mine, next.orbiting, frigates, true), () => frigate.GetFleet().InTransit() || frigate.GetFleet().orbiting == next.orbiting);
+				PlayerMatch.Send(new ActionFleetMoveShips(mine, node, frigates, true), () => frigate.GetFleet().InTransit() || frigate.GetFleet().orbiting == node);
 			}
-			EndTurn();
+			PlayerMatch.EndTurn();
 		}
 	}
 

@@ -29,8 +29,8 @@ public class EmpireExtrasJobTests : IClassFixture<PlayerMatch>
 		// SWFUncolonizedPlanet.OnPlanetFlagged(false), SWFEmpireManagement's unflag of a colony
 		PlayerMatch.Send(new ActionUnflagPlanet(Civ.ID, planet.ID), () => !Civ.flaggedPlanets.Contains(planet));
 		PlayerMatch.Send(new ActionUnflagPlanet(Civ.ID, colony.ColonizedPlanet.ID), () => !Civ.flaggedColonies.Contains(colony));
-		Assert.DoesNotContain(ServerCiv.flaggedPlanets, p => p.ID == planet.ID);
-		Assert.DoesNotContain(ServerCiv.flaggedColonies, c => c.ID == colony.ID);
+		// flags are immediate actions: the client runs them before the server does
+		Assert.True(PlayerMatch.RunUntil(() => !ServerCiv.flaggedPlanets.Any(p => p.ID == planet.ID) && !ServerCiv.flaggedColonies.Any(c => c.ID == colony.ID)), "the server kept a flag");
 	}
 
 	[Fact]

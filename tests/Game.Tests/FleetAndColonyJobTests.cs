@@ -19,7 +19,11 @@ public class FleetAndColonyJobTests : IClassFixture<PlayerMatch>
 
 	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
 
-	static Planet FreePlanetAtHome { get { return Civ.homePlanet.homeStar.planets.First(p => p != Civ.homePlanet && p.IsColonizable(Civ) && p.Settlement == null); } }
+	// The free planet nearest to the fleet: in the home system on most maps, else some turns away.
+	static Planet FreePlanetNear(Fleet fleet)
+	{
+		return PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.IsColonizable(Civ) && p.Settlement == null && fleet.CanTravelTo(p, true)).OrderBy(p => fleet.GetTotalETA(fleet.PlotPath(p, false, false, true))).First();
+	}
 
 	// A ship of the hull at the home planet with no standing order.
 	static Ship HomeShip(string hull)
@@ -76,10 +80,11 @@ public class FleetAndColonyJobTests : IClassFixture<PlayerMatch>
 	public void ColonizeFromThePlanetScreenFoundsAColony()
 	{
 		Ship colonyShip = HomeShip("hull_colony_ship");
-		Planet planet = FreePlanetAtHome;
+		Planet planet = FreePlanetNear(colonyShip.GetFleet());
 		int colonies = Civ.colonies.Count;
 		PlayerMatch.Send(new ActionFlagPlanet(Civ.ID, planet.ID), () => Civ.flaggedPlanets.Contains(planet));
-		PlayerMatch.Send(new ActionFleetMoveShips(colonyShip.GetFleet(), planet, Selection(colonyShip), true), () => colonyShip.GetFleet().orbiting == planet);
+		PlayerMatch.Send(new ActionFleetMoveShips(colonyShip.GetFleet(), planet, Selection(colonyShip), true), () => colonyShip.GetFleet().orbiting == planet || colonyShip.GetFleet().InTransit());
+		Assert.True(PlayerMatch.RunUntil(() => { if (colonyShip.GetFleet().orbiting != planet) PlayerMatch.EndTurn(); return colonyShip.GetFleet().orbiting == planet; }, 60), "the colony ship did not arrive");
 
 		// as SWFUncolonizedPlanet.OnColonizeClicked
 		List<Fleet> colonyFleets = planet.OrbitingFleets.Where(f => f.owner.ID == Client.GetLocalCivilizationID() && f.GetColonyShip() != null).ToList();

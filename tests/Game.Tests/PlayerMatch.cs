@@ -8,6 +8,7 @@ using System.Reflection;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Diplomacy;
+using Backend.Fleets;
 using Backend.MatchSetup;
 using UnityEngine;
 using Xunit;
@@ -18,6 +19,7 @@ public class PlayerMatch : IDisposable
 {
 	readonly GameObject game;
 	readonly string temp = FrontEnd.Folders("player-match");
+	readonly Answerer answerer = new Answerer();
 
 	public PlayerMatch()
 	{
@@ -28,6 +30,8 @@ public class PlayerMatch : IDisposable
 		game.AddComponent<Game>();
 		EngineHost.RunFrame();
 		Errors.Clear();
+		Client.Get().RegisterMessageObserver<MessageAudienceFrontend>(answerer);
+		Client.Get().RegisterMessageObserver<MessageOnCombat>(answerer);
 	}
 
 	// Errors and exceptions the game logged (both threads) since the match started.
@@ -84,12 +88,39 @@ public class PlayerMatch : IDisposable
 	{
 		int turn = Universe.turn;
 		Assert.True(Client.Get().NextTurn(), "the turn could not be ended");
-		Assert.True(RunUntil(() => Universe.turn > turn && Client.Get().ClientCanPassTurn(), 60), "no new turn after " + turn);
+		Assert.True(RunUntil(() => { Answerer.AnswerHeld(); return Universe.turn > turn && Client.Get().ClientCanPassTurn(); }, 60), "no new turn after " + turn);
+	}
+
+	// What holds the AIs' turn until the player answers: a deal an AI proposes (accepted, as on the audience screen) and
+	// an AI's attack on the player's fleet or colony (simulated as SWFCombatFleet.OnSimulateClick for the defender, the
+	// lock released as UIStateCombat releases it when the combat screen closes).
+	class Answerer : IMessageReceiver
+	{
+		static readonly List<Message> held = new List<Message>();
+
+		public void OnMessage(Message message) { lock (held) held.Add(message); }
+
+		public static void AnswerHeld()
+		{
+			lock (held)
+			{
+				foreach (MessageAudienceFrontend m in held.OfType<MessageAudienceFrontend>().Where(m => m.IsAILocked() && m.IsDealProposal()))
+					Client.Send(new ActionResponseDeal(Civ.GetRelationshipWith(Universe.GetCivilizationByID(m.GetSenderID())).GetInverseRelationship(), m.dealProposalType, Relationship.DealResponseType.GENERIC, m.GetDeal().GetOffer(), m.GetDeal().GetDemand(), true));
+				foreach (MessageOnCombat m in held.OfType<MessageOnCombat>().Where(m => m.isPreCombat && m.aiLockID >= 0))
+				{
+					Client.Send(new ActionFleetAttackResult(m.attacker.fleetID, m.defender.fleetID, m.aiLockID, m.tacticalProfile, true, true, false));
+					Client.Send(new ActionReleaseAILock(m.aiLockID));
+				}
+				held.Clear();
+			}
+		}
 	}
 
 	public void Dispose()
 	{
 		Application.logMessageReceivedThreaded -= OnLog;
+		Client.Get().UnregisterMessageObserver<MessageAudienceFrontend>(answerer);
+		Client.Get().UnregisterMessageObserver<MessageOnCombat>(answerer);
 		Client.Get().ShutdownClient();
 		UnityEngine.Object.Destroy(game);
 		EngineHost.RunFrame();
