@@ -6,7 +6,6 @@ using Backend.Cheats;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
-using Backend.Galaxy;
 using Backend.Tactical;
 using GameCore.Utils;
 using Xunit;
@@ -30,15 +29,17 @@ public class CombatJobTests : IClassFixture<PlayerMatch>
 			if (target != null)
 				return mine;
 			Assert.True(turn < 40, "no unarmed AI fleet reached");
-			// a fleet on its way is awaited where it stops
-			Func<Fleet, NavigationNode> stop = f => f.FinalDestination ?? f.orbiting;
-			Func<Fleet, int> eta = f => mine.GetTotalETA(mine.PlotPath(stop(f), false, false, true));
-			Fleet next = mine.orbiting == null ? null : PlayerMatch.Universe.MajorCivilizations.SelectMany(c => c.fleets).Where(unarmed).Where(f => mine.CanTravelTo(stop(f), true)).OrderBy(eta).FirstOrDefault();
-			if (next != null && stop(next) != mine.FinalDestination && stop(next) != mine.orbiting)
+			Func<Fleet, int> eta = f => mine.GetTotalETA(mine.PlotPath(f.orbiting, false, false, true));
+			Fleet next = mine.orbiting == null ? null : PlayerMatch.Universe.MajorCivilizations.SelectMany(c => c.fleets).Where(unarmed).Where(f => mine.CanTravelTo(f.orbiting, true)).OrderBy(eta).FirstOrDefault();
+			if (next != null && next.orbiting != mine.FinalDestination)
 			{
-				NavigationNode node = stop(next);
 				List<ShipInfo> frigates = mine.Ships.Where(s => s.blueprint.hull.key == "hull_frigate").Select(s => new ShipInfo(s)).ToList();
-				PlayerMatch.Send(new ActionFleetMoveShips(mine, node, frigates, true), () => frigate.GetFleet().InTransit() || frigate.GetFleet().orbiting == node);
+				// an order the fleet may not take this turn (it fought) is given again the next
+				Client.Send(new ActionFleetMoveShips(mine, next.orbiting, frigates, true));
+				PlayerMatch.RunUntil(() => frigate.GetFleet().InTransit() || frigate.GetFleet().orbiting == next.orbiting, 10);
+				// a move within a star system ends at once: the fleet there is met before it moves on
+				if (frigate.GetFleet().orbiting == next.orbiting)
+					continue;
 			}
 			PlayerMatch.EndTurn();
 		}
@@ -72,9 +73,11 @@ public class CombatJobTests : IClassFixture<PlayerMatch>
 		Fleet mine = ReachUnarmedAIFleet(out target);
 		List<Ship> ships = target.Ships.ToList();
 
-		// SWFCombatFleet.OnTacticalClick: the server sets the battlefield up, the tactical stage takes it over
+		// SWFCombatFleet.OnTacticalClick: the server sets the battlefield up, the tactical stage takes it over (a battle
+		// that fell back to the old simulation leaves its battlefield behind)
+		Battlefield before = ServerBattlefield();
 		Client.Send(new ActionFleetAttack(mine.GetFleetGroup(), target.GetFleetGroup(), null, true, false, false, false, false));
-		Assert.True(PlayerMatch.RunUntil(() => ServerBattlefield() != null), "no battlefield");
+		Assert.True(PlayerMatch.RunUntil(() => ServerBattlefield() != null && ServerBattlefield() != before), "no battlefield");
 		Battlefield battlefield = ServerBattlefield();
 		TaskForce force = battlefield.GetPlayerTaskForce(Client.GetLocalPlayer().playerID);
 		Assert.False(battlefield.HasBattleEnded());

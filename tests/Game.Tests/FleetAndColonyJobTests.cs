@@ -40,11 +40,13 @@ public class FleetAndColonyJobTests : IClassFixture<PlayerMatch>
 	{
 		int turn = PlayerMatch.Universe.turn;
 		float credits = Civ.billionCredits;
+		Dictionary<MajorCivilization, int> learned = PlayerMatch.Universe.MajorCivilizations.Where(c => c != Civ).ToDictionary(c => c, c => c.research.completedResearch.Count);
 		PlayerMatch.EndTurn();
 		Assert.Equal(turn + 1, PlayerMatch.Universe.turn);
 		Assert.Empty(PlayerMatch.Errors);
 		Assert.NotEqual(credits, Civ.billionCredits);
-		Assert.All(PlayerMatch.Universe.MajorCivilizations.Where(c => c != Civ), c => Assert.NotNull(c.research.CurrentResearch));
+		// each AI chose a research (one the simulation completed is replaced on the AI's next turn)
+		Assert.All(learned, p => Assert.True(p.Key.research.CurrentResearch != null || p.Key.research.completedResearch.Count > p.Value, p.Key.Name));
 	}
 
 	[Fact]

@@ -32,6 +32,8 @@ public class PlayerMatch : IDisposable
 		Errors.Clear();
 		Client.Get().RegisterMessageObserver<MessageAudienceFrontend>(answerer);
 		Client.Get().RegisterMessageObserver<MessageOnCombat>(answerer);
+		Client.Get().RegisterMessageObserver<MessageGalacticCouncil>(answerer);
+		Answerer.Forget();
 	}
 
 	// Errors and exceptions the game logged (both threads) since the match started.
@@ -88,17 +90,22 @@ public class PlayerMatch : IDisposable
 	{
 		int turn = Universe.turn;
 		Assert.True(Client.Get().NextTurn(), "the turn could not be ended");
-		Assert.True(RunUntil(() => { Answerer.AnswerHeld(); return Universe.turn > turn && Client.Get().ClientCanPassTurn(); }, 60), "no new turn after " + turn);
+		// a simulated battle may run to its time-out (TacticalRealtime: a minute and more) before the old simulation decides it
+		Assert.True(RunUntil(() => { Answerer.AnswerHeld(); return Universe.turn > turn && Client.Get().ClientCanPassTurn(); }, 150), "no new turn after " + turn);
 	}
 
-	// What holds the AIs' turn until the player answers: a deal an AI proposes (accepted, as on the audience screen) and
-	// an AI's attack on the player's fleet or colony (simulated as SWFCombatFleet.OnSimulateClick for the defender, the
-	// lock released as UIStateCombat releases it when the combat screen closes).
+	// What holds the turn until the player answers: a deal an AI proposes (accepted, as on the audience screen), an AI's
+	// attack on the player's fleet or colony (simulated as SWFCombatFleet.OnSimulateClick for the defender, the lock
+	// released as UIStateCombat releases it when the combat screen closes) and the council's call to vote (abstained, as
+	// SWFGalacticCouncil.VoteRace with neither candidate).
 	class Answerer : IMessageReceiver
 	{
 		static readonly List<Message> held = new List<Message>();
 
 		public void OnMessage(Message message) { lock (held) held.Add(message); }
+
+		// what an earlier match left unanswered
+		public static void Forget() { lock (held) held.Clear(); }
 
 		public static void AnswerHeld()
 		{
@@ -111,6 +118,8 @@ public class PlayerMatch : IDisposable
 					Client.Send(new ActionFleetAttackResult(m.attacker.fleetID, m.defender.fleetID, m.aiLockID, m.tacticalProfile, true, true, false));
 					Client.Send(new ActionReleaseAILock(m.aiLockID));
 				}
+				if (held.OfType<MessageGalacticCouncil>().Any())
+					Client.Send(new ActionCouncilVote(Civ, null, Universe.galacticCouncil));
 				held.Clear();
 			}
 		}
@@ -121,6 +130,7 @@ public class PlayerMatch : IDisposable
 		Application.logMessageReceivedThreaded -= OnLog;
 		Client.Get().UnregisterMessageObserver<MessageAudienceFrontend>(answerer);
 		Client.Get().UnregisterMessageObserver<MessageOnCombat>(answerer);
+		Client.Get().UnregisterMessageObserver<MessageGalacticCouncil>(answerer);
 		Client.Get().ShutdownClient();
 		UnityEngine.Object.Destroy(game);
 		EngineHost.RunFrame();
