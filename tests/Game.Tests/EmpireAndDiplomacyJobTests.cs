@@ -87,8 +87,7 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>, IDisposabl
 	{
 		MajorCivilization civ = PlayerMatch.Civ;
 		ResearchComponent research = civ.research;
-		if (civ.empireFocus != Colony.FocusType.Research)
-			PlayerMatch.Send(new ActionChangeEmpireFocus(civ, Colony.FocusType.Research), () => civ.empireFocus == Colony.FocusType.Research);
+		PlayerMatch.FocusOnResearch();
 		// a tech that is not open yet: the screen makes it the goal, and its requirement is researched first
 		Technology goal = Technology.Get("technode_fusion_physics");
 		PlayerMatch.Send(new ActionResearch(goal, -1, civ.ID, false), () => research.FutureResearch == goal);
@@ -323,8 +322,7 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>, IDisposabl
 		Technology tech = Technology.Get(key);
 		if (civ.research.completedResearch.Contains(tech))
 			return tech;
-		if (civ.empireFocus != Colony.FocusType.Research)
-			PlayerMatch.Send(new ActionChangeEmpireFocus(civ, Colony.FocusType.Research), () => civ.empireFocus == Colony.FocusType.Research);
+		PlayerMatch.FocusOnResearch();
 		PlayerMatch.Send(new ActionResearch(tech, -1, civ.ID, false), () => civ.research.CurrentResearch == tech);
 		for (int turn = 0; turn < 30 && !civ.research.completedResearch.Contains(tech); turn++)
 			PlayerMatch.EndTurn();

@@ -50,8 +50,7 @@ public class EmpireExtrasJobTests : IClassFixture<PlayerMatch>
 	public void BranchChosenOnTheScreenCompletesTheNode()
 	{
 		Technology planetology = Technology.Get("technode_planetology");
-		if (Civ.empireFocus != Colony.FocusType.Research)
-			PlayerMatch.Send(new ActionChangeEmpireFocus(Civ, Colony.FocusType.Research), () => Civ.empireFocus == Colony.FocusType.Research);
+		PlayerMatch.FocusOnResearch();
 		foreach (Technology tech in new[] { Technology.Get("technode_biology"), planetology })
 		{
 			PlayerMatch.Send(new ActionResearch(tech, -1, Civ.ID, false), () => Civ.research.CurrentResearch == tech);

@@ -10,6 +10,7 @@ using Backend.Core;
 using Backend.Diplomacy;
 using Backend.Fleets;
 using Backend.MatchSetup;
+using Backend.Settlements;
 using UnityEngine;
 using Xunit;
 
@@ -83,6 +84,13 @@ public class PlayerMatch : IDisposable
 	{
 		Client.Send(action);
 		Assert.True(RunUntil(done, seconds), "no result of " + action.GetType().Name);
+	}
+
+	// The empire's focus on research (the empire screen's focus buttons), for tests that wait for a research.
+	public static void FocusOnResearch()
+	{
+		if (Civ.empireFocus != Colony.FocusType.Research)
+			Send(new ActionChangeEmpireFocus(Civ, Colony.FocusType.Research), () => Civ.empireFocus == Colony.FocusType.Research);
 	}
 
 	// Ends the local player's turn (as the next-turn button does) and waits for the next one.
