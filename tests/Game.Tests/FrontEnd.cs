@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using Backend.Core;
 using UnityEngine;
+using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
 
@@ -81,6 +82,44 @@ public class FrontEnd : IDisposable
 		return PlayerMatch.RunUntil(condition, seconds);
 	}
 
+	// The screen's movie, once the state holds and the movie is on the stage.
+	public static T Open<T>(Func<bool> inState) where T : SWFMovie
+	{
+		Assert.True(RunUntil(() => inState() && Screen<T>() != null), "no " + typeof(T).Name + ", on top: " + Top.GetType().Name);
+		return Screen<T>();
+	}
+
+	public static int Turn { get { return Client.GetUniverse().turn; } }
+
+	public static bool InGame()
+	{
+		return VelnotoGame.Get().GetState() == GameState.Game && Top is UIStateGalaxy && Client.Get().IsPlayerTurn();
+	}
+
+	public static void InGameAt(int turn)
+	{
+		Assert.True(RunUntil(() => InGame() && Turn == turn, 60), "turn " + Turn + ", on top: " + Top.GetType().Name);
+	}
+
+	// A quick match from the main menu, as the player starts one: the player presses a key once the loading is done and
+	// the server's player list naming the civilizations is in.
+	public static void QuickMatch()
+	{
+		MainMenu();
+		Screen<SWFMainMenu>().onSinglePlayerClicked();
+		Open<SWFSinglePlayer>(() => Top is UIStateSinglePlayer).OnQuickMatchClicked(false);
+		Open<SWFLoadingScreen>(() => Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1).OnKeyPressed();
+		InGameAt(0);
+	}
+
+	// The next-turn button, and the wait for the next turn.
+	public static void EndTurn()
+	{
+		int turn = Turn;
+		Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
+		InGameAt(turn + 1);
+	}
+
 	static bool InMainMenu()
 	{
 		return Top is UIStateMainMenu && VelnotoGame.Get() != null && VelnotoGame.Get().GetState() == GameState.Menu && MainMenuController.Get() != null;
@@ -111,6 +150,12 @@ public class FrontEnd : IDisposable
 	}
 
 	static string Here([CallerFilePath] string path = "") { return Path.GetDirectoryName(path); }
+}
+
+// The program booted, and a quick match started from the main menu and entered at turn 0.
+public class FrontEndMatch : FrontEnd
+{
+	public FrontEndMatch() { QuickMatch(); }
 }
 
 // The tests of a class in the order they are written (a story through the menus on one booted program).

@@ -19,12 +19,6 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 {
 	const string SaveName = "match-flow";
 
-	static T Open<T>(Func<bool> inState) where T : SWFMovie
-	{
-		Assert.True(FrontEnd.RunUntil(() => inState() && FrontEnd.Screen<T>() != null), "no " + typeof(T).Name + ", on top: " + FrontEnd.Top.GetType().Name);
-		return FrontEnd.Screen<T>();
-	}
-
 	// The title of the popup on top (its movie gets its Flash root a frame after it is made).
 	static string PopupTitle()
 	{
@@ -45,45 +39,26 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 		System.Threading.Thread.Sleep(500);
 	}
 
-	static int Turn { get { return Client.GetUniverse().turn; } }
-
-	static bool InGame()
-	{
-		return VelnotoGame.Get().GetState() == GameState.Game && FrontEnd.Top is UIStateGalaxy && Client.Get().IsPlayerTurn();
-	}
-
-	static void InGameAt(int turn)
-	{
-		Assert.True(FrontEnd.RunUntil(() => InGame() && Turn == turn, 60), "turn " + Turn + ", on top: " + FrontEnd.Top.GetType().Name);
-	}
-
-	static void EndTurn()
-	{
-		int turn = Turn;
-		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
-		InGameAt(turn + 1);
-	}
-
 	static SWFInGameOptions InGameOptions()
 	{
 		FrontEnd.Screen<SWFEmpireTopBar>().OnOptions(true);
-		return Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions);
+		return FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions);
 	}
 
 	[Fact]
 	public void CustomRaceTakesThePlayersSeatInTheMatchSetup()
 	{
 		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
-		Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
-		SWFRaceSelection races = Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection);
+		FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
+		SWFRaceSelection races = FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection);
 		races.OnRaceSelected("race_klackon", string.Empty);
 		races.OnNextClicked();
 		WhileTheCameraGlides();
-		SWFMatchSetup setup = Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+		SWFMatchSetup setup = FrontEnd.Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
 		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetLocalPlayer().raceKey == "race_klackon"));
 
 		setup.CustomizeRace();
-		SWFCustomRacePopup popup = Open<SWFCustomRacePopup>(() => FrontEnd.Top is UIStateCustomRacePopup);
+		SWFCustomRacePopup popup = FrontEnd.Open<SWFCustomRacePopup>(() => FrontEnd.Top is UIStateCustomRacePopup);
 		RacialPerk perk = SerializedData<RacialPerk>.ToArray().First(p => p.levels.Count > 1 && !p.isHiddenPerk);
 		popup.SetPerk(perk.key, 1);
 		popup.OnDoneClicked("Tester", "race_klackon", 1);
@@ -106,15 +81,7 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 	[Fact]
 	public void QuickMatchStartsAndEntersTheGame()
 	{
-		FrontEnd.MainMenu();
-		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
-		Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).OnQuickMatchClicked(false);
-
-		// the player presses a key once the loading is done and the server's player list naming the civilizations is in
-		SWFLoadingScreen loading = Open<SWFLoadingScreen>(() => FrontEnd.Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1);
-		loading.OnKeyPressed();
-
-		InGameAt(0);
+		FrontEnd.QuickMatch();
 		Assert.Equal(Client.GetRecommendedPlayersForCurrentConfig() - 1, Client.GetUniverse().GetPlayers().Values.Count(p => p.type == PlayerType.AI && SerializedData<RaceType>.Get(p.raceKey).type == MajorCivilization.TYPE));
 		Assert.NotEmpty(Client.GetLocalPlayerCivilization().Colonies);
 	}
@@ -122,7 +89,7 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 	[Fact]
 	public void EndTurnButtonPassesTheTurn()
 	{
-		EndTurn();
+		FrontEnd.EndTurn();
 	}
 
 	[Fact]
@@ -141,16 +108,16 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 		SWFAutoTurn autoTurn = FrontEnd.Screen<SWFAutoTurn>();
 
 		autoTurn.OnAutoTurnClicked(true);
-		int turn = Turn;
-		EndTurn();
-		InGameAt(turn + 2);
+		int turn = FrontEnd.Turn;
+		FrontEnd.EndTurn();
+		FrontEnd.InGameAt(turn + 2);
 
 		autoTurn.OnAutoTurnClicked(false);
-		Assert.True(FrontEnd.RunUntil(() => InGame() && Client.Get().ClientCanPassTurn()));
-		turn = Turn;
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.InGame() && Client.Get().ClientCanPassTurn()));
+		turn = FrontEnd.Turn;
 		var clock = System.Diagnostics.Stopwatch.StartNew();
 		FrontEnd.RunUntil(() => clock.Elapsed.TotalSeconds > 5);
-		Assert.Equal(turn, Turn);
+		Assert.Equal(turn, FrontEnd.Turn);
 	}
 
 	[Fact]
@@ -158,15 +125,15 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 	{
 		SWFInGameOptions options = InGameOptions();
 		options.OnOptionClicked(0);
-		SWFInGameSave save = Open<SWFInGameSave>(() => FrontEnd.Top is UIStateInGameSave);
+		SWFInGameSave save = FrontEnd.Open<SWFInGameSave>(() => FrontEnd.Top is UIStateInGameSave);
 
 		save.OnSaveClicked(SaveName);
-		Assert.Equal(Turn, TimelineManager.Get().GetSaveGame(SaveName).lastTurn);
+		Assert.Equal(FrontEnd.Turn, TimelineManager.Get().GetSaveGame(SaveName).lastTurn);
 		Assert.IsType<UIStateInGameOptions>(FrontEnd.Top);
 
 		// an existing name: the popup asks first (cancelled: nothing written)
 		options.OnOptionClicked(0);
-		save = Open<SWFInGameSave>(() => FrontEnd.Top is UIStateInGameSave);
+		save = FrontEnd.Open<SWFInGameSave>(() => FrontEnd.Top is UIStateInGameSave);
 		string file = Path.Combine(TimelineManager.JenkinsFolder, SaveName + ".save");
 		DateTime written = File.GetLastWriteTimeUtc(file);
 		save.OnSaveClicked(SaveName);
@@ -181,20 +148,20 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 		ClickPopup("OnPopupOk");
 		save.OnCancelClicked();
 		options.OnDoneClicked();
-		Assert.True(FrontEnd.RunUntil(InGame));
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
 	}
 
 	[Fact]
 	public void TimelineRewindsToAnEarlierTurn()
 	{
-		EndTurn();
+		FrontEnd.EndTurn();
 		FrontEnd.Screen<SWFEmpireTopBar>().OnTimelineClicked();
-		SWFTimeLapse timeLapse = Open<SWFTimeLapse>(() => FrontEnd.Top is UIStateTimeLapse);
+		SWFTimeLapse timeLapse = FrontEnd.Open<SWFTimeLapse>(() => FrontEnd.Top is UIStateTimeLapse);
 
 		timeLapse.SelectTurn(1);
 		ClickPopup("OnPopupOk");
 
-		InGameAt(1);
+		FrontEnd.InGameAt(1);
 		Assert.False(TimelineManager.Get().CanRewindTo(2));
 	}
 
@@ -203,18 +170,18 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 	{
 		int saved = TimelineManager.Get().GetSaveGame(SaveName).lastTurn;
 		InGameOptions().OnOptionClicked(1);
-		SWFSaveLoad load = Open<SWFSaveLoad>(() => FrontEnd.Top is UIStateSaveLoad);
+		SWFSaveLoad load = FrontEnd.Open<SWFSaveLoad>(() => FrontEnd.Top is UIStateSaveLoad);
 
 		load.OnLoadSavegame(SaveName);
 		ClickPopup("OnPopupOk");
 
-		InGameAt(saved);
+		FrontEnd.InGameAt(saved);
 	}
 
 	[Fact]
 	public void ExitToMenuLeavesTheMatch()
 	{
-		EndTurn();
+		FrontEnd.EndTurn();
 		InGameOptions().OnOptionClicked(4);
 		ClickPopup("OnPopupOk");
 
@@ -231,9 +198,9 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 	{
 		int last = TimelineManager.Get().GetSaveGame(TimelineManager.Get().GetDefaultSave()).lastTurn;
 		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
-		Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).OnContinueMatchClicked();
+		FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).OnContinueMatchClicked();
 
-		InGameAt(last);
+		FrontEnd.InGameAt(last);
 	}
 
 	[Fact]

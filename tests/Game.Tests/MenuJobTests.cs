@@ -14,12 +14,6 @@ using Xunit;
 [TestCaseOrderer("WrittenOrder", "Game.Tests")]
 public class MenuJobTests : IClassFixture<FrontEnd>
 {
-	static T Open<T>(Func<bool> inState) where T : SWFMovie
-	{
-		Assert.True(FrontEnd.RunUntil(() => inState() && FrontEnd.Screen<T>() != null), "no " + typeof(T).Name + ", on top: " + FrontEnd.Top.GetType().Name);
-		return FrontEnd.Screen<T>();
-	}
-
 	static JObject SavedSettings()
 	{
 		return JObject.Parse(File.ReadAllText(Path.Combine(Application.persistentDataPath, "UserSettings.json")));
@@ -42,7 +36,7 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 	{
 		FrontEnd.MainMenu();
 		FrontEnd.Screen<SWFMainMenu>().onOptionsClicked();
-		SWFOptions options = Open<SWFOptions>(() => FrontEnd.Top is UIStateOptions);
+		SWFOptions options = FrontEnd.Open<SWFOptions>(() => FrontEnd.Top is UIStateOptions);
 
 		options.OnLanguageChanged(1);
 		ClickPopup("OnPopupOk");
@@ -66,7 +60,7 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 	{
 		FrontEnd.MainMenu();
 		FrontEnd.Screen<SWFMainMenu>().onCreditsClicked();
-		SWFCredits credits = Open<SWFCredits>(() => FrontEnd.Top is UIStateCredits);
+		SWFCredits credits = FrontEnd.Open<SWFCredits>(() => FrontEnd.Top is UIStateCredits);
 
 		string shown = (string)FrontEnd.Calls(credits, "FillScreen").Single()[0];
 		Assert.Contains("protobuf-net", shown);
@@ -91,7 +85,7 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 			FrontEnd.MainMenu();
 			Client.Get().CollectMods();
 			FrontEnd.Screen<SWFMainMenu>().onModsClicked();
-			SWFModsManager manager = Open<SWFModsManager>(() => FrontEnd.Top is UIStateMods);
+			SWFModsManager manager = FrontEnd.Open<SWFModsManager>(() => FrontEnd.Top is UIStateMods);
 			Assert.Contains(names[0], (string)FrontEnd.Calls(manager, "FillMods").Last()[0]);
 			ModItem a = Client.Get().mods.Single(m => m.title == names[0]), b = Client.Get().mods.Single(m => m.title == names[1]);
 			int first = Math.Min(a.priority, b.priority);
@@ -130,7 +124,7 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 		FrontEnd.MainMenu();
 		TimelineManager.Get().AddHallOfFameScore("Menu Tester", "RACE_TYPE_HUMAN_RACE_NAME", "DIFFICULTY_EASY", 90000);
 		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
-		SWFSinglePlayer singlePlayer = Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer);
+		SWFSinglePlayer singlePlayer = FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer);
 
 		singlePlayer.OnQuickMatchClicked(true);
 
@@ -147,14 +141,14 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 	{
 		FrontEnd.MainMenu();
 		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
-		Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
-		SWFRaceSelection races = Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection);
+		FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
+		SWFRaceSelection races = FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection);
 
 		races.OnRaceSelected("race_bulrathi", string.Empty);
 		races.OnNextClicked();
 		WhileTheCameraGlides();
 
-		Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+		FrontEnd.Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
 		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetLocalPlayer().raceKey == "race_bulrathi"));
 	}
 
@@ -163,10 +157,10 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 	{
 		FrontEnd.MainMenu();
 		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
-		Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
-		Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection).OnRandomNextClicked();
+		FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
+		FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection).OnRandomNextClicked();
 		WhileTheCameraGlides();
-		SWFMatchSetup setup = Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+		SWFMatchSetup setup = FrontEnd.Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
 
 		setup.OnDifficultyChanged("difficulty_hard");
 		setup.OnPiratesChanged(false);
