@@ -16,6 +16,7 @@ namespace UnityEngine
 		static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
 		static readonly List<KeyValuePair<Object, float>> s_DestroyQueue = new List<KeyValuePair<Object, float>>();
 		static readonly List<SceneLoad> s_PendingLoads = new List<SceneLoad>();
+		static readonly List<ClipPlay> s_Clips = new List<ClipPlay>();
 		static readonly Dictionary<string, Action> s_Scenes = new Dictionary<string, Action>();
 		static readonly Dictionary<(Type, string, int), MethodInfo> s_Methods = new Dictionary<(Type, string, int), MethodInfo>();
 		static long s_Serial;
@@ -30,6 +31,14 @@ namespace UnityEngine
 			public MonoBehaviour Owner;
 			public string Method;
 			public float Time;
+		}
+
+		class ClipPlay
+		{
+			public Animator Animator;
+			public AnimationClip Clip;
+			public float End;
+			public int Frame;
 		}
 
 		class SceneLoad
@@ -51,6 +60,16 @@ namespace UnityEngine
 			Application.s_PersistentDataPath = persistentDataPath;
 			Application.s_StreamingAssetsPath = streamingAssetsPath ?? System.IO.Path.Combine(dataPath, "StreamingAssets");
 			PlayerPrefs.Unload();
+			Screen.Restore();
+			QualitySettings.Restore();
+		}
+
+		/// <summary>A key (or a mouse button, KeyCode.Mouse0 and on) held down or let go on this machine's keyboard and mouse;
+		/// the game sees it from the next frame.</summary>
+		public static void SetKey(KeyCode key, bool held)
+		{
+			if (held) Input.s_Pressed.Add(key);
+			else Input.s_Pressed.Remove(key);
 		}
 
 		/// <summary>The host's set-up for a scene, called when the game loads it by name.</summary>
@@ -65,6 +84,7 @@ namespace UnityEngine
 		{
 			s_InFrame = true;
 			Time.frameCount++;
+			Input.NextFrame();
 			ProcessSceneLoads();
 			foreach (MonoBehaviour mb in s_Behaviours.ToArray()) StartIfDue(mb);
 			for (; s_NextFixedTime <= Time.s_Time; s_NextFixedTime += Time.fixedDeltaTime > 0f ? Time.fixedDeltaTime : 0.02f)
@@ -76,6 +96,7 @@ namespace UnityEngine
 			}
 			ResumeCoroutines(false);
 			RunInvokes();
+			SendClipEvents();
 			Broadcast("LateUpdate");
 			ResumeCoroutines(true);
 			var doomed = s_DestroyQueue.FindAll(e => e.Value <= Time.time);
@@ -549,6 +570,27 @@ namespace UnityEngine
 			}
 		}
 
+		// ---- animation
+
+		// A clip an animator plays from now; one clip at a time an animator.
+		internal static void PlayClip(Animator animator, AnimationClip clip)
+		{
+			s_Clips.RemoveAll(p => ReferenceEquals(p.Animator, animator));
+			s_Clips.Add(new ClipPlay { Animator = animator, Clip = clip, End = Time.time + clip.length, Frame = Time.frameCount });
+		}
+
+		// After Update: the events of the clips that have ended (not in the frame they started), on an animator still playing.
+		static void SendClipEvents()
+		{
+			foreach (ClipPlay p in s_Clips.FindAll(p => p.Frame < Time.frameCount && Time.time >= p.End))
+			{
+				s_Clips.Remove(p);
+				if (p.Animator.isActiveAndEnabled)
+					foreach (AnimationEvent e in p.Clip.events)
+						SendMessage(p.Animator.gameObject, e.functionName, null);
+			}
+		}
+
 		// ---- scenes and quitting
 
 		// The load happens at the start of a following frame (an async one once allowSceneActivation is set).
@@ -614,6 +656,8 @@ namespace UnityEngine
 			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
 				if (mb.IsNativeObjectAlive && mb.m_Awoken && mb.m_GameObject.activeInHierarchy) Send(mb, "OnApplicationQuit");
 			if (s_QuitCancelled) return;
+			Screen.Keep();
+			QualitySettings.Keep();
 			PlayerPrefs.Save();
 			QuitRequested = true;
 		}

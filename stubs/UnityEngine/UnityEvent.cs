@@ -1,4 +1,4 @@
-// Stand-in for the engine (UnityEngine.Events): UnityEvent (plain: holds its listeners; no input raises it).
+// Stand-in for the engine (UnityEngine.Events): UnityEvent (holds its listeners; Invoke calls them, as a click does).
 using System;
 
 namespace UnityEngine.Events
@@ -7,5 +7,6 @@ namespace UnityEngine.Events
 	public class UnityEvent : UnityEventBase
 	{
 		public void AddListener(UnityAction call) { Add(call); }
+		public void Invoke() { foreach (Delegate call in Listeners()) ((UnityAction)call)(); }
 	}
 }

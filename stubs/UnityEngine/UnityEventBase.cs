@@ -10,6 +10,7 @@ namespace UnityEngine.Events
 		readonly List<Delegate> m_Listeners = new List<Delegate>();
 
 		internal void Add(Delegate listener) { m_Listeners.Add(listener); }
+		internal Delegate[] Listeners() { return m_Listeners.ToArray(); }
 
 		public void RemoveAllListeners() { m_Listeners.Clear(); }
 	}

@@ -1,5 +1,6 @@
 // Stand-in for the engine's animation (plain placeholders: animators hold their parameter values and
-// the last state played; nothing is animated and clips have no frames).
+// the last state played; nothing is animated and clips have no frames). A trigger plays the clip of its name in the
+// animator's controller, if it has one, and the clip's events are sent to the object's scripts when it ends.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -49,6 +50,11 @@ namespace UnityEngine
 
 	public class Avatar : Object { }
 
+	public class RuntimeAnimatorController : Object
+	{
+		public AnimationClip[] animationClips = new AnimationClip[0];
+	}
+
 	public class AnimatorControllerParameter
 	{
 		public string name;
@@ -72,6 +78,7 @@ namespace UnityEngine
 		readonly Dictionary<int, object> values = new Dictionary<int, object>();
 		int state;
 		public Avatar avatar;
+		public RuntimeAnimatorController runtimeAnimatorController;
 
 		public static int StringToHash(string name)
 		{
@@ -87,7 +94,15 @@ namespace UnityEngine
 		public AnimatorControllerParameter[] parameters { get { return new AnimatorControllerParameter[0]; } }
 
 		public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
-		public void SetTrigger(int id) { values[id] = true; }
+		public void SetTrigger(int id)
+		{
+			values[id] = true;
+			AnimationClip clip = runtimeAnimatorController == null ? null : System.Array.Find(runtimeAnimatorController.animationClips, c => StringToHash(c.name) == id);
+			if (clip == null) return;
+			values[id] = false;
+			state = id;
+			EngineHost.PlayClip(this, clip);
+		}
 		public void ResetTrigger(string name) { ResetTrigger(StringToHash(name)); }
 		public void ResetTrigger(int id) { values[id] = false; }
 		public void SetBool(string name, bool value) { values[StringToHash(name)] = value; }

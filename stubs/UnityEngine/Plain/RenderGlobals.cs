@@ -1,5 +1,6 @@
 // Stand-in for the engine's global render settings and immediate drawing calls: Graphics, GL, Gizmos,
-// QualitySettings, RenderSettings, GeometryUtility (plain placeholders: settings are held, nothing is drawn).
+// QualitySettings, RenderSettings, GeometryUtility (plain placeholders: settings are held, nothing is drawn; the quality
+// level is kept between starts).
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -48,6 +49,10 @@ namespace UnityEngine
 
 		public static int GetQualityLevel() { return level; }
 		public static void SetQualityLevel(int index, bool applyExpensiveChanges) { level = index; }
+
+		// Kept between starts as the player keeps it (with the display mode, in PlayerPrefs).
+		internal static void Restore() { level = PlayerPrefs.GetInt("UnityGraphicsQuality", 3); }
+		internal static void Keep() { PlayerPrefs.SetInt("UnityGraphicsQuality", level); }
 	}
 
 	public static class RenderSettings
