@@ -37,7 +37,7 @@ public static class Scenes
 	static GameObject BootRoot(params Type[] extra)
 	{
 		GameObject root = Root("VelnotoGame");
-		Child(root, "Input", typeof(InputManager), typeof(GameInput), typeof(QuickShortcuts), typeof(Keybinding.ControlMappingCustom));
+		InputData.Fill(Child(root, "Input", typeof(InputManager), typeof(GameInput), typeof(QuickShortcuts), typeof(Keybinding.ControlMappingCustom)).GetComponent<InputManager>());
 		GameObject canvas = Child(root, "Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
 		Child(canvas, "Version", typeof(UIVersion));
 		GameObject uiCamera = Child(root, "UI Camera", typeof(Camera), typeof(VelnotoBlur), typeof(UIManager));
