@@ -8,6 +8,7 @@ using Backend.Civilizations;
 using Rewired;
 using UnityEngine;
 using UnityEngine.Audio;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 public static class Scenes
@@ -38,8 +39,10 @@ public static class Scenes
 	{
 		GameObject root = Root("VelnotoGame");
 		InputData.Fill(Child(root, "Input", typeof(InputManager), typeof(GameInput), typeof(QuickShortcuts), typeof(Keybinding.ControlMappingCustom)).GetComponent<InputManager>());
-		GameObject canvas = Child(root, "Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
+		GameObject canvas = Child(root, "UI Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
 		Child(canvas, "Version", typeof(UIVersion));
+		Child(root, "EventSystem", typeof(EventSystem));
+		LoginUI.Register();
 		GameObject uiCamera = Child(root, "UI Camera", typeof(Camera), typeof(VelnotoBlur), typeof(UIManager));
 		Child(root, "AudioManager", typeof(AudioManager)).GetComponent<AudioManager>().masterMixer = new AudioMixer();
 		Child(root, "CursorManager", typeof(CursorManager)).GetComponent<CursorManager>().Cursors = new List<CursorManager.CursorData> { new CursorManager.CursorData() };
