@@ -19,13 +19,26 @@ public class FrontEnd : IDisposable
 
 	public FrontEnd()
 	{
-		NewProcess();
 		Application.logMessageReceivedThreaded += OnLog;
+		Boot();
+	}
+
+	static void Boot()
+	{
+		NewProcess();
 		Scenes.Register();
 		EngineHost.RegisterScene("Empty", () => { });
 		Application.LoadLevel("Startup");
 		if (!RunUntil(InMainMenu))
 			throw new InvalidOperationException("the boot did not reach the main menu");
+	}
+
+	// The program started again in the same folders (after it quit), as the next start of the player finds them.
+	public static void Restart()
+	{
+		Stop();
+		EngineHost.SetPaths(Application.dataPath, Application.persistentDataPath);
+		Boot();
 	}
 
 	// The engine stand-in's folders for a test class: the repository's data, and a persistent folder of its own
@@ -140,13 +153,18 @@ public class FrontEnd : IDisposable
 	public void Dispose()
 	{
 		Application.logMessageReceivedThreaded -= OnLog;
+		Stop();
+		Directory.Delete(temp, true);
+	}
+
+	static void Stop()
+	{
 		Client.Get().ShutdownClient();
 		Application.LoadLevel("Empty");
 		if (VelnotoGame.Get() != null)
 			UnityEngine.Object.Destroy(VelnotoGame.Get().gameObject);
 		EngineHost.RunFrame();
 		EngineHost.RunFrame();
-		Directory.Delete(temp, true);
 	}
 
 	static string Here([CallerFilePath] string path = "") { return Path.GetDirectoryName(path); }

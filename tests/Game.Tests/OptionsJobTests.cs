@@ -1,0 +1,183 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// The options' key bindings and display settings, and the account sign-in screen, clicked through on the booted program
+// in the order written; the program quits and starts again in the same folders before the bindings are restored.
+[TestCaseOrderer("WrittenOrder", "Game.Tests")]
+public class OptionsJobTests : IClassFixture<FrontEnd>
+{
+	const int Keyboard = 0;
+	static bool restarted;
+
+	public OptionsJobTests()
+	{
+		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
+	}
+
+	static SWFOptions Options()
+	{
+		if (FrontEnd.Top is UIStateMainMenu)
+			FrontEnd.Screen<SWFMainMenu>().onOptionsClicked();
+		return FrontEnd.Open<SWFOptions>(() => FrontEnd.Top is UIStateOptions);
+	}
+
+	static string ControlsTab(SWFOptions options)
+	{
+		return (string)FrontEnd.Calls(options, "FillControlsOptions").Last()[0];
+	}
+
+	// The player clicks an action's key on the controls tab and presses a key; the tab shows the bindings anew.
+	static string Bind(SWFOptions options, string action, KeyCode key)
+	{
+		options.OnBindingClicked(action, Keyboard);
+		EngineHost.SetKey(key, true);
+		bool bound = FrontEnd.RunUntil(() => !GameInput.Get().controlMappingCustom.hasActionClicked, 2);
+		EngineHost.SetKey(key, false);
+		Assert.True(bound);
+		return (string)FrontEnd.Calls(options, "UpdateKeyBindings").Last()[0];
+	}
+
+	// The player leaves the options and exits the game; the program starts again.
+	static void NextStart()
+	{
+		if (restarted)
+			return;
+		restarted = true;
+		Options().OnBackClicked();
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu));
+		FrontEnd.Screen<SWFMainMenu>().onExitGameClicked();
+		Assert.True(FrontEnd.RunUntil(() => EngineHost.QuitRequested));
+		FrontEnd.Restart();
+	}
+
+	// None but a start's on a machine without GOG Galaxy and the sign-in's for its absent client ids (assets/file2.enc).
+	static void NoErrors()
+	{
+		lock (FrontEnd.Errors) Assert.Equal("", string.Join("\n", FrontEnd.Errors.Where(e => !e.Contains("file2.enc") && !e.Contains("GOG Galaxy is not available"))));
+	}
+
+	[Fact]
+	public void AKeyIsReboundOnTheControlsTab()
+	{
+		SWFOptions options = Options();
+		Assert.Contains("FE_CONTROLS_PASS_TURN@keyBinding@N@PASS_TURN@0", ControlsTab(options));
+
+		Assert.Contains("0^PASS_TURN^F12|", Bind(options, "PASS_TURN", KeyCode.F12));
+		Assert.Equal("F12", GameInput.Get().GetKeyForAction(GameInput.StrategyActions.PASS_TURN));
+		NoErrors();
+	}
+
+	[Fact]
+	public void AKeyTakenByAnotherActionIsTakenFromIt()
+	{
+		string shown = Bind(Options(), "FLEET_SCREEN", KeyCode.E);
+
+		Assert.Contains("0^EMPIRE_SCREEN^FE_NONE|0^FLEET_SCREEN^E|", shown);
+		NoErrors();
+	}
+
+	[Fact]
+	public void DisplaySettingsAreReadBackAtTheNextStart()
+	{
+		SWFOptions options = Options();
+		options.OnQualityChanged("1");
+		options.OnResolutionChanged("1280x720");
+		FrontEnd.Screen<SWFPopup>().OnPopupButtonClicked("OnPopupOk");
+
+		NextStart();
+
+		Assert.Equal(1, QualitySettings.GetQualityLevel());
+		Assert.Equal(1280, Screen.width);
+		Assert.Equal(720, Screen.height);
+		Assert.StartsWith("FE_OPTIONS_RESOLUTION^1280x720~1600x900~1920x1080~^0|", (string)FrontEnd.Calls(Options(), "FillGraphicsOptions").Last()[0]);
+		NoErrors();
+	}
+
+	[Fact]
+	public void BindingsAreKeptAtTheNextStart()
+	{
+		NextStart();
+
+		string tab = ControlsTab(Options());
+		Assert.Contains("FE_CONTROLS_EMPIRE_SCREEN@keyBinding@FE_NONE@EMPIRE_SCREEN@0~FE_CONTROLS_FLEET_SCREEN@keyBinding@E@", tab);
+		Assert.Contains("FE_CONTROLS_PASS_TURN@keyBinding@F12@", tab);
+		NoErrors();
+	}
+
+	[Fact]
+	public void TheControlDefaultsAreRestored()
+	{
+		SWFOptions options = Options();
+		options.onControlDefaultsClicked();
+
+		string tab = ControlsTab(options);
+		Assert.Contains("FE_CONTROLS_EMPIRE_SCREEN@keyBinding@E@EMPIRE_SCREEN@0~FE_CONTROLS_FLEET_SCREEN@keyBinding@F@", tab);
+		Assert.Contains("FE_CONTROLS_PASS_TURN@keyBinding@N@", tab);
+		NoErrors();
+	}
+
+	static GameObject Layer(string name)
+	{
+		return GameObject.Find(name);
+	}
+
+	static string Text(GameObject layer, string child)
+	{
+		return layer.transform.Find(child).GetComponent<Text>().text;
+	}
+
+	// The player types into a field and leaves it.
+	static void Type(GameObject layer, string field, string text)
+	{
+		InputField input = layer.transform.Find(field).GetComponent<InputField>();
+		input.text = text;
+		input.onValueChange.Invoke(text);
+		input.onEndEdit.Invoke(text);
+	}
+
+	[Fact]
+	public void TheSignInScreenChecksItsFieldsAndShowsTheServersError()
+	{
+		if (FrontEnd.Top is UIStateOptions)
+			FrontEnd.Screen<SWFOptions>().OnBackClicked();
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu));
+		FrontEnd.Screen<SWFMainMenu>().onWGNetClicked();
+		UIStateDravazaNetLogin state = Assert.IsType<UIStateDravazaNetLogin>(FrontEnd.Top);
+		Assert.Equal("FE_WG_LOGIN_POPUP_HELPER_CHECK_WARGAMING_ACCOUNT_TITLE", Text(Layer("Popup Helper Layer"), "Title Text"));
+
+		// the sign-in form (shown while no account is bound): a password and no e-mail can't be sent, an e-mail needs an @
+		state.ShowInOptions();
+		EngineHost.RunFrame();
+		GameObject form = Layer("Login Existing Account Layer");
+		Type(form, "Password Input Field", "secret");
+		Assert.False(form.transform.Find("Sign In Button").GetComponent<Button>().interactable);
+		Type(form, "E-Mail Input Field", "player");
+		Assert.True(form.transform.Find("Email Helper Text").gameObject.activeSelf);
+
+		// the account check finds no server: the screen's own error, then it closes
+		Assert.True(FrontEnd.RunUntil(() => Text(Layer("Popup Helper Layer"), "Title Text") == "FE_WG_LOGIN_POPUP_HELPER_UNKNOWN_ERROR_TITLE", 2));
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu && Layer("Popup Helper Layer") == null, 5));
+		NoErrors();
+	}
+
+	[Fact]
+	public void TheOptionsAccountButtonsOpenTheSignInScreen()
+	{
+		SWFOptions options = Options();
+		options.onDORMEVIKButtonClicked();
+		Assert.IsType<UIStateDravazaNetLogin>(FrontEnd.Top);
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateOptions && Layer("Popup Helper Layer") == null, 5));
+
+		// a free code is asked for: the request finds no server, the screen says so and closes at OK
+		options.onDORMEVIKActionClicked();
+		Assert.True(FrontEnd.RunUntil(() => Layer("Confirm Popup Layer") != null));
+		GameObject popup = Layer("Confirm Popup Layer");
+		Assert.Equal("Failed to get reedem code! Error: [Cannot connect to destination host]", Text(popup, "Message Text"));
+		popup.transform.Find("Accept Button").GetComponent<Button>().onClick.Invoke();
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateOptions && Layer("Confirm Popup Layer") == null));
+		NoErrors();
+	}
+}
