@@ -1,12 +1,22 @@
-// Stand-in for the GOG Galaxy SDK listener classes (no Galaxy on this machine): the game derives from them and
-// overrides the callbacks; with no SDK running, none is ever called.
+// Stand-in for the GOG Galaxy SDK listener classes: the game derives from them and overrides the callbacks. A listener
+// is registered while it lives (from its creation to Dispose); GalaxyInstance.ProcessData calls the registered ones.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Galaxy.Api
 {
 	public abstract class GalaxyListener : IDisposable
 	{
-		public void Dispose() { }
+		static readonly List<GalaxyListener> registered = new List<GalaxyListener>();
+
+		protected GalaxyListener() { lock (registered) registered.Add(this); }
+
+		public void Dispose() { lock (registered) registered.Remove(this); }
+
+		internal static List<T> Registered<T>() where T : class { lock (registered) return registered.OfType<T>().ToList(); }
+
+		internal static void Clear() { lock (registered) registered.Clear(); }
 	}
 
 	public abstract class IAuthListener : GalaxyListener
@@ -20,7 +30,7 @@ namespace Galaxy.Api
 
 	public abstract class IEncryptedAppTicketListener : GalaxyListener
 	{
-		public enum FailureReason { }
+		public enum FailureReason { FAILURE_REASON_UNDEFINED }
 
 		public abstract void OnEncryptedAppTicketRetrieveSuccess();
 		public abstract void OnEncryptedAppTicketRetrieveFailure(FailureReason failureReason);
