@@ -306,6 +306,7 @@ public class NetworkLayer
         if (gi == null)
         {
             UnityEngine.Debug.LogError("Game " + gameID + " not found");
+            OnJoinFailed();
             return false;
         }
 
