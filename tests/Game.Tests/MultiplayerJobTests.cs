@@ -1,14 +1,122 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using Backend.Core;
 using UnityEngine;
 using Xunit;
 
-// Multiplayer on this machine: GOG Galaxy cannot start (its stand-in's InitLocal throws), so NetworkLayer.Initialize
-// leaves the game without a network (it creates no other back end) and turns multiplayer off. What the jobs do in
-// the single-player match, through the local server, is tested here; the class below tests the "no network" paths.
-public class MultiplayerJobTests : IClassFixture<PlayerMatch>
+// Multiplayer on this machine, over the GOG Galaxy stand-in (lobbies in a shared folder, packets over loopback): this
+// program hosts a game through the screens; a second program, started as `Host.exe --join NAME` (host/Joiner.cs),
+// finds it in its browser, joins and plays its part, printing what it sees.
+[TestCaseOrderer("WrittenOrder", "Game.Tests")]
+public class MultiplayerJobTests : IClassFixture<FrontEnd>
 {
-	static Universe Universe { get { return PlayerMatch.Universe; } }
+	static int Humans()
+	{
+		return Client.GetUniverse().GetPlayers().Values.Count(p => !p.IsAIPlayer() && p.status == PlayerStatus.Connected);
+	}
+
+	static bool Shown(SWFMovie movie, string method, Func<object[], bool> with)
+	{
+		return movie != null && FrontEnd.Calls(movie, method).Any(with);
+	}
+
+	[Fact]
+	public void JoiningAGameNoLongerListedShowsTheFailure()
+	{
+		FrontEnd.Screen<SWFMainMenu>().onMultiPlayerClicked();
+		SWFBrowser browser = FrontEnd.Open<SWFBrowser>(() => FrontEnd.Top is UIStateBrowser);
+
+		// the browser's ids count from 10000
+		browser.onJoinClicked("9999");
+
+		// (a movie gets its Flash root a frame after it is made)
+		SWFPopup popup = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup && FrontEnd.Screen<SWFPopup>().GetRoot() != null);
+		Assert.Equal(Localization.Get().GetText("FE_CONNECTION_FAILED_POPUP_MESSAGE"), FrontEnd.Calls(popup, "SetData").Last()[1]);
+		popup.OnPopupButtonClicked("OK");
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateBrowser));
+		Assert.Equal(NetworkLayer.Mode.None, NetworkLayer.Get().GetMode());
+		FrontEnd.Screen<SWFBrowser>().OnBtnBackClicked();
+	}
+
+	[Fact]
+	public void TwoProgramsHostJoinChatAndPlayTurns()
+	{
+		string game = "job test " + Process.GetCurrentProcess().Id;
+		FrontEnd.MainMenu();
+		FrontEnd.Screen<SWFMainMenu>().onMultiPlayerClicked();
+		FrontEnd.Open<SWFBrowser>(() => FrontEnd.Top is UIStateBrowser).onCreateClicked();
+		FrontEnd.Screen<SWFCreateGame>().OnCreateGameClicked(game, false, false);
+		SWFMatchSetup setup = FrontEnd.Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup && Client.GetLocalPlayer() != null);
+		Assert.True(NetworkLayer.Get().IsMultiplayerHost());
+		setup.OnTurnTimerChanged("15");
+
+		var said = new List<string>();
+		string home = Path.Combine(Path.GetTempPath(), "joiner-" + Process.GetCurrentProcess().Id);
+		var start = new ProcessStartInfo("mono", "Host.exe --data \"" + Data() + "\" --persistent \"" + Path.Combine(home, "persistent") + "\" --join \"" + game + "\"")
+		{
+			WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+			UseShellExecute = false,
+			RedirectStandardOutput = true,
+		};
+		start.EnvironmentVariables["HOME"] = home;
+		using (Process joiner = Process.Start(start))
+			try
+			{
+				joiner.OutputDataReceived += (sender, line) => { if (line.Data != null && line.Data.StartsWith("[")) lock (said) said.Add(line.Data); };
+				joiner.BeginOutputReadLine();
+				Func<Func<string, bool>, bool> joinerSaid = line => { lock (said) return said.Any(line); };
+
+				// the joiner finds the game and enters the lobby, where both see two players; the chat lines cross
+				Assert.True(FrontEnd.RunUntil(() => Humans() == 2, 300), "nobody joined");
+				SWFChatWidget chat = FrontEnd.Screen<SWFChatWidget>();
+				Assert.True(FrontEnd.RunUntil(() => Shown(chat, "AddText", c => ((string)c[0]).Contains("]: hello from the joiner")), 120), "no chat line from the joiner");
+				chat.SendChat("hello from the host <3");
+				Assert.True(FrontEnd.RunUntil(() => Client.GetUniverse().GetPlayers().Values.All(p => p.IsAIPlayer() || p.ready), 120), "the joiner is not ready");
+				Assert.True(FrontEnd.RunUntil(() => joinerSaid(l => l == "[join] in the lobby with 2 players"), 30));
+				Assert.True(FrontEnd.RunUntil(() => joinerSaid(l => l.StartsWith("[join] chat: [<font color='#") && l.EndsWith("</font>]: hello from the host &lt;3</br>")), 30));
+
+				// the host starts the match; both load it (the loading screen in its multiplayer view) and enter the galaxy
+				setup.OnBtnStartGameClicked();
+				SWFLoadingScreen loading = FrontEnd.Open<SWFLoadingScreen>(() => FrontEnd.Top is UIStateLoading);
+				Assert.True(Shown(loading, "SetViewState", c => (bool)c[0]));
+				FrontEnd.InGameAt(0);
+				Assert.True(FrontEnd.RunUntil(() => joinerSaid(l => l == "[join] in the galaxy view at turn 0"), 120));
+
+				// the joiner ends its turn: the host, the last one playing, sees the turn timer run; the turn ends when it
+				// ends its turn too
+				SWFMultiplayerBar bar = FrontEnd.Screen<SWFMultiplayerBar>();
+				Assert.True(FrontEnd.RunUntil(() => Shown(bar, "SetTimerVisibility", c => (bool)c[0]), 120), "no turn timer");
+				Assert.True(Shown(bar, "UpdateTimer", c => (string)c[0] == "00:15"));
+				Assert.Equal(0, FrontEnd.Turn);
+				FrontEnd.EndTurn();
+
+				// at turn 1 the joiner leaves the match; the host goes on alone, the joiner's empire played by the AI
+				Assert.True(FrontEnd.RunUntil(() => joiner.HasExited, 240), "the joiner did not leave");
+				Assert.Equal(0, joiner.ExitCode);
+				Assert.True(joinerSaid(l => l == "[join] turn 1") && joinerSaid(l => l == "[join] left the match"));
+				Assert.True(FrontEnd.RunUntil(() => Client.GetUniverse().GetPlayers().Values.Any(p => p.left), 60), "the host did not see the joiner leave");
+				FrontEnd.EndTurn();
+			}
+			finally
+			{
+				if (!joiner.HasExited)
+					joiner.Kill();
+				if (Directory.Exists(home))
+					Directory.Delete(home, true);
+			}
+	}
+
+	static string Data([CallerFilePath] string here = "") { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../data")); }
+}
+
+// The rules the multiplayer match rests on, run through the local server of a quick match.
+public class MultiplayerRulesTests : IClassFixture<FrontEndMatch>
+{
+	static Universe Universe { get { return Client.GetUniverse(); } }
 
 	// What the game logs (both threads) while the action runs, until the condition holds on it.
 	static string Logged(System.Action act, System.Func<string, bool> until = null)
@@ -21,33 +129,17 @@ public class MultiplayerJobTests : IClassFixture<PlayerMatch>
 		{
 			act();
 			if (until != null)
-				Assert.True(PlayerMatch.RunUntil(() => until(text())), "not logged");
+				Assert.True(FrontEnd.RunUntil(() => until(text())), "not logged");
 		}
 		finally { Application.logMessageReceivedThreaded -= keep; }
 		return text();
 	}
 
 	[Fact]
-	public void ChatReachesTheClientThroughTheServer()
-	{
-		string said = null;
-		Player who = null;
-		DelegateOnChat before = Client.Get().CBOnChat;
-		Client.Get().CBOnChat = (message, player) => { said = message; who = player; };
-		try
-		{
-			PlayerMatch.Send(new ActionChat("hello", false), () => said != null);
-			Assert.Equal("hello", said);
-			Assert.Same(Client.GetLocalPlayer(), who);
-		}
-		finally { Client.Get().CBOnChat = before; }
-	}
-
-	[Fact]
 	public void TurnTimerRunningOutEndsTheHumansTurn()
 	{
 		// The server counts the time in its players' stage, which starts with the first new turn.
-		PlayerMatch.EndTurn();
+		FrontEnd.EndTurn();
 		int turn = Universe.turn;
 		Client.LockServer();
 		try
@@ -61,21 +153,21 @@ public class MultiplayerJobTests : IClassFixture<PlayerMatch>
 		}
 		finally { Client.UnlockServer(); }
 
-		Assert.True(PlayerMatch.RunUntil(() => Universe.turn > turn && Client.Get().ClientCanPassTurn(), 120), "the timer did not end the turn");
+		Assert.True(FrontEnd.RunUntil(() => Universe.turn > turn && Client.Get().ClientCanPassTurn(), 120), "the timer did not end the turn");
 	}
 
 	[Fact]
 	public void OutOfSyncInSinglePlayerGivesTheServerTheClientUniverse()
 	{
 		Client.GetLocalPlayerCivilization().billionCredits += 500;
-		string log = Logged(PlayerMatch.EndTurn);
+		string log = Logged(FrontEnd.EndTurn);
 
 		Assert.Contains("game out of sync", log);
 		Assert.False(Client.Get().OutOfSync);
 		Client.LockServer();
 		try { Assert.Equal(Client.GetLocalPlayerCivilization().billionCredits, Server.GetUniverse().GetCivilizationByID(Client.GetLocalCivilizationID()).billionCredits); }
 		finally { Client.UnlockServer(); }
-		PlayerMatch.EndTurn();
+		FrontEnd.EndTurn();
 	}
 
 	[Fact]
@@ -91,47 +183,5 @@ public class MultiplayerJobTests : IClassFixture<PlayerMatch>
 			Assert.Contains("Player-Remote Universe." + Universe.GetChecksumName() + "Civilization", log);
 		}
 		finally { Client.Get().OutOfSync = false; }
-	}
-}
-
-public class MultiplayerWithoutNetworkTests : IClassFixture<PlayerMatch>
-{
-	[Fact]
-	public void BrowseFindsNoGames()
-	{
-		bool listed = false;
-		System.Action heard = () => listed = true;
-		Client.Get().CBOnGameListUpdated += heard;
-		try
-		{
-			Assert.False(Client.Get().multiplayerAvailable);
-			NetworkLayer.Get().RefreshGameList();
-			PlayerMatch.RunUntil(() => listed, 1);
-			Assert.False(listed);
-			Assert.Empty(NetworkLayer.Get().Games);
-		}
-		finally { Client.Get().CBOnGameListUpdated -= heard; }
-	}
-
-	[Fact]
-	public void JoinReachesNoHost()
-	{
-		Client.Get().JoinGame(1);
-		PlayerMatch.RunUntil(() => NetworkLayer.Get().IsConnectedToHost(), 2);
-		Assert.False(NetworkLayer.Get().IsConnectedToHost());
-		Assert.Null(Client.GetLocalPlayer());
-		Assert.Equal(ClientState.PreMatch, Client.Get().GetState());
-	}
-
-	[Fact]
-	public void HostStartsTheServerButGetsNoLobby()
-	{
-		Client.Get().ResetGame();
-		Assert.True(Client.Get().CreateHost("test game"));
-		Assert.True(NetworkLayer.Get().IsMultiplayerHost());
-		Assert.Equal(ServerState.Prematch, Server.Get().GetState());
-		// Only the platform network's "lobby created" answer connects the host to its own server.
-		PlayerMatch.RunUntil(() => Client.GetLocalPlayer() != null, 2);
-		Assert.Null(Client.GetLocalPlayer());
 	}
 }
