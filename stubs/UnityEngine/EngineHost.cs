@@ -77,6 +77,8 @@ namespace UnityEngine
 			ResumeCoroutines(false);
 			RunInvokes();
 			Broadcast("LateUpdate");
+			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
+				if (mb.m_Awoken && mb.isActiveAndEnabled) Render(mb);
 			ResumeCoroutines(true);
 			var doomed = s_DestroyQueue.FindAll(e => e.Value <= Time.time);
 			s_DestroyQueue.RemoveAll(e => e.Value <= Time.time);
@@ -88,6 +90,16 @@ namespace UnityEngine
 			Time.s_UnscaledTime += FrameStep;
 			Time.s_Time += Time.deltaTime;
 			s_InFrame = false;
+		}
+
+		// A script on an enabled camera hears of its rendering: OnPreRender before, OnPostRender after.
+		internal static void Render(MonoBehaviour mb)
+		{
+			if (FindMethod(mb.GetType(), "OnPreRender", 0) == null && FindMethod(mb.GetType(), "OnPostRender", 0) == null) return;
+			Camera camera = mb.GetComponent<Camera>();
+			if (camera == null || !camera.isActiveAndEnabled) return;
+			Send(mb, "OnPreRender");
+			Send(mb, "OnPostRender");
 		}
 
 		static void StartIfDue(MonoBehaviour mb)

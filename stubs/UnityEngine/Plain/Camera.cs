@@ -1,5 +1,6 @@
-// Stand-in for the engine's Camera (plain placeholder: holds its settings, renders nothing; the point
-// conversions do the plain perspective/orthographic math from the camera transform and the Screen size).
+// Stand-in for the engine's Camera (plain placeholder: holds its settings, renders nothing, though its scripts hear of
+// each render; the point conversions do the plain perspective/orthographic math from the camera transform and the
+// Screen size).
 namespace UnityEngine
 {
 	public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
@@ -86,6 +87,10 @@ namespace UnityEngine
 
 		public void SetReplacementShader(Shader shader, string replacementTag) { }
 
-		public void Render() { }
+		public void Render()
+		{
+			foreach (Component c in gameObject.m_Components.ToArray())
+				if (c is MonoBehaviour && ((MonoBehaviour)c).isActiveAndEnabled) EngineHost.Render((MonoBehaviour)c);
+		}
 	}
 }
