@@ -15,11 +15,11 @@ static class Stages
 		{ "GalaxyView", GalaxyView },
 		{ "DiplomacyView", DiplomacyView },
 		{ "ResearchView", ResearchView },
-		{ "AudienceView", o => o.AddComponent<StageAudienceView>() },
+		{ "AudienceView", AudienceView },
 		{ "ShipBlueprintView", o => o.AddComponent<StageShipBlueprintView>() },
 		{ "TacticalView", o => o.AddComponent<StageTacticalView>() },
 		{ "GalacticCouncilView", o => o.AddComponent<StageGalacticCouncilView>() },
-		{ "GNNView", o => o.AddComponent<StageGNNView>() },
+		{ "GNNView", GNNView },
 		{ "CinematicVictoryView", o => o.AddComponent<StageCinematicVictoryView>() },
 		{ "GuardianView", o => o.AddComponent<StageGuardianView>() },
 		{ "StellarConverterView", o => o.AddComponent<StageStellarConverterView>() },
@@ -141,10 +141,62 @@ static class Stages
 	static Stage ResearchView(GameObject stageObject)
 	{
 		var stage = stageObject.AddComponent<StageResearchView>();
-		Placeholders.Fill(stage, "Container");
+		Placeholders.Add(Placeholders.Fill(stage, "Container", "blackFade"), typeof(MeshRenderer));
 		foreach (RaceType race in SerializedData<RaceType>.ToArray())
 			Placeholders.Resource("ContentPrefabs/Mentats/" + race.filename + "_mentat", typeof(Animator), typeof(MentatVisual));
 		return stage;
+	}
+
+	// The news studio: the director with the two anchor robots (a jaw each) and the camera rig, whose camera moves to
+	// one of six shots and whose render starts the broadcast; the intro video screen; a silent clip for each news sound.
+	static Stage GNNView(GameObject stageObject)
+	{
+		stageObject.name = "GNN";
+		var stage = stageObject.AddComponent<StageGNNView>();
+		stage.video = Scenes.Child(stageObject, "Video", typeof(MeshRenderer), typeof(VideoTexture)).GetComponent<VideoTexture>();
+		var director = Scenes.Child(stageObject, "Director", typeof(GNNDirectorController)).GetComponent<GNNDirectorController>();
+		director.gnn_male_robot = Robot(stageObject, "Anchor 1");
+		director.gnn_female_robot = Robot(stageObject, "Anchor 2");
+		GameObject rig = Scenes.Child(stageObject, "Camera Rig", typeof(Animator), typeof(GNNCameraController));
+		var shots = Scenes.Child(rig, "Camera", typeof(Camera), typeof(GNNCameraSwitch), typeof(CameraPreRendererHelper)).GetComponent<GNNCameraSwitch>();
+		shots.Cameras = Enumerable.Range(0, 6).Select(i => Scenes.Child(rig, "Shot " + i).transform).ToArray();
+		rig.GetComponent<GNNCameraController>().cameraSwitch = shots;
+		Scenes.Child(rig, "Black Fade", typeof(MeshRenderer), typeof(BlackFade));
+		director.gnn_camera = rig.transform;
+		foreach (GNNEvent news in SerializedData<GNNEvent>.ToArray())
+			foreach (string sound in news.GetEventTypesArray().SelectMany(t => t.steps).SelectMany(step => step.sounds))
+				EngineHost.RegisterResource(GNNEvent.GNN_SOUNDS_PATH + sound, new AudioClip());
+		AudioSources("GenericMusic", "GNN/Anchor1", "GNN/Anchor2");
+		return stage;
+	}
+
+	// The audience scene of each race (ContentPrefabs/Audiences/race_<race file>_audience, the Antarans' in lower case)
+	// that StageAudienceView.Launch instantiates: its render settings, its camera (SceneInfo) on a rig, and the emperor
+	// (AudienceCharacterController) with its black fade.
+	static Stage AudienceView(GameObject stageObject)
+	{
+		stageObject.name = "AudienceView";
+		var stage = stageObject.AddComponent<StageAudienceView>();
+		GameObject audience = Placeholders.Prefab("Audience", typeof(RenderSettingsApply), typeof(SceneInfo));
+		audience.GetComponent<SceneInfo>().SceneCamera = Scenes.Child(Scenes.Child(audience, "Camera Rig"), "Camera", typeof(Camera)).GetComponent<Camera>();
+		Scenes.Child(Scenes.Child(audience, "Emperor", typeof(AudienceCharacterController)), "Black Fade", typeof(MeshRenderer), typeof(BlackFade));
+		foreach (string race in SerializedData<RaceType>.ToArray().Select(r => r.filename).Concat(new[] { "antaran" }))
+			EngineHost.RegisterResource("ContentPrefabs/Audiences/race_" + race + "_audience", audience);
+		return stage;
+	}
+
+	// The sound sources AudioManager.PlayDirect clones (Audio/AudioSources/<name>).
+	static void AudioSources(params string[] names)
+	{
+		foreach (string name in names)
+			Placeholders.Resource("Audio/AudioSources/" + name, typeof(AudioSource), typeof(AudioSourceConfig));
+	}
+
+	static Transform Robot(GameObject stageObject, string name)
+	{
+		GameObject robot = Scenes.Child(stageObject, name, typeof(GNNRobotController));
+		robot.GetComponent<GNNRobotController>().jawBone = Scenes.Child(robot, "Jaw").transform;
+		return robot.transform;
 	}
 
 	// One sprite per value of the enum that indexes the array.
