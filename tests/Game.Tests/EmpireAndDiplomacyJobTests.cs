@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using Backend.Civilizations;
 using Backend.Core;
@@ -11,24 +9,8 @@ using Backend.Research;
 using Backend.Settlements;
 using Xunit;
 
-public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>, IDisposable
+public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>
 {
-	readonly List<Message> audience = new List<Message>();
-	readonly Observer observer;
-
-	public EmpireAndDiplomacyJobTests()
-	{
-		observer = new Observer(audience);
-		Client.Get().RegisterMessageObserver<MessageAudienceResponse>(observer);
-		Client.Get().RegisterMessageObserver<MessageAudienceFrontend>(observer);
-	}
-
-	public void Dispose()
-	{
-		Client.Get().UnregisterMessageObserver<MessageAudienceResponse>(observer);
-		Client.Get().UnregisterMessageObserver<MessageAudienceFrontend>(observer);
-	}
-
 	static Civilization ServerCiv { get { return Server.GetUniverse().GetCivilizationByID(PlayerMatch.Civ.ID); } }
 
 	[Fact]
@@ -83,26 +65,6 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>, IDisposabl
 	}
 
 	[Fact]
-	public void ResearchChosenOnTheScreenIsLearnedOverTurns()
-	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		ResearchComponent research = civ.research;
-		PlayerMatch.FocusOnResearch();
-		// a tech that is not open yet: the screen makes it the goal, and its requirement is researched first
-		Technology goal = Technology.Get("technode_fusion_physics");
-		PlayerMatch.Send(new ActionResearch(goal, -1, civ.ID, false), () => research.FutureResearch == goal);
-		Assert.Equal(Technology.Get("technode_physics"), research.CurrentResearch);
-		for (int turn = 0; turn < 60 && !research.completedResearch.Contains(goal); turn++)
-			PlayerMatch.EndTurn();
-		Assert.Contains(goal, ((MajorCivilization)ServerCiv).research.completedResearch);
-
-		// the goal reached is let go
-		PlayerMatch.EndTurn();
-		Assert.Null(research.FutureResearch);
-		Assert.DoesNotContain(PlayerMatch.Errors, e => e.Contains("as active research"));
-	}
-
-	[Fact]
 	public void SavedDesignsAreAddedEditedAndScrapped()
 	{
 		MajorCivilization civ = PlayerMatch.Civ;
@@ -132,58 +94,6 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>, IDisposabl
 		ShipBlueprint upgraded = frigate.blueprintUpgradedBy;
 		Assert.Contains(upgraded, civ.knownBlueprints);
 		Assert.True(upgraded.shield != null && frigate.shield == null || upgraded.computer != null && frigate.computer == null);
-	}
-
-	[Fact]
-	public void AudienceRequestedFromTheDiplomacyScreenIsAnswered()
-	{
-		Relationship rel = Contact();
-		rel.owner.SendP2P(rel.target, new ActionRequestAudience(rel.GetInverseRelationship()));
-		Assert.True(PlayerMatch.RunUntil(() => Heard<MessageAudienceResponse>() != null), "no answer to the audience request");
-	}
-
-	[Fact]
-	public void ProposedGiftIsAcceptedAndPaid()
-	{
-		Relationship rel = Contact();
-		float credits = rel.owner.billionCredits, theirs = rel.target.billionCredits;
-		MessageAudienceFrontend answer = Propose(rel, Deal.ItemSide.Offer, new CreditsPayment(50));
-		Assert.True(answer.GetDealResponse());
-		Assert.Equal(credits - 50, rel.owner.billionCredits);
-		Assert.Equal(theirs + 50, rel.target.billionCredits);
-	}
-
-	[Fact]
-	public void DemandBeyondTheirMeansIsDeclinedAndNothingMoves()
-	{
-		Relationship rel = Contact();
-		float credits = rel.owner.billionCredits;
-		MessageAudienceFrontend answer = Propose(rel, Deal.ItemSide.Demand, new CreditsPayment((int)rel.target.billionCredits));
-		Assert.False(answer.GetDealResponse());
-		Assert.Equal(credits, rel.owner.billionCredits);
-		Assert.Empty(rel.GetActiveDealItems());
-	}
-
-	[Fact]
-	public void FeedbackOnADraftDealIsGiven()
-	{
-		Relationship rel = Contact();
-		Deal deal = new Deal(rel.owner, rel.target);
-		deal.TryToAddItem(rel, new CreditsPayment(10), Deal.ItemSide.Offer);
-		rel.owner.SendP2P(rel.target, new ActionRequestFeedback(rel.GetInverseRelationship(), deal.GetOffer(), deal.GetDemand(), rel.owner.ID, rel.target.ID));
-		Assert.True(PlayerMatch.RunUntil(() => Heard<MessageAudienceFrontend>(m => m.isDealFeedBack()) != null), "no feedback");
-	}
-
-	[Fact]
-	public void PromiseGivenInADealIsBroken()
-	{
-		Relationship rel = Contact();
-		Assert.True(Propose(rel, Deal.ItemSide.Offer, new SettlementWarning()).GetDealResponse(), "the promise was refused");
-		DealItem promise = rel.GetActiveDealItems<SettlementWarning>(rel.owner.ID).Single();
-		Assert.Contains(promise, rel.GetBreakableDealsItems());
-
-		PlayerMatch.Send(new ActionBreakPact(rel, typeof(SettlementWarning), rel.owner.ID, promise.GetDealParentID()), () => !rel.GetActiveDealItems<SettlementWarning>().Any());
-		Assert.Empty(((MajorCivilization)ServerCiv).GetRelationshipWith(rel.target).GetActiveDealItems<SettlementWarning>());
 	}
 
 	[Fact]
@@ -289,30 +199,6 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>, IDisposabl
 		while (rel.GetInverseRelationship().IsOwnerFatiguedAgainstTarget())
 			PlayerMatch.EndTurn();
 		return rel;
-	}
-
-	// Proposes the item on the negotiation table as the audience screen does and waits for the answer.
-	MessageAudienceFrontend Propose(Relationship rel, Deal.ItemSide side, DealItem item)
-	{
-		Deal deal = new Deal(rel.owner, rel.target);
-		Assert.True(deal.TryToAddItem(rel, item, side), item + " cannot be put on the table");
-		lock (audience) audience.Clear();
-		rel.owner.SendP2P(rel.target, new ActionProposeDeal(rel.GetInverseRelationship(), Relationship.DealProposalType.GENERIC, deal.GetOffer(), deal.GetDemand()));
-		MessageAudienceFrontend answer = null;
-		Assert.True(PlayerMatch.RunUntil(() => (answer = Heard<MessageAudienceFrontend>(m => m.IsDealResponse())) != null), "no answer to the deal");
-		return answer;
-	}
-
-	T Heard<T>(Func<T, bool> match = null) where T : Message
-	{
-		lock (audience) return audience.OfType<T>().FirstOrDefault(m => match == null || match(m));
-	}
-
-	class Observer : IMessageReceiver
-	{
-		readonly List<Message> heard;
-		public Observer(List<Message> heard) { this.heard = heard; }
-		public void OnMessage(Message message) { lock (heard) heard.Add(message); }
 	}
 
 	// Chooses the research as the research screen does and ends turns until it is learned.

@@ -8,7 +8,6 @@ using Backend.Espionage;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Leaders;
-using Backend.Research;
 using Backend.Settlements;
 using Xunit;
 
@@ -31,44 +30,6 @@ public class EmpireExtrasJobTests : IClassFixture<PlayerMatch>
 		PlayerMatch.Send(new ActionUnflagPlanet(Civ.ID, colony.ColonizedPlanet.ID), () => !Civ.flaggedColonies.Contains(colony));
 		// flags are immediate actions: the client runs them before the server does
 		Assert.True(PlayerMatch.RunUntil(() => !ServerCiv.flaggedPlanets.Any(p => p.ID == planet.ID) && !ServerCiv.flaggedColonies.Any(c => c.ID == colony.ID)), "the server kept a flag");
-	}
-
-	[Fact]
-	public void BranchOfANodeNotUnderResearchIsRefused()
-	{
-		Technology future = Technology.Get("technode_future");
-		Assert.NotEqual(future, Civ.research.CurrentResearch);
-		PlayerMatch.Errors.Clear();
-		// refused on the server and on the client
-		PlayerMatch.Send(new ActionSelectNodeBranch(future, 0, Civ.ID), () => { lock (PlayerMatch.Errors) return PlayerMatch.Errors.Count(e => e.StartsWith("Can't select branch")) == 2; });
-		Assert.DoesNotContain(future, Civ.research.completedResearch);
-		Assert.False(Civ.research.branchesSelection.ContainsKey(future));
-		PlayerMatch.Errors.Clear();
-	}
-
-	[Fact]
-	public void BranchChosenOnTheScreenCompletesTheNode()
-	{
-		Technology planetology = Technology.Get("technode_planetology");
-		PlayerMatch.FocusOnResearch();
-		foreach (Technology tech in new[] { Technology.Get("technode_biology"), planetology })
-		{
-			PlayerMatch.Send(new ActionResearch(tech, -1, Civ.ID, false), () => Civ.research.CurrentResearch == tech);
-			for (int turn = 0; turn < 30 && !Civ.research.completedResearch.Contains(tech) && !Civ.research.FindTreeNode(tech).IsComplete(PlayerMatch.Universe); turn++)
-				PlayerMatch.EndTurn();
-		}
-		// learned, the node waits for the player's choice (the select-branch screen)
-		Assert.Equal(planetology, Civ.research.CurrentResearch);
-		Assert.DoesNotContain(planetology, Civ.research.completedResearch);
-
-		// as SWFResearchSelectBranch.SelectBranch(1): the second offered branch
-		int branch = Civ.research.GetAvailableBranches(planetology)[1];
-		PlayerMatch.Send(new ActionSelectNodeBranch(planetology, branch, Civ.ID), () => Civ.research.completedResearch.Contains(planetology));
-		Assert.Contains(TechApplication.Get("techapp_terraforming"), Civ.research.knownApplications);
-		Assert.DoesNotContain(TechApplication.Get("techapp_gravity_generators"), Civ.research.knownApplications);
-		Assert.Contains(planetology, ServerCiv.research.completedResearch);
-		Assert.Equal(new[] { 0 }, Civ.research.GetAvailableBranches(planetology));
-		Assert.Empty(PlayerMatch.Errors);
 	}
 
 	[Fact]

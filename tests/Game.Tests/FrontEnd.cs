@@ -117,7 +117,30 @@ public class FrontEnd : IDisposable
 	{
 		int turn = Turn;
 		Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
-		InGameAt(turn + 1);
+		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); return InGame() && Turn == turn + 1; }, 60), "turn " + Turn + ", on top: " + Top.GetType().Name);
+	}
+
+	// A leader who offers his services, put on hold on his popup.
+	static void AnswerLeaderOffer()
+	{
+		if (Top is UIStateLeaderPopup && Screen<SWFLeaderPopup>().popupType == SWFLeaderPopup.LeaderPopupType.NEW_LEADER)
+			Screen<SWFLeaderPopup>().OnHoldButtonClicked();
+	}
+
+	// What holds the turn until the player answers on the screen: an AI's audience (a deal it proposes accepted, then
+	// goodbye, or next while it has more to say) and the news (closed, as the player presses escape).
+	static void AnswerAudienceAndNews()
+	{
+		if (Top is UIStateGNN)
+			Top.OnEscape();
+		SWFAudience audience = Top is UIStateAudience ? Screen<SWFAudience>() : null;
+		if (audience == null || audience.GetRoot() == null)
+			return;
+		Backend.Diplomacy.Deal deal = StageAudienceView.Instance.GetCurrentStageDeal();
+		if (deal != null && deal.sender == StageAudienceView.Instance.GetRelationship().target)
+			audience.OnAcceptClicked();
+		else if (audience.GetCurrentState() == SWFAudience.SWFAudienceState.MAIN || audience.GetCurrentState() == SWFAudience.SWFAudienceState.EXIT)
+			audience.OnBtnBackClicked();
 	}
 
 	static bool InMainMenu()
