@@ -20,10 +20,10 @@ public static class Scenes
 		Stages.Register();
 	}
 
-	// The editor's test scene: MainMenu with the boot root and the game's TestWatcher beside VelnotoGame.
-	public static void MainMenuWithWatcher()
+	// The editor's test scenes: MainMenu with the boot root and the game's TestWatcher (or TestCustomRace) beside VelnotoGame.
+	public static void MainMenuWithWatcher(Type watcher)
 	{
-		Wake(BootRoot(typeof(TestWatcher)));
+		Wake(BootRoot(watcher));
 		Application.LoadLevel("MainMenu");
 	}
 

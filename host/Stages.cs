@@ -35,9 +35,11 @@ static class Stages
 		}
 	}
 
+	// The race's intro cinematic comes first, as VelnotoGame.LoadScenes expects; its art is not here, so it is skipped.
 	public static VelnotoGame.SceneToLoad[] SceneList()
 	{
-		return scenes.Keys.Select(name => new VelnotoGame.SceneToLoad { name = name, skip = false }).ToArray();
+		var intro = new VelnotoGame.SceneToLoad { name = "intro", skip = true };
+		return new[] { intro }.Concat(scenes.Keys.Select(name => new VelnotoGame.SceneToLoad { name = name, skip = false })).ToArray();
 	}
 
 	// The stage's object is saved inactive (GameStage.SetCurrent enables it); the rest of the scene wakes on load.

@@ -68,6 +68,9 @@ public class TestCustomRace : MonoBehaviour
     {
         Client.Get().CreateSinglePlayer(null);
         ConfigGame();
+        // The local server's answers (the local player, the AIs, the config) are taken before the
+        // universe is built from them, as TestGame waits for them.
+        NetworkLayer.Get().WaitForLocalPackets();
 
         // Skip Cinematic Scene
         if (velnoto.scenesToLoad.Length > 0)

@@ -1,15 +1,20 @@
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Xunit;
 
-// The host's three starts, each in its own process (the game allows one client per process), with a home folder
+// The host's starts, each in its own process (the game allows one client per process), with a home folder
 // of its own for settings and saves; each must reach its goal and end with exit code 0.
 public class StartTests
 {
 	static string Host(params string[] args)
 	{
-		string home = Path.Combine(Path.GetTempPath(), "start-tests-" + Path.GetRandomFileName());
+		return Host(Path.Combine(Path.GetTempPath(), "start-tests-" + Path.GetRandomFileName()), true, args);
+	}
+
+	static string Host(string home, bool removeHome, params string[] args)
+	{
 		var start = new ProcessStartInfo("mono", "Host.exe --data \"" + Data() + "\" " + string.Join(" ", args))
 		{
 			WorkingDirectory = System.AppDomain.CurrentDomain.BaseDirectory,
@@ -21,7 +26,7 @@ public class StartTests
 		{
 			string output = host.StandardOutput.ReadToEnd();
 			host.WaitForExit();
-			if (Directory.Exists(home))
+			if (removeHome && Directory.Exists(home))
 				Directory.Delete(home, true);
 			Assert.True(host.ExitCode == 0, output.Substring(System.Math.Max(0, output.Length - 3000)));
 			return output;
@@ -50,5 +55,22 @@ public class StartTests
 		string output = Host("--watch", "2");
 		Assert.Contains("[host] game state: Game", output);
 		Assert.Contains("[host] turn: 2", output);
+	}
+
+	[Fact]
+	public void SaveVersioningLoadsASaveAndPlaysIt()
+	{
+		// a save made by an auto-play run (its timeline, default.save, under another name)
+		string home = Path.Combine(Path.GetTempPath(), "start-tests-" + Path.GetRandomFileName());
+		Host(home, false, "--autoplay", "2");
+		string timeline = Directory.GetFiles(home, "default.save", SearchOption.AllDirectories).Single();
+		File.Copy(timeline, Path.Combine(Path.GetDirectoryName(timeline), "autoplay.save"));
+		Assert.Contains("[host] turn: 2", Host(home, true, "--saves"));
+	}
+
+	[Fact]
+	public void CustomRaceMatchIsEntered()
+	{
+		Assert.Contains("[host] game state: Game", Host("--custom-race"));
 	}
 }
