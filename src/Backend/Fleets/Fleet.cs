@@ -822,7 +822,7 @@ namespace Backend.Fleets
 		/// </summary>
 		void ResetTurnStatus()
 		{
-			ClearStatus(~(FleetStatus.Sleep | FleetStatus.Guard));
+			ClearStatus(~FleetStatus.MaskTurnCleanStatus);
 		}
 
 		/// <summary>

@@ -52,8 +52,7 @@ namespace Backend.Fleets {
         MaskAutoMergeCompareStatus = Sleep | Working | Skipping | AutoExplore | Guard | AlreadyAttackedColony | AlreadyAttackedFleet,
                                     
         /// <summary>
-        /// These bits are the ones listed for clearing at turn change; the Already bits are not
-        /// part of this mask.
+        /// The orders that last past the turn change (Fleet.ResetTurnStatus clears every other bit).
         /// </summary>
         MaskTurnCleanStatus = Guard | Sleep | AutoExplore | Working,
 
