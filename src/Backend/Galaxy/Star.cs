@@ -580,10 +580,11 @@ namespace Backend.Galaxy
         public IEnumerable<Star> GetNaturalInterstellarConnections()
         {
             // Warpgate connections count only when that gate is a child of this star; gates
-            // elsewhere are excluded.
-            foreach (NavigationNode m in connections.Where(n => !(n is Warpgate) || Childs.Any(c => c == n)))
+            // elsewhere are excluded. Only the stars are yielded: a black hole is also connected
+            // to its own child nodes.
+            foreach (Star m in connections.Where(n => !(n is Warpgate) || Childs.Any(c => c == n)).OfType<Star>())
             {
-                yield return m as Star;
+                yield return m;
             }
         }
 
