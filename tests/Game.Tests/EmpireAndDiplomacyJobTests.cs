@@ -5,7 +5,6 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Diplomacy;
 using Backend.Espionage;
-using Backend.Leaders;
 using Backend.Fleets;
 using Backend.Research;
 using Backend.Settlements;
@@ -232,27 +231,6 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>, IDisposabl
 
 		PlayerMatch.Send(new ActionDismissSpy(civ.ID, agent.ID), () => !civ.GetSpyAgents().Contains(agent));
 		Assert.DoesNotContain(((MajorCivilization)ServerCiv).GetSpyAgents(), a => a.ID == agent.ID);
-	}
-
-	[Fact]
-	public void LeaderIsHiredPostedRecalledAndDismissed()
-	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		for (int turn = 0; turn < 40 && civ.contactedLeaders.Count == 0; turn++)
-			PlayerMatch.EndTurn();
-		Leader leader = civ.contactedLeaders.First();
-		float credits = civ.billionCredits, cost = leader.GetCost(civ);
-		PlayerMatch.Send(new ActionLeaderBase(civ, leader, ActionType.LeaderHire), () => leader.Hired);
-		Assert.Contains(leader, civ.leaders);
-		Assert.Equal(credits - cost, civ.billionCredits);
-
-		Leader.IAssignment post = leader.PostTypeAllowed == Leader.PostType.Colony ? (Leader.IAssignment)civ.CapitalColony : civ.fleets[0].Ships[0];
-		PlayerMatch.Send(new ActionLeaderAssign(civ, leader, post), () => leader.HasPostAssigned);
-		Assert.Equal(post, leader.PostAssigned);
-		PlayerMatch.Send(new ActionLeaderAssign(civ, leader, (Leader.IAssignment)null), () => !leader.HasPostAssigned);
-
-		PlayerMatch.Send(new ActionLeaderBase(civ, leader, ActionType.LeaderDismiss), () => !civ.leaders.Contains(leader));
-		Assert.False(leader.Hired);
 	}
 
 	// Researches the spy academy, builds it in the capital (bought) and waits for it.

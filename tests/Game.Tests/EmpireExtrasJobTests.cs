@@ -7,7 +7,6 @@ using Backend.Core;
 using Backend.Espionage;
 using Backend.Fleets;
 using Backend.Galaxy;
-using Backend.Leaders;
 using Backend.Research;
 using Backend.Settlements;
 using Xunit;
@@ -69,51 +68,6 @@ public class EmpireExtrasJobTests : IClassFixture<PlayerMatch>
 		Assert.Contains(planetology, ServerCiv.research.completedResearch);
 		Assert.Equal(new[] { 0 }, Civ.research.GetAvailableBranches(planetology));
 		Assert.Empty(PlayerMatch.Errors);
-	}
-
-	[Fact]
-	public void RaceShipIsQueuedAndAShipPackBuiltAsSeveralShips()
-	{
-		Colony colony = Civ.homePlanet.Colony;
-		if (colony.ProductionQueue.Length > 0)
-			PlayerMatch.Send(new ClearQueue(colony), () => colony.ProductionQueue.Length == 0);
-		ShipBlueprint frigate = Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.key == "hull_frigate");
-		Func<int> frigates = () => Civ.fleets.SelectMany(f => f.Ships).Count(s => s.blueprint == frigate);
-		int before = frigates();
-		// SWFBuildPopup.OnBuildItem(SHIP_RACE, "<blueprint id>_race_humans"): queued; no hull of the data is built per race
-		// (a civilian transport that does not colonize), so the turn would drop it: taken off again
-		ShipBlueprint colonyShip = Civ.knownBlueprints.First(b => b.hull.key == "hull_colony_ship");
-		PlayerMatch.Send(new QueueRaceShip(colony, colonyShip, Civ.race), () => colony.ProductionQueue.Length == 1);
-		Assert.Equal(Civ.race, ((ShipRaceProductionItem)colony.ProductionQueue[0].Buildable).Race);
-		PlayerMatch.Send(new CancelProduction(colony, 0), () => colony.ProductionQueue.Length == 0);
-		// as SWFBuildPopup.OnBuildItemBulk(SHIP_PACK, "<blueprint id>", 2)
-		PlayerMatch.Send(new QueueMassProduction(colony, frigate, 2, string.Empty), () => colony.ProductionQueue.Length == 1);
-		Assert.Equal(frigate.GetProductionCost(PlayerMatch.Universe) * 2, colony.ProductionQueue[0].Buildable.GetProductionCost(PlayerMatch.Universe));
-		for (int turn = 0; turn < 40 && colony.ProductionQueue.Any(q => q.Buildable is ShipMassProductionItem); turn++)
-			PlayerMatch.EndTurn();
-		Assert.Equal(before + 2, frigates());
-		Assert.Empty(PlayerMatch.Errors);
-	}
-
-	[Fact]
-	public void NewLeaderIsHeldAndABonusRaised()
-	{
-		for (int turn = 0; turn < 40 && Civ.contactedLeaders.Count == 0; turn++)
-			PlayerMatch.EndTurn();
-		Leader leader = Civ.contactedLeaders.First();
-		float credits = Civ.billionCredits;
-		// UIStateLeaderPopup.OnHoldRequested (also its escape on a new leader)
-		PlayerMatch.Send(new ActionLeaderBase(Civ, leader, ActionType.LeaderHold), () => !Civ.contactedLeaders.Contains(leader));
-		Assert.Contains(leader, Civ.leaders);
-		Assert.True(leader.OnHold);
-		Assert.Equal(credits, Civ.billionCredits);
-
-		PlayerMatch.Send(new ActionLeaderBase(Civ, leader, ActionType.LeaderHire), () => leader.Hired);
-		string bonus = leader.AllBonuses.First(leader.CanBonusBeUpgraded);
-		int level = leader.GetCurrentBonusLevel(bonus);
-		// UIStateLeaderPopup.OnBonusLevelUpRequested with the index the level-up popup gives
-		PlayerMatch.Send(new ActionLeaderBonusLevelUp(leader, leader.GetBonusIndex(bonus)), () => leader.GetCurrentBonusLevel(bonus) == level + 1);
-		Assert.Equal(level + 1, ServerCiv.leaders.Single(l => l.ID == leader.ID).GetCurrentBonusLevel(bonus));
 	}
 }
 

@@ -1,0 +1,250 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Backend.Civilizations;
+using Backend.Core;
+using Backend.Fleets;
+using Backend.Leaders;
+using Backend.Settlements;
+using Xunit;
+
+// A long single-player match as the player sets one up on the match setup screen: the human race and the fast game
+// pace (leaders come sooner). The tests play it on in the order written, some 40 turns: scouts on auto-explore, a race
+// ship and a ship pack queued, leaders hired and posted, a random event.
+public class LongMatch : FrontEnd
+{
+	public LongMatch()
+	{
+		Screen<SWFMainMenu>().onSinglePlayerClicked();
+		Open<SWFSinglePlayer>(() => Top is UIStateSinglePlayer).onNewGameClicked();
+		SWFRaceSelection races = Open<SWFRaceSelection>(() => Top is UIStateRaceSelection);
+		races.OnRaceSelected("race_humans", string.Empty);
+		races.OnNextClicked();
+		// the server answers while the menu camera glides to the match setup
+		System.Threading.Thread.Sleep(500);
+		SWFMatchSetup setup = Open<SWFMatchSetup>(() => Top is UIStateMatchSetup);
+		Assert.True(RunUntil(() => Client.GetLocalPlayer() != null && Client.GetLocalPlayer().raceKey == "race_humans" && Client.GetUniverse().GetPlayers().Count == Client.GetRecommendedPlayersForCurrentConfig()));
+		setup.OnGameSpeedChanged("game_pace_fast");
+		setup.OnBtnStartGameClicked();
+		Open<SWFLoadingScreen>(() => Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1).OnKeyPressed();
+		InGameAt(0);
+	}
+}
+
+[TestCaseOrderer("WrittenOrder", "Game.Tests")]
+public class LongMatchJobTests : IClassFixture<LongMatch>
+{
+	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
+
+	static StageGalaxyView Galaxy { get { return GameStage.Ref.GetStage<StageGalaxyView>(); } }
+
+	// The next-turn button, pressed once the turn's news has played (the bottom bar offers it when the galaxy view's
+	// sequencer is idle), and the wait for the next turn; what comes up meanwhile is answered.
+	static void EndTurn()
+	{
+		Assert.True(FrontEnd.RunUntil(() => { Answer(); return FrontEnd.InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + FrontEnd.Top.GetType().Name);
+		int turn = FrontEnd.Turn;
+		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
+		Assert.True(FrontEnd.RunUntil(() => { Answer(); return FrontEnd.InGame() && FrontEnd.Turn == turn + 1; }, 90), "turn " + FrontEnd.Turn + ", on top: " + FrontEnd.Top.GetType().Name + ", to resolve: " + string.Join(", ", Galaxy.notifications.Where(n => n.priority == Backend.Notifications.Notification.Priority.MustResolve).Select(n => n.GetType().Name)));
+	}
+
+	// The player's answers: the news closed (escape); an AI's audience: a deal it proposes accepted, else goodbye; the
+	// first leader offered is hired on its popup, later ones are held; a leader's level-up raises the first bonus; the
+	// leaders screen posts the hired leaders without a post; an AI's attack is simulated; a popup takes its default
+	// button.
+	static void Answer()
+	{
+		UIState top = FrontEnd.Top;
+		SWFAudience audience = top is UIStateAudience ? FrontEnd.Screen<SWFAudience>() : null;
+		SWFLeaderPopup leaderPopup = top is UIStateLeaderPopup ? FrontEnd.Screen<SWFLeaderPopup>() : null;
+		if (top is UIStateGNN)
+			top.OnEscape();
+		else if (audience != null && audience.GetRoot() != null)
+		{
+			Backend.Diplomacy.Deal deal = StageAudienceView.Instance.GetCurrentStageDeal();
+			if (deal != null && deal.sender == StageAudienceView.Instance.GetRelationship().target)
+				audience.OnAcceptClicked();
+			else if (audience.GetCurrentState() == SWFAudience.SWFAudienceState.MAIN || audience.GetCurrentState() == SWFAudience.SWFAudienceState.EXIT)
+				audience.OnBtnBackClicked();
+		}
+		else if (top is UIStateCombat)
+		{
+			// an AI's attack: simulated, as its button does, and the screen closed once the combat has ended
+			SWFCombatFleet combat = FrontEnd.Screen<SWFCombatFleet>();
+			if (combat != null && combat != simulated && combat.GetRoot() != null)
+			{
+				simulated = combat;
+				combat.OnSimulateClick();
+			}
+			top.OnEscape();
+		}
+		else if (leaderPopup != null && leaderPopup.popupType == SWFLeaderPopup.LeaderPopupType.NEW_LEADER)
+		{
+			if (Civ.leaders.Any(l => l.Hired))
+				leaderPopup.OnHoldButtonClicked();
+			else
+				leaderPopup.OnHireButtonClicked();
+		}
+		else if (leaderPopup != null)
+			leaderPopup.OnAcceptButtonClicked(0);
+		else if (top is UIStateLeaders)
+			PostLeaders(FrontEnd.Screen<SWFLeaders>());
+		else if (top.name == "LeaderColonySelection")
+		{
+			SWFLeaderColonySelectionPopup colonies = FrontEnd.Screen<SWFLeaderColonySelectionPopup>();
+			colonies.OnLocationSelected(Civ.CapitalColony.ID);
+			colonies.OnSelectLocationClicked();
+			colonies.OnBtnBackClicked();
+		}
+		else if (top.name == "LeaderShipSelection")
+		{
+			SWFLeaderShipSelectionPopup ships = FrontEnd.Screen<SWFLeaderShipSelectionPopup>();
+			Ship ship = Civ.fleets.SelectMany(f => f.Ships).First(sh => sh.CanLeaderBeAssigned(null));
+			ships.OnFleetSelected(ship.GetFleet().ID);
+			ships.OnShipSelected(ship.ID);
+			ships.OnSelectShipClicked();
+			ships.OnBtnBackClicked();
+		}
+		else if (top is UIStatePopup && FrontEnd.Screen<SWFPopup>() != null && FrontEnd.Screen<SWFPopup>().GetRoot() != null)
+		{
+			// its default button (the escape key), else its first button (the buttons come as "label^id|...")
+			SWFPopup popup = FrontEnd.Screen<SWFPopup>();
+			if (!popup.TryEscapeDefault())
+				popup.OnPopupButtonClicked(((string)FrontEnd.Calls(popup, "SetData").Last()[3]).Split('|')[0].Split('^')[1]);
+		}
+	}
+
+	// On the leaders screen: a hired leader without a post is selected and assigned (its colony or ship is picked in
+	// the popup that opens); with none left, the screen is left.
+	static void PostLeaders(SWFLeaders screen)
+	{
+		Leader unposted = Civ.leaders.FirstOrDefault(l => l.Hired && !l.HasPostAssigned && !posting.Contains(l));
+		if (unposted == null)
+		{
+			screen.OnBtnBackClicked();
+			return;
+		}
+		posting.Add(unposted);
+		screen.OnLeaderSelected(unposted.ID);
+		screen.OnAssignClicked();
+	}
+
+	static readonly List<Leader> posting = new List<Leader>();
+
+	static SWFCombatFleet simulated;
+
+	// The fleet selected on the map as the next-fleet button selects it, and its control panel.
+	static SWFFleetControl Select(Fleet fleet)
+	{
+		SWFFleetControl control = FrontEnd.Screen<SWFFleetControl>();
+		int shown = FrontEnd.Calls(control, "Initialize").Count;
+		Galaxy.FocusCameraOnFleetAndSelect(fleet);
+		Assert.True(FrontEnd.RunUntil(() => control.Visible && FrontEnd.Calls(control, "Initialize").Count > shown), "no fleet control");
+		return control;
+	}
+
+	[Fact]
+	public void ScoutsOnAutoExploreGoOnExploring()
+	{
+		Fleet home = Civ.fleets.Single(f => f.Ships.Any(s => s.blueprint.CanAutoExplore()));
+		List<Ship> scouts = home.Ships.Where(s => s.blueprint.CanAutoExplore()).ToList();
+		int explored = PlayerMatch.Universe.stars.Count(s => s.WasExploredBy(Civ));
+		// the home fleet's auto-explore button sends its scouts
+		Select(home).OnMouseUpAutoExplore();
+		// turn after turn, the scouts keep their order and fly on to the next star
+		for (int turn = 0; turn < 10 && PlayerMatch.Universe.stars.Count(s => s.WasExploredBy(Civ)) <= explored + 1; turn++)
+		{
+			EndTurn();
+			Assert.All(scouts, s => Assert.True((s.GetStatus() & FleetStatus.AutoExplore) != 0, "the scout stopped exploring"));
+		}
+		Assert.True(PlayerMatch.Universe.stars.Count(s => s.WasExploredBy(Civ)) > explored + 1, "nothing explored");
+	}
+
+	[Fact]
+	public void RaceShipAndAShipPackAreQueuedFromTheBuildPopup()
+	{
+		Colony capital = Civ.CapitalColony;
+		ShipBlueprint transport = Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.key == "hull_civil_transport");
+		ShipBlueprint frigate = Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.key == "hull_frigate");
+		// the empire screen's build button of the capital
+		FrontEnd.Screen<SWFEmpireTopBar>().OnEmpireClick();
+		try
+		{
+			SWFEmpireManagement empire = FrontEnd.Open<SWFEmpireManagement>(() => FrontEnd.Top is UIStateEmpireManagement);
+			empire.OnColonyAddBuildingClicked(Civ.Colonies.IndexOf(capital));
+			SWFBuildPopup build = FrontEnd.Open<SWFBuildPopup>(() => FrontEnd.Top is UIStateBuildPopup);
+			Assert.True(FrontEnd.RunUntil(() => build.GetRoot() != null && FrontEnd.Calls(build, "SetData").Count > 0), "the build popup is empty");
+			// the civil transport is offered per race of the colony's citizens
+			string raceShip = transport.ID + "_" + Civ.race.key;
+			Assert.Contains(raceShip, (string)FrontEnd.Calls(build, "SetData").Last()[0]);
+			build.OnBuildItem((int)SWFBuildPopup.BuildTypes.SHIP_RACE, raceShip);
+			Assert.True(FrontEnd.RunUntil(() => capital.ProductionQueue.Any(q => q.Buildable is ShipRaceProductionItem)), "no race ship queued");
+			Assert.Equal(Civ.race, ((ShipRaceProductionItem)capital.ProductionQueue.Single(q => q.Buildable is ShipRaceProductionItem).Buildable).Race);
+			// a pack of two frigates, one item at twice the cost
+			build.OnBuildItemBulk((int)SWFBuildPopup.BuildTypes.SHIP_PACK, frigate.ID.ToString(), 2);
+			Assert.True(FrontEnd.RunUntil(() => capital.ProductionQueue.Any(q => q.Buildable is ShipMassProductionItem)), "no pack queued");
+			IBuildable pack = capital.ProductionQueue.Single(q => q.Buildable is ShipMassProductionItem).Buildable;
+			Assert.Equal(frigate.GetProductionCost(PlayerMatch.Universe) * 2, pack.GetProductionCost(PlayerMatch.Universe));
+		}
+		finally
+		{
+			// back to the map (the escape key on each screen)
+			while (!(FrontEnd.Top is UIStateGalaxy))
+				FrontEnd.Top.OnEscape();
+		}
+	}
+
+	[Fact]
+	public void LeadersAreHiredPostedToAColonyAndAShipAndTheirBonusApplies()
+	{
+		Func<Leader.PostType, Leader> hired = post => Civ.leaders.FirstOrDefault(l => l.Hired && l.PostTypeAllowed == post);
+		// the first leader offered is hired on its popup; a held one of the other post is hired on the leaders screen
+		for (int turn = 0; turn < 45 && (hired(Leader.PostType.Colony) == null || hired(Leader.PostType.Ship) == null); turn++)
+		{
+			EndTurn();
+			Leader held = Civ.leaders.FirstOrDefault(l => l.OnHold && hired(l.PostTypeAllowed) == null && Civ.billionCredits >= l.GetCost(Civ));
+			if (held == null || !Civ.leaders.Any(l => l.Hired))
+				continue;
+			FrontEnd.Screen<SWFEmpireTopBar>().OnLeadersClick();
+			SWFLeaders screen = FrontEnd.Open<SWFLeaders>(() => FrontEnd.Top is UIStateLeaders);
+			screen.OnLeaderSelected(held.ID);
+			screen.OnHireClicked();
+			Assert.True(FrontEnd.RunUntil(() => held.Hired), "not hired on the leaders screen");
+			Assert.True(FrontEnd.RunUntil(() => { Answer(); return FrontEnd.InGame(); }), "the leaders screen stayed");
+		}
+		Leader governor = hired(Leader.PostType.Colony), captain = hired(Leader.PostType.Ship);
+		Assert.NotNull(governor);
+		Assert.NotNull(captain);
+		Assert.True(FrontEnd.RunUntil(() => governor.PostAssigned is Colony && captain.PostAssigned is Ship), "not posted");
+		// at their posts after the journey, their bonuses apply
+		for (int turn = 0; turn < 6 && (governor.IsTravelling || captain.IsTravelling); turn++)
+			EndTurn();
+		string colonyBonus = governor.AllBonuses.First(), shipBonus = captain.AllBonuses.First();
+		Assert.True(((Colony)governor.PostAssigned).GetLeaderBonusValue(colonyBonus) > 0, "no colony bonus");
+		Assert.True(FleetHelper.GetLeaderBonus(new List<Fleet> { ((Ship)captain.PostAssigned).GetFleet() }, shipBonus) > 0, "no ship bonus");
+
+		// the captain recalled from the leaders screen, then dismissed (confirmed)
+		FrontEnd.Screen<SWFEmpireTopBar>().OnLeadersClick();
+		SWFLeaders leaders = FrontEnd.Open<SWFLeaders>(() => FrontEnd.Top is UIStateLeaders);
+		leaders.OnLeaderSelected(captain.ID);
+		leaders.OnRecallClicked();
+		Assert.True(FrontEnd.RunUntil(() => !captain.HasPostAssigned), "not recalled");
+		leaders.OnDismissClicked();
+		FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup).OnPopupButtonClicked("Yes");
+		Assert.True(FrontEnd.RunUntil(() => !Civ.leaders.Contains(captain)), "not dismissed");
+		Assert.False(captain.Hired);
+		leaders.OnBtnBackClicked();
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
+	}
+
+	[Fact]
+	public void RandomEventFires()
+	{
+		// events come from turn 30 on, more likely each turn without one
+		for (int turn = 0; turn < 60 && PlayerMatch.Universe.activeRandomEvents.Count == 0; turn++)
+			EndTurn();
+		Backend.RandomEvents.RandomEventBase fired = PlayerMatch.Universe.activeRandomEvents.First();
+		Assert.True(FrontEnd.Turn >= Backend.RandomEvents.RandomEvent.fromTurn);
+		Assert.Contains(Server.GetUniverse().activeRandomEvents, e => e.templateEvent == fired.templateEvent);
+	}
+}
