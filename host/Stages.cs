@@ -88,14 +88,17 @@ static class Stages
 		Placeholders.Fill(stage.fleetIcons3D, "fleetIconSetup", "visibilityGrid");
 		Placeholders.Fill(stage.fleetIcons2D, "fleetIconSetup");
 		stage.fleetIcons2D.FleetIconPrefab = Placeholders.Prefab("FleetIcon2D", typeof(GalaxyTargeteable), typeof(FleetIconGalaxy));
-		Placeholders.Fill(stage.fleetIcons2D.FleetIconPrefab.GetComponent<FleetIconGalaxy>(), "setup");
+		stage.fleetIcons2D.FleetIconPrefab.GetComponent<FleetIconGalaxy>().setup = iconSetup;
 		Placeholders.Fill(stage, "setup", "planetFactory", "combatVisualization", "uuiGalaxy", "settlements", "galaxyManager",
 			"radarZoneManager", "empireZoneManager", "galaxyDecoration", "pathDrawersContainer", "fleetLight");
 		stage.combatVisualization.galaxyEventColonization = Placeholders.Prefab("Colonization", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
 		stage.combatVisualization.galaxyEventInvasion = Placeholders.Prefab("Invasion", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
 		Placeholders.FillAll(stage.combatVisualization);
 		stage.StarSystemPrefab = Placeholders.Prefab("StarSystem", typeof(StarIcon), typeof(StarVisual));
-		Placeholders.Add(Placeholders.Fill(stage.StarSystemPrefab.GetComponent<StarIcon>(), "empireRing"), typeof(MeshRenderer));
+		var starIcon = stage.StarSystemPrefab.GetComponent<StarIcon>();
+		Placeholders.Add(Placeholders.Fill(starIcon, "name3D", "empireRing"), typeof(MeshRenderer));
+		// the star's target (espionage range marks), with the collider its Update reads
+		Placeholders.Add(Placeholders.Fill(starIcon, "targeteable"), typeof(SphereCollider));
 		Placeholders.Fill(stage.StarSystemPrefab.GetComponent<StarVisual>(), "curvedStarName");
 		stage.WarpgatePrefab = stage.WormholePrefab = Placeholders.Prefab("Warpgate", typeof(WarpGateVisual), typeof(CelestialBodyInfo));
 		stage.starLaneWebPrefab = Placeholders.Prefab("StarLaneWeb", typeof(MeshFilter), typeof(MeshRenderer), typeof(UnconnectLine));
@@ -118,6 +121,14 @@ static class Stages
 		Placeholders.Fill(stage.planetFactory, "setup");
 		stage.planetFactory.planetBasePrefab = Placeholders.Prefab("Planet", typeof(PlanetInfo), typeof(PlanetVisual));
 		stage.planetFactory.satelliteBasePrefab = Placeholders.Prefab("Satellite", typeof(PlanetInfo), typeof(SatelliteVisual));
+		// the planet view's camera (CelestialBodyInfo.GetViewCamera), the body the colony's traffic circles and the
+		// builder of its structure spots
+		foreach (GameObject body in new[] { stage.planetFactory.planetBasePrefab, stage.planetFactory.satelliteBasePrefab })
+		{
+			Scenes.Child(body, "Camera", typeof(Camera));
+			var spots = (StructureSpotsBuilder)Placeholders.Fill(body.GetComponent<PlanetInfo>(), "baseRenderer", "bodyReference", "structureBuilder");
+			Placeholders.Fill((PlanetViewVisualSettings)Placeholders.Fill(spots, "setup"), "buildingPrefab");
+		}
 		GameObject asteroids = Placeholders.Prefab("Asteroids", typeof(PlanetInfo), typeof(PlanetVisual), typeof(AsteroidField));
 		Placeholders.Fill(asteroids.GetComponent<AsteroidField>(), "setup", "meshRenderer", "meshFilter");
 		stage.planetFactory.asteroidPrefab = stage.planetFactory.antaranRelicPrefab = asteroids;

@@ -140,7 +140,9 @@ public class StageColonizationView : Stage
         if (testMode)
             return;
 
-        UIManager.Get().PopState<UIStateColonization>(true);
+        // the colonization state and the transition under it (StageGalaxyView.RunColonizationSequence): the new
+        // colony's planet screen is on top again
+        UIManager.Get().PopState("StarToPlanetTransition");
         GameStage.Ref.PopStage();
         GameStage.Ref.RestoreCamera();
         VelnotoGame.Get().synchronizator.NotifyAnimationEnded(-11);
