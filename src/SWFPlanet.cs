@@ -592,7 +592,9 @@ public class SWFPlanet : SWFMovie
 
 
         CallSWFMethod("SetProductionQueue", FlashString.ToString());
-        UIManager.Get().GetState<UIStatePlanet>().UpdateBuildPopup();
+        // A closed planet screen keeps its movie for reuse, and its colony's refreshes still reach it.
+        if (UIManager.Get().GetState<UIStatePlanet>() != null)
+            UIManager.Get().GetState<UIStatePlanet>().UpdateBuildPopup();
         UpdateColonyProductionValues();
     }
 

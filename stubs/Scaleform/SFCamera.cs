@@ -71,7 +71,9 @@ namespace Scaleform
 
 		internal int NewMovieID() { return ++lastMovieID; }
 
-		public List<Movie> GetMovieList() { return movies; }
+		// A movie the game precaches (Movie.PreCache) waits off the list, unloaded, until the game shows it and clears
+		// the mark (UIManager.AddSWF); the game finds it meanwhile among its own loading movies.
+		public List<Movie> GetMovieList() { return movies.FindAll(m => !m.PreCache); }
 		public int GetNumMovies() { return movies.Count; }
 		public void AddMovie(Movie movie) { movies.Add(movie); }
 		public void AddToReleaseList(int movieID) { movies.RemoveAll(m => m.MovieID == movieID); }
