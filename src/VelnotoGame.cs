@@ -462,7 +462,9 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 	/// </summary>
 	protected void CheckTurnSkipping()
 	{
-		if (this.CanPassTurn())
+		// The notifications are weighed below (stopAutoTurnDueToNotification), so those that block the turn do not
+		// leave the auto-turn running with no turn passed.
+		if (this.CanPassTurn(false))
 		{
 			if (Client.Get().OutOfSync && this.runningAutoTurn)
 			{
