@@ -91,6 +91,12 @@ static class Stages
 		stage.fleetIcons2D.FleetIconPrefab.GetComponent<FleetIconGalaxy>().setup = iconSetup;
 		Placeholders.Fill(stage, "setup", "planetFactory", "combatVisualization", "uuiGalaxy", "settlements", "galaxyManager",
 			"radarZoneManager", "empireZoneManager", "galaxyDecoration", "pathDrawersContainer", "fleetLight");
+		// the icon of an outpost (SettlementsManager.GetNewIcon), its target with the collider its visibility switches
+		var settlement = Placeholders.Prefab("Settlement", typeof(SettlementIcon)).GetComponent<SettlementIcon>();
+		stage.settlements.settlementPrefab = settlement.gameObject;
+		settlement.setup = iconSetup;
+		Placeholders.Fill(settlement, "targetReticle");
+		Placeholders.Add(Placeholders.Fill(settlement, "targeteable"), typeof(SphereCollider));
 		stage.combatVisualization.galaxyEventColonization = Placeholders.Prefab("Colonization", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
 		stage.combatVisualization.galaxyEventInvasion = Placeholders.Prefab("Invasion", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
 		Placeholders.FillAll(stage.combatVisualization);
@@ -110,6 +116,10 @@ static class Stages
 		// The galaxy model's own decoration (VelnotoGame.SetGalaxyPrefabs loads it by the names in the galaxy data).
 		foreach (ModelledGalaxyData size in SerializedData<GalaxyType>.ToArray().SelectMany(g => g.GalaxySizes))
 			foreach (string prefab in new[] { size.CloseGalaxyPrefab, size.FarGalaxyPrefab }.Where(p => p != string.Empty))
+				Placeholders.Resource(prefab);
+		// The star art StarVisual loads by the names in the star data.
+		foreach (Backend.Galaxy.StarType star in SerializedData<Backend.Galaxy.StarType>.ToArray())
+			foreach (string prefab in star.galaxyViewPrefabs)
 				Placeholders.Resource(prefab);
 		Placeholders.Resource("ContentPrefabs/Galaxy/OutterOrbit", typeof(MeshFilter), typeof(MeshRenderer), typeof(OutterOrbit));
 		Placeholders.Fill(Placeholders.Resource("ContentPrefabs/Galaxy/WarpNodeDot", typeof(WarpNodeDot)).GetComponent<WarpNodeDot>(), "A");

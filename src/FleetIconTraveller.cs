@@ -101,9 +101,10 @@ public class FleetIconTraveller : MonoBehaviour
 	
 	private void OnFleetTrackingChanged()
 	{
+		// An icon left with no fleet (destroyed at the frame's end) stops travelling at once.
 		if(TrackedFleet == null)
 		{
-			PathDrawer.Remove(ref travellingPathDrawer);
+			Cleanup();
 		}
 	}
 
