@@ -32,57 +32,6 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>, IDisposabl
 	static Civilization ServerCiv { get { return Server.GetUniverse().GetCivilizationByID(PlayerMatch.Civ.ID); } }
 
 	[Fact]
-	public void TaxChangeSetsTheEmpireTaxation()
-	{
-		Civilization.TaxationLevels level = PlayerMatch.Civ.taxation == Civilization.TaxationLevels.Fifty ? Civilization.TaxationLevels.Ten : Civilization.TaxationLevels.Fifty;
-		PlayerMatch.Send(new SetTaxationLevel(PlayerMatch.Civ.ID, level), () => PlayerMatch.Civ.taxation == level);
-		Assert.Equal(level, ServerCiv.taxation);
-	}
-
-	[Fact]
-	public void EmpireFocusSetsEveryColonyFocus()
-	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		PlayerMatch.Send(new ActionChangeEmpireFocus(civ, Colony.FocusType.Food), () => civ.empireFocus == Colony.FocusType.Food);
-		float research = civ.CalculateResearchPoints();
-		PlayerMatch.Send(new ActionChangeEmpireFocus(civ, Colony.FocusType.Research), () => civ.empireFocus == Colony.FocusType.Research);
-		Assert.All(civ.colonies, c => Assert.Equal(Colony.FocusType.Research, c.Focus));
-		Assert.True(civ.CalculateResearchPoints() > research);
-	}
-
-	[Fact]
-	public void SharesAreBoughtAndSoldAtTheExchangePrices()
-	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		InterstellarStockExchange ise = PlayerMatch.Universe.interstellarStockExchanges[civ.ID];
-		int shares = ise.gmfShares;
-		float credits = civ.billionCredits;
-		int buy = ise.GetBuyPrice(), sell = ise.GetSellPrice();
-		Assert.True(buy * 2 <= credits, "too few credits to buy");
-
-		PlayerMatch.Send(new ActionBuyShares(civ, 2), () => ise.gmfShares == shares + 2);
-		Assert.Equal(credits - 2 * buy, civ.billionCredits);
-		PlayerMatch.Send(new ActionSellShares(civ, 1), () => ise.gmfShares == shares + 1);
-		Assert.Equal(credits - 2 * buy + sell, civ.billionCredits);
-	}
-
-	[Fact]
-	public void SharesBeyondTheCreditsOrTheHoldingAreRefused()
-	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		InterstellarStockExchange ise = PlayerMatch.Universe.interstellarStockExchanges[civ.ID];
-		int shares = ise.gmfShares;
-		float credits = civ.billionCredits;
-		int tooMany = (int)(credits / ise.GetBuyPrice()) + 1;
-
-		Client.Send(new ActionBuyShares(civ, tooMany));
-		Client.Send(new ActionSellShares(civ, shares + 1));
-		Settle();
-		Assert.Equal(shares, ise.gmfShares);
-		Assert.Equal(credits, civ.billionCredits);
-	}
-
-	[Fact]
 	public void ResearchChosenOnTheScreenIsLearnedOverTurns()
 	{
 		MajorCivilization civ = PlayerMatch.Civ;

@@ -20,20 +20,6 @@ public class EmpireExtrasJobTests : IClassFixture<PlayerMatch>
 	static MajorCivilization ServerCiv { get { return (MajorCivilization)Server.GetUniverse().GetCivilizationByID(Civ.ID); } }
 
 	[Fact]
-	public void FlagsOnAPlanetAndAColonyAreRemoved()
-	{
-		Planet planet = Civ.homePlanet.homeStar.planets.First(p => p.Colony == null);
-		Colony colony = Civ.homePlanet.Colony;
-		PlayerMatch.Send(new ActionFlagPlanet(Civ.ID, planet.ID), () => Civ.flaggedPlanets.Contains(planet));
-		PlayerMatch.Send(new ActionFlagPlanet(Civ.ID, colony.ColonizedPlanet.ID), () => Civ.flaggedColonies.Contains(colony));
-		// SWFUncolonizedPlanet.OnPlanetFlagged(false), SWFEmpireManagement's unflag of a colony
-		PlayerMatch.Send(new ActionUnflagPlanet(Civ.ID, planet.ID), () => !Civ.flaggedPlanets.Contains(planet));
-		PlayerMatch.Send(new ActionUnflagPlanet(Civ.ID, colony.ColonizedPlanet.ID), () => !Civ.flaggedColonies.Contains(colony));
-		// flags are immediate actions: the client runs them before the server does
-		Assert.True(PlayerMatch.RunUntil(() => !ServerCiv.flaggedPlanets.Any(p => p.ID == planet.ID) && !ServerCiv.flaggedColonies.Any(c => c.ID == colony.ID)), "the server kept a flag");
-	}
-
-	[Fact]
 	public void BranchOfANodeNotUnderResearchIsRefused()
 	{
 		Technology future = Technology.Get("technode_future");

@@ -93,7 +93,7 @@ public class FrontEnd : IDisposable
 
 	public static bool InGame()
 	{
-		return VelnotoGame.Get().GetState() == GameState.Game && Top is UIStateGalaxy && Client.Get().IsPlayerTurn();
+		return VelnotoGame.Get().GetState() == GameState.Game && Top is UIStateGalaxy && Client.Get().IsPlayerTurn() && VelnotoGame.Get().IsHumanPlayersTurn;
 	}
 
 	public static void InGameAt(int turn)

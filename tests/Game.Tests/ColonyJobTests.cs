@@ -1,0 +1,294 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Backend.Civilizations;
+using Backend.Core;
+using Backend.Fleets;
+using Backend.Galaxy;
+using Backend.Notifications;
+using Backend.Settlements;
+using Xunit;
+
+// The home colony managed through its planet screen, the build popup and the empire screen, on one quick match.
+[TestCaseOrderer("WrittenOrder", "Game.Tests")]
+public class ColonyJobTests : IClassFixture<FrontEndMatch>
+{
+	// each test checks the errors logged on its own path
+	public ColonyJobTests() { lock (FrontEnd.Errors) FrontEnd.Errors.Clear(); }
+
+	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
+
+	static Colony Home { get { return Civ.homePlanet.Colony; } }
+
+	static void Until(Func<bool> done, string what)
+	{
+		Assert.True(FrontEnd.RunUntil(done), what);
+	}
+
+	// The home colony's planet screen, opened from the map as a click on the planet opens it.
+	static SWFPlanet PlanetScreen()
+	{
+		Galaxy();
+		GameStage.Ref.GetStage<StageGalaxyView>().ChangeToPlanetView(Civ.homePlanet.ID);
+		return FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet);
+	}
+
+	static SWFBuildPopup BuildPopup(SWFPlanet planet)
+	{
+		planet.OpenBuildPopup();
+		SWFBuildPopup popup = FrontEnd.Open<SWFBuildPopup>(() => ((UIStatePlanet)FrontEnd.Top).isBuildPopupOpen());
+		Until(() => popup.GetRoot() != null, "the popup is not loaded");
+		return popup;
+	}
+
+	// The title of the popup on top (its movie gets its Flash root a frame after it is made).
+	static string PopupTitle()
+	{
+		SWFPopup popup = FrontEnd.Screen<SWFPopup>();
+		Until(() => popup.GetRoot() != null, "no popup");
+		return (string)FrontEnd.Calls(popup, "SetData").Last()[0];
+	}
+
+	// the planet screen's clear button (shown while something is queued)
+	static void ClearQueue(SWFPlanet planet)
+	{
+		if (Home.ProductionQueue.Length > 0)
+			planet.OnClearQueue();
+		Until(() => Home.ProductionQueue.Length == 0, "the queue was not cleared");
+	}
+
+	static void Back()
+	{
+		while (!(FrontEnd.Top is UIStateGalaxy))
+			FrontEnd.Top.OnEscape();
+	}
+
+	// The galaxy map, the player's turn (a failed test may leave its screen open).
+	static void Galaxy()
+	{
+		Back();
+		FrontEnd.InGameAt(FrontEnd.Turn);
+	}
+
+	[Fact]
+	public void IdleColonyNotificationOpensThePlanetScreenThatManagesTheColony()
+	{
+		FrontEnd.InGameAt(0);
+		ProductionGrid grid = Civ.homePlanet.productionGrid;
+		Func<ProductionSquare.SquareType, int> count = grid.GetCitizenCount;
+		Notification idle = GameStage.Ref.GetStage<StageGalaxyView>().TurnNotifications.OfType<NotificationColonyIsIdle>().First(n => n.context.obj == Home);
+		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNotificationClicked(idle.id, 0);
+		SWFPlanet planet = FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet);
+		Assert.Equal(Civ.homePlanet, ((UIStatePlanet)FrontEnd.Top).currentPlanet);
+
+		// the research focus, then a researcher dragged onto industry
+		int researchers = count(ProductionSquare.SquareType.Research);
+		planet.OnColonyFocusChanged((int)Colony.FocusType.Research);
+		Until(() => count(ProductionSquare.SquareType.Research) > researchers, "the focus moved no citizen");
+		researchers = count(ProductionSquare.SquareType.Research);
+		int workers = count(ProductionSquare.SquareType.Industry);
+		planet.OnRemoveWorkerFrom((int)Colony.WorkType.Researcher, researchers - 1, false);
+		planet.OnMoveWorkerTo((int)Colony.WorkType.Researcher, (int)Colony.WorkType.Worker);
+		Until(() => count(ProductionSquare.SquareType.Industry) == workers + 1, "the worker did not move");
+		Assert.Equal(researchers - 1, count(ProductionSquare.SquareType.Research));
+		Assert.Equal(Colony.FocusType.Manual, Home.Focus);
+
+		// the system renamed from the planet's name bar
+		FrontEnd.Screen<SWFPlanetBasis>().RenameSystem();
+		SWFPopupRenameSystem rename = FrontEnd.Open<SWFPopupRenameSystem>(() => FrontEnd.Top is GenericUIState);
+		rename.OnInputChanged("Nova Prime");
+		rename.OnOKClicked();
+		Until(() => Civ.homeStar.Name == "Nova Prime", "the system kept its name");
+		Assert.StartsWith("Nova Prime ", Civ.homePlanet.Name);
+		Assert.IsType<UIStatePlanet>(FrontEnd.Top);
+		Back();
+		Assert.Empty(FrontEnd.Errors);
+	}
+
+	[Fact]
+	public void BuildPopupQueuesAndThePlanetScreenReordersCancelsBuysAndBuilds()
+	{
+		SWFPlanet planet = PlanetScreen();
+		ClearQueue(planet);
+		SWFBuildPopup popup = BuildPopup(planet);
+		ColonyStructureType structure = Home.GetAvailableStructures().OrderBy(s => s.GetProductionCost(PlayerMatch.Universe)).First();
+		ShipBlueprint scout = Civ.knownBlueprints.First(b => b.hull.key == "hull_scout");
+		string listed = (string)FrontEnd.Calls(popup, "SetData").Last()[0];
+		Assert.Contains(structure.key + "^", listed);
+		Assert.Contains(scout.ID + "^", listed);
+
+		popup.OnBuildItem((int)SWFBuildPopup.BuildTypes.STRUCTURE, structure.key);
+		popup.OnBuildItem((int)SWFBuildPopup.BuildTypes.SHIP, scout.ID.ToString());
+		popup.OnBuildItem((int)SWFBuildPopup.BuildTypes.PROJECT, "colonyproject_trade_goods");
+		Until(() => Home.ProductionQueue.Length == 3, "not queued");
+		FrontEnd.Top.OnEscape();
+		Assert.False(((UIStatePlanet)FrontEnd.Top).isBuildPopupOpen());
+
+		// the scout dragged to the front, the last item repeated, the structure taken off
+		planet.MoveItemOnQueue(1, 0);
+		Until(() => Home.ProductionQueue[0].Buildable == scout, "not reordered");
+		planet.SetRepeatProduction("colonyproject_trade_goods", true);
+		Until(() => Home.ProductionQueue[2].repeat, "not repeated");
+		planet.OnItemCanceled(structure.key, 1);
+		Until(() => Home.ProductionQueue.Length == 2, "not cancelled");
+
+		float credits = Civ.billionCredits, price = Home.GetBuyingPrice(scout);
+		int ships = Civ.fleets.Sum(f => f.Ships.Count);
+		planet.OnItemBought();
+		Until(() => Home.ProductionQueue[0].queueItem.IsBought, "not bought");
+		Assert.Equal(credits - price, Civ.billionCredits);
+		Back();
+		FrontEnd.EndTurn();
+		Assert.Equal(ships + 1, Civ.fleets.Sum(f => f.Ships.Count));
+		Assert.NotEqual(scout, Home.ProductionQueue[0].Buildable);
+		Assert.Empty(FrontEnd.Errors);
+	}
+
+	[Fact]
+	public void ItemAlreadyQueuedOrTooDearToBuyIsRefused()
+	{
+		SWFPlanet planet = PlanetScreen();
+		ClearQueue(planet);
+		ColonyStructureType dearest = Home.GetAvailableStructures().OrderByDescending(s => s.GetProductionCost(PlayerMatch.Universe)).First();
+		Assert.True(Home.GetBuyingPrice(dearest) > Civ.billionCredits);
+		SWFBuildPopup popup = BuildPopup(planet);
+		popup.OnBuildItem((int)SWFBuildPopup.BuildTypes.STRUCTURE, dearest.key);
+		Until(() => Home.ProductionQueue.Length == 1, "not queued");
+		popup.OnBuildItem((int)SWFBuildPopup.BuildTypes.STRUCTURE, dearest.key);
+		FrontEnd.Top.OnEscape();
+		float credits = Civ.billionCredits;
+		planet.OnItemBought();
+		// the planet screen's auto-cleanup switch, sent after the refused orders: once it shows, they have run
+		planet.OnSetAutoCleanup(true);
+		Until(() => Home.isAutoCleanup, "no auto-cleanup");
+		Assert.Single(Home.ProductionQueue);
+		Assert.False(Home.ProductionQueue[0].queueItem.IsBought);
+		Assert.Equal(credits, Civ.billionCredits);
+
+		// a structure scrapped from the screen pays its scrap value
+		ColonyStructureType barracks = Home.structures.First(s => s.key == "structure_marine_barracks");
+		float value = Home.GetScrapValue(barracks);
+		planet.OnBuildingScrapped(barracks.key);
+		Until(() => !Home.structures.Contains(barracks), "not scrapped");
+		Assert.Equal(credits + value, Civ.billionCredits);
+		ClearQueue(planet);
+		Back();
+	}
+
+	[Fact]
+	public void EmpireScreenSetsTheTaxTheFocusAndTheAutoBuild()
+	{
+		Galaxy();
+		FrontEnd.Screen<SWFEmpireTopBar>().OnEmpireClick();
+		SWFEmpireManagement empire = FrontEnd.Open<SWFEmpireManagement>(() => FrontEnd.Top is UIStateEmpireManagement);
+		Civilization.TaxationLevels level = Civ.taxation == Civilization.TaxationLevels.Fifty ? Civilization.TaxationLevels.Ten : Civilization.TaxationLevels.Fifty;
+		empire.onTaxChanged((int)level);
+		Until(() => Civ.taxation == level, "the tax did not change");
+
+		empire.OnEmpireFocusChanged((int)Colony.FocusType.Food);
+		Until(() => Civ.empireFocus == Colony.FocusType.Food, "no food focus");
+		float research = Civ.CalculateResearchPoints();
+		empire.OnEmpireFocusChanged((int)Colony.FocusType.Research);
+		Until(() => Civ.empireFocus == Colony.FocusType.Research, "no research focus");
+		Assert.All(Civ.colonies, c => Assert.Equal(Colony.FocusType.Research, c.Focus));
+		Assert.True(Civ.CalculateResearchPoints() > research);
+
+		// the first auto-build choice after the default, with auto-build on: its first item the colony can build is queued
+		AutoBuildQueue industry = SerializedData<AutoBuildQueue>.ToArray()[0];
+		Assert.Contains("1^" + industry.name, (string)FrontEnd.Calls(empire, "SetColonyBuildOptions").Last()[0]);
+		int index = Civ.Colonies.IndexOf(Home);
+		string first = industry.items.First(item => Home.GetAvailableBuildables().Any(b => b.GetIdentifierAsString() == item));
+		empire.OnColonyBuildKeyChanged(index, 1);
+		empire.OnAutoBuildClicked(index, true);
+		Until(() => Home.buildKey == 1 && Home.Autobuild && Home.ProductionQueue.Length > 0, "nothing auto-built");
+		Assert.Equal(first, Home.ProductionQueue[0].Buildable.GetIdentifierAsString());
+		Back();
+		Assert.Empty(FrontEnd.Errors);
+	}
+
+	[Fact]
+	public void InvestPopupTradesSharesWithinTheCreditsAndTheHolding()
+	{
+		Galaxy();
+		FrontEnd.Screen<SWFEmpireTopBar>().OnEmpireClick();
+		FrontEnd.Open<SWFEmpireManagement>(() => FrontEnd.Top is UIStateEmpireManagement).Invest();
+		SWFInvestPopup invest = FrontEnd.Open<SWFInvestPopup>(() => FrontEnd.Top is GenericUIState);
+		InterstellarStockExchange ise = PlayerMatch.Universe.interstellarStockExchanges[Civ.ID];
+		int shares = ise.gmfShares, buy = ise.GetBuyPrice(), sell = ise.GetSellPrice();
+		float credits = Civ.billionCredits;
+		Assert.True(buy * 2 <= credits, "too few credits to buy");
+
+		invest.OnBuyClicked("2");
+		Until(() => ise.gmfShares == shares + 2, "no shares bought");
+		Assert.Equal(credits - 2 * buy, Civ.billionCredits);
+		invest.OnSellClicked("1");
+		Until(() => ise.gmfShares == shares + 1, "no share sold");
+		Assert.Equal(credits - 2 * buy + sell, Civ.billionCredits);
+
+		// more than the credits pay for, more than are held: the popup says so and nothing is traded
+		credits = Civ.billionCredits;
+		invest.OnBuyClicked(((int)(credits / ise.GetBuyPrice()) + 1).ToString());
+		Assert.Equal("BUY_SHARES_NO_FUNDS_TITLE", PopupTitle());
+		invest.OnSellClicked((shares + 2).ToString());
+		Assert.Equal("SELL_SHARES_NO_FUNDS_TITLE", PopupTitle());
+		Assert.Equal(shares + 1, ise.gmfShares);
+		Assert.Equal(credits, Civ.billionCredits);
+		Back();
+	}
+
+	[Fact]
+	public void FlagsOnAPlanetAndAColonyAreRemoved()
+	{
+		Galaxy();
+		Planet planet = Civ.homeStar.planets.First(p => p.Colony == null && p.WasExploredBy(Civ));
+		// the free planet's screen flags it and takes the flag off again
+		GameStage.Ref.GetStage<StageGalaxyView>().ChangeToPlanetView(planet.ID);
+		SWFUncolonizedPlanet free = FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet);
+		free.OnPlanetFlagged(true);
+		Until(() => Civ.flaggedPlanets.Contains(planet), "the planet was not flagged");
+		free.OnPlanetFlagged(false);
+		Until(() => !Civ.flaggedPlanets.Contains(planet), "the planet kept its flag");
+		Back();
+
+		// the empire screen's colony list does the same for the colony
+		FrontEnd.Screen<SWFEmpireTopBar>().OnEmpireClick();
+		SWFEmpireManagement empire = FrontEnd.Open<SWFEmpireManagement>(() => FrontEnd.Top is UIStateEmpireManagement);
+		empire.OnColonyFlagged(Civ.Colonies.IndexOf(Home), true);
+		Until(() => Civ.flaggedColonies.Contains(Home), "the colony was not flagged");
+		empire.OnColonyFlagged(Civ.Colonies.IndexOf(Home), false);
+		Until(() => !Civ.flaggedColonies.Contains(Home), "the colony kept its flag");
+		// flags are immediate actions: the client runs them before the server does
+		MajorCivilization server = (MajorCivilization)Server.GetUniverse().GetCivilizationByID(Civ.ID);
+		Until(() => !server.flaggedPlanets.Any(p => p.ID == planet.ID) && !server.flaggedColonies.Any(c => c.ID == Home.ID), "the server kept a flag");
+		Back();
+	}
+
+	[Fact]
+	public void ColonyShipSettlesAFreePlanetFromItsScreen()
+	{
+		StageGalaxyView map = GameStage.Ref.GetStage<StageGalaxyView>();
+		Ship colonyShip = Civ.fleets.Select(f => f.GetColonyShip()).First(s => s != null);
+		Fleet fleet = colonyShip.GetFleet();
+		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.IsColonizable(Civ) && p.Settlement == null && fleet.CanTravelTo(p)).OrderBy(p => FleetJobTests.Eta(fleet, p)).First();
+		int colonies = Civ.colonies.Count;
+		// the colony ship sent from the fleet control to the nearest free planet
+		FleetJobTests.Select(colonyShip);
+		map.fleetIcons2D.TryMoveFleetsToDestiny(planet);
+		FleetJobTests.EndTurnsUntil(() => colonyShip.GetFleet().orbiting == planet, "the colony ship did not arrive");
+
+		// the free planet's screen settles it
+		Galaxy();
+		map.ChangeToPlanetView(planet.ID);
+		FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet).OnColonizeClicked();
+		Until(() => planet.Colony != null && !VelnotoGame.Get().synchronizator.HasPendingMessages(), "no colony");
+		Assert.Equal(Civ, planet.Colony.Owner);
+		Assert.Equal(colonies + 1, Civ.colonies.Count);
+		Assert.True(colonyShip.IsDeleted());
+		// the second colony's planet screen (the colonization cinematic, when it plays, ends on it)
+		if (FrontEnd.Top is UIStateGalaxy)
+			map.ChangeToPlanetView(planet.ID);
+		FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet && ((UIStatePlanet)FrontEnd.Top).currentPlanet == planet);
+		Back();
+		Assert.Empty(FrontEnd.Errors);
+	}
+}
