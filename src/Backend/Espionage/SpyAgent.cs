@@ -802,7 +802,9 @@ namespace Backend.Espionage
                     if(!universe.IsServer && Alegiance == Client.GetLocalPlayerCivilization())
                     {
                         universe.DispatchMessage(new MessageRefreshEspionage(ID));
-                        universe.DispatchMessage(new MessageOnPlanetSpiesChanged(currentColonyTarget as Planet, Alegiance));
+                        // An agent asleep in an empire (at home) has no planet whose spies changed.
+                        if(currentColonyTarget != null)
+                            universe.DispatchMessage(new MessageOnPlanetSpiesChanged(currentColonyTarget as Planet, Alegiance));
                     }
                     Alegiance.RefreshNotificationValidity();
                     break;
