@@ -59,8 +59,7 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 
 	static void Back()
 	{
-		while (!(FrontEnd.Top is UIStateGalaxy))
-			FrontEnd.Top.OnEscape();
+		Until(() => { if (!(FrontEnd.Top is UIStateGalaxy)) FrontEnd.Top.OnEscape(); return FrontEnd.Top is UIStateGalaxy; }, "the screens do not close");
 	}
 
 	// The galaxy map, the player's turn (a failed test may leave its screen open).

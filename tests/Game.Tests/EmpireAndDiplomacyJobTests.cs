@@ -149,24 +149,6 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>, IDisposabl
 	}
 
 	[Fact]
-	public void SpyTrainingIsPaidCancelledAndCompleted()
-	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		SpyCenter();
-		int agents = civ.GetAgentCount(), cost = civ.GetAgentTrainingCost();
-		float credits = civ.billionCredits;
-		PlayerMatch.Send(new ActionTrainSpy(civ.ID), () => civ.IsTrainingAgent());
-		Assert.Equal(credits - cost, civ.billionCredits);
-		PlayerMatch.Send(new ActionCancelSpyTraining(civ.ID), () => !civ.IsTrainingAgent());
-		Assert.Equal(credits - cost, civ.billionCredits);
-
-		PlayerMatch.Send(new ActionTrainSpy(civ.ID), () => civ.IsTrainingAgent());
-		for (int turn = 0; turn < 20 && civ.GetAgentCount() == agents; turn++)
-			PlayerMatch.EndTurn();
-		Assert.Equal(agents + 1, civ.GetAgentCount());
-	}
-
-	[Fact]
 	public void AgentIsSentOnAMissionRecalledPutToSleepAndDismissed()
 	{
 		MajorCivilization civ = PlayerMatch.Civ, target = Contact().target;

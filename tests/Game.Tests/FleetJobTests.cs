@@ -28,8 +28,7 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 	// The galaxy map, the player's turn (a failed test may leave its screen open).
 	internal static void Galaxy()
 	{
-		while (!(FrontEnd.Top is UIStateGalaxy))
-			FrontEnd.Top.OnEscape();
+		Until(() => { if (!(FrontEnd.Top is UIStateGalaxy)) FrontEnd.Top.OnEscape(); return FrontEnd.Top is UIStateGalaxy; }, "the screens do not close");
 		FrontEnd.InGameAt(FrontEnd.Turn);
 	}
 
@@ -65,7 +64,8 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 	{
 		for (int i = 0; i < turns && !done(); i++)
 		{
-			Galaxy();
+			// the screens a test left open closed; what the AIs or the news put up is answered in the end-turn wait
+			Until(() => { if (!(FrontEnd.Top is UIStateGalaxy || FrontEnd.Top is UIStateAudience || FrontEnd.Top is UIStateGNN)) FrontEnd.Top.OnEscape(); return !(FrontEnd.Top is UIStatePlanet || FrontEnd.Top is UIStateEspionage || FrontEnd.Top is GenericUIState); }, "the screens do not close");
 			FrontEnd.EndTurn();
 		}
 		Assert.True(done(), what);
