@@ -95,25 +95,48 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 	[Fact]
 	public void AutoTurnPassesTurnsUntilSwitchedOff()
 	{
-		// what stops the auto-turn dealt with first: every fleet put to sleep, a research and a production chosen
-		// (the dearest, so none ends soon)
+		// what stops the auto-turn dealt with first on the screens: every fleet put to sleep on the fleet control, a
+		// research chosen on the research screen and a production on each planet screen (the dearest, so none ends soon)
 		MajorCivilization civ = (MajorCivilization)Client.GetLocalPlayerCivilization();
+		StageGalaxyView map = GameStage.Ref.GetStage<StageGalaxyView>();
 		foreach (Fleet fleet in civ.fleets.ToArray())
-			Client.Send(new ActionFleetFlags(fleet, FleetStatus.Sleep, fleet.Ships.Select(s => new ShipInfo(s)).ToList()));
+		{
+			map.FocusCameraOnFleetAndSelect(fleet);
+			SWFFleetControl control = FrontEnd.Screen<SWFFleetControl>();
+			Assert.True(FrontEnd.RunUntil(() => map.fleetIcons2D.IsAnyFleetSelected() && control.SelectedShips.All(s => s.Reference.GetFleet() == fleet)));
+			control.OnMouseUpSleep();
+			map.UnselectFleet();
+		}
+		FrontEnd.Screen<SWFEmpireTopBar>().OnResearchClick();
+		SWFResearchManagement research = FrontEnd.Open<SWFResearchManagement>(() => FrontEnd.Top is UIStateResearch);
 		Technology tech = civ.research.availableTechnologies.Where(t => !t.technology.IsBranchedNode()).OrderByDescending(t => t.technology.GetCost(Client.GetUniverse())).First().technology;
-		Client.Send(new ActionResearch(tech, -1, civ.ID, false));
+		research.OnTechInvestigate(tech.key);
+		Assert.True(FrontEnd.RunUntil(() => civ.research.CurrentResearch == tech));
+		research.OnBtnBackClicked();
 		foreach (Colony colony in civ.Colonies)
-			Client.Send(new QueueStructure(colony, colony.GetAvailableStructures().OrderByDescending(t => t.GetProductionCost(Client.GetUniverse())).First()));
-		Assert.True(FrontEnd.RunUntil(() => FleetHelper.GetIdleFleets(civ).Count == 0 && civ.research.CurrentResearch == tech && civ.Colonies.All(c => c.ProductionQueue.Length > 0)));
+		{
+			Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
+			map.ChangeToPlanetView(colony.ColonizedPlanet.ID);
+			FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet).OpenBuildPopup();
+			SWFBuildPopup popup = FrontEnd.Open<SWFBuildPopup>(() => ((UIStatePlanet)FrontEnd.Top).isBuildPopupOpen());
+			popup.OnBuildItem((int)SWFBuildPopup.BuildTypes.STRUCTURE, colony.GetAvailableStructures().OrderByDescending(t => t.GetProductionCost(Client.GetUniverse())).First().key);
+			Assert.True(FrontEnd.RunUntil(() => colony.ProductionQueue.Length > 0));
+			FrontEnd.Top.OnEscape();
+			FrontEnd.Top.OnEscape();
+		}
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.InGame() && FleetHelper.GetIdleFleets(civ).Count == 0));
 		SWFAutoTurn autoTurn = FrontEnd.Screen<SWFAutoTurn>();
 
 		autoTurn.OnAutoTurnClicked(true);
 		int turn = FrontEnd.Turn;
-		FrontEnd.EndTurn();
-		FrontEnd.InGameAt(turn + 2);
+		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
+		// the turns pass by themselves (the news, when it comes, closed as the player closes it)
+		Assert.True(FrontEnd.RunUntil(() => { if (FrontEnd.Top is UIStateGNN) FrontEnd.Top.OnEscape(); return FrontEnd.Turn >= turn + 3; }, 90), "turn " + FrontEnd.Turn);
+		Assert.True(VelnotoGame.Get().IsRunningAutoTurn());
 
 		autoTurn.OnAutoTurnClicked(false);
-		Assert.True(FrontEnd.RunUntil(() => FrontEnd.InGame() && Client.Get().ClientCanPassTurn()));
+		Assert.False(VelnotoGame.Get().IsRunningAutoTurn());
+		Assert.True(FrontEnd.RunUntil(() => { if (FrontEnd.Top is UIStateGNN) FrontEnd.Top.OnEscape(); return FrontEnd.InGame() && Client.Get().ClientCanPassTurn(); }, 60));
 		turn = FrontEnd.Turn;
 		var clock = System.Diagnostics.Stopwatch.StartNew();
 		FrontEnd.RunUntil(() => clock.Elapsed.TotalSeconds > 5);
