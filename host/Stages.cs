@@ -90,14 +90,23 @@ static class Stages
 		Placeholders.Fill(stage.fleetIcons3D, "fleetIconSetup", "visibilityGrid");
 		Placeholders.Fill(stage.fleetIcons2D, "fleetIconSetup");
 		stage.fleetIcons2D.FleetIconPrefab = Placeholders.Prefab("FleetIcon2D", typeof(GalaxyTargeteable), typeof(FleetIconGalaxy));
-		Placeholders.Fill(stage.fleetIcons2D.FleetIconPrefab.GetComponent<FleetIconGalaxy>(), "setup");
+		stage.fleetIcons2D.FleetIconPrefab.GetComponent<FleetIconGalaxy>().setup = iconSetup;
 		Placeholders.Fill(stage, "setup", "planetFactory", "combatVisualization", "uuiGalaxy", "settlements", "galaxyManager",
 			"radarZoneManager", "empireZoneManager", "galaxyDecoration", "pathDrawersContainer", "fleetLight");
+		// the icon of an outpost (SettlementsManager.GetNewIcon), its target with the collider its visibility switches
+		var settlement = Placeholders.Prefab("Settlement", typeof(SettlementIcon)).GetComponent<SettlementIcon>();
+		stage.settlements.settlementPrefab = settlement.gameObject;
+		settlement.setup = iconSetup;
+		Placeholders.Fill(settlement, "targetReticle");
+		Placeholders.Add(Placeholders.Fill(settlement, "targeteable"), typeof(SphereCollider));
 		stage.combatVisualization.galaxyEventColonization = Placeholders.Prefab("Colonization", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
 		stage.combatVisualization.galaxyEventInvasion = Placeholders.Prefab("Invasion", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
 		Placeholders.FillAll(stage.combatVisualization);
 		stage.StarSystemPrefab = Placeholders.Prefab("StarSystem", typeof(StarIcon), typeof(StarVisual));
-		Placeholders.Add(Placeholders.Fill(stage.StarSystemPrefab.GetComponent<StarIcon>(), "empireRing"), typeof(MeshRenderer));
+		var starIcon = stage.StarSystemPrefab.GetComponent<StarIcon>();
+		Placeholders.Add(Placeholders.Fill(starIcon, "name3D", "empireRing"), typeof(MeshRenderer));
+		// the star's target (espionage range marks), with the collider its Update reads
+		Placeholders.Add(Placeholders.Fill(starIcon, "targeteable"), typeof(SphereCollider));
 		Placeholders.Fill(stage.StarSystemPrefab.GetComponent<StarVisual>(), "curvedStarName");
 		stage.WarpgatePrefab = stage.WormholePrefab = Placeholders.Prefab("Warpgate", typeof(WarpGateVisual), typeof(CelestialBodyInfo));
 		stage.starLaneWebPrefab = Placeholders.Prefab("StarLaneWeb", typeof(MeshFilter), typeof(MeshRenderer), typeof(UnconnectLine));
@@ -110,6 +119,10 @@ static class Stages
 		foreach (ModelledGalaxyData size in SerializedData<GalaxyType>.ToArray().SelectMany(g => g.GalaxySizes))
 			foreach (string prefab in new[] { size.CloseGalaxyPrefab, size.FarGalaxyPrefab }.Where(p => p != string.Empty))
 				Placeholders.Resource(prefab);
+		// The star art StarVisual loads by the names in the star data.
+		foreach (Backend.Galaxy.StarType star in SerializedData<Backend.Galaxy.StarType>.ToArray())
+			foreach (string prefab in star.galaxyViewPrefabs)
+				Placeholders.Resource(prefab);
 		Placeholders.Resource("ContentPrefabs/Galaxy/OutterOrbit", typeof(MeshFilter), typeof(MeshRenderer), typeof(OutterOrbit));
 		Placeholders.Fill(Placeholders.Resource("ContentPrefabs/Galaxy/WarpNodeDot", typeof(WarpNodeDot)).GetComponent<WarpNodeDot>(), "A");
 		var line = Placeholders.Resource("ContentPrefabs/Galaxy/WarpNodeLine", typeof(WarpNodeLine)).GetComponent<WarpNodeLine>();
@@ -120,6 +133,14 @@ static class Stages
 		Placeholders.Fill(stage.planetFactory, "setup");
 		stage.planetFactory.planetBasePrefab = Placeholders.Prefab("Planet", typeof(PlanetInfo), typeof(PlanetVisual));
 		stage.planetFactory.satelliteBasePrefab = Placeholders.Prefab("Satellite", typeof(PlanetInfo), typeof(SatelliteVisual));
+		// the planet view's camera (CelestialBodyInfo.GetViewCamera), the body the colony's traffic circles and the
+		// builder of its structure spots
+		foreach (GameObject body in new[] { stage.planetFactory.planetBasePrefab, stage.planetFactory.satelliteBasePrefab })
+		{
+			Scenes.Child(body, "Camera", typeof(Camera));
+			var spots = (StructureSpotsBuilder)Placeholders.Fill(body.GetComponent<PlanetInfo>(), "baseRenderer", "bodyReference", "structureBuilder");
+			Placeholders.Fill((PlanetViewVisualSettings)Placeholders.Fill(spots, "setup"), "buildingPrefab");
+		}
 		GameObject asteroids = Placeholders.Prefab("Asteroids", typeof(PlanetInfo), typeof(PlanetVisual), typeof(AsteroidField));
 		Placeholders.Fill(asteroids.GetComponent<AsteroidField>(), "setup", "meshRenderer", "meshFilter");
 		stage.planetFactory.asteroidPrefab = stage.planetFactory.antaranRelicPrefab = asteroids;

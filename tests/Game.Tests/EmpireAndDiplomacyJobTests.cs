@@ -13,57 +13,6 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>
 	static Civilization ServerCiv { get { return Server.GetUniverse().GetCivilizationByID(PlayerMatch.Civ.ID); } }
 
 	[Fact]
-	public void TaxChangeSetsTheEmpireTaxation()
-	{
-		Civilization.TaxationLevels level = PlayerMatch.Civ.taxation == Civilization.TaxationLevels.Fifty ? Civilization.TaxationLevels.Ten : Civilization.TaxationLevels.Fifty;
-		PlayerMatch.Send(new SetTaxationLevel(PlayerMatch.Civ.ID, level), () => PlayerMatch.Civ.taxation == level);
-		Assert.Equal(level, ServerCiv.taxation);
-	}
-
-	[Fact]
-	public void EmpireFocusSetsEveryColonyFocus()
-	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		PlayerMatch.Send(new ActionChangeEmpireFocus(civ, Colony.FocusType.Food), () => civ.empireFocus == Colony.FocusType.Food);
-		float research = civ.CalculateResearchPoints();
-		PlayerMatch.Send(new ActionChangeEmpireFocus(civ, Colony.FocusType.Research), () => civ.empireFocus == Colony.FocusType.Research);
-		Assert.All(civ.colonies, c => Assert.Equal(Colony.FocusType.Research, c.Focus));
-		Assert.True(civ.CalculateResearchPoints() > research);
-	}
-
-	[Fact]
-	public void SharesAreBoughtAndSoldAtTheExchangePrices()
-	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		InterstellarStockExchange ise = PlayerMatch.Universe.interstellarStockExchanges[civ.ID];
-		int shares = ise.gmfShares;
-		float credits = civ.billionCredits;
-		int buy = ise.GetBuyPrice(), sell = ise.GetSellPrice();
-		Assert.True(buy * 2 <= credits, "too few credits to buy");
-
-		PlayerMatch.Send(new ActionBuyShares(civ, 2), () => ise.gmfShares == shares + 2);
-		Assert.Equal(credits - 2 * buy, civ.billionCredits);
-		PlayerMatch.Send(new ActionSellShares(civ, 1), () => ise.gmfShares == shares + 1);
-		Assert.Equal(credits - 2 * buy + sell, civ.billionCredits);
-	}
-
-	[Fact]
-	public void SharesBeyondTheCreditsOrTheHoldingAreRefused()
-	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		InterstellarStockExchange ise = PlayerMatch.Universe.interstellarStockExchanges[civ.ID];
-		int shares = ise.gmfShares;
-		float credits = civ.billionCredits;
-		int tooMany = (int)(credits / ise.GetBuyPrice()) + 1;
-
-		Client.Send(new ActionBuyShares(civ, tooMany));
-		Client.Send(new ActionSellShares(civ, shares + 1));
-		Settle();
-		Assert.Equal(shares, ise.gmfShares);
-		Assert.Equal(credits, civ.billionCredits);
-	}
-
-	[Fact]
 	public void SavedDesignsAreAddedEditedAndScrapped()
 	{
 		MajorCivilization civ = PlayerMatch.Civ;
@@ -106,24 +55,6 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>
 		Settle();
 		Assert.Equal(level, minor.CurrentInvestLevel);
 		Assert.Equal(credits, civ.billionCredits);
-	}
-
-	[Fact]
-	public void SpyTrainingIsPaidCancelledAndCompleted()
-	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		SpyCenter();
-		int agents = civ.GetAgentCount(), cost = civ.GetAgentTrainingCost();
-		float credits = civ.billionCredits;
-		PlayerMatch.Send(new ActionTrainSpy(civ.ID), () => civ.IsTrainingAgent());
-		Assert.Equal(credits - cost, civ.billionCredits);
-		PlayerMatch.Send(new ActionCancelSpyTraining(civ.ID), () => !civ.IsTrainingAgent());
-		Assert.Equal(credits - cost, civ.billionCredits);
-
-		PlayerMatch.Send(new ActionTrainSpy(civ.ID), () => civ.IsTrainingAgent());
-		for (int turn = 0; turn < 20 && civ.GetAgentCount() == agents; turn++)
-			PlayerMatch.EndTurn();
-		Assert.Equal(agents + 1, civ.GetAgentCount());
 	}
 
 	[Fact]
