@@ -1,7 +1,7 @@
 // The second program of a multiplayer match on this machine (Host.exe --join NAME), played through the screens'
 // callbacks as a player clicks them: main menu → multiplayer → the browser lists the game named NAME → join → in the
 // lobby it says "hello from the joiner" and, once the host's line has arrived in the chat, is ready → the match loads
-// → it ends turn 0 → at turn 1 it leaves the match for the main menu. It prints each step as "[join] ...".
+// → it ends turn 0 (and closes the news) → at turn 1 it leaves the match for the main menu. It prints each step as "[join] ...".
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -57,7 +57,12 @@ static class Joiner
 		Print("in the galaxy view at turn " + Client.GetUniverse().turn);
 		Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
 		while (!InGame() || Client.GetUniverse().turn < 1)
+		{
+			// the turn's news, closed as the player closes it (escape)
+			if (Top() is UIStateGNN)
+				Top().OnEscape();
 			yield return false;
+		}
 		Print("turn " + Client.GetUniverse().turn);
 
 		Screen<SWFEmpireTopBar>().OnOptions(true);

@@ -51,9 +51,10 @@ namespace UnityEngine
 		/// <summary>Game seconds one RunFrame advances (unscaled); 1/30 s by default.</summary>
 		public static float FrameStep { get; set; } = 1f / 30f;
 
-		/// <summary>Set once Application.Quit has gone through (OnApplicationQuit sent, not cancelled).</summary>
+		/// <summary>Set once Application.Quit has gone through (OnApplicationQuit sent, not cancelled); a start's SetPaths clears it.</summary>
 		public static bool QuitRequested { get; private set; }
 
+		/// <summary>A start's folders: what the player keeps there (PlayerPrefs, the display mode) is read from them.</summary>
 		public static void SetPaths(string dataPath, string persistentDataPath, string streamingAssetsPath = null)
 		{
 			Application.s_DataPath = dataPath;
@@ -62,6 +63,7 @@ namespace UnityEngine
 			PlayerPrefs.Unload();
 			Screen.Restore();
 			QualitySettings.Restore();
+			QuitRequested = false;
 		}
 
 		/// <summary>A key (or a mouse button, KeyCode.Mouse0 and on) held down or let go on this machine's keyboard and mouse;

@@ -125,9 +125,11 @@ public class FrontEnd : IDisposable
 		InGameAt(0);
 	}
 
-	// The next-turn button, and the wait for the next turn.
+	// The next-turn button, pressed once the turn's news and moves have played (the bottom bar offers it when the galaxy
+	// view's sequencer is idle), and the wait for the next turn.
 	public static void EndTurn()
 	{
+		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); return InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + Top.GetType().Name);
 		int turn = Turn;
 		Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
 		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); return InGame() && Turn == turn + 1; }, 60), "turn " + Turn + ", on top: " + Top.GetType().Name);
