@@ -126,36 +126,88 @@ public class FrontEnd : IDisposable
 	}
 
 	// The next-turn button, pressed once the turn's news and moves have played (the bottom bar offers it when the galaxy
-	// view's sequencer is idle), and the wait for the next turn.
+	// view's sequencer is idle), and the wait for the next turn; what comes up meanwhile is answered as the player answers.
 	public static void EndTurn()
 	{
-		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); return InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + Top.GetType().Name);
+		EndTurn(Answer);
+	}
+
+	public static void EndTurn(Action answer)
+	{
+		Assert.True(RunUntil(() => { answer(); return InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + Top.GetType().Name);
 		int turn = Turn;
 		Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
-		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); return InGame() && Turn == turn + 1; }, 60), "turn " + Turn + ", on top: " + Top.GetType().Name);
+		Assert.True(RunUntil(() => { answer(); return InGame() && Turn == turn + 1; }, 90), "turn " + Turn + ", on top: " + Top.GetType().Name + ", can pass: " + VelnotoGame.Get().CanPassTurn() + ", to resolve: " + string.Join(", ", GameStage.Ref.GetStage<StageGalaxyView>().notifications.Where(n => n.priority == Backend.Notifications.Notification.Priority.MustResolve).Select(n => n.GetType().Name)));
 	}
 
-	// A leader who offers his services, put on hold on his popup.
-	static void AnswerLeaderOffer()
+	static SWFCombatFleet simulated;
+
+	// What holds the turn until the player answers on the screen: the news (closed, as the player presses escape); an
+	// AI's audience (a deal it proposes accepted, then goodbye, or next while it has more to say); a leader who offers his
+	// services (put on hold on his popup); an AI's attack (simulated, as its button does, and the screen closed once the
+	// combat has ended); a popup (its default button, the escape key, else its first button).
+	public static void Answer()
 	{
-		if (Top is UIStateLeaderPopup && Screen<SWFLeaderPopup>().popupType == SWFLeaderPopup.LeaderPopupType.NEW_LEADER)
+		UIState top = Top;
+		SWFAudience audience = top is UIStateAudience ? Screen<SWFAudience>() : null;
+		if (top is UIStateGNN)
+			top.OnEscape();
+		else if (audience != null && audience.GetRoot() != null)
+		{
+			Backend.Diplomacy.Deal deal = StageAudienceView.Instance.GetCurrentStageDeal();
+			if (deal != null && deal.sender == StageAudienceView.Instance.GetRelationship().target)
+				audience.OnAcceptClicked();
+			else if (audience.GetCurrentState() == SWFAudience.SWFAudienceState.MAIN || audience.GetCurrentState() == SWFAudience.SWFAudienceState.EXIT)
+				audience.OnBtnBackClicked();
+		}
+		else if (top is UIStateLeaderPopup && Screen<SWFLeaderPopup>().popupType == SWFLeaderPopup.LeaderPopupType.NEW_LEADER)
 			Screen<SWFLeaderPopup>().OnHoldButtonClicked();
+		else if (top is UIStateCombat)
+		{
+			SWFCombatFleet combat = Screen<SWFCombatFleet>();
+			if (combat != null && combat != simulated && combat.GetRoot() != null)
+			{
+				simulated = combat;
+				combat.OnSimulateClick();
+			}
+			top.OnEscape();
+		}
+		else if (top is UIStateResearch)
+			AnswerResearch((UIStateResearch)top);
+		else if (top is UIStatePopup && Screen<SWFPopup>() != null && Screen<SWFPopup>().GetRoot() != null)
+		{
+			// the buttons come as "label^id|..."
+			SWFPopup popup = Screen<SWFPopup>();
+			if (!popup.TryEscapeDefault())
+				popup.OnPopupButtonClicked(((string)Calls(popup, "SetData").Last()[3]).Split('|')[0].Split('^')[1]);
+		}
 	}
 
-	// What holds the turn until the player answers on the screen: an AI's audience (a deal it proposes accepted, then
-	// goodbye, or next while it has more to say) and the news (closed, as the player presses escape).
-	static void AnswerAudienceAndNews()
+	static SWFMovie answered;
+
+	// The research screens that come up as a research completes: the completed tech's screen is closed, the first branch
+	// offered is chosen, and on the research screen the first tech offered when none is under way, else it is closed.
+	static void AnswerResearch(UIStateResearch state)
 	{
-		if (Top is UIStateGNN)
-			Top.OnEscape();
-		SWFAudience audience = Top is UIStateAudience ? Screen<SWFAudience>() : null;
-		if (audience == null || audience.GetRoot() == null)
+		Backend.Research.ResearchComponent research = Client.GetLocalPlayerCivilization().research;
+		SWFMovie screen = new SWFMovie[] { state.GetSWF<SWFResearchSelectBranch>(), state.GetSWF<SWFResearchComplete>(), state.GetSWF<SWFResearchManagement>() }.FirstOrDefault(m => m != null && m.GetRoot() != null);
+		if (screen == null)
 			return;
-		Backend.Diplomacy.Deal deal = StageAudienceView.Instance.GetCurrentStageDeal();
-		if (deal != null && deal.sender == StageAudienceView.Instance.GetRelationship().target)
-			audience.OnAcceptClicked();
-		else if (audience.GetCurrentState() == SWFAudience.SWFAudienceState.MAIN || audience.GetCurrentState() == SWFAudience.SWFAudienceState.EXIT)
-			audience.OnBtnBackClicked();
+		if (screen is SWFResearchSelectBranch)
+			((SWFResearchSelectBranch)screen).SelectBranch(0);
+		else if (screen is SWFResearchComplete)
+			((SWFResearchComplete)screen).OnBackButton();
+		else if (research.CurrentResearch == null && research.GetResearchableTechnologies().Count > 0)
+		{
+			if (screen != answered)
+				((SWFResearchManagement)screen).OnTechInvestigate(research.GetResearchableTechnologies()[0].key);
+			answered = screen;
+		}
+		else
+		{
+			answered = null;
+			((SWFResearchManagement)screen).OnBtnBackClicked();
+		}
 	}
 
 	static bool InMainMenu()

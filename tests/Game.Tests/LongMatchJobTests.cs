@@ -38,54 +38,20 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 
 	static StageGalaxyView Galaxy { get { return GameStage.Ref.GetStage<StageGalaxyView>(); } }
 
-	// The next-turn button, pressed once the turn's news has played (the bottom bar offers it when the galaxy view's
-	// sequencer is idle), and the wait for the next turn; what comes up meanwhile is answered.
 	static void EndTurn()
 	{
-		Assert.True(FrontEnd.RunUntil(() => { Answer(); return FrontEnd.InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + FrontEnd.Top.GetType().Name);
-		int turn = FrontEnd.Turn;
-		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
-		Assert.True(FrontEnd.RunUntil(() => { Answer(); return FrontEnd.InGame() && FrontEnd.Turn == turn + 1; }, 90), "turn " + FrontEnd.Turn + ", on top: " + FrontEnd.Top.GetType().Name + ", to resolve: " + string.Join(", ", Galaxy.notifications.Where(n => n.priority == Backend.Notifications.Notification.Priority.MustResolve).Select(n => n.GetType().Name)));
+		FrontEnd.EndTurn(Answer);
 	}
 
-	// The player's answers: the news closed (escape); an AI's audience: a deal it proposes accepted, else goodbye; the
-	// first leader offered is hired on its popup, later ones are held; a leader's level-up raises the first bonus; the
-	// leaders screen posts the hired leaders without a post; an AI's attack is simulated; a popup takes its default
-	// button.
+	// The player's answers, beside the front end's: the first leader offered is hired on its popup, later ones are held;
+	// a leader's level-up raises the first bonus; the leaders screen posts the hired leaders without a post.
 	static void Answer()
 	{
 		UIState top = FrontEnd.Top;
-		SWFAudience audience = top is UIStateAudience ? FrontEnd.Screen<SWFAudience>() : null;
 		SWFLeaderPopup leaderPopup = top is UIStateLeaderPopup ? FrontEnd.Screen<SWFLeaderPopup>() : null;
-		if (top is UIStateGNN)
-			top.OnEscape();
-		else if (audience != null && audience.GetRoot() != null)
-		{
-			Backend.Diplomacy.Deal deal = StageAudienceView.Instance.GetCurrentStageDeal();
-			if (deal != null && deal.sender == StageAudienceView.Instance.GetRelationship().target)
-				audience.OnAcceptClicked();
-			else if (audience.GetCurrentState() == SWFAudience.SWFAudienceState.MAIN || audience.GetCurrentState() == SWFAudience.SWFAudienceState.EXIT)
-				audience.OnBtnBackClicked();
-		}
-		else if (top is UIStateCombat)
-		{
-			// an AI's attack: simulated, as its button does, and the screen closed once the combat has ended
-			SWFCombatFleet combat = FrontEnd.Screen<SWFCombatFleet>();
-			if (combat != null && combat != simulated && combat.GetRoot() != null)
-			{
-				simulated = combat;
-				combat.OnSimulateClick();
-			}
-			top.OnEscape();
-		}
-		else if (leaderPopup != null && leaderPopup.popupType == SWFLeaderPopup.LeaderPopupType.NEW_LEADER)
-		{
-			if (Civ.leaders.Any(l => l.Hired))
-				leaderPopup.OnHoldButtonClicked();
-			else
-				leaderPopup.OnHireButtonClicked();
-		}
-		else if (leaderPopup != null)
+		if (leaderPopup != null && leaderPopup.popupType == SWFLeaderPopup.LeaderPopupType.NEW_LEADER && !Civ.leaders.Any(l => l.Hired))
+			leaderPopup.OnHireButtonClicked();
+		else if (leaderPopup != null && leaderPopup.popupType != SWFLeaderPopup.LeaderPopupType.NEW_LEADER)
 			leaderPopup.OnAcceptButtonClicked(0);
 		else if (top is UIStateLeaders)
 			PostLeaders(FrontEnd.Screen<SWFLeaders>());
@@ -105,13 +71,8 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 			ships.OnSelectShipClicked();
 			ships.OnBtnBackClicked();
 		}
-		else if (top is UIStatePopup && FrontEnd.Screen<SWFPopup>() != null && FrontEnd.Screen<SWFPopup>().GetRoot() != null)
-		{
-			// its default button (the escape key), else its first button (the buttons come as "label^id|...")
-			SWFPopup popup = FrontEnd.Screen<SWFPopup>();
-			if (!popup.TryEscapeDefault())
-				popup.OnPopupButtonClicked(((string)FrontEnd.Calls(popup, "SetData").Last()[3]).Split('|')[0].Split('^')[1]);
-		}
+		else
+			FrontEnd.Answer();
 	}
 
 	// On the leaders screen: a hired leader without a post is selected and assigned (its colony or ship is picked in
@@ -130,8 +91,6 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 	}
 
 	static readonly List<Leader> posting = new List<Leader>();
-
-	static SWFCombatFleet simulated;
 
 	// The fleet selected on the map as the next-fleet button selects it, and its control panel.
 	static SWFFleetControl Select(Fleet fleet)
@@ -213,8 +172,7 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 			Assert.True(FrontEnd.RunUntil(() => { Answer(); return FrontEnd.InGame(); }), "the leaders screen stayed");
 		}
 		Leader governor = hired(Leader.PostType.Colony), captain = hired(Leader.PostType.Ship);
-		Assert.NotNull(governor);
-		Assert.NotNull(captain);
+		Assert.True(governor != null && captain != null, "leaders: " + string.Join(", ", Civ.leaders.Select(l => l.PostTypeAllowed + (l.Hired ? " hired" : " held"))) + "; credits " + Civ.billionCredits);
 		Assert.True(FrontEnd.RunUntil(() => governor.PostAssigned is Colony && captain.PostAssigned is Ship), "not posted");
 		// at their posts after the journey, their bonuses apply
 		for (int turn = 0; turn < 6 && (governor.IsTravelling || captain.IsTravelling); turn++)
