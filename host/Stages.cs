@@ -18,7 +18,7 @@ static class Stages
 		{ "AudienceView", AudienceView },
 		{ "ShipBlueprintView", o => o.AddComponent<StageShipBlueprintView>() },
 		{ "TacticalView", o => o.AddComponent<StageTacticalView>() },
-		{ "GalacticCouncilView", o => o.AddComponent<StageGalacticCouncilView>() },
+		{ "GalacticCouncilView", GalacticCouncilView },
 		{ "GNNView", GNNView },
 		{ "CinematicVictoryView", o => o.AddComponent<StageCinematicVictoryView>() },
 		{ "GuardianView", o => o.AddComponent<StageGuardianView>() },
@@ -242,5 +242,47 @@ static class Stages
 		Placeholders.Fill(stage, "emperorContainer", "blackFade");
 		stage.blackFade.gameObject.AddComponent<MeshRenderer>();
 		return stage;
+	}
+
+	// The council chamber: the candidates' container (EmperorController knows it by its name), two tribunes with their
+	// guide nodes, the intro's camera director (saved inactive: an Animation, its camera with a fade), the main camera
+	// (CouncilCamera with a fade) on a rig, the tribunes' backdrop and the camera's start pose; the hologram of each
+	// race's emperor and candidate (an EmperorController, with its camera pose and field-of-view guide).
+	static Stage GalacticCouncilView(GameObject stageObject)
+	{
+		stageObject.name = "GalacticCouncilView";
+		var stage = stageObject.AddComponent<StageGalacticCouncilView>();
+		stage.emperorContainer = Scenes.Child(stageObject, "Emperor_Container");
+		stage.leftTribune = Tribune(stageObject, "Left Tribune");
+		stage.rightTribune = Tribune(stageObject, "Right Tribune");
+		stage.introCameraDirector = Scenes.Child(stageObject, "Intro Camera Director", typeof(Animation));
+		stage.introCamera = Scenes.Child(stage.introCameraDirector, "Camera", typeof(Camera)).GetComponent<Camera>();
+		Fade(stage.introCamera.gameObject);
+		stage.introCameraDirector.SetActive(false);
+		stage.mainSceneCamera = Scenes.Child(Scenes.Child(stageObject, "Camera Rig"), "Camera", typeof(CouncilCamera)).GetComponent<CouncilCamera>();
+		Fade(stage.mainSceneCamera.gameObject);
+		stage.TribunesBackground = Scenes.Child(stageObject, "Tribunes Background");
+		stage.cameraStartPosition = Scenes.Child(stageObject, "Camera Start");
+		GameObject emperor = Placeholders.Prefab("Emperor", typeof(EmperorController));
+		var controller = emperor.GetComponent<EmperorController>();
+		controller.cameraPosition = Scenes.Child(emperor, "Camera Position");
+		controller.fovGuide = Scenes.Child(emperor, "FOV Guide");
+		foreach (RaceType race in SerializedData<RaceType>.ToArray())
+			foreach (string kind in new[] { "Emperors/", "Candidates/" })
+				EngineHost.RegisterResource("ContentPrefabs/GalacticCouncil/" + kind + Backend.Core.Client.Get().ShieldResource(race.filename), emperor);
+		return stage;
+	}
+
+	static GameObject Tribune(GameObject stageObject, string name)
+	{
+		GameObject tribune = Scenes.Child(stageObject, name, typeof(EmperorDistributor));
+		tribune.GetComponent<EmperorDistributor>().tribuneGuide = new[] { Scenes.Child(tribune, "Node 0"), Scenes.Child(tribune, "Node 1") };
+		return tribune;
+	}
+
+	// A camera's fade (FadeTransition) on a renderer of its own.
+	static void Fade(GameObject camera)
+	{
+		Scenes.Child(camera, "Fade", typeof(MeshRenderer), typeof(FadeTransition)).GetComponent<FadeTransition>().fadingRate = AnimationCurve.Linear(0, 0, 1, 1);
 	}
 }

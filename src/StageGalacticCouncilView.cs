@@ -736,6 +736,49 @@ public class StageGalacticCouncilView : Stage
         }
     }
 
+    /// <summary>
+    /// Paces the scene as Skip hurries it: the intro (the candidates step in after candidateIntroDelay), the
+    /// candidates' display, each vote after the last one's animation (or its failsafe) and timeBetweenVotes, the
+    /// results after the player's vote, and the end once the results have faded out or the victory dance is over.
+    /// </summary>
+    public override void Update()
+    {
+        if (state == StageState.Intro && introTimeStamp != -1f)
+        {
+            candidates[council.candidateA].SetActive(Time.time - introTimeStamp >= candidateIntroDelay);
+            candidates[council.candidateB].SetActive(Time.time - introTimeStamp >= candidateIntroDelay);
+            if (Time.time - introTimeStamp >= introLength)
+                OnSceneIntroEnd();
+        }
+        else if (state == StageState.Intro && introEndTimeStamp != -1f && Time.time - introEndTimeStamp >= candidateDisplayTime)
+        {
+            StartVotingSequence();
+        }
+        else if (state == StageState.VotingSequence || state == StageState.PlayerVote)
+        {
+            if (animationStartTimeStamp != -1f && animationDoneTimeStamp == -1f && Time.time - animationStartTimeStamp > votingAnimationFailsafe)
+                animationDoneTimeStamp = Time.time;
+            if (animationDoneTimeStamp == -1f || Time.time - animationDoneTimeStamp <= timeBetweenVotes)
+                return;
+            animationDoneTimeStamp = -1f;
+            animationStartTimeStamp = -1f;
+            if (state == StageState.PlayerVote)
+            {
+                ShowFinalResults();
+            }
+            else
+            {
+                voterIndex++;
+                FocusEmperor(sortedVoters[voterIndex], true);
+            }
+        }
+        else if (state == StageState.FinalResults && CameraDummyEnd.GetComponentInChildren<FadeTransition>().IsDone
+            || state == StageState.VictoryDance && victoryDelayTimeStamp != -1f && Time.time - victoryDelayTimeStamp > victoryDelayTime)
+        {
+            End();
+        }
+    }
+
     public MajorCivilization GetWinnerMajorCivilization()
     {
         return winner;
