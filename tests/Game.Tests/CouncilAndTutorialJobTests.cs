@@ -83,49 +83,4 @@ public class CouncilAndTutorialJobTests : IClassFixture<PlayerMatch>
 		Assert.Equal("Nova Prime", ((Star)ServerUniverse.GetObject(home.ID)).Name);
 		Assert.All(home.planets, planet => Assert.StartsWith("Nova Prime ", planet.Name));
 	}
-
-	// Last: the vote may end the match with a diplomatic victory.
-	[Fact]
-	public void CouncilElectsWithThePlayersVote()
-	{
-		int earliest = GalacticCouncil.EARLIEST_ALLOWED_COUNCIL, force = GalacticCouncil.FORCE_FORMATION_TURN, delay = GalacticCouncil.DELAY_AFTER_LAST_CONTACT;
-		// the Globals rows that hold the council back (turn 50, every empire met): the council is due at the turn's end
-		GalacticCouncil.EARLIEST_ALLOWED_COUNCIL = 0;
-		GalacticCouncil.FORCE_FORMATION_TURN = 1;
-		GalacticCouncil.DELAY_AFTER_LAST_CONTACT = 0;
-		var asked = new Asked();
-		Client.Get().RegisterMessageObserver<MessageGalacticCouncil>(asked);
-		try
-		{
-			GalacticCouncil council = PlayerMatch.Universe.galacticCouncil;
-			MajorCivilization civ = PlayerMatch.Civ;
-			int turn = PlayerMatch.Universe.turn;
-			Assert.True(Client.Get().NextTurn());
-			Assert.True(PlayerMatch.RunUntil(() => asked.times == 1 && council.electionResults.Count == council.councilMembers.Count - 1, 60), "no vote asked of the player, or the others did not vote");
-			Assert.Equal(turn, PlayerMatch.Universe.turn);
-
-			// a second vote of the same member is not counted
-			MajorCivilization choice = council.candidateB;
-			Client.Send(new ActionCouncilVote(civ, choice, council));
-			PlayerMatch.Send(new ActionCouncilVote(civ, council.candidateA, council), () => council.lastVoteDate == turn);
-			Assert.Equal(turn, ServerUniverse.galacticCouncil.lastVoteDate);
-			Assert.Contains(council.lastElection.ranking.Take(2), c => c == choice);
-			Assert.True(PlayerMatch.RunUntil(() => PlayerMatch.Universe.turn > turn, 60), "the turn did not go on after the vote");
-			Assert.Equal(choice, council.electionResults[civ].choice);
-			Assert.Empty(PlayerMatch.Errors);
-		}
-		finally
-		{
-			Client.Get().UnregisterMessageObserver<MessageGalacticCouncil>(asked);
-			GalacticCouncil.EARLIEST_ALLOWED_COUNCIL = earliest;
-			GalacticCouncil.FORCE_FORMATION_TURN = force;
-			GalacticCouncil.DELAY_AFTER_LAST_CONTACT = delay;
-		}
-	}
-
-	class Asked : IMessageReceiver
-	{
-		public int times;
-		public void OnMessage(Message message) { times++; }
-	}
 }

@@ -132,7 +132,7 @@ public class FrontEnd : IDisposable
 		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); return InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + Top.GetType().Name);
 		int turn = Turn;
 		Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
-		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); return InGame() && Turn == turn + 1; }, 60), "turn " + Turn + ", on top: " + Top.GetType().Name);
+		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); AnswerCouncil(); return InGame() && Turn == turn + 1; }, 60), "turn " + Turn + ", on top: " + Top.GetType().Name);
 	}
 
 	// A leader who offers his services, put on hold on his popup.
@@ -193,6 +193,25 @@ public class FrontEnd : IDisposable
 	}
 
 	static string Here([CallerFilePath] string path = "") { return Path.GetDirectoryName(path); }
+
+	// The galactic council's session: its founding told on a popup (closed), the player's vote asked on its screen (an
+	// abstention), its results (closed).
+	static void AnswerCouncil()
+	{
+		SWFPopup popup = Top is UIStatePopup ? Screen<SWFPopup>() : null;
+		if (popup != null && popup.GetRoot() != null && Calls(popup, "SetData").Any(c => (string)c[2] == "assets/popup_headers/galactic_council_created.png"))
+			popup.OnPopupButtonClicked("Done");
+		SWFGalacticCouncil council = Top is UIStateGalacticCouncil ? Screen<SWFGalacticCouncil>() : null;
+		if (council == null || council.GetRoot() == null)
+			return;
+		// the movie is the same from one session to the next: its last step tells
+		string step = council.GetRoot().Calls.Select(c => c.Key).LastOrDefault(k => k == "ShowRequestVote" || k == "ShowFinalResults");
+		Backend.Civilizations.GalacticCouncil session = Client.GetUniverse().galacticCouncil;
+		if (step == "ShowFinalResults")
+			council.OnCloseClicked();
+		else if (step == "ShowRequestVote" && !session.electionResults.ContainsKey(Client.GetLocalPlayerCivilization()))
+			council.VoteRace(-1, session.ID);
+	}
 }
 
 // The program booted, and a quick match started from the main menu and entered at turn 0.
