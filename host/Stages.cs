@@ -23,7 +23,7 @@ static class Stages
 		{ "CinematicVictoryView", o => o.AddComponent<StageCinematicVictoryView>() },
 		{ "GuardianView", o => o.AddComponent<StageGuardianView>() },
 		{ "StellarConverterView", o => o.AddComponent<StageStellarConverterView>() },
-		{ "ColonizationView", o => o.AddComponent<StageColonizationView>() },
+		{ "ColonizationView", ColonizationView },
 	};
 
 	public static void Register()
@@ -284,5 +284,16 @@ static class Stages
 	static void Fade(GameObject camera)
 	{
 		Scenes.Child(camera, "Fade", typeof(MeshRenderer), typeof(FadeTransition)).GetComponent<FadeTransition>().fadingRate = AnimationCurve.Linear(0, 0, 1, 1);
+	}
+
+	// The colonization stage: the canvas its subtitles are written on (a Canvas so named, with the text SubtitlesText in
+	// a font) and the cinematic's placeholder, which stands in for each race's cinematic of each biome.
+	static Stage ColonizationView(GameObject stageObject)
+	{
+		var stage = stageObject.AddComponent<StageColonizationView>();
+		GameObject text = Scenes.Child(Scenes.Child(stageObject, "Canvas", typeof(Canvas)), "SubtitlesText", typeof(UnityEngine.UI.Text));
+		text.GetComponent<UnityEngine.UI.Text>().font = new Font();
+		Placeholders.Resource("ContentPrefabs/Cinematics/Colonization/PlaceHolder/Colonization_Placeholder");
+		return stage;
 	}
 }

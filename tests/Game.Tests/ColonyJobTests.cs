@@ -279,13 +279,12 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Galaxy();
 		map.ChangeToPlanetView(planet.ID);
 		FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet).OnColonizeClicked();
+		// the colonization cinematic plays on the new colony's planet and ends on its planet screen
+		FrontEnd.Open<SWFColonization>(() => FrontEnd.Top is UIStateColonization && GameStage.Ref.CurrentStage is StageColonizationView);
 		Until(() => planet.Colony != null && !VelnotoGame.Get().synchronizator.HasPendingMessages(), "no colony");
 		Assert.Equal(Civ, planet.Colony.Owner);
 		Assert.Equal(colonies + 1, Civ.colonies.Count);
 		Assert.True(colonyShip.IsDeleted());
-		// the second colony's planet screen (the colonization cinematic, when it plays, ends on it)
-		if (FrontEnd.Top is UIStateGalaxy)
-			map.ChangeToPlanetView(planet.ID);
 		FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet && ((UIStatePlanet)FrontEnd.Top).currentPlanet == planet);
 		Back();
 		Assert.Empty(FrontEnd.Errors);
