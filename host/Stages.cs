@@ -22,7 +22,7 @@ static class Stages
 		{ "GNNView", GNNView },
 		{ "CinematicVictoryView", o => o.AddComponent<StageCinematicVictoryView>() },
 		{ "GuardianView", o => o.AddComponent<StageGuardianView>() },
-		{ "StellarConverterView", o => o.AddComponent<StageStellarConverterView>() },
+		{ "StellarConverterView", StellarConverterView },
 		{ "ColonizationView", ColonizationView },
 	};
 
@@ -294,6 +294,24 @@ static class Stages
 		GameObject text = Scenes.Child(Scenes.Child(stageObject, "Canvas", typeof(Canvas)), "SubtitlesText", typeof(UnityEngine.UI.Text));
 		text.GetComponent<UnityEngine.UI.Text>().font = new Font();
 		Placeholders.Resource("ContentPrefabs/Cinematics/Colonization/PlaceHolder/Colonization_Placeholder");
+		return stage;
+	}
+
+	// The stellar converter's stage: a scenario for each star type (scenario_<star type>, shown by the stage) under its
+	// root, the planet's and the ship's containers, the cannon's mark, the cinematic (an Animation whose clip is the
+	// take it plays) and the stage's camera with its post effect.
+	static Stage StellarConverterView(GameObject stageObject)
+	{
+		var stage = stageObject.AddComponent<StageStellarConverterView>();
+		// first, as End finds it before the planet's own camera
+		Scenes.Child(stageObject, "Camera", typeof(Camera), typeof(CustomCameraPostFX)).GetComponent<CustomCameraPostFX>().material = new Material(Shader.Find("PostFX"));
+		stage.scenarioRoot = Scenes.Child(stageObject, "Scenarios").transform;
+		foreach (Backend.Galaxy.StarType star in SerializedData<Backend.Galaxy.StarType>.ToArray())
+			Scenes.Child(stage.scenarioRoot.gameObject, "scenario_" + star.key).SetActive(false);
+		stage.planetContainer = Scenes.Child(stageObject, "Planet").transform;
+		stage.shipContainer = Scenes.Child(stageObject, "Ship").transform;
+		stage.cannonRef = Scenes.Child(stageObject, "Cannon").transform;
+		Scenes.Child(stageObject, "Cinematic", typeof(Animation)).GetComponent<Animation>().clip = new AnimationClip { name = "Take 001" };
 		return stage;
 	}
 }
