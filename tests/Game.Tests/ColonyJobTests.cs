@@ -275,8 +275,9 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		map.fleetIcons2D.TryMoveFleetsToDestiny(planet);
 		FleetJobTests.EndTurnsUntil(() => colonyShip.GetFleet().orbiting == planet, "the colony ship did not arrive");
 
-		// the free planet's screen settles it
+		// the free planet's screen settles it, once the turn's moves have played
 		Galaxy();
+		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the turn's moves held on");
 		map.ChangeToPlanetView(planet.ID);
 		FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet).OnColonizeClicked();
 		// the colonization cinematic plays on the new colony's planet and ends on its planet screen

@@ -3,10 +3,8 @@ using Backend.Civilizations;
 using Backend.Core;
 using Xunit;
 
-// The galactic council's session, the colonization cinematic and the stellar converter's stage in one quick match,
-// through their screens.
-[TestCaseOrderer("WrittenOrder", "Game.Tests")]
-public class StageJobTests : IClassFixture<FrontEndMatch>
+// The galactic council's session in a quick match, through its screens.
+public class CouncilJobTests : IClassFixture<FrontEndMatch>
 {
 	[Fact]
 	public void CouncilSessionTakesThePlayersVoteShowsTheResultAndTheTurnGoesOn()
