@@ -6,6 +6,8 @@ using Xunit;
 // The galactic council's session in a quick match, through its screens.
 public class CouncilJobTests : IClassFixture<FrontEndMatch>
 {
+	public CouncilJobTests() { lock (FrontEnd.Errors) FrontEnd.Errors.Clear(); }
+
 	[Fact]
 	public void CouncilSessionTakesThePlayersVoteShowsTheResultAndTheTurnGoesOn()
 	{
@@ -14,7 +16,7 @@ public class CouncilJobTests : IClassFixture<FrontEndMatch>
 		GalacticCouncil.EARLIEST_ALLOWED_COUNCIL = GalacticCouncil.DELAY_AFTER_LAST_CONTACT = 0;
 		try
 		{
-			int turn = FrontEnd.Turn, errors = FrontEnd.Errors.Count;
+			int turn = FrontEnd.Turn;
 			FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
 			// the council's founding, told on a popup
 			FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup).OnPopupButtonClicked("Done");
@@ -31,7 +33,7 @@ public class CouncilJobTests : IClassFixture<FrontEndMatch>
 
 			screen.OnCloseClicked();
 			Assert.True(FrontEnd.RunUntil(() => !(GameStage.Ref.CurrentStage is StageGalacticCouncilView) && FrontEnd.Turn == turn + 1, 60), "the session held the turn");
-			Assert.Empty(FrontEnd.Errors.Skip(errors));
+			Assert.Empty(FrontEnd.Errors);
 		}
 		finally
 		{
