@@ -18,12 +18,12 @@ static class Stages
 		{ "AudienceView", AudienceView },
 		{ "ShipBlueprintView", o => o.AddComponent<StageShipBlueprintView>() },
 		{ "TacticalView", o => o.AddComponent<StageTacticalView>() },
-		{ "GalacticCouncilView", o => o.AddComponent<StageGalacticCouncilView>() },
+		{ "GalacticCouncilView", GalacticCouncilView },
 		{ "GNNView", GNNView },
 		{ "CinematicVictoryView", o => o.AddComponent<StageCinematicVictoryView>() },
 		{ "GuardianView", o => o.AddComponent<StageGuardianView>() },
-		{ "StellarConverterView", o => o.AddComponent<StageStellarConverterView>() },
-		{ "ColonizationView", o => o.AddComponent<StageColonizationView>() },
+		{ "StellarConverterView", StellarConverterView },
+		{ "ColonizationView", ColonizationView },
 	};
 
 	public static void Register()
@@ -241,6 +241,77 @@ static class Stages
 		var stage = stageObject.AddComponent<StageDiplomacyView>();
 		Placeholders.Fill(stage, "emperorContainer", "blackFade");
 		stage.blackFade.gameObject.AddComponent<MeshRenderer>();
+		return stage;
+	}
+
+	// The council chamber: the candidates' container (EmperorController knows it by its name), two tribunes with their
+	// guide nodes, the intro's camera director (saved inactive: an Animation, its camera with a fade), the main camera
+	// (CouncilCamera with a fade) on a rig, the tribunes' backdrop and the camera's start pose; the hologram of each
+	// race's emperor and candidate (an EmperorController, with its camera pose and field-of-view guide).
+	static Stage GalacticCouncilView(GameObject stageObject)
+	{
+		stageObject.name = "GalacticCouncilView";
+		var stage = stageObject.AddComponent<StageGalacticCouncilView>();
+		stage.emperorContainer = Scenes.Child(stageObject, "Emperor_Container");
+		stage.leftTribune = Tribune(stageObject, "Left Tribune");
+		stage.rightTribune = Tribune(stageObject, "Right Tribune");
+		stage.introCameraDirector = Scenes.Child(stageObject, "Intro Camera Director", typeof(Animation));
+		stage.introCamera = Scenes.Child(stage.introCameraDirector, "Camera", typeof(Camera)).GetComponent<Camera>();
+		Fade(stage.introCamera.gameObject);
+		stage.introCameraDirector.SetActive(false);
+		stage.mainSceneCamera = Scenes.Child(Scenes.Child(stageObject, "Camera Rig"), "Camera", typeof(CouncilCamera)).GetComponent<CouncilCamera>();
+		Fade(stage.mainSceneCamera.gameObject);
+		stage.TribunesBackground = Scenes.Child(stageObject, "Tribunes Background");
+		stage.cameraStartPosition = Scenes.Child(stageObject, "Camera Start");
+		GameObject emperor = Placeholders.Prefab("Emperor", typeof(EmperorController));
+		var controller = emperor.GetComponent<EmperorController>();
+		controller.cameraPosition = Scenes.Child(emperor, "Camera Position");
+		controller.fovGuide = Scenes.Child(emperor, "FOV Guide");
+		foreach (RaceType race in SerializedData<RaceType>.ToArray())
+			foreach (string kind in new[] { "Emperors/", "Candidates/" })
+				EngineHost.RegisterResource("ContentPrefabs/GalacticCouncil/" + kind + Backend.Core.Client.Get().ShieldResource(race.filename), emperor);
+		return stage;
+	}
+
+	static GameObject Tribune(GameObject stageObject, string name)
+	{
+		GameObject tribune = Scenes.Child(stageObject, name, typeof(EmperorDistributor));
+		tribune.GetComponent<EmperorDistributor>().tribuneGuide = new[] { Scenes.Child(tribune, "Node 0"), Scenes.Child(tribune, "Node 1") };
+		return tribune;
+	}
+
+	// A camera's fade (FadeTransition) on a renderer of its own.
+	static void Fade(GameObject camera)
+	{
+		Scenes.Child(camera, "Fade", typeof(MeshRenderer), typeof(FadeTransition)).GetComponent<FadeTransition>().fadingRate = AnimationCurve.Linear(0, 0, 1, 1);
+	}
+
+	// The colonization stage: the canvas its subtitles are written on (a Canvas so named, with the text SubtitlesText in
+	// a font) and the cinematic's placeholder, which stands in for each race's cinematic of each biome.
+	static Stage ColonizationView(GameObject stageObject)
+	{
+		var stage = stageObject.AddComponent<StageColonizationView>();
+		GameObject text = Scenes.Child(Scenes.Child(stageObject, "Canvas", typeof(Canvas)), "SubtitlesText", typeof(UnityEngine.UI.Text));
+		text.GetComponent<UnityEngine.UI.Text>().font = new Font();
+		Placeholders.Resource("ContentPrefabs/Cinematics/Colonization/PlaceHolder/Colonization_Placeholder");
+		return stage;
+	}
+
+	// The stellar converter's stage: a scenario for each star type (scenario_<star type>, shown by the stage) under its
+	// root, the planet's and the ship's containers, the cannon's mark, the cinematic (an Animation whose clip is the
+	// take it plays) and the stage's camera with its post effect.
+	static Stage StellarConverterView(GameObject stageObject)
+	{
+		var stage = stageObject.AddComponent<StageStellarConverterView>();
+		// first, as End finds it before the planet's own camera
+		Scenes.Child(stageObject, "Camera", typeof(Camera), typeof(CustomCameraPostFX)).GetComponent<CustomCameraPostFX>().material = new Material(Shader.Find("PostFX"));
+		stage.scenarioRoot = Scenes.Child(stageObject, "Scenarios").transform;
+		foreach (Backend.Galaxy.StarType star in SerializedData<Backend.Galaxy.StarType>.ToArray())
+			Scenes.Child(stage.scenarioRoot.gameObject, "scenario_" + star.key).SetActive(false);
+		stage.planetContainer = Scenes.Child(stageObject, "Planet").transform;
+		stage.shipContainer = Scenes.Child(stageObject, "Ship").transform;
+		stage.cannonRef = Scenes.Child(stageObject, "Cannon").transform;
+		Scenes.Child(stageObject, "Cinematic", typeof(Animation)).GetComponent<Animation>().clip = new AnimationClip { name = "Take 001" };
 		return stage;
 	}
 }

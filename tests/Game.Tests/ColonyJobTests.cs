@@ -275,17 +275,17 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		map.fleetIcons2D.TryMoveFleetsToDestiny(planet);
 		FleetJobTests.EndTurnsUntil(() => colonyShip.GetFleet().orbiting == planet, "the colony ship did not arrive");
 
-		// the free planet's screen settles it
+		// the free planet's screen settles it, once the turn's moves have played
 		Galaxy();
+		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the turn's moves held on");
 		map.ChangeToPlanetView(planet.ID);
 		FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet).OnColonizeClicked();
+		// the colonization cinematic plays on the new colony's planet and ends on its planet screen
+		FrontEnd.Open<SWFColonization>(() => FrontEnd.Top is UIStateColonization && GameStage.Ref.CurrentStage is StageColonizationView);
 		Until(() => planet.Colony != null && !VelnotoGame.Get().synchronizator.HasPendingMessages(), "no colony");
 		Assert.Equal(Civ, planet.Colony.Owner);
 		Assert.Equal(colonies + 1, Civ.colonies.Count);
 		Assert.True(colonyShip.IsDeleted());
-		// the second colony's planet screen (the colonization cinematic, when it plays, ends on it)
-		if (FrontEnd.Top is UIStateGalaxy)
-			map.ChangeToPlanetView(planet.ID);
 		FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet && ((UIStatePlanet)FrontEnd.Top).currentPlanet == planet);
 		Back();
 		Assert.Empty(FrontEnd.Errors);

@@ -174,6 +174,8 @@ public class FrontEnd : IDisposable
 		}
 		else if (top is UIStateResearch)
 			AnswerResearch((UIStateResearch)top);
+		else if (top is UIStateGalacticCouncil)
+			AnswerCouncil();
 		else if (top is UIStatePopup && Screen<SWFPopup>() != null && Screen<SWFPopup>().GetRoot() != null)
 		{
 			// the buttons come as "label^id|..."
@@ -245,6 +247,22 @@ public class FrontEnd : IDisposable
 	}
 
 	static string Here([CallerFilePath] string path = "") { return Path.GetDirectoryName(path); }
+
+	// The galactic council's session: the player's vote asked on its screen (an
+	// abstention), its results (closed); its founding popup takes its button as any popup.
+	static void AnswerCouncil()
+	{
+		SWFGalacticCouncil council = Screen<SWFGalacticCouncil>();
+		if (council == null || council.GetRoot() == null)
+			return;
+		// the movie is the same from one session to the next: its last step tells
+		string step = council.GetRoot().Calls.Select(c => c.Key).LastOrDefault(k => k == "ShowRequestVote" || k == "ShowFinalResults");
+		Backend.Civilizations.GalacticCouncil session = Client.GetUniverse().galacticCouncil;
+		if (step == "ShowFinalResults")
+			council.OnCloseClicked();
+		else if (step == "ShowRequestVote" && !session.electionResults.ContainsKey(Client.GetLocalPlayerCivilization()))
+			council.VoteRace(-1, session.ID);
+	}
 }
 
 // The program booted, and a quick match started from the main menu and entered at turn 0.
