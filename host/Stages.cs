@@ -16,7 +16,7 @@ static class Stages
 		{ "DiplomacyView", DiplomacyView },
 		{ "ResearchView", ResearchView },
 		{ "AudienceView", AudienceView },
-		{ "ShipBlueprintView", o => o.AddComponent<StageShipBlueprintView>() },
+		{ "ShipBlueprintView", ShipBlueprintView },
 		{ "TacticalView", o => o.AddComponent<StageTacticalView>() },
 		{ "GalacticCouncilView", o => o.AddComponent<StageGalacticCouncilView>() },
 		{ "GNNView", GNNView },
@@ -241,6 +241,32 @@ static class Stages
 		var stage = stageObject.AddComponent<StageDiplomacyView>();
 		Placeholders.Fill(stage, "emperorContainer", "blackFade");
 		stage.blackFade.gameObject.AddComponent<MeshRenderer>();
+		return stage;
+	}
+
+	// The ship design scene: its camera (SceneInfo) on a rig, turned about the ship's container by MouseRotateShipDesign,
+	// the sky, a light set per race (named by the race file), the black fade, and the ship models ShowShip loads
+	// (ContentPrefabs/Tactical/Ships/<race>/<race>_<model>) with the renderers TacticalShipVisual names.
+	static Stage ShipBlueprintView(GameObject stageObject)
+	{
+		stageObject.name = "ShipBlueprintView";
+		var stage = stageObject.AddComponent<StageShipBlueprintView>();
+		Camera camera = Scenes.Child(Scenes.Child(stageObject, "Camera Rig"), "Camera", typeof(Camera)).GetComponent<Camera>();
+		camera.gameObject.tag = "MainCamera";
+		stageObject.AddComponent<SceneInfo>().SceneCamera = camera;
+		stage.shipContainer = Scenes.Child(stageObject, "Ship Container").transform;
+		var rotate = stageObject.AddComponent<MouseRotateShipDesign>();
+		rotate.camera = camera;
+		rotate.target = stage.shipContainer.gameObject;
+		Placeholders.Fill(stage, "Sky", "blackFade", "lineTexture");
+		Placeholders.Add(stage.blackFade, typeof(MeshRenderer));
+		RaceType[] races = SerializedData<RaceType>.ToArray();
+		stage.lightsContainters = races.Select(r => Scenes.Child(stageObject, r.filename.ToLower())).ToArray();
+		GameObject ship = Placeholders.Prefab("Ship", typeof(TacticalShipVisual));
+		ship.GetComponent<TacticalShipVisual>().rendererContainer = Scenes.Child(ship, "Renderers", typeof(MeshFilter), typeof(MeshRenderer));
+		foreach (string race in races.Select(r => r.filename.ToLower()))
+			foreach (string model in SerializedData<ShipHullModel>.ToArray().SelectMany(m => m.models))
+				EngineHost.RegisterResource("ContentPrefabs/Tactical/Ships/" + race + "/" + race + "_" + model, ship);
 		return stage;
 	}
 }
