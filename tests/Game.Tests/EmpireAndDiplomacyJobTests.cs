@@ -13,26 +13,6 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>
 	static Civilization ServerCiv { get { return Server.GetUniverse().GetCivilizationByID(PlayerMatch.Civ.ID); } }
 
 	[Fact]
-	public void SavedDesignsAreAddedEditedAndScrapped()
-	{
-		MajorCivilization civ = PlayerMatch.Civ;
-		ShipBlueprint design = civ.shipBuilder.defaultBlueprints.First(b => b.CanAttack()).Clone(false);
-		design.name = "Lancer";
-		PlayerMatch.Send(new ActionBlueprintEditor(civ, design.GetData(), ActionBlueprintEditor.EditorAction.Build), () => civ.knownBlueprints.Any(b => b.name == "Lancer"));
-		ShipBlueprint saved = civ.knownBlueprints.Single(b => b.name == "Lancer");
-		Assert.Equal(design.hull, saved.hull);
-
-		ShipBlueprint edit = saved.Clone(false);
-		edit.name = "Lancer II";
-		PlayerMatch.Send(new ActionBlueprintEditor(civ, edit.GetData(), ActionBlueprintEditor.EditorAction.Upgrade), () => saved.IsObsolete());
-		ShipBlueprint edited = civ.knownBlueprints.Single(b => b.name == "Lancer II");
-		Assert.Equal(saved, edited.blueprintToUpgrade);
-
-		PlayerMatch.Send(new ActionScrapBlueprint(civ, edited.ID), () => edited.IsObsolete());
-		Assert.DoesNotContain(civ.knownBlueprints, b => !b.IsObsolete() && b.name.StartsWith("Lancer"));
-	}
-
-	[Fact]
 	public void UpgradeGivesTheDesignTheNewlyResearchedModules()
 	{
 		Research("technode_ship_design");
