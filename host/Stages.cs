@@ -20,7 +20,7 @@ static class Stages
 		{ "TacticalView", o => o.AddComponent<StageTacticalView>() },
 		{ "GalacticCouncilView", o => o.AddComponent<StageGalacticCouncilView>() },
 		{ "GNNView", GNNView },
-		{ "CinematicVictoryView", o => o.AddComponent<StageCinematicVictoryView>() },
+		{ "CinematicVictoryView", CinematicVictoryView },
 		{ "GuardianView", o => o.AddComponent<StageGuardianView>() },
 		{ "StellarConverterView", o => o.AddComponent<StageStellarConverterView>() },
 		{ "ColonizationView", o => o.AddComponent<StageColonizationView>() },
@@ -268,5 +268,18 @@ static class Stages
 			foreach (string model in SerializedData<ShipHullModel>.ToArray().SelectMany(m => m.models))
 				EngineHost.RegisterResource("ContentPrefabs/Tactical/Ships/" + race + "/" + race + "_" + model, ship);
 		return stage;
+	}
+
+	// The victory cinematic: StageCinematicVictoryView.Launch falls back on the placeholder cinematic, whose camera's
+	// post effect gives the length (the stage's default 2 seconds) and whose canvas ("Canvas") holds the subtitles.
+	static Stage CinematicVictoryView(GameObject stageObject)
+	{
+		stageObject.name = "CinematicVictoryView";
+		GameObject cinematic = Placeholders.Resource("ContentPrefabs/Cinematics/EndGame/PlaceHolder/Victory_Placeholder");
+		var postFX = Scenes.Child(cinematic, "Camera", typeof(Camera), typeof(CustomCameraPostFX)).GetComponent<CustomCameraPostFX>();
+		postFX.material = new Material(Shader.Find("PostFX"));
+		postFX.defaultPostEffectLength = 2f;
+		Scenes.Child(Scenes.Child(cinematic, "Canvas", typeof(RectTransform), typeof(Canvas)), "SubtitlesText", typeof(RectTransform), typeof(UnityEngine.UI.Text));
+		return stageObject.AddComponent<StageCinematicVictoryView>();
 	}
 }

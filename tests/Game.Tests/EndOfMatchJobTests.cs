@@ -1,0 +1,40 @@
+using System.Linq;
+using Backend.Core;
+using Xunit;
+
+// A single-player match set up with a turn limit on the match setup screen and played to it: the winner's popup comes
+// on top, and closing it ends the match.
+public class EndOfMatchJobTests : IClassFixture<FrontEnd>
+{
+	[Fact]
+	public void TurnLimitShowsTheWinnersPopupThatEndsTheMatch()
+	{
+		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
+		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
+		FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
+		SWFRaceSelection races = FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection);
+		races.OnRaceSelected("race_humans", string.Empty);
+		races.OnNextClicked();
+		// the server answers while the menu camera glides to the match setup
+		System.Threading.Thread.Sleep(500);
+		SWFMatchSetup setup = FrontEnd.Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetUniverse().GetPlayers().Count == Client.GetRecommendedPlayersForCurrentConfig()));
+		setup.OnEndTurnsChanged(true, "2");
+		setup.OnBtnStartGameClicked();
+		FrontEnd.Open<SWFLoadingScreen>(() => FrontEnd.Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1).OnKeyPressed();
+		FrontEnd.InGameAt(0);
+		Assert.Equal(2, Client.GetUniverse().ExcellenceVictoryTurnLimit);
+		FrontEnd.EndTurn();
+
+		// the last turn: the best score wins at its end
+		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
+		Assert.True(FrontEnd.RunUntil(() => { if (FrontEnd.Top is UIStateGNN) FrontEnd.Top.OnEscape(); return FrontEnd.Top is UIStateEndGamePopup; }, 60), "no winner's popup, on top: " + FrontEnd.Top.GetType().Name);
+		SWFVictoryPopup popup = FrontEnd.Open<SWFVictoryPopup>(() => true);
+		FleetJobTests.Until(() => popup.GetRoot() != null, "the popup is not loaded");
+		Assert.Contains("_VICTORY_EXCELLENCE_DESCRIPTION", (string)FrontEnd.Calls(popup, "SetData").Last()[0]);
+		popup.OnBtnBackClicked();
+		FrontEnd.MainMenu();
+		// the first victory on a machine finds no hall of fame yet; the game then starts from its own table and writes it
+		Assert.Empty(FrontEnd.Errors.Where(e => e != "HallOfFame.cfg not found!"));
+	}
+}
