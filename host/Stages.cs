@@ -279,7 +279,8 @@ static class Stages
 		var postFX = Scenes.Child(cinematic, "Camera", typeof(Camera), typeof(CustomCameraPostFX)).GetComponent<CustomCameraPostFX>();
 		postFX.material = new Material(Shader.Find("PostFX"));
 		postFX.defaultPostEffectLength = 2f;
-		Scenes.Child(Scenes.Child(cinematic, "Canvas", typeof(RectTransform), typeof(Canvas)), "SubtitlesText", typeof(RectTransform), typeof(UnityEngine.UI.Text));
+		GameObject subtitles = Scenes.Child(Scenes.Child(cinematic, "Canvas", typeof(RectTransform), typeof(Canvas)), "SubtitlesText", typeof(RectTransform), typeof(UnityEngine.UI.Text));
+		subtitles.GetComponent<UnityEngine.UI.Text>().font = new Font { name = "FONT_SUBTITLES" };
 		return stageObject.AddComponent<StageCinematicVictoryView>();
 	}
 }

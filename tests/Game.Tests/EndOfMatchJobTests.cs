@@ -3,7 +3,9 @@ using Backend.Core;
 using Xunit;
 
 // A single-player match set up with a turn limit on the match setup screen and played to it: the winner's popup comes
-// on top, and closing it ends the match.
+// on top, and closing it ends the match; a victory that has its cinematic plays it before the popup, where the player
+// may play on.
+[TestCaseOrderer("WrittenOrder", "Game.Tests")]
 public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 {
 	[Fact]
@@ -35,6 +37,25 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		popup.OnBtnBackClicked();
 		FrontEnd.MainMenu();
 		// the first victory on a machine finds no hall of fame yet; the game then starts from its own table and writes it
+		Assert.Empty(FrontEnd.Errors.Where(e => e != "HallOfFame.cfg not found!"));
+	}
+
+	[Fact]
+	public void CinematicVictoryPlaysBeforeThePopupWhereThePlayerPlaysOn()
+	{
+		FrontEnd.QuickMatch();
+		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
+		// what the client's universe reports when its military check finds the player the last major alive
+		Client.GetUniverse().OnVictoryAchieved(PlayerMatch.Civ, Universe.VictoryType.Military);
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateCinematicVictory), "no cinematic, on top: " + FrontEnd.Top.GetType().Name);
+		Assert.IsType<StageCinematicVictoryView>(GameStage.Ref.CurrentStage);
+		SWFVictoryPopup popup = FrontEnd.Open<SWFVictoryPopup>(() => FrontEnd.Top is UIStateEndGamePopup);
+		FleetJobTests.Until(() => popup.GetRoot() != null, "the popup is not loaded");
+		Assert.IsType<StageGalaxyView>(GameStage.Ref.CurrentStage);
+		popup.OnContinuePlayingClicked();
+		FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup).OnPopupButtonClicked("OnPopupOk");
+		FrontEnd.InGameAt(0);
+		FrontEnd.EndTurn();
 		Assert.Empty(FrontEnd.Errors.Where(e => e != "HallOfFame.cfg not found!"));
 	}
 }
