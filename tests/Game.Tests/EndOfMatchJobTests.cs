@@ -35,7 +35,9 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		FleetJobTests.Until(() => popup.GetRoot() != null, "the popup is not loaded");
 		Assert.Contains("_VICTORY_EXCELLENCE_DESCRIPTION", (string)FrontEnd.Calls(popup, "SetData").Last()[0]);
 		popup.OnBtnBackClicked();
-		FrontEnd.MainMenu();
+		// the end of the camera's fade-out (nothing is rendered here, so the fade itself never ends)
+		VelnotoGame.Get().Endframe();
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu && VelnotoGame.Get().GetState() == GameState.Menu), "not back in the main menu");
 		// the first victory on a machine finds no hall of fame yet; the game then starts from its own table and writes it
 		Assert.Empty(FrontEnd.Errors.Where(e => e != "HallOfFame.cfg not found!"));
 	}
