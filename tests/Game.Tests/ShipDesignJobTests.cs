@@ -33,6 +33,7 @@ public class ShipDesignJobTests : IClassFixture<FrontEndMatch>
 		ShipHullType hull = Civ.knownShipHulls.Last(h => h.allowedShipDesign);
 		screen.OnShipTypeChange(hull.key);
 		screen.OnShowShip(hull.key, 1, 2);
+		Assert.True(GameStage.Ref.GetStage<StageShipBlueprintView>().HasShip());
 		ShipModule weapon = Civ.knownShipModules.First(m => m.slot.key == "shipslot_weapon");
 		screen.OnSlotClicked(0, "", (int)SWFShipBlueprintManagement.DropZone.Weapons);
 		screen.OnPopupModuleClicked(weapon.key);
