@@ -30,7 +30,7 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 
 		// the last turn: the best score wins at its end
 		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
-		Assert.True(FrontEnd.RunUntil(() => { if (FrontEnd.Top is UIStateGNN) FrontEnd.Top.OnEscape(); return FrontEnd.Top is UIStateEndGamePopup; }, 60), "no winner's popup, on top: " + FrontEnd.Top.GetType().Name);
+		Assert.True(FrontEnd.RunUntil(() => { FrontEnd.Answer(); return FrontEnd.Top is UIStateEndGamePopup; }, 60), "no winner's popup, on top: " + FrontEnd.Top.GetType().Name);
 		SWFVictoryPopup popup = FrontEnd.Open<SWFVictoryPopup>(() => true);
 		FleetJobTests.Until(() => popup.GetRoot() != null, "the popup is not loaded");
 		Assert.Contains("_VICTORY_EXCELLENCE_DESCRIPTION", (string)FrontEnd.Calls(popup, "SetData").Last()[0]);
