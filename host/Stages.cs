@@ -16,11 +16,11 @@ static class Stages
 		{ "DiplomacyView", DiplomacyView },
 		{ "ResearchView", ResearchView },
 		{ "AudienceView", AudienceView },
-		{ "ShipBlueprintView", o => o.AddComponent<StageShipBlueprintView>() },
+		{ "ShipBlueprintView", ShipBlueprintView },
 		{ "TacticalView", o => o.AddComponent<StageTacticalView>() },
 		{ "GalacticCouncilView", GalacticCouncilView },
 		{ "GNNView", GNNView },
-		{ "CinematicVictoryView", o => o.AddComponent<StageCinematicVictoryView>() },
+		{ "CinematicVictoryView", CinematicVictoryView },
 		{ "GuardianView", o => o.AddComponent<StageGuardianView>() },
 		{ "StellarConverterView", StellarConverterView },
 		{ "ColonizationView", ColonizationView },
@@ -313,5 +313,45 @@ static class Stages
 		stage.cannonRef = Scenes.Child(stageObject, "Cannon").transform;
 		Scenes.Child(stageObject, "Cinematic", typeof(Animation)).GetComponent<Animation>().clip = new AnimationClip { name = "Take 001" };
 		return stage;
+	}
+
+	// The ship design scene: its camera (SceneInfo) on a rig, turned about the ship's container by MouseRotateShipDesign,
+	// the sky, a light set per race (named by the race file), the black fade, and the ship models ShowShip loads
+	// (ContentPrefabs/Tactical/Ships/<race>/<race>_<model>) with the renderers TacticalShipVisual names.
+	static Stage ShipBlueprintView(GameObject stageObject)
+	{
+		stageObject.name = "ShipBlueprintView";
+		var stage = stageObject.AddComponent<StageShipBlueprintView>();
+		Camera camera = Scenes.Child(Scenes.Child(stageObject, "Camera Rig"), "Camera", typeof(Camera)).GetComponent<Camera>();
+		camera.gameObject.tag = "MainCamera";
+		stageObject.AddComponent<SceneInfo>().SceneCamera = camera;
+		stage.shipContainer = Scenes.Child(stageObject, "Ship Container").transform;
+		var rotate = stageObject.AddComponent<MouseRotateShipDesign>();
+		rotate.camera = camera;
+		rotate.target = stage.shipContainer.gameObject;
+		Placeholders.Fill(stage, "Sky", "blackFade", "lineTexture");
+		Placeholders.Add(stage.blackFade, typeof(MeshRenderer));
+		RaceType[] races = SerializedData<RaceType>.ToArray();
+		stage.lightsContainters = races.Select(r => Scenes.Child(stageObject, r.filename.ToLower())).ToArray();
+		GameObject ship = Placeholders.Prefab("Ship", typeof(TacticalShipVisual));
+		ship.GetComponent<TacticalShipVisual>().rendererContainer = Scenes.Child(ship, "Renderers", typeof(MeshFilter), typeof(MeshRenderer));
+		foreach (string race in races.Select(r => r.filename.ToLower()))
+			foreach (string model in SerializedData<ShipHullModel>.ToArray().SelectMany(m => m.models))
+				EngineHost.RegisterResource("ContentPrefabs/Tactical/Ships/" + race + "/" + race + "_" + model, ship);
+		return stage;
+	}
+
+	// The victory cinematic: StageCinematicVictoryView.Launch falls back on the placeholder cinematic, whose camera's
+	// post effect gives the length (the stage's default 2 seconds) and whose canvas ("Canvas") holds the subtitles.
+	static Stage CinematicVictoryView(GameObject stageObject)
+	{
+		stageObject.name = "CinematicVictoryView";
+		GameObject cinematic = Placeholders.Resource("ContentPrefabs/Cinematics/EndGame/PlaceHolder/Victory_Placeholder");
+		var postFX = Scenes.Child(cinematic, "Camera", typeof(Camera), typeof(CustomCameraPostFX)).GetComponent<CustomCameraPostFX>();
+		postFX.material = new Material(Shader.Find("PostFX"));
+		postFX.defaultPostEffectLength = 2f;
+		GameObject subtitles = Scenes.Child(Scenes.Child(cinematic, "Canvas", typeof(RectTransform), typeof(Canvas)), "SubtitlesText", typeof(RectTransform), typeof(UnityEngine.UI.Text));
+		subtitles.GetComponent<UnityEngine.UI.Text>().font = new Font { name = "FONT_SUBTITLES" };
+		return stageObject.AddComponent<StageCinematicVictoryView>();
 	}
 }
