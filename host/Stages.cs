@@ -133,11 +133,12 @@ static class Stages
 		Placeholders.Fill(stage.planetFactory, "setup");
 		stage.planetFactory.planetBasePrefab = Placeholders.Prefab("Planet", typeof(PlanetInfo), typeof(PlanetVisual));
 		stage.planetFactory.satelliteBasePrefab = Placeholders.Prefab("Satellite", typeof(PlanetInfo), typeof(SatelliteVisual));
-		// the planet view's camera (CelestialBodyInfo.GetViewCamera), the body the colony's traffic circles and the
-		// builder of its structure spots
+		// the planet view's camera (CelestialBodyInfo.GetViewCamera), its turner (the player drags it round on the
+		// planet screen), the body the colony's traffic circles and the builder of its structure spots
 		foreach (GameObject body in new[] { stage.planetFactory.planetBasePrefab, stage.planetFactory.satelliteBasePrefab })
 		{
 			Scenes.Child(body, "Camera", typeof(Camera));
+			body.GetComponent<PlanetInfo>().autoRotate = Scenes.Child(body, "Turner", typeof(AutoRotate), typeof(DragRotate)).GetComponent<AutoRotate>();
 			var spots = (StructureSpotsBuilder)Placeholders.Fill(body.GetComponent<PlanetInfo>(), "baseRenderer", "bodyReference", "structureBuilder");
 			Placeholders.Fill((PlanetViewVisualSettings)Placeholders.Fill(spots, "setup"), "buildingPrefab");
 		}

@@ -140,12 +140,13 @@ public class FrontEnd : IDisposable
 		Assert.True(RunUntil(() => { answer(); return InGame() && Turn == turn + 1; }, 90), "turn " + Turn + ", on top: " + Top.GetType().Name + ", can pass: " + VelnotoGame.Get().CanPassTurn() + ", to resolve: " + string.Join(", ", GameStage.Ref.GetStage<StageGalaxyView>().notifications.Where(n => n.priority == Backend.Notifications.Notification.Priority.MustResolve).Select(n => n.GetType().Name)));
 	}
 
-	static SWFCombatFleet simulated;
+	static SWFCombat simulated;
 
 	// What holds the turn until the player answers on the screen: the news (closed, as the player presses escape); an
 	// AI's audience (a deal it proposes accepted, then goodbye, or next while it has more to say); a leader who offers his
-	// services (put on hold on his popup); an AI's attack (simulated, as its button does, and the screen closed once the
-	// combat has ended); a popup (its default button, the escape key, else its first button).
+	// services (put on hold on his popup); an AI's attack on a fleet (simulated, as its button does, and the screen closed
+	// once the combat has ended) or on a colony (its results viewed, and the screen closed by its back button once they
+	// have played); a popup (its default button, the escape key, else its first button).
 	public static void Answer()
 	{
 		UIState top = Top;
@@ -164,11 +165,17 @@ public class FrontEnd : IDisposable
 			Screen<SWFLeaderPopup>().OnHoldButtonClicked();
 		else if (top is UIStateCombat)
 		{
-			SWFCombatFleet combat = Screen<SWFCombatFleet>();
-			if (combat != null && combat != simulated && combat.GetRoot() != null)
+			SWFCombat combat = ((UIStateCombat)top).SWFCombat;
+			if (combat is SWFCombatFleet && combat != simulated && combat.GetRoot() != null)
 			{
 				simulated = combat;
-				combat.OnSimulateClick();
+				((SWFCombatFleet)combat).OnSimulateClick();
+			}
+			else if (combat is SWFCombatColony && combat.GetRoot() != null)
+			{
+				((SWFCombatColony)combat).OnViewResultsClick();
+				if (combat.GetStepsRemaining() == 0)
+					combat.OnBackClick();
 			}
 			top.OnEscape();
 		}
