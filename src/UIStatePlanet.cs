@@ -141,6 +141,11 @@ public class UIStatePlanet : UIState
 				SetBuildingsOnPlanet();
 				swfPlanet.Refresh();
 			}
+			else
+			{
+				// the combat's view fills no panel, but the movie follows this planet's refreshes
+				swfPlanet.RefreshPlanet();
+			}
 			swfPlanetBasis.IsFullMode(false);
 			swfPlanet.IsFullMode(false);
 		}
@@ -150,6 +155,10 @@ public class UIStatePlanet : UIState
 			if (!triggeredByCombat)
 			{
 				swfPlanet.Refresh();
+			}
+			else
+			{
+				swfPlanet.RefreshPlanet();
 			}
 			if (!triggeredByCombat)
 			{
