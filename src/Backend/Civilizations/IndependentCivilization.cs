@@ -64,7 +64,7 @@ namespace Backend.Civilizations
 
         public override bool HasRelationshipWith(Civilization target) { return false; }
 
-        public override bool HasMinorRelationshipWith(Civilization target) { return false; }
+        public override bool HasMinorRelationshipWith(Civilization target) { return target is MajorCivilization && target.HasMinorRelationshipWith(this); }
 
         public override void ContactCivilization(Civilization newContact, IPositionScanner contactedBy, IPositionDetectable detected) { }
 
