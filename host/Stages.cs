@@ -138,6 +138,8 @@ static class Stages
 		foreach (GameObject body in new[] { stage.planetFactory.planetBasePrefab, stage.planetFactory.satelliteBasePrefab })
 		{
 			Scenes.Child(body, "Camera", typeof(Camera));
+			// the turning body the full planet view grabs (UIStateFullPlanet: its DragRotate child and PlanetInfo.autoRotate)
+			body.GetComponent<PlanetInfo>().autoRotate = Scenes.Child(body, "Rotation", typeof(AutoRotate), typeof(DragRotate)).GetComponent<AutoRotate>();
 			var spots = (StructureSpotsBuilder)Placeholders.Fill(body.GetComponent<PlanetInfo>(), "baseRenderer", "bodyReference", "structureBuilder");
 			Placeholders.Fill((PlanetViewVisualSettings)Placeholders.Fill(spots, "setup"), "buildingPrefab");
 		}

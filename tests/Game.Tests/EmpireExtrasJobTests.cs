@@ -10,55 +10,6 @@ using Backend.Galaxy;
 using Backend.Settlements;
 using Xunit;
 
-// On a match of its own, from the start (about 20 turns): see EmpireExtrasSpyJobTests.
-public class EmpireExtrasMinorCivJobTests : IClassFixture<PlayerMatch>
-{
-	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
-
-	[Fact]
-	public void ProtectorInvestsInTheMinorCivilization()
-	{
-		Fleet home = Civ.fleets.First(f => f.orbiting == Civ.homePlanet && f.GetColonyShip() != null);
-		Ship colonyShip = home.GetColonyShip();
-		Func<Planet, int> eta = p => home.GetTotalETA(home.PlotPath(p, false, false, true));
-		var sites = from m in PlayerMatch.Universe.IndependentCivilizations
-			from p in m.CapitalColony.Placement.GetStar().planets
-			where p.Settlement == null && p.IsColonizable(Civ) && home.CanTravelTo(p, true)
-			orderby eta(p)
-			select new { minor = m, planet = p };
-		// the map made known with the single-player cheat (Alt+I), so the paths are plotted; the scouts go on exploring
-		PlayerMatch.Send(new CheatVisitAll(Civ.ID), () => Civ.IsOmniscient());
-		List<Star> minorStars = PlayerMatch.Universe.IndependentCivilizations.Select(m => m.CapitalColony.Placement.GetStar()).ToList();
-		for (int turn = 0; turn < 80 && !sites.Any(); turn++)
-		{
-			foreach (Ship scout in Civ.fleets.SelectMany(f => f.Ships).Where(sh => sh.blueprint.hull.key == "hull_scout" && !sh.GetFleet().InTransit()).ToList())
-			{
-				Fleet f = scout.GetFleet();
-				Star next = PlayerMatch.Universe.stars.Where(st => !st.WasExploredBy(Civ) && f.CanTravelTo(st, true)).OrderBy(st => minorStars.Min(m => (m.position - st.position).Length())).FirstOrDefault();
-				if (next != null)
-					Client.Send(new ActionFleetMoveShips(f, next, new List<ShipInfo> { new ShipInfo(scout) }, true));
-			}
-			PlayerMatch.EndTurn();
-		}
-		var site = sites.First();
-		PlayerMatch.Send(new ActionFleetMoveShips(home, site.planet, new List<ShipInfo> { new ShipInfo(colonyShip) }, true), () => colonyShip.GetFleet() != home);
-		for (int turn = 0; turn < 30 && colonyShip.GetFleet().orbiting != site.planet; turn++)
-			PlayerMatch.EndTurn();
-		PlayerMatch.Send(new ActionColonize(colonyShip, site.planet), () => site.planet.Colony != null);
-		PlayerMatch.EndTurn();
-		Assert.True(site.minor.IsProtector(Civ));
-
-		float cost = site.minor.GetInvestRequiredCredits();
-		for (int turn = 0; turn < 30 && Civ.billionCredits < cost; turn++)
-			PlayerMatch.EndTurn();
-		float credits = Civ.billionCredits;
-		// SWFIndependentPlanet.OnInvestClicked
-		PlayerMatch.Send(new ActionMinorCivInvestment(site.minor), () => site.minor.CurrentInvestLevel == 1);
-		Assert.Equal(credits - cost, Civ.billionCredits);
-		Assert.Equal(1, ((IndependentCivilization)Server.GetUniverse().GetCivilizationByID(site.minor.ID)).CurrentInvestLevel);
-	}
-}
-
 // On a match of its own: meeting an AI takes some 45 turns; played on with the other tests, the match stalled at
 // turn 56 on an AI lock on the player (awaiting an answer the tests do not give).
 public class EmpireExtrasSpyJobTests : IClassFixture<PlayerMatch>

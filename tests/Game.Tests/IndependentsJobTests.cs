@@ -1,0 +1,102 @@
+using System.Linq;
+using Backend.Civilizations;
+using Backend.Core;
+using Backend.Fleets;
+using Backend.Galaxy;
+using Xunit;
+
+// An independent planet met, settled beside and invested in through the map and its popup, on a quick match.
+public class IndependentsJobTests : IClassFixture<FrontEndMatch>
+{
+	// the test checks the errors logged on its own path
+	public IndependentsJobTests() { lock (FrontEnd.Errors) FrontEnd.Errors.Clear(); }
+
+	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
+
+	static StageGalaxyView Map { get { return GameStage.Ref.GetStage<StageGalaxyView>(); } }
+
+	// The independent planet clicked on the map, once the turn's news and popups are answered: its popup's data (level,
+	// can invest, ..., invest button on: fields 7, 9, 13).
+	static string[] Popup(IndependentCivilization minor)
+	{
+		FleetJobTests.Galaxy();
+		FleetJobTests.Until(() => { FrontEnd.Answer(); return FrontEnd.InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, "the turn's news held on");
+		Map.ChangeToPlanetView(minor.homePlanet.ID);
+		SWFIndependentPlanet popup = FrontEnd.Open<SWFIndependentPlanet>(() => FrontEnd.Top is UIStateIndependentPlanet);
+		FleetJobTests.Until(() => popup.GetRoot() != null && FrontEnd.Calls(popup, "SetData").Any(), "the popup shows nothing");
+		return ((string)FrontEnd.Calls(popup, "SetData").Last()[0]).Split('|');
+	}
+
+	// The ship sent from the fleet control and the map.
+	static void Move(Ship ship, NavigationNode to)
+	{
+		FleetJobTests.Select(ship);
+		Map.fleetIcons2D.TryMoveFleetsToDestiny(to);
+	}
+
+	// Every colony on auto-build (the first choice after the default) from the empire screen, so none lies idle.
+	static void AutoBuild()
+	{
+		FleetJobTests.Galaxy();
+		FrontEnd.Screen<SWFEmpireTopBar>().OnEmpireClick();
+		SWFEmpireManagement empire = FrontEnd.Open<SWFEmpireManagement>(() => FrontEnd.Top is UIStateEmpireManagement);
+		for (int index = 0; index < Civ.Colonies.Count; index++)
+		{
+			empire.OnColonyBuildKeyChanged(index, 1);
+			empire.OnAutoBuildClicked(index, true);
+		}
+		FleetJobTests.Until(() => Civ.colonies.All(c => c.Autobuild), "no auto-build");
+		FleetJobTests.Galaxy();
+	}
+
+	[Fact]
+	public void ProtectorInvestsFromTheIndependentPlanetsPopup()
+	{
+		// a free planet to settle in a minor civilization's system (a new quick match while the map has none)
+		Planet site = null;
+		for (int match = 0; match < 5 && site == null; match++)
+		{
+			if (match > 0)
+				FrontEnd.QuickMatch();
+			site = PlayerMatch.Universe.IndependentCivilizations.SelectMany(m => m.homePlanet.GetStar().planets)
+				.Where(p => p.Settlement == null && p.IsColonizable(Civ)).OrderBy(p => (p.GetStar().position - Civ.homeStar.position).Length()).FirstOrDefault();
+		}
+		Ship colonyShip = Civ.fleets.Select(f => f.GetColonyShip()).First(s => s != null);
+		AutoBuild();
+		IndependentCivilization minor = site.GetStar().GetCivilizations().OfType<IndependentCivilization>().First();
+		// turn after turn, the colony ship flies to the unexplored star nearest the minor civilization's, then to its planet
+		// once the way is known: it meets the minor civilization there
+		for (int turn = 0; turn < 60 && colonyShip.GetFleet().orbiting != minor.homePlanet; turn++)
+		{
+			Fleet fleet = colonyShip.GetFleet();
+			if (!fleet.InTransit() && fleet.FinalDestination == null)
+				Move(colonyShip, fleet.CanTravelTo(minor.homePlanet) ? minor.homePlanet : PlayerMatch.Universe.stars.Where(st => !st.WasExploredBy(Civ) && fleet.CanTravelTo(st)).OrderBy(st => (st.position - site.GetStar().position).Length()).First());
+			FrontEnd.EndTurn();
+		}
+		Assert.True(Civ.HasMinorRelationshipWith(minor), "the minor civilization was not met");
+		Assert.Equal("False", Popup(minor)[9]);
+		// the colony ship settles a free planet of its system from the planet's screen
+		Move(colonyShip, site);
+		FleetJobTests.EndTurnsUntil(() => colonyShip.GetFleet().orbiting == site, "the colony ship did not arrive");
+		FleetJobTests.Galaxy();
+		Map.ChangeToPlanetView(site.ID);
+		FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet).OnColonizeClicked();
+		FleetJobTests.Until(() => site.Colony != null, "no colony");
+		AutoBuild();
+		FleetJobTests.EndTurnsUntil(() => minor.IsProtector(Civ), "not the protector");
+
+		// invested from the popup once the credits pay for it; the popup shows the next level
+		float cost = minor.GetInvestRequiredCredits();
+		FleetJobTests.EndTurnsUntil(() => Civ.billionCredits >= cost, "too few credits", 40);
+		string[] before = Popup(minor);
+		Assert.Equal(new[] { "1", "True", "True" }, new[] { before[7], before[9], before[13] });
+		float credits = Civ.billionCredits;
+		FrontEnd.Screen<SWFIndependentPlanet>().OnInvestClicked();
+		FleetJobTests.Until(() => minor.CurrentInvestLevel == 1, "nothing invested");
+		Assert.Equal(credits - cost, Civ.billionCredits);
+		FrontEnd.Screen<SWFIndependentPlanet>().OnBtnBackClicked();
+		Assert.Equal("2", Popup(minor)[7]);
+		FleetJobTests.Galaxy();
+		Assert.Empty(FrontEnd.Errors);
+	}
+}
