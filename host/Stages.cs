@@ -87,6 +87,8 @@ static class Stages
 		GameObject warp = icon3D.GetComponent<FleetIconTraveller>().visualFXWarp;
 		Scenes.Child(warp, "ShipIcon_Warp_FX_Back");
 		Scenes.Child(warp, "ShipIcon_Warp_FX_Front");
+		// the black hole's flash a fleet shows going in and out (FleetIconCommon.ShowBlackHoleFX reads its duration)
+		Placeholders.Add(icon3D.GetComponent<FleetIconCommon>().visualFXBlackhole, typeof(ParticleSystem));
 		Placeholders.Fill(stage.fleetIcons3D, "fleetIconSetup", "visibilityGrid");
 		Placeholders.Fill(stage.fleetIcons2D, "fleetIconSetup");
 		stage.fleetIcons2D.FleetIconPrefab = Placeholders.Prefab("FleetIcon2D", typeof(GalaxyTargeteable), typeof(FleetIconGalaxy));

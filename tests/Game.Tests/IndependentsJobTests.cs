@@ -15,12 +15,12 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 
 	static StageGalaxyView Map { get { return GameStage.Ref.GetStage<StageGalaxyView>(); } }
 
-	// The independent planet clicked on the map, once the turn's news and popups are answered: its popup's data (level,
+	// The independent planet clicked on the map, once the planet screens are closed and the news and popups answered: its popup's data (level,
 	// can invest, ..., invest button on: fields 7, 9, 13).
 	static string[] Popup(IndependentCivilization minor)
 	{
-		FleetJobTests.Galaxy();
-		FleetJobTests.Until(() => { FrontEnd.Answer(); return FrontEnd.InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, "the turn's news held on");
+		bool idle = FrontEnd.RunUntil(() => { if (FrontEnd.Top is UIStatePlanet || FrontEnd.Top is UIStateIndependentPlanet) FrontEnd.Top.OnEscape(); FrontEnd.Answer(); return FrontEnd.InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); });
+		Assert.True(idle, "the turn's news held on, on top: " + FrontEnd.Top.GetType().Name);
 		Map.ChangeToPlanetView(minor.homePlanet.ID);
 		SWFIndependentPlanet popup = FrontEnd.Open<SWFIndependentPlanet>(() => FrontEnd.Top is UIStateIndependentPlanet);
 		FleetJobTests.Until(() => popup.GetRoot() != null && FrontEnd.Calls(popup, "SetData").Any(), "the popup shows nothing");
@@ -69,8 +69,9 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 		for (int turn = 0; turn < 60 && colonyShip.GetFleet().orbiting != minor.homePlanet; turn++)
 		{
 			Fleet fleet = colonyShip.GetFleet();
-			if (!fleet.InTransit() && fleet.FinalDestination == null)
-				Move(colonyShip, fleet.CanTravelTo(minor.homePlanet) ? minor.homePlanet : PlayerMatch.Universe.stars.Where(st => !st.WasExploredBy(Civ) && fleet.CanTravelTo(st)).OrderBy(st => (st.position - site.GetStar().position).Length()).First());
+			NavigationNode next = fleet.CanTravelTo(minor.homePlanet) ? minor.homePlanet : PlayerMatch.Universe.stars.Where(st => !st.WasExploredBy(Civ) && fleet.CanTravelTo(st)).OrderBy(st => (st.position - site.GetStar().position).Length()).FirstOrDefault();
+			if (!fleet.InTransit() && fleet.FinalDestination == null && next != null)
+				Move(colonyShip, next);
 			FrontEnd.EndTurn();
 		}
 		Assert.True(Civ.HasMinorRelationshipWith(minor), "the minor civilization was not met");
