@@ -133,6 +133,8 @@ static class Stages
 		Placeholders.Fill(stage.planetFactory, "setup");
 		stage.planetFactory.planetBasePrefab = Placeholders.Prefab("Planet", typeof(PlanetInfo), typeof(PlanetVisual));
 		stage.planetFactory.satelliteBasePrefab = Placeholders.Prefab("Satellite", typeof(PlanetInfo), typeof(SatelliteVisual));
+		// the planet's surface (PlanetInfo.biomeController), revealed by the stellar converter's and the tactical stages
+		Placeholders.Fill((BiomeController)Placeholders.Fill(((GameObject)stage.planetFactory.planetBasePrefab).GetComponent<PlanetInfo>(), "biomeController"), "planetRenderer", "atmosphereInGalaxy", "fadeController");
 		// the planet view's camera (CelestialBodyInfo.GetViewCamera), the body the colony's traffic circles and the
 		// builder of its structure spots
 		foreach (GameObject body in new[] { stage.planetFactory.planetBasePrefab, stage.planetFactory.satelliteBasePrefab })
