@@ -45,7 +45,11 @@ public static class Scenes
 		LoginUI.Register();
 		GameObject uiCamera = Child(root, "UI Camera", typeof(Camera), typeof(VelnotoBlur), typeof(UIManager));
 		Child(root, "AudioManager", typeof(AudioManager)).GetComponent<AudioManager>().masterMixer = new AudioMixer();
-		Child(root, "CursorManager", typeof(CursorManager)).GetComponent<CursorManager>().Cursors = new List<CursorManager.CursorData> { new CursorManager.CursorData() };
+		// a cursor for each one the code pushes (the list is read by the cursor's number), each with its own blank texture
+		var cursors = new List<CursorManager.CursorData>();
+		for (int c = 0; c <= (int)CursorManager.VelnotoCursors.ROTATE; c++)
+			cursors.Add(new CursorManager.CursorData { texture = new Texture2D(4, 4), cursor = (CursorManager.VelnotoCursors)c });
+		Child(root, "CursorManager", typeof(CursorManager)).GetComponent<CursorManager>().Cursors = cursors;
 
 		var game = root.AddComponent<VelnotoGame>();
 		game.scenesToLoad = Stages.SceneList();

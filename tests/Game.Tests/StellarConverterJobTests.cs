@@ -1,0 +1,138 @@
+using System;
+using System.Linq;
+using Backend.Cheats;
+using Backend.Civilizations;
+using Backend.Core;
+using Backend.Fleets;
+using Backend.Galaxy;
+using Backend.Research;
+using Xunit;
+
+// A planet destroyed with the stellar converter, on one quick match: the doomstar's tech learned, a ship carrying the
+// converter built and flown to a foreign colony, whose combat screen's destroy button plays the converter's stage.
+public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
+{
+	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
+
+	static StageGalaxyView Map { get { return GameStage.Ref.GetStage<StageGalaxyView>(); } }
+
+	// The turns ended until done (with the research cheat, Alt+E, while a research is under way); the ship upgrade
+	// popup that a learned tech brings up is closed (its back button).
+	static void EndTurnsUntil(Func<bool> done, string what, int turns)
+	{
+		for (int i = 0; i < turns && !done(); i++)
+		{
+			FleetJobTests.Galaxy();
+			if (Civ.research.CurrentResearch != null)
+				Client.Send(new CheatResearch(Civ.ID));
+			try { FrontEnd.EndTurn(() =>
+			{
+				AnimationsEnded();
+				SWFShipUpgradePopup upgrade = FrontEnd.Screen<SWFShipUpgradePopup>();
+				if (FrontEnd.Top is UIStateShipUpgradePopup && upgrade != null && upgrade.GetRoot() != null)
+					upgrade.OnBtnBackClicked();
+				else
+					FrontEnd.Answer();
+			}); } catch (Exception) { var d = (System.Collections.IDictionary)typeof(VisualActionsSequencer).GetField("listProcessingMessages", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(VelnotoGame.Get().synchronizator); foreach (var v in d.Values) UnityEngine.Debug.Log("DEBUGPENDING " + v.GetType().Name + " " + Newtonsoft.Json.JsonConvert.SerializeObject(v.GetType().GetFields().ToDictionary(f => f.Name, f => "" + f.GetValue(v)))); throw; }
+		}
+		Assert.True(done(), what);
+	}
+
+	// The galaxy's events (a colonization, a planet destroyed) that the map's movie was told to play, ended as the movie
+	// ends them: the turn waits for them.
+	static void AnimationsEnded()
+	{
+		SWFGalaxyEvents events = FrontEnd.Screen<SWFGalaxyEvents>();
+		if (events != null && events.GetRoot() != null)
+			foreach (object[] call in FrontEnd.Calls(events, "AddGalaxyEvent"))
+				events.OnAnimEnded((string)call[0]);
+	}
+
+	// The home planet's screen, with its build popup's item queued (and put first: the queue may hold one item only).
+	static SWFPlanet Queue(SWFBuildPopup.BuildTypes type, string key)
+	{
+		FleetJobTests.Galaxy();
+		Map.ChangeToPlanetView(Civ.homePlanet.ID);
+		SWFPlanet screen = FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet);
+		Func<int> index = () => Civ.homePlanet.Colony.ProductionQueue.ToList().FindIndex(i => i.Buildable.GetIdentifierAsString() == key);
+		screen.OpenBuildPopup();
+		FrontEnd.Open<SWFBuildPopup>(() => ((UIStatePlanet)FrontEnd.Top).isBuildPopupOpen()).OnBuildItem((int)type, key);
+		FleetJobTests.Until(() => index() >= 0, "not queued");
+		if (FrontEnd.Top is UIStatePlanet && ((UIStatePlanet)FrontEnd.Top).isBuildPopupOpen())
+			FrontEnd.Top.OnEscape();
+		if (index() > 0)
+			screen.MoveItemOnQueue(index(), 0);
+		FleetJobTests.Until(() => index() == 0, "not first");
+		return screen;
+	}
+
+	// the home colony kept busy on trade goods, repeated
+	static void KeepBusy()
+	{
+		Queue(SWFBuildPopup.BuildTypes.PROJECT, "colonyproject_trade_goods").SetRepeatProduction("colonyproject_trade_goods", true);
+		FleetJobTests.Until(() => Civ.homePlanet.Colony.ProductionQueue[0].repeat, "not repeated");
+	}
+
+	[Fact]
+	public void ConverterDestroysAForeignColonyFromItsCombatScreen()
+	{
+		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
+		ResearchComponent research = Civ.research;
+		TechApplication converter = TechApplication.Get("techapp_stellar_converter");
+		KeepBusy();
+		// the doomstar's node made the goal on the tech tree (twelve nodes stand before it)
+		FrontEnd.Screen<SWFEmpireTopBar>().OnResearchClick();
+		FrontEnd.Open<SWFResearchManagement>(() => FrontEnd.Top is UIStateResearch).OnBtnViewTechTreeClicked();
+		SWFTechTree tree = FrontEnd.Open<SWFTechTree>(() => FrontEnd.Top is UIStateTechTree);
+		tree.OnTechInvestigate("technode_doomstars");
+		FleetJobTests.Until(() => research.FutureResearch == Technology.Get("technode_doomstars"), "the goal was not set");
+		tree.OnDoneClicked();
+		EndTurnsUntil(() => research.knownApplications.Contains(converter), "the converter was not learned", 16);
+		Assert.Contains(converter, research.knownApplications);
+
+		// a frigate carrying the converter saved as a design, as the design screen's save sends it
+		ShipBlueprint design = Civ.shipBuilder.defaultBlueprints.First(b => b.hull.key == "hull_frigate").Clone(false);
+		design.specials.Clear();
+		design.specials.Add(ShipModule.Get(ShipModule.STELLAR_CONVERTER));
+		design.name = "Converter";
+		Client.Send(new ActionBlueprintEditor(Civ, design.GetData(), ActionBlueprintEditor.EditorAction.Build));
+		FleetJobTests.Until(() => Civ.knownBlueprints.Any(b => b.name == "Converter"), "the design was not saved");
+		ShipBlueprint saved = Civ.knownBlueprints.Single(b => b.name == "Converter");
+		Assert.True(saved.CanDestroyPlanets());
+
+		// bought on the home planet's build popup (with the credits cheat, Alt+M)
+		Client.Send(new CheatCredits(Civ.ID));
+		Queue(SWFBuildPopup.BuildTypes.SHIP, saved.ID.ToString()).OnItemBought();
+		FleetJobTests.Until(() => Civ.homePlanet.Colony.ProductionQueue[0].queueItem.IsBought, "not bought");
+		EndTurnsUntil(() => Civ.fleets.SelectMany(f => f.Ships).Any(s => s.blueprint == saved), "the ship was not built", 2);
+		Ship ship = Civ.fleets.SelectMany(f => f.Ships).First(s => s.blueprint == saved);
+		KeepBusy();
+
+		// the map made known (Alt+I), and the ship sent to the nearest foreign colony that no fleet or defense guards
+		PlayerMatch.Send(new CheatVisitAll(Civ.ID), () => Civ.IsOmniscient());
+		Fleet fleet = ship.GetFleet();
+		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.Colony != null && p.Colony.Owner != Civ && p.IsSuitableForColony() && p.Colony.GetDefendingFleets().Count == 0 && !p.Colony.HasOrbitalDefenses() && fleet.CanTravelTo(p)).OrderBy(p => FleetJobTests.Eta(fleet, p)).First();
+		FleetJobTests.Select(ship);
+		Map.fleetIcons2D.TryMoveFleetsToDestiny(planet);
+		EndTurnsUntil(() => ship.GetFleet().orbiting == planet, "the ship did not reach " + planet.Name, 12);
+
+		// the fleet control's attack opens the colony's combat screen; its destroy button, confirmed on the warning
+		try { FleetJobTests.Select(ship); } catch (Exception) { var c = FrontEnd.Screen<SWFFleetControl>(); UnityEngine.Debug.Log("DEBUGSEL " + Map.fleetIcons2D.IsAnyFleetSelected() + " " + (c == null ? "nocontrol" : string.Join(",", c.SelectedShips.Select(x => x.ID + ":" + x.Reference.GetFleet().ID))) + " ship " + ship.ID + " fleet " + ship.GetFleet().ID + " " + ship.GetFleet().orbiting.Name + " top " + FrontEnd.Top.GetType().Name + " fleets there " + string.Join(",", planet.OrbitingFleets.Select(f => f.ID + "/" + f.owner.Name))); throw; }
+		FleetJobTests.Select(ship).OnMouseUpEngageCombat();
+		SWFCombatColony combat = FrontEnd.Open<SWFCombatColony>(() => FrontEnd.Top is UIStateCombat);
+		FleetJobTests.Until(() => combat.GetRoot() != null, "the combat screen is not loaded");
+		combat.OnDestroyClicked();
+		SWFPopup warning = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
+		FleetJobTests.Until(() => warning.GetRoot() != null, "no warning");
+		warning.OnPopupButtonClicked("Ok");
+		// the converter's stage opens, plays its take and closes
+		FleetJobTests.Until(() => FrontEnd.Top is UIStateStellarConverter && GameStage.Ref.CurrentStage is StageStellarConverterView, "the converter's stage did not open");
+		FleetJobTests.Until(() => !(GameStage.Ref.CurrentStage is StageStellarConverterView) && !(FrontEnd.Top is UIStateStellarConverter), "the converter's stage did not close", 60);
+		Assert.Null(planet.Settlement);
+		Assert.Equal("biome_asteroid_field", planet.Biome.key);
+
+		int turn = FrontEnd.Turn;
+		EndTurnsUntil(() => FrontEnd.Turn > turn, "the turn did not go on", 1);
+		Assert.Empty(FrontEnd.Errors);
+	}
+}
