@@ -87,6 +87,7 @@ static class Stages
 		GameObject warp = icon3D.GetComponent<FleetIconTraveller>().visualFXWarp;
 		Scenes.Child(warp, "ShipIcon_Warp_FX_Back");
 		Scenes.Child(warp, "ShipIcon_Warp_FX_Front");
+		Placeholders.Add(icon3D.GetComponent<FleetIconCommon>().visualFXBlackhole, typeof(ParticleSystem));
 		Placeholders.Fill(stage.fleetIcons3D, "fleetIconSetup", "visibilityGrid");
 		Placeholders.Fill(stage.fleetIcons2D, "fleetIconSetup");
 		stage.fleetIcons2D.FleetIconPrefab = Placeholders.Prefab("FleetIcon2D", typeof(GalaxyTargeteable), typeof(FleetIconGalaxy));
@@ -133,8 +134,10 @@ static class Stages
 		Placeholders.Fill(stage.planetFactory, "setup");
 		stage.planetFactory.planetBasePrefab = Placeholders.Prefab("Planet", typeof(PlanetInfo), typeof(PlanetVisual));
 		stage.planetFactory.satelliteBasePrefab = Placeholders.Prefab("Satellite", typeof(PlanetInfo), typeof(SatelliteVisual));
-		// the planet's surface (PlanetInfo.biomeController), revealed by the stellar converter's and the tactical stages
+		// the planet's surface (PlanetInfo.biomeController), revealed by the stellar converter's and the tactical stages, and
+		// its rotation with the drag that the full planet view (as a colony combat closes) turns on and off
 		Placeholders.Fill((BiomeController)Placeholders.Fill(((GameObject)stage.planetFactory.planetBasePrefab).GetComponent<PlanetInfo>(), "biomeController"), "planetRenderer", "atmosphereInGalaxy", "fadeController");
+		Placeholders.Add(Placeholders.Fill(((GameObject)stage.planetFactory.planetBasePrefab).GetComponent<PlanetInfo>(), "autoRotate"), typeof(DragRotate));
 		// the planet view's camera (CelestialBodyInfo.GetViewCamera), the body the colony's traffic circles and the
 		// builder of its structure spots
 		foreach (GameObject body in new[] { stage.planetFactory.planetBasePrefab, stage.planetFactory.satelliteBasePrefab })

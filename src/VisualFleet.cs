@@ -825,7 +825,7 @@ public class VisualFleet
         else if (this.reference.CanAttackSettlement())
         {
             this.waitingPreCombat = true;
-            this.reference.AttackSettlement(ColonyAttackType.All);
+            this.reference.AttackSettlement(ColonyAttackType.All, true);
         }
     }
 

@@ -114,7 +114,7 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.Colony != null && p.Colony.Owner != Civ && p.IsSuitableForColony() && p.Colony.GetDefendingFleets().Count == 0 && !p.Colony.HasOrbitalDefenses() && fleet.CanTravelTo(p)).OrderBy(p => FleetJobTests.Eta(fleet, p)).First();
 		FleetJobTests.Select(ship);
 		Map.fleetIcons2D.TryMoveFleetsToDestiny(planet);
-		EndTurnsUntil(() => ship.GetFleet().orbiting == planet, "the ship did not reach " + planet.Name, 12);
+		try { 		EndTurnsUntil(() => ship.GetFleet().orbiting == planet, "the ship did not reach " + planet.Name, 12); } catch (Exception) { UnityEngine.Debug.Log("DEBUGMOVE eta " + FleetJobTests.Eta(fleet, planet) + " at " + (ship.GetFleet().orbiting == null ? "-" : ship.GetFleet().orbiting.Name) + " transit " + ship.GetFleet().InTransit() + " dest " + (ship.GetFleet().FinalDestination == null ? "-" : ship.GetFleet().FinalDestination.Name) + " status " + ship.GetFleet().GetStatus()); throw; }
 
 		// the fleet control's attack opens the colony's combat screen; its destroy button, confirmed on the warning
 		try { FleetJobTests.Select(ship); } catch (Exception) { var c = FrontEnd.Screen<SWFFleetControl>(); UnityEngine.Debug.Log("DEBUGSEL " + Map.fleetIcons2D.IsAnyFleetSelected() + " " + (c == null ? "nocontrol" : string.Join(",", c.SelectedShips.Select(x => x.ID + ":" + x.Reference.GetFleet().ID))) + " ship " + ship.ID + " fleet " + ship.GetFleet().ID + " " + ship.GetFleet().orbiting.Name + " top " + FrontEnd.Top.GetType().Name + " fleets there " + string.Join(",", planet.OrbitingFleets.Select(f => f.ID + "/" + f.owner.Name))); throw; }
