@@ -25,7 +25,7 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 			FleetJobTests.Galaxy();
 			if (Civ.research.CurrentResearch != null)
 				Client.Send(new CheatResearch(Civ.ID));
-			try { FrontEnd.EndTurn(() =>
+			FrontEnd.EndTurn(() =>
 			{
 				AnimationsEnded();
 				SWFShipUpgradePopup upgrade = FrontEnd.Screen<SWFShipUpgradePopup>();
@@ -33,7 +33,7 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 					upgrade.OnBtnBackClicked();
 				else
 					FrontEnd.Answer();
-			}); } catch (Exception) { var d = (System.Collections.IDictionary)typeof(VisualActionsSequencer).GetField("listProcessingMessages", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(VelnotoGame.Get().synchronizator); foreach (var v in d.Values) UnityEngine.Debug.Log("DEBUGPENDING " + v.GetType().Name + " " + Newtonsoft.Json.JsonConvert.SerializeObject(v.GetType().GetFields().ToDictionary(f => f.Name, f => "" + f.GetValue(v)))); throw; }
+			});
 		}
 		Assert.True(done(), what);
 	}
@@ -88,7 +88,6 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		FleetJobTests.Until(() => research.FutureResearch == Technology.Get("technode_doomstars"), "the goal was not set");
 		tree.OnDoneClicked();
 		EndTurnsUntil(() => research.knownApplications.Contains(converter), "the converter was not learned", 16);
-		Assert.Contains(converter, research.knownApplications);
 
 		// a frigate carrying the converter saved as a design, as the design screen's save sends it
 		ShipBlueprint design = Civ.shipBuilder.defaultBlueprints.First(b => b.hull.key == "hull_frigate").Clone(false);
@@ -114,10 +113,9 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.Colony != null && p.Colony.Owner != Civ && p.IsSuitableForColony() && p.Colony.GetDefendingFleets().Count == 0 && !p.Colony.HasOrbitalDefenses() && fleet.CanTravelTo(p)).OrderBy(p => FleetJobTests.Eta(fleet, p)).First();
 		FleetJobTests.Select(ship);
 		Map.fleetIcons2D.TryMoveFleetsToDestiny(planet);
-		try { 		EndTurnsUntil(() => ship.GetFleet().orbiting == planet, "the ship did not reach " + planet.Name, 12); } catch (Exception) { UnityEngine.Debug.Log("DEBUGMOVE eta " + FleetJobTests.Eta(fleet, planet) + " at " + (ship.GetFleet().orbiting == null ? "-" : ship.GetFleet().orbiting.Name) + " transit " + ship.GetFleet().InTransit() + " dest " + (ship.GetFleet().FinalDestination == null ? "-" : ship.GetFleet().FinalDestination.Name) + " status " + ship.GetFleet().GetStatus()); throw; }
+		EndTurnsUntil(() => ship.GetFleet().orbiting == planet, "the ship did not reach " + planet.Name, 12);
 
 		// the fleet control's attack opens the colony's combat screen; its destroy button, confirmed on the warning
-		try { FleetJobTests.Select(ship); } catch (Exception) { var c = FrontEnd.Screen<SWFFleetControl>(); UnityEngine.Debug.Log("DEBUGSEL " + Map.fleetIcons2D.IsAnyFleetSelected() + " " + (c == null ? "nocontrol" : string.Join(",", c.SelectedShips.Select(x => x.ID + ":" + x.Reference.GetFleet().ID))) + " ship " + ship.ID + " fleet " + ship.GetFleet().ID + " " + ship.GetFleet().orbiting.Name + " top " + FrontEnd.Top.GetType().Name + " fleets there " + string.Join(",", planet.OrbitingFleets.Select(f => f.ID + "/" + f.owner.Name))); throw; }
 		FleetJobTests.Select(ship).OnMouseUpEngageCombat();
 		SWFCombatColony combat = FrontEnd.Open<SWFCombatColony>(() => FrontEnd.Top is UIStateCombat);
 		FleetJobTests.Until(() => combat.GetRoot() != null, "the combat screen is not loaded");
