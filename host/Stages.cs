@@ -101,6 +101,8 @@ static class Stages
 		settlement.setup = iconSetup;
 		Placeholders.Fill(settlement, "targetReticle");
 		Placeholders.Add(Placeholders.Fill(settlement, "targeteable"), typeof(SphereCollider));
+		// the sparks over a structure under construction (SettlementIcon.StartBuildingFX)
+		Placeholders.Resource("ContentPrefabs/FleetIconsStarSystem/fleeticon_BuildingActive.prefab");
 		stage.combatVisualization.galaxyEventColonization = Placeholders.Prefab("Colonization", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
 		stage.combatVisualization.galaxyEventInvasion = Placeholders.Prefab("Invasion", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
 		Placeholders.FillAll(stage.combatVisualization);
@@ -135,6 +137,8 @@ static class Stages
 		Placeholders.Fill(stage.planetFactory, "setup");
 		stage.planetFactory.planetBasePrefab = Placeholders.Prefab("Planet", typeof(PlanetInfo), typeof(PlanetVisual));
 		stage.planetFactory.satelliteBasePrefab = Placeholders.Prefab("Satellite", typeof(PlanetInfo), typeof(SatelliteVisual));
+		// the planet's surface (PlanetInfo.biomeController), revealed by the stellar converter's and the tactical stages
+		Placeholders.Fill((BiomeController)Placeholders.Fill(((GameObject)stage.planetFactory.planetBasePrefab).GetComponent<PlanetInfo>(), "biomeController"), "planetRenderer", "atmosphereInGalaxy", "fadeController");
 		// the planet view's camera (CelestialBodyInfo.GetViewCamera), its turner (the player drags it round on the
 		// planet screen), the body the colony's traffic circles and the builder of its structure spots
 		foreach (GameObject body in new[] { stage.planetFactory.planetBasePrefab, stage.planetFactory.satelliteBasePrefab })
@@ -315,6 +319,10 @@ static class Stages
 		stage.shipContainer = Scenes.Child(stageObject, "Ship").transform;
 		stage.cannonRef = Scenes.Child(stageObject, "Cannon").transform;
 		Scenes.Child(stageObject, "Cinematic", typeof(Animation)).GetComponent<Animation>().clip = new AnimationClip { name = "Take 001" };
+		// the converting ship's model: the stage falls back on the human model of the same name
+		foreach (Backend.Fleets.ShipHullModel hull in SerializedData<Backend.Fleets.ShipHullModel>.ToArray())
+			foreach (string model in hull.models)
+				Placeholders.Resource("ContentPrefabs/Tactical/Ships/human/human_" + model, typeof(TacticalShipVisual));
 		return stage;
 	}
 

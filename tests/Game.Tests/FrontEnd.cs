@@ -146,9 +146,12 @@ public class FrontEnd : IDisposable
 	// AI's audience (a deal it proposes accepted, then goodbye, or next while it has more to say); a leader who offers his
 	// services (put on hold on his popup); an AI's attack on a fleet (simulated, as its button does, and the screen closed
 	// once the combat has ended) or on a colony (its results viewed, and the screen closed by its back button once they
-	// have played); a popup (its default button, the escape key, else its first button).
+	// have played); the ship upgrades a learned tech offers (the popup's back button); a popup (its default button, the
+	// escape key, else its first button). The galaxy's events that the map's movie was told to play end as the movie
+	// ends them.
 	public static void Answer()
 	{
+		AnimationsEnded();
 		UIState top = Top;
 		SWFAudience audience = top is UIStateAudience ? Screen<SWFAudience>() : null;
 		if (top is UIStateGNN)
@@ -183,6 +186,8 @@ public class FrontEnd : IDisposable
 			AnswerResearch((UIStateResearch)top);
 		else if (top is UIStateGalacticCouncil)
 			AnswerCouncil();
+		else if (top is UIStateShipUpgradePopup && Screen<SWFShipUpgradePopup>() != null && Screen<SWFShipUpgradePopup>().GetRoot() != null)
+			Screen<SWFShipUpgradePopup>().OnBtnBackClicked();
 		else if (top is UIStatePopup && Screen<SWFPopup>() != null && Screen<SWFPopup>().GetRoot() != null)
 		{
 			// the buttons come as "label^id|..."
@@ -190,6 +195,14 @@ public class FrontEnd : IDisposable
 			if (!popup.TryEscapeDefault())
 				popup.OnPopupButtonClicked(((string)Calls(popup, "SetData").Last()[3]).Split('|')[0].Split('^')[1]);
 		}
+	}
+
+	static void AnimationsEnded()
+	{
+		SWFGalaxyEvents events = Screen<SWFGalaxyEvents>();
+		if (events != null && events.GetRoot() != null)
+			foreach (object[] call in Calls(events, "AddGalaxyEvent"))
+				events.OnAnimEnded((string)call[0]);
 	}
 
 	static SWFMovie answered;

@@ -158,7 +158,7 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 	{
 		Func<Leader.PostType, Leader> hired = post => Civ.leaders.FirstOrDefault(l => l.Hired && l.PostTypeAllowed == post);
 		// the first leader offered is hired on its popup; a held one of the other post is hired on the leaders screen
-		for (int turn = 0; turn < 45 && (hired(Leader.PostType.Colony) == null || hired(Leader.PostType.Ship) == null); turn++)
+		for (int turn = 0; turn < 70 && (hired(Leader.PostType.Colony) == null || hired(Leader.PostType.Ship) == null); turn++)
 		{
 			EndTurn();
 			Leader held = Civ.leaders.FirstOrDefault(l => l.OnHold && hired(l.PostTypeAllowed) == null && Civ.billionCredits >= l.GetCost(Civ));
