@@ -319,10 +319,6 @@ static class Stages
 		stage.shipContainer = Scenes.Child(stageObject, "Ship").transform;
 		stage.cannonRef = Scenes.Child(stageObject, "Cannon").transform;
 		Scenes.Child(stageObject, "Cinematic", typeof(Animation)).GetComponent<Animation>().clip = new AnimationClip { name = "Take 001" };
-		// the converting ship's model: the stage falls back on the human model of the same name
-		foreach (Backend.Fleets.ShipHullModel hull in SerializedData<Backend.Fleets.ShipHullModel>.ToArray())
-			foreach (string model in hull.models)
-				Placeholders.Resource("ContentPrefabs/Tactical/Ships/human/human_" + model, typeof(TacticalShipVisual));
 		return stage;
 	}
 

@@ -70,13 +70,23 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		tree.OnDoneClicked();
 		EndTurnsUntil(() => research.knownApplications.Contains(converter), "the converter was not learned", 16);
 
-		// a frigate carrying the converter saved as a design, as the design screen's save sends it
-		ShipBlueprint design = Civ.shipBuilder.defaultBlueprints.First(b => b.hull.key == "hull_frigate").Clone(false);
-		design.specials.Clear();
-		design.specials.Add(ShipModule.Get(ShipModule.STELLAR_CONVERTER));
-		design.name = "Converter";
-		Client.Send(new ActionBlueprintEditor(Civ, design.GetData(), ActionBlueprintEditor.EditorAction.Build));
+		// a frigate carrying the converter in its special slot, made and saved on the design screen
+		FleetJobTests.Galaxy();
+		FrontEnd.Screen<SWFEmpireTopBar>().OnShipDesignClicked();
+		SWFShipBlueprintManagement designs = FrontEnd.Open<SWFShipBlueprintManagement>(() => FrontEnd.Top is UIStateShipBlueprintManagement);
+		FleetJobTests.Until(() => designs.GetRoot() != null, "the design screen is not loaded");
+		designs.FillBluePrintData(Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.allowedShipDesign).ID);
+		designs.OnNewBluePrint();
+		designs.OnShipTypeChange("hull_frigate");
+		designs.OnSlotClicked(0, "", (int)SWFShipBlueprintManagement.DropZone.Specials);
+		designs.OnPopupModuleClicked(ShipModule.STELLAR_CONVERTER);
+		designs.OnSavePopupChanges(ShipModule.STELLAR_CONVERTER, 0, 1, 0, "");
+		designs.OnClosePopup();
+		designs.SetName("Converter");
+		designs.OnSaveBluePrint("Converter", false);
 		FleetJobTests.Until(() => Civ.knownBlueprints.Any(b => b.name == "Converter"), "the design was not saved");
+		designs.OnBtnBackClicked();
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame), "the design screen stays open");
 		ShipBlueprint saved = Civ.knownBlueprints.Single(b => b.name == "Converter");
 		Assert.True(saved.CanDestroyPlanets());
 
