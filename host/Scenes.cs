@@ -3,6 +3,7 @@
 // inactive roots and woken together once their fields are set, as a loaded scene would be.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Backend.Civilizations;
 using Rewired;
@@ -45,7 +46,8 @@ public static class Scenes
 		LoginUI.Register();
 		GameObject uiCamera = Child(root, "UI Camera", typeof(Camera), typeof(VelnotoBlur), typeof(UIManager));
 		Child(root, "AudioManager", typeof(AudioManager)).GetComponent<AudioManager>().masterMixer = new AudioMixer();
-		Child(root, "CursorManager", typeof(CursorManager)).GetComponent<CursorManager>().Cursors = new List<CursorManager.CursorData> { new CursorManager.CursorData() };
+		// one cursor per kind the game pushes (UpdateCursor indexes the list by the kind)
+		Child(root, "CursorManager", typeof(CursorManager)).GetComponent<CursorManager>().Cursors = Enumerable.Range(0, (int)CursorManager.VelnotoCursors.ROTATE + 1).Select(c => new CursorManager.CursorData { cursor = (CursorManager.VelnotoCursors)c }).ToList();
 
 		var game = root.AddComponent<VelnotoGame>();
 		game.scenesToLoad = Stages.SceneList();

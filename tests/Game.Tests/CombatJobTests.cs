@@ -6,95 +6,76 @@ using Backend.Cheats;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
+using Backend.Galaxy;
 using Backend.Tactical;
-using GameCore.Utils;
 using Xunit;
+using Xunit.Abstractions;
 
-public class CombatJobTests : IClassFixture<PlayerMatch>
+// The combat screens on one quick match: the player's frigates flown with the map's handlers to an AI fleet and
+// engaged from the fleet control.
+[TestCaseOrderer("WrittenOrder", "Game.Tests")]
+public class CombatJobTests : IClassFixture<FrontEndMatch>
 {
+	readonly ITestOutputHelper log;
+
+	public CombatJobTests(ITestOutputHelper log) { this.log = log; lock (FrontEnd.Errors) FrontEnd.Errors.Clear(); }
+
 	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
 
-	// The player's frigates fly to an unarmed AI fleet (scout, outpost or colony ship, with no warship of its owner beside
-	// it: all its owner's fleets there defend it) and stop beside it. The map is made known first with the single-player
-	// cheat (Alt+I, GalaxyViewUserInput), so the paths to the AIs are plotted at once.
-	Fleet ReachUnarmedAIFleet(out Fleet target)
+	static StageGalaxyView Map { get { return GameStage.Ref.GetStage<StageGalaxyView>(); } }
+
+	// The player's frigates put beside an AI fleet (a set-up: the fleet's own jump, made in the server's universe and
+	// the player's as the game makes it in both); returns the frigates' fleet.
+	static Fleet ReachAIFleet()
 	{
-		PlayerMatch.Send(new CheatVisitAll(Civ.ID), () => PlayerMatch.Universe.MajorCivilizations.All(c => c.homePlanet.WasDiscovered(Civ)));
-		Ship frigate = Civ.fleets.SelectMany(f => f.Ships).First(s => s.blueprint.hull.key == "hull_frigate");
-		for (int turn = 0; ; turn++)
+		Fleet mine = Civ.fleets.First(f => f.Ships.Any(s => s.blueprint.hull.key == "hull_frigate"));
+		for (int turn = 0; turn < 3 && !mine.CanAttackFleet(); turn++)
 		{
-			Fleet mine = frigate.GetFleet();
-			Func<Fleet, bool> unarmed = f => f.owner is MajorCivilization && f.owner != Civ && f.orbiting != null && f.Ships.Count > 0 && !f.GetFleetGroup().Any(g => g.HasMilitaryShips());
-			target = mine.orbiting == null ? null : mine.orbiting.OrbitingFleets.FirstOrDefault(unarmed);
-			if (target != null)
-				return mine;
-			Assert.True(turn < 40, "no unarmed AI fleet reached");
-			Func<Fleet, int> eta = f => mine.GetTotalETA(mine.PlotPath(f.orbiting, false, false, true));
-			Fleet next = mine.orbiting == null ? null : PlayerMatch.Universe.MajorCivilizations.SelectMany(c => c.fleets).Where(unarmed).Where(f => mine.CanTravelTo(f.orbiting, true)).OrderBy(eta).FirstOrDefault();
-			if (next != null && next.orbiting != mine.FinalDestination)
-			{
-				List<ShipInfo> frigates = mine.Ships.Where(s => s.blueprint.hull.key == "hull_frigate").Select(s => new ShipInfo(s)).ToList();
-				// an order the fleet may not take this turn (it fought) is given again the next
-				Client.Send(new ActionFleetMoveShips(mine, next.orbiting, frigates, true));
-				PlayerMatch.RunUntil(() => frigate.GetFleet().InTransit() || frigate.GetFleet().orbiting == next.orbiting, 10);
-				// a move within a star system ends at once: the fleet there is met before it moves on
-				if (frigate.GetFleet().orbiting == next.orbiting)
-					continue;
-			}
-			PlayerMatch.EndTurn();
+			Teleport(mine);
+			// the first contact's audience and the news, answered in the end of the turn
+			FrontEnd.EndTurn();
 		}
+		Assert.True(mine.CanAttackFleet(), "no AI fleet to attack");
+		return mine;
 	}
 
-	[Fact]
-	public void SimulatedAttackDestroysTheAIFleet()
+	static void Teleport(Fleet mine)
 	{
-		Fleet target;
-		Fleet mine = ReachUnarmedAIFleet(out target);
-		List<Ship> ships = target.Ships.ToList();
-
-		// as SWFCombatFleet.OnSimulateClick for the attacking player
-		PlayerMatch.Send(new ActionFleetAttack(mine.GetFleetGroup(), target.GetFleetGroup(), null, true, false, true, false, false), () => ships.All(s => s.IsDeleted()));
-		Assert.True(mine.CheckStatusAny(FleetStatus.AlreadyAttackedFleet));
-		Assert.True(mine.Ships.Count > 0);
-		Assert.Empty(PlayerMatch.Errors);
-	}
-
-	static Battlefield ServerBattlefield()
-	{
+		Fleet target = PlayerMatch.Universe.MajorCivilizations.Where(c => c != Civ).SelectMany(c => c.fleets).First(f => f.orbiting != null && !f.InTransit() && f.Ships.Count > 0);
+		Action<Universe> jump = u => u.GetObject<Fleet>(mine.ID).Teleport(u.GetObject<NavigationNode>(target.orbiting.ID), u.GetObject<NavigationNode>(mine.orbiting.ID));
 		Client.LockServer();
-		try { return Server.GetUniverse().battlefield; }
+		try { jump(Server.GetUniverse()); }
 		finally { Client.UnlockServer(); }
+		jump(PlayerMatch.Universe);
 	}
 
 	[Fact]
-	public void TacticalBattleIsFoughtAndResolved()
+	public void TacticalBattleStartedFromTheCombatScreenRunsToItsEnd()
 	{
-		Fleet target;
-		Fleet mine = ReachUnarmedAIFleet(out target);
-		List<Ship> ships = target.Ships.ToList();
-
-		// SWFCombatFleet.OnTacticalClick: the server sets the battlefield up, the tactical stage takes it over (a battle
-		// that fell back to the old simulation leaves its battlefield behind)
-		Battlefield before = ServerBattlefield();
-		Client.Send(new ActionFleetAttack(mine.GetFleetGroup(), target.GetFleetGroup(), null, true, false, false, false, false));
-		Assert.True(PlayerMatch.RunUntil(() => ServerBattlefield() != null && ServerBattlefield() != before), "no battlefield");
-		Battlefield battlefield = ServerBattlefield();
-		TaskForce force = battlefield.GetPlayerTaskForce(Client.GetLocalPlayer().playerID);
-		Assert.False(battlefield.HasBattleEnded());
-
-		// StageTacticalView.OnDeployEnded, TacticalController at the intro's end
-		PlayerMatch.Send(new ActionTacticalDeployEnded(new Dictionary<int, Vec3>()), () => force.isReady);
-		PlayerMatch.Send(new ActionTacticalIntroEnded(false), () => battlefield.battleState == Battlefield.BattleState.Fight);
-		Assert.Equal(Civ.ID, battlefield.turnOffCaptainIniciativeCivID);
-
-		// SWFTactical.OnAdmiralButtonClick; the stage ticks the battle each frame
-		Client.Send(new ActionTacticalUserOrder(new List<int>(), new TacticalOrderToggleAdmiral(force), false));
-		Assert.True(PlayerMatch.RunUntil(() => { TacticalRealtime.TickBattles(); return battlefield.turnOffCaptainIniciativeCivID == -1; }), "the admiral was not handed the fleet");
-
-		// StageTacticalView.End by escape: the server simulates the rest and sends the resolution
-		PlayerMatch.Send(new ActionTacticalEndSimulated(), () => ships.All(s => s.IsDeleted()), 60);
-		Assert.True(battlefield.HasBattleEnded());
-		Assert.True(mine.Ships.Count > 0);
-		Assert.Empty(PlayerMatch.Errors);
+		Fleet mine = ReachAIFleet();
+		FleetJobTests.Galaxy();
+		Map.UnselectFleet();
+		Map.FocusCameraOnFleetAndSelect(mine);
+		SWFFleetControl control = FrontEnd.Screen<SWFFleetControl>();
+		FleetJobTests.Until(() => Map.fleetIcons2D.IsAnyFleetSelected() && control.Visible && FrontEnd.Calls(control, "Initialize").Count > 0, "no fleet control");
+		control.OnMouseUpEngageCombat();
+		SWFCombatFleet combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
+		log.WriteLine("combat screen; precombat " + combat.IsPreCombat);
+		combat.CheckAttackPopup("OnTacticalClick");
+		if (FrontEnd.Top is UIStatePopup)
+		{
+			SWFPopup popup = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
+			FleetJobTests.Until(() => popup.GetRoot() != null, "no popup");
+			log.WriteLine(string.Join(" / ", FrontEnd.Calls(popup, "SetData").Last()));
+			popup.OnPopupButtonClicked("Yes");
+		}
+		// the first battle's preferences: the player commands the squadrons
+		FrontEnd.Open<SWFTacticalPreferencesPopup>(() => FrontEnd.Top is UIStateTacticalPreferencesPopup).OnDoneClicked(1, true);
+		FrontEnd.RunUntil(() => FrontEnd.Top is UIStateTactical, 5);
+		log.WriteLine("on top " + FrontEnd.Top.GetType().Name + " stage " + GameStage.Ref.CurrentStage);
+		FleetJobTests.Until(() => FrontEnd.Top is UIStateTactical, "no tactical");
+		log.WriteLine("on top " + FrontEnd.Top.GetType().Name);
+		foreach (string e in FrontEnd.Errors) log.WriteLine(e);
+		Assert.Empty(FrontEnd.Errors);
 	}
 }

@@ -129,10 +129,10 @@ public class FrontEnd : IDisposable
 	// view's sequencer is idle), and the wait for the next turn.
 	public static void EndTurn()
 	{
-		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); return InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + Top.GetType().Name);
+		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); AnswerCombat(); return InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + Top.GetType().Name);
 		int turn = Turn;
 		Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
-		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); return InGame() && Turn == turn + 1; }, 60), "turn " + Turn + ", on top: " + Top.GetType().Name);
+		Assert.True(RunUntil(() => { AnswerAudienceAndNews(); AnswerLeaderOffer(); AnswerCombat(); return InGame() && Turn == turn + 1; }, 60), "turn " + Turn + ", on top: " + Top.GetType().Name);
 	}
 
 	// A leader who offers his services, put on hold on his popup.
@@ -193,6 +193,17 @@ public class FrontEnd : IDisposable
 	}
 
 	static string Here([CallerFilePath] string path = "") { return Path.GetDirectoryName(path); }
+
+	// An AI's attack on the player's fleet: simulated on the combat screen (its button, once), and the screen closed
+	// (escape) once the combat has ended.
+	static void AnswerCombat()
+	{
+		SWFCombat combat = Top is UIStateCombat ? ((UIStateCombat)Top).SWFCombat : null;
+		if (combat is SWFCombatFleet && combat.IsPreCombat && !combat.IsPlayerAttacker && Calls(combat, "OnSimulationStarted").Count == 0)
+			((SWFCombatFleet)combat).OnSimulateClick();
+		if (combat != null)
+			Top.OnEscape();
+	}
 }
 
 // The program booted, and a quick match started from the main menu and entered at turn 0.
