@@ -43,6 +43,7 @@ public static class Scenes
 		GameObject canvas = Child(root, "UI Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
 		Child(canvas, "Version", typeof(UIVersion));
 		Child(root, "EventSystem", typeof(EventSystem));
+		Child(root, "GameTime", typeof(GameTime));
 		LoginUI.Register();
 		GameObject uiCamera = Child(root, "UI Camera", typeof(Camera), typeof(VelnotoBlur), typeof(UIManager));
 		Child(root, "AudioManager", typeof(AudioManager)).GetComponent<AudioManager>().masterMixer = new AudioMixer();

@@ -17,7 +17,7 @@ static class Stages
 		{ "ResearchView", ResearchView },
 		{ "AudienceView", AudienceView },
 		{ "ShipBlueprintView", o => o.AddComponent<StageShipBlueprintView>() },
-		{ "TacticalView", o => o.AddComponent<StageTacticalView>() },
+		{ "TacticalView", TacticalView },
 		{ "GalacticCouncilView", o => o.AddComponent<StageGalacticCouncilView>() },
 		{ "GNNView", GNNView },
 		{ "CinematicVictoryView", o => o.AddComponent<StageCinematicVictoryView>() },
@@ -141,6 +141,9 @@ static class Stages
 			var spots = (StructureSpotsBuilder)Placeholders.Fill(body.GetComponent<PlanetInfo>(), "baseRenderer", "bodyReference", "structureBuilder");
 			Placeholders.Fill((PlanetViewVisualSettings)Placeholders.Fill(spots, "setup"), "buildingPrefab");
 		}
+		// the planet's surface (the tactical view's backdrop builds it and reveals it)
+		var biome = (BiomeController)Placeholders.Fill(((GameObject)stage.planetFactory.planetBasePrefab).GetComponent<PlanetInfo>(), "biomeController");
+		Placeholders.Fill((ArtPlanetFade)Placeholders.Fill(biome, "planetRenderer", "atmosphereInGalaxy", "fadeController"), "render");
 		GameObject asteroids = Placeholders.Prefab("Asteroids", typeof(PlanetInfo), typeof(PlanetVisual), typeof(AsteroidField));
 		Placeholders.Fill(asteroids.GetComponent<AsteroidField>(), "setup", "meshRenderer", "meshFilter");
 		stage.planetFactory.asteroidPrefab = stage.planetFactory.antaranRelicPrefab = asteroids;
@@ -156,6 +159,46 @@ static class Stages
 		Placeholders.Fill(stage.empireZoneManager, "setup", "galaxyCamera");
 		stage.empireZoneManager.civZonePrefab = Placeholders.Prefab("CivZone", typeof(EmpireZone));
 		Placeholders.Fill(stage.empireZoneManager.civZonePrefab.GetComponent<EmpireZone>(), "setup", "zoneMaterial");
+		return stage;
+	}
+
+	// The tactical battle: the stage with its controller and overlay, the camera rig (the tactical and the cinematic
+	// camera), a node for each side's squadrons, the weapon effects; the settings asset with a config per battle size;
+	// the scenario of each star, the empty squadron and each race's ship of each hull model (ContentPrefabs/Tactical).
+	static Stage TacticalView(GameObject stageObject)
+	{
+		stageObject.name = "TacticalView";
+		var controller = stageObject.AddComponent<TacticalController>();
+		var overlay = stageObject.AddComponent<TacticalOverlay>();
+		var stage = stageObject.AddComponent<StageTacticalView>();
+		stageObject.AddComponent<WeaponEffectsManager>();
+		GameObject camera = Scenes.Child(stageObject, "Tactical Camera", typeof(Camera), typeof(Bloom), typeof(TacticalCamera));
+		camera.SetActive(false);
+		stage.tacticalCamera = overlay.camera = camera.GetComponent<Camera>();
+		controller.tacticalCamera = camera.GetComponent<TacticalCamera>();
+		controller.cinematicCamera = Scenes.Child(stageObject, "Cinematic Camera", typeof(Camera), typeof(CinematicCamera)).GetComponent<CinematicCamera>();
+		stage.sides = new[] { Scenes.Child(stageObject, "Attacker"), Scenes.Child(stageObject, "Defender") };
+		var settings = stage.tacticalSettings = new TacticalSettings();
+		settings.battlefieldConfigs = Enum.GetValues(typeof(Backend.Tactical.Battlefield.BattleSize)).Cast<object>().Select(s => new TacticalSettings.BattlefieldConfig()).ToArray();
+		settings.animToIsometric = new TacticalSettings.CamIntroConfig();
+		settings.animToTopDown = new TacticalSettings.CamIntroConfig();
+		foreach (UnityEngine.Object part in new UnityEngine.Object[] { stage, controller, overlay, settings, controller.cinematicCamera })
+			Placeholders.FillAll(part);
+		GameObject scenario = Placeholders.Prefab("TacticalScenario");
+		Scenes.Child(scenario, "Planet");
+		foreach (string star in SerializedData<Backend.Galaxy.StarType>.ToArray().Select(t => t.key).Concat(new[] { "star_far_blue", "star_black_hole", AntaranCivilization.STAGE_TACTICAL_VIEW_ANTARAN_PORTAL_FAR }))
+			EngineHost.RegisterResource("ContentPrefabs/Tactical/Scenario/TacticalScenario_" + star, scenario);
+		Placeholders.Resource("ContentPrefabs/Tactical/EmptySquad", typeof(TacticalSquadronVisual));
+		foreach (string model in SerializedData<Backend.Tactical.TacticalObstacleType>.ToArray().SelectMany(t => t.models))
+			Placeholders.Resource(model, typeof(TacticalObstacleVisual));
+		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/GasCloud_0", typeof(TacticalNebulaeVisual));
+		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/GasCloud_1", typeof(TacticalNebulaeVisual));
+		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/SpaceMines_0", typeof(TacticalMineVisual));
+		GameObject ship = Placeholders.Prefab("TacticalShip", typeof(TacticalShipVisual));
+		Placeholders.FillAll(ship.GetComponent<TacticalShipVisual>());
+		foreach (RaceType race in SerializedData<RaceType>.ToArray())
+			foreach (string model in SerializedData<ShipHullModel>.ToArray().SelectMany(m => m.models))
+				EngineHost.RegisterResource(string.Format("ContentPrefabs/Tactical/Ships/{0}/{0}_{1}", race.filename.ToLower(), model), ship);
 		return stage;
 	}
 
