@@ -172,8 +172,12 @@ static class Stages
 		var overlay = stageObject.AddComponent<TacticalOverlay>();
 		var stage = stageObject.AddComponent<StageTacticalView>();
 		stageObject.AddComponent<WeaponEffectsManager>();
-		GameObject camera = Scenes.Child(stageObject, "Tactical Camera", typeof(Camera), typeof(Bloom), typeof(TacticalCamera));
+		GameObject camera = Scenes.Child(stageObject, "Tactical Camera", typeof(Camera), typeof(Bloom), typeof(CustomCameraPostFX), typeof(TacticalCamera));
+		camera.GetComponent<CustomCameraPostFX>().material = new Material(Shader.Find("PostFX"));
+		// the stage switches the main camera off and looks its own up as the main one
+		camera.tag = "MainCamera";
 		camera.SetActive(false);
+		overlay.minMaxRangePrefab = Placeholders.Prefab("MinMaxRange", typeof(MeshFilter), typeof(MeshRenderer), typeof(MinMaxRangeMesh));
 		stage.tacticalCamera = overlay.camera = camera.GetComponent<Camera>();
 		controller.tacticalCamera = camera.GetComponent<TacticalCamera>();
 		controller.cinematicCamera = Scenes.Child(stageObject, "Cinematic Camera", typeof(Camera), typeof(CinematicCamera)).GetComponent<CinematicCamera>();
