@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.Galaxy.GalaxyModels;
@@ -198,6 +199,21 @@ static class Stages
 		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/GasCloud_0", typeof(TacticalNebulaeVisual));
 		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/GasCloud_1", typeof(TacticalNebulaeVisual));
 		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/SpaceMines_0", typeof(TacticalMineVisual));
+		// each weapon's effect (and its point-defense one), with the visual of its projectile's class
+		foreach (WeaponType weapon in SerializedData<WeaponType>.ToArray())
+		{
+			Type visual = typeof(TacticalProjectileVisual).Assembly.GetType(weapon.className + "Visual") ?? typeof(TacticalProjectileVisual);
+			GameObject effect = Placeholders.Prefab("weaponeffect_" + weapon.model, visual);
+			Placeholders.FillAll(effect.GetComponent(visual));
+			// its steps (flash, traveling, impact...): a beam draws its traveling step's line with a copy of its material
+			foreach (FieldInfo step in visual.GetFields().Where(f => f.FieldType == typeof(WeaponEffectStep)))
+			{
+				var made = (WeaponEffectStep)step.GetValue(effect.GetComponent(visual));
+				made.gameObject.AddComponent<LineRenderer>().sharedMaterial = new Material(Shader.Find(step.Name));
+			}
+			foreach (string suffix in new[] { "", "_point_defense" })
+				EngineHost.RegisterResource("ContentPrefabs/Tactical/WeaponEffects/weaponeffect_" + weapon.model + suffix, effect);
+		}
 		GameObject ship = Placeholders.Prefab("TacticalShip", typeof(TacticalShipVisual));
 		Placeholders.FillAll(ship.GetComponent<TacticalShipVisual>());
 		foreach (RaceType race in SerializedData<RaceType>.ToArray())

@@ -71,9 +71,33 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		}
 		// the first battle's preferences: the player commands the squadrons
 		FrontEnd.Open<SWFTacticalPreferencesPopup>(() => FrontEnd.Top is UIStateTacticalPreferencesPopup).OnDoneClicked(1, true);
-		FrontEnd.RunUntil(() => FrontEnd.Top is UIStateTactical, 5);
-		log.WriteLine("on top " + FrontEnd.Top.GetType().Name + " stage " + GameStage.Ref.CurrentStage);
 		FleetJobTests.Until(() => FrontEnd.Top is UIStateTactical, "no tactical");
+		var stage = GameStage.Ref.GetStage<StageTacticalView>();
+		SWFTactical hud = FrontEnd.Screen<SWFTactical>();
+		FleetJobTests.Until(() => stage.State == StageTacticalView.GameState.Intro || stage.State == StageTacticalView.GameState.Game, "no intro");
+		log.WriteLine("state " + stage.State);
+		hud.OnSkipIntroClicked();
+		FleetJobTests.Until(() => stage.State == StageTacticalView.GameState.Game, "the intro did not end");
+		// the player's squadrons of a hull selected on the bar and turned sniper, the battle sped up
+		TacticalSquadron squadron = stage.tacticalSquadronsVisuals.Values.First(v => stage.IsPlayerObject(v)).TacticalSquadron;
+		hud.OnHullIconClicked(squadron.leadShip.blueprint.hull.key);
+		log.WriteLine("selected " + stage.tacticalController.selectedSquadrons.Count + " profile " + squadron.currentProfile);
+		hud.OnChangeRole("sniper");
+		for (int i = 0; i < 5; i++)
+			hud.OnIncreaseClicked();
+		log.WriteLine("speed " + stage.tacticalController.currentTimeCompressionIndex);
+		List<TacticalShip> ordered = squadron.ships.ToList();
+		FleetJobTests.Until(() => ordered.Any(s => s.ownerSquadron != null && s.ownerSquadron.currentProfile == TacticalSquadron.Profile.sniper), "the order was not taken");
+		SWFTacticalEndAnimation end = FrontEnd.Screen<SWFTacticalEndAnimation>();
+		FleetJobTests.Until(() => end.Visible, "the battle did not end", 180);
+		log.WriteLine("ended, winner " + stage.Battlefield.winnerCivID);
+		// the end screen's animation done, a click closes it
+		end.EnableClick();
+		UnityEngine.EngineHost.SetKey(UnityEngine.KeyCode.Mouse0, true);
+		UnityEngine.EngineHost.RunFrame();
+		UnityEngine.EngineHost.SetKey(UnityEngine.KeyCode.Mouse0, false);
+		end.RemoveAnimation();
+		FleetJobTests.Until(() => FrontEnd.Top is UIStateCombat, "no combat screen after the battle");
 		log.WriteLine("on top " + FrontEnd.Top.GetType().Name);
 		foreach (string e in FrontEnd.Errors) log.WriteLine(e);
 		Assert.Empty(FrontEnd.Errors);
