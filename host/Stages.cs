@@ -142,8 +142,12 @@ static class Stages
 			var spots = (StructureSpotsBuilder)Placeholders.Fill(body.GetComponent<PlanetInfo>(), "baseRenderer", "bodyReference", "structureBuilder");
 			Placeholders.Fill((PlanetViewVisualSettings)Placeholders.Fill(spots, "setup"), "buildingPrefab");
 		}
-		// the planet's surface (the tactical view's backdrop builds it and reveals it)
-		var biome = (BiomeController)Placeholders.Fill(((GameObject)stage.planetFactory.planetBasePrefab).GetComponent<PlanetInfo>(), "biomeController");
+		// the planet's surface (the tactical view's backdrop builds it and reveals it), its spin and the drag that turns
+		// it in the close view (the combat screen's camera locks on the planet fought at)
+		var planet = ((GameObject)stage.planetFactory.planetBasePrefab).GetComponent<PlanetInfo>();
+		Scenes.Child(planet.gameObject, "Drag", typeof(DragRotate));
+		Placeholders.Fill(planet, "autoRotate");
+		var biome = (BiomeController)Placeholders.Fill(planet, "biomeController");
 		Placeholders.Fill((ArtPlanetFade)Placeholders.Fill(biome, "planetRenderer", "atmosphereInGalaxy", "fadeController"), "render");
 		GameObject asteroids = Placeholders.Prefab("Asteroids", typeof(PlanetInfo), typeof(PlanetVisual), typeof(AsteroidField));
 		Placeholders.Fill(asteroids.GetComponent<AsteroidField>(), "setup", "meshRenderer", "meshFilter");

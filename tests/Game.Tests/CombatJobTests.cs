@@ -78,27 +78,29 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		log.WriteLine("state " + stage.State);
 		hud.OnSkipIntroClicked();
 		FleetJobTests.Until(() => stage.State == StageTacticalView.GameState.Game, "the intro did not end");
-		// the player's squadrons of a hull selected on the bar and turned sniper, the battle sped up
-		TacticalSquadron squadron = stage.tacticalSquadronsVisuals.Values.First(v => stage.IsPlayerObject(v)).TacticalSquadron;
-		hud.OnHullIconClicked(squadron.leadShip.blueprint.hull.key);
-		log.WriteLine("selected " + stage.tacticalController.selectedSquadrons.Count + " profile " + squadron.currentProfile);
+		// the player's squadrons of a hull selected on the bar, the one shown turned sniper, the battle sped up
+		TacticalSquadron first = stage.tacticalSquadronsVisuals.Values.First(v => stage.IsPlayerObject(v)).TacticalSquadron;
+		hud.OnHullIconClicked(first.leadShip.blueprint.hull.key);
+		TacticalSquadron squadron = stage.tacticalController.SelectedSquadron.TacticalSquadron;
 		hud.OnChangeRole("sniper");
 		for (int i = 0; i < 5; i++)
 			hud.OnIncreaseClicked();
-		log.WriteLine("speed " + stage.tacticalController.currentTimeCompressionIndex);
-		List<TacticalShip> ordered = squadron.ships.ToList();
-		FleetJobTests.Until(() => ordered.Any(s => s.ownerSquadron != null && s.ownerSquadron.currentProfile == TacticalSquadron.Profile.sniper), "the order was not taken");
-		SWFTacticalEndAnimation end = FrontEnd.Screen<SWFTacticalEndAnimation>();
-		FleetJobTests.Until(() => end.Visible, "the battle did not end", 180);
-		log.WriteLine("ended, winner " + stage.Battlefield.winnerCivID);
-		// the end screen's animation done, a click closes it
-		end.EnableClick();
-		UnityEngine.EngineHost.SetKey(UnityEngine.KeyCode.Mouse0, true);
-		UnityEngine.EngineHost.RunFrame();
-		UnityEngine.EngineHost.SetKey(UnityEngine.KeyCode.Mouse0, false);
-		end.RemoveAnimation();
-		FleetJobTests.Until(() => FrontEnd.Top is UIStateCombat, "no combat screen after the battle");
-		log.WriteLine("on top " + FrontEnd.Top.GetType().Name);
+		FleetJobTests.Until(() => squadron.currentProfile == TacticalSquadron.Profile.sniper, "the order was not taken");
+		// the battle left through the options (escape): the server fights the rest out, the combat screen shows the end
+		FrontEnd.Top.OnEscape();
+		FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions).OnExitTactical();
+		SWFPopup confirm = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
+		FleetJobTests.Until(() => confirm.GetRoot() != null, "no confirmation");
+		confirm.OnPopupButtonClicked("OnPopupOk");
+		combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
+		FleetJobTests.Until(() => FrontEnd.Calls(combat, "OnCombatEnded").Count > 0, "the battle did not end", 120);
+		log.WriteLine("end: " + string.Join(" / ", FrontEnd.Calls(combat, "OnCombatEnded").Last()));
+		Assert.True(combat.combatResult.combatEnded);
+		combat.OnBackClick();
+		FleetJobTests.Galaxy();
+		int turn = FrontEnd.Turn;
+		FrontEnd.EndTurn();
+		Assert.Equal(turn + 1, FrontEnd.Turn);
 		foreach (string e in FrontEnd.Errors) log.WriteLine(e);
 		Assert.Empty(FrontEnd.Errors);
 	}
