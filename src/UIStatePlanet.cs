@@ -128,6 +128,7 @@ public class UIStatePlanet : UIState
 		else if (currentContext == ContextType.ownedColony || (currentContext == ContextType.alienColony && viewAsAlien))
 		{
 			swfPlanet = AddSWF<SWFPlanet>("PlanetView/Planet.swf");
+			swfPlanet.RefreshPlanet();
 			if (!triggeredByCombat)
 			{
 				// create as many vertex as number of structures
@@ -147,6 +148,7 @@ public class UIStatePlanet : UIState
 		else if (currentContext == ContextType.alienColony)
 		{
 			swfPlanet = AddSWF<SWFPlanet>("PlanetView/Planet.swf");
+			swfPlanet.RefreshPlanet();
 			if (!triggeredByCombat)
 			{
 				swfPlanet.Refresh();

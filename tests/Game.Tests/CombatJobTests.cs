@@ -96,8 +96,11 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		FleetJobTests.Until(() => FrontEnd.Calls(combat, "OnCombatEnded").Count > 0, "the battle did not end", 120);
 		log.WriteLine("end: " + string.Join(" / ", FrontEnd.Calls(combat, "OnCombatEnded").Last()));
 		Assert.True(combat.combatResult.combatEnded);
+		log.WriteLine("movies " + string.Join(",", UIManager.Get().GetSFManager().GetMovieList().Select(m => m.GetType().Name)));
 		combat.OnBackClick();
+		log.WriteLine("movies " + string.Join(",", UIManager.Get().GetSFManager().GetMovieList().Select(m => m.GetType().Name)) + " top " + FrontEnd.Top.GetType().Name);
 		FleetJobTests.Galaxy();
+		log.WriteLine("movies " + string.Join(",", UIManager.Get().GetSFManager().GetMovieList().Select(m => m.GetType().Name)) + " top " + FrontEnd.Top.GetType().Name);
 		int turn = FrontEnd.Turn;
 		FrontEnd.EndTurn();
 		Assert.Equal(turn + 1, FrontEnd.Turn);
