@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Backend.Civilizations;
 using Backend.Fleets;
 using Backend.Galaxy.GalaxyModels;
@@ -17,7 +18,7 @@ static class Stages
 		{ "ResearchView", ResearchView },
 		{ "AudienceView", AudienceView },
 		{ "ShipBlueprintView", ShipBlueprintView },
-		{ "TacticalView", o => o.AddComponent<StageTacticalView>() },
+		{ "TacticalView", TacticalView },
 		{ "GalacticCouncilView", GalacticCouncilView },
 		{ "GNNView", GNNView },
 		{ "CinematicVictoryView", CinematicVictoryView },
@@ -137,8 +138,6 @@ static class Stages
 		Placeholders.Fill(stage.planetFactory, "setup");
 		stage.planetFactory.planetBasePrefab = Placeholders.Prefab("Planet", typeof(PlanetInfo), typeof(PlanetVisual));
 		stage.planetFactory.satelliteBasePrefab = Placeholders.Prefab("Satellite", typeof(PlanetInfo), typeof(SatelliteVisual));
-		// the planet's surface (PlanetInfo.biomeController), revealed by the stellar converter's and the tactical stages
-		Placeholders.Fill((BiomeController)Placeholders.Fill(((GameObject)stage.planetFactory.planetBasePrefab).GetComponent<PlanetInfo>(), "biomeController"), "planetRenderer", "atmosphereInGalaxy", "fadeController");
 		// the planet view's camera (CelestialBodyInfo.GetViewCamera), its turner (the player drags it round on the
 		// planet screen), the body the colony's traffic circles and the builder of its structure spots
 		foreach (GameObject body in new[] { stage.planetFactory.planetBasePrefab, stage.planetFactory.satelliteBasePrefab })
@@ -148,6 +147,10 @@ static class Stages
 			var spots = (StructureSpotsBuilder)Placeholders.Fill(body.GetComponent<PlanetInfo>(), "baseRenderer", "bodyReference", "structureBuilder");
 			Placeholders.Fill((PlanetViewVisualSettings)Placeholders.Fill(spots, "setup"), "buildingPrefab");
 		}
+		// the planet's surface (the tactical view's backdrop and the stellar converter's stage build it and reveal it)
+		var planet = ((GameObject)stage.planetFactory.planetBasePrefab).GetComponent<PlanetInfo>();
+		var biome = (BiomeController)Placeholders.Fill(planet, "biomeController");
+		Placeholders.Fill((ArtPlanetFade)Placeholders.Fill(biome, "planetRenderer", "atmosphereInGalaxy", "fadeController"), "render");
 		GameObject asteroids = Placeholders.Prefab("Asteroids", typeof(PlanetInfo), typeof(PlanetVisual), typeof(AsteroidField));
 		Placeholders.Fill(asteroids.GetComponent<AsteroidField>(), "setup", "meshRenderer", "meshFilter");
 		stage.planetFactory.asteroidPrefab = stage.planetFactory.antaranRelicPrefab = asteroids;
@@ -163,6 +166,65 @@ static class Stages
 		Placeholders.Fill(stage.empireZoneManager, "setup", "galaxyCamera");
 		stage.empireZoneManager.civZonePrefab = Placeholders.Prefab("CivZone", typeof(EmpireZone));
 		Placeholders.Fill(stage.empireZoneManager.civZonePrefab.GetComponent<EmpireZone>(), "setup", "zoneMaterial");
+		return stage;
+	}
+
+	// The tactical battle: the stage with its controller and overlay, the camera rig (the tactical and the cinematic
+	// camera), a node for each side's squadrons, the weapon effects; the settings asset with a config per battle size;
+	// the scenario of each star, the empty squadron and each race's ship of each hull model (ContentPrefabs/Tactical).
+	static Stage TacticalView(GameObject stageObject)
+	{
+		stageObject.name = "TacticalView";
+		var controller = stageObject.AddComponent<TacticalController>();
+		var overlay = stageObject.AddComponent<TacticalOverlay>();
+		var stage = stageObject.AddComponent<StageTacticalView>();
+		stageObject.AddComponent<WeaponEffectsManager>();
+		GameObject camera = Scenes.Child(stageObject, "Tactical Camera", typeof(Camera), typeof(Bloom), typeof(CustomCameraPostFX), typeof(TacticalCamera));
+		camera.GetComponent<CustomCameraPostFX>().material = new Material(Shader.Find("PostFX"));
+		// the stage switches the main camera off and looks its own up as the main one
+		camera.tag = "MainCamera";
+		camera.SetActive(false);
+		overlay.minMaxRangePrefab = Placeholders.Prefab("MinMaxRange", typeof(MeshFilter), typeof(MeshRenderer), typeof(MinMaxRangeMesh));
+		stage.tacticalCamera = overlay.camera = camera.GetComponent<Camera>();
+		controller.tacticalCamera = camera.GetComponent<TacticalCamera>();
+		controller.cinematicCamera = Scenes.Child(stageObject, "Cinematic Camera", typeof(Camera), typeof(CinematicCamera)).GetComponent<CinematicCamera>();
+		stage.sides = new[] { Scenes.Child(stageObject, "Attacker"), Scenes.Child(stageObject, "Defender") };
+		var settings = stage.tacticalSettings = new TacticalSettings();
+		settings.battlefieldConfigs = Enum.GetValues(typeof(Backend.Tactical.Battlefield.BattleSize)).Cast<object>().Select(s => new TacticalSettings.BattlefieldConfig()).ToArray();
+		settings.animToIsometric = new TacticalSettings.CamIntroConfig();
+		settings.animToTopDown = new TacticalSettings.CamIntroConfig();
+		foreach (UnityEngine.Object part in new UnityEngine.Object[] { stage, controller, overlay, settings, controller.cinematicCamera })
+			Placeholders.FillAll(part);
+		GameObject scenario = Placeholders.Prefab("TacticalScenario");
+		Scenes.Child(scenario, "Planet");
+		foreach (string star in SerializedData<Backend.Galaxy.StarType>.ToArray().Select(t => t.key).Concat(new[] { "star_far_blue", "star_black_hole", AntaranCivilization.STAGE_TACTICAL_VIEW_ANTARAN_PORTAL_FAR }))
+			EngineHost.RegisterResource("ContentPrefabs/Tactical/Scenario/TacticalScenario_" + star, scenario);
+		Placeholders.Resource("ContentPrefabs/Tactical/EmptySquad", typeof(TacticalSquadronVisual));
+		foreach (string model in SerializedData<Backend.Tactical.TacticalObstacleType>.ToArray().SelectMany(t => t.models))
+			Placeholders.Resource(model, typeof(TacticalObstacleVisual));
+		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/GasCloud_0", typeof(TacticalNebulaeVisual));
+		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/GasCloud_1", typeof(TacticalNebulaeVisual));
+		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/SpaceMines_0", typeof(TacticalMineVisual));
+		// each weapon's effect (and its point-defense one), with the visual of its projectile's class
+		foreach (WeaponType weapon in SerializedData<WeaponType>.ToArray())
+		{
+			Type visual = typeof(TacticalProjectileVisual).Assembly.GetType(weapon.className + "Visual") ?? typeof(TacticalProjectileVisual);
+			GameObject effect = Placeholders.Prefab("weaponeffect_" + weapon.model, visual);
+			Placeholders.FillAll(effect.GetComponent(visual));
+			// its steps (flash, traveling, impact...): a beam draws its traveling step's line with a copy of its material
+			foreach (FieldInfo step in visual.GetFields().Where(f => f.FieldType == typeof(WeaponEffectStep)))
+			{
+				var made = (WeaponEffectStep)step.GetValue(effect.GetComponent(visual));
+				made.gameObject.AddComponent<LineRenderer>().sharedMaterial = new Material(Shader.Find(step.Name));
+			}
+			foreach (string suffix in new[] { "", "_point_defense" })
+				EngineHost.RegisterResource("ContentPrefabs/Tactical/WeaponEffects/weaponeffect_" + weapon.model + suffix, effect);
+		}
+		GameObject ship = Placeholders.Prefab("TacticalShip", typeof(TacticalShipVisual));
+		Placeholders.FillAll(ship.GetComponent<TacticalShipVisual>());
+		foreach (RaceType race in SerializedData<RaceType>.ToArray())
+			foreach (string model in SerializedData<ShipHullModel>.ToArray().SelectMany(m => m.models))
+				EngineHost.RegisterResource(string.Format("ContentPrefabs/Tactical/Ships/{0}/{0}_{1}", race.filename.ToLower(), model), ship);
 		return stage;
 	}
 
