@@ -578,7 +578,7 @@ public class SWFCombatFleet : SWFCombat
         {
             isAttackingColony = true;
             stepIndex = 0;
-            AttackerFleet.AttackSettlement(ColonyAttackType.All);
+            AttackerFleet.AttackSettlement(ColonyAttackType.All, true);
         }
     }
 
