@@ -140,7 +140,7 @@ public class FrontEnd : IDisposable
 		Assert.True(RunUntil(() => { answer(); return InGame() && Turn == turn + 1; }, 90), "turn " + Turn + ", on top: " + Top.GetType().Name + ", can pass: " + VelnotoGame.Get().CanPassTurn() + ", to resolve: " + string.Join(", ", GameStage.Ref.GetStage<StageGalaxyView>().notifications.Where(n => n.priority == Backend.Notifications.Notification.Priority.MustResolve).Select(n => n.GetType().Name)));
 	}
 
-	static SWFCombat simulated;
+	static MessageOnCombat simulated;
 
 	// What holds the turn until the player answers on the screen: the news (closed, as the player presses escape); an
 	// AI's audience (a deal it proposes accepted, then goodbye, or next while it has more to say); a leader who offers his
@@ -169,9 +169,10 @@ public class FrontEnd : IDisposable
 		else if (top is UIStateCombat)
 		{
 			SWFCombat combat = ((UIStateCombat)top).SWFCombat;
-			if (combat is SWFCombatFleet && combat != simulated && combat.GetRoot() != null)
+			// the movie serves one combat after another: the combat's own result tells a new one
+			if (combat is SWFCombatFleet && combat.combatResult != simulated && combat.GetRoot() != null)
 			{
-				simulated = combat;
+				simulated = combat.combatResult;
 				((SWFCombatFleet)combat).OnSimulateClick();
 			}
 			else if (combat is SWFCombatColony && combat.GetRoot() != null)
