@@ -240,7 +240,8 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 	{
 		Galaxy();
 		Planet planet = Civ.homeStar.planets.First(p => p.Colony == null && p.WasExploredBy(Civ));
-		// the free planet's screen flags it and takes the flag off again
+		// the free planet's screen (opened once the turn's moves have played) flags it and takes the flag off again
+		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the turn's moves held on");
 		GameStage.Ref.GetStage<StageGalaxyView>().ChangeToPlanetView(planet.ID);
 		SWFUncolonizedPlanet free = FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet);
 		free.OnPlanetFlagged(true);
