@@ -27,11 +27,7 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		for (int turn = 0; turn < 3 && !mine.CanAttackFleet(); turn++)
 		{
 			Fleet target = PlayerMatch.Universe.MajorCivilizations.Where(c => c != Civ).SelectMany(c => c.fleets).First(f => f.orbiting != null && !f.InTransit() && f.Ships.Count > 0);
-			Action<Universe> jump = u => u.GetObject<Fleet>(mine.ID).Teleport(u.GetObject<NavigationNode>(target.orbiting.ID), u.GetObject<NavigationNode>(mine.orbiting.ID));
-			Client.LockServer();
-			try { jump(Server.GetUniverse()); }
-			finally { Client.UnlockServer(); }
-			jump(PlayerMatch.Universe);
+			PlayerMatch.InBoth(u => u.GetObject<Fleet>(mine.ID).Teleport(u.GetObject<NavigationNode>(target.orbiting.ID), u.GetObject<NavigationNode>(mine.orbiting.ID)));
 			FrontEnd.EndTurn();
 		}
 		Assert.True(mine.CanAttackFleet(), "no AI fleet to attack");

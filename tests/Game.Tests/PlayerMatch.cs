@@ -57,13 +57,18 @@ public class PlayerMatch : IDisposable
 		if (Civ.diplomacy.relationships.Count == 0)
 		{
 			int me = Civ.ID, ai = Universe.MajorCivilizations.First(c => c != Civ && c.IsAlive).ID;
-			Action<Universe> meet = u => ((MajorCivilization)u.GetCivilizationByID(me)).diplomacy.ContactCivilization((MajorCivilization)u.GetCivilizationByID(ai));
-			Client.LockServer();
-			try { meet(Server.GetUniverse()); }
-			finally { Client.UnlockServer(); }
-			meet(Universe);
+			InBoth(u => ((MajorCivilization)u.GetCivilizationByID(me)).diplomacy.ContactCivilization((MajorCivilization)u.GetCivilizationByID(ai)));
 		}
 		return Civ.diplomacy.relationships.Values.First();
+	}
+
+	// A set-up made as the game makes a change: in the server's universe (under its lock), then in the player's.
+	public static void InBoth(Action<Universe> change)
+	{
+		Client.LockServer();
+		try { change(Server.GetUniverse()); }
+		finally { Client.UnlockServer(); }
+		change(Universe);
 	}
 
 	// Runs frames until the condition holds (true) or the timeout passes (false).

@@ -104,11 +104,7 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.Colony != null && p.Colony.Owner != Civ && p.IsSuitableForColony() && p.Colony.GetDefendingFleets().Count == 0 && !p.Colony.HasOrbitalDefenses() && fleet.CanTravelTo(p)).OrderBy(p => FleetJobTests.Eta(fleet, p)).First();
 		// put there with the fleet's own jump (Fleet.Teleport, in the server's universe and the player's, as the game
 		// makes a move in both; the map shows it at the next turn): the flight itself is the fleet tests' job
-		Action<Universe> jump = u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(planet.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID));
-		Client.LockServer();
-		try { jump(Server.GetUniverse()); }
-		finally { Client.UnlockServer(); }
-		jump(PlayerMatch.Universe);
+		PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(planet.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
 		FleetJobTests.Galaxy();
 		FrontEnd.EndTurn();
 		Assert.True(ship.GetFleet().orbiting == planet, "the ship is not at " + planet.Name);
