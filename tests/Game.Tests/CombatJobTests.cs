@@ -71,7 +71,7 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		if (FrontEnd.Top is UIStatePopup)
 			Confirm("Yes");
 		CloseAfterTheEnd(combat, ends);
-		Assert.Empty(FrontEnd.Errors);
+		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
 
 	[Fact]
@@ -108,6 +108,6 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
 		Assert.False(stage.gameObject.activeSelf);
 		CloseAfterTheEnd(combat, ends);
-		Assert.Empty(FrontEnd.Errors);
+		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
 }

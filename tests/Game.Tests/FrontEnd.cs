@@ -73,7 +73,7 @@ public class FrontEnd : IDisposable
 	static void OnLog(string message, string trace, LogType type)
 	{
 		if (type == LogType.Error || type == LogType.Exception)
-			lock (Errors) Errors.Add(message);
+			lock (Errors) Errors.Add(message + "\n" + trace);
 	}
 
 	public static UIState Top { get { return UIManager.Get() == null ? null : UIManager.Get().GetCurrentState(); } }

@@ -107,16 +107,18 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 	{
 		Fleet home = Civ.fleets.Single(f => f.Ships.Any(s => s.blueprint.CanAutoExplore()));
 		List<Ship> scouts = home.Ships.Where(s => s.blueprint.CanAutoExplore()).ToList();
-		int explored = PlayerMatch.Universe.stars.Count(s => s.WasExploredBy(Civ));
+		// the stars and planets explored (the stars beside home are known from the start; their planets are not)
+		Func<int> explored = () => PlayerMatch.Universe.stars.Sum(s => (s.WasExploredBy(Civ) ? 1 : 0) + s.planets.Count(p => p.WasExploredBy(Civ)));
+		int before = explored();
 		// the home fleet's auto-explore button sends its scouts
 		Select(home).OnMouseUpAutoExplore();
-		// turn after turn, the scouts keep their order and fly on to the next star
-		for (int turn = 0; turn < 10 && PlayerMatch.Universe.stars.Count(s => s.WasExploredBy(Civ)) <= explored + 1; turn++)
+		// turn after turn, the scouts keep their order and fly on to the next star or planet
+		for (int turn = 0; turn < 10 && explored() <= before + 1; turn++)
 		{
 			EndTurn();
 			Assert.All(scouts, s => Assert.True((s.GetStatus() & FleetStatus.AutoExplore) != 0, "the scout stopped exploring"));
 		}
-		Assert.True(PlayerMatch.Universe.stars.Count(s => s.WasExploredBy(Civ)) > explored + 1, "nothing explored");
+		Assert.True(explored() > before + 1, "nothing explored");
 	}
 
 	[Fact]
@@ -157,6 +159,14 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 	public void LeadersAreHiredPostedToAColonyAndAShipAndTheirBonusApplies()
 	{
 		Func<Leader.PostType, Leader> hired = post => Civ.leaders.FirstOrDefault(l => l.Hired && l.PostTypeAllowed == post);
+		// the leaders loyal to the player's race (a governor and a captain) are the next the match offers
+		PlayerMatch.InBoth(u =>
+		{
+			var pool = (List<Leader>)typeof(Universe).GetField("leadersPool", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(u);
+			List<Leader> ordered = pool.OrderBy(l => l.Race.key == Civ.race.key && l.Disposition == Leader.DispositionType.Loyal ? 0 : 1).ToList();
+			pool.Clear();
+			pool.AddRange(ordered);
+		});
 		// the first leader offered is hired on its popup; a held one of the other post is hired on the leaders screen
 		for (int turn = 0; turn < 70 && (hired(Leader.PostType.Colony) == null || hired(Leader.PostType.Ship) == null); turn++)
 		{
