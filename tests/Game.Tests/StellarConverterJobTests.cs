@@ -54,7 +54,7 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		FleetJobTests.Until(() => Civ.homePlanet.Colony.ProductionQueue[0].repeat, "not repeated");
 	}
 
-	[Fact(Skip = "map-dependent and flaky here: about one run in two, FlashString.PushStruct throws IndexOutOfRange inside SWFBuildPopup.Fill as the build popup opens after the design screen (not found yet)")]
+	[Fact]
 	public void ConverterDestroysAForeignColonyFromItsCombatScreen()
 	{
 		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();

@@ -3506,7 +3506,7 @@ namespace Backend.Civilizations
 			MajorCivilization p = this;
 			Client.UCPLog("cheat Moola :: " + p.Name);
 			this.billionCredits += 1000;
-			Client.GetUniverse().DispatchMessage(new MessageRefreshEmpire(this.ID));
+			universe.DispatchMessage(new MessageRefreshEmpire(this.ID));
 		}
 
 		public void ucpCheatEureka() {
