@@ -73,7 +73,7 @@ public class FrontEnd : IDisposable
 	static void OnLog(string message, string trace, LogType type)
 	{
 		if (type == LogType.Error || type == LogType.Exception)
-			lock (Errors) Errors.Add(message + "\n" + trace);
+			lock (Errors) Errors.Add(type == LogType.Exception ? message + "\n" + trace : message);
 	}
 
 	public static UIState Top { get { return UIManager.Get() == null ? null : UIManager.Get().GetCurrentState(); } }

@@ -204,32 +204,49 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 			Assert.True(FrontEnd.RunUntil(() => research.FutureResearch == planetology || research.CurrentResearch == planetology));
 			tree.OnDoneClicked();
 		}
-		// the single-player research cheat (Alt+E on the galaxy map) each turn, so the node is learned in a few turns
-		for (int turn = 0; turn < 5 && (research.CurrentResearch != planetology || !research.FindTreeNode(planetology).IsComplete(PlayerMatch.Universe)); turn++)
+		// the single-player research cheat (Alt+E on the galaxy map) each turn, so the node is learned in a few turns; the
+		// player takes the second branch on the branch screen, which the game may open as the node is learned, and reads
+		// the screen of the completed node that follows (the front end answers the rest)
+		int chosen = -1;
+		bool shown = false;
+		Action answer = () =>
+		{
+			UIStateResearch screens = FrontEnd.Top as UIStateResearch;
+			SWFResearchSelectBranch branches = screens == null ? null : screens.GetSWF<SWFResearchSelectBranch>();
+			SWFResearchComplete complete = screens == null ? null : screens.GetSWF<SWFResearchComplete>();
+			if (chosen == -1 && branches != null && branches.GetRoot() != null && research.CurrentResearch == planetology)
+			{
+				chosen = research.GetAvailableBranches(planetology)[1];
+				branches.SelectBranch(1);
+			}
+			else if (chosen != -1 && !shown && complete != null && complete.GetRoot() != null)
+				shown = FrontEnd.Calls(complete, "Fill").Any(c => ((string)c[0]).StartsWith(planetology.Name));
+			else
+				FrontEnd.Answer();
+		};
+		for (int turn = 0; turn < 5 && chosen == -1 && (research.CurrentResearch != planetology || !research.FindTreeNode(planetology).IsComplete(PlayerMatch.Universe)); turn++)
 		{
 			Client.Send(new CheatResearch(Civ.ID));
-			FrontEnd.EndTurn();
+			FrontEnd.EndTurn(answer);
 		}
-		// learned, the node waits for the player's choice: the research button opens the branch screen
-		Assert.DoesNotContain(planetology, research.completedResearch);
-		FrontEnd.Screen<SWFEmpireTopBar>().OnResearchClick();
-		SWFResearchSelectBranch branches = FrontEnd.Open<SWFResearchSelectBranch>(() => FrontEnd.Top is UIStateResearch);
-
-		// the second offered branch
-		int branch = research.GetAvailableBranches(planetology)[1];
-		branches.SelectBranch(1);
+		if (chosen == -1)
+		{
+			// learned, the node waits for the player's choice: the research button opens the branch screen
+			Assert.DoesNotContain(planetology, research.completedResearch);
+			FrontEnd.Screen<SWFEmpireTopBar>().OnResearchClick();
+			FrontEnd.Open<SWFResearchSelectBranch>(() => FrontEnd.Top is UIStateResearch);
+			Assert.True(FrontEnd.RunUntil(() => { answer(); return shown; }), "no screen of the completed node");
+			Assert.True(FrontEnd.RunUntil(() => { answer(); return FrontEnd.InGame(); }));
+		}
+		Assert.True(shown, "no screen of the completed node");
 		Assert.True(FrontEnd.RunUntil(() => research.completedResearch.Contains(planetology)), "the branch was not sent");
-		Assert.Equal(branch, research.GetSelectedBranch(planetology));
+		Assert.Equal(chosen, research.GetSelectedBranch(planetology));
 		Assert.Contains(TechApplication.Get("techapp_terraforming"), research.knownApplications);
 		Assert.DoesNotContain(TechApplication.Get("techapp_gravity_generators"), research.knownApplications);
 		Assert.Contains(planetology, ServerCiv.research.completedResearch);
 		Assert.Equal(new[] { 0 }, research.GetAvailableBranches(planetology));
-		// the goal reached is let go, and the screen of the completed node follows
+		// the goal reached is let go
 		Assert.Null(research.FutureResearch);
-		SWFResearchComplete complete = FrontEnd.Open<SWFResearchComplete>(() => FrontEnd.Top is UIStateResearch);
-		Assert.True(FrontEnd.RunUntil(() => complete.GetRoot() != null && FrontEnd.Calls(complete, "Fill").Any(c => ((string)c[0]).StartsWith(planetology.Name))), "no screen of the completed node");
-		complete.OnBackButton();
-		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
 		Assert.Empty(LoggedBy(ResearchScreens));
 	}
 
