@@ -49,7 +49,7 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 		FleetJobTests.Galaxy();
 	}
 
-	[Fact(Skip = "map-dependent: on some maps the colony ship does not reach the minor civilization within 60 turns (about one run in seven)")]
+	[Fact]
 	public void ProtectorInvestsFromTheIndependentPlanetsPopup()
 	{
 		// a free planet to settle in a minor civilization's system (a new quick match while the map has none)
@@ -64,16 +64,13 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 		Ship colonyShip = Civ.fleets.Select(f => f.GetColonyShip()).First(s => s != null);
 		AutoBuild();
 		IndependentCivilization minor = site.GetStar().GetCivilizations().OfType<IndependentCivilization>().First();
-		// turn after turn, the colony ship flies to the unexplored star nearest the minor civilization's, then to its planet
-		// once the way is known: it meets the minor civilization there
-		for (int turn = 0; turn < 60 && colonyShip.GetFleet().orbiting != minor.homePlanet; turn++)
-		{
-			Fleet fleet = colonyShip.GetFleet();
-			NavigationNode next = fleet.CanTravelTo(minor.homePlanet) ? minor.homePlanet : PlayerMatch.Universe.stars.Where(st => !st.WasExploredBy(Civ) && fleet.CanTravelTo(st)).OrderBy(st => (st.position - site.GetStar().position).Length()).FirstOrDefault();
-			if (!fleet.InTransit() && fleet.FinalDestination == null && next != null)
-				Move(colonyShip, next);
-			FrontEnd.EndTurn();
-		}
+		// the colony ship put at the minor civilization's planet (a set-up: the fleet's own jump, Fleet.Teleport, made in the
+		// server's universe and the player's as the game makes a move in both; the flight there is the fleet tests' job): it
+		// meets the minor civilization there at the end of the turn
+		Fleet fleet = colonyShip.GetFleet();
+		PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(minor.homePlanet.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
+		FleetJobTests.Galaxy();
+		FrontEnd.EndTurn();
 		Assert.True(Civ.HasMinorRelationshipWith(minor), "the minor civilization was not met");
 		Assert.Equal("False", Popup(minor)[9]);
 		// the colony ship settles a free planet of its system from the planet's screen
