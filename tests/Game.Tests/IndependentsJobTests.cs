@@ -66,7 +66,7 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 		IndependentCivilization minor = site.GetStar().GetCivilizations().OfType<IndependentCivilization>().First();
 		// the colony ship put at the minor civilization's planet (a set-up: the fleet's own jump, Fleet.Teleport, made in the
 		// server's universe and the player's as the game makes a move in both; the flight there is the fleet tests' job): it
-		// meets the minor civilization there at the end of the turn
+		// meets the minor civilization there, its first contact's popup answered in the end of the turn
 		Fleet fleet = colonyShip.GetFleet();
 		PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(minor.homePlanet.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
 		FleetJobTests.Galaxy();
