@@ -29,8 +29,19 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 	static SWFPlanet PlanetScreen()
 	{
 		Galaxy();
-		GameStage.Ref.GetStage<StageGalaxyView>().ChangeToPlanetView(Civ.homePlanet.ID);
+		Enter(Civ.homePlanet);
 		return FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet);
+	}
+
+	// A click on the planet, clicked again as a player does while the map does not go to it (the camera's glide to
+	// it may be cut short by another move of the camera).
+	static void Enter(Planet planet)
+	{
+		for (int click = 0; click < 3 && !(FrontEnd.Top is UIStatePlanet); click++)
+		{
+			GameStage.Ref.GetStage<StageGalaxyView>().ChangeToPlanetView(planet.ID);
+			FrontEnd.RunUntil(() => FrontEnd.Top is UIStatePlanet, 10);
+		}
 	}
 
 	static SWFBuildPopup BuildPopup(SWFPlanet planet)
@@ -242,7 +253,7 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Planet planet = Civ.homeStar.planets.First(p => p.Colony == null && p.WasExploredBy(Civ));
 		// the free planet's screen (opened once the turn's moves have played) flags it and takes the flag off again
 		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the turn's moves held on");
-		GameStage.Ref.GetStage<StageGalaxyView>().ChangeToPlanetView(planet.ID);
+		Enter(planet);
 		SWFUncolonizedPlanet free = FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet);
 		free.OnPlanetFlagged(true);
 		Until(() => Civ.flaggedPlanets.Contains(planet), "the planet was not flagged");
@@ -279,7 +290,7 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		// the free planet's screen settles it, once the turn's moves have played
 		Galaxy();
 		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the turn's moves held on");
-		map.ChangeToPlanetView(planet.ID);
+		Enter(planet);
 		FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet).OnColonizeClicked();
 		// the colonization cinematic plays on the new colony's planet and ends on its planet screen
 		FrontEnd.Open<SWFColonization>(() => FrontEnd.Top is UIStateColonization && GameStage.Ref.CurrentStage is StageColonizationView);
