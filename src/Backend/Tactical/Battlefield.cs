@@ -669,9 +669,13 @@ namespace Backend.Tactical
 
         public List<Message> GetMessages()
         {
-            List<Message> result = new List<Message>(messages);
-            messages.Clear();
-            return result;
+            // The simulation thread pushes while the stage's Update may drain on the main thread.
+            lock (this)
+            {
+                List<Message> result = new List<Message>(messages);
+                messages.Clear();
+                return result;
+            }
         }
 
         public void PushMessage(Message msg, bool delayed = false)
@@ -682,7 +686,10 @@ namespace Backend.Tactical
             }
             else
             {
-                messages.Add(msg);
+                lock (this)
+                {
+                    messages.Add(msg);
+                }
             }
         }
 
