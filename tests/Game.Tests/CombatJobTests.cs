@@ -101,10 +101,14 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			hud.OnIncreaseClicked();
 		FleetJobTests.Until(() => squadron.currentProfile == TacticalSquadron.Profile.sniper, "the order was not taken");
 
-		// the battle left through the options (escape): the server fights the rest out, the combat screen shows the end
-		FrontEnd.Top.OnEscape();
-		FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions).OnExitTactical();
-		Confirm("OnPopupOk");
+		// the battle fought out: a side's ships destroyed, the end screen shown and closed (what its movie calls), the
+		// combat screen shows the end
+		SWFTacticalEndAnimation end = stage.uiStateTactical.SWFTacticalEndAnimation;
+		FleetJobTests.Until(() => end.Visible, "the battle did not reach its end screen", 120);
+		Assert.True(stage.Battlefield.combatResult.DamageHistory != null, "no ship was hit");
+		Assert.Single(FrontEnd.Calls(end, "ShowAnimation"));
+		end.EnableClick();
+		end.RemoveAnimation();
 		combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
 		Assert.False(stage.gameObject.activeSelf);
 		CloseAfterTheEnd(combat, ends);

@@ -33,7 +33,10 @@ namespace Backend.Tactical
 				if ((universe != null) && (battles[i].battlefield.universe != universe)) {
 					continue;
 				}
-				battles[i].Tick(TICK_TIME);
+				// Under the battlefield's lock, as its actions and the interface's reads are.
+				lock (battles[i].battlefield) {
+					battles[i].Tick(TICK_TIME);
+				}
 			}
 		}
 

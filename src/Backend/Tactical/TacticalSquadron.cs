@@ -307,16 +307,20 @@ namespace Backend.Tactical
 				list.Add(currentOrder as T);
 			}
 
-			//adding all orders from the admiral list
-			list.AddRange(admiralOrders.Where(o => o.order is T).Select(o => o.order as T));
-
-			//add all user orders of the specified ship
-			if (ship != null)
+			// The interface reads the queues on the main thread while the battle's thread changes them
+			lock (battlefield)
 			{
-				// Filtra las ordenes de usuario que afecten al squadron
-				list.AddRange(
-					ship.ownerForce.userOrders.Where(u => u.ships.Any(s => s == ship.ID)).Where(o => o.order is T).Select(o => o.order as T)
-				);
+				//adding all orders from the admiral list
+				list.AddRange(admiralOrders.Where(o => o.order is T).Select(o => o.order as T));
+
+				//add all user orders of the specified ship
+				if (ship != null)
+				{
+					// Filtra las ordenes de usuario que afecten al squadron
+					list.AddRange(
+						ship.ownerForce.userOrders.Where(u => u.ships.Any(s => s == ship.ID)).Where(o => o.order is T).Select(o => o.order as T)
+					);
+				}
 			}
 
 			return list;
