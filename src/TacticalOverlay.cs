@@ -411,7 +411,10 @@ public class TacticalOverlay : MonoBehaviour {
 			if(fade && selectedSquadronTimers[sqv.TacticalSquadron.ID] <= 0) {
 				continue;
 			}
-			DrawObjetive(sqv, fade);
+			// Under the battlefield's lock: the battle's thread changes the squadron's order queues.
+			lock(stv.Battlefield) {
+				DrawObjetive(sqv, fade);
+			}
 		}
 	}
 
