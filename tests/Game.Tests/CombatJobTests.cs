@@ -77,6 +77,16 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 	[Fact]
 	public void TacticalBattleStartedFromTheCombatScreenRunsToItsEnd()
 	{
+		// a new quick match (over the match's autosave) when the frigates were lost in this match's simulated battle
+		if (!Civ.fleets.Any(f => f.Ships.Any(s => s.blueprint.hull.key == "hull_frigate")))
+		{
+			FrontEnd.MainMenu();
+			FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
+			FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).OnQuickMatchClicked(false);
+			Confirm("OnPopupOk");
+			FrontEnd.Open<SWFLoadingScreen>(() => FrontEnd.Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1).OnKeyPressed();
+			FrontEnd.InGameAt(0);
+		}
 		SWFCombatFleet combat = Engage();
 		int ends = FrontEnd.Calls(combat, "OnCombatEnded").Count;
 		Assert.True(combat.IsPreCombat && combat.IsPlayerAttacker);
