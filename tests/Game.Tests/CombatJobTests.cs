@@ -77,6 +77,16 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 	[Fact]
 	public void TacticalBattleStartedFromTheCombatScreenRunsToItsEnd()
 	{
+		// a new quick match (over the match's autosave) when the frigates were lost in this match's simulated battle
+		if (!Civ.fleets.Any(f => f.Ships.Any(s => s.blueprint.hull.key == "hull_frigate")))
+		{
+			FrontEnd.MainMenu();
+			FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
+			FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).OnQuickMatchClicked(false);
+			Confirm("OnPopupOk");
+			FrontEnd.Open<SWFLoadingScreen>(() => FrontEnd.Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1).OnKeyPressed();
+			FrontEnd.InGameAt(0);
+		}
 		SWFCombatFleet combat = Engage();
 		int ends = FrontEnd.Calls(combat, "OnCombatEnded").Count;
 		Assert.True(combat.IsPreCombat && combat.IsPlayerAttacker);
@@ -101,10 +111,14 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			hud.OnIncreaseClicked();
 		FleetJobTests.Until(() => squadron.currentProfile == TacticalSquadron.Profile.sniper, "the order was not taken");
 
-		// the battle left through the options (escape): the server fights the rest out, the combat screen shows the end
-		FrontEnd.Top.OnEscape();
-		FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions).OnExitTactical();
-		Confirm("OnPopupOk");
+		// the battle fought out: a side's ships destroyed, the end screen shown and closed (what its movie calls), the
+		// combat screen shows the end
+		SWFTacticalEndAnimation end = stage.uiStateTactical.SWFTacticalEndAnimation;
+		FleetJobTests.Until(() => end.Visible, "the battle did not reach its end screen", 120);
+		Assert.True(stage.Battlefield.combatResult.DamageHistory != null, "no ship was hit");
+		Assert.Single(FrontEnd.Calls(end, "ShowAnimation"));
+		end.EnableClick();
+		end.RemoveAnimation();
 		combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
 		Assert.False(stage.gameObject.activeSelf);
 		CloseAfterTheEnd(combat, ends);
