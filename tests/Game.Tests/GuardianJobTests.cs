@@ -32,30 +32,34 @@ public class GuardianJobTests : IClassFixture<FrontEndMatch>
 			u.GetObject<Fleet>(mine.ID).Teleport(u.GetObject<NavigationNode>(guardian.orbiting.ID), u.GetObject<NavigationNode>(mine.orbiting.ID));
 		});
 		FleetJobTests.Galaxy();
-		Assert.True(mine.orbiting == guardian.orbiting && mine.CanAttackFleet(), "the warships are not beside the guardian " + FleetCombatHelper.GetChancesAgainst(mine.Ships, guardian.Ships) + " " + string.Join(",", mine.Ships.Select(x => x.blueprint.hull.key)) + " " + string.Join(",", Civ.fleets.Select(f => f.GetMilitaryShips().Count)));
+		Assert.True(mine.orbiting == guardian.orbiting && mine.CanAttackFleet(), "the warships are not beside the guardian");
 
-		// the fleet control's attack; the combat simulated from its screen, a warning accepted
-		SWFFleetControl control = FleetJobTests.Select(mine.GetMilitaryShips()[0]);
-		control.OnMouseUpEngageCombat();
+		// the fleet control's attack; the combat simulated from its screen (a warning accepted): the guardian's shields hold
+		// the simulated battle to its time-out (a minute), then the old simulation decides it
+		FleetJobTests.Select(mine.GetMilitaryShips()[0]).OnMouseUpEngageCombat();
 		SWFCombatFleet combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
 		FleetJobTests.Until(() => combat.GetRoot() != null, "the combat screen did not load");
 		int ends = FrontEnd.Calls(combat, "OnCombatEnded").Count;
+		var logs = new System.Collections.Generic.List<string>();
+		UnityEngine.Application.LogCallback onLog = (m, t, ty) => { lock (logs) logs.Add(ty + ": " + m + (ty == UnityEngine.LogType.Exception || ty == UnityEngine.LogType.Error ? t : "")); };
+		UnityEngine.Application.logMessageReceivedThreaded += onLog;
 		combat.CheckAttackPopup("OnSimulateClick");
 		if (FrontEnd.Top is UIStatePopup)
 			Press("Yes");
-		FleetJobTests.Until(() => FrontEnd.Calls(combat, "OnCombatEnded").Count > ends, "the combat did not end, on top: " + FrontEnd.Top.GetType().Name + " " + GameStage.Ref.CurrentStage + string.Join("\n", FrontEnd.Errors), 120);
+		FleetJobTests.Until(() => FrontEnd.Calls(combat, "OnCombatEnded").Count > ends, "the combat did not end, on top: " + FrontEnd.Top.GetType().Name + ", calls: " + string.Join(",", combat.GetRoot().Calls.Select(c => c.Key)) + " guardian " + guardian.IsDeleted() + " mine " + mine.IsDeleted() + "\n" + string.Join("\n", logs.Where(l => !l.Contains("UCP")).Take(300)), 150);
 		combat.OnBackClick();
 
-		// the guardian's stage: its reward popup's done button, then the reward tech's research complete screen
+		// the guardian's stage once the combat screen is closed: its reward popup's done button, then the reward tech's
+		// research complete screen and its back button
 		Technology reward = Technology.Get("technode_orion_reward");
 		FleetJobTests.Until(() => GameStage.Ref.CurrentStage is StageGuardianView && FrontEnd.Top is UIStatePopup, "the guardian's stage did not open");
-		Press("OnPopupDone");
+		Assert.Contains(reward.Name, (string)FrontEnd.Calls(Press("OnPopupDone"), "SetData").Last()[1]);
 		SWFResearchComplete complete = FrontEnd.Open<SWFResearchComplete>(() => FrontEnd.Top is UIStateResearch);
 		FleetJobTests.Until(() => complete.GetRoot() != null, "the research complete screen did not load");
 		complete.OnBackButton();
 		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame), "not back on the map, on top: " + FrontEnd.Top.GetType().Name);
 		Assert.Contains(reward, Civ.research.completedResearch);
-		Assert.True(guardian.IsDeleted() || guardian.Ships.Count == 0, "the guardian stands");
+		Assert.True(guardian.IsDeleted(), "the guardian stands");
 
 		int turn = FrontEnd.Turn;
 		FrontEnd.EndTurn();
@@ -63,10 +67,11 @@ public class GuardianJobTests : IClassFixture<FrontEndMatch>
 		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
 
-	static void Press(string button)
+	static SWFPopup Press(string button)
 	{
 		SWFPopup popup = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
 		FleetJobTests.Until(() => popup.GetRoot() != null, "no popup");
 		popup.OnPopupButtonClicked(button);
+		return popup;
 	}
 }
