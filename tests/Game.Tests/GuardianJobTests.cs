@@ -40,13 +40,10 @@ public class GuardianJobTests : IClassFixture<FrontEndMatch>
 		SWFCombatFleet combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
 		FleetJobTests.Until(() => combat.GetRoot() != null, "the combat screen did not load");
 		int ends = FrontEnd.Calls(combat, "OnCombatEnded").Count;
-		var logs = new System.Collections.Generic.List<string>();
-		UnityEngine.Application.LogCallback onLog = (m, t, ty) => { lock (logs) logs.Add(ty + ": " + m + (ty == UnityEngine.LogType.Exception || ty == UnityEngine.LogType.Error ? t : "")); };
-		UnityEngine.Application.logMessageReceivedThreaded += onLog;
 		combat.CheckAttackPopup("OnSimulateClick");
 		if (FrontEnd.Top is UIStatePopup)
 			Press("Yes");
-		FleetJobTests.Until(() => FrontEnd.Calls(combat, "OnCombatEnded").Count > ends, "the combat did not end, on top: " + FrontEnd.Top.GetType().Name + ", calls: " + string.Join(",", combat.GetRoot().Calls.Select(c => c.Key)) + " guardian " + guardian.IsDeleted() + " mine " + mine.IsDeleted() + "\n" + string.Join("\n", logs.Where(l => !l.Contains("UCP")).Take(300)), 150);
+		FleetJobTests.Until(() => FrontEnd.Calls(combat, "OnCombatEnded").Count > ends, "the combat did not end, on top: " + FrontEnd.Top.GetType().Name + ", calls: " + string.Join(",", combat.GetRoot().Calls.Select(c => c.Key)), 150);
 		combat.OnBackClick();
 
 		// the guardian's stage once the combat screen is closed: its reward popup's done button, then the reward tech's
