@@ -34,8 +34,8 @@ public class GuardianJobTests : IClassFixture<FrontEndMatch>
 		FleetJobTests.Galaxy();
 		Assert.True(mine.orbiting == guardian.orbiting && mine.CanAttackFleet(), "the warships are not beside the guardian");
 
-		// the fleet control's attack; the combat simulated from its screen (a warning accepted): the guardian's shields hold
-		// the simulated battle to its time-out (a minute), then the old simulation decides it
+		// the fleet control's attack; the combat simulated from its screen (a warning accepted): the frigates do not end
+		// the simulated battle, which runs to its time-out (a minute), then the old simulation decides it
 		FleetJobTests.Select(mine.GetMilitaryShips()[0]).OnMouseUpEngageCombat();
 		SWFCombatFleet combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
 		FleetJobTests.Until(() => combat.GetRoot() != null, "the combat screen did not load");
