@@ -110,4 +110,93 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		CloseAfterTheEnd(combat, ends);
 		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
+
+	// A warning the screen puts up, accepted with its first button.
+	static void Accept()
+	{
+		if (FrontEnd.RunUntil(() => FrontEnd.Top is UIStatePopup && FrontEnd.Screen<SWFPopup>().GetRoot() != null, 2))
+			FrontEnd.Screen<SWFPopup>().OnPopupButtonClicked(((string)FrontEnd.Calls(FrontEnd.Screen<SWFPopup>(), "SetData").Last()[3]).Split('|')[0].Split('^')[1]);
+	}
+
+	[Fact]
+	public void ForeignColonyBombardedAndInvadedFromTheColonyCombatScreen()
+	{
+		// a frigate design with a bomb (the ship design screen's job) and a transport, bought on the home planet's screen
+		ShipBlueprint frigate = Civ.knownBlueprints.First(b => b.hull.key == "hull_frigate");
+		ShipBlueprintData design = frigate.GetData();
+		design.name = "Bomber";
+		design.weapons.Add(new WeaponSlot { module = SerializedData<ShipModule>.Get("shipmodule_nuclear_bomb"), count = 2 });
+		PlayerMatch.Send(new ActionBlueprintEditor(Civ, design, ActionBlueprintEditor.EditorAction.Build), () => Civ.knownBlueprints.Any(b => b.name == "Bomber"));
+		PlayerMatch.Send(new Backend.Cheats.CheatCredits(Civ.ID), () => Civ.billionCredits > 500);
+		// the transports' research (the research screen's job), finished with the single-player cheat
+		var shipDesign = SerializedData<Backend.Research.Technology>.Get("technode_ship_design");
+		PlayerMatch.Send(new ActionResearch(shipDesign, -1, Civ.ID, false), () => Civ.research.CurrentResearch == shipDesign);
+		PlayerMatch.Send(new Backend.Cheats.CheatResearch(Civ.ID), () => Civ.research.stockPoints >= Civ.research.GetCurrentResearchCost());
+		FleetJobTests.EndTurnsUntil(() => Civ.knownBlueprints.Any(b => b.hull.key == "hull_transport"), "no transport", 2);
+		ShipBlueprint bomber = Civ.knownBlueprints.First(b => b.name == "Bomber"), transport = Civ.knownBlueprints.First(b => b.hull.key == "hull_transport");
+		foreach (ShipBlueprint ship in new[] { bomber, transport })
+		{
+			FleetJobTests.Galaxy();
+			Map.ChangeToPlanetView(Civ.homePlanet.ID);
+			SWFPlanet screen = FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet);
+			if (Civ.homePlanet.Colony.ProductionQueue.Length > 0)
+				screen.OnClearQueue();
+			FleetJobTests.Until(() => Civ.homePlanet.Colony.ProductionQueue.Length == 0, "the queue was not cleared");
+			screen.OpenBuildPopup();
+			FrontEnd.Open<SWFBuildPopup>(() => ((UIStatePlanet)FrontEnd.Top).isBuildPopupOpen()).OnBuildItem((int)SWFBuildPopup.BuildTypes.SHIP, ship.ID.ToString());
+			FleetJobTests.Until(() => Civ.homePlanet.Colony.ProductionQueue.Length == 1, "not queued");
+			FrontEnd.Top.OnEscape();
+			screen.OnItemBought();
+			FleetJobTests.Until(() => Civ.homePlanet.Colony.ProductionQueue[0].queueItem.IsBought, "not bought");
+			FleetJobTests.EndTurnsUntil(() => Civ.fleets.SelectMany(f => f.Ships).Any(s => s.blueprint == ship), "not built", 2);
+		}
+		// the warships put over the home colony of the AI met, its guard worn down (set-ups: the fleets' own jump, and the
+		// guard's hulls at a hundredth, in both universes), the guard beaten on the combat screen (simulated), then the
+		// colony attacked from there
+		Fleet attackers = Civ.fleets.First(f => f.Ships.Any(s => s.blueprint == bomber));
+		Planet home = PlayerMatch.Meet().target.homePlanet;
+		foreach (Fleet fleet in Civ.fleets.Where(f => f.Ships.Any(s => s.blueprint == bomber || s.blueprint == transport || s.blueprint.hull.key == "hull_frigate")).ToList())
+			PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(home.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
+		FrontEnd.EndTurn();
+		PlayerMatch.InBoth(u => { foreach (Ship ship in u.GetObject<Planet>(home.ID).Colony.GetDefendingFleets().SelectMany(f => f.Ships)) ship.hullIntegrity = 0.01f; });
+		FleetJobTests.Galaxy();
+		Map.UnselectFleet();
+		Map.FocusCameraOnFleetAndSelect(attackers);
+		SWFFleetControl control = FrontEnd.Screen<SWFFleetControl>();
+		FleetJobTests.Until(() => Map.fleetIcons2D.IsAnyFleetSelected() && control.Visible && FrontEnd.Calls(control, "Initialize").Count > 0, "no fleet control");
+		Assert.True(attackers.CanAttackFleet(), "no guard to attack");
+		control.OnMouseUpEngageCombat();
+		SWFCombatFleet guard = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
+		FleetJobTests.Until(() => guard.GetRoot() != null, "the combat screen did not load");
+		int ends = FrontEnd.Calls(guard, "OnCombatEnded").Count;
+		guard.CheckAttackPopup("OnSimulateClick");
+		Accept();
+		FleetJobTests.Until(() => FrontEnd.Calls(guard, "OnCombatEnded").Count > ends, "the guard's combat did not end", 120);
+		Assert.True(attackers.CanAttackSettlement(), "the guard was not beaten");
+		guard.OnAttackColonyClick();
+		SWFCombatColony combat = FrontEnd.Open<SWFCombatColony>(() => FrontEnd.Top is UIStateCombat && ((UIStateCombat)FrontEnd.Top).SWFCombat is SWFCombatColony);
+		FleetJobTests.Until(() => combat.GetRoot() != null, "the colony combat screen did not load");
+		// the bombs dropped, then the transport sent down (a warning of war accepted), each played on the screen; closing
+		// it sends the attack to the server, and the colony ends as the screen showed
+		int steps = FrontEnd.Calls(combat, "OnCombatStep").Count;
+		combat.OnBombardStartClick(false, true);
+		Accept();
+		FleetJobTests.Until(() => FrontEnd.Calls(combat, "OnCombatStep").Count > steps && combat.GetStepsRemaining() == 0, "no bomb fell");
+		steps = FrontEnd.Calls(combat, "OnCombatStep").Count;
+		combat.OnInvadeClick(1);
+		Accept();
+		FleetJobTests.Until(() => FrontEnd.Calls(combat, "OnCombatStep").Count > steps && combat.GetStepsRemaining() == 0, "no transport went down");
+		ColonyAttackResult shown = combat.combatResult.attackColonyResult;
+		Civilization defender = home.Colony.Owner;
+		int structures = home.Colony.structures.Count;
+		combat.OnBackClick();
+		FleetJobTests.Until(() => attackers.GetTroopTransports().Count == shown.troopTransports, "the attack did not take effect");
+		Assert.True(shown.nuclearBombsUsed == 2 && shown.nuclearBombsHits > 0, "no bomb hit");
+		Assert.Equal(shown.colonyInvaded ? Civ : defender, home.Colony.Owner);
+		Assert.Equal(shown.defenderPopulationRemaining, home.Colony.Population);
+		Assert.Equal(shown.colonyInvaded ? shown.troopTransportsLanded : shown.defenderInfantryRemaining, (int)home.Colony.MarinesCount);
+		Assert.Equal(structures - shown.structuresDestroyed, home.Colony.structures.Count);
+		FrontEnd.EndTurn();
+		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
+	}
 }
