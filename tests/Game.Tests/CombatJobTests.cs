@@ -121,6 +121,10 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 	[Fact]
 	public void ForeignColonyBombardedAndInvadedFromTheColonyCombatScreen()
 	{
+		// an AI met (as the game meets it: a set-up), its audience answered in the turns below
+		MajorCivilization ai = PlayerMatch.Universe.MajorCivilizations.Last(c => c != Civ && c.IsAlive);
+		if (!Civ.HasRelationshipWith(ai))
+			PlayerMatch.InBoth(u => ((MajorCivilization)u.GetCivilizationByID(Civ.ID)).diplomacy.ContactCivilization((MajorCivilization)u.GetCivilizationByID(ai.ID)));
 		// a frigate design with a bomb (the ship design screen's job) and a transport, bought on the home planet's screen
 		ShipBlueprint frigate = Civ.knownBlueprints.First(b => b.hull.key == "hull_frigate");
 		ShipBlueprintData design = frigate.GetData();
@@ -150,14 +154,14 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			FleetJobTests.Until(() => Civ.homePlanet.Colony.ProductionQueue[0].queueItem.IsBought, "not bought");
 			FleetJobTests.EndTurnsUntil(() => Civ.fleets.SelectMany(f => f.Ships).Any(s => s.blueprint == ship), "not built", 2);
 		}
-		// the warships put over the home colony of the AI met, its guard worn down (set-ups: the fleets' own jump, and the
+		// the home planet's fleets put over the AI's home colony, its guard worn down (set-ups: the fleets' own jump, and the
 		// guard's hulls at a hundredth, in both universes), the guard beaten on the combat screen (simulated), then the
 		// colony attacked from there
-		Fleet attackers = Civ.fleets.First(f => f.Ships.Any(s => s.blueprint == bomber));
-		Planet home = PlayerMatch.Meet().target.homePlanet;
-		foreach (Fleet fleet in Civ.fleets.Where(f => f.Ships.Any(s => s.blueprint == bomber || s.blueprint == transport || s.blueprint.hull.key == "hull_frigate")).ToList())
+		Ship bombs = Civ.fleets.SelectMany(f => f.Ships).First(s => s.blueprint == bomber);
+		Planet home = ai.homePlanet;
+		foreach (Fleet fleet in Civ.fleets.Where(f => f.orbiting == Civ.homePlanet).ToList())
 			PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(home.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
-		FrontEnd.EndTurn();
+		Fleet attackers = bombs.GetFleet();
 		PlayerMatch.InBoth(u => { foreach (Ship ship in u.GetObject<Planet>(home.ID).Colony.GetDefendingFleets().SelectMany(f => f.Ships)) ship.hullIntegrity = 0.01f; });
 		FleetJobTests.Galaxy();
 		Map.UnselectFleet();
@@ -169,6 +173,7 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		SWFCombatFleet guard = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
 		FleetJobTests.Until(() => guard.GetRoot() != null, "the combat screen did not load");
 		int ends = FrontEnd.Calls(guard, "OnCombatEnded").Count;
+		Assert.True(guard.IsPreCombat && guard.IsPlayerAttacker);
 		guard.CheckAttackPopup("OnSimulateClick");
 		Accept();
 		FleetJobTests.Until(() => FrontEnd.Calls(guard, "OnCombatEnded").Count > ends, "the guard's combat did not end", 120);
