@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Backend.Civilizations;
 using Backend.Core;
@@ -154,15 +155,21 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			FleetJobTests.Until(() => Civ.homePlanet.Colony.ProductionQueue[0].queueItem.IsBought, "not bought");
 			FleetJobTests.EndTurnsUntil(() => Civ.fleets.SelectMany(f => f.Ships).Any(s => s.blueprint == ship), "not built", 2);
 		}
-		// the home planet's fleets put over the AI's home colony, its guard worn down (set-ups: the fleets' own jump, and the
-		// guard's hulls at a hundredth, in both universes), the guard beaten on the combat screen (simulated), then the
-		// colony attacked from there
+		// the home planet's fleets put over the AI's home colony, its guard worn down (set-ups in both universes: the fleets'
+		// own jump, the guard's ships scrapped but one, an unarmed one if any, its hull at a hundredth), the guard beaten on
+		// the combat screen (simulated), then the colony attacked from there
 		Ship bombs = Civ.fleets.SelectMany(f => f.Ships).First(s => s.blueprint == bomber);
 		Planet home = ai.homePlanet;
 		foreach (Fleet fleet in Civ.fleets.Where(f => f.orbiting == Civ.homePlanet).ToList())
 			PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(home.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
 		Fleet attackers = bombs.GetFleet();
-		PlayerMatch.InBoth(u => { foreach (Ship ship in u.GetObject<Planet>(home.ID).Colony.GetDefendingFleets().SelectMany(f => f.Ships)) ship.hullIntegrity = 0.01f; });
+		PlayerMatch.InBoth(u =>
+		{
+			List<Ship> guards = u.GetObject<Planet>(home.ID).Colony.GetDefendingFleets().SelectMany(f => f.Ships).OrderBy(s => !s.blueprint.hull.isUnarmed).ToList();
+			foreach (Ship ship in guards.Skip(1))
+				ship.GetFleet().DestroyShip(ship, ship.owner, Fleet.DestroyReason.Scrap);
+			guards[0].hullIntegrity = 0.01f;
+		});
 		FleetJobTests.Galaxy();
 		Map.UnselectFleet();
 		Map.FocusCameraOnFleetAndSelect(attackers);
