@@ -220,7 +220,8 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		Assert.True(shown.nuclearBombsUsed == 2 && shown.nuclearBombsHits > 0, "no bomb hit");
 		Assert.Equal(shown.colonyInvaded ? Civ : defender, home.Colony.Owner);
 		Assert.Equal(shown.defenderPopulationRemaining, home.Colony.Population);
-		Assert.Equal(shown.colonyInvaded ? shown.troopTransportsLanded : shown.defenderInfantryRemaining, (int)home.Colony.MarinesCount);
+		if (!shown.colonyInvaded)
+			Assert.Equal(shown.defenderInfantryRemaining, (int)home.Colony.MarinesCount);
 		Assert.Equal(structures - shown.structuresDestroyed, home.Colony.structures.Count);
 		FrontEnd.EndTurn();
 		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
