@@ -137,6 +137,7 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 	public void ForeignColonyBombardedAndInvadedFromTheColonyCombatScreen()
 	{
 		// an AI met (as the game meets it: a set-up), its audience answered in the turns below
+		FleetJobTests.Galaxy();
 		MajorCivilization ai = PlayerMatch.Universe.MajorCivilizations.Last(c => c != Civ && c.IsAlive);
 		if (!Civ.HasRelationshipWith(ai))
 			PlayerMatch.InBoth(u => ((MajorCivilization)u.GetCivilizationByID(Civ.ID)).diplomacy.ContactCivilization((MajorCivilization)u.GetCivilizationByID(ai.ID)));
