@@ -32,9 +32,15 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			FrontEnd.EndTurn();
 		}
 		Assert.True(mine.CanAttackFleet(), "no AI fleet to attack");
+		return Attack(mine);
+	}
+
+	// The fleet selected on the map and its control's attack: the combat screen.
+	internal static SWFCombatFleet Attack(Fleet fleet)
+	{
 		FleetJobTests.Galaxy();
 		Map.UnselectFleet();
-		Map.FocusCameraOnFleetAndSelect(mine);
+		Map.FocusCameraOnFleetAndSelect(fleet);
 		SWFFleetControl control = FrontEnd.Screen<SWFFleetControl>();
 		FleetJobTests.Until(() => Map.fleetIcons2D.IsAnyFleetSelected() && control.Visible && FrontEnd.Calls(control, "Initialize").Count > 0, "no fleet control");
 		control.OnMouseUpEngageCombat();
@@ -43,11 +49,12 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		return combat;
 	}
 
-	static void Confirm(string button)
+	internal static SWFPopup Confirm(string button)
 	{
 		SWFPopup popup = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
 		FleetJobTests.Until(() => popup.GetRoot() != null, "no popup");
 		popup.OnPopupButtonClicked(button);
+		return popup;
 	}
 
 	// The combat screen's result shown (the movie is reused: after the calls it had before), the screen closed, and the
@@ -185,15 +192,8 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 				ship.GetFleet().DestroyShip(ship, ship.owner, Fleet.DestroyReason.Scrap);
 			guards[0].hullIntegrity = 0.01f;
 		});
-		FleetJobTests.Galaxy();
-		Map.UnselectFleet();
-		Map.FocusCameraOnFleetAndSelect(attackers);
-		SWFFleetControl control = FrontEnd.Screen<SWFFleetControl>();
-		FleetJobTests.Until(() => Map.fleetIcons2D.IsAnyFleetSelected() && control.Visible && FrontEnd.Calls(control, "Initialize").Count > 0, "no fleet control");
 		Assert.True(attackers.CanAttackFleet(), "no guard to attack");
-		control.OnMouseUpEngageCombat();
-		SWFCombatFleet guard = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
-		FleetJobTests.Until(() => guard.GetRoot() != null, "the combat screen did not load");
+		SWFCombatFleet guard = Attack(attackers);
 		int ends = FrontEnd.Calls(guard, "OnCombatEnded").Count;
 		Assert.True(guard.IsPreCombat && guard.IsPlayerAttacker);
 		guard.CheckAttackPopup("OnSimulateClick");

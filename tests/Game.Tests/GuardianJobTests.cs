@@ -13,8 +13,6 @@ public class GuardianJobTests : IClassFixture<FrontEndMatch>
 {
 	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
 
-	static StageGalaxyView Map { get { return GameStage.Ref.GetStage<StageGalaxyView>(); } }
-
 	[Fact(Skip = "since the battles' lasers travel, the simulated battle is fought out: armed, the guardian wins it; silenced, the player wins it but the guardian's ship is not destroyed (no reward; it may withdraw), cause not found")]
 	public void DestroyedGuardianRewardsItsTechThroughItsStage()
 	{
@@ -38,13 +36,11 @@ public class GuardianJobTests : IClassFixture<FrontEndMatch>
 		Assert.True(mine.orbiting == guardian.orbiting && mine.CanAttackFleet(), "the warships are not beside the guardian");
 
 		// the fleet control's attack; the combat simulated from its screen (a warning accepted)
-		FleetJobTests.Select(mine.GetMilitaryShips()[0]).OnMouseUpEngageCombat();
-		SWFCombatFleet combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
-		FleetJobTests.Until(() => combat.GetRoot() != null, "the combat screen did not load");
+		SWFCombatFleet combat = CombatJobTests.Attack(mine);
 		int ends = FrontEnd.Calls(combat, "OnCombatEnded").Count;
 		combat.CheckAttackPopup("OnSimulateClick");
 		if (FrontEnd.Top is UIStatePopup)
-			Press("Yes");
+			CombatJobTests.Confirm("Yes");
 		FleetJobTests.Until(() => FrontEnd.Calls(combat, "OnCombatEnded").Count > ends, "the combat did not end, on top: " + FrontEnd.Top.GetType().Name + ", calls: " + string.Join(",", combat.GetRoot().Calls.Select(c => c.Key)), 150);
 		combat.OnBackClick();
 
@@ -52,7 +48,7 @@ public class GuardianJobTests : IClassFixture<FrontEndMatch>
 		// research complete screen and its back button
 		Technology reward = Technology.Get("technode_orion_reward");
 		FleetJobTests.Until(() => GameStage.Ref.CurrentStage is StageGuardianView && FrontEnd.Top is UIStatePopup, "the guardian's stage did not open");
-		Assert.Contains(reward.Name, (string)FrontEnd.Calls(Press("OnPopupDone"), "SetData").Last()[1]);
+		Assert.Contains(reward.Name, (string)FrontEnd.Calls(CombatJobTests.Confirm("OnPopupDone"), "SetData").Last()[1]);
 		SWFResearchComplete complete = FrontEnd.Open<SWFResearchComplete>(() => FrontEnd.Top is UIStateResearch);
 		FleetJobTests.Until(() => complete.GetRoot() != null, "the research complete screen did not load");
 		complete.OnBackButton();
@@ -64,13 +60,5 @@ public class GuardianJobTests : IClassFixture<FrontEndMatch>
 		FrontEnd.EndTurn();
 		Assert.Equal(turn + 1, FrontEnd.Turn);
 		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
-	}
-
-	static SWFPopup Press(string button)
-	{
-		SWFPopup popup = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
-		FleetJobTests.Until(() => popup.GetRoot() != null, "no popup");
-		popup.OnPopupButtonClicked(button);
-		return popup;
 	}
 }
