@@ -250,7 +250,7 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 	public void FlagsOnAPlanetAndAColonyAreRemoved()
 	{
 		Galaxy();
-		Planet planet = Civ.homeStar.planets.First(p => p.Colony == null && p.WasExploredBy(Civ));
+		Planet planet = Civ.homeStar.planets.First(p => p.Colony == null && p.WasExploredBy(Civ) && GameStage.Ref.GetStage<StageGalaxyView>().planets.ContainsKey(p.ID));
 		// the free planet's screen (opened once the turn's moves have played) flags it and takes the flag off again
 		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the turn's moves held on");
 		Enter(planet);
