@@ -1174,8 +1174,9 @@ public class SWFPlanet : SWFMovie
         if (message.IsType<MessageRefreshPlanet>())
         {
             MessageRefreshPlanet msg = message as MessageRefreshPlanet;
-            // Messages for other planets are ignored.
-            if (msg.planetID != planet.ID)
+            // Messages for other planets are ignored, as are those of a planet whose colony is gone (destroyed or
+            // converted): a closed planet screen's movie may still point at it, and has no colony to show.
+            if (msg.planetID != planet.ID || planet.Colony == null)
                 return;
 
             UIManager.Get().DispatchMessage<SWFEmpireTopBar>(new Message("UpdateEmpireData", null));
