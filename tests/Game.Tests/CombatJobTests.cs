@@ -107,7 +107,9 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		var stage = GameStage.Ref.GetStage<StageTacticalView>();
 		SWFTactical hud = FrontEnd.Screen<SWFTactical>();
 		FleetJobTests.Until(() => stage.State == StageTacticalView.GameState.Intro || stage.State == StageTacticalView.GameState.Game, "no intro");
-		hud.OnSkipIntroClicked();
+		// skipped as the player can, while it plays (a second end of the intro would start the battle's clock again)
+		if (stage.State == StageTacticalView.GameState.Intro)
+			hud.OnSkipIntroClicked();
 		FleetJobTests.Until(() => stage.State == StageTacticalView.GameState.Game, "the intro did not end");
 
 		// the player's squadrons of a hull selected on the bar, the one shown turned sniper, the battle sped up
@@ -140,7 +142,7 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			FrontEnd.Screen<SWFPopup>().OnPopupButtonClicked(((string)FrontEnd.Calls(FrontEnd.Screen<SWFPopup>(), "SetData").Last()[3]).Split('|')[0].Split('^')[1]);
 	}
 
-	[Fact(Skip = "passes alone; after the class's earlier battles, in about one run in two an AI's attack during the turns that build the ships leaves its combat screen up (the front end's answering does not simulate it again), so the turn holds: not found yet")]
+	[Fact]
 	public void ForeignColonyBombardedAndInvadedFromTheColonyCombatScreen()
 	{
 		// an AI met (as the game meets it: a set-up), its audience answered in the turns below
