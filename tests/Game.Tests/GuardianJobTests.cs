@@ -13,7 +13,7 @@ public class GuardianJobTests : IClassFixture<FrontEndMatch>
 {
 	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
 
-	[Fact(Skip = "since the battles' lasers travel, the simulated battle is fought out: armed, the guardian wins it; silenced, the player wins it but the guardian's ship is not destroyed (no reward; it may withdraw), cause not found")]
+	[Fact]
 	public void DestroyedGuardianRewardsItsTechThroughItsStage()
 	{
 		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
