@@ -165,17 +165,7 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		ShipBlueprint bomber = Civ.knownBlueprints.First(b => b.name == "Bomber"), transport = Civ.knownBlueprints.First(b => b.hull.key == "hull_transport");
 		foreach (ShipBlueprint ship in new[] { bomber, transport })
 		{
-			FleetJobTests.Galaxy();
-			Map.ChangeToPlanetView(Civ.homePlanet.ID);
-			SWFPlanet screen = FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet);
-			if (Civ.homePlanet.Colony.ProductionQueue.Length > 0)
-				screen.OnClearQueue();
-			FleetJobTests.Until(() => Civ.homePlanet.Colony.ProductionQueue.Length == 0, "the queue was not cleared");
-			screen.OpenBuildPopup();
-			FrontEnd.Open<SWFBuildPopup>(() => ((UIStatePlanet)FrontEnd.Top).isBuildPopupOpen()).OnBuildItem((int)SWFBuildPopup.BuildTypes.SHIP, ship.ID.ToString());
-			FleetJobTests.Until(() => Civ.homePlanet.Colony.ProductionQueue.Length == 1, "not queued");
-			FrontEnd.Top.OnEscape();
-			screen.OnItemBought();
+			StellarConverterJobTests.Queue(SWFBuildPopup.BuildTypes.SHIP, ship.ID.ToString()).OnItemBought();
 			FleetJobTests.Until(() => Civ.homePlanet.Colony.ProductionQueue[0].queueItem.IsBought, "not bought");
 			FleetJobTests.EndTurnsUntil(() => Civ.fleets.SelectMany(f => f.Ships).Any(s => s.blueprint == ship), "not built", 2);
 		}

@@ -30,7 +30,7 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 	}
 
 	// The home planet's screen, with its build popup's item queued (and put first: the queue may hold one item only).
-	static SWFPlanet Queue(SWFBuildPopup.BuildTypes type, string key)
+	internal static SWFPlanet Queue(SWFBuildPopup.BuildTypes type, string key)
 	{
 		FleetJobTests.Galaxy();
 		Map.ChangeToPlanetView(Civ.homePlanet.ID);
