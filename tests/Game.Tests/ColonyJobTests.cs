@@ -250,8 +250,8 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 	public void FlagsOnAPlanetAndAColonyAreRemoved()
 	{
 		Galaxy();
-		Planet planet = Civ.homeStar.planets.First(p => p.Colony == null && p.WasExploredBy(Civ) && GameStage.Ref.GetStage<StageGalaxyView>().planets.ContainsKey(p.ID));
-		// the free planet's screen (opened once the turn's moves have played) flags it and takes the flag off again
+		Planet planet = Civ.homeStar.planets.Concat(PlayerMatch.Universe.stars.SelectMany(s => s.planets)).First(p => p.Colony == null && !p.IsAsteroidField() && !p.IsAntaranRelic() && p.WasExploredBy(Civ) && GameStage.Ref.GetStage<StageGalaxyView>().planets.ContainsKey(p.ID));
+		// the free planet's screen (opened once the turn's moves have played; the map opens none for an asteroid field) flags it and takes the flag off again
 		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the turn's moves held on");
 		Enter(planet);
 		SWFUncolonizedPlanet free = FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet);
