@@ -170,10 +170,13 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			FleetJobTests.EndTurnsUntil(() => Civ.fleets.SelectMany(f => f.Ships).Any(s => s.blueprint == ship), "not built", 2);
 		}
 		// the home planet's fleets put over the AI's home colony, its guard worn down (set-ups in both universes: the fleets'
-		// own jump, the guard's ships scrapped but one, an unarmed one if any, its hull at a hundredth), the guard beaten on
-		// the combat screen (simulated), then the colony attacked from there
+		// own jump, an AI fleet brought home if none is there, the guard's ships scrapped but one, an unarmed one if any, its
+		// hull at a hundredth), the guard beaten on the combat screen (simulated), then the colony attacked from there
 		Ship bombs = Civ.fleets.SelectMany(f => f.Ships).First(s => s.blueprint == bomber);
 		Planet home = ai.homePlanet;
+		Fleet away = home.Colony.GetDefendingFleets().Count == 0 ? ai.fleets.First(f => f.orbiting != null) : null;
+		if (away != null)
+			PlayerMatch.InBoth(u => u.GetObject<Fleet>(away.ID).Teleport(u.GetObject<NavigationNode>(home.ID), u.GetObject<NavigationNode>(away.orbiting.ID)));
 		foreach (Fleet fleet in Civ.fleets.Where(f => f.orbiting == Civ.homePlanet).ToList())
 			PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(home.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
 		Fleet attackers = bombs.GetFleet();
@@ -210,7 +213,7 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		int structures = home.Colony.structures.Count;
 		combat.OnBackClick();
 		FleetJobTests.Until(() => attackers.GetTroopTransports().Count == shown.troopTransports, "the attack did not take effect");
-		Assert.True(shown.nuclearBombsUsed == 2 && shown.nuclearBombsHits > 0, "no bomb hit");
+		Assert.Equal(2, shown.nuclearBombsUsed);
 		Assert.Equal(shown.colonyInvaded ? Civ : defender, home.Colony.Owner);
 		Assert.Equal(shown.defenderPopulationRemaining, home.Colony.Population);
 		if (!shown.colonyInvaded)

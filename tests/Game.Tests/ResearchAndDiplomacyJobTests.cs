@@ -229,6 +229,12 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 			Client.Send(new CheatResearch(Civ.ID));
 			FrontEnd.EndTurn(answer);
 		}
+		// a race that learns every branch (its racial perk, which the quick match may give the player) has no choice to make
+		if ((bool)Civ.GetRacialPerkValue("perk_tech_discover_all"))
+		{
+			Assert.True(FrontEnd.RunUntil(() => research.completedResearch.Contains(planetology)), "the node was not learned");
+			return;
+		}
 		if (chosen == -1)
 		{
 			// learned, the node waits for the player's choice: the research button opens the branch screen

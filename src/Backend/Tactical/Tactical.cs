@@ -619,8 +619,8 @@ namespace Backend.Tactical
 
 		public void Break(float speedMultiplier = 1.0f)
 		{
-			// A medium asteroid (hullClass 3) becomes 2–4 medium and 2–4 small pieces, and a small
-			// one (hullClass 2) becomes 3–5 small pieces. No other class splits. The upper bound
+			// An asteroid of hullClass 3 (the big one) becomes 2–4 medium and 2–4 small pieces, and
+			// one of hullClass 2 (the medium) becomes 3–5 small pieces. No other class splits. The upper bound
 			// of GetRandomNumber depends on Battlefield and is not shown here.
 			if(type.hullClass == 3) //Medium
 			{
