@@ -250,7 +250,10 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 	public void FlagsOnAPlanetAndAColonyAreRemoved()
 	{
 		Galaxy();
-		Planet planet = Civ.homeStar.planets.Concat(PlayerMatch.Universe.stars.SelectMany(s => s.planets)).First(p => p.Colony == null && !p.IsAsteroidField() && !p.IsAntaranRelic() && p.WasExploredBy(Civ) && GameStage.Ref.GetStage<StageGalaxyView>().planets.ContainsKey(p.ID));
+		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.Colony == null && !p.IsAsteroidField() && !p.IsAntaranRelic() && GameStage.Ref.GetStage<StageGalaxyView>().planets.ContainsKey(p.ID))
+			.OrderBy(p => !p.WasExploredBy(Civ)).ThenBy(p => (p.GetStar().position - Civ.homeStar.position).Length()).First();
+		// where the player has explored none, the nearest is explored as shared star charts explore it (a set-up in both universes)
+		PlayerMatch.InBoth(u => u.GetObject<Planet>(planet.ID).ExploreByShare(u.GetCivilizationByID(Civ.ID)));
 		// the free planet's screen (opened once the turn's moves have played; the map opens none for an asteroid field) flags it and takes the flag off again
 		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the turn's moves held on");
 		Enter(planet);
