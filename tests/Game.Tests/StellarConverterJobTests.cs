@@ -98,16 +98,20 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		Ship ship = Civ.fleets.SelectMany(f => f.Ships).First(s => s.blueprint == saved);
 		KeepBusy();
 
-		// the map made known (Alt+I), and the nearest foreign colony that no fleet or defense guards
+		// the map made known (Alt+I), and the nearest foreign colony with no fleet at it and no defense
 		PlayerMatch.Send(new CheatVisitAll(Civ.ID), () => Civ.IsOmniscient());
 		Fleet fleet = ship.GetFleet();
-		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.Colony != null && p.Colony.Owner != Civ && p.IsSuitableForColony() && p.Colony.GetDefendingFleets().Count == 0 && !p.Colony.HasOrbitalDefenses() && fleet.CanTravelTo(p)).OrderBy(p => FleetJobTests.Eta(fleet, p)).First();
+		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.Colony != null && p.Colony.Owner != Civ && p.IsSuitableForColony() && p.OrbitingFleetsCount == 0 && !p.Colony.HasOrbitalDefenses() && fleet.CanTravelTo(p)).OrderBy(p => FleetJobTests.Eta(fleet, p)).First();
 		// put there with the fleet's own jump (Fleet.Teleport, in the server's universe and the player's, as the game
 		// makes a move in both; the map shows it at the next turn): the flight itself is the fleet tests' job
 		PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(planet.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
 		FleetJobTests.Galaxy();
 		FrontEnd.EndTurn();
 		Assert.True(ship.GetFleet().orbiting == planet, "the ship is not at " + planet.Name);
+		// another empire's fleet there comes before the colony as the attack's target (StageGalaxyView takes it, or, with
+		// two empires there, leaves the pick to the player, which a ship with no bomb or troops can't make): the turns go
+		// on until it leaves
+		EndTurnsUntil(() => planet.OrbitingFleets.All(f => f.owner == Civ), "another fleet stays at " + planet.Name, 3);
 
 		// the fleet control's attack opens the colony's combat screen; its destroy button, confirmed on the warning
 		FleetJobTests.Select(ship).OnMouseUpEngageCombat();
