@@ -98,20 +98,25 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		Ship ship = Civ.fleets.SelectMany(f => f.Ships).First(s => s.blueprint == saved);
 		KeepBusy();
 
-		// the map made known (Alt+I), and the nearest foreign colony with no fleet at it and no defense
+		// the map made known (Alt+I), and the nearest foreign colony with no fleet at it and no defense: a fleet of
+		// another empire comes before the colony as the attack's target (StageGalaxyView takes it, or, with two empires
+		// there, leaves the pick to the player, which a ship with no bomb or troops can't make), and a defense is
+		// fought first (VisualFleet.DoTurnActionAttack)
 		PlayerMatch.Send(new CheatVisitAll(Civ.ID), () => Civ.IsOmniscient());
-		Fleet fleet = ship.GetFleet();
-		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.Colony != null && p.Colony.Owner != Civ && p.IsSuitableForColony() && p.OrbitingFleetsCount == 0 && !p.Colony.HasOrbitalDefenses() && fleet.CanTravelTo(p)).OrderBy(p => FleetJobTests.Eta(fleet, p)).First();
+		Func<Planet, bool> open = p => p.Colony != null && p.Colony.Owner != Civ && p.OrbitingFleets.All(f => f.owner == Civ) && !p.Colony.HasOrbitalDefenses();
+		Planet planet = null;
 		// put there with the fleet's own jump (Fleet.Teleport, in the server's universe and the player's, as the game
-		// makes a move in both; the map shows it at the next turn): the flight itself is the fleet tests' job
-		PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(planet.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
-		FleetJobTests.Galaxy();
-		FrontEnd.EndTurn();
-		Assert.True(ship.GetFleet().orbiting == planet, "the ship is not at " + planet.Name);
-		// another empire's fleet there comes before the colony as the attack's target (StageGalaxyView takes it, or, with
-		// two empires there, leaves the pick to the player, which a ship with no bomb or troops can't make): the turns go
-		// on until it leaves
-		EndTurnsUntil(() => planet.OrbitingFleets.All(f => f.owner == Civ), "another fleet stays at " + planet.Name, 3);
+		// makes a move in both; the map shows it at the next turn): the flight itself is the fleet tests' job; another
+		// colony is taken if the turn's end made this one guarded
+		for (int tries = 0; tries < 3 && !(planet != null && open(planet) && ship.GetFleet().orbiting == planet); tries++)
+		{
+			Fleet fleet = ship.GetFleet();
+			planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => open(p) && p.IsSuitableForColony() && fleet.CanTravelTo(p)).OrderBy(p => FleetJobTests.Eta(fleet, p)).First();
+			PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(planet.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
+			FleetJobTests.Galaxy();
+			FrontEnd.EndTurn();
+		}
+		Assert.True(ship.GetFleet().orbiting == planet && open(planet), "the ship is not at an open colony: " + planet.Name);
 
 		// the fleet control's attack opens the colony's combat screen; its destroy button, confirmed on the warning
 		FleetJobTests.Select(ship).OnMouseUpEngageCombat();

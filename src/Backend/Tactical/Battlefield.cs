@@ -782,6 +782,10 @@ namespace Backend.Tactical
 						}
 						break;
                     case ActionType.TacticalBattleEnded:
+                        // The battle's clock stops before its squadrons are broken up (the resolution that
+                        // destroys the battlefield runs after this action), so the view's thread no longer ticks it.
+                        if (tacticalRealtime != null)
+                            tacticalRealtime.Dispose();
                         OnBattleEnded();
                         break;
                     case ActionType.TacticalUserOrder:

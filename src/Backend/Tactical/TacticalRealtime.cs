@@ -33,9 +33,12 @@ namespace Backend.Tactical
 				if ((universe != null) && (battles[i].battlefield.universe != universe)) {
 					continue;
 				}
-				// Under the battlefield's lock, as its actions and the interface's reads are.
-				lock (battles[i].battlefield) {
-					battles[i].Tick(TICK_TIME);
+				// Under the battlefield's lock, as its actions and the interface's reads are; a battle its end
+				// stopped while this waited for the lock is not ticked.
+				var battle = battles[i];
+				lock (battle.battlefield) {
+					if (battle.active)
+						battle.Tick(TICK_TIME);
 				}
 			}
 		}
