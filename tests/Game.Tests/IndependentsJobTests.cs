@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Backend.Civilizations;
 using Backend.Core;
@@ -19,12 +20,31 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 	// can invest, ..., invest button on: fields 7, 9, 13).
 	static string[] Popup(IndependentCivilization minor)
 	{
-		bool idle = FrontEnd.RunUntil(() => { if (FrontEnd.Top is UIStatePlanet || FrontEnd.Top is UIStateIndependentPlanet) FrontEnd.Top.OnEscape(); FrontEnd.Answer(); return FrontEnd.InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); });
+		bool idle = FrontEnd.RunUntil(() => { Answer(); return FrontEnd.InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); });
 		Assert.True(idle, "the turn's news held on, on top: " + FrontEnd.Top.GetType().Name);
 		Map.ChangeToPlanetView(minor.homePlanet.ID);
 		SWFIndependentPlanet popup = FrontEnd.Open<SWFIndependentPlanet>(() => FrontEnd.Top is UIStateIndependentPlanet);
 		FleetJobTests.Until(() => popup.GetRoot() != null && FrontEnd.Calls(popup, "SetData").Any(), "the popup shows nothing");
 		return ((string)FrontEnd.Calls(popup, "SetData").Last()[0]).Split('|');
+	}
+
+	// The planet screens closed (the game may open the independent planet's over a planet's), the rest answered.
+	static void Answer()
+	{
+		if (FrontEnd.Top is UIStatePlanet || FrontEnd.Top is UIStateIndependentPlanet)
+			FrontEnd.Top.OnEscape();
+		FrontEnd.Answer();
+	}
+
+	// The turns ended until it is done, what comes up answered as above.
+	static void EndTurnsUntil(Func<bool> done, string what, int turns = 10)
+	{
+		for (int i = 0; i < turns && !done(); i++)
+		{
+			FleetJobTests.Galaxy();
+			FrontEnd.EndTurn(Answer);
+		}
+		Assert.True(done(), what);
 	}
 
 	// The ship sent from the fleet control and the map.
@@ -70,22 +90,22 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 		Fleet fleet = colonyShip.GetFleet();
 		PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(minor.homePlanet.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
 		FleetJobTests.Galaxy();
-		FrontEnd.EndTurn();
+		FrontEnd.EndTurn(Answer);
 		Assert.True(Civ.HasMinorRelationshipWith(minor), "the minor civilization was not met");
 		Assert.Equal("False", Popup(minor)[9]);
 		// the colony ship settles a free planet of its system from the planet's screen
 		Move(colonyShip, site);
-		FleetJobTests.EndTurnsUntil(() => colonyShip.GetFleet().orbiting == site, "the colony ship did not arrive");
+		EndTurnsUntil(() => colonyShip.GetFleet().orbiting == site, "the colony ship did not arrive");
 		FleetJobTests.Galaxy();
 		Map.ChangeToPlanetView(site.ID);
 		FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet).OnColonizeClicked();
 		FleetJobTests.Until(() => site.Colony != null, "no colony");
 		AutoBuild();
-		FleetJobTests.EndTurnsUntil(() => minor.IsProtector(Civ), "not the protector");
+		EndTurnsUntil(() => minor.IsProtector(Civ), "not the protector");
 
 		// invested from the popup once the credits pay for it; the popup shows the next level
 		float cost = minor.GetInvestRequiredCredits();
-		FleetJobTests.EndTurnsUntil(() => Civ.billionCredits >= cost, "too few credits", 40);
+		EndTurnsUntil(() => Civ.billionCredits >= cost, "too few credits", 40);
 		string[] before = Popup(minor);
 		Assert.Equal(new[] { "1", "True", "True" }, new[] { before[7], before[9], before[13] });
 		float credits = Civ.billionCredits;
