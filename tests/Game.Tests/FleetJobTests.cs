@@ -60,13 +60,13 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 
 	internal static int Eta(Fleet fleet, NavigationNode to) { return fleet.GetTotalETA(fleet.PlotPath(to, false, false, true)); }
 
-	internal static void EndTurnsUntil(Func<bool> done, string what, int turns = 10)
+	internal static void EndTurnsUntil(Func<bool> done, string what, int turns = 10, Action answer = null)
 	{
 		for (int i = 0; i < turns && !done(); i++)
 		{
 			// the screens a test left open closed; what the AIs or the news put up is answered in the end-turn wait
 			Until(() => { if (!(FrontEnd.Top is UIStateGalaxy || FrontEnd.Top is UIStateAudience || FrontEnd.Top is UIStateGNN)) FrontEnd.Top.OnEscape(); return !(FrontEnd.Top is UIStatePlanet || FrontEnd.Top is UIStateEspionage || FrontEnd.Top is GenericUIState); }, "the screens do not close");
-			FrontEnd.EndTurn();
+			FrontEnd.EndTurn(answer ?? FrontEnd.Answer);
 		}
 		Assert.True(done(), what);
 	}

@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Backend.Civilizations;
 using Backend.Core;
@@ -34,17 +33,6 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 		if (FrontEnd.Top is UIStatePlanet || FrontEnd.Top is UIStateIndependentPlanet)
 			FrontEnd.Top.OnEscape();
 		FrontEnd.Answer();
-	}
-
-	// The turns ended until it is done, what comes up answered as above.
-	static void EndTurnsUntil(Func<bool> done, string what, int turns = 10)
-	{
-		for (int i = 0; i < turns && !done(); i++)
-		{
-			FleetJobTests.Galaxy();
-			FrontEnd.EndTurn(Answer);
-		}
-		Assert.True(done(), what);
 	}
 
 	// The ship sent from the fleet control and the map.
@@ -95,17 +83,17 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 		Assert.Equal("False", Popup(minor)[9]);
 		// the colony ship settles a free planet of its system from the planet's screen
 		Move(colonyShip, site);
-		EndTurnsUntil(() => colonyShip.GetFleet().orbiting == site, "the colony ship did not arrive");
+		FleetJobTests.EndTurnsUntil(() => colonyShip.GetFleet().orbiting == site, "the colony ship did not arrive", 10, Answer);
 		FleetJobTests.Galaxy();
 		Map.ChangeToPlanetView(site.ID);
 		FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet).OnColonizeClicked();
 		FleetJobTests.Until(() => site.Colony != null, "no colony");
 		AutoBuild();
-		EndTurnsUntil(() => minor.IsProtector(Civ), "not the protector");
+		FleetJobTests.EndTurnsUntil(() => minor.IsProtector(Civ), "not the protector", 10, Answer);
 
 		// invested from the popup once the credits pay for it; the popup shows the next level
 		float cost = minor.GetInvestRequiredCredits();
-		EndTurnsUntil(() => Civ.billionCredits >= cost, "too few credits", 40);
+		FleetJobTests.EndTurnsUntil(() => Civ.billionCredits >= cost, "too few credits", 40, Answer);
 		string[] before = Popup(minor);
 		Assert.Equal(new[] { "1", "True", "True" }, new[] { before[7], before[9], before[13] });
 		float credits = Civ.billionCredits;
