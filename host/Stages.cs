@@ -102,8 +102,9 @@ static class Stages
 		settlement.setup = iconSetup;
 		Placeholders.Fill(settlement, "targetReticle");
 		Placeholders.Add(Placeholders.Fill(settlement, "targeteable"), typeof(SphereCollider));
-		// the sparks over a structure under construction (SettlementIcon.StartBuildingFX)
-		Placeholders.Resource("ContentPrefabs/FleetIconsStarSystem/fleeticon_BuildingActive.prefab");
+		// the sparks over a structure under construction (SettlementIcon.StartBuildingFX; the asset manager loads its path
+		// without the extension)
+		Placeholders.Resource("ContentPrefabs/FleetIconsStarSystem/fleeticon_BuildingActive");
 		stage.combatVisualization.galaxyEventColonization = Placeholders.Prefab("Colonization", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
 		stage.combatVisualization.galaxyEventInvasion = Placeholders.Prefab("Invasion", typeof(AutoDestroy)).GetComponent<AutoDestroy>();
 		Placeholders.FillAll(stage.combatVisualization);

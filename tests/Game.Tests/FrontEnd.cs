@@ -95,10 +95,11 @@ public class FrontEnd : IDisposable
 		return PlayerMatch.RunUntil(condition, seconds);
 	}
 
-	// The screen's movie, once the state holds and the movie is on the stage.
+	// The screen's movie, once the state holds and the movie is loaded and on the stage (the player clicks only what is
+	// shown; the movie takes the game's messages from then on).
 	public static T Open<T>(Func<bool> inState) where T : SWFMovie
 	{
-		Assert.True(RunUntil(() => inState() && Screen<T>() != null), "no " + typeof(T).Name + ", on top: " + Top.GetType().Name);
+		Assert.True(RunUntil(() => inState() && Screen<T>() != null && Screen<T>().GetRoot() != null), "no " + typeof(T).Name + ", on top: " + Top.GetType().Name);
 		return Screen<T>();
 	}
 
@@ -134,10 +135,17 @@ public class FrontEnd : IDisposable
 
 	public static void EndTurn(Action answer)
 	{
-		Assert.True(RunUntil(() => { answer(); return InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + Top.GetType().Name);
+		Assert.True(RunUntil(() => { answer(); return InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + Top.GetType().Name + Held());
 		int turn = Turn;
 		Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
-		Assert.True(RunUntil(() => { answer(); return InGame() && Turn == turn + 1; }, 90), "turn " + Turn + ", on top: " + Top.GetType().Name + ", can pass: " + VelnotoGame.Get().CanPassTurn() + ", to resolve: " + string.Join(", ", GameStage.Ref.GetStage<StageGalaxyView>().notifications.Where(n => n.priority == Backend.Notifications.Notification.Priority.MustResolve).Select(n => n.GetType().Name)));
+		Assert.True(RunUntil(() => { answer(); return InGame() && Turn == turn + 1; }, 90), "turn " + Turn + ", on top: " + Top.GetType().Name + ", can pass: " + VelnotoGame.Get().CanPassTurn() + ", to resolve: " + string.Join(", ", GameStage.Ref.GetStage<StageGalaxyView>().notifications.Where(n => n.priority == Backend.Notifications.Notification.Priority.MustResolve).Select(n => n.GetType().Name)) + Held());
+	}
+
+	// What a held turn waits on: the server's stage, an AI's lock on the player's answer, the audiences not yet shown, a
+	// planet screen that holds the galaxy view's sequencer.
+	static string Held()
+	{
+		return ", server: " + Server.Get().GetState() + (Server.GetUniverse().HasAILocks() ? " (AI locked)" : "") + ", audiences pending: " + GameStage.Ref.GetStage<StageAudienceView>().GetPendingMessages().Count + (UIManager.Get().GetState<UIStatePlanet>() != null ? ", a planet screen below" : "");
 	}
 
 	static MessageOnCombat simulated;
