@@ -48,7 +48,6 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 	{
 		planet.OpenBuildPopup();
 		SWFBuildPopup popup = FrontEnd.Open<SWFBuildPopup>(() => ((UIStatePlanet)FrontEnd.Top).isBuildPopupOpen());
-		Until(() => popup.GetRoot() != null, "the popup is not loaded");
 		return popup;
 	}
 

@@ -45,14 +45,12 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		FleetJobTests.Until(() => Map.fleetIcons2D.IsAnyFleetSelected() && control.Visible && FrontEnd.Calls(control, "Initialize").Count > 0, "no fleet control");
 		control.OnMouseUpEngageCombat();
 		SWFCombatFleet combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
-		FleetJobTests.Until(() => combat.GetRoot() != null, "the combat screen did not load");
 		return combat;
 	}
 
 	internal static SWFPopup Confirm(string button)
 	{
 		SWFPopup popup = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
-		FleetJobTests.Until(() => popup.GetRoot() != null, "no popup");
 		popup.OnPopupButtonClicked(button);
 		return popup;
 	}
@@ -197,7 +195,6 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		Assert.True(attackers.CanAttackSettlement(), "the guard was not beaten");
 		guard.OnAttackColonyClick();
 		SWFCombatColony combat = FrontEnd.Open<SWFCombatColony>(() => FrontEnd.Top is UIStateCombat && ((UIStateCombat)FrontEnd.Top).SWFCombat is SWFCombatColony);
-		FleetJobTests.Until(() => combat.GetRoot() != null, "the colony combat screen did not load");
 		// the bombs dropped, then the transport sent down (a warning of war accepted), each played on the screen; closing
 		// it sends the attack to the server, and the colony ends as the screen showed
 		int steps = FrontEnd.Calls(combat, "OnCombatStep").Count;

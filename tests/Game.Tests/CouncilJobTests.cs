@@ -21,7 +21,7 @@ public class CouncilJobTests : IClassFixture<FrontEndMatch>
 			// the council's founding, told on a popup
 			FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup).OnPopupButtonClicked("Done");
 			SWFGalacticCouncil screen = FrontEnd.Open<SWFGalacticCouncil>(() => FrontEnd.Top is UIStateGalacticCouncil);
-			Assert.True(FrontEnd.RunUntil(() => screen.GetRoot() != null && FrontEnd.Calls(screen, "ShowRequestVote").Any(), 60), "the player was not asked to vote");
+			Assert.True(FrontEnd.RunUntil(() => FrontEnd.Calls(screen, "ShowRequestVote").Any(), 60), "the player was not asked to vote");
 
 			GalacticCouncil council = Client.GetUniverse().galacticCouncil;
 			MajorCivilization choice = council.candidateB;

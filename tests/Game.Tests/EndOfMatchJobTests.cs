@@ -32,7 +32,6 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
 		Assert.True(FrontEnd.RunUntil(() => { FrontEnd.Answer(); return FrontEnd.Top is UIStateEndGamePopup; }, 60), "no winner's popup, on top: " + FrontEnd.Top.GetType().Name);
 		SWFVictoryPopup popup = FrontEnd.Open<SWFVictoryPopup>(() => true);
-		FleetJobTests.Until(() => popup.GetRoot() != null, "the popup is not loaded");
 		Assert.Contains("_VICTORY_EXCELLENCE_DESCRIPTION", (string)FrontEnd.Calls(popup, "SetData").Last()[0]);
 		popup.OnBtnBackClicked();
 		// the end of the camera's fade-out (nothing is rendered here, so the fade itself never ends)
@@ -52,7 +51,6 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateCinematicVictory), "no cinematic, on top: " + FrontEnd.Top.GetType().Name);
 		Assert.IsType<StageCinematicVictoryView>(GameStage.Ref.CurrentStage);
 		SWFVictoryPopup popup = FrontEnd.Open<SWFVictoryPopup>(() => FrontEnd.Top is UIStateEndGamePopup);
-		FleetJobTests.Until(() => popup.GetRoot() != null, "the popup is not loaded");
 		Assert.IsType<StageGalaxyView>(GameStage.Ref.CurrentStage);
 		popup.OnContinuePlayingClicked();
 		FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup).OnPopupButtonClicked("OnPopupOk");

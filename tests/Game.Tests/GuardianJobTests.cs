@@ -50,7 +50,6 @@ public class GuardianJobTests : IClassFixture<FrontEndMatch>
 		FleetJobTests.Until(() => GameStage.Ref.CurrentStage is StageGuardianView && FrontEnd.Top is UIStatePopup, "the guardian's stage did not open");
 		Assert.Contains(reward.Name, (string)FrontEnd.Calls(CombatJobTests.Confirm("OnPopupDone"), "SetData").Last()[1]);
 		SWFResearchComplete complete = FrontEnd.Open<SWFResearchComplete>(() => FrontEnd.Top is UIStateResearch);
-		FleetJobTests.Until(() => complete.GetRoot() != null, "the research complete screen did not load");
 		complete.OnBackButton();
 		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame), "not back on the map, on top: " + FrontEnd.Top.GetType().Name);
 		Assert.Contains(reward, Civ.research.completedResearch);

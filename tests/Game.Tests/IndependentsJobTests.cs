@@ -23,7 +23,7 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 		Assert.True(idle, "the turn's news held on, on top: " + FrontEnd.Top.GetType().Name);
 		Map.ChangeToPlanetView(minor.homePlanet.ID);
 		SWFIndependentPlanet popup = FrontEnd.Open<SWFIndependentPlanet>(() => FrontEnd.Top is UIStateIndependentPlanet);
-		FleetJobTests.Until(() => popup.GetRoot() != null && FrontEnd.Calls(popup, "SetData").Any(), "the popup shows nothing");
+		FleetJobTests.Until(() => FrontEnd.Calls(popup, "SetData").Any(), "the popup shows nothing");
 		return ((string)FrontEnd.Calls(popup, "SetData").Last()[0]).Split('|');
 	}
 

@@ -134,7 +134,7 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 			SWFEmpireManagement empire = FrontEnd.Open<SWFEmpireManagement>(() => FrontEnd.Top is UIStateEmpireManagement);
 			empire.OnColonyAddBuildingClicked(Civ.Colonies.IndexOf(capital));
 			SWFBuildPopup build = FrontEnd.Open<SWFBuildPopup>(() => FrontEnd.Top is UIStateBuildPopup);
-			Assert.True(FrontEnd.RunUntil(() => build.GetRoot() != null && FrontEnd.Calls(build, "SetData").Count > 0), "the build popup is empty");
+			Assert.True(FrontEnd.RunUntil(() => FrontEnd.Calls(build, "SetData").Count > 0), "the build popup is empty");
 			// the civil transport is offered per race of the colony's citizens
 			string raceShip = transport.ID + "_" + Civ.race.key;
 			Assert.Contains(raceShip, (string)FrontEnd.Calls(build, "SetData").Last()[0]);

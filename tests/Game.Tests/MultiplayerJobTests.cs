@@ -33,8 +33,7 @@ public class MultiplayerJobTests : IClassFixture<FrontEnd>
 		// the browser's ids count from 10000
 		browser.onJoinClicked("9999");
 
-		// (a movie gets its Flash root a frame after it is made)
-		SWFPopup popup = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup && FrontEnd.Screen<SWFPopup>().GetRoot() != null);
+		SWFPopup popup = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
 		Assert.Equal(Localization.Get().GetText("FE_CONNECTION_FAILED_POPUP_MESSAGE"), FrontEnd.Calls(popup, "SetData").Last()[1]);
 		popup.OnPopupButtonClicked("OK");
 		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateBrowser));

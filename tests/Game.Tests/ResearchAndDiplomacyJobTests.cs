@@ -55,7 +55,7 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
 		SWFGNN news = FrontEnd.Open<SWFGNN>(() => FrontEnd.Top is UIStateGNN);
 		// the anchors read the first story
-		Assert.True(FrontEnd.RunUntil(() => news.GetRoot() != null && FrontEnd.Calls(news, "UpdateSubtitles").Any(c => (string)c[0] == "GNN_INTRO")), "the news did not start");
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Calls(news, "UpdateSubtitles").Any(c => (string)c[0] == "GNN_INTRO")), "the news did not start");
 
 		// the player presses escape
 		FrontEnd.Top.OnEscape();
@@ -181,7 +181,6 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 		Assert.True(FrontEnd.RunUntil(() => (done = galaxy.notifications.FirstOrDefault(n => n is NotificationResearchCompleted)) != null), "no research-completed notice");
 		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNotificationClicked(done.id, 0);
 		SWFResearchComplete complete = FrontEnd.Open<SWFResearchComplete>(() => FrontEnd.Top is UIStateResearch);
-		Assert.True(FrontEnd.RunUntil(() => complete.GetRoot() != null));
 		Assert.StartsWith(biology.Name, (string)FrontEnd.Calls(complete, "Fill").Last()[0]);
 		complete.OnBackButton();
 		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));

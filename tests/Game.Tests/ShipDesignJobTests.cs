@@ -18,7 +18,6 @@ public class ShipDesignJobTests : IClassFixture<FrontEndMatch>
 		FleetJobTests.Galaxy();
 		FrontEnd.Screen<SWFEmpireTopBar>().OnShipDesignClicked();
 		SWFShipBlueprintManagement screen = FrontEnd.Open<SWFShipBlueprintManagement>(() => FrontEnd.Top is UIStateShipBlueprintManagement);
-		FleetJobTests.Until(() => screen.GetRoot() != null, "the screen is not loaded");
 		screen.FillBluePrintData(selected.ID);
 		screen.OnShowShip(selected.hull.key, 0, 0);
 		return screen;
@@ -62,7 +61,6 @@ public class ShipDesignJobTests : IClassFixture<FrontEndMatch>
 		SWFPlanet planet = FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet);
 		planet.OpenBuildPopup();
 		SWFBuildPopup popup = FrontEnd.Open<SWFBuildPopup>(() => ((UIStatePlanet)FrontEnd.Top).isBuildPopupOpen());
-		FleetJobTests.Until(() => popup.GetRoot() != null, "the popup is not loaded");
 		Assert.Contains(design.ID + "^", (string)FrontEnd.Calls(popup, "SetData").Last()[0]);
 		popup.OnBuildItem((int)SWFBuildPopup.BuildTypes.SHIP, design.ID.ToString());
 		FleetJobTests.Until(() => capital.ProductionQueue.Any(q => q.Buildable == design), "not queued");

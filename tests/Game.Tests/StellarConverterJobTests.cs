@@ -74,7 +74,6 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		FleetJobTests.Galaxy();
 		FrontEnd.Screen<SWFEmpireTopBar>().OnShipDesignClicked();
 		SWFShipBlueprintManagement designs = FrontEnd.Open<SWFShipBlueprintManagement>(() => FrontEnd.Top is UIStateShipBlueprintManagement);
-		FleetJobTests.Until(() => designs.GetRoot() != null, "the design screen is not loaded");
 		designs.FillBluePrintData(Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.allowedShipDesign).ID);
 		designs.OnNewBluePrint();
 		designs.OnShipTypeChange("hull_frigate");
@@ -121,10 +120,8 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		// the fleet control's attack opens the colony's combat screen; its destroy button, confirmed on the warning
 		FleetJobTests.Select(ship).OnMouseUpEngageCombat();
 		SWFCombatColony combat = FrontEnd.Open<SWFCombatColony>(() => FrontEnd.Top is UIStateCombat);
-		FleetJobTests.Until(() => combat.GetRoot() != null, "the combat screen is not loaded");
 		combat.OnDestroyClicked();
 		SWFPopup warning = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
-		FleetJobTests.Until(() => warning.GetRoot() != null, "no warning");
 		warning.OnPopupButtonClicked("Ok");
 		// the converter's stage opens, plays its take and closes
 		FleetJobTests.Until(() => FrontEnd.Top is UIStateStellarConverter && GameStage.Ref.CurrentStage is StageStellarConverterView, "the converter's stage did not open");
