@@ -66,6 +66,8 @@ static class Stages
 		GameObject camera = Scenes.Child(scene, "CameraController", typeof(GalaxyCamera));
 		stage.controller = camera;
 		stage.galaxyCameraController = camera.GetComponent<GalaxyCamera>();
+		// the map's keys, hover and clicks (its Start finds the stage and both fleet-icon managers)
+		Scenes.Child(scene, "UserInput", typeof(GalaxyViewUserInput));
 		GameObject fleets = Scenes.Child(scene, "Fleets", typeof(VisualFleetsManager), typeof(StarSystemFleetsManager), typeof(GalaxyFleetsManager));
 		stage.fleetsManager = fleets.GetComponent<VisualFleetsManager>();
 		stage.fleetIcons3D = fleets.GetComponent<StarSystemFleetsManager>();

@@ -7,9 +7,10 @@ using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Settlements;
 using GameCore.Utils;
+using UnityEngine;
 using Xunit;
 
-// The fleets ordered on the map and through the fleet control, on one quick match.
+// The fleets ordered on the map and through the fleet control, and the map's cheat keys, on one quick match.
 [TestCaseOrderer("WrittenOrder", "Game.Tests")]
 public class FleetJobTests : IClassFixture<FrontEndMatch>
 {
@@ -217,6 +218,31 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 		FrontEnd.Open<SWFFleetScrapPopup>(() => FrontEnd.Top is GenericUIState).OnPopupConfirmed(1);
 		Until(() => frigate.IsDeleted(), "not scrapped");
 		Assert.Equal(credits + value, Civ.billionCredits);
+		Assert.Empty(FrontEnd.Errors);
+	}
+
+	// Alt+M held on the map (let go once done, or after the seconds) gives the player's empire a thousand credits, with
+	// the UCP setting cheatsOn on only.
+	static bool AltM(Func<bool> done, double seconds)
+	{
+		EngineHost.SetKey(KeyCode.LeftAlt, true);
+		EngineHost.SetKey(KeyCode.M, true);
+		bool result = FrontEnd.RunUntil(done, seconds);
+		EngineHost.SetKey(KeyCode.M, false);
+		EngineHost.SetKey(KeyCode.LeftAlt, false);
+		EngineHost.RunFrame();
+		return result;
+	}
+
+	[Fact]
+	public void CheatKeyOnTheMapGivesCreditsWithTheCheatsOn()
+	{
+		Galaxy();
+		float credits = Civ.billionCredits;
+		UserSettings.GetSettings(UserSettings.Type.UCP).Set("cheatsOn", true);
+		Assert.True(AltM(() => Civ.billionCredits == credits + 1000, 30), "no credits");
+		UserSettings.GetSettings(UserSettings.Type.UCP).Set("cheatsOn", false);
+		Assert.False(AltM(() => Civ.billionCredits != credits + 1000, 2), "credits with the cheats off");
 		Assert.Empty(FrontEnd.Errors);
 	}
 }
