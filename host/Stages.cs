@@ -136,6 +136,14 @@ static class Stages
 		Placeholders.Add(Placeholders.Fill(line, "lineFull"), typeof(MeshFilter));
 		Placeholders.Fill(stage.galaxyCameraController, "activeMgr");
 		Placeholders.Fill(stage.galaxyCameraController.activeMgr, "ptraffic", "setup", "colonyLights", "outpost", "ships", "satellites");
+		// the close-up a combat away from a planet spawns (GalaxyCamera.SetCombatLock: a star, an asteroid field, a warp
+		// gate, an Antaran relic or portal): the camera whose pose the view takes, the spot the ships circle
+		// (CombatVisualization.CreateShip)
+		GameObject closeUp = Placeholders.Prefab("CombatCloseUp");
+		Scenes.Child(closeUp, "Camera", typeof(Camera));
+		Scenes.Child(closeUp, "ShipsPosition");
+		GalaxyCamera galaxyCamera = stage.galaxyCameraController;
+		galaxyCamera.combatPrefabGeneric = galaxyCamera.combatPrefabAsteroid = galaxyCamera.combatPrefabWarpGate = galaxyCamera.combatPrefabAntaranRelic = galaxyCamera.combatPrefabAntaranPortal = closeUp;
 		Placeholders.Fill(stage.planetFactory, "setup");
 		stage.planetFactory.planetBasePrefab = Placeholders.Prefab("Planet", typeof(PlanetInfo), typeof(PlanetVisual));
 		stage.planetFactory.satelliteBasePrefab = Placeholders.Prefab("Satellite", typeof(PlanetInfo), typeof(SatelliteVisual));

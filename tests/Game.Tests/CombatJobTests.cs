@@ -8,7 +8,8 @@ using Backend.Galaxy;
 using Backend.Tactical;
 using Xunit;
 
-// The combat screens on one quick match: the player's frigates beside an AI fleet, engaged from the fleet control.
+// The combat screens on one quick match: the player's frigates beside an AI fleet at a star, engaged from the fleet
+// control.
 [TestCaseOrderer("WrittenOrder", "Game.Tests")]
 public class CombatJobTests : IClassFixture<FrontEndMatch>
 {
@@ -18,20 +19,22 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 
 	static StageGalaxyView Map { get { return GameStage.Ref.GetStage<StageGalaxyView>(); } }
 
-	// The frigates put beside an AI fleet (a set-up: the fleet's own jump, Fleet.Teleport, made in the server's universe
-	// and the player's as the game makes a move in both; reaching one by play takes tens of turns), the first contact's
-	// audience and the news answered in the end of a turn; then the fleet engaged with the fleet control's button, the
-	// warning of war accepted.
+	// The frigates and an AI fleet put at a star that no empire claims, away from the planets (a set-up: the fleets' own
+	// jump, Fleet.Teleport, made in the server's universe and the player's as the game makes a move in both; reaching one
+	// by play takes tens of turns), the first contact's audience and the news answered in the end of a turn; then the
+	// fleet engaged with the fleet control's button, the warning of war accepted.
 	static SWFCombatFleet Engage()
 	{
 		Fleet mine = Civ.fleets.First(f => f.Ships.Any(s => s.blueprint.hull.key == "hull_frigate"));
-		for (int turn = 0; turn < 3 && !mine.CanAttackFleet(); turn++)
+		for (int turn = 0; turn < 3 && !(mine.CanAttackFleet() && mine.orbiting is Star); turn++)
 		{
 			Fleet target = PlayerMatch.Universe.MajorCivilizations.Where(c => c != Civ).SelectMany(c => c.fleets).First(f => f.orbiting != null && !f.InTransit() && f.Ships.Count > 0);
-			PlayerMatch.InBoth(u => u.GetObject<Fleet>(mine.ID).Teleport(u.GetObject<NavigationNode>(target.orbiting.ID), u.GetObject<NavigationNode>(mine.orbiting.ID)));
+			Star star = PlayerMatch.Universe.stars.First(s => !PlayerMatch.Universe.MajorCivilizations.Any(c => s.ClaimedBy(c)) && !s.IsMonsterSystem());
+			foreach (Fleet fleet in new[] { target, mine })
+				PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(star.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
 			FrontEnd.EndTurn();
 		}
-		Assert.True(mine.CanAttackFleet(), "no AI fleet to attack");
+		Assert.True(mine.CanAttackFleet() && mine.orbiting is Star, "no AI fleet to attack at a star");
 		return Attack(mine);
 	}
 
