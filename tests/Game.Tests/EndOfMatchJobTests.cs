@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Backend.Core;
 using Xunit;
@@ -12,6 +13,9 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 	public void TurnLimitShowsTheWinnersPopupThatEndsTheMatch()
 	{
 		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
+		// a hall of fame of one row, as the game writes its own, that the winner's score beats
+		string hallOfFame = TimelineManager.Get().GetSavesFolder() + "/HallOfFame.ucp";
+		File.WriteAllText(hallOfFame, "Orbitron|RACE_TYPE_SILICOID_RACE_NAME|DIFFICULTY_HARD|0");
 		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
 		FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
 		SWFRaceSelection races = FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection);
@@ -37,8 +41,20 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		// the end of the camera's fade-out (nothing is rendered here, so the fade itself never ends)
 		VelnotoGame.Get().Endframe();
 		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu && VelnotoGame.Get().GetState() == GameState.Menu), "not back in the main menu");
-		// the first victory on a machine finds no hall of fame yet; the game then starts from its own table and writes it
-		Assert.Empty(FrontEnd.Errors.Where(e => e != "HallOfFame.cfg not found!"));
+		Assert.Empty(FrontEnd.Errors);
+
+		// the winner's row holds the keys the hall of fame (on the single-player screen) shows translated
+		Assert.Contains("|RACE_TYPE_HUMAN_RACE_NAME|DIFFICULTY_AVERAGE|", File.ReadAllText(hallOfFame).Split('^')[0]);
+		FrontEnd.Open<SWFMainMenu>(() => FrontEnd.Top is UIStateMainMenu && MainMenuController.Get() != null).onSinglePlayerClicked();
+		FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).OnQuickMatchClicked(true);
+		SWFPopup hall = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
+		string shown = (string)FrontEnd.Calls(hall, "SetData").Last()[1];
+		Assert.Contains("<br>Humans", shown);
+		Assert.Contains("<br>Average", shown);
+		Assert.DoesNotContain("RACE_TYPE_", shown);
+		hall.OnPopupButtonClicked("OnPopupCancel");
+		// the next match finds no hall of fame, as before
+		File.Delete(hallOfFame);
 	}
 
 	[Fact]

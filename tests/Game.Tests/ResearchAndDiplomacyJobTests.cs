@@ -185,7 +185,18 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 		complete.OnBackButton();
 		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
 		Assert.Equal(goal, research.CurrentResearch);
+
+		// the learned tech chosen on the tech tree leaves the research under way
+		ResearchScreen().OnBtnViewTechTreeClicked();
+		tree = FrontEnd.Open<SWFTechTree>(() => FrontEnd.Top is UIStateTechTree);
+		tree.OnTechInvestigate(biology.key);
+		Assert.True(FrontEnd.RunUntil(() => research.FutureResearch == biology && ServerCiv.research.FutureResearch == biology), "the learned tech was not sent");
+		tree.OnDoneClicked();
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
+		Assert.Equal(goal, research.CurrentResearch);
+		Assert.Equal(goal, ServerCiv.research.CurrentResearch);
 		Assert.Empty(LoggedBy(ResearchScreens));
+		Assert.Empty(LoggedBy("Backend.Research.ResearchComponent"));
 	}
 
 	[Fact]

@@ -64,7 +64,8 @@ namespace Backend.Core
         {
             foreach (HallOfFamePlayer player in players.Where(p => !p.saved))
             {
-                player.rank = TimelineManager.Get().AddHallOfFameScore(player.emperorName, player.raceName, SerializedData<Difficulty>.Get(player.difficultyKey).name, (int)player.score);
+                // The race and the difficulty go in as the localization keys the table's own rows hold.
+                player.rank = TimelineManager.Get().AddHallOfFameScore(player.emperorName, "RACE_TYPE_" + player.portraitName.ToUpper() + "_RACE_NAME", player.difficultyKey.ToUpper(), (int)player.score);
                 player.saved = true;
             }
         }

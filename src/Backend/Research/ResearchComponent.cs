@@ -610,10 +610,11 @@ namespace Backend.Research
                 if (this.futureResearch == null)
                     return;
                 List<Technology> techChain = this.GetRequiredTechnologies(this.futureResearch);
-                // Throws if the target is null; otherwise the chain holds at least the target
-                // while it is not completed. Index 0 is the one with the lowest x (then y), which
-                // is taken as the tree position.
-                this.CurrentResearch = techChain[0];
+                // Throws if the target is null. The chain holds at least the target while it is
+                // not completed; a completed target leaves the research as it is. Index 0 is the
+                // one with the lowest x (then y), which is taken as the tree position.
+                if (techChain.Count > 0)
+                    this.CurrentResearch = techChain[0];
             }
         }
 
