@@ -280,7 +280,13 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 	public void ColonyShipSettlesAFreePlanetFromItsScreen()
 	{
 		StageGalaxyView map = GameStage.Ref.GetStage<StageGalaxyView>();
-		Ship colonyShip = Civ.fleets.Select(f => f.GetColonyShip()).First(s => s != null);
+		// a colony ship bought at the home planet, a citizen aboard
+		ShipBlueprint design = Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.key == "hull_colony_ship");
+		PlayerMatch.Send(new Backend.Cheats.CheatCredits(Civ.ID), () => Civ.billionCredits >= Home.GetBuyingPrice(design));
+		StellarConverterJobTests.Queue(SWFBuildPopup.BuildTypes.SHIP, design.ID.ToString()).OnItemBought();
+		Until(() => Home.ProductionQueue[0].queueItem.IsBought, "not bought");
+		FleetJobTests.EndTurnsUntil(() => Civ.fleets.Any(f => f.Ships.Any(s => s.blueprint == design && s.Passenger != null)), "no colony ship built", 2);
+		Ship colonyShip = Civ.fleets.SelectMany(f => f.Ships).First(s => s.blueprint == design && s.Passenger != null);
 		Fleet fleet = colonyShip.GetFleet();
 		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.IsColonizable(Civ) && p.Settlement == null && fleet.CanTravelTo(p)).OrderBy(p => FleetJobTests.Eta(fleet, p)).First();
 		int colonies = Civ.colonies.Count;

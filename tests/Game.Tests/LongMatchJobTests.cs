@@ -174,11 +174,19 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 			Leader held = Civ.leaders.FirstOrDefault(l => l.OnHold && hired(l.PostTypeAllowed) == null && Civ.billionCredits >= l.GetCost(Civ));
 			if (held == null || !Civ.leaders.Any(l => l.Hired))
 				continue;
+			// with less money than the leader costs the screen's hire button is off; with enough, the hire pays the cost
+			float credits = Civ.billionCredits, cost = held.GetCost(Civ);
+			Assert.True(cost > 0, "the leader costs nothing");
+			PlayerMatch.InBoth(u => u.GetCivilizationByID(Civ.ID).billionCredits = cost - 1);
 			FrontEnd.Screen<SWFEmpireTopBar>().OnLeadersClick();
 			SWFLeaders screen = FrontEnd.Open<SWFLeaders>(() => FrontEnd.Top is UIStateLeaders);
+			Assert.True(FrontEnd.RunUntil(() => FrontEnd.Calls(screen, "FillLeaders").Count > 0), "no leaders shown");
+			Assert.Contains("@TOOLTIP_LEADER_NOT_ENOUGH_MONEY@False@", (string)FrontEnd.Calls(screen, "FillLeaders").Last()[0]);
+			PlayerMatch.InBoth(u => u.GetCivilizationByID(Civ.ID).billionCredits = credits);
 			screen.OnLeaderSelected(held.ID);
 			screen.OnHireClicked();
 			Assert.True(FrontEnd.RunUntil(() => held.Hired), "not hired on the leaders screen");
+			Assert.Equal(credits - cost, Civ.billionCredits);
 			Assert.True(FrontEnd.RunUntil(() => { Answer(); return FrontEnd.InGame(); }), "the leaders screen stayed");
 		}
 		Leader governor = hired(Leader.PostType.Colony), captain = hired(Leader.PostType.Ship);
