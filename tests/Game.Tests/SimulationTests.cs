@@ -92,6 +92,7 @@ public class SimulationTests : IClassFixture<SimulationMatch>
 		Assert.All(Majors(u).SelectMany(c => c.colonies), c => Assert.All(Enumerable.Range(1, c.MaxPopulation), n => Assert.False(float.IsNaN(c.GetRequiredLifePoints(n)))));
 		int lastStartShip = Majors(match.Start).SelectMany(c => c.fleets).SelectMany(f => f.Ships).Max(s => s.ID);
 		Assert.Contains(Majors(u).SelectMany(c => c.fleets).SelectMany(f => f.Ships), s => s.ID > lastStartShip);
+		Assert.Contains(Majors(u), c => c.ID != Client.GetLocalPlayerCivilization().ID && c.Leaders.Any(l => l.Hired));
 		Assert.All(Majors(u), civ =>
 		{
 			MajorCivilization before = Majors(match.Start).Single(c => c.ID == civ.ID);
