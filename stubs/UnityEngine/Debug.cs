@@ -10,7 +10,9 @@ namespace UnityEngine
 
 		static void Write(LogType type, string message, string stackTrace)
 		{
-			Console.WriteLine("[" + type + "] " + message + (type == LogType.Exception ? "\n" + stackTrace : ""));
+			// At the program's exit a finalizer may log after the runtime has closed the console's stream.
+			try { Console.WriteLine("[" + type + "] " + message + (type == LogType.Exception ? "\n" + stackTrace : "")); }
+			catch (NotSupportedException) { }
 			Application.RaiseLog(message, stackTrace, type);
 		}
 
