@@ -76,6 +76,9 @@ public static class Scenes
 		{
 			menu.Cameras[i] = Child(root, "Camera " + (MainMenuController.CameraState)i, typeof(Camera), typeof(DepthOfFieldScatter));
 			menu.ShowHideObjects[i] = Child(root, "Show " + (MainMenuController.CameraState)i);
+			// each screen's view from its own spot around the set, so the main camera glides over frames from one to the next
+			menu.Cameras[i].transform.localRotation = Quaternion.Euler(10f, 20f + 35f * i, 0f);
+			menu.Cameras[i].transform.localPosition = menu.Cameras[i].transform.localRotation * new Vector3(0f, 0f, -20f);
 		}
 		Set(menu, "mainMenuCamera", Child(root, "Main Menu Camera", typeof(Camera), typeof(DepthOfFieldScatter)).GetComponent<Camera>());
 		menu.emperorContainer = Child(root, "Emperors").transform;

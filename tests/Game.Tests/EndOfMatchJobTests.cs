@@ -17,9 +17,7 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		SWFRaceSelection races = FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection);
 		races.OnRaceSelected("race_humans", string.Empty);
 		races.OnNextClicked();
-		// the server answers while the menu camera glides to the match setup
-		System.Threading.Thread.Sleep(500);
-		SWFMatchSetup setup = FrontEnd.Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+		SWFMatchSetup setup = FrontEnd.GlideTo<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
 		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetUniverse().GetPlayers().Count == Client.GetRecommendedPlayersForCurrentConfig()));
 		setup.OnEndTurnsChanged(true, "2");
 		setup.OnBtnStartGameClicked();

@@ -103,6 +103,19 @@ public class FrontEnd : IDisposable
 		return Screen<T>();
 	}
 
+	// The screen the menu camera glides to, after frames as a display shows them (one each EngineHost.FrameStep of real
+	// time): the glide lasts as in the player's program, while the server thread answers a new match.
+	public static T GlideTo<T>(Func<bool> inState) where T : SWFMovie
+	{
+		var clock = Stopwatch.StartNew();
+		for (int frame = 1; !inState() && clock.Elapsed.TotalSeconds < 30; frame++)
+		{
+			EngineHost.RunFrame();
+			System.Threading.Thread.Sleep(Math.Max(0, (int)(frame * EngineHost.FrameStep * 1000 - clock.ElapsedMilliseconds)));
+		}
+		return Open<T>(inState);
+	}
+
 	public static int Turn { get { return Client.GetUniverse().turn; } }
 
 	public static bool InGame()

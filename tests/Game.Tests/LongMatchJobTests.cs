@@ -20,9 +20,7 @@ public class LongMatch : FrontEnd
 		SWFRaceSelection races = Open<SWFRaceSelection>(() => Top is UIStateRaceSelection);
 		races.OnRaceSelected("race_humans", string.Empty);
 		races.OnNextClicked();
-		// the server answers while the menu camera glides to the match setup
-		System.Threading.Thread.Sleep(500);
-		SWFMatchSetup setup = Open<SWFMatchSetup>(() => Top is UIStateMatchSetup);
+		SWFMatchSetup setup = GlideTo<SWFMatchSetup>(() => Top is UIStateMatchSetup);
 		Assert.True(RunUntil(() => Client.GetLocalPlayer() != null && Client.GetLocalPlayer().raceKey == "race_humans" && Client.GetUniverse().GetPlayers().Count == Client.GetRecommendedPlayersForCurrentConfig()));
 		setup.OnGameSpeedChanged("game_pace_fast");
 		setup.OnBtnStartGameClicked();

@@ -32,13 +32,6 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 		FrontEnd.Screen<SWFPopup>().OnPopupButtonClicked(button);
 	}
 
-	// The server answers the new match while the menu camera glides to the match set-up (the placeholder cameras stand
-	// at one spot, so here the glide would end at the next frame).
-	static void WhileTheCameraGlides()
-	{
-		System.Threading.Thread.Sleep(500);
-	}
-
 	static SWFInGameOptions InGameOptions()
 	{
 		FrontEnd.Screen<SWFEmpireTopBar>().OnOptions(true);
@@ -53,8 +46,7 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 		SWFRaceSelection races = FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection);
 		races.OnRaceSelected("race_klackon", string.Empty);
 		races.OnNextClicked();
-		WhileTheCameraGlides();
-		SWFMatchSetup setup = FrontEnd.Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+		SWFMatchSetup setup = FrontEnd.GlideTo<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
 		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetLocalPlayer().raceKey == "race_klackon"));
 
 		setup.CustomizeRace();

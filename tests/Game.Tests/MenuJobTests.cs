@@ -19,13 +19,6 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 		return JObject.Parse(File.ReadAllText(Path.Combine(Application.persistentDataPath, "UserSettings.json")));
 	}
 
-	// The server answers a new match (the player list, then the local player) while the menu camera glides to the match
-	// set-up; the placeholder cameras stand at one spot, so here the glide would end at the next frame.
-	static void WhileTheCameraGlides()
-	{
-		System.Threading.Thread.Sleep(500);
-	}
-
 	static void ClickPopup(string button)
 	{
 		FrontEnd.Screen<SWFPopup>().OnPopupButtonClicked(button);
@@ -146,10 +139,9 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 
 		races.OnRaceSelected("race_bulrathi", string.Empty);
 		races.OnNextClicked();
-		WhileTheCameraGlides();
-
-		FrontEnd.Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
-		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetLocalPlayer().raceKey == "race_bulrathi"));
+		SWFMatchSetup setup = FrontEnd.GlideTo<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+		// the screen's list of the seats, the player's own first
+		Assert.True(FrontEnd.RunUntil(() => (FrontEnd.Calls(setup, "FillRaces").Select(c => (string)c[0]).LastOrDefault() ?? "").StartsWith("race_bulrathi")));
 	}
 
 	[Fact]
@@ -159,8 +151,7 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
 		FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
 		FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection).OnRandomNextClicked();
-		WhileTheCameraGlides();
-		SWFMatchSetup setup = FrontEnd.Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+		SWFMatchSetup setup = FrontEnd.GlideTo<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
 
 		setup.OnDifficultyChanged("difficulty_hard");
 		setup.OnPiratesChanged(false);
