@@ -20,6 +20,9 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 
 	static Colony Home { get { return Civ.homePlanet.Colony; } }
 
+	// the home colony's citizens at the start, and the turns its planet screen told to the next
+	static int citizens, eta;
+
 	static void Until(Func<bool> done, string what)
 	{
 		Assert.True(FrontEnd.RunUntil(done), what);
@@ -89,6 +92,10 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNotificationClicked(idle.id, 0);
 		SWFPlanet planet = FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet);
 		Assert.Equal(Civ.homePlanet, ((UIStatePlanet)FrontEnd.Top).currentPlanet);
+		// under its default focus the screen tells the turns to the next citizen: a few, not hundreds
+		citizens = Home.Population;
+		eta = int.Parse(((string)FrontEnd.Calls(planet, "UpdateColonyProductionValues").Last()[0]).Split('|')[4]);
+		Assert.InRange(eta, 1, 15);
 
 		// the research focus, then a researcher dragged onto industry
 		int researchers = count(ProductionSquare.SquareType.Research);
@@ -110,6 +117,9 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Until(() => Civ.homeStar.Name == "Nova Prime", "the system kept its name");
 		Assert.StartsWith("Nova Prime ", Civ.homePlanet.Name);
 		Assert.IsType<UIStatePlanet>(FrontEnd.Top);
+		// the default focus again, for the growth the screen told
+		planet.OnColonyFocusChanged((int)Colony.FocusType.Balanced);
+		Until(() => Home.Focus == Colony.FocusType.Balanced, "the focus did not change");
 		Back();
 		Assert.Empty(FrontEnd.Errors);
 	}
@@ -182,6 +192,17 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Assert.Equal(credits + value, Civ.billionCredits);
 		ClearQueue(planet);
 		Back();
+	}
+
+	// back under the default focus, the home colony has its next citizen by the turn its planet screen told at the start
+	// (the turns come after the tests above, as their income would buy what those find too dear)
+	[Fact]
+	public void HomeColonyGrowsInTheTurnsItsPlanetScreenTold()
+	{
+		Galaxy();
+		while (FrontEnd.Turn < Math.Min(eta, 15))
+			FrontEnd.EndTurn();
+		Assert.Equal(citizens + 1, Home.Population);
 	}
 
 	[Fact]

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Backend;
 using Backend.Civilizations;
 using Backend.Core;
+using Backend.Galaxy.GalaxyModels;
 using Backend.MatchSetup;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -172,5 +174,35 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 		Assert.True(FrontEnd.RunUntil(() => ais() > 2));
 		setup.OnPlayersQtyChanged("2");
 		Assert.True(FrontEnd.RunUntil(() => ais() == 2));
+
+		// the size list offers the galaxy's sizes: a match set up small, then one set up large, gets the players and the
+		// stars of its size (the settings that a started match keeps for the next are put back after)
+		Dictionary<string, string> settings = new Dictionary<string, string>(UserSettings.GetSettings(UserSettings.Type.UCP).values);
+		foreach (string size in new[] { "small_circle_galaxy", "large_circle_galaxy" })
+		{
+			if (setup == null)
+			{
+				FrontEnd.MainMenu();
+				FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
+				FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
+				// the match just played is the save that a new match replaces
+				FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup).OnPopupButtonClicked("OnPopupOk");
+				FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection).OnRandomNextClicked();
+				// the server answers while the menu camera glides to the match setup
+				System.Threading.Thread.Sleep(500);
+				setup = FrontEnd.Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+				Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetUniverse().GetPlayers().Count == Client.GetRecommendedPlayersForCurrentConfig()));
+			}
+			ModelledGalaxyData data = SerializedData<GalaxyType>.Get("galaxy_circle").GetGalaxySize(size);
+			Assert.Contains(size, (string)FrontEnd.Calls(setup, "FillGameSettings").Last()[0]);
+			setup.OnGalaxySizeChanged(size);
+			Assert.True(FrontEnd.RunUntil(() => server().galaxySize == size && Client.GetUniverse().GetPlayers().Count == data.RecommendedPlayerCount));
+			setup.OnBtnStartGameClicked();
+			FrontEnd.Open<SWFLoadingScreen>(() => FrontEnd.Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1).OnKeyPressed();
+			FrontEnd.InGameAt(0);
+			Assert.InRange((uint)Client.GetUniverse().stars.Count, data.MinStarCount, data.MaxStarCount);
+			setup = null;
+		}
+		UserSettings.GetSettings(UserSettings.Type.UCP).values = settings;
 	}
 }

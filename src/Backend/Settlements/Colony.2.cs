@@ -354,11 +354,13 @@ namespace Backend.Settlements
             {
                 populationGrowthMultiplier = 1 + universe.populationGrowthSpeed.value;
             }
-            // The base term ((realSize / ((maxPop - 2) / 2)) ^ INCREMENTAL_GROWTH_FACTOR - 1) runs
-            // from -1 at newSize 2 upwards. Example: with maxPop 12 and newSize 7, realSize is 5, so
-            // the base is (5/5)^f - 1 = 0 and the requirement equals minRequiredFood times the
-            // multipliers.
-            return (float)(ColonizedPlanet.Size.minRequiredFood + (Math.Pow(realSize / ((maxPop - 2f) / 2f), INCREMENTAL_GROWTH_FACTOR) - 1f) * differencialPerLevel) * GetTotalPopulationGrowthMultiplier() * populationGrowthMultiplier;
+            // The base term (realSize / ((maxPop - 2) / 2) - 1) runs from -1 at newSize 2 to about
+            // +1 at MaxPopulation. Example: with maxPop 12 and newSize 7, realSize is 5, so the
+            // base is 5/5 - 1 = 0 and the requirement equals minRequiredFood times the
+            // multipliers. A negative base is raised by its size and keeps its sign, as Math.Pow
+            // with a fractional INCREMENTAL_GROWTH_FACTOR returns NaN for it.
+            float growthBase = realSize / ((maxPop - 2f) / 2f) - 1f;
+            return (float)(ColonizedPlanet.Size.minRequiredFood + Math.Sign(growthBase) * Math.Pow(Math.Abs(growthBase), INCREMENTAL_GROWTH_FACTOR) * differencialPerLevel) * GetTotalPopulationGrowthMultiplier() * populationGrowthMultiplier;
         }
 
         public float GetTotalPopulationGrowthMultiplier()
