@@ -179,9 +179,7 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 				// the match just played is the save that a new match replaces
 				FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup).OnPopupButtonClicked("OnPopupOk");
 				FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection).OnRandomNextClicked();
-				// the server answers while the menu camera glides to the match setup
-				System.Threading.Thread.Sleep(500);
-				setup = FrontEnd.Open<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+				setup = FrontEnd.GlideTo<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
 				Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetUniverse().GetPlayers().Count == Client.GetRecommendedPlayersForCurrentConfig()));
 			}
 			ModelledGalaxyData data = SerializedData<GalaxyType>.Get("galaxy_circle").GetGalaxySize(size);
