@@ -308,8 +308,12 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Until(() => Home.ProductionQueue[0].queueItem.IsBought, "not bought");
 		FleetJobTests.EndTurnsUntil(() => Civ.fleets.Any(f => f.Ships.Any(s => s.blueprint == design && s.Passenger != null)), "no colony ship built", 2);
 		Ship colonyShip = Civ.fleets.SelectMany(f => f.Ships).First(s => s.blueprint == design && s.Passenger != null);
-		Fleet fleet = colonyShip.GetFleet();
-		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.IsColonizable(Civ) && p.Settlement == null && fleet.CanTravelTo(p)).OrderBy(p => FleetJobTests.Eta(fleet, p)).First();
+		Func<IEnumerable<Planet>> free = () => PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.IsColonizable(Civ) && p.Settlement == null && colonyShip.GetFleet().CanTravelTo(p));
+		// with no free planet in its reach (a fleet's path takes only the planets its empire has found), a scout explores first
+		if (!free().Any())
+			FleetJobTests.Select(Civ.fleets.SelectMany(f => f.Ships).First(s => s.blueprint.CanAutoExplore())).OnMouseUpAutoExplore();
+		FleetJobTests.EndTurnsUntil(() => free().Any(), "no free planet in reach");
+		Planet planet = free().OrderBy(p => FleetJobTests.Eta(colonyShip.GetFleet(), p)).First();
 		int colonies = Civ.colonies.Count;
 		// the colony ship sent from the fleet control to the nearest free planet
 		FleetJobTests.Select(colonyShip);
