@@ -71,11 +71,11 @@ public class StageCinematicVictoryView : Stage
     private UIStateCinematicVictory uiState;
 
     /// <summary>
-    /// Diplomatic and Excellence victories never get a cinematic; every other type does.
+    /// Diplomatic and None victories never get a cinematic; every other type does.
     /// </summary>
     public static bool MustShowCinematicVictory(VictoryType victoryType)
     {
-        return victoryType != VictoryType.Excellence && victoryType != VictoryType.Diplomatic;
+        return victoryType != VictoryType.None && victoryType != VictoryType.Diplomatic;
     }
 
     void Awake()

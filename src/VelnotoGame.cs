@@ -462,9 +462,7 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 	/// </summary>
 	protected void CheckTurnSkipping()
 	{
-		// The notifications are weighed below (stopAutoTurnDueToNotification), so those that block the turn do not
-		// leave the auto-turn running with no turn passed.
-		if (this.CanPassTurn(false))
+		if (this.CanPassTurn())
 		{
 			if (Client.Get().OutOfSync && this.runningAutoTurn)
 			{

@@ -3,9 +3,9 @@ using System.Linq;
 using Backend.Core;
 using Xunit;
 
-// A single-player match set up with a turn limit on the match setup screen and played to it: the winner's popup comes
-// on top, and closing it ends the match; a victory that has its cinematic plays it before the popup, where the player
-// may play on.
+// A single-player match set up with a turn limit on the match setup screen and played to it: the winner's cinematic
+// plays, then the popup comes on top, and closing it ends the match; a victory that has its cinematic plays it before
+// the popup, where the player may play on.
 [TestCaseOrderer("WrittenOrder", "Game.Tests")]
 public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 {
@@ -30,9 +30,14 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		Assert.Equal(2, Client.GetUniverse().ExcellenceVictoryTurnLimit);
 		FrontEnd.EndTurn();
 
-		// the last turn: the best score wins at its end
+		// the last turn: the best score wins at its end, and its cinematic plays before the popup
 		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
-		Assert.True(FrontEnd.RunUntil(() => { FrontEnd.Answer(); return FrontEnd.Top is UIStateEndGamePopup; }, 60), "no winner's popup, on top: " + FrontEnd.Top.GetType().Name);
+		Assert.True(FrontEnd.RunUntil(() => { FrontEnd.Answer(); return FrontEnd.Top is UIStateCinematicVictory; }, 60), "no cinematic, on top: " + FrontEnd.Top.GetType().Name);
+		// the hall of fame that the winner's score enters, then the winner's popup
+		SWFPopup entered = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
+		Assert.Equal("FE_HALL_OF_FAME", (string)FrontEnd.Calls(entered, "SetData").Last()[0]);
+		entered.OnPopupButtonClicked("OnPopupCancel");
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateEndGamePopup), "no winner's popup, on top: " + FrontEnd.Top.GetType().Name);
 		SWFVictoryPopup popup = FrontEnd.Open<SWFVictoryPopup>(() => true);
 		Assert.Contains("_VICTORY_EXCELLENCE_DESCRIPTION", (string)FrontEnd.Calls(popup, "SetData").Last()[0]);
 		popup.OnBtnBackClicked();

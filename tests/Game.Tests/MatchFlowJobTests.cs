@@ -133,6 +133,32 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 		var clock = System.Diagnostics.Stopwatch.StartNew();
 		FrontEnd.RunUntil(() => clock.Elapsed.TotalSeconds > 5);
 		Assert.Equal(turn, FrontEnd.Turn);
+
+		// a blocking notification (a colony with nothing to build) holds the running auto-turn until it is dealt with
+		Colony home = civ.Colonies.First();
+		map.ChangeToPlanetView(home.ColonizedPlanet.ID);
+		FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet).OnClearQueue();
+		Assert.True(FrontEnd.RunUntil(() => home.ProductionQueue.Length == 0));
+		FrontEnd.Top.OnEscape();
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
+		autoTurn.OnAutoTurnClicked(true);
+		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
+		Assert.True(FrontEnd.RunUntil(() => { if (FrontEnd.Top is UIStateGNN) FrontEnd.Top.OnEscape(); return FrontEnd.Turn == turn + 1 && FrontEnd.InGame() && map.HasBlockingNotifications(); }, 60), "turn " + FrontEnd.Turn);
+		clock.Restart();
+		FrontEnd.RunUntil(() => clock.Elapsed.TotalSeconds > 5);
+		Assert.Equal(turn + 1, FrontEnd.Turn);
+		Assert.True(VelnotoGame.Get().IsRunningAutoTurn());
+		map.ChangeToPlanetView(home.ColonizedPlanet.ID);
+		FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet).OpenBuildPopup();
+		FrontEnd.Open<SWFBuildPopup>(() => ((UIStatePlanet)FrontEnd.Top).isBuildPopupOpen()).OnBuildItem((int)SWFBuildPopup.BuildTypes.STRUCTURE, home.GetAvailableStructures().OrderByDescending(t => t.GetProductionCost(Client.GetUniverse())).First().key);
+		Assert.True(FrontEnd.RunUntil(() => home.ProductionQueue.Length > 0));
+		FrontEnd.Top.OnEscape();
+		FrontEnd.Top.OnEscape();
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
+		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
+		Assert.True(FrontEnd.RunUntil(() => { if (FrontEnd.Top is UIStateGNN) FrontEnd.Top.OnEscape(); return FrontEnd.Turn >= turn + 3; }, 90), "turn " + FrontEnd.Turn);
+		autoTurn.OnAutoTurnClicked(false);
+		Assert.True(FrontEnd.RunUntil(() => { if (FrontEnd.Top is UIStateGNN) FrontEnd.Top.OnEscape(); return FrontEnd.InGame() && Client.Get().ClientCanPassTurn(); }, 60));
 	}
 
 	[Fact]

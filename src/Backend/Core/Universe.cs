@@ -3801,6 +3801,7 @@ namespace Backend.Core
       Diplomatic = 3,
       Economic = 4,
       Antarans = 5,
+      None = 6,
     }
   }
 }
