@@ -128,13 +128,16 @@ public class FrontEnd : IDisposable
 		Assert.True(RunUntil(() => InGame() && Turn == turn, 60), "turn " + Turn + ", on top: " + Top.GetType().Name);
 	}
 
-	// A quick match from the main menu, as the player starts one: the player presses a key once the loading is done and
-	// the server's player list naming the civilizations is in.
+	// A quick match from the main menu, as the player starts one: the player confirms that it replaces the match left
+	// (its working save), and presses a key once the loading is done and the server's player list naming the
+	// civilizations is in.
 	public static void QuickMatch()
 	{
 		MainMenu();
 		Screen<SWFMainMenu>().onSinglePlayerClicked();
 		Open<SWFSinglePlayer>(() => Top is UIStateSinglePlayer).OnQuickMatchClicked(false);
+		if (RunUntil(() => Top is UIStatePopup || Top is UIStateLoading) && Top is UIStatePopup)
+			Open<SWFPopup>(() => Top is UIStatePopup).OnPopupButtonClicked("OnPopupOk");
 		Open<SWFLoadingScreen>(() => Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1).OnKeyPressed();
 		InGameAt(0);
 	}

@@ -5,13 +5,16 @@ using Backend.Fleets;
 using Backend.Galaxy;
 using Xunit;
 
-// An independent planet met, settled beside and invested in through the map and its popup, on a quick match.
+// An independent planet met, settled beside and invested in through the map and its popup, on a quick match: the
+// production it adds to the protector's colony in its system.
 public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 {
 	// the test checks the errors logged on its own path
 	public IndependentsJobTests() { lock (FrontEnd.Errors) FrontEnd.Errors.Clear(); }
 
 	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
+
+	const string Production = "system_colonies_production";
 
 	static StageGalaxyView Map { get { return GameStage.Ref.GetStage<StageGalaxyView>(); } }
 
@@ -60,15 +63,17 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 	[Fact]
 	public void ProtectorInvestsFromTheIndependentPlanetsPopup()
 	{
-		// a free planet to settle in a minor civilization's system (a new quick match while the map has none)
+		// a free planet to settle in the system of a minor civilization whose protection adds production (a new quick match
+		// while the map has none)
 		Planet site = null;
-		for (int match = 0; match < 5 && site == null; match++)
+		for (int match = 0; match < 20 && site == null; match++)
 		{
 			if (match > 0)
 				FrontEnd.QuickMatch();
-			site = PlayerMatch.Universe.IndependentCivilizations.SelectMany(m => m.homePlanet.GetStar().planets)
+			site = PlayerMatch.Universe.IndependentCivilizations.Where(m => m.GetBonusValue(Production) > 0).SelectMany(m => m.homePlanet.GetStar().planets)
 				.Where(p => p.Settlement == null && p.IsColonizable(Civ)).OrderBy(p => (p.GetStar().position - Civ.homeStar.position).Length()).FirstOrDefault();
 		}
+		Assert.True(site != null, "no producing minor civilization with a free planet in its system");
 		Ship colonyShip = Civ.fleets.Select(f => f.GetColonyShip()).First(s => s != null);
 		AutoBuild();
 		IndependentCivilization minor = site.GetStar().GetCivilizations().OfType<IndependentCivilization>().First();
@@ -90,6 +95,9 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 		FleetJobTests.Until(() => site.Colony != null, "no colony");
 		AutoBuild();
 		FleetJobTests.EndTurnsUntil(() => minor.IsProtector(Civ), "not the protector", 10, Answer);
+		// the protected minor civilization adds production to the protector's colony in its system
+		float bonus = site.Colony.GetProductionFromIndependentAllies();
+		Assert.True(bonus > 0, "no production from the protected minor civilization");
 
 		// invested from the popup once the credits pay for it; the popup shows the next level
 		float cost = minor.GetInvestRequiredCredits();
@@ -102,6 +110,7 @@ public class IndependentsJobTests : IClassFixture<FrontEndMatch>
 		Assert.Equal(credits - cost, Civ.billionCredits);
 		FrontEnd.Screen<SWFIndependentPlanet>().OnBtnBackClicked();
 		Assert.Equal("2", Popup(minor)[7]);
+		Assert.True(site.Colony.GetProductionFromIndependentAllies() > bonus, "the investment added no production");
 		FleetJobTests.Galaxy();
 		Assert.Empty(FrontEnd.Errors);
 	}

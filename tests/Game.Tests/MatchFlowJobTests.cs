@@ -53,6 +53,10 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 		SWFCustomRacePopup popup = FrontEnd.Open<SWFCustomRacePopup>(() => FrontEnd.Top is UIStateCustomRacePopup);
 		RacialPerk perk = SerializedData<RacialPerk>.ToArray().First(p => p.levels.Count > 1 && !p.isHiddenPerk);
 		popup.SetPerk(perk.key, 1);
+		// an uber planet other than the grassland world
+		RacialPerk uber = RacialPerk.Get(RacialPerk.UBER_PLANET);
+		Assert.Contains("Tropical World", (string)FrontEnd.Calls(popup, "SetData").Last()[0]);
+		popup.SetPerk(uber.key, uber.levels.FindIndex(l => l.value == "techapp_uber_tropical"));
 		popup.OnDoneClicked("Tester", "race_klackon", 1);
 
 		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer().raceKey == "race_klackon_custom"));
@@ -67,7 +71,10 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 		{
 			Client.UnlockServer();
 		}
-		Assert.True(SerializedData<RaceType>.Get("race_klackon_custom").isCustom);
+		RaceType custom = SerializedData<RaceType>.Get("race_klackon_custom");
+		Assert.True(custom.isCustom);
+		// the perk value that the uber planet's tech app requires of the race
+		Assert.Same(TechApplication.Get("techapp_uber_tropical"), uber.GetLevelValue(custom.GetAllRacialPerks()[uber]));
 	}
 
 	[Fact]
