@@ -88,6 +88,27 @@ public class EspionageJobTests : IClassFixture<FrontEndMatch>
 		FleetJobTests.Until(() => Civ.IsTrainingAgent(), "no training");
 		FleetJobTests.EndTurnsUntil(() => Civ.GetAgentCount() > agents, "no agent trained", 20);
 		Assert.Equal(agents + 1, Civ.GetAgentCount());
+
+		// the advisor tells of the new agent (the advices shown before it closed by their done button), with its action
+		// button, which opens the espionage screen
+		FleetJobTests.Galaxy();
+		SWFTutorial advisor = null;
+		FleetJobTests.Until(() =>
+		{
+			advisor = FrontEnd.Screen<SWFTutorial>();
+			if (advisor == null || advisor.GetRoot() == null || !UIManager.Get().IsShowingTutorial())
+				return false;
+			if (advisor.tutorial.key == "advice_spy_ready")
+				return true;
+			advisor.MarkAdvisorClosed(false);
+			return false;
+		}, "no advice on the new agent");
+		string[] shown = ((string)FrontEnd.Calls(advisor, "ShowTutorial").Last()[0]).Split('|');
+		Assert.Equal("True", shown[5]);
+		Assert.Equal("Open espionage", shown[6]);
+		advisor.OnActionClicked();
+		FrontEnd.Open<SWFEspionage>(() => FrontEnd.Top is UIStateEspionage);
+		FleetJobTests.Galaxy();
 		Assert.Empty(FrontEnd.Errors);
 	}
 }
