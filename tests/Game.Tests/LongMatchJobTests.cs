@@ -196,10 +196,17 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 		string colonyBonus = governor.AllBonuses.First(), shipBonus = captain.AllBonuses.First();
 		Assert.True(((Colony)governor.PostAssigned).GetLeaderBonusValue(colonyBonus) > 0, "no colony bonus");
 		Assert.True(FleetHelper.GetLeaderBonus(new List<Fleet> { ((Ship)captain.PostAssigned).GetFleet() }, shipBonus) > 0, "no ship bonus");
+		// the governor's second bonus, a general one, raises the whole empire's research
+		float research = governor.GetBonusValue(LeaderBonus.TYPE_RESEARCH);
+		Assert.True(research > 0, "the governor has no general research bonus");
+		Assert.Equal(Civ.CalculateFixedEmpireResearchPoints() * (1 + research / 100f), Civ.CalculateResearchPoints(), 3);
 
-		// the captain recalled from the leaders screen, then dismissed (confirmed)
+		// the leaders screen lists the governor's general bonus; the captain is recalled there, then dismissed
+		// (confirmed)
 		FrontEnd.Screen<SWFEmpireTopBar>().OnLeadersClick();
 		SWFLeaders leaders = FrontEnd.Open<SWFLeaders>(() => FrontEnd.Top is UIStateLeaders);
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Calls(leaders, "FillLeaders").Count > 0), "no leaders shown");
+		Assert.Contains(string.Format(LeaderBonus.Get(LeaderBonus.TYPE_RESEARCH).Desc, research), (string)FrontEnd.Calls(leaders, "FillLeaders").Last()[0]);
 		leaders.OnLeaderSelected(captain.ID);
 		leaders.OnRecallClicked();
 		Assert.True(FrontEnd.RunUntil(() => !captain.HasPostAssigned), "not recalled");
