@@ -408,7 +408,7 @@ namespace Backend.Fleets
 			int attackerInfantryHitPoints = (int)attacker.GetInfantryHitPoints();
 			int attackerArmorHitPoints = (int)attacker.GetArmorHitPoints();
 			float defenseMultiplier = 1f + colony.GetLeaderBonusValue(LeaderBonus.TYPE_GROUND_COMBAT_DEFENSE, 0f) / 100f;
-			defenseMultiplier += FleetHelper.GetLeaderBonus(colony.Placement.GetStar().GetOrbitingFleets(attacker, true, null), LeaderBonus.TYPE_GENERAL_SYSTEM_GROUND_DEFENSE, 0f) / 100f;
+			defenseMultiplier += FleetHelper.GetLeaderBonus(colony.Placement.GetStar().GetOrbitingFleets(defender, true, null), LeaderBonus.TYPE_GENERAL_SYSTEM_GROUND_DEFENSE, 0f) / 100f;
 			// The flat defender bonus is added after scaling, so it always favours the defender by
 			// that many points.
 			int defenderInfantryRating = (int)(defender.GetInfantryCombatRating() * defenseMultiplier * 100f + COMBAT_RATING_DEFENDER_BONUS);
