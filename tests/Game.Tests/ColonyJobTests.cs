@@ -125,6 +125,21 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 	}
 
 	[Fact]
+	public void StarvingNotificationOpensThePlanetScreenOfTheColony()
+	{
+		Galaxy();
+		// the warning the colony's growth gives its owner as its food runs out (Colony.UpdateGrowth), given as it gives it
+		Notification starving = new NotificationScripted(NotificationType.Get("notification_starving"), Civ.homePlanet, new[] { Civ.homePlanet.Name });
+		Civ.AppendNotification(starving);
+		Until(() => GameStage.Ref.GetStage<StageGalaxyView>().TurnNotifications.Contains(starving), "not on the bottom bar");
+		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNotificationClicked(starving.id, 0);
+		FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet);
+		Assert.Equal(Civ.homePlanet, ((UIStatePlanet)FrontEnd.Top).currentPlanet);
+		Back();
+		Assert.Empty(FrontEnd.Errors);
+	}
+
+	[Fact]
 	public void BuildPopupQueuesAndThePlanetScreenReordersCancelsBuysAndBuilds()
 	{
 		SWFPlanet planet = PlanetScreen();
