@@ -10,7 +10,7 @@ using Xunit;
 
 // A long single-player match as the player sets one up on the match setup screen: the human race and the fast game
 // pace (leaders come sooner). The tests play it on in the order written, some 40 turns: scouts on auto-explore, a race
-// ship and a ship pack queued, leaders hired and posted, a random event.
+// ship and a ship pack queued, leaders hired and posted, a random event, the news ranking the empires.
 public class LongMatch : FrontEnd
 {
 	public LongMatch()
@@ -220,5 +220,39 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 		Backend.RandomEvents.RandomEventBase fired = PlayerMatch.Universe.activeRandomEvents.First();
 		Assert.True(FrontEnd.Turn >= Backend.RandomEvents.RandomEvent.fromTurn);
 		Assert.Contains(Server.GetUniverse().activeRandomEvents, e => e.templateEvent == fired.templateEvent);
+	}
+
+	[Fact]
+	public void RankingOfTheEmpiresAirsOnItsTurn()
+	{
+		// the next turn the news ranks the empires on (a ranking of the council's votes waits for a vote)
+		GNNRankings schedule = GNNRankings.Get("gnn_rankings");
+		Func<int, IEnumerable<string>> rankings = t => (schedule.GetRankingTypeByTurn(t) ?? new string[0]).Where(r => r != "GNN_INTRO" && r != "DIPLOMATIC_AFFINITY");
+		int airs = Enumerable.Range(FrontEnd.Turn + 1, 500).First(t => rankings(t).Any());
+		while (FrontEnd.Turn < airs - 1)
+			EndTurn();
+		// that turn's news plays until the ranking is on the screen, and the player presses escape (the news screen's
+		// movie serves one show after another: the rankings it showed before are left out)
+		SWFGNN before = FrontEnd.Screen<SWFGNN>();
+		int shown = before == null || before.GetRoot() == null ? 0 : FrontEnd.Calls(before, "SetRankingData").Count;
+		string ranked = null;
+		Action answer = () =>
+		{
+			SWFGNN news = FrontEnd.Top is UIStateGNN ? ((UIStateGNN)FrontEnd.Top).GNN : null;
+			if (news == null)
+				Answer();
+			else if (news.GetRoot() != null && FrontEnd.Calls(news, "SetRankingData").Count > (news == before ? shown : 0))
+			{
+				ranked = (string)FrontEnd.Calls(news, "SetRankingData").Last()[0];
+				FrontEnd.Top.OnEscape();
+			}
+		};
+		FrontEnd.EndTurn(answer);
+		Assert.True(FrontEnd.RunUntil(() => { answer(); return ranked != null && FrontEnd.InGame(); }, 60), "no ranking on the news, on top: " + FrontEnd.Top);
+		Assert.Contains(Localization.Get().GetText("GNN_RANKINGS_" + rankings(airs).First() + "_TITLE"), ranked);
+		// the empires ranked, three at most
+		List<MajorCivilization> live = PlayerMatch.Universe.LiveMajorCivs.ToList();
+		Assert.Equal(Math.Min(3, live.Count), live.Count(c => ranked.Contains(c.race.Name)));
+		lock (FrontEnd.Errors) Assert.DoesNotContain(FrontEnd.Errors, e => e.Contains("GNN"));
 	}
 }
