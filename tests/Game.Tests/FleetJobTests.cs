@@ -115,8 +115,14 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 	public void FleetControlOrdersSetTheShipsStatus()
 	{
 		Ship guard = HomeShip("hull_frigate");
-		Select(guard).OnMouseUpSleep();
-		Until(() => guard.CheckStatus(FleetStatus.Sleep), "not asleep");
+		SWFFleetControl control = Select(guard);
+		// the fleet control offers the frigate's orders at its own colony (its buttons' callbacks), and the key bound to
+		// the sleep order puts it to sleep
+		string buttons = (string)control.GetRoot().Calls.Last(c => c.Key == "Initialize" || c.Key == "SetFleetActions").Value[0];
+		foreach (string order in new[] { "OnMouseUpGuard", "OnMouseUpSkip", "OnMouseUpSleep", "OnMouseUpScrap" })
+			Assert.Contains(order, buttons);
+		KeyCode sleep = (KeyCode)Enum.Parse(typeof(KeyCode), GameInput.Get().GetKeyForAction(GameInput.StrategyActions.FLEET_ACTION_SLEEP));
+		Assert.True(Hold(() => guard.CheckStatus(FleetStatus.Sleep), 30, sleep), "not asleep");
 		Select(guard).OnMouseUpGuard();
 		Until(() => guard.CheckStatus(FleetStatus.Guard), "not guarding");
 		Assert.False(guard.CheckStatus(FleetStatus.Sleep));
@@ -221,17 +227,22 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 		Assert.Empty(FrontEnd.Errors);
 	}
 
-	// Alt+M held on the map (let go once done, or after the seconds) gives the player's empire a thousand credits, with
-	// the UCP setting cheatsOn on only.
-	static bool AltM(Func<bool> done, double seconds)
+	// The keys held on the map, let go once done, or after the seconds.
+	static bool Hold(Func<bool> done, double seconds, params KeyCode[] keys)
 	{
-		EngineHost.SetKey(KeyCode.LeftAlt, true);
-		EngineHost.SetKey(KeyCode.M, true);
+		foreach (KeyCode key in keys)
+			EngineHost.SetKey(key, true);
 		bool result = FrontEnd.RunUntil(done, seconds);
-		EngineHost.SetKey(KeyCode.M, false);
-		EngineHost.SetKey(KeyCode.LeftAlt, false);
+		foreach (KeyCode key in Enumerable.Reverse(keys))
+			EngineHost.SetKey(key, false);
 		EngineHost.RunFrame();
 		return result;
+	}
+
+	// Alt+M held on the map gives the player's empire a thousand credits, with the UCP setting cheatsOn on only.
+	static bool AltM(Func<bool> done, double seconds)
+	{
+		return Hold(done, seconds, KeyCode.LeftAlt, KeyCode.M);
 	}
 
 	[Fact]
