@@ -201,6 +201,8 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 		FrontEnd.Screen<SWFEmpireTopBar>().OnLeadersClick();
 		SWFLeaders leaders = FrontEnd.Open<SWFLeaders>(() => FrontEnd.Top is UIStateLeaders);
 		leaders.OnLeaderSelected(captain.ID);
+		// the posted captain's recall button, on, with its icon and name
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Calls(leaders, "FillLeaders").Any(c => ((string)c[0]).Contains("OnRecallClicked@leader_action_recall@Recall@True@"))), "no recall button");
 		leaders.OnRecallClicked();
 		Assert.True(FrontEnd.RunUntil(() => !captain.HasPostAssigned), "not recalled");
 		leaders.OnDismissClicked();
