@@ -208,6 +208,8 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Calls(leaders, "FillLeaders").Count > 0), "no leaders shown");
 		Assert.Contains(string.Format(LeaderBonus.Get(LeaderBonus.TYPE_RESEARCH).Desc, research), (string)FrontEnd.Calls(leaders, "FillLeaders").Last()[0]);
 		leaders.OnLeaderSelected(captain.ID);
+		// the posted captain's recall button, on, with its icon and name
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Calls(leaders, "FillLeaders").Any(c => ((string)c[0]).Contains("OnRecallClicked@leader_action_recall@Recall@True@"))), "no recall button");
 		leaders.OnRecallClicked();
 		Assert.True(FrontEnd.RunUntil(() => !captain.HasPostAssigned), "not recalled");
 		leaders.OnDismissClicked();
