@@ -14,24 +14,57 @@ using UnityEngine.UI;
 
 public static class Scenes
 {
+	static Type[] besideGame = new Type[0];
+
 	public static void Register()
 	{
+		EngineHost.RegisterScene("SecureLogin", SecureLogin);
 		EngineHost.RegisterScene("Startup", Startup);
 		EngineHost.RegisterScene("MainMenu", MainMenu);
 		EngineHost.RegisterScene("Core", Core);
 		Stages.Register();
 	}
 
-	// The editor's test scenes: MainMenu with the boot root and the game's TestWatcher (or TestCustomRace) beside VelnotoGame.
-	public static void MainMenuWithWatcher(Type watcher)
+	// The program's start, as the player's program makes it: the first scene (SecureLogin) loads Startup, whose boot root holds
+	// the components given beside VelnotoGame (the editor's test components, TestWatcher or TestCustomRace), then MainMenu.
+	public static void Start(params Type[] beside)
 	{
-		Wake(BootRoot(watcher));
-		Application.LoadLevel("MainMenu");
+		besideGame = beside;
+		Application.LoadLevel("SecureLogin");
+	}
+
+	// The first scene after the splash (its movies are art and stay out, their flags down): LoginScreen on the root picks the
+	// first start's languages, builds the EULA and popup helper layers under its canvas and loads Startup in the background;
+	// the scene's EULA panel holds a page for each language.
+	static void SecureLogin()
+	{
+		LoginUI.FirstScene();
+		GameObject root = Root("SecureLogin");
+		var screen = root.AddComponent<LoginScreen>();
+		Child(root, "SecureLogin Camera", typeof(Camera));
+		GameObject canvas = Child(root, "Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
+		Set(screen, "canvas", canvas);
+		screen.background = Child(canvas, "Background", typeof(RectTransform), typeof(Image));
+		screen.loadingSprite = Child(canvas, "Loading Sprite", typeof(RectTransform), typeof(Image));
+		screen.loader = Child(canvas, "Loader", typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+		GameObject panel = Child(canvas, "EULA Panel", typeof(RectTransform));
+		GameObject text = Child(panel, "Text Panel", typeof(RectTransform));
+		GameObject pages = Child(text, "Eula ScrollRect", typeof(RectTransform), typeof(ScrollRect));
+		Child(pages, "EULA PlaceHolder", typeof(RectTransform));
+		foreach (Language language in Localization.Get().GetLanguageList())
+			Child(pages, "EULA " + language.Name, typeof(RectTransform));
+		Child(text, "Eula Scrollbar", typeof(RectTransform), typeof(Scrollbar));
+		foreach (string button in new[] { "Agree Button", "Decline Button" })
+			Child(Child(panel, button, typeof(RectTransform), typeof(Button)), "Text", typeof(RectTransform), typeof(Text));
+		panel.AddComponent<SecureLoginEULAPanel>();
+		foreach (Text label in canvas.GetComponentsInChildren<Text>(true))
+			label.font = LoginUI.Font;
+		Wake(root);
 	}
 
 	static void Startup()
 	{
-		Wake(BootRoot());
+		Wake(BootRoot(besideGame));
 		Wake(Root("Startup", typeof(VelnotoInit), typeof(BuildDebug)));
 	}
 

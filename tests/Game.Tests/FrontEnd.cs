@@ -11,8 +11,9 @@ using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
 
-// The program booted as the host boots it (Startup: the boot root and VelnotoInit, then MainMenu) up to the main
-// menu; the tests click through the screens by calling their callbacks and run frames until the result shows.
+// The program booted as the host boots it (the first scene, SecureLogin, with LoginScreen; Startup: the boot root and
+// VelnotoInit; then MainMenu) up to the main menu; the tests click through the screens by calling their callbacks and run
+// frames until the result shows.
 public class FrontEnd : IDisposable
 {
 	readonly string temp = FrontEnd.Folders("front-end");
@@ -28,7 +29,7 @@ public class FrontEnd : IDisposable
 		NewProcess();
 		Scenes.Register();
 		EngineHost.RegisterScene("Empty", () => { });
-		Application.LoadLevel("Startup");
+		Scenes.Start();
 		if (!RunUntil(InMainMenu))
 			throw new InvalidOperationException("the boot did not reach the main menu");
 	}

@@ -1,11 +1,13 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// The options' key bindings and display settings, and the account sign-in screen, clicked through on the booted program
-// in the order written; the program quits and starts again in the same folders before the bindings are restored.
+// The options' key bindings, display settings and language, and the account sign-in screen, clicked through on the booted
+// program in the order written; the program quits and starts again in the same folders before the bindings are restored.
 [TestCaseOrderer("WrittenOrder", "Game.Tests")]
 public class OptionsJobTests : IClassFixture<FrontEnd>
 {
@@ -79,21 +81,37 @@ public class OptionsJobTests : IClassFixture<FrontEnd>
 		NoErrors();
 	}
 
+	// The display settings, and the interface language chosen on an English system (the first scene takes the system's
+	// language at the first start only).
 	[Fact]
-	public void DisplaySettingsAreReadBackAtTheNextStart()
+	public void DisplaySettingsAndTheLanguageAreReadBackAtTheNextStart()
 	{
 		SWFOptions options = Options();
 		options.OnQualityChanged("1");
 		options.OnResolutionChanged("1280x720");
 		FrontEnd.Screen<SWFPopup>().OnPopupButtonClicked("OnPopupOk");
+		options.OnLanguageChanged(Localization.Get().GetLanguageList().FindIndex(l => l.ShortName == "ru"));
+		FrontEnd.Screen<SWFPopup>().OnPopupButtonClicked("OnPopupOk");
 
-		NextStart();
+		CultureInfo system = CultureInfo.CurrentUICulture;
+		CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("en-US");
+		try
+		{
+			NextStart();
+		}
+		finally
+		{
+			CultureInfo.CurrentUICulture = system;
+		}
 
 		Assert.Equal(1, QualitySettings.GetQualityLevel());
 		Assert.Equal(1280, Screen.width);
 		Assert.Equal(720, Screen.height);
 		Assert.StartsWith("FE_OPTIONS_RESOLUTION^1280x720~1600x900~1920x1080~^0|", (string)FrontEnd.Calls(Options(), "FillGraphicsOptions").Last()[0]);
+		Assert.Equal("ru", Localization.Get().GetCurrentLanguage().ShortName);
+		Assert.Contains("\"Language\": \"ru\"", File.ReadAllText(Path.Combine(Application.persistentDataPath, "UserSettings.json")));
 		NoErrors();
+		Localization.Get().ChangeLanguage("en");
 	}
 
 	[Fact]

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 // The host's starts, each in its own process (the game allows one client per process), with a home folder
@@ -15,6 +16,12 @@ public class StartTests
 
 	static string Host(string home, bool removeHome, params string[] args)
 	{
+		return Host(home, removeHome, null, args);
+	}
+
+	// locale: the machine's locale (LANG) when given.
+	static string Host(string home, bool removeHome, string locale, string[] args)
+	{
 		var start = new ProcessStartInfo("mono", "Host.exe --data \"" + Data() + "\" " + string.Join(" ", args))
 		{
 			WorkingDirectory = System.AppDomain.CurrentDomain.BaseDirectory,
@@ -22,6 +29,12 @@ public class StartTests
 			RedirectStandardOutput = true,
 		};
 		start.EnvironmentVariables["HOME"] = home;
+		if (locale != null)
+		{
+			start.EnvironmentVariables.Remove("LC_ALL");
+			start.EnvironmentVariables.Remove("LC_MESSAGES");
+			start.EnvironmentVariables["LANG"] = locale;
+		}
 		using (Process host = Process.Start(start))
 		{
 			string output = host.StandardOutput.ReadToEnd();
@@ -35,12 +48,19 @@ public class StartTests
 
 	static string Data([CallerFilePath] string here = "") { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../data")); }
 
+	// The first start on a Russian system: the first scene takes the system's language for the interface and clears the flag
+	// that has it do so.
 	[Fact]
-	public void BootReachesTheMainMenu()
+	public void BootReachesTheMainMenuInTheSystemsLanguage()
 	{
-		string output = Host();
+		string home = Path.Combine(Path.GetTempPath(), "start-tests-" + Path.GetRandomFileName()), persistent = Path.Combine(home, "persistent");
+		string output = Host(home, false, "ru_RU.UTF-8", new[] { "--persistent", persistent });
 		Assert.Contains("[host] game state: Menu", output);
 		Assert.Contains("[host] UI state on top: UIStateMainMenu [SWFTooltip, SWFGlobalPopup, SWFMainMenu]", output);
+		JToken settings = JObject.Parse(File.ReadAllText(Path.Combine(persistent, "UserSettings.json")))["Interface"];
+		Directory.Delete(home, true);
+		Assert.Equal("ru", (string)settings["Language"]);
+		Assert.Equal("False", (string)settings["SetSystemLanguageAsGlobalLanguage"]);
 	}
 
 	[Fact]
