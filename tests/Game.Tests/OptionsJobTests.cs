@@ -147,6 +147,14 @@ public class OptionsJobTests : IClassFixture<FrontEnd>
 		return layer.transform.Find(child).GetComponent<Text>().text;
 	}
 
+	// The player clicks a button once it is offered.
+	static void Click(GameObject layer, string button)
+	{
+		Button clicked = layer.transform.Find(button).GetComponent<Button>();
+		Assert.True(FrontEnd.RunUntil(() => clicked.interactable), button + " is not offered");
+		clicked.onClick.Invoke();
+	}
+
 	// The player types into a field and leaves it.
 	static void Type(GameObject layer, string field, string text)
 	{
@@ -178,6 +186,45 @@ public class OptionsJobTests : IClassFixture<FrontEnd>
 		// the account check finds no server: the screen's own error, then it closes
 		Assert.True(FrontEnd.RunUntil(() => Text(Layer("Popup Helper Layer"), "Title Text") == "FE_WG_LOGIN_POPUP_HELPER_UNKNOWN_ERROR_TITLE", 2));
 		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu && Layer("Popup Helper Layer") == null, 5));
+		NoErrors();
+	}
+
+	[Fact]
+	public void TheSignInScreenListsTheRegionsAndTakesANewAccount()
+	{
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu));
+		FrontEnd.Screen<SWFMainMenu>().onWGNetClicked();
+		((UIStateDravazaNetLogin)FrontEnd.Top).ShowInOptions();
+		GameObject form = Layer("Login Existing Account Layer");
+
+		// the region button lists the regions (Europe, Russia, North America, Asia); back closes the list
+		Click(form, "Region Button");
+		Assert.True(FrontEnd.RunUntil(() => Layer("Region Layer") != null));
+		Assert.Equal(4, Layer("Region Layer").GetComponentInChildren<Dropdown>().options.Count);
+		Click(Layer("Region Layer"), "Back Button");
+		Assert.True(FrontEnd.RunUntil(() => Layer("Region Layer") == null));
+
+		// register now: the new-account form, filled in, agreed to and sent once confirmed
+		Click(form, "Register Now Button");
+		Assert.True(FrontEnd.RunUntil(() => Layer("New Account Layer") != null));
+		GameObject account = Layer("New Account Layer");
+		account.transform.Find("EULA Toggle").GetComponent<Toggle>().isOn = true;
+		Type(account, "E-Mail Input Field", "player@example.com");
+		Type(account, "In Game Name Input Field", "player");
+		Type(account, "In Game Password Input Field", "secret1");
+		Type(account, "Confirm Password Input Field", "secret1");
+		Click(account, "Register Button");
+		Assert.True(FrontEnd.RunUntil(() => Layer("Confirm Popup Layer") != null));
+		Click(Layer("Confirm Popup Layer"), "Accept Button");
+		Assert.Equal("FE_WG_LOGIN_POPUP_HELPER_CREATING_ACCOUNT_TITLE", Text(Layer("Popup Helper Layer"), "Title Text"));
+
+		// the request first asks GOG Galaxy for its encrypted ticket, which is refused: the progress popup closes and the
+		// form is offered again; back on the sign-in form, the registration is skipped and the screen closes
+		Assert.True(FrontEnd.RunUntil(() => Layer("Popup Helper Layer") == null));
+		Click(account, "Back Button");
+		Assert.True(FrontEnd.RunUntil(() => Layer("Login Existing Account Layer") != null));
+		Click(form, "Skip Registration Button");
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu && Layer("Login Existing Account Layer") == null, 5));
 		NoErrors();
 	}
 
