@@ -240,18 +240,28 @@ static class Stages
 	}
 
 	// The research stage puts the local race's mentat (ContentPrefabs/Mentats/<race file>_mentat) in its container when
-	// the match starts.
+	// the match starts; the advisor's subtitles.
 	static Stage ResearchView(GameObject stageObject)
 	{
 		var stage = stageObject.AddComponent<StageResearchView>();
 		Placeholders.Add(Placeholders.Fill(stage, "Container", "blackFade"), typeof(MeshRenderer));
 		foreach (RaceType race in SerializedData<RaceType>.ToArray())
 			Placeholders.Resource("ContentPrefabs/Mentats/" + race.filename + "_mentat", typeof(Animator), typeof(MentatVisual));
+		Subtitles("Advisor Research");
 		return stage;
 	}
 
+	// The subtitles (ContentPrefabs/UI/UI Subtitles <name>) that the stage's GenericSubtitlePlayer puts under it: the subtitle
+	// layer with its two images and the text the player reads.
+	static void Subtitles(string name)
+	{
+		LoginUI.Layer(Placeholders.Resource("ContentPrefabs/UI/UI Subtitles " + name, typeof(RectTransform)), null, typeof(UIGNNSubtitles), "Background Image",
+			"GausBlur Filter Image", "SubtitlesText", typeof(UnityEngine.UI.Text));
+	}
+
 	// The news studio: the director with the two anchor robots (a jaw each) and the camera rig, whose camera moves to
-	// one of six shots and whose render starts the broadcast; the intro video screen; a silent clip for each news sound.
+	// one of six shots and whose render starts the broadcast; the intro video screen; a silent clip for each news sound; the
+	// news' subtitles.
 	static Stage GNNView(GameObject stageObject)
 	{
 		stageObject.name = "GNN";
@@ -270,6 +280,7 @@ static class Stages
 			foreach (string sound in news.GetEventTypesArray().SelectMany(t => t.steps).SelectMany(step => step.sounds))
 				EngineHost.RegisterResource(GNNEvent.GNN_SOUNDS_PATH + sound, new AudioClip());
 		AudioSources("GenericMusic", "GNN/Anchor1", "GNN/Anchor2");
+		Subtitles("GNN");
 		return stage;
 	}
 

@@ -52,15 +52,27 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 	public void NewsAtTheFirstTurnIsShownAndClosed()
 	{
 		Assert.Equal(0, FrontEnd.Turn);
+		// the subtitles switched on in the options
+		FrontEnd.Screen<SWFEmpireTopBar>().OnOptions(true);
+		FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions).OnOptionClicked(3);
+		SWFOptions options = FrontEnd.Open<SWFOptions>(() => FrontEnd.Top is UIStateOptions);
+		options.OnShowSubtitleChanged(true);
+		options.OnBackClicked();
+		FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions).OnDoneClicked();
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
+
 		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
 		SWFGNN news = FrontEnd.Open<SWFGNN>(() => FrontEnd.Top is UIStateGNN);
-		// the anchors read the first story
+		// the anchors read the first story, and its subtitle shows
 		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Calls(news, "UpdateSubtitles").Any(c => (string)c[0] == "GNN_INTRO")), "the news did not start");
+		Assert.True(FrontEnd.RunUntil(() => GameStage.Ref.GetStage<StageGNNView>().GetComponentsInChildren<UnityEngine.UI.Text>().Any(t => t.name == "SubtitlesText" && t.text != "")), "no subtitle");
 
 		// the player presses escape
 		FrontEnd.Top.OnEscape();
 		FrontEnd.InGameAt(1);
-		Assert.Empty(LoggedBy("StageGNNView", "GNN", "UIStateGNN", "SWFGNN"));
+		Assert.Empty(LoggedBy("StageGNNView", "GNN", "UIStateGNN", "SWFGNN", "GenericSubtitlePlayer", "UIGNNSubtitles"));
+		// the option put back for the tests that follow
+		UserSettings.GetSettings(UserSettings.Type.Interface).Set("ShowSubtitles", false);
 	}
 
 	[Fact]
