@@ -5,6 +5,7 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
 using Backend.Leaders;
+using Backend.RandomEvents;
 using Backend.Settlements;
 using Xunit;
 
@@ -214,11 +215,64 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 	[Fact]
 	public void RandomEventFires()
 	{
-		// events come from turn 30 on, more likely each turn without one
-		for (int turn = 0; turn < 60 && PlayerMatch.Universe.activeRandomEvents.Count == 0; turn++)
+		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
+		// events come from turn 30 on, more likely each turn without one (the client keeps the history of those fired)
+		int fired = RandomEvent.pastEvents.Count;
+		for (int turn = 0; turn < 60 && RandomEvent.pastEvents.Count == fired; turn++)
 			EndTurn();
-		Backend.RandomEvents.RandomEventBase fired = PlayerMatch.Universe.activeRandomEvents.First();
-		Assert.True(FrontEnd.Turn >= Backend.RandomEvents.RandomEvent.fromTurn);
-		Assert.Contains(Server.GetUniverse().activeRandomEvents, e => e.templateEvent == fired.templateEvent);
+		Assert.True(RandomEvent.pastEvents.Count > fired, "no random event");
+		Assert.True(FrontEnd.Turn >= RandomEvent.fromTurn);
+		Assert.Equal(PlayerMatch.Universe.nextAvailableEventTurn, Server.GetUniverse().nextAvailableEventTurn);
+
+		// the next event drawn at once and for the player's empire alone (the galaxy's wait for the next event is over
+		// and the other empires' is not): the turn's news reads the story of an event of the other classes than the
+		// donation, the breakthrough and the industrial accident
+		string[] first = { "DonationEvent", "RandomBreakthroughEvent", "IndustrialAccidenEvent" };
+		List<string> stories = Stories(RandomEvent.GetAllEvents().Where(e => !first.Contains(e.typeName.Split('.').Last())));
+		for (int turn = 0; turn < 12 && !read.Overlaps(stories); turn++)
+		{
+			PlayerMatch.InBoth(u =>
+			{
+				u.currentEventChance = 100;
+				u.nextAvailableEventTurn = u.turn;
+				foreach (MajorCivilization civ in u.MajorCivilizations)
+					civ.nextPossibleRandomEventTurn = civ.ID == Civ.ID ? u.turn : int.MaxValue;
+			});
+			FrontEnd.EndTurn(AnswerNews);
+		}
+		Assert.True(read.Overlaps(stories), "the news read: " + string.Join(", ", read) + "; events: " + string.Join(", ", RandomEvent.pastEvents.Skip(fired)));
+		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
+
+	// The text keys of the events' news stories.
+	static List<string> Stories(IEnumerable<RandomEvent> events)
+	{
+		return events.SelectMany(e => GNNEvent.Get(e.gnnEvent).GetEventTypesArray()).SelectMany(t => t.steps).Select(s => s.textKey).ToList();
+	}
+
+	// The news, watched until the anchors have read the story of a random event (or for 30 seconds), then closed.
+	static void AnswerNews()
+	{
+		UIState top = FrontEnd.Top;
+		SWFGNN news = top is UIStateGNN ? FrontEnd.Screen<SWFGNN>() : null;
+		if (news != null && news.GetRoot() != null)
+		{
+			List<string> subtitles = FrontEnd.Calls(news, "UpdateSubtitles").Select(c => (string)c[0]).ToList();
+			if (top != watched)
+			{
+				watched = top;
+				shown = subtitles.Count;
+				watching.Restart();
+			}
+			read.UnionWith(subtitles.Skip(shown));
+			if (!subtitles.Skip(shown).Intersect(Stories(RandomEvent.GetAllEvents())).Any() && watching.Elapsed.TotalSeconds < 30)
+				return;
+		}
+		Answer();
+	}
+
+	static readonly HashSet<string> read = new HashSet<string>();
+	static UIState watched;
+	static int shown;
+	static readonly System.Diagnostics.Stopwatch watching = new System.Diagnostics.Stopwatch();
 }
