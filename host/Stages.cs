@@ -216,10 +216,14 @@ static class Stages
 		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/GasCloud_0", typeof(TacticalNebulaeVisual));
 		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/GasCloud_1", typeof(TacticalNebulaeVisual));
 		Placeholders.Resource("ContentPrefabs/Tactical/Obstacles/SpaceMines_0", typeof(TacticalMineVisual));
-		// each weapon's effect (and its point-defense one), with the visual of its projectile's class
-		foreach (WeaponType weapon in SerializedData<WeaponType>.ToArray())
+		// each weapon's effect (and its point-defense one), with the visual of its projectile's class; and the effects of
+		// the hits that the pulsar, the lightning field and the plasma web make with a model of their own
+		// (TacticalPulsar, TacticalLightningField: "null"; TacticalPlasmaWeb: "plasma_web_damage")
+		var effects = SerializedData<WeaponType>.ToArray().Select(weapon => new { weapon.model, visual = typeof(TacticalProjectileVisual).Assembly.GetType(weapon.className + "Visual") ?? typeof(TacticalProjectileVisual) })
+			.Concat(new[] { new { model = "null", visual = typeof(TacticalNullVisual) }, new { model = "plasma_web_damage", visual = typeof(TacticalPlasmaWebDamageVisual) } });
+		foreach (var weapon in effects)
 		{
-			Type visual = typeof(TacticalProjectileVisual).Assembly.GetType(weapon.className + "Visual") ?? typeof(TacticalProjectileVisual);
+			Type visual = weapon.visual;
 			GameObject effect = Placeholders.Prefab("weaponeffect_" + weapon.model, visual);
 			Placeholders.FillAll(effect.GetComponent(visual));
 			// its steps (flash, traveling, impact...): a beam draws its traveling step's line with a copy of its material
