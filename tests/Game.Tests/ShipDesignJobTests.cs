@@ -3,11 +3,12 @@ using Backend.Cheats;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
+using Backend.Research;
 using Backend.Settlements;
 using Xunit;
 
 // Ship designs made, edited and scrapped on the ship design screen, opened from the empire's top bar, and one built in
-// the capital.
+// the capital; a special system learned on the research screens, fitted on a design.
 public class ShipDesignJobTests : IClassFixture<FrontEndMatch>
 {
 	static MajorCivilization Civ { get { return PlayerMatch.Civ; } }
@@ -81,6 +82,66 @@ public class ShipDesignJobTests : IClassFixture<FrontEndMatch>
 		FrontEnd.Top.OnEscape();
 		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame), "the design screen stays open, on top: " + FrontEnd.Top.GetType().Name);
 		FrontEnd.EndTurn();
+		Assert.Empty(FrontEnd.Errors);
+	}
+
+	[Fact]
+	public void SpecialSystemLearnedOnTheTechTreeIsFittedOnADesign()
+	{
+		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
+		Technology node = Technology.Get("technode_fusion_physics");
+		ShipModule focus = ShipModule.Get("shipmodule_highenergy_focus");
+		TechAchievement scanner = TechAchievement.Get("techachievement_neutron_scanner");
+		Assert.DoesNotContain(scanner, Civ.knownTechAchievements);
+		float range = Civ.GetBaseScannerRange();
+		// the tech tree's search finds the node by what it unlocks (the names of an achievement and a special system),
+		// the node is made the goal there and learned, after the tech it requires, with the research cheat (Alt+E on the
+		// map) as turns end
+		FleetJobTests.Galaxy();
+		FrontEnd.Screen<SWFEmpireTopBar>().OnResearchClick();
+		FrontEnd.Open<SWFResearchManagement>(() => FrontEnd.Top is UIStateResearch).OnBtnViewTechTreeClicked();
+		SWFTechTree tree = FrontEnd.Open<SWFTechTree>(() => FrontEnd.Top is UIStateTechTree);
+		foreach (string name in new[] { "neutron scanner", "high energy focus" })
+		{
+			tree.OnSearchTextChange(name);
+			Assert.StartsWith(node.key + "^", (string)FrontEnd.Calls(tree, "HighlightMatchingNodes").Last()[0]);
+		}
+		tree.OnTechInvestigate(node.key);
+		FleetJobTests.Until(() => Civ.research.CurrentResearch == node || Civ.research.FutureResearch == node, "the node was not sent");
+		tree.OnDoneClicked();
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
+		for (int turn = 0; turn < 8 && !Civ.research.completedResearch.Contains(node); turn++)
+		{
+			Client.Send(new CheatResearch(Civ.ID));
+			FrontEnd.EndTurn();
+		}
+		Assert.Contains(node, Civ.research.completedResearch);
+		Assert.Contains(scanner, Civ.knownTechAchievements);
+		Assert.True(Civ.GetBaseScannerRange() >= range + scanner.value, "the empire's scanner range is " + Civ.GetBaseScannerRange());
+		Assert.True(((MajorCivilization)Server.GetUniverse().GetCivilizationByID(Civ.ID)).HasAchievement(scanner.key));
+
+		// the design screen's list of special systems offers it, and a new design carries it
+		SWFShipBlueprintManagement screen = DesignScreen(Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.allowedShipDesign));
+		screen.OnNewBluePrint();
+		ShipHullType hull = ShipHullType.Get("hull_frigate");
+		screen.OnShipTypeChange(hull.key);
+		// room made on the weapon mounts (the hull's default design fills its space), and the special slot filled
+		ShipModule weapon = Civ.knownShipModules.First(m => m.slot.key == "shipslot_weapon");
+		screen.OnSlotClicked(0, "", (int)SWFShipBlueprintManagement.DropZone.Weapons);
+		screen.OnPopupModuleClicked(weapon.key);
+		screen.OnSavePopupChanges(weapon.key, 0, 1, 0, "");
+		screen.OnClosePopup();
+		screen.OnSlotClicked(0, "", (int)SWFShipBlueprintManagement.DropZone.Specials);
+		Assert.Contains(focus.key + "^", (string)FrontEnd.Calls(screen, "OpenPopup").Last()[0]);
+		screen.OnPopupModuleClicked(focus.key);
+		screen.OnSavePopupChanges(focus.key, 0, 1, 0, "");
+		screen.OnClosePopup();
+		screen.SetName("Bastion");
+		screen.OnSaveBluePrint("Bastion", false);
+		FleetJobTests.Until(() => Civ.knownBlueprints.Any(b => b.name == "Bastion"), "the design is not saved");
+		Assert.Equal(new[] { focus }, Civ.knownBlueprints.Single(b => b.name == "Bastion").specials);
+		screen.OnBtnBackClicked();
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame), "the design screen stays open, on top: " + FrontEnd.Top.GetType().Name);
 		Assert.Empty(FrontEnd.Errors);
 	}
 }
