@@ -1,6 +1,7 @@
 // Stand-in for the engine's animation (plain placeholders: animators hold their parameter values and
 // the last state played; nothing is animated and clips have no frames). A trigger plays the clip of its name in the
-// animator's controller, if it has one, and the clip's events are sent to the object's scripts when it ends.
+// animator's controller, if it has one, and the clip's events are sent to the object's scripts when it ends; the
+// controller's parameters are those triggers.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -91,7 +92,15 @@ namespace UnityEngine
 			}
 		}
 
-		public AnimatorControllerParameter[] parameters { get { return new AnimatorControllerParameter[0]; } }
+		// The controller's parameters: a trigger for each of its clips (the clip SetTrigger plays).
+		public AnimatorControllerParameter[] parameters
+		{
+			get
+			{
+				AnimationClip[] clips = runtimeAnimatorController == null ? new AnimationClip[0] : runtimeAnimatorController.animationClips;
+				return System.Array.ConvertAll(clips, c => new AnimatorControllerParameter { name = c.name, type = AnimatorControllerParameterType.Trigger });
+			}
+		}
 
 		public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
 		public void SetTrigger(int id)
