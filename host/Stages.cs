@@ -240,13 +240,34 @@ static class Stages
 	}
 
 	// The research stage puts the local race's mentat (ContentPrefabs/Mentats/<race file>_mentat) in its container when
-	// the match starts; the advisor's subtitles.
+	// the match starts; the advisor's subtitles. The mentat's animator plays a blank clip for each trigger its events name,
+	// which ends at once with the events the clip carries (Speak: the voice and the subtitle; ActionEnded); a silent clip
+	// for each event's sound, in either voice language's folder, and the voice's sound source.
 	static Stage ResearchView(GameObject stageObject)
 	{
 		var stage = stageObject.AddComponent<StageResearchView>();
 		Placeholders.Add(Placeholders.Fill(stage, "Container", "blackFade"), typeof(MeshRenderer));
+		var events = SerializedData<Backend.Diplomacy.MentatResearchEvent>.ToArray();
+		var talk = new RuntimeAnimatorController
+		{
+			animationClips = events.Select(e => e.animatorTrigger).Where(t => t != "").Distinct().Select(t => new AnimationClip
+			{
+				name = t, events = new[] { new AnimationEvent { functionName = "Speak" }, new AnimationEvent { functionName = "ActionEnded" } }
+			}).ToArray()
+		};
 		foreach (RaceType race in SerializedData<RaceType>.ToArray())
-			Placeholders.Resource("ContentPrefabs/Mentats/" + race.filename + "_mentat", typeof(Animator), typeof(MentatVisual));
+		{
+			GameObject mentat = Placeholders.Resource("ContentPrefabs/Mentats/" + race.filename + "_mentat", typeof(Animator), typeof(MentatVisual));
+			mentat.GetComponent<Animator>().runtimeAnimatorController = talk;
+			string raceName = Utils.ToTitleCase(race.filename);
+			foreach (string sound in events.Select(e => e.sound).Where(s => s != ""))
+			{
+				string path = Backend.Diplomacy.MentatResearchEvent.MENTAT_RESEARCH_SOUNDS_PATH + raceName + "/" + sound;
+				EngineHost.RegisterResource(path, new AudioClip());
+				EngineHost.RegisterResource("Audio/" + path.Replace("Audio", "Russian"), new AudioClip());
+			}
+			AudioSources("Mentats/Mentat" + raceName);
+		}
 		Subtitles("Advisor Research");
 		return stage;
 	}

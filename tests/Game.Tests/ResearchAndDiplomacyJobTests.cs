@@ -52,14 +52,7 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 	public void NewsAtTheFirstTurnIsShownAndClosed()
 	{
 		Assert.Equal(0, FrontEnd.Turn);
-		// the subtitles switched on in the options
-		FrontEnd.Screen<SWFEmpireTopBar>().OnOptions(true);
-		FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions).OnOptionClicked(3);
-		SWFOptions options = FrontEnd.Open<SWFOptions>(() => FrontEnd.Top is UIStateOptions);
-		options.OnShowSubtitleChanged(true);
-		options.OnBackClicked();
-		FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions).OnDoneClicked();
-		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
+		ShowSubtitles(true);
 
 		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
 		SWFGNN news = FrontEnd.Open<SWFGNN>(() => FrontEnd.Top is UIStateGNN);
@@ -170,13 +163,20 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 		ResearchComponent research = Civ.research;
 		Technology physics = Technology.Get("technode_physics"), biology = Technology.Get("technode_biology"), goal = Technology.Get("technode_planetology");
 		PlayerMatch.FocusOnResearch();
+		ShowSubtitles(true);
 		SWFResearchManagement screen = ResearchScreen();
-		// two techs open to research, one after the other (the advisor comments each choice), then on the tech tree
-		// one that is not open yet: it is made the goal, and its requirement is researched first
+		StageResearchView stage = GameStage.Ref.GetStage<StageResearchView>();
+		MentatVisual advisor = stage.Container.GetComponentInChildren<MentatVisual>();
+		UnityEngine.UI.Text subtitle = stage.GetComponentsInChildren<UnityEngine.UI.Text>(true).Single(t => t.name == "SubtitlesText");
+		// two techs open to research, one after the other (the advisor comments each choice, and its line's subtitle
+		// shows as it speaks), then on the tech tree one that is not open yet: it is made the goal, and its requirement
+		// is researched first
 		foreach (Technology choice in new[] { physics, biology })
 		{
 			screen.OnTechInvestigate(choice.key);
 			Assert.True(FrontEnd.RunUntil(() => research.CurrentResearch == choice), choice.key + " was not sent");
+			Assert.StartsWith("MENTAT_START_RESEARCH_POSSITIVE_", advisor.GetCurrentResearchEventTextKey());
+			Assert.True(FrontEnd.RunUntil(() => subtitle.text != "" && subtitle.text == Localization.Get().GetCurrentSubtitleLanguage().GetText(advisor.GetCurrentResearchEventTextKey())), "no subtitle");
 		}
 		screen.OnBtnViewTechTreeClicked();
 		SWFTechTree tree = FrontEnd.Open<SWFTechTree>(() => FrontEnd.Top is UIStateTechTree);
@@ -184,6 +184,8 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 		Assert.True(FrontEnd.RunUntil(() => research.FutureResearch == goal && research.CurrentResearch == biology), "the goal was not sent");
 		tree.OnDoneClicked();
 		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
+		// the option put back for the tests that follow
+		ShowSubtitles(false);
 
 		for (int turn = 0; turn < 20 && !research.completedResearch.Contains(biology); turn++)
 			FrontEnd.EndTurn();
@@ -353,6 +355,19 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 		audience.OnTradeTableHideEnd();
 		Assert.True(FrontEnd.RunUntil(() => (answer = StageAudienceView.Instance.GetLastMessage()) != before && answer.IsDealResponse()), "no answer to the deal");
 		return answer;
+	}
+
+	// The subtitles option switched in the in-game options.
+	static void ShowSubtitles(bool show)
+	{
+		FrontEnd.Screen<SWFEmpireTopBar>().OnOptions(true);
+		FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions).OnOptionClicked(3);
+		SWFOptions options = FrontEnd.Open<SWFOptions>(() => FrontEnd.Top is UIStateOptions);
+		options.OnShowSubtitleChanged(show);
+		options.OnBackClicked();
+		FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions).OnDoneClicked();
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
+		Assert.Equal(show, UserSettings.GetSettings(UserSettings.Type.Interface).GetBool("ShowSubtitles", false));
 	}
 
 	// The research screen, opened from the top bar.
