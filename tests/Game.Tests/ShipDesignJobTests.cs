@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using Backend.Cheats;
 using Backend.Civilizations;
@@ -28,7 +29,11 @@ public class ShipDesignJobTests : IClassFixture<FrontEndMatch>
 	public void DesignIsMadeSavedEditedBuiltAndScrapped()
 	{
 		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
-		SWFShipBlueprintManagement screen = DesignScreen(Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.allowedShipDesign));
+		SWFShipBlueprintManagement screen = DesignScreen(Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.allowedShipDesign && b.armor != null));
+		// the armoured design shows its defence rating and, in its rows, its armour's resilience (hull points first)
+		string[] shown = ((string)FrontEnd.Calls(screen, "FillBluePrintData").Last()[0]).Split('|');
+		Assert.True(float.Parse(shown[9], CultureInfo.InvariantCulture) > 0, "defence rating " + shown[9]);
+		Assert.True(float.Parse(shown[10].Split('^')[1].Split('~')[1], CultureInfo.InvariantCulture) > 0, "resilience row " + shown[10]);
 		screen.OnNewBluePrint();
 		ShipHullType hull = Civ.knownShipHulls.Last(h => h.allowedShipDesign);
 		screen.OnShipTypeChange(hull.key);
