@@ -345,9 +345,9 @@ namespace Backend.Tactical
 					{
 						if (cloaked)
 						{
-							// Ships with a phasing cloak become Obscured and the rest become
-							// Concealed.
-							ships[i].AssignState(ships[i].phasingCloak ? TacticalObject.State.Obscured : TacticalObject.State.Concealed);
+							// Ships with a phasing cloak become Concealed and the rest become
+							// Obscured.
+							ships[i].AssignState(ships[i].phasingCloak ? TacticalObject.State.Concealed : TacticalObject.State.Obscured);
 						}
 						else
 						{
