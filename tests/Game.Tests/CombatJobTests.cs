@@ -87,7 +87,7 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 	public void TacticalBattleStartedFromTheCombatScreenRunsToItsEnd()
 	{
 		// a new quick match (over the match's autosave) when the frigates were lost in this match's simulated battle
-		if (!Civ.fleets.Any(f => f.Ships.Any(s => s.blueprint.hull.key == "hull_frigate")))
+		if (!Civ.fleets.Any(f => f.Ships.Count(s => s.blueprint.hull.key == "hull_frigate") >= 2))
 		{
 			FrontEnd.MainMenu();
 			FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
@@ -95,6 +95,26 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			Confirm("OnPopupOk");
 			FrontEnd.Open<SWFLoadingScreen>(() => FrontEnd.Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1).OnKeyPressed();
 			FrontEnd.InGameAt(0);
+		}
+		// the frigates refitted, one with the phasing cloak and one with the cloaking device: a design of each built from
+		// theirs with a laser mount fewer for the room, the ships given the designs (a set-up: a refit takes a shipyard)
+		ShipBlueprint frigate = Civ.knownBlueprints.First(b => b.hull.key == "hull_frigate" && !b.IsObsolete());
+		List<ShipBlueprint> refits = new List<ShipBlueprint>();
+		foreach (string cloak in new[] { "shipmodule_phasing_cloak", "shipmodule_cloaking_device" })
+		{
+			ShipBlueprintData design = frigate.GetData();
+			WeaponSlot lasers = design.weapons[0];
+			design.weapons[0] = new WeaponSlot { module = lasers.module, facing = lasers.facing, count = lasers.count - 1, enabledMods = lasers.enabledMods };
+			design.modules.Add(ShipModule.Get(cloak));
+			design.name = ShipModule.Get(cloak).GetName();
+			PlayerMatch.Send(new ActionBlueprintEditor(Civ, design, ActionBlueprintEditor.EditorAction.Build), () => Civ.knownBlueprints.Any(b => b.name == design.name));
+			refits.Add(Civ.knownBlueprints.First(b => b.name == design.name));
+		}
+		List<Ship> frigates = Civ.fleets.First(f => f.Ships.Any(s => s.blueprint.hull.key == "hull_frigate")).Ships.Where(s => s.blueprint.hull.key == "hull_frigate").ToList();
+		for (int i = 0; i < frigates.Count; i++)
+		{
+			int ship = frigates[i].ID, refit = refits[i % 2].ID;
+			PlayerMatch.InBoth(u => u.GetObject<Ship>(ship).blueprint = u.GetObject<ShipBlueprint>(refit));
 		}
 		SWFCombatFleet combat = Engage();
 		int ends = FrontEnd.Calls(combat, "OnCombatEnded").Count;
@@ -112,6 +132,28 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		if (stage.State == StageTacticalView.GameState.Intro)
 			hud.OnSkipIntroClicked();
 		FleetJobTests.Until(() => stage.State == StageTacticalView.GameState.Game, "the intro did not end");
+
+		// the frigates hold fire (the cease-fire button): the phasing cloak hides its frigate from the enemy's aim, the
+		// cloaking device veils the other; fire resumed, the frigates' shots (or a hit, on the phasing cloak) drop the cloaks
+		List<TacticalShip> ships = stage.Battlefield.ships.SelectMany(s => s).ToList();
+		TacticalShip phased = ships.First(s => s.phasingCloak), veiled = ships.First(s => s.cloakingField);
+		hud.OnHullIconClicked("hull_frigate");
+		hud.CeaseFire();
+		bool hidden = false, veil = false;
+		FleetJobTests.Until(() =>
+		{
+			hidden |= phased.HasState(TacticalObject.State.Concealed);
+			veil |= veiled.HasState(TacticalObject.State.Obscured);
+			return hidden && veil;
+		}, "the frigates did not cloak");
+		hud.CeaseFire();
+		bool shown = false, unveiled = false;
+		FleetJobTests.Until(() =>
+		{
+			shown |= !phased.HasState(TacticalObject.State.Concealed);
+			unveiled |= !veiled.HasState(TacticalObject.State.Obscured);
+			return shown && unveiled;
+		}, "the frigates' shots did not drop their cloaks");
 
 		// the player's squadrons of a hull selected on the bar, the one shown turned sniper, the battle sped up
 		TacticalSquadron first = stage.tacticalSquadronsVisuals.Values.First(v => stage.IsPlayerObject(v)).TacticalSquadron;
