@@ -92,6 +92,15 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNotificationClicked(idle.id, 0);
 		SWFPlanet planet = FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet);
 		Assert.Equal(Civ.homePlanet, ((UIStatePlanet)FrontEnd.Top).currentPlanet);
+		// a citizen on its race's home planet, whose gravity is the race's, makes its tile's output: the citizen's tooltip
+		// shows no gravity effect (the gravity bonus is 0, the multiplier 1)
+		ProductionSquare worked = grid.SquareListContainer.Values.SelectMany(tiles => tiles).First(tile => tile.Occupant != null);
+		SWFTooltip tooltip = FrontEnd.Screen<SWFTooltip>();
+		int tooltips = FrontEnd.Calls(tooltip, "ShowTooltip").Count;
+		planet.OnShowTooltipCallback("ID_CITIZEN_OUTPUT", (int)worked.type + "^" + worked.index);
+		Until(() => FrontEnd.Calls(tooltip, "ShowTooltip").Count > tooltips, "no citizen tooltip");
+		Assert.DoesNotContain(StringEnrichment.Get().GetLoc("FE_GRAVITY_EFFECT"), (string)FrontEnd.Calls(tooltip, "ShowTooltip").Last()[0]);
+		planet.OnHideTooltip();
 		// under its default focus the screen tells the turns to the next citizen: a few, not hundreds
 		citizens = Home.Population;
 		eta = int.Parse(((string)FrontEnd.Calls(planet, "UpdateColonyProductionValues").Last()[0]).Split('|')[4]);
