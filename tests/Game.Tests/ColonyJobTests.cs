@@ -105,6 +105,8 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		citizens = Home.Population;
 		eta = int.Parse(((string)FrontEnd.Calls(planet, "UpdateColonyProductionValues").Last()[0]).Split('|')[4]);
 		Assert.InRange(eta, 1, 15);
+		// at the default tax no citizen strikes: every citizen on the grid works its tile
+		Assert.All(grid.SquareListContainer.Values.SelectMany(tiles => tiles).Where(tile => tile.Occupant != null), tile => Assert.True(tile.IsActiveWorker));
 
 		// the research focus, then a researcher dragged onto industry
 		int researchers = count(ProductionSquare.SquareType.Research);

@@ -185,8 +185,10 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 		tree.OnDoneClicked();
 		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
 
-		for (int turn = 0; turn < 20 && !research.completedResearch.Contains(biology); turn++)
+		// a first-tier tech takes a handful of turns
+		for (int turn = 0; turn < 8 && !research.completedResearch.Contains(biology); turn++)
 			FrontEnd.EndTurn();
+		Assert.Contains(biology, research.completedResearch);
 		// the research-completed notice on the bottom bar opens the screen of the new tech
 		StageGalaxyView galaxy = GameStage.Ref.GetStage<StageGalaxyView>();
 		Notification done = null;

@@ -97,7 +97,7 @@ public class SimulationTests : IClassFixture<SimulationMatch>
 		{
 			MajorCivilization before = Majors(match.Start).Single(c => c.ID == civ.ID);
 			Assert.Contains(civ.colonies, c => c.ID == before.colonies[0].ID);
-			Assert.True(civ.research.CurrentResearch != null, civ.Name + " chose no research");
+			Assert.True(civ.research.completedResearch.Count > before.research.completedResearch.Count, civ.Name + " learned no tech");
 			Assert.True(civ.GetKnownPlanets().Count() > before.GetKnownPlanets().Count(), civ.Name + " explored nothing");
 		});
 	}
