@@ -44,6 +44,8 @@ public class MenuJobTests : IClassFixture<FrontEnd>
 		Assert.Equal("35", (string)saved["Sound"]["Music"]);
 		Assert.Equal("ru", (string)saved["Interface"]["Language"]);
 		Assert.Equal("True", (string)saved["Gameplay"]["DisableAdvisor"], true);
+		// the advisor on again: the settings stay for the test classes after this one (their advices)
+		options.OnAdvisorChanged(false);
 
 		options.OnBackClicked();
 		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu));
