@@ -5,6 +5,7 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
 using Backend.Leaders;
+using Backend.Research;
 using Backend.RandomEvents;
 using Backend.Settlements;
 using Xunit;
@@ -126,6 +127,11 @@ public class LongMatchJobTests : IClassFixture<LongMatch>
 		Colony capital = Civ.CapitalColony;
 		ShipBlueprint transport = Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.key == "hull_civil_transport");
 		ShipBlueprint frigate = Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.key == "hull_frigate");
+		// the fast pace chosen in the match setup builds and researches for less
+		ColonyStructureType structure = capital.GetAvailableStructures().First();
+		Assert.True(structure.GetProductionCost(PlayerMatch.Universe) < structure.cost);
+		Technology tech = Civ.research.availableTechnologies.First().technology;
+		Assert.True(tech.GetCost(PlayerMatch.Universe) < tech.cost);
 		// the empire screen's build button of the capital
 		FrontEnd.Screen<SWFEmpireTopBar>().OnEmpireClick();
 		try
