@@ -69,7 +69,11 @@ public class TestCustomRace : MonoBehaviour
         Client.Get().CreateSinglePlayer(null);
         ConfigGame();
         // The local server's answers (the local player, the AIs, the config) are taken before the
-        // universe is built from them, as TestGame waits for them.
+        // universe is built from them, as TestGame waits for them: the queue is empty as soon as
+        // the server thread has taken the packets, and its lock is free once it has answered them.
+        NetworkLayer.Get().WaitForLocalPackets();
+        Client.LockServer();
+        Client.UnlockServer();
         NetworkLayer.Get().WaitForLocalPackets();
 
         // Skip Cinematic Scene
