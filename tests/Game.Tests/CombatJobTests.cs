@@ -21,17 +21,22 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 
 	// The frigates and an AI fleet put at a star that no empire claims, away from the planets (a set-up: the fleets' own
 	// jump, Fleet.Teleport, made in the server's universe and the player's as the game makes a move in both; reaching one
-	// by play takes tens of turns), the first contact's audience and the news answered in the end of a turn; then the
-	// fleet engaged with the fleet control's button, the warning of war accepted.
+	// by play takes tens of turns). With an empire not yet met, the first contact's audience and the news are answered in
+	// the end of a turn and the fleets put there again (in its turn the AI may have moved its fleet on). Then, in the same
+	// turn, the fleet engaged with the fleet control's button, the warning of war accepted: in a further turn the AI, met
+	// or at war, may move its fleet on again or destroy the frigates.
 	static SWFCombatFleet Engage()
 	{
 		Fleet mine = Civ.fleets.First(f => f.Ships.Any(s => s.blueprint.hull.key == "hull_frigate"));
-		for (int turn = 0; turn < 3 && !(mine.CanAttackFleet() && mine.orbiting is Star); turn++)
+		for (int turn = 0; ; turn++)
 		{
 			Fleet target = PlayerMatch.Universe.MajorCivilizations.Where(c => c != Civ).SelectMany(c => c.fleets).First(f => f.orbiting != null && !f.InTransit() && f.Ships.Count > 0);
 			Star star = PlayerMatch.Universe.stars.First(s => !PlayerMatch.Universe.MajorCivilizations.Any(c => s.ClaimedBy(c)) && !s.IsMonsterSystem());
+			bool met = Civ.HasRelationshipWith(target.owner);
 			foreach (Fleet fleet in new[] { target, mine })
 				PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(star.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
+			if (met || turn > 0)
+				break;
 			FrontEnd.EndTurn();
 		}
 		Assert.True(mine.CanAttackFleet() && mine.orbiting is Star, "no AI fleet to attack at a star");
