@@ -124,6 +124,11 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		SWFCombatFleet combat = Engage();
 		int ends = FrontEnd.Calls(combat, "OnCombatEnded").Count;
 		Assert.True(combat.IsPreCombat && combat.IsPlayerAttacker);
+		// the other empires' ships at the star silenced, their designs' weapons taken out (a set-up in both universes, as the
+		// guardian's): the cloaks charge for the battle's first 10 s, longer than the frigates stand against a fleet like theirs
+		NavigationNode star = frigates[0].GetFleet().orbiting;
+		foreach (Fleet fleet in PlayerMatch.Universe.Civilizations.Where(c => c != Civ).SelectMany(c => c.fleets).Where(f => f.orbiting == star).ToList())
+			PlayerMatch.InBoth(u => { foreach (Ship ship in u.GetObject<Fleet>(fleet.ID).Ships) ship.blueprint.weapons.Clear(); });
 		combat.CheckAttackPopup("OnTacticalClick");
 		if (FrontEnd.Top is UIStatePopup)
 			Confirm("Yes");
@@ -138,8 +143,12 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			hud.OnSkipIntroClicked();
 		FleetJobTests.Until(() => stage.State == StageTacticalView.GameState.Game, "the intro did not end");
 
+		// the battle sped up (the specials charge for the battle's first seconds)
+		for (int i = 0; i < 5; i++)
+			hud.OnIncreaseClicked();
+
 		// the frigates hold fire (the cease-fire button): the phasing cloak hides its frigate from the enemy's aim, the
-		// cloaking device veils the other; fire resumed, the frigates' shots (or a hit, on the phasing cloak) drop the cloaks
+		// cloaking device veils the other; fire resumed, the frigates' shots drop the cloaks
 		List<TacticalShip> ships = stage.Battlefield.ships.SelectMany(s => s).ToList();
 		TacticalShip phased = ships.First(s => s.phasingCloak), veiled = ships.First(s => s.cloakingField);
 		hud.OnHullIconClicked("hull_frigate");
@@ -160,13 +169,11 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			return shown && unveiled;
 		}, "the frigates' shots did not drop their cloaks");
 
-		// the player's squadrons of a hull selected on the bar, the one shown turned sniper, the battle sped up
+		// the player's squadrons of a hull selected on the bar, the one shown turned sniper
 		TacticalSquadron first = stage.tacticalSquadronsVisuals.Values.First(v => stage.IsPlayerObject(v)).TacticalSquadron;
 		hud.OnHullIconClicked(first.leadShip.blueprint.hull.key);
 		TacticalSquadron squadron = stage.tacticalController.SelectedSquadron.TacticalSquadron;
 		hud.OnChangeRole("sniper");
-		for (int i = 0; i < 5; i++)
-			hud.OnIncreaseClicked();
 		FleetJobTests.Until(() => squadron.currentProfile == TacticalSquadron.Profile.sniper, "the order was not taken");
 
 		// the battle fought out: a side's ships destroyed, the end screen shown and closed (what its movie calls), the
