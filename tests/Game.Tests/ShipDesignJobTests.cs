@@ -25,6 +25,15 @@ public class ShipDesignJobTests : IClassFixture<FrontEndMatch>
 		return screen;
 	}
 
+	// The first slot of the zone clicked, the module picked in the slot's popup (one of it), saved and the popup closed.
+	internal static void Fit(SWFShipBlueprintManagement screen, SWFShipBlueprintManagement.DropZone zone, string module)
+	{
+		screen.OnSlotClicked(0, "", (int)zone);
+		screen.OnPopupModuleClicked(module);
+		screen.OnSavePopupChanges(module, 0, 1, 0, "");
+		screen.OnClosePopup();
+	}
+
 	[Fact]
 	public void DesignIsMadeSavedEditedBuiltAndScrapped()
 	{
@@ -40,10 +49,7 @@ public class ShipDesignJobTests : IClassFixture<FrontEndMatch>
 		screen.OnShowShip(hull.key, 1, 2);
 		Assert.True(GameStage.Ref.GetStage<StageShipBlueprintView>().HasShip());
 		ShipModule weapon = Civ.knownShipModules.First(m => m.slot.key == "shipslot_weapon");
-		screen.OnSlotClicked(0, "", (int)SWFShipBlueprintManagement.DropZone.Weapons);
-		screen.OnPopupModuleClicked(weapon.key);
-		screen.OnSavePopupChanges(weapon.key, 0, 1, 0, "");
-		screen.OnClosePopup();
+		Fit(screen, SWFShipBlueprintManagement.DropZone.Weapons, weapon.key);
 		screen.SetName("Lancer");
 		screen.OnSaveBluePrint("Lancer", false);
 		FleetJobTests.Until(() => Civ.knownBlueprints.Any(b => b.name == "Lancer"), "the design is not saved");
@@ -132,15 +138,9 @@ public class ShipDesignJobTests : IClassFixture<FrontEndMatch>
 		screen.OnShipTypeChange(hull.key);
 		// room made on the weapon mounts (the hull's default design fills its space), and the special slot filled
 		ShipModule weapon = Civ.knownShipModules.First(m => m.slot.key == "shipslot_weapon");
-		screen.OnSlotClicked(0, "", (int)SWFShipBlueprintManagement.DropZone.Weapons);
-		screen.OnPopupModuleClicked(weapon.key);
-		screen.OnSavePopupChanges(weapon.key, 0, 1, 0, "");
-		screen.OnClosePopup();
-		screen.OnSlotClicked(0, "", (int)SWFShipBlueprintManagement.DropZone.Specials);
+		Fit(screen, SWFShipBlueprintManagement.DropZone.Weapons, weapon.key);
+		Fit(screen, SWFShipBlueprintManagement.DropZone.Specials, focus.key);
 		Assert.Contains(focus.key + "^", (string)FrontEnd.Calls(screen, "OpenPopup").Last()[0]);
-		screen.OnPopupModuleClicked(focus.key);
-		screen.OnSavePopupChanges(focus.key, 0, 1, 0, "");
-		screen.OnClosePopup();
 		screen.SetName("Bastion");
 		screen.OnSaveBluePrint("Bastion", false);
 		FleetJobTests.Until(() => Civ.knownBlueprints.Any(b => b.name == "Bastion"), "the design is not saved");

@@ -77,10 +77,7 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		designs.FillBluePrintData(Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.allowedShipDesign).ID);
 		designs.OnNewBluePrint();
 		designs.OnShipTypeChange("hull_frigate");
-		designs.OnSlotClicked(0, "", (int)SWFShipBlueprintManagement.DropZone.Specials);
-		designs.OnPopupModuleClicked(ShipModule.STELLAR_CONVERTER);
-		designs.OnSavePopupChanges(ShipModule.STELLAR_CONVERTER, 0, 1, 0, "");
-		designs.OnClosePopup();
+		ShipDesignJobTests.Fit(designs, SWFShipBlueprintManagement.DropZone.Specials, ShipModule.STELLAR_CONVERTER);
 		designs.SetName("Converter");
 		designs.OnSaveBluePrint("Converter", false);
 		FleetJobTests.Until(() => Civ.knownBlueprints.Any(b => b.name == "Converter"), "the design was not saved");
