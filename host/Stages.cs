@@ -149,11 +149,13 @@ static class Stages
 		Placeholders.Fill(stage.planetFactory, "setup");
 		stage.planetFactory.planetBasePrefab = Placeholders.Prefab("Planet", typeof(PlanetInfo), typeof(PlanetVisual));
 		stage.planetFactory.satelliteBasePrefab = Placeholders.Prefab("Satellite", typeof(PlanetInfo), typeof(SatelliteVisual));
-		// the planet view's camera (CelestialBodyInfo.GetViewCamera), its turner (the player drags it round on the
-		// planet screen), the body the colony's traffic circles and the builder of its structure spots
+		// the planet view's camera (CelestialBodyInfo.GetViewCamera, whose pose GalaxyCamera.SetPlanetLock gives the game
+		// camera): three units back from the body and facing it, clear of the largest body (a gas giant, scaled 1.6); its
+		// turner (the player drags it round on the planet screen), the body the colony's traffic circles and the builder of
+		// its structure spots
 		foreach (GameObject body in new[] { stage.planetFactory.planetBasePrefab, stage.planetFactory.satelliteBasePrefab })
 		{
-			Scenes.Child(body, "Camera", typeof(Camera));
+			Scenes.Child(body, "Camera", typeof(Camera)).transform.localPosition = new Vector3(0f, 0f, -3f);
 			body.GetComponent<PlanetInfo>().autoRotate = Scenes.Child(body, "Turner", typeof(AutoRotate), typeof(DragRotate)).GetComponent<AutoRotate>();
 			var spots = (StructureSpotsBuilder)Placeholders.Fill(body.GetComponent<PlanetInfo>(), "baseRenderer", "bodyReference", "structureBuilder");
 			Placeholders.Fill((PlanetViewVisualSettings)Placeholders.Fill(spots, "setup"), "buildingPrefab");
