@@ -195,10 +195,14 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 		Map.fleetIcons2D.TryMoveFleetsToDestiny(site);
 		EndTurnsUntil(() => worker.GetFleet().orbiting == site, "the worker did not reach " + site.Name, 3);
 		Select(worker).OnMouseUpBuild();
-		FrontEnd.Open<SWFBuildPopup>(() => FrontEnd.Top is UIStateBuildPopup).OnBuildItem((int)SWFBuildPopup.BuildTypes.STRUCTURE, structure);
+		SWFBuildPopup popup = FrontEnd.Open<SWFBuildPopup>(() => FrontEnd.Top is UIStateBuildPopup);
+		// the structure's ETA, the eleventh field of its row in the popup's list
+		int eta = int.Parse(((string)FrontEnd.Calls(popup, "SetData").Last()[0]).Split('|').First(r => r.StartsWith(structure + "^")).Split('^')[10]);
+		popup.OnBuildItem((int)SWFBuildPopup.BuildTypes.STRUCTURE, structure);
 		Until(() => site.Settlement is NodeDevelopment, "no outpost");
 		Assert.Equal(Civ, site.Settlement.Owner);
 		Assert.Equal(site.Settlement, worker.workingPlace);
+		EndTurnsUntil(() => site.Settlement.structures.Any(s => s.key == structure), "the worker did not finish " + structure, eta);
 
 		Assert.Empty(FrontEnd.Errors);
 	}
