@@ -278,7 +278,7 @@ public class SWFFleetManagement : SWFMovie
 	{
 		AudioManager.Ref.Play("STARMAP_CLICK", null, false, new object[0]);
 		// The screen is popped before the camera is sent to the fleet.
-		UIManager.Get().PopState("fleetManagement", true);
+		UIManager.Get().PopState("UIStateFleetManagement", true);
 		MessageGoToObject msg = new MessageGoToObject(MessageGoToObject.ObjectType.Fleet, fleetID);
 		Client.GetUniverse().DispatchMessage(msg);
 	}

@@ -169,6 +169,20 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 	}
 
 	[Fact]
+	public void FleetsScreenIconSelectsTheFleetAndCloses()
+	{
+		Fleet fleet = Civ.fleets.First();
+		Galaxy();
+		Map.UnselectFleet();
+		// the fleets screen from the top bar, and the fleet's icon clicked in its list
+		FrontEnd.Screen<SWFEmpireTopBar>().OnFleetsClick();
+		FrontEnd.Open<SWFFleetManagement>(() => FrontEnd.Top is UIStateFleetManagement).OnNodeIconCliked(fleet.ID);
+		Until(() => Map.fleetIcons2D.IsAnyFleetSelected() && FrontEnd.Screen<SWFFleetControl>().SelectedShips.All(s => s.Reference.GetFleet() == fleet), "the fleet is not selected");
+		Assert.Null(UIManager.Get().GetState<UIStateFleetManagement>());
+		Assert.Empty(FrontEnd.Errors);
+	}
+
+	[Fact]
 	public void BoughtWorkerBuildsAnOutpost()
 	{
 		Colony colony = Civ.homePlanet.Colony;
