@@ -169,6 +169,20 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 	}
 
 	[Fact]
+	public void FleetsScreenIconSelectsTheFleetAndCloses()
+	{
+		Fleet fleet = Civ.fleets.First();
+		Galaxy();
+		Map.UnselectFleet();
+		// the fleets screen from the top bar, and the fleet's icon clicked in its list
+		FrontEnd.Screen<SWFEmpireTopBar>().OnFleetsClick();
+		FrontEnd.Open<SWFFleetManagement>(() => FrontEnd.Top is UIStateFleetManagement).OnNodeIconCliked(fleet.ID);
+		Until(() => Map.fleetIcons2D.IsAnyFleetSelected() && FrontEnd.Screen<SWFFleetControl>().SelectedShips.All(s => s.Reference.GetFleet() == fleet), "the fleet is not selected");
+		Assert.Null(UIManager.Get().GetState<UIStateFleetManagement>());
+		Assert.Empty(FrontEnd.Errors);
+	}
+
+	[Fact]
 	public void BoughtWorkerBuildsAnOutpost()
 	{
 		Colony colony = Civ.homePlanet.Colony;
@@ -195,10 +209,14 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 		Map.fleetIcons2D.TryMoveFleetsToDestiny(site);
 		EndTurnsUntil(() => worker.GetFleet().orbiting == site, "the worker did not reach " + site.Name, 3);
 		Select(worker).OnMouseUpBuild();
-		FrontEnd.Open<SWFBuildPopup>(() => FrontEnd.Top is UIStateBuildPopup).OnBuildItem((int)SWFBuildPopup.BuildTypes.STRUCTURE, structure);
+		SWFBuildPopup popup = FrontEnd.Open<SWFBuildPopup>(() => FrontEnd.Top is UIStateBuildPopup);
+		// the structure's ETA, the eleventh field of its row in the popup's list
+		int eta = int.Parse(((string)FrontEnd.Calls(popup, "SetData").Last()[0]).Split('|').First(r => r.StartsWith(structure + "^")).Split('^')[10]);
+		popup.OnBuildItem((int)SWFBuildPopup.BuildTypes.STRUCTURE, structure);
 		Until(() => site.Settlement is NodeDevelopment, "no outpost");
 		Assert.Equal(Civ, site.Settlement.Owner);
 		Assert.Equal(site.Settlement, worker.workingPlace);
+		EndTurnsUntil(() => site.Settlement.structures.Any(s => s.key == structure), "the worker did not finish " + structure, eta);
 
 		Assert.Empty(FrontEnd.Errors);
 	}
