@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Backend.Civilizations;
 using Backend.Core;
@@ -357,7 +358,13 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Assert.Equal(Civ, planet.Colony.Owner);
 		Assert.Equal(colonies + 1, Civ.colonies.Count);
 		Assert.True(colonyShip.IsDeleted());
-		FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet && ((UIStatePlanet)FrontEnd.Top).currentPlanet == planet);
+		SWFPlanet screen = FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet && ((UIStatePlanet)FrontEnd.Top).currentPlanet == planet);
+		// the new colony's screen tells the turns to its second citizen, who costs food: its life points' share of
+		// what that citizen needs is a number
+		Until(() => FrontEnd.Calls(screen, "UpdateColonyProductionValues").Any(), "no production values");
+		string[] values = ((string)FrontEnd.Calls(screen, "UpdateColonyProductionValues").Last()[0]).Split('|');
+		Assert.False(float.IsInfinity(float.Parse(values[2], CultureInfo.InvariantCulture)), values[2]);
+		Assert.InRange(int.Parse(values[4]), 1, 15);
 		Back();
 		Assert.Empty(FrontEnd.Errors);
 	}
