@@ -254,6 +254,7 @@ public class Localization
 	{
 		CurrentLanguageIndex = NotNegative(IndexOf(languages, shortName));
 		UserSettings.GetSettings(UserSettings.Type.Interface).Set("Language", GetCurrentLanguage().ShortName);
+		UserSettings.Save();
 		Messages.Dispatch(new MessageOnMainLanguageChanged(GetCurrentLanguage()));
 	}
 
@@ -261,6 +262,7 @@ public class Localization
 	{
 		CurrentVoiceLanguageIndex = NotNegative(IndexOf(voiceLanguages, shortName));
 		UserSettings.GetSettings(UserSettings.Type.Interface).Set("VoiceLanguage", GetCurrentVoiceLanguage().ShortName);
+		UserSettings.Save();
 		Messages.Dispatch(new MessageOnLanguageChanged(GetCurrentVoiceLanguage()));
 	}
 
@@ -268,6 +270,7 @@ public class Localization
 	{
 		CurrentSubtitleLanguageIndex = NotNegative(IndexOf(languages, shortName));
 		UserSettings.GetSettings(UserSettings.Type.Interface).Set("SubtitleLanguage", GetCurrentSubtitleLanguage().ShortName);
+		UserSettings.Save();
 		Messages.Dispatch(new MessageOnLanguageChanged(GetCurrentSubtitleLanguage()));
 	}
 }

@@ -34,11 +34,14 @@ public class FrontEnd : IDisposable
 			throw new InvalidOperationException("the boot did not reach the main menu");
 	}
 
-	// The program started again in the same folders (after it quit), as the next start of the player finds them.
+	// The program started again in the same folders (after it quit), as the next start of the player finds them: the user's
+	// settings and the languages are read again from them.
 	public static void Restart()
 	{
 		Stop();
 		EngineHost.SetPaths(Application.dataPath, Application.persistentDataPath);
+		typeof(UserSettings).TypeInitializer.Invoke(null, null);
+		typeof(Localization).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 		Boot();
 	}
 
