@@ -57,12 +57,17 @@ public class GenericSubtitlePlayer : MonoBehaviour
     }
 
     /// <summary>
-    /// An empty key clears the text.
+    /// An empty key clears the text and hides the layer; a line shows it when the subtitles are on
+    /// (the Interface setting ShowSubtitles).
     /// </summary>
     public void SetText(string textKey)
     {
         if (uiText != null)
             uiText.text = string.IsNullOrEmpty(textKey) ? string.Empty : Localization.Get().GetCurrentSubtitleLanguage().GetText(textKey);
+        if (string.IsNullOrEmpty(textKey))
+            Hide();
+        else if (UserSettings.GetSettings(UserSettings.Type.Interface).GetBool("ShowSubtitles", false))
+            Show();
     }
 
     public void Show()

@@ -177,6 +177,7 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 			Assert.True(FrontEnd.RunUntil(() => research.CurrentResearch == choice), choice.key + " was not sent");
 			Assert.StartsWith("MENTAT_START_RESEARCH_POSSITIVE_", advisor.GetCurrentResearchEventTextKey());
 			Assert.True(FrontEnd.RunUntil(() => subtitle.text != "" && subtitle.text == Localization.Get().GetCurrentSubtitleLanguage().GetText(advisor.GetCurrentResearchEventTextKey())), "no subtitle");
+			Assert.True(subtitle.gameObject.activeInHierarchy, "the subtitle is hidden");
 		}
 		screen.OnBtnViewTechTreeClicked();
 		SWFTechTree tree = FrontEnd.Open<SWFTechTree>(() => FrontEnd.Top is UIStateTechTree);
