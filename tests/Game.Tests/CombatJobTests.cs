@@ -6,6 +6,7 @@ using Backend.Core;
 using Backend.Fleets;
 using Backend.Galaxy;
 using Backend.Tactical;
+using UnityEngine;
 using Xunit;
 
 // The combat screens on one quick match: the player's frigates beside an AI fleet at a star, engaged from the fleet
@@ -129,23 +130,8 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		NavigationNode star = frigates[0].GetFleet().orbiting;
 		foreach (Fleet fleet in PlayerMatch.Universe.Civilizations.Where(c => c != Civ).SelectMany(c => c.fleets).Where(f => f.orbiting == star).ToList())
 			PlayerMatch.InBoth(u => { foreach (Ship ship in u.GetObject<Fleet>(fleet.ID).Ships) ship.blueprint.weapons.Clear(); });
-		combat.CheckAttackPopup("OnTacticalClick");
-		if (FrontEnd.Top is UIStatePopup)
-			Confirm("Yes");
-		// the first battle's preferences: the player commands the squadrons
-		FrontEnd.Open<SWFTacticalPreferencesPopup>(() => FrontEnd.Top is UIStateTacticalPreferencesPopup).OnDoneClicked(1, true);
-		FleetJobTests.Until(() => FrontEnd.Top is UIStateTactical, "no tactical battle");
-		var stage = GameStage.Ref.GetStage<StageTacticalView>();
+		StageTacticalView stage = Tactical(combat);
 		SWFTactical hud = FrontEnd.Screen<SWFTactical>();
-		FleetJobTests.Until(() => stage.State == StageTacticalView.GameState.Intro || stage.State == StageTacticalView.GameState.Game, "no intro");
-		// skipped as the player can, while it plays (a second end of the intro would start the battle's clock again)
-		if (stage.State == StageTacticalView.GameState.Intro)
-			hud.OnSkipIntroClicked();
-		FleetJobTests.Until(() => stage.State == StageTacticalView.GameState.Game, "the intro did not end");
-
-		// the battle sped up (the specials charge for the battle's first seconds)
-		for (int i = 0; i < 5; i++)
-			hud.OnIncreaseClicked();
 
 		// the frigates hold fire (the cease-fire button): the phasing cloak hides its frigate from the enemy's aim, the
 		// cloaking device veils the other; fire resumed, the frigates' shots drop the cloaks
@@ -176,18 +162,45 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		hud.OnChangeRole("sniper");
 		FleetJobTests.Until(() => squadron.currentProfile == TacticalSquadron.Profile.sniper, "the order was not taken");
 
-		// the battle fought out: a side's ships destroyed, the end screen shown and closed (what its movie calls), the
-		// combat screen shows the end
+		FoughtOut(stage, ends);
+		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
+	}
+
+	// The tactical battle started from the combat screen (a warning accepted; the match's first battle's preferences: the
+	// player commands the squadrons), its intro skipped as the player can, while it plays (a second end of the intro would
+	// start the battle's clock again), and the battle sped up (the specials charge for its first seconds).
+	static StageTacticalView Tactical(SWFCombatFleet combat)
+	{
+		combat.CheckAttackPopup("OnTacticalClick");
+		if (FrontEnd.Top is UIStatePopup)
+			Confirm("Yes");
+		FrontEnd.Open<SWFTacticalPreferencesPopup>(() => FrontEnd.Top is UIStateTacticalPreferencesPopup).OnDoneClicked(1, true);
+		FleetJobTests.Until(() => FrontEnd.Top is UIStateTactical, "no tactical battle");
+		var stage = GameStage.Ref.GetStage<StageTacticalView>();
+		SWFTactical hud = FrontEnd.Screen<SWFTactical>();
+		FleetJobTests.Until(() => stage.State == StageTacticalView.GameState.Intro || stage.State == StageTacticalView.GameState.Game, "no intro");
+		if (stage.State == StageTacticalView.GameState.Intro)
+			hud.OnSkipIntroClicked();
+		FleetJobTests.Until(() => stage.State == StageTacticalView.GameState.Game, "the intro did not end");
+		for (int i = 0; i < 5; i++)
+			hud.OnIncreaseClicked();
+		return stage;
+	}
+
+	// The battle fought out: a side's ships destroyed, the end screen shown once more (its movie serves the battles one
+	// after another) and closed (what its movie calls), the combat screen shows the end.
+	static void FoughtOut(StageTacticalView stage, int ends)
+	{
 		SWFTacticalEndAnimation end = stage.uiStateTactical.SWFTacticalEndAnimation;
+		int shown = FrontEnd.Calls(end, "ShowAnimation").Count;
 		FleetJobTests.Until(() => end.Visible, "the battle did not reach its end screen", 120);
 		Assert.True(stage.Battlefield.combatResult.DamageHistory != null, "no ship was hit");
-		Assert.Single(FrontEnd.Calls(end, "ShowAnimation"));
+		Assert.Equal(shown + 1, FrontEnd.Calls(end, "ShowAnimation").Count);
 		end.EnableClick();
 		end.RemoveAnimation();
-		combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
+		SWFCombatFleet combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
 		Assert.False(stage.gameObject.activeSelf);
 		CloseAfterTheEnd(combat, ends);
-		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
 
 	// A warning the screen puts up, accepted with its first button.
@@ -274,6 +287,28 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			Assert.Equal(shown.defenderInfantryRemaining, (int)home.Colony.MarinesCount);
 		Assert.Equal(structures - shown.structuresDestroyed, home.Colony.structures.Count);
 		FrontEnd.EndTurn();
+		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
+	}
+
+	[Fact]
+	public void ScoutSquadronsMovedTogetherInATacticalBattleBecomeOne()
+	{
+		// a new quick match: the start's fleet holds the frigates and two scouts, and its first tactical battle is this one
+		FrontEnd.QuickMatch();
+		SWFCombatFleet combat = Engage();
+		int ends = FrontEnd.Calls(combat, "OnCombatEnded").Count;
+		StageTacticalView stage = Tactical(combat);
+		SWFTactical hud = FrontEnd.Screen<SWFTactical>();
+		// the scouts' two squadrons selected by their hull icon, the move button, a click on the map: one squadron moves
+		List<TacticalShip> scouts = stage.Battlefield.ships.SelectMany(s => s).Where(s => stage.IsPlayerObject(s) && s.blueprint.hull.key == "hull_scout").ToList();
+		Assert.Equal(2, scouts.Select(s => s.ownerSquadron).Distinct().Count());
+		hud.OnHullIconClicked("hull_scout");
+		hud.OnMoveClicked();
+		EngineHost.SetKey(KeyCode.Mouse0, true);
+		EngineHost.RunFrame();
+		EngineHost.SetKey(KeyCode.Mouse0, false);
+		FleetJobTests.Until(() => scouts[0].ownerSquadron == scouts[1].ownerSquadron && scouts[0].ownerSquadron.currentOrder is TacticalOrderMove, "the scouts were not moved as one squadron");
+		FoughtOut(stage, ends);
 		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
 }
