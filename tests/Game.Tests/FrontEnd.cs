@@ -175,15 +175,18 @@ public class FrontEnd : IDisposable
 	// services (put on hold on his popup); an AI's attack on a fleet (simulated, as its button does, and the screen closed
 	// once the combat has ended) or on a colony (its results viewed, and the screen closed by its back button once they
 	// have played); the ship upgrades a learned tech offers (the popup's back button); a popup (its default button, the
-	// escape key, else its first button). The galaxy's events that the map's movie was told to play end as the movie
-	// ends them.
+	// escape key, else its first button); a spy's debriefing over the map, or an enemy spy caught (its first button: done,
+	// or the spy retained). The galaxy's events that the map's movie was told to play end as the movie ends them.
 	public static void Answer()
 	{
 		AnimationsEnded();
 		UIState top = Top;
 		SWFAudience audience = top is UIStateAudience ? Screen<SWFAudience>() : null;
+		SWFSpyMissionEndedPopup debriefing = top is UIStateGalaxy ? top.GetSWF<SWFSpyMissionEndedPopup>() : null;
 		if (top is UIStateGNN)
 			top.OnEscape();
+		else if (debriefing != null && debriefing.GetRoot() != null)
+			debriefing.OnPopupButtonClicked(((string)Calls(debriefing, "SetData").Last()[2]).Split('|')[0].Split('^')[1]);
 		else if (audience != null && audience.GetRoot() != null)
 		{
 			Backend.Diplomacy.Deal deal = StageAudienceView.Instance.GetCurrentStageDeal();
