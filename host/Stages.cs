@@ -183,15 +183,16 @@ static class Stages
 	}
 
 	// The tactical battle: the stage with its controller and overlay, the camera rig (the tactical and the cinematic
-	// camera), a node for each side's squadrons, the weapon effects; the settings asset with a config per battle size;
-	// the scenario of each star, the empty squadron and each race's ship of each hull model (ContentPrefabs/Tactical).
+	// camera), a node for each side's squadrons, one for the weapon effects; the settings asset with a config per battle
+	// size; the scenario of each star, the empty squadron and each race's ship of each hull model (ContentPrefabs/Tactical).
 	static Stage TacticalView(GameObject stageObject)
 	{
 		stageObject.name = "TacticalView";
 		var controller = stageObject.AddComponent<TacticalController>();
 		var overlay = stageObject.AddComponent<TacticalOverlay>();
 		var stage = stageObject.AddComponent<StageTacticalView>();
-		stageObject.AddComponent<WeaponEffectsManager>();
+		// the effects are the manager's children, all destroyed at a battle's end (WeaponEffectsManager.Clear)
+		Scenes.Child(stageObject, "Weapon Effects", typeof(WeaponEffectsManager));
 		GameObject camera = Scenes.Child(stageObject, "Tactical Camera", typeof(Camera), typeof(Bloom), typeof(CustomCameraPostFX), typeof(TacticalCamera));
 		camera.GetComponent<CustomCameraPostFX>().material = new Material(Shader.Find("PostFX"));
 		// the stage switches the main camera off and looks its own up as the main one

@@ -20,19 +20,23 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 
 	static StageGalaxyView Map { get { return GameStage.Ref.GetStage<StageGalaxyView>(); } }
 
-	// The frigates and an AI fleet put at a star that no empire claims, away from the planets (a set-up: the fleets' own
-	// jump, Fleet.Teleport, made in the server's universe and the player's as the game makes a move in both; reaching one
-	// by play takes tens of turns). With an empire not yet met, the first contact's audience and the news are answered in
-	// the end of a turn and the fleets put there again (in its turn the AI may have moved its fleet on). Then, in the same
-	// turn, the fleet engaged with the fleet control's button, the warning of war accepted: in a further turn the AI, met
-	// or at war, may move its fleet on again or destroy the frigates.
+	// The frigates and an AI fleet with a warship put at a star that no empire claims and no other empire's fleet holds (a
+	// battle's survivors stay where it was fought), away from the planets (a set-up: the fleets' own jump, Fleet.Teleport,
+	// made in the server's universe and the player's as the game makes a move in both; reaching one by play takes tens of
+	// turns); turns ended while no such fleet is at a star. With an empire not yet met, the first contact's audience and
+	// the news are answered in the end of a turn and the fleets put there again (in its turn the AI may have moved its fleet
+	// on). Then, in the same turn, the fleet engaged with the fleet control's button, the warning of war accepted: in a
+	// further turn the AI, met or at war, may move its fleet on again or destroy the frigates.
 	static SWFCombatFleet Engage()
 	{
 		Fleet mine = Civ.fleets.First(f => f.Ships.Any(s => s.blueprint.hull.key == "hull_frigate"));
+		IEnumerable<Fleet> theirs = PlayerMatch.Universe.MajorCivilizations.Where(c => c != Civ).SelectMany(c => c.fleets);
+		Func<Fleet, bool> warship = f => f.orbiting != null && !f.InTransit() && f.Ships.Any(s => !s.blueprint.hull.isUnarmed);
 		for (int turn = 0; ; turn++)
 		{
-			Fleet target = PlayerMatch.Universe.MajorCivilizations.Where(c => c != Civ).SelectMany(c => c.fleets).First(f => f.orbiting != null && !f.InTransit() && f.Ships.Count > 0);
-			Star star = PlayerMatch.Universe.stars.First(s => !PlayerMatch.Universe.MajorCivilizations.Any(c => s.ClaimedBy(c)) && !s.IsMonsterSystem());
+			FleetJobTests.EndTurnsUntil(() => theirs.Any(warship), "no AI fleet with a warship at a star", 5);
+			Fleet target = theirs.First(warship);
+			Star star = PlayerMatch.Universe.stars.First(s => !PlayerMatch.Universe.MajorCivilizations.Any(c => s.ClaimedBy(c)) && !s.IsMonsterSystem() && !PlayerMatch.Universe.Civilizations.Any(c => c != Civ && c.fleets.Any(f => f.orbiting == s)));
 			bool met = Civ.HasRelationshipWith(target.owner);
 			foreach (Fleet fleet in new[] { target, mine })
 				PlayerMatch.InBoth(u => u.GetObject<Fleet>(fleet.ID).Teleport(u.GetObject<NavigationNode>(star.ID), u.GetObject<NavigationNode>(fleet.orbiting.ID)));
@@ -125,11 +129,9 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		SWFCombatFleet combat = Engage();
 		int ends = FrontEnd.Calls(combat, "OnCombatEnded").Count;
 		Assert.True(combat.IsPreCombat && combat.IsPlayerAttacker);
-		// the other empires' ships at the star silenced, their designs' weapons taken out (a set-up in both universes, as the
-		// guardian's): the cloaks charge for the battle's first 10 s, longer than the frigates stand against a fleet like theirs
-		NavigationNode star = frigates[0].GetFleet().orbiting;
-		foreach (Fleet fleet in PlayerMatch.Universe.Civilizations.Where(c => c != Civ).SelectMany(c => c.fleets).Where(f => f.orbiting == star).ToList())
-			PlayerMatch.InBoth(u => { foreach (Ship ship in u.GetObject<Fleet>(fleet.ID).Ships) ship.blueprint.weapons.Clear(); });
+		// the enemy silenced: the cloaks charge for the battle's first 10 s, longer than the frigates stand against a fleet
+		// like theirs
+		Silence(combat);
 		StageTacticalView stage = Tactical(combat);
 		SWFTactical hud = FrontEnd.Screen<SWFTactical>();
 
@@ -166,15 +168,24 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
 
-	// The tactical battle started from the combat screen (a warning accepted; the match's first battle's preferences: the
-	// player commands the squadrons), its intro skipped as the player can, while it plays (a second end of the intro would
-	// start the battle's clock again), and the battle sped up (the specials charge for its first seconds).
+	// The other empires' ships at the combat's star silenced, their designs' weapons taken out (a set-up in both universes,
+	// as the guardian's).
+	static void Silence(SWFCombatFleet combat)
+	{
+		foreach (Fleet fleet in PlayerMatch.Universe.Civilizations.Where(c => c != Civ).SelectMany(c => c.fleets).Where(f => f.orbiting == combat.AttackerFleet.orbiting).ToList())
+			PlayerMatch.InBoth(u => { foreach (Ship ship in u.GetObject<Fleet>(fleet.ID).Ships) ship.blueprint.weapons.Clear(); });
+	}
+
+	// The tactical battle started from the combat screen (a warning accepted; the first battle's preferences, not asked
+	// again: the player commands the squadrons), its intro skipped as the player can, while it plays (a second end of the
+	// intro would start the battle's clock again), and the battle sped up (the specials charge for its first seconds).
 	static StageTacticalView Tactical(SWFCombatFleet combat)
 	{
 		combat.CheckAttackPopup("OnTacticalClick");
 		if (FrontEnd.Top is UIStatePopup)
 			Confirm("Yes");
-		FrontEnd.Open<SWFTacticalPreferencesPopup>(() => FrontEnd.Top is UIStateTacticalPreferencesPopup).OnDoneClicked(1, true);
+		if (FrontEnd.Top is UIStateTacticalPreferencesPopup)
+			FrontEnd.Open<SWFTacticalPreferencesPopup>(() => FrontEnd.Top is UIStateTacticalPreferencesPopup).OnDoneClicked(1, true);
 		FleetJobTests.Until(() => FrontEnd.Top is UIStateTactical, "no tactical battle");
 		var stage = GameStage.Ref.GetStage<StageTacticalView>();
 		SWFTactical hud = FrontEnd.Screen<SWFTactical>();
@@ -201,6 +212,30 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		SWFCombatFleet combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
 		Assert.False(stage.gameObject.activeSelf);
 		CloseAfterTheEnd(combat, ends);
+	}
+
+	[Fact]
+	public void ScoutSquadronsMovedTogetherInATacticalBattleBecomeOne()
+	{
+		// the match's second tactical battle (before the colony's attack, which scraps an AI's warships), of the start's fleet
+		// (the frigates and two scouts) again; the enemy silenced as in the first: the frigates lost, the unarmed scouts and
+		// colony ship left could be chased for long
+		SWFCombatFleet combat = Engage();
+		int ends = FrontEnd.Calls(combat, "OnCombatEnded").Count;
+		Silence(combat);
+		StageTacticalView stage = Tactical(combat);
+		SWFTactical hud = FrontEnd.Screen<SWFTactical>();
+		// the scouts' two squadrons selected by their hull icon, the move button, a click on the map: one squadron moves
+		List<TacticalShip> scouts = stage.Battlefield.ships.SelectMany(s => s).Where(s => stage.IsPlayerObject(s) && s.blueprint.hull.key == "hull_scout").ToList();
+		Assert.Equal(2, scouts.Select(s => s.ownerSquadron).Distinct().Count());
+		hud.OnHullIconClicked("hull_scout");
+		hud.OnMoveClicked();
+		EngineHost.SetKey(KeyCode.Mouse0, true);
+		EngineHost.RunFrame();
+		EngineHost.SetKey(KeyCode.Mouse0, false);
+		FleetJobTests.Until(() => scouts[0].ownerSquadron == scouts[1].ownerSquadron && scouts[0].ownerSquadron.currentOrder is TacticalOrderMove, "the scouts were not moved as one squadron");
+		FoughtOut(stage, ends);
+		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
 
 	// A warning the screen puts up, accepted with its first button.
@@ -287,28 +322,6 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 			Assert.Equal(shown.defenderInfantryRemaining, (int)home.Colony.MarinesCount);
 		Assert.Equal(structures - shown.structuresDestroyed, home.Colony.structures.Count);
 		FrontEnd.EndTurn();
-		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
-	}
-
-	[Fact]
-	public void ScoutSquadronsMovedTogetherInATacticalBattleBecomeOne()
-	{
-		// a new quick match: the start's fleet holds the frigates and two scouts, and its first tactical battle is this one
-		FrontEnd.QuickMatch();
-		SWFCombatFleet combat = Engage();
-		int ends = FrontEnd.Calls(combat, "OnCombatEnded").Count;
-		StageTacticalView stage = Tactical(combat);
-		SWFTactical hud = FrontEnd.Screen<SWFTactical>();
-		// the scouts' two squadrons selected by their hull icon, the move button, a click on the map: one squadron moves
-		List<TacticalShip> scouts = stage.Battlefield.ships.SelectMany(s => s).Where(s => stage.IsPlayerObject(s) && s.blueprint.hull.key == "hull_scout").ToList();
-		Assert.Equal(2, scouts.Select(s => s.ownerSquadron).Distinct().Count());
-		hud.OnHullIconClicked("hull_scout");
-		hud.OnMoveClicked();
-		EngineHost.SetKey(KeyCode.Mouse0, true);
-		EngineHost.RunFrame();
-		EngineHost.SetKey(KeyCode.Mouse0, false);
-		FleetJobTests.Until(() => scouts[0].ownerSquadron == scouts[1].ownerSquadron && scouts[0].ownerSquadron.currentOrder is TacticalOrderMove, "the scouts were not moved as one squadron");
-		FoughtOut(stage, ends);
 		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
 }
