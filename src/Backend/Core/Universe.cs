@@ -197,6 +197,9 @@ namespace Backend.Core
     private List<Leader> leaders = new List<Leader>();
     private int leadersMatchMax = 5;
     private List<Leader> leadersPool = new List<Leader>();
+    // The supernova, comet, time anomaly and hyperspace flux events' cooldown, kept by each universe (the client's and
+    // the server's) for itself. Declared last: the save numbers the fields in their order.
+    public int supernovaNextTurnAvailable;
 
     public Universe()
     {
@@ -827,9 +830,7 @@ namespace Backend.Core
 
       currentEventChance = RandomEvent.initialChance;
       nextAvailableEventTurn = RandomEvent.fromTurn;
-      // This static field is reset on every build, so a value left over from an earlier match does
-      // not carry into the new one.
-      RandomEvent.supernovaNextTurnAvailable = 0;
+      supernovaNextTurnAvailable = 0;
 
       // The size is worked out a second time after the council and event setup, and PostInit ran
       // in between.

@@ -36,7 +36,7 @@ namespace Backend.RandomEvents
                     this.ttl = 1;
                 }
                 // Refreshed on every launched turn, so the cooldown counts from the latest turn.
-                RandomEvent.supernovaNextTurnAvailable = universe.turn+1+int.Parse(this.templateEvent.attributes["cooldown"] );
+                universe.supernovaNextTurnAvailable = universe.turn+1+int.Parse(this.templateEvent.attributes["cooldown"] );
             }
             
         }

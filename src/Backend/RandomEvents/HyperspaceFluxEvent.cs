@@ -23,9 +23,9 @@ namespace Backend.RandomEvents
         public override void ApplyAttributes()
         {
             Client.UCPDebugLog("HyperspaceFluxEvent::ApplyAttributes()", "RandomEvent");
-            // Only launched events set the shared static cooldown. For example, turn 40 with
+            // Only launched events set the universe's shared cooldown. For example, turn 40 with
             // cooldown 10 gives 51. A missing or non-numeric attribute makes int.Parse throw.
-            if(this.launched) RandomEvent.supernovaNextTurnAvailable = universe.turn+1+int.Parse(this.templateEvent.attributes["cooldown"]);
+            if(this.launched) universe.supernovaNextTurnAvailable = universe.turn+1+int.Parse(this.templateEvent.attributes["cooldown"]);
         }
     }
 }

@@ -292,7 +292,6 @@ namespace Backend.RandomEvents
         }
 
         public static List<string> pastEvents = new List<string>();
-        public static int supernovaNextTurnAvailable = 0;
 
         /// <summary>
         /// True when any major civilization qualifies, then each global attribute can only narrow
@@ -328,25 +327,25 @@ namespace Backend.RandomEvents
             {
                 // These four event keys all share the single supernovaNextTurnAvailable gate, so
                 // one of them firing can hold back the others.
-                requirementsMet &= supernovaNextTurnAvailable <= (universe.turn + 1);
+                requirementsMet &= universe.supernovaNextTurnAvailable <= (universe.turn + 1);
 
             }
 
             if (key == "randomevent_hyperspace_flux")
             {
-                requirementsMet &= supernovaNextTurnAvailable <= (universe.turn + 1);
+                requirementsMet &= universe.supernovaNextTurnAvailable <= (universe.turn + 1);
 
             }
 
             if (key == "randomevent_time_anomaly")
             {
-                requirementsMet &= supernovaNextTurnAvailable <= (universe.turn + 1);
+                requirementsMet &= universe.supernovaNextTurnAvailable <= (universe.turn + 1);
 
             }
 
             if (key == "randomevent_comet")
             {
-                requirementsMet &= supernovaNextTurnAvailable <= (universe.turn + 1);
+                requirementsMet &= universe.supernovaNextTurnAvailable <= (universe.turn + 1);
 
             }
 

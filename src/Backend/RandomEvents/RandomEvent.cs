@@ -427,7 +427,7 @@ namespace Backend.RandomEvents
             // cooldown.
             if (launched)
             {
-                RandomEvent.supernovaNextTurnAvailable = universe.turn + 1 + int.Parse(templateEvent.attributes[COOLDOWN]);
+                universe.supernovaNextTurnAvailable = universe.turn + 1 + int.Parse(templateEvent.attributes[COOLDOWN]);
             }
         }
 

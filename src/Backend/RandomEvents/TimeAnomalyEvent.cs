@@ -35,7 +35,7 @@ namespace Backend.RandomEvents
 			{
                 // Sets the earliest turn another one may start, for example turn 40 with cooldown
                 // 3 gives 44; cooldown must parse as an integer or this throws.
-                RandomEvent.supernovaNextTurnAvailable = this.universe.turn + 1 + Int32.Parse(templateEvent.attributes["cooldown"]);
+                this.universe.supernovaNextTurnAvailable = this.universe.turn + 1 + Int32.Parse(templateEvent.attributes["cooldown"]);
 			}
 		}
 	} // public class TimeAnomalyEvent:RandomEventBase
