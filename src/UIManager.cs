@@ -123,10 +123,11 @@ public class UIManager : SFCamera, IMessageDispatcher, IMessageReceiver
         if (dispatchPopEvents)
         {
             UIState currentState = null;
-            int i = states.Count;
-            while (--i >= 0)
+            // The top is read again after each pop, as a state's pop handlers may pop others (the
+            // end-game popup's closing pops the empty state under it).
+            while (states.Count > 0)
             {
-                currentState = states[i];
+                currentState = states[states.Count - 1];
                 PopState(currentState, true, true);
             }
         }

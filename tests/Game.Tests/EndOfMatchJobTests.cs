@@ -5,7 +5,7 @@ using Xunit;
 
 // A single-player match set up with a turn limit on the match setup screen and played to it: the winner's cinematic
 // plays, then the popup comes on top, and closing it ends the match; a victory that has its cinematic plays it before
-// the popup, where the player may play on.
+// the popup, where the player may play on; a match left while the popup is up goes back to the main menu.
 [TestCaseOrderer("WrittenOrder", "Game.Tests")]
 public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 {
@@ -23,6 +23,9 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		races.OnNextClicked();
 		SWFMatchSetup setup = FrontEnd.GlideTo<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
 		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetUniverse().GetPlayers().Count == Client.GetRecommendedPlayersForCurrentConfig()));
+		// a start without colony ships: no AI founds a second colony before the limit (one that did outscored the
+		// Humans), and their credits keep their score the best (a tie goes to the first empire, the player's)
+		setup.OnStartingPointChanged("pre_warp");
 		setup.OnEndTurnsChanged(true, "2");
 		setup.OnBtnStartGameClicked();
 		FrontEnd.Open<SWFLoadingScreen>(() => FrontEnd.Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1).OnKeyPressed();
@@ -56,8 +59,9 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		Assert.Contains("<br>Average", shown);
 		Assert.DoesNotContain("RACE_TYPE_", shown);
 		hall.OnPopupButtonClicked("OnPopupCancel");
-		// the next match finds no hall of fame, as before
+		// the next match finds no hall of fame, and the match setup its average start (this match saved pre-warp as the default)
 		File.Delete(hallOfFame);
+		UserSettings.GetSettings(UserSettings.Type.UCP).Set("startPoint", "average");
 	}
 
 	[Fact]
@@ -75,6 +79,18 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup).OnPopupButtonClicked("OnPopupOk");
 		FrontEnd.InGameAt(0);
 		FrontEnd.EndTurn();
+		Assert.Empty(FrontEnd.Errors.Where(e => e != "HallOfFame.cfg not found!"));
+	}
+
+	[Fact]
+	public void LeavingTheMatchUnderTheWinnersPopupReachesTheMainMenu()
+	{
+		FrontEnd.QuickMatch();
+		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
+		// a diplomatic victory has no cinematic: its popup comes at once, over the empty state that its closing pops
+		Client.GetUniverse().OnVictoryAchieved(PlayerMatch.Civ, Universe.VictoryType.Diplomatic);
+		FrontEnd.Open<SWFVictoryPopup>(() => FrontEnd.Top is UIStateEndGamePopup);
+		FrontEnd.MainMenu();
 		Assert.Empty(FrontEnd.Errors.Where(e => e != "HallOfFame.cfg not found!"));
 	}
 }
