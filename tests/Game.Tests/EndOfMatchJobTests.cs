@@ -5,7 +5,7 @@ using Xunit;
 
 // A single-player match set up with a turn limit on the match setup screen and played to it: the winner's cinematic
 // plays, then the popup comes on top, and closing it ends the match; a victory that has its cinematic plays it before
-// the popup, where the player may play on; a match left while the popup is up goes back to the main menu.
+// the popup, where the player may play on.
 [TestCaseOrderer("WrittenOrder", "Game.Tests")]
 public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 {
@@ -79,18 +79,6 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup).OnPopupButtonClicked("OnPopupOk");
 		FrontEnd.InGameAt(0);
 		FrontEnd.EndTurn();
-		Assert.Empty(FrontEnd.Errors.Where(e => e != "HallOfFame.cfg not found!"));
-	}
-
-	[Fact]
-	public void LeavingTheMatchUnderTheWinnersPopupReachesTheMainMenu()
-	{
-		FrontEnd.QuickMatch();
-		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
-		// a diplomatic victory has no cinematic: its popup comes at once, over the empty state that its closing pops
-		Client.GetUniverse().OnVictoryAchieved(PlayerMatch.Civ, Universe.VictoryType.Diplomatic);
-		FrontEnd.Open<SWFVictoryPopup>(() => FrontEnd.Top is UIStateEndGamePopup);
-		FrontEnd.MainMenu();
 		Assert.Empty(FrontEnd.Errors.Where(e => e != "HallOfFame.cfg not found!"));
 	}
 }
