@@ -23,10 +23,11 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 	// The frigates and an AI fleet with a warship put at a star that no empire claims and no other empire's fleet holds (a
 	// battle's survivors stay where it was fought), away from the planets (a set-up: the fleets' own jump, Fleet.Teleport,
 	// made in the server's universe and the player's as the game makes a move in both; reaching one by play takes tens of
-	// turns); turns ended while no such fleet is at a star. With an empire not yet met, the first contact's audience and
-	// the news are answered in the end of a turn and the fleets put there again (in its turn the AI may have moved its fleet
-	// on). Then, in the same turn, the fleet engaged with the fleet control's button, the warning of war accepted: in a
-	// further turn the AI, met or at war, may move its fleet on again or destroy the frigates.
+	// turns); turns ended while no such fleet is at a star. With an empire not yet met, a turn is ended for the first
+	// contact (its audience comes in the next turn's news, answered before the fleet is selected) and the fleets put there
+	// again (in its turn the AI may have moved its fleet on). Then, in the same turn, the fleet engaged with the fleet
+	// control's button, the warning of war accepted: in a further turn the AI, met or at war, may move its fleet on again
+	// or destroy the frigates.
 	static SWFCombatFleet Engage()
 	{
 		Fleet mine = Civ.fleets.First(f => f.Ships.Any(s => s.blueprint.hull.key == "hull_frigate"));
@@ -48,10 +49,12 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		return Attack(mine);
 	}
 
-	// The fleet selected on the map and its control's attack: the combat screen.
+	// The fleet selected on the map, once the turn's news has played (the audience of a first contact made in the turn
+	// comes up over the map), and its control's attack: the combat screen.
 	internal static SWFCombatFleet Attack(Fleet fleet)
 	{
 		FleetJobTests.Galaxy();
+		FrontEnd.NewsPlayed(FrontEnd.Answer);
 		Map.UnselectFleet();
 		Map.FocusCameraOnFleetAndSelect(fleet);
 		SWFFleetControl control = FrontEnd.Screen<SWFFleetControl>();
@@ -96,8 +99,9 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 	[Fact]
 	public void TacticalBattleStartedFromTheCombatScreenRunsToItsEnd()
 	{
-		// a new quick match (over the match's autosave) when the frigates were lost in this match's simulated battle
-		if (!Civ.fleets.Any(f => f.Ships.Count(s => s.blueprint.hull.key == "hull_frigate") >= 2))
+		// a new quick match (over the match's autosave) when the frigates, or the scouts beside them that the next test
+		// commands, were lost in this match's simulated battle
+		if (!Civ.fleets.Any(f => f.Ships.Count(s => s.blueprint.hull.key == "hull_frigate") >= 2 && f.Ships.Count(s => s.blueprint.hull.key == "hull_scout") >= 2))
 		{
 			FrontEnd.MainMenu();
 			FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
@@ -134,6 +138,7 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		Silence(combat);
 		StageTacticalView stage = Tactical(combat);
 		SWFTactical hud = FrontEnd.Screen<SWFTactical>();
+		int endsShown = FrontEnd.Calls(stage.uiStateTactical.SWFTacticalEndAnimation, "ShowAnimation").Count;
 
 		// the frigates hold fire (the cease-fire button): the phasing cloak hides its frigate from the enemy's aim, the
 		// cloaking device veils the other; fire resumed, the frigates' shots drop the cloaks
@@ -164,7 +169,7 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		hud.OnChangeRole("sniper");
 		FleetJobTests.Until(() => squadron.currentProfile == TacticalSquadron.Profile.sniper, "the order was not taken");
 
-		FoughtOut(stage, ends);
+		FoughtOut(stage, ends, endsShown);
 		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
 
@@ -198,15 +203,14 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		return stage;
 	}
 
-	// The battle fought out: a side's ships destroyed, the end screen shown once more (its movie serves the battles one
-	// after another) and closed (what its movie calls), the combat screen shows the end.
-	static void FoughtOut(StageTacticalView stage, int ends)
+	// The battle fought out: a side's ships destroyed (or gone), the end screen shown once more (its movie serves the
+	// battles one after another) and closed (what its movie calls), the combat screen shows the end.
+	static void FoughtOut(StageTacticalView stage, int ends, int endsShown, bool fired = true)
 	{
 		SWFTacticalEndAnimation end = stage.uiStateTactical.SWFTacticalEndAnimation;
-		int shown = FrontEnd.Calls(end, "ShowAnimation").Count;
 		FleetJobTests.Until(() => end.Visible, "the battle did not reach its end screen", 120);
-		Assert.True(stage.Battlefield.combatResult.DamageHistory != null, "no ship was hit");
-		Assert.Equal(shown + 1, FrontEnd.Calls(end, "ShowAnimation").Count);
+		Assert.True(!fired || stage.Battlefield.combatResult.DamageHistory != null, "no ship was hit");
+		Assert.Equal(endsShown + 1, FrontEnd.Calls(end, "ShowAnimation").Count);
 		end.EnableClick();
 		end.RemoveAnimation();
 		SWFCombatFleet combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
@@ -225,6 +229,7 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		Silence(combat);
 		StageTacticalView stage = Tactical(combat);
 		SWFTactical hud = FrontEnd.Screen<SWFTactical>();
+		int endsShown = FrontEnd.Calls(stage.uiStateTactical.SWFTacticalEndAnimation, "ShowAnimation").Count;
 		// the scouts' two squadrons selected by their hull icon, the move button, a click on the map: one squadron moves
 		List<TacticalShip> scouts = stage.Battlefield.ships.SelectMany(s => s).Where(s => stage.IsPlayerObject(s) && s.blueprint.hull.key == "hull_scout").ToList();
 		Assert.Equal(2, scouts.Select(s => s.ownerSquadron).Distinct().Count());
@@ -234,7 +239,16 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		EngineHost.RunFrame();
 		EngineHost.SetKey(KeyCode.Mouse0, false);
 		FleetJobTests.Until(() => scouts[0].ownerSquadron == scouts[1].ownerSquadron && scouts[0].ownerSquadron.currentOrder is TacticalOrderMove, "the scouts were not moved as one squadron");
-		FoughtOut(stage, ends);
+		// then, unless it has ended by then, the player's squadrons, each hull's selected by its icon, retreat once the
+		// retreat is ready (the silenced enemy may keep out of their range for good) and the battle ends
+		FleetJobTests.Until(() => stage.Battlefield.HasBattleEnded() || !stage.Battlefield.IsRetreatOnCooldown(), "the retreat was not ready", 60);
+		if (!stage.Battlefield.HasBattleEnded())
+			foreach (string hull in stage.Battlefield.ships.SelectMany(s => s).Where(s => stage.IsPlayerObject(s)).Select(s => s.blueprint.hull.key).Distinct().ToList())
+			{
+				hud.OnHullIconClicked(hull);
+				hud.OnRetreatClicked();
+			}
+		FoughtOut(stage, ends, endsShown, false);
 		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
 

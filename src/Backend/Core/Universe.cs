@@ -2617,8 +2617,9 @@ namespace Backend.Core
 
       List<Ship> destroyedAttackers = action.attackerResolutions.Where(r => r.destroyed).Select(r => GetObject<Ship>(r.shipID)).ToList();
       List<Ship> destroyedDefenders = action.defenderResolutions.Where(r => r.destroyed).Select(r => GetObject<Ship>(r.shipID)).ToList();
-      List<Ship> retreatedAttackers = action.attackerResolutions.Where(r => r.retreated).Select(r => GetObject<Ship>(r.shipID)).ToList();
-      List<Ship> retreatedDefenders = action.defenderResolutions.Where(r => r.retreated).Select(r => GetObject<Ship>(r.shipID)).ToList();
+      // A ship shot down as it jumped out is in both; it is destroyed, not moved.
+      List<Ship> retreatedAttackers = action.attackerResolutions.Where(r => r.retreated && !r.destroyed).Select(r => GetObject<Ship>(r.shipID)).ToList();
+      List<Ship> retreatedDefenders = action.defenderResolutions.Where(r => r.retreated && !r.destroyed).Select(r => GetObject<Ship>(r.shipID)).ToList();
 
       // Stats index 0 is the attacker and index 1 is the defender.
       var attackerStats = action.tacticalProcessedResult.stats[0];

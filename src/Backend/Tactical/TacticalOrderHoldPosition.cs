@@ -71,6 +71,10 @@ namespace Backend.Tactical
 
             if(!squadron.leadShip.ceaseFire)
             {
+                // A target squadron destroyed (no lead ship left) is let go, as the other orders let it go
+                if (this.squadron.targetSquadron != null && this.squadron.targetSquadron.leadShip == null)
+                    this.squadron.AssignSquadObjectives(null);
+
                 if (this.squadron.targetSquadron == null)
                 {
                     var target = this.squadron.GetTargetInRange();
@@ -96,6 +100,9 @@ namespace Backend.Tactical
                 {
                     foreach (var item in this.squadron.ships)
                     {
+                        // GetNewObjective leaves a ship without objective when it draws the target squadron's destroyed ships
+                        if (item.captain.captainObjective == null)
+                            continue;
                         var dirTo = TacticalHelpers.AngleTo(item.position, item.captain.captainObjective.position);
                         if (turnToRight)
                             dirTo.yaw = dirTo.yaw - this.powerFullAngle;

@@ -3128,7 +3128,11 @@ namespace Backend.Tactical
 
         public List<StatusData> GetStatusEffects()
         {
-            return new List<StatusData>(this.statusEffectsData.Values);
+            // The interface copies the effects on the main thread while the battle's thread changes them
+            lock (battlefield)
+            {
+                return new List<StatusData>(this.statusEffectsData.Values);
+            }
         }
         
         public override bool IsOverKilled()
