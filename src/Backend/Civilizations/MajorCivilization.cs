@@ -1903,7 +1903,8 @@ namespace Backend.Civilizations
 			if (activeEffects.ContainsKey(this) && activeEffects[this].ContainsKey(MissionEffect.IncreaseSecurity)
 				|| localEspionageMissions.ContainsKey(this) && localEspionageMissions[this].Count > 0)
 			{
-				foreach (Mission m in localEspionageMissions[this])
+				// the security effect outlasts its missions: with none left, their list is gone
+				foreach (Mission m in localEspionageMissions.ContainsKey(this) ? localEspionageMissions[this] : new List<Mission>())
 				{
 					if (m.assignedAgents.Count <= 0)
 						continue;
