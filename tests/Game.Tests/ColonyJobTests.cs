@@ -302,7 +302,7 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		// where the player has explored none, the nearest is explored as shared star charts explore it (a set-up in both universes)
 		PlayerMatch.InBoth(u => u.GetObject<Planet>(planet.ID).ExploreByShare(u.GetCivilizationByID(Civ.ID)));
 		// the free planet's screen (opened once the turn's moves have played; the map opens none for an asteroid field) flags it and takes the flag off again
-		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the turn's moves held on");
+		FrontEnd.NewsPlayed(FrontEnd.Answer);
 		Enter(planet);
 		SWFUncolonizedPlanet free = FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet);
 		free.OnPlanetFlagged(true);
@@ -349,7 +349,7 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 
 		// the free planet's screen settles it, once the turn's moves have played
 		Galaxy();
-		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the turn's moves held on");
+		FrontEnd.NewsPlayed(FrontEnd.Answer);
 		Enter(planet);
 		FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet).OnColonizeClicked();
 		// the colonization cinematic plays on the new colony's planet and ends on its planet screen

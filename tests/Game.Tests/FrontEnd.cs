@@ -155,10 +155,17 @@ public class FrontEnd : IDisposable
 
 	public static void EndTurn(Action answer)
 	{
-		Assert.True(RunUntil(() => { answer(); return InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + Top.GetType().Name + Held());
+		NewsPlayed(answer);
 		int turn = Turn;
 		Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
 		Assert.True(RunUntil(() => { answer(); return InGame() && Turn == turn + 1; }, 90), "turn " + Turn + ", on top: " + Top.GetType().Name + ", can pass: " + VelnotoGame.Get().CanPassTurn() + ", to resolve: " + string.Join(", ", GameStage.Ref.GetStage<StageGalaxyView>().notifications.Where(n => n.priority == Backend.Notifications.Notification.Priority.MustResolve).Select(n => n.GetType().Name)) + Held());
+	}
+
+	// The turn's news and moves played (the galaxy view's sequencer idle: a first contact's audience comes in the news of
+	// the turn that begins), what comes up answered.
+	public static void NewsPlayed(Action answer)
+	{
+		Assert.True(RunUntil(() => { answer(); return InGame() && !VelnotoGame.Get().synchronizator.HasPendingMessages(); }, 60), "the turn's news held on, on top: " + Top.GetType().Name + Held());
 	}
 
 	// What a held turn waits on: the server's stage, an AI's lock on the player's answer, the audiences not yet shown, a

@@ -156,7 +156,9 @@ public class PlayerMatch : IDisposable
 
 		void Awake()
 		{
-			// One client per process (a second one throws): a later match reuses it, as the game does for its next match.
+			// One client per process (a second one throws): a later match reuses it, as the game does for its next match,
+			// but with the settings a new client starts with (an earlier class's match setup stored its own as the session's:
+			// a pre-warp start left the empire without the average start's techs)
 			client = Client.Get();
 			if (client == null)
 			{
@@ -167,6 +169,7 @@ public class PlayerMatch : IDisposable
 			else
 			{
 				client.Rebind(this);
+				client.sessionConfig.InitDefaults();
 				client.ResetGame();
 			}
 			client.CreateSinglePlayer("race_humans");
