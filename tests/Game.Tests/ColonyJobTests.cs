@@ -360,11 +360,13 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Assert.True(colonyShip.IsDeleted());
 		SWFPlanet screen = FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet && ((UIStatePlanet)FrontEnd.Top).currentPlanet == planet);
 		// the new colony's screen tells the turns to its second citizen, who costs food: its life points' share of
-		// what that citizen needs is a number
+		// what that citizen needs is a number (where the planet does not feed its citizen, the turns shown, negative, are
+		// those until it is lost)
 		Until(() => FrontEnd.Calls(screen, "UpdateColonyProductionValues").Any(), "no production values");
 		string[] values = ((string)FrontEnd.Calls(screen, "UpdateColonyProductionValues").Last()[0]).Split('|');
 		Assert.False(float.IsInfinity(float.Parse(values[2], CultureInfo.InvariantCulture)), values[2]);
-		Assert.InRange(int.Parse(values[4]), 1, 15);
+		int eta = int.Parse(values[4]);
+		Assert.True(eta >= 1 && eta <= 15 || eta < 0 && planet.Colony.TurnFoodDelta < 0, "ETA " + eta + ", food " + planet.Colony.TurnFoodDelta);
 		Back();
 		Assert.Empty(FrontEnd.Errors);
 	}
