@@ -169,7 +169,7 @@ public class PlayerMatch : IDisposable
 			else
 			{
 				client.Rebind(this);
-				client.sessionConfig.InitDefaults();
+				Client.ResetSessionConfig();
 				client.ResetGame();
 			}
 			client.CreateSinglePlayer("race_humans");
