@@ -34,9 +34,9 @@ public class MatchFlowJobTests : IClassFixture<FrontEnd>
 
 	static SWFInGameOptions InGameOptions()
 	{
-		// the top bar's button answers only in the player's turn (one that the auto-turn passed may still be played out,
-		// its news answered)
-		Assert.True(FrontEnd.RunUntil(() => { FrontEnd.Answer(); return FrontEnd.InGame() && Client.Get().IsPlayerTurn(); }, 60), "not the player's turn, on top: " + FrontEnd.Top.GetType().Name);
+		// the top bar's button answers only in the player's turn (one that the auto-turn passed may still be played out),
+		// and the turn's news, when it comes, closes the options (StageGNNView.PushUIGNNState): the news played first
+		FrontEnd.NewsPlayed(FrontEnd.Answer);
 		FrontEnd.Screen<SWFEmpireTopBar>().OnOptions(true);
 		return FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions);
 	}
