@@ -364,10 +364,14 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		// those until it is lost)
 		Until(() => FrontEnd.Calls(screen, "UpdateColonyProductionValues").Any(), "no production values");
 		string[] values = ((string)FrontEnd.Calls(screen, "UpdateColonyProductionValues").Last()[0]).Split('|');
-		Assert.False(float.IsInfinity(float.Parse(values[2], CultureInfo.InvariantCulture)), values[2]);
+		float ratio = float.Parse(values[2], CultureInfo.InvariantCulture);
+		Assert.False(float.IsNaN(ratio) || float.IsInfinity(ratio), values[2]);
 		int eta = int.Parse(values[4]);
 		Assert.True(eta >= 1 && eta <= 15 || eta < 0 && planet.Colony.TurnFoodDelta < 0, "ETA " + eta + ", food " + planet.Colony.TurnFoodDelta);
 		Back();
+		// an ETA of 1 (a new colony's stock pays for its second citizen, even where the planet adds no food) is kept at the next turn
+		if (eta == 1)
+			FleetJobTests.EndTurnsUntil(() => planet.Colony.Population > 1, "no citizen at the ETA, food " + planet.Colony.TurnFoodDelta, 1);
 		Assert.Empty(FrontEnd.Errors);
 	}
 }

@@ -781,8 +781,9 @@ namespace Backend.Settlements
         }
 
         /// <summary>
-        /// Turns until the next citizen grows at this turn's food rate; negative: turns until a
-        /// citizen starves (-3 = in 3 turns); 0: stagnant or full.
+        /// Turns until the next citizen grows at this turn's food rate (1 when the stock already
+        /// pays for it, even at a rate of 0); negative: turns until a citizen starves (-3 = in 3
+        /// turns); 0: stagnant or full.
         /// </summary>
         public int GetPopulationGrowthETA()
         {
@@ -791,11 +792,16 @@ namespace Backend.Settlements
             {
                 return Population > 0 ? -((int)Math.Floor(accumLifePoints / -membersAddition) + 1) : 0;
             }
+            float missing = GetRequiredLifePoints(Population + 1) - accumLifePoints;
+            if (missing <= 0 && Population < MaxPopulation)
+            {
+                return 1;
+            }
             if (membersAddition == 0 || Population >= MaxPopulation)
             {
                 return 0;
             }
-            return Math.Max(1, (int)Math.Ceiling((GetRequiredLifePoints(Population + 1) - accumLifePoints) / membersAddition));
+            return Math.Max(1, (int)Math.Ceiling(missing / membersAddition));
         }
 
         public void UpdatePopulation()
