@@ -1903,14 +1903,17 @@ namespace Backend.Civilizations
 			if (activeEffects.ContainsKey(this) && activeEffects[this].ContainsKey(MissionEffect.IncreaseSecurity)
 				|| localEspionageMissions.ContainsKey(this) && localEspionageMissions[this].Count > 0)
 			{
-				// the security effect outlasts its missions: with none left, their list is gone
-				foreach (Mission m in localEspionageMissions.ContainsKey(this) ? localEspionageMissions[this] : new List<Mission>())
+				// The security effect outlasts its missions: with none left, their list is gone.
+				if (localEspionageMissions.ContainsKey(this))
 				{
-					if (m.assignedAgents.Count <= 0)
-						continue;
-					// Each security mission adds BASE_SPY_SECURITY times the level of its first
-					// agent. Missions with no agent contribute nothing.
-					currentSecurity += BASE_SPY_SECURITY * (m.assignedAgents[0].AgentLevel);
+					foreach (Mission m in localEspionageMissions[this])
+					{
+						if (m.assignedAgents.Count <= 0)
+							continue;
+						// Each security mission adds BASE_SPY_SECURITY times the level of its first
+						// agent. Missions with no agent contribute nothing.
+						currentSecurity += BASE_SPY_SECURITY * (m.assignedAgents[0].AgentLevel);
+					}
 				}
 				// The total from agents is capped at MAX_SPY_SECURITY. For example, agents at
 				// levels 1 and 2 with a base of 1 give 3, which is cut to 0.5.
