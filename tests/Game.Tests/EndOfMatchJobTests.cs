@@ -23,45 +23,51 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		races.OnNextClicked();
 		SWFMatchSetup setup = FrontEnd.GlideTo<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
 		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetUniverse().GetPlayers().Count == Client.GetRecommendedPlayersForCurrentConfig()));
-		// a start without colony ships: no AI founds a second colony before the limit (one that did outscored the
-		// Humans), and their credits keep their score the best (a tie goes to the first empire, the player's)
-		setup.OnStartingPointChanged("pre_warp");
-		setup.OnEndTurnsChanged(true, "2");
-		setup.OnBtnStartGameClicked();
-		FrontEnd.Open<SWFLoadingScreen>(() => FrontEnd.Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1).OnKeyPressed();
-		FrontEnd.InGameAt(0);
-		Assert.Equal(2, Client.GetUniverse().ExcellenceVictoryTurnLimit);
-		FrontEnd.EndTurn();
+		try
+		{
+			// a start without colony ships: no AI founds a second colony before the limit (one that did outscored the
+			// Humans), and their credits keep their score the best (a tie goes to the first empire, the player's)
+			setup.OnStartingPointChanged("pre_warp");
+			setup.OnEndTurnsChanged(true, "2");
+			setup.OnBtnStartGameClicked();
+			FrontEnd.Open<SWFLoadingScreen>(() => FrontEnd.Top is UIStateLoading && !VelnotoGame.IsLoading && Client.GetLocalPlayer().civilizationID != -1).OnKeyPressed();
+			FrontEnd.InGameAt(0);
+			Assert.Equal(2, Client.GetUniverse().ExcellenceVictoryTurnLimit);
+			FrontEnd.EndTurn();
 
-		// the last turn: the best score wins at its end, and its cinematic plays before the popup
-		FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
-		Assert.True(FrontEnd.RunUntil(() => { FrontEnd.Answer(); return FrontEnd.Top is UIStateCinematicVictory; }, 60), "no cinematic, on top: " + FrontEnd.Top.GetType().Name);
-		// the hall of fame that the winner's score enters, then the winner's popup
-		SWFPopup entered = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
-		Assert.Equal("FE_HALL_OF_FAME", (string)FrontEnd.Calls(entered, "SetData").Last()[0]);
-		entered.OnPopupButtonClicked("OnPopupCancel");
-		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateEndGamePopup), "no winner's popup, on top: " + FrontEnd.Top.GetType().Name);
-		SWFVictoryPopup popup = FrontEnd.Open<SWFVictoryPopup>(() => true);
-		Assert.Contains("_VICTORY_EXCELLENCE_DESCRIPTION", (string)FrontEnd.Calls(popup, "SetData").Last()[0]);
-		popup.OnBtnBackClicked();
-		// the end of the camera's fade-out (nothing is rendered here, so the fade itself never ends)
-		VelnotoGame.Get().Endframe();
-		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu && VelnotoGame.Get().GetState() == GameState.Menu), "not back in the main menu");
-		Assert.Empty(FrontEnd.Errors);
+			// the last turn: the best score wins at its end, and its cinematic plays before the popup
+			FrontEnd.Screen<SWFEmpireBottomBar>().OnBtnNextTurnClick(SWFEmpireBottomBar.TYPE_TURN);
+			Assert.True(FrontEnd.RunUntil(() => { FrontEnd.Answer(); return FrontEnd.Top is UIStateCinematicVictory; }, 60), "no cinematic, on top: " + FrontEnd.Top.GetType().Name);
+			// the hall of fame that the winner's score enters, then the winner's popup
+			SWFPopup entered = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
+			Assert.Equal("FE_HALL_OF_FAME", (string)FrontEnd.Calls(entered, "SetData").Last()[0]);
+			entered.OnPopupButtonClicked("OnPopupCancel");
+			Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateEndGamePopup), "no winner's popup, on top: " + FrontEnd.Top.GetType().Name);
+			SWFVictoryPopup popup = FrontEnd.Open<SWFVictoryPopup>(() => true);
+			Assert.Contains("_VICTORY_EXCELLENCE_DESCRIPTION", (string)FrontEnd.Calls(popup, "SetData").Last()[0]);
+			popup.OnBtnBackClicked();
+			// the end of the camera's fade-out (nothing is rendered here, so the fade itself never ends)
+			VelnotoGame.Get().Endframe();
+			Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu && VelnotoGame.Get().GetState() == GameState.Menu), "not back in the main menu");
+			Assert.Empty(FrontEnd.Errors);
 
-		// the winner's row holds the keys the hall of fame (on the single-player screen) shows translated
-		Assert.Contains("|RACE_TYPE_HUMAN_RACE_NAME|DIFFICULTY_AVERAGE|", File.ReadAllText(hallOfFame).Split('^')[0]);
-		FrontEnd.Open<SWFMainMenu>(() => FrontEnd.Top is UIStateMainMenu && MainMenuController.Get() != null).onSinglePlayerClicked();
-		FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).OnQuickMatchClicked(true);
-		SWFPopup hall = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
-		string shown = (string)FrontEnd.Calls(hall, "SetData").Last()[1];
-		Assert.Contains("<br>Humans", shown);
-		Assert.Contains("<br>Average", shown);
-		Assert.DoesNotContain("RACE_TYPE_", shown);
-		hall.OnPopupButtonClicked("OnPopupCancel");
-		// the next match finds no hall of fame, and the match setup its average start (this match saved pre-warp as the default)
-		File.Delete(hallOfFame);
-		UserSettings.GetSettings(UserSettings.Type.UCP).Set("startPoint", "average");
+			// the winner's row holds the keys the hall of fame (on the single-player screen) shows translated
+			Assert.Contains("|RACE_TYPE_HUMAN_RACE_NAME|DIFFICULTY_AVERAGE|", File.ReadAllText(hallOfFame).Split('^')[0]);
+			FrontEnd.Open<SWFMainMenu>(() => FrontEnd.Top is UIStateMainMenu && MainMenuController.Get() != null).onSinglePlayerClicked();
+			FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).OnQuickMatchClicked(true);
+			SWFPopup hall = FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup);
+			string shown = (string)FrontEnd.Calls(hall, "SetData").Last()[1];
+			Assert.Contains("<br>Humans", shown);
+			Assert.Contains("<br>Average", shown);
+			Assert.DoesNotContain("RACE_TYPE_", shown);
+			hall.OnPopupButtonClicked("OnPopupCancel");
+		}
+		finally
+		{
+			// the next match finds no hall of fame, and the match setup its average start (this match saved pre-warp as the default)
+			File.Delete(hallOfFame);
+			UserSettings.GetSettings(UserSettings.Type.UCP).Set("startPoint", "average");
+		}
 	}
 
 	[Fact]
