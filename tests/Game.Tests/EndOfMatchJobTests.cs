@@ -16,15 +16,15 @@ public class EndOfMatchJobTests : IClassFixture<FrontEnd>
 		// a hall of fame of one row, as the game writes its own, that the winner's score beats
 		string hallOfFame = TimelineManager.Get().GetSavesFolder() + "/HallOfFame.ucp";
 		File.WriteAllText(hallOfFame, "Orbitron|RACE_TYPE_SILICOID_RACE_NAME|DIFFICULTY_HARD|0");
-		FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
-		FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
-		SWFRaceSelection races = FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection);
-		races.OnRaceSelected("race_humans", string.Empty);
-		races.OnNextClicked();
-		SWFMatchSetup setup = FrontEnd.GlideTo<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
-		Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetUniverse().GetPlayers().Count == Client.GetRecommendedPlayersForCurrentConfig()));
 		try
 		{
+			FrontEnd.Screen<SWFMainMenu>().onSinglePlayerClicked();
+			FrontEnd.Open<SWFSinglePlayer>(() => FrontEnd.Top is UIStateSinglePlayer).onNewGameClicked();
+			SWFRaceSelection races = FrontEnd.Open<SWFRaceSelection>(() => FrontEnd.Top is UIStateRaceSelection);
+			races.OnRaceSelected("race_humans", string.Empty);
+			races.OnNextClicked();
+			SWFMatchSetup setup = FrontEnd.GlideTo<SWFMatchSetup>(() => FrontEnd.Top is UIStateMatchSetup);
+			Assert.True(FrontEnd.RunUntil(() => Client.GetLocalPlayer() != null && Client.GetUniverse().GetPlayers().Count == Client.GetRecommendedPlayersForCurrentConfig()));
 			// a start without colony ships: no AI founds a second colony before the limit (one that did outscored the
 			// Humans), and their credits keep their score the best (a tie goes to the first empire, the player's)
 			setup.OnStartingPointChanged("pre_warp");
