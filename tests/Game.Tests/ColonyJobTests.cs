@@ -360,8 +360,8 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Assert.True(colonyShip.IsDeleted());
 		SWFPlanet screen = FrontEnd.Open<SWFPlanet>(() => FrontEnd.Top is UIStatePlanet && ((UIStatePlanet)FrontEnd.Top).currentPlanet == planet);
 		// the new colony's screen tells the turns to its second citizen, who costs food: its life points' share of
-		// what that citizen needs is a number (where the planet does not feed its citizen, the turns shown, negative, are
-		// those until it is lost)
+		// what that citizen needs is a number (where the planet does not feed its citizen and the stock does not pay for
+		// the second, the turns shown, negative, are those until it is lost)
 		Until(() => FrontEnd.Calls(screen, "UpdateColonyProductionValues").Any(), "no production values");
 		string[] values = ((string)FrontEnd.Calls(screen, "UpdateColonyProductionValues").Last()[0]).Split('|');
 		float ratio = float.Parse(values[2], CultureInfo.InvariantCulture);
@@ -369,9 +369,13 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		int eta = int.Parse(values[4]);
 		Assert.True(eta >= 1 && eta <= 15 || eta < 0 && planet.Colony.TurnFoodDelta < 0, "ETA " + eta + ", food " + planet.Colony.TurnFoodDelta);
 		Back();
-		// an ETA of 1 (a new colony's stock pays for its second citizen, even where the planet adds no food) is kept at the next turn
-		if (eta == 1)
-			FleetJobTests.EndTurnsUntil(() => planet.Colony.Population > 1, "no citizen at the ETA, food " + planet.Colony.TurnFoodDelta, 1);
+		// at the next turn the colony has a second citizen exactly where its screen showed 1 (its stock, with the turn's
+		// food, pays for the citizen, whatever the planet adds)
+		int turn = FrontEnd.Turn;
+		float food = planet.Colony.TurnFoodDelta;
+		FleetJobTests.EndTurnsUntil(() => FrontEnd.Turn > turn, "the turn did not end", 1);
+		int population = planet.Colony?.Population ?? 0;
+		Assert.True((eta == 1) == (population > 1), "ETA " + eta + ", " + population + " citizens at the next turn, food " + food);
 		Assert.Empty(FrontEnd.Errors);
 	}
 }

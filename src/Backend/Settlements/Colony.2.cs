@@ -781,21 +781,21 @@ namespace Backend.Settlements
         }
 
         /// <summary>
-        /// Turns until the next citizen grows at this turn's food rate (1 when the stock already
-        /// pays for it, even at a rate of 0); negative: turns until a citizen starves (-3 = in 3
-        /// turns); 0: stagnant or full.
+        /// Turns until the next citizen grows at this turn's food rate (1 when the stock, with this
+        /// turn's addition, pays for it, whatever the rate); negative: turns until a citizen starves
+        /// (-3 = in 3 turns); 0: stagnant or full.
         /// </summary>
         public int GetPopulationGrowthETA()
         {
             float membersAddition = turnFoodDelta * GetNonLithovorePopulationShare() + GetLithovorePopulationLifePoints();
+            float missing = GetRequiredLifePoints(Population + 1) - accumLifePoints;
+            if (missing <= membersAddition && Population < MaxPopulation)
+            {
+                return 1;
+            }
             if (membersAddition < 0)
             {
                 return Population > 0 ? -((int)Math.Floor(accumLifePoints / -membersAddition) + 1) : 0;
-            }
-            float missing = GetRequiredLifePoints(Population + 1) - accumLifePoints;
-            if (missing <= 0 && Population < MaxPopulation)
-            {
-                return 1;
             }
             if (membersAddition == 0 || Population >= MaxPopulation)
             {
