@@ -1123,6 +1123,8 @@ public class Awareness
             }
             if (enemyEmpire.Contains(star))
                 m.expected = perSector;
+            else
+                m.expected = 0f;
             m.visible = IsSystemVisible(star, me);
             if (m.visible)
             {
@@ -1159,7 +1161,7 @@ public class Awareness
             foreach (Star star in universe.Stars)
             {
                 MemoryFP m = star.aiStar.ByCiv(me).memoryFP[targetCiv.index];
-                float ow = m.weight / invisibleWeight;
+                float ow = invisibleWeight > 0f ? m.weight / invisibleWeight : 0f;
                 m.weightN = ow;
                 if (m.visible)
                     continue;
