@@ -166,9 +166,8 @@ namespace AI {
                     string objects = "{";
                     bool isFirstObject = true;
                     foreach (ObjectBase ob in objectList.Select(m=>Server.GetUniverse().GetObject(m))) {
-                        // Unlike the Object case there is no null check here, so an ID that no
-                        // longer resolves fails on ob.ToString().
-                        objects += (isFirstObject ? string.Empty : " ") + ob.ToString() + " [" + Elapsed() + "]";
+                        // As in the Object case, an ID that no longer resolves prints as "(null)".
+                        objects += (isFirstObject ? string.Empty : " ") + (ob != null ? ob.ToString() : "(null)") + " [" + Elapsed() + "]";
                         isFirstObject = false;
                     }
                     outstring += objects + "}";
