@@ -598,9 +598,8 @@ public partial class FleetManager
 
 			// Check ETA
 			int eta = GetCachedETA(tmpFleet, orbiting);
-			// Ties keep the first fleet found. Fleets with a negative ETA win, since the
-			// comparison takes no account of unreachable routes.
-			if (eta < bestETA)
+			// Ties keep the first fleet found. Fleets with a negative ETA (no route) are skipped.
+			if (eta >= 0 && eta < bestETA)
 			{
 				bestETA = eta;
 				assistanceShips = candidates;
@@ -1566,9 +1565,9 @@ public partial class FleetManager
 
                         output.Add(new Assignment(shipLists[i], assignedDestinations[j].node, assignedDestinations[j].context));
 
-                        // Assumes the context of an assigned destination is an EngageTarget; any
-                        // other context makes this cast null and the ToString call throws.
-                        strDebug = strDebug + (assignedDestinations[j].context as EngageTarget).ToString();
+                        // Logs the context when it is an EngageTarget; any other context adds
+                        // nothing to the log.
+                        strDebug = strDebug + (assignedDestinations[j].context as EngageTarget);
                     }
                 }
             }
