@@ -1273,7 +1273,8 @@ namespace AI
                 workersReserved = workeringAvailableTiles;
             }
 
-            bool cleaningPollution = colony.GetCurrentProduction().Buildable is ColonyProject &&
+            bool cleaningPollution = colony.GetCurrentProduction() != null &&
+                                     colony.GetCurrentProduction().Buildable is ColonyProject &&
                                      (colony.GetCurrentProduction().Buildable as ColonyProject).IsPollutionCleanup();
 
             if (!cleaningPollution)
@@ -1290,7 +1291,8 @@ namespace AI
                 float difficultyMultiplier =
                     player.civilization.GetDifficultyMultiplier(Civilization.DifficultyMultiplierType.COLONY_PRODUCTION);
                 int workerIndex = 0;
-                float producedSoFar = colony.GetCurrentProduction().Stockpile + colony.AccumProductionPoints;
+                float producedSoFar = (colony.GetCurrentProduction() != null ? colony.GetCurrentProduction().Stockpile : 0) +
+                                      colony.AccumProductionPoints;
                 float baseOutput = colony.GetTotalBaseIndustryOutput() + colony.GetImportedProduction();
                 float reservedOutput = -(colony.autoCleanupPollution / -Colony.CLEANUP_RATE);
                 foreach (Citizen citizen in ableWorkers)
@@ -1352,7 +1354,7 @@ namespace AI
 
             // Bought production needs no industry, so every worker is released to research.
             if (
-                colony.GetCurrentProduction().IsBought)
+                colony.GetCurrentProduction() != null && colony.GetCurrentProduction().IsBought)
                 workersReserved = 0;
 
 
