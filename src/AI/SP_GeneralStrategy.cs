@@ -211,7 +211,7 @@ namespace AI
             float relativePowerFactor = Math.Min(10, potentialThreat.GetFleetMilitaryRating() / myCiv.GetDefensiveMilitaryRatingWithAllies());
             float warmongerFactor = 0.5f + potentialThreat.GetWarmongerScore();
             float enemyFactor = 1.0f / (1 + potentialThreat.GetCivilizationsAtWarWith().Count(m => m != myCiv));
-            float threatFactor = 0;
+            float threatFactor = 1.0f;
 
             return relativePowerFactor * distFactor * warmongerFactor * enemyFactor * threatFactor;
         }
