@@ -335,8 +335,10 @@ namespace AI
             {
                 var cst = buildable as ColonyStructureType;
                 // Only the first non-obsolete base blueprint matching the structure's ship
-                // template is kept. It is null when none matches.
-                blueprintDict.Add(buildable, planner.player.civilization.availableBaseBlueprints.Where((b) => !b.IsObsolete() && b.template.key == cst.shipTemplate.key).FirstOrDefault());
+                // template is kept. Structures with no matching blueprint are skipped.
+                var blueprint = planner.player.civilization.availableBaseBlueprints.Where((b) => !b.IsObsolete() && b.template.key == cst.shipTemplate.key).FirstOrDefault();
+                if (blueprint != null)
+                    blueprintDict.Add(buildable, blueprint);
             }
 
             // Pick the starbase with the highest attack damage.
