@@ -290,8 +290,8 @@ namespace AI
 		}
 
 		/// <summary>
-		/// The primary defence point comes first, then stars by descending quota, so the loop can
-		/// stop at the first quota of zero or less.
+		/// The primary defence point comes first, then stars by descending quota; stars with a
+		/// quota of zero or less are skipped.
 		/// </summary>
 		private void MoveToProtect()
 		{
@@ -313,7 +313,7 @@ namespace AI
 				float defenseQuota = aistarCivInfo.defenseQuota;
 				if (defenseQuota <= 0f)
 				{
-					break;
+					continue;
 				}
 				this.MoveFleetToProtect(defenseQuota, star);
 			}
@@ -491,7 +491,7 @@ namespace AI
 				if (star == this.aw.primaryDefensePoint)
 				{
 					// The floor of 1 keeps a positive quota here even when no hostiles are seen,
-					// so MoveToProtect does not stop before this star.
+					// so MoveToProtect does not skip this star.
 					aistarCivInfo.defenseQuota = Mathf.Max(1f, aistarCivInfo.hostilesDynamicFP * num);
 				}
 				else if (star == this.aw.secondaryDefensePoint)
