@@ -221,7 +221,8 @@ namespace AI
       //do we want a new agent?
       float deltaUpkeepAgent = Mathf.Abs(myCiv.CalculateAgentUpkeep() - SpyAgent.GetFutureAgentUpkeep(myCiv));
       // A new agent is trained only when the expense is authorized, none is already training, and
-      // the extra upkeep fits within the budget.
+      // the total upkeep with the new agent fits within the budget (the current upkeep is
+      // negative, so the difference is the sum of both).
       if (myCiv.CanTrainAgents() && planner.player.economyManager.IsExpenseAuthorized(myCiv.GetAgentTrainingCost(), Backend.Civilizations.Civilization.TransactionType.ESPIONAGE) && myCiv.IsTrainingAgent() == false && deltaUpkeepAgent < spyBudget)
       {
         planner.player.Send(new ActionTrainSpy(myCiv.ID));
@@ -313,9 +314,9 @@ namespace AI
 
       if (choices.Count() > 0)
       {
-        // rnd.Next(0, Count - 1) with an exclusive upper bound never picks the last choice, and a
+        // rnd.Next(0, Count) with an exclusive upper bound can pick any choice, and a
         // single choice gives index 0.
-        this.planner.player.Send(new ActionAssignMission(spy, choices[rnd.Next(0, choices.Count - 1)]));
+        this.planner.player.Send(new ActionAssignMission(spy, choices[rnd.Next(0, choices.Count)]));
         return true;
       }
 
@@ -334,7 +335,7 @@ namespace AI
 
       if (choices.Count > 0)
       {
-        this.planner.player.Send(new ActionAssignMission(spy, choices[rnd.Next(0, choices.Count - 1)]));
+        this.planner.player.Send(new ActionAssignMission(spy, choices[rnd.Next(0, choices.Count)]));
         return true;
       }
 
@@ -351,7 +352,7 @@ namespace AI
 
       if (choices.Count > 0)
       {
-        this.planner.player.Send(new ActionAssignMission(spy, choices[rnd.Next(0, choices.Count - 1)]));
+        this.planner.player.Send(new ActionAssignMission(spy, choices[rnd.Next(0, choices.Count)]));
         return true;
       }
 
