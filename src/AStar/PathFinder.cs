@@ -37,9 +37,9 @@ namespace AStar
 				return node;
 			}
 
-			// The pool holds 10000 nodes; touching more cells in one search runs past the end of
-			// the array and throws.
-			node = nodesCache[nodesCacheIndex++];
+			// The pool holds 10000 nodes; cells touched beyond that in one search get a newly
+			// allocated node.
+			node = nodesCacheIndex < nodesCache.Length ? nodesCache[nodesCacheIndex++] : new Node();
 			node.Initialize(cell, null, 0, 0);
 			nodes.Add(cell, node);
 			return node;
