@@ -211,6 +211,8 @@ public class ActivityManager : MonoBehaviour
                     GameObject a;
                     traffic.TryGetValue(planet.Colony.Owner, out a);
                     a.SetActive(false);
+                    comunicators.TryGetValue(planet.Colony.Owner, out a);
+                    a.SetActive(false);
                     playTraffic = false;
                     hideOnSwitch = false;
                     activate = false;
