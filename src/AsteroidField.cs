@@ -114,7 +114,7 @@ public class AsteroidField : MonoBehaviour
         for (int h = 0; h < AsteroidData.indexes.Length; h++)
         {
             // AsteroidData indexes are 1-based, hence the -1.
-            indexes[correction2 + h] = AsteroidData.indexes[h] - 1 + correction2;
+            indexes[correction2 + h] = AsteroidData.indexes[h] - 1 + correction;
         }
     }
 }
