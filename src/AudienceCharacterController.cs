@@ -1084,6 +1084,10 @@ public class AudienceCharacterController : MonoBehaviour
 		enterSubstate  = false;
 		animationEnd   = false;
 		enableTriggerEvent = true;
+		if(currentEventFrontend == null)
+		{
+			return;
+		}
 		forceToRestart = currentEventFrontend.GetForceToRestart();
 
 		AudienceEvent.AudienceEventData data = currentEventFrontend.GetAudienceEventData();
