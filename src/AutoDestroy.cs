@@ -15,7 +15,7 @@ public class AutoDestroy : MonoBehaviour
 	
 	public void OnDisable()
 	{
-		if (destroyOnDisable) DoAutoDestroy();
+		if (destroyOnDisable && !destroyed) DoAutoDestroy();
 	}
 
     public virtual void Update()
