@@ -91,7 +91,7 @@ public class AutoRotate2 : MonoBehaviour
 				allHits = Physics.RaycastAll(ray);
 				foreach(var hit in allHits)
 				{
-					if(transform.IsChildOf(hit.collider.gameObject.transform.parent))
+					if(hit.collider.gameObject.transform.parent != null && transform.IsChildOf(hit.collider.gameObject.transform.parent))
 					{
 						planetMenuOpen = true;
 					}
