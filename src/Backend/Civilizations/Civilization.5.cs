@@ -351,9 +351,9 @@ namespace Backend.Civilizations
 
 			List<Galaxy.Planet> planets = target.GetPlanets();
 
-			// A star with no planets stays worth visiting.
+			// A star with no planets is worth visiting only while the star itself is unexplored.
 			if (planets.Count == 0)
-				return true;
+				return target.WasExploredBy(this) == false && f.CanTravelTo(target, false);
 
 			// Only planets the fleet can reach and where no hostile firepower is known count.
 			foreach (Galaxy.Planet p in planets)
