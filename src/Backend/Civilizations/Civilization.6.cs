@@ -849,6 +849,10 @@ namespace Backend.Civilizations
 				int branchIndex = r.Next(0, availableBranches.Count);
 				branchToUnlock = branchIndex;
 			}
+			else
+			{
+				return;
+			}
 
 			TreeNode treeNode = new TreeNode(tech, this, availableBranches[branchToUnlock]);
 			// All branches are unlocked only when the gift is the current research and it has at
