@@ -59,14 +59,16 @@ namespace Backend.Civilizations
             if (DevelopmentBase.structureInProgress != null)
             {
                 // Only one of structureInProgress and projectInProgress is set here; the other is
-                // not cleared and may hold the previous snapshot's item.
+                // cleared so it does not hold the previous snapshot's item.
                 if (DevelopmentBase.structureInProgress.Buildable is ColonyStructureType)
                 {
                     structureInProgress = DevelopmentBase.structureInProgress.Buildable as ColonyStructureType;
+                    projectInProgress = null;
                 }
                 else if (DevelopmentBase.structureInProgress.Buildable is ColonyProject)
                 {
                     projectInProgress = DevelopmentBase.structureInProgress.Buildable as ColonyProject;
+                    structureInProgress = null;
                 }
                 productionETA = DevelopmentBase.GetProductionETA(DevelopmentBase.structureInProgress.Buildable);
                 productionProgress = DevelopmentBase.GetProductionProgress();
