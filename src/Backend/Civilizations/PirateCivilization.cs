@@ -691,17 +691,19 @@ namespace Backend.Civilizations
           var prob = soulRandom.Next(0, (int)totalChances);
           foreach (RaceType.RewardChance r in race.rewards)
           {
+            if (r.reward == RaceType.RewardTypeEnum.POPULATION && !canRewardPopulation)
+              continue;
             if (r.chance + totalSoFar >= prob)
             {
               // A reward that cannot be delivered triggers another roll with population rewards
               // excluded.
-              if (!this.DoReward(attacker, r, soulRandom.Next(r.min, r.max)))
+              if (!this.DoReward(attacker, r, soulRandom.Next(r.min, r.max)) && canRewardPopulation)
                 this.CheckReward(attacker, false);
               return;
             }
             totalSoFar += (int)r.chance;
           }
-          if (!this.DoReward(attacker, race.rewards[race.rewards.Count - 1], soulRandom.Next(race.rewards[race.rewards.Count - 1].min, race.rewards[race.rewards.Count - 1].max)))
+          if (!this.DoReward(attacker, race.rewards[race.rewards.Count - 1], soulRandom.Next(race.rewards[race.rewards.Count - 1].min, race.rewards[race.rewards.Count - 1].max)) && canRewardPopulation)
             this.CheckReward(attacker, false);
         }
       }
