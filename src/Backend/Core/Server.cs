@@ -133,13 +133,21 @@ namespace Backend.Core
         {
             if (asg.state == ActionStartGame.State.RequestStart && state == ServerState.Prematch)
             {
+                var cfg = asg.config;
+
+                // a save that cannot be opened leaves the lobby as it was
+                var sg = cfg.fromSave != null ? TimelineManager.Get().GetSaveGame(cfg.fromSave) : null;
+                if (cfg.fromSave != null && sg == null)
+                {
+                    Client.LogError("[Server] unable to open savegame: " + cfg.fromSave);
+                    return;
+                }
+
                 SetState(ServerState.WaitingForPlayers, true);
 
                 // Tell clients server has acknowledge the request
                 var ps = new ActionStartGame(ActionStartGame.State.Starting);
                 SendAll(ps);
-
-                var cfg = asg.config;
 
                 // replace received config with the oficial server config
                 config = GameSerializer.Clone<ConfigGame>(cfg);
@@ -180,8 +188,6 @@ namespace Backend.Core
                 if (cfg.fromSave != null)
                 {
                     // loading from save...
-
-                    var sg = TimelineManager.Get().GetSaveGame(cfg.fromSave);
 
                     if (sg != null)
                     {
@@ -588,6 +594,7 @@ namespace Backend.Core
         {
             while (players.Count > config.maxPlayers)
             {
+                int countBefore = players.Count;
                 int removePlayerID = -1;
                 foreach (var p in players.Values)
                 {
@@ -619,6 +626,9 @@ namespace Backend.Core
                         DisconnectPlayer(removePlayerID);
                     }
                 }
+
+                if (players.Count == countBefore)
+                    break;
             }
         }
 
