@@ -191,19 +191,20 @@ namespace Backend.Core
 
         public void CloseConnection(int connectionID, bool notify = true)
         {
-            if( ! connections.ContainsKey(connectionID) )
-            {
-                return;
-            }
-
-            Client.Log("TCPNetwork|["+name+"] : CloseConnection " + connectionID);
-
-            if(notify)
-                SendInternal(connectionID, PacketType.Disconnect);
-
             lock (this)
             {
-                connections[connectionID].Close();
+                Connection c;
+                if( ! connections.TryGetValue(connectionID, out c) )
+                {
+                    return;
+                }
+
+                Client.Log("TCPNetwork|["+name+"] : CloseConnection " + connectionID);
+
+                if(notify)
+                    SendInternal(connectionID, PacketType.Disconnect);
+
+                c.Close();
             }
         }
 
@@ -237,8 +238,14 @@ namespace Backend.Core
 
         public void StopListen()
         {
-            if (listener != null)
-                listener.Stop();
+            lock (this)
+            {
+                if (listener != null)
+                {
+                    listener.Stop();
+                    listener = null;
+                }
+            }
         }
 
         void Run()
@@ -621,12 +628,14 @@ namespace Backend.Core
 
         public bool SendPacket<T>(int connectionID, T o, bool Silent = false) where T : Packet
         {
-            if( ! connections.ContainsKey(connectionID) )
+            Connection c;
+            lock (this)
             {
-                return false;
+                if( ! connections.TryGetValue(connectionID, out c) )
+                {
+                    return false;
+                }
             }
-
-            Connection c = connections[connectionID];
 
             if (!c.IsConnected())
             {
@@ -672,12 +681,14 @@ namespace Backend.Core
 
         public bool SendString(int connectionID, string message, bool Silent = false)
         {
-            if( ! connections.ContainsKey(connectionID) )
+            Connection c;
+            lock (this)
             {
-                return false;
+                if( ! connections.TryGetValue(connectionID, out c) )
+                {
+                    return false;
+                }
             }
-
-            Connection c = connections[connectionID];
 
             if (!c.IsConnected())
             {
