@@ -2368,21 +2368,21 @@ namespace Backend.Core
             bool attackingSettlement = attackerHasShips && orbitingSettlement != null && orbitingSettlement.Owner.ID != attackerFleets[0].owner.ID && orbitingSettlement.GetOrbitalDefenses().Count > 0;
             bool isValidAttack = attackerHasShips && defenderHasShips || attackingSettlement;
 
-            // attackerFleets[0] is used here without a check; an empty ID list throws before any
-            // validation.
-            Fleet attackerFleet = attackerFleets[0];
-            Settlement settlement = attackerFleet.GetOrbitingSettlement();
+            // The first attacker fleet is null when the ID list is empty or that fleet was deleted,
+            // and the attack is then reported as invalid.
+            Fleet attackerFleet = attackerFleets.Count > 0 ? attackerFleets[0] : null;
+            Settlement settlement = attackerFleet != null ? attackerFleet.GetOrbitingSettlement() : null;
             Fleet defenderFleet = defenderFleets.Count > 0 ? defenderFleets[0] : null;
             Civilization defenderCiv = defenderFleet != null ? defenderFleet.owner : settlement != null ? settlement.GetOwner() : null;
-            Civilization attackerCiv = attackerFleet.GetOwner();
+            Civilization attackerCiv = attackerFleet != null ? attackerFleet.GetOwner() : null;
 
-            if (attackerCiv.HasRelationshipWith(defenderCiv) && attackerCiv.GetRelationshipWith(defenderCiv).HasTruce())
+            if (attackerCiv != null && attackerCiv.HasRelationshipWith(defenderCiv) && attackerCiv.GetRelationshipWith(defenderCiv).HasTruce())
             {
               Client.LogError("ATTACK FLEET INVALID DUE TO DIPLOMATIC STATE!");
               isValidAttack = false;
             }
 
-            if (defenderFleet != null && defenderFleet.orbiting != attackerFleet.orbiting)
+            if (attackerFleet != null && defenderFleet != null && defenderFleet.orbiting != attackerFleet.orbiting)
             {
               Client.LogWarning("Attacking a fleet from a different node");
               isValidAttack = false;
@@ -2390,7 +2390,7 @@ namespace Backend.Core
 
             // Also invalid: the attacker is not in orbit, the defender fleet is not in orbit, or
             // there is no defender fleet and no foreign settlement to attack.
-            if (attackerFleet.orbiting == null || (defenderFleet != null && defenderFleet.orbiting == null || defenderFleet == null && (settlement == null || settlement.GetOwner() == attackerFleet.owner)))
+            if (attackerFleet == null || attackerFleet.orbiting == null || (defenderFleet != null && defenderFleet.orbiting == null || defenderFleet == null && (settlement == null || settlement.GetOwner() == attackerFleet.owner)))
             {
               Client.LogWarning("Cannot attack a null or not orbiting fleet.");
               isValidAttack = false;
