@@ -82,8 +82,8 @@ namespace Backend.Diplomacy
                   
 
                     // An empty localized text falls back to the DEFAULT entry of this type. The
-                    // fallback result is a formatted key, not a localized line, and no second
-                    // lookup is made. The warning is skipped when the context already was DEFAULT.
+                    // fallback key is localized and formatted the same way as the first lookup.
+                    // The warning is skipped when the context already was DEFAULT.
                     if (dialogText == string.Empty)
                     {
                         if (newContextKey != ContextKey.DEFAULT.ToString())
@@ -92,7 +92,8 @@ namespace Backend.Diplomacy
                         }
 
                         // Send default key for all, sample DEFAULT_HEO
-                        dialogText = StringEnrichment.Format(audienceDataType.GetTextByIdentifykey(ContextKey.DEFAULT.ToString()), raceFileName.ToUpper());
+                        var defaultDialogKey = StringEnrichment.Format(audienceDataType.GetTextByIdentifykey(ContextKey.DEFAULT.ToString()), raceFileName.ToUpper());
+                        dialogText = StringEnrichment.Format(Localization.Get().GetText(defaultDialogKey), raceFileName, this.GetLocalizatedOthersRaceName());
                     }
                     // Only the first bracketed span is cut, e.g. "[tag] Hello" becomes "Hello".
                     dialogText = RemoveFromLine(dialogText, "[", "]");
