@@ -2229,8 +2229,10 @@ public class StageAudienceView : Stage
                 }
             }
 
-            // brokenDealItem may still be null here if neither side has an active item of this
-            // type.
+            // Nothing is sent when neither side has an active item of this type.
+            if (brokenDealItem == null)
+                return;
+
             Client.Send(new ActionBreakPact(relationship, dealItemToBroke.GetType(), relationship.owner.ID, brokenDealItem.GetDealParentID()));
 
             // The exit panel is re-entered through EMPTY. Against an AI, the reply wait is locked

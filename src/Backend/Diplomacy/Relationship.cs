@@ -905,8 +905,10 @@ namespace Backend.Diplomacy
                             universe.GetCivilizationByID(actionBreakPact.GetBreakerID()) as
                                 MajorCivilization;
 
-                        // Assumes an item was found. When both lookups return nothing,
-                        // currentDealItem is null here.
+                        // When both lookups return nothing, the break is ignored.
+                        if (currentDealItem == null)
+                            return;
+
                         this.BreakOwnerDealItem(currentDealItem.GetType(), breakerCiv);
                         break;
                 }
