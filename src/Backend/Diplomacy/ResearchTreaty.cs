@@ -40,9 +40,9 @@ namespace Backend.Diplomacy {
             float maxOutput = Math.Max(aOutput, bOutput);
             float minOutput = Math.Min(aOutput, bOutput);
             // When one side out-produces the other by more than LIMIT_FACTOR times, the output is
-            // capped near the weaker side. Example: 10 and 50 give 10 + 3 = 13 rather than 60.
+            // capped relative to the weaker side. Example: 10 and 50 give 10 + 30 = 40 rather than 60.
             if (minOutput * LIMIT_FACTOR < maxOutput) {
-                return minOutput + LIMIT_FACTOR * 1.0f;
+                return minOutput + minOutput * LIMIT_FACTOR;
             }
             return aOutput + bOutput;
         }

@@ -49,10 +49,10 @@ namespace Backend.Diplomacy {
             float bOutput = civB.CalculateRawIncome();
             float maxOutput = Math.Max(aOutput, bOutput);
             float minOutput = Math.Min(aOutput, bOutput);
-            // Caps the output like the research treaty. Example: incomes 10 and 50 give 13 rather
+            // Caps the output like the research treaty. Example: incomes 10 and 50 give 40 rather
             // than 60.
             if (minOutput * LIMIT_FACTOR < maxOutput) {
-                return minOutput + LIMIT_FACTOR * 1.0f;
+                return minOutput + minOutput * LIMIT_FACTOR;
             }
             return aOutput + bOutput;
         }
