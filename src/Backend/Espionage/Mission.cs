@@ -226,6 +226,7 @@ namespace Backend.Espionage
 				else
 				{
 					AbortMission();
+					return;
 				}
 			}
 			if (MissionType == null)
