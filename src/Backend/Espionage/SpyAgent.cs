@@ -159,7 +159,7 @@ namespace Backend.Espionage
                 currentAssignment.MissionType.Effects.Contains(MissionEffect.Hide); } }
 
         /// <summary> If the agent is currently sleeping or idle. </summary>
-        public bool IsIdleOrSleeping { get { return isSleeping && !isCaptive && !inTransit && !HasActiveMission; } }
+        public bool IsIdleOrSleeping { get { return (isSleeping || !HasActiveMission) && !isCaptive && !inTransit; } }
 
         /// <summary> If the agent is a new one, this unit was recruited/trained in the current turn. </summary>
         public bool IsNewAgent { get { return turnOfBirth == universe.turn; } }
@@ -508,7 +508,11 @@ namespace Backend.Espionage
 
         public void RefreshLocalData()
         {
-            Alegiance.GetKnownPlanetData(currentColonyLocation as Planet).Refresh();
+            KnownPlanetData localData = Alegiance.GetKnownPlanetData(currentColonyLocation as Planet);
+            if(localData != null)
+            {
+                localData.Refresh();
+            }
             if(currentColonyLocation != null)
             {
                 universe.DispatchMessage(new MessageOnPlanetSpiesChanged(currentColonyLocation as Planet, Alegiance));
@@ -746,6 +750,7 @@ namespace Backend.Espionage
                         {
                             currentAssignment.SetMissionType(missionTargeting.mission);
                         }
+                        isSleeping = false;
 
                         if(Alegiance.IsLocal(true))
                         {
@@ -796,8 +801,9 @@ namespace Backend.Espionage
                     if(currentAssignment != null)
                     {
                         currentAssignment.RemoveAgent(this);
+                        currentAssignment = null;
                     }
-                    // The mission is released but not nulled here, so it stays referenced.
+                    // The mission is released and its reference cleared.
                     isSleeping = true;
                     if(!universe.IsServer && Alegiance == Client.GetLocalPlayerCivilization())
                     {
