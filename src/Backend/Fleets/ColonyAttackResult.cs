@@ -161,11 +161,11 @@ namespace Backend.Fleets
 			foreach (List<ColonyAttackType> group in groups)
 			{
 				// A transport group is skipped entirely when no transports are left.
-				if (group[0] == ColonyAttackType.TroopTransport && troopTransports > 0)
+				if (group[0] == ColonyAttackType.TroopTransport)
 				{
 					// Only an AI attacker facing a shield that blocks invasion must first knock
 					// the shield down with this group; if that fails the invasion does not happen.
-					if (colony == null || !colony.IsShieldBlockingInvasion() || !attacker.IsAIControlled() || Bombard(group, StopAtShieldDown: true))
+					if (troopTransports > 0 && colony != null && (!colony.IsShieldBlockingInvasion() || !attacker.IsAIControlled() || Bombard(group, StopAtShieldDown: true)))
 					{
 						// Each later invasion or mind-control group overwrites colonyInvaded, so
 						// the last such group decides it.
