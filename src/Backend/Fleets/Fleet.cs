@@ -254,7 +254,11 @@ namespace Backend.Fleets
 			var result = new List<IPositionScanner>();
 			if (civ != null)
 			{
-				result.AddRange(scannersByCiv[civ]);
+				List<IPositionScanner> civScanners;
+				if (scannersByCiv.TryGetValue(civ, out civScanners))
+				{
+					result.AddRange(civScanners);
+				}
 			}
 			else
 			{
@@ -298,7 +302,12 @@ namespace Backend.Fleets
 		/// <returns></returns>
 		public bool AlreadyDetectedByFleets(Civilization civ)
 		{
-			foreach (IPositionScanner ps in scannersByCiv[civ])
+			List<IPositionScanner> scanners;
+			if (!scannersByCiv.TryGetValue(civ, out scanners))
+			{
+				return false;
+			}
+			foreach (IPositionScanner ps in scanners)
 			{
 				if (ps is Fleet)
 				{
@@ -3639,7 +3648,10 @@ namespace Backend.Fleets
 					else
 					{
 						Fleet mainFleet = SplitFleet(remainingShips, affectedShips);
-						mainFleet.DoGuardNode();
+						if (mainFleet != null)
+						{
+							mainFleet.DoGuardNode();
+						}
 						ReevaluateOthersScanDetectionOfMe();
 					}
 				}
@@ -3656,7 +3668,10 @@ namespace Backend.Fleets
 					else
 					{
 						Fleet mainFleet = SplitFleet(remainingShips, affectedShips);
-						mainFleet.DoUngardNode();
+						if (mainFleet != null)
+						{
+							mainFleet.DoUngardNode();
+						}
 						ReevaluateOthersScanDetectionOfMe();
 					}
 				}
