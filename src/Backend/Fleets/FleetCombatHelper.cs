@@ -411,7 +411,7 @@ namespace Backend.Fleets
             {
                 if (!attacker.Any((s) => s.blueprint.hull.isStructure))
                 {
-                    if (!defender.Any((s) => s.blueprint.hull.isStructure))
+                    if (defender == null || !defender.Any((s) => s.blueprint.hull.isStructure))
                     {
                         if (attackerCiv == settlement.Owner)
                         {
@@ -975,6 +975,7 @@ namespace Backend.Fleets
                     // becomes that ship's average boosted weapon range.
                     defenderRange = ship.blueprint.GetRangeBonus();
                     int totalShipWeapons = 0;
+                    extraBucketDamage = 0f;
                     foreach (WeaponSlot weapon in ship.blueprint.weapons.FindAll((p) =>
                         (!p.IsPointDefense() && p.module.isSpecialPointDefense == false &&
                          p.module.bombType == ColonyAttackType.None)))
