@@ -403,7 +403,12 @@ namespace Backend.Fleets {
             if (travelSpeed <= 0f) {
                 return r;
             }
-            GetETAToAll(civ, travelSpeed, fromNode, fromNode, filter, ref r);
+            GetETAToAll(civ, travelSpeed, fromNode, fromNode, null, ref r);
+            if (filter != null) {
+                foreach (NavigationNode rejected in r.Keys.Where(n => !filter(n)).ToList()) {
+                    r.Remove(rejected);
+                }
+            }
             return r;
         }
 
@@ -1001,14 +1006,13 @@ namespace Backend.Fleets {
                 return true;
             }
             
-            if (targetPlanet.Colony.blockader == null && !node.HasMilitaryPresence(targetPlanet.Colony.Owner)) {
-                return true;
-            }
-
-            // This check only runs after both true cases above, so it ends up returning false just
-            // like the line after it.
+            // Allies cannot start a blockade.
             if (node.GetSettlement() != null && civ.HasNonAgressionDealWith(node.GetSettlement().Owner)) { // can't block allies
                 return false;
+            }
+
+            if (targetPlanet.Colony.blockader == null && !node.HasMilitaryPresence(targetPlanet.Colony.Owner)) {
+                return true;
             }
             
             return false;
