@@ -558,7 +558,8 @@ namespace Backend.Galaxy
 
             // Linear interpolation: 2 civs gives the model's max separation and MaxPlayerCount
             // civs gives the min. For example, max 8, min 4, max players 6 and 4 civs give (1 -
-            // 2/4)*4 + 4 = 6. Divides by zero when MaxPlayerCount is 2.
+            // 2/4)*4 + 4 = 6. When MaxPlayerCount is 2, the max separation is used.
+            if (playerDifference <= 0) return (int)MaxSepparation;
             sepparation = (1.0f - ((float)(civCount - MinPlayerCount) / playerDifference)) * sepparationDifference + MinSepparation;
             return (int)sepparation;
         }
@@ -915,7 +916,7 @@ namespace Backend.Galaxy
                 }
             }
 
-            planetList = planetList.OrderByDescending(planet => planet.GetRawRating()).ToList();
+            planetList = planetList.Where(planet => planet != null).OrderByDescending(planet => planet.GetRawRating()).ToList();
             stageStream.WriteLine("\n----- Planet rating and properties -----");
             for (int i = 0; i < planetList.Count; i++)
             {
