@@ -566,7 +566,7 @@ namespace Backend.Galaxy
                 CreateSpaceAnomaly(localUniverse, pos, defaultInterval, random.Next());
                 // Marks that the initial spawn took place, so later waves follow the interval
                 // schedule. If every placement fails, it stays at its prior value.
-                localUniverse.lastAnomalySpawn = 0;
+                localUniverse.lastAnomalySpawn = localUniverse.turn;
             }
         }
     }
