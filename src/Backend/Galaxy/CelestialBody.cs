@@ -423,6 +423,15 @@ namespace Backend.Galaxy
 
             var target = Settlement as Settlements.NodeDevelopment;
 
+            // Not accept another ship if it is already working on the same structure of the current node
+            if (target != null && target.IsConstructionNotFinished()
+                && target.structureInProgress.Buildable.GetIdentifierAsString() == action.constructionKeyName
+                && target.workingShip != null && target.workingShip != s)
+            {
+                universe.ReportError("Cannot build at " + ToString() + ". Another ship is already working.");
+                return;
+            }
+
             // Isolate worker so it can run an activity
             IsolateWorkerShip(s, f);
 
