@@ -399,13 +399,13 @@ namespace Backend.Galaxy.GalaxyModels
             SolarSystem[] sectorTwoSystems
                 = galaxyMap.solarSystems.Where(m => m.sector == sectorPair[1] && !(m.IsInhabited || m.neighbourhoodMember)).ToArray();
             // Picks a random unused system in each sector until the pair is at least separation
-            // jumps apart. If no system in the second sector is closer than separation to the
+            // jumps apart. If no system in the second sector is at least separation from the
             // origin, the limit is lowered by one and a warning is logged. Loops without end if
             // either sector has no free system.
             while (originSystem == null || destinySystem == null || galaxyMap.GetDegreesOfSeparation(originSystem, destinySystem) < separation)
             {
                 originSystem = sectorOneSystems[localRNG.Next(sectorOneSystems.Length)];
-                while (sectorTwoSystems.Where(system => galaxyMap.GetDegreesOfSeparation(originSystem, system) < separation).Count() == 0)
+                while (sectorTwoSystems.Where(system => galaxyMap.GetDegreesOfSeparation(originSystem, system) >= separation).Count() == 0)
                 {
                     Debug.LogWarning("Unable to find two black holes at more than " + (separation - 1) + "degrees of separation, reducing limit by 1");
                     separation--;
@@ -765,9 +765,8 @@ namespace Backend.Galaxy.GalaxyModels
                 for (int i = 0; i < localNeighbourhoods.Count; i++)
                 {
                     SolarSystem homeSystem = galaxyMap.GetSolarSystem(localNeighbourhoods[i].homeStar);
-                    // Each pass filters the full candidate list again, so only the last home
-                    // system's limit is kept.
-                    finalCandidates = monsterCandidateSystems.Where(s => galaxyMap.GetDegreesOfSeparation(s, homeSystem, this) >= 2).ToArray();
+                    // Each pass narrows the list further, so every home system's limit is kept.
+                    finalCandidates = finalCandidates.Where(s => galaxyMap.GetDegreesOfSeparation(s, homeSystem, this) >= 2).ToArray();
                 }
             }
             for (int i = 0; i < assignedNeighbourhoods.Length; i++)
@@ -782,12 +781,12 @@ namespace Backend.Galaxy.GalaxyModels
             bool pickFinished = false;
             SolarSystem candidate = null;
             var monsters = galaxyMap.solarSystems.Where(m => m.sector == this && m.spawnMonster).ToArray();
+            SolarSystem[] rankedCandidates = (finalCandidates != null && finalCandidates.Length > 0 ? finalCandidates : monsterCandidateSystems).OrderByDescending(star => star.GetBestPlanetRating()).ToArray();
             do
             {
-                // The pick is always the best-rated candidate, so every retry gets the same
-                // system. A clash with an earlier monster within 3 jumps only uses up retries, and
-                // the pick is kept anyway.
-                candidate = finalCandidates != null && finalCandidates.Length > 0 ? finalCandidates.OrderByDescending(star => star.GetBestPlanetRating()).First() : monsterCandidateSystems.OrderByDescending(star => star.GetBestPlanetRating()).First();
+                // Each retry takes the next best-rated candidate. A clash with an earlier monster
+                // within 3 jumps uses up a retry, and the last pick is kept once retries run out.
+                candidate = rankedCandidates[Math.Min(10 - retries, rankedCandidates.Length - 1)];
                 if (monsters.Where(s => s.spawnMonster && galaxyMap.GetDegreesOfSeparation(s, candidate, this) < 3).ToArray().Length > 0)
                 {
                     pickFinished = false;
