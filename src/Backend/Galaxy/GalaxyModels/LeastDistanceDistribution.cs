@@ -229,11 +229,17 @@ namespace Backend.Galaxy.GalaxyModels {
 				cellCircle								= new Circle(cell.Center, Math.Min(cell.LeastDistance, Math.Max(cell.Bounds.Width, cell.Bounds.Height)));
 				Vec2 pos								= Vec2.Zero;
 				bool done								= false;
-				// Resamples until the point hits a triangle of this cell. This loop has no attempt
-				// limit.
-				while (!done) {
+				// Resamples until the point hits a triangle of this cell, at most MAX_ITERATIONS
+				// attempts. A cell that never yields a point is dropped as a candidate.
+				int attempts							= 0;
+				while (!done && attempts < MAX_ITERATIONS) {
 					pos									= cellCircle.GetInnerPoint((float)rng.NextDouble(), (float)rng.NextDouble());
 					done								= CollisionTests.PointToAnyTriangle(pos, cell.CollidingTriangles);
+					attempts++;
+				}
+				if (!done) {
+					cells.Remove(cell);
+					continue;
 				}
 				
 				// Found a pos, we add it to the list and repeat
@@ -252,6 +258,7 @@ namespace Backend.Galaxy.GalaxyModels {
 				// If the system went too unstable we remove the star to try again with a new one
 				if (iterations >= Math.Min(MAX_ITERATIONFACTOR * positionCount, MAX_ITERATIONS)) {
 					if (rerolls <= 0) {
+						tempPositions.Remove(tempPositions.Last());
 						break;
 					}
 					rerolls--;
