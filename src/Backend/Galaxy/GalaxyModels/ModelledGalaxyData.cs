@@ -263,6 +263,9 @@ namespace Backend.Galaxy.GalaxyModels
                         case  "LeastDistanceDistribution":
                             this.distributionMethod = DistributionMethod.LeastDistanceDistribution;
                             break;
+                        case  "VoronoidAreaSplitting":
+                            this.distributionMethod = DistributionMethod.VoronoidAreaSplitting;
+                            break;
                     }
                     break;
                 case "earlyGamePlanetCount":
