@@ -75,7 +75,7 @@ namespace Backend.Galaxy.GalaxyModels
         /// </summary>
         public void RevertMovement()
         {
-            // Only the last update's velocity is subtracted, so a single step can be undone, and
+            // Only the last update's displacement is subtracted, so a single step can be undone, and
             // undoing twice in a row moves nothing because lastVelocity is zeroed.
             constrainingBody.center -= lastVelocity;
             separationBody.center = constrainingBody.center;
@@ -152,6 +152,7 @@ namespace Backend.Galaxy.GalaxyModels
                 // Any velocity left after the last slide is applied freely, and both circles end
                 // on the same center.
                 constrainingBody.center = constrainingBody.center + velocity;
+                lastVelocity = constrainingBody.center - separationBody.center;
                 separationBody.center = constrainingBody.center;
                 velocity = Vec2.Zero;
             }
