@@ -301,6 +301,13 @@ namespace Backend.Galaxy.GalaxyModels
                 // Dynamic distances restart from the static value on each batch, dropping stars
                 // from earlier batches.
                 leastDistance = leastStaticDistance;
+                if (!IsLeaf)
+                {
+                    for (int index = 0; index < childs.Length; ++index)
+                    {
+                        childs[index].ProcessObstacleDistances(new ProtoStar[0], false);
+                    }
+                }
             }
 
             for (int index = 0; index < preExistingStars.Length; ++index)
