@@ -98,11 +98,11 @@ namespace Backend.Galaxy.GalaxyModels {
 		/// <param name="positionCount">Position count.</param>
 		private Vec2[] GenerateSectorPositions(List<Vec2[]> starPositions, int sectorIndex, uint positionCount, float minPositionDistance, int RNGSeed) {
 			Debug.Log("========== Generating positions within mesh through triangulation ==========");
-			// An empty sector returns null, and later sectors then fail when they read that entry
-			// as an earlier sector's positions.
+			// An empty sector returns no positions, so later sectors and the caller read an
+			// empty array for it.
 			if (trianglesBySector[sectorIndex].Length <= 0) {
 				Debug.LogError("Triangle picking position generator has no source data (or insufficient) to pick positions from");
-				return null;
+				return new Vec2[0];
 			}
 			Triangle[] trianglesInSector				= trianglesBySector[sectorIndex];
 			GameRandom rng								= new GameRandom(RNGSeed);
