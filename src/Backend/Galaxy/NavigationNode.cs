@@ -251,7 +251,7 @@ namespace Backend.Galaxy
                 
             connections.Clear();
 
-            for (int i=0;i<children.Count;i++)
+            for (int i = children.Count - 1; i >= 0; i--)
             {
                 NavigationNode f = children[i];
                 if (f!=null && !f.IsDeleted())
