@@ -39,7 +39,7 @@ namespace Backend.Galaxy
                 AddRangeBlock(new Vec2( newRange.x, 6.2831855f ));
                 AddRangeBlock(new Vec2( 0, newRange.y ));
             }
-            else if (!blockedRanges.Any(range =>(newRange.x > range.x && newRange.x < range.y) || (newRange.y > range.x && newRange.y < range.y)))
+            else if (!blockedRanges.Any(range =>(newRange.x > range.x && newRange.x < range.y) || (newRange.y > range.x && newRange.y < range.y) || (range.x > newRange.x && range.x < newRange.y) || (range.y > newRange.x && range.y < newRange.y)))
             {
                 // New Range does not intercept any to blocked ranges, so just add it
                 blockedRanges.Add(newRange);
@@ -47,6 +47,7 @@ namespace Backend.Galaxy
             else
             {
                 // New Range intercepts some range/s
+                int merged = -1;
                 for ( int i = 0; i < blockedRanges.Count; i++)
                 {
                     //           [-----current----]
@@ -54,12 +55,22 @@ namespace Backend.Galaxy
                     if ((blockedRanges[i].y > newRange.x && blockedRanges[i].y < newRange.y) ||
                         (blockedRanges[i].x > newRange.x && blockedRanges[i].x < newRange.y))
                     {
-                        // Merges with the first overlapping range only; the pass below joins
+                        // Merges every overlapping range into the first one found; the pass below joins
                         // neighbours that now overlap.
                         var min = Math.Min(blockedRanges[i].x, newRange.x);
                         var max = Math.Max(blockedRanges[i].y, newRange.y);
-                        blockedRanges[i] = new Vec2(min, max);
-                        break;
+                        if (merged < 0)
+                        {
+                            blockedRanges[i] = new Vec2(min, max);
+                            merged = i;
+                        }
+                        else
+                        {
+                            blockedRanges[merged] = new Vec2(min, max);
+                            blockedRanges.RemoveAt(i);
+                            i--;
+                        }
+                        newRange = new Vec2(min, max);
                     }
                 }
             }
