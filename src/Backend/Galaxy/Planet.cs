@@ -1159,7 +1159,7 @@ namespace Backend.Galaxy
 
 		public void OnMineralRichnessChanged(PlanetMineralRichnessType newMineralRichnessType)
 		{
-			this.mineralRichness = newMineralRichnessType;
+			this.MineralRichness = newMineralRichnessType;
 			if (Colony != null)
 			{
 				// The colony's biome-changed handler rebuilds the grid, so the grid is generated
