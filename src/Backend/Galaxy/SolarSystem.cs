@@ -258,8 +258,8 @@ namespace Backend.Galaxy
                     }
                     else
                     {
-                        keys[i].areaTravelCosts[keys[i]] = path.Count - 1;
-                        totalPotential += keys[i].areaTravelCosts[keys[i]];
+                        keys[i].areaTravelCosts[keys[i].areaTravelCosts.Keys.ElementAt(j)] = path.Count - 1;
+                        totalPotential += path.Count - 1;
                     }
                 }
             }
