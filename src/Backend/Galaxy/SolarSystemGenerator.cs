@@ -285,10 +285,15 @@ static public class SolarSystemGenerator {
 
 		ChanceRoulette remainderRoulette = new ChanceRoulette(remainingChances);
 		
+		if (!remainingChances.Any(c => c.Value > 0 && !localSystem.star.IsOrbitUsed(int.Parse(c.Key) - 1))) {
+			int freeOrbit = localSystem.GetFreeOrbit(rng.Next());
+			if (freeOrbit < 0) return null;
+			localPlanet = SpawnEmptyPlanet(rng.Next(), ref sectorMatrix, freeOrbit, localSystem);
+		}
+		
 		while (localPlanet == null) {
 			int orbitIndex = int.Parse(remainderRoulette.RollChance(rng));
-			// Rerolls while the orbit is already taken; if every weighted orbit is used this never
-			// ends.
+			// Rerolls while the orbit is already taken; at least one weighted orbit is free here.
 			if (localSystem.star.IsOrbitUsed(orbitIndex - 1)) continue;
 			localPlanet = SpawnEmptyPlanet(rng.Next(), ref sectorMatrix, orbitIndex - 1, localSystem);
 		}
@@ -520,7 +525,7 @@ static public class SolarSystemGenerator {
 			// Planets are handled outermost first. Each planet's angle then blocks its own orbit
 			// and inner orbits close enough, so inner planets move around the outer ones.
 			for (int p = 0; p < planets.Length; p++) { //should go from outermost to innermost
-				if (localSystem.orbits[planets[p].orbitIndex].blockedRanges.Any(range => planets[p].angle < range.y || planets[p].angle > range.x)) {
+				if (localSystem.orbits[planets[p].orbitIndex].blockedRanges.Any(range => (range.x <= range.y) ? (planets[p].angle > range.x && planets[p].angle < range.y) : (planets[p].angle < range.y || planets[p].angle > range.x))) {
 					List<Vec2> blockedRanges = localSystem.orbits[planets[p].orbitIndex].blockedRanges.OrderBy(range => range.x).ToList();
 					RelocateBody(blockedRanges, rng, star.position, planets[p]);
 				}
@@ -858,9 +863,8 @@ static public class SolarSystemGenerator {
 					USABLE_SECTOR_PORTION = Utils.ParseFloat(entry.Value.ToString());
 					break;
 				case "MIN_NODE_DISTANCE":
-					// This entry is read with float.Parse instead of Utils.ParseFloat, which the
-					// other float entries use.
-					MIN_NODE_DISTANCE = float.Parse(entry.Value.ToString());
+					// This entry is read with Utils.ParseFloat, like the other float entries.
+					MIN_NODE_DISTANCE = Utils.ParseFloat(entry.Value.ToString());
 					break;
 				default:
 					Debug.LogWarning("Unknown property " + ((Scalar)entry.Key).Text + " in " +
