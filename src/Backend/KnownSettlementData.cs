@@ -69,13 +69,14 @@ namespace Backend
 			}
 
 			/// <summary>
-			/// MemberwiseClone is shallow: the copy shares the same structures set, knownNode,
-			/// settlementBase, owner and blockader instances, so a later Refresh on either copy
-			/// clears and refills the set both of them see.
+			/// MemberwiseClone is shallow: the copy gets its own structures set but shares the same
+			/// knownNode, settlementBase, owner and blockader instances.
 			/// </summary>
 			public KnownSettlementData DeepCopy()
 			{
-				return base.MemberwiseClone() as KnownSettlementData;
+				KnownSettlementData copy = base.MemberwiseClone() as KnownSettlementData;
+				copy.structures = new HashSet<ColonyStructureType>(this.structures);
+				return copy;
 			}
 
 			/// <summary>
