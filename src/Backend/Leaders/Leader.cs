@@ -296,10 +296,10 @@ namespace Backend.Leaders
             RankInfo current = GetRankInfoByExperience(this.Ranks, this.experience);
             RankInfo next = GetRankInfoByLevel(this.Ranks, this.Ranks.IndexOf(current) + 1);
 
-            // At the top rank there is no next rank, so the lookup returns a default whose
-            // minExperience differs. The equal case only arises when two ranks share a threshold
+            // At the top rank there is no next rank, so the lookup returns a default with an
+            // empty id. The equal case only arises when two ranks share a threshold
             // or no rank exists, and returning 1 there avoids a division by zero.
-            if (next.minExperience == current.minExperience)
+            if (String.IsNullOrEmpty(next.id) || next.minExperience == current.minExperience)
                 return 1;
 
             // Fraction of the way to the next rank. With ranks at 100 and 300 and experience 200,
@@ -564,7 +564,7 @@ namespace Backend.Leaders
         }
 
         /// <summary>
-        /// Hiring clears the hold timer. A leader that already holds the app discovery bonus key
+        /// Hiring clears the hold timer. A leader whose type has the app discovery bonus
         /// gives the civilization an application.
         /// </summary>
         internal void OnHiredByCivilization(Civilization civ)
@@ -572,7 +572,7 @@ namespace Backend.Leaders
             owner = civ;
             hired = true;
             holdStartTurn = 0;
-            if (bonusLevels.ContainsKey(LeaderBonus.TYPE_TECH_APP_DISCOVERY))
+            if (HasBonus(LeaderBonus.TYPE_TECH_APP_DISCOVERY))
             {
                 civ.GiftApplicationFromLeader();
             }
