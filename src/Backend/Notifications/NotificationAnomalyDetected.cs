@@ -50,10 +50,9 @@ namespace Backend.Notifications
         
 		public override string GetDescription()
 		{
-			// With closestStarID -1 the lookup yields no Star, so star.Name is evaluated on a null
-			// reference.
+			// With closestStarID -1 the lookup yields no Star, so an empty name is used.
 			var star = universe.GetObject(this.closestStarID) as Star;
-			return Localization.Format("NOTIFICATION_ANOMALY_DETECTED_DESCRIPTION", star.Name);
+			return Localization.Format("NOTIFICATION_ANOMALY_DETECTED_DESCRIPTION", star != null ? star.Name : string.Empty);
 		}
 	}
 }
