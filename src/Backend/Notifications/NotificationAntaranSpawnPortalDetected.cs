@@ -53,9 +53,9 @@ namespace Backend.Notifications
 
 		public override string GetDescription()
 		{
-			// closestStar is null when closestStarID is -1, and Name is then read on it.
+			// closestStar is null when closestStarID is -1, and an empty name is used then.
 			Star closestStar = this.universe.GetObject(this.closestStarID) as Star;
-			return Localization.Format("NOTIFICATION_ANTARAN_SPAWN_PORTAL_DETECTED_DESCRIPTION", closestStar.Name);
+			return Localization.Format("NOTIFICATION_ANTARAN_SPAWN_PORTAL_DETECTED_DESCRIPTION", closestStar != null ? closestStar.Name : string.Empty);
 		}
 	}
 }
