@@ -40,9 +40,8 @@ namespace Backend.Notifications
                 priorityNumber = 2;
             }
 
-            // The colony ID is used as a navigation node ID here, unlike the other colony notices,
-            // which pass the planet ID.
-            msg = new MessageGoToObject(MessageGoToObject.ObjectType.NavigationNode, colonyID);
+            // The planet ID is used as the navigation node ID here, as in the other colony notices.
+            msg = new MessageGoToObject(MessageGoToObject.ObjectType.NavigationNode, revoltColony.ColonizedPlanet.ID);
         }
 
         public override bool IsStillValid()
