@@ -61,8 +61,8 @@ namespace Backend.Notifications
         public override string GetDescription()
         {
             string format         = "NOTIFICATION_MISSION_FOILED";
-            string locationKeyName = Localization.Get().GetText(this.missionType);
-            string missionType    = Localization.Get().GetText(this.locationKeyName);
+            string locationKeyName = Localization.Get().GetText(this.locationKeyName);
+            string missionType    = Localization.Get().GetText(this.missionType);
             return Localization.Format(format, missionType, locationKeyName);
         }
     }
