@@ -45,8 +45,11 @@ namespace Backend.Notifications
 
 		public override string GetDescription()
 		{
+			string titleKey = title;
 			FormatTitle();
-			return title;
+			string description = title;
+			title = titleKey;
+			return description;
 		}
 
 		/// <summary>
