@@ -48,8 +48,7 @@ namespace Backend.Notifications
 
         public override string GetDescription()
         {
-			// Formats title in place, so each call works on the previous result; a second call
-			// formats an already formatted string.
+			// Formats title in place on the first call; later calls return the formatted title.
 			FormatTitle();
 			
 			return title;
@@ -57,6 +56,9 @@ namespace Backend.Notifications
 		
 		public void FormatTitle()
 		{
+			if (titleFormatted)
+				return;
+
 			// We format the name separately to avoid problems with capitals in player names.
 			string format = Localization.Get().GetText(title);
 			
@@ -68,12 +70,14 @@ namespace Backend.Notifications
 			}
 
 			title = format;
+			titleFormatted = true;
 		}
 
 		public override bool ShouldSerialize()
 		{ return false; }
 
 		private string playerName;
+		[NonSerialized] private bool titleFormatted;
 		private NotificationPlayerStatus.Status status;
     }
 }
