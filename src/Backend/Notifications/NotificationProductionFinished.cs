@@ -191,7 +191,7 @@ namespace Backend.Notifications
 
                 // This wraps the finished-item sentence, so the next item is appended to it
                 // instead of replacing it.
-                return Localization.Format("NOTIFICATION_PRODUCTION_FINISHED_DESCRIPTION_NEXT", description, nextProduction.GetName());
+                return Localization.Format("NOTIFICATION_PRODUCTION_FINISHED_DESCRIPTION_NEXT", description, Localization.Get().GetText(nextProduction.GetName()));
             }
 
 		}
