@@ -54,16 +54,16 @@ namespace Backend.Research
 
         internal TechApplication[] GetApplications(int branchIndex)
         {
-            if (technology.branches.Count == 0 || branchIndex > this.technology.branches.Count || branchIndex == -1)
+            if (technology.branches.Count == 0 || branchIndex >= this.technology.branches.Count || branchIndex == -1)
                 return applications;
-            // The cache rebuild only runs when the key is missing. Add would throw on a duplicate
-            // key, so this relies on the cache lacking every branch key.
+            // The cache rebuild only runs when the key is missing. Branch keys that are already
+            // cached are overwritten.
             if (!branchesApplications.ContainsKey(branchIndex))
             {
                 applications = technology.GetUnlocks(owner, -1, true, false);
                 for (int i = 0; i < technology.branches.Count; i++)
                 {
-                    branchesApplications.Add(i, technology.GetUnlocks(owner != null ? owner : null, i, true, false));
+                    branchesApplications[i] = technology.GetUnlocks(owner != null ? owner : null, i, true, false);
                 }
                 Backend.Core.Client.LogWarning("We changed the Tech Tree and the user was researching the tech node that now does something different, thus we have to regen the cache");
             }
