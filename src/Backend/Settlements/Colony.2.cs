@@ -23,8 +23,8 @@ namespace Backend.Settlements
         public override void ChangeOwner(Civilization newOwner, LostReason reason, List<Fleet> invasorFleets)
         {
             autobuild = false;
-            // Runs before Owner changes, so the system-unique check compares against the previous
-            // owner's colonies in this system.
+            // Runs before Owner changes, so the system-unique check compares against the new
+            // owner's other colonies in this system.
             RemoveDuplicateStructures(newOwner);
             if (isInRevolt)
             {
@@ -154,9 +154,9 @@ namespace Backend.Settlements
 
                 if (structuresCopy[i].systemUnique)
                 {
-                    foreach (var c in ColonizedPlanet.GetStar().GetColonies(Owner))
+                    foreach (var c in ColonizedPlanet.GetStar().GetColonies(newOwner))
                     {
-                        if (c.HasStructure(structuresCopy[i]))
+                        if (c != this && c.HasStructure(structuresCopy[i]))
                         {
                             DemolishStructure(structuresCopy[i].key, LostReason.Invaded, newOwner);
                             structuresCopy.RemoveAt(i);
@@ -884,11 +884,15 @@ namespace Backend.Settlements
 
         public void OnMissionBegun(Mission newMission)
         {
-            // Only the first mission per civilization is stored; later missions from a known
-            // civilization are not added here.
+            // The first mission per civilization creates its list; later missions from a known
+            // civilization are appended to it.
             if (!espionageMissions.ContainsKey(newMission.alegiance))
             {
                 espionageMissions.Add(newMission.alegiance, new List<Mission>() { newMission });
+            }
+            else if (!espionageMissions[newMission.alegiance].Contains(newMission))
+            {
+                espionageMissions[newMission.alegiance].Add(newMission);
             }
         }
 
