@@ -924,8 +924,11 @@ namespace Backend.Settlements {
         }
 
         public float GetWorkerFoodProduction() {
-            // Assumes the production grid exists. Unlike the research and industry methods, there
-            // is no null check here.
+            // Like the research and industry methods, this returns zero when the planet has no
+            // production grid.
+            if (ColonizedPlanet.productionGrid == null) {
+                return 0;
+            }
             return (float)ColonizedPlanet.productionGrid.GetTotalOutput(ProductionSquare.SquareType.Food) * (1f + Owner.GetFoodYieldMultiplierBonus());
         }
 
