@@ -569,9 +569,9 @@ namespace Backend.Settlements
                     else
                     {
                         ProductionSquare square = ColonizedPlanet.productionGrid.GetSquare(upw.tileIndex, origin);
-                        // The check only fails when nothing is grabbed yet. Once a bulk grab has
-                        // filled the list, an empty square here still adds its Occupant.
-                        if (grabbedCitizens.Count == 0 && !square.HasWorker)
+                        // An empty square is rejected, whether or not citizens are already
+                        // grabbed.
+                        if (!square.HasWorker)
                         {
                             Client.LogError("The grabbed tile does not have a citizen in it to grab");
                             return;
