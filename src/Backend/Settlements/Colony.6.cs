@@ -104,18 +104,18 @@ namespace Backend.Settlements
 						int industryOutput = -1;
 						if (!canAssignWorkers || (workers.Count > assignedFarmers.Count && workers.Count > researchers.Count))
 						{
-							// This reads the research grid at the researchers' index, so
-							// foodOutput equals researchOutput and the comparison below picks Food
-							// whenever a farmer can be placed.
-							foodOutput = ColonizedPlanet.productionGrid.GetSquare(researchers.Count, ProductionSquare.SquareType.Research).output;
+							// This reads the food grid at the farmers' index (only while a farmer
+							// can be placed: a full food row has no square there), and the
+							// comparison below picks Food on equal yields.
+							foodOutput = canAssignFarmers ? ColonizedPlanet.productionGrid.GetSquare(assignedFarmers.Count, ProductionSquare.SquareType.Food).output : -1;
 							squareType = ((researchOutput <= foodOutput && canAssignFarmers) ? ProductionSquare.SquareType.Food : ProductionSquare.SquareType.Research);
 						}
 						else if (!canAssignFarmers || (assignedFarmers.Count > workers.Count && assignedFarmers.Count > researchers.Count))
 						{
-							// As with food above, industryOutput is read from the research grid
-							// and equals researchOutput, so Industry wins whenever a worker can be
-							// placed.
-							industryOutput = ColonizedPlanet.productionGrid.GetSquare(researchers.Count, ProductionSquare.SquareType.Research).output;
+							// As with food above, industryOutput is read from the industry grid
+							// at the workers' index, and Industry wins equal yields whenever a
+							// worker can be placed.
+							industryOutput = ColonizedPlanet.productionGrid.GetSquare(workers.Count, ProductionSquare.SquareType.Industry).output;
 							squareType = ((researchOutput <= industryOutput && canAssignWorkers) ? ProductionSquare.SquareType.Industry : ProductionSquare.SquareType.Research);
 						}
 						else if (researchers.Count > workers.Count && researchers.Count > assignedFarmers.Count)
@@ -189,7 +189,7 @@ namespace Backend.Settlements
 			}
 			else
 			{
-				bool canAssignWorkers = workers.Count < availableProductionTiles;
+				bool canAssignWorkers = workers.Count < availableProductionTiles && sortedWorkers.Count != 0;
 				while (canAssignWorkers && sssignablePopulation.Count > 0)
 				{
 					if (canAssignWorkers && workers.Count < researchers.Count)
@@ -202,8 +202,8 @@ namespace Backend.Settlements
 					}
 					else
 					{
-						// Research yield is read at assignedFarmers.Count, not researchers.Count.
-						int researchOutput = ColonizedPlanet.productionGrid.GetSquare(assignedFarmers.Count, ProductionSquare.SquareType.Research).output;
+						// Research yield is read at researchers.Count.
+						int researchOutput = ColonizedPlanet.productionGrid.GetSquare(researchers.Count, ProductionSquare.SquareType.Research).output;
 						int industryOutput = ColonizedPlanet.productionGrid.GetSquare(workers.Count, ProductionSquare.SquareType.Industry).output;
 						squareType = ((industryOutput >= researchOutput) ? ProductionSquare.SquareType.Industry : ProductionSquare.SquareType.Research);
 					}
@@ -222,7 +222,7 @@ namespace Backend.Settlements
 					squareType = ProductionSquare.SquareType.None;
 					sortedResearchers.Remove(citizen);
 					sortedWorkers.Remove(citizen);
-					canAssignWorkers = workers.Count < availableProductionTiles;
+					canAssignWorkers = workers.Count < availableProductionTiles && sortedWorkers.Count != 0;
 				}
 			}
 			// Citizens who were never chosen in the loop end up researching, so every working
@@ -429,7 +429,7 @@ namespace Backend.Settlements
 			// are not screened out here, so ableFarmers may run out before this count is reached.
 			for (int i = 0; i < requiredFarmerCount; i++)
 			{
-				if (farmers.Count >= availableFarmingTiles || remaining <= 0)
+				if (farmers.Count >= availableFarmingTiles || remaining <= 0 || ableFarmers.Count == 0)
 				{
 					break;
 				}
