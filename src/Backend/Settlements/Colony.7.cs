@@ -50,7 +50,7 @@ namespace Backend.Settlements {
                     int researchSlotPos = researchers.Count;
                     int farmingSlotPos = assignedFarmers.Count;
                     ProductionSquare researchSlot = this.ColonizedPlanet.productionGrid.GetSquare(researchSlotPos, ProductionSquare.SquareType.Research);
-                    float researchYield = sortedFoodWorkers.Count > 0 && sortedFoodWorkers.Count < maxResearchSlot && researchSlot != null ? sortedResearchWorkers[0].CalculateResearchOutput((int)researchSlot.Output) : 0;
+                    float researchYield = sortedFoodWorkers.Count > 0 && researchers.Count < maxResearchSlot && researchSlot != null ? sortedResearchWorkers[0].CalculateResearchOutput((int)researchSlot.Output) : 0;
                     ProductionSquare farmingSlot = this.ColonizedPlanet.productionGrid.GetSquare(farmingSlotPos, ProductionSquare.SquareType.Food);
                     float farmingYield = sortedFoodWorkers.Count > 0 && assignedFarmers.Count < maxFarmingSlot && farmingSlot != null ? sortedFoodWorkers[0].CalculateFarmingOutput((int)farmingSlot.Output) : 0;
                     bool placeInResearch = researchYield > farmingYield;
@@ -211,7 +211,7 @@ namespace Backend.Settlements {
             Citizen topSorted                = null;
             //this loop could be described concisely, but I think it's better to keep it clear and unfactorized.
             while (sortedResearchWorkers.Count > 0 && sortedFoodWorkers.Count > 0 && population.Count < MaxPopulation && assignedFarmers.Count < maxFarmingSlot) {
-                if (assignedFarmers.Count > farmingPos && assignedFarmers.Count < industrials.Count) {
+                if (assignedFarmers.Count <= farmingPos && assignedFarmers.Count < industrials.Count) {
                     topSorted = sortedFoodWorkers[0];
                     assignedFarmers.Add(topSorted);
                 }
