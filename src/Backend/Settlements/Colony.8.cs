@@ -194,10 +194,9 @@ namespace Backend.Settlements
                         }
                         if (raceProductionItem != null)
                         {
-                            // Unlike the mass branch, this assigns a bare blueprint rather than a
-                            // new ShipRaceProductionItem, so the race is dropped from the re-keyed
-                            // entry.
-                            item.Buildable = ((raceProductionItem.Blueprint.FinalUpgrade != null) ? raceProductionItem.Blueprint.FinalUpgrade : raceProductionItem.Blueprint);
+                            // Like the mass branch, this builds a new ShipRaceProductionItem, so
+                            // the race is kept in the re-keyed entry.
+                            item.Buildable = new ShipRaceProductionItem(((raceProductionItem.Blueprint.FinalUpgrade != null) ? raceProductionItem.Blueprint.FinalUpgrade : raceProductionItem.Blueprint), raceProductionItem.Race);
                             workInProgress.Add(item.Buildable.GetIdentifierAsString(), item);
                         }
                     }
