@@ -102,7 +102,7 @@ namespace Backend.Settlements
             }
 
             ColonyStructureType s = structureInProgress.queueItem.Buildable as ColonyStructureType;
-            return s.IsUpgrade(GetBuildedStructure());
+            return s != null && s.IsUpgrade(GetBuildedStructure());
         }
 
         internal override void OnTurn()
@@ -514,7 +514,7 @@ namespace Backend.Settlements
         protected override void DemolishStructure(string structureKey, LostReason reason, Civilization remover, List<Fleet> attackers, RandomEvents.RandomEventBase randomEvent)
         {
             //Fix because problems with work in progress structures
-            structureInProgress = null;
+            ClearStructureInProgress();
 
             if (structures.Any(s => s.key == structureKey))
             {
