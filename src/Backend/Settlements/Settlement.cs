@@ -499,9 +499,9 @@ namespace Backend.Settlements
             else
                 universe.DispatchMessage(new MessageOnStructureDestroyed(Placement, demolition, reason));
 
-            if (demolition.generatesJumpConnection)
+            if (demolition.generatesJumpConnection && !CanProvideHyperjump())
             {
-                // The jump node is removed even if another remaining structure still generates a
+                // The jump node is removed only if no remaining structure still generates a
                 // jump connection.
                 Owner.RemoveJumpNode(this.Placement, attackers);
             }
