@@ -469,9 +469,12 @@ namespace Backend.Tactical
         {
             foreach (var currentNebulae in nebulaes)
             {
+                // The new nebula is already in the list; it does not collide with itself.
+                if (currentNebulae == nebulae)
+                    continue;
                 var distanceVector = nebulae.position - currentNebulae.position;
                 float distance = distanceVector.LengthSq();
-                if (distance > (nebulae.finalSize + currentNebulae.finalSize) * INIT_DISTANCE_MEDIUM)
+                if (distance < (nebulae.finalSize + currentNebulae.finalSize) * INIT_DISTANCE_MEDIUM)
                 {
                     return true;
                 }
@@ -876,7 +879,10 @@ namespace Backend.Tactical
                         {
                             var actionReform = (ActionTacticalCreateSquadronFormation)action;
                             var squadron = GetObject<TacticalSquadron>(actionReform.squadronID);
-                            squadron.RunAction(actionReform);
+                            if (squadron != null)
+                            {
+                                squadron.RunAction(actionReform);
+                            }
                         }
                         break;
                 }
@@ -1237,6 +1243,10 @@ namespace Backend.Tactical
             for (int i = 0; i < action.ships.Count; ++i)
             {
                 var ship = GetObject<TacticalShip>(action.ships[i]);
+                if (ship == null)
+                {
+                    continue;
+                }
                 if (!squadSet.Contains(ship.ownerSquadron))
                 {
                     squadSet.Add(ship.ownerSquadron);
@@ -1455,7 +1465,7 @@ namespace Backend.Tactical
             var defender = GetFaction(TaskForce.BattlefieldSide.Defender);
             if (ships[(int)TaskForce.BattlefieldSide.Attacker].Count(s => !(s is TacticalFighter) && (!s.blueprint.hull.isUnarmed || !isSimulatedBattle)) == 0)
             {
-                Client.Log(" -- " + universe.name + " - " + ships[(int)TaskForce.BattlefieldSide.Defender][0].owner.Name + " wins -- time = " + Client.UCPEndTimerString(battlefieldTimings));
+                Client.Log(" -- " + universe.name + " - " + defender.forces[0].owner.Name + " wins -- time = " + Client.UCPEndTimerString(battlefieldTimings));
                 if (isSimulatedBattle)
                 {
                     ObliterateShips(ships[(int)TaskForce.BattlefieldSide.Attacker].Where(s => s.blueprint.hull.isUnarmed && s.hullIntegrity > 0).ToList());
@@ -1702,13 +1712,13 @@ namespace Backend.Tactical
                         ARTEMIS_MINE_COUNT = int.Parse(item.Value.ToString());
                         break;
                     case "GINI_BREAK_VALUE":
-                        GINI_BREAK_VALUE = float.Parse(item.Value.ToString());
+                        GINI_BREAK_VALUE = Utils.ParseFloat(item.Value.ToString());
                         break;
                     case "DRONE_REGENERATE_FACTOR":
-                        DRONE_REGENERATE_FACTOR = float.Parse(item.Value.ToString());
+                        DRONE_REGENERATE_FACTOR = Utils.ParseFloat(item.Value.ToString());
                         break;
                     case "TACTICAL_NEBULAE_SIZE":
-                        TACTICAL_NEBULAE_SIZE = float.Parse(item.Value.ToString());
+                        TACTICAL_NEBULAE_SIZE = Utils.ParseFloat(item.Value.ToString());
                         break;
                 }
             }
