@@ -381,9 +381,9 @@ namespace Backend.Tactical
                 TacticalSquadron squadron = battlefield.GetObject<TacticalSquadron>(squadronID);
                 if (squadron != null)
                 {
-                    // The lead ship's maxVelocity is compared but minMaxSpeed is stored. The same
-                    // applies in MatchSquadSpeeds.
-                    if (squadron.leadShip.maxVelocity < lowestMaxSpeed)
+                    // Each squadron's minMaxSpeed is compared and stored. The same applies in
+                    // MatchSquadSpeeds.
+                    if (squadron.minMaxSpeed < lowestMaxSpeed)
                     {
                         lowestMaxSpeed = squadron.minMaxSpeed;
                     }
@@ -1513,7 +1513,7 @@ namespace Backend.Tactical
             float lowestMaxSpeed = float.MaxValue;
             foreach (TacticalSquadron squadron in squadList)
             {
-                if (squadron.leadShip.maxVelocity < lowestMaxSpeed)
+                if (squadron.minMaxSpeed < lowestMaxSpeed)
                 {
                     lowestMaxSpeed = squadron.minMaxSpeed;
                 }
@@ -1790,7 +1790,7 @@ namespace Backend.Tactical
                 // With no enemy line to aim at, a flank stops when there is no enemy reference,
                 // when it has passed that reference in x, or when it is in range.
                 if (enemyReference == null || CheckIfFlankPassFlankReference(leftFlankList, enemyReference) ||
-                    CheckIfisInRangeOfEnemyLine(squadron, TacticalSquadron.Flank.Left))
+                    CheckIfisInRangeOfEnemyLine(squadron, force.GetEnemyAdmiral().centerList.Count > 0 ? TacticalSquadron.Flank.Center : TacticalSquadron.Flank.Right))
                 {
                     leftFlankReady = true;
                     RemoveFromCoordinatedList(squadron);
@@ -1873,9 +1873,9 @@ namespace Backend.Tactical
                 {
                     enemyReference = force.GetEnemyAdmiral().GetLeftFlankReference();
                 }
-                // The range test uses the enemy's left flank.
+                // The range test uses the enemy line the reference was taken from.
                 if (enemyReference == null || CheckIfFlankPassFlankReference(rightFlankList, enemyReference) ||
-                    CheckIfisInRangeOfEnemyLine(squadron, TacticalSquadron.Flank.Left))
+                    CheckIfisInRangeOfEnemyLine(squadron, force.GetEnemyAdmiral().centerList.Count > 0 ? TacticalSquadron.Flank.Center : TacticalSquadron.Flank.Left))
                 {
                     rightFlankReady = true;
                     RemoveFromCoordinatedList(squadron);
@@ -2029,8 +2029,8 @@ namespace Backend.Tactical
                     if (squad is TacticalFighterBay)
                         continue;
                     
-                    // This compares a squadron ID with a blueprint ID.
-                    if (squad.ID == escortPriority.blueprintID)
+                    // This compares the lead ship's blueprint ID with the escort blueprint ID.
+                    if (squad.leadShip.blueprint.ID == escortPriority.blueprintID)
                     {
                         allCombatSquadrons.Remove(squad);
                         squad.isEscort = true;
