@@ -211,9 +211,9 @@ namespace Backend.Tactical
 					// that pass must run first and use the same key rule.
 					TacticalCombatResult.Result.WeaponResult weaponResult2 = result3.damageDealtByWeapon[text2];
 					weaponResult2.damageDealt += damageResult.incomingDamage;
-					// The counter is decremented when the shot missed, subtracting nothing on a
-					// hit; this follows the code as written.
-					weaponResult2.misses -= ((!damageResult.missed) ? 0 : 1);
+					// The counter is decremented when the shot hit, subtracting nothing on a
+					// miss.
+					weaponResult2.misses -= ((!damageResult.missed) ? 1 : 0);
 					TacticalShip tacticalShip2 = damageResult.attacker as TacticalShip;
 					if (tacticalShip2 is TacticalFighter)
 					{
