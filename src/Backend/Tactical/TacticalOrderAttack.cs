@@ -220,7 +220,10 @@ namespace Backend.Tactical
                 }
             }
 
-            return localBehaviour != currentBehavior;
+            bool behaviourChanged = localBehaviour != currentBehavior;
+            if (behaviourChanged)
+                maneuverIdx = 0;
+            return behaviourChanged;
         }
 
 
@@ -374,6 +377,7 @@ namespace Backend.Tactical
                     CalculateBehaviourToUse();
                     InstantiateManeuver();
                 }
+                this.enemyTarget = enemyTarget;
             }
         }
 
