@@ -271,10 +271,9 @@ namespace Backend.Tactical
             damageResult.targetDestroyed = hp <= 0;
             if (damageResult.targetDestroyed)
             {
-                State = ProjectileState.Destroyed;
-                // DoImpact sets the state to Impacted, which clears the Destroyed value set just
-                // above.
+                // DoImpact sets the state to Impacted, so Destroyed is set after it.
                 DoImpact(null);
+                State = ProjectileState.Destroyed;
             }
             
             battlefield.combatResult.Push(damageResult);
@@ -331,13 +330,13 @@ namespace Backend.Tactical
                 // paths count their full length.
                 traveledDistance += (position - lastPos).Length();
                 lastPos = position;
-                if (traveledDistance > WeaponType.distanceToLive)
+                if (traveledDistance > WeaponType.distanceToLive && (state & ProjectileState.Impacted) == 0)
                 {
                     DoImpact(null);
                 }
             }
 
-            if (WeaponType.timeToLive > 0 && timeSinceFired > WeaponType.timeToLive)
+            if (WeaponType.timeToLive > 0 && timeSinceFired > WeaponType.timeToLive && (state & ProjectileState.Impacted) == 0)
             {
                 DoImpact(null);
             }
