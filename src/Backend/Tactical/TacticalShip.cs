@@ -1425,7 +1425,8 @@ namespace Backend.Tactical
             float dist = (to - ownerSquadron.leadShip.position).Length();
             if (dist > weapon.Range)
             {
-                newTarget = to.Normal() * weapon.Range +
+                newTarget = ownerSquadron.leadShip.position +
+                            (to - ownerSquadron.leadShip.position).Normal() * weapon.Range +
                             ownerSquadron.GetRelativeSquadronOffset(this) * ownerSquadron.leadShip.rotation;
             }
 
