@@ -2291,7 +2291,7 @@ namespace Backend.Tactical
 
 			foreach (TacticalSquadron squadron in taskforce.squads)
 			{
-				if (squadron == leader)
+				if (leader.defenderList.Contains(squadron))
 				{
 					defenders.Add(squadron);
 				}
@@ -2303,7 +2303,7 @@ namespace Backend.Tactical
 			{
 				if ((i+1) == defenders.Count)
 				{
-					defenders[i].squadronDefended = null;
+					defenders[i].squadronDefended = leader;
 				}
 				else
 				{
@@ -2429,10 +2429,9 @@ namespace Backend.Tactical
 
 			float objectiveDistance = 0; 
 
-			// objectiveDistance is a squared distance but is compared with the plain weapon range
-			// below.
+			// objectiveDistance is a plain distance, compared with the plain weapon range below.
 			if (leadShip.captain.captainObjective != null)
-				objectiveDistance = (leadShip.captain.captainObjective.position - leadShip.position).LengthSq();
+				objectiveDistance = (leadShip.captain.captainObjective.position - leadShip.position).Length();
 
 			if (onDefensiveFormation)
 			{
