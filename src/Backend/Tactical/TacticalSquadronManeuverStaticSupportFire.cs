@@ -111,6 +111,9 @@ namespace Backend.Tactical
 			// the firing side starts at once.
 			foreach (TacticalShip ship in squadron.ships)
 			{
+				if (ship.captain.captainObjective == null)
+					continue;
+
 				Rot2 angleTo = TacticalHelpers.AngleTo (ship.position, ship.captain.captainObjective.position);
 
 				if (turnToRight)
