@@ -237,6 +237,7 @@ namespace Backend.Tactical
                     if (method == null)
                     {
                         UnityEngine.Debug.LogError("Special func not found " + wState.WeaponType.onEvalueteFunc);
+                        continue;
                     }
                     method.Invoke(this, new object[] { wState });
                 }
@@ -355,7 +356,7 @@ namespace Backend.Tactical
                     mySquadron.GetRelativeSquadronOffset(mySquadron.leadShip) * mySquadron.leadShip.rotation, r);
             }
 
-            avgRatingPos = avgRatingPos / rating;
+            avgRatingPos = (avgRatingPos / rating) - mySquadron.leadShip.position;
 
             var step = Vec3.zero - avgRatingPos.Normal();
 
@@ -672,7 +673,7 @@ namespace Backend.Tactical
 
         public TacticalShip GetEnemyForSplashWeapon(TacticalShip.WeaponState ws, TacticalShip target)
         {
-            var targetToReturn = isValidTarget(target, ws.WeaponType.splashArea * 1.25f, ws.Range);
+            var targetToReturn = isValidTarget(target, (ws.WeaponType.splashArea * 1.25f) * (ws.WeaponType.splashArea * 1.25f), ws.Range * ws.Range);
             if (targetToReturn != null)
             {
                 return target;
@@ -696,7 +697,7 @@ namespace Backend.Tactical
                 var dist = this.Ship.position - ship.position;
                 var len = dist.LengthSq();
 
-                if (len <= ws.WeaponType.splashArea)
+                if (len <= ws.WeaponType.splashArea * ws.WeaponType.splashArea)
                     continue;
 
                 if (targetToReturn == null)
