@@ -80,7 +80,7 @@ namespace Backend
 			{
 				stepTime += deltaTime;
 				// A large frame can run several steps; the remainder time carries over.
-				while (stepTime >= WeaponType.weaponStepDuration)
+				while (!ended && stepTime >= WeaponType.weaponStepDuration)
 				{
 					stepTime -= WeaponType.weaponStepDuration;
 					stepIndex += 1;
