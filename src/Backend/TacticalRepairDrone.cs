@@ -99,9 +99,10 @@ namespace Backend
 					}
 
 					// At full hull the drone drops the target but keeps living until its time runs
-					// out; the status effect is not cleared here.
+					// out; the status effect is cleared here.
 					if (target.hullIntegrity == 1f)
 					{
+						target.ClearStatusEffect(weapons.First().WeaponType);
 						target = null;
 						orbitManeuver = null;
 					}
