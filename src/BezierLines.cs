@@ -211,9 +211,9 @@ public class BezierLines : MonoBehaviour
 
 		
 
-		// This value is a tenth of a difference vector, not a point; the next call adds it as the
+		// This point lies a tenth of the last segment past n; the next call adds it as the
 		// first control point.
-		navNode = (n - ctrPoint[ctrPoint.Count - 1]) * 0.1f;
+		navNode = n + (n - ctrPoint[ctrPoint.Count - 2]) * 0.1f;
 	}
 
 	Vector3 ObstacleOffset(Vector3 back, Vector3 obstacle, Vector3 front, float sign)
