@@ -36,7 +36,7 @@ public class BlackFade: MonoBehaviour
 
 	public void Update() 
 	{
-		GetComponent<Renderer>().material.color = Color.Lerp (colorStart, colorEnd, Timer*duration);
+		GetComponent<Renderer>().material.color = Color.Lerp (colorStart, colorEnd, Timer/duration);
 		// The timer advances after the colour is set, so the first Update shows colorStart.
 		Timer += Time.deltaTime;
 	}
