@@ -13,6 +13,7 @@ public class CameraGlow : MonoBehaviour {
 		c = gameObject.GetComponent<Camera>();
 		black = new Texture2D(1,1);
 		black.SetPixel(0,0,Color.black);
+		black.Apply();
 	}
 	
 	void OnRenderImage(RenderTexture src, RenderTexture dest)
