@@ -252,12 +252,15 @@ public class CheckSum
         }
 
         // Removes types whose counts match, so map2 ends up holding only the types that differ or
-        // exist only on the second side.
+        // exist on only one side.
         foreach (System.Type key in map1.Keys) {
             if (map2.ContainsKey(key)) {
                 if (map1[key] == map2[key]) {
                     map2.Remove(key);
                 }
+            }
+            else {
+                map2.Add(key, 0);
             }
         }
 
