@@ -172,6 +172,8 @@ public class CinematicCamera : MonoBehaviour
 	{
 		if (currentTake != null)
 		{
+			RefreshBiggestHull();
+
 			// take override
 			if (currentTake.CanBeOverriden() && currentTake.CurrentTime > takeExplosion.takeOverrideMinTime && UnityEngine.Random.value < takeExplosion.overrideChance * (sv.Ship.blueprint.hull.hullClass / biggestHull))
 			{
