@@ -544,7 +544,7 @@ public class CinematicTakeMissile : CinematicTakeBase
 			soundStages++;
 		}
 		//hit detection
-		RaycastHit[] rh = Physics.RaycastAll(currentPos, currentLook.normalized, flashDistance*2);
+		RaycastHit[] rh = Physics.RaycastAll(currentPos, (currentLook - currentPos).normalized, flashDistance*2);
 		if(rh.Length>0)
 		{
 			for (int i = 0;i<rh.Length;i++)
