@@ -25,6 +25,7 @@ public class CinematicPlaylist : Stage
     private CutState state;
     private UIStateCinematic uiStateCinematic;
     private CinematicSubtitlePlayer cinematicSubtitlePlayer;
+    private UnityEngine.Coroutine narratorCoroutine;
     /// <summary>
     /// Order must match CinematicLanguage: the enum value is used as an index here, and an index
     /// found here is cast back to the enum.
@@ -242,7 +243,7 @@ public class CinematicPlaylist : Stage
         {
             // Any key other than Escape brings up the back button. uiStateCinematic is only set
             // when a UIManager exists.
-            if (GameInput.Get() != null && !GameInput.Get().GetKey(KeyCode.Escape) && GameInput.Get().IsAnyKeyPressed())
+            if (uiStateCinematic != null && GameInput.Get() != null && !GameInput.Get().GetKey(KeyCode.Escape) && GameInput.Get().IsAnyKeyPressed())
             {
                 uiStateCinematic.ShowBackButton();
             }
@@ -275,7 +276,7 @@ public class CinematicPlaylist : Stage
             float delayForFirstLineThis = 0.0f;
             if (firstLine != null)
                 delayForFirstLineThis = firstLine.GetStartTime();
-            StartCoroutine(this.PlayNarratorAudio(delayForFirstLineThis));
+            narratorCoroutine = StartCoroutine(this.PlayNarratorAudio(delayForFirstLineThis));
         }
     }
     
@@ -321,6 +322,7 @@ public class CinematicPlaylist : Stage
     public void ForceSkipCinematic()
     {
         UIManager.Get().PopState(uiStateCinematic);
+        if (narratorCoroutine != null) StopCoroutine(narratorCoroutine);
         for (int i = 0; i < vfx.Length; i++)
         {
             vfx[i].gameObject.SetActive(false);
