@@ -346,8 +346,9 @@ public class CinematicTakeBase {
         }
 
         var tss = Target;
-        if (tss == null || tss.Ship.blueprint.hull.hullClass >= centerSquadronOnHulls.min || tss.Ship.blueprint.hull.hullClass <= centerSquadronOnHulls.max) {
-            return Target.GetPosition();
+        if (tss == null || tss.Ship.blueprint.hull.hullClass < centerSquadronOnHulls.min || tss.Ship.blueprint.hull.hullClass > centerSquadronOnHulls.max) {
+            lastCenter = Target.GetPosition();
+            return lastCenter;
         }
 
         Vector3 v = Vector3.zero;
