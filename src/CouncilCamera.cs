@@ -100,6 +100,6 @@ public class CouncilCamera : MonoBehaviour {
     }
 
     public bool IsPlayingTransition() {
-        return waypoint != null;
+        return waypoint != null && timer < transitionLength;
     }
 }
