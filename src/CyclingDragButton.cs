@@ -38,11 +38,11 @@ public class CyclingDragButton : MonoBehaviour
     public string shaderPropertyName;       // At least for aurora and wreckages
 
     // The limits we can clamp the value too
-    float maxLimit = -Mathf.PI;
+    float maxLimit = Mathf.PI;
     /// <summary>
-    /// Starts inverted (max = -pi, min = +pi) until limits are set through the properties.
+    /// Starts at max = +pi, min = -pi (no forbidden arc) until limits are set through the properties.
     /// </summary>
-    float minLimit = Mathf.PI;
+    float minLimit = -Mathf.PI;
 
     public void Start(){
         Vector2 pos = new Vector2 (transform.position.x, transform.position.y);
