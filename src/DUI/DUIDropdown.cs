@@ -287,15 +287,15 @@ namespace DUI
         }
 
         /// <summary>
-        /// Any open list is always closed and the title shown. Disabling also goes through
-        /// HideScroll, which restores the widened sizes.
+        /// Any open list is always closed and the title shown. Disabling, or any call while the
+        /// list is open, goes through HideScroll, which restores the widened sizes.
         /// </summary>
         public void SetEnable(bool enable)
         {
             this.mainButton.SetEnable(enable);
             this.mainButton.SetVisible(true);
             this.mainScroll.SetVisible(false);
-            if (!enable)
+            if (!enable || this.isOpen)
             {
                 this.HideScroll();
             }
