@@ -147,9 +147,10 @@ namespace DUI
 
 		public void RemoveChild(string name)
 		{
-			// GetChildByName returns null when nothing matches, and the next line then
-			// dereferences it, so the name must belong to a current child.
+			// GetChildByName returns null when nothing matches, and then nothing is removed.
 			DUIObject child = GetChildByName(name);
+			if(child == null)
+				return;
 			child.RemoveFromParent();
 			childs.Remove(child);
 			hashedChilds.Remove(child.GetTagID()); //remove from hash tab
@@ -157,8 +158,10 @@ namespace DUI
 
 		public void RemoveChild(int tagID) 
 		{
-			// Same rule as removal by name: the tag must be present or child is null.
+			// Same rule as removal by name: an absent tag gives null and nothing is removed.
 			DUIObject child = GetChildByTagID(tagID);
+			if(child == null)
+				return;
 			child.RemoveFromParent();
 			childs.Remove(child);
 			hashedChilds.Remove(child.GetTagID()); //remove from hash tab
