@@ -163,8 +163,8 @@ namespace DUI
                 AddChild(newButton, buttonTitles[i]);
             }
 
-            // Overrides the height AddChild set, leaving offsetY out of it.
-            SetViewRectHeight(buttonRect.height * buttonTitles.Length);
+            // Sets the content height to the last row's bottom, offsetY included.
+            SetViewRectHeight(buttonRect.height * buttonTitles.Length + offsetY);
             SetScrollPosition(0, 0);
 
             return GetChilds<DUIButton>(false);
