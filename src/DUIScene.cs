@@ -90,6 +90,11 @@ public abstract class DUIScene : MonoBehaviour
     /// </summary>
     public virtual void DrawScene()
     {
+        if (!GUIstarted)
+        {
+            OnStartGUI();
+            GUIstarted = true;
+        }
         if (!showUI)
         {
             return;
