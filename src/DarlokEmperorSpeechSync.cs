@@ -55,8 +55,8 @@ public class DarlokEmperorSpeechSync : MonoBehaviour
 			this.currentAudioSource = this.GetDefaultEmperorVOAudioSource();
 		}
 		// timeSamples is compared against the buffer length before being multiplied by the channel
-		// count, so only mono clips keep the index in range; the value is held from the last frame
-		// when nothing plays.
+		// count; the buffer holds every channel, so the index stays in range; the value is held from
+		// the last frame when nothing plays.
 		if (this.currentAudioSource != null && this.currentAudioSource.isPlaying && this.currentAudioSource.timeSamples < this.audioClipData.Length)
 		{
 			this.currentSampleAverage = this.GetAverage(this.currentAudioSource.timeSamples * this.currentAudioSource.clip.channels, this.speechSettings.promedyNeighbours, this.audioClipData.Length, this.speechSettings.minTolerance, this.speechSettings.ampFactor);
@@ -81,7 +81,7 @@ public class DarlokEmperorSpeechSync : MonoBehaviour
 		{
 			// Each clip is read and smoothed once, then cached by clip so repeated lines skip that
 			// cost.
-			float[] array = new float[audioClip.samples];
+			float[] array = new float[audioClip.samples * audioClip.channels];
 			audioClip.GetData(array, 0);
 			for (int i = 0; i < this.speechSettings.smoothTimes; i++)
 			{
