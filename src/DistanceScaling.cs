@@ -24,7 +24,7 @@ public class DistanceScaling : MonoBehaviour
         lastScale = -1;
         scale = transform.localScale.x;
         DoUpdate();
-        DoLateUpdate();
+        if (isSetted) DoLateUpdate();
     }
 
     /// <summary>
