@@ -704,7 +704,14 @@ public class DravazaLogin : MonoBehaviour
     {
         List<HTTPResponseError> errors = new List<HTTPResponseError>();
 
-        JObject bufferJson = JObject.Parse(www.text);
+        JObject bufferJson = null;
+        try
+        {
+            bufferJson = JObject.Parse(www.text);
+        }
+        catch (JsonReaderException)
+        {
+        }
         if (bufferJson != null)
         {
             errors.Add(new HTTPResponseError(HTTPResponseErrorType.BAD_REQUEST_400, www.error, www.text, bufferJson));
@@ -1825,6 +1832,8 @@ public class DravazaLogin : MonoBehaviour
             {
                 Action<UnityEngine.WWW> successCallback = (UnityEngine.WWW www) =>
                 {
+                    SaveToRegistryDravazaAccountBinded(false);
+                    DeleteSaveDataRequest();
                     success(unityWebRequest);
                 };
 
@@ -1897,9 +1906,10 @@ public class DravazaLogin : MonoBehaviour
                 {
                     StopResponse202TimeOutTimer();
 
-                    List<HTTPResponseError> errors = new List<HTTPResponseError>();
-                    errors.Add(new HTTPResponseError(HTTPResponseErrorType.UNKNOWN, www.error, www.text));
-                    failure(www, errors.ToArray());
+                    if (success != null)
+                    {
+                        success(www);
+                    }
                 }
             }
             else
