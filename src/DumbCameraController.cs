@@ -39,7 +39,7 @@ public class DumbCameraController : MonoBehaviour
 			// Dividing by 1 + distance damps large jumps: a 3-unit drag with drag 2 moves 3 / 8 =
 			// 0.375 units.
 			float moveMultiplier = 1 + (mousePos - lastPos).magnitude;
-			camObject.transform.Translate((mousePos - lastPos)/ (moveMultiplier * movementDrag));
+			camObject.transform.Translate((mousePos - lastPos)/ (moveMultiplier * movementDrag), Space.World);
 		}
 		
 		float wheelDelta = GameInput.Get().Wheel(false);
@@ -58,7 +58,7 @@ public class DumbCameraController : MonoBehaviour
 		{
 			// Eases back 0.2 / movementDrag of the remaining gap per fixed step; with drag 2 that
 			// is 10% each step.
-			camObject.transform.Translate((cameraPos - camObject.transform.position) * 0.2f / movementDrag);
+			camObject.transform.Translate((cameraPos - camObject.transform.position) * 0.2f / movementDrag, Space.World);
 		}
 	}
 
