@@ -112,7 +112,7 @@ public abstract class ExtendedView : MonoBehaviour
         
         // Gaze near the centre, or near the stimulus as a fraction of the screen diagonal, pulls
         // the target back to 0.
-        bool shouldMoveTowardsCenter = OptionalReturnToCenterStimuli == null ?
+        bool shouldMoveTowardsCenter = OptionalReturnToCenterStimuli == null || _lastValidGazePoint == null ?
             normalizedCenteredGazeCoordinates.magnitude < ViewCenteringDeadzoneSize :
             Vector2.Distance(_lastValidGazePoint.GUI, OptionalReturnToCenterStimuli.GetComponent<RectTransform>().anchoredPosition) / new Vector2(Screen.width, Screen.height).magnitude < ViewCenteringDeadzoneSize;
         
