@@ -591,6 +591,12 @@ public class FleetIconCommon : MonoBehaviour, FleetIconVisibilityChanged
         if (oldVisualIcon != null)
         {
             shipVisualIcon.transform.localRotation = oldVisualIcon.transform.localRotation;
+            // A renderer of the old model goes with it, so the new model's renderer is looked up
+            // below.
+            if (shipRenderer != null && shipRenderer.transform.IsChildOf(oldVisualIcon.transform))
+            {
+                shipRenderer = null;
+            }
             Destroy(oldVisualIcon);
         }
 
@@ -607,7 +613,7 @@ public class FleetIconCommon : MonoBehaviour, FleetIconVisibilityChanged
         }
 
         // Without a link, a skinned mesh is tried before a plain mesh. When a link exists but
-        // names none, the previous renderer may remain.
+        // names none, the same search is used.
         if (shipRenderer == null)
         {
             shipRenderer = shipVisualIcon.GetComponentInChildren<SkinnedMeshRenderer>();
