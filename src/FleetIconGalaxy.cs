@@ -244,8 +244,12 @@ public class FleetIconGalaxy : MonoBehaviour
         }
         else if (newAnimState == AnimState.GoingToDeparting)
         {
-            // Needs a non-null targetNode, since no fallback to the orbited node is applied here.
-            animateTo = manager.GetNavNodeVisualPosition(targetNode);
+            // A null targetNode (a redraw) keeps the target set when the departure was prepared;
+            // the orbited node is already cleared by then.
+            if (targetNode != null)
+            {
+                animateTo = manager.GetNavNodeVisualPosition(targetNode);
+            }
             lookAt = animateTo;  
         }
         else if (newAnimState == AnimState.Departing)
