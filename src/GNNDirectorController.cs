@@ -211,15 +211,16 @@ public class GNNDirectorController : MonoBehaviour
                 return trigger;
             }
 
-            // The first call for an id creates its group; later calls with that id continue the
-            // same shuffled round.
-            if (!groups.ContainsKey(id))
+            // The first call for an id and group creates its group; later calls with that id and
+            // group continue the same shuffled round.
+            string groupMapKey = id + "|" + trigger;
+            if (!groups.ContainsKey(groupMapKey))
             {
                 var trg = new TriggerGroup(id, trigger);
-                groups.Add(id, trg);
+                groups.Add(groupMapKey, trg);
             }
 
-            t = groups[id].GetTrigger();
+            t = groups[groupMapKey].GetTrigger();
 
             return t;
         }
@@ -695,8 +696,8 @@ public class GNNDirectorController : MonoBehaviour
 
         /// <summary>
         /// The completion callback fires once the load count reaches the total number of sounds
-        /// across all steps. A sequence with no sounds never fires it, since no load ever
-        /// completes. A null argument keeps the callback set by an earlier call.
+        /// across all steps. A sequence with no sounds fires it once the clip map is built.
+        /// A null argument keeps the callback set by an earlier call.
         /// </summary>
         public void LoadAudioFiles(System.Action onAudioClipLoaded = null)
         {
@@ -730,6 +731,11 @@ public class GNNDirectorController : MonoBehaviour
                     // order and still land in the right slot.
                     GNNDirectorController.instance.LoadAudioClip(audioclipPath, OnAudioClipLoaded, new KeyValuePair<GNNEventStep, int>(steps[i], j));
                 }
+            }
+
+            if (audioClipToLoad == 0 && this.onAudioClipLoaded != null)
+            {
+                this.onAudioClipLoaded();
             }
         }
 
