@@ -282,7 +282,10 @@ public class GNNRobotController : UnityEngine.MonoBehaviour
         StopSound();
         currentSampleAverage = 0;
 
-        jawBone.transform.localRotation = UnityEngine.Quaternion.Euler(0, closeJawRotZ, initialLocalRotation.z);
+        if (jawBone != null)
+        {
+            jawBone.transform.localRotation = UnityEngine.Quaternion.Euler(0, closeJawRotZ, initialLocalRotation.z);
+        }
     }
 
     /// <summary>
