@@ -368,14 +368,18 @@ public class GalaxyCamera : MonoBehaviour, IMessageReceiver
     public bool canInteract() { return allowUserInteraction; }
 
     /// <summary>
-    /// instant sets zoom itself; otherwise the target is set and Zoom eases toward it.
+    /// instant sets zoom and its target together; otherwise the target is set and Zoom eases
+    /// toward it.
     /// </summary>
     public void SetZoomTo(float zoom, bool instant = false)
     {
         if(!instant)
             this.targetZoom = zoom;
         else
+        {
             this.zoom = zoom;
+            this.targetZoom = zoom;
+        }
     }
 
     public bool IsZoomShowingGalaxy()
