@@ -328,6 +328,11 @@ public class GalaxyDust : MonoBehaviour {
 				return;
 			}
 			
+			if(go == null)
+			{
+				return;
+			}
+			
 			if(isActive != hide.activeInHierarchy)
 			{
 				isActive = hide.activeInHierarchy;
@@ -339,6 +344,11 @@ public class GalaxyDust : MonoBehaviour {
 				
 				return;
 			}
+		}
+		
+		if(cam == null)
+		{
+			return;
 		}
 		
 		// Zoom-dependent shader parameters are pushed only when the zoom changes.
@@ -457,7 +467,7 @@ public class GalaxyDust : MonoBehaviour {
 			maxNs = maxNoiseRange;
 			
 			
-			float sizemimax = sizeMinMax.Evaluate(cont/(float)(particlesSize*size))*Mathf.Lerp(minSizeRange,maxSizeRange, sizeRandom.Evaluate(Random.Range(0.0f,1.0f)));
+			float sizemimax = sizeMinMax.Evaluate(cont/(float)(meshParticlesSize*size))*Mathf.Lerp(minSizeRange,maxSizeRange, sizeRandom.Evaluate(Random.Range(0.0f,1.0f)));
 			float specialEffect = (Random.Range(0,1000)%2*0.5f);
 			float specialEffecty = (Random.Range(0,1000)%2*0.5f);
 			Color rgb = new Color(sizemimax, (float)(Random.Range(0.0f,1.0f)), specialEffect, specialEffecty);
