@@ -246,8 +246,11 @@ public class GalaxyTargeteable : MonoBehaviour
         if (sphereCollider == null && IsNavNode() && NavNode is Star)
         {
             sphereCollider = GetComponent<SphereCollider>();
-            starSystemColisionRadius = sphereCollider.radius;
-            galaxyViewColisionRadius = starSystemColisionRadius * colisionRadiusMultiplier;
+            if (sphereCollider != null)
+            {
+                starSystemColisionRadius = sphereCollider.radius;
+                galaxyViewColisionRadius = starSystemColisionRadius * colisionRadiusMultiplier;
+            }
         }
         if (cameraController == null)
         {
