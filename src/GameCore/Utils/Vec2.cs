@@ -113,14 +113,14 @@ namespace GameCore.Utils
 
         public static float AbsAngleBetween(Vec2 source, Vec2 target)
         {
-            // Cosine of the angle; a zero-length vector makes this NaN. The exact ±1 checks return
+            // Cosine of the angle; a zero-length vector makes this NaN. Values at or beyond ±1 return
             // 0 or π directly.
             float angle = Vec2.Dot(source, target) / (source.Length * target.Length);
-            if (angle == 1)
+            if (angle >= 1)
             {
                 return 0;
             }
-            else if (angle == -1)
+            else if (angle <= -1)
             {
                 return (float)Math.PI;
             }
