@@ -257,8 +257,8 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 			this.currentDirection.y = 0f;
 			this.currentSpeedAccum.y = 0f;
 		}
-		// Angle against a zero vector is 0, so a released stick that was already released counts
-		// as the same direction. Inertia then only runs on the frame the direction changes.
+		// Angle against a zero vector is 90 (its normalized form is zero), so a released stick
+		// falls to the branch below, where inertia runs on every frame the stick stays released.
 		if (Vector2.Angle(this.currentDirection, this.lastDirection) < 10f)
 		{
 			this.speedStepTimer += GameTime.deltaTime;
@@ -271,8 +271,9 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 		else
 		{
 			this.speedStepTimer = 0f;
-			// On release, one Lerp step toward zero runs with t = inertiaDuration (0.2), which
-			// keeps 80% of the speed. Any other change of direction drops the build-up at once.
+			// While released, each frame runs one Lerp step toward zero with t = inertiaDuration
+			// (0.2), which keeps 80% of the speed. Any other change of direction drops the
+			// build-up at once.
 			if (this.currentDirection.magnitude == 0f && this.inertiaAfterRelease)
 			{
 				this.ApplyInertia(ref this.currentSpeedAccum.x);
@@ -770,7 +771,7 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 
 	public bool GetActionWithoutBlockers(string action)
 	{
-		return ReInput.isReady && this.player.GetButtonDown(action);
+		return ReInput.isReady && this.player.GetButton(action);
 	}
 
 	public float GetAxisWithoutBlockers(string action)
@@ -825,8 +826,7 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 	}
 
 	/// <summary>
-	/// This looks up the mapped key string as the action name. GetActionDown uses the enum name
-	/// instead.
+	/// This looks up the enum name as the action name, as GetActionDown does.
 	/// </summary>
 	public bool GetAction(GameInput.StrategyActions action)
 	{
@@ -842,7 +842,7 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 		{
 			return false;
 		}
-		return this.player.GetButton(this.strategyActionMapping[action]) && !this.IsInputDisabled(null) && !this.IsKeyboardDisabled();
+		return this.player.GetButton(action.ToString()) && !this.IsInputDisabled(null) && !this.IsKeyboardDisabled();
 	}
 
 	public bool GetActionDown(GameInput.StrategyActions action)
@@ -876,7 +876,7 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 		{
 			return false;
 		}
-		return this.player.GetButton(this.tacticalActionMapping[action]) && !this.IsInputDisabled(null) && !this.IsKeyboardDisabled() && !this.IsKeyboardDisabled();
+		return this.player.GetButton(action.ToString()) && !this.IsInputDisabled(null) && !this.IsKeyboardDisabled() && !this.IsKeyboardDisabled();
 	}
 
 	public bool GetActionDown(GameInput.TacticalActions action)
