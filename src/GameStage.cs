@@ -112,6 +112,8 @@ public class GameStage : MonoBehaviour
     {
         // Swaps back to the previous stage, which then becomes "last" itself, so two pops return
         // to where they started.
+        if (last == null)
+            return;
         SetCurrent(last);
     }
 
