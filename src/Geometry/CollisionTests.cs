@@ -173,7 +173,8 @@ namespace Geometry
             float intercept = (relativeSegmentB.vertexA.x * relativeSegmentB.vertexB.y - relativeSegmentB.vertexB.x * relativeSegmentB.vertexA.y) / (relativeSegmentB.vertexB.y - relativeSegmentB.vertexA.y);
 
             // The crossing must lie on A, between 0 and its length.
-            if (intercept < 0 || intercept > segmentDirectionA.Length)
+            // When B lies along A's line the intercept is NaN, so the x ranges are compared instead.
+            if (float.IsNaN(intercept) ? !OverlapsAlongX(relativeSegmentB, segmentDirectionA.Length) : (intercept < 0 || intercept > segmentDirectionA.Length))
                 return false; // too far away from the edges of the segment
 
             return true; // intercepted
@@ -215,7 +216,7 @@ namespace Geometry
 
                 float intercept = (segment.vertexA.x * segment.vertexB.y - segment.vertexB.x * segment.vertexA.y) / (segment.vertexB.y - segment.vertexA.y);
                 
-                if (intercept < 0 || intercept > segmentDirectionA.Length)
+                if (float.IsNaN(intercept) ? !OverlapsAlongX(segment, segmentDirectionA.Length) : (intercept < 0 || intercept > segmentDirectionA.Length))
                     continue; // too far away from the edges of the segment
 
                 return true; // intercepted
@@ -263,13 +264,18 @@ namespace Geometry
 
                 float intercept = (segment.vertexA.x * segment.vertexB.y - segment.vertexB.x * segment.vertexA.y) / (segment.vertexB.y - segment.vertexA.y);
                 
-                if (intercept < 0 || intercept > segmentDirectionA.Length)
+                if (float.IsNaN(intercept) ? !OverlapsAlongX(segment, segmentDirectionA.Length) : (intercept < 0 || intercept > segmentDirectionA.Length))
                     continue; // too far away from the edges of the segment
 
                 intercepted.Add(segments[i]); // intercepted
             }
 
             return intercepted;
+        }
+
+        private static bool OverlapsAlongX(Segment2d segment, float length)
+        {
+            return Math.Max(segment.vertexA.x, segment.vertexB.x) >= 0 && Math.Min(segment.vertexA.x, segment.vertexB.x) <= length;
         }
 
         static public bool PointToTriangle (Vec2 point, Triangle triangle)
