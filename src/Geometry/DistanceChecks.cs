@@ -103,6 +103,12 @@ namespace Geometry
                 return Vec2.Zero;
             }
 
+            // A second segment parallel to the first never crosses y = 0 at a single x.
+            if (relativeSegment.vertexB.y == relativeSegment.vertexA.y)
+            {
+                return Vec2.Zero;
+            }
+
             // This is the x where the rotated second segment crosses y = 0; e.g. ends (1,-1) and
             // (3,1) give (1*1 - 3*-1)/(1 - -1) = 2.
             float displacement = (relativeSegment.vertexA.x * relativeSegment.vertexB.y - relativeSegment.vertexB.x * relativeSegment.vertexA.y)
@@ -158,7 +164,7 @@ namespace Geometry
             }
 
             // Intersection point.
-            float displacement = relativeMovement.x > 0 ? relativeBody.x + relativeMovement.y * distancePerpendicular / relativeMovement.x : relativeBody.x;
+            float displacement = relativeMovement.y != 0 ? relativeBody.x + relativeMovement.x * distancePerpendicular / Math.Abs(relativeMovement.y) : relativeBody.x;
 
             // Constrained motion.
             if (displacement > 0 && displacement < novelDirector.Length)
