@@ -31,7 +31,7 @@ public class GridMesh : MonoBehaviour
         //Init cell data
         cellTotal = cellCountX * cellCountY;
         cellFullSize = cellSize + separation;
-        cellHalfSize = cellFullSize / 2f;
+        cellHalfSize = cellSize / 2f;
 
         vertex = new Vector3[cellTotal * 4];
         uvs = new Vector2[cellTotal * 4];
@@ -82,7 +82,7 @@ public class GridMesh : MonoBehaviour
         mesh.triangles = indices;
         mesh.RecalculateNormals();
         mesh.RecalculateBounds();
-        mesh.Optimize();
+        // No Optimize here: it may reorder the vertices, and Flush uploads them in this order.
 
         GetComponent<MeshFilter>().sharedMesh = mesh;
     }
