@@ -116,8 +116,8 @@ public class HideShowShips : MonoBehaviour {
                  // animated pose.
                  FinalCamera.transform.parent = CivShips[Item].GetComponent<MentatVisual>().ImportedCamera.transform;
                  FinalCamera.transform.localPosition = new Vector3(0, 0, 0);
-                 // This is an all-zero quaternion rather than Quaternion.identity.
-                 FinalCamera.transform.localRotation = new Quaternion(0, 0, 0, 0);
+                 // The camera takes the imported camera's orientation exactly.
+                 FinalCamera.transform.localRotation = Quaternion.identity;
 
                  for (int i = 0; i < CivShips.Length; i++)
                  {
