@@ -515,6 +515,9 @@ namespace Keybinding
 		public void ClearActionClicked(bool refreshLabels = true)
 		{
 
+			if(actionClicked != null && actionClicked.controllerType == ControllerType.Joystick)
+				GameInput.Get().SetMapStatesById(true,"MOUSE");
+
 			actionClicked = null;
 			hasActionClicked = false;
 			pollingFounded = false;
@@ -533,7 +536,8 @@ namespace Keybinding
 
 			if(controllerType == ControllerType.Joystick){
 				// MOUSE maps are turned off while a joystick binding is captured.
-				// ReplaceKeyAssigned turns them back on once an element is accepted.
+				// ReplaceKeyAssigned turns them back on once an element is accepted, and
+				// ClearActionClicked when the capture is dropped.
 				GameInput.Get().SetMapStatesById(false,"MOUSE");
 				foreach(var controller in selectedPlayer.controllers.Controllers){
 					if(controller.type != ControllerType.Joystick)
