@@ -103,8 +103,9 @@ public class LANDiscovery
 
     public bool IsBrowsing()
     {
-        // True from StartBrowsing until StopBrowsing has joined the thread.
-        return (receiveThread != null);
+        // True from StartBrowsing until StopBrowsing has joined the thread, or until the thread
+        // has ended on a socket error.
+        return (receiveThread != null && receiveThread.IsAlive);
     }
 
 
@@ -113,7 +114,7 @@ public class LANDiscovery
 	/// </summary>
     public void StartBrowsing()
     {
-        if (receiveThread != null )
+        if (receiveThread != null && receiveThread.IsAlive)
         {
             return;
         }
@@ -201,8 +202,11 @@ public class LANDiscovery
 
     public void ReceiveThread()
     {
-        UdpClient recvClient = new UdpClient(ADVERTISE_PORT);
+        UdpClient recvClient = null;
         IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
+        try
+        {
+        recvClient = new UdpClient(ADVERTISE_PORT);
 
         while (receiveThreadRunning)
         {
@@ -254,7 +258,18 @@ public class LANDiscovery
             }
         }
 
-        recvClient.Close();
+        }
+        catch (SocketException e)
+        {
+            Client.Log("LAN browsing stopped: " + e.Message);
+        }
+        finally
+        {
+            if (recvClient != null)
+            {
+                recvClient.Close();
+            }
+        }
     }
 
 
