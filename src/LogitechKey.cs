@@ -103,7 +103,9 @@ public class LogitechKey {
                 // uneven frame times.
                 flashIntervalTimer -= flashInterval;
                 flashOn = !flashOn;
-                Set(flashOn ? color : Color.black);
+                Color keyColor = color;
+                Set(flashOn ? keyColor : Color.black);
+                color = keyColor;
             }
 
             if (flashTimer >= flashDuration) {
