@@ -137,9 +137,9 @@ public class MainMenuController : MonoBehaviour
 	
 	public void ShowEmperor(string name, string audioKey)
 	{
-        // The indexer throws KeyNotFoundException for an uncached race before TryGetValue is
-        // reached.
-        if (emperorCache[name] == currentEmperor)
+        // An uncached race skips this shortcut and falls through to TryGetValue below.
+        GameObject cachedEmperor;
+        if (emperorCache.TryGetValue(name, out cachedEmperor) && cachedEmperor == currentEmperor)
         {
             currentEmperor.SetActive(true);
             // Same emperor again: narration replays only once after entering RaceSelection,
@@ -345,10 +345,9 @@ public class MainMenuController : MonoBehaviour
 
             if (distance < transitionEndedTolerance)
             {
-                // Euler difference is a rough test; angles near 0/360 can differ by about 360,
-                // delaying completion until they line up.
-                Vector3 tmp2 = mainMenuCamera.transform.rotation.eulerAngles - Cameras[(int)cameraState].transform.rotation.eulerAngles;
-                float angle = tmp2.magnitude;
+                // Angle between the two rotations in degrees, unaffected by the 0/360 wrap of
+                // Euler angles.
+                float angle = Quaternion.Angle(mainMenuCamera.transform.rotation, Cameras[(int)cameraState].transform.rotation);
 
                 // Position and rotation must both be within the tolerance before the transition
                 // counts as ended.

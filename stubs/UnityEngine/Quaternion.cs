@@ -125,6 +125,12 @@ namespace UnityEngine
 
 		static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
 
+		// Angle in degrees between two rotations.
+		public static float Angle(Quaternion a, Quaternion b)
+		{
+			return Mathf.Acos(Mathf.Min(Mathf.Abs(Dot(a, b)), 1f)) * 2f * Mathf.Rad2Deg;
+		}
+
 		public static Quaternion Inverse(Quaternion q)
 		{
 			float n = Dot(q, q);
