@@ -59,7 +59,13 @@ public class MaterialFader : MonoBehaviour
 		{
 			// Lerp by a time fraction eases out, so TempValue gets close to FinalValue but may
 			// take a long time to reach it.
-			TempValue = Mathf.Lerp(TempValue, FinalValue, GameTime.deltaTime * Speed);
+			float nextValue = Mathf.Lerp(TempValue, FinalValue, GameTime.deltaTime * Speed);
+			// Once the easing step rounds away to nothing, settle on FinalValue.
+			if (nextValue == TempValue && GameTime.deltaTime > 0f)
+			{
+				nextValue = FinalValue;
+			}
+			TempValue = nextValue;
             color.a = TempValue;
             GetComponent<Renderer>().material.SetColor(MatProperty, color);
             
