@@ -400,7 +400,7 @@ public class SWFTechTree : SWFMovie
         {
             Technology destination = SerializedData<Technology>.Get(key);
             GameStage.Ref.GetStage<StageResearchView>().OnTechStartToInvestigate(false);
-            Client.Send(new ActionResearch(destination, -1, Client.GetLocalCivilizationID(), false));
+            Client.Send(new ActionResearch(destination, branchIndex, Client.GetLocalCivilizationID(), false));
             ResearchComponent research = Client.GetLocalPlayerCivilization().research;
             // A locked target cannot be researched directly, so the path to it is queued and sent
             // instead.

@@ -104,7 +104,7 @@ public class SWFResearchManagement : SWFMovie
 	}
 
 	/// <summary>
-	/// branchIndex is unused; the research is always sent with branch -1.
+	/// The research is sent with the chosen branchIndex.
 	/// </summary>
 	public void SelectBranch(string key, int branchIndex)
 	{
@@ -112,7 +112,7 @@ public class SWFResearchManagement : SWFMovie
 		{
 			Technology tech = SerializedData<Technology>.Get(key);
 			GameStage.Ref.GetStage<StageResearchView>().OnTechStartToInvestigate(key, true);
-			Client.Send(new ActionResearch(tech, -1, Client.GetLocalCivilizationID(), false));
+			Client.Send(new ActionResearch(tech, branchIndex, Client.GetLocalCivilizationID(), false));
 		}
 	}
 
