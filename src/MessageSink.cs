@@ -167,25 +167,24 @@ public class MessageSink : MessageSinkLayer
         }
     }
     /// <summary>
-    /// Walks the live list and drops dead receivers in place; the index and bound step back so the
-    /// next entry is not skipped.
+    /// Walks a snapshot of the list and drops dead receivers from the live list, so removals made
+    /// during the pass do not shift the entries still to be visited.
     /// </summary>
     private void DispatchSafe(List<IMessageReceiver> listenersList, Message msg)
     {
         // The bound is fixed at entry, so receivers added by a handler during this pass are not
         // called until the next message.
-        int callbackIndex = listenersList.Count;
+        IMessageReceiver[] snapshot = listenersList.ToArray();
+        int callbackIndex = snapshot.Length;
         
         for (int i = 0; i < callbackIndex; ++i)
         {
            
-            IMessageReceiver T = listenersList[i];
+            IMessageReceiver T = snapshot[i];
             if(T==null)
             {
                 Reporter.LogWarning("MessageSink still referencing deleted object, removing from the list but please check the correct unregister call. "+msg.GetType());
-                listenersList.RemoveAt(i);
-                i--;
-                callbackIndex--;
+                listenersList.Remove(T);
                 continue;
             }
            
@@ -194,9 +193,11 @@ public class MessageSink : MessageSinkLayer
              if (T is UnityEngine.MonoBehaviour && (T as UnityEngine.MonoBehaviour) == null)
              {
                  Reporter.LogWarning("MessageSink still referencing deleted object, removing from the list but please check the correct unregister call. " + msg.GetType());
-                 listenersList.RemoveAt(i);
-                 i--;
-                 callbackIndex--;
+                 listenersList.Remove(T);
+                 continue;
+             }
+             if (!listenersList.Contains(T))
+             {
                  continue;
              }
              T.OnMessage(msg);
