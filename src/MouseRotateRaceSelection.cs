@@ -41,8 +41,15 @@ public class MouseRotateRaceSelection : MonoBehaviour
   public void ResetRotation()
   {
     transform.localRotation = OriginalRotation;
-    // Only x is cleared here. The next Update blends the rotation back when there is no input.
+    RotationSpeed = 0;
+    RotationSpeedY = 0;
+    // Outside ship design mode only x is cleared here. The next Update blends the rotation back when there is no input.
     pitchYaw.x = 0;
+    if (ShipDesignMode)
+    {
+      pitchYaw.y = OriginalRotation.eulerAngles.z;
+      pitchYaw.x = OriginalRotation.eulerAngles.y;
+    }
 }
 
   void Update()
@@ -50,6 +57,7 @@ public class MouseRotateRaceSelection : MonoBehaviour
     // Drag speed builds up from mouse or joystick input depending on the last controller used.
     // With no input and outside ship design mode, the model eases back to its original rotation
     // and the angles are zeroed.
+    bool easingBack = false;
     if(GameInput.Get().lastControllerType != Rewired.ControllerType.Joystick)
     {
       if (mouseEnabled && Input.GetMouseButton(0))
@@ -61,6 +69,7 @@ public class MouseRotateRaceSelection : MonoBehaviour
         transform.rotation = Quaternion.Lerp(transform.rotation, OriginalRotation, Time.deltaTime);
         pitchYaw.y = 0;
         pitchYaw.x = 0;
+        easingBack = true;
       }
 
       if (!Input.GetMouseButton(0) && Mathf.Abs(RotationSpeed) != 0)
@@ -80,29 +89,13 @@ public class MouseRotateRaceSelection : MonoBehaviour
         transform.rotation = Quaternion.Lerp(transform.rotation, OriginalRotation, Time.deltaTime);
         pitchYaw.y = 0;
         pitchYaw.x = 0;
+        easingBack = true;
       }
 
       if (Movement == 0 && Mathf.Abs(RotationSpeed) != 0)
       {
         RotationSpeed = Mathf.Lerp(RotationSpeed, 0, SlowdownForce * 5f * Time.deltaTime);
       }
-    }
-
-    // This runs after either branch, so mouse drag is applied and damped a second time each frame.
-    if (mouseEnabled && Input.GetMouseButton(0))
-    {
-      RotationSpeed -= Input.GetAxis("Mouse X") * pitchYawSensitivity.x * 2f * Time.deltaTime;
-    }
-    else if (!ShipDesignMode)
-    {
-      transform.rotation = Quaternion.Lerp(transform.rotation, OriginalRotation, Time.deltaTime);
-      pitchYaw.y = 0;
-      pitchYaw.x = 0;
-    }
-
-    if (!Input.GetMouseButton(0) && Mathf.Abs(RotationSpeed) != 0)
-    {
-      RotationSpeed = Mathf.Lerp(RotationSpeed, 0, SlowdownForce * 5f * Time.deltaTime);
     }
 
     // Damps the vertical speed when within 10 degrees of either limit, so motion slows before it
@@ -128,6 +121,9 @@ public class MouseRotateRaceSelection : MonoBehaviour
     pitchYaw.y = Mathf.Clamp(pitchYaw.y, minPitchYaw.y, maxPitchYaw.y);
    
     
-    transform.localRotation = Quaternion.Euler(0, pitchYaw.x, pitchYaw.y);
+    if (!easingBack)
+    {
+      transform.localRotation = Quaternion.Euler(0, pitchYaw.x, pitchYaw.y);
+    }
   } 
 }
