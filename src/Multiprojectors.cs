@@ -70,19 +70,19 @@ public class Multiprojectors : MonoBehaviour
         // matrix with no inverse.
         float x = time + 1;
 
-        projMat.SetColumn(0, go.transform.right);
-        projMat.SetColumn(1, go.transform.up);
-        projMat.SetColumn(2, go.transform.forward);
-        projMat.SetColumn(3, go.transform.position - go.transform.forward * 0.5f);
+        projMat.SetColumn(0, trans.right);
+        projMat.SetColumn(1, trans.up);
+        projMat.SetColumn(2, trans.forward);
+        projMat.SetColumn(3, trans.position - trans.forward * 0.5f);
         projMat.m33 = 1;
         projMat.m00 *= x;
         projMat.m11 *= x;
         Matrix4x4 projection = projMat.inverse * transform.localToWorldMatrix;
 
-        projClip.SetColumn(0, go.transform.forward);
-        projClip.SetColumn(1, go.transform.up);
-        projClip.SetColumn(2, go.transform.right);
-        projClip.SetColumn(3, go.transform.position + go.transform.forward * 0.5f);
+        projClip.SetColumn(0, trans.forward);
+        projClip.SetColumn(1, trans.up);
+        projClip.SetColumn(2, trans.right);
+        projClip.SetColumn(3, trans.position + trans.forward * 0.5f);
         projClip.m33 = 1;
         projClip.m00 *= x;
         projClip.m11 *= x;
