@@ -249,7 +249,7 @@ public class NetworkGalaxy : INetwork {
             return false;
 
         // Only one lobby creation may be in flight. The flag is cleared in OnLobbyCreated,
-        // whatever the result.
+        // whatever the result, or below if CreateLobby throws.
         if (bCreatingLobby)
             return false;
 
@@ -267,8 +267,10 @@ public class NetworkGalaxy : INetwork {
 		}
         catch (System.Exception e) {
             Debug.LogError("GalaxyError: " + e.ToString());
+            bCreatingLobby = false;
+            return false;
         }
-        // Returns true even if CreateLobby threw, because the outcome arrives later through the
+        // Returns true once the request is sent, because the outcome arrives later through the
         // lobby callbacks.
         return true;
     }
