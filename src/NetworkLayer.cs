@@ -421,8 +421,11 @@ public class NetworkLayer
     public void OnGameConfigChanged()
     {
         Client client = Client.Get();
-        // No null check on network here, unlike the other forwarding methods.
-        network.UpdateGameConfig(client.config.galaxyModel, client.config.galaxySize, client.config.galaxyAge);
+        // Like the other forwarding methods, this only forwards when a network exists.
+        if (network != null)
+        {
+            network.UpdateGameConfig(client.config.galaxyModel, client.config.galaxySize, client.config.galaxyAge);
+        }
     }
 
     /// <summary>
