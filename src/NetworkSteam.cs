@@ -558,8 +558,8 @@ public class NetworkSteam : INetwork
         currentLobbyID = data.m_ulSteamIDLobby;
         CSteamID lobbyID = new CSteamID(currentLobbyID);
 
-        // The response is tested as a bit flag against Success rather than compared for equality.
-        bool success = ((data.m_EChatRoomEnterResponse & (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess) != 0);
+        // The response is compared for equality with Success.
+        bool success = (data.m_EChatRoomEnterResponse == (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess);
 
         if (!success)
         {
