@@ -341,8 +341,8 @@ public class NetworkSteamCross : INetwork
 
     /// <summary>
     /// Refused while a creation request is pending. The flag is set before the asynchronous call,
-    /// and only the outside setter clears it, so whoever handles the lobby-created result must
-    /// reset CreatingLobby. Returns true even when the request throws.
+    /// and once the request is sent only the outside setter clears it, so whoever handles the
+    /// lobby-created result must reset CreatingLobby. Returns false when the request throws.
     /// </summary>
     public override bool CreateHost(string gameName, string gameGalaxyType, string gameGalaxySize, string gameGalaxyAge, bool isPrivate, int maxPlayers)
     {
@@ -369,11 +369,13 @@ public class NetworkSteamCross : INetwork
         // We will be notified when the lobby is created, in LobbyCreatedListener
         try
         {
-            GalaxyInstance.Matchmaking().CreateLobby(LobbyType.LOBBY_TYPE_PUBLIC, (uint)maxPlayers);
+            GalaxyInstance.Matchmaking().CreateLobby(isPrivate ? LobbyType.LOBBY_TYPE_PRIVATE : LobbyType.LOBBY_TYPE_PUBLIC, (uint)maxPlayers);
         }
         catch (Exception e)
         {
             UnityEngine.Debug.LogError("GalaxyError: " + e.ToString());
+            this.bCreatingLobby = false;
+            return false;
         }
 
         return true;

@@ -261,9 +261,9 @@ public class NetworkGalaxy : INetwork {
 
         bCreatingLobby = true;
         try {
-			// The lobby is always created as public, and isPrivate is not passed on. Setting the
+			// A private game gets a private lobby, which lobby lists leave out. Setting the
 			// name and state data waits for OnLobbyEntered.
-			GalaxyInstance.Matchmaking().CreateLobby(LobbyType.LOBBY_TYPE_PUBLIC, (uint)maxPlayers);
+			GalaxyInstance.Matchmaking().CreateLobby(isPrivate ? LobbyType.LOBBY_TYPE_PRIVATE : LobbyType.LOBBY_TYPE_PUBLIC, (uint)maxPlayers);
 		}
         catch (System.Exception e) {
             Debug.LogError("GalaxyError: " + e.ToString());

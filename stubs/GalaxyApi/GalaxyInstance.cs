@@ -139,7 +139,7 @@ namespace Galaxy.Api
 		public bool IsDlcInstalled(ulong productID) { return false; }
 	}
 
-	public enum LobbyType { LOBBY_TYPE_PUBLIC }
+	public enum LobbyType { LOBBY_TYPE_PRIVATE, LOBBY_TYPE_PUBLIC }
 	public enum LobbyComparisonType { LOBBY_COMPARISON_TYPE_EQUAL }
 	public enum LobbyCreateResult { LOBBY_CREATE_RESULT_SUCCESS }
 	public enum LobbyEnterResult { LOBBY_ENTER_RESULT_SUCCESS, LOBBY_ENTER_RESULT_ERROR }

@@ -1,7 +1,8 @@
 // Stand-in for the GOG Galaxy SDK's lobbies (IMatchmaking), shared by the programs on this machine: a lobby is a folder
-// <temp>/galaxy-standin/lobbies/<lobby id> holding "max" (the member limit), one "data-<key>" file a lobby data key and
-// one "member-<user id>" file a member ("<process id> <join time>"). A member whose process has ended is gone; the
-// owner is the member who joined first; a lobby without members is not listed and is removed. Each program reads the
+// <temp>/galaxy-standin/lobbies/<lobby id> holding "max" (the member limit), "private" for a private lobby, one
+// "data-<key>" file a lobby data key and one "member-<user id>" file a member ("<process id> <join time>"). A member
+// whose process has ended is gone; the owner is the member who joined first; a lobby without members is not listed and
+// is removed, nor is a private lobby listed (it is joined by its id, as an invitation gives it). Each program reads the
 // lobbies it is in when ProcessData runs and fires the member and data changes it sees.
 using System;
 using System.Collections.Generic;
@@ -32,6 +33,8 @@ namespace Galaxy.Api
 			string building = Folder(lobby) + ".new";
 			Directory.CreateDirectory(building);
 			Write(Path.Combine(building, "max"), maxMembers.ToString());
+			if (lobbyType == LobbyType.LOBBY_TYPE_PRIVATE)
+				Write(Path.Combine(building, "private"), string.Empty);
 			Write(Path.Combine(building, "member-" + GalaxyInstance.UserID), Process.GetCurrentProcess().Id + " " + DateTime.UtcNow.Ticks);
 			Directory.Move(building, Folder(lobby));
 			entered[lobby.ToUint64()] = new KeyValuePair<List<ulong>, string>(Members(lobby), Data(lobby));
@@ -68,7 +71,7 @@ namespace Galaxy.Api
 			filters[keyToMatch] = valueToMatch;
 		}
 
-		// Lists the lobbies with members whose data match the filters added since the last request.
+		// Lists the lobbies with members, not private, whose data match the filters added since the last request.
 		public void RequestLobbyList()
 		{
 			var match = new Dictionary<string, string>(filters);
@@ -84,7 +87,7 @@ namespace Galaxy.Api
 					GalaxyID lobby = new GalaxyID(id);
 					if (Members(lobby).Count == 0)
 						Remove(lobby);
-					else if (match.All(f => GetLobbyData(lobby, f.Key) == f.Value))
+					else if (!File.Exists(Path.Combine(folder, "private")) && match.All(f => GetLobbyData(lobby, f.Key) == f.Value))
 						listed.Add(lobby.ToUint64());
 				}
 				l.OnLobbyList((uint)listed.Count, false);
