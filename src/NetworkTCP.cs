@@ -80,6 +80,7 @@ public class NetworkTCP : INetwork
 
         // maxPlayers caps incoming connections; SetMaxPlayers can change the cap later.
         tcp.Listen(GAME_PORT, maxPlayers);
+        bHost = true;
 
         return true;
     }
