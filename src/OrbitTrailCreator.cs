@@ -67,7 +67,7 @@ public class OrbitTrailCreator : MonoBehaviour {
 		{
 			orientedTo = transform.parent.position;
 		}
-		GenerateOrbitTrail(orientedTo, aroundPoint);	
+		GenerateOrbitTrail(aroundPoint, orientedTo);	
 		if(goOrbit != null){
 			DistanceDisable dd = GetComponent<DistanceDisable>();
 			if(dd == null)
