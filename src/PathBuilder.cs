@@ -334,7 +334,8 @@ public class PathBuilder
             // but one turn.
             if (isGalaxyView && src.Root == dst.Root)
             {
-                AddSegmentContainer(0, 0, 1, dst);
+                int stayIdx = Mathf.Max(0, fullPath.Count - 1);
+                segments.Add(new EtaNodeSegments(0, stayIdx, new List<int> { 0 }, dst));
             }
             else if (
                 i == 0 &&
