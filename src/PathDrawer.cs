@@ -212,11 +212,14 @@ public class PathDrawer : MonoBehaviour
     /// </summary>
     void Update()
     {
-        // Update indexes FullPathPosition at segmentIndexStart without the bounds check that
+        // Update indexes FullPathPosition at segmentIndexStart with the same bounds check that
         // Create makes.
         if (this.redraw)
         {
-            Redraw(builder.FullPathPosition[segmentIndexStart]);
+            if (segmentIndexStart < builder.FullPathPosition.Count)
+                Redraw(builder.FullPathPosition[segmentIndexStart]);
+            else
+                Redraw(Vector3.zero);
             this.redraw = false;
         }
     }
