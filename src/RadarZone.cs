@@ -65,6 +65,12 @@ public class RadarZone : MonoBehaviour, IMessageReceiver
 		Backend.Core.Client.Get().RegisterMessageObserver<Backend.Core.MessageFleetAnimEnded>(this);
 	}
 
+	public virtual void OnDestroy()
+	{
+		Backend.Core.Client.Get().UnregisterMessageObserver<MessageServerStatusChanged>(this);
+		Backend.Core.Client.Get().UnregisterMessageObserver<Backend.Core.MessageFleetAnimEnded>(this);
+	}
+
 	/// <summary>
 	/// Order matters: clips and grid pings are cleared first, then refilled, and only then unioned
 	/// into outlines.
