@@ -59,9 +59,8 @@ public class RangeRoulette
 		{
 			// Floors each share; for example 10 slots at 0.37 gives 3, with remainder 0.7.
 			entries.Add(items[i], (int)Math.Floor(slots * chanNorm[i]));
-			// Subtracts the integer count, not its fraction of slots, so what is left is no longer
-			// the fractional remainder.
-			chanNorm[i] -= entries[items[i]];
+			// Keeps the fractional remainder of the scaled share.
+			chanNorm[i] = slots * chanNorm[i] - entries[items[i]];
 			
 			distributionSum += entries[items[i]];
 		}
@@ -69,7 +68,7 @@ public class RangeRoulette
 		// Slots left over after flooring are handed out one at a time.
 		for (int i = 0; i < slots - distributionSum; i++)
 		{
-			int index = chanNorm.IndexOf(chanNorm.Min());
+			int index = chanNorm.IndexOf(chanNorm.Max());
 			entries[items[index]] += 1;
 			chanNorm[index] = 0;
 		}
@@ -85,9 +84,9 @@ public class RangeRoulette
         items.RemoveAt(index);
         chances.RemoveAt(index);
 
-        // Rebuilds from {base, span} data, which is read again as [min, max]; the stored spans
-        // change.
-        BuildFromDictionary(GetRouletteData());
+        // Rebuilds from {base, span} data converted back to [min, max]; the stored spans
+        // stay the same.
+        BuildFromDictionary(GetRouletteData().ToDictionary(p => p.Key, p => new float[2] { p.Value[0], p.Value[0] + p.Value[1] }));
     }
 
     
