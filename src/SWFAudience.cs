@@ -1314,14 +1314,12 @@ public class SWFAudience : SWFMovie
 		Relationship relationship = GetRelationship();
 
 		// Colonies, prisoner exchanges and star charts get a fresh instance so that several can
-		// sit on the table at once. The GiveColony instance is then overwritten by the else
-		// branch, which uses the shared map entry.
+		// sit on the table at once. Other items use the shared map entry.
 		if (dealsMap[side][name] is GiveColony)
 		{
 			di = new GiveColony();
 		}
-
-		if (dealsMap[side][name] is PrisonerExchange)
+		else if (dealsMap[side][name] is PrisonerExchange)
 		{
 			di = new PrisonerExchange();
 		}
