@@ -326,7 +326,7 @@ public class SWFCombatColony : SWFCombat
 		Relationship relationship = civilization.GetRelationshipWith(AttackerCiv);
 		if (relationship != null && (relationship.HasTruce() || relationship.HasNonAggressionPact()))
 		{
-			ShowSWFPopup(null, SendRowsState);
+			ShowInvalidBombardSWFPopup(relationship, SendRowsState);
 			return;
 		}
 		// OnBackClick sends any queued attack sequence before the destroy order. First throws if
@@ -351,7 +351,7 @@ public class SWFCombatColony : SWFCombat
 		Relationship relationship = civilization.GetRelationshipWith(AttackerCiv);
 		if (relationship != null && (relationship.HasTruce() || relationship.HasNonAggressionPact()))
 		{
-			ShowSWFPopup(null, SendRowsState);
+			ShowInvalidBombardSWFPopup(relationship, SendRowsState);
 			return;
 		}
 		Action onActionOK = delegate
