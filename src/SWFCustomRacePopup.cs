@@ -337,6 +337,7 @@ public class SWFCustomRacePopup : SWFMovie
         var usedRaces = GetUsedRacesBaseTypes();
 
         // Same filtering as Fill, but sends no selected index.
+        FlashString.PushStruct();
         foreach (var key in availableRaces)
         {
             RaceType raceType = SerializedData<RaceType>.Get(key);
