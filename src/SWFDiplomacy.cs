@@ -430,23 +430,22 @@ public class SWFDiplomacy : SWFMovie
 			for (int l = 0; l < independentCivilizations.Count; l++)
 			{
 				independentCivilization = independentCivilizations[l];
-				// Slot stays -1 for null or dead independents; live ones get 1.
+				// Slot stays -1 for null or dead independents and for those without a home colony;
+				// the others get 1.
 				knownIndp[l] = -1;
 				if (independentCivilization == null || !independentCivilization.IsAlive)
 				{
 					continue;
 				}
-				knownIndp[l] = 1;
-				FlashString.PushStruct();
-				// The struct was already pushed above, so an early return leaves it open.
+				// The struct is pushed only once the home colony is known.
 				Colony colony = independentCivilization.homePlanet.Colony;
 				if (colony == null)
 				{
-					// Returns rather than skipping: a live independent with no home colony ends
-					// the whole method, so the independent list is never sent and the keyboard
-					// scheme is not applied.
-					return;
+					// A live independent with no home colony is skipped.
+					continue;
 				}
+				knownIndp[l] = 1;
+				FlashString.PushStruct();
 				// Unknown independents still send biome, class and resources; only name and color
 				// are hidden.
 				bool val3 = GameStage.Ref.GetStage<StageDiplomacyView>().KnowIndependentCivilizationInFrontEnd(independentCivilization);
@@ -616,7 +615,7 @@ public class SWFDiplomacy : SWFMovie
 
 	public void OnCivButtonClicked(string raceKey)
 	{
-		if (!(raceKey == string.Empty))
+		if (!string.IsNullOrEmpty(raceKey))
 		{
 			MajorCivilization majorCivilization = Core.Client.GetUniverse().GetLocalPlayerCivilization() as MajorCivilization;
 			Dictionary<int, Relationship> relationships = Core.Client.GetUniverse().GetLocalPlayerCivilization().diplomacy.relationships;
@@ -626,9 +625,9 @@ public class SWFDiplomacy : SWFMovie
 			{
 				AudioManager.Ref.Play("DIPLOMACY_CLICK", null, false);
 				Civilization civilization = Core.Client.GetUniverse().Civilizations.Find((Civilization data) => data.race.key == raceKey);
-				if (civilization.IsAlive)
+				if (civilization.IsAlive && relationships.ContainsKey(civilization.ID))
 				{
-					// Indexing throws if the target is alive but has no relationship entry.
+					// Only a living target with a relationship entry is handled.
 					chosenRelationship = relationships[civilization.ID];
 					// AI empires get an audience request whose answer comes back as a
 					// MessageAudienceResponse; human-controlled ones open the audience screen at
@@ -815,9 +814,11 @@ public class SWFDiplomacy : SWFMovie
 		if (civ.HasMoreInvestLevels())
 		{
 			string text4 = civ.Class.GetDefaultBonusType(civ.CurrentInvestLevel + 1);
-			// The next-level text reuses the current level's bonus type and entry (value), not the
-			// type found for the next level.
-			text3 = string.Format(value.Next, civ.Class.GetBonusValue(civ.CurrentInvestLevel + 1, text));
+			// The next-level text uses the bonus type found for the next level.
+			if (IndependentCivilization.BONUSES.TryGetValue(text4, out var value2))
+			{
+				text3 = string.Format(value2.Next, civ.Class.GetBonusValue(civ.CurrentInvestLevel + 1, text4));
+			}
 		}
 		else
 		{
