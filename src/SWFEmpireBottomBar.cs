@@ -295,7 +295,7 @@ public class SWFEmpireBottomBar : SWFMovie
 		// state is an actionable type, mouse input is accepted and neither input flag nor the
 		// guided tutorial blocks the next turn.
 		if (VelnotoGame.Get().CanPassTurn(false))  
-		if (CheckAsValidButtonState(State) && AcceptMouseEvents() != SWFMouseButton.SMB_None && IsNextTurnAvailable())
+		if (CheckAsValidButtonState(State) && AcceptMouseEvents() != SWFMouseButton.SMB_None && AcceptMouseEvents() != SWFMouseButton.SMB_DenyAll && IsNextTurnAvailable())
 		{
 			if (GameInput.Get().GetActionDown(GameInput.StrategyActions.PASS_TURN) || GameInput.Get().OnMiddleClick())
 				OnBtnNextTurnClick(State);
@@ -303,7 +303,7 @@ public class SWFEmpireBottomBar : SWFMovie
 
 		// Controller navigation below is ignored while mouse events are denied, which includes the
 		// whole guided tutorial, or while input is disabled.
-		if (AcceptMouseEvents() == SWFMouseButton.SMB_None || inputDisabled)
+		if (AcceptMouseEvents() == SWFMouseButton.SMB_None || AcceptMouseEvents() == SWFMouseButton.SMB_DenyAll || inputDisabled)
 			return;
 
 		if (GameInput.Get ().GetNavigationActionDown ("ADVANCE"))
