@@ -717,9 +717,9 @@ public class SWFEmpireTopBar : SWFMovie
 
     public void OnResearchBarClick()
     {
-        // Returns early on the player's turn, so the rest only runs when it is not the player's
+        // Returns early when it is not the player's turn, so the rest only runs on the player's
         // turn.
-        if (IsPlayerTurn())
+        if (!IsPlayerTurn())
             return;
         
         AudioManager.Ref.Play("EMPIRE_BAR");
