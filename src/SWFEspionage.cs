@@ -542,7 +542,7 @@ public class SWFEspionage : SWFMovie {
 			} else if (defenderEmpire != null) {
 				FlashString.Append(defenderEmpire.race.color);
 				FlashString.Append(defenderEmpire.Name);
-			} else if (agent.CurrentColonyTarget != null) {
+			} else if (agent != null && agent.CurrentColonyTarget != null) {
 				FlashString.Append(((Planet)agent.CurrentColonyTarget).Colony.Owner.race.color);
 				FlashString.Append(((Planet)agent.CurrentColonyTarget).Name);
 			} else {
@@ -572,9 +572,9 @@ public class SWFEspionage : SWFMovie {
 		FlashString.Append(0);
 		FlashString.Append(0);
 		FlashString.Append(selectedMission.ProvidesInfiltration);
-		// The risk variable is reused here for the experience gain; this line reads the selected
-		// agent without a null check.
-		risk = selectedMission.ExperienceReward * currentUIState.SelectedAgent.Alegiance.GetSpyExperienceModifier();
+		// The risk variable is reused here for the experience gain; without a selected agent the
+		// local empire's modifier is used.
+		risk = selectedMission.ExperienceReward * (currentUIState.SelectedAgent != null ? currentUIState.SelectedAgent.Alegiance : currentUIState.LocalCiv).GetSpyExperienceModifier();
 		FlashString.Append(risk.ToString("0.##"));
 		FlashString.Append(currentUIState.CanGiveOrder());
 		FlashString.Append(currentUIState.CanChangeTarget());
