@@ -18,8 +18,8 @@ public class SWFGalaxyEvents : SWFMovie
     public override void OnAdded(UIState byState)
     {
         base.OnAdded(byState);
-		// Clears on both add and remove, so animations from an earlier session are never reported
-		// as ended.
+		// Clears on both add and remove (OnRemoved first reports the pending animations as ended),
+		// so a late end callback from an earlier session is ignored.
 		events.Clear();
         VelnotoGame.Get().MsgSink.RegisterObserver<MessageOnGalaxyEvent>(this, -1);
     }
@@ -27,6 +27,8 @@ public class SWFGalaxyEvents : SWFMovie
     public override void OnRemoved(UIState byState)
     {
         base.OnRemoved(byState);
+        foreach (MessageOnGalaxyEvent pending in new List<MessageOnGalaxyEvent>(events.Values))
+            VelnotoGame.Get().synchronizator.NotifyAnimationEnded(pending.contextA);
         events.Clear();
         VelnotoGame.Get().MsgSink.UnregisterObserver<MessageOnGalaxyEvent>(this, -1);
     }
@@ -49,8 +51,11 @@ public class SWFGalaxyEvents : SWFMovie
                 (int)msg.colorB,
                 visible
             });
-            // Dictionary.Add throws if an event with the same contextA is still animating.
-            events.Add(msg.contextA.ToString(), msg);
+            // An event with the same contextA that is still animating is ended and replaced.
+            MessageOnGalaxyEvent previous;
+            if (events.TryGetValue(msg.contextA.ToString(), out previous))
+                VelnotoGame.Get().synchronizator.NotifyAnimationEnded(previous.contextA);
+            events[msg.contextA.ToString()] = msg;
             // Each started animation must later be matched by OnAnimEnded with the same key, or
             // the synchronizator keeps waiting.
             VelnotoGame.Get().synchronizator.NotifyAnimationStarted(msg.contextA, msg);
