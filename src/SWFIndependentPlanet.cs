@@ -132,8 +132,9 @@ public class SWFIndependentPlanet : SWFMovie
         if (civ.HasMoreInvestLevels())
         {
             string nextType = civ.Class.GetDefaultBonusType(civ.CurrentInvestLevel + 1);
-            nextBonus = string.Format(data.Next,
-                civ.Class.GetBonusValue(civ.CurrentInvestLevel + 1, initialType));
+            if (IndependentCivilization.BONUSES.TryGetValue(nextType, out data))
+                nextBonus = string.Format(data.Next,
+                    civ.Class.GetBonusValue(civ.CurrentInvestLevel + 1, nextType));
         }
         else
         {
