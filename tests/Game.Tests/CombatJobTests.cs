@@ -215,6 +215,15 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		end.RemoveAnimation();
 		SWFCombatFleet combat = FrontEnd.Open<SWFCombatFleet>(() => FrontEnd.Top is UIStateCombat);
 		Assert.False(stage.gameObject.activeSelf);
+		if (fired)
+		{
+			// the player's beam accuracy shown with the result ("key@attacker@defender" rows): the share of the shots fired
+			// that hit (the enemy, silenced, hit nothing)
+			FleetJobTests.Until(() => FrontEnd.Calls(combat, "OnCombatEnded").Count > ends, "the combat did not end", 120);
+			Dictionary<string, string> stats = ((string)FrontEnd.Calls(combat, "SetTacticalCombatResult").Last()[0]).Split('^').Last().Split('~').Select(r => r.Split('@')).ToDictionary(r => r[0], r => r[1]);
+			float share = stage.Battlefield.combatResult.DamageHistory.Count(d => d.ownerID != Civ.ID) / float.Parse(stats["FE_SHOTS_FIRED"]);
+			Assert.Equal((int)(share * 100) + " %", stats["FE_BEAM_ACCURACY"]);
+		}
 		CloseAfterTheEnd(combat, ends);
 	}
 

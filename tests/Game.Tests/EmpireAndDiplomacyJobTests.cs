@@ -37,6 +37,27 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>
 		Assert.Equal(credits, civ.billionCredits);
 	}
 
+	// A treaty's yield (a rule): both sides' output, but at most the weaker side's and LIMIT_FACTOR (3) times it, when
+	// the other out-produces it by more than that.
+	[Fact]
+	public void TreatyYieldIsCappedByTheWeakerSide()
+	{
+		MajorCivilization civ = PlayerMatch.Civ;
+		Civilization.TaxationLevels taxes = civ.taxation;
+		// no taxes (the empire screen's setting): the player's income falls under a third of the richest AI's
+		PlayerMatch.Send(new SetTaxationLevel(civ.ID, Civilization.TaxationLevels.Zero), () => civ.taxation == Civilization.TaxationLevels.Zero);
+		MajorCivilization rich = PlayerMatch.Universe.MajorCivilizations.Where(c => c != civ).OrderBy(c => c.CalculateRawIncome()).Last();
+		float income = civ.CalculateRawIncome();
+		float richIncome = rich.CalculateRawIncome();
+		float trade = new TradeTreaty().CalculateEncomonyOutput(civ, rich);
+		PlayerMatch.Send(new SetTaxationLevel(civ.ID, taxes), () => civ.taxation == taxes);
+		Assert.True(richIncome > TradeTreaty.LIMIT_FACTOR * income, "incomes " + income + " and " + richIncome);
+		Assert.Equal(income + TradeTreaty.LIMIT_FACTOR * income, trade, 3);
+		// against no output at all (the Orion civilization researches nothing), nothing
+		Civilization orion = PlayerMatch.Universe.civilizations.OfType<OrionCivilization>().Single();
+		Assert.Equal(0f, new ResearchTreaty().CalculateResearchOutput(civ, orion));
+	}
+
 	[Fact]
 	public void AgentIsSentOnAMissionRecalledPutToSleepAndDismissed()
 	{

@@ -3,6 +3,7 @@ using System.Linq;
 using Backend.Cheats;
 using Backend.Civilizations;
 using Backend.Core;
+using Backend.Espionage;
 using Backend.Research;
 using Backend.Settlements;
 using Xunit;
@@ -108,6 +109,28 @@ public class EspionageJobTests : IClassFixture<FrontEndMatch>
 		Assert.Equal("Open espionage", shown[6]);
 		advisor.OnActionClicked();
 		FrontEnd.Open<SWFEspionage>(() => FrontEnd.Top is UIStateEspionage);
+		FleetJobTests.Galaxy();
+		Assert.Empty(FrontEnd.Errors);
+	}
+
+	[Fact]
+	public void AgentPutToSleepAtHomeIsGivenAMissionThere()
+	{
+		// the agent trained above (on counter-espionage at home), held from the screen: it sleeps, its progress given up
+		SpyAgent agent = Civ.GetSpyAgents().FirstOrDefault();
+		Assert.True(agent != null, "no agent (the test above trains it)");
+		SWFEspionage screen = EspionageScreen();
+		screen.OnSpySelected(agent.ID);
+		screen.OnHoldClicked();
+		FrontEnd.Open<SWFPopup>(() => FrontEnd.Top is UIStatePopup).OnPopupButtonClicked("OnPopupOk");
+		FleetJobTests.Until(() => agent.GetAgentState() == SpyState.Sleeping, "the agent does not sleep");
+
+		// counter-espionage chosen again, at home: the agent wakes and works on it
+		screen.OnMissionSelected("counter_espionage");
+		screen.OnStartMissionClicked();
+		FleetJobTests.Until(() => agent.CurrentAssignment != null, "no mission");
+		Assert.Equal(SpyState.Active, agent.GetAgentState());
+		Assert.Contains(agent, agent.CurrentAssignment.assignedAgents);
 		FleetJobTests.Galaxy();
 		Assert.Empty(FrontEnd.Errors);
 	}

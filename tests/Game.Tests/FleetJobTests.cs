@@ -274,4 +274,25 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 		Assert.False(AltM(() => Civ.billionCredits != credits + 1000, 2), "credits with the cheats off");
 		Assert.Empty(FrontEnd.Errors);
 	}
+
+	[Fact]
+	public void SecondGalaxyEventAtANodeStillAnimatingReplacesTheFirst()
+	{
+		Galaxy();
+		SWFGalaxyEvents events = FrontEnd.Screen<SWFGalaxyEvents>();
+		MajorCivilization ai = PlayerMatch.Universe.MajorCivilizations.First(c => c != Civ);
+		Planet planet = ai.homePlanet;
+		int shown = FrontEnd.Calls(events, "AddGalaxyEvent").Count;
+		// an AI's colonization, handed to the map's sequencer as the client hands it on: the movie plays it
+		Client.Get().DispatchMessage(new MessageOnGalaxyEvent(MessageOnGalaxyEvent.EventType.Colonization, planet.ID, ai.race.color));
+		Until(() => FrontEnd.Calls(events, "AddGalaxyEvent").Count > shown, "the event is not played");
+		// while it plays, the planet's destruction, handed to the movie as the map does (StageGalaxyView.OnPlanetChanged)
+		events.OnMessage(new MessageOnGalaxyEvent(MessageOnGalaxyEvent.EventType.PlanetDestroy, planet.ID, ai.race.color));
+		Assert.Equal(shown + 2, FrontEnd.Calls(events, "AddGalaxyEvent").Count);
+		Assert.True(VelnotoGame.Get().synchronizator.IsProcessingMessages(), "the second event is not awaited");
+		// the movie ends the node's animation: the sequencer is idle
+		events.OnAnimEnded(planet.ID.ToString());
+		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the sequencer waits on");
+		Assert.Empty(FrontEnd.Errors);
+	}
 }

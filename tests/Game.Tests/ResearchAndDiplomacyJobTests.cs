@@ -203,8 +203,8 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
 		Assert.Equal(goal, research.CurrentResearch);
 
-		// the learned tech chosen on the tech tree leaves the research under way
-		ResearchScreen().OnBtnViewTechTreeClicked();
+		// the learned tech chosen on the tech tree (opened from the research bar on the top bar) leaves the research under way
+		FrontEnd.Screen<SWFEmpireTopBar>().OnResearchBarClick();
 		tree = FrontEnd.Open<SWFTechTree>(() => FrontEnd.Top is UIStateTechTree);
 		tree.OnTechInvestigate(biology.key);
 		Assert.True(FrontEnd.RunUntil(() => research.FutureResearch == biology && ServerCiv.research.FutureResearch == biology), "the learned tech was not sent");
@@ -214,6 +214,28 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 		Assert.Equal(goal, ServerCiv.research.CurrentResearch);
 		Assert.Empty(LoggedBy(ResearchScreens));
 		Assert.Empty(LoggedBy("Backend.Research.ResearchComponent"));
+	}
+
+	[Fact]
+	public void BranchChosenAheadIsSentWithTheResearch()
+	{
+		ResearchComponent research = Civ.research;
+		Technology planetology = Technology.Get("technode_planetology");
+		Assert.Equal(planetology, research.CurrentResearch);
+		// a branch of the node under way chosen on the research screen, then the other on the tech tree
+		SWFResearchManagement screen = ResearchScreen();
+		screen.SelectBranch(planetology.key, 1);
+		Assert.True(FrontEnd.RunUntil(() => research.GetSelectedBranch(planetology) == 1 && ServerCiv.research.GetSelectedBranch(planetology) == 1), "the research screen's branch was not sent");
+		screen.OnBtnViewTechTreeClicked();
+		SWFTechTree tree = FrontEnd.Open<SWFTechTree>(() => FrontEnd.Top is UIStateTechTree);
+		tree.SelectBranch(planetology.key, 0);
+		Assert.True(FrontEnd.RunUntil(() => research.GetSelectedBranch(planetology) == 0 && ServerCiv.research.GetSelectedBranch(planetology) == 0), "the tech tree's branch was not sent");
+		// the node itself chosen: the branch is left to choose when it is learned
+		tree.OnTechInvestigate(planetology.key);
+		Assert.True(FrontEnd.RunUntil(() => research.GetSelectedBranch(planetology) == -1 && ServerCiv.research.GetSelectedBranch(planetology) == -1), "the branch was kept");
+		tree.OnDoneClicked();
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame));
+		Assert.Equal(planetology, research.CurrentResearch);
 	}
 
 	[Fact]

@@ -120,6 +120,20 @@ public class SimulationTests : IClassFixture<SimulationMatch>
 		Assert.True(ship.IsDeleted());
 	}
 
+	// An invaded colony keeps a system-unique structure where its new owner has no other colony in the system.
+	[Fact]
+	public void InvadedColonyKeepsItsSystemUniqueStructure()
+	{
+		Universe u = match.Copy();
+		Backend.Settlements.Colony colony = Majors(u)[0].colonies[0];
+		colony.OnStructureConstructionFinished(Backend.Settlements.ColonyStructureType.Get("structure_artemis_system_net"));
+
+		colony.ChangeOwner(Majors(u)[1], Backend.Settlements.Settlement.LostReason.Invaded, null);
+
+		Assert.Equal(Majors(u)[1], colony.Owner);
+		Assert.Contains(colony.structures, s => s.key == "structure_artemis_system_net");
+	}
+
 	[Fact]
 	public void ResearchActionSetsTheResearchAndResearchCompletesIt()
 	{
