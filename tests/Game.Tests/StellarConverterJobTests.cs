@@ -97,9 +97,9 @@ public class StellarConverterJobTests : IClassFixture<FrontEndMatch>
 		// the map made known (Alt+I), and the nearest foreign colony with no fleet at it and no defense: a fleet of
 		// another empire comes before the colony as the attack's target (StageGalaxyView takes it, or, with two empires
 		// there, leaves the pick to the player, which a ship with no bomb or troops can't make), and a defense is
-		// fought first (VisualFleet.DoTurnActionAttack)
+		// fought first (VisualFleet.DoTurnActionAttack); not an Antaran relic, which keeps its biome when destroyed
 		PlayerMatch.Send(new CheatVisitAll(Civ.ID), () => Civ.IsOmniscient());
-		Func<Planet, bool> open = p => p.Colony != null && p.Colony.Owner != Civ && p.OrbitingFleets.All(f => f.owner == Civ) && !p.Colony.HasOrbitalDefenses();
+		Func<Planet, bool> open = p => p.Colony != null && p.Colony.Owner != Civ && p.OrbitingFleets.All(f => f.owner == Civ) && !p.Colony.HasOrbitalDefenses() && !p.IsAntaranRelic();
 		Planet planet = null;
 		// put there with the fleet's own jump (Fleet.Teleport, in the server's universe and the player's, as the game
 		// makes a move in both; the map shows it at the next turn): the flight itself is the fleet tests' job; another
