@@ -34,6 +34,7 @@ public class SWFLeaderColonySelectionPopup : SWFMovie
 	public void FillTargetList(Leader leader)
 	{
 		FlashString.Clear();
+		selectedLeader = leader;
 		FlashString.PushStruct();
 		// Each list ends with an empty string, which the SWF reads as the end of the list.
 		foreach (Colony target in Client.GetLocalPlayerCivilization().Colonies)
@@ -48,8 +49,8 @@ public class SWFLeaderColonySelectionPopup : SWFMovie
 		FlashString.PopStruct();
 
 		FlashString.PushStruct();
-		// FillLeaderData runs after FillGalaxyMap, so star selectability is computed with the
-		// selectedLeader of the previous fill; it is null on the first call.
+		// FillLeaderData runs after FillGalaxyMap, so selectedLeader, from which the map computes
+		// star selectability, is set at the top.
 		FillLeaderData(leader);
 		FlashString.PopStruct();
 
