@@ -1380,14 +1380,16 @@ public class SWFMatchSetup : SWFMovie
             List<int> players = new List<int>();
             foreach (Player player in Client.GetUniverse().GetPlayers().Values)
             {
-                if (player.type == PlayerType.AI)
+                if (player.type == PlayerType.AI
+                    && player.raceKey != MonsterCivilization.RACE_KEY
+                    && player.raceKey != PirateCivilization.RACE_KEY
+                    && player.raceKey != OrionCivilization.RACE_KEY)
                 {
                     players.Add(player.playerID);
                 }
             }
             // Removal goes from the end of the enumerated AI list, so the latest AI entries are
-            // dropped first. The i < players.Count guard covers a count that includes AI not
-            // counted by GetNumberOfAI (monsters, pirates, Orion), so the loop never indexes past
+            // dropped first. The i < players.Count guard keeps the loop from indexing past
             // the list.
             players.Reverse();
             for (int i = 0; i < changeBy; i++)
