@@ -33,7 +33,7 @@ public class SWFMultiplayerBar : SWFMovie
     {
         Client.Get().UnregisterMessageObserver<MessageOnMultiplayerTimer>(this);
         Client.Get().UnregisterMessageObserver<StageAudienceView.MessageOnMultiplayerTimerAudience>(this);
-        Client.Get().CBOnChat = OnChat;
+        Client.Get().CBOnChat = null;
         // Gives the keyboard back to the game in case the chat field still had focus.
         GameInput.Get().DisableKeyboard(false);
     }
