@@ -124,7 +124,7 @@ public class SWFOptions : SWFMovie
 		FlashString.PopStruct();
 		FlashString.PushStruct();
 		FlashString.Append("FE_MAINTAIN_ZOOM_WHILE_PANNING");
-		FlashString.Append(contentSettings.GetBool("MaintainZoomDuringCameraMove", false));
+		FlashString.Append(UserSettings.GetSettings(UserSettings.Type.Gameplay).GetBool("MaintainZoomDuringCameraMove", false));
 		FlashString.Append(true);
 		FlashString.Append("OnMaintainZoomDuringCameraMoveClicked");
 		FlashString.Append("FE_NEED_TALTAZA_GOG");
