@@ -612,7 +612,7 @@ public class SWFOverPlanetInfo : SWFMovie
 	
 		
 		
-		if (target != null && lastFocusedStructure != structureKey)
+		if (target != null && structure != null && lastFocusedStructure != structureKey)
 		{
 			
 			//HOTKEYS HOVER
