@@ -630,13 +630,12 @@ public class SWFPathToVictory : SWFMovie
 			{
 				if(GameInput.Get().OnUCPEvent("SWFPathToVictory::OnUpdate"))
 				{
+					// The right click leaves the screen; ADVANCE toggles the graph view.
 					GameInput.Get().setUCPEventHandled();
-					// The back action is taken first. If ADVANCE is also down, the graph view is
-					// toggled as well.
 					OnBtnBackClicked();
-					if(GameInput.Get().GetNavigationActionDown("ADVANCE"))
-						OnBtnViewGraphClicked(!showKnownCivs);
 				}
+				else if(GameInput.Get().GetNavigationActionDown("ADVANCE"))
+					OnBtnViewGraphClicked(!showKnownCivs);
 			}
 
 		}
