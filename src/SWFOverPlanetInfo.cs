@@ -496,15 +496,15 @@ public class SWFOverPlanetInfo : SWFMovie
 							resourceQuantity = planet.planetaryResources.ElementAt(i).Value;
 							resourceKey = planet.planetaryResources.ElementAt(i).Key.description;
 							resourceName = planet.planetaryResources.ElementAt(i).Key.name;
+							FlashString.PushStruct();
+							FlashString.Append(resourceIcon);
+							FlashString.Append(resourceQuantity);
+							FlashString.Append(resourceKey);
+							// Substring(0,3) throws if the localized text is shorter than three
+							// characters.
+							FlashString.Append(Localization.Get().GetText("UPPER:"+resourceName).Substring(0,3));
+							FlashString.PopStruct();
 						}
-						FlashString.PushStruct();
-						FlashString.Append(resourceIcon);
-						FlashString.Append(resourceQuantity);
-						FlashString.Append(resourceKey);
-						// Substring(0,3) throws if the localized text is shorter than three
-						// characters.
-						FlashString.Append(Localization.Get().GetText("UPPER:"+resourceName).Substring(0,3));
-						FlashString.PopStruct();
 					}				
 					FlashString.Append(string.Empty);
 					FlashString.PopStruct();						//end the colony traits struct

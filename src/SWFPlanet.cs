@@ -314,13 +314,13 @@ public class SWFPlanet : SWFMovie
                 reward = planet.planetaryResources.ElementAt(j).Value;
                 regionType = "PLANETARY_RESOURCE";
                 description = planet.planetaryResources.ElementAt(j).Key.name;
+                FlashString.PushStruct();
+                FlashString.Append(index);
+                FlashString.Append(reward);
+                FlashString.Append(regionType);
+                FlashString.Append(Localization.Get().GetText("UPPER:" + description));
+                FlashString.PopStruct();
             }
-            FlashString.PushStruct();
-            FlashString.Append(index);
-            FlashString.Append(reward);
-            FlashString.Append(regionType);
-            FlashString.Append(Localization.Get().GetText("UPPER:" + description));
-            FlashString.PopStruct();
         }
 
         if (planet.HasMoon())

@@ -69,22 +69,19 @@ public class SWFUncolonizedPlanet : SWFMovie
             string list = string.Empty;
             string resourcename = string.Empty;
 
-            // The loop overwrites the same locals each pass, so only the last resource in the
-            // collection reaches the single struct pushed after it.
             for (int index = 0; index < planet.planetaryResources.Count; ++index)
             {
                 resourceIcon = planet.planetaryResources.ElementAt(index).Key.icon;
                 list = "PLANETARY_RESOURCE";
                 resourceValue = planet.planetaryResources.ElementAt(index).Value;
                 resourcename = planet.planetaryResources.ElementAt(index).Key.name;
+                FlashString.PushStruct();
+                FlashString.Append(resourceIcon);
+                FlashString.Append(resourceValue);
+                FlashString.Append(list);
+                FlashString.Append(Localization.Get().GetText(resourcename));
+                FlashString.PopStruct();
             }
-
-            FlashString.PushStruct();
-            FlashString.Append(resourceIcon);
-            FlashString.Append(resourceValue);
-            FlashString.Append(list);
-            FlashString.Append(Localization.Get().GetText(resourcename));
-            FlashString.PopStruct();
         }
 
         if (planet.HasMoon())
