@@ -221,7 +221,7 @@ public class SWFPlanetBuildingInfo : SWFMovie {
     public void AddBuildingWidgets() {
         FlashString.Clear();
         ColonyStructureType[] structures = RevealedStructures();
-        foreach (ColonyStructureType structureData in structures)
+        foreach (ColonyStructureType structureData in structures ?? new ColonyStructureType[0])
             ParseBuildingInfo(structureData);
         FlashString.Append(string.Empty);
 
@@ -287,7 +287,7 @@ public class SWFPlanetBuildingInfo : SWFMovie {
 
 		// When no filter is on, every building is shown instead of none.
 		bool allFiltersFalse = categoryFilters.All((p) => !p);
-        foreach (ColonyStructureType structure in structures) {
+        foreach (ColonyStructureType structure in structures ?? new ColonyStructureType[0]) {
             FlashString.PushStruct();
             FlashString.Append(structure.key);
             bool setVisible = false;
