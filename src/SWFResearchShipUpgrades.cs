@@ -113,7 +113,7 @@ public class SWFResearchShipUpgrades : SWFMovie
 
                         // Same weapon key means only the count can differ; a higher count is
                         // "quantityUpgrade", an equal or lower one sends an empty message.
-                        WeaponSlot prevWeaponSlot = blueprint.weaponUpgrades.oldWeapons.Find(w => w.module.key == newWeaponValue.module.key);
+                        WeaponSlot prevWeaponSlot = blueprint.weaponUpgrades.oldWeapons == null ? null : blueprint.weaponUpgrades.oldWeapons.Find(w => w.module.key == newWeaponValue.module.key);
                         if (prevWeaponSlot != null)
                         {
                             if (newWeaponValue.count > prevWeaponSlot.count)
@@ -126,7 +126,7 @@ public class SWFResearchShipUpgrades : SWFMovie
                         {
                             // With no key match, a weapon of the same subtype counts as replaced
                             // by an upgrade; with no match at all it is new.
-                            prevWeaponSlot = blueprint.weaponUpgrades.oldWeapons.Find(w => w.module.subType == newWeaponValue.module.subType);
+                            prevWeaponSlot = blueprint.weaponUpgrades.oldWeapons == null ? null : blueprint.weaponUpgrades.oldWeapons.Find(w => w.module.subType == newWeaponValue.module.subType);
                             if (prevWeaponSlot != null)
                             {
                                 //upgraded weapon
