@@ -110,6 +110,7 @@ public class SWFSaveLoad : SWFMovie
 			// Counted before the try block so a row that throws or is skipped still uses up its
 			// index.
 			num++;
+			bool structOpen = false;
 			try
 			{
 				int num2 = save.config.GetMajorCivilizationsCount(false);
@@ -169,6 +170,7 @@ public class SWFSaveLoad : SWFMovie
 				// The field order here must match what the movie's FillSaveGames reads. Reordering
 				// or removing any Append shifts every field after it.
 				FlashString.PushStruct();
+				structOpen = true;
 				FlashString.Append(dictFilename[save]);
 				FlashString.Append(num2.ToString());
 				FlashString.Append(Localization.Get().GetText(galaxySize));
@@ -198,9 +200,14 @@ public class SWFSaveLoad : SWFMovie
 				FlashString.Append(save.config.useAntaransVictoryCondition ? "FE_ON" : "FE_OFF");
 				FlashString.Append("FE_OFF");
 				FlashString.PopStruct();
+				structOpen = false;
 			}
 			catch (Exception)
 			{
+				if (structOpen)
+				{
+					FlashString.PopStruct();
+				}
 				Client.LogWarning("Cannot open savefile index: " + num);
 			}
 		}
