@@ -2943,9 +2943,9 @@ public class SWFShipBlueprintManagement : SWFMovie
             {
                 if (GameInput.Get().GetNavigationActionDown("CONFIRM"))
                 {
-                    // CONFIRM saves under bpSelected's stored name, and the edit flag is true only
-                    // when bpTemp is null.
-                    OnSaveBluePrint(bpSelected.name, bpTemp == null);
+                    // CONFIRM saves under the working copy's name, as an edit of the selected
+                    // blueprint.
+                    OnSaveBluePrint(bpTemp.GetName(true), bpTemp != null);
                 }
             }
             else
