@@ -66,7 +66,7 @@ public class SWFShipsIcons : SWFMovie
 
    public void AddFleetIconFlag(FleetIconStarSystem2 icon) 
    {
-
+      if (icon.FirstTrackedFleet == null) return;
 
       // Icons of monster and Orion fleets are never shown.
       if(icon.FirstTrackedFleet.Owner is MonsterCivilization || icon.FirstTrackedFleet.Owner is OrionCivilization)
