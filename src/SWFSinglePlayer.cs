@@ -77,12 +77,12 @@ public class SWFSinglePlayer : SWFMovie
             TimelineManager.Get().SetCloudUsage(false);
         }
 
-        // Continue is enabled only when this exact path (folder + "/" + name + ".save") is in the
+        // Continue is enabled only when this path (folder + "/" + name + ".save", either separator) is in the
         // local file list and TimelineManager also reports a default save. A cloud-only save
         // counts for Load but not for Continue.
         string defaultSavegamePath = savesFolder + "/" + TimelineManager.Get().GetDefaultSave() + ".save";
         this.hasDefaultSave = false;
-        if (cachedSavegames.Contains(defaultSavegamePath) 
+        if (cachedSavegames.Any(f => f.Replace('\\', '/') == defaultSavegamePath.Replace('\\', '/')) 
             && TimelineManager.Get().HasDefaultSave())
         {
             this.hasDefaultSave = true;
