@@ -337,8 +337,13 @@ public class SWFTactical : SWFMovie
             List<TacticalShip.WeaponState> specialWeapons = new List<TacticalShip.WeaponState>();
             foreach (TacticalShipVisual ship in vShips)
             {
-                specialWeapons.Add(ship.Ship.specialModules.Find(s => s.Module.key == specialKey));
+                TacticalShip.WeaponState special = ship.Ship.specialModules.Find(s => s.Module.key == specialKey);
+                if (special != null)
+                    specialWeapons.Add(special);
             }
+
+            if (specialWeapons.Count == 0)
+                continue;
 
             TacticalShip.WeaponState lastWeapon = specialWeapons.LastOrDefault();
             int qty = specialWeapons.Count(w => w.ReadyToFire());
