@@ -206,7 +206,7 @@ public class SWFTutorial : SWFMovie
             int movieClipXOffset;
             int movieClipYOffset;
 
-            movieClipAlignment = SetDockingPosition(tutorial, out movieClipXOffset, out movieClipYOffset);
+            movieClipAlignment = SetDockingPosition(historyTutorial, out movieClipXOffset, out movieClipYOffset);
 
             CallSWFMethod("SetDockingPosition", movieClipAlignment, movieClipXOffset, movieClipYOffset);
 
