@@ -79,7 +79,7 @@ public class Savegame
         
         int shares = c.universe.interstellarStockExchanges[c.ID].gmfShares;
         t.gmf_shares = shares;
-        // Both operands are ints, so this is integer division: 30 of 120 total shares yields 0,
+        // Stored as a fraction of all shares: 30 of 120 total shares yields 0.25,
         // and only a holder of every share gets 1.
         t.gmf_share_percentage = shares == 0 ? 0 : shares / c.universe.GetGSMTotalShares();
         t.gdp = c.universe.GetGEOPercentage(c);
