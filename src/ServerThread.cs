@@ -147,28 +147,36 @@ public class ServerThread
 	}
 
 	/// <summary>
-	/// Lock/Unlock with no try/finally: if the server call throws, the lock stays held and the
-	/// thread blocks forever.
+	/// Lock/Unlock with try/finally, so the lock is released even if the server call throws.
 	/// </summary>
 	public void DisconnectPlayer(int playerID)
 	{
 		Lock ();
-		server.DisconnectPlayer (playerID);
-		Unlock ();
+		try {
+			server.DisconnectPlayer (playerID);
+		} finally {
+			Unlock ();
+		}
 	}
 
 	public void OnPlayerLeft(int playerID)
 	{
 		Lock ();
-		server.OnPlayerLeft(playerID);
-		Unlock ();
+		try {
+			server.OnPlayerLeft(playerID);
+		} finally {
+			Unlock ();
+		}
 	}
 
 	public void OnClientDisconnected(int connectionID)
 	{
 		Lock ();
-		server.OnClientDisconnected (connectionID);
-		Unlock ();
+		try {
+			server.OnClientDisconnected (connectionID);
+		} finally {
+			Unlock ();
+		}
 	}
 
 	public void SetHost(int playerID)
