@@ -77,8 +77,9 @@ public class SettlementIcon : MonoBehaviour
 	{
 		// Handle the scale in/out effect
 		overScaleCurrent = Mathf.SmoothDamp(overScaleCurrent, overScaleTarget, ref scaleVelocity, setup.overScaleTime);
-		// structureAnimator must already exist, so Setup has to run before the first LateUpdate.
-		structureAnimator.transform.localScale = Vector3.one * overScaleCurrent; 
+		// structureAnimator is absent while no structure is shown, and the scale is skipped then.
+		if (structureAnimator != null)
+			structureAnimator.transform.localScale = Vector3.one * overScaleCurrent; 
 
 		if (UIManager.Get().GetState<UIStateGalaxy>() != null)
 		{			
