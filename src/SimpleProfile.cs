@@ -122,7 +122,7 @@ public static class SimpleProfile
         /// </summary>
         public void Pop(string name = null)
         {
-            if(stack.Count==0) return;
+            if(stack.Count<=1) return;
             // The top sample stops before it is removed, and then the parent's self clock resumes.
             currentSample.Stop();
             if(name!=null && currentSample.name != name)
@@ -175,13 +175,16 @@ public static class SimpleProfile
     public static DisposableAutoProfile GetAutoProfile()
     {
         if(!AutoProfileEnabled) return dummyDisposable;
-        DisposableAutoProfile result = null;
-        if(!autoProfiles.TryGetValue(THREAD.Thread.CurrentThread, out result))
+        lock(autoProfiles)
         {
-            result = new DisposableAutoProfile();
-            autoProfiles.Add(THREAD.Thread.CurrentThread,result);
+            DisposableAutoProfile result = null;
+            if(!autoProfiles.TryGetValue(THREAD.Thread.CurrentThread, out result))
+            {
+                result = new DisposableAutoProfile();
+                autoProfiles.Add(THREAD.Thread.CurrentThread,result);
+            }
+            return result;
         }
-        return result;
     }
 
     public static bool AutoProfileEnabled = false;
@@ -195,13 +198,16 @@ public static class SimpleProfile
     {
         get
         {
-            ThreadedProfile profile = null;
-            if(!profiles.TryGetValue(THREAD.Thread.CurrentThread, out profile) )
+            lock(profiles)
             {
-                profile = new ThreadedProfile( THREAD.Thread.CurrentThread.GetHashCode().ToString() );
-                profiles.Add(THREAD.Thread.CurrentThread, profile);
+                ThreadedProfile profile = null;
+                if(!profiles.TryGetValue(THREAD.Thread.CurrentThread, out profile) )
+                {
+                    profile = new ThreadedProfile( THREAD.Thread.CurrentThread.GetHashCode().ToString() );
+                    profiles.Add(THREAD.Thread.CurrentThread, profile);
+                }
+                return profile;
             }
-            return profile;
         }
     }
 
@@ -223,7 +229,8 @@ public static class SimpleProfile
             foreach(ThreadedProfile profile in profiles.Values)
             {
                 profile.stack.Clear();
-                profile.stack.Add(new ProfileSample(string.Empty));
+                profile.currentSample = new ProfileSample(string.Empty);
+                profile.stack.Add(profile.currentSample);
                 foreach(ProfileSample s in profile.samples.Values)
                 {
                     s.Reset();
@@ -234,12 +241,28 @@ public static class SimpleProfile
 
     public static void Push(string name)
     {
-        CurrentProfile.Push(name);
+        lock(profiles) CurrentProfile.Push(name);
     }
 
     public static void Pop(string name = null)
     {
-        CurrentProfile.Pop(name);
+        lock(profiles) CurrentProfile.Pop(name);
+    }
+
+    static List<ThreadedProfile> ProfilesSnapshot()
+    {
+        lock(profiles)
+        {
+            return profiles.Values.ToList();
+        }
+    }
+
+    static List<ProfileSample> SamplesSnapshot(ThreadedProfile profile)
+    {
+        lock(profiles)
+        {
+            return profile.samples.Values.ToList();
+        }
     }
 
     /// <summary>
@@ -255,9 +278,9 @@ public static class SimpleProfile
             Dictionary<string, float> selfTimes = new Dictionary<string, float>();
             Dictionary<string, float> totalTimes = new Dictionary<string, float>();
             Dictionary<string, int> calls = new Dictionary<string, int>();
-            foreach (ThreadedProfile profile in profiles.Values)
+            foreach (ThreadedProfile profile in ProfilesSnapshot())
             {
-                foreach (ProfileSample sample in profile.samples.Values)
+                foreach (ProfileSample sample in SamplesSnapshot(profile))
                 {
                     float selfTime = 0.0f;
                     selfTimes.TryGetValue(sample.name, out selfTime);
@@ -291,10 +314,10 @@ public static class SimpleProfile
         }
         else
         {
-            foreach (ThreadedProfile profile in profiles.Values)
+            foreach (ThreadedProfile profile in ProfilesSnapshot())
             {
                 Debug.Log("\n\nFlushing Thread: " + profile.identifier);
-                List<ProfileSample> samples = (from p in profile.samples.Values
+                List<ProfileSample> samples = (from p in SamplesSnapshot(profile)
                                                orderby p.SelfTime descending
                                                select p).ToList();
 
