@@ -281,9 +281,12 @@ public class StageCinematicVictoryView : Stage
 		if(postFx != null)
 		{
 			// The run length comes from the first active post-FX. If there is none,
-			// cinematicDuration keeps its last value, which starts at 0, so the cinematic would
-			// finish on the next Update.
+			// the default cinematic time is used.
 			cinematicDuration = postFx.defaultPostEffectLength;
+		}
+		else
+		{
+			cinematicDuration = defaultCinematicTime;
 		}
 
 		var fxOverlay = clone.GetComponentsInChildren<RaceSelectionLightFade>();
