@@ -148,6 +148,7 @@ public class StageDiplomacyView : Stage {
 
       //Added rotation, was at least for some CIVs not always default... leading to "spare emperors" which did not bow (since it was rotated 180°)
       emperor = (GameObject)Instantiate(emperorPrefab, emperorContainer.position, emperorContainer.rotation);
+      emperor.name = currentEmperorRace;
       // The listener is added at most once, to the first Animator found, including inactive
       // children.
       Animator emperorAnimatorComponent = emperor.GetComponentsInChildren<Animator>(true).FirstOrDefault();
