@@ -105,7 +105,7 @@ public class StageShipBlueprintView : Stage {
         // Prefills 100 lines so the grid rarely needs new ones at runtime. Widths scale with
         // screen height, e.g. 5 * (2160 / 1080) = 10 at 2160p.
         for (int i = 0; i < 100; i++) {
-            VectorLine line = new VectorLine("gridLine_" + i, new List<Vector2>(), lineTexture, lineWidth * GetLineScale(), LineType.Continuous);
+            VectorLine line = new VectorLine("gridLine_" + i, new List<Vector2>(), lineTexture, lineWidth * GetLineScale(), LineType.Discrete);
             line.Draw();
             line.active = false;
             gridLinePool.Add(line);
@@ -415,7 +415,7 @@ public class StageShipBlueprintView : Stage {
         int index = currentGridLineIdx++;
 
         if (index == gridLinePool.Count) {
-            VectorLine line = new VectorLine("line_" + index, new List<Vector2>(), lineTexture, lineWidth, LineType.Continuous);
+            VectorLine line = new VectorLine("line_" + index, new List<Vector2>(), lineTexture, lineWidth, LineType.Discrete);
             line.Draw();
             line.active = false;
             gridLinePool.Add(line);

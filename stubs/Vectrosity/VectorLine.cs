@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Vectrosity
 {
-	public enum LineType { Continuous }
+	public enum LineType { Continuous, Discrete }
 
 	public class VectorLine
 	{
