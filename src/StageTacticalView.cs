@@ -622,8 +622,8 @@ public partial class StageTacticalView : Stage, IMessageReceiver
 	{
 		++backendTicks;
 
-		BackendTick tick = ticksBuffer[bufferWriteIndex++];
-		bufferWriteIndex %= MAX_SAMPLES;
+		int nextWriteIndex = (bufferWriteIndex + 1) % MAX_SAMPLES;
+		BackendTick tick = ticksBuffer[nextWriteIndex];
 
 		tick.time 		= tickTimeStamp;
 		// Each tick takes ownership of the messages the battlefield queued since the previous
@@ -668,6 +668,8 @@ public partial class StageTacticalView : Stage, IMessageReceiver
 
 			tick.data[o.ID] = elem;
 		}
+
+		bufferWriteIndex = nextWriteIndex;
 	}
 
 	/// <summary>
