@@ -193,14 +193,18 @@ public class StarIcon : MonoBehaviour
 
         for (int i = 0; i < angles.Count - 1; ++i)
         {
-            // Only neighbouring angles after sorting are compared, and the gap between the last
-            // and first angle is not checked. Mathf.DeltaAngle works in degrees, while Atan2
-            // yields radians.
+            // Neighbouring angles after sorting are compared here; the gap between the last
+            // and first angle is checked after the loop. Mathf.DeltaAngle works in degrees, while
+            // Atan2 yields radians.
             float delta = Mathf.DeltaAngle(angles[i], angles[i + 1]);
 
             if (delta < minDelta)
                 minDelta = delta;
         }
+
+        float wrapDelta = angles[0] + 2f * Mathf.PI - angles[angles.Count - 1];
+        if (wrapDelta < minDelta)
+            minDelta = wrapDelta;
 
         minArcLength = minDelta;
         return minDelta;
