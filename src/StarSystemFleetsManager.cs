@@ -1183,6 +1183,9 @@ public class StarSystemFleetsManager : MonoBehaviour, IFleetManagerListener, IMe
 				return;
 			}
 
+			if (focusedFleet == null)
+				return;
+
 			Civilization owner;
 			PathResult result = focusedFleet.VerifyTravel(navTarget, out owner);
 			if (result == PathResult.BlockedByBorder || result == PathResult.BlockedByShips)
