@@ -56,8 +56,10 @@ public class StarVisual : NavNodeVisual
 			revealFX.Reveal();
 
 		if (curvedStarName)
+		{
 			curvedStarName.gameObject.SetActive(true);
-		RefreshCurvedName();
+			RefreshCurvedName();
+		}
 
 		ChangeChildsReveal(true);
 	}
@@ -147,7 +149,8 @@ public class StarVisual : NavNodeVisual
 
 	public void RefreshCurvedName()
 	{
-		curvedStarName.text = StarSource.Name.ToUpper();
+		if (curvedStarName)
+			curvedStarName.text = StarSource.Name.ToUpper();
 	}
 
 	private void CreateCurvedStarName()
