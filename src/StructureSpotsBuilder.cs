@@ -108,6 +108,7 @@ public class StructureSpotsBuilder : MonoBehaviour
 
                     Color color = building.renderer.material.GetColor("_TintColor");
                     color.a = currentAlphaValue;
+                    building.renderer.material.SetColor("_TintColor", color);
                 }
             }
         }
@@ -128,6 +129,7 @@ public class StructureSpotsBuilder : MonoBehaviour
                     {
                         Color color = building.renderer.material.GetColor("_TintColor");
                         color.a = currentAlphaValue;
+                        building.renderer.material.SetColor("_TintColor", color);
                     }
                 }
             }
@@ -189,7 +191,7 @@ public class StructureSpotsBuilder : MonoBehaviour
     }
 
     /// <summary>
-    /// Every structure takes one free spot, drawn by a generator seeded with seed. The same seed
+    /// Each structure takes one free spot while any are left, drawn by a generator seeded with seed. The same seed
     /// and the same free spots give the same layout. Each structure needs at least one category,
     /// because category[0] is read.
     /// </summary>
@@ -216,6 +218,10 @@ public class StructureSpotsBuilder : MonoBehaviour
 
         foreach (StructureData structure in structures)
         {
+            if (spotsList.Count == 0)
+            {
+                break;
+            }
             for (int idxCategory = 0; idxCategory < structure.category.Length; idxCategory++)
             {
                 if (!areas.ContainsKey(structure.category[idxCategory]))
