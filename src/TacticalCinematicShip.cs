@@ -11,6 +11,7 @@ public class TacticalCinematicShip : MonoBehaviour
     public WeaponEffectStep warpEffect = null;
 
     private float timer = 0.0f;
+    private bool fired = false;
     private GameObject warpEffectInstance = null;
 
     public float shakeDuration = 0.6f; // time the shake should take (in seconds)
@@ -47,12 +48,13 @@ public class TacticalCinematicShip : MonoBehaviour
     {
         // The effect fires only once, on the frame the timer first reaches the delay, and later
         // frames do nothing.
-        if (timer < delay)
+        if (!fired)
         {
             timer += Time.deltaTime;
             // after delay show Effect
             if(timer >= delay)
             {
+                fired = true;
                 if(this.warpEffect != null)
                 {
                     var shipVisual = this.GetComponentInChildren<TacticalShipVisual>();
