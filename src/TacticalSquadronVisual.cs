@@ -185,8 +185,8 @@ public class TacticalSquadronVisual : MonoBehaviour
 			float minX = shipVis.gameObject.transform.position.x - shipVis.hullBounds.size.x / 2f;
 			float minZ = shipVis.gameObject.transform.position.z - shipVis.hullBounds.size.z / 2f;
 
-			float maxX = minX + shipVis.hullBounds.size.x / 2f;
-			float maxZ = minZ + shipVis.hullBounds.size.z / 2f;
+			float maxX = minX + shipVis.hullBounds.size.x;
+			float maxZ = minZ + shipVis.hullBounds.size.z;
 
 			if (minX < minDummyX) minDummyX = minX;
 			if (minZ < minDummyZ) minDummyZ = minZ;
