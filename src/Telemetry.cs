@@ -3408,7 +3408,7 @@ public class Telemetry : MonoBehaviour
                         TransferUtility fileTransferUtility = new TransferUtility(amazonS3Client);
 
                         package.StartSend();
-                        fileTransferUtility.BeginUpload(transferUtilityUploadRequest, CallbackWithFilepath, cachedFilePath);
+                        fileTransferUtility.BeginUpload(transferUtilityUploadRequest, CallbackWithFilepath, new KeyValuePair<string, TransferUtility>(cachedFilePath, fileTransferUtility));
                     }
 
                     catch (AmazonS3Exception amazonS3Exception)
@@ -3464,15 +3464,27 @@ public class Telemetry : MonoBehaviour
 
         private void CallbackWithFilepath(IAsyncResult asyncResult)
         {
+            if (asyncResult.AsyncState != null)
+            {
+                try
+                {
+                    ((KeyValuePair<string, TransferUtility>)asyncResult.AsyncState).Value.EndUpload(asyncResult);
+                }
+                catch (Exception ex)
+                {
+                    Client.LogException(ex);
+                    return;
+                }
+            }
             // BeginUpload completes on a worker thread, while Update runs on the main thread. Both
             // touch the package list, so both take this lock.
             lock (packages)
             {
-                // AsyncState carries the local path passed to BeginUpload. That path is how a
-                // completion is matched back to its package.
+                // AsyncState carries the local path passed to BeginUpload, paired with its
+                // transfer utility. That path is how a completion is matched back to its package.
                 if (asyncResult.AsyncState != null && asyncResult.IsCompleted)
                 {
-                    string filePath = (string)asyncResult.AsyncState;
+                    string filePath = ((KeyValuePair<string, TransferUtility>)asyncResult.AsyncState).Key;
                     // The match uses each CachedFile's own output path, but BeginUpload was given
                     // a path rebuilt from the cache directory plus the file name. The two must be
                     // the same string for a completion to be counted.

@@ -1,4 +1,4 @@
-// Stand-in for TransferUtility.BeginUpload, which the AWSSDK.S3 build for net48 lacks: the old begin/callback form over UploadAsync.
+// Stand-in for TransferUtility.BeginUpload and EndUpload, which the AWSSDK.S3 build for net48 lacks: the old begin/callback form over UploadAsync.
 using System;
 using System.Threading.Tasks;
 
@@ -20,6 +20,11 @@ namespace Amazon.S3.Transfer
 				callback?.Invoke(done.Task);
 			});
 			return done.Task;
+		}
+
+		public static void EndUpload(this TransferUtility utility, IAsyncResult asyncResult)
+		{
+			((Task)asyncResult).GetAwaiter().GetResult();
 		}
 	}
 }
