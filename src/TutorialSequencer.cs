@@ -134,9 +134,12 @@ public class TutorialSequencer : MonoBehaviour, IMessageReceiver {
 				}
 				// It could not show now because of the wrong screen or automatic play, so it goes
 				// to the front, ahead of older entries.
+				queuedTutorials.Remove(message);
 				queuedTutorials.Insert(0, message);
 			} else { //else, queue it
-				queuedTutorials.Add(message);
+				if (!queuedTutorials.Contains(message)) {
+					queuedTutorials.Add(message);
+				}
 			}
 		}
 		// false also covers the queued case, so callers only remove from the queue tutorials that
