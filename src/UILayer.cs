@@ -853,6 +853,7 @@ public abstract class UILayer : MonoBehaviour, IUIScreen
 	protected void SetNextNavigateInputKeys(KeyCode[] newNextNavigateInputKeys)
 	{
 		nextValidKeyCode = newNextNavigateInputKeys;
+		allKeys = nextValidKeyCode.Concat(upNavigateKeyCode).Concat(downNavigateKeyCode).Concat(leftNavigateKeyCode).Concat(rightNavigateKeyCode).Distinct().ToArray();
 	}
 
 	public void RegistryInputListener(KeyCode keycode, InputListener.ButtonState buttonState, Action callback)
