@@ -273,9 +273,10 @@ public class UIStateEspionage : UIState
         else if (message is MessageAudienceResponse)
         {
             var response = message as MessageAudienceResponse;
-            // The sender is looked up only among espionage-eligible empires, so an answer from any
-            // other civilization gives null here.
-            var empire = availableTargetEmpres.Find(candidate => candidate.ID == response.audienceMessage.GetSenderID());
+            // The sender is looked up first among espionage-eligible empires, then in the universe
+            // for any other civilization.
+            var empire = availableTargetEmpres.Find(candidate => candidate.ID == response.audienceMessage.GetSenderID())
+                      ?? Client.GetUniverse().GetObject(response.audienceMessage.GetSenderID()) as MajorCivilization;
 
             UnityEngine.Debug.Log(empire.Name + " has answered " + (response.response ? "positively" : "negatively to your audience request"));
 
