@@ -23,6 +23,10 @@ public class UIStateMods : UIState
 
     private PublishedFileId_t m_NewItemPublishedFileID;
 
+    private CallResult<CreateItemResult_t> m_ItemCreatedCallResult;
+
+    private CallResult<SubmitItemUpdateResult_t> m_ItemSubmittedCallResult;
+
     private ModUploadData m_UploadData;
 
     public UIStateMods()
@@ -316,8 +320,8 @@ public class UIStateMods : UIState
     }
 
     /// <summary>
-    /// This only validates and stores the data; the workshop update starts later in OnCreateItem,
-    /// called with the new item's id.
+    /// Validates and stores the data, then asks the workshop for a new item; the workshop update
+    /// starts in OnCreateItem, called with the new item's id.
     /// </summary>
     public void CreateMod(string title, string description, string imagePath, string modPath)
     {
@@ -332,6 +336,12 @@ public class UIStateMods : UIState
         m_UploadData.imagePath = imagePath;
         m_UploadData.modPath = modPath;
 
+        SteamAPICall_t createCall = SteamUGC.CreateItem(SteamUtils.GetAppID(), EWorkshopFileType.k_EWorkshopFileTypeCommunity);
+        if (m_ItemCreatedCallResult == null)
+        {
+            m_ItemCreatedCallResult = CallResult<CreateItemResult_t>.Create((result, ioFailure) => OnCreateItem(result.m_nPublishedFileId));
+        }
+        m_ItemCreatedCallResult.Set(createCall);
     }
 
     public void UpdateMod(ulong publishedID, string title, string description, string imagePath, string modPath)
@@ -374,6 +384,13 @@ public class UIStateMods : UIState
         SteamUGC.SetItemVisibility(handle, ERemoteStoragePublishedFileVisibility.k_ERemoteStoragePublishedFileVisibilityPublic);
         SteamUGC.SetItemPreview(handle, m_UploadData.imagePath);
         SteamUGC.SetItemContent(handle, m_UploadData.modPath);
+
+        SteamAPICall_t submitCall = SteamUGC.SubmitItemUpdate(handle, string.Empty);
+        if (m_ItemSubmittedCallResult == null)
+        {
+            m_ItemSubmittedCallResult = CallResult<SubmitItemUpdateResult_t>.Create((result, ioFailure) => OnItemSubmitted(result));
+        }
+        m_ItemSubmittedCallResult.Set(submitCall);
 
         m_swfModsUpload.SetResult(true, string.Empty);
     }
