@@ -401,7 +401,7 @@ public class UIStatePlanet : UIState
 			// undo the input locks.
 			runningGuidedTutorial = (currentStep == MessageGuidedTutorial.Step.S00_NoTutorial) ? false : true;
 
-			if (!msg.planetControlStatus.planetInputLocked)
+			if (swfPlanet != null && !msg.planetControlStatus.planetInputLocked)
 			{
 				// DEACTIVATE
 				if (string.IsNullOrEmpty(msg.planetControlStatus.planet))
@@ -414,7 +414,7 @@ public class UIStatePlanet : UIState
 					swfPlanet.StartGuidedTutorial(msg);
 				}
 			}
-			else
+			else if (swfPlanet != null)
 			{
 				swfPlanet.DisableGuidedTutorial();
 			}
@@ -439,7 +439,7 @@ public class UIStatePlanet : UIState
 			// The locks are applied after the tutorial calls and overwrite any input state those
 			// calls may have set.
 			swfPlanetBasis.inputDisabled = msg.planetControlStatus.basisInputLocked;
-			swfPlanet.inputDisabled = msg.planetControlStatus.planetInputLocked;
+			if (swfPlanet != null) swfPlanet.inputDisabled = msg.planetControlStatus.planetInputLocked;
 			canEscape = msg.planetControlStatus.scapeAllowed;
 		}
 		else if (message.IsType<MessageOnPlanetBiomeChanged>())
