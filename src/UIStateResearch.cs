@@ -62,15 +62,21 @@ public class UIStateResearch: UIState
                 // While the tutorial focuses tech selection, Escape is ignored until the step goes
                 // back to S00_NoTutorial.
                 canEscape = !(tutorialMessage.focusResearchOnTechSelection); //when show browse techs, we can't go back
-                swfResearch.StartGuidedTutorial(tutorialMessage.focusResearchOnTechSelection);
-                if (!tutorialMessage.focusResearchOnTechSelection)
+                if (swfResearch != null)
                 {
-                    swfResearch.GuidedTutorialEnableDoneButton();
+                    swfResearch.StartGuidedTutorial(tutorialMessage.focusResearchOnTechSelection);
+                    if (!tutorialMessage.focusResearchOnTechSelection)
+                    {
+                        swfResearch.GuidedTutorialEnableDoneButton();
+                    }
                 }
             }
             else
             {
-                swfResearch.DisableGuidedTutotial();
+                if (swfResearch != null)
+                {
+                    swfResearch.DisableGuidedTutotial();
+                }
                 canEscape = true;
             }
         }
