@@ -87,6 +87,7 @@ public class UIWGLoginConfirmPopupLayer : UILayer
 		acceptButtonText.text = acceptButtonLabel;
 		cancelButtonText.text = cancelButtonLabel;
 		backButtonText.text = backButtonLabel;
+		cancelButton.gameObject.SetActive(true);
 		if (onAcceptButtonCallback != null)
 		{
 			this.onAcceptButtonCallback = onAcceptButtonCallback;
