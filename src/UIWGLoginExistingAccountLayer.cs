@@ -350,7 +350,16 @@ public class UIWGLoginExistingAccountLayer : UILayer, IMessageReceiver
 
     private void RequestCaptchaTextureFailed(WWW www)
     {
-        // Because this may be considered irrelevant you just stay here eternally loading textures for captch
+        // A failed request ends the loading state so the reload button can start a new one.
+        captchaRequested = false;
+        if(!IsActive())
+        {
+            return;
+        }
+
+        loadingCaptcha.gameObject.SetActive(false);
+        reloadCaptchaButton.interactable = true;
+        StopLoadingAnimation();
     }
 
     private void RefreshButtonState()
@@ -639,8 +648,8 @@ public class UIWGLoginExistingAccountLayer : UILayer, IMessageReceiver
 
     private void RefreshCaptchaRequest()
     {
-        // This is set first so a reload press during the request returns early, and only a
-        // successful response clears it.
+        // This is set first so a reload press during the request returns early, and the
+        // response, successful or failed, clears it.
         captchaRequested = true;
         captchaInputField.interactable = false;
         captchaImage.gameObject.SetActive(false);
@@ -652,8 +661,8 @@ public class UIWGLoginExistingAccountLayer : UILayer, IMessageReceiver
         // cleared by hand.
         OnPointerExitButton(reloadCaptchaButton);
         bindButton.interactable = false;
-        // RequestCaptchaTextureSuccess ends this animation on layer 1 through
-        // StopLoadingAnimation.
+        // RequestCaptchaTextureSuccess or RequestCaptchaTextureFailed ends this animation on layer 1
+        // through StopLoadingAnimation.
         PlayAnimation("LoadingCaptcha");
 
         DravazaLogin.Instance.RequestCaptchaChallangeAsync(RequestCaptchaTextureSuccess, RequestCaptchaTextureFailed);
