@@ -405,8 +405,8 @@ public class UIWGLoginUnbindAccountLayer : UILayer
 
 	private void RefreshCaptchaRequest()
 	{
-		// Guards against overlapping requests. It is cleared when an image arrives or the layer
-		// exits, and not when the request fails.
+		// Guards against overlapping requests. It is cleared when an image arrives, the request
+		// fails or the layer exits.
 		captchaRequested = true;
 
 		captchaInputField.interactable = false;
@@ -474,6 +474,17 @@ public class UIWGLoginUnbindAccountLayer : UILayer
 	private void RequestCaptchaTextureFailed(WWW www)
 	{
 		Debug.LogWarning(www.error);
+
+		if(!IsActive())
+		{
+			return;
+		}
+
+		captchaRequested = false;
+		loadingCaptcha.gameObject.SetActive(false);
+		reloadCaptchaButton.interactable = true;
+
+		StopLoadingAnimation();
 	}
 
 	public override void OnEnterAction(System.Action action = null)
