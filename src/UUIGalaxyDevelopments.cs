@@ -50,7 +50,10 @@ public class UUIGalaxyDevelopments : MonoBehaviour, ABMManager<VisualDevelopData
         
         VisualDevelopData develop = changedNode.Settlement as VisualDevelopData;
         if (develop == null)
+        {
+            TryToRemove(changedNode);
             return;
+        }
         
         if (!changedNode.IsVisible())
             return;
@@ -98,7 +101,10 @@ public class UUIGalaxyDevelopments : MonoBehaviour, ABMManager<VisualDevelopData
         
         VisualDevelopData develop = changedNode.Settlement as VisualDevelopData;
         if (develop == null)
+        {
+            TryToRemove(changedNode);
             return;
+        }
 
         if( develop.Owner != Client.GetLocalPlayerCivilization() )
             return;
