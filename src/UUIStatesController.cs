@@ -49,6 +49,8 @@ public class UUIStatesController : MonoBehaviour, IMessageReceiver
     {
         // Unsubscribes so the game's close event holds no reference to this destroyed component.
         VelnotoGame.Get().OnMainGameClosed -= OnGameClosed;
+        VelnotoGame.Get().MsgSink.UnregisterObserver<MessageGameStageLoaded>(this);
+        VelnotoGame.Get().MsgSink.UnregisterObserver<MessageGameStageOpened>(this);
     }
 
     public void OnMessage(Message msg)
