@@ -56,7 +56,7 @@ public class ViewportHandler : MonoBehaviour
 
 		finalRect.x = tmpX;
 		// finalRect uses a top-left origin, as the minimap mouse test expects.
-		finalRect.y = Screen.height - tmpY - tmpH;
+		finalRect.y = anchorOnBottom ? Screen.height - tmpY - tmpH : tmpY;
 		finalRect.width = tmpW;
 		finalRect.height = tmpH;
 		
