@@ -770,9 +770,12 @@ public class VisualActionsSequencer : MonoBehaviour, IMessageReceiver
             }
 
            
-            // Combat is tracked even when nothing was shown, such as in automatic play; only the
+            // Combat is tracked only when the combat screen was shown; only the
             // combat screen's close message releases it.
-            listProcessingMessages.Add(PROCESSED_ID_COMBAT, msg);
+            if (!Client.GetLocalPlayer().automaticPlay && (attackerIsPlayer || defenderIsPlayer || localCiv.ID == -1))
+            {
+                listProcessingMessages.Add(PROCESSED_ID_COMBAT, msg);
+            }
         }
         /// ********* REFRESH BORDERS
         if (msg.IsType<MessageRefreshBorders>())
