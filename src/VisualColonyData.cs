@@ -364,6 +364,12 @@ public class VisualColonyData : VisualSettlementData
 		return structures.FirstOrDefault((ColonyStructureType s) => s.key == "structure_planetary_radiation_shield" || s.key == "structure_planetary_flux_shield" || s.key == "structure_planetary_barrier_shield");
 	}
 
+	public override void AddedStructure(ColonyStructureType addedStructure)
+	{
+		base.AddedStructure(addedStructure);
+		this.shieldType = VisualColonyData.GetValidShieldStructure(this.Structures);
+	}
+
 	/// <summary>
 	/// The cached shield is recomputed because the removed structure may have been the shield.
 	/// </summary>

@@ -258,12 +258,13 @@ public class VisualSettlementData
     }
 
     /// <summary>
-    /// Only the list changes here; hasBlocking and orbitalDefenses stay as they were, unlike
-    /// RemoveStructure, which recomputes both.
+    /// Adds to the list and recomputes hasBlocking and orbitalDefenses, like RemoveStructure.
     /// </summary>
     public virtual void AddedStructure(ColonyStructureType addedStructure)
     {
         this.structures.Add(addedStructure);
+        this.hasBlocking = ColonyStructureType.ContainsBlocking(this.structures);
+        this.orbitalDefenses = this.CollectOrbitalDefenses(this.structures);
     }
 
     public virtual void RemoveStructure(ColonyStructureType removedStructure)
