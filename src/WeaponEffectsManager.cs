@@ -418,7 +418,7 @@ public class WeaponEffectsManager : MonoBehaviour, IMessageReceiver
 		public WeaponSlotData(Backend.Fleets.WeaponSlot ws)
 		{
 			this.skipRate = (float)Math.Ceiling(Math.Pow(ws.count + minCount, 2.0f/scaleFactor));
-			this.sumRate = 1.0f/(ws.count/this.skipRate);
+			this.sumRate = ws.count/this.skipRate;
 			this.launchRate = 1.0f - sumRate;
 		}
 	}
