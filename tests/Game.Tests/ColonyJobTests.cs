@@ -378,4 +378,17 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Assert.True((eta == 1) == (population > 1), "ETA " + eta + ", " + population + " citizens at the next turn, food " + food);
 		Assert.Empty(FrontEnd.Errors);
 	}
+
+	// the home planet with two more resources (a set-up in both universes): its planet screen lists each of them
+	[Fact]
+	public void ThePlanetScreenListsEachResourceOfThePlanet()
+	{
+		Galaxy();
+		PlanetaryResourceType[] added = SerializedData<PlanetaryResourceType>.ToArray().Where(r => !Civ.homePlanet.planetaryResources.Keys.Any(k => k.key == r.key)).Take(2).ToArray();
+		PlayerMatch.InBoth(u => { foreach (PlanetaryResourceType r in added) u.GetObject<Planet>(Civ.homePlanet.ID).planetaryResources.Add(r, 1); });
+		string values = (string)FrontEnd.Calls(PlanetScreen(), "UpdateColonyProductionValues").Last()[0];
+		Assert.All(Civ.homePlanet.planetaryResources.Keys, r => Assert.Contains("~PLANETARY_RESOURCE~" + Localization.Get().GetText("UPPER:" + r.name), values));
+		Back();
+		Assert.Empty(FrontEnd.Errors);
+	}
 }
