@@ -245,4 +245,17 @@ public class OptionsJobTests : IClassFixture<FrontEnd>
 		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateOptions && Layer("Confirm Popup Layer") == null));
 		NoErrors();
 	}
+
+	// the content tab's option to keep the zoom while the camera moves, checked: the tab shows it checked when the options
+	// open again, and the galaxy camera reads it among the gameplay settings (GalaxyCamera)
+	[Fact]
+	public void TheKeptZoomOptionShowsCheckedWhenTheOptionsOpenAgain()
+	{
+		Options().OnMaintainZoomDuringCameraMoveClicked(true);
+		FrontEnd.Screen<SWFOptions>().OnBackClicked();
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu));
+		Assert.Contains("FE_MAINTAIN_ZOOM_WHILE_PANNING^True^", (string)FrontEnd.Calls(Options(), "FillContentOptions").Last()[0]);
+		Assert.True(UserSettings.GetSettings(UserSettings.Type.Gameplay).GetBool("MaintainZoomDuringCameraMove", false));
+		NoErrors();
+	}
 }
