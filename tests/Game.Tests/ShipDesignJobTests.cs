@@ -96,6 +96,25 @@ public class ShipDesignJobTests : IClassFixture<FrontEndMatch>
 		Assert.Empty(FrontEnd.Errors);
 	}
 
+	// Return (the confirm key) pressed while a design is edited saves the edit, under the name typed.
+	[Fact]
+	public void ReturnSavesTheEditedDesignUnderTheNameTyped()
+	{
+		lock (FrontEnd.Errors) FrontEnd.Errors.Clear();
+		ShipBlueprint design = Civ.knownBlueprints.First(b => !b.IsObsolete() && b.hull.allowedShipDesign && b.armor != null && b.engine != null);
+		SWFShipBlueprintManagement screen = DesignScreen(design);
+		screen.OnEditBluePrint(design.ID);
+		screen.SetName("Corsair");
+		UnityEngine.EngineHost.SetKey(UnityEngine.KeyCode.Return, true);
+		UnityEngine.EngineHost.RunFrame();
+		UnityEngine.EngineHost.SetKey(UnityEngine.KeyCode.Return, false);
+		FleetJobTests.Until(() => design.IsObsolete(), "the edit is not saved");
+		Assert.Equal(design, Civ.knownBlueprints.Single(b => b.name == "Corsair").blueprintToUpgrade);
+		screen.OnBtnBackClicked();
+		Assert.True(FrontEnd.RunUntil(FrontEnd.InGame), "the design screen stays open, on top: " + FrontEnd.Top.GetType().Name);
+		Assert.Empty(FrontEnd.Errors);
+	}
+
 	[Fact]
 	public void SpecialSystemLearnedOnTheTechTreeIsFittedOnADesign()
 	{
