@@ -228,6 +228,24 @@ public class OptionsJobTests : IClassFixture<FrontEnd>
 		NoErrors();
 	}
 
+	// the captcha's image finds no server: the loading ends and its reload button is offered, and a press asks again
+	[Fact]
+	public void TheSignInFormOffersTheCaptchaAgainWhenItsImageFails()
+	{
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu));
+		FrontEnd.Screen<SWFMainMenu>().onWGNetClicked();
+		((UIStateDravazaNetLogin)FrontEnd.Top).ShowInOptions();
+		GameObject form = Layer("Login Existing Account Layer");
+		GameObject loading = form.transform.Find("Loading Captcha").gameObject;
+		Assert.True(FrontEnd.RunUntil(() => loading.activeSelf));
+		Click(form, "Reload Captcha Button");
+		Assert.True(loading.activeSelf);
+		Assert.True(FrontEnd.RunUntil(() => !loading.activeSelf && form.transform.Find("Reload Captcha Button").GetComponent<Button>().interactable, 5));
+		Click(form, "Skip Registration Button");
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu && Layer("Login Existing Account Layer") == null, 5));
+		NoErrors();
+	}
+
 	[Fact]
 	public void TheOptionsAccountButtonsOpenTheSignInScreen()
 	{
