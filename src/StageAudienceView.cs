@@ -359,7 +359,10 @@ public class StageAudienceView : Stage
         }
 
         // set animation controller default state from input relationshipDiplomaticTone
-        this.audienceCharacterController.SetCurrentDiplomaticTone(relationShip.GetInverseRelationship().GetDiplomaticTone());
+        if (this.audienceCharacterController != null)
+        {
+            this.audienceCharacterController.SetCurrentDiplomaticTone(relationShip.GetInverseRelationship().GetDiplomaticTone());
+        }
 
         // sub state machine
         substateMachine.OnLaunch(relationShip);
@@ -442,7 +445,7 @@ public class StageAudienceView : Stage
         }
 
         string animationName = messageAntaranEventFrontend.GetAudienceEventData().GetAnimationStateName();
-        Animator animator = audienceCharacterController.GetAnimatorController();
+        Animator animator = audienceCharacterController != null ? audienceCharacterController.GetAnimatorController() : null;
         if (animator != null)
         {
             // The animation plays only when layer 0 has a state with that name, so a missing state
@@ -775,7 +778,10 @@ public class StageAudienceView : Stage
         // The inverse relationship gives the target's tone toward the player, which drives the
         // leader's animation mood.
         Relationship.DiplomaticTone tone = GetRelationship().GetInverseRelationship().GetDiplomaticTone();
-        audienceCharacterController.SetCurrentDiplomaticTone(tone);
+        if (audienceCharacterController != null)
+        {
+            audienceCharacterController.SetCurrentDiplomaticTone(tone);
+        }
 
         if (message.GetForcedCloseAudienceView())
         {
