@@ -324,6 +324,23 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Back();
 	}
 
+	// The guided tutorial's last message (GuidedTutorial, as it ends: a default one that lifts its locks) while a free
+	// planet's screen is up: the screen takes it and stays open.
+	[Fact]
+	public void TutorialEndingOverAFreePlanetsScreenIsTaken()
+	{
+		Galaxy();
+		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.Colony == null && !p.IsAsteroidField() && !p.IsAntaranRelic() && p.WasExploredBy(Civ) && GameStage.Ref.GetStage<StageGalaxyView>().planets.ContainsKey(p.ID))
+			.OrderBy(p => (p.GetStar().position - Civ.homeStar.position).Length()).First();
+		FrontEnd.NewsPlayed(FrontEnd.Answer);
+		Enter(planet);
+		FrontEnd.Open<SWFUncolonizedPlanet>(() => FrontEnd.Top is UIStatePlanet);
+		VelnotoGame.Get().DispatchMessage(new MessageGuidedTutorial());
+		Assert.IsType<UIStatePlanet>(FrontEnd.Top);
+		Back();
+		Assert.Empty(FrontEnd.Errors);
+	}
+
 	[Fact]
 	public void ColonyShipSettlesAFreePlanetFromItsScreen()
 	{
