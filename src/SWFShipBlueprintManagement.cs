@@ -2945,7 +2945,7 @@ public class SWFShipBlueprintManagement : SWFMovie
                 {
                     // CONFIRM saves under the working copy's name, as an edit of the selected
                     // blueprint.
-                    OnSaveBluePrint(bpTemp.GetName(true), bpTemp != null);
+                    OnSaveBluePrint(bpTemp.GetName(true), true);
                 }
             }
             else

@@ -56,10 +56,8 @@ public class StarVisual : NavNodeVisual
 			revealFX.Reveal();
 
 		if (curvedStarName)
-		{
 			curvedStarName.gameObject.SetActive(true);
-			RefreshCurvedName();
-		}
+		RefreshCurvedName();
 
 		ChangeChildsReveal(true);
 	}

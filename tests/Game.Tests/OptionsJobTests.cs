@@ -147,6 +147,15 @@ public class OptionsJobTests : IClassFixture<FrontEnd>
 		return layer.transform.Find(child).GetComponent<Text>().text;
 	}
 
+	// From the main menu, the player opens the account screen and its sign-in form.
+	static GameObject OpenSignInForm()
+	{
+		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu));
+		FrontEnd.Screen<SWFMainMenu>().onWGNetClicked();
+		((UIStateDravazaNetLogin)FrontEnd.Top).ShowInOptions();
+		return Layer("Login Existing Account Layer");
+	}
+
 	// The player clicks a button once it is offered.
 	static void Click(GameObject layer, string button)
 	{
@@ -192,10 +201,7 @@ public class OptionsJobTests : IClassFixture<FrontEnd>
 	[Fact]
 	public void TheSignInScreenListsTheRegionsAndTakesANewAccount()
 	{
-		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu));
-		FrontEnd.Screen<SWFMainMenu>().onWGNetClicked();
-		((UIStateDravazaNetLogin)FrontEnd.Top).ShowInOptions();
-		GameObject form = Layer("Login Existing Account Layer");
+		GameObject form = OpenSignInForm();
 
 		// the region button lists the regions (Europe, Russia, North America, Asia); back closes the list
 		Click(form, "Region Button");
@@ -232,10 +238,7 @@ public class OptionsJobTests : IClassFixture<FrontEnd>
 	[Fact]
 	public void TheSignInFormOffersTheCaptchaAgainWhenItsImageFails()
 	{
-		Assert.True(FrontEnd.RunUntil(() => FrontEnd.Top is UIStateMainMenu));
-		FrontEnd.Screen<SWFMainMenu>().onWGNetClicked();
-		((UIStateDravazaNetLogin)FrontEnd.Top).ShowInOptions();
-		GameObject form = Layer("Login Existing Account Layer");
+		GameObject form = OpenSignInForm();
 		GameObject loading = form.transform.Find("Loading Captcha").gameObject;
 		Assert.True(FrontEnd.RunUntil(() => loading.activeSelf));
 		Click(form, "Reload Captcha Button");
