@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Backend;
 using GameCore;
-using LZ4s;
+using LZ4ps;
 using ProtoBuf;
 using Avro;
 using Avro.Specific;

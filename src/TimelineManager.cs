@@ -7,7 +7,7 @@ using System.Linq;
 
 using UnityEngine;
 
-using LZ4s;
+using LZ4ps;
 using Backend.Core;
 using Backend.MatchSetup;
 using Backend.Civilizations;
