@@ -1618,7 +1618,7 @@ public class AudienceCharacterController : MonoBehaviour
 		// decoded as compressed VORBIS.
 		if(url.LastIndexOf(audioExtension) != -1)
 		{
-			audiotype = AudioType.VORBIS;
+			audiotype = AudioType.OGGVORBIS;
 		}
 		else if(url.LastIndexOf(".wav") != -1)
 		{
@@ -1646,7 +1646,7 @@ public class AudienceCharacterController : MonoBehaviour
 				yield break;
 			}
 
-			audiotype = AudioType.VORBIS;
+			audiotype = AudioType.OGGVORBIS;
 
 			audioClip = www.GetAudioClipCompressed(false, audiotype);
 

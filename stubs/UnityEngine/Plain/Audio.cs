@@ -5,7 +5,7 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-	public enum AudioType { WAV = 20, OGGVORBIS = 14, VORBIS = OGGVORBIS }
+	public enum AudioType { WAV = 20, OGGVORBIS = 14 }
 
 	public enum AudioDataLoadState { Unloaded, Loaded }
 
