@@ -27,7 +27,7 @@ public class FindCenter : MonoBehaviour {
         Bounds bigBounds = rends[0].bounds;
 
         foreach (Renderer rend in rends) 
-        bigBounds = bigBounds.GrowBounds(rend.bounds);
+        bigBounds.Encapsulate(rend.bounds);
 
         Vector3 Center = bigBounds.center;
 

@@ -29,14 +29,6 @@ namespace UnityEngine
 			Encapsulate(bounds.center + bounds.extents);
 		}
 
-		// Not an engine member; the game calls it: these bounds grown to hold the other ones.
-		public Bounds GrowBounds(Bounds other)
-		{
-			Bounds grown = this;
-			grown.Encapsulate(other);
-			return grown;
-		}
-
 		public override string ToString() { return string.Format("Center: {0}, Extents: {1}", center, extents); }
 	}
 }
