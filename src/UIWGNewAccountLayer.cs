@@ -1041,15 +1041,13 @@ public class UIWGNewAccountLayer : UILayer, IMessageReceiver
             errorOnType = true;
         }
 
-        // The limits here are written as the literals 3 and 6, not as nickNameMinLength and
-        // passwordMinLength, so changing those constants does not change these checks.
-        if (nickNameTyped != string.Empty && nickNameTyped.Length < 3)
+        if (nickNameTyped != string.Empty && nickNameTyped.Length < nickNameMinLength)
         {
             OnNicknameMinLengthError ();
             errorOnType = true;
         }
 
-        if (passwordTyped != string.Empty && passwordTyped.Length<6)
+        if (passwordTyped != string.Empty && passwordTyped.Length<passwordMinLength)
         {
             OnPasswordMinLengthErrorMessage ();
             errorOnType = true;
