@@ -82,7 +82,7 @@ public class UnconnectLine : MonoBehaviour
 			{
 				// Each pair owns 6 triangle indexes (2 triangles); copying them from index makes
 				// that quad drawn.
-				int num = i * 6;
+				int num = i * kIdxQuadSize;
 				this.actives[num] = this.index[num];
 				this.actives[num + 1] = this.index[num + 1];
 				this.actives[num + 2] = this.index[num + 2];
@@ -117,7 +117,7 @@ public class UnconnectLine : MonoBehaviour
 			}
 			if (i != this.pairs.Count)
 			{
-				int num = i * 6;
+				int num = i * kIdxQuadSize;
 				// Setting all six indexes to 0 collapses both triangles onto vertex 0, which hides
 				// the quad without changing the array length.
 				this.actives[num] = 0;
@@ -165,7 +165,7 @@ public class UnconnectLine : MonoBehaviour
 			dst = color;
 		}
 		// Vertices 0 and 1 of each quad are at the source and 2 and 3 at the destination.
-		int num = 4 * i;
+		int num = kQuadSize * i;
 		this.colors[num] = src;
 		this.colors[num + 1] = src;
 		this.colors[num + 2] = dst;
@@ -175,16 +175,16 @@ public class UnconnectLine : MonoBehaviour
 
 	public void Build(List<ConnectionPair> pairs)
 	{
-		int num = 4 * pairs.Count;
+		int num = kQuadSize * pairs.Count;
 		Vector3[] array = new Vector3[num];
 		this.colors = new Color[num];
 		Vector2[] array2 = new Vector2[num];
-		this.index = new int[6 * pairs.Count];
-		this.actives = new int[6 * pairs.Count];
+		this.index = new int[kIdxQuadSize * pairs.Count];
+		this.actives = new int[kIdxQuadSize * pairs.Count];
 		int i = 0;
 		while (i < array.Length)
 		{
-			int num2 = i / 4;
+			int num2 = i / kQuadSize;
 			UnconnectLine.ConnectionPair connectionPair = pairs[num2];
 			Vector3 vector = Utils.Vec3ToInvVector3(connectionPair.dst.Position) * Backend.Core.Universe.scale;
 			Vector3 vector2 = Utils.Vec3ToInvVector3(connectionPair.src.Position) * Backend.Core.Universe.scale;
@@ -223,7 +223,7 @@ public class UnconnectLine : MonoBehaviour
 			array[i + 3] = vector - vector3;
 			array2[i + 3] = new Vector2(0.5f, this.texRepeat) + vector4;
 			this.colors[i + 3] = Color.white;
-			i += 4;
+			i += kQuadSize;
 		}
 		int num4 = 0;
 		i = 0;
@@ -235,8 +235,8 @@ public class UnconnectLine : MonoBehaviour
 			this.index[i + 3] = 2 + num4;
 			this.index[i + 4] = 3 + num4;
 			this.index[i + 5] = 1 + num4;
-			num4 += 4;
-			i += 6;
+			num4 += kQuadSize;
+			i += kIdxQuadSize;
 		}
 		this.lines.vertices = array;
 		this.lines.uv = array2;

@@ -216,7 +216,7 @@ namespace AI {
 				from p in planner.player.blackboard.PlanetsToColonize
 				where p.rating > 0f
 				select p
-			) && num2 <= 3) {
+			) && num2 <= MAX_COLONY_SHIPS) {
 				// The baseline is the average rating over every known planet, not just the
 				// candidates. Average() throws if the civilization knows no planets.
 				float single2 = (
@@ -283,9 +283,9 @@ namespace AI {
 						where p.Value != null && p.Value.Item != null && p.Value.Item is ShipBlueprint && (p.Value.Item as ShipBlueprint).hull != null && (p.Value.Item as ShipBlueprint).hull == colonyShipBlueprint.hull
 						select p
 					);
-					// The cap of 3 matches the entry condition above. Between them they keep
+					// The cap matches the entry condition above. Between them they keep
 					// existing and queued colony ships near MAX_COLONY_SHIPS.
-					if (num2 >= 3) {
+					if (num2 >= MAX_COLONY_SHIPS) {
 						break;
 					}
 				}
@@ -411,8 +411,8 @@ namespace AI {
 				where !c.IsDeleted()
 				select c) {
 				// A colony is a migration target only if its population is below both a third of
-				// its maximum and the fixed 3, and it is not already listed.
-				if (colony.Population >= colony.MaxPopulation / 3 || colony.Population >= 3 || Enumerable.FirstOrDefault<ColonyEntry>(
+				// its maximum and MINIMUM_POP_SUSTENTABILITY, and it is not already listed.
+				if (colony.Population >= colony.MaxPopulation / 3 || colony.Population >= MINIMUM_POP_SUSTENTABILITY || Enumerable.FirstOrDefault<ColonyEntry>(
 					from k in planner.player.blackboard.ColoniesToMigrate.Keys
 					where k.colony == colony
 					select k) != null) {

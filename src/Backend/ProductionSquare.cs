@@ -80,7 +80,7 @@ namespace Backend
             // Values outside 0 to 5 are ignored, not clamped. Fractions are truncated, so 3.9 is
             // stored as 3.
             set {
-               if (value >= 0f && value <= 5f)
+               if (value >= 0f && value <= MAX_SQUARE_OUTPUT)
                {
                   this.output = (int)value;
                }

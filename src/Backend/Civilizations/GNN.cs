@@ -33,12 +33,11 @@ namespace Backend.Civilizations
 		public HashSet<string> triggeredEventsOnce = new HashSet<string>();
 
 		/// <summary>
-		/// Only the four milestone counts 3, 5, 8 and 13 match; these repeat the constants above,
-		/// so changing one means changing both.
+		/// Only the four milestone counts 3, 5, 8 and 13 match.
 		/// </summary>
 		public bool HasAchievementFor(int colonies)
 		{
-			return colonies == 3 || colonies == 5 || colonies == 8 || colonies == 13;
+			return colonies == coloniesAchievement1Count || colonies == coloniesAchievement2Count || colonies == coloniesAchievement3Count || colonies == coloniesAchievement4Count;
 		}
 
 		/// <summary>
@@ -49,16 +48,16 @@ namespace Backend.Civilizations
 			bool result = false;
 			switch (colonies)
 			{
-			case 3:
+			case coloniesAchievement1Count:
 				result = coloniesAchievement1;
 				break;
-			case 5:
+			case coloniesAchievement2Count:
 				result = coloniesAchievement2;
 				break;
-			case 8:
+			case coloniesAchievement3Count:
 				result = coloniesAchievement3;
 				break;
-			case 13:
+			case coloniesAchievement4Count:
 				result = coloniesAchievement4;
 				break;
 			}
@@ -73,16 +72,16 @@ namespace Backend.Civilizations
 		{
 			switch (colonies)
 			{
-			case 3:
+			case coloniesAchievement1Count:
 				coloniesAchievement1 = true;
 				break;
-			case 5:
+			case coloniesAchievement2Count:
 				coloniesAchievement2 = true;
 				break;
-			case 8:
+			case coloniesAchievement3Count:
 				coloniesAchievement3 = true;
 				break;
-			case 13:
+			case coloniesAchievement4Count:
 				coloniesAchievement4 = true;
 				break;
 			}
