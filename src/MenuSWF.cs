@@ -89,7 +89,7 @@ public class SWFTechTree : SWFMovie
 
     // public interface
 
-    public SWFTechTree(string swfPath) : base(swfPath, Scaleform.ScaleModeType.CENTER)
+    public SWFTechTree(string swfPath) : base(swfPath, Scaleform.ScaleModeType.SM_NoScale)
     {
     }
 
@@ -727,7 +727,7 @@ public class SWFPopupRenameSystem : SWFMovie
     float timer = 0;
     public Backend.Galaxy.Planet planetData;
 
-    public SWFPopupRenameSystem(string swfPath) : base(swfPath, Scaleform.ScaleModeType.CENTER)
+    public SWFPopupRenameSystem(string swfPath) : base(swfPath, Scaleform.ScaleModeType.SM_NoScale)
     {
         // The high priority and always-on-top flag keep the popup above the other screens.
         Priority = 9999;

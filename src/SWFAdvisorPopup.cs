@@ -56,7 +56,7 @@ public class SWFAdvisorPopup : SWFMovie
 
         // Input is read only while the popup is visible, accepts mouse events, and it is a human
         // player's turn. A handled event is marked so other handlers skip it.
-        if (AcceptMouseEvents() != SWFMouseButton.None && Visible && VelnotoGame.Get().IsHumanPlayersTurn)
+        if (AcceptMouseEvents() != SWFMouseButton.NONE && Visible && VelnotoGame.Get().IsHumanPlayersTurn)
         {
             if (GameInput.Get().OnUCPEvent("SWFAdvisorPopup::OnUpdate")) {
                 GameInput.Get().setUCPEventHandled();

@@ -5,7 +5,7 @@ public class SWFBackButton : SWFMovie {
   public delegate void DelegateCallback();
   public DelegateCallback onButtonCallback;
 
-  public SWFBackButton(string swfPath) : base(swfPath, ScaleModeType.SWF_SHOW_ALL) {
+  public SWFBackButton(string swfPath) : base(swfPath, ScaleModeType.SM_ShowAll) {
     AlwaysOnTop = true;
   }
 
@@ -30,7 +30,7 @@ public class SWFBackButton : SWFMovie {
     base.OnUpdate();
 
     // Input is handled only while the movie accepts mouse events.
-    if (AcceptMouseEvents() != SWFMouseButton.SWF_MOUSE_BUTTON_NONE) {
+    if (AcceptMouseEvents() != SWFMouseButton.NONE) {
 
       // During cinematics the button works whatever the turn or visibility. Everywhere else it
       // must be visible and it must be the human player's turn.

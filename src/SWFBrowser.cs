@@ -18,7 +18,7 @@ public class SWFBrowser : SWFMovie
     float autoRefreshTimer = 10f;
 
     public SWFBrowser(string swfPath)
-		: base(swfPath, Scaleform.ScaleModeType.SHOW_ALL)
+		: base(swfPath, Scaleform.ScaleModeType.SM_ShowAll)
     {
     }
 

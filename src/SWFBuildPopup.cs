@@ -71,7 +71,7 @@ public class SWFBuildPopup : SWFMovie
 
 	public override SWFMouseButton AcceptMouseEvents()
 	{
-		return SWFMouseButton.RightButton;
+		return SWFMouseButton.RIGHT;
 	}
 
 	/// <summary>
@@ -1091,7 +1091,7 @@ public class SWFBuildPopup : SWFMovie
 		base.OnUpdate();
 		// Right-click closes the popup when it is visible, it is the human's turn, and the UCP
 		// event is available. The event is then marked handled.
-		if( AcceptMouseEvents() != SWFMouseButton.NoneButton )
+		if( AcceptMouseEvents() != SWFMouseButton.NONE )
 		{
 			if( !Visible || !VelnotoGame.Get().IsHumanPlayersTurn || !GameInput.Get().OnUCPEvent( "SWFBuildPopup::FSM()" ) )
 				return;

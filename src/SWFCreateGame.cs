@@ -22,7 +22,7 @@ public class SWFCreateGame : SWFMovie
 
     private int maxPlayers;
 
-    public SWFCreateGame(string swfPath) : base(swfPath, ScaleModeType.SHOW_ALL)
+    public SWFCreateGame(string swfPath) : base(swfPath, ScaleModeType.SM_ShowAll)
     {
     }
 

@@ -9,7 +9,7 @@ using Backend.Core;
 /// </summary>
 public class SWFCredits : SWFMovie
 {
-    public SWFCredits(string swfPath) : base(swfPath, Scaleform.ScaleModeType.SHOW_ALL)
+    public SWFCredits(string swfPath) : base(swfPath, Scaleform.ScaleModeType.SM_ShowAll)
     {
     }
 

@@ -20,7 +20,7 @@ public class SWFCustomRacePopup : SWFMovie
     private bool isMatchSetup;
 
 
-    public SWFCustomRacePopup(string swfPath) : base(swfPath, Scaleform.ScaleModeType.SHOW_ALL)
+    public SWFCustomRacePopup(string swfPath) : base(swfPath, Scaleform.ScaleModeType.SM_ShowAll)
     {
         this.AlwaysOnTop = true;
     }

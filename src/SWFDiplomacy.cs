@@ -920,7 +920,7 @@ public class SWFDiplomacy : SWFMovie
 	{
 		base.OnUpdate();
 		// The advance action repeats a click on the last race shown as a model.
-		if (AcceptMouseEvents() != SWFMouseButton.MOUSE_BUTTON_NONE && GameInput.Get().GetNavigationActionDown("ADVANCE"))
+		if (AcceptMouseEvents() != SWFMouseButton.NONE && GameInput.Get().GetNavigationActionDown("ADVANCE"))
 		{
 			OnCivButtonClicked(selectedRaceKey);
 		}

@@ -76,7 +76,7 @@ public class SWFEmpireBottomBar : SWFMovie
 		// Denying all mouse events during the guided tutorial also blocks the controller and
 		// keyboard paths in OnUpdate, which test AcceptMouseEvents.
 		if (runningGuidedTutorial)
-			return SWFMouseButton.SMB_DenyAll;
+			return SWFMouseButton.NONE;
 		return base.AcceptMouseEvents();
 	}
 
@@ -295,7 +295,7 @@ public class SWFEmpireBottomBar : SWFMovie
 		// state is an actionable type, mouse input is accepted and neither input flag nor the
 		// guided tutorial blocks the next turn.
 		if (VelnotoGame.Get().CanPassTurn(false))  
-		if (CheckAsValidButtonState(State) && AcceptMouseEvents() != SWFMouseButton.SMB_None && AcceptMouseEvents() != SWFMouseButton.SMB_DenyAll && IsNextTurnAvailable())
+		if (CheckAsValidButtonState(State) && AcceptMouseEvents() != SWFMouseButton.NONE && AcceptMouseEvents() != SWFMouseButton.NONE && IsNextTurnAvailable())
 		{
 			if (GameInput.Get().GetActionDown(GameInput.StrategyActions.PASS_TURN) || GameInput.Get().OnMiddleClick())
 				OnBtnNextTurnClick(State);
@@ -303,7 +303,7 @@ public class SWFEmpireBottomBar : SWFMovie
 
 		// Controller navigation below is ignored while mouse events are denied, which includes the
 		// whole guided tutorial, or while input is disabled.
-		if (AcceptMouseEvents() == SWFMouseButton.SMB_None || AcceptMouseEvents() == SWFMouseButton.SMB_DenyAll || inputDisabled)
+		if (AcceptMouseEvents() == SWFMouseButton.NONE || AcceptMouseEvents() == SWFMouseButton.NONE || inputDisabled)
 			return;
 
 		if (GameInput.Get ().GetNavigationActionDown ("ADVANCE"))

@@ -1134,7 +1134,7 @@ public partial class SWFEmpireManagement : SWFMovie
 		// The back action is handled only while the screen is visible, takes mouse events and it
 		// is a human player's turn; the event is marked handled so other screens do not also act
 		// on it.
-		if (this.AcceptMouseEvents() != SWFMouseButton.None && base.Visible && VelnotoGame.Get().IsHumanPlayersTurn && GameInput.Get().OnUCPEvent("SWFEmpireManagement::OnUpdate"))
+		if (this.AcceptMouseEvents() != SWFMouseButton.NONE && base.Visible && VelnotoGame.Get().IsHumanPlayersTurn && GameInput.Get().OnUCPEvent("SWFEmpireManagement::OnUpdate"))
 		{
 			GameInput.Get().setUCPEventHandled();
 			this.OnBtnBackClicked();

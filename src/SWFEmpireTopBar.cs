@@ -70,7 +70,7 @@ public class SWFEmpireTopBar : SWFMovie
         ALL = 7
     }
 
-    public SWFEmpireTopBar(string swfPath) : base(swfPath, Scaleform.ScaleModeType.EXACT_FIT)
+    public SWFEmpireTopBar(string swfPath) : base(swfPath, Scaleform.ScaleModeType.SM_ExactFit)
     {
     }
 

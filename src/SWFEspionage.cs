@@ -46,11 +46,11 @@ public class SWFEspionage : SWFMovie {
 	private UIStateEspionage currentUIState;
 	public float windowWidth = 420f;
 
-	public SWFEspionage(string swfPath) : base(swfPath, ScaleModeType.PIXELS) {
+	public SWFEspionage(string swfPath) : base(swfPath, ScaleModeType.SM_NoScale) {
 	}
 
 	public override SWFMouseButton AcceptMouseEvents() {
-		return SWFMouseButton.CAPTURE_FOCUS;
+		return SWFMouseButton.ALL;
 	}
 
 	public override void OnAdded(UIState byState) {
@@ -755,7 +755,7 @@ public class SWFEspionage : SWFMovie {
 		// The back input closes the current state only while the screen is shown, captures input
 		// and it is the human player's turn; it is marked handled so no other handler acts on it
 		// too.
-		if (this.AcceptMouseEvents() != SWFMouseButton.PASSTHROUGH && this.Visible && VelnotoGame.Get().IsHumanPlayersTurn
+		if (this.AcceptMouseEvents() != SWFMouseButton.NONE && this.Visible && VelnotoGame.Get().IsHumanPlayersTurn
 			&& GameInput.Get().OnUCPEvent("SWFEspionage::OnUpdate")) {
 				GameInput.Get().setUCPEventHandled();
 				UIManager.Get().GetCurrentState().OnEscape();

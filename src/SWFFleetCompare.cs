@@ -219,7 +219,7 @@ public class SWFFleetCompare : SWFMovie
 	public override SWFMouseButton InterceptsMouseEvents()
 	{
 		// The overlay lets all mouse input pass through.
-		return SWFMouseButton.None;
+		return SWFMouseButton.NONE;
 	}
 
 	void ReportWarning(string msg)

@@ -58,7 +58,7 @@ public class SWFFleetControl : SWFMovie {
     public int[] enabledActions = new int[] { -1, -1, -1, -1, -1, -1, -1 };
     private StageGalaxyView stv;
 
-    public SWFFleetControl(string swfPath): base(swfPath, Scaleform.ScaleModeType.NoBorder_ExactFit) {
+    public SWFFleetControl(string swfPath): base(swfPath, Scaleform.ScaleModeType.SM_NoBorder) {
 		Priority	= 	1;	// Priority 0 by default, takes inputs before other contols
 	}
 	                                  

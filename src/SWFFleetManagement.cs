@@ -344,7 +344,7 @@ public class SWFFleetManagement : SWFMovie
 		base.OnUpdate();
 		// Same escape handling as the other popups. The event is marked handled first, then the
 		// screen closes.
-		if (this.AcceptMouseEvents() != SWFMouseButton.None && base.Visible && VelnotoGame.Get().IsHumanPlayersTurn && GameInput.Get().OnUCPEvent("SWFFleetManagement::OnUpdate"))
+		if (this.AcceptMouseEvents() != SWFMouseButton.NONE && base.Visible && VelnotoGame.Get().IsHumanPlayersTurn && GameInput.Get().OnUCPEvent("SWFFleetManagement::OnUpdate"))
 		{
 			GameInput.Get().setUCPEventHandled();
 			this.OnBtnBackClick();

@@ -90,7 +90,7 @@ public class SWFFleetScrapPopup : SWFMovie
     {
         base.OnUpdate();
         // The confirm key scraps exactly one ship, and only while the movie takes mouse events.
-        if (AcceptMouseEvents() != SWFMouseButton.None)
+        if (AcceptMouseEvents() != SWFMouseButton.NONE)
         {
             if (GameInput.Get().GetNavigationActionDown("CONFIRM"))
                 OnPopupConfirmed(1);

@@ -61,7 +61,7 @@ public class SWFGalaxyIndicators : SWFMovie {
     private List<GameWorldIndicator> indicators = new List<GameWorldIndicator>();
 
     public SWFGalaxyIndicators( string swfPath )
-        : base( swfPath, ScaleModeType.NO_SCALE )
+        : base( swfPath, ScaleModeType.SM_NoScale )
     {
     }
 

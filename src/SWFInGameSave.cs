@@ -174,7 +174,7 @@ public class SWFInGameSave : SWFMovie
     {
         base.OnUpdate();
 
-        if (AcceptMouseEvents() != SWFMouseButton.None && GameInput.Get().GetNavigationActionDown("ADVANCE"))
+        if (AcceptMouseEvents() != SWFMouseButton.NONE && GameInput.Get().GetNavigationActionDown("ADVANCE"))
         {
         }
     }

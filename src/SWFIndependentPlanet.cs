@@ -19,7 +19,7 @@ public class SWFIndependentPlanet : SWFMovie
         base.OnUpdate();
         // Consumes the UCP event before closing, so no other screen acts on the same event. This
         // runs only on the human player's turn while the popup is visible and takes mouse input.
-        if (AcceptMouseEvents() != SWFMouseButton.None && Visible && VelnotoGame.Get().IsHumanPlayersTurn
+        if (AcceptMouseEvents() != SWFMouseButton.NONE && Visible && VelnotoGame.Get().IsHumanPlayersTurn
             && GameInput.Get().OnUCPEvent("SWFIndependentPlanet::OnUpdate"))
         {
             GameInput.Get().setUCPEventHandled();

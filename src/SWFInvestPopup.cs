@@ -6,7 +6,7 @@ using UnityEngine;
 public class SWFInvestPopup : SWFMovie {
 
 	public SWFInvestPopup( string swfPath )
-		: base( swfPath, ScaleModeType.SHOW_ALL )
+		: base( swfPath, ScaleModeType.SM_ShowAll )
 	{
 		// Opens as soon as it is built; FillStockData runs here and again in Open.
 		this.AlwaysOnTop = true;

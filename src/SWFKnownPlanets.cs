@@ -24,7 +24,7 @@ public class SWFKnownPlanets : SWFMovie
 	public bool canEscape = true;
 	public int saveStartId = -1;
 
-	public SWFKnownPlanets(string swfPath) : base(swfPath, Scaleform.ScaleModeType.SHOW_ALL)
+	public SWFKnownPlanets(string swfPath) : base(swfPath, Scaleform.ScaleModeType.SM_ShowAll)
 	{ }
 
 	public void EnableEscape(bool value)

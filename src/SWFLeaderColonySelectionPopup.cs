@@ -26,7 +26,7 @@ public class SWFLeaderColonySelectionPopup : SWFMovie
 	Colony selectedColony;
 	Leader selectedLeader;
 
-	public SWFLeaderColonySelectionPopup(string swfPath) : base(swfPath, ScaleModeType.SHOW_ALL)
+	public SWFLeaderColonySelectionPopup(string swfPath) : base(swfPath, ScaleModeType.SM_ShowAll)
 	{
 		AlwaysOnTop = true;
 	}
@@ -305,7 +305,7 @@ public class SWFLeaderColonySelectionPopup : SWFMovie
 	public override void OnUpdate()
 	{
 		base.OnUpdate();
-		if (AcceptMouseEvents() != SWFMouseButton.none && Visible && VelnotoGame.Get().IsHumanPlayersTurn)
+		if (AcceptMouseEvents() != SWFMouseButton.NONE && Visible && VelnotoGame.Get().IsHumanPlayersTurn)
 		{
 			// The UCP input event acts like Back, but only while visible, accepting mouse input,
 			// and on the human player's turn.

@@ -237,7 +237,7 @@ public class SWFLeaderPopup : SWFMovie
 
         // The end-turn shortcut applies only to a visible hire popup during the human player's
         // turn; it holds the leader rather than hiring or dismissing.
-        if (AcceptMouseEvents() != SWFMouseButton.None && Visible && VelnotoGame.Get().IsHumanPlayersTurn && popupType == LeaderPopupType.NEW_LEADER)
+        if (AcceptMouseEvents() != SWFMouseButton.NONE && Visible && VelnotoGame.Get().IsHumanPlayersTurn && popupType == LeaderPopupType.NEW_LEADER)
         {
             if (GameInput.Get().OnUCPEvent("SWFLeaderPopup::OnUpdate"))
             {

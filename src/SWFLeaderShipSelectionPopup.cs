@@ -29,7 +29,7 @@ public class SWFLeaderShipSelectionPopup : SWFMovie
 	VisualFleet selectedFleet;
 	ShipInfo selectedShip;
 
-	public SWFLeaderShipSelectionPopup(string swfPath) : base(swfPath, ScaleModeType.SHOW_ALL)
+	public SWFLeaderShipSelectionPopup(string swfPath) : base(swfPath, ScaleModeType.SM_ShowAll)
 	{
 		AlwaysOnTop = true;
 	}

@@ -38,7 +38,7 @@ public class SWFLeaders : SWFMovie
 	/// </summary>
 	public SWFLeaders.ILeadersEvents callback;
 
-	public SWFLeaders(string swfPath) : base(swfPath, Scaleform.ScaleModeType.MODE_SHOW_ALL)
+	public SWFLeaders(string swfPath) : base(swfPath, Scaleform.ScaleModeType.SM_ShowAll)
 	{
 	}
 
@@ -444,7 +444,7 @@ public class SWFLeaders : SWFMovie
 	public override void OnUpdate()
 	{
 		base.OnUpdate();
-		if (this.AcceptMouseEvents() != SWFMouseButton.None && base.Visible && VelnotoGame.Get().IsHumanPlayersTurn && GameInput.Get().OnUCPEvent("SWFLeaders::OnUpdate"))
+		if (this.AcceptMouseEvents() != SWFMouseButton.NONE && base.Visible && VelnotoGame.Get().IsHumanPlayersTurn && GameInput.Get().OnUCPEvent("SWFLeaders::OnUpdate"))
 		{
 			GameInput.Get().setUCPEventHandled();
 			this.OnBtnBackClicked();

@@ -22,7 +22,7 @@ public class SWFLocationSelectionPopup : SWFMovie
     private int focusedColonyID = -1;
 
     public SWFLocationSelectionPopup(string swfPath)
-        : base(swfPath, ScaleModeType.SHOW_ALL)
+        : base(swfPath, ScaleModeType.SM_ShowAll)
     {
         AlwaysOnTop = true;
     }
@@ -329,7 +329,7 @@ public class SWFLocationSelectionPopup : SWFMovie
         // The cancel input is handled only while the popup is visible and takes mouse input, and
         // only on a human player's turn; marking it handled keeps other handlers from also
         // reacting.
-        if (this.AcceptMouseEvents() != SWFMouseButton.None && this.Visible)
+        if (this.AcceptMouseEvents() != SWFMouseButton.NONE && this.Visible)
         {
             if (VelnotoGame.Get().IsHumanPlayersTurn && GameInput.Get().OnUCPEvent("SWFLocationSelectionPopup::OnUpdate"))
             {

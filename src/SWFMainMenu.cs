@@ -172,7 +172,7 @@ public class SWFMainMenu : SWFMovie
         base.OnUpdate();
 
         SWFMouseButton mask = AcceptMouseEvents();
-        if (mask != SWFMouseButton.None && GameInput.Get().GetNavigationActionDown("CONFIRM"))
+        if (mask != SWFMouseButton.NONE && GameInput.Get().GetNavigationActionDown("CONFIRM"))
         {
         }
     }

@@ -33,7 +33,7 @@ public class SWFMatchSetup : SWFMovie
     private List<Backend.Galaxy.PlanetDensityPackage> planetaryDensities;
 
     public SWFMatchSetup(string swfPath)
-        : base(swfPath, ScaleModeType.SHOW_ALL)
+        : base(swfPath, ScaleModeType.SM_ShowAll)
     {
     }
 

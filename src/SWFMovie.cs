@@ -599,13 +599,13 @@ public class SWFMovie : Movie, IUIScreen, IMessageDispatcher, IMessageReceiver
     {
         if (GameInput.Get().IsInputDisabled(this))
         {
-            return SWFMouseButton.MOUSE_NONE;
+            return SWFMouseButton.NONE;
         }
 
         UIState cur = UIManager.Get().GetCurrentState();
         if (cur == null)
         {
-            return SWFMouseButton.MOUSE_ALL;
+            return SWFMouseButton.ALL;
         }
 
         // get missing only for allow MouseEvents
@@ -617,22 +617,22 @@ public class SWFMovie : Movie, IUIScreen, IMessageDispatcher, IMessageReceiver
         {
             if (missing.Contains(this))
             {
-                return SWFMouseButton.MOUSE_ALL;
+                return SWFMouseButton.ALL;
             }
             else
             {
-                return SWFMouseButton.MOUSE_NONE;
+                return SWFMouseButton.NONE;
             }
         }
         else
         {
-            return SWFMouseButton.MOUSE_ALL;
+            return SWFMouseButton.ALL;
         }
     }
 
     public override SWFMouseButton InterceptsMouseEvents()
     {
-		return SWFMouseButton.MOUSE_ALL;
+		return SWFMouseButton.ALL;
     }
 
     public void OnShowTooltipCallback(string tooltip, string additionalData)

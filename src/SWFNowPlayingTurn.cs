@@ -8,7 +8,7 @@ using UnityEngine;
 public class SWFNowPlayingTurn : SWFMovie
 {
     public SWFNowPlayingTurn(string swfPath)
-        : base(swfPath, ScaleModeType.SHOW_ALL)
+        : base(swfPath, ScaleModeType.SM_ShowAll)
     {
         // Priority 1 and always-on-top keep the banner drawn over other overlays; it returns None
         // for mouse events so it never blocks clicks.
@@ -18,7 +18,7 @@ public class SWFNowPlayingTurn : SWFMovie
 
     public override SWFMouseButton AcceptMouseEvents()
     {
-        return SWFMouseButton.None;
+        return SWFMouseButton.NONE;
     }
 
     public void RunNewTurnAnimation()

@@ -37,7 +37,7 @@ public class SWFOverPlanetInfo : SWFMovie
 	/// </summary>
 	private string			lastFocusedStructure	= null;
 
-	public SWFOverPlanetInfo(string swfPath) : base(swfPath, ScaleModeType.FULL)
+	public SWFOverPlanetInfo(string swfPath) : base(swfPath, ScaleModeType.SM_ExactFit)
 	{
 		Priority				= 2;
 	}

@@ -33,7 +33,7 @@ public class SWFPathToVictory : SWFMovie
 	private int diplomaticRank = -1;
 	private int antaranRank = -1;
 	
-	public SWFPathToVictory(string swfPath) : base(swfPath, ScaleModeType.SMT_NoScale)
+	public SWFPathToVictory(string swfPath) : base(swfPath, ScaleModeType.SM_NoScale)
 	{
 		OnMatchInitialized();
 	}
@@ -622,7 +622,7 @@ public class SWFPathToVictory : SWFMovie
 	{
 		base.OnUpdate();
 		
-		if(AcceptMouseEvents() != SWFMouseButton.BUTTON_NONE)
+		if(AcceptMouseEvents() != SWFMouseButton.NONE)
 		{
 			// Controller input counts only while the screen is visible and it is a human player's
 			// turn.

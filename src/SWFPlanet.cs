@@ -37,7 +37,7 @@ public class SWFPlanet : SWFMovie
 
     private bool cheatOmniscience = false;
 
-    public SWFPlanet(string swfPath) : base(swfPath, ScaleModeType.SHOW_ALL)
+    public SWFPlanet(string swfPath) : base(swfPath, ScaleModeType.SM_ShowAll)
     {
         Priority = 0;
     }

@@ -40,7 +40,7 @@ public class SWFPlanetBuildingInfo : SWFMovie {
 
     public override SWFMouseButton InterceptsMouseEvents()
     {
-        return (UIManager.Get().GetCurrentState() as UIStateFullPlanet) != null ? SWFMouseButton.None : SWFMouseButton.All;
+        return (UIManager.Get().GetCurrentState() as UIStateFullPlanet) != null ? SWFMouseButton.NONE : SWFMouseButton.ALL;
     }
 
     public override void OnAdded(UIState byState) {
@@ -342,7 +342,7 @@ public class SWFPlanetBuildingInfo : SWFMovie {
 
         // While the popup is open on the human player's turn, a UCP event closes it and is marked
         // handled so no other handler acts on it.
-        if (AcceptMouseEvents() != SWFMouseButton.None && buildingsPopupVisible && VelnotoGame.Get().IsHumanPlayersTurn) {
+        if (AcceptMouseEvents() != SWFMouseButton.NONE && buildingsPopupVisible && VelnotoGame.Get().IsHumanPlayersTurn) {
             if (GameInput.Get().OnUCPEvent("SWFPlanetBuildingInfo::OnUpdate()")) {
                 GameInput.Get().setUCPEventHandled();   
                 OnHideStructureData();

@@ -15,7 +15,7 @@ public class SWFPopup : SWFMovie
 	Dictionary<string, ButtonData> callbackDictionary;
 	
 
-	public SWFPopup(string swfPath) : base(swfPath, ScaleModeType.SMT_NoScale)
+	public SWFPopup(string swfPath) : base(swfPath, ScaleModeType.SM_NoScale)
 	{
 		Priority = 9999;
 		AlwaysOnTop = true;

@@ -12,7 +12,7 @@ public class SWFRaceSelection : SWFMovie
     public string selectedRaceKey = string.Empty;
 
     public SWFRaceSelection(string swfPath)
-        : base(swfPath, ScaleModeType.SHOW_ALL)
+        : base(swfPath, ScaleModeType.SM_ShowAll)
 	{
 	}
 

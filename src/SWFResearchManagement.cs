@@ -33,7 +33,7 @@ public class SWFResearchManagement : SWFMovie
 
 	private List<string> techs = new List<string>();
 
-	public SWFResearchManagement(string swfPath) : base(swfPath, Scaleform.ScaleModeType.MODE_SHOW_ALL)
+	public SWFResearchManagement(string swfPath) : base(swfPath, Scaleform.ScaleModeType.SM_ShowAll)
 	{
 	}
 
@@ -42,7 +42,7 @@ public class SWFResearchManagement : SWFMovie
 	/// </summary>
 	public override SWFMouseButton AcceptMouseEvents()
 	{
-		return SWFMouseButton.Hover;
+		return SWFMouseButton.HOVER;
 	}
 
 	/// <summary>
@@ -348,7 +348,7 @@ public class SWFResearchManagement : SWFMovie
 	public override void OnUpdate()
 	{
 		base.OnUpdate();
-		if (this.AcceptMouseEvents() != SWFMouseButton.None)
+		if (this.AcceptMouseEvents() != SWFMouseButton.NONE)
 		{
 			if (!(UIManager.Get().GetCurrentState() is UIStateTechTree))
 			{

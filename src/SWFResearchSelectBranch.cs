@@ -7,7 +7,7 @@ public class SWFResearchSelectBranch : SWFMovie
     private Technology currentResearch;
 
     public SWFResearchSelectBranch(string swfPath)
-        : base( swfPath, Scaleform.ScaleModeType.SHOW_ALL )
+        : base( swfPath, Scaleform.ScaleModeType.SM_ShowAll )
     {
         // Drawn above other movies so the choice cannot be hidden.
         Priority = 2;

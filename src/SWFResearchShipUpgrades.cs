@@ -9,7 +9,7 @@ using Backend.Civilizations;
 public class SWFResearchShipUpgrades : SWFMovie
 {
     public SWFResearchShipUpgrades(string swfPath)
-        : base( swfPath, Scaleform.ScaleModeType.SHOW_ALL )
+        : base( swfPath, Scaleform.ScaleModeType.SM_ShowAll )
     {
         // Drawn above other movies so the upgrade list cannot be hidden.
         Priority = 2;

@@ -21,7 +21,7 @@ public class SWFSaveLoad : SWFMovie
 	private bool bMultiplayer;
 
 	public SWFSaveLoad(string swfPath)
-		: base(swfPath, (ScaleModeType)1)
+		: base(swfPath, ScaleModeType.SM_ShowAll)
 	{
 	}
 

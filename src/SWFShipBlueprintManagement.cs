@@ -107,7 +107,7 @@ public class SWFShipBlueprintManagement : SWFMovie
     public TacticalSquadron.Profile profile;
 
 	public SWFShipBlueprintManagement(string swfPath)
-		: base(swfPath, Scaleform.ScaleModeType.SHOW_ALL)
+		: base(swfPath, Scaleform.ScaleModeType.SM_ShowAll)
 	{
 		state = VIEW_STATE;
 		FillFacingFactors();

@@ -13,7 +13,7 @@ public class SWFShipStatusWidget : SWFMovie
 
     private StageTacticalView stv;
 
-    public SWFShipStatusWidget(string swfPath) : base(swfPath, ScaleModeType.ExactFit)
+    public SWFShipStatusWidget(string swfPath) : base(swfPath, ScaleModeType.SM_ExactFit)
     {
         this.stv = GameStage.Ref.GetStage<StageTacticalView>();
     }

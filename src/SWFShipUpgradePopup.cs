@@ -22,7 +22,7 @@ public class SWFShipUpgradePopup : SWFMovie
 	private bool selectFleetAfterUpgrade;
 
 	public SWFShipUpgradePopup(string swfPath)
-		: base(swfPath, (ScaleModeType)1)
+		: base(swfPath, ScaleModeType.SM_ShowAll)
 	{
 	}
 

@@ -31,7 +31,7 @@ public class SWFShipsIcons : SWFMovie
    bool dirtyPositions = false;
    
    public SWFShipsIcons(string swfPath)
-      : base(swfPath, ScaleModeType.NO_SCALE)
+      : base(swfPath, ScaleModeType.SM_NoScale)
    {
    }
 
@@ -384,6 +384,6 @@ public class SWFShipsIcons : SWFMovie
 
    public override SWFMouseButton InterceptsMouseEvents()
    {
-      return SWFMouseButton.None;
+      return SWFMouseButton.NONE;
    }
 }

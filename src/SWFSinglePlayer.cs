@@ -370,7 +370,7 @@ public class SWFSinglePlayer : SWFMovie
     {
         base.OnUpdate();
 
-        if (this.AcceptMouseEvents() != SWFMouseButton.None)
+        if (this.AcceptMouseEvents() != SWFMouseButton.NONE)
         {
             if (GameInput.Get().GetNavigationActionDown("CONFIRM"))
             {

@@ -14,7 +14,7 @@ public class SWFSquadronInfo : SWFMovie
 
     private StageTacticalView stv;
 
-    public SWFSquadronInfo(string swfPath) : base(swfPath, ScaleModeType.ShowAll)
+    public SWFSquadronInfo(string swfPath) : base(swfPath, ScaleModeType.SM_ShowAll)
     {
         stv = GameStage.Ref.GetStage<StageTacticalView>();
     }
@@ -49,6 +49,6 @@ public class SWFSquadronInfo : SWFMovie
 
     public override SWFMouseButton InterceptsMouseEvents()
     {
-        return SWFMouseButton.None;
+        return SWFMouseButton.NONE;
     }
 }

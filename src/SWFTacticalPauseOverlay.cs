@@ -1,12 +1,12 @@
 using Scaleform;
 public class SWFTacticalPauseOverlay : SWFMovie
 {
-    public SWFTacticalPauseOverlay(string swfPath) : base(swfPath, ScaleModeType.ExactFit)
+    public SWFTacticalPauseOverlay(string swfPath) : base(swfPath, ScaleModeType.SM_ExactFit)
     {
     }
 
     public override SWFMouseButton AcceptMouseEvents()
     {
-        return SWFMouseButton.None;
+        return SWFMouseButton.NONE;
     }
 }

@@ -13,7 +13,7 @@ public class SWFTacticalSquadronWidget : SWFMovie
 
     public StageTacticalView stv = null;
 
-    public SWFTacticalSquadronWidget(string swfPath) : base(swfPath, ScaleModeType.ShowAll)
+    public SWFTacticalSquadronWidget(string swfPath) : base(swfPath, ScaleModeType.SM_ShowAll)
     {
     }
 
@@ -141,6 +141,6 @@ public class SWFTacticalSquadronWidget : SWFMovie
 
     public override SWFMouseButton InterceptsMouseEvents()
     {
-        return SWFMouseButton.None;
+        return SWFMouseButton.NONE;
     }
 }

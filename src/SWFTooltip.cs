@@ -5,7 +5,7 @@ public class SWFTooltip : SWFMovie
 {
 	bool tooltipVisible;
 	
-	public SWFTooltip (string swfPath) : base (swfPath, Scaleform.ScaleModeType.SCALE_SHOW_ALL)
+	public SWFTooltip (string swfPath) : base (swfPath, Scaleform.ScaleModeType.SM_ShowAll)
 	{
 	}
 	
@@ -61,6 +61,6 @@ public class SWFTooltip : SWFMovie
 	/// </summary>
 	public override SWFMouseButton InterceptsMouseEvents ()
 	{
-		return SWFMouseButton.None;
+		return SWFMouseButton.NONE;
 	}
 }

@@ -13,7 +13,7 @@ public class SWFTreasures : SWFMovie
    StringBuilder  builder = new StringBuilder();
    
    public SWFTreasures(string swfPath)
-      : base(swfPath, ScaleModeType.NO_SCALE)
+      : base(swfPath, ScaleModeType.SM_NoScale)
    {
    }
    

@@ -309,7 +309,7 @@ public class SWFTutorial : SWFMovie
 
     public override SWFMouseButton AcceptMouseEvents()
     {
-        return SWFMouseButton.Left;
+        return SWFMouseButton.LEFT;
     }
 
     public void MarkAdvisorClosed(bool dontShowAgain)
@@ -354,7 +354,7 @@ public class SWFTutorial : SWFMovie
     {
         base.OnUpdate();
 
-        if (AcceptMouseEvents() != SWFMouseButton.None && Visible)
+        if (AcceptMouseEvents() != SWFMouseButton.NONE && Visible)
         {
             bool ucpEvent = VelnotoGame.Get().IsHumanPlayersTurn && GameInput.Get().OnUCPEvent("SWFTutorial::OnUpdate");
             if (ucpEvent || GameInput.Get().GetNavigationActionDown("CONFIRM"))

@@ -30,7 +30,7 @@ public class SWFWidgetGuidedTutorial : SWFMovie, ABMManager<MessageGuidedTutoria
     /// </summary>
     public override SWFMouseButton InterceptsMouseEvents()
     {
-        return SWFMouseButton.None;
+        return SWFMouseButton.NONE;
     }
 
     /// <summary>

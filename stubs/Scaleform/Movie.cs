@@ -42,29 +42,18 @@ namespace Scaleform
 		public virtual bool HasDelayedMethodCalls() { return false; }
 	}
 
-	// Every spelling the game uses; spellings of one meaning share its value.
 	[System.Flags]
 	public enum SWFMouseButton
 	{
-		None = 0, NONE = None, none = None, NoneButton = None, MOUSE_NONE = None, MOUSE_BUTTON_NONE = None, BUTTON_NONE = None,
-		SMB_None = None, SWF_MOUSE_BUTTON_NONE = None, SMB_DenyAll = None, PASSTHROUGH = None,
-		Left = 1, LEFT = Left,
-		RIGHT = 2, RightButton = RIGHT,
+		NONE = 0,
+		LEFT = 1,
+		RIGHT = 2,
 		MIDDLE = 4,
-		Hover = 8,
-		ALL = Left | RIGHT | MIDDLE | Hover, All = ALL, MOUSE_ALL = ALL, CAPTURE_FOCUS = ALL
+		HOVER = 8,
+		ALL = LEFT | RIGHT | MIDDLE | HOVER
 	}
 
-	public enum ScaleModeType
-	{
-		SM_ShowAll, SHOW_ALL = SM_ShowAll, SWF_SHOW_ALL = SM_ShowAll, ShowAll = SM_ShowAll, MODE_SHOW_ALL = SM_ShowAll, SCALE_SHOW_ALL = SM_ShowAll,
-		SM_NoScale, NO_SCALE = SM_NoScale, SMT_NoScale = SM_NoScale,
-		ExactFit, EXACT_FIT = ExactFit,
-		NoBorder_ExactFit,
-		CENTER,
-		FULL,
-		PIXELS
-	}
+	public enum ScaleModeType { SM_NoScale, SM_ShowAll, SM_ExactFit, SM_NoBorder }
 
 	public enum HitTestType { HTT_ShapeOnly }
 
