@@ -260,7 +260,7 @@ public class TooltipGenerator
 	private TooltipData GetTooltipBeamAttack(Backend.Fleets.ShipBlueprint blueprint = null)
 	{
 		TooltipData tooltipData = new TooltipData();
-		float single = blueprint.GetEnergyWeaponChanceToHit(blueprint.GetBeamAttack(), Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_DEFENSE) * (float)100;
+		float single = blueprint.GetEnergyWeaponChanceToHit(blueprint.GetBeamAttack(), Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_DEFENSE) * 100;
 		tooltipData.PushLine(StringEnrichment.Format(StringEnrichment.Get().GetLoc("BEAM_ATT"), (int)single, Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_DEFENSE), string.Empty);
 		return tooltipData;
 	}
@@ -273,7 +273,7 @@ public class TooltipGenerator
 	private TooltipData GetTooltipBeamDefense(Backend.Fleets.ShipBlueprint blueprint = null)
 	{
 		TooltipData tooltipData = new TooltipData();
-		float energyWeaponChanceToHit = blueprint.GetEnergyWeaponChanceToHit(Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_ATTACK, blueprint.GetBeamDefense()) * (float)100;
+		float energyWeaponChanceToHit = blueprint.GetEnergyWeaponChanceToHit(Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_ATTACK, blueprint.GetBeamDefense()) * 100;
 		tooltipData.PushLine(StringEnrichment.Format(StringEnrichment.Get().GetLoc("BEAM_DEF"), (int)energyWeaponChanceToHit, Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_ATTACK), string.Empty);
 		return tooltipData;
 	}
@@ -285,7 +285,7 @@ public class TooltipGenerator
 	private TooltipData GetTooltipMissileDefense(Backend.Fleets.ShipBlueprint blueprint = null)
 	{
 		TooltipData tooltipData = new TooltipData();
-		float missileWeaponChanceToHit = blueprint.GetMissileWeaponChanceToHit(Backend.Fleets.ShipBlueprint.SHIP_DUMMY_MISSILE_ATTACK, blueprint.GetMissileDefense()) * (float)100;
+		float missileWeaponChanceToHit = blueprint.GetMissileWeaponChanceToHit(Backend.Fleets.ShipBlueprint.SHIP_DUMMY_MISSILE_ATTACK, blueprint.GetMissileDefense()) * 100;
 		tooltipData.PushLine(StringEnrichment.Format(StringEnrichment.Get().GetLoc("MISSILE_DEF"), (int)missileWeaponChanceToHit, Backend.Fleets.ShipBlueprint.SHIP_DUMMY_MISSILE_ATTACK), string.Empty);
 		return tooltipData;
 	}
@@ -424,10 +424,10 @@ public class TooltipGenerator
 		// language, so the template decides how many of them it uses.
 		object[] lValue = new object[] { "<b>", StringEnrichment.Get().ToFlashColored(Localization.Format("FE_COLONY_WIDGET_TITLE", localizatedDemonyms.ToArray()), context.Owner.race.color).ToUpper(), "</b>" };
 		tooltipData.PushLine(string.Concat(lValue), string.Empty);
-		// Compares by reference through object casts, so only the exact same civilization instance
-		// counts as the local owner, and any == overload is bypassed. This flag gates the lines
-		// that should be visible only to the owner.
-		bool flag = (object)Backend.Core.Client.GetLocalPlayerCivilization() == (object)context.Owner;
+		// Compares by reference (Civilization has no == overload), so only the exact same
+		// civilization instance counts as the local owner. This flag gates the lines that should
+		// be visible only to the owner.
+		bool flag = Backend.Core.Client.GetLocalPlayerCivilization() == context.Owner;
 		if (context.HasCapitol())
 		{
 			object[] flashIcon = new object[] { StringEnrichment.Get().ToFlashIcon("empire_capitol"), " ", Localization.Get().GetText("COLONY_STRUCTURE_CAPITOL_NAME") };
@@ -473,7 +473,7 @@ public class TooltipGenerator
 		}
 		// A float compared exactly with zero: any event bonus, positive or negative, shows the
 		// line.
-		if (flag && context.GetPopulationGrowthMultiplierBonusFromEvents() != (float)0)
+		if (flag && context.GetPopulationGrowthMultiplierBonusFromEvents() != 0)
 		{
 			object[] text1 = new object[] { StringEnrichment.Get().ToFlashIcon("population_growth"), " ", Localization.Get().GetText("PERK_CATEGORY_POPULATION_GROWTH") };
 			tooltipData.PushLine(string.Concat(text1), string.Empty);
@@ -485,7 +485,7 @@ public class TooltipGenerator
 		}
 		// A plague modifier of exactly 1 means no plague. Any other value, even one above 1, shows
 		// the plague line.
-		if (flag && context.GetPlagueModifier() != (float)1)
+		if (flag && context.GetPlagueModifier() != 1)
 		{
 			object[] text2 = new object[] { StringEnrichment.Get().ToFlashIcon("plague"), " ", Localization.Get().GetText("FE_PLAGUE") };
 			tooltipData.PushLine(string.Concat(text2), string.Empty);
@@ -580,30 +580,30 @@ public class TooltipGenerator
 			}
 			// Perk delta is base × (1 + perk) − base, which is base × perk. For example, a base of
 			// 4 with a perk of 0.25 gives +1.
-			single = ((float)num2 * (1f + (float)occupant.Race.GetRacialPerkValue(empty))) - (float)num2;
-			if (single != (float)0)
+			single = (num2 * (1f + (float)occupant.Race.GetRacialPerkValue(empty))) - num2;
+			if (single != 0)
 			{
-				tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_PERK_MODIFIER"), StringEnrichment.Get().StrColor((single > (float)0 ? "+" : string.Empty) + single, (single < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.NONE)));
+				tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_PERK_MODIFIER"), StringEnrichment.Get().StrColor((single > 0 ? "+" : string.Empty) + single, (single < 0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.NONE)));
 			}
 		}
 		// Base plus perk delta. The gravity, assimilation and strike deltas below are all taken
 		// from this value.
-		float single1 = (float)num2 + single;
-		if (occupant.GetGravityModifier() != (float)1)
+		float single1 = num2 + single;
+		if (occupant.GetGravityModifier() != 1)
 		{
 			// The gravity loss is shown as a negative number. For example, 5 with a gravity
 			// modifier of 0.8 gives -(5 - 4) = -1.
 			float gravityModifier = -(single1 - (single1 * occupant.GetGravityModifier()));
 			tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_GRAVITY_EFFECT"), StringEnrichment.Get().StrColor(gravityModifier.ToString(), StringEnrichment.ColorKey.NEGATIVE));
 		}
-		if (occupant.GetLoyaltyModifier() != (float)1)
+		if (occupant.GetLoyaltyModifier() != 1)
 		{
 			// The assimilation loss is measured after gravity has been applied. For example, 5
 			// with gravity 0.8 and loyalty 0.5 gives -(4 - 2) = -2.
 			float gravityModifier1 = -((single1 * occupant.GetGravityModifier()) - ((single1 * occupant.GetGravityModifier()) * occupant.GetLoyaltyModifier()));
 			tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_ASSIMILATION_EFFECT"), StringEnrichment.Get().StrColor(gravityModifier1.ToString(), StringEnrichment.ColorKey.NEGATIVE));
 		}
-		if (occupant.GetStrikeModifier() != (float)1)
+		if (occupant.GetStrikeModifier() != 1)
 		{
 			// The strike loss is taken from the value before gravity, not chained after the other
 			// two modifiers.
@@ -611,7 +611,7 @@ public class TooltipGenerator
 			tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_ON_STRIKE_EFFECT"), StringEnrichment.Get().StrColor(strikeModifier.ToString(), StringEnrichment.ColorKey.NEGATIVE));
 			// A strike sets the displayed final output to zero, whatever the other lines add up
 			// to.
-			output = (float)0;
+			output = 0;
 		}
 		tooltipData.PopTab();
 		tooltipData.PushEmptyLine();
@@ -631,17 +631,17 @@ public class TooltipGenerator
 		float bASESECURITYRATING = Backend.Settlements.Colony.BASE_SECURITY_RATING;
 		// The base line appears only when the base rating is positive, but the running sum starts
 		// at the base either way.
-		if (Backend.Settlements.Colony.BASE_SECURITY_RATING > (float)0)
+		if (Backend.Settlements.Colony.BASE_SECURITY_RATING > 0)
 		{
-			tooltipData.PushFullLine("FE_BASE_SECURITY", string.Empty, string.Concat(Backend.Settlements.Colony.BASE_SECURITY_RATING * (float)100, "%"));
+			tooltipData.PushFullLine("FE_BASE_SECURITY", string.Empty, string.Concat(Backend.Settlements.Colony.BASE_SECURITY_RATING * 100, "%"));
 		}
 		tooltipData.PushTab();
 		// Structures with a non-zero colony security bonus, sorted ascending, so the smallest
 		// bonuses are listed first. Negative bonuses would still be shown with a "+" prefix.
-		Backend.Settlements.ColonyStructureType[] array = context.structures.Where<Backend.Settlements.ColonyStructureType>((Backend.Settlements.ColonyStructureType structure) => structure.SecurityBonus != (float)0).OrderBy<Backend.Settlements.ColonyStructureType, float>((Backend.Settlements.ColonyStructureType structure) => structure.SecurityBonus).ToArray<Backend.Settlements.ColonyStructureType>();
-		for (int i = 0; i < (int)array.Length; i++)
+		Backend.Settlements.ColonyStructureType[] array = context.structures.Where<Backend.Settlements.ColonyStructureType>((Backend.Settlements.ColonyStructureType structure) => structure.SecurityBonus != 0).OrderBy<Backend.Settlements.ColonyStructureType, float>((Backend.Settlements.ColonyStructureType structure) => structure.SecurityBonus).ToArray<Backend.Settlements.ColonyStructureType>();
+		for (int i = 0; i < array.Length; i++)
 		{
-			tooltipData.PushFullLine(array[i].GetName(), string.Empty, string.Concat("+", (array[i].SecurityBonus * (float)100), "%"));
+			tooltipData.PushFullLine(array[i].GetName(), string.Empty, string.Concat("+", (array[i].SecurityBonus * 100), "%"));
 			bASESECURITYRATING = bASESECURITYRATING + array[i].SecurityBonus;
 		}
 		System.Collections.Generic.List<Backend.Settlements.ColonyStructureType> colonyStructureTypes = new System.Collections.Generic.List<Backend.Settlements.ColonyStructureType>();
@@ -651,13 +651,13 @@ public class TooltipGenerator
 		{
 			colonyStructureTypes.AddRange(
 				from m in colony.structures
-				where m.systemSecurityBonus != (float)0
+				where m.systemSecurityBonus != 0
 				select m);
 		}
 		array = colonyStructureTypes.ToArray();
-		for (int j = 0; j < (int)array.Length; j++)
+		for (int j = 0; j < array.Length; j++)
 		{
-			tooltipData.PushFullLine(array[j].GetName(), string.Empty, string.Concat("+", (array[j].systemSecurityBonus * (float)100), "%"));
+			tooltipData.PushFullLine(array[j].GetName(), string.Empty, string.Concat("+", (array[j].systemSecurityBonus * 100), "%"));
 			bASESECURITYRATING = bASESECURITYRATING + array[j].systemSecurityBonus;
 		}
 		// Assumes the owner is a MajorCivilization; any other owner type gives null here and
@@ -666,7 +666,7 @@ public class TooltipGenerator
 		tooltipData.PushEmptyLine();
 		// The "+" is added only for positive values. Negative values keep their own minus sign
 		// from formatting.
-		tooltipData.PushFullLine("TOOLTIP_IMPERIAL_SECURITY_BONUS", string.Empty, string.Concat((empireSecurity > (float)0 ? "+" : string.Empty), (empireSecurity * (float)100).ToString("0"), "%"));
+		tooltipData.PushFullLine("TOOLTIP_IMPERIAL_SECURITY_BONUS", string.Empty, string.Concat((empireSecurity > 0 ? "+" : string.Empty), (empireSecurity * 100).ToString("0"), "%"));
 		bASESECURITYRATING = bASESECURITYRATING + empireSecurity;
 		tooltipData.PopTab();
 		tooltipData.PushEmptyLine();
@@ -675,7 +675,7 @@ public class TooltipGenerator
 		// 1.
 		int num = 0;
 		float securityRating = context.GetSecurityRating();
-		if (securityRating == (float)0)
+		if (securityRating == 0)
 		{
 			num = 0;
 		}
@@ -701,10 +701,10 @@ public class TooltipGenerator
 		}
 		// The value is scaled to percent and rounded to two decimals, then shown with no decimals.
 		// For example, 0.456 becomes 45.6, which shows as "46".
-		securityRating = (float)System.Math.Round((double)(securityRating * (float)100), 2);
+		securityRating = (float)System.Math.Round((double)(securityRating * 100), 2);
 		// The raw key string is passed in for colouring and is not localized first.
 		string colored = StringEnrichment.Get().ToFlashColored("FE_TOTAL_SECURITY_BONUS", "color_security");
-		string colored1 = StringEnrichment.Get().ToFlashColored(string.Concat(new object[] { (securityRating >= (float)0 ? "+" : string.Empty), securityRating.ToString("0"), "% (", Localization.Get().GetText("UPPER:FE_LEVEL"), " ", num, ")" }), "color_security");
+		string colored1 = StringEnrichment.Get().ToFlashColored(string.Concat(new object[] { (securityRating >= 0 ? "+" : string.Empty), securityRating.ToString("0"), "% (", Localization.Get().GetText("UPPER:FE_LEVEL"), " ", num, ")" }), "color_security");
 		tooltipData.PushFullLine(colored, string.Empty, colored1);
 		return tooltipData;
 	}
@@ -738,8 +738,8 @@ public class TooltipGenerator
 			tooltipDatum.PushFullLine(Localization.Get().GetText("INDUSTRIAL_POLLUTION"), string.Empty, one.ToString("0.##"));
 			// This is computed even when the rate is zero, and then simply comes out as zero. The
 			// check below only hides the line.
-			single = (float)context.Population * Backend.Settlements.Colony.CITIZEN_POLLUTION_RATE * context.GetPollutionMultiplierReduction();
-			if (Backend.Settlements.Colony.CITIZEN_POLLUTION_RATE != (float)0)
+			single = context.Population * Backend.Settlements.Colony.CITIZEN_POLLUTION_RATE * context.GetPollutionMultiplierReduction();
+			if (Backend.Settlements.Colony.CITIZEN_POLLUTION_RATE != 0)
 			{
 				tooltipDatum.PushFullLine(Localization.Get().GetText("POPULATION_POLLUTION"), string.Empty, single.ToString("0.##"));
 			}
@@ -748,7 +748,7 @@ public class TooltipGenerator
 			// and is listed under cleanup instead. For example, a generated 3 with control 0.8
 			// gives -0.6.
 			pollutionControl = (single + one) * (owner.GetPollutionControl() - 1f);
-			if (pollutionControl > (float)0)
+			if (pollutionControl > 0)
 			{
 				tooltipDatum.PushFullLine(Localization.Get().GetText("FE_PERK_MODIFIER"), string.Empty, pollutionControl.ToString("0.##"));
 			}
@@ -756,7 +756,7 @@ public class TooltipGenerator
 			StringEnrichment stringEnrichment = StringEnrichment.Get();
 			// Generation subtotal: a negative perk term is left out here and is counted in the
 			// cleanup subtotal instead.
-			float single1 = one + (single + ((pollutionControl > (float)0 ? pollutionControl : (float)0)));
+			float single1 = one + (single + ((pollutionControl > 0 ? pollutionControl : 0)));
 			str = stringEnrichment.StrColor(single1.ToString("0.##"), StringEnrichment.ColorKey.POLLUTION);
 			tooltipDatum.PushLine(empty, str);
 			tooltipDatum.PushEmptyLine();
@@ -768,14 +768,14 @@ public class TooltipGenerator
 		tooltipDatum.PushTab();
 		// The planet's absorption is negated, so cleanup amounts are shown as negative numbers.
 		float num = -(float)context.ColonizedPlanet.GetPollutionAbsorption();
-		if (pollutionControl < (float)0)
+		if (pollutionControl < 0)
 		{
 			tooltipDatum.PushFullLine(Localization.Get().GetText("FE_PERK_MODIFIER"), string.Empty, pollutionControl.ToString("0.##"));
 		}
 		tooltipDatum.PushFullLine(Localization.Get().GetText("PLANET_CLEANUP"), string.Empty, num.ToString("0.##"));
 		float structuresCleanupPollution = 0f;
-		Backend.Settlements.ColonyStructureType[] array = context.structures.Where<Backend.Settlements.ColonyStructureType>((Backend.Settlements.ColonyStructureType building) => building.pollutionCleaningRate != (float)0).ToArray<Backend.Settlements.ColonyStructureType>();
-		for (int i = 0; i < (int)array.Length; i++)
+		Backend.Settlements.ColonyStructureType[] array = context.structures.Where<Backend.Settlements.ColonyStructureType>((Backend.Settlements.ColonyStructureType building) => building.pollutionCleaningRate != 0).ToArray<Backend.Settlements.ColonyStructureType>();
+		for (int i = 0; i < array.Length; i++)
 		{
 			Backend.Settlements.ColonyStructureType colonyStructureType = array[i];
 			tooltipDatum.PushFullLine(colonyStructureType.GetName(), string.Empty, (-colonyStructureType.pollutionCleaningRate).ToString("0.##"));
@@ -793,21 +793,21 @@ public class TooltipGenerator
 		// Auto cleanup is stored as a positive amount and negated here. The line appears only when
 		// the stored amount is positive.
 		float single3 = -context.autoCleanupPollution;
-		if (single3 < (float)0)
+		if (single3 < 0)
 		{
 			tooltipDatum.PushFullLine(Localization.Get().GetText("FE_AUTO_CLEANUP"), string.Empty, single3.ToString("0.##"));
 		}
 		float num1 = 0f;
 		if (context.HasLeaderBonus(Backend.Leaders.LeaderBonus.TYPE_COLONY_POLLUTION_CLEANUP))
 		{
-			num1 = -context.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_POLLUTION_CLEANUP, (float)0);
+			num1 = -context.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_POLLUTION_CLEANUP, 0);
 			tooltipDatum.PushFullLine(Localization.Get().GetText("LEADER_BONUS_CLEANUP"), string.Empty, num1.ToString("0.##"));
 		}
 		empty = StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("POLLUTION_CLEANUP_SUBTOTAL"), StringEnrichment.ColorKey.POLLUTION);
 		StringEnrichment stringEnrichment1 = StringEnrichment.Get();
 		// The cleanup subtotal includes a negative perk term, so that term appears in exactly one
 		// of the two subtotals.
-		float single4 = num + structuresCleanupPollution + single2 + single3 + num1 + ((pollutionControl < (float)0 ? pollutionControl : (float)0));
+		float single4 = num + structuresCleanupPollution + single2 + single3 + num1 + ((pollutionControl < 0 ? pollutionControl : 0));
 		str = stringEnrichment1.StrColor(single4.ToString("0.##"), StringEnrichment.ColorKey.POLLUTION);
 		tooltipDatum.PushLine(empty, str);
 		tooltipDatum.PopTab();
@@ -815,8 +815,8 @@ public class TooltipGenerator
 		// the same whichever block listed it.
 		float pollution = one + single + pollutionControl;
 		float single5 = num + structuresCleanupPollution + single2 + single3 + num1;
-		float totalPollution = (float)context.ColonizedPlanet.Pollution;
-		float pollutionCapacity = (float)context.ColonizedPlanet.size.pollutionCapacity;
+		float totalPollution = context.ColonizedPlanet.Pollution;
+		float pollutionCapacity = context.ColonizedPlanet.size.pollutionCapacity;
 		tooltipDatum.PushEmptyLine();
 		TooltipData lString = tooltipDatum;
 		empty = StringEnrichment.Get().StrColor(Localization.Get().GetText("PLANET_POLLUTION"), StringEnrichment.ColorKey.POLLUTION);
@@ -849,46 +849,46 @@ public class TooltipGenerator
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(key.description), string.Empty);
 			tooltipDatum.PushEmptyLine();
 			tooltipDatum.PushLine(Localization.Get().GetText("TOOLTIP_SPECIAL_RESOURCE_BONUSES"), string.Empty);
-			if (key.creditsBonus != (float)0)
+			if (key.creditsBonus != 0)
 			{
 				TooltipData lString = tooltipDatum;
 				string empty = string.Concat("  ", StringEnrichment.Get().GetLoc("CREDITS_COLOR_CODE"));
 				// A flat bonus is multiplied by the resource count. For example, 1.5 credits with
 				// 3 units shows 4.5.
-				object[] creditsBonus = new object[] { key.creditsBonus * (float)item };
+				object[] creditsBonus = new object[] { key.creditsBonus * item };
 				lString.PushFullLine(empty, string.Empty, string.Concat(creditsBonus));
 			}
-			if (key.researchBonus != (float)0)
+			if (key.researchBonus != 0)
 			{
 				TooltipData researchBonus = tooltipDatum;
 				string str = string.Concat("  ", StringEnrichment.Get().GetLoc("RESEARCH_COLOR_CODE"));
-				object[] objArray = new object[] { key.researchBonus * (float)item };
+				object[] objArray = new object[] { key.researchBonus * item };
 				researchBonus.PushFullLine(str, string.Empty, string.Concat(objArray));
 			}
-			if (key.moraleBonus != (float)0)
+			if (key.moraleBonus != 0)
 			{
-				tooltipDatum.PushFullLine(string.Concat("  ", StringEnrichment.Get().GetLoc("%morale")), string.Empty, string.Concat((key.moraleBonus * (float)item * (float)100), "%"));
+				tooltipDatum.PushFullLine(string.Concat("  ", StringEnrichment.Get().GetLoc("%morale")), string.Empty, string.Concat((key.moraleBonus * item * 100), "%"));
 			}
-			if (key.productionBonus != (float)0)
+			if (key.productionBonus != 0)
 			{
 				TooltipData lString1 = tooltipDatum;
 				string empty1 = string.Concat("  ", StringEnrichment.Get().GetLoc("PRODUCTION_COLOR_CODE"));
-				object[] productionBonus = new object[] { key.productionBonus * (float)item };
+				object[] productionBonus = new object[] { key.productionBonus * item };
 				lString1.PushFullLine(empty1, string.Empty, string.Concat(productionBonus));
 			}
-			if (key.populationGrowthPercentualBonus != (float)0)
+			if (key.populationGrowthPercentualBonus != 0)
 			{
-				tooltipDatum.PushFullLine(string.Concat("  ", StringEnrichment.Get().GetLoc("POPULATION_GROWTH_COLOR_CODE")), string.Empty, string.Concat((key.populationGrowthPercentualBonus * (float)item * (float)100), "%"));
+				tooltipDatum.PushFullLine(string.Concat("  ", StringEnrichment.Get().GetLoc("POPULATION_GROWTH_COLOR_CODE")), string.Empty, string.Concat((key.populationGrowthPercentualBonus * item * 100), "%"));
 			}
 			// Food is the last bonus. A zero food bonus skips to the next resource, which has the
 			// same effect as letting the loop body end.
-			if (key.foodBonus == (float)0)
+			if (key.foodBonus == 0)
 			{
 				continue;
 			}
 			TooltipData tooltipDatum1 = tooltipDatum;
 			string str1 = string.Concat("  ", StringEnrichment.Get().GetLoc("FOOD_COLOR_CODE"));
-			object[] foodBonus = new object[] { key.foodBonus * (float)item };
+			object[] foodBonus = new object[] { key.foodBonus * item };
 			tooltipDatum1.PushFullLine(str1, string.Empty, string.Concat(foodBonus));
 		}
 		return tooltipDatum;
@@ -915,7 +915,7 @@ public class TooltipGenerator
 	{
 		TooltipData tooltipDatum = new TooltipData();
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(parameters[0].ToString()), string.Empty);
-		for (int i = 1; i < (int)parameters.Length; i++)
+		for (int i = 1; i < parameters.Length; i++)
 		{
 			tooltipDatum.PushEmptyLine();
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(parameters[i].ToString()), string.Empty);
@@ -1030,7 +1030,7 @@ public class TooltipGenerator
 				string[] strArray = current1.hull.icon.Split(chrArray);
 				string empty = string.Empty;
 				string[] strArray1 = strArray;
-				for (int i = 0; i < (int)strArray1.Length; i++)
+				for (int i = 0; i < strArray1.Length; i++)
 				{
 					string text = strArray1[i];
 					if (text.Contains(".png"))
@@ -1081,7 +1081,7 @@ public class TooltipGenerator
 					string[] strArray = baseUnlock.icon.Split(chrArray);
 					string empty = string.Empty;
 					string[] strArray1 = strArray;
-					for (int i = 0; i < (int)strArray1.Length; i++)
+					for (int i = 0; i < strArray1.Length; i++)
 					{
 						string text = strArray1[i];
 						if (text.Contains(".png"))
@@ -1113,17 +1113,17 @@ public class TooltipGenerator
 			{
 				Backend.Research.TechApplication[] unlocks = technology.GetUnlocks(civilization, j, false, false);
 				// An empty branch adds nothing, and no "FE_OR" separator is pushed after it.
-				if ((int)unlocks.Count<Backend.Research.TechApplication>() > 0)
+				if (unlocks.Count<Backend.Research.TechApplication>() > 0)
 				{
 					Backend.Research.TechApplication[] techApplicationArray = unlocks;
-					for (int k = 0; k < (int)techApplicationArray.Length; k++)
+					for (int k = 0; k < techApplicationArray.Length; k++)
 					{
 						Backend.Research.TechApplication techApplication = techApplicationArray[k];
 						char[] chrArray1 = new char[] { '/' };
 						string[] strArray2 = techApplication.icon.Split(chrArray1);
 						string empty1 = string.Empty;
 						string[] strArray3 = strArray2;
-						for (int l = 0; l < (int)strArray3.Length; l++)
+						for (int l = 0; l < strArray3.Length; l++)
 						{
 							string text1 = strArray3[l];
 							if (text1.Contains(".png"))
@@ -1166,14 +1166,14 @@ public class TooltipGenerator
 			// The third argument is true here, while the branched path above passes false for
 			// every branch.
 			Backend.Research.TechApplication[] techApplicationArray1 = technology.GetUnlocks(civilization, selectedBranch, true, false);
-			for (int m = 0; m < (int)techApplicationArray1.Length; m++)
+			for (int m = 0; m < techApplicationArray1.Length; m++)
 			{
 				Backend.Research.TechApplication techApplication1 = techApplicationArray1[m];
 				char[] chrArray2 = new char[] { '/' };
 				string[] strArray4 = techApplication1.icon.Split(chrArray2);
 				string empty2 = string.Empty;
 				string[] strArray5 = strArray4;
-				for (int n = 0; n < (int)strArray5.Length; n++)
+				for (int n = 0; n < strArray5.Length; n++)
 				{
 					string text2 = strArray5[n];
 					if (text2.Contains(".png"))
@@ -1238,7 +1238,7 @@ public class TooltipGenerator
 	private AlternativeTooltipData GetTooltipResearchUnlock(Backend.Civilizations.Civilization civilization, params object[] parameters)
 	{
 		AlternativeTooltipData alternativeTooltipDatum = new AlternativeTooltipData();
-		if (parameters == null || (int)parameters.Length != 3)
+		if (parameters == null || parameters.Length != 3)
 		{
 			// parameters.ToString() prints the array's type name, not its contents.
 			UnityEngine.Debug.LogWarning(string.Concat("Invalid data for researchTooltip ", civilization.Name, " parameters: ") + (parameters == null ? "null" : parameters.ToString()));
@@ -1262,7 +1262,7 @@ public class TooltipGenerator
 				alternativeTooltipDatum.range = shipModuleFromTechApplication.weaponType.weaponRange;
 				// Falloff is shown only when dissipation is enabled and the decay factor is
 				// positive.
-				alternativeTooltipDatum.hasRangeDissipation = (!shipModuleFromTechApplication.weaponType.rangeDissipation ? false : shipModuleFromTechApplication.weaponType.rangeDecayFactor > (float)0);
+				alternativeTooltipDatum.hasRangeDissipation = (!shipModuleFromTechApplication.weaponType.rangeDissipation ? false : shipModuleFromTechApplication.weaponType.rangeDecayFactor > 0);
 				alternativeTooltipDatum.damageDissipation.Add(GetRangeFactor(shipModuleFromTechApplication, 0.33f));
 				alternativeTooltipDatum.damageDissipation.Add(GetRangeFactor(shipModuleFromTechApplication, 0.66f));
 				alternativeTooltipDatum.damageDissipation.Add(GetRangeFactor(shipModuleFromTechApplication, 1f));
@@ -1308,7 +1308,7 @@ public class TooltipGenerator
 		tooltipDatum.PushLine(Localization.Get().GetText("TOOLTIP_TRADEABLE_RESOURCE_STRATEGIC"), string.Empty);
 		tooltipDatum.PushFullLine(string.Empty, Localization.Get().GetText("TOOLTIP_TRADEABLE_RESOURCE_OWN"), Localization.Get().GetText("TOOLTIP_TRADEABLE_RESOURCE_DEALS"));
 		Backend.Galaxy.PlanetaryResourceType[] planetaryResourceTypeArray1 = planetaryResourceTypeArray;
-		for (int i = 0; i < (int)planetaryResourceTypeArray1.Length; i++)
+		for (int i = 0; i < planetaryResourceTypeArray1.Length; i++)
 		{
 			Backend.Galaxy.PlanetaryResourceType planetaryResourceType = planetaryResourceTypeArray1[i];
 			if (planetaryResourceType.isTradeable)
@@ -1374,7 +1374,7 @@ public class TooltipGenerator
 		{
 			foreach (System.Collections.Generic.KeyValuePair<string, float> keyValuePair in dictionary)
 			{
-				string str = (keyValuePair.Value > (float)0 ? "plus" : "minus");
+				string str = (keyValuePair.Value > 0 ? "plus" : "minus");
 				string str1 = StringEnrichment.Get().StrBinding(Localization.Get().GetText(str), new string[0]);
 				tooltipDatum.PushLine(string.Concat(str1, Localization.Get().GetText(keyValuePair.Key)), string.Empty);
 				tooltipDatum.PushSeparator();
@@ -1408,15 +1408,15 @@ public class TooltipGenerator
 		float researchTreatyIncome = civilization.diplomacy.GetResearchTreatyIncome();
 		// The leader bonus is a percentage of the fixed empire research, rounded to two decimals.
 		// For example, 200 × 10 / 100 gives 20.
-		float generalLeaderBonusValue = (float)System.Math.Round((double)((civilization.CalculateFixedEmpireResearchPoints() * civilization.GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_RESEARCH, (float)0)) / (float)100), 2);
+		float generalLeaderBonusValue = (float)System.Math.Round((double)((civilization.CalculateFixedEmpireResearchPoints() * civilization.GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_RESEARCH, 0)) / 100), 2);
 		// Treaty income is added to the total here, because CalculateResearchPoints does not
 		// include it in this sum.
 		float single6 = (float)System.Math.Round((double)(civilization.CalculateResearchPoints() + civilization.diplomacy.GetResearchTreatyIncome()), 2);
-		if (single1 > (float)0)
+		if (single1 > 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_POPULATION"), StringEnrichment.Get().StrColor(single1.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (single != (float)0)
+		if (single != 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_HEIGHTENED_INTELLIGENCE"), StringEnrichment.Get().StrColor(single.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
@@ -1424,11 +1424,11 @@ public class TooltipGenerator
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_BUILDINGS"), StringEnrichment.Get().StrColor(single2.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (single3 > (float)0)
+		if (single3 > 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("DEVELOPMENTS"), StringEnrichment.Get().StrColor(single3.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (single4 > (float)0)
+		if (single4 > 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), StringEnrichment.Get().StrColor(single4.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
@@ -1436,11 +1436,11 @@ public class TooltipGenerator
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("FE_INDEPENDENT_PLANETS_TITLE"), StringEnrichment.Get().StrColor(independentAllies.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (generalLeaderBonusValue > (float)0)
+		if (generalLeaderBonusValue > 0)
 		{
 			tooltipDatum.PushLine(Localization.Get().GetText("GENERAL_STRING_LEADER_BONUS"), StringEnrichment.Get().StrColor(generalLeaderBonusValue.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (researchTreatyIncome > (float)0)
+		if (researchTreatyIncome > 0)
 		{
 			tooltipDatum.PushLine(Localization.Get().GetText("UCP_TOOLTIP_EMPIRE_RESEARCH_TREATIES"), StringEnrichment.Get().StrColor(researchTreatyIncome.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
@@ -1448,7 +1448,7 @@ public class TooltipGenerator
 		tooltipDatum.PushEmptyLine();
 		tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_RESEARCH"), StringEnrichment.ColorKey.RESEARCH), StringEnrichment.Get().StrColor(single6.ToString("0.##"), StringEnrichment.ColorKey.RESEARCH));
 		float futureTechBonus = civilization.GetFutureTechBonus();
-		if (futureTechBonus != (float)0)
+		if (futureTechBonus != 0)
 		{
 			tooltipDatum.PushEmptyLine();
 			// The future tech bonus is shown with up to three decimals and a "%" suffix. The value
@@ -1490,7 +1490,7 @@ public class TooltipGenerator
 			float singleValue = civilization.CalculateIncomeFromOurColonies(false) + civilization.CalculateIncomeFromDevelopments();
 			float currencyExchangeModifier = singleValue * civilization.GetCurrencyExchangeModifier();
 			// The leader bonus is a percentage of that base. For example, 300 × 5 / 100 gives 15.
-			float generalLeaderBonusValue = singleValue * (civilization.GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_CREDITS, (float)0) / (float)100);
+			float generalLeaderBonusValue = singleValue * (civilization.GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_CREDITS, 0) / 100);
 			float singleValue1 = civilization.CalculateIncomeFromBlockades();
 			// The colonies subtotal adds taxes, upkeep, logistics, structures, exchange, leader,
 			// blockade income, trade goods, resources and perk. Independent allies and blockade
@@ -1502,19 +1502,19 @@ public class TooltipGenerator
 			float singleValue3 = -civilization.CalculateLossByBlockade();
 			singleValue2 = singleValue2 + singleValue3;
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_TAXES"), single2.ToString("0.##"));
-			if (single3 != (float)0)
+			if (single3 != 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_STRUCTURES"), single3.ToString("0.##"));
 			}
-			if (tradeGoods != (float)0)
+			if (tradeGoods != 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_TRADE_GOODS"), tradeGoods.ToString("0.##"));
 			}
-			if (single4 != (float)0)
+			if (single4 != 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), single4.ToString("0.##"));
 			}
-			if (independentAllies != (float)0)
+			if (independentAllies != 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("FE_INDEPENDENT_PLANETS_TITLE"), independentAllies.ToString("0.##"));
 			}
@@ -1526,7 +1526,7 @@ public class TooltipGenerator
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_LEADER_BONUS"), generalLeaderBonusValue.ToString("0.##"));
 			}
-			if (single != (float)0)
+			if (single != 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("POLLUTION_REDUCTION_PERK"), single.ToString("0.##"));
 			}
@@ -1534,7 +1534,7 @@ public class TooltipGenerator
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_BLOCKADES"), singleValue1.ToString("0.##"));
 			}
-			if (singleValue3 != (float)0)
+			if (singleValue3 != 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_LOSS_BLOCKADE"), StringEnrichment.Get().StrColor(singleValue3.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
@@ -1545,7 +1545,7 @@ public class TooltipGenerator
 			// which gets its own line just after.
 			singleValue3 = ((civilization.CalculateColonyUpKeep() + civilization.CalculateColonyLogisticsCost()) - civilization.CalculateColonyUnAssimilatedCitizenCost());
 			lString.PushLine(empty, stringEnrichment.StrColor(singleValue3.ToString("0.##"), StringEnrichment.ColorKey.NONE));
-			if (civilization.CalculateColonyUnAssimilatedCitizenCost() != (float)0)
+			if (civilization.CalculateColonyUnAssimilatedCitizenCost() != 0)
 			{
 				TooltipData tooltipDatum1 = tooltipDatum;
 				string str = StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MIXED_RACE_MORALE");
@@ -1553,7 +1553,7 @@ public class TooltipGenerator
 				singleValue3 = civilization.CalculateColonyUnAssimilatedCitizenCost();
 				tooltipDatum1.PushLine(str, stringEnrichment1.StrColor(singleValue3.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_COLONIES"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(singleValue2.ToString("0.##"), (singleValue2 < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_COLONIES"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(singleValue2.ToString("0.##"), (singleValue2 < 0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
 			tooltipDatum.PopTab();
 			tooltipDatum.PushEmptyLine();
 			// The diplomatic subtotal is deal income plus deal upkeep. It is taken from its own
@@ -1564,19 +1564,19 @@ public class TooltipGenerator
 			float longTermPaymentUpkeep = civilization.diplomacy.GetLongTermPaymentUpkeep();
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_DIPLOMATIC_DEALS"), string.Empty);
 			tooltipDatum.PushTab();
-			if (tradeTreatyIncome != (float)0)
+			if (tradeTreatyIncome != 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_TRADE_TREATIES"), StringEnrichment.Get().StrColor(tradeTreatyIncome.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			if (longTermPaymentIncome != (float)0)
+			if (longTermPaymentIncome != 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_INCOMING_PAYMENTS"), StringEnrichment.Get().StrColor(longTermPaymentIncome.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			if (longTermPaymentUpkeep != (float)0)
+			if (longTermPaymentUpkeep != 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_OUTGOING_PAYMENTS"), StringEnrichment.Get().StrColor(longTermPaymentUpkeep.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DIPLOMATIC_DEALS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(creditsIncome.ToString("0.##"), (creditsIncome < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DIPLOMATIC_DEALS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(creditsIncome.ToString("0.##"), (creditsIncome < 0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
 			tooltipDatum.PopTab();
 			tooltipDatum.PushEmptyLine();
 			// The development subtotal starts as node upkeep plus starbase logistics. The income
@@ -1584,7 +1584,7 @@ public class TooltipGenerator
 			float upkeep = civilization.CalculateNodeDevelopmentUpKeep(true) + civilization.CalculateStarbaseLogisticsCost(0);
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_DEVELOPMENT_OTHERS"), string.Empty);
 			tooltipDatum.PushTab();
-			float single5 = (float)0;
+			float single5 = 0;
 			foreach (Backend.Settlements.NodeDevelopment development in civilization.developments)
 			{
 				foreach (Backend.Settlements.ColonyStructureType structure in development.structures)
@@ -1595,20 +1595,20 @@ public class TooltipGenerator
 					{
 						continue;
 					}
-					upkeep = upkeep + (float)structure.creditIncomeBonus;
-					single5 = single5 + (float)structure.creditIncomeBonus;
+					upkeep = upkeep + structure.creditIncomeBonus;
+					single5 = single5 + structure.creditIncomeBonus;
 				}
 			}
-			if (single5 > (float)0)
+			if (single5 > 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_STRUCTURES"), StringEnrichment.Get().StrColor(single5.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
 			float nodeDevelopmentUpKeep = civilization.CalculateNodeDevelopmentUpKeep(false);
-			if (nodeDevelopmentUpKeep != (float)0)
+			if (nodeDevelopmentUpKeep != 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_DEVELOPMENTS_UPKEEP"), StringEnrichment.Get().StrColor(nodeDevelopmentUpKeep.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DEVELOPMENTS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeep.ToString("0.##"), (upkeep < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_SUBTOTAL_DEVELOPMENTS"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeep.ToString("0.##"), (upkeep < 0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
 			tooltipDatum.PopTab();
 			float netFleetUpkeep = sWF.GetNetFleetUpkeep();
 			float tAgentUpkeep = (civilization as Backend.Civilizations.MajorCivilization).CalculateAgentUpkeep();
@@ -1616,20 +1616,20 @@ public class TooltipGenerator
 			// Services subtotal. If fleet, agent and leader upkeep are all zero, the whole section
 			// is left out.
 			float single6 = (netFleetUpkeep + tAgentUpkeep) + leadersUpkeep;
-			if (single6 != (float)0)
+			if (single6 != 0)
 			{
 				tooltipDatum.PushEmptyLine();
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_SERVICES"), string.Empty);
 				tooltipDatum.PushTab();
-				if (netFleetUpkeep != (float)0)
+				if (netFleetUpkeep != 0)
 				{
 					tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_FLEETS_UPKEEP"), StringEnrichment.Get().StrColor(netFleetUpkeep.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 				}
-				if (tAgentUpkeep != (float)0)
+				if (tAgentUpkeep != 0)
 				{
 					tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_AGENT_UPKEEP"), StringEnrichment.Get().StrColor(tAgentUpkeep.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 				}
-				if (leadersUpkeep != (float)0)
+				if (leadersUpkeep != 0)
 				{
 					tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_LEADERS_UPKEEP"), StringEnrichment.Get().StrColor(leadersUpkeep.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 				}
@@ -1641,7 +1641,7 @@ public class TooltipGenerator
 			tooltipDatum.PushEmptyLine();
 			// The grand total comes from the SWF, not from the sections summed above.
 			float total = sWF.GetTotal();
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(total.ToString("0.##"), (total < (float)0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(total.ToString("0.##"), (total < 0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.POSITIVE)));
 		}
 		return tooltipDatum;
 	}
@@ -1670,11 +1670,11 @@ public class TooltipGenerator
 			// Base plus achievement plus structure support is the base from which the perk and
 			// leader percentages are taken.
 			float single4 = (single1 + single2) + single3;
-			if (single1 > (float)0)
+			if (single1 > 0)
 			{
 				tooltipDatum.PushLine(Localization.Get().GetText("TOOLTIP_COMMAND_POINTS_BASE"), StringEnrichment.Get().StrColor(single1.ToString(), StringEnrichment.ColorKey.NONE));
 			}
-			if (single3 > (float)0)
+			if (single3 > 0)
 			{
 				System.Collections.Generic.Dictionary<Backend.Settlements.ColonyStructureType, float> colonyStructureTypes = new System.Collections.Generic.Dictionary<Backend.Settlements.ColonyStructureType, float>();
 				// The dictionary is filled with every structure of every colony and development.
@@ -1682,20 +1682,20 @@ public class TooltipGenerator
 				TooltipGenerator.CollectFleetSupportStructures(civilization, ref colonyStructureTypes);
 				foreach (Backend.Settlements.ColonyStructureType key in colonyStructureTypes.Keys)
 				{
-					if (colonyStructureTypes[key] <= (float)0)
+					if (colonyStructureTypes[key] <= 0)
 					{
 						continue;
 					}
 					tooltipDatum.PushLine(key.GetName(), StringEnrichment.Get().StrColor(colonyStructureTypes[key].ToString(), StringEnrichment.ColorKey.NONE));
 				}
 			}
-			if (single2 > (float)0)
+			if (single2 > 0)
 			{
 				// Only the single best of the three communication achievements is named. Each one
 				// replaces the name only when its value is strictly higher, so on a tie the first
 				// one checked keeps the name.
 				string empty = string.Empty;
-				float single5 = (float)0;
+				float single5 = 0;
 				if (civilization.HasAchievement("techachievement_hyperspace_communications"))
 				{
 					float achievementValue = civilization.GetAchievementValue("techachievement_hyperspace_communications");
@@ -1729,19 +1729,19 @@ public class TooltipGenerator
 			}
 			// Perk bonus is the base total × the perk value. For example, 20 × 0.1 gives 2.
 			float perkBonus = single4 * (float)civilization.GetRacialPerkValue("perk_command_points_bonus");
-			if (perkBonus > (float)0)
+			if (perkBonus > 0)
 			{
 				tooltipDatum.PushLine(Localization.Get().GetText("TOOLTIP_COMMAND_POINTS_PERK"), StringEnrichment.Get().StrColor(perkBonus.ToString(), StringEnrichment.ColorKey.NONE));
 			}
 			// Leader bonus is a percentage of the same base. For example, 20 × 15 / 100 gives 3.
-			float generalLeaderBonusValue = (single4 * civilization.GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COMMAND_POINTS, (float)0)) / (float)100;
-			if (generalLeaderBonusValue > (float)0)
+			float generalLeaderBonusValue = (single4 * civilization.GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COMMAND_POINTS, 0)) / 100;
+			if (generalLeaderBonusValue > 0)
 			{
 				tooltipDatum.PushLine(Localization.Get().GetText("GENERAL_STRING_LEADER_BONUS"), StringEnrichment.Get().StrColor(generalLeaderBonusValue.ToString(), StringEnrichment.ColorKey.NONE));
 			}
 			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_CP_PRODUCED"), StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(single.ToString(), (single != 0f ? StringEnrichment.ColorKey.TOOLTIP_WEAPON_STAT_BONUS : StringEnrichment.ColorKey.POSITIVE)));
 			tooltipDatum.PopTab();
-			float single7 = (float)0;
+			float single7 = 0;
 			// The hull breakdown, including starbases, is built only when the civilization has at
 			// least one fleet.
 			if ((float)civilization.fleets.Count > 0)
@@ -1762,7 +1762,7 @@ public class TooltipGenerator
 							continue;
 						}
 						int shipsCountByBlueprint = fleet.GetShipsCountByBlueprint(knownBlueprint);
-						float supportCost = (float)shipsCountByBlueprint * knownBlueprint.GetSupportCost();
+						float supportCost = shipsCountByBlueprint * knownBlueprint.GetSupportCost();
 						if (shipHullTypes.ContainsKey(knownBlueprint.hull))
 						{
 							System.Collections.Generic.Dictionary<Backend.Fleets.ShipHullType, float> hull = shipHullTypes;
@@ -1804,7 +1804,7 @@ public class TooltipGenerator
 						}
 						return d.GetBuildedStructure().shipTemplate == shipBlueprint.template;
 					});
-					float single8 = (float)num * shipBlueprint.GetSupportCost();
+					float single8 = num * shipBlueprint.GetSupportCost();
 					if (shipHullTypes.ContainsKey(shipBlueprint.hull))
 					{
 						System.Collections.Generic.Dictionary<Backend.Fleets.ShipHullType, float> hull1 = shipHullTypes;
@@ -1829,7 +1829,7 @@ public class TooltipGenerator
 				}
 				foreach (Backend.Fleets.ShipHullType shipHullType1 in shipHullTypes.Keys)
 				{
-					if (shipHullTypes[shipHullType1] <= (float)0)
+					if (shipHullTypes[shipHullType1] <= 0)
 					{
 						continue;
 					}
@@ -1847,7 +1847,7 @@ public class TooltipGenerator
 					tooltipDatum.PushLine(string.Concat(name, str), stringEnrichment.StrColor(item.ToString(), StringEnrichment.ColorKey.NONE));
 				}
 			}
-			if (single7 > (float)0)
+			if (single7 > 0)
 			{
 				string str1 = StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_CP_USED");
 				tooltipDatum.PushLine(StringEnrichment.Get().StrColor(str1, StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(string.Concat("", single7.ToString()), StringEnrichment.ColorKey.SHIPS));
@@ -1860,11 +1860,11 @@ public class TooltipGenerator
 			float single10 = System.Math.Max(0f, civilization.CalculateFleetSupport(true) + civilization.CalculateTotalFleetSupportCost());
 			float single11 = System.Math.Abs(System.Math.Min(0f, civilization.CalculateTotalFleetSupportCost() + civilization.CalculateFleetSupport(true)));
 			string empty2 = StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_COMMAND_POINTS_REMAINING");
-			if (single10 > (float)0)
+			if (single10 > 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().StrColor(empty2, StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(single10.ToString("0.##"), StringEnrichment.ColorKey.SHIPS));
 			}
-			if (single11 > (float)0)
+			if (single11 > 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().StrColor(empty2, StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(string.Concat("-", single11.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
 			}
@@ -1922,43 +1922,43 @@ public class TooltipGenerator
 		// The perk is a fraction, scaled to percent for display. It is divided by 100 again when
 		// added to the fraction-based running sum.
 		float racialPerkValue = (float)civilization.GetRacialPerkValue("perk_counterespionage_leveling_rate") * 100f;
-		if (racialPerkValue != (float)0)
+		if (racialPerkValue != 0)
 		{
 			TooltipData lString = tooltipDatum;
 			string empty = StringEnrichment.Get().GetLoc("FE_PERK_SECURITY_BONUS");
-			object[] objArray = new object[] { (racialPerkValue >= (float)0 ? "+" : string.Empty), racialPerkValue.ToString("0"), "%" };
+			object[] objArray = new object[] { (racialPerkValue >= 0 ? "+" : string.Empty), racialPerkValue.ToString("0"), "%" };
 			lString.PushFullLine(empty, string.Empty, string.Concat(objArray));
-			bASEEMPIRESECURITY = bASEEMPIRESECURITY + (racialPerkValue / (float)100);
+			bASEEMPIRESECURITY = bASEEMPIRESECURITY + (racialPerkValue / 100);
 		}
-		tooltipDatum.PushFullLine(StringEnrichment.Get().GetLoc("FE_AVERAGE_COLONIAL_SECURITY_BONUS"), string.Empty, string.Concat("+", (civilization.GetAverageColonialSecurity() * (float)100).ToString("0"), "%"));
+		tooltipDatum.PushFullLine(StringEnrichment.Get().GetLoc("FE_AVERAGE_COLONIAL_SECURITY_BONUS"), string.Empty, string.Concat("+", (civilization.GetAverageColonialSecurity() * 100).ToString("0"), "%"));
 		bASEEMPIRESECURITY = bASEEMPIRESECURITY + civilization.GetAverageColonialSecurity();
 		if (civilization.HasGeneralLeaderBonus(Backend.Leaders.LeaderBonus.TYPE_SECURITY))
 		{
-			float generalLeaderBonusValue = civilization.GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_SECURITY, (float)0);
+			float generalLeaderBonusValue = civilization.GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_SECURITY, 0);
 			tooltipDatum.PushFullLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_LEADER_BONUS"), string.Empty, string.Concat("+", generalLeaderBonusValue.ToString("0"), "%"));
 			// The leader bonus is shown as a percent, but it is added to the fraction-based sum
 			// without dividing by 100.
 			bASEEMPIRESECURITY = bASEEMPIRESECURITY + generalLeaderBonusValue;
 		}
-		if (civilization.GetCounterEspionageBonus() != (float)0)
+		if (civilization.GetCounterEspionageBonus() != 0)
 		{
-			tooltipDatum.PushFullLine(StringEnrichment.Get().GetLoc("FE_COUNTER_ESPIONAGE_SECURITY_BONUS"), string.Empty, string.Concat("+", (civilization.GetCounterEspionageBonus() * (float)100).ToString("0"), "%"));
+			tooltipDatum.PushFullLine(StringEnrichment.Get().GetLoc("FE_COUNTER_ESPIONAGE_SECURITY_BONUS"), string.Empty, string.Concat("+", (civilization.GetCounterEspionageBonus() * 100).ToString("0"), "%"));
 			bASEEMPIRESECURITY = bASEEMPIRESECURITY + civilization.GetCounterEspionageBonus();
 		}
 		Backend.Settlements.Colony[] array = civilization.colonies.ToArray<Backend.Settlements.Colony>();
 		System.Collections.Generic.List<Backend.Settlements.ColonyStructureType> list = new System.Collections.Generic.List<Backend.Settlements.ColonyStructureType>();
-		for (int i = 0; i < (int)array.Length; i++)
+		for (int i = 0; i < array.Length; i++)
 		{
 			list.AddRange(
 				from structure in array[i].structures
-				where structure.empireSecurityBonus != (float)0
+				where structure.empireSecurityBonus != 0
 				select structure);
 		}
 		// Sorted ascending by bonus, so the smallest bonuses are listed first.
 		list = list.OrderBy<Backend.Settlements.ColonyStructureType, float>((Backend.Settlements.ColonyStructureType structure) => structure.empireSecurityBonus).ToList<Backend.Settlements.ColonyStructureType>();
 		for (int j = 0; j < list.Count; j++)
 		{
-			tooltipDatum.PushFullLine(list[j].GetName(), string.Empty, string.Concat("+", (list[j].empireSecurityBonus * (float)100).ToString("0"), "%"));
+			tooltipDatum.PushFullLine(list[j].GetName(), string.Empty, string.Concat("+", (list[j].empireSecurityBonus * 100).ToString("0"), "%"));
 			bASEEMPIRESECURITY = bASEEMPIRESECURITY + list[j].empireSecurityBonus;
 		}
 		tooltipDatum.PopTab();
@@ -1967,7 +1967,7 @@ public class TooltipGenerator
 		float empireSecurity = civilization.GetEmpireSecurity();
 		// Same thresholds as colony security: 0 only for exactly zero, then steps of 0.2, and
 		// level 5 at 0.8 and above.
-		if (empireSecurity == (float)0)
+		if (empireSecurity == 0)
 		{
 			num = 0;
 		}
@@ -1991,9 +1991,9 @@ public class TooltipGenerator
 		{
 			num = 4;
 		}
-		empireSecurity = (float)System.Math.Round((double)(empireSecurity * (float)100), 2);
+		empireSecurity = (float)System.Math.Round((double)(empireSecurity * 100), 2);
 		string colored = StringEnrichment.Get().ToFlashColored("FE_TOTAL_SECURITY_BONUS", "color_security");
-		string colored1 = StringEnrichment.Get().ToFlashColored(string.Concat(new object[] { (empireSecurity >= (float)0 ? "+" : string.Empty), empireSecurity.ToString("0"), "% (", Localization.Get().GetText("UPPER:FE_LEVEL"), " ", num, ")" }), "color_security");
+		string colored1 = StringEnrichment.Get().ToFlashColored(string.Concat(new object[] { (empireSecurity >= 0 ? "+" : string.Empty), empireSecurity.ToString("0"), "% (", Localization.Get().GetText("UPPER:FE_LEVEL"), " ", num, ")" }), "color_security");
 		tooltipDatum.PushFullLine(colored, string.Empty, colored1);
 		return tooltipDatum;
 	}
@@ -2024,11 +2024,11 @@ public class TooltipGenerator
 		tooltipDatum.PushTab();
 		// Perk income is taken out of population income, because it gets its own line.
 		float incomeFromPopulation = colony.GetIncomeFromPopulation() - colony.GetIncomeFromPerk();
-		if (incomeFromPopulation > (float)0)
+		if (incomeFromPopulation > 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_POPULATION"), StringEnrichment.Get().StrColor(incomeFromPopulation.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (colony.GetIncomeFromPerk() != (float)0)
+		if (colony.GetIncomeFromPerk() != 0)
 		{
 			TooltipData tooltipDatum1 = tooltipDatum;
 			string str = StringEnrichment.Get().GetLoc("POLLUTION_REDUCTION_PERK");
@@ -2036,7 +2036,7 @@ public class TooltipGenerator
 			incomeFromPopulation = colony.GetIncomeFromPerk();
 			tooltipDatum1.PushLine(str, stringEnrichment1.StrColor(incomeFromPopulation.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (colony.GetIncomeFromStructures() > (float)0)
+		if (colony.GetIncomeFromStructures() > 0)
 		{
 			TooltipData tooltipDatum2 = tooltipDatum;
 			string empty1 = StringEnrichment.Get().GetLoc("GENERAL_STRING_BUILDINGS");
@@ -2044,7 +2044,7 @@ public class TooltipGenerator
 			incomeFromPopulation = colony.GetIncomeFromStructures();
 			tooltipDatum2.PushLine(empty1, stringEnrichment2.StrColor(incomeFromPopulation.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (colony.GetIncomeFromTradeGoods(false) > (float)0)
+		if (colony.GetIncomeFromTradeGoods(false) > 0)
 		{
 			TooltipData lString1 = tooltipDatum;
 			string str1 = StringEnrichment.Get().GetLoc("GENERAL_STRING_PRODUCTION");
@@ -2052,7 +2052,7 @@ public class TooltipGenerator
 			incomeFromPopulation = colony.GetIncomeFromTradeGoods(false);
 			lString1.PushLine(str1, stringEnrichment3.StrColor(incomeFromPopulation.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (colony.GetIncomeFromResources() > (float)0)
+		if (colony.GetIncomeFromResources() > 0)
 		{
 			TooltipData tooltipDatum3 = tooltipDatum;
 			string empty2 = StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES");
@@ -2069,7 +2069,7 @@ public class TooltipGenerator
 			lString2.PushLine(str2, stringEnrichment5.StrColor(incomeFromPopulation.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
 		float incomeFromIndependentAllies = colony.GetIncomeFromIndependentAllies();
-		if (incomeFromIndependentAllies != (float)0)
+		if (incomeFromIndependentAllies != 0)
 		{
 			// Looks for the one independent civilization at the colony's star. SingleOrDefault
 			// throws if there is more than one, and gives null (no line) if there is none.
@@ -2094,7 +2094,7 @@ public class TooltipGenerator
 		float buildingsUpkeep = 0f;
 		float creditCost = 0f;
 		tooltipDatum.PushTab();
-		if (colony.GetBuildingsUpkeep() > (float)0)
+		if (colony.GetBuildingsUpkeep() > 0)
 		{
 			TooltipData lString5 = tooltipDatum;
 			string empty5 = StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_STRUCTURES_UPKEEP");
@@ -2106,7 +2106,7 @@ public class TooltipGenerator
 			lString5.PushLine(empty5, stringEnrichment8.StrColor(incomeFromPopulation.ToString("-0.##"), StringEnrichment.ColorKey.NONE));
 			buildingsUpkeep = buildingsUpkeep + incomeFromPopulation;
 		}
-		if (colony.GetUnAssimilatedCitizenCost() > (float)0)
+		if (colony.GetUnAssimilatedCitizenCost() > 0)
 		{
 			TooltipData tooltipDatum4 = tooltipDatum;
 			string empty6 = StringEnrichment.Get().GetLoc("TOOLTIP_UNASSIMILATED_COST");
@@ -2120,7 +2120,7 @@ public class TooltipGenerator
 			// The blockade hit applies only when credits after upkeep and unassimilated costs are
 			// positive. The hit is that amount × BLOCKADE_INCOME_HIT.
 			float blockadedIncome = (colony.GetCreditOutput(false) - colony.GetUpkeepValue()) - colony.GetUnAssimilatedCitizenCost();
-			if (blockadedIncome > (float)0)
+			if (blockadedIncome > 0)
 			{
 				creditCost = blockadedIncome * Backend.Settlements.Colony.BLOCKADE_INCOME_HIT;
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("BLOCKADE"), StringEnrichment.Get().StrColor(creditCost.ToString("-0.##"), StringEnrichment.ColorKey.NONE));
@@ -2134,7 +2134,7 @@ public class TooltipGenerator
 		// 10 − 3 − 1 − 0.5 gives 5.5.
 		float upkeepValue = (colony.GetCreditOutput(false) - colony.GetBuildingsUpkeep()) - creditCost;
 		upkeepValue = upkeepValue - colony.GetUnAssimilatedCitizenCost();
-		tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeepValue.ToString("0.##"), (upkeepValue >= (float)0 ? StringEnrichment.ColorKey.POSITIVE : StringEnrichment.ColorKey.NEGATIVE)));
+		tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_INCOME"), StringEnrichment.ColorKey.CREDITS), StringEnrichment.Get().StrColor(upkeepValue.ToString("0.##"), (upkeepValue >= 0 ? StringEnrichment.ColorKey.POSITIVE : StringEnrichment.ColorKey.NEGATIVE)));
 		return tooltipDatum;
 	}
 
@@ -2163,11 +2163,11 @@ public class TooltipGenerator
 		float researchFromStructures = colony.GetResearchFromStructures();
 		// The leader bonus is a percentage of population plus structure research. For example, (8
 		// + 2) × 10 / 100 gives 1.
-		float leaderBonusValue = (researchFromPopulation + researchFromStructures) * (colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_RESEARCH, (float)0) / (float)100);
+		float leaderBonusValue = (researchFromPopulation + researchFromStructures) * (colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_RESEARCH, 0) / 100);
 		float researchFromIndependentAllies = colony.GetResearchFromIndependentAllies();
 		// Heightened intelligence is researchers × achievement value. Despite the variable name,
 		// it is not GetResearchFromResources, which is read separately below.
-		float researchFromResources = colony.Owner.HasAchievement("techachievement_heightened_intelligence") ? (float)colony.Researchers * colony.Owner.GetAchievementValue("techachievement_heightened_intelligence") : (float)0;
+		float researchFromResources = colony.Owner.HasAchievement("techachievement_heightened_intelligence") ? (float)colony.Researchers * colony.Owner.GetAchievementValue("techachievement_heightened_intelligence") : 0;
 		// Population line: population research minus heightened intelligence plus the gravity
 		// loss, which shows research before gravity.
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_POPULATION"), StringEnrichment.Get().StrColor((researchFromPopulation - researchFromResources + single).ToString("0.##"), StringEnrichment.ColorKey.RESEARCH));
@@ -2176,23 +2176,23 @@ public class TooltipGenerator
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_LEADER_BONUS"), StringEnrichment.Get().StrColor(leaderBonusValue.ToString("0.##"), StringEnrichment.ColorKey.RESEARCH));
 		}
-		if (researchFromResources != (float)0)
+		if (researchFromResources != 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_HEIGHTENED_INTELLIGENCE"), StringEnrichment.Get().StrColor(researchFromResources.ToString("0.##"), StringEnrichment.ColorKey.RESEARCH));
 		}
-		if (researchFromIndependentAllies != (float)0)
+		if (researchFromIndependentAllies != 0)
 		{
 			Backend.Civilizations.IndependentCivilization independentCivilization = colony.ColonizedPlanet.homeStar.GetCivilizations().Where<Backend.Civilizations.Civilization>((Backend.Civilizations.Civilization m) => m is Backend.Civilizations.IndependentCivilization).SingleOrDefault<Backend.Civilizations.Civilization>() as Backend.Civilizations.IndependentCivilization;
 			if (independentCivilization != null)
 			{
-				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(Localization.Get().GetText(independentCivilization.race.empireName)), StringEnrichment.Get().StrColor(string.Concat("", researchFromIndependentAllies), (researchFromIndependentAllies > (float)0 ? StringEnrichment.ColorKey.RESEARCH : StringEnrichment.ColorKey.NEGATIVE)));
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(Localization.Get().GetText(independentCivilization.race.empireName)), StringEnrichment.Get().StrColor(string.Concat("", researchFromIndependentAllies), (researchFromIndependentAllies > 0 ? StringEnrichment.ColorKey.RESEARCH : StringEnrichment.ColorKey.NEGATIVE)));
 			}
 		}
-		if (colony.GetResearchFromResources() > (float)0)
+		if (colony.GetResearchFromResources() > 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), StringEnrichment.Get().StrColor(colony.GetResearchFromResources().ToString("0.##"), StringEnrichment.ColorKey.RESEARCH));
 		}
-		if (single != (float)0)
+		if (single != 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("PLANET_PROP_GRAVITY"), StringEnrichment.Get().StrColor(string.Concat("-", single.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
 		}
@@ -2227,19 +2227,19 @@ public class TooltipGenerator
 		// The structure multiplier delta is (base + workers) × multiplier. For example, 10 × 0.2
 		// gives 2.
 		float structuresFoodMultiplier = (baseFoodProduction + workerFoodProduction) * colony.GetStructuresFoodMultiplier();
-		float leaderBonusValue = ((baseFoodProduction + workerFoodProduction) * colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_FOOD, (float)0)) / (float)100;
+		float leaderBonusValue = ((baseFoodProduction + workerFoodProduction) * colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_FOOD, 0)) / 100;
 		float foodProductionFromResources = colony.GetFoodProductionFromResources();
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_BUILDINGS"), StringEnrichment.Get().StrColor(baseFoodProduction.ToString("0.##"), StringEnrichment.ColorKey.FOOD));
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("FE_POPULATION"), StringEnrichment.Get().StrColor(workerFoodProduction.ToString("0.##"), StringEnrichment.ColorKey.FOOD));
-		if (colony.GetStructuresFoodMultiplier() != (float)0)
+		if (colony.GetStructuresFoodMultiplier() != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_MODIFIERS"), StringEnrichment.Get().StrColor(structuresFoodMultiplier.ToString("0.##"), (structuresFoodMultiplier >= (float)0 ? StringEnrichment.ColorKey.FOOD : StringEnrichment.ColorKey.NEGATIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_MODIFIERS"), StringEnrichment.Get().StrColor(structuresFoodMultiplier.ToString("0.##"), (structuresFoodMultiplier >= 0 ? StringEnrichment.ColorKey.FOOD : StringEnrichment.ColorKey.NEGATIVE)));
 		}
 		if (colony.HasLeaderBonus(Backend.Leaders.LeaderBonus.TYPE_COLONY_FOOD))
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_LEADER_BONUS"), StringEnrichment.Get().StrColor(leaderBonusValue.ToString("0.##"), StringEnrichment.ColorKey.FOOD));
 		}
-		if (plagueModifier != (float)1)
+		if (plagueModifier != 1)
 		{
 			// The plague loss comes after structures and leader. For example, (10 + 2 + 1) × (1 −
 			// 0.8) gives 2.6.
@@ -2247,20 +2247,20 @@ public class TooltipGenerator
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_PLAGUE"), StringEnrichment.Get().StrColor(single1.ToString("0.##"), StringEnrichment.ColorKey.NEGATIVE));
 		}
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_CONSUMPTION"), StringEnrichment.Get().StrColor(colony.GetFoodConsumption().ToString("0.##"), StringEnrichment.ColorKey.NEGATIVE));
-		if (foodProductionFromResources != (float)0)
+		if (foodProductionFromResources != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), StringEnrichment.Get().StrColor(string.Concat("", foodProductionFromResources), (foodProductionFromResources > (float)0 ? StringEnrichment.ColorKey.FOOD : StringEnrichment.ColorKey.NEGATIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), StringEnrichment.Get().StrColor(string.Concat("", foodProductionFromResources), (foodProductionFromResources > 0 ? StringEnrichment.ColorKey.FOOD : StringEnrichment.ColorKey.NEGATIVE)));
 		}
 		float foodProductionFromIndependentAllies = colony.GetFoodProductionFromIndependentAllies();
-		if (foodProductionFromIndependentAllies != (float)0)
+		if (foodProductionFromIndependentAllies != 0)
 		{
 			Backend.Civilizations.IndependentCivilization independentCivilization = colony.ColonizedPlanet.homeStar.GetCivilizations().Where<Backend.Civilizations.Civilization>((Backend.Civilizations.Civilization m) => m is Backend.Civilizations.IndependentCivilization).SingleOrDefault<Backend.Civilizations.Civilization>() as Backend.Civilizations.IndependentCivilization;
 			if (independentCivilization != null)
 			{
-				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(Localization.Get().GetText(independentCivilization.race.empireName)), StringEnrichment.Get().StrColor(string.Concat("", foodProductionFromIndependentAllies), (foodProductionFromIndependentAllies > (float)0 ? StringEnrichment.ColorKey.FOOD : StringEnrichment.ColorKey.NEGATIVE)));
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(Localization.Get().GetText(independentCivilization.race.empireName)), StringEnrichment.Get().StrColor(string.Concat("", foodProductionFromIndependentAllies), (foodProductionFromIndependentAllies > 0 ? StringEnrichment.ColorKey.FOOD : StringEnrichment.ColorKey.NEGATIVE)));
 			}
 		}
-		if (single != (float)0)
+		if (single != 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("PLANET_PROP_GRAVITY"), StringEnrichment.Get().StrColor(string.Concat("-", single.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
 		}
@@ -2320,10 +2320,10 @@ public class TooltipGenerator
 		float rawIndustryProduction = colony.GetRawIndustryProduction() + single;
 		// For example, local 22 with a 10% leader bonus gives 22 / 1.1 = 20. Taking away raw 12,
 		// resources 3 and allies 0 leaves 5 for buildings.
-		float localProductionPoints = (colony.GetLocalProductionPoints() / (1f + (colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_PRODUCTION, (float)0) / (float)100))) - colony.GetRawIndustryProduction() - productionFromResources - productionFromIndependentAllies;
+		float localProductionPoints = (colony.GetLocalProductionPoints() / (1f + (colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_PRODUCTION, 0) / 100))) - colony.GetRawIndustryProduction() - productionFromResources - productionFromIndependentAllies;
 		// The leader share of total production is bonus × total / (1 + bonus). For example, 0.1 ×
 		// 22 / 1.1 gives 2.
-		float leaderBonusValue = ((colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_PRODUCTION, (float)0) / (float)100) * productionPoints) / (1f + (colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_PRODUCTION, (float)0) / (float)100));
+		float leaderBonusValue = ((colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_PRODUCTION, 0) / 100) * productionPoints) / (1f + (colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_PRODUCTION, 0) / 100));
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_POPULATION"), StringEnrichment.Get().StrColor(rawIndustryProduction.ToString("0.##"), StringEnrichment.ColorKey.PRODUCTION));
 		TooltipData lString = tooltipDatum;
 		string empty = StringEnrichment.Get().GetLoc("GENERAL_STRING_BUILDINGS");
@@ -2332,7 +2332,7 @@ public class TooltipGenerator
 		// before the total line.
 		productionPoints = Utils.ClampDecimals(localProductionPoints, 1);
 		lString.PushLine(empty, stringEnrichment.StrColor(productionPoints.ToString("0.##"), StringEnrichment.ColorKey.PRODUCTION));
-		if (leaderBonusValue > (float)0)
+		if (leaderBonusValue > 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_LEADER_BONUS"), StringEnrichment.Get().StrColor(leaderBonusValue.ToString("0.##"), StringEnrichment.ColorKey.PRODUCTION));
 		}
@@ -2340,25 +2340,25 @@ public class TooltipGenerator
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_IMPORTS"), StringEnrichment.Get().StrColor(string.Concat("", colony.GetImportedProduction()), StringEnrichment.ColorKey.PRODUCTION));
 		}
-		if (productionFromResources > (float)0)
+		if (productionFromResources > 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), StringEnrichment.Get().StrColor(string.Concat("", productionFromResources), StringEnrichment.ColorKey.PRODUCTION));
 		}
-		if (productionFromIndependentAllies != (float)0)
+		if (productionFromIndependentAllies != 0)
 		{
 			Backend.Civilizations.IndependentCivilization independentCivilization = colony.ColonizedPlanet.homeStar.GetCivilizations().Where<Backend.Civilizations.Civilization>((Backend.Civilizations.Civilization m) => m is Backend.Civilizations.IndependentCivilization).SingleOrDefault<Backend.Civilizations.Civilization>() as Backend.Civilizations.IndependentCivilization;
 			if (independentCivilization != null)
 			{
-				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(Localization.Get().GetText(independentCivilization.race.empireName)), StringEnrichment.Get().StrColor(string.Concat("", productionFromIndependentAllies), (productionFromIndependentAllies > (float)0 ? StringEnrichment.ColorKey.PRODUCTION : StringEnrichment.ColorKey.NEGATIVE)));
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(Localization.Get().GetText(independentCivilization.race.empireName)), StringEnrichment.Get().StrColor(string.Concat("", productionFromIndependentAllies), (productionFromIndependentAllies > 0 ? StringEnrichment.ColorKey.PRODUCTION : StringEnrichment.ColorKey.NEGATIVE)));
 			}
 		}
-		if (single != (float)0)
+		if (single != 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("PLANET_PROP_GRAVITY"), StringEnrichment.Get().StrColor(string.Concat("-", single.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
 		}
 		tooltipDatum.PopTab();
 		float single1 = colony.autoCleanupPollution;
-		if (single1 > (float)0)
+		if (single1 > 0)
 		{
 			tooltipDatum.PushEmptyLine();
 			// The division by a negated CLEANUP_RATE, with -single1 on top, turns the cleanup
@@ -2401,20 +2401,20 @@ public class TooltipGenerator
 		// Decides whether the penalties block appears: taxes with capacity, a blockader, or a
 		// mixed-race penalty while the perk and resource values are not negative. Operator
 		// precedence makes this three alternatives joined by ||.
-		if ((int)colony.Owner.taxation > 0 && colony.HasTaxingCapacity() || colony.blockader != null || (racialPerkValue >= (float)0 && resourcesMoraleBonus >= (float)0 && colony.GetMultiRacePenatly() < (float)0))
+		if ((int)colony.Owner.taxation > 0 && colony.HasTaxingCapacity() || colony.blockader != null || (racialPerkValue >= 0 && resourcesMoraleBonus >= 0 && colony.GetMultiRacePenatly() < 0))
 		{
 			flag1 = true;
 		}
 		// Decides whether the bonuses block appears: structure boost, the VR achievement, a
 		// positive perk or positive resources.
-		if (structuresMoraleBoost > (float)0 || colony.Owner.HasAchievement("techachievement_virtual_reality_network") || racialPerkValue > (float)0 || resourcesMoraleBonus > (float)0)
+		if (structuresMoraleBoost > 0 || colony.Owner.HasAchievement("techachievement_virtual_reality_network") || racialPerkValue > 0 || resourcesMoraleBonus > 0)
 		{
 			flag = true;
 		}
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_CALCULATION"), string.Empty);
 		tooltipDatum.PushTab();
 		// The race's morale base as a percent. For example, 0.5 shows as 50%.
-		float raceBaseBonus = colony.Owner.race.moralBase * (float)100;
+		float raceBaseBonus = colony.Owner.race.moralBase * 100;
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_RACE"), StringEnrichment.Get().StrColor(string.Concat(raceBaseBonus, "%"), StringEnrichment.ColorKey.BUILDINGS));
 		tooltipDatum.PopTab();
 		if (flag)
@@ -2422,10 +2422,10 @@ public class TooltipGenerator
 			tooltipDatum.PushTab();
 			if (colony.Owner.HasAchievement("techachievement_virtual_reality_network"))
 			{
-				float single = colony.Owner.GetAchievementValue("techachievement_virtual_reality_network") * (float)100;
+				float single = colony.Owner.GetAchievementValue("techachievement_virtual_reality_network") * 100;
 				tooltipDatum.PushLine(SerializedData<Backend.Civilizations.TechAchievement>.Get("techachievement_virtual_reality_network").GetName(), StringEnrichment.Get().StrColor(string.Concat(single, "%"), StringEnrichment.ColorKey.ACHIEVEMENTS));
 			}
-			if (structuresMoraleBoost > (float)0)
+			if (structuresMoraleBoost > 0)
 			{
 				System.Collections.Generic.List<Backend.Settlements.ColonyStructureType> colonyStructureTypes = new System.Collections.Generic.List<Backend.Settlements.ColonyStructureType>();
 				System.Collections.Generic.List<Backend.Settlements.ColonyStructureType> colonyStructureTypes1 = new System.Collections.Generic.List<Backend.Settlements.ColonyStructureType>();
@@ -2455,37 +2455,37 @@ public class TooltipGenerator
 					colonyStructureTypes1.Add(colonyStructureType);
 					// The local bonus is shown only when this colony has the structure itself. A
 					// type reached only through the system list shows just its system line.
-					if (colonyStructureType.moraleMultiplierBonus > (float)0 && colony.HasStructure(colonyStructureType))
+					if (colonyStructureType.moraleMultiplierBonus > 0 && colony.HasStructure(colonyStructureType))
 					{
 						string name = colonyStructureType.GetName();
 						StringEnrichment stringEnrichment1 = StringEnrichment.Get();
-						float item = colonyStructureType.moraleMultiplierBonus * (float)100;
+						float item = colonyStructureType.moraleMultiplierBonus * 100;
 						tooltipDatum.PushLine(name, stringEnrichment1.StrColor(string.Concat(item, "%"), StringEnrichment.ColorKey.CREDITS));
 					}
-					if (colonyStructureType.moraleMultiplierBonusSystem <= (float)0)
+					if (colonyStructureType.moraleMultiplierBonusSystem <= 0)
 					{
 						continue;
 					}
 					string lString = StringEnrichment.Format(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_SYSTEM_BUILDING"), colonyStructureType.GetName());
 					StringEnrichment stringEnrichment2 = StringEnrichment.Get();
-					float moraleMultiplierBonusSystem = colonyStructureType.moraleMultiplierBonusSystem * (float)100;
+					float moraleMultiplierBonusSystem = colonyStructureType.moraleMultiplierBonusSystem * 100;
 					tooltipDatum.PushLine(lString, stringEnrichment2.StrColor(string.Concat(moraleMultiplierBonusSystem, "%"), StringEnrichment.ColorKey.CREDITS));
 				}
 			}
-			if (resourcesMoraleBonus > (float)0)
+			if (resourcesMoraleBonus > 0)
 			{
 				TooltipData tooltipDatum1 = tooltipDatum;
 				string str = Localization.Get().GetText("TOOLTIP_EMPIRE_ECONOMY_RESOURCES");
 				StringEnrichment stringEnrichment3 = StringEnrichment.Get();
-				float item1 = resourcesMoraleBonus * (float)100;
+				float item1 = resourcesMoraleBonus * 100;
 				tooltipDatum1.PushLine(str, stringEnrichment3.StrColor(string.Concat(item1, "%"), StringEnrichment.ColorKey.CREDITS));
 			}
-			if (racialPerkValue > (float)0)
+			if (racialPerkValue > 0)
 			{
 				TooltipData lString1 = tooltipDatum;
 				string empty1 = StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_RACIAL_PERK_LOW");
 				StringEnrichment stringEnrichment4 = StringEnrichment.Get();
-				object[] objArray = new object[] { racialPerkValue * (float)100, "%" };
+				object[] objArray = new object[] { racialPerkValue * 100, "%" };
 				lString1.PushLine(empty1, stringEnrichment4.StrColor(string.Concat(objArray), StringEnrichment.ColorKey.MORALE));
 			}
 			tooltipDatum.PopTab();
@@ -2493,7 +2493,7 @@ public class TooltipGenerator
 		if (colony.Owner.HasStarSystemLeaderBonus(colony.Placement.GetStar(), Backend.Leaders.LeaderBonus.TYPE_COLONY_MORALE))
 		{
 			tooltipDatum.PushTab();
-			float leaderBonusValue = colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_MORALE, (float)0);
+			float leaderBonusValue = colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_MORALE, 0);
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_LEADER_BONUS"), StringEnrichment.Get().StrColor(string.Concat("+", leaderBonusValue.ToString(), "%"), StringEnrichment.ColorKey.MORALE));
 			tooltipDatum.PopTab();
 		}
@@ -2511,32 +2511,32 @@ public class TooltipGenerator
 				TooltipData lString2 = tooltipDatum;
 				string empty2 = StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_BLOCKADED");
 				StringEnrichment stringEnrichment5 = StringEnrichment.Get();
-				float moralBlockadedBonus = colony.Owner.race.moralBlockadedBonus * (float)100;
+				float moralBlockadedBonus = colony.Owner.race.moralBlockadedBonus * 100;
 				lString2.PushLine(empty2, stringEnrichment5.StrColor(string.Concat(moralBlockadedBonus, "%"), StringEnrichment.ColorKey.BLOCKADE));
 			}
-			if (racialPerkValue < (float)0)
+			if (racialPerkValue < 0)
 			{
 				TooltipData tooltipDatum2 = tooltipDatum;
 				string str1 = StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_RACIAL_PERK");
 				StringEnrichment stringEnrichment6 = StringEnrichment.Get();
-				object[] item2 = new object[] { racialPerkValue * (float)100, "%" };
+				object[] item2 = new object[] { racialPerkValue * 100, "%" };
 				tooltipDatum2.PushLine(str1, stringEnrichment6.StrColor(string.Concat(item2), StringEnrichment.ColorKey.MORALE));
 			}
-			if (resourcesMoraleBonus < (float)0)
+			if (resourcesMoraleBonus < 0)
 			{
 				TooltipData lString3 = tooltipDatum;
 				string empty3 = Localization.Get().GetText("TOOLTIP_EMPIRE_ECONOMY_RESOURCES");
 				StringEnrichment stringEnrichment7 = StringEnrichment.Get();
-				float item3 = resourcesMoraleBonus * (float)100;
+				float item3 = resourcesMoraleBonus * 100;
 				lString3.PushLine(empty3, stringEnrichment7.StrColor(string.Concat(item3, "%"), StringEnrichment.ColorKey.NONE));
 			}
 			float multiRacePenatly = colony.GetMultiRacePenatly();
-			if (multiRacePenatly < (float)0)
+			if (multiRacePenatly < 0)
 			{
 				TooltipData tooltipDatum3 = tooltipDatum;
 				string empty4 = Localization.Get().GetText("TOOLTIP_COLONY_MIXED_RACE_MORALE");
 				StringEnrichment stringEnrichment8 = StringEnrichment.Get();
-				float item4 = multiRacePenatly * (float)100;
+				float item4 = multiRacePenatly * 100;
 				tooltipDatum3.PushLine(empty4, stringEnrichment8.StrColor(string.Concat(item4, "%"), StringEnrichment.ColorKey.NONE));
 			}
 			tooltipDatum.PopTab();
@@ -2547,7 +2547,7 @@ public class TooltipGenerator
 		TooltipData lString4 = tooltipDatum;
 		string empty5 = StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_COLONY_MORALE"), StringEnrichment.ColorKey.MORALE);
 		StringEnrichment stringEnrichment9 = StringEnrichment.Get();
-		morale = morale * (float)100;
+		morale = morale * 100;
 		lString4.PushLine(empty5, stringEnrichment9.StrColor(string.Concat("", morale.ToString(), "%"), StringEnrichment.ColorKey.MORALE));
 		// Morale at 1 or above adds the default note.
 		if (colony.Morale >= 1f)
@@ -2567,14 +2567,14 @@ public class TooltipGenerator
 		TooltipData tooltipDatum = new TooltipData();
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_DEFENCE_LINE_1"), string.Empty);
 		// The section heading appears only when some defensive capacity exists.
-		if (colony.GetMarinesCapacity() + colony.GetArmorCapacity() != (float)0)
+		if (colony.GetMarinesCapacity() + colony.GetArmorCapacity() != 0)
 		{
 			tooltipDatum.PushEmptyLine();
 			tooltipDatum.PushEmptyLine();
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_DEFENCE_LINE_2"), string.Empty);
 		}
 		tooltipDatum.PushTab();
-		if (colony.GetMarinesCapacity() > (float)0)
+		if (colony.GetMarinesCapacity() > 0)
 		{
 			object[] marinesCapacity = new object[] { colony.MarinesCount, " / ", (int)colony.GetMarinesCapacity() };
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_DEFENCE_MARINES"), StringEnrichment.Get().StrColor(string.Concat(marinesCapacity), StringEnrichment.ColorKey.GROUND_DEFENSES));
@@ -2585,7 +2585,7 @@ public class TooltipGenerator
 			lString.PushLine(empty, stringEnrichment.StrColor(nextMarineETA.ToString(), StringEnrichment.ColorKey.GROUND_DEFENSES));
 			tooltipDatum.PushEmptyLine();
 		}
-		if (colony.GetArmorCapacity() > (float)0)
+		if (colony.GetArmorCapacity() > 0)
 		{
 			object[] armorCapacity = new object[] { colony.ArmorCount, " / ", (int)colony.GetArmorCapacity() };
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_DEFENCE_ARMOR"), StringEnrichment.Get().StrColor(string.Concat(armorCapacity), StringEnrichment.ColorKey.GROUND_DEFENSES));
@@ -2598,21 +2598,21 @@ public class TooltipGenerator
 		tooltipDatum.PopTab();
 		// The leader bonus is a multiplier. For example, 20 gives 1.2, which is applied to both
 		// combat ratings.
-		float leaderBonusValue = 1f + colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_GROUND_COMBAT_DEFENSE, (float)0) / (float)100;
-		if (colony.GetMarinesCapacity() > (float)0)
+		float leaderBonusValue = 1f + colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_GROUND_COMBAT_DEFENSE, 0) / 100;
+		if (colony.GetMarinesCapacity() > 0)
 		{
 			tooltipDatum.PushEmptyLine();
-			float infantryCombatRating = colony.Owner.GetInfantryCombatRating() * (float)100 * leaderBonusValue;
+			float infantryCombatRating = colony.Owner.GetInfantryCombatRating() * 100 * leaderBonusValue;
 			float infantryHitPoints = colony.Owner.GetInfantryHitPoints();
 			// The second column is a raw key string passed unlocalized.
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("%ground_Defenses(TOOLTIP_COLONY_DEFENCE_MARINES)"), "BONUS_COLONY_GROUND_COMBAT_RATING_NAME");
 			string str1 = Localization.Get().GetText("UCP_COLONY_DEFENDER_TOOLTIP");
 			tooltipDatum.PushLine(string.Empty, string.Format(str1, infantryCombatRating.ToString("0"), infantryHitPoints.ToString("0")));
 		}
-		if (colony.GetArmorCapacity() > (float)0)
+		if (colony.GetArmorCapacity() > 0)
 		{
 			tooltipDatum.PushEmptyLine();
-			float armorCombatRating = colony.Owner.GetArmorCombatRating() * (float)100 * leaderBonusValue;
+			float armorCombatRating = colony.Owner.GetArmorCombatRating() * 100 * leaderBonusValue;
 			float armorHitPoints = colony.Owner.GetArmorHitPoints();
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("%ground_Defenses(TOOLTIP_COLONY_DEFENCE_ARMOR)"), "BONUS_COLONY_GROUND_COMBAT_RATING_NAME");
 			string str3 = Localization.Get().GetText("UCP_COLONY_DEFENDER_TOOLTIP");
@@ -2908,7 +2908,7 @@ public class TooltipGenerator
 					tacticalTooltipDatum.spaceInfo.Add(str2);
 					tacticalTooltipDatum.spaceInfo.Add(shipModule.GetSize(shipBlueprint.hull).ToString());
 					tacticalTooltipDatum.spaceInfo.Add(shipBlueprint.GetHullTotalSpace(shipBlueprint.owner).ToString());
-					if (shipModule.GetCost(shipBlueprint.hull) > (float)0)
+					if (shipModule.GetCost(shipBlueprint.hull) > 0)
 					{
 						tacticalTooltipDatum.items.Add(string.Concat(StringEnrichment.Get().ToFlashIcon("production"), " ", Localization.Get().GetText("FE_COST"), StringEnrichment.Get().ToFlashColored(shipModule.GetCost(shipBlueprint.hull).ToString(), "color_production")));
 					}
@@ -2995,7 +2995,7 @@ public class TooltipGenerator
 				}
 				tacticalTooltipDatum.weaponDescription = shipModule1.GetWeaponTypeDescription();
 				tacticalTooltipDatum.range = weaponSlot.Range;
-				tacticalTooltipDatum.hasRangeDissipation = (!weaponSlot.WeaponType.rangeDissipation ? false : weaponSlot.WeaponType.rangeDecayFactor > (float)0);
+				tacticalTooltipDatum.hasRangeDissipation = (!weaponSlot.WeaponType.rangeDissipation ? false : weaponSlot.WeaponType.rangeDecayFactor > 0);
 				// Falloff uses the module's base weapon type, not the slot's modded one.
 				tacticalTooltipDatum.damageDissipation.Add(GetRangeFactor(weaponSlot.module, 0.33f));
 				tacticalTooltipDatum.damageDissipation.Add(GetRangeFactor(weaponSlot.module, 0.66f));
@@ -3009,7 +3009,7 @@ public class TooltipGenerator
 					tacticalTooltipDatum.spaceInfo.Add(empty1);
 					tacticalTooltipDatum.spaceInfo.Add(shipModule1.GetSize(shipBlueprint.hull).ToString("0.##"));
 					tacticalTooltipDatum.spaceInfo.Add(shipBlueprint.GetHullTotalSpace(shipBlueprint.owner).ToString("0.##"));
-					if (shipModule1.GetCost(shipBlueprint.hull) > (float)0)
+					if (shipModule1.GetCost(shipBlueprint.hull) > 0)
 					{
 						tacticalTooltipDatum.items.Add(string.Concat(StringEnrichment.Get().ToFlashIcon("production"), " ", Localization.Get().GetText("FE_COST"), StringEnrichment.Get().ToFlashColored(shipModule1.GetCost(shipBlueprint.hull).ToString(), "color_production")));
 					}
@@ -3021,7 +3021,7 @@ public class TooltipGenerator
 				if (shipModule1.weaponType != null)
 				{
 					tacticalTooltipDatum.range = shipModule1.weaponType.weaponRange;
-					tacticalTooltipDatum.hasRangeDissipation = (!shipModule1.weaponType.rangeDissipation ? false : shipModule1.weaponType.rangeDecayFactor > (float)0);
+					tacticalTooltipDatum.hasRangeDissipation = (!shipModule1.weaponType.rangeDissipation ? false : shipModule1.weaponType.rangeDecayFactor > 0);
 					tacticalTooltipDatum.damageDissipation.Add(GetRangeFactor(shipModule1, 0.33f));
 					tacticalTooltipDatum.damageDissipation.Add(GetRangeFactor(shipModule1, 0.66f));
 					tacticalTooltipDatum.damageDissipation.Add(GetRangeFactor(shipModule1, 1f));
@@ -3029,7 +3029,7 @@ public class TooltipGenerator
 				else
 				{
 					// A module with no weapon type reports zero range and no falloff entries.
-					tacticalTooltipDatum.range = (float)0;
+					tacticalTooltipDatum.range = 0;
 				}
 			}
 		}
@@ -3058,12 +3058,12 @@ public class TooltipGenerator
 			alternativeTooltipDatum.title = shipModule.GetName();
 			alternativeTooltipDatum.icon = shipModule.icon;
 			alternativeTooltipDatum.description = shipModule.GetDescription();
-			if (shipModule.GetCost(shipBlueprint.hull) > (float)0)
+			if (shipModule.GetCost(shipBlueprint.hull) > 0)
 			{
 				string lString = string.Concat(Localization.Get().GetText("FE_COST"), " ", StringEnrichment.Get().ToFlashIcon("production"), StringEnrichment.Get().ToFlashColored(shipModule.GetCost(shipBlueprint.hull).ToString(), "color_production"));
 				list.Add(lString);
 			}
-			if (shipModule.GetSize(shipBlueprint.hull) > (float)0)
+			if (shipModule.GetSize(shipBlueprint.hull) > 0)
 			{
 				string flashColored = StringEnrichment.Get().ToFlashIcon("space") + shipModule.GetSize(shipBlueprint.hull);
 				string lString1 = Localization.Get().GetText("FE_SIZE_DOTS") + " " + flashColored;
@@ -3099,12 +3099,12 @@ public class TooltipGenerator
 			alternativeTooltipDatum.title = shipModule.GetName();
 			alternativeTooltipDatum.icon = shipModule.icon;
 			alternativeTooltipDatum.description = shipModule.GetDescription();
-			if (shipModule.GetCost(shipBlueprint.hull) > (float)0)
+			if (shipModule.GetCost(shipBlueprint.hull) > 0)
 			{
 				string lString = string.Concat(Localization.Get().GetText("FE_TOTAL_COST"), " ", StringEnrichment.Get().ToFlashIcon("credits"), StringEnrichment.Get().ToFlashColored(shipModule.GetCost(shipBlueprint.hull).ToString(), "color_credits"));
 				list.Add(lString);
 			}
-			if (shipModule.GetSize(shipBlueprint.hull) > (float)0)
+			if (shipModule.GetSize(shipBlueprint.hull) > 0)
 			{
 				string lString1 = StringEnrichment.Get().ToFlashIcon("space") + StringEnrichment.Get().ToFlashColored(string.Concat(shipModule.GetSize(shipBlueprint.hull).ToString("0.##"), "/", shipBlueprint.GetHullTotalSpace(null).ToString("0.##")), "color_ground_defenses");
 				string lString2 = string.Concat(Localization.Get().GetText("FE_TOTAL_SPACE_USED"), " ", lString1);
@@ -3448,7 +3448,7 @@ public class TooltipGenerator
 		}
 		tooltipDatum.PushLine(string.Empty, string.Empty);
 		str = "TOOLTIP_STAT_LINKS_energyWeaponsvalue";
-		if (Localization.Get().HasKey(str) && single6 != (float)0)
+		if (Localization.Get().HasKey(str) && single6 != 0)
 		{
 			// This is gated on the energy value, but it shows the raw energy DPS, unlike the
 			// missile and torpedo lines, which show their values.
@@ -3456,25 +3456,25 @@ public class TooltipGenerator
 			tooltipDatum.PushLine(lString, string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_missilesvalue";
-		if (Localization.Get().HasKey(str) && single8 != (float)0)
+		if (Localization.Get().HasKey(str) && single8 != 0)
 		{
 			string lString1 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single8.ToString("0.##"));
 			tooltipDatum.PushLine(lString1, string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_torpedoesvalue";
-		if (Localization.Get().HasKey(str) && single9 != (float)0)
+		if (Localization.Get().HasKey(str) && single9 != 0)
 		{
 			string lString2 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single9.ToString("0.##"));
 			tooltipDatum.PushLine(lString2, string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_specialsDPS";
-		if (Localization.Get().HasKey(str) && single7 != (float)0)
+		if (Localization.Get().HasKey(str) && single7 != 0)
 		{
 			string lString3 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single7.ToString("0.##"));
 			tooltipDatum.PushLine(lString3, string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_bonusdamage";
-		if (Localization.Get().HasKey(str) && bp.GetDamageBonus() != (float)0)
+		if (Localization.Get().HasKey(str) && bp.GetDamageBonus() != 0)
 		{
 			// Bonus damage is scaled by the average armor penetration over dummy resilience, with
 			// a lower cap on the ratio.
@@ -3535,26 +3535,26 @@ public class TooltipGenerator
 		}
 		tooltipDatum.PushLine(string.Empty, string.Empty);
 		str = "TOOLTIP_STAT_LINKS_hullStrength";
-		if (Localization.Get().HasKey(str) && hullStrength != (float)0)
+		if (Localization.Get().HasKey(str) && hullStrength != 0)
 		{
 			string lString = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), hullStrength.ToString("0.##"));
 			tooltipDatum.PushLine(lString, string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_shieldStrength";
-		if (Localization.Get().HasKey(str) && single1 != (float)0)
+		if (Localization.Get().HasKey(str) && single1 != 0)
 		{
 			string lString1 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single1.ToString("0.##"));
 			tooltipDatum.PushLine(lString1, string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_bonusdefense";
-		if (Localization.Get().HasKey(str) && single2 != (float)0)
+		if (Localization.Get().HasKey(str) && single2 != 0)
 		{
 			string lString2 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single2.ToString("0.##"));
 			tooltipDatum.PushLine(lString2, string.Empty);
 		}
 		tooltipDatum.PushLine(string.Empty, string.Empty);
 		str = "TOOLTIP_STAT_LINKS_defenserating";
-		if (Localization.Get().HasKey(str) && defenseRating != (float)0)
+		if (Localization.Get().HasKey(str) && defenseRating != 0)
 		{
 			string lString3 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single.ToString("0.##"));
 			tooltipDatum.PushLine(lString3, string.Empty);
@@ -3883,7 +3883,7 @@ public class TooltipGenerator
 		TooltipData tooltipDatum = new TooltipData();
 		// The share fraction is shown as a percent, from the number of live major civilizations,
 		// along with the GDP turns constant.
-		tooltipDatum.PushLine(Localization.Format(tooltipID, new object[] { Backend.Settlements.InterstellarStockExchange.GetSharesToWin(Backend.Core.Client.GetUniverse().LiveMajorCivs.Count<Backend.Civilizations.MajorCivilization>()) * (float)100, Backend.Settlements.InterstellarStockExchange.GDP_ACCOMPLISHED_TURNS }), string.Empty);
+		tooltipDatum.PushLine(Localization.Format(tooltipID, new object[] { Backend.Settlements.InterstellarStockExchange.GetSharesToWin(Backend.Core.Client.GetUniverse().LiveMajorCivs.Count<Backend.Civilizations.MajorCivilization>()) * 100, Backend.Settlements.InterstellarStockExchange.GDP_ACCOMPLISHED_TURNS }), string.Empty);
 		return tooltipDatum;
 	}
 
@@ -3921,10 +3921,10 @@ public class TooltipGenerator
 	/// </summary>
 	private float GetRangeFactor(Backend.Fleets.ShipModule module, float rangePercentage)
 	{
-		float single = 1f - (float)System.Math.Pow((double)(rangePercentage * module.weaponType.rangeDecayFactor), (double)module.weaponType.decayRate);
-		if (single < (float)0)
+		float single = 1f - (float)System.Math.Pow((double)(rangePercentage * module.weaponType.rangeDecayFactor), module.weaponType.decayRate);
+		if (single < 0)
 		{
-			single = (float)0;
+			single = 0;
 		}
 		else if (single > 1)
 		{
