@@ -1569,7 +1569,7 @@ public class Awareness
 
     float GetColonyDevelopment(Colony c)
     {
-        return Mathf.Clamp01((float)c.Population / (float)c.MaxPopulation);
+        return Mathf.Clamp01((float)c.Population / c.MaxPopulation);
     }
 
     public float EvaluateColonies()

@@ -89,7 +89,7 @@ namespace AI
             // Smallest known separation among living pool members, clamped to at least 1. An empty
             // pool defaults to 1. For example, a pool minimum of 2 and a level of 4 give 0.5,
             // while a level of 1 against a pool minimum of 2 gives 2, so the factor can exceed 1.
-            var min = smallestSeparationPool.Where(m => m.IsAlive).Where(m => player.awareness.GetEmpireSeparationLevels(m) >= 0).Select(m => Math.Max(1f, (float)player.awareness.GetEmpireSeparationLevels(m))).DefaultIfEmpty(1f).Min();
+            var min = smallestSeparationPool.Where(m => m.IsAlive).Where(m => player.awareness.GetEmpireSeparationLevels(m) >= 0).Select(m => Math.Max(1f, player.awareness.GetEmpireSeparationLevels(m))).DefaultIfEmpty(1f).Min();
             return min / level;
         }
 
@@ -368,7 +368,7 @@ namespace AI
             }
 
             //(3) how desperate I am?
-            var populationFactor = Math.Min(10, (Mathf.Max(1, myCiv.GetTotalPopulation()) / Mathf.Max(1, rivalCiv.GetTotalPopulation()) + (float)Mathf.Max(1, myCiv.research.completedResearch.Count()) / (float)Mathf.Max(1, rivalCiv.research.completedResearch.Count()))*0.5f);
+            var populationFactor = Math.Min(10, (Mathf.Max(1, myCiv.GetTotalPopulation()) / Mathf.Max(1, rivalCiv.GetTotalPopulation()) + (float)Mathf.Max(1, myCiv.research.completedResearch.Count()) / Mathf.Max(1, rivalCiv.research.completedResearch.Count()))*0.5f);
 
             //(4) boldness
             var boldness = 0.5f + myCiv.personality.boldness;

@@ -2502,7 +2502,7 @@ namespace AI
             // Tech value is research cost per point, divided by the research speed multiplier,
             // then weighted by how well the app fits our military, economy, social and research
             // profiles.
-            float baseValue = (float)this.myCiv.research.GetTechCostFromApp(techApp) * EVALUATION_OFFER_TECH_APP_TRADE_PER_RP;
+            float baseValue = this.myCiv.research.GetTechCostFromApp(techApp) * EVALUATION_OFFER_TECH_APP_TRADE_PER_RP;
             if (this.myCiv.universe.researchSpeed != null)
             {
                 baseValue /= this.myCiv.universe.researchSpeed.multiplier;
