@@ -77,7 +77,7 @@ namespace Backend
 						info.crushTimer = SerializedData<WeaponType>.Get("weapontype_black_hole_crush").duration;
 						//This will throw a projectile, that will create a DoImpact as soon as it value. 
 						var projectile = (TacticalNullProjectile)TacticalHelpers.InstantiateTacticalProjectile(owner, TacticalHelpers.CreateSpecialWeapon("shipmodule_black_hole_generator", "weapontype_black_hole_crush"), info.target);
-						projectile.InitializeTargetSetup((TacticalObject)info.target);
+						projectile.InitializeTargetSetup(info.target);
 					}
 				}
 

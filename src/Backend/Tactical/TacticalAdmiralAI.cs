@@ -2111,7 +2111,7 @@ namespace Backend.Tactical
             List<PriorityBlueprint> random = priorityBlueprintList;
             // Shuffles the given priority list in place, since random refers to the same list
             // object.
-            random.Shuffle((int)battlefield.GetRandomNext());
+            random.Shuffle(battlefield.GetRandomNext());
             bool foundObjective = false;
             foreach (PriorityBlueprint priority in random)
             {

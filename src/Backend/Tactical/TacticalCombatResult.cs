@@ -269,7 +269,7 @@ namespace Backend.Tactical
 				statsBySide.totalCasualties = this.results[k].TotalCasualties;
 				// Raw hull damage as a fraction of the first force's total hull; for example, 300
 				// raw damage against 1200 hull gives 0.25.
-				statsBySide.damageReceived = this.results[k].rawDamageReceived / (float)this.battlefield.factions[k].forces[0].totalHull;
+				statsBySide.damageReceived = this.results[k].rawDamageReceived / this.battlefield.factions[k].forces[0].totalHull;
 				statsBySide.damageDealt = this.results[k].DamageDealt;
 				statsBySide.beamAccuracy = this.results[k].BeamAccuracy;
 				statsBySide.pdEfficiency = this.results[k].PDEfficiency;
@@ -485,7 +485,7 @@ namespace Backend.Tactical
 					float cost = weaponResult.weaponSlot.module.GetCost(null);
 					// Damage per total cost of every mount of this weapon; for example, 600 damage
 					// from 3 mounts costing 100 each gives 2.
-					weaponResult.effectiveness = weaponResult.damageDealt / (cost * (float)weaponResult.count);
+					weaponResult.effectiveness = weaponResult.damageDealt / (cost * weaponResult.count);
 				}
 			}
 
@@ -493,15 +493,15 @@ namespace Backend.Tactical
 			{
 				foreach (TacticalCombatResult.Result.DesignResult designResult in this.damageDealtByDesign.Values)
 				{
-					designResult.effectiveness = designResult.damageDealt / (designResult.designCost * (float)designResult.count);
+					designResult.effectiveness = designResult.damageDealt / (designResult.designCost * designResult.count);
 				}
 			}
 
 			private float CalculateAccuracy(List<TacticalCombatResult.Result.WeaponResult> weaponResults)
 			{
-				float num = (float)(from w in weaponResults
+				float num = (from w in weaponResults
 				select w.total).Sum();
-				float num2 = (float)(from w in weaponResults
+				float num2 = (from w in weaponResults
 				select w.misses).Sum();
 				// Hits divided by shots; for example, 10 shots with 3 misses gives 0.7. No shots
 				// gives NaN.

@@ -431,7 +431,7 @@ namespace Backend.Tactical
         {
             // This is a logistic curve. Equal attack and defence give 50, and an advantage equal
             // to one spread gives 100/1.5, which is 66.
-            float normalizedAttChance = (float)-(attackChance - defenceChance) / (float)spread;
+            float normalizedAttChance = (float)-(attackChance - defenceChance) / spread;
             float finalAc = 100 / ((1 + ((float) Math.Pow(2, normalizedAttChance))));
             return (int) finalAc;
         }

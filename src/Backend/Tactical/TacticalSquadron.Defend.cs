@@ -24,13 +24,13 @@ namespace Backend.Tactical
 		{
 		}
 
-		public TacticalOrderDefend(TacticalSquadron targetSquadron) : base((TacticalShip)null)
+		public TacticalOrderDefend(TacticalSquadron targetSquadron) : base(null)
 		{
 			// This constructor stores the lead ship ID, while the other stores the squadron ID.
 			this.targetID = targetSquadron.leadShip.ID;
 		}
 
-		public TacticalOrderDefend(TacticalSquadron squadron, TacticalSquadron targetSquadron) : base(squadron, (TacticalSquadron)null)
+		public TacticalOrderDefend(TacticalSquadron squadron, TacticalSquadron targetSquadron) : base(squadron, null)
 		{
 			this.targetID = targetSquadron.ID;
 		}

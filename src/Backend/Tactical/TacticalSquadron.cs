@@ -2682,7 +2682,7 @@ namespace Backend.Tactical
 			if (currentOrder == null && (leadShip.blueprint.hull.isUnarmed || (takeLeadOrder && taskforce.admiral.setAsideLead)))
 			{
 				squadronState = State.FollowOrder;
-				TakeOrder((TacticalSquadronOrder) new TacticalOrderSurvive(), false, false);
+				TakeOrder(new TacticalOrderSurvive(), false, false);
 				return;
 			}
 
@@ -2742,7 +2742,7 @@ namespace Backend.Tactical
 			if (target != null)
 			{
 				TacticalOrderAttack order = new TacticalOrderAttack(this, target, target.leadShip, false);
-				TakeOrder((TacticalSquadronOrder) order);
+				TakeOrder(order);
 				squadronState = State.FollowOrder;
 			}
 			else
@@ -2817,7 +2817,7 @@ namespace Backend.Tactical
 			if (objective != null)
 			{
 				TacticalOrderAttack order = new TacticalOrderAttack(this, objective, objective.leadShip, false);
-				TakeOrder((TacticalSquadronOrder) order);
+				TakeOrder(order);
 				squadronState = State.FollowOrder;
 			}
 			else
@@ -2825,7 +2825,7 @@ namespace Backend.Tactical
 				// GetRandomNumber(45) * 2 - 45 gives odd steps from -45 toward 45.
 				int randAng = battlefield.GetRandomNumber(45) * 2 - 45;	//range from -45 to 45 degrees (in integers)
 				Vec3 randomPosition = leadShip.position + (leadShip.rotation + new Rot2(randAng * Mathf.Deg2Rad, 0)).Direction() * (3f + leadShip.longValue / 2);
-				TakeOrder((TacticalSquadronOrder) new TacticalOrderMove(this, randomPosition, -1f), false, false);
+				TakeOrder(new TacticalOrderMove(this, randomPosition, -1f), false, false);
 				squadronState = State.FollowOrder;			
 			}
 		}
@@ -2872,8 +2872,8 @@ namespace Backend.Tactical
 			}
 
 			// El squadron tiene mas de lo que deberia... busco una division
-			int remainder = (int)Math.Ceiling((float)ships.Count / (float)maxShips); //resto de la division
-			int shipsPerSquadron = (int)Math.Floor((float)ships.Count / (float)remainder);	//entero, cantidad de barcos por cada squadron nuevo
+			int remainder = (int)Math.Ceiling((float)ships.Count / maxShips); //resto de la division
+			int shipsPerSquadron = (int)Math.Floor((float)ships.Count / remainder);	//entero, cantidad de barcos por cada squadron nuevo
 
 			//por ahora ignoro el resto
 			// creo los squadron esos y la flota
@@ -2987,12 +2987,12 @@ namespace Backend.Tactical
 				//movement orders
 				float dist = Math.Max(6, Math.Abs(7 - leadShip.blueprint.hull.hullClass));	//1.5 km if they aren't extreme sizes
 				Vec3 pos = leadShip.position + leadShip.rotation.Direction() * dist;
-				TakeOrder((TacticalSquadronOrder) new TacticalOrderMove(pos, -1f), false, false);
+				TakeOrder(new TacticalOrderMove(pos, -1f), false, false);
 				movementStep++;
 			}
 			else
 			{
-				TakeOrder((TacticalSquadronOrder) new TacticalOrderHoldPosition(this, true), false, false);
+				TakeOrder(new TacticalOrderHoldPosition(this, true), false, false);
 			}
 			squadronState = State.FollowOrder;
 		}

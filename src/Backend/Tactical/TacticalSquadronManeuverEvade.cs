@@ -728,7 +728,7 @@ namespace Backend.Tactical
                         centerToLook += ship.position;
                     }
 
-                    centerToLook /= (float)leadShip.captain.captainObjective.ownerSquadron.ships.Count;
+                    centerToLook /= leadShip.captain.captainObjective.ownerSquadron.ships.Count;
                 } else
                 {
                     centerToLook = leadShip.captain.captainObjective.position;
