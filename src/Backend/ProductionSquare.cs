@@ -90,14 +90,14 @@ namespace Backend
          public float RawOutput
          {
             get {
-               return (float)this.output;
+               return this.output;
             }
          }
          
          public float OriginalOutput
          {
             get {
-               return (float)this.originalOutput;
+               return this.originalOutput;
             }
             set {
                this.originalOutput = (int)value;

@@ -225,8 +225,8 @@ namespace Backend.Civilizations {
 			// table while enumerating its values would invalidate the enumerator.
 			var removeInCustomCars = new List<string>();
 			foreach (var car in RaceType.hashTable.Values) {
-				if (((RaceType)car).isCustom) {
-					removeInCustomCars.Add(((RaceType)car).key);
+				if (car.isCustom) {
+					removeInCustomCars.Add(car.key);
 				}
 			}
 			foreach (string customRaceTypeKeyRemove in removeInCustomCars) {

@@ -2102,7 +2102,7 @@ namespace Backend.Core
                 MajorCivilization.Score playerScore = (playerCiv as MajorCivilization).GetScore();
                 if (PlayerAchievements.Get().PlayerQualifies(playerScore.GetTotalScore()))
                 {
-                    float totalScore = (float)playerScore.GetTotalScore();
+                    float totalScore = playerScore.GetTotalScore();
                     HallOfFameDifficulty hofDifficultyData = PlayerAchievements.Get().GetDifficultyData(universe.difficulty.key);
                     hofDifficultyData.AddPlayer(hofPlayer, totalScore);
                     hofPlayer.SetScore(totalScore);

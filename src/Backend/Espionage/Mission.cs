@@ -611,7 +611,7 @@ namespace Backend.Espionage
 			}
 			// The fraction of turns already spent. For example, a length of 4 with 1 turn
 			// remaining gives 0.75. Once remainingTurns drops below zero, the value goes above 1.
-			return (float)(MissionTypeLength - remainingTurns) / (float)MissionTypeLength;
+			return (float)(MissionTypeLength - remainingTurns) / MissionTypeLength;
 		}
 
 		internal float GetNextProgress()
@@ -626,7 +626,7 @@ namespace Backend.Espionage
 			}
 			// This is the progress after the next turn's decrement, one step ahead of GetProgress.
 			// A length of 4 with 1 turn remaining gives 1.
-			return (float)(MissionTypeLength - (remainingTurns - 1)) / (float)MissionTypeLength;
+			return (float)(MissionTypeLength - (remainingTurns - 1)) / MissionTypeLength;
 		}
 
 		internal void RefreshLength(float lengthModifier)

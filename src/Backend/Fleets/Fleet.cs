@@ -2430,7 +2430,7 @@ namespace Backend.Fleets
 			combatMessage.AddInitial("COMBAT_RESULT_STRUCTURES", false, settlement.GetStructures().Count, 0.0f);
 			if (isShielded)
 			{
-				combatMessage.AddInitial("COMBAT_RESULT_SHIELD", false, 1, (float)colony.GetCurrentShield() / (float)colony.GetTotalShield());
+				combatMessage.AddInitial("COMBAT_RESULT_SHIELD", false, 1, (float)colony.GetCurrentShield() / colony.GetTotalShield());
 			}
 			if (isPreCombat)
 			{
@@ -3658,7 +3658,7 @@ namespace Backend.Fleets
 				else
 				{
 					Fleet potentialUnguardingFleet = orbiting.GetValidFleetToMergeWithStatus(owner, this, currentFlagsAllOfTheSplit
-											& (FleetStatus)(~FleetStatus.Guard));
+											& ~FleetStatus.Guard);
 					if (potentialUnguardingFleet != null)
 					{
 						FleetHelper.ClearStatus(affectedShips, FleetStatus.Guard);

@@ -2900,7 +2900,7 @@ namespace Backend.Fleets
 					tempSum += Math.Abs(leftSlotPartial - rightSlotPartial);
 				}
 			}
-			currentSum = 1.0f / (float)Math.Pow(2, (float)hull.weaponSlots) * tempSum;
+			currentSum = 1.0f / (float)Math.Pow(2, hull.weaponSlots) * tempSum;
 			normalizingSum = (0.5f * (currentSum / smallestSum));
 			return 1f + SLOT_BALANCE_VALUE * (1f - normalizingSum);
 		}
@@ -3496,7 +3496,7 @@ namespace Backend.Fleets
 			float totalSpeed = 0f;
 			foreach (WeaponSlot slot in GetMissiles())
 			{
-				totalSpeed += (float)slot.WeaponType.maxVelocity * slot.count;
+				totalSpeed += slot.WeaponType.maxVelocity * slot.count;
 			}
 			return totalSpeed;
 		}

@@ -266,7 +266,7 @@ namespace Backend.Fleets
                 var availableHulls = civ.knownShipHulls.Select(e => e.key).ToList();
                 // A template is available only when its hull key is among the civilization's known
                 // hulls.
-                if (template != null && availableHulls.Contains(((SerializedData<ShipHullType>) (template.shipHullType)).key))
+                if (template != null && availableHulls.Contains(template.shipHullType.key))
                 {
                     return true;
                 }

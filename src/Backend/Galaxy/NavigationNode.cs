@@ -968,7 +968,7 @@ namespace Backend.Galaxy
 
             // Falls back to the colony of this node as a Planet; for nodes that are not planets
             // the cast gives null and the Colony access throws.
-            Colony colony = ((this as Planet).Colony as Colony);
+            Colony colony = (this as Planet).Colony;
             return colony == null ? null : colony.Owner;
         }
         

@@ -51,7 +51,7 @@ namespace Backend.Notifications
 		public override bool IsStillValid()
 		{
 			SpyAgent agent = universe.GetObject(agentID) as SpyAgent;
-			return ((universe as Universe).LiveMajorCivs.Count) > 1 &&
+			return (universe.LiveMajorCivs.Count) > 1 &&
 				   agent != null &&
 				   !agent.IsDeleted() &&
 				   agent.AwaitsOrders &&

@@ -491,7 +491,7 @@ namespace Backend.Settlements
 				pollution = GetTotalBaseIndustryOutput() * POLLUTION_RATE * pollutionMultiplier;
 				// The citizens' own pollution is rounded before the multiplier is applied. For
 				// example, 7 citizens at a rate of 0.3 give Round(2.1) = 2.
-				pollution += (float)Math.Round((float)population.Count * CITIZEN_POLLUTION_RATE) * pollutionMultiplier;
+				pollution += (float)Math.Round(population.Count * CITIZEN_POLLUTION_RATE) * pollutionMultiplier;
 				productionBonus = GetProductionMultiplierBonus();
 			}
 			int availableFarmingTiles = ProductionGrid.GetAvailableTiles(ColonizedPlanet, ProductionSquare.SquareType.Food, Owner);

@@ -427,7 +427,7 @@ namespace Backend.Settlements {
                     continue;
                 }
 
-                int evalTime = GetProductionETA((IBuildable)candidate);
+                int evalTime = GetProductionETA(candidate);
                 if (GetProductionPoints() <= 0) {
                     evalTime = GetProductionETAWhenProdIsNull(candidate);
                 }
@@ -458,7 +458,7 @@ namespace Backend.Settlements {
 
             if (result != null) {
                 //Recalculate score for terraform project and select the best one                
-                if (conqProject != null && bestWeightedScore < (global::AI.Awareness.WeightedColonyProduction["terraforming"].current / (GetProductionETA((IBuildable)conqProject) * GetProductionCost((IBuildable)conqProject)))) {
+                if (conqProject != null && bestWeightedScore < (global::AI.Awareness.WeightedColonyProduction["terraforming"].current / (GetProductionETA(conqProject) * GetProductionCost(conqProject)))) {
                     result = conqProject;
                 }
             }
