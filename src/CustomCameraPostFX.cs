@@ -74,7 +74,7 @@ public class CustomCameraPostFX : MonoBehaviour
 
   public void SetBlackLines(float val)
   {
-    if (!(bool) ((Object) this.effect))
+    if (!(bool) this.effect)
       return;
     this.effect.SetFloat("_BlackLines", val);
   }
@@ -91,7 +91,7 @@ public class CustomCameraPostFX : MonoBehaviour
   {
     int width = Screen.width;
     int height = Screen.height;
-    float num = (float) width / (float) height;
+    float num = (float) width / height;
     // Threshold is 16:9. 2560x1080 gives 2.37 and counts as ultra-wide. 1920x1080 gives exactly
     // this value and does not.
     if ((double) num > 1.7777777910232544)
@@ -154,17 +154,17 @@ public class CustomCameraPostFX : MonoBehaviour
     // While the Animation plays, its clip length replaces defaultPostEffectLength. At length 0 no
     // curves advance.
     float length = this.defaultPostEffectLength;
-    if ((bool) ((Object) this.anim) && this.anim.isPlaying)
+    if ((bool) this.anim && this.anim.isPlaying)
       length = this.anim.clip.length;
     if ((double) length > 0.0)
       this.UpdatePostFX(length);
-    if ((Object) this.effect == (Object) null)
+    if (this.effect == null)
       return;
     // Quarter resolution, truncated: 1920x1080 gives 480x270.
-    int width = (int) ((double) source.width * 0.25);
-    int height = (int) ((double) source.height * 0.25);
+    int width = (int) (source.width * 0.25);
+    int height = (int) (source.height * 0.25);
     RenderTexture temporary1 = RenderTexture.GetTemporary(width, height, 0);
-    this.DownSample4x((RenderTexture) source, temporary1);
+    this.DownSample4x(source, temporary1);
     // Each temporary is released once it is replaced. The last one is kept for _BlurTex and
     // released after the final blit.
     for (int index = 0; index < this.blurIterations; ++index)
@@ -176,19 +176,19 @@ public class CustomCameraPostFX : MonoBehaviour
     }
     // Created on the first frame or after a resolution change, and seeded with the current frame
     // so accumulation does not start from empty contents.
-    if ((Object) this.accumTexture == (Object) null || this.accumTexture.width != source.width || this.accumTexture.height != source.height)
+    if (this.accumTexture == null || this.accumTexture.width != source.width || this.accumTexture.height != source.height)
     {
-      Object.DestroyImmediate((Object) this.accumTexture);
+      Object.DestroyImmediate(this.accumTexture);
       this.accumTexture = new RenderTexture(source.width, source.height, 0);
       this.accumTexture.hideFlags = HideFlags.HideAndDontSave;
-      Graphics.Blit((Texture) source, this.accumTexture);
+      Graphics.Blit(source, this.accumTexture);
     }
     Color color;
     float num1;
     float num2;
     // Tone and desaturation apply only while isOnTurn is set and the UI state is not
     // UIStateCombat. Otherwise the target is black with blend 1 and no desaturation.
-    if (this.isOnTurn && ((object)UIManager.Get().GetCurrentState().GetType() != (object)typeof (UIStateCombat)))
+    if (this.isOnTurn && (UIManager.Get().GetCurrentState().GetType() != typeof (UIStateCombat)))
     {
       num1 = this.blendTone;
       color = this.toneColor;
@@ -205,8 +205,8 @@ public class CustomCameraPostFX : MonoBehaviour
     // once.
     this.effect.SetColor("_ToneMap", Color.Lerp(this.effect.GetColor("_ToneMap"), color, this.fadeSpeed * Time.deltaTime));
     this.effect.SetFloat("_TBlend", num1);
-    this.effect.SetTexture("_MainTex", (Texture) this.accumTexture);
-    this.effect.SetTexture("_BlurTex", (Texture) temporary1);
+    this.effect.SetTexture("_MainTex", this.accumTexture);
+    this.effect.SetTexture("_BlurTex", temporary1);
     this.effect.SetFloat("_Accum", this.blurMotionStep);
     this.effect.SetFloat("_FadeInOut", this.fade);
     this.effect.SetVector("_UVFix", this.uvFix);
@@ -215,9 +215,9 @@ public class CustomCameraPostFX : MonoBehaviour
     this.accumTexture.MarkRestoreExpected();
     // The result stays in accumTexture and blends with the next frame, then it is copied to the
     // screen.
-    Graphics.Blit((Texture) source, this.accumTexture, this.effect);
+    Graphics.Blit(source, this.accumTexture, this.effect);
     RenderTexture.ReleaseTemporary(temporary1);
-    Graphics.Blit((Texture) this.accumTexture, destination);
+    Graphics.Blit(this.accumTexture, destination);
   }
 
   /// <summary>
@@ -236,7 +236,7 @@ public class CustomCameraPostFX : MonoBehaviour
     this.blurMotionStep = this.speedBlurAdjust;
     this.tone = Color.black;
     this.isOnTurn = false;
-    if (!((Object) this.effect != (Object) null))
+    if (!(this.effect != null))
       return;
     this.effect.SetColor("_ToneMap", this.tone);
     this.effect.SetFloat("_Accum", this.blurMotionStep);
@@ -255,8 +255,8 @@ public class CustomCameraPostFX : MonoBehaviour
   public void FourTapCone(RenderTexture source, RenderTexture dest, int iteration)
   {
     // The tap offset grows by blurSpread per pass. With the defaults it is 0.5, 1.1 and 1.7.
-    float num = 0.5f + (float) iteration * this.blurSpread;
-    Graphics.BlitMultiTap((Texture) source, dest, this.materialBlur, new Vector2(-num, -num), new Vector2(-num, num), new Vector2(num, num), new Vector2(num, -num));
+    float num = 0.5f + iteration * this.blurSpread;
+    Graphics.BlitMultiTap(source, dest, this.materialBlur, new Vector2(-num, -num), new Vector2(-num, num), new Vector2(num, num), new Vector2(num, -num));
   }
 
   protected Material materialBlur
@@ -265,7 +265,7 @@ public class CustomCameraPostFX : MonoBehaviour
     {
       // A static field holds the blur material, so all instances share it. It is created on first
       // use.
-      if ((Object) CustomCameraPostFX.m_Material == (Object) null)
+      if (CustomCameraPostFX.m_Material == null)
       {
         this.blurShader = Shader.Find("Hidden/BlurEffectConeTap");
         CustomCameraPostFX.m_Material = new Material(this.blurShader);
@@ -277,18 +277,18 @@ public class CustomCameraPostFX : MonoBehaviour
 
   protected void OnDisable()
   {
-    Object.DestroyImmediate((Object) this.accumTexture);
+    Object.DestroyImmediate(this.accumTexture);
     // Disabling any instance destroys the shared blur material. The getter creates it again on
     // next use.
-    if (!((Object) CustomCameraPostFX.m_Material != (Object) null))
+    if (!(CustomCameraPostFX.m_Material != null))
       return;
-    Object.DestroyImmediate((Object) CustomCameraPostFX.m_Material);
+    Object.DestroyImmediate(CustomCameraPostFX.m_Material);
   }
 
   private void DownSample4x(RenderTexture source, RenderTexture dest)
   {
     float num = 1f;
-    Graphics.BlitMultiTap((Texture) source, dest, this.materialBlur, new Vector2(-num, -num), new Vector2(-num, num), new Vector2(num, num), new Vector2(num, -num));
+    Graphics.BlitMultiTap(source, dest, this.materialBlur, new Vector2(-num, -num), new Vector2(-num, num), new Vector2(num, num), new Vector2(num, -num));
   }
 
   private void UpdateFadeIn(float length)
@@ -296,7 +296,7 @@ public class CustomCameraPostFX : MonoBehaviour
     this.activeFadeIn = this.isFadeIn;
     if (this.fadeIn == null)
     {
-      Debug.LogWarning((object) "FadeIn Animation Curve not setted.");
+      Debug.LogWarning("FadeIn Animation Curve not setted.");
     }
     else
     {
@@ -309,22 +309,22 @@ public class CustomCameraPostFX : MonoBehaviour
       this.fade = this.fadeIn.Evaluate(time);
       // Each event fires once and is then cleared, so subscribers must register again for each
       // fade.
-      if ((double) this.fade == 0.0 && this.FadeInStart != null)
+      if (this.fade == 0.0 && this.FadeInStart != null)
       {
         this.FadeInStart();
-        this.FadeInStart = (CustomCameraPostFX.OnFadeInStart) null;
+        this.FadeInStart = null;
       }
-      if ((double) this.fade >= 0.5 && this.FadeInMiddle != null)
+      if (this.fade >= 0.5 && this.FadeInMiddle != null)
       {
         this.FadeInMiddle();
-        this.FadeInMiddle = (CustomCameraPostFX.OnFadeInMiddle) null;
+        this.FadeInMiddle = null;
       }
-      if ((double) this.fade < 1.0)
+      if (this.fade < 1.0)
         return;
       if (this.FadeInEnd != null)
       {
         this.FadeInEnd();
-        this.FadeInEnd = (CustomCameraPostFX.OnFadeInEnd) null;
+        this.FadeInEnd = null;
       }
       // The fade-in stops itself once the curve reaches 1.
       this.isFadeIn = false;
@@ -336,7 +336,7 @@ public class CustomCameraPostFX : MonoBehaviour
     this.activeFadeOut = this.isFadeOut;
     if (this.fadeOut == null)
     {
-      Debug.LogWarning((object) "FadeOut Animation Curve not setted.");
+      Debug.LogWarning("FadeOut Animation Curve not setted.");
     }
     else
     {
@@ -349,22 +349,22 @@ public class CustomCameraPostFX : MonoBehaviour
         return;
       float time = this.fadeOutTime / length;
       this.fade = this.fadeOut.Evaluate(time);
-      if ((double) this.fade < 1.0 && this.FadeOutStart != null)
+      if (this.fade < 1.0 && this.FadeOutStart != null)
       {
         this.FadeOutStart();
-        this.FadeOutStart = (CustomCameraPostFX.OnFadeOutStart) null;
+        this.FadeOutStart = null;
       }
-      if ((double) this.fade <= 0.5 && this.FadeOutMiddle != null)
+      if (this.fade <= 0.5 && this.FadeOutMiddle != null)
       {
         this.FadeOutMiddle();
-        this.FadeOutMiddle = (CustomCameraPostFX.OnFadeOutMiddle) null;
+        this.FadeOutMiddle = null;
       }
-      if ((double) this.fade > 0.0)
+      if (this.fade > 0.0)
         return;
       if (this.FadeOutEnd != null)
       {
         this.FadeOutEnd();
-        this.FadeOutEnd = (CustomCameraPostFX.OnFadeOutEnd) null;
+        this.FadeOutEnd = null;
       }
       // The fade-out stops once the curve reaches 0 or below.
       this.isFadeOut = false;
@@ -375,7 +375,7 @@ public class CustomCameraPostFX : MonoBehaviour
   {
     if (this.toneCtr == null)
     {
-      Debug.LogWarning((object) "Tone Animation Curve not setted.");
+      Debug.LogWarning("Tone Animation Curve not setted.");
     }
     else
     {
@@ -389,7 +389,7 @@ public class CustomCameraPostFX : MonoBehaviour
   {
     if (this.speedBlurCtr == null)
     {
-      Debug.LogWarning((object) "MotionBlur Animation Curve not setted.");
+      Debug.LogWarning("MotionBlur Animation Curve not setted.");
     }
     else
     {
@@ -405,15 +405,15 @@ public class CustomCameraPostFX : MonoBehaviour
     // With the bars present, texture needs three entries: 0 for the top bar with the bottom
     // hidden, 1 for the bottom bar shown, 2 for both. The last matching check wins, so with both
     // bars and the bottom shown, 2 replaces 1.
-    if (!(bool) ((Object) this.effect) || this.texture.Length <= 0)
+    if (!(bool) this.effect || this.texture.Length <= 0)
       return;
     if (UIManager.Get().GetCurrentState().ContainsSWF<SWFEmpireTopBar>() && this.bottomHide)
-      this.effect.SetTexture("_BlurMask", (Texture) this.texture[0]);
+      this.effect.SetTexture("_BlurMask", this.texture[0]);
     if (UIManager.Get().GetCurrentState().ContainsSWF<SWFEmpireBottomBar>() && !this.bottomHide)
-      this.effect.SetTexture("_BlurMask", (Texture) this.texture[1]);
+      this.effect.SetTexture("_BlurMask", this.texture[1]);
     if (!UIManager.Get().GetCurrentState().ContainsSWF<SWFEmpireTopBar>() || !UIManager.Get().GetCurrentState().ContainsSWF<SWFEmpireBottomBar>() || this.bottomHide)
       return;
-    this.effect.SetTexture("_BlurMask", (Texture) this.texture[2]);
+    this.effect.SetTexture("_BlurMask", this.texture[2]);
   }
 
   public delegate void OnFadeInEnd();
