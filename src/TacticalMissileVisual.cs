@@ -52,7 +52,7 @@ public class TacticalMissileVisual : TacticalProjectileVisual
             }
             else
             {
-                Debug.LogWarning((object)"TacticalMissileVisual.Initialize(): Trying to access visual object for owner, but it does not exist!");
+                Debug.LogWarning("TacticalMissileVisual.Initialize(): Trying to access visual object for owner, but it does not exist!");
             }
         }
     }
@@ -128,7 +128,7 @@ public class TacticalMissileVisual : TacticalProjectileVisual
             // offset that was applied when the effect was aimed.
             this.travelingEffect.transform.position = this.pos + this.travelingEffect.transform.rotation * Quaternion.Euler(0f, 90f, 0f) * vector3_4;
         }
-        else if ((UnityEngine.Object)this.lineRendererMaterial != (UnityEngine.Object)null)
+        else if (this.lineRendererMaterial != null)
         {
             Color color = this.lineRendererMaterial.GetColor("_TintColor");
             // After impact the trail fades out over about half a second, since alpha moves toward
@@ -136,7 +136,7 @@ public class TacticalMissileVisual : TacticalProjectileVisual
             color.a = Mathf.MoveTowards(color.a, 0.0f, 2f * Time.deltaTime);
             this.lineRendererMaterial.SetColor("_TintColor", color);
         }
-        if (this.fired && (UnityEngine.Object)this.flashEffectMIRV != (UnityEngine.Object)null)
+        if (this.fired && this.flashEffectMIRV != null)
         {
             this.flashEffectMIRV.transform.position = this.GetInterpolatedFirePos();
         }
@@ -157,27 +157,27 @@ public class TacticalMissileVisual : TacticalProjectileVisual
             if (this.Projectile.weapon.IsHeavyArmored())
             {
                 this.effectHA = WeaponEffectsManager.Get().CreateEffect(this, this, "travelingEffectHA", new Vector3?(), new Quaternion?());
-                if ((UnityEngine.Object)this.effectHA != (UnityEngine.Object)null)
+                if (this.effectHA != null)
                 {
                     this.effectHA.transform.parent = this.travelingEffect.transform;
                     this.effectHA.transform.localPosition = Vector3.zero;
                 }
                 else
                 {
-                    Debug.LogWarning((object)("effectHA not asigned in TacticalMissileVisual - " + this.gameObject.name));
+                    Debug.LogWarning("effectHA not asigned in TacticalMissileVisual - " + this.gameObject.name);
                 }
             }
             if (this.Projectile.weapon.IsECCM())
             {
                 this.effectECCM = WeaponEffectsManager.Get().CreateEffect(this, this, "travelingEffectECCM", new Vector3?(), new Quaternion?());
-                if ((UnityEngine.Object)this.effectECCM != (UnityEngine.Object)null)
+                if (this.effectECCM != null)
                 {
                     this.effectECCM.transform.parent = this.travelingEffect.transform;
                     this.effectECCM.transform.localPosition = Vector3.zero;
                 }
                 else
                 {
-                    Debug.LogWarning((object)("effectECCM not asigned in TacticalMissileVisual - " + this.gameObject.name));
+                    Debug.LogWarning("effectECCM not asigned in TacticalMissileVisual - " + this.gameObject.name);
                 }
             }
             this.flashEffect = WeaponEffectsManager.Get().CreateEffect(this, this, "flashEffect", new Vector3?(this.TacticalObjectPosition), new Quaternion?());
@@ -205,7 +205,7 @@ public class TacticalMissileVisual : TacticalProjectileVisual
 
     public override Vector3 GetPosition()
     {
-        if (this.fired && (UnityEngine.Object)this.travelingEffect != (UnityEngine.Object)null)
+        if (this.fired && this.travelingEffect != null)
         {
             return this.travelingEffect.transform.position;
         }
@@ -215,7 +215,7 @@ public class TacticalMissileVisual : TacticalProjectileVisual
     public override void OnDestroyed(bool skipEffect = false)
     {
         // The trail is made invisible at once before the base class destroys it.
-        if ((UnityEngine.Object)this.lineRendererMaterial != (UnityEngine.Object)null)
+        if (this.lineRendererMaterial != null)
         {
             Color color = this.lineRendererMaterial.GetColor("_TintColor");
             color.a = 0.0f;

@@ -427,7 +427,7 @@ public class TacticalProjectileVisual : TacticalObjectVisual
             postImpactDestroyTime -= Time.deltaTime;
             if (postImpactDestroyTime <= 0)
             {
-                ((TacticalObjectVisual)this).OnDestroyed(false);
+                this.OnDestroyed(false);
             }
         }
         // The backend state is polled, not pushed. OnStateChanged runs only when the value differs

@@ -219,7 +219,7 @@ public class WeaponEffectsManager : MonoBehaviour, IMessageReceiver
 	{
 		if (effect == null)
 			return null;
-		GameObject go = Instantiate(effect.gameObject) as GameObject;
+		GameObject go = Instantiate(effect.gameObject);
 		go.transform.parent = self.transform;
 
 		// Make sure this key exists in the effectPool Dictionary 
@@ -260,7 +260,7 @@ public class WeaponEffectsManager : MonoBehaviour, IMessageReceiver
 
 		if (!effectPool.ContainsKey(effectClass) || !effectPool[effectClass].ContainsKey(effectName))
 		{
-			effect = SearchEffect(((trigger!=null) ? (TacticalObjectVisual)trigger : target), effectClass, effectName);
+			effect = SearchEffect(((trigger!=null) ? trigger : target), effectClass, effectName);
 
 			if (effect == null)
 				return null;
@@ -272,7 +272,7 @@ public class WeaponEffectsManager : MonoBehaviour, IMessageReceiver
 
 		if (effect == null)
 		{
-			effect = SearchEffect(((trigger!=null) ? (TacticalObjectVisual)trigger : target), effectClass, effectName);
+			effect = SearchEffect(((trigger!=null) ? trigger : target), effectClass, effectName);
 
 			if (effect == null)
 				return null;
@@ -300,7 +300,7 @@ public class WeaponEffectsManager : MonoBehaviour, IMessageReceiver
 	/// <param name="rot">Rotation.</param>
 	public WeaponEffectStep CreateEffect(TacticalObjectVisual target, string effectName, Vector3? pos=null, Quaternion? rot=null)
 	{
-		return CreateEffect ((TacticalProjectileVisual)null, target, effectName, pos, rot);
+		return CreateEffect (null, target, effectName, pos, rot);
 	}
 
 	#if FEATURE_GHOST_SHIPS || FEATURE_LOD_CONTROL
