@@ -43,7 +43,7 @@ public class AntaranSpawnPortalVisual : NavNodeVisual
         // only the animation plays.
         if (portalStartPrefab != null)
         {
-            GameObject newGo = (GameObject)GameObject.Instantiate(portalStartPrefab);
+            GameObject newGo = GameObject.Instantiate(portalStartPrefab);
             newGo.transform.parent = this.gameObject.transform;
 
             // The effect is centred on the portal with no rotation relative to its parent.

@@ -52,7 +52,7 @@ public class LoginScreen : MonoBehaviour
         var asset = AssetManager.Get().Resource<GameObject>(prefab);
         if (asset != null)
         {
-            eulaGameObject = GameObject.Instantiate(asset) as GameObject;
+            eulaGameObject = GameObject.Instantiate(asset);
             eulaUILayer = eulaGameObject.GetComponent<UISecureLoginEULALayer>();
             Transform parent = null;
             if (canvas != null)
@@ -87,7 +87,7 @@ public class LoginScreen : MonoBehaviour
         var asset2 = AssetManager.Get().Resource<GameObject>(uiPopupHelperPrefab);
         if (asset2 != null)
         {
-            popupHelperGameObject = GameObject.Instantiate(asset2) as GameObject;
+            popupHelperGameObject = GameObject.Instantiate(asset2);
             popupHelperUILayer = popupHelperGameObject.GetComponent<UIWGPopupHelperLayer>();
             Transform parent = null;
             if (canvas != null)

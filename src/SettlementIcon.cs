@@ -234,7 +234,7 @@ public class SettlementIcon : MonoBehaviour
 		if (explosionPrefab == null)
 			return;
 
-		var go = Instantiate(explosionPrefab) as GameObject;
+		var go = Instantiate(explosionPrefab);
 		go.transform.SetParent(transform.parent);
 		go.transform.position = transform.position + Vector3.up * 0.015f;
 		go.transform.localScale = transform.localScale;

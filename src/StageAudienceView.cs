@@ -322,7 +322,7 @@ public class StageAudienceView : Stage
         var prefab = AssetManager.Get().Resource<GameObject>("ContentPrefabs/Audiences/race_" + shield + "_audience", true);
 
         //instance it!
-        currentAudienceInstance = Instantiate(prefab) as GameObject;
+        currentAudienceInstance = Instantiate(prefab);
         currentAudienceInstance.SetActive(true);
 
         currentAudienceInstance.transform.parent = this.transform;
@@ -387,7 +387,7 @@ public class StageAudienceView : Stage
         //load audience prefab
         var prefab = AssetManager.Get().Resource<GameObject>("ContentPrefabs/Audiences/race_antaran_audience", true);
 
-        antaranAudienceGo = Instantiate(prefab) as GameObject;
+        antaranAudienceGo = Instantiate(prefab);
         antaranAudienceGo.SetActive(true);
 
         antaranAudienceGo.transform.parent = this.transform;

@@ -124,7 +124,7 @@ public class StarVisual : NavNodeVisual
 		GameObject starPrefab = AssetManager.Get().Resource<GameObject>(starViewPath);
 		if (starPrefab != null)
 		{
-			GameObject newStar = GameObject.Instantiate(starPrefab) as GameObject;
+			GameObject newStar = GameObject.Instantiate(starPrefab);
 			if (newStar != null)
 			{
 				newStar.transform.position = this.transform.position;
@@ -216,7 +216,7 @@ public class StarVisual : NavNodeVisual
 		// Unlike InstantiateVisualStar, there is no null check here, so a missing prefab makes
 		// Instantiate throw.
 		GameObject starPrefab = AssetManager.Get().Resource<GameObject>(starViewPath, false);
-		GameObject newStar = GameObject.Instantiate(starPrefab) as GameObject;
+		GameObject newStar = GameObject.Instantiate(starPrefab);
 		newStar.transform.parent = parent;
 		newStar.transform.localPosition = new Vector3(0, 0, 0);
 
@@ -232,7 +232,7 @@ public class StarVisual : NavNodeVisual
 			GameObject fx = AssetManager.Get().Resource<GameObject>(galaxyFx, false);
 			if (fx != null)
 			{
-				GameObject newFX = GameObject.Instantiate(fx) as GameObject;
+				GameObject newFX = GameObject.Instantiate(fx);
 				newFX.transform.parent = parent;
 				newFX.transform.localPosition = new Vector3(0, 0, 0);
 				// The transition effect removes itself after three seconds through AutoDestroy.
@@ -273,7 +273,7 @@ public class StarVisual : NavNodeVisual
 		//instanciar novo prefabs
 		string starViewPath = currType.galaxyViewPrefabs[0];
 		GameObject starPrefab = AssetManager.Get().Resource<GameObject>(starViewPath, false);
-		GameObject newStar = GameObject.Instantiate(starPrefab) as GameObject;
+		GameObject newStar = GameObject.Instantiate(starPrefab);
 		newStar.transform.parent = parent;
 		newStar.transform.localPosition = new Vector3(0, 0, 0);
 	
@@ -298,7 +298,7 @@ public class StarVisual : NavNodeVisual
 			GameObject fx = AssetManager.Get().Resource<GameObject>(galaxyFx, false);
 			if (fx != null)
 			{
-				GameObject newFX = GameObject.Instantiate(fx) as GameObject;
+				GameObject newFX = GameObject.Instantiate(fx);
 				newFX.transform.parent = parent;
 				newFX.transform.localPosition = new Vector3(0, 0, 0);
 				newFX.gameObject.AddComponent<AutoDestroy>();

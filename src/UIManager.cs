@@ -734,7 +734,7 @@ public class UIManager : SFCamera, IMessageDispatcher, IMessageReceiver
             }
         }
 
-        GameObject obj = (GameObject)Object.Instantiate(AssetManager.Get().Resource<GameObject>(screenPrefabPath));
+        GameObject obj = Object.Instantiate(AssetManager.Get().Resource<GameObject>(screenPrefabPath));
         T swf = obj.GetComponent<T>();
         obj.transform.SetParent(VelnotoGame.Get().UICanvas.transform);
         obj.transform.localPosition = Vector3.zero;
@@ -1248,7 +1248,7 @@ public class UIManager : SFCamera, IMessageDispatcher, IMessageReceiver
             return;
         }
 
-        GameObject UIMovie = (GameObject)Object.Instantiate(AssetManager.Get().Resource<GameObject>("ContentPrefabs/UI/UI Telemetry Frontend"));
+        GameObject UIMovie = Object.Instantiate(AssetManager.Get().Resource<GameObject>("ContentPrefabs/UI/UI Telemetry Frontend"));
         UIMovie.transform.SetParent(UIScreen.transform);
         UIMovie.transform.localPosition = Vector3.zero;
         UIMovie.transform.localRotation = new Quaternion(0, 0, 0, 1);

@@ -180,7 +180,7 @@ public class UISecureLoginEULALayer : UILayer
         goReference.SetActive(true);
         for (int i = 0; i < splitedStringData.Length; i++)
         {
-            GameObject newGO = (GameObject) Instantiate(goReference);
+            GameObject newGO = Instantiate(goReference);
             newGO.GetComponent<Text>().text = splitedStringData[i];
             newGO.transform.SetParent(content.transform);
             // Position and scale are reset after parenting, so each clone is not left with an

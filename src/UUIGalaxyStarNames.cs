@@ -43,7 +43,7 @@ public class UUIGalaxyStarNames : MonoBehaviour, ABMManager<VisualStarData>.List
 
             var visualNode = stage.Get <NavNodeVisual>(s.ID);
 
-            var starName = Instantiate(this.starWidgetPrefab.gameObject) as GameObject;
+            var starName = Instantiate(this.starWidgetPrefab.gameObject);
             StarNameInfo stardName = starName.GetComponent<StarNameInfo>();
 
             // SetParent keeps world placement by default, so local position and scale are set
