@@ -204,7 +204,7 @@ public class Telemetry : MonoBehaviour
             {
                 GameObject gameObject = new GameObject("Telemetry");
                 instance = gameObject.AddComponent<Telemetry>();
-                GameObject.DontDestroyOnLoad((UnityEngine.Object)gameObject);
+                GameObject.DontDestroyOnLoad(gameObject);
             }
             return instance;
         }
@@ -1202,7 +1202,7 @@ public class Telemetry : MonoBehaviour
             telemetryEvent.Add("dravaza_realm", GetUserDravazaAccountRealm());
             // -1 means no account has been received yet, and it is sent as the string "null".
             string dravaza_id = GetUserDravazaAccountID() == -1 ? "null" : GetUserDravazaAccountID().ToString();
-            telemetryEvent.Add("dravaza_id", (string)dravaza_id);
+            telemetryEvent.Add("dravaza_id", dravaza_id);
 
             Dictionary<string, string> systemSpecifications = this.GetSystemSpecifications();
             telemetryEvent.Add("system_info", systemSpecifications);
@@ -1220,9 +1220,9 @@ public class Telemetry : MonoBehaviour
 
             Dictionary<string, string> interfaceSettings = new Dictionary<string, string>();
             interfaceSettings.Add("show_subtitles", showSubtitles.ToString());
-            interfaceSettings.Add("interface_language", (string)interfaceLanguage);
-            interfaceSettings.Add("subtitle_language", (string)audioLanguage);
-            interfaceSettings.Add("voice_language", (string)subtitleLanguage);
+            interfaceSettings.Add("interface_language", interfaceLanguage);
+            interfaceSettings.Add("subtitle_language", audioLanguage);
+            interfaceSettings.Add("voice_language", subtitleLanguage);
             interfaceSettings.Add("show_enemy_fast_animation", show_enemy_fast_animation.ToString());
             interfaceSettings.Add("show_player_fast_animation", show_player_fast_animation.ToString());
 
@@ -1356,10 +1356,10 @@ public class Telemetry : MonoBehaviour
             }
 
             Dictionary<string, string> graphicsSettings = new Dictionary<string, string>();
-            graphicsSettings.Add("resolution", (string)resolution);
-            graphicsSettings.Add("quality", (string)quality);
+            graphicsSettings.Add("resolution", resolution);
+            graphicsSettings.Add("quality", quality);
             graphicsSettings.Add("v-sync", vsync.ToString());
-            graphicsSettings.Add("antialiasing", (string)antiAliasing);
+            graphicsSettings.Add("antialiasing", antiAliasing);
             graphicsSettings.Add("fullscreen", fullscreen.ToString());
 
             telemetryEvent.Add("graphics_settings", graphicsSettings);
@@ -1504,7 +1504,7 @@ public class Telemetry : MonoBehaviour
         telemetryEvent.Add("country_name", GetUserCountryName());
         telemetryEvent.Add("region_code", GetUserRegionCode());
 
-        telemetryEvent.Add("dravaza_id", (long)dravazaAccountID);
+        telemetryEvent.Add("dravaza_id", dravazaAccountID);
 
         telemetryEvent.Add("dravaza_realm", GetUserDravazaAccountRealm());
 
@@ -2031,12 +2031,12 @@ public class Telemetry : MonoBehaviour
     /// </summary>
     public float GetLastEndTurnElpasedInMilliseconds()
     {
-        return (float)this.turnTime.ElapsedMilliseconds;
+        return this.turnTime.ElapsedMilliseconds;
     }
 
     public float GetLastEndTurnElpasedInSeconds()
     {
-        return (float)this.turnTime.ElapsedMilliseconds / 1000.0f;
+        return this.turnTime.ElapsedMilliseconds / 1000.0f;
     }
 
     #endregion
@@ -3346,7 +3346,7 @@ public class Telemetry : MonoBehaviour
 
             // This uses the static instance directly, so it needs Telemetry.Instance to have been
             // created first.
-            Telemetry.instance.StartCoroutine((IEnumerator)ConnectToAmazonS3(package, SendCacheFilesToAmazonS3Async));
+            Telemetry.instance.StartCoroutine(ConnectToAmazonS3(package, SendCacheFilesToAmazonS3Async));
         }
 
         private IEnumerator ConnectToAmazonS3(Telemetry.AmazonRequestSent.Package package, Action<AmazonS3Client, Telemetry.AmazonRequestSent.Package> callback)
