@@ -193,7 +193,7 @@ public class CharacterTest : MonoBehaviour {
 				if (dialog.name == sequence.Audio)
 				{
 					this.GetComponent<AudioSource>().clip = dialog;
-					AudioManager.Ref.PlayDirect(dialog, (Component)null, (string)null, (string)null);
+					AudioManager.Ref.PlayDirect(dialog, null, null, null);
 				}
 			}
 			queuedSequence = null;

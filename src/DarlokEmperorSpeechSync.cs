@@ -120,7 +120,7 @@ public class DarlokEmperorSpeechSync : MonoBehaviour
 			num3 += num4;
 		}
 		// The divisor is one more than the window size; with 6000 neighbours that gives 6001.
-		return num3 / (float)(num2 - num + 1);
+		return num3 / (num2 - num + 1);
 	}
 
 	/// <summary>
@@ -140,7 +140,7 @@ public class DarlokEmperorSpeechSync : MonoBehaviour
 				float num4 = array[j];
 				num3 += num4;
 			}
-			array[i] = num3 / (float)(num2 - num);
+			array[i] = num3 / (num2 - num);
 		}
 	}
 

@@ -126,7 +126,7 @@ public class GNNRobotController : UnityEngine.MonoBehaviour
 
         // The cut marker is found by exact child name, including inactive children. If it is
         // absent, no cut callback ever fires.
-        cutAnimationTransform = ((UnityEngine.Component)base.transform).GetComponentsInChildren<UnityEngine.Transform>(true).Where<UnityEngine.Transform>((UnityEngine.Transform m) => m.gameObject.name == "cutAnimation").FirstOrDefault();
+        cutAnimationTransform = base.transform.GetComponentsInChildren<UnityEngine.Transform>(true).Where<UnityEngine.Transform>((UnityEngine.Transform m) => m.gameObject.name == "cutAnimation").FirstOrDefault();
 
         SetDefaultState();
     }

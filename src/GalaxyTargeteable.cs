@@ -53,7 +53,7 @@ public class GalaxyTargeteable : MonoBehaviour
 
     public Backend.Galaxy.CelestialBody Body => body;
 
-    public NavigationNode NavNode => body as NavigationNode;
+    public NavigationNode NavNode => body;
 
     public event StatusChangeDelegate OnSelectedChange;
 
@@ -107,11 +107,11 @@ public class GalaxyTargeteable : MonoBehaviour
         }
         // Body lookup order: PlanetInfo on self or parent, then StarIcon, then AnomalyVisual, then
         // WarpGateVisual; if none match, body stays null.
-        if (component != null && (object)component.planetObj.obj is Backend.Galaxy.CelestialBody)
+        if (component != null && component.planetObj.obj is Backend.Galaxy.CelestialBody)
         {
-            body = (Backend.Galaxy.CelestialBody)component.planetObj.obj;
+            body = component.planetObj.obj;
             // Reads visualSetup without a null check, so visualSetup must be assigned for planets.
-            planetRadius = ((Backend.Galaxy.CelestialBody)component.planetObj.obj).GetRadius() * visualSetup.scalePlanets;
+            planetRadius = component.planetObj.obj.GetRadius() * visualSetup.scalePlanets;
         }
         else
         {

@@ -435,7 +435,7 @@ public class GuidedTutorial : MonoBehaviour, IMessageReceiver
     /// </summary>
     void AdvanceTutorialStep()
     {
-        SetupTutorialStep((MessageGuidedTutorial.Step)(tutorialStep + 1));
+        SetupTutorialStep(tutorialStep + 1);
     }
 
     /// <summary>

@@ -309,7 +309,7 @@ public class LogitechKeyboardManager : MonoBehaviour {
 			var key = GetKey(start.row, start.column + i);
 			// t runs from 0 up to (length-1)/length, so the last key never reaches cEnd exactly;
 			// length 4 gives 0, 0.25, 0.5, 0.75.
-			key.Set(Color.Lerp(cStart, cEnd, (float)i / (float)length), intensity);
+			key.Set(Color.Lerp(cStart, cEnd, (float)i / length), intensity);
 		}
 	}
 	public void SetKeys(LGKey keyCode, int length, int min, int max, int current, Color color, float baseIntensity, float fullIntensisty, bool pulseOnEnd = true) {
@@ -319,11 +319,11 @@ public class LogitechKeyboardManager : MonoBehaviour {
 		// The length terms cancel, so this is current / (max - min); with min 0, max 10, current 5
 		// it is 0.5 and the first half of the keys get full intensity. It does not subtract min
 		// from current, and max equal to min divides by zero.
-		float fillPercent = (length / ((float)max - (float)min)) * current  / length;
+		float fillPercent = (length / ((float)max - min)) * current  / length;
 
 		for (int i = 0; i < length; ++i) {
 
-			float distPercent = (float)i / (float)length;
+			float distPercent = (float)i / length;
 			// With fillPercent zero or below, every key gets baseIntensity.
 			float intensity = (fillPercent > 0 && distPercent < fillPercent) ? fullIntensisty : baseIntensity;
 

@@ -763,7 +763,7 @@ public class MessageAudienceFrontend : MessageQueueable
 	{
 		Relationship relationship = GetRelationship();
 		TypeKey typeKey = AudienceEvent.GetTypeKey(relationship.GetDiplomaticTone());
-		var textCtxt = textContext as AudienceEvent.TextContext;
+		var textCtxt = textContext;
 		if (textCtxt == null) {
 			// The default text uses the relationship owner's race file and civilization name. The
 			// explicit constructors above use the sender's race name instead.

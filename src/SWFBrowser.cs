@@ -372,7 +372,7 @@ public static class FlashString
         else
             newStruct[separatorIndex] = false;
 
-        if (Math.Abs((long)value) >= INT_TABLE_OFFSET)
+        if (Math.Abs(value) >= INT_TABLE_OFFSET)
             msgBuffer.Append(value);
         else
             msgBuffer.Append(intTable[value + INT_TABLE_OFFSET]);

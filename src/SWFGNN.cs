@@ -149,7 +149,7 @@ public class SWFGNN : SWFMovie, IMessageReceiver
 
 	public void ShowSkipButton(bool show)
 	{
-		(UIManager.Get().GetState<UIStateGNN>() as UIStateGNN).ShowSkipButton(show);
+		UIManager.Get().GetState<UIStateGNN>().ShowSkipButton(show);
 	}
 
 	public void SetRankingData(List<KeyValuePair<int, int>> bestScores, string title, string subtitle)

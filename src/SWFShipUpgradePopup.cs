@@ -49,7 +49,7 @@ public class SWFShipUpgradePopup : SWFMovie
 			FlashString.Append(blueprint.FinalUpgrade.GetName());
 			// Cost scales with the number of ships, e.g. 2.5 per ship for 4 ships gives 10. Each
 			// row is affordable on its own, while the total decides "upgrade all".
-			float upgradeCost = blueprint.GetUpgradeCost() * (float)ships[blueprint.id].Count;
+			float upgradeCost = blueprint.GetUpgradeCost() * ships[blueprint.id].Count;
 			FlashString.Append(upgradeCost);
 			num += upgradeCost;
 			FlashString.Append(upgradeCost <= civ.billionCredits);
@@ -200,7 +200,7 @@ public class SWFShipUpgradePopup : SWFMovie
 			FlashString.Append(bp.id);
 			// Rows already upgraded drop out of the remaining total. "Upgrade all" stays enabled
 			// only if the rest is affordable and some row is left.
-			float num2 = bp.GetUpgradeCost() * (float)shipsDic[bp.ID].Count;
+			float num2 = bp.GetUpgradeCost() * shipsDic[bp.ID].Count;
 			bool flag = upgradedBps.Contains(bp.id);
 			FlashString.Append(num2 <= civ.billionCredits && !flag);
 			if (!flag)

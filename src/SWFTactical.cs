@@ -1294,7 +1294,7 @@ public class SWFTactical : SWFMovie
             if (!(s is TacticalSquadronVisual))
                 continue;
 
-            TacticalSquadronVisual squad = s as TacticalSquadronVisual;
+            TacticalSquadronVisual squad = s;
 
             if (squad.invalidated)
                 continue;

@@ -604,7 +604,7 @@ public class StageGalacticCouncilView : Stage
                 UIManager.Get().PushState(new UIState("EmptyStateForever"));
                 UIManager.Get().GetCurrentState().ClearUntil<UIStateStarmap>();
 
-                MajorCivilization majorCiv = (Client.GetUniverse().GetObject((int)victoryMessage.CivID) as MajorCivilization);
+                MajorCivilization majorCiv = (Client.GetUniverse().GetObject(victoryMessage.CivID) as MajorCivilization);
 
                 string victoryBridgeString = "VICTORY_DIPLOMATIC_AUDIO";
 

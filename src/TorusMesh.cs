@@ -39,7 +39,7 @@ public class TorusMesh
                 //close the loop on the last one
                 int currentSide = side == nbSides ? 0 : side;
 
-                float t2 = ((float)currentSide / (float)nbSides) * _2pi;
+                float t2 = ((float)currentSide / nbSides) * _2pi;
 
                 //we're creating a circle around that vertice of radius1 by
                 //rotating around it
@@ -61,7 +61,7 @@ public class TorusMesh
 
             int currentSeg = seg == nbRadSeg ? 0 : seg;
 
-            float t1 = (float)currentSeg / (float)nbRadSeg * _2pi;
+            float t1 = (float)currentSeg / nbRadSeg * _2pi;
 
             Vector3 c1 = new Vector3(Mathf.Cos(t1) * radius1, 0, Mathf.Sin(t1) * radius1);
 

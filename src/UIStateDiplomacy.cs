@@ -52,7 +52,7 @@ public class UIStateDiplomacy : UIState
 
         // Half the major civilizations rounded up: 7 majors give 4 columns, so known civs fill two
         // rows of 4 from key ONE.
-        int columns = (int)UnityEngine.Mathf.CeilToInt(Backend.Core.Client.GetUniverse().Civilizations.Where(m => m.IsMajorCivilization()).Count() / 2f);
+        int columns = UnityEngine.Mathf.CeilToInt(Backend.Core.Client.GetUniverse().Civilizations.Where(m => m.IsMajorCivilization()).Count() / 2f);
         int ri = 0;
         for (int i = 0; i < swfDiplomacy.knownCivs.Length; i++) {
             // Moves to the second row once the first is full; a third row is never reached, so

@@ -30,10 +30,10 @@ namespace DUI
             this.scrollButtonRect = buttonRect;
             // The list is as tall as heightInButtons rows, or fewer when there are fewer titles;
             // with 3 titles and heightInButtons 5 it is 3 rows high.
-            float num = (float)heightInButtons;
-            if ((float)scrollButtonsTitles.Length < num)
+            float num = heightInButtons;
+            if (scrollButtonsTitles.Length < num)
             {
-                num = (float)scrollButtonsTitles.Length;
+                num = scrollButtonsTitles.Length;
             }
             Rect scrollRect = new Rect(0f, 0f, buttonRect.width, buttonRect.height * num);
             this.canDrag = false;
@@ -41,7 +41,7 @@ namespace DUI
             this.mainButton.SetGUIStyle(guiStyle);
             // The content area holds every title, so rows past heightInButtons are reached by
             // scrolling. The extra 1 unit sits above the summed row heights.
-            Rect viewRect = new Rect(0f, 0f, scrollRect.width, buttonRect.height * (float)scrollButtonsTitles.Length + 1f);
+            Rect viewRect = new Rect(0f, 0f, scrollRect.width, buttonRect.height * scrollButtonsTitles.Length + 1f);
             this.mainScroll = new DUIScroll(scrollRect, viewRect);
             this.mainScroll.AddButtons(scrollButtonsTitles, buttonRect, 0f, 0f, guiStyle, new DUIButton.OnButtonDelegate(this.OnScrollButtonPressed), new DUIButton.OnButtonDelegate(this.OnScrollRightButtonPressed), buttonLabel, null);
             this.mainScroll.SetVisible(false);
@@ -274,12 +274,12 @@ namespace DUI
         {
             this.mainScroll.RemoveAllChilds();
             this.mainScroll.AddButtons(scrollButtonsTitles, buttonRect, 0f, 0f, guiStyle, new DUIButton.OnButtonDelegate(this.OnScrollButtonPressed), new DUIButton.OnButtonDelegate(this.OnScrollRightButtonPressed), buttonLabel, null);
-            this.mainScroll.SetViewRectHeight(buttonRect.height * (float)scrollButtonsTitles.Length);
+            this.mainScroll.SetViewRectHeight(buttonRect.height * scrollButtonsTitles.Length);
             this.mainScroll.SetScrollPosition(0f, 0f);
-            float num = (float)heightInButtons;
-            if ((float)scrollButtonsTitles.Length < num)
+            float num = heightInButtons;
+            if (scrollButtonsTitles.Length < num)
             {
-                num = (float)scrollButtonsTitles.Length;
+                num = scrollButtonsTitles.Length;
             }
             this.mainScroll.SetHeight(buttonRect.height * num);
             this.onButtonPressedDelegate = onButtonPressedDelegate;

@@ -821,7 +821,7 @@ public class NetworkGalaxy : INetwork {
 	
 	public override bool	IsDlcInstalled(uint id) {
 		try {
-			return GalaxyInstance.Apps().IsDlcInstalled((ulong)id);
+			return GalaxyInstance.Apps().IsDlcInstalled(id);
 		}
 		catch(Exception e) {
 			Debug.LogException(e);
