@@ -576,7 +576,7 @@ namespace AI
 					{
 						// Outer systems with any threat get 1% of otherDynamicMax, at least 1;
 						// otherDynamicMax 500 gives 5.
-						aistarCivInfo.defenseQuota = Mathf.Max(1f, (float)this.civ.otherDynamicMax * 0.01f);
+						aistarCivInfo.defenseQuota = Mathf.Max(1f, this.civ.otherDynamicMax * 0.01f);
 					}
 				}
 			}

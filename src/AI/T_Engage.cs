@@ -95,9 +95,9 @@ namespace AI
 				int lockID = planner.player.civilization.universe.PushAILock(target.Owner.ID);
 				// A null target fleet passed to the attack actions means the target is the
 				// settlement itself.
-				planner.player.EnqueueAction(new ActionFleetAttackRequest(source, (Fleet) null, lockID, tp));
+				planner.player.EnqueueAction(new ActionFleetAttackRequest(source, null, lockID, tp));
 			} else {
-				planner.player.Send(new ActionFleetAttack(source, (Fleet) null, tp));
+				planner.player.Send(new ActionFleetAttack(source, null, tp));
 			}
 		}
 		
@@ -1429,7 +1429,7 @@ namespace AI
 
 			// The bias only breaks ties between targets of the same priority. Example: High with a
 			// bias of 3 scores 2.03, and Medium with a bias of 50 scores 1.5.
-			return scorePriority + ((float) et.priorityBias) / 100f;
+			return scorePriority + et.priorityBias / 100f;
 		}
 
 		// Build a list of destinations and a list of ship lists, let the FleetManager assign them and move the assigned fleets
@@ -1487,13 +1487,13 @@ namespace AI
 
 			}
 
-			float time = (float) ucpCloserFleetsTime / 1000f;
+			float time = ucpCloserFleetsTime / 1000f;
 
 			if (time >= 0.25f) {
 				Client.UCPDebugLog("T_Engage::MoveToEngageTargets::GetFleetsCloserTo time = " + time.ToString(), "BasicTimings");
 			}
 
-			time = (float) ucpCanFleetAcceptTime / 1000f;
+			time = ucpCanFleetAcceptTime / 1000f;
 
 			if (time >= 0.25f) {
 				Client.UCPDebugLog("T_Engage::MoveToEngageTargets::CanFleetAcceptTarget time = " + time.ToString(), "BasicTimings");

@@ -87,10 +87,10 @@ namespace AI
                 if (sharesDif > 0)
                 {
                     // We need to buy shares
-                    var overridenExpenseAmount = System.Math.Min(this.planner.player.economyManager.AuthorizedExpenseAmount(Civilization.TransactionType.GMF_SHARE), (float)(sharesDif * ise.GetBuyPrice()));
+                    var overridenExpenseAmount = System.Math.Min(this.planner.player.economyManager.AuthorizedExpenseAmount(Civilization.TransactionType.GMF_SHARE), sharesDif * ise.GetBuyPrice());
                     if (shouldControlImmediately)
                     {
-                        overridenExpenseAmount = System.Math.Min(this.planner.player.civilization.billionCredits, (float)(sharesDif * ise.GetBuyPrice()));
+                        overridenExpenseAmount = System.Math.Min(this.planner.player.civilization.billionCredits, sharesDif * ise.GetBuyPrice());
                     }
                     var sharesToBuy = (int)(overridenExpenseAmount / ise.GetBuyPrice());
                     if (sharesToBuy > 0)
