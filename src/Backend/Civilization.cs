@@ -41,7 +41,7 @@ namespace Backend
                         {
                             // Credits are granted on every tier. Only the popup below is gated on
                             // the local player.
-                            this.billionCredits += (float)quantity;
+                            this.billionCredits += quantity;
 
                             if (isLocal)
                             {

@@ -67,7 +67,7 @@ namespace Backend
 				origin = GetFirePosition();
 				// The beam tip extends toward the aim point at the weapon's speed, e.g. 20 units/s
 				// over 0.1 s moves it 2 units.
-				end = Vec3.MoveTowards(end, currentTargetPosition, (float)WeaponType.maxVelocity * deltaTime);
+				end = Vec3.MoveTowards(end, currentTargetPosition, WeaponType.maxVelocity * deltaTime);
 				position = end;
 			}
 

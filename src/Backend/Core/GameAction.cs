@@ -39,12 +39,12 @@ namespace Backend.Core
 
     public override string ToString()
     {
-      return string.Empty + (object) this.actionType;
+      return string.Empty + this.actionType;
     }
 
     public virtual TelemetryEvent GetTelemetryClientEvent(Universe universe)
     {
-      return (TelemetryEvent) null;
+      return null;
     }
   }
 }

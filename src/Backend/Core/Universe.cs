@@ -3399,7 +3399,7 @@ namespace Backend.Core
         return 0;
 
       var ise = this.interstellarStockExchanges[civ.ID];
-      var percentage = (float)ise.gmfShares / (float)globalSharesMarket;
+      var percentage = ise.gmfShares / (float)globalSharesMarket;
 
       return percentage;
     }

@@ -3083,7 +3083,7 @@ namespace Backend.Diplomacy
             // Pitch is the raw score gap, owner minus target. Gaps of 0.005 or less are ignored. A
             // positive gap multiplies the configured weight by a positive amount, so its sign
             // depends on that weight.
-            var scoreDifference = (float)owner.GetScore().GetTotalScore() - (float)target.GetScore().GetTotalScore();
+            var scoreDifference = (float)owner.GetScore().GetTotalScore() - target.GetScore().GetTotalScore();
             if (Math.Abs(scoreDifference) > 0.005f)
                 AffectDisposition(DispositionChangeReason.RELATIVE_SCORE, scoreDifference, 0, false);
         }
@@ -3099,7 +3099,7 @@ namespace Backend.Diplomacy
             if (target.colonies.Count <= 2)
                 return;
 
-            var referenceColonyCount = Math.Max((float)owner.colonies.Count,
+            var referenceColonyCount = Math.Max(owner.colonies.Count,
                 (float)universe.MajorCivilizations.Average(m => m.colonies.Count));
             var overstretch = target.colonies.Count / referenceColonyCount;
 

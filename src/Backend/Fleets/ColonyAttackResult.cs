@@ -282,7 +282,7 @@ namespace Backend.Fleets
 						nuclearBombsHits++;
 					}
 					finalShieldPoints--;
-					destroyedSequence.Add(new CombatItem("COMBAT_RESULT_SHIELD", isAttacker: false, combatItem, (float)finalShieldPoints / (float)totalShieldPoints, -1));
+					destroyedSequence.Add(new CombatItem("COMBAT_RESULT_SHIELD", isAttacker: false, combatItem, (float)finalShieldPoints / totalShieldPoints, -1));
 					if (StopAtShieldDown && finalShieldPoints <= 0)
 					{
 						return true;
@@ -325,7 +325,7 @@ namespace Backend.Fleets
 				int index = rnd.Next(targets.Count);
 				// A nuclear hit that picks Population while fewer than 2 remain is moved to the
 				// next target, if another exists, so nukes avoid killing the last citizen.
-				if (targets[index] == BombTarget.Population && !isBio && (float)defenderPopulationRemaining < 2f && targets.Count > 1)
+				if (targets[index] == BombTarget.Population && !isBio && defenderPopulationRemaining < 2f && targets.Count > 1)
 				{
 					index = (index + 1) % targets.Count;
 				}
@@ -455,19 +455,19 @@ namespace Backend.Fleets
 				wave.defenderCombatRoll = new float[attackerUnits];
 				for (int i = 0; i < attackerUnits; i++)
 				{
-					wave.attackerCombatRating[i] = (int)((COMBAT_RATING_MARINE + (float)attackerInfantryRating) * (1.0 + rnd.NextDouble() * (double)COMBAT_RATING_RANDOM));
+					wave.attackerCombatRating[i] = (int)((COMBAT_RATING_MARINE + attackerInfantryRating) * (1.0 + rnd.NextDouble() * COMBAT_RATING_RANDOM));
 				}
 				for (int i = 0; i < wave.startingDefenderArmy.infantryCount; i++)
 				{
-					wave.defenderCombatRating[i] = (int)((COMBAT_RATING_MARINE + (float)defenderInfantryRating) * (1f + (float)rnd.NextDouble() * COMBAT_RATING_RANDOM));
+					wave.defenderCombatRating[i] = (int)((COMBAT_RATING_MARINE + defenderInfantryRating) * (1f + (float)rnd.NextDouble() * COMBAT_RATING_RANDOM));
 				}
 				for (int i = wave.startingAttackerArmy.infantryCount; i < wave.attackerCombatRating.Length; i++)
 				{
-					wave.attackerCombatRating[i] = (int)((COMBAT_RATING_ARMORED + (float)attackerArmorRating) * (1f + (float)rnd.NextDouble() * COMBAT_RATING_RANDOM));
+					wave.attackerCombatRating[i] = (int)((COMBAT_RATING_ARMORED + attackerArmorRating) * (1f + (float)rnd.NextDouble() * COMBAT_RATING_RANDOM));
 				}
 				for (int i = wave.startingDefenderArmy.infantryCount; i < wave.defenderCombatRating.Length; i++)
 				{
-					wave.defenderCombatRating[i] = (int)((COMBAT_RATING_ARMORED + (float)defenderArmorRating) * (1f + (float)rnd.NextDouble() * COMBAT_RATING_RANDOM));
+					wave.defenderCombatRating[i] = (int)((COMBAT_RATING_ARMORED + defenderArmorRating) * (1f + (float)rnd.NextDouble() * COMBAT_RATING_RANDOM));
 				}
 				int attackerRatingTotal = 0;
 				for (int i = 0; i < wave.attackerCombatRating.Length; i++)
@@ -497,7 +497,7 @@ namespace Backend.Fleets
 				{
 					// A unit loses one hit point when its rating falls below its share of the
 					// enemy's total rating, weighted by that slot's roll.
-					if ((float)wave.attackerCombatRating[i] < wave.defenderCombatRoll[i] / defenderRollTotal * (float)defenderRatingTotal)
+					if (wave.attackerCombatRating[i] < wave.defenderCombatRoll[i] / defenderRollTotal * defenderRatingTotal)
 					{
 						if (i < wave.startingAttackerArmy.infantryCount)
 						{
@@ -511,7 +511,7 @@ namespace Backend.Fleets
 				}
 				for (int i = 0; i < wave.defenderCombatRating.Length; i++)
 				{
-					if ((float)wave.defenderCombatRating[i] < wave.attackerCombatRoll[i] / attackerRollTotal * (float)attackerRatingTotal)
+					if (wave.defenderCombatRating[i] < wave.attackerCombatRoll[i] / attackerRollTotal * attackerRatingTotal)
 					{
 						if (i < wave.startingDefenderArmy.infantryCount)
 						{
@@ -525,10 +525,10 @@ namespace Backend.Fleets
 				}
 				// Losses are units whose remaining pooled hit points no longer cover them.
 				// Example: 3 infantry at 2 HP each with 4 HP left gives 3 - ceil(4/2) = 1 lost.
-				int attackerInfantryLost = wave.finalAttackerArmy.infantryCount - (int)Math.Ceiling((float)wave.finalAttackerArmy.infantryHitPoints / (float)attackerInfantryHitPoints);
-				int attackerArmorLost = wave.finalAttackerArmy.armorCount - (int)Math.Ceiling((float)wave.finalAttackerArmy.armorHitPoints / (float)attackerArmorHitPoints);
-				int defenderInfantryLost = wave.finalDefenderArmy.infantryCount - (int)Math.Ceiling((float)wave.finalDefenderArmy.infantryHitPoints / (float)defenderInfantryHitPoints);
-				int defenderArmorLost = wave.finalDefenderArmy.armorCount - (int)Math.Ceiling((float)wave.finalDefenderArmy.armorHitPoints / (float)defenderArmorHitPoints);
+				int attackerInfantryLost = wave.finalAttackerArmy.infantryCount - (int)Math.Ceiling((float)wave.finalAttackerArmy.infantryHitPoints / attackerInfantryHitPoints);
+				int attackerArmorLost = wave.finalAttackerArmy.armorCount - (int)Math.Ceiling((float)wave.finalAttackerArmy.armorHitPoints / attackerArmorHitPoints);
+				int defenderInfantryLost = wave.finalDefenderArmy.infantryCount - (int)Math.Ceiling((float)wave.finalDefenderArmy.infantryHitPoints / defenderInfantryHitPoints);
+				int defenderArmorLost = wave.finalDefenderArmy.armorCount - (int)Math.Ceiling((float)wave.finalDefenderArmy.armorHitPoints / defenderArmorHitPoints);
 				int outcome = -1;
 				// Tested before this wave's losses are subtracted, so a side wiped out now ends
 				// the fight only on the next loop.

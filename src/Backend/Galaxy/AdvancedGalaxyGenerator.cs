@@ -472,7 +472,7 @@ namespace Backend.Galaxy
             // 2 + ceil(2.67) = 5.
             int minRelics = AntaranCivilization.ANTARAN_RUINS_MIN;
             minRelics += (int) Math.Ceiling((double) ((AntaranCivilization.ANTARAN_RUINS_MAX - AntaranCivilization.ANTARAN_RUINS_MIN) *
-                                                      ((float) galaxyModel.MinStarCount * AntaranCivilization.GALAXY_SIZE_TO_RELIC_FACTOR +
+                                                      (galaxyModel.MinStarCount * AntaranCivilization.GALAXY_SIZE_TO_RELIC_FACTOR +
                                                        civilizationCount * AntaranCivilization.CIVS_TO_RELIC_FACTOR) / 135f));
             return Math.Min(Math.Max(minRelics, AntaranCivilization.ANTARAN_RUINS_MIN), AntaranCivilization.ANTARAN_RUINS_MAX);
         }

@@ -969,7 +969,7 @@ namespace Backend.Galaxy
 		{
 			// Clamped to 1, so values above capacity all read as 100%. Throws or divides by zero
 			// when capacity is 0.
-			return Mathf.Min((float) this.Pollution / (float) this.Size.pollutionCapacity, 1.0f);
+			return Mathf.Min((float) this.Pollution / this.Size.pollutionCapacity, 1.0f);
 		}
 
 		public PlanetBiomeType GetNextAvailableTerraformBiome()
@@ -1150,7 +1150,7 @@ namespace Backend.Galaxy
 			{
 				Colony.SetFocus(Colony.FocusType.Balanced, true);
 				// The loss is clamped at zero in case the new biome raised the population.
-				notificationToAdd.populationLost = (int)Mathf.Max((float)(populationBefore - Colony.Population), 0.0f);
+				notificationToAdd.populationLost = (int)Mathf.Max(populationBefore - Colony.Population, 0.0f);
 				Colony.Owner.AppendNotification(notificationToAdd);
 			}
 			StopInminentDegradationEvent();

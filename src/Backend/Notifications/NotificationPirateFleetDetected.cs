@@ -47,7 +47,7 @@ namespace Backend.Notifications
 		{
 			string descriptionKey;
 			Fleet fleet = universe.GetObject(this.msg.id) as Fleet;
-			Civilization local = (Civilization)universe.GetLocalPlayerCivilization();
+			Civilization local = universe.GetLocalPlayerCivilization();
 
 			// The null checks short-circuit before the star lookup.
 			if (fleet != null &&

@@ -48,7 +48,7 @@ namespace Backend.Notifications
 				   !agent.IsDeleted() &&
 				   location != null &&
 				   !location.IsDeleted() &&
-				   (object)agent.GetLocation() == (object)location;
+				   agent.GetLocation() == location;
 		}
 
 		public override string GetDescription()

@@ -444,7 +444,7 @@ namespace Backend.Research
             {
                 multiplier = universe.researchSpeed.multiplier;
             }
-            return (uint)((float)this.cost * multiplier);
+            return (uint)(this.cost * multiplier);
         }
 
         protected List<Technology> children;

@@ -772,7 +772,7 @@ namespace Backend.Settlements
             {
                 return 0f;
             }
-            return (float)GetLithovorePopulation() / (float)Population;
+            return (float)GetLithovorePopulation() / Population;
         }
 
         public float GetNonLithovorePopulationShare()

@@ -127,7 +127,7 @@ public partial class Colony : Settlement, Leader.IAssignment
 			strikeSequence.Add(list[index]);
 			list.RemoveAt(index);
 		}
-		accumLifePoints = (float)STARTING_FOOD_SUPPLY;
+		accumLifePoints = STARTING_FOOD_SUPPLY;
 	}
 
 	public static float POLLUTION_RATE = 0.2f;
@@ -265,7 +265,7 @@ public partial class Colony : Settlement, Leader.IAssignment
 				// The small epsilon absorbs float error so that, for example, 10 citizens at
 				// morale 0.7 yield floor(3.0) = 3 strikers rather than 2 when 10 * 0.3 comes out
 				// as 2.9999.
-				return (Morale < 1f) ? ((int)Math.Floor((double)((float)population.Count * (1f - Morale)) + 1E-06)) : 0;
+				return (Morale < 1f) ? ((int)Math.Floor((double)(population.Count * (1f - Morale)) + 1E-06)) : 0;
 			}
 		}
 
@@ -282,7 +282,7 @@ public partial class Colony : Settlement, Leader.IAssignment
 		get
 		{
 			// Garrison counts are kept fractional internally but always exposed as whole units.
-			return (float)Math.Floor((double)marinesCount);
+			return (float)Math.Floor(marinesCount);
 		}
 		set
 		{
@@ -294,7 +294,7 @@ public partial class Colony : Settlement, Leader.IAssignment
 	{
 		get
 		{
-			return (float)Math.Floor((double)armorCount);
+			return (float)Math.Floor(armorCount);
 		}
 		set
 		{

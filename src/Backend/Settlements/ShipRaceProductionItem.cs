@@ -32,7 +32,7 @@ namespace Backend.Settlements
             baseBlueprint = universe.GetObject(GetBlueprintID(fullItemKey)) as ShipBlueprint;
 
             string raceKey = GetRaceKey(fullItemKey);
-            race = raceKey != string.Empty ? SerializedData<RaceType>.Get(raceKey) as RaceType : null;
+            race = raceKey != string.Empty ? SerializedData<RaceType>.Get(raceKey) : null;
         }
 
         public ShipBlueprint Blueprint { get { return baseBlueprint; } }

@@ -2597,7 +2597,7 @@ namespace Backend.Tactical
                 return 0f;
             }
 
-            return (float) readyCount / (float) totalCount;
+            return (float) readyCount / totalCount;
         }
 
         public bool IsLeader(bool isFinalLeader = false)

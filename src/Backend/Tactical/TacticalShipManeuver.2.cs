@@ -138,7 +138,7 @@ namespace Backend.Tactical
             Vec3 dest = ship.position + (ship.rotation + new Rot2(turnToRight ? TURN_ANGLE : -TURN_ANGLE, 0)).Direction() * TURN_FORWARD_SCALE;
             // lastRotation starts at its default, so the first tick adds the full offset from it.
             Rot2 deltaRot = TacticalHelpers.DeltaAngle(ship.rotation, lastRotation);
-            rotated += (float)Math.Abs(deltaRot.yaw);
+            rotated += Math.Abs(deltaRot.yaw);
             // Converts radians to degrees; the escape ends after more than half a turn.
             if (rotated * 57.295776f > 180)
             {

@@ -192,7 +192,7 @@ public class StageResearchView : Stage
 		GameObject instance = GameObject.Instantiate(
 			res,
 			new Vector3(0.0f,0.0f,0.0f),
-			Quaternion.identity) as GameObject;
+			Quaternion.identity);
 
 		instance.name = "Mentat";
 		instance.transform.parent = Container.transform;
@@ -347,7 +347,7 @@ public class StageResearchView : Stage
 		mentatVisual.StopVoice();
 		CleanSubtitle();
 
-		UIStateResearch researchState = UIManager.Get().GetState<UIStateResearch>() as UIStateResearch;
+		UIStateResearch researchState = UIManager.Get().GetState<UIStateResearch>();
 
 		// The UI states are pushed only on the first transition; later transitions just refresh
 		// the existing screen.
@@ -617,7 +617,7 @@ public class StageResearchView : Stage
 			return;
 		}
 
-        hologram = Instantiate(res, hologramContainer.transform.position, Quaternion.identity) as GameObject;
+        hologram = Instantiate(res, hologramContainer.transform.position, Quaternion.identity);
         hologram.transform.parent = hologramContainer.transform;
         hologram.transform.localRotation = Quaternion.Euler(0.0f, 0.0f, 0.0f);
 		// Scales the prefab's own scale, so a prefab at 2 ends up at 1.5 with the default factor
