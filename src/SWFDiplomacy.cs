@@ -33,9 +33,9 @@ public class SWFDiplomacy : SWFMovie
 
 	public override void OnMatchInitialized()
 	{
-		knownCivs = new int[((IEnumerable<MajorCivilization>)Core.Client.GetUniverse().MajorCivilizations).Count()];
-		knownIndp = new int[((IEnumerable<IndependentCivilization>)Core.Client.GetUniverse().IndependentCivilizations).Count()];
-		List<MajorCivilization> list = ((IEnumerable<MajorCivilization>)Core.Client.GetUniverse().MajorCivilizations).ToList();
+		knownCivs = new int[Core.Client.GetUniverse().MajorCivilizations.Count()];
+		knownIndp = new int[Core.Client.GetUniverse().IndependentCivilizations.Count()];
+		List<MajorCivilization> list = Core.Client.GetUniverse().MajorCivilizations.ToList();
 		for (int i = 0; i < list.Count; i++)
 		{
 			knownCivs[i] = -1;
@@ -74,9 +74,9 @@ public class SWFDiplomacy : SWFMovie
 
 		foreach (Fleet fleet in fleets)
 		{
-			if (((Civilization)fleet.owner).IsMajorCivilization())
+			if (fleet.owner.IsMajorCivilization())
 			{
-				string key = ((Civilization)fleet.owner).race.key;
+				string key = fleet.owner.race.key;
 				if (dictionary.ContainsKey(key))
 				{
 					dictionary[key] = dictionary[key] + 1;
@@ -129,7 +129,7 @@ public class SWFDiplomacy : SWFMovie
 				bool val = !flag3 && civilization2.IsAlive && !Core.Client.GetLocalPlayer().automaticPlay && flag4;
 				FlashString.PushStruct();
 				FlashString.Append(flag4 ? civilization2.Name : "RACE_TYPE_UNKNOWN");
-				FlashString.Append(flag4 ? ((uint)civilization2.race.color).ToString() : "0xCCCCCC");
+				FlashString.Append(flag4 ? civilization2.race.color.ToString() : "0xCCCCCC");
 				if (dictionary2.ContainsKey(civilization2.race.key))
 				{
 					FlashString.Append(flag4 ? dictionary2[civilization2.race.key].ToString() : "?");
@@ -169,19 +169,19 @@ public class SWFDiplomacy : SWFMovie
 						}
 					}
 					List<DealItem> dealItems = relationshipWith.GetAllPropositions();
-					dealItems.AddRange((IEnumerable<DealItem>)relationshipWith.GetAvailableDeclarations());
+					dealItems.AddRange(relationshipWith.GetAvailableDeclarations());
 					// Sorts each side by the position of its item type in the
 					// propositions-plus-declarations list; a type not found there gets index -1
 					// and sorts first.
-					localPlayerGiving = ((IEnumerable<DealItem>)((IEnumerable<DealItem>)localPlayerGiving).OrderBy((DealItem g) => dealItems.FindIndex((DealItem a) => (object)a.GetType() == g.GetType()))).ToList();
-					localPlayerReciving = ((IEnumerable<DealItem>)((IEnumerable<DealItem>)localPlayerReciving).OrderBy((DealItem r) => dealItems.FindIndex((DealItem a) => (object)a.GetType() == r.GetType()))).ToList();
+					localPlayerGiving = localPlayerGiving.OrderBy((DealItem g) => dealItems.FindIndex((DealItem a) => (object)a.GetType() == g.GetType())).ToList();
+					localPlayerReciving = localPlayerReciving.OrderBy((DealItem r) => dealItems.FindIndex((DealItem a) => (object)a.GetType() == r.GetType())).ToList();
 					List<DealItem> list3 = new List<DealItem>();
 					// Walks backwards so RemoveAt does not shift unvisited items. Items whose type
 					// has no match on the receiving side are moved to the end, so matching types
 					// line up in both columns.
 					for (int num = localPlayerGiving.Count - 1; num >= 0; num--)
 					{
-						if (!((IEnumerable<DealItem>)localPlayerReciving).Any((DealItem m) => (object)m.GetType() == localPlayerGiving[num].GetType()))
+						if (!localPlayerReciving.Any((DealItem m) => (object)m.GetType() == localPlayerGiving[num].GetType()))
 						{
 							DealItem item = localPlayerGiving[num];
 							localPlayerGiving.RemoveAt(num);
@@ -190,20 +190,20 @@ public class SWFDiplomacy : SWFMovie
 					}
 					// The moved items are appended in reverse of their sorted order, since the
 					// backward walk collects them last-first.
-					localPlayerGiving.AddRange((IEnumerable<DealItem>)list3);
+					localPlayerGiving.AddRange(list3);
 					list3.Clear();
 					// Same pass for the receiving side, checked against the already reordered
 					// giving list.
 					for (int num2 = localPlayerReciving.Count - 1; num2 >= 0; num2--)
 					{
-						if (!((IEnumerable<DealItem>)localPlayerGiving).Any((DealItem m) => (object)m.GetType() == localPlayerReciving[num2].GetType()))
+						if (!localPlayerGiving.Any((DealItem m) => (object)m.GetType() == localPlayerReciving[num2].GetType()))
 						{
 							DealItem item2 = localPlayerReciving[num2];
 							localPlayerReciving.RemoveAt(num2);
 							list3.Add(item2);
 						}
 					}
-					localPlayerReciving.AddRange((IEnumerable<DealItem>)list3);
+					localPlayerReciving.AddRange(list3);
 					FlashString.PushStruct();
 					FlashString.PushStruct();
 					// An empty column still gets one empty field, so the movie always finds a
@@ -292,7 +292,7 @@ public class SWFDiplomacy : SWFMovie
 				FlashString.Append(val2);
 				FlashString.Append(civilization2.GetTotalPopulation());
 				FlashString.Append(civilization2.GetTotalMarines());
-				FlashString.Append((int)Math.Round((double)civilization2.billionCredits, 0));
+				FlashString.Append((int)Math.Round(civilization2.billionCredits, 0));
 				FlashString.Append((civilization2.CapitalColony != null) ? civilization2.CapitalColony.ColonizedPlanet.Name : civilization2.homePlanet.Name);
 				FlashString.PushStruct();
 				for (int j = 0; j < knowCivilizationsByOrder.Count; j++)
@@ -350,7 +350,7 @@ public class SWFDiplomacy : SWFMovie
 				FlashString.Append((flag4 && civilization2.IsAlive && !flag3) ? ("FE_DIPLOMATIC_TONE_" + civilization2.GetRelationshipWith(majorCivilization).GetDiplomaticTone().ToString()) : string.Empty);
 				// Espionage is offered only when the empire has at least one known colony and the
 				// local player has at least one spy agent.
-				FlashString.Append(flag4 && !flag3 && civilization2.IsAlive && dictionary2.ContainsKey(civilization2.race.key) && dictionary2[civilization2.race.key] > 0 && ((IEnumerable<SpyAgent>)majorCivilization.GetSpyAgents()).ToArray().Length > 0);
+				FlashString.Append(flag4 && !flag3 && civilization2.IsAlive && dictionary2.ContainsKey(civilization2.race.key) && dictionary2[civilization2.race.key] > 0 && majorCivilization.GetSpyAgents().ToArray().Length > 0);
 				FlashString.Append(flag3);
 				FlashString.Append(!civilization2.IsAIControlled());
 				FlashString.Append(flag);
@@ -380,8 +380,8 @@ public class SWFDiplomacy : SWFMovie
 							{
 								text = Localization.Get().GetText(perk.Key.category) + ": ";
 							}
-							string text2 = string.Format("{0}{1}", (object)text, (object)Localization.Format(perk.Key.GetLevelName(perk.Value), perk.Key.GetLevelDescriptionParameter(perk.Value)));
-							FlashString.Append(string.Format("{0}\n\n{1}", (object)text2, (object)Localization.Format(perk.Key.GetLevelDescription(perk.Value), perk.Key.GetLevelDescriptionParameter(perk.Value))));
+							string text2 = string.Format("{0}{1}", text, Localization.Format(perk.Key.GetLevelName(perk.Value), perk.Key.GetLevelDescriptionParameter(perk.Value)));
+							FlashString.Append(string.Format("{0}\n\n{1}", text2, Localization.Format(perk.Key.GetLevelDescription(perk.Value), perk.Key.GetLevelDescriptionParameter(perk.Value))));
 						}
 						FlashString.PopStruct();
 					}
@@ -450,7 +450,7 @@ public class SWFDiplomacy : SWFMovie
 				// are hidden.
 				bool val3 = GameStage.Ref.GetStage<StageDiplomacyView>().KnowIndependentCivilizationInFrontEnd(independentCivilization);
 				FlashString.Append(val3 ? Localization.Get().GetText(independentCivilization.race.empireName) : "RACE_TYPE_UNKNOWN");
-				FlashString.Append(val3 ? ((uint)independentCivilization.race.color).ToString() : "0xCCCCCC");
+				FlashString.Append(val3 ? independentCivilization.race.color.ToString() : "0xCCCCCC");
 				FlashString.Append(independentCivilization.homePlanet.Biome.icon);
 				FlashString.Append(val3);
 				FlashString.Append(independentCivilization.Class.Name);
@@ -463,9 +463,9 @@ public class SWFDiplomacy : SWFMovie
 					string val6 = string.Empty;
 					for (int m = 0; m < independentCivilization.homePlanet.TradeableResources.Count; m++)
 					{
-						val4 = ((IEnumerable<KeyValuePair<PlanetaryResourceType, int>>)independentCivilization.homePlanet.TradeableResources).ElementAt(m).Key.icon;
-						val5 = ((IEnumerable<KeyValuePair<PlanetaryResourceType, int>>)independentCivilization.homePlanet.TradeableResources).ElementAt(m).Value;
-						val6 = ((IEnumerable<KeyValuePair<PlanetaryResourceType, int>>)independentCivilization.homePlanet.TradeableResources).ElementAt(m).Key.description;
+						val4 = independentCivilization.homePlanet.TradeableResources.ElementAt(m).Key.icon;
+						val5 = independentCivilization.homePlanet.TradeableResources.ElementAt(m).Value;
+						val6 = independentCivilization.homePlanet.TradeableResources.ElementAt(m).Key.description;
 						FlashString.PushStruct();
 						FlashString.Append(val4);
 						FlashString.Append(val5);
@@ -562,11 +562,11 @@ public class SWFDiplomacy : SWFMovie
 					string result;
 					if (num == 1)
 					{
-						result = Localization.Format("DIPLOMATIC_STATUS_TRUCE_SINGULAR", (object)num);
+						result = Localization.Format("DIPLOMATIC_STATUS_TRUCE_SINGULAR", num);
 					}
 					else
 					{
-						result = Localization.Format("DIPLOMATIC_STATUS_TRUCE", (object)num);
+						result = Localization.Format("DIPLOMATIC_STATUS_TRUCE", num);
 					}
 					return result;
 				}
@@ -640,7 +640,7 @@ public class SWFDiplomacy : SWFMovie
 					{
 						GameStage.Ref.GetStage<StageDiplomacyView>().End();
 						GameStage.Ref.SetCurrent<StageAudienceView>();
-						GameStage.Ref.GetStage<StageAudienceView>().AddMessage(new MessageAudienceFrontend((Civilization)chosenRelationship.target, (Civilization)chosenRelationship.owner, AudienceEvent.EventKey.AUDIENCE_HELLO, AudienceEvent.ContextKey.DEFAULT, null, null));
+						GameStage.Ref.GetStage<StageAudienceView>().AddMessage(new MessageAudienceFrontend(chosenRelationship.target, chosenRelationship.owner, AudienceEvent.EventKey.AUDIENCE_HELLO, AudienceEvent.ContextKey.DEFAULT, null, null));
 						GameStage.Ref.GetStage<StageAudienceView>().Launch(chosenRelationship, false);
 					}
 				}
@@ -703,7 +703,7 @@ public class SWFDiplomacy : SWFMovie
 			return;
 		}
 		FlashString.Append(Localization.Get().GetText(civ.race.empireName));
-		FlashString.Append(((uint)civ.race.color).ToString());
+		FlashString.Append(civ.race.color.ToString());
 		FlashString.Append(civ.homePlanet.Biome.icon);
 		FlashString.Append(true);
 		FlashString.Append(civ.Class.Name);
@@ -717,9 +717,9 @@ public class SWFDiplomacy : SWFMovie
 			string val3 = string.Empty;
 			for (int i = 0; i < civ.homePlanet.TradeableResources.Count; i++)
 			{
-				val = ((IEnumerable<KeyValuePair<PlanetaryResourceType, int>>)civ.homePlanet.TradeableResources).ElementAt(i).Key.icon;
-				val2 = ((IEnumerable<KeyValuePair<PlanetaryResourceType, int>>)civ.homePlanet.TradeableResources).ElementAt(i).Value;
-				val3 = ((IEnumerable<KeyValuePair<PlanetaryResourceType, int>>)civ.homePlanet.TradeableResources).ElementAt(i).Key.description;
+				val = civ.homePlanet.TradeableResources.ElementAt(i).Key.icon;
+				val2 = civ.homePlanet.TradeableResources.ElementAt(i).Value;
+				val3 = civ.homePlanet.TradeableResources.ElementAt(i).Key.description;
 				FlashString.PushStruct();
 				FlashString.Append(val);
 				FlashString.Append(val2);
@@ -885,18 +885,18 @@ public class SWFDiplomacy : SWFMovie
 
 	private List<Civilization> GetRelationshipCivilizations(MajorCivilization majorCivilization)
 	{
-		Relationship[] array = ((IEnumerable<Relationship>)majorCivilization.diplomacy.relationships.Values).ToArray();
+		Relationship[] array = majorCivilization.diplomacy.relationships.Values.ToArray();
 		List<Civilization> list = new List<Civilization>(array.Length);
 		for (int i = 0; i < array.Length; i++)
 		{
-			list.Add((Civilization)array[i].target);
+			list.Add(array[i].target);
 		}
 		return list;
 	}
 
 	private List<Civilization> GetKnowCivilizationsByOrder(MajorCivilization majorCivilization)
 	{
-		List<Civilization> list = ((IEnumerable<Civilization>)((IEnumerable<Civilization>)Core.Client.GetUniverse().Civilizations).Where((Civilization m) => m.IsMajorCivilization())).ToList();
+		List<Civilization> list = Core.Client.GetUniverse().Civilizations.Where((Civilization m) => m.IsMajorCivilization()).ToList();
 		List<Civilization> list2 = new List<Civilization>(list.Count);
 		// The local player is always first in the list.
 		list2.Insert(0, Core.Client.GetLocalPlayerCivilization());
@@ -929,7 +929,7 @@ public class SWFDiplomacy : SWFMovie
 		// there is no relationship with that sender.
 		if (stage != null && stage.HasPendingMessages())
 		{
-			MessageAudienceFrontend messageAudienceFrontend = ((IEnumerable<MessageAudienceFrontend>)stage.GetPendingMessages()).FirstOrDefault();
+			MessageAudienceFrontend messageAudienceFrontend = stage.GetPendingMessages().FirstOrDefault();
 			Relationship val = Core.Client.GetLocalPlayerCivilization().diplomacy.relationships[messageAudienceFrontend.GetSenderID()];
 			StageDiplomacyView stage2 = GameStage.Ref.GetStage<StageDiplomacyView>();
 			stage2.End();
