@@ -1243,7 +1243,7 @@ public class SWFAudience : SWFMovie
 				{
 					FlashString.PushStruct();
 					string techName = techApplications[i].GetName();
-					int techLevel = (int)Client.GetUniverse().GetTechLevel(techApplications[i].key);
+					int techLevel = Client.GetUniverse().GetTechLevel(techApplications[i].key);
 					
 					FlashString.Append(techName  + string.Format(Localization.Get().GetText("UCP_TECH_TIER"), techLevel.ToString()));
 					FlashString.Append(index); // instaceID

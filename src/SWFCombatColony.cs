@@ -111,7 +111,7 @@ public class SWFCombatColony : SWFCombat
 		float num = 0.3f;
 		if (!IsPlayerAttacker && GetStepsTotal() > 0)
 		{
-			return num / Mathf.Max(1f, Mathf.Min((float)GetStepsTotal() / 20f, dropAllSpeedMultiplier));
+			return num / Mathf.Max(1f, Mathf.Min(GetStepsTotal() / 20f, dropAllSpeedMultiplier));
 		}
 		// The attacker's "drop all" divides the step time by the multiplier, so 0.3 / 8 = 0.0375 s
 		// per bomb.

@@ -40,7 +40,7 @@ public class SWFGalacticCouncil : SWFMovie
 		FlashString.Append(Localization.Get().GetText("FE_GALACTIC_COUNCIL"));
 		FlashString.Append(Localization.Get().GetText("FE_GALACTIC_COUNCIL_DESCRIPTION"));
 		string taproot = Localization.Get().GetText("FE_VOTE_FOR");
-		taproot = StringEnrichment.Format(taproot, (object)council.candidateA.Name);
+		taproot = StringEnrichment.Format(taproot, council.candidateA.Name);
 		FlashString.Append(taproot);
 		FlashString.Append(Localization.Get().GetText("FE_ABSTAIN_BUTTON"));
 		FlashString.Append(Localization.Get().GetText("FE_VOTES_DOTS"));
@@ -59,7 +59,7 @@ public class SWFGalacticCouncil : SWFMovie
 		FlashString.Append(Localization.Get().GetText("FE_NOBODY_WON"));
 		FlashString.Append(Localization.Get().GetText("FE_ABSTAINING"));
 		string root = Localization.Get().GetText("FE_VOTE_FOR");
-		root = StringEnrichment.Format(root, (object)council.candidateB.Name);
+		root = StringEnrichment.Format(root, council.candidateB.Name);
 		FlashString.Append(root);
 		// The local player's own vote weight, shown as the starting count before anyone votes.
 		int startingVotes = council.GetMemberVotes(Client.GetLocalPlayerCivilization());

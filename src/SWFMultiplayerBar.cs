@@ -106,7 +106,7 @@ public class SWFMultiplayerBar : SWFMovie
             if (player.raceKey != string.Empty)
             {
                 global::Backend.Civilizations.RaceType race = global::Backend.Core.Client.GetUniverse().GetRaceByKey(player.raceKey);
-                color = StringEnrichment.Get().ColorToHex(new Color((float)race.colorR / 255.0f, (float)race.colorG / 255.0f, (float)race.colorB / 255.0f));
+                color = StringEnrichment.Get().ColorToHex(new Color(race.colorR / 255.0f, race.colorG / 255.0f, race.colorB / 255.0f));
             }
             // The name and text are escaped because the SWF renders HTML; the font tag added here
             // is the only markup left unescaped.

@@ -138,7 +138,7 @@ public class SWFRaceSelection : SWFMovie
 	public void OnCustomRaceClicked()
 	{
         // The cast throws if the registered state is not a UIStateRaceSelection.
-        var state = (UIStateRaceSelection)UIManager.Get().GetState<UIStateRaceSelection>();
+        var state = UIManager.Get().GetState<UIStateRaceSelection>();
         state.OpenCustomRacePopup(MainMenuController.Get().PlayerSelectedRace);
 
         AudioManager.Ref.StopChannel("VO");

@@ -302,7 +302,7 @@ public class SWFTutorial : SWFMovie
         var ctorParam = new object[parameters.Length + 1];
         ctorParam[0] = Client.GetUniverse();
         for (int i = 0; i < parameters.Length; i++)
-            ctorParam[i + 1] = (object)parameters[i];
+            ctorParam[i + 1] = parameters[i];
         TriggerableActionBase action = Activator.CreateInstance(type, ctorParam) as TriggerableActionBase;
         return action;
     }

@@ -359,7 +359,7 @@ public class UIStateCombat : UIState
                 // 2.4, which rounds up to 3 keys lit from C.
                 float newChance = (((maxRange - minRange) * (currentCombat.chances - oldMinRange)) / (oldMaxRange - oldMinRange)) + minRange;
                 Debug.Log(currentCombat.chances + "   " + newChance);
-                LogitechKeyboardManager.Get().SetKeys(LGKey.C, (int)Mathf.CeilToInt(newChance), chanceColor, chanceColor);
+                LogitechKeyboardManager.Get().SetKeys(LGKey.C, Mathf.CeilToInt(newChance), chanceColor, chanceColor);
             }
 
             LogitechKeyboardManager.Get().Flush();

@@ -27,7 +27,7 @@ public class UIWGPopupHelperLayer : UILayer
 
   private IEnumerator WaitForSecondsAndDoAction(float seconds, Action action)
   {
-    yield return (object) new WaitForSeconds(seconds);
+    yield return new WaitForSeconds(seconds);
     if (action != null)
       action();
   }
@@ -69,14 +69,14 @@ public class UIWGPopupHelperLayer : UILayer
       return;
     this.DisableButtons();
     this.isHiding = true;
-    this.PlayAnimation("Exit", (Action<string>) (animationTrigger =>
+    this.PlayAnimation("Exit", animationTrigger =>
     {
       this.ResetAllAnimatorControllerTriggers();
       this.gameObject.SetActive(false);
       if (actionOnCloseEnd == null)
         return;
       actionOnCloseEnd();
-    }));
+    });
   }
 
   public void HideLoading()

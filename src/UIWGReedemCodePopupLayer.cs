@@ -25,9 +25,9 @@ public class UIWGReedemCodePopupLayer : UILayer
     this.titleText = this.GetUIComponent<Text>("Title Text");
     this.messageText = this.GetUIComponent<Text>("Message Text");
     this.copyButton = this.GetUIComponent<Button>("Copy Button");
-    this.bopyButtonText = ((Component) ((Component) this.copyButton).transform.FindChild("Text")).GetComponent<Text>();
+    this.bopyButtonText = this.copyButton.transform.FindChild("Text").GetComponent<Text>();
     this.okButton = this.GetUIComponent<Button>("Ok Button");
-    this.okButtonText = ((Component) ((Component) this.okButton).transform.FindChild("Text")).GetComponent<Text>();
+    this.okButtonText = this.okButton.transform.FindChild("Text").GetComponent<Text>();
     this.field = this.GetUIComponent<InputField>("Reedem Inputfield");
     this.canNavigate = false;
     this.titleText.text = "FE_WG_REEDEM_POPUP_HELPER_SUCCESS_FREE_CODE_TITLE";
@@ -57,13 +57,13 @@ public class UIWGReedemCodePopupLayer : UILayer
     this.@field.text = content;
     // Buttons, input and the field are enabled only after Enter finishes, so presses during the
     // animation are not handled.
-    this.PlayAnimation("Enter", (Action<string>) (s =>
+    this.PlayAnimation("Enter", s =>
     {
       this.EnableInput();
       this.EnableButtons();
       this.EnableInputFields();
       this.RidiculousFixInputCaret();
-    }));
+    });
   }
 
   public void Hide()
@@ -72,21 +72,21 @@ public class UIWGReedemCodePopupLayer : UILayer
     this.DisableButtons();
     this.DisableInput();
     this.DisableInputFields();
-    this.PlayAnimation("Exit", (Action<string>) (s =>
+    this.PlayAnimation("Exit", s =>
     {
       this.SetActive(false);
-    }));
+    });
   }
 
   protected override void OnButtonPressed(Button button)
   {
-    if ((UnityEngine.Object) button == (UnityEngine.Object) this.copyButton)
+    if (button == this.copyButton)
     {
       this.OnCopyButton();
     }
     else
     {
-      if (!((UnityEngine.Object) button == (UnityEngine.Object) this.okButton))
+      if (!(button == this.okButton))
         return;
       this.OnAcceptButton();
     }
@@ -94,8 +94,8 @@ public class UIWGReedemCodePopupLayer : UILayer
 
   private void OnCopyButton()
   {
-    ((Selectable) this.@field).Select();
-    EventSystem.current.SetSelectedGameObject(((Component) this.@field).gameObject, (BaseEventData) null);
+    this.@field.Select();
+    EventSystem.current.SetSelectedGameObject(this.@field.gameObject, null);
     if (this.onCopyButtonCallback == null)
       return;
     this.onCopyButtonCallback(this.content);
@@ -106,7 +106,7 @@ public class UIWGReedemCodePopupLayer : UILayer
     if (this.onOkButtonCallback != null)
       this.onOkButtonCallback();
     // Cleared before hiding, so the OK callback runs at most once per Show.
-    this.onOkButtonCallback = (Action) null;
+    this.onOkButtonCallback = null;
     this.Hide();
   }
 

@@ -162,7 +162,7 @@ public class UUIGalaxyDevelopments : MonoBehaviour, ABMManager<VisualDevelopData
                 continue;
             }
 
-            GameObject progressBarGO = (GameObject)Instantiate(progressBarPrefab.gameObject);
+            GameObject progressBarGO = Instantiate(progressBarPrefab.gameObject);
             ProgressBar newProgressBar = progressBarGO.GetComponent<ProgressBar>();
             progressBarGO.transform.SetParent(transform);
 

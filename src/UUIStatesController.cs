@@ -87,7 +87,7 @@ public class UUIStatesController : MonoBehaviour, IMessageReceiver
             return; 
 
         // instantiate and set parent
-        var uiElement = GameObject.Instantiate(stage.uiPrefab.gameObject) as GameObject;
+        var uiElement = GameObject.Instantiate(stage.uiPrefab.gameObject);
         RectTransform rUIElementTransform = uiElement.transform as RectTransform;
         // Parenting without keeping world placement, then resetting rotation, position and scale,
         // puts the state at the root's origin whatever the prefab held. localPosition is set last
