@@ -70,7 +70,7 @@ public class ActivityManager : MonoBehaviour
         {
             if (o)
             {
-                GameObject a = Instantiate(o) as GameObject;
+                GameObject a = Instantiate(o);
                 a.transform.parent = transform;
                 // Parked far away so that nothing is visible before Update moves it onto a planet.
                 a.transform.position = new Vector3(10000, 0, 0);

@@ -277,7 +277,7 @@ public class CinematicIntroTestTool: DUIScene
     {
         if (button.GetLabel() == "subtitleLanguage")
         {
-            var language = (Language)button.GetUserData<Language>();
+            var language = button.GetUserData<Language>();
             // A button with no Language user data changes nothing.
             if(language != null)
             {
@@ -286,7 +286,7 @@ public class CinematicIntroTestTool: DUIScene
         }
         else if(button.GetLabel() == "voiceLanguage")
         {
-            var language = (Language)button.GetUserData<Language>();
+            var language = button.GetUserData<Language>();
             if (language != null)
             {
                 Localization.Get().ChangeVoiceLanguage(language.ShortName);

@@ -52,7 +52,7 @@ public class DamageFeedback : SingletonMono<DamageFeedback>, IMessageReceiver
     List<DamageText> damageGroups;
     
     private const int shieldMask = 1 << 30;
-    private const int armordMask = unchecked((int)(1 << 31));
+    private const int armordMask = unchecked(1 << 31);
     private const int hullMask = (1 << 30) | (1 << 31);
     
     StageTacticalView stv;

@@ -569,7 +569,7 @@ public class FleetIconCommon : MonoBehaviour, FleetIconVisibilityChanged
         if (newVisualIcon == null)
             newVisualIcon = setup.fleetIconDefaultPrefab;
 
-        shipVisualIcon = (GameObject)Instantiate(newVisualIcon);
+        shipVisualIcon = Instantiate(newVisualIcon);
         lastShipIconPath = prefabPath;
 
         // The container is made once and reused; the hover scale in LateUpdate targets it rather
@@ -683,7 +683,7 @@ public class FleetIconCommon : MonoBehaviour, FleetIconVisibilityChanged
 
     public void ShowBlackHoleFX(Vector3 spawnPos)
     {
-        GameObject go = (GameObject)Instantiate(visualFXBlackhole, spawnPos, Quaternion.identity);
+        GameObject go = Instantiate(visualFXBlackhole, spawnPos, Quaternion.identity);
         ParticleSystem ps = go.GetComponent<ParticleSystem>();
         Destroy(go, ps.duration);
     }

@@ -320,7 +320,7 @@ public class FleetIconStarSystem2 : MonoBehaviour
 
 	private void SpawnFleetExplotion()
 	{
-		GameObject go = UnityEngine.Object.Instantiate(fleetIconCommon.setup.explosion) as GameObject;
+		GameObject go = UnityEngine.Object.Instantiate(fleetIconCommon.setup.explosion);
 		
 		//spawn the fleet explotion on top of the icon
 		go.transform.position = this.transform.position 

@@ -247,12 +247,12 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 		this.currentDirection = new Vector2(this.GetAxisWithoutBlockers("MOVE_HORIZONTAL"), this.GetAxisWithoutBlockers("MOVE_VERTICAL"));
 		// Pinned against a screen edge and still pushing outward, the axis is zeroed and its
 		// built-up speed dropped, so speed does not keep growing against the edge.
-		if ((Input.mousePosition.x == 0f && this.currentDirection.x < 0f) || (Input.mousePosition.x == (float)Screen.width && this.currentDirection.x > 0f))
+		if ((Input.mousePosition.x == 0f && this.currentDirection.x < 0f) || (Input.mousePosition.x == Screen.width && this.currentDirection.x > 0f))
 		{
 			this.currentDirection.x = 0f;
 			this.currentSpeedAccum.x = 0f;
 		}
-		if ((Input.mousePosition.y == 0f && this.currentDirection.y < 0f) || (Input.mousePosition.y == (float)Screen.height && this.currentDirection.y > 0f))
+		if ((Input.mousePosition.y == 0f && this.currentDirection.y < 0f) || (Input.mousePosition.y == Screen.height && this.currentDirection.y > 0f))
 		{
 			this.currentDirection.y = 0f;
 			this.currentSpeedAccum.y = 0f;
@@ -300,11 +300,11 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 		// keep moving the cursor.
 		if (axisWithoutBlockers2 != 0f || axisWithoutBlockers != 0f || this.currentSpeedAccum.magnitude != 0f)
 		{
-			if ((Input.mousePosition.x == 0f && axisWithoutBlockers < 0f) || (Input.mousePosition.x == (float)Screen.width && axisWithoutBlockers > 0f))
+			if ((Input.mousePosition.x == 0f && axisWithoutBlockers < 0f) || (Input.mousePosition.x == Screen.width && axisWithoutBlockers > 0f))
 			{
 				axisWithoutBlockers = 0f;
 			}
-			if ((Input.mousePosition.y == 0f && axisWithoutBlockers2 < 0f) || (Input.mousePosition.y == (float)Screen.height && axisWithoutBlockers2 > 0f))
+			if ((Input.mousePosition.y == 0f && axisWithoutBlockers2 < 0f) || (Input.mousePosition.y == Screen.height && axisWithoutBlockers2 > 0f))
 			{
 				axisWithoutBlockers2 = 0f;
 			}
@@ -599,7 +599,7 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 			int num;
 			int num2;
 			SDL.SDL_GetGlobalMouseState(out num, out num2);
-			return new Vector2((float)num, (float)num2);
+			return new Vector2(num, num2);
 		}
 	}
 
@@ -1368,8 +1368,8 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 	public Vector3 GetViewportInput()
 	{
 		Vector3 inputPosition = this.GetInputPosition();
-		inputPosition.x /= (float)Screen.width;
-		inputPosition.y /= (float)Screen.height;
+		inputPosition.x /= Screen.width;
+		inputPosition.y /= Screen.height;
 		return inputPosition;
 	}
 

@@ -14,7 +14,7 @@ public class GameRandom
 
 	public GameRandom(int seed)
 	{
-		state = (ulong)(uint)seed;
+		state = (uint)seed;
 	}
 
 	ulong NextULong()

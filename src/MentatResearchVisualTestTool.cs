@@ -44,7 +44,7 @@ public class MentatResearchVisualTestTool : DUIScene
             Debug.LogError("Character Mentat iS NULL!, try to get child with Mentat Visual component...");
             // Fallback takes the first MentatVisual child, inactive ones included; if there is
             // none, FirstOrDefault returns null and reading gameObject throws.
-            mentatCharacter = ((MentatVisual)GetComponentsInChildren<MentatVisual>(true).FirstOrDefault()).gameObject;
+            mentatCharacter = GetComponentsInChildren<MentatVisual>(true).FirstOrDefault().gameObject;
         }
 
 

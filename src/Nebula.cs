@@ -77,7 +77,7 @@ public class Nebula : MonoBehaviour {
 				// Make one segment
 				for (int k = 0 ; k <= numOfSegs ; k++) {
 					//We want to have 0 and 24 for k at the same place :)
-					float segmentStep = (PI2*(int)(k == numOfSegs ? 0 : k))/numOfSegs;
+					float segmentStep = (PI2*(k == numOfSegs ? 0 : k))/numOfSegs;
 					float segtrigValue1 = Mathf.Sin(segmentStep);
 					float segtrigValue2 = Mathf.Cos(segmentStep);
 					Vector3 noise = new Vector3(UnityEngine.Random.Range(-1.0f,1.0f), UnityEngine.Random.Range(-1.0f,1.0f), UnityEngine.Random.Range(-1.0f,1.0f));

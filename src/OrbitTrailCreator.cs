@@ -147,8 +147,8 @@ public class OrbitTrailCreator : MonoBehaviour {
 			vertices[v+1] = new Vector3(radiusOuter * rad, 0.0f, radiusOuter * rad2);
 			// U runs along the arc from 0 to (sides-1)/sides. V is 0 on the inner edge and 1 on
 			// the outer edge.
-			uvs[v] = new Vector2((float)current/(float)sides, 0.0f);
-			uvs[v+1] = new Vector2((float)current/(float)sides, 1.0f);
+			uvs[v] = new Vector2((float)current/sides, 0.0f);
+			uvs[v+1] = new Vector2((float)current/sides, 1.0f);
 			
 			v+=2;
 			angle += arcLen / sides;

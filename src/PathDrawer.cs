@@ -460,7 +460,7 @@ public class PathDrawer : MonoBehaviour
             text = string.Format(ETA == 1 ? Localization.Get().GetText("FE_TURN") : Localization.Get().GetText("FE_TURNS"), ETA.ToString());
         }
 
-        float angle = ((float)Mathf.PI / 180.0f) * setup.etaAngle;
+        float angle = (Mathf.PI / 180.0f) * setup.etaAngle;
         // The label's offset shrinks as zoom grows; for example distance 30, zoom 0.5 and factor 1
         // give 30 - 15 = 15 pixels along etaAngle.
         float zoomCorrection = (setup.etaDistance * galaxyCam.zoom * setup.offsetFactorByCamera);

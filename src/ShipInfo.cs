@@ -116,7 +116,7 @@ public class ShipInfo
       string name = this.reference.blueprint.GetName();
       // The race suffix is shown only for ships that can carry civilians and have a passenger.
       if (this.reference.blueprint.CanTransportCivilians() && this.passengerRace != null)
-        name += string.Format(Localization.Get().GetText("SHIPICON_FREIGHTER_RACE_APPEND"), (object) this.passengerRace.Name);
+        name += string.Format(Localization.Get().GetText("SHIPICON_FREIGHTER_RACE_APPEND"), this.passengerRace.Name);
       return name;
     }
   }

@@ -55,7 +55,7 @@ public class Stage : MonoBehaviour, IMessageReceiver
   public virtual void OnStageDestroyed()
   {
     // This is Unity's null check, so a destroyed GameStage also skips the removal.
-    if (!((Object) GameStage.Ref != (Object) null))
+    if (!(GameStage.Ref != null))
       return;
     GameStage.Ref.Remove(this);
   }

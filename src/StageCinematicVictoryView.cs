@@ -87,7 +87,7 @@ public class StageCinematicVictoryView : Stage
                 testTool = gameObject.GetComponent<StageCinematicVictoryTestTool>();
                 if (testTool == null)
                 {
-                    testTool = gameObject.AddComponent<StageCinematicVictoryTestTool>() as StageCinematicVictoryTestTool;
+                    testTool = gameObject.AddComponent<StageCinematicVictoryTestTool>();
                 }
         }
     }
@@ -246,7 +246,7 @@ public class StageCinematicVictoryView : Stage
 
 		// An Animator child without a CharacterAnimatorEventListener is given one here, presumably
 		// so that animation events on it have a receiver.
-		GameObject clone = (GameObject) MonoBehaviour.Instantiate(cinematicPrefab);
+		GameObject clone = MonoBehaviour.Instantiate(cinematicPrefab);
 		Animator[] animList = clone.GetComponentsInChildren<Animator>(true);
 		if(animList != null && animList.Length > 0)
 		{
@@ -317,7 +317,7 @@ public class StageCinematicVictoryView : Stage
 			// The clear-screen state is pushed first, so the two pops in End must stay in the
 			// reverse order.
 			UIManager.Get().PushState<UIStateClearScreen>();
-			uiState = UIManager.Get().PushState<UIStateCinematicVictory>() as UIStateCinematicVictory;
+			uiState = UIManager.Get().PushState<UIStateCinematicVictory>();
 			uiState.SetOnSkipCallback(OnSkipButton);
 		}
 
@@ -370,7 +370,7 @@ public class StageCinematicVictoryView : Stage
 		// default path.
 		string languageParameter = Localization.Get().GetCurrentVoiceLanguage().Name == "Russian" ? "Russian/" : string.Empty;
 		string narratorAudioKey = "VICTORY_" + victoryType.ToUpper() + "_AUDIO";
-		narratorVoiceAudioSourceConfig = AudioManager.Ref.Play(narratorAudioKey, null, false, race.filename, languageParameter) as AudioSourceConfig;
+		narratorVoiceAudioSourceConfig = AudioManager.Ref.Play(narratorAudioKey, null, false, race.filename, languageParameter);
 
 		SubtitlePlayer subs = gameObject.GetComponent<SubtitlePlayer>();
 		if (subs)
@@ -478,7 +478,7 @@ public class StageCinematicVictoryView : Stage
 
     private void PlaySFX(SFX sfx)
     {
-        var config = AudioManager.Ref.Play(sfx.SFX_Key, null, false) as AudioSourceConfig;
+        var config = AudioManager.Ref.Play(sfx.SFX_Key, null, false);
         if(config != null)
         {
             audioSourceList.Add(config);

@@ -225,7 +225,7 @@ public class TacticalCamera : MonoBehaviour
 					where s.Ship.BattlefieldSide == ourSide
 					select s).OrderByDescending((TacticalShipVisual s) => s.Ship.blueprint.hull.hullClass).ThenBy((TacticalShipVisual s) => Mathf.Abs(s.Ship.position.z))
 					select x).First<TacticalShipVisual>();
-					Vector3 vector = this.animConfig.absoluteOffset + this.animConfig.relativeOffset * (float)tacticalShipVisual.Ship.blueprint.hull.hullClass;
+					Vector3 vector = this.animConfig.absoluteOffset + this.animConfig.relativeOffset * tacticalShipVisual.Ship.blueprint.hull.hullClass;
 					if (ourSide == Backend.Tactical.TaskForce.BattlefieldSide.Defender)
 					{
 						vector.x = -vector.x;
@@ -570,10 +570,10 @@ public class TacticalCamera : MonoBehaviour
 		{
 			// Horizontal border is scaled by height/width so both edges are equally thick in
 			// pixels; e.g. 4% on a 1920×1080 screen gives 0.0225 of the width.
-			float num = this.panScreenBorder / 100f * (float)Screen.height / (float)Screen.width;
+			float num = this.panScreenBorder / 100f * Screen.height / Screen.width;
 			float num2 = this.panScreenBorder / 100f;
-			float num3 = Input.mousePosition.x / (float)Screen.width;
-			float num4 = Input.mousePosition.y / (float)Screen.height;
+			float num3 = Input.mousePosition.x / Screen.width;
+			float num4 = Input.mousePosition.y / Screen.height;
 			SettingsGroup settings = UserSettings.GetSettings(UserSettings.Type.Gameplay);
 			bool @bool = settings.GetBool("CameraBorderPan", false);
 			if (!Application.isEditor && Screen.fullScreen && @bool)
@@ -720,10 +720,10 @@ public class TacticalCamera : MonoBehaviour
 		UnityEngine.Random.seed = seed;
 		for (int i = 0; i < length - 1; i++)
 		{
-			curve.AddKey((float)i, UnityEngine.Random.value - 0.5f);
+			curve.AddKey(i, UnityEngine.Random.value - 0.5f);
 		}
 		// Last key copies the first value so the curve can loop smoothly.
-		curve.AddKey((float)length, curve.Evaluate(0f));
+		curve.AddKey(length, curve.Evaluate(0f));
 		for (int j = 0; j < length; j++)
 		{
 			curve.SmoothTangents(j, UnityEngine.Random.value * 0.5f);
@@ -749,7 +749,7 @@ public class TacticalCamera : MonoBehaviour
 		where s.Ship.BattlefieldSide == ourSide
 		select s).OrderByDescending((TacticalShipVisual s) => s.Ship.blueprint.hull.hullClass).ThenBy((TacticalShipVisual s) => Mathf.Abs(s.Ship.position.z))
 		select x).First<TacticalShipVisual>();
-		Vector3 vector = this.animConfig.absoluteOffset + this.animConfig.relativeOffset * (float)tacticalShipVisual.Ship.blueprint.hull.hullClass;
+		Vector3 vector = this.animConfig.absoluteOffset + this.animConfig.relativeOffset * tacticalShipVisual.Ship.blueprint.hull.hullClass;
 		if (ourSide == Backend.Tactical.TaskForce.BattlefieldSide.Defender)
 		{
 			vector.x = -vector.x;
@@ -760,7 +760,7 @@ public class TacticalCamera : MonoBehaviour
 
 	private bool MouseOnScreen()
 	{
-		return Input.mousePosition.x >= 0f && Input.mousePosition.x <= (float)Screen.width && Input.mousePosition.y >= 0f && Input.mousePosition.y <= (float)Screen.height;
+		return Input.mousePosition.x >= 0f && Input.mousePosition.x <= Screen.width && Input.mousePosition.y >= 0f && Input.mousePosition.y <= Screen.height;
 	}
 
 	[HideInInspector]

@@ -37,13 +37,13 @@ public class TacticalHolographicCamera : MonoBehaviour
         {
             string civ = ss.owner.race.filename.ToLower(); 
             var hologram = ss.baseShip.blueprint.hull.hologram.Replace("%civ%", civ);
-            holographicShip = ((GameObject)Instantiate(AssetManager.Get().Resource<GameObject>(hologram, true))).GetComponent<HolographicShip>();
+            holographicShip = Instantiate(AssetManager.Get().Resource<GameObject>(hologram, true)).GetComponent<HolographicShip>();
         }
         catch
         {
             string civ = "human";
             var hologram = ss.baseShip.blueprint.hull.hologram.Replace("%civ%", civ);
-            holographicShip = ((GameObject)Instantiate(AssetManager.Get().Resource<GameObject>(hologram, true))).GetComponent<HolographicShip>();
+            holographicShip = Instantiate(AssetManager.Get().Resource<GameObject>(hologram, true)).GetComponent<HolographicShip>();
         }
 		
 

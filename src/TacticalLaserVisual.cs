@@ -110,7 +110,7 @@ public class TacticalLaserVisual : TacticalProjectileVisual
                 this.end_1 = this.end_0 - Utils.Vec3ToVector3(this.Laser.rotation.Direction()) * this.currentBeamLength;
                 // The exact comparison works because MoveTowards returns exactly its target once
                 // it is within reach.
-                if ((double)this.currentBeamLength == 0.0)
+                if (this.currentBeamLength == 0.0)
                 {
                     this.line.enabled = false;
                 }
@@ -139,13 +139,13 @@ public class TacticalLaserVisual : TacticalProjectileVisual
     /// </summary>
     public override void OnWarmUp()
     {
-        if ((double)this.Projectile.warmupTime > 0.0 && this.Projectile.weapon.IsHeavyMount())
+        if (this.Projectile.warmupTime > 0.0 && this.Projectile.weapon.IsHeavyMount())
         {
             this.warmupEffect = WeaponEffectsManager.Get().CreateEffect(this, this, "warmupEffectHM", new Vector3?(this.TacticalObjectPosition), new Quaternion?());
         }
         else
         {
-            if ((double)this.Projectile.warmupTime <= 0.0)
+            if (this.Projectile.warmupTime <= 0.0)
             {
                 return;
             }
@@ -164,11 +164,11 @@ public class TacticalLaserVisual : TacticalProjectileVisual
         }
         // Non-heavy mounts, and heavy mounts whose HM effects could not be created, fall back to
         // the standard flash and traveling effects.
-        if ((UnityEngine.Object)weaponEffectStep1 == (UnityEngine.Object)null)
+        if (weaponEffectStep1 == null)
         {
             weaponEffectStep1 = WeaponEffectsManager.Get().CreateEffect(this, this, "flashEffect", new Vector3?(this.TacticalObjectPosition), new Quaternion?());
         }
-        if ((UnityEngine.Object)weaponEffectStep2 == (UnityEngine.Object)null)
+        if (weaponEffectStep2 == null)
         {
             weaponEffectStep2 = WeaponEffectsManager.Get().CreateEffect(this, this, "travelingEffect", new Vector3?(), new Quaternion?());
         }

@@ -23,7 +23,7 @@ public class TacticalLightningFieldVisual : TacticalProjectileVisual
         // owner must be a TacticalShip. Other projectiles use 1. For example, hull class 3 with
         // visualScale 2 gives a scale of 6.
         int num = this.Projectile is TacticalLightningField ? (this.Projectile.owner as TacticalShip).blueprint.hull.hullClass : 1;
-        this.travelingEffect.transform.localScale = Vector3.one * (float)num * this.Projectile.WeaponType.visualScale;
+        this.travelingEffect.transform.localScale = Vector3.one * num * this.Projectile.WeaponType.visualScale;
     }
 
     public override void OnUpdate()
@@ -38,7 +38,7 @@ public class TacticalLightningFieldVisual : TacticalProjectileVisual
     public override void UpdateTransform()
     {
         // UpdateTransform can run before OnFired has created the effect.
-        if ((UnityEngine.Object)this.travelingEffect != (UnityEngine.Object)null)
+        if (this.travelingEffect != null)
         {
             this.travelingEffect.transform.position = Utils.Vec3ToVector3(this.Projectile.position);
         }

@@ -115,7 +115,7 @@ public class TacticalOverlay : MonoBehaviour {
 			gridLinesPool.Add(line);
 		}
 
-		minMaxRangeObject = Instantiate(minMaxRangePrefab) as GameObject;
+		minMaxRangeObject = Instantiate(minMaxRangePrefab);
 		minMaxRangeObject.transform.parent = transform;
 		minMaxrangeMesh = minMaxRangeObject.GetComponent<MinMaxRangeMesh>();
 

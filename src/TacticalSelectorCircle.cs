@@ -16,7 +16,7 @@ public class TacticalSelectorCircle : TacticalSelectorVisual
 
         // Replaces the prefab reference with the spawned instance, so Initialize must run only
         // once.
-        selector = Object.Instantiate(selector) as GameObject;
+        selector = Object.Instantiate(selector);
         selector.transform.parent = transform;
         selector.transform.localPosition = Vector3.zero;
         selector.transform.localScale = new Vector3(baseScale, baseScale, baseScale);

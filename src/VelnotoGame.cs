@@ -184,7 +184,7 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 			Debug.Log(e.Message);
 		}
 		VelnotoGame.self = this;
-		DontDestroyOnLoad((UnityEngine.Object)this);
+		DontDestroyOnLoad(this);
 		Localization.Get();
 		List<object> list = new List<object>();
 		foreach (UnityEngine.Object current in this.defaultResources)
@@ -266,7 +266,7 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 			string text = array[i];
 			// Settings hold volumes as 0 to 100, so 80 becomes 0.8. A missing key gives -1, which
 			// becomes -0.01.
-			AudioManager.Ref.SetVolume(text, (float)settings.GetInt(text, -1) / 100f);
+			AudioManager.Ref.SetVolume(text, settings.GetInt(text, -1) / 100f);
 		}
 	}
 
@@ -804,7 +804,7 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 	private void SetLoadingProgress()
 	{
 		// Progress is a fraction of scenes counted, for example 3 of 4 scenes gives 0.75.
-		Client.Get().ReportLoadingProgress((float)this.scenesLoaded / (float)this.scenesToLoad.Length);
+		Client.Get().ReportLoadingProgress((float)this.scenesLoaded / this.scenesToLoad.Length);
 		UIManager.Get().GetState<UIStateLoading>(0, string.Empty).SetProgress(this.scenesLoaded);
 	}
 

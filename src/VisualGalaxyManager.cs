@@ -691,7 +691,7 @@ public class VisualGalaxyManager : MonoBehaviour
 				  ( messageOnNodeDetection.IsType< MessageOnPlanetIntel >() ) )
 		{
 			MessageOnNodeDetection detection = 
-				messageOnNodeDetection as MessageOnNodeDetection;
+				messageOnNodeDetection;
 				
 			if ( detection.NodeChanged is Anomaly )
 				return;
