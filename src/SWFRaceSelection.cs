@@ -137,7 +137,7 @@ public class SWFRaceSelection : SWFMovie
 
 	public void OnCustomRaceClicked()
 	{
-        // The cast throws if the registered state is not a UIStateRaceSelection.
+        // GetState's cast throws if the registered state is not a UIStateRaceSelection.
         var state = UIManager.Get().GetState<UIStateRaceSelection>();
         state.OpenCustomRacePopup(MainMenuController.Get().PlayerSelectedRace);
 
