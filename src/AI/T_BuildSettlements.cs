@@ -333,7 +333,7 @@ namespace AI
             Dictionary<IBuildable, ShipBlueprint> blueprintDict = new Dictionary<IBuildable, ShipBlueprint>();
             foreach (var buildable in availableBuildables)
             {
-                var cst = buildable as ColonyStructureType;
+                var cst = buildable;
                 // Only the first non-obsolete base blueprint matching the structure's ship
                 // template is kept. Structures with no matching blueprint are skipped.
                 var blueprint = planner.player.civilization.availableBaseBlueprints.Where((b) => !b.IsObsolete() && b.template.key == cst.shipTemplate.key).FirstOrDefault();

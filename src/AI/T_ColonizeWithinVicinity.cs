@@ -225,8 +225,8 @@ namespace AI {
 				foreach (PlanetEntry planetEntry in list) {
 					float planetRating = this.planner.player.awareness.GetPlanetRating(planetEntry.kpd.PlanetBase, true);
 					ProductionPriority productionPriority = ProductionPriority.High;
-					float count = (float)this.planner.player.civilization.Colonies.Count;
-					float single3 = (float)Enumerable.Count<PlanetEntry>(
+					float count = this.planner.player.civilization.Colonies.Count;
+					float single3 = Enumerable.Count<PlanetEntry>(
 						from p in planner.player.blackboard.PlanetsToColonize
 						where p.rating > 0f
 						select p

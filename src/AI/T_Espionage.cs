@@ -43,7 +43,7 @@ namespace AI
     /// </summary>
     public float GetEspionageTargetColonyRating(KnownColonyData kcd)
     {
-      float result = (float)kcd.CurrentPopulation;
+      float result = kcd.CurrentPopulation;
       MissionType[] missions = myCiv.GetAvailableMissions(kcd).ToArray();
       if (missions.Length == 0) { return 0; }
 

@@ -135,7 +135,7 @@ namespace AI
                             // Votes held by the empire and its allies, as a fraction of the votes
                             // needed to win. The result can exceed 1 once that threshold is
                             // passed.
-                            float rating = (float)(civ.universe.galacticCouncil.GetMemberVotes(civ) + civ.diplomacy.GetAllies().Sum(m => civ.universe.galacticCouncil.GetMemberVotes(m))) / (float)civ.universe.galacticCouncil.VotesNeededToWin();
+                            float rating = (float)(civ.universe.galacticCouncil.GetMemberVotes(civ) + civ.diplomacy.GetAllies().Sum(m => civ.universe.galacticCouncil.GetMemberVotes(m))) / civ.universe.galacticCouncil.VotesNeededToWin();
                             return (rating - this.initialRating) / ( 1f - this.initialRating );
                         }
                         else
@@ -191,7 +191,7 @@ namespace AI
                         float guardianFleetDefeatedScore = 0f;
                         // Portal and guardian scores only begin once every required relic is fully
                         // scored, which means researched or equivalent.
-                        if (researchForRelicsScore >= (float)AntaranCivilization.RELICS_TO_BE_RESEARCHED)
+                        if (researchForRelicsScore >= AntaranCivilization.RELICS_TO_BE_RESEARCHED)
                         {
                             // SEE IF CIV ALREADY HAS THE PORTAL STRUCTURE
                             foreach(Colony colony in civ.Colonies)
@@ -217,7 +217,7 @@ namespace AI
                             guardianFleetDefeatedScore = Math.Min(1, civ.GetFleetMilitaryRating() / maxSoloGainableFirepower); // NORMALIZED TO 1
                         }
 
-                        float rating = 0.6f * (researchForRelicsScore / (float)AntaranCivilization.RELICS_TO_BE_RESEARCHED) + 
+                        float rating = 0.6f * (researchForRelicsScore / AntaranCivilization.RELICS_TO_BE_RESEARCHED) + 
                                        0.2f * (portalProduction) + // IS ALREADY NORMALIZED TO 1
                                        0.2f * (guardianFleetDefeatedScore); // IS ALREADY NORMALIZED TO 1
                         return rating;
