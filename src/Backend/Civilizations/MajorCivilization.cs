@@ -366,7 +366,7 @@ namespace Backend.Civilizations
 					universe.gnn.RegistryGNNEventDispatched(gnnKey);
 					if (!universe.IsServer) {
 						string variant = string.Empty;
-						int r = (int)universe.GetRandom(0).Next(0, 4);
+						int r = universe.GetRandom(0).Next(0, 4);
 						switch (r) {
 							case 0:
 								variant = "First Portal Built A";
@@ -739,7 +739,7 @@ namespace Backend.Civilizations
 			if (universe.IsVictoryConditionActive (Universe.VictoryType.Antarans)) {
 				string gnnKey = "gnn_event_antaran_ruin_discovery";
 				string variant = "random";
-				int r = (int)universe.GetRandom(0).Next(0, 2);
+				int r = universe.GetRandom(0).Next(0, 2);
 				int researched = antaranRelicDiscovered.Count;
 				if (!universe.IsServer) {
 					if (ID == universe.GetLocalPlayerCivilizationID() && antaranRelicDiscovered.Count() == 1) {
@@ -2207,7 +2207,7 @@ namespace Backend.Civilizations
 			int timeToTrain = GetAgentSpawnRate();
 			// Progress is the fraction of the training time already spent. For example, a spawn
 			// rate of 6 with 4 turns left gives (6-4)/6 = 0.33.
-			return (float)(timeToTrain - turnsToSpawn) / (float)timeToTrain;
+			return (float)(timeToTrain - turnsToSpawn) / timeToTrain;
 		}
 
 		public float GetNextTurnTrainingProgress()
@@ -2217,7 +2217,7 @@ namespace Backend.Civilizations
 			
 			int timeToTrain = GetAgentSpawnRate();
 			// This is the same fraction one turn ahead. For example, 6 and 4 give (6-3)/6 = 0.5.
-			return (float)(timeToTrain - (turnsToSpawn - 1)) / (float)timeToTrain;
+			return (float)(timeToTrain - (turnsToSpawn - 1)) / timeToTrain;
 		}
 
 		public int GetAgentSpawnRate()
@@ -2422,7 +2422,7 @@ namespace Backend.Civilizations
 				return;
 			for (int i = 0; i < from.Length; i++)
 			{
-				float targetTechCost = (float)research.GetTechCostFromApp (from[i]);
+				float targetTechCost = research.GetTechCostFromApp (from[i]);
 				if (targetTechCost == 0)
 					continue;
 				// Each tech is weighted by the inverse of its cost, so cheaper techs are picked
@@ -2480,7 +2480,7 @@ namespace Backend.Civilizations
 			}
 			for (int i = 0; i < from.Length; i++)
 			{
-				float targetTechCost = (float)research.GetTechCostFromApp (from[i]);
+				float targetTechCost = research.GetTechCostFromApp (from[i]);
 				if (targetTechCost == 0)
 					continue;
 				possibleSharingTechs.Add(from[i].key, 1f / targetTechCost);
@@ -3515,7 +3515,7 @@ namespace Backend.Civilizations
 
 		public void ucpCheatEureka() {
 			MajorCivilization p = this;
-			float overCost = (float)this.research.GetCurrentResearchCost() - this.research.stockPoints;
+			float overCost = this.research.GetCurrentResearchCost() - this.research.stockPoints;
 			if (overCost > 0) {
 				Client.UCPLog("cheat Eureka :: " + p.Name);
 				this.research.IncreaseStockPoints(overCost);
@@ -3678,7 +3678,7 @@ namespace Backend.Civilizations
 					
 					
 					string variant = "Ruin Construction 1 A";
-					int r = (int)universe.GetRandom(0).Next(0, 2);
+					int r = universe.GetRandom(0).Next(0, 2);
 					bool esu = false;
 					// Construction broadcasts go out in order 1, 2, 3, with each firing once per
 					// game. After the third, nothing is sent.

@@ -175,7 +175,7 @@ namespace Backend.Research
                     // Progress on a future tech is not reset on completion, so the level is the
                     // number of whole costs already stored. Example: progress 2500 at cost 1000
                     // gives level 2; anything below one full cost returns 0.
-                    float result = (float)Math.Floor((double)(treeNode.progress / (float)treeNode.technology.GetCost(this.owner.universe)));
+                    float result = (float)Math.Floor((double)(treeNode.progress / treeNode.technology.GetCost(this.owner.universe)));
                     if (!(result < 1f))
                         return result;
                 }
@@ -479,7 +479,7 @@ namespace Backend.Research
                 // off its progress, so it can be completed again and again; every other tech
                 // leaves the list.
                 if (completedTech.technology.isFutureTech)
-                    completedTech.progress -= (float)completedTech.technology.GetCost(this.owner.universe);
+                    completedTech.progress -= completedTech.technology.GetCost(this.owner.universe);
                 else
                     this.availableTechnologies.Remove(this.availableTechnologies[index1]);
             }
@@ -535,7 +535,7 @@ namespace Backend.Research
                 technologyList.AddRange(nextTech.requires);
                 // All copies of the checked tech are removed, so a requirement shared by several
                 // parents is checked once and the loop comes to an end.
-                technologyList.RemoveAll((Predicate<Technology>)(s => s == nextTech));
+                technologyList.RemoveAll(s => s == nextTech);
                 num = technologyList.Count;
             }
             return true;
@@ -548,7 +548,7 @@ namespace Backend.Research
                 if (this.availableTechnologies[index].technology.key == tech.key)
                     return this.availableTechnologies[index];
             }
-            return (TreeNode)null;
+            return null;
         }
 
         public Technology CurrentResearch
@@ -576,7 +576,7 @@ namespace Backend.Research
                     {
                         if (this.availableTechnologies[index] == null || this.availableTechnologies[index].technology == null)
                         {
-                            Debug.LogWarning((object)"an available research node is either null or does not contain a technolgy");
+                            Debug.LogWarning("an available research node is either null or does not contain a technolgy");
                         }
                         if (this.availableTechnologies[index].technology.key == value.key)
                             this.activeResearch = index;
@@ -584,7 +584,7 @@ namespace Backend.Research
                 }
                 if (this.activeResearch != -1)
                     return;
-                Debug.LogError((object)("Could not set " + value.Name + " as active research!"));
+                Debug.LogError("Could not set " + value.Name + " as active research!");
             }
         }
 
@@ -655,7 +655,7 @@ namespace Backend.Research
 
                 requires = techList2;
             }
-            return techList1.Distinct().OrderBy<Technology, int>((Func<Technology, int>)(m => m.x)).ThenBy<Technology, int>((Func<Technology, int>)(m => m.y)).ToList<Technology>();
+            return techList1.Distinct().OrderBy<Technology, int>(m => m.x).ThenBy<Technology, int>(m => m.y).ToList<Technology>();
         }
 
         /// <summary>
@@ -680,12 +680,12 @@ namespace Backend.Research
 
                 requires = techList2;
             }
-            return techList1.Distinct().OrderBy<Technology, int>((Func<Technology, int>)(m => m.x)).ThenBy<Technology, int>((Func<Technology, int>)(m => m.y)).ToList<Technology>();
+            return techList1.Distinct().OrderBy<Technology, int>(m => m.x).ThenBy<Technology, int>(m => m.y).ToList<Technology>();
         }
 
         public TechState GetTechState(Technology tech)
         {
-            Technology technology = this.completedResearch.Find((Predicate<Technology>)(m => m.key == tech.key));
+            Technology technology = this.completedResearch.Find(m => m.key == tech.key);
             // A completed future tech does not count as completed, because it stays researchable.
             if (technology != null && !technology.isFutureTech)
                 return TechState.STATE_COMPLETED;
@@ -695,7 +695,7 @@ namespace Backend.Research
                 this.owner.universe.ReportWarning("Active Research Index out of range");
             if (this.activeResearch != -1 && this.activeResearch < this.availableTechnologies.Count && tech.key == this.availableTechnologies[this.activeResearch].technology.key)
                 return TechState.STATE_RESEARCHING;
-            TreeNode treeNode = this.availableTechnologies.Find((Predicate<TreeNode>)(m => m.technology.key == tech.key));
+            TreeNode treeNode = this.availableTechnologies.Find(m => m.technology.key == tech.key);
             if (treeNode != null)
                 return TechState.STATE_NORMAL;
             return TechState.STATE_LOCKED;
@@ -711,7 +711,7 @@ namespace Backend.Research
             TreeNode treeNode = this.FindTreeNode(tech);
             if (treeNode == null || treeNode.technology.GetCost(this.owner.universe) == 0U)
                 return 0.0f;
-            return treeNode.progress / (float)treeNode.technology.GetCost(this.owner.universe);
+            return treeNode.progress / treeNode.technology.GetCost(this.owner.universe);
         }
 
         public float GetTechProjectedProgress(Technology tech, float RPOutput)
@@ -726,7 +726,7 @@ namespace Backend.Research
                 return 0.0f;
             // The projection counts this turn's output and all stocked points, so the value can go
             // above 1.
-            return (treeNode.progress + RPOutput + this.stockPoints) / (float)treeNode.technology.GetCost(this.owner.universe);
+            return (treeNode.progress + RPOutput + this.stockPoints) / treeNode.technology.GetCost(this.owner.universe);
         }
 
         public int GetTechResearchETA(Technology tech, float RPOutput, bool calcLockedToo = false)
@@ -741,13 +741,13 @@ namespace Backend.Research
                 return 0;
 
             if (calcLockedToo)
-                return (int)Math.Ceiling((double)(((float)tech.GetCost(this.owner.universe) - this.stockPoints) / RPOutput));
+                return (int)Math.Ceiling((double)((tech.GetCost(this.owner.universe) - this.stockPoints) / RPOutput));
             TreeNode treeNode = this.FindTreeNode(tech);
             if (treeNode == null || treeNode.technology.GetCost(this.owner.universe) == 0U)
                 return 0;
             // At least one turn is always reported. Example: cost 1000, progress 300, stock 50,
             // output 200 gives ceil(650/200) = 4.
-            return Math.Max(1, (int)Math.Ceiling((double)(((float)treeNode.technology.GetCost(this.owner.universe) - (treeNode.progress + this.stockPoints)) / RPOutput)));
+            return Math.Max(1, (int)Math.Ceiling((double)((treeNode.technology.GetCost(this.owner.universe) - (treeNode.progress + this.stockPoints)) / RPOutput)));
         }
 
         public int GetFullTechResearchETA(Technology tech, float RPOutput)
@@ -775,7 +775,7 @@ namespace Backend.Research
             {
                 // The owner is passed only if it has a race; otherwise null is used when looking
                 // up unlocks.
-                foreach (var app in technology.GetUnlocks(owner == null || owner.race == (RaceType)null ? (Civilization)null : owner, -1, true))
+                foreach (var app in technology.GetUnlocks(owner == null || owner.race == null ? null : owner, -1, true))
                 {
                     if (app.unlocks.Any(u => u == buildableKey))
                     {
@@ -785,7 +785,7 @@ namespace Backend.Research
                 }
                 for (int index = 0; index < technology.branches.Count; ++index)
                 {
-                    foreach (var app in technology.GetUnlocks(owner == null || owner.race == (RaceType)null ? (Civilization)null : owner, index, true))
+                    foreach (var app in technology.GetUnlocks(owner == null || owner.race == null ? null : owner, index, true))
                     {
                         if (app.unlocks.Any(u => u == buildableKey))
                         {
@@ -796,7 +796,7 @@ namespace Backend.Research
                 }
             }
             branch = -1;
-            return (Technology)null;
+            return null;
         }
 
         public static Technology FindUnlockingTechnologyByTechApp(TechApplication techApp, Civilization owner, out int branch)
@@ -819,7 +819,7 @@ namespace Backend.Research
                     }
                 }
             }
-            return (Technology)null;
+            return null;
         }
 
         public Technology LastResearch
@@ -986,7 +986,7 @@ namespace Backend.Research
         public uint GetTechCostFromApp(TechApplication application)
         {
             List<Technology> technologyList = Technology.ToArray().ToList();
-            Technology toCheck = technologyList.Find((Predicate<Technology>)(m => m.unlocks.Contains(application) || m.branches.Any(b => b.unlocks.Contains(application))));
+            Technology toCheck = technologyList.Find(m => m.unlocks.Contains(application) || m.branches.Any(b => b.unlocks.Contains(application)));
             return toCheck != null? toCheck.GetCost(owner.universe):0;
         }
 
