@@ -344,7 +344,7 @@ namespace Backend.Tactical
 
             var sorted = tf.forces[0];
 
-            int num = (int)tf.side == (int)TaskForce.BattlefieldSide.Attacker ? -1 : 1;
+            int num = tf.side == TaskForce.BattlefieldSide.Attacker ? -1 : 1;
             this.x = sorted.deployOffset.x * num;
         }
 
@@ -360,7 +360,7 @@ namespace Backend.Tactical
                 int i = ships.Count;
                 while (--i >= 0)
                 {
-                    ships[i].rotation = new GameCore.Utils.Rot2((int)tf.side == (int)TaskForce.BattlefieldSide.Attacker ? 0 : (float)Math.PI, 0);
+                    ships[i].rotation = new GameCore.Utils.Rot2(tf.side == TaskForce.BattlefieldSide.Attacker ? 0 : (float)Math.PI, 0);
                     ships[i].objectiveRotation = ships[i].rotation;
                     squad.AddShip(ships[i], false);
                 }
@@ -999,7 +999,7 @@ namespace Backend.Tactical
             TacticalObjectBase obj;
             if (!objects.TryGetValue(id, out obj))
             {
-                return (T)null;
+                return null;
             }
             return obj as T;
         }

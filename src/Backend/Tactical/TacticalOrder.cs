@@ -151,7 +151,7 @@ namespace Backend.Tactical
 
         public TacticalOrderAttackAngle() { }
 
-        public TacticalOrderAttackAngle(TacticalSquadron targetSquadron, Vec3 dir, TacticalShip baseTarget = null) : base((TacticalShip)null)
+        public TacticalOrderAttackAngle(TacticalSquadron targetSquadron, Vec3 dir, TacticalShip baseTarget = null) : base(null)
         {
             this.targetID = targetSquadron.ID;
             attackDir = dir;

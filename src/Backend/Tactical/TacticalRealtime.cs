@@ -17,7 +17,7 @@ namespace Backend.Tactical
 		/// <summary>
 		/// 1000/33 is 30 in integer division, so this equals 1800 ticks.
 		/// </summary>
-		public const int TICKS_IN_A_MINUTE = (int)((1000/ TICK_TIME) * 60);
+		public const int TICKS_IN_A_MINUTE = (1000/ TICK_TIME) * 60;
 		private const int MAX_SIM_TICKS = 27000;
 		private const int MAX_SIM_TIME = 30000;
 
@@ -162,7 +162,7 @@ namespace Backend.Tactical
 			if (battlefield.isSimulatedBattle) {
 				ProcessAI();
 				ExecuteOrders(GetStepData());
-				battlefield.Process((float)deltaTime * 0.001f);
+				battlefield.Process(deltaTime * 0.001f);
 				return;
 			}
 

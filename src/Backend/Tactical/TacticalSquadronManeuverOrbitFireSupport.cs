@@ -160,7 +160,7 @@ namespace Backend.Tactical
                     }
 
                     // If the objective squadron has no ships, this divides by zero.
-                    centerToLook /= (float)leadShip.captain.captainObjective.ownerSquadron.ships.Count;
+                    centerToLook /= leadShip.captain.captainObjective.ownerSquadron.ships.Count;
                 } else
                 {
                     centerToLook = leadShip.captain.captainObjective.position;
