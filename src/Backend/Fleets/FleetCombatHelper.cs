@@ -1156,7 +1156,7 @@ namespace Backend.Fleets
 
                 foreach (ShipModule sp in ship.blueprint.specials)
                 {
-                    if (((SerializedData<WeaponType>) sp.weaponType != (SerializedData<WeaponType>) null) &&
+                    if ((sp.weaponType != null) &&
                         (sp.weaponType.className != null))
                     {
                         if (sp.weaponType.className.Equals("TacticalPulsar") ||
@@ -1243,7 +1243,7 @@ namespace Backend.Fleets
             foreach (Split st in split)
             {
                 ShipBlueprint bp = u.GetObject(st.blueprintID) as ShipBlueprint;
-                firepower += GetShipBlueprintMilitaryFirepower(bp) * (float) st.count;
+                firepower += GetShipBlueprintMilitaryFirepower(bp) * st.count;
             }
 
             return firepower;

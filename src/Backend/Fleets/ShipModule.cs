@@ -411,7 +411,7 @@ namespace Backend.Fleets
       // Accumulated cost of the whole chain up to the parent; 0 when no technology unlocks the
       // module.
       if (parent != null)
-        return (float)parent.GetAcumCost();
+        return parent.GetAcumCost();
 
       return 0f;
     }

@@ -90,7 +90,7 @@ namespace Backend.Fleets
       foreach (Split split in newdata)
       {
         Split newbp = split;
-        Split split1 = source.Find((Predicate<Split>) (m => m.blueprintID == newbp.blueprintID));
+        Split split1 = source.Find(m => m.blueprintID == newbp.blueprintID);
         if (split1 != null)
         {
           if (bAdditive)
@@ -112,7 +112,7 @@ namespace Backend.Fleets
       foreach (Split split in operand)
       {
         Split newbp = split;
-        Split split1 = source.Find((Predicate<Split>) (m => m.blueprintID == newbp.blueprintID));
+        Split split1 = source.Find(m => m.blueprintID == newbp.blueprintID);
         if (split1 != null)
         {
           split1.count -= newbp.count;

@@ -22,7 +22,7 @@ namespace Backend.Galaxy
         {
             // Compares by reference, so only the exact Star instance matches; returns null when no
             // system holds that star.
-            return solarSystems.Find(m => (object)m.star == (object)fromStar);
+            return solarSystems.Find(m => m.star == fromStar);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace Backend.Galaxy
             {
                 // Disabled links and any link touching the previous cell are skipped, so the
                 // search never steps straight back.
-                if (connection.linkType != InterstellarConnection.ConnectionType.None && (object)connection.nodeA != (object)last && (object)connection.nodeB != (object)last)
+                if (connection.linkType != InterstellarConnection.ConnectionType.None && connection.nodeA != last && connection.nodeB != last)
                 {
                     if (!useAdvancedConnections && connection.linkType == InterstellarConnection.ConnectionType.Wormhole)
                     {
@@ -100,7 +100,7 @@ namespace Backend.Galaxy
 
                     // Connections are undirected; the far end is whichever node is not the current
                     // one.
-                    n.cell = (object)connection.nodeA == (object)currentNode ? connection.nodeB : connection.nodeA;
+                    n.cell = connection.nodeA == currentNode ? connection.nodeB : connection.nodeA;
                     n.cost = connection.Distance;
                     yield return n;
                 }

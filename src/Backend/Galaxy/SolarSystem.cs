@@ -216,7 +216,7 @@ namespace Backend.Galaxy
             {
                 for (int i = 0; i < interstellarConnecitons.Count; i++)
                 {
-                    if (interstellarConnecitons[i].linkType != InterstellarConnection.ConnectionType.None && (int) interstellarConnecitons[i].linkType != 0)
+                    if (interstellarConnecitons[i].linkType != InterstellarConnection.ConnectionType.None && interstellarConnecitons[i].linkType != 0)
                     {
                         return true;
                     }
