@@ -594,10 +594,10 @@ namespace Backend
                 // Marines and armor are raised to the structure's starting count and never lowered
                 // by it.
                 if (newStruct.initialMarinesCount != 0)
-                    this.marinesCount = Math.Max((float)newStruct.initialMarinesCount, this.marinesCount);
+                    this.marinesCount = Math.Max(newStruct.initialMarinesCount, this.marinesCount);
 
                 if (newStruct.initialArmorCount != 0)
-                    this.armorCount = Math.Max((float)newStruct.initialArmorCount, this.armorCount);
+                    this.armorCount = Math.Max(newStruct.initialArmorCount, this.armorCount);
 
                 //Verify current structure projects are available
                 for (int i = productionQueue.Count - 1; i > 0; i--)

@@ -75,9 +75,9 @@ namespace Backend
             int result = 0;
             // With this achievement every food tile counts as viable whatever the biome's farming
             // factor.
-            float viableFarmingFactor = (forCiv != null && forCiv.HasAchievement("techachievement_biomorphic_fungi")) ? 1 : (float)biome.viableFarmingFactor;
-            result += (int)Math.Ceiling((double)((float)GetSquareTypeTotal(planet, ProductionSquare.SquareType.Food) * viableFarmingFactor));
-            result += (int)Math.Ceiling((double)((float)GetSquareTypeTotal(planet, ProductionSquare.SquareType.Industry) * (float)biome.viableIndustryFactor));
+            float viableFarmingFactor = (forCiv != null && forCiv.HasAchievement("techachievement_biomorphic_fungi")) ? 1 : biome.viableFarmingFactor;
+            result += (int)Math.Ceiling((double)(GetSquareTypeTotal(planet, ProductionSquare.SquareType.Food) * viableFarmingFactor));
+            result += (int)Math.Ceiling((double)(GetSquareTypeTotal(planet, ProductionSquare.SquareType.Industry) * biome.viableIndustryFactor));
             return result;
          }
          
@@ -96,9 +96,9 @@ namespace Backend
             switch (type)
             {
             case ProductionSquare.SquareType.Food:
-               return (int)Math.Ceiling((double)((float)GetSquareTypeTotal(planet, type) * ((forCiv != null) ? forCiv.GetPerkFarmingFactorOverride(planet) : planet.biome.viableFarmingFactor)));
+               return (int)Math.Ceiling((double)(GetSquareTypeTotal(planet, type) * ((forCiv != null) ? forCiv.GetPerkFarmingFactorOverride(planet) : planet.biome.viableFarmingFactor)));
             case ProductionSquare.SquareType.Industry:
-				return (int)Math.Ceiling((double)((float)GetSquareTypeTotal(planet, type) * ((forCiv != null) ? forCiv.GetPerkIndustryFactorOverride(planet) : planet.biome.viableIndustryFactor)));
+				return (int)Math.Ceiling((double)(GetSquareTypeTotal(planet, type) * ((forCiv != null) ? forCiv.GetPerkIndustryFactorOverride(planet) : planet.biome.viableIndustryFactor)));
             case ProductionSquare.SquareType.Research:
             {
                int res = GetAvailableTiles(planet, ProductionSquare.SquareType.Food, forCiv) + GetAvailableTiles(planet, ProductionSquare.SquareType.Industry, forCiv);
@@ -127,9 +127,9 @@ namespace Backend
             switch (cellType)
             {
             case ProductionSquare.SquareType.Food:
-               return (int)Math.Ceiling((double)((float)GetSquareTypeTotal(planet, cellType) * planet.Biome.biomeSoilFactor));
+               return (int)Math.Ceiling((double)(GetSquareTypeTotal(planet, cellType) * planet.Biome.biomeSoilFactor));
             case ProductionSquare.SquareType.Industry:
-               return (int)Math.Ceiling((double)((float)GetSquareTypeTotal(planet, cellType) * planet.MineralRichness.mineralProductionFactor));
+               return (int)Math.Ceiling((double)(GetSquareTypeTotal(planet, cellType) * planet.MineralRichness.mineralProductionFactor));
             case ProductionSquare.SquareType.Research:
                return Colony.BASE_RESEARCH_OUTPUT_PER_TILE * GetAvailableTiles(planet, cellType, forCiv);
             default:
@@ -239,7 +239,7 @@ namespace Backend
             // Pollution shrinks the pool, scaled by the absorption perk. Pool 10 with 30%
             // pollution and perk 1 gives 7. OriginalOutput keeps the unpolluted split, so Degraded
             // becomes true on squares that lost output.
-            int pollutedPool = (int)Math.Ceiling((double)((float)pool * (1f - pollution * perkValue)));
+            int pollutedPool = (int)Math.Ceiling((double)(pool * (1f - pollution * perkValue)));
             List<int> tileValues = ProductionGrid.DistributePoolInSquares(pollutedPool, totalSquares, 1);
             List<int> originalValues = ProductionGrid.DistributePoolInSquares(pool, totalSquares, 1);
             for (int i = 0; i < tileValues.Count; i++)
@@ -483,8 +483,8 @@ namespace Backend
             float result = 0f;
             for (int i = 0; i < ProductionGrid.GetAvailableTiles(planet, type, forCiv); i++)
             {
-               result += ((float)squares[i].Output + (float)additiveBonus) * modifier;
-               if (result >= (float)targetOutput)
+               result += (squares[i].Output + additiveBonus) * modifier;
+               if (result >= targetOutput)
                {
                   return i + 1;
                }

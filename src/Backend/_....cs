@@ -556,7 +556,7 @@ namespace Backend
 
 				// Only GNN_SOUNDS_PATH is read and other keys are skipped. A later entry with the
 				// same key overwrites the earlier one.
-				foreach (MappingEntry me in ((Mapping)source).Entries)
+				foreach (MappingEntry me in source.Entries)
 				{
 					switch (((Scalar)me.Key).Text)
 					{

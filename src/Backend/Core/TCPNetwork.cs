@@ -349,7 +349,7 @@ namespace Backend.Core
                         // packetSize is already capped at MAX_PACKET_DATA_SIZE.
                         if (c.packetSize > MAX_PACKET_DATA_SIZE)
                         {
-                            Client.LogWarning("TCPNetwork|[" + name + "] : packet size exceeds max size : "+(int)(c.packetSize / RECV_BUFF_SIZE)+"k > "+ RECV_BUFF_SIZE +"k, Type = " + ((PacketType)c.packetID) );
+                            Client.LogWarning("TCPNetwork|[" + name + "] : packet size exceeds max size : "+(c.packetSize / RECV_BUFF_SIZE)+"k > "+ RECV_BUFF_SIZE +"k, Type = " + ((PacketType)c.packetID) );
 
                             if( packet != null )
                             {

@@ -280,7 +280,7 @@ namespace Backend.Espionage
                 float experienceModifier = alegiance.GetSpyExperienceModifier();
                 // The reward is scaled and then truncated toward zero. Example: reward 3 with
                 // modifier 1.5 gives 4.
-                agentExperience += (int)((float)currentAssignment.MissionType.ExperienceReward * experienceModifier);
+                agentExperience += (int)(currentAssignment.MissionType.ExperienceReward * experienceModifier);
             }
 
             // Once the level limit is reached, NextLvlExperience is -1, so this guard keeps
@@ -956,8 +956,8 @@ namespace Backend.Espionage
             {
                 // The total trip is elapsed turns plus remaining turns. Example: departed turn 10,
                 // now 12, ETA 3 gives (5 - 3) / 5 = 0.4.
-                float totalTime = (float)(travelETA + (universe.turn - turnOfDeparture));
-                return (totalTime - (float)travelETA) / totalTime; //Remainder time / total initial time
+                float totalTime = travelETA + (universe.turn - turnOfDeparture);
+                return (totalTime - travelETA) / totalTime; //Remainder time / total initial time
             }
             if(currentAssignment != null)
             {
@@ -971,10 +971,10 @@ namespace Backend.Espionage
         {
             if(inTransit)
             {
-                float totalTime = (float)(travelETA + (universe.turn - turnOfDeparture));
+                float totalTime = travelETA + (universe.turn - turnOfDeparture);
                 // This is the progress expected after one more turn; with the example above it is
                 // 0.6.
-                return (totalTime - (float)(travelETA - 1)) / totalTime;
+                return (totalTime - (travelETA - 1)) / totalTime;
             }
             if(currentAssignment != null)
             {

@@ -61,7 +61,7 @@ namespace Backend.RandomEvents
         /// <summary>
         /// Not clamped, so it can exceed 1 after overshooting. ProjectedProgress is clamped.
         /// </summary>
-        public float Progress => ((float)this.militaryPowerObtained) / Utils.ParseFloat(this.templateEvent.attributes["militaryPowerNeeded"]);
+        public float Progress => this.militaryPowerObtained / Utils.ParseFloat(this.templateEvent.attributes["militaryPowerNeeded"]);
 
         /// <summary>
         /// Adds this turn's expected power to the current total and caps the result at 1.

@@ -27,7 +27,7 @@ namespace Backend.RandomEvents
 			var ammount = targetColony.GetGroundStructures().Count;
 			// The count is fixed before demolishing: 7 structures at 0.3 gives 2.1, which rounds
 			// to 2.
-			var destroy = Mathf.RoundToInt((float)ammount * percentage);
+			var destroy = Mathf.RoundToInt(ammount * percentage);
 			var random = GetRandom(0);
 
 			for (var i = 0; i < destroy; i++)
@@ -42,7 +42,7 @@ namespace Backend.RandomEvents
 			//Kill a percentage of population
 			var value = (float)Utils.ParseFloat(templateEvent.attributes[POPULATION_KILLED_PERCENTAGE]);
 			// 9 population at 0.25 gives 2.25, so 2 population are removed one at a time.
-			var killed = Mathf.RoundToInt((float)targetColony.Population * value);
+			var killed = Mathf.RoundToInt(targetColony.Population * value);
 			
 			for (var i = 0; i < killed; i++)
 				targetColony.DecreasePopulation(false);

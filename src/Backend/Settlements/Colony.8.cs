@@ -389,7 +389,7 @@ namespace Backend.Settlements
                     num++;
                 }
             }
-            return (float)num * Citizen.UNASSIMILATED_CITIZEN_COST;
+            return num * Citizen.UNASSIMILATED_CITIZEN_COST;
         }
 
         public float GetStructureAssimilationModifier()
