@@ -297,7 +297,7 @@ public class AudienceCharacterController : MonoBehaviour
 		// Converts the sync frame from the link table into seconds at 30 fps. For example, frame
 		// 45 gives 1.5 s. When there is no sound file or no table entry, the frame stays "0", so
 		// the delay is 0.
-		eventFrontend.SetDelayTime(((float)intFrame) / 30f );
+		eventFrontend.SetDelayTime(intFrame / 30f );
 			
 		eventFrontend.SetData(data);
 		eventFrontend.SetEventKey( data.GetEventKey());

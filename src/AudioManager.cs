@@ -188,7 +188,7 @@ public class AudioManager : MonoBehaviour {
 			GameObject prefab = AssetManager.Get().Resource<GameObject>("Audio/AudioSources/" + sourceName);
 
 			if (prefab != null) {
-				var go = Instantiate(prefab) as GameObject;
+				var go = Instantiate(prefab);
 				source = go.GetComponent<AudioSourceConfig>();
 			} else {
 				Debug.LogWarning("Sound Config prefab '" + sourceName + "' not found! Caused by key: " + key);
@@ -288,13 +288,13 @@ public class AudioManager : MonoBehaviour {
 		if (!string.IsNullOrEmpty(sourceConfigPath)) {
 			var prefab = AssetManager.Get().Resource<GameObject>(sourceConfigPath);
 			if (prefab != null) {
-				go = Instantiate(prefab) as GameObject;
+				go = Instantiate(prefab);
 			}
 		}
 
 		if (go == null) {
 			var generic = AssetManager.Get().Resource<GameObject>("Audio/AudioSources/Generic");
-			go = Instantiate(generic) as GameObject;
+			go = Instantiate(generic);
 			if (!string.IsNullOrEmpty(sourceConfigPath)) {
 				Debug.LogWarning("AudioManager.PlayDirect - cant find source config, path: " + sourceConfigPath);
 			}

@@ -226,7 +226,7 @@ public class CinematicCamera : MonoBehaviour
 		
 		bool widerHeight = false;
 		
-		float aspect = ((float)minWidth/(float)minHeight);
+		float aspect = ((float)minWidth/minHeight);
 
 		// 1.7777778 is 16:9; bands are drawn only when the screen is not wider than this.
 		if (aspect <= 1.7777778f)

@@ -85,39 +85,39 @@ public class CombatVisualization : MonoBehaviour, IMessageReceiver {
 
                 UnityEngine.Object.Instantiate(
                     aMsg.eventType == MessageOnGalaxyEvent.EventType.BiologicalBombardment ?
-                                            ((Component)galaxyEventBiologicalPrefab).gameObject : 
-                                            ((Component)galaxyEventNuclearPrefab).gameObject, 
-                    ((Component)galaxyView.nodes[aMsg.contextA]).transform.position, 
+                                            galaxyEventBiologicalPrefab.gameObject : 
+                                            galaxyEventNuclearPrefab.gameObject, 
+                    galaxyView.nodes[aMsg.contextA].transform.position, 
                     Quaternion.identity);
-                AudioManager.Ref.Play("SFX_IA_BOMBARD", ((Component)galaxyView.nodes[aMsg.contextA]).transform);
+                AudioManager.Ref.Play("SFX_IA_BOMBARD", galaxyView.nodes[aMsg.contextA].transform);
             }
             else if (aMsg.eventType == MessageOnGalaxyEvent.EventType.PlanetDestroy) {
-                UnityEngine.Object.Instantiate(((Component)galaxyEventPlanetDestroyedPrefab).gameObject,
-                    ((Component)galaxyView.planets[aMsg.contextA]).transform.position, Quaternion.identity);
-                AudioManager.Ref.Play("SFX_IA_DESTROY", ((Component)galaxyView.planets[aMsg.contextA]).transform);
+                UnityEngine.Object.Instantiate(galaxyEventPlanetDestroyedPrefab.gameObject,
+                    galaxyView.planets[aMsg.contextA].transform.position, Quaternion.identity);
+                AudioManager.Ref.Play("SFX_IA_DESTROY", galaxyView.planets[aMsg.contextA].transform);
             }
             else if (aMsg.eventType == MessageOnGalaxyEvent.EventType.Colonization) {
-                UnityEngine.Object.Instantiate(((Component)galaxyEventColonization).gameObject,
-                    ((Component)galaxyView.planets[aMsg.contextA]).transform.position, Quaternion.identity);
-                AudioManager.Ref.Play("SFX_IA_COLONIZE", ((Component)galaxyView.planets[aMsg.contextA]).transform);
+                UnityEngine.Object.Instantiate(galaxyEventColonization.gameObject,
+                    galaxyView.planets[aMsg.contextA].transform.position, Quaternion.identity);
+                AudioManager.Ref.Play("SFX_IA_COLONIZE", galaxyView.planets[aMsg.contextA].transform);
             }
             else if (aMsg.eventType == MessageOnGalaxyEvent.EventType.Invasion) {
-                UnityEngine.Object.Instantiate(((Component)galaxyEventInvasion).gameObject,
-                    ((Component)galaxyView.planets[aMsg.contextA]).transform.position, Quaternion.identity);
-                AudioManager.Ref.Play("SFX_IA_INVADE", ((Component)galaxyView.planets[aMsg.contextA]).transform);
+                UnityEngine.Object.Instantiate(galaxyEventInvasion.gameObject,
+                    galaxyView.planets[aMsg.contextA].transform.position, Quaternion.identity);
+                AudioManager.Ref.Play("SFX_IA_INVADE", galaxyView.planets[aMsg.contextA].transform);
             }
             else if (aMsg.eventType == MessageOnGalaxyEvent.EventType.Fleet) {
                 Vector3 posFleetOne;
 
                 // Determine wether who is attacking: a planet or other fleet
                 if (galaxyView.planets.ContainsKey(aMsg.contextA))
-                    posFleetOne = ((Component)galaxyView.planets[aMsg.contextA]).transform.position;
+                    posFleetOne = galaxyView.planets[aMsg.contextA].transform.position;
                 else if (galaxyView.nodes.ContainsKey(aMsg.contextA))
-                    posFleetOne = ((Component)galaxyView.nodes[aMsg.contextA]).transform.position;
+                    posFleetOne = galaxyView.nodes[aMsg.contextA].transform.position;
                 else
-                    posFleetOne = ((Component)galaxyView.fleetIcons3D.GetFleetIcon(galaxyView.fleetsManager.GetVisualFleet(aMsg.contextA))).transform.position;
+                    posFleetOne = galaxyView.fleetIcons3D.GetFleetIcon(galaxyView.fleetsManager.GetVisualFleet(aMsg.contextA)).transform.position;
 
-                Vector3 posFleetTwo = ((Component)galaxyView.fleetIcons3D.GetFleetIcon(galaxyView.fleetsManager.GetVisualFleet(aMsg.contextB))).transform.position;
+                Vector3 posFleetTwo = galaxyView.fleetIcons3D.GetFleetIcon(galaxyView.fleetsManager.GetVisualFleet(aMsg.contextB)).transform.position;
                 float particleSpeed = galaxyEventFleetCombatAPrefab.GetComponent<ParticleSystem>().startSpeed;
                 // Particles move at the prefab's start speed, so setting their lifetime to
                 // distance over speed makes them die on reaching the other fleet. Example: 30
@@ -126,9 +126,9 @@ public class CombatVisualization : MonoBehaviour, IMessageReceiver {
                 float travelTime = (posFleetTwo - posFleetOne).magnitude / particleSpeed;
 
                 UnityEngine.GameObject instanceA = (UnityEngine.GameObject)UnityEngine.Object.Instantiate(
-                    ((Component)galaxyEventFleetCombatAPrefab).gameObject, posFleetOne, Quaternion.LookRotation(posFleetTwo - posFleetOne));
+                    galaxyEventFleetCombatAPrefab.gameObject, posFleetOne, Quaternion.LookRotation(posFleetTwo - posFleetOne));
                 UnityEngine.GameObject instanceB = (UnityEngine.GameObject)UnityEngine.Object.Instantiate(
-                    ((Component)galaxyEventFleetCombatBPrefab).gameObject, posFleetTwo, Quaternion.LookRotation(posFleetOne - posFleetTwo));
+                    galaxyEventFleetCombatBPrefab.gameObject, posFleetTwo, Quaternion.LookRotation(posFleetOne - posFleetTwo));
 
                 ParticleSystem[] emitters = instanceA.GetComponentsInChildren<ParticleSystem>();
 
@@ -146,7 +146,7 @@ public class CombatVisualization : MonoBehaviour, IMessageReceiver {
                     system.startLifetime = travelTime;
                 }
 
-                AudioManager.Ref.Play("SFX_IA_ATTACK", ((Component)galaxyView.fleetIcons3D.GetFleetIcon(galaxyView.fleetsManager.GetVisualFleet(aMsg.contextB))).transform);                  
+                AudioManager.Ref.Play("SFX_IA_ATTACK", galaxyView.fleetIcons3D.GetFleetIcon(galaxyView.fleetsManager.GetVisualFleet(aMsg.contextB)).transform);                  
             }
         }
     }       
@@ -342,10 +342,10 @@ public class CombatVisualization : MonoBehaviour, IMessageReceiver {
         // Normalize sum to get randomized direction vector and 
         // scale by bomb surface radius and occupyAttach collider of planet.
         Vector3 _spawnPos = (invadeDirVector + rndVector).normalized * (invadeSurfaceRadius * pi.bodyReference.transform.lossyScale.x);
-        GameObject instance = Instantiate(dmgType.gameObject, ((Component)pi).transform.position + _spawnPos, Quaternion.LookRotation(_spawnPos)) as GameObject;
+        GameObject instance = Instantiate(dmgType.gameObject, pi.transform.position + _spawnPos, Quaternion.LookRotation(_spawnPos)) as GameObject;
         // Parenting to the rotating part keeps the effect fixed to one spot on the surface as the
         // planet turns.
-        instance.transform.parent = ((Component)pi.autoRotate).transform;
+        instance.transform.parent = pi.autoRotate.transform;
     }
 
     // Missile hitting the planet.
@@ -398,12 +398,12 @@ public class CombatVisualization : MonoBehaviour, IMessageReceiver {
         // scale by bomb surface radius and nocupy attachCollider of planet.
         Vector3 _spawnPos = (dirVector + rndVector).normalized * 
             ((bombardSurfaceRadius + (isShieldHit ? shieldHitOffset : 0)) * pi.bodyReference.transform.lossyScale.x);
-        GameObject go = Instantiate(dmgType.gameObject, ((Component)pi).transform.position + _spawnPos,
+        GameObject go = Instantiate(dmgType.gameObject, pi.transform.position + _spawnPos,
             Quaternion.LookRotation(_spawnPos)) as GameObject; // attach to planets transform to rotate planet, looking at impact position - final effect.
 
         // Parented to the rotating part so the impact stays on the same surface point while the
         // planet spins.
-        go.transform.parent = ((Component)pi.autoRotate).transform;
+        go.transform.parent = pi.autoRotate.transform;
         instancedExplotions.Add(go);
         AutoDestroy ad = go.GetComponent<AutoDestroy>();
         // The callback drops the instance from the tracked list when it destroys itself, so

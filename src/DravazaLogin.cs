@@ -2563,7 +2563,7 @@ public class DravazaLogin : MonoBehaviour
             // request's callbacks fire.
             ticketListener.SetOnEncryptedAppTicketRetrieveFailureCallback(new Action<IEncryptedAppTicketListener.FailureReason>(OnEncryptedAppTicketRetrieveFailure));
             ticketListener.SetOnEncryptedAppTicketRetrieveSuccessCallback(new Action(OnEncryptedAppTicketRetrieveSuccess));
-            uint size = (uint)1024;
+            uint size = 1024;
             // This buffer both carries the additional data for the request and later receives the
             // ticket, so it must stay allocated until the success callback has run.
             aditionalData = new byte[size];
@@ -2603,7 +2603,7 @@ public class DravazaLogin : MonoBehaviour
     /// </summary>
     private void OnEncryptedAppTicketRetrieveSuccess()
     {
-        uint size = (uint)1024;
+        uint size = 1024;
 
 
 

@@ -239,7 +239,7 @@ public class EmpireZoneManager : MonoBehaviour, IMessageReceiver
 			// Only major civilizations get a zone and Voronoi sites.
 			if (civ.IsMajorCivilization() == true)
 			{
-				GameObject zoneGo = Object.Instantiate(civZonePrefab) as GameObject;
+				GameObject zoneGo = Object.Instantiate(civZonePrefab);
 				zoneGo.transform.parent = this.transform;
 				zoneGo.transform.position = Vector3.zero;
 				EmpireZone zone = zoneGo.GetComponent<EmpireZone>();

@@ -84,7 +84,7 @@ public class MainMenuController : MonoBehaviour
 					// Each emperor prefab is looked up by its race filename under RaceSelection.
 					GameObject emperorPrefab = AssetManager.Get().Resource<GameObject>("ContentPrefabs/RaceSelection/" + Client.Get().ShieldResource(races[i].filename));
 					
-					GameObject emperor = Instantiate(emperorPrefab) as GameObject;
+					GameObject emperor = Instantiate(emperorPrefab);
 					
 					// Add animation listener to the emperor's animator
 					{

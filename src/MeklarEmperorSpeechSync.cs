@@ -118,7 +118,7 @@ public class MeklarEmperorSpeechSync : MonoBehaviour
 			}
 			num3 += num4;
 		}
-		return num3 / (float)(num2 - num + 1);
+		return num3 / (num2 - num + 1);
 	}
 
 	/// <summary>
@@ -138,7 +138,7 @@ public class MeklarEmperorSpeechSync : MonoBehaviour
 				float num4 = array[j];
 				num3 += num4;
 			}
-			array[i] = num3 / (float)(num2 - num);
+			array[i] = num3 / (num2 - num);
 		}
 	}
 

@@ -4,7 +4,7 @@
 public class MessageOnMultiplayerTimer : Message {
     public MessageOnMultiplayerTimer.State state;
 
-    public MessageOnMultiplayerTimer(MessageOnMultiplayerTimer.State state) : base(string.Empty, (object)null) {
+    public MessageOnMultiplayerTimer(MessageOnMultiplayerTimer.State state) : base(string.Empty, null) {
         this.state = state;
     }
 

@@ -23,7 +23,7 @@ public class ResearchWidget : GeometryDrawer {
 	{
 		//Spawn childs selections
 		for(int i =0;i<unSelections.Length;++i){
-			unSelections[i] = GameObject.Instantiate(unSelectionPrefab) as GameObject;
+			unSelections[i] = GameObject.Instantiate(unSelectionPrefab);
 			unSelections[i].name = "unselection 0"+(i+1);
 			unSelections[i].transform.parent = this.transform;
 		}

@@ -127,7 +127,7 @@ public class StageGNNView : Stage
         // UI and video setup below.
         if (gnnDirector == null)
         {
-            gnnDirector = gameObject.transform.GetComponentInChildren<GNNDirectorController>() as GNNDirectorController;
+            gnnDirector = gameObject.transform.GetComponentInChildren<GNNDirectorController>();
             if (gnnDirector == null)
             {
                 Debug.LogError("[StageGNNView] GNN Director Controller not find!. Return!");

@@ -334,7 +334,7 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
         if (!this.nodes.TryGetValue(id, out val))
             return null;
         // A type mismatch logs a warning and yields null, as does a missing id.
-        if (!(val is T) && Reporter.LogWarning("The founded object is of type " + (object)val.GetType() + " and not of type " + (object)typeof (T)))
+        if (!(val is T) && Reporter.LogWarning("The founded object is of type " + val.GetType() + " and not of type " + typeof (T)))
             return default (T);
         return val as T;
     }
@@ -2092,7 +2092,7 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
                             }
                             if (showAudience)
                             {
-                                Client.Get().DispatchMessage(new MessageAudienceFrontend((Civilization)deal.sender, (Civilization)deal.receiver, Relationship.DealProposalType.GENERIC, deal));
+                                Client.Get().DispatchMessage(new MessageAudienceFrontend(deal.sender, deal.receiver, Relationship.DealProposalType.GENERIC, deal));
                             }
                         }
                         break;

@@ -227,7 +227,7 @@ public class StageStellarConverterView : Stage
 		    if (scripts[j].GetType() == typeof(AutoRotate))
 		    {
 		        (scripts[j] as AutoRotate).rotationSpeed.y = 0.2f;
-		        (scripts[j] as MonoBehaviour).enabled = true;
+		        scripts[j].enabled = true;
 		    }
 		    else
 		    {
@@ -236,15 +236,15 @@ public class StageStellarConverterView : Stage
 
 		        if (scripts[j].GetType() == typeof(BiomeController))
 		        {
-		            (scripts[j] as MonoBehaviour).gameObject.transform.localScale = Vector3.one;
-		            (scripts[j] as MonoBehaviour).gameObject.SetActive(true);
+		            scripts[j].gameObject.transform.localScale = Vector3.one;
+		            scripts[j].gameObject.SetActive(true);
 
-		            LightSet ls = (scripts[j] as MonoBehaviour).GetComponentInChildren<LightSet>();
+		            LightSet ls = scripts[j].GetComponentInChildren<LightSet>();
 		            if (ls != null)
 		                ls.gameObject.SetActive(false);
 		        }
 
-		        (scripts[j] as MonoBehaviour).enabled = false;
+		        scripts[j].enabled = false;
 		    }
 		}
 	}

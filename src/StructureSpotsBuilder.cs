@@ -404,11 +404,11 @@ public class StructureSpotsBuilder : MonoBehaviour
         if (prefabStructure == null)
         {
             Debug.LogWarning("Structure prefab not found at: " + structurePrefabLocation + "\nSwitching to icon visualization.");
-            building = (GameObject)Instantiate(setup.buildingPrefab);
+            building = Instantiate(setup.buildingPrefab);
         }
         else
         {
-            building = (GameObject)Instantiate(prefabStructure);
+            building = Instantiate(prefabStructure);
         }
         //need to know at all times where the buildings are.
         StructureInfo structureData = building.AddComponent<StructureInfo>();

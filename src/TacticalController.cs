@@ -364,7 +364,7 @@ public class TacticalController : MonoBehaviour, IMessageReceiver {
       if (ctrlShortcutGroup && selectedShips.Count > 0 && stv.IsPlayerObject(selectedShips.ElementAt(0))) {
          for (int i = 0; i < commandGroups.Length; i++) {
             // KeyCode.Alpha0 + i maps digit key i directly to group i.
-            if (input.GetKeyDown((KeyCode)(KeyCode.Alpha0 + i))) {
+            if (input.GetKeyDown(KeyCode.Alpha0 + i)) {
                commandGroups[i] = selectedShips.ToList();
                FillCommandGroups(i);
             }
@@ -375,7 +375,7 @@ public class TacticalController : MonoBehaviour, IMessageReceiver {
       // current selection.
       if (!ctrlShortcutGroup) {
          for (int i = 0; i < commandGroups.Length; i++) {
-            if (input.GetKeyDown((KeyCode)(KeyCode.Alpha0 + i))) {
+            if (input.GetKeyDown(KeyCode.Alpha0 + i)) {
                SelectCommandGroupByIndex(i);
             }
          }

@@ -16,7 +16,7 @@ public class TacticalPlasmaWebDamageVisual : TacticalProjectileVisual
         this.warmed = true;
         this.fired = true;
         this.travelingEffect = WeaponEffectsManager.Get().CreateEffect(this, this, "travelingEffect", new Vector3?(), new Quaternion?());
-        if ((UnityEngine.Object)this.TargetObjectVisual != (UnityEngine.Object)null)
+        if (this.TargetObjectVisual != null)
         {
             this.travelingEffect.transform.parent = this.TargetObjectVisual.transform;
         }

@@ -41,7 +41,7 @@ public class TacticalPulsarVisual : TacticalProjectileVisual
         // Other projectiles use 1. For example, hull class 5 with visualScale 1.5 gives a scale of
         // 7.5.
         int num = this.Projectile is TacticalPulsar ? (this.Projectile.owner as TacticalShip).blueprint.hull.hullClass : 1;
-        this.travelingEffect.transform.localScale = Vector3.one * (float)num * this.Projectile.WeaponType.visualScale;
+        this.travelingEffect.transform.localScale = Vector3.one * num * this.Projectile.WeaponType.visualScale;
     }
 
     public override Vector3 GetDirection()

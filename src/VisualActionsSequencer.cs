@@ -335,7 +335,7 @@ public class VisualActionsSequencer : MonoBehaviour, IMessageReceiver
 
 				GameStage.Ref.SetCurrent<StageTacticalView>();
 
-				var tcView = (StageTacticalView)GameStage.Ref.GetStage<StageTacticalView>();
+				var tcView = GameStage.Ref.GetStage<StageTacticalView>();
 				Debug.Assert(tcView != null, "tacticalView scriptable failed to initialized");
                 tcView.Launch();
                 return;
@@ -346,7 +346,7 @@ public class VisualActionsSequencer : MonoBehaviour, IMessageReceiver
 
 				GameStage.Ref.SetCurrent<StageTacticalView>();
 
-				var tcView = (StageTacticalView)GameStage.Ref.GetStage<StageTacticalView>();
+				var tcView = GameStage.Ref.GetStage<StageTacticalView>();
 				Debug.Assert(tcView != null, "tacticalView scriptable failed to initialized");
                 tcView.Launch();
             }
@@ -840,7 +840,7 @@ public class VisualActionsSequencer : MonoBehaviour, IMessageReceiver
             listProcessingMessages.Add(PROCESSED_ID_GUARDIAN, msg);
 
             GameStage.Ref.SetCurrent<StageGuardianView>();
-            StageGuardianView guardianView = (StageGuardianView)GameStage.Ref.GetStage<StageGuardianView>();
+            StageGuardianView guardianView = GameStage.Ref.GetStage<StageGuardianView>();
             guardianView.Launch(msg as MessageGuardianDefeated);
 
             if (debugShowLog)
@@ -1132,7 +1132,7 @@ public class VisualActionsSequencer : MonoBehaviour, IMessageReceiver
             // Russian voice lines come from their own subfolder; every other language uses the
             // default path.
             string language = Localization.Get().GetCurrentVoiceLanguage().Name == "Russian" ? "Russian/" : string.Empty;
-            AudioManager.Ref.Play("INDEPENDENT_PLANET_FOUND", (Component)null, false, language, link);
+            AudioManager.Ref.Play("INDEPENDENT_PLANET_FOUND", null, false, language, link);
         
             UIManager.Get().ShowPopup(title, description, "",
                 new ButtonData("POPUP_DONE_BUTTON", "Done", OnIndependentContactDone, msg, true),

@@ -62,10 +62,10 @@ namespace DUI {
       if (deadZone.width > 0 && deadZone.height > 0) {
         // The dead zone is in virtual screen units; it is scaled to real pixels. With Screen.width
         // 1920, screenSize.x 960 and x 10, the result is 20.
-        float x =(float)Screen.width*deadZone.x / DUIScreenInfo.screenSize.x;
-        float y =(float)Screen.height*deadZone.y / DUIScreenInfo.screenSize.y;
-        float width= (float)Screen.width*deadZone.width / DUIScreenInfo.screenSize.x;
-        float height= (float)Screen.height*deadZone.height / DUIScreenInfo.screenSize.y;
+        float x =Screen.width*deadZone.x / DUIScreenInfo.screenSize.x;
+        float y =Screen.height*deadZone.y / DUIScreenInfo.screenSize.y;
+        float width= Screen.width*deadZone.width / DUIScreenInfo.screenSize.x;
+        float height= Screen.height*deadZone.height / DUIScreenInfo.screenSize.y;
         screenDeadZone.x = x + screenRect.x;
         screenDeadZone.y = y + screenRect.y;
         screenDeadZone.width = width;
