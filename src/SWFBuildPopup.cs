@@ -139,7 +139,7 @@ public class SWFBuildPopup : SWFMovie
 
 				foreach( ColonyStructureType upgrade in upgrades )
 				{
-					if( !dev.structures.Any( t => !t.nonBuildable && ((ColonyStructureType)upgrade).IsUpgrade( t ) ) )
+					if( !dev.structures.Any( t => !t.nonBuildable && upgrade.IsUpgrade( t ) ) )
 						available.Remove( upgrade );
 				}
 

@@ -153,7 +153,7 @@ public class SWFChatWidget : SWFMovie
                 RaceType race = Client.GetUniverse().GetRaceByKey(player.raceKey);
                 // Race colour components are 0-255 and scaled to Unity's 0-1 range, e.g. 255
                 // becomes 1.0.
-                hexColor = StringEnrichment.Get().ColorToHex(new Color((float)race.colorR / 255f, (float)race.colorG / 255f, (float)race.colorB / 255f));
+                hexColor = StringEnrichment.Get().ColorToHex(new Color(race.colorR / 255f, race.colorG / 255f, race.colorB / 255f));
             }
             // The player name is escaped separately because it is user text inside HTML markup.
             message = "[<font color='#" + hexColor + "'>" + HtmlEncode(player.name) + "</font>]: " + message;

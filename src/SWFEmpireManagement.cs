@@ -437,7 +437,7 @@ public partial class SWFEmpireManagement : SWFMovie
 				FlashString.Append(c2.Autobuild);
 				FlashString.Append(c2.MarinesCount);
 				// Pollution as a whole percentage of capacity, floored; 37 of 120 gives 30.
-				FlashString.Append(Mathf.FloorToInt((float)c2.ColonizedPlanet.Pollution / (float)c2.ColonizedPlanet.Size.pollutionCapacity * 100f));
+				FlashString.Append(Mathf.FloorToInt((float)c2.ColonizedPlanet.Pollution / c2.ColonizedPlanet.Size.pollutionCapacity * 100f));
 				value = c2.GetCurrentProductionBuildable();
 				FlashString.Append((value != null) ? value.CanBuy() : false);
 				FlashString.Append((c2.GetCurrentProduction() != null) ? c2.GetCurrentProduction().IsBought : false);
@@ -635,7 +635,7 @@ public partial class SWFEmpireManagement : SWFMovie
 		FlashString.PopStruct();
 		FlashString.Append(colony.Autobuild);
 		FlashString.Append(colony.MarinesCount);
-		FlashString.Append(Mathf.FloorToInt((float)colony.ColonizedPlanet.Pollution / (float)colony.ColonizedPlanet.Size.pollutionCapacity * 100f));
+		FlashString.Append(Mathf.FloorToInt((float)colony.ColonizedPlanet.Pollution / colony.ColonizedPlanet.Size.pollutionCapacity * 100f));
 		value = colony.GetCurrentProductionBuildable();
 		FlashString.Append((value != null) ? value.CanBuy() : false);
 		FlashString.Append((colony.GetCurrentProduction() != null) ? colony.GetCurrentProduction().IsBought : false);

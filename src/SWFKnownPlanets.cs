@@ -118,7 +118,7 @@ public class SWFKnownPlanets : SWFMovie
 			{ 
 				FlashString.PushStruct();
 				FlashString.Append("assets/resources/moon.png");
-				FlashString.Append((int)(1));
+				FlashString.Append(1);
 				FlashString.Append("UCP_MOON_TOOLTIP");
 				FlashString.Append(Localization.Get ().GetText("UPPER:" +  "UCP_EMPIRE_MANAGEMENT_MOON"));
 				FlashString.PopStruct();

@@ -321,6 +321,6 @@ public class SWFStarNames : SWFMovie, ABMManager<VisualStarData>.Listener
 		// Viewport (0..1, y up) becomes stage pixels centred on 960,540 with y down; for example
 		// viewport (0.75, 0.25) on a 1920x1080 screen gives (1440, 810).
 		Vector3 vector = GameStage.Ref.gameCamera.WorldToViewportPoint(position);
-		return new Vector2(960f + (vector.x - 0.5f) * (float)Screen.width, 540f + (0.5f - vector.y) * (float)Screen.height);
+		return new Vector2(960f + (vector.x - 0.5f) * Screen.width, 540f + (0.5f - vector.y) * Screen.height);
 	}
 }

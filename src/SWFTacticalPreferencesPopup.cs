@@ -53,7 +53,7 @@ public class SWFTacticalPreferencesPopup : SWFMovie
 
         UserSettings.Save();
 
-        (UIManager.Get().GetState<UIStateCombat>() as UIStateCombat).SWFCombat.AttackPopupOk(cmd);
+        UIManager.Get().GetState<UIStateCombat>().SWFCombat.AttackPopupOk(cmd);
         // Closing goes through the current state's OnEscape, which assumes this popup is still on
         // top.
         UIManager.Get().GetCurrentState().OnEscape();

@@ -57,7 +57,7 @@ public class UIStateAudience : UIState
 		float inMax =  1f;
 		float inMin = -1f;
 		float value = (outMax - outMin) / (inMax - inMin) * (disposition - inMin) + outMin;
-		LogitechKeyboardManager.Get().GetKey(LedCSharp.LGKey.ONE, (int)Mathf.FloorToInt(value)).Set(LGColors.DISPOSITION_Yellow_Arrow);
+		LogitechKeyboardManager.Get().GetKey(LedCSharp.LGKey.ONE, Mathf.FloorToInt(value)).Set(LGColors.DISPOSITION_Yellow_Arrow);
 		// Two five-key gradients: red to yellow starting at Q, then yellow to green starting five
 		// keys after Q.
 		LogitechKeyboardManager.Get().SetKeys(LedCSharp.LGKey.Q, 5, UnityEngine.Color.red, UnityEngine.Color.yellow, 1.0f);

@@ -18,8 +18,8 @@ public class UIStateInGameSave: UIState
 		Blur (true);
 		// Cloud saving starts switched off each time the dialog opens.
 		swfInGameSave = AddSWF<SWFInGameSave>("", true);
-		(swfInGameSave as SWFInGameSave).OnSaveToSteamCloud (false);
-		(swfInGameSave as SWFInGameSave).FillScreen ();
+		swfInGameSave.OnSaveToSteamCloud (false);
+		swfInGameSave.FillScreen ();
 	}
 
 	public override void OnPopped(UIState to)

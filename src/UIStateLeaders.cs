@@ -90,9 +90,8 @@ public class UIStateLeaders : UIState , SWFLeaderColonySelectionPopup.IColonySel
 
 	void SWFLeaders.ILeadersEvents.OnLeaderRecallRequest(Backend.Leaders.Leader leader)
 	{
-		// Assigning a null assignment is how a recall is sent, so the cast keeps the null typed as
-		// IAssignment for the overload.
-		Backend.Core.Client.Send(new Backend.Leaders.ActionLeaderAssign(Backend.Core.Client.GetLocalPlayerCivilization(), leader, (Backend.Leaders.Leader.IAssignment)null));
+		// Assigning a null assignment is how a recall is sent.
+		Backend.Core.Client.Send(new Backend.Leaders.ActionLeaderAssign(Backend.Core.Client.GetLocalPlayerCivilization(), leader, null));
 	}
 
 	void SWFLeaders.ILeadersEvents.OnLeaderDismissRequest(Backend.Leaders.Leader leader)

@@ -49,7 +49,7 @@ public class UUIPlanetColonies : MonoBehaviour, ABMManager<VisualColonyData>.Lis
             // planet ID.
             var visualNode = stageGalaxyView.Get<NavNodeVisual>(col.PlacementSource.ID);
 
-            var colInfo = Instantiate(this.colonyWidgetPrefab.gameObject) as GameObject;
+            var colInfo = Instantiate(this.colonyWidgetPrefab.gameObject);
             PlanetColonyInfo info = colInfo.GetComponent<PlanetColonyInfo>();
 
             colInfo.transform.SetParent(transform);
