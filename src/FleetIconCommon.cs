@@ -683,7 +683,7 @@ public class FleetIconCommon : MonoBehaviour, FleetIconVisibilityChanged
 
     public void ShowBlackHoleFX(Vector3 spawnPos)
     {
-        GameObject go = Instantiate(visualFXBlackhole, spawnPos, Quaternion.identity);
+        GameObject go = (GameObject)Instantiate(visualFXBlackhole, spawnPos, Quaternion.identity);
         ParticleSystem ps = go.GetComponent<ParticleSystem>();
         Destroy(go, ps.duration);
     }

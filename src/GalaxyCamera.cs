@@ -1106,23 +1106,23 @@ public class GalaxyCamera : MonoBehaviour, IMessageReceiver
             {
                 // Combat close-ups are spawned at y 5000, away from the galaxy. The camera copies
                 // the first child camera's pose and FoV.
-                combatGameObject = Instantiate(combatPrefabWarpGate, new Vector3(0, 5000, 0), Quaternion.identity);
+                combatGameObject = (GameObject)Instantiate(combatPrefabWarpGate, new Vector3(0, 5000, 0), Quaternion.identity);
             }
             else if (combatTarget is Planet && (combatTarget as Planet).IsAntaranRelic())
             {
-                combatGameObject = Instantiate(combatPrefabAntaranRelic, new Vector3(0, 5000, 0), Quaternion.identity);
+                combatGameObject = (GameObject)Instantiate(combatPrefabAntaranRelic, new Vector3(0, 5000, 0), Quaternion.identity);
             }
             else if (combatTarget is Planet && (combatTarget as Planet).IsAsteroidField())
             {
-                combatGameObject = Instantiate(combatPrefabAsteroid, new Vector3(0, 5000, 0), Quaternion.identity);
+                combatGameObject = (GameObject)Instantiate(combatPrefabAsteroid, new Vector3(0, 5000, 0), Quaternion.identity);
             }
             else if (cbi.starVisual != null && cbi.starVisual.StarData.obj.IsAntaranPortal())
             {
-                combatGameObject = Instantiate(combatPrefabAntaranPortal, new Vector3(0, 5000, 0), Quaternion.identity);
+                combatGameObject = (GameObject)Instantiate(combatPrefabAntaranPortal, new Vector3(0, 5000, 0), Quaternion.identity);
             }
             else
             {
-                combatGameObject = Instantiate(combatPrefabGeneric, new Vector3(0, 5000, 0), Quaternion.identity);
+                combatGameObject = (GameObject)Instantiate(combatPrefabGeneric, new Vector3(0, 5000, 0), Quaternion.identity);
             }
 
             combatOrigSkybox = RenderSettings.skybox;
@@ -1144,7 +1144,7 @@ public class GalaxyCamera : MonoBehaviour, IMessageReceiver
     {
         SetCombatLockType(combatType);
 
-        combatGameObject = Instantiate(combatPrefabAntaranPortal, new Vector3(0, 5000, 0), Quaternion.identity);
+        combatGameObject = (GameObject)Instantiate(combatPrefabAntaranPortal, new Vector3(0, 5000, 0), Quaternion.identity);
 
         combatOrigSkybox = RenderSettings.skybox;
         planetLockCamOrigPos = cameraReference.transform.position;

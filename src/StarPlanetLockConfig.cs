@@ -55,7 +55,7 @@ public class StarPlanetLockConfig : MonoBehaviour
 						continue;
 					// Spawned at the parent's position, then reparented under the base object so
 					// they move with it.
-					var newObj = Instantiate(obj, pi.baseObject.transform.parent.position, Quaternion.identity);
+					var newObj = (GameObject)Instantiate(obj, pi.baseObject.transform.parent.position, Quaternion.identity);
 					newObj.transform.parent = pi.baseObject.transform;
 					createdObjects.Add(newObj);
 				}

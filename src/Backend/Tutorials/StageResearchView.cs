@@ -192,7 +192,7 @@ public class StageResearchView : Stage
 		GameObject instance = GameObject.Instantiate(
 			res,
 			new Vector3(0.0f,0.0f,0.0f),
-			Quaternion.identity);
+			Quaternion.identity) as GameObject;
 
 		instance.name = "Mentat";
 		instance.transform.parent = Container.transform;
@@ -617,7 +617,7 @@ public class StageResearchView : Stage
 			return;
 		}
 
-        hologram = Instantiate(res, hologramContainer.transform.position, Quaternion.identity);
+        hologram = Instantiate(res, hologramContainer.transform.position, Quaternion.identity) as GameObject;
         hologram.transform.parent = hologramContainer.transform;
         hologram.transform.localRotation = Quaternion.Euler(0.0f, 0.0f, 0.0f);
 		// Scales the prefab's own scale, so a prefab at 2 ends up at 1.5 with the default factor
