@@ -351,12 +351,9 @@ public class TooltipGenerator
 	private TooltipDataBase GetTooltipColonyWidgetPopulation(Backend.Settlements.Colony context, object[] parameters)
 	{
 		TooltipData tooltipData = new TooltipData();
-		StringEnrichment stringEnrichment = StringEnrichment.Get();
-		Localization localization = Localization.Get();
 		// ToUpper runs on the whole string that StrColor returns, so it also upper-cases any
 		// markup StrColor puts around the text.
-		object[] str = new object[] { "<b>", stringEnrichment.StrColor(localization.GetText("FE_POPULATION"), StringEnrichment.ColorKey.FARMERS).ToUpper(), "</b>" };
-		tooltipData.PushLine(string.Concat(str), string.Empty);
+		tooltipData.PushLine(string.Concat(new object[] { "<b>", StringEnrichment.Get().StrColor(Localization.Get().GetText("FE_POPULATION"), StringEnrichment.ColorKey.FARMERS).ToUpper(), "</b>" }), string.Empty);
 		object[] sValue = new object[] { StringEnrichment.Get().ToFlashIcon("population"), " ", context.Population, "/", context.MaxPopulation };
 		tooltipData.PushLine(string.Concat(sValue), string.Empty);
 		// Read once and reused for both the branch choice and the displayed turn count, so both
@@ -387,10 +384,7 @@ public class TooltipGenerator
 	{
 		TooltipData tooltipData = new TooltipData();
 		Backend.Settlements.QueueItem currentProduction = context.GetCurrentProduction();
-		StringEnrichment stringEnrichment = StringEnrichment.Get();
-		Localization localization = Localization.Get();
-		object[] str = new object[] { "<b>", stringEnrichment.StrColor(localization.GetText("FE_PRODUCTION"), StringEnrichment.ColorKey.BUILDINGS).ToUpper(), "</b>" };
-		tooltipData.PushLine(string.Concat(str), string.Empty);
+		tooltipData.PushLine(string.Concat(new object[] { "<b>", StringEnrichment.Get().StrColor(Localization.Get().GetText("FE_PRODUCTION"), StringEnrichment.ColorKey.BUILDINGS).ToUpper(), "</b>" }), string.Empty);
 		if (currentProduction == null)
 		{
 			// Only in this branch is the first line the "production" label. The other branch puts
@@ -455,8 +449,7 @@ public class TooltipGenerator
 		}
 		if (context.IsInRevolt)
 		{
-			object[] text = new object[] { StringEnrichment.Get().ToFlashIcon("espionage_revolt"), " ", Localization.Get().GetText("FE_SPY_MISSION_REVOLT_NAME") };
-			tooltipData.PushLine(string.Concat(text), string.Empty);
+			tooltipData.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon("espionage_revolt"), " ", Localization.Get().GetText("FE_SPY_MISSION_REVOLT_NAME") }), string.Empty);
 		}
 		if (context.IsBlockaded)
 		{
@@ -475,8 +468,7 @@ public class TooltipGenerator
 		// line.
 		if (flag && context.GetPopulationGrowthMultiplierBonusFromEvents() != 0)
 		{
-			object[] text1 = new object[] { StringEnrichment.Get().ToFlashIcon("population_growth"), " ", Localization.Get().GetText("PERK_CATEGORY_POPULATION_GROWTH") };
-			tooltipData.PushLine(string.Concat(text1), string.Empty);
+			tooltipData.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon("population_growth"), " ", Localization.Get().GetText("PERK_CATEGORY_POPULATION_GROWTH") }), string.Empty);
 		}
 		if (flag && context.GetPopulationGrowthETA() < 0)
 		{
@@ -487,8 +479,7 @@ public class TooltipGenerator
 		// the plague line.
 		if (flag && context.GetPlagueModifier() != 1)
 		{
-			object[] text2 = new object[] { StringEnrichment.Get().ToFlashIcon("plague"), " ", Localization.Get().GetText("FE_PLAGUE") };
-			tooltipData.PushLine(string.Concat(text2), string.Empty);
+			tooltipData.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon("plague"), " ", Localization.Get().GetText("FE_PLAGUE") }), string.Empty);
 		}
 		if (context.CanProvideHyperjump())
 		{
@@ -497,8 +488,7 @@ public class TooltipGenerator
 		}
 		if (context.isCometDestination())
 		{
-			object[] text3 = new object[] { StringEnrichment.Get().ToFlashIcon("comet"), " ", Localization.Get().GetText("FE_COMET") };
-			tooltipData.PushLine(string.Concat(text3), string.Empty);
+			tooltipData.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon("comet"), " ", Localization.Get().GetText("FE_COMET") }), string.Empty);
 		}
 		if (context.inTimeAnomaly())
 		{
@@ -861,9 +851,7 @@ public class TooltipGenerator
 			if (key.researchBonus != 0)
 			{
 				TooltipData researchBonus = tooltipDatum;
-				string str = string.Concat("  ", StringEnrichment.Get().GetLoc("RESEARCH_COLOR_CODE"));
-				object[] objArray = new object[] { key.researchBonus * item };
-				researchBonus.PushFullLine(str, string.Empty, string.Concat(objArray));
+				researchBonus.PushFullLine(string.Concat("  ", StringEnrichment.Get().GetLoc("RESEARCH_COLOR_CODE")), string.Empty, string.Concat(new object[] { key.researchBonus * item }));
 			}
 			if (key.moraleBonus != 0)
 			{
@@ -946,8 +934,7 @@ public class TooltipGenerator
 		Backend.Civilizations.MajorCivilization majorCivilization = (Backend.Civilizations.MajorCivilization)Backend.Core.Client.GetUniverse().GetCivilizationByID(dealItem.toID);
 		if (dealItem.GetType() != typeof(Backend.Diplomacy.TechAppTrade))
 		{
-			string str = StringEnrichment.Get().GetLoc(dealItem.GetDealItemDescription());
-			tooltipDatum.PushLine(str, string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(dealItem.GetDealItemDescription()), string.Empty);
 		}
 		else
 		{
@@ -964,8 +951,7 @@ public class TooltipGenerator
 			// The position of the application within that technology's unlocks. The call takes the
 			// same branch, and the same "no branch" flag when the branch is -1, that
 			// GetTooltipResearchUnlock will pass to look it up again.
-			int num2 = technologyByTechApp.GetUnlocks(civilizationByID, num1, num1 == -1, false).ToList<Backend.Research.TechApplication>().IndexOf(techApplication);
-			string str3 = num2.ToString();
+			string str3 = technologyByTechApp.GetUnlocks(civilizationByID, num1, num1 == -1, false).ToList<Backend.Research.TechApplication>().IndexOf(techApplication).ToString();
 			// The parameters are built in the order technology key, unlock index, branch, which is
 			// what GetTooltipResearchUnlock expects.
 			return GetTooltipResearchUnlock(civilizationByID, new object[] { key, str3, str2 });
@@ -998,8 +984,7 @@ public class TooltipGenerator
 	{
 		TooltipData tooltipDatum = new TooltipData();
 		VisualFleet visualFleet = GameStage.Ref.GetStage<StageGalaxyView>().fleetsManager.GetVisualFleet(int.Parse(parameters[0] as string));
-		object[] str = new object[] { "<b>", Localization.Get().GetText("UPPER:FE_FLEET_DETAILS"), "</b>" };
-		tooltipDatum.PushLine(string.Concat(str), string.Empty);
+		tooltipDatum.PushLine(string.Concat(new object[] { "<b>", Localization.Get().GetText("UPPER:FE_FLEET_DETAILS"), "</b>" }), string.Empty);
 		tooltipDatum.PushSeparator();
 		tooltipDatum.PushEmptyLine();
 		// Keyed by blueprint instance, so two identical designs held as different objects are
@@ -1023,11 +1008,10 @@ public class TooltipGenerator
 			while (enumerator1.MoveNext())
 			{
 				Backend.Fleets.ShipBlueprint current1 = enumerator1.Current;
-				char[] chrArray = new char[] { '/' };
 				// The icon name is taken from the hull icon path: the last path segment containing
 				// ".png", with that extension removed. For example, "ui/hulls/frigate.png" gives
 				// "frigate". A path without ".png" gives an empty icon name.
-				string[] strArray = current1.hull.icon.Split(chrArray);
+				string[] strArray = current1.hull.icon.Split(new char[] { '/' });
 				string empty = string.Empty;
 				string[] strArray1 = strArray;
 				for (int i = 0; i < strArray1.Length; i++)
@@ -1058,14 +1042,12 @@ public class TooltipGenerator
 		// Compared by key rather than by reference, so a completed entry counts even when it is a
 		// different instance of the same technology.
 		bool flag = civilization.research.completedResearch.Any<Backend.Research.Technology>((Backend.Research.Technology t) => t.key == technology.key);
-		StringEnrichment stringEnrichment = StringEnrichment.Get();
-		object[] str = new object[] { "<b>", stringEnrichment.StrColor(technology.Name, StringEnrichment.ColorKey.TECHAPP), "</b>" };
+		object[] str = new object[] { "<b>", StringEnrichment.Get().StrColor(technology.Name, StringEnrichment.ColorKey.TECHAPP), "</b>" };
 		tooltipDatum.PushLine(string.Concat(str), string.Empty);
 		tooltipDatum.PushSeparator();
 		tooltipDatum.PushLine(technology.Description, string.Empty);
 		tooltipDatum.PushEmptyLine();
-		Localization localization1 = Localization.Get();
-		str = new object[] { "<b>", localization1.GetText("FE_UNLOCKS"), "</b>" };
+		str = new object[] { "<b>", Localization.Get().GetText("FE_UNLOCKS"), "</b>" };
 		tooltipDatum.PushLine(string.Concat(str), string.Empty);
 		// A branched node lists its base unlocks, then each branch's unlocks separated by "FE_OR",
 		// and colours the unlocks of completed branches gold. A plain node lists only the selected
@@ -1077,8 +1059,7 @@ public class TooltipGenerator
 			{
 				foreach (Backend.Research.TechApplication baseUnlock in baseUnlocks)
 				{
-					char[] chrArray = new char[] { '/' };
-					string[] strArray = baseUnlock.icon.Split(chrArray);
+					string[] strArray = baseUnlock.icon.Split(new char[] { '/' });
 					string empty = string.Empty;
 					string[] strArray1 = strArray;
 					for (int i = 0; i < strArray1.Length; i++)
@@ -1099,10 +1080,7 @@ public class TooltipGenerator
 					}
 					else
 					{
-						string str1 = StringEnrichment.Get().ToFlashIcon(empty);
-						string str2 = StringEnrichment.Get().StrColor(Localization.Get().GetText(baseUnlock.GetName()), StringEnrichment.ColorKey.GOLD);
-						object[] objArray = new object[] { str1, str2.ToString() };
-						tooltipDatum.PushLine(string.Concat(objArray), string.Empty);
+						tooltipDatum.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon(empty), StringEnrichment.Get().StrColor(Localization.Get().GetText(baseUnlock.GetName()), StringEnrichment.ColorKey.GOLD).ToString() }), string.Empty);
 					}
 				}
 				tooltipDatum.PushTab();
@@ -1119,8 +1097,7 @@ public class TooltipGenerator
 					for (int k = 0; k < techApplicationArray.Length; k++)
 					{
 						Backend.Research.TechApplication techApplication = techApplicationArray[k];
-						char[] chrArray1 = new char[] { '/' };
-						string[] strArray2 = techApplication.icon.Split(chrArray1);
+						string[] strArray2 = techApplication.icon.Split(new char[] { '/' });
 						string empty1 = string.Empty;
 						string[] strArray3 = strArray2;
 						for (int l = 0; l < strArray3.Length; l++)
@@ -1135,17 +1112,11 @@ public class TooltipGenerator
 						// completedBranches and that entry holds the branch index.
 						if (!civilization.research.completedBranches.ContainsKey(technology) || !civilization.research.completedBranches[technology].Contains(j))
 						{
-							string str3 = StringEnrichment.Get().ToFlashIcon(empty1);
-							string str4 = Localization.Get().GetText(techApplication.GetName());
-							object[] objArray1 = new object[] { str3, str4 };
-							tooltipDatum.PushLine(string.Concat(objArray1), string.Empty);
+							tooltipDatum.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon(empty1), Localization.Get().GetText(techApplication.GetName()) }), string.Empty);
 						}
 						else
 						{
-							string str5 = StringEnrichment.Get().ToFlashIcon(empty1);
-							string str6 = StringEnrichment.Get().StrColor(Localization.Get().GetText(techApplication.GetName()), StringEnrichment.ColorKey.GOLD);
-							object[] objArray2 = new object[] { str5, str6.ToString() };
-							tooltipDatum.PushLine(string.Concat(objArray2), string.Empty);
+							tooltipDatum.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon(empty1), StringEnrichment.Get().StrColor(Localization.Get().GetText(techApplication.GetName()), StringEnrichment.ColorKey.GOLD).ToString() }), string.Empty);
 						}
 					}
 					// No separator after the last branch. It is still added after the branch
@@ -1169,8 +1140,7 @@ public class TooltipGenerator
 			for (int m = 0; m < techApplicationArray1.Length; m++)
 			{
 				Backend.Research.TechApplication techApplication1 = techApplicationArray1[m];
-				char[] chrArray2 = new char[] { '/' };
-				string[] strArray4 = techApplication1.icon.Split(chrArray2);
+				string[] strArray4 = techApplication1.icon.Split(new char[] { '/' });
 				string empty2 = string.Empty;
 				string[] strArray5 = strArray4;
 				for (int n = 0; n < strArray5.Length; n++)
@@ -1183,17 +1153,11 @@ public class TooltipGenerator
 				}
 				if (!flag)
 				{
-					string str7 = StringEnrichment.Get().ToFlashIcon(empty2);
-					string str8 = Localization.Get().GetText(techApplication1.GetName());
-					object[] objArray3 = new object[] { str7, str8 };
-					tooltipDatum.PushLine(string.Concat(objArray3), string.Empty);
+					tooltipDatum.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon(empty2), Localization.Get().GetText(techApplication1.GetName()) }), string.Empty);
 				}
 				else
 				{
-					string str9 = StringEnrichment.Get().ToFlashIcon(empty2);
-					string str10 = StringEnrichment.Get().StrColor(Localization.Get().GetText(techApplication1.GetName()), StringEnrichment.ColorKey.GOLD);
-					object[] objArray4 = new object[] { str9, str10.ToString() };
-					tooltipDatum.PushLine(string.Concat(objArray4), string.Empty);
+					tooltipDatum.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon(empty2), StringEnrichment.Get().StrColor(Localization.Get().GetText(techApplication1.GetName()), StringEnrichment.ColorKey.GOLD).ToString() }), string.Empty);
 				}
 			}
 		}
@@ -1322,8 +1286,7 @@ public class TooltipGenerator
 					int tradeableResourceImports = civilization.GetTradeableResourceImports(planetaryResourceType);
 					int tradeableResourceExports = civilization.GetTradeableResourceExports(planetaryResourceType);
 					// Net amount is production + imports − exports. For example, 2 + 1 − 3 = 0.
-					int num = (rawTradeableResourceProduction + tradeableResourceImports) - tradeableResourceExports;
-					string str = string.Concat(new object[] { num, " ", StringEnrichment.Get().StrBinding(Localization.Get().GetText(planetaryResourceType.name), new string[0]), " ", Localization.Get().GetText(planetaryResourceType.name) });
+					string str = string.Concat(new object[] { (rawTradeableResourceProduction + tradeableResourceImports) - tradeableResourceExports, " ", StringEnrichment.Get().StrBinding(Localization.Get().GetText(planetaryResourceType.name), new string[0]), " ", Localization.Get().GetText(planetaryResourceType.name) });
 					string empty = string.Empty;
 					if (tradeableResourceImports > 0)
 					{
@@ -1367,16 +1330,13 @@ public class TooltipGenerator
 		System.Collections.Generic.Dictionary<string, float> dictionary = relationship.GetDispositionChangeReasons();
 		if (dictionary.Count <= 0)
 		{
-			string empty = "DISPOSITION_CHANGE_NOTHING";
-			tooltipDatum.PushLine(Localization.Get().GetText(empty), string.Empty);
+			tooltipDatum.PushLine(Localization.Get().GetText("DISPOSITION_CHANGE_NOTHING"), string.Empty);
 		}
 		else
 		{
 			foreach (System.Collections.Generic.KeyValuePair<string, float> keyValuePair in dictionary)
 			{
-				string str = (keyValuePair.Value > 0 ? "plus" : "minus");
-				string str1 = StringEnrichment.Get().StrBinding(Localization.Get().GetText(str), new string[0]);
-				tooltipDatum.PushLine(string.Concat(str1, Localization.Get().GetText(keyValuePair.Key)), string.Empty);
+				tooltipDatum.PushLine(string.Concat(StringEnrichment.Get().StrBinding(Localization.Get().GetText(keyValuePair.Value > 0 ? "plus" : "minus"), new string[0]), Localization.Get().GetText(keyValuePair.Key)), string.Empty);
 				tooltipDatum.PushSeparator();
 			}
 		}
@@ -1837,14 +1797,10 @@ public class TooltipGenerator
 					// The count in brackets appears only when a hull type has more than one ship.
 					if (shipHullTypes1[shipHullType1] > 1)
 					{
-						object[] objArray = new object[] { " (", shipHullTypes1[shipHullType1], ")" };
-						empty1 = string.Concat(objArray);
+						empty1 = string.Concat(new object[] { " (", shipHullTypes1[shipHullType1], ")" });
 					}
 					string name = shipHullType1.GetName();
-					string str = empty1;
-					StringEnrichment stringEnrichment = StringEnrichment.Get();
-					float item = shipHullTypes[shipHullType1];
-					tooltipDatum.PushLine(string.Concat(name, str), stringEnrichment.StrColor(item.ToString(), StringEnrichment.ColorKey.NONE));
+					tooltipDatum.PushLine(string.Concat(name, empty1), StringEnrichment.Get().StrColor(shipHullTypes[shipHullType1].ToString(), StringEnrichment.ColorKey.NONE));
 				}
 			}
 			if (single7 > 0)
@@ -1924,10 +1880,7 @@ public class TooltipGenerator
 		float racialPerkValue = (float)civilization.GetRacialPerkValue("perk_counterespionage_leveling_rate") * 100f;
 		if (racialPerkValue != 0)
 		{
-			TooltipData lString = tooltipDatum;
-			string empty = StringEnrichment.Get().GetLoc("FE_PERK_SECURITY_BONUS");
-			object[] objArray = new object[] { (racialPerkValue >= 0 ? "+" : string.Empty), racialPerkValue.ToString("0"), "%" };
-			lString.PushFullLine(empty, string.Empty, string.Concat(objArray));
+			tooltipDatum.PushFullLine(StringEnrichment.Get().GetLoc("FE_PERK_SECURITY_BONUS"), string.Empty, string.Concat(new object[] { (racialPerkValue >= 0 ? "+" : string.Empty), racialPerkValue.ToString("0"), "%" }));
 			bASEEMPIRESECURITY = bASEEMPIRESECURITY + (racialPerkValue / 100);
 		}
 		tooltipDatum.PushFullLine(StringEnrichment.Get().GetLoc("FE_AVERAGE_COLONIAL_SECURITY_BONUS"), string.Empty, string.Concat("+", (civilization.GetAverageColonialSecurity() * 100).ToString("0"), "%"));
@@ -2076,10 +2029,7 @@ public class TooltipGenerator
 			Backend.Civilizations.IndependentCivilization independentCivilization = colony.ColonizedPlanet.homeStar.GetCivilizations().Where<Backend.Civilizations.Civilization>((Backend.Civilizations.Civilization m) => m is Backend.Civilizations.IndependentCivilization).SingleOrDefault<Backend.Civilizations.Civilization>() as Backend.Civilizations.IndependentCivilization;
 			if (independentCivilization != null)
 			{
-				TooltipData lString3 = tooltipDatum;
-				string empty3 = StringEnrichment.Get().GetLoc(Localization.Get().GetText(independentCivilization.race.empireName));
-				StringEnrichment stringEnrichment6 = StringEnrichment.Get();
-				lString3.PushLine(empty3, stringEnrichment6.StrColor(incomeFromIndependentAllies.ToString("0.##"), StringEnrichment.ColorKey.NONE));
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(Localization.Get().GetText(independentCivilization.race.empireName)), StringEnrichment.Get().StrColor(incomeFromIndependentAllies.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
 		}
 		TooltipData lString4 = tooltipDatum;
@@ -2458,9 +2408,7 @@ public class TooltipGenerator
 					if (colonyStructureType.moraleMultiplierBonus > 0 && colony.HasStructure(colonyStructureType))
 					{
 						string name = colonyStructureType.GetName();
-						StringEnrichment stringEnrichment1 = StringEnrichment.Get();
-						float item = colonyStructureType.moraleMultiplierBonus * 100;
-						tooltipDatum.PushLine(name, stringEnrichment1.StrColor(string.Concat(item, "%"), StringEnrichment.ColorKey.CREDITS));
+						tooltipDatum.PushLine(name, StringEnrichment.Get().StrColor(string.Concat(colonyStructureType.moraleMultiplierBonus * 100, "%"), StringEnrichment.ColorKey.CREDITS));
 					}
 					if (colonyStructureType.moraleMultiplierBonusSystem <= 0)
 					{
@@ -2474,19 +2422,11 @@ public class TooltipGenerator
 			}
 			if (resourcesMoraleBonus > 0)
 			{
-				TooltipData tooltipDatum1 = tooltipDatum;
-				string str = Localization.Get().GetText("TOOLTIP_EMPIRE_ECONOMY_RESOURCES");
-				StringEnrichment stringEnrichment3 = StringEnrichment.Get();
-				float item1 = resourcesMoraleBonus * 100;
-				tooltipDatum1.PushLine(str, stringEnrichment3.StrColor(string.Concat(item1, "%"), StringEnrichment.ColorKey.CREDITS));
+				tooltipDatum.PushLine(Localization.Get().GetText("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), StringEnrichment.Get().StrColor(string.Concat(resourcesMoraleBonus * 100, "%"), StringEnrichment.ColorKey.CREDITS));
 			}
 			if (racialPerkValue > 0)
 			{
-				TooltipData lString1 = tooltipDatum;
-				string empty1 = StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_RACIAL_PERK_LOW");
-				StringEnrichment stringEnrichment4 = StringEnrichment.Get();
-				object[] objArray = new object[] { racialPerkValue * 100, "%" };
-				lString1.PushLine(empty1, stringEnrichment4.StrColor(string.Concat(objArray), StringEnrichment.ColorKey.MORALE));
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_RACIAL_PERK_LOW"), StringEnrichment.Get().StrColor(string.Concat(new object[] { racialPerkValue * 100, "%" }), StringEnrichment.ColorKey.MORALE));
 			}
 			tooltipDatum.PopTab();
 		}
@@ -2516,28 +2456,16 @@ public class TooltipGenerator
 			}
 			if (racialPerkValue < 0)
 			{
-				TooltipData tooltipDatum2 = tooltipDatum;
-				string str1 = StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_RACIAL_PERK");
-				StringEnrichment stringEnrichment6 = StringEnrichment.Get();
-				object[] item2 = new object[] { racialPerkValue * 100, "%" };
-				tooltipDatum2.PushLine(str1, stringEnrichment6.StrColor(string.Concat(item2), StringEnrichment.ColorKey.MORALE));
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_RACIAL_PERK"), StringEnrichment.Get().StrColor(string.Concat(new object[] { racialPerkValue * 100, "%" }), StringEnrichment.ColorKey.MORALE));
 			}
 			if (resourcesMoraleBonus < 0)
 			{
-				TooltipData lString3 = tooltipDatum;
-				string empty3 = Localization.Get().GetText("TOOLTIP_EMPIRE_ECONOMY_RESOURCES");
-				StringEnrichment stringEnrichment7 = StringEnrichment.Get();
-				float item3 = resourcesMoraleBonus * 100;
-				lString3.PushLine(empty3, stringEnrichment7.StrColor(string.Concat(item3, "%"), StringEnrichment.ColorKey.NONE));
+				tooltipDatum.PushLine(Localization.Get().GetText("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), StringEnrichment.Get().StrColor(string.Concat(resourcesMoraleBonus * 100, "%"), StringEnrichment.ColorKey.NONE));
 			}
 			float multiRacePenatly = colony.GetMultiRacePenatly();
 			if (multiRacePenatly < 0)
 			{
-				TooltipData tooltipDatum3 = tooltipDatum;
-				string empty4 = Localization.Get().GetText("TOOLTIP_COLONY_MIXED_RACE_MORALE");
-				StringEnrichment stringEnrichment8 = StringEnrichment.Get();
-				float item4 = multiRacePenatly * 100;
-				tooltipDatum3.PushLine(empty4, stringEnrichment8.StrColor(string.Concat(item4, "%"), StringEnrichment.ColorKey.NONE));
+				tooltipDatum.PushLine(Localization.Get().GetText("TOOLTIP_COLONY_MIXED_RACE_MORALE"), StringEnrichment.Get().StrColor(string.Concat(multiRacePenatly * 100, "%"), StringEnrichment.ColorKey.NONE));
 			}
 			tooltipDatum.PopTab();
 		}
@@ -2606,8 +2534,7 @@ public class TooltipGenerator
 			float infantryHitPoints = colony.Owner.GetInfantryHitPoints();
 			// The second column is a raw key string passed unlocalized.
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("%ground_Defenses(TOOLTIP_COLONY_DEFENCE_MARINES)"), "BONUS_COLONY_GROUND_COMBAT_RATING_NAME");
-			string str1 = Localization.Get().GetText("UCP_COLONY_DEFENDER_TOOLTIP");
-			tooltipDatum.PushLine(string.Empty, string.Format(str1, infantryCombatRating.ToString("0"), infantryHitPoints.ToString("0")));
+			tooltipDatum.PushLine(string.Empty, string.Format(Localization.Get().GetText("UCP_COLONY_DEFENDER_TOOLTIP"), infantryCombatRating.ToString("0"), infantryHitPoints.ToString("0")));
 		}
 		if (colony.GetArmorCapacity() > 0)
 		{
@@ -2615,8 +2542,7 @@ public class TooltipGenerator
 			float armorCombatRating = colony.Owner.GetArmorCombatRating() * 100 * leaderBonusValue;
 			float armorHitPoints = colony.Owner.GetArmorHitPoints();
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("%ground_Defenses(TOOLTIP_COLONY_DEFENCE_ARMOR)"), "BONUS_COLONY_GROUND_COMBAT_RATING_NAME");
-			string str3 = Localization.Get().GetText("UCP_COLONY_DEFENDER_TOOLTIP");
-			tooltipDatum.PushLine(string.Empty, string.Format(str3, armorCombatRating.ToString("0"), armorHitPoints.ToString("0")));
+			tooltipDatum.PushLine(string.Empty, string.Format(Localization.Get().GetText("UCP_COLONY_DEFENDER_TOOLTIP"), armorCombatRating.ToString("0"), armorHitPoints.ToString("0")));
 		}
 		return tooltipDatum;
 	}
@@ -2828,10 +2754,8 @@ public class TooltipGenerator
 		TooltipData tooltipDatum = new TooltipData();
 		if (parameters != null)
 		{
-			string item = parameters[1] as string;
-			Backend.Fleets.ShipModule shipModule = SerializedData<Backend.Fleets.ShipModule>.Get(item);
-			string str = Localization.Format("FE_REMOVED", new object[] { shipModule.GetName() });
-			tooltipDatum.PushLine(str, string.Empty);
+			Backend.Fleets.ShipModule shipModule = SerializedData<Backend.Fleets.ShipModule>.Get(parameters[1] as string);
+			tooltipDatum.PushLine(Localization.Format("FE_REMOVED", new object[] { shipModule.GetName() }), string.Empty);
 		}
 		else
 		{
@@ -3060,14 +2984,12 @@ public class TooltipGenerator
 			alternativeTooltipDatum.description = shipModule.GetDescription();
 			if (shipModule.GetCost(shipBlueprint.hull) > 0)
 			{
-				string lString = string.Concat(Localization.Get().GetText("FE_COST"), " ", StringEnrichment.Get().ToFlashIcon("production"), StringEnrichment.Get().ToFlashColored(shipModule.GetCost(shipBlueprint.hull).ToString(), "color_production"));
-				list.Add(lString);
+				list.Add(string.Concat(Localization.Get().GetText("FE_COST"), " ", StringEnrichment.Get().ToFlashIcon("production"), StringEnrichment.Get().ToFlashColored(shipModule.GetCost(shipBlueprint.hull).ToString(), "color_production")));
 			}
 			if (shipModule.GetSize(shipBlueprint.hull) > 0)
 			{
 				string flashColored = StringEnrichment.Get().ToFlashIcon("space") + shipModule.GetSize(shipBlueprint.hull);
-				string lString1 = Localization.Get().GetText("FE_SIZE_DOTS") + " " + flashColored;
-				list.Add(lString1);
+				list.Add(Localization.Get().GetText("FE_SIZE_DOTS") + " " + flashColored);
 			}
 			list.AddRange(shipModule.GetTacticalStats(false));
 			alternativeTooltipDatum.items = list;
@@ -3101,14 +3023,12 @@ public class TooltipGenerator
 			alternativeTooltipDatum.description = shipModule.GetDescription();
 			if (shipModule.GetCost(shipBlueprint.hull) > 0)
 			{
-				string lString = string.Concat(Localization.Get().GetText("FE_TOTAL_COST"), " ", StringEnrichment.Get().ToFlashIcon("credits"), StringEnrichment.Get().ToFlashColored(shipModule.GetCost(shipBlueprint.hull).ToString(), "color_credits"));
-				list.Add(lString);
+				list.Add(string.Concat(Localization.Get().GetText("FE_TOTAL_COST"), " ", StringEnrichment.Get().ToFlashIcon("credits"), StringEnrichment.Get().ToFlashColored(shipModule.GetCost(shipBlueprint.hull).ToString(), "color_credits")));
 			}
 			if (shipModule.GetSize(shipBlueprint.hull) > 0)
 			{
 				string lString1 = StringEnrichment.Get().ToFlashIcon("space") + StringEnrichment.Get().ToFlashColored(string.Concat(shipModule.GetSize(shipBlueprint.hull).ToString("0.##"), "/", shipBlueprint.GetHullTotalSpace(null).ToString("0.##")), "color_ground_defenses");
-				string lString2 = string.Concat(Localization.Get().GetText("FE_TOTAL_SPACE_USED"), " ", lString1);
-				list.Add(lString2);
+				list.Add(string.Concat(Localization.Get().GetText("FE_TOTAL_SPACE_USED"), " ", lString1));
 			}
 			list.AddRange(shipModule.GetTacticalStats(false));
 			alternativeTooltipDatum.items = list;
@@ -3326,20 +3246,17 @@ public class TooltipGenerator
 			string str = "TOOLTIP_STAT_LINKS_combatSpeed";
 			if (Localization.Get().HasKey(str))
 			{
-				string lString = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.GetCombatSpeed().ToString("0.##"));
-				tooltipDatum.PushLine(lString, string.Empty);
+				tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.GetCombatSpeed().ToString("0.##")), string.Empty);
 			}
 			str = "TOOLTIP_STAT_LINKS_baseDriveVelocity";
 			if (Localization.Get().HasKey(str))
 			{
-				string lString1 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.hull.baseDriveVelocity.ToString());
-				tooltipDatum.PushLine(lString1, string.Empty);
+				tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.hull.baseDriveVelocity.ToString()), string.Empty);
 			}
 			str = "TOOLTIP_STAT_LINKS_impulseFactor";
 			if (Localization.Get().HasKey(str) && object1.engine != null)
 			{
-				string lString2 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.engine.impulseFactor.ToString());
-				tooltipDatum.PushLine(lString2, string.Empty);
+				tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.engine.impulseFactor.ToString()), string.Empty);
 			}
 		}
 		else
@@ -3375,8 +3292,7 @@ public class TooltipGenerator
 		}
 		System.Collections.Generic.List<Backend.Fleets.WeaponSlot> laser = bp.GetLasers();
 		// Point defense lasers are left out of the energy DPS.
-		System.Collections.Generic.List<Backend.Fleets.WeaponSlot> list = laser.FindAll((Backend.Fleets.WeaponSlot p) => !p.IsPointDefense());
-		foreach (Backend.Fleets.WeaponSlot weaponSlot in list)
+		foreach (Backend.Fleets.WeaponSlot weaponSlot in laser.FindAll((Backend.Fleets.WeaponSlot p) => !p.IsPointDefense()))
 		{
 			single1 = single1 + weaponSlot.DPS * weaponSlot.GetFacingEfficiency() * single10;
 		}
@@ -3452,41 +3368,35 @@ public class TooltipGenerator
 		{
 			// This is gated on the energy value, but it shows the raw energy DPS, unlike the
 			// missile and torpedo lines, which show their values.
-			string lString = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single1.ToString("0.##"));
-			tooltipDatum.PushLine(lString, string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single1.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_missilesvalue";
 		if (Localization.Get().HasKey(str) && single8 != 0)
 		{
-			string lString1 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single8.ToString("0.##"));
-			tooltipDatum.PushLine(lString1, string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single8.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_torpedoesvalue";
 		if (Localization.Get().HasKey(str) && single9 != 0)
 		{
-			string lString2 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single9.ToString("0.##"));
-			tooltipDatum.PushLine(lString2, string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single9.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_specialsDPS";
 		if (Localization.Get().HasKey(str) && single7 != 0)
 		{
-			string lString3 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single7.ToString("0.##"));
-			tooltipDatum.PushLine(lString3, string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single7.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_bonusdamage";
 		if (Localization.Get().HasKey(str) && bp.GetDamageBonus() != 0)
 		{
 			// Bonus damage is scaled by the average armor penetration over dummy resilience, with
 			// a lower cap on the ratio.
-			string lString4 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), (bp.GetDamageBonus() * System.Math.Max(Backend.Tactical.TacticalShip.ARMOR_PENETRATION_LOWER_CAP, bp.GetAverageArmorPenetration() / Backend.Fleets.ShipBlueprint.SHIP_DUMMY_RESILIENCE)).ToString("0.##"));
-			tooltipDatum.PushLine(lString4, string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), (bp.GetDamageBonus() * System.Math.Max(Backend.Tactical.TacticalShip.ARMOR_PENETRATION_LOWER_CAP, bp.GetAverageArmorPenetration() / Backend.Fleets.ShipBlueprint.SHIP_DUMMY_RESILIENCE)).ToString("0.##")), string.Empty);
 		}
 		tooltipDatum.PushLine(string.Empty, string.Empty);
 		str = "TOOLTIP_STAT_LINKS_attackrating";
 		if (Localization.Get().HasKey(str) && bp.GetAttackRating(null, null) != 0f)
 		{
-			string lString5 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), bp.GetAttackRating(null, null).ToString("0.##"));
-			tooltipDatum.PushLine(lString5, string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), bp.GetAttackRating(null, null).ToString("0.##")), string.Empty);
 		}
 		return tooltipDatum;
 	}
@@ -3537,27 +3447,23 @@ public class TooltipGenerator
 		str = "TOOLTIP_STAT_LINKS_hullStrength";
 		if (Localization.Get().HasKey(str) && hullStrength != 0)
 		{
-			string lString = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), hullStrength.ToString("0.##"));
-			tooltipDatum.PushLine(lString, string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), hullStrength.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_shieldStrength";
 		if (Localization.Get().HasKey(str) && single1 != 0)
 		{
-			string lString1 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single1.ToString("0.##"));
-			tooltipDatum.PushLine(lString1, string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single1.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_bonusdefense";
 		if (Localization.Get().HasKey(str) && single2 != 0)
 		{
-			string lString2 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single2.ToString("0.##"));
-			tooltipDatum.PushLine(lString2, string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single2.ToString("0.##")), string.Empty);
 		}
 		tooltipDatum.PushLine(string.Empty, string.Empty);
 		str = "TOOLTIP_STAT_LINKS_defenserating";
 		if (Localization.Get().HasKey(str) && defenseRating != 0)
 		{
-			string lString3 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single.ToString("0.##"));
-			tooltipDatum.PushLine(lString3, string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single.ToString("0.##")), string.Empty);
 		}
 		return tooltipDatum;
 	}
@@ -3592,8 +3498,7 @@ public class TooltipGenerator
 			Backend.Fleets.TacticalFormationType tacticalFormationType = SerializedData<Backend.Fleets.TacticalFormationType>.Get(parameters[0] as string);
 			if (tacticalFormationType.key == "formation_circle")
 			{
-				string item = "ID_FORMATION_CIRCLE";
-				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText(item), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_1), ")"), string.Empty);
+				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText("ID_FORMATION_CIRCLE"), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_1), ")"), string.Empty);
 				foreach (string stat in tacticalFormationType.GetStats())
 				{
 					tooltipDatum.PushLine(stat, string.Empty);
@@ -3601,8 +3506,7 @@ public class TooltipGenerator
 			}
 			else if (tacticalFormationType.key == "formation_square")
 			{
-				string str = "ID_FORMATION_SQUARE";
-				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText(str), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_2), ")"), string.Empty);
+				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText("ID_FORMATION_SQUARE"), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_2), ")"), string.Empty);
 				foreach (string str1 in tacticalFormationType.GetStats())
 				{
 					tooltipDatum.PushLine(str1, string.Empty);
@@ -3610,8 +3514,7 @@ public class TooltipGenerator
 			}
 			else if (tacticalFormationType.key == "formation_arrow")
 			{
-				string item1 = "ID_FORMATION_ARROW";
-				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText(item1), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_3), ")"), string.Empty);
+				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText("ID_FORMATION_ARROW"), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_3), ")"), string.Empty);
 				foreach (string stat1 in tacticalFormationType.GetStats())
 				{
 					tooltipDatum.PushLine(stat1, string.Empty);
@@ -3619,8 +3522,7 @@ public class TooltipGenerator
 			}
 			else if (tacticalFormationType.key == "formation_line")
 			{
-				string str2 = "ID_FORMATION_LINE";
-				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText(str2), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_4), ")"), string.Empty);
+				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText("ID_FORMATION_LINE"), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_4), ")"), string.Empty);
 				foreach (string str3 in tacticalFormationType.GetStats())
 				{
 					tooltipDatum.PushLine(str3, string.Empty);
@@ -3628,8 +3530,7 @@ public class TooltipGenerator
 			}
 			else if (tacticalFormationType.key == "formation_automatic")
 			{
-				string item2 = "ID_FORMATION_AUTOMATIC";
-				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText(item2), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_AUTOMATIC), ")"), string.Empty);
+				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText("ID_FORMATION_AUTOMATIC"), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_AUTOMATIC), ")"), string.Empty);
 				tooltipDatum.PushLine(Localization.Get().GetText(tacticalFormationType.description), string.Empty);
 			}
 		}
@@ -3654,32 +3555,27 @@ public class TooltipGenerator
 			string str = "TOOLTIP_STAT_LINKS_shieldStrength";
 			if (Localization.Get().HasKey(str))
 			{
-				string lString = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.GetShieldStrength().ToString());
-				tooltipDatum.PushLine(lString, string.Empty);
+				tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.GetShieldStrength().ToString()), string.Empty);
 			}
 			str = "TOOLTIP_STAT_LINKS_shieldStrengthMultiplier";
 			if (Localization.Get().HasKey(str))
 			{
-				string lString1 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.shield.shieldStrengthMultiplier.ToString());
-				tooltipDatum.PushLine(lString1, string.Empty);
+				tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.shield.shieldStrengthMultiplier.ToString()), string.Empty);
 			}
 			str = "TOOLTIP_STAT_LINKS_shieldStrengthBonus";
 			if (Localization.Get().HasKey(str) && object1.HasSpecialModule("shipmodule_multiphased_shield"))
 			{
-				string lString2 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), SerializedData<Backend.Fleets.ShipModule>.Get("shipmodule_multiphased_shield").hullPointsMultiplier.ToString());
-				tooltipDatum.PushLine(lString2, string.Empty);
+				tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), SerializedData<Backend.Fleets.ShipModule>.Get("shipmodule_multiphased_shield").hullPointsMultiplier.ToString()), string.Empty);
 			}
 			str = "TOOLTIP_STAT_LINKS_shieldDamageAbsorption";
 			if (Localization.Get().HasKey(str))
 			{
-				string lString3 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.shield.shieldDamageAbsorption.ToString());
-				tooltipDatum.PushLine(lString3, string.Empty);
+				tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), object1.shield.shieldDamageAbsorption.ToString()), string.Empty);
 			}
 			str = "TOOLTIP_STAT_LINKS_bonusAbsorptionRate";
 			if (Localization.Get().HasKey(str) && object1.HasSpecialModule("shipmodule_hard_shield"))
 			{
-				string lString4 = StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), SerializedData<Backend.Fleets.ShipModule>.Get("shipmodule_hard_shield").bonusAbsorptionRate.ToString());
-				tooltipDatum.PushLine(lString4, string.Empty);
+				tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), SerializedData<Backend.Fleets.ShipModule>.Get("shipmodule_hard_shield").bonusAbsorptionRate.ToString()), string.Empty);
 			}
 		}
 		else
@@ -3848,10 +3744,9 @@ public class TooltipGenerator
 		string str = parameters[0] as string;
 		if (str.Contains("bonus"))
 		{
-			string str1 = parameters[1] as string;
 			// float.Parse uses the current culture, so the decimal separator depends on the
 			// locale.
-			float bonusValue = float.Parse(str1);
+			float bonusValue = float.Parse(parameters[1] as string);
 			Backend.Leaders.LeaderBonus leaderBonuses = SerializedData<Backend.Leaders.LeaderBonus>.Get(str);
 			tooltipDatum.PushLine(Localization.Get().GetText(leaderBonuses.Name), string.Empty);
 			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(leaderBonuses.Desc), bonusValue.ToString()), string.Empty);
@@ -3909,8 +3804,7 @@ public class TooltipGenerator
 		}
 		else
 		{
-			string str = StringEnrichment.Get().GetLoc(parameter);
-			racialPerkTooltip.PushLine(str, string.Empty);
+			racialPerkTooltip.PushLine(StringEnrichment.Get().GetLoc(parameter), string.Empty);
 		}
 		return racialPerkTooltip;
 	}
