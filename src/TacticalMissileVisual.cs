@@ -87,8 +87,7 @@ public class TacticalMissileVisual : TacticalProjectileVisual
             // When the chosen point is already within 0.01, the hit was stored above, so Value is
             // set.
             Vector3 point = this.frontendImpactHit.HasValue ? this.frontendImpactHit.Value.point : this.GetTargetPosition();
-            bool flag = (this.travelingEffect.transform.position - point).magnitude < 0.01f;
-            if (flag)
+            if ((this.travelingEffect.transform.position - point).magnitude < 0.01f)
             {
                 this.OnFrontendImpacted(this.frontendImpactHit.Value);
                 return;
