@@ -389,11 +389,10 @@ public class MessageAudienceFrontend : MessageQueueable
 			int indexMax = 0;
 			for (int i = 0; i < textKeys.Count(); ++i) {
 				textKeys[i] = StringEnrichment.Format(textKeys[i], relationship.owner.race.filename.ToUpper());
-				string text = Localization.Get().GetText(textKeys[i]);
 				// The index of the first matching text picks the grudge context: 0, or no match at
 				// all, gives DEFAULT, and 1 to 3 give GRUDGE_1 to GRUDGE_3. For example, if only
 				// the third text names the target, the index is 2 and the context is GRUDGE_2.
-				if (text.Contains(relationship.target.Name)) {
+				if (Localization.Get().GetText(textKeys[i]).Contains(relationship.target.Name)) {
 					indexMax = i;
 					break;
 				}
