@@ -285,8 +285,7 @@ namespace AI
 			}
 			AIStarCivInfo aistarCivInfo = aw.primaryDefensePoint.aiStar.ByCiv(index);
 			float num = Mathf.Clamp01((this.planner.player.civilization as MajorCivilization).personality.defensiveness);
-			float num2 = Mathf.Max(aw.GetPredictedHostileFirepower(aw.primaryDefensePoint, false), aistarCivInfo.hostilesDynamicFP * num);
-			return num2 > aistarCivInfo.defensiveFP;
+			return Mathf.Max(aw.GetPredictedHostileFirepower(aw.primaryDefensePoint, false), aistarCivInfo.hostilesDynamicFP * num) > aistarCivInfo.defensiveFP;
 		}
 
 		/// <summary>
@@ -458,8 +457,7 @@ namespace AI
 				}
 				// Example: predicted hostile firepower 40 gives a quota of at least 50, whatever
 				// the defence level set.
-				float num2 = this.aw.GetPredictedHostileFirepower(star, false) * 1.25f;
-				aistarCivInfo.defenseQuota = Mathf.Max(num2, aistarCivInfo.defenseQuota);
+				aistarCivInfo.defenseQuota = Mathf.Max(this.aw.GetPredictedHostileFirepower(star, false) * 1.25f, aistarCivInfo.defenseQuota);
 			}
 		}
 
@@ -571,8 +569,7 @@ namespace AI
 				}
 				else
 				{
-					int num = this.aw.CalculateQuantizedThreat0to5(star);
-					if (num > 0)
+					if (this.aw.CalculateQuantizedThreat0to5(star) > 0)
 					{
 						// Outer systems with any threat get 1% of otherDynamicMax, at least 1;
 						// otherDynamicMax 500 gives 5.
