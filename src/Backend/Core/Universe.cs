@@ -594,8 +594,7 @@ namespace Backend.Core
     }
     public float GetRandomFloat(float from, float to, int seedOffset = 0)
     {
-      var val = (float)GetRandom(seedOffset).NextDouble();
-      return (val * (to - from)) + from;
+      return ((float)GetRandom(seedOffset).NextDouble() * (to - from)) + from;
     }
 
     private void CalculateSize()
