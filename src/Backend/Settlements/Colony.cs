@@ -104,8 +104,7 @@ public partial class Colony : Settlement, Leader.IAssignment
 			{
 				racialPerkValue = (string)population[i].Race.GetDefaultRacialPerkValue("perk_gravity_tolerance");
 			}
-			string type = racialPerkValue;
-			population[i].GravityEffect = ((!HasStructure("structure_gravity_generators")) ? population[i].Race.GetNaturalGravityProductionMultiplier(ColonizedPlanet.GetGravityLevel(), type) : 1f);
+			population[i].GravityEffect = ((!HasStructure("structure_gravity_generators")) ? population[i].Race.GetNaturalGravityProductionMultiplier(ColonizedPlanet.GetGravityLevel(), racialPerkValue) : 1f);
 		}
 		// Tile count is the planet's base tiles plus extra ones capped by planet size level; for
 		// example maxTiles 12, level 2 and an achievement value of 3 give 12 + min(2, 3) = 14
