@@ -291,8 +291,7 @@ public class SWFAudience : SWFMovie
 		    && dealItemToAdd.GetType() != typeof(TechAppTrade)
 		    && dealItemToAdd.GetType() != typeof(OffensivePact))
 		{
-			string text = StringEnrichment.Format(Localization.Get().GetText(DealItem.UNAVAILABLE_ALREADY_IN_TRADE_TABLE), Localization.Get().GetText(dealItemToAdd.GetDealItemName()));
-			unavailableReasons.Add(text);
+			unavailableReasons.Add(StringEnrichment.Format(Localization.Get().GetText(DealItem.UNAVAILABLE_ALREADY_IN_TRADE_TABLE), Localization.Get().GetText(dealItemToAdd.GetDealItemName())));
 			return unavailableReasons;
 		}
 
@@ -312,8 +311,7 @@ public class SWFAudience : SWFMovie
 			// already on the table blocks a third.
 			if (offensivePacts.Length > 0 && offensivePacts.Length == ownerDeclareWarOnTargets.Length)
 			{
-				string text = StringEnrichment.Format(Localization.Get().GetText(DealItem.ALL_RACES_TO_CAN_DECLARE_WAR_IN_TRADE_TABLE), Localization.Get().GetText(auxRelationship.owner.race.femaleSingularDemonymKey));
-				unavailableReasons.Add(text);
+				unavailableReasons.Add(StringEnrichment.Format(Localization.Get().GetText(DealItem.ALL_RACES_TO_CAN_DECLARE_WAR_IN_TRADE_TABLE), Localization.Get().GetText(auxRelationship.owner.race.femaleSingularDemonymKey)));
 			}
 		}
 		else if (dealItemToAdd.GetType() == typeof(TechAppTrade) && dealOnTradeTable != null)
@@ -333,8 +331,7 @@ public class SWFAudience : SWFMovie
 			// this side, no more can be added.
 			if (ownerTechnologyHasNotYetAcceptedTarget.Length > 0 && ownerTechnologyHasNotYetAcceptedTarget.Length == techAppTrade.Length)
 			{
-				string text = StringEnrichment.Format(Localization.Get().GetText(DealItem.ALL_TECHS_TO_TRADE_IN_TRADE_TABLE), auxRelationship.owner.race.Name);
-				unavailableReasons.Add(text);
+				unavailableReasons.Add(StringEnrichment.Format(Localization.Get().GetText(DealItem.ALL_TECHS_TO_TRADE_IN_TRADE_TABLE), auxRelationship.owner.race.Name));
 			}
 		}
 		else if (dealItemToAdd.GetType() == typeof(GiveColony) && dealOnTradeTable != null)
@@ -361,15 +358,13 @@ public class SWFAudience : SWFMovie
 				int alreadyOnTradeTable = dealOnTradeTable.GetItems().Where(m => m.GetType() == typeof(GiveColony) && m.fromID == sourceCivilization.ID).Count();
 				if (sourceColonies == alreadyOnTradeTable)
 				{
-					string text = StringEnrichment.Format(Localization.Get().GetText(DealItem.ALL_COLONIES_TO_TRADE_IN_TRADE_TABLE), Localization.Get().GetText(sourceCivilization.race.femaleSingularDemonymKey));
-					unavailableReasons.Add(text);
+					unavailableReasons.Add(StringEnrichment.Format(Localization.Get().GetText(DealItem.ALL_COLONIES_TO_TRADE_IN_TRADE_TABLE), Localization.Get().GetText(sourceCivilization.race.femaleSingularDemonymKey)));
 				}
 			}
 			else
 			{
 				unavailableReasons.Clear();
-				string text = StringEnrichment.Format(Localization.Get().GetText(DealItem.UNAVAILABLE_NOT_ENOUGH_COLONIES), Localization.Get().GetText(sourceCivilization.race.femaleSingularDemonymKey));
-				unavailableReasons.Add(text);
+				unavailableReasons.Add(StringEnrichment.Format(Localization.Get().GetText(DealItem.UNAVAILABLE_NOT_ENOUGH_COLONIES), Localization.Get().GetText(sourceCivilization.race.femaleSingularDemonymKey)));
 			}
 		}
 		else if (dealItemToAdd is PrisonerExchange && currentDeal != null)
