@@ -87,8 +87,7 @@ public class SWFCombatColony : SWFCombat
 		}
 		IEnumerable<Ship> ships = AttackerFleets.SelectMany((Fleet f) => f.Ships);
 		IEnumerable<ShipBlueprint> shipBlueprints = ships.Select((Ship s) => s.blueprint);
-		List<ShipBlueprint> list = shipBlueprints.ToList();
-		return FleetHelper.HasActionDestroyPlanet(AttackerCiv, NavigationNode, list);
+		return FleetHelper.HasActionDestroyPlanet(AttackerCiv, NavigationNode, shipBlueprints.ToList());
 	}
 
 	private bool CanMindControl()
@@ -99,8 +98,7 @@ public class SWFCombatColony : SWFCombat
 		}
 		IEnumerable<Ship> ships = AttackerFleets.SelectMany((Fleet f) => f.Ships);
 		IEnumerable<ShipBlueprint> shipBlueprints = ships.Select((Ship s) => s.blueprint);
-		List<ShipBlueprint> list = shipBlueprints.ToList();
-		return FleetHelper.HasActionMindControl(AttackerCiv, NavigationNode, list);
+		return FleetHelper.HasActionMindControl(AttackerCiv, NavigationNode, shipBlueprints.ToList());
 	}
 
 	public override float GetStepTime()
@@ -156,8 +154,7 @@ public class SWFCombatColony : SWFCombat
 		}
 		// The localized format takes the rating as {0} and the hit points as {1}. Shield rows
 		// return only the shield name, and other rows return an empty suffix.
-		string result = string.Format(Localization.Get().GetText(key), headerId, text2);
-		return result;
+		return string.Format(Localization.Get().GetText(key), headerId, text2);
 	}
 
 	public void PushCombatData(CombatItemContainer container)
@@ -455,9 +452,7 @@ public class SWFCombatColony : SWFCombat
 
 	private void ShowColonyblockadedWarningPopup()
 	{
-		string text = Localization.Get().GetText("FE_BACK");
-		ButtonData item = new ButtonData(text, "Back", OnSWFPopupButton, (Action)SendRowsState, escapeDefault: true);
-		UIManager.Get().ShowPopup("FE_INVALID_ATTACK_COLONY_BLOCKADED_TITLE", "FE_INVALID_ATTACK_COLONY_BLOCKADED_DESC", item);
+		UIManager.Get().ShowPopup("FE_INVALID_ATTACK_COLONY_BLOCKADED_TITLE", "FE_INVALID_ATTACK_COLONY_BLOCKADED_DESC", new ButtonData(Localization.Get().GetText("FE_BACK"), "Back", OnSWFPopupButton, (Action)SendRowsState, escapeDefault: true));
 	}
 
 	private void BombardAction(bool isBiological, bool dropAll)
@@ -696,8 +691,7 @@ public class SWFCombatColony : SWFCombat
 			title = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_NON_AGGRESSION_TITLE");
 			text2 = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_NON_AGGRESSION_MESSAGE");
 		}
-		string text3 = Localization.Get().GetText("FE_BACK");
-		ButtonData button = new ButtonData(text3, "Back", OnSWFPopupButton, onActionBack, escapeDefault: true);
+		ButtonData button = new ButtonData(Localization.Get().GetText("FE_BACK"), "Back", OnSWFPopupButton, onActionBack, escapeDefault: true);
 		UIManager.Get().ShowPopup(title, text2, button);
 	}
 
@@ -748,11 +742,9 @@ public class SWFCombatColony : SWFCombat
 			{
 				text2 = Localization.Format("FE_ATTACK_WARNING_DEFENSIVE_PACT", DefenderCiv.Name);
 			}
-			string text3 = Localization.Get().GetText("FE_OK");
-			list.Add(new ButtonData(text3, "Ok", OnSWFPopupButton, onActionOK));
+			list.Add(new ButtonData(Localization.Get().GetText("FE_OK"), "Ok", OnSWFPopupButton, onActionOK));
 		}
-		string text4 = Localization.Get().GetText("FE_BACK");
-		list.Add(new ButtonData(text4, "Back", OnSWFPopupButton, onActionBack, escapeDefault: true));
+		list.Add(new ButtonData(Localization.Get().GetText("FE_BACK"), "Back", OnSWFPopupButton, onActionBack, escapeDefault: true));
 		// The popup appears only when the attack would declare war. Otherwise the action runs
 		// directly, even under a truce or pact.
 		if (relationship.GetInverseRelationship().AttackImpliesWarDeclaration(Settlement))
