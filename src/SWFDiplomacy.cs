@@ -380,8 +380,7 @@ public class SWFDiplomacy : SWFMovie
 							{
 								text = Localization.Get().GetText(perk.Key.category) + ": ";
 							}
-							string text2 = string.Format("{0}{1}", text, Localization.Format(perk.Key.GetLevelName(perk.Value), perk.Key.GetLevelDescriptionParameter(perk.Value)));
-							FlashString.Append(string.Format("{0}\n\n{1}", text2, Localization.Format(perk.Key.GetLevelDescription(perk.Value), perk.Key.GetLevelDescriptionParameter(perk.Value))));
+							FlashString.Append(string.Format("{0}\n\n{1}", string.Format("{0}{1}", text, Localization.Format(perk.Key.GetLevelName(perk.Value), perk.Key.GetLevelDescriptionParameter(perk.Value))), Localization.Format(perk.Key.GetLevelDescription(perk.Value), perk.Key.GetLevelDescriptionParameter(perk.Value))));
 						}
 						FlashString.PopStruct();
 					}
@@ -536,23 +535,19 @@ public class SWFDiplomacy : SWFMovie
 		{
 			case Backend.Diplomacy.Relationship.DiplomaticStatus.ALLIED:
 				{
-					string text = Localization.Get().GetText("DIPLOMATIC_STATUS_ALLIANCE");
-					return text;
+					return Localization.Get().GetText("DIPLOMATIC_STATUS_ALLIANCE");
 				}
 			case Backend.Diplomacy.Relationship.DiplomaticStatus.ATWAR:
 				{
-					string text = Localization.Get().GetText("DIPLOMATIC_STATUS_WAR");
-					return text;
+					return Localization.Get().GetText("DIPLOMATIC_STATUS_WAR");
 				}
 			case Backend.Diplomacy.Relationship.DiplomaticStatus.NEUTRAL:
 				{
-					string text = Localization.Get().GetText("DIPLOMATIC_STATUS_NEUTRAL");
-					return text;
+					return Localization.Get().GetText("DIPLOMATIC_STATUS_NEUTRAL");
 				}
 			case Backend.Diplomacy.Relationship.DiplomaticStatus.PEACE:
 				{
-					string text = Localization.Get().GetText("DIPLOMATIC_STATUS_PEACE");
-					return text;
+					return Localization.Get().GetText("DIPLOMATIC_STATUS_PEACE");
 				}
 			case Backend.Diplomacy.Relationship.DiplomaticStatus.TRUCE:
 				{
