@@ -138,8 +138,7 @@ public class SWFMultiplayerBar : SWFMovie
             if (player.playerID == Client.GetLocalPlayer().playerID) continue;
             FlashString.PushStruct();
             FlashString.Append(SerializedData<global::Backend.Civilizations.RaceType>.Get(player.raceKey).logo);
-            uint color = (Client.GetUniverse().GetObject(player.civilizationID) as global::Backend.Civilizations.Civilization).race.color;
-            FlashString.Append(color);
+            FlashString.Append((Client.GetUniverse().GetObject(player.civilizationID) as global::Backend.Civilizations.Civilization).race.color);
             FlashString.Append(player.name);
             FlashString.Append(player.turnComplete ? 1 : 0);
             FlashString.PopStruct();
