@@ -547,8 +547,7 @@ public class StageCinematicVictoryView : Stage
        
         base.End();
 
-        List<AudioListener> list = this.gameObject.GetComponentsInChildren<AudioListener>(true).ToList();
-        list.ForEach(m =>
+        this.gameObject.GetComponentsInChildren<AudioListener>(true).ToList().ForEach(m =>
         {
             m.enabled = false;
         });
