@@ -58,8 +58,7 @@ public class TacticalCamera : MonoBehaviour
 			// During the intro the curve's height is compared against the same fraction of the
 			// free-mode height range, so abstract mode waits until the fly-in has climbed that
 			// high.
-			float num = (this.GetAnimDuration() <= 0f) ? 1f : (this.transitionTimer / this.GetAnimDuration());
-			if (this.animConfig.animPosY.Evaluate(num) < this.abstractZoom * (this.zoomNearFree + (this.zoomFar - this.zoomNearFree)))
+			if (this.animConfig.animPosY.Evaluate((this.GetAnimDuration() <= 0f) ? 1f : (this.transitionTimer / this.GetAnimDuration())) < this.abstractZoom * (this.zoomNearFree + (this.zoomFar - this.zoomNearFree)))
 			{
 				return false;
 			}
@@ -157,8 +156,7 @@ public class TacticalCamera : MonoBehaviour
 		// returned.
 		if (this.transitionTimer < this.transitionDuration)
 		{
-			float num = (this.transitionDuration <= 0f) ? 1f : (this.transitionTimer / this.transitionDuration);
-			float t = Mathf.Lerp(this.zoom, this.topDownDefaultZoom, num);
+			float t = Mathf.Lerp(this.zoom, this.topDownDefaultZoom, (this.transitionDuration <= 0f) ? 1f : (this.transitionTimer / this.transitionDuration));
 			return this.zoomCurveFree.Evaluate(t);
 		}
 		return this.zoom;
@@ -168,8 +166,7 @@ public class TacticalCamera : MonoBehaviour
 	{
 		if (this.transitionTimer < this.transitionDuration)
 		{
-			float num = (this.transitionDuration <= 0f) ? 1f : (this.transitionTimer / this.transitionDuration);
-			return Vector2.Lerp(this.pitchYaw, this.GetDefaultPitchYaw(), this.rotTransition.Evaluate(num));
+			return Vector2.Lerp(this.pitchYaw, this.GetDefaultPitchYaw(), this.rotTransition.Evaluate((this.transitionDuration <= 0f) ? 1f : (this.transitionTimer / this.transitionDuration)));
 		}
 		return this.pitchYaw;
 	}
@@ -640,8 +637,7 @@ public class TacticalCamera : MonoBehaviour
 
 	private void Zoom()
 	{
-		float num = this.input.Wheel(true, true, false);
-		this.zoomTarget -= num * this.zoomSpeed;
+		this.zoomTarget -= this.input.Wheel(true, true, false) * this.zoomSpeed;
 		this.zoomTarget = Mathf.Clamp01(this.zoomTarget);
 		this.zoom += (this.zoomTarget - this.zoom) * this.zoomSmoothness * GameTime.deltaTime;
 		float num2 = this.zoomTarget - this.zoom;
