@@ -86,8 +86,7 @@ public class TacticalLaserVisual : TacticalProjectileVisual
                 Vector3 previousHity = this.frontendImpactHit.HasValue ? this.frontendImpactHit.Value.point : this.GetTargetPosition();
                 // The 0.01 threshold counts the head as arrived. The impact hit cannot be null
                 // here, because the no-hit case already returned above.
-                bool flag = (this.end_0 - previousHity).magnitude < 0.01f;
-                if (flag)
+                if ((this.end_0 - previousHity).magnitude < 0.01f)
                 {
                     this.OnFrontendImpacted(this.frontendImpactHit.Value);
                     return;
