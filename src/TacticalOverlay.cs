@@ -871,8 +871,7 @@ public class TacticalOverlay : MonoBehaviour {
 					// Facing is a bit mask of four sides. Each set bit draws its own arc, centred
 					// on the side's angle and turned by the ship's yaw.
 					for(var i = 0; i < 4; i++) {
-						var flag = 1<<i;
-						if(((int)weapon.facing & flag) != 0) {
+						if(((int)weapon.facing & 1<<i) != 0) {
 							a = WeaponSlot.angleStartForSide[i] - WeaponSlot.spanForSide[i]/2f;
 							a += sv.Ship.rotation.yaw*Mathf.Rad2Deg;
 							b = a + WeaponSlot.spanForSide[i];
