@@ -192,8 +192,7 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 			list.Add(current);
 		}
 		// This placeholder string is added beside the default resources.
-		string item = "<NO STRING ID>";
-		list.Add(item);
+		list.Add("<NO STRING ID>");
 		AssetManager.Get().SetupDefaultResources(list);
 		Universe.InitializeGameData();
 		ProtoBufModelBuilder.Build();
@@ -1037,8 +1036,7 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 		if (NetworkLayer.Get().IsMultiplayerClient() && !NetworkLayer.Get().IsConnectedToHost())
 		{
 			string text = Localization.Get().GetText("FE_CONNECTION_FAILED_POPUP_TITLE");
-			string text2 = Localization.Get().GetText("NOTIFICATION_HOST_DISCONNECTED");
-			UIManager.Get().ShowPopup(text, text2, new ButtonData[]
+			UIManager.Get().ShowPopup(text, Localization.Get().GetText("NOTIFICATION_HOST_DISCONNECTED"), new ButtonData[]
 			{
 					new ButtonData(Localization.Get().GetText("FE_OK"), "OK", new ButtonCallback(this.OnRequestLeaveGame), null, false)
 			});
@@ -1299,8 +1297,7 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 	private void BeginMigrateHost()
 	{
 		string text = Localization.Get().GetText("FE_MULTIPLAYER_GAME");
-		string text2 = Localization.Get().GetText("FE_LEAVING_THE_GAME");
-		UIManager.Get().ShowPopup(text, text2, new ButtonData[0]);
+		UIManager.Get().ShowPopup(text, Localization.Get().GetText("FE_LEAVING_THE_GAME"), new ButtonData[0]);
 		Client client = Client.Get();
 		client.SendHostMigration();
 	}
