@@ -77,8 +77,7 @@ public partial class SWFEmpireManagement : SWFMovie
 				Colony col = civ.colonies.Find((Colony c) => c.Placement.ID == msgR.planetID);
 				if (col != null)
 				{
-					bool flag = civ.flaggedColonies.Find((Colony p) => p.ID == col.ID) != null;
-					this.UpdateSpecificColony(civ, col, flag);
+					this.UpdateSpecificColony(civ, col, civ.flaggedColonies.Find((Colony p) => p.ID == col.ID) != null);
 					UIManager.Get().GetState<UIStateEmpireManagement>(0, string.Empty).UpdateBuildPopup(col);
 				}
 			}
@@ -164,8 +163,7 @@ public partial class SWFEmpireManagement : SWFMovie
 		// the end marker of the list.
 		FlashString.PushStruct();
 		SerializedData<PlanetaryResourceType>.ToArray(out var resources);
-		PlanetaryResourceType[] array = resources;
-		foreach (PlanetaryResourceType planetaryResourceType in array)
+		foreach (PlanetaryResourceType planetaryResourceType in resources)
 		{
 			if (!planetaryResourceType.isTradeable)
 			{
@@ -195,8 +193,7 @@ public partial class SWFEmpireManagement : SWFMovie
 		}
 		FlashString.Append(string.Empty);
 		FlashString.PopStruct();
-		string value2 = "assets/planet/worker/" + localPlayerCivilization.race.filename + "/1_off.png";
-		FlashString.Append(value2);
+		FlashString.Append("assets/planet/worker/" + localPlayerCivilization.race.filename + "/1_off.png");
 		FlashString.Append((!(technology != null)) ? string.Empty : technology.key);
 		this.CallSWFMethod("FillEmpireData", new object[]
 		{
@@ -296,8 +293,7 @@ public partial class SWFEmpireManagement : SWFMovie
 				FlashString.Append((!c2.IsBlockaded) ? string.Empty : "blocked");
 				FlashString.Append(flag);
 				FlashString.Append(this.currentColony.ID == c2.ID);
-				string value3 = "assets/planet/worker/" + localPlayerCivilization.race.filename + "/1_off.png";
-				FlashString.Append(value3);
+				FlashString.Append("assets/planet/worker/" + localPlayerCivilization.race.filename + "/1_off.png");
 				FlashString.Append(string.Format("{0}/{1}", c2.ColonizedPlanet.Pollution, c2.ColonizedPlanet.Size.pollutionCapacity));
 				FlashString.Append(c2.ColonizedPlanet.GetGravityLevel().ToString());
 				string text = string.Empty;
@@ -341,8 +337,7 @@ public partial class SWFEmpireManagement : SWFMovie
 				{
 					FlashString.PushStruct();
 					FlashString.Append("assets/icons/gravity.png");
-					string value4 = "TOOLTIP_COLONY_EVENT_GRAVITY_" + c2.ColonizedPlanet.GetGravityLevel().ToString().ToUpper();
-					FlashString.Append(value4);
+					FlashString.Append("TOOLTIP_COLONY_EVENT_GRAVITY_" + c2.ColonizedPlanet.GetGravityLevel().ToString().ToUpper());
 					FlashString.PopStruct();
 				}
 				if (c2.blockader != null)
@@ -509,8 +504,7 @@ public partial class SWFEmpireManagement : SWFMovie
 		// currentColony must already be set, which LoadColoniesData ensures the first time it
 		// runs.
 		FlashString.Append(this.currentColony.ID == colony.ID);
-		string value3 = "assets/planet/worker/" + civ.race.filename + "/1_off.png";
-		FlashString.Append(value3);
+		FlashString.Append("assets/planet/worker/" + civ.race.filename + "/1_off.png");
 		FlashString.Append(string.Format("{0}/{1}", colony.ColonizedPlanet.Pollution, colony.ColonizedPlanet.Size.pollutionCapacity));
 		FlashString.Append(colony.ColonizedPlanet.GetGravityLevel().ToString());
 		string text = string.Empty;
@@ -543,8 +537,7 @@ public partial class SWFEmpireManagement : SWFMovie
 		{
 			FlashString.PushStruct();
 			FlashString.Append("assets/icons/gravity.png");
-			string value4 = "TOOLTIP_COLONY_EVENT_GRAVITY_" + colony.ColonizedPlanet.GetGravityLevel().ToString().ToUpper();
-			FlashString.Append(value4);
+			FlashString.Append("TOOLTIP_COLONY_EVENT_GRAVITY_" + colony.ColonizedPlanet.GetGravityLevel().ToString().ToUpper());
 			FlashString.PopStruct();
 		}
 		if (colony.blockader != null)
