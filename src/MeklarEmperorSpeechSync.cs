@@ -135,8 +135,7 @@ public class MeklarEmperorSpeechSync : MonoBehaviour
 			float num3 = 0f;
 			for (int j = num; j < num2; j++)
 			{
-				float num4 = array[j];
-				num3 += num4;
+				num3 += array[j];
 			}
 			array[i] = num3 / (num2 - num);
 		}
