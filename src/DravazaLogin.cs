@@ -568,8 +568,7 @@ public class DravazaLogin : MonoBehaviour
     /// </summary>
     private void OnCaptchaRequestSuccess(UnityEngine.WWW www)
     {
-        JObject obj = JObject.Parse(www.text);
-        string captchaURL = (string)obj["captcha"]["url"];
+        string captchaURL = (string)JObject.Parse(www.text)["captcha"]["url"];
         SaveLastCaptchaURLRequested(captchaURL);
 
         Dictionary<string, string> cookies = UnityCookies.ParseCookies(www);
