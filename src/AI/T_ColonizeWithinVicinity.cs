@@ -154,8 +154,7 @@ namespace AI {
 					return;
 				}
 			}
-			bool item1 = (this.planner.player.civilization as MajorCivilization).research.knownApplications.Contains(SerializedData<TechApplication>.Get("techapp_gravity_generators"));
-			if (!item1) {
+			if (!(this.planner.player.civilization as MajorCivilization).research.knownApplications.Contains(SerializedData<TechApplication>.Get("techapp_gravity_generators"))) {
 				this.planner.player.blackboard.RequestTechApplication(SerializedData<TechApplication>.Get("techapp_gravity_generators"));
 			}
 		}
@@ -204,8 +203,7 @@ namespace AI {
 			}
 			List<Colony> list1 = planner.player.civilization.Colonies.ToList<Colony>();
 			Colony colony = null;
-			int num1 = colonyShips.Count<Ship>();
-			int num2 = num1 + Enumerable.Count<KeyValuePair<int, ProductionRequest>>(
+			int num2 = colonyShips.Count<Ship>() + Enumerable.Count<KeyValuePair<int, ProductionRequest>>(
 				from p in planner.player.proMan.inProgress
 				where p.Value != null && p.Value.Item != null && p.Value.Item is ShipBlueprint && (p.Value.Item as ShipBlueprint).hull != null && (p.Value.Item as ShipBlueprint).hull == colonyShipBlueprint.hull
 				select p
@@ -373,8 +371,7 @@ namespace AI {
 							planetEntry1.status = PlanetEntry.PlanetEntryStatus.ACCEPTED;
 							break;
 						}
-						float single7 = planner.player.fleetMan.GetOwnFirepowerAtNode(fleet.PredictedPosition);
-						pathHostileFirepower -= single7;
+						pathHostileFirepower -= planner.player.fleetMan.GetOwnFirepowerAtNode(fleet.PredictedPosition);
 						// Help is requested only when the shortfall is positive and below 30% of
 						// the fleet rating, and only once per run, guarded by the flag.
 						if (pathHostileFirepower > 0f && pathHostileFirepower < planner.player.civilization.GetFleetMilitaryRating() * 0.3f && !flag) {
