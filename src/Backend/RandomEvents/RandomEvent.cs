@@ -1,574 +1,441 @@
-using System;
-using System.Linq;
-using System.Collections.Generic;
 using Backend.Core;
 using Backend.Galaxy;
-using Backend.Notifications;
-using Backend.Fleets;
-using Backend.Civilizations;
-using Backend.Settlements;
-using UnityEngine;
+using QiHe.Yaml.Grammar;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Backend.RandomEvents
 {
     /// <summary>
-    /// Timed random event aimed at a star, or at a civilization and optionally one of its colonies.
-    /// ttl counts down the turns left; notificationTTL spaces out repeat news.
+    /// Template for one kind of random event, loaded from YAML; the static fields hold the global
+    /// tuning shared by all templates.
     /// </summary>
-    [GameDataAttribute]
-	public class RandomEventBase : ObjectBase
-	{
+    [GameStaticData]
+    public class RandomEvent : SerializedData<RandomEvent>
+    {
+        public const string PLAGUE = "randomevent_plague";
+        public const string SCIENCE = "randomevent_science";
+        public const string SUPERNOVA = "randomevent_supernova";
+        public const string VIRUS = "randomevent_computer_virus";
+        public const string MINERAL_FIND = "randomevent_mineral_find";
+        public const string MINERAL_LOSE = "randomevent_mineral_lose";
+        public const string POPULATION = "randomevent_population";
+        public const string DONATION = "randomevent_credits";
+        public const string EARTHQUAKE_MINOR = "randomevent_earthquake_minor";
+        public const string EARTHQUAKE_MAJOR = "randomevent_earthquake_major";
+        public const string INDUSTRIAL_ACCIDENT = "randomevent_industrial_accident";
+        public const string SHIPWRECK = "randomevent_shipwreck";
+
+        // Globals
+        private const string FROM_TURN = "fromTurn";
+        private const string OVERLAPPING_ALLOWED = "overlappingAllowed";
         /// <summary>
-        /// Keys into the template's attributes dictionary.
+        /// These static values are set only by DeSerializeGlobalMapping and keep the previous value
+        /// when a key is absent.
         /// </summary>
-        protected const string CURE_ICON = "cureIcon";
-        protected const string CURE_NAME = "cureName";
-        protected const string RESEARCH_POINTS_NEEDED = "researchPointsNeeded";
+        public static int cooldown;
+        public static int notificationCooldown;
+        public static int fromTurn;
+        public static int initialChance;
+        public static int chancePerTurn;
+        public static int positiveEventChance;
 
-        public Star targetStar = null;
-        public Civilization targetCiv = null;
-        public Colony targetColony = null;
-        public RandomEvent templateEvent;
-        
-        public int ttl;
-        public bool launched = false;
-        public bool launchEndGNN = false;
-        public int randomChance;
-        public int ocurrenceChance;
-        public string extraData = string.Empty;
+        // Event specific
+        private const string MINIMUM_FLEETS_NEEDED = "minimumFleetsNeeded";
+        private const string POPULATION_PERCENTAGE = "populationPercentage";
+        private const string MINIMUM_BUILDINGS_NEEDED = "minimumBuildingsNeeded";
+        private const string MINIMUM_POPULATION_NEEDED = "minimumPopulationNeeded";
+        public const string DISPOSITION_CHANGE = "dispositionChange";
+
+        public string title;
+        public string description;
+        public string endDescription;
+        public string endFailDescription;
+        public string progressPopUpTitle;
+        public string progressPopUpDescription;
+        public string notificationDescription;
+        public int duration;
+        public TargetType target;
         /// <summary>
-        /// -1 means no cooldown is running; ProcessEvent only counts down positive values.
+        /// Colony is 0, so testing for it with HasFlag is always true; compare values directly
+        /// instead.
         /// </summary>
-        public int notificationTTL = -1;
-        public string ucpName = string.Empty;
-
-        public Civilization otherCiv = null;
-        public NavigationNode navNode = null;
-
-        public RandomEventBase()
+        [Flags]
+        public enum TargetType
         {
+            Colony = 0,
+            Civilization = 1
         }
+        public string typeName;
+        public bool isPositive;
 
-        public RandomEventBase(Universe localUniverse, RandomEvent template, Civilization targetCiv, Colony targetColony = null) : base(localUniverse)
-        {
-            extraData       = string.Empty;
-            ucpName         = string.Empty;
-            notificationTTL = -1;
-            templateEvent   = template;
-            ttl             = templateEvent.duration;
-            this.targetCiv    = targetCiv;
-            this.targetColony = targetColony;
-            otherCiv        = null;
-        }
-
-        public RandomEventBase(Universe localUniverse, RandomEvent template, Star targetStar) : base(localUniverse)
-        {
-            extraData       = string.Empty;
-            ucpName         = string.Empty;
-            notificationTTL = -1;
-            templateEvent   = template;
-            ttl             = templateEvent.duration;
-            this.targetStar = targetStar;
-        }
-
+        public Dictionary<string, string> attributes = new Dictionary<string, string>();
         /// <summary>
-        /// Runs one turn of the event. Returns true when the event is over: ttl reached 0, or its
-        /// target (star colonies, colony or civilization) is gone.
+        /// Used when the YAML omits a chance entry.
         /// </summary>
-        public bool ProcessEvent()
+        public int chance = 10;
+
+        public string gnnEvent = string.Empty;
+        public string gnnEventEnd = string.Empty;
+        public string gnnEventProgress = string.Empty;
+        public string gnnEventSuccess = string.Empty;
+        public string gnnEventFailure = string.Empty;
+        public string gnnEventTypeName = "random";
+
+
+
+        public RandomEvent()
         {
-                // Subclass effects run first, so a ttl they set to 1 reaches 0 in the decrement
-                // below.
-                ApplyAttributes();
-
-                if (targetStar != null)
-                {
-                    // Every civilization touched by the event is held back from another random
-                    // event for the set period.
-                    foreach (Civilization objCiv in targetStar.GetCivilizations())
-                    objCiv.nextPossibleRandomEventTurn = universe.turn + MajorCivilization.RANDOM_EVENT_PERIODICITY;
-                }
-                else
-                {
-                    // Dereferenced without a null check: an event with no target star needs a
-                    // target civilization.
-                    targetCiv.nextPossibleRandomEventTurn = universe.turn + MajorCivilization.RANDOM_EVENT_PERIODICITY;
-                }
-
-                ttl--;            
-
-                if (notificationTTL > 0)
-                {
-                    notificationTTL--;
-                }
-                // A supernova ends early once its star has no colonies left.
-                if ((this is SupernovaEvent) && targetStar != null && !targetStar.GetColonies().Any())
-                {
-                    return true;
-                }
-                else if (targetColony != null && targetColony.IsDeleted())
-                {
-                    return true;
-                }
-                else if (targetCiv != null && !targetCiv.IsAlive)
-                {
-                    return true;
-                }
-                else
-                {
-                    // News is sent only while the target still exists, after this turn's counters
-                    // have moved.
-                    if (templateEvent != null)
-                    {
-                        MakeCustomGNNLaunch(templateEvent.gnnEvent);
-                    }
-                }
-
-                // launched is set after the first launch, so that launch takes the full-message
-                // branch instead of the repeat notification.
-                if (!launched)
-                {
-                    launched = true;
-                }
-
-                // Restarts the news cooldown after each progress message while the event
-                // continues.
-                if (notificationTTL == 0 && ttl != 0)
-                {
-                    notificationTTL = RandomEvent.notificationCooldown;
-                }
-
-                return this.ttl == 0;
-            }
-
-        public virtual void ApplyAttributes()
-        {
-        }
-
-        public virtual void OnFailed()
-        {
-        }
-
-        public virtual string GetNotificationTypeName(string gnnEvent)
-        {
-            GNNEvent gnnEvent1 = SerializedData<GNNEvent>.Get(gnnEvent);
-
-            return gnnEvent1.notificationTypeName;
         }
 
         /// <summary>
-        /// Only the hyperspace flux start key sends anything: a scripted notification to every
-        /// major civilization.
+        /// Parses the target name into a TargetType Enum
         /// </summary>
-        private void sendNotifications(string gnnEventKey)
+        /// <returns>TargetType Enum</returns>
+        public TargetType ParseTarget(string targetName)
         {
-            if (gnnEventKey == "gnn_event_hyperspace_flux_start")
+            // Any unrecognised name, including an empty one, falls back to Civilization; a null
+            // name throws.
+            switch (targetName.ToLower())
             {
-                string notificationType = "notification_gnn_hyperspace_flux_start";
-                {
-                    foreach (Civilization majorCivilization in universe.MajorCivilizations.Cast<Civilization>())
-                    {
-                        majorCivilization.AppendNotification(new NotificationScripted(SerializedData<NotificationType>.Get(notificationType)), -1);
-                    }
-                }
+                case "colony":
+                    return TargetType.Colony;
+                case "civilization":
+                    return TargetType.Civilization;
+                default:
+                    return TargetType.Civilization;
             }
         }
 
         /// <summary>
-        /// Sends the event's news only if the event key exists and the news is always shown or the
-        /// local player is the target or at the target star.
+        /// Generates a specific Random Event
         /// </summary>
-        public void MakeCustomGNNLaunch(string gnnEventKey)
+        public RandomEventBase Create(Universe localUniverse, int randomChance, int occurrenceChance, Civilizations.Civilization civ, Settlements.Colony colony = null)
         {
-            // If GNN is always active or local player is here
-            if (!SerializedData<GNNEvent>.Has(gnnEventKey))
+            // typeName must resolve with Type.GetType, and the type needs a constructor matching
+            // the arguments built below, or the result is null.
+            Type t = Type.GetType(this.typeName);
+            object[] param = new object[] { localUniverse, this, civ, colony };
+            if (key == RandomEvent.SUPERNOVA)
             {
-                string errorMessage = "[RandomEventBase] GNN Event: {0} do not exist in GNNEvent.yaml. Please check it!";
-                errorMessage = StringEnrichment.Format(errorMessage, gnnEventKey);
-                Client.LogError(errorMessage);
+                // Supernova types take a star instead of a civilization and colony, so a colony is
+                // required here and its planet's home star is used.
+                param = new object[] { localUniverse, this, colony.ColonizedPlanet.homeStar };
+            }
+            var newEvent = Activator.CreateInstance(t, param) as RandomEventBase;
+            newEvent.ocurrenceChance = occurrenceChance;
+            newEvent.randomChance = randomChance;
+
+            // The history of triggered events is recorded only when not running as server; the
+            // turn is logged one-based as current turn plus one.
+            if (!localUniverse.IsServer)
+            {
+                if (key == RandomEvent.SUPERNOVA)
+                {
+                    pastEvents.Add(StringEnrichment.Format("Turn {0}: {1} - {2} - {3} - {4} - {5}", localUniverse.turn + 1, newEvent.targetStar.Name, newEvent.GetType().Name, newEvent.targetColony == null ? string.Empty : newEvent.targetColony.ColonizedPlanet.Name, newEvent.randomChance, newEvent.ocurrenceChance));
+
+                }
+                else
+                {
+                    pastEvents.Add(StringEnrichment.Format("Turn {0}: {1} - {2} - {3} - {4} - {5}", localUniverse.turn + 1, newEvent.targetCiv.Name, newEvent.GetType().Name, newEvent.targetColony == null ? string.Empty : newEvent.targetColony.ColonizedPlanet.Name, newEvent.randomChance, newEvent.ocurrenceChance));
+                }
+            }
+            return newEvent;
+
+        }
+        /// <summary>
+        /// Creates a List of RandomEvents (All possible related events)
+        /// </summary>
+        /// <returns>List of Random Events</returns>
+        public static List<RandomEvent> GetAllEvents()
+        {
+            // Returns a fresh list on every call, so callers may change it without touching the
+            // table.
+            if (RandomEvent.hashTable.Keys.Count > 0)
+            {
+                return RandomEvent.hashTable.Select(e => e.Value).ToList();
             }
             else
             {
-                GNNEvent gnnEvent = SerializedData<GNNEvent>.Get(gnnEventKey);
+                return new List<RandomEvent>();
+            }
+        }
 
-                // This key is forced to always notify, which changes the shared event data that
-                // Get returns.
-                if (gnnEventKey == "gnn_event_hyperspace_flux_start") { gnnEvent.allwaysNotifyGNN = true; }
+        /// <summary>
+        /// Deserialize Entry Matching
+        /// </summary>
+        public override void DeSerializeMappingEntry(MappingEntry entry)
+        {
 
-                if (gnnEvent.allwaysNotifyGNN || (targetStar != null && (targetStar.GetCivilizations().Contains(Client.GetLocalPlayerCivilization())))
-                    || (targetCiv != null && targetCiv == Client.GetLocalPlayerCivilization()))
-                {
-                    // If not at the first turn of existance add GNN
-                    if (launched && ttl != 0 && notificationTTL != 0)
+            // Unknown keys are ignored, so misspelt YAML entries fall back silently to defaults.
+            switch (((Scalar)entry.Key).Text)
+            {
+                case "title":
+                    title = entry.Value.ToString();
+                    break;
+                case "description":
+                    description = entry.Value.ToString();
+                    break;
+                case "endDescription":
+                    endDescription = entry.Value.ToString();
+                    break;
+                case "endFailDescription":
+                    endFailDescription = entry.Value.ToString();
+                    break;
+                case "progressPopUpTitle":
+                    progressPopUpTitle = entry.Value.ToString();
+                    break;
+                case "progressPopUpDescription":
+                    progressPopUpDescription = entry.Value.ToString();
+                    break;
+                case "notificationDescription":
+                    notificationDescription = entry.Value.ToString();
+                    break;
+                case "isPositive":
+                    // bool.Parse and int.Parse throw on malformed values, aborting the load of
+                    // this entry.
+                    isPositive = bool.Parse(entry.Value.ToString());
+                    break;
+                case "duration":
+                    duration = int.Parse(entry.Value.ToString());
+                    break;
+                case "target":
+                    target = ParseTarget(entry.Value.ToString());
+                    break;
+                case "typeName":
+                    typeName = entry.Value.ToString();
+                    break;
+                case "gnnEvent":
+                    gnnEvent = entry.Value.ToString();
+                    break;
+                case "gnnEventEnd":
+                    gnnEventEnd = entry.Value.ToString();
+                    break;
+                case "gnnEventProgress":
+                    gnnEventProgress = entry.Value.ToString();
+                    break;
+                case "gnnEventSuccess":
+                    gnnEventSuccess = entry.Value.ToString();
+                    break;
+                case "gnnEventFailure":
+                    gnnEventFailure = entry.Value.ToString();
+                    break;
+                case "attributes":
+                    // Cleared first so reloading replaces rather than merges the attribute set.
+                    attributes.Clear();
+                    foreach (Mapping map in ((Sequence)entry.Value).Entries)
                     {
-                        sendNotifications(gnnEventKey);
+                        string attName = string.Empty;
+                        string attValue = string.Empty;
+
+                        MappingEntry name = map.Entries.FirstOrDefault((MappingEntry e) => e.Key.ToString() == "name");
+                        if (name != null && name.Value != null)
+                        {
+                            attName = name.Value.ToString();
+                        }
+                        MappingEntry value = map.Entries.FirstOrDefault((MappingEntry e) => e.Key.ToString() == "value");
+                        if (value != null && value.Value != null)
+                        {
+                            attValue = value.Value.ToString();
+                        }
+                        // A missing name becomes the empty string key; a second entry with the
+                        // same name throws from Dictionary.Add.
+                        attributes.Add(attName, attValue);
                     }
-                    else
-                    {
-                        MessageGNNEvent message = null;
-                        NavigationNode notificationLocation = null;
-                        List<int> eventReceivers = new List<int>();
-
-                        // GNNEvent Context Creation
-                        GNNEvent.GNNEventContext gnnContext = new GNNEvent.GNNEventContext();
-                        gnnContext.SetUCPNameKey(ucpName);
-
-                        if (targetStar == null)
-                        {
-                            if (targetColony != null)
-                            {
-                                notificationLocation = targetColony.Placement;
-                                gnnContext.SetRaceType(targetColony.Owner.race);
-                                gnnContext.SetColonyNameKey(targetColony.ColonizedPlanet.GetNameKey());
-                                gnnContext.SetColonyNameSuffixKey(targetColony.ColonizedPlanet.GetNameSuffixKey());
-                            }
-                            else if (targetCiv.GetMainColony().Placement != null)
-                            {
-                                if (navNode != null) {
-                                    notificationLocation = navNode;
-                                }
-                                else {
-                                    notificationLocation = targetCiv.GetMainColony().Placement;
-                                }
-                                gnnContext.SetRaceType(targetCiv.race);
-                                gnnContext.SetColonyNameKey(targetCiv.GetMainColony().ColonizedPlanet.GetNameKey());
-                                gnnContext.SetColonyNameSuffixKey(targetCiv.GetMainColony().ColonizedPlanet.GetNameSuffixKey());
-
-                                if (otherCiv != null)
-                                {
-                                    gnnContext.SetOtherRaceType(otherCiv.race);
-                                }
-                            }
-
-                            // The target civilization receives the message even when no location
-                            // was found.
-                            eventReceivers.Add(targetCiv.ID);
-                        }
-                        else
-                        {
-                            RaceType raceType;
-                            Civilization civ;
-
-                            IEnumerable<Civilization> civsInStar = targetStar.GetCivilizations();
-
-                            // Both branches take the race of the first civilization at the star,
-                            // even when the local player is chosen as civ.
-                            if (civsInStar.Contains(Client.GetLocalPlayerCivilization()))
-                            {
-                                raceType = civsInStar.First().race;
-                                civ = Client.GetLocalPlayerCivilization();
-                            }
-                            else
-                            {
-                                raceType = civsInStar.First().race;
-                                civ = civsInStar.First();
-                            }
-
-                            string colonyName = string.Empty;
-                            string colonySuffixName = string.Empty;
-
-                            // Among colonies owned by civ, the last one listed names the message;
-                            // with none, the names stay empty.
-                            foreach (Colony colony in targetStar.GetColonies().ToArray<Colony>())
-                            {
-                                if (civ == colony.Owner)
-                                {
-                                    colonyName = colony.ColonizedPlanet.GetNameKey();
-                                    colonySuffixName = colony.ColonizedPlanet.GetNameSuffixKey();
-                                }
-                            }
-
-                            gnnContext.SetRaceType(raceType);
-                            gnnContext.SetColonyNameKey(colonyName);
-                            gnnContext.SetColonyNameSuffixKey(colonySuffixName);
-                            gnnContext.SetStarNameKey(targetStar.GetNameKey());
-
-                            eventReceivers.AddRange(targetStar.GetCivilizations().Select(m => m.ID));
-                            notificationLocation = targetStar;
-                        }
-
-                        // The template's event name is used, not the argument, and a subclass can
-                        // swap it for an end, progress or failure name.
-                        string gnnEventName = templateEvent.gnnEvent;
-                        CheckGNNEventName(ref gnnEventName);
-
-                        message = new MessageGNNEvent(eventReceivers, new GNNEvent.GNNEventData(gnnEventName, templateEvent.gnnEventTypeName, gnnContext));
-
-                        if (gnnEventKey == "gnn_event_hyperspace_flux_start") { message.alwaysNotifyGNN = true; }
-
-                        // Dispatching the message
-                        DispatchMessage(message);
-
-                        // Notification Launch
-                        string notificationTypeName = GetNotificationTypeName(gnnEventName);
-
-                        // An empty notification type name means the event shows news only, with no
-                        // notification.
-                        if (notificationTypeName != string.Empty)
-                        {
-                            NotificationGNNEvent notificationGnn = new NotificationGNNEvent(notificationLocation, SerializedData<NotificationType>.Get(notificationTypeName), gnnContext);
-
-                            // For all civ
-                            if (message.alwaysNotifyGNN)
-                            {
-                                IEnumerable<Civilization> civs = universe.MajorCivilizations.Cast<Civilization>();
-                                foreach (Civilization civZ in civs)
-                                {
-                                    civZ.AppendNotification(notificationGnn, -2);
-                                }
-                            }
-                            // Star exclusive
-                            else if (targetStar != null)
-                            {
-                                IEnumerable<Civilization> civs = targetStar.GetCivilizations();
-                                foreach (Civilization civ in civs)
-                                {
-                                    civ.AppendNotification(notificationGnn, -2);
-                                }
-                            }
-                            // Only the target civilization and the other civilization are notified
-                            else
-                            {
-                                // The message's target civilization receives it; with no star
-                                // target that is the target civilization.
-                                Civilization targetCivilization = universe.GetCivilizationByID(message.GetTargetCivilizationID());
-                                targetCivilization.AppendNotification(notificationGnn, -2);
-
-                                if (otherCiv != null)
-                                {
-                                    otherCiv.AppendNotification(notificationGnn, -2);
-                                }
-                            }
-                        }
-                    }
-                }
+                    break;
+                case "chance":
+                    chance = int.Parse(entry.Value.ToString());
+                    break;
+                // The YAML key is gnnEventType, while the field is gnnEventTypeName.
+                case "gnnEventType":
+                    gnnEventTypeName = entry.Value.ToString();
+                    break;
             }
         }
 
         /// <summary>
-        /// Only non-server universes dispatch the message and flag it as triggered.
+        /// Deserializes Global Mapping
         /// </summary>
-        private void DispatchMessage(MessageGNNEvent messageGNNEvent)
+        public static void DeSerializeGlobalMapping(Mapping source)
         {
-            if (!universe.IsServer)
+            if (source == null)
             {
-                universe.gnn.triggered = true;
-                universe.DispatchMessage(messageGNNEvent);
-            }
-        }
-
-        private void LaunchNotification(Civilization civilization, NavigationNode contextNode, string notificationTypeName)
-        {
-        }
-
-        /// <summary>
-        /// Swaps in the end name on the final turn when the event announces its end.
-        /// </summary>
-        public virtual void CheckGNNEventName(ref string eventName)
-        {
-            if (this.ttl == 0 && launchEndGNN)
-            {
-                eventName = templateEvent.gnnEventEnd;
-            }
-        }
-    }
-    /// <summary>
-    /// Star event that research at the star's colonies can stop; if turnsToConversion runs out
-    /// first, the event ends as a failure.
-    /// </summary>
-    [GameDataAttribute]
-    public class SupernovaEvent : RandomEventBase
-    {
-        private const string TURNS_TO_CONVERSION = "turnToConversion";
-        private const string COOLDOWN = "cooldown";
-
-        public int rpObtained;
-        public string icon;
-        public string cureName;
-        public int turnsToConversion;
-        public float modifier = 1.0f;
-        public int turnsToApply = 1;
-
-        public SupernovaEvent()
-        {
-        }
-
-        public SupernovaEvent(Universe localUniverse, RandomEvent template, Star star) : base (localUniverse, template, star)
-        {
-            // One more than the cooldown, because ProcessEvent counts it down once before the
-            // first launch check.
-            notificationTTL = RandomEvent.notificationCooldown + 1;
-
-            launchEndGNN = true;
-
-            icon = templateEvent.attributes[CURE_ICON];
-            cureName = templateEvent.attributes[CURE_NAME];
-            turnsToConversion = int.Parse(templateEvent.attributes[TURNS_TO_CONVERSION]);
-        }
-
-        /// <summary>
-        /// Reaching the research needed or running out of turns both set ttl to 1, so this turn is
-        /// the last.
-        /// </summary>
-        public override void ApplyAttributes()
-        {
-            if (rpObtained >= int.Parse(templateEvent.attributes[RESEARCH_POINTS_NEEDED]))
-            {
-                ttl = 1;
+                UnityEngine.Debug.LogError($"Unable to deserialize null mapping");
+                return;
             }
 
-            turnsToConversion--;
-            if (turnsToConversion == 0)
-                ttl = 1;
-
-            turnsToApply--;
-
-            // While running, pushes the next allowed supernova to after this turn plus the
-            // cooldown.
-            if (launched)
+            foreach (MappingEntry entry in source.Entries)
             {
-                universe.supernovaNextTurnAvailable = universe.turn + 1 + int.Parse(templateEvent.attributes[COOLDOWN]);
-            }
-        }
-
-        public override void OnFailed()
-        {
-            targetStar.DoSupernova();
-        }
-
-        public int RemainingPoints { get { return int.Parse(templateEvent.attributes[RESEARCH_POINTS_NEEDED]) - rpObtained; } }
-        /// <summary>
-        /// Integer division runs before Ceiling, so the ceiling adds nothing, and +1 counts the
-        /// current turn. Example: 250 remaining at 100 per turn gives 2 + 1 = 3.
-        /// </summary>
-        public int ETA { get { return Math.Max(1, (int)Math.Ceiling(RemainingPoints / GetTotalResearchPoints()) + 1); } }
-        public float Progress { get { return rpObtained / Utils.ParseFloat(templateEvent.attributes[RESEARCH_POINTS_NEEDED]); } }
-        public float ProjectedProgress { get { return Math.Min(1.0f, (rpObtained + GetTotalResearchPoints()) / Utils.ParseFloat(templateEvent.attributes[RESEARCH_POINTS_NEEDED])); } }
-
-        /// <summary>
-        /// True only before ApplyAttributes has run once.
-        /// </summary>
-        public bool InitialTurn { get { return turnsToApply >= 0; } }
-
-        public float GetTotalResearchPoints()
-        {
-            float total = 0.0f;
-            foreach (Colony colony in targetStar.GetColonies())
-            {
-                total += colony.GetResearchPoints();
-            }
-
-            return total;
-        }
-
-        /// <summary>
-        /// Sets extraData to the remaining points on every call. A progress name is used when the
-        /// cooldown runs out mid-event; on the last turn, failure if time ran out, otherwise
-        /// success.
-        /// </summary>
-        public override void CheckGNNEventName(ref string eventName)
-        {
-            extraData = RemainingPoints.ToString();
-
-            if (launched)
-            {
-                if (notificationTTL == 0 && ttl != 0)
+                switch (((Scalar)entry.Key).Text)
                 {
-                    eventName = templateEvent.gnnEventProgress;
-                }
-                else
-                {
-                    if (ttl <= 0 && launchEndGNN)
-                    {
-                        if (turnsToConversion <= 0)
-                        {
-                            eventName = templateEvent.gnnEventFailure;
-                        }
-                        else
-                        {
-                            eventName = templateEvent.gnnEventSuccess;
-                        }
-                    }
+                    case "cooldown":
+                        cooldown = int.Parse(entry.Value.ToString());
+                        break;
+                    case "notificationCooldown":
+                        notificationCooldown = int.Parse(entry.Value.ToString());
+                        break;
+                    case FROM_TURN:
+                        fromTurn = int.Parse(entry.Value.ToString());
+                        break;
+                    case "initialChance":
+                        initialChance = int.Parse(entry.Value.ToString());
+                        break;
+                    case "chancePerTurn":
+                        chancePerTurn = int.Parse(entry.Value.ToString());
+                        break;
+                    case "positiveEventChance":
+                        positiveEventChance = int.Parse(entry.Value.ToString());
+                        break;
                 }
             }
         }
-    }
 
-    /// <summary>
-    /// Colony event cut short once enough research is gathered; the food output modifier is read
-    /// from the template.
-    /// </summary>
-    [GameDataAttribute]
-    public class PlagueEvent : RandomEventBase
-    {
-        private const string FOOD_OUTPUT_MODIFIER = "foodOutputModifier";
-
-        public int rpObtained;
-        public string icon;
-        public string cureName;
-        public float modifier = 1.0f;
-        public int turnsToApply = 1;
-
-        public PlagueEvent()
-        {
-        }
-
-        public PlagueEvent(Universe localUniverse, RandomEvent template, Civilization civ, Colony colony) : base(localUniverse, template, civ, colony)
-        {
-            modifier = Utils.ParseFloat(templateEvent.attributes[FOOD_OUTPUT_MODIFIER]);
-
-            // One more than the cooldown, for the same reason as the supernova.
-            notificationTTL = RandomEvent.notificationCooldown + 1;
-
-            launchEndGNN = true;
-
-            icon = templateEvent.attributes[CURE_ICON];
-            cureName = templateEvent.attributes[CURE_NAME];
-        }
-
-        public override void ApplyAttributes()
-        {
-            if (rpObtained >= int.Parse(templateEvent.attributes[RESEARCH_POINTS_NEEDED]))
-            {
-                ttl = 1;
-            }
-
-            turnsToApply--;
-        }
-
-        public int RemainingPoints { get { return int.Parse(templateEvent.attributes[RESEARCH_POINTS_NEEDED]) - rpObtained; } }
-        /// <summary>
-        /// Returns 0 when the colony has no research; otherwise the same rounding as the supernova
-        /// ETA applies.
-        /// </summary>
-        public int ETA { get { return targetColony.GetResearchPoints() > 0 ? Math.Max(1, (int)Math.Ceiling(RemainingPoints / targetColony.GetResearchPoints()) + 1) : 0; } }
-        public float Progress { get { return rpObtained / Utils.ParseFloat(templateEvent.attributes[RESEARCH_POINTS_NEEDED]); } }
-        public float ProjectedProgress { get { return Math.Min(1.0f, (rpObtained + targetColony.GetResearchPoints()) / Utils.ParseFloat(templateEvent.attributes[RESEARCH_POINTS_NEEDED])); } }
-
-        public bool InitialTurn { get { return turnsToApply >= 0; } }
+        public static List<string> pastEvents = new List<string>();
 
         /// <summary>
-        /// The end name takes precedence over progress on the last turn, whether or not the end
-        /// announcement flag is set.
+        /// True when any major civilization qualifies, then each global attribute can only narrow
+        /// that result.
         /// </summary>
-        public override void CheckGNNEventName(ref string eventName)
+        public bool RequirementsMet(Universe universe)
         {
-            extraData = RemainingPoints.ToString();
+            bool requirementsMet = false;
 
-            if (launched)
+            // Check if at least one civ meets the requirements
+            foreach (Civilizations.MajorCivilization civ in universe.MajorCivilizations)
             {
-                if (ttl == 0)
-                {
-                    eventName = templateEvent.gnnEventEnd;
-                }
-                else
-                {
-                    if (notificationTTL == 0)
-                    {
-                        eventName = templateEvent.gnnEventProgress;
-                    }
-                }
+                requirementsMet |= RequirementsMet(civ);
             }
+
+            // Check if enough turns has passed
+            if (attributes.ContainsKey(FROM_TURN))
+            {
+                // fromTurn compares with the one-based turn, so a value of 3 allows triggering
+                // once universe.turn reaches 2.
+                requirementsMet &= int.Parse(attributes[FROM_TURN]) <= (universe.turn + 1);
+            }
+
+            // Check if the event can overlap with others of the same nature
+            if (attributes.ContainsKey(OVERLAPPING_ALLOWED))
+            {
+                // When overlapping is not allowed, an active event from the same template blocks a
+                // new one.
+                requirementsMet &= Boolean.Parse(attributes[OVERLAPPING_ALLOWED]) || !universe.activeRandomEvents.Any(e => e.templateEvent.key == this.key);
+            }
+
+            if (key == RandomEvent.SUPERNOVA)
+            {
+                // These four event keys all share the single supernovaNextTurnAvailable gate, so
+                // one of them firing can hold back the others.
+                requirementsMet &= universe.supernovaNextTurnAvailable <= (universe.turn + 1);
+
+            }
+
+            if (key == "randomevent_hyperspace_flux")
+            {
+                requirementsMet &= universe.supernovaNextTurnAvailable <= (universe.turn + 1);
+
+            }
+
+            if (key == "randomevent_time_anomaly")
+            {
+                requirementsMet &= universe.supernovaNextTurnAvailable <= (universe.turn + 1);
+
+            }
+
+            if (key == "randomevent_comet")
+            {
+                requirementsMet &= universe.supernovaNextTurnAvailable <= (universe.turn + 1);
+
+            }
+
+            return requirementsMet;
         }
+
+        /// <summary>
+        /// A civilization qualifies only if at least one of its colonies does; with no colonies
+        /// this is always false, and the civilization checks below can only narrow it.
+        /// </summary>
+        public bool RequirementsMet(Civilizations.Civilization civilization)
+        {
+            bool requirementsMet = false;
+
+            // Check if at least one colony meets the requirements
+            foreach (Settlements.Colony colony in civilization.Colonies)
+            {
+                requirementsMet |= RequirementsMet(colony);
+            }
+
+            // Check if enough fleets are in the civilization
+            if (attributes.ContainsKey(MINIMUM_FLEETS_NEEDED))
+            {
+                requirementsMet &= civilization.fleets.Count >= int.Parse(attributes[MINIMUM_FLEETS_NEEDED]);
+            }
+
+            // Check if the civilization has enought relationships
+            if (attributes.ContainsKey("minimumRelationshipNeeded"))
+            {
+                requirementsMet &= civilization.GetKnownMajorCivilizationsAliveOnly().Count >= int.Parse(attributes["minimumRelationshipNeeded"]);
+            }
+
+            if (key == RandomEvent.SCIENCE)
+            {
+                // Requires active research that is not a future tech.
+                requirementsMet &= (civilization.research.CurrentResearch != null) && !civilization.research.CurrentResearch.isFutureTech;
+            }
+
+            return requirementsMet;
+
+        }
+
+        /// <summary>
+        /// Starts true, so a template with none of these attributes accepts every colony.
+        /// </summary>
+        public bool RequirementsMet(Settlements.Colony colony)
+        {
+            bool requirementsMet = true;
+
+            // Check if the colony still has room to grow
+            if (key == RandomEvent.POPULATION)
+            {
+                requirementsMet &= colony.Population < colony.MaxPopulation;
+            }
+
+            // Check if the colony has enough population relative to its maximum
+            if (attributes.ContainsKey(POPULATION_PERCENTAGE))
+            {
+                // The percentage is a fraction of maximum: 0.5 with MaxPopulation 10 needs
+                // Population of at least 5.
+                requirementsMet &= colony.Population >= (colony.MaxPopulation * Utils.ParseFloat(attributes[POPULATION_PERCENTAGE]));
+            }
+
+            // Check if the colony has enough Buildings
+            if (attributes.ContainsKey(MINIMUM_BUILDINGS_NEEDED))
+            {
+                requirementsMet &= colony.GetStructures().Count >= int.Parse(attributes[MINIMUM_BUILDINGS_NEEDED]);
+            }
+
+            // Check if the colony has enough Population
+            if (attributes.ContainsKey(MINIMUM_POPULATION_NEEDED))
+            {
+                requirementsMet &= colony.Population >= int.Parse(attributes[MINIMUM_POPULATION_NEEDED]);
+            }
+
+            if (key == RandomEvent.MINERAL_FIND)
+            {
+                // Assumes the colony sits on a Planet; any other placement throws a null reference
+                // here.
+                requirementsMet &= (colony.Placement as Planet).MineralRichness.key != "planetmineralrichness_ultra_rich";
+            }
+
+            if (key == RandomEvent.MINERAL_LOSE)
+            {
+                requirementsMet &= (colony.Placement as Planet).MineralRichness.key != "planetmineralrichness_ultra_poor";
+            }
+
+            return requirementsMet;
+        }
+
+        
     }
 }
