@@ -1003,16 +1003,16 @@ public class DravazaLogin : MonoBehaviour
 
     private void OnDeterminatePreferredRealmSuccess(UnityEngine.WWW www, Action<JObject> success, Action<UnityEngine.WWW, HTTPResponseError[]> failure)
     {
-        JObject obj = JObject.Parse(www.text);
+        JObject realmResponse = JObject.Parse(www.text);
 
-        string country = (string)obj["country"];
-        string realm = (string)obj["realm"];
+        string country = (string)realmResponse["country"];
+        string realm = (string)realmResponse["realm"];
 
         SavePreferredUserRealm(realm, country);
 
         if (success != null)
         {
-            success(obj);
+            success(realmResponse);
         }
     }
 
@@ -1331,16 +1331,16 @@ public class DravazaLogin : MonoBehaviour
                     }
                     else
                     {
-                        UnityEngine.Object obj = null;
+                        UnityEngine.Object captchaImage = null;
 
                         System.Type type = typeof(T);
 
                         if (type == typeof(Texture2D))
                         {
-                            obj = _www.texture;
+                            captchaImage = _www.texture;
                         }
 
-                        requestSuccess(obj as T);
+                        requestSuccess(captchaImage as T);
                     }
                 };
 
