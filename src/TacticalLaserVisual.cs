@@ -64,12 +64,12 @@ public class TacticalLaserVisual : TacticalProjectileVisual
                 Vector3 frontendImpactDir = this.frontendImpactDir;
                 // The head advances this frame by maxVelocity * deltaTime along the direction of
                 // the frontend impact.
-                Vector3 vector3 = frontendImpactDir * this.Laser.maxVelocity * Time.deltaTime;
+                Vector3 frameStep = frontendImpactDir * this.Laser.maxVelocity * Time.deltaTime;
                 if (!this.frontendImpactHit.HasValue)
                 {
                     // The impact point is raycast only once. If nothing is hit, the impact plays
                     // immediately at the head, facing back along the travel direction.
-                    RaycastHit impactHit = this.GetImpactHit(this.end_0, vector3, true);
+                    RaycastHit impactHit = this.GetImpactHit(this.end_0, frameStep, true);
                     if (impactHit.IsHit())
                     {
                         this.frontendImpactHit = new RaycastHit?(impactHit);
@@ -98,7 +98,7 @@ public class TacticalLaserVisual : TacticalProjectileVisual
                 {
                     this.travelingEffect.transform.rotation = Quaternion.LookRotation(vector) * Quaternion.Euler(0f, -90f, 0f);
                 }
-                this.end_0 = Vector3.MoveTowards(this.end_0, previousHity, vector3.magnitude);
+                this.end_0 = Vector3.MoveTowards(this.end_0, previousHity, frameStep.magnitude);
                 this.end_1 = this.end_0 - frontendImpactDir * this.currentBeamLength;
             }
             else

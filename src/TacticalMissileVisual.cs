@@ -66,10 +66,10 @@ public class TacticalMissileVisual : TacticalProjectileVisual
         }
         else if (!this.frontendImpacted)
         {
-            Vector3 vector3_1 = Utils.Vec3ToVector3(this.Missile.velocity) * Time.deltaTime;
+            Vector3 frameStep = Utils.Vec3ToVector3(this.Missile.velocity) * Time.deltaTime;
             if (!this.frontendImpactHit.HasValue)
             {
-                RaycastHit? imp = this.GetImpactHit(this.travelingEffect.transform.position, vector3_1, true);
+                RaycastHit? imp = this.GetImpactHit(this.travelingEffect.transform.position, frameStep, true);
                 // The hit is checked with IsHit, because a miss still comes back as a value.
                 if (imp.Value.IsHit())
                 {
@@ -79,7 +79,7 @@ public class TacticalMissileVisual : TacticalProjectileVisual
                 {
                     RaycastHit raycastHit = new RaycastHit();
                     raycastHit.point = this.travelingEffect.transform.position;
-                    raycastHit.normal = -vector3_1.normalized;
+                    raycastHit.normal = -frameStep.normalized;
                     this.OnFrontendImpacted(raycastHit);
                     return;
                 }
@@ -92,14 +92,14 @@ public class TacticalMissileVisual : TacticalProjectileVisual
                 this.OnFrontendImpacted(this.frontendImpactHit.Value);
                 return;
             }
-            Vector3 vector3_2 = point - this.travelingEffect.transform.position;
-            if (vector3_2.magnitude > 0.01f)
+            Vector3 toTarget = point - this.travelingEffect.transform.position;
+            if (toTarget.magnitude > 0.01f)
             {
-                this.travelingEffect.transform.rotation = Quaternion.LookRotation(vector3_2) * Quaternion.Euler(0f, -90f, 0f);
+                this.travelingEffect.transform.rotation = Quaternion.LookRotation(toTarget) * Quaternion.Euler(0f, -90f, 0f);
             }
             // pos follows the target at the missile's backend speed. The wobble is added on top
             // afterward.
-            this.pos = Vector3.MoveTowards(this.pos, point, vector3_1.magnitude);
+            this.pos = Vector3.MoveTowards(this.pos, point, frameStep.magnitude);
         }
         if (!this.frontendImpacted)
         {
@@ -107,25 +107,25 @@ public class TacticalMissileVisual : TacticalProjectileVisual
             // noise curves.
             this.distanceTraveled += (this.GetPosition() - this.lastPos).magnitude;
             this.lastPos = this.GetPosition();
-            float num1 = (this.travelingEffect.transform.position - this.GetTargetPosition()).magnitude;
-            Vector3 vector3_3 = Vector3.zero;
+            float distanceToTarget = (this.travelingEffect.transform.position - this.GetTargetPosition()).magnitude;
+            Vector3 noiseOffset = Vector3.zero;
             if (this.noises != null)
             {
                 for (int index = 0; index < this.noises.Length; ++index)
                 {
                     if (this.noises[index] != null)
                     {
-                        vector3_3 += this.noises[index].Evaluate(this.distanceTraveled);
+                        noiseOffset += this.noises[index].Evaluate(this.distanceTraveled);
                     }
                 }
             }
             // The wobble fades to zero at launch and near the target, reaching full strength only
             // beyond noiseProximityReduction from both. For example, with the default of 2 and 1
             // unit left, the factor is 0.5.
-            Vector3 vector3_4 = vector3_3 * Mathf.Min(1f, Mathf.Min(this.distanceTraveled / this.noiseProximityReduction, num1 / this.noiseProximityReduction));
+            Vector3 wobbleOffset = noiseOffset * Mathf.Min(1f, Mathf.Min(this.distanceTraveled / this.noiseProximityReduction, distanceToTarget / this.noiseProximityReduction));
             // The offset is rotated into the missile frame. The extra 90 degrees undoes the -90
             // offset that was applied when the effect was aimed.
-            this.travelingEffect.transform.position = this.pos + this.travelingEffect.transform.rotation * Quaternion.Euler(0f, 90f, 0f) * vector3_4;
+            this.travelingEffect.transform.position = this.pos + this.travelingEffect.transform.rotation * Quaternion.Euler(0f, 90f, 0f) * wobbleOffset;
         }
         else if (this.lineRendererMaterial != null)
         {
@@ -193,11 +193,11 @@ public class TacticalMissileVisual : TacticalProjectileVisual
         {
             // The noise curves span twice the launch distance to the target, so the wobble pattern
             // covers the whole flight.
-            float num = Utils.Vec3ToVector3(this.Missile.target.position - this.Missile.position).magnitude * 2f;
+            float noiseSpan = Utils.Vec3ToVector3(this.Missile.target.position - this.Missile.position).magnitude * 2f;
             this.noises = new CurveXYZ[this.noise.Length];
             for (int index = 0; index < this.noises.Length; ++index)
             {
-                this.noises[index] = new CurveXYZ(this.noise[index], num);
+                this.noises[index] = new CurveXYZ(this.noise[index], noiseSpan);
             }
         }
     }

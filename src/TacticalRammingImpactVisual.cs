@@ -52,10 +52,10 @@ public class TacticalRammingImpactVisual : TacticalProjectileVisual
                 original = this.impactBig;
             }
 
-            Vector3 vector3 = this.GetTargetPosition() - owner.transform.position;
+            Vector3 toTarget = this.GetTargetPosition() - owner.transform.position;
             // This is the midpoint. For example, with the ship at 0 and the target 10 units ahead,
             // the impact spawns 5 units ahead.
-            Vector3 position = owner.transform.position +  vector3.normalized * vector3.magnitude / 2f;
+            Vector3 position = owner.transform.position +  toTarget.normalized * toTarget.magnitude / 2f;
             Quaternion rotation = Quaternion.LookRotation(this.GetTargetPosition() - owner.transform.position);
             GameObject.Instantiate(original, position, rotation);
             this.OnFrontendImpacted(new RaycastHit());
