@@ -49,26 +49,26 @@ public class FlareFader : MonoBehaviour
 			return;
 		}
 		// maxDistance must be above minDistance; if they are equal, time below becomes NaN.
-		float num = this.maxDistance - this.minDistance;
+		float fadeRange = this.maxDistance - this.minDistance;
 		Vector3 vector = this.cam.transform.position - base.transform.position;
-		float num2 = vector.magnitude;
+		float distance = vector.magnitude;
 		if (this.useVerticalDist)
 		{
 			// Height difference only. It is negative when the camera is below, and then clamps to
 			// 0 below.
-			num2 = this.cam.transform.position.y - base.transform.position.y;
+			distance = this.cam.transform.position.y - base.transform.position.y;
 		}
-		num2 -= this.minDistance;
-		if (num2 < 0f)
+		distance -= this.minDistance;
+		if (distance < 0f)
 		{
-			num2 = 0f;
+			distance = 0f;
 		}
-		if (num2 > num)
+		if (distance > fadeRange)
 		{
-			num2 = num;
+			distance = fadeRange;
 		}
 		// Near is 1 and far is 0. With min 1, max 20 and distance 10.5, time = 1 − 9.5/19 = 0.5.
-		float time = 1f - num2 / num;
+		float time = 1f - distance / fadeRange;
 		// The default curve maps time t to 1 − t, so near gives d = 0 (original colour) and far
 		// gives d = 1 (fadeToColor).
 		float d = this.fadeCurve.Evaluate(time);

@@ -233,14 +233,14 @@ public class RadarZone : MonoBehaviour, IMessageReceiver
 
 			// then add it to the pile of clips that Clipper will deal with in RefreshRadarZones
 			radarGraphicsPath.Flatten(new Matrix(), setup.radarBorderPrecision);
-			List<IntPoint> list1 = new List<IntPoint>(radarGraphicsPath.PathPoints.Length);      // turned all the points nice and neat like a line againts a pen.
+			List<IntPoint> clipPoints = new List<IntPoint>(radarGraphicsPath.PathPoints.Length);      // turned all the points nice and neat like a line againts a pen.
 			foreach (var point in radarGraphicsPath.PathPoints)
 			{
 				// for some reason, we need to multiply those two units by the precision value otherwise
 				// it won't work.
-				list1.Add(new IntPoint((int)(point.X * CONVERT_PRECISION), (int)(point.Y * CONVERT_PRECISION)));
+				clipPoints.Add(new IntPoint((int)(point.X * CONVERT_PRECISION), (int)(point.Y * CONVERT_PRECISION)));
 			}
-			this.clips.Add(list1);		// track them down
+			this.clips.Add(clipPoints);		// track them down
 		}
 
 		// The visibility grid always gets the ping, even when outlines are disabled.
