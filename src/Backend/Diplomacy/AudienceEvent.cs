@@ -514,9 +514,9 @@ namespace Backend.Diplomacy
 
         public AudienceEventType[] TypesToArray()
         {
-            var array = new AudienceEventType[this.audienceEvenTypes.Values.Count];
-            this.audienceEvenTypes.Values.CopyTo(array, 0);
-            return array;
+            var eventTypes = new AudienceEventType[this.audienceEvenTypes.Values.Count];
+            this.audienceEvenTypes.Values.CopyTo(eventTypes, 0);
+            return eventTypes;
         }
 
         public Dictionary <string, AudienceEventType> GetTypes ()

@@ -56,9 +56,9 @@ namespace Backend.Fleets
         private Vec3 ParseVec3(string value)
         {
             // Needs at least three comma-separated parts; extra parts are ignored and fewer throw.
-            string[] vector3 = value.Split(',');
-            return new Vec3(Utils.ParseFloat(vector3[0]), Utils.ParseFloat(vector3[1]),
-                Utils.ParseFloat(vector3[2]));
+            string[] parts = value.Split(',');
+            return new Vec3(Utils.ParseFloat(parts[0]), Utils.ParseFloat(parts[1]),
+                Utils.ParseFloat(parts[2]));
         }
     }
 }
