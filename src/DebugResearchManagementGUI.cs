@@ -14,8 +14,8 @@ public class DebugResearchManagementGUI : MonoBehaviour
         {
             if (_instance == null)
             {
-                GameObject obj = new GameObject();
-                _instance = obj.AddComponent<DebugResearchManagementGUI>();
+                GameObject holder = new GameObject();
+                _instance = holder.AddComponent<DebugResearchManagementGUI>();
             }
             return _instance;
         }

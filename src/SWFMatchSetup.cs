@@ -1185,15 +1185,15 @@ public class SWFMatchSetup : SWFMovie
     /// </summary>
     public void RandomizeSeed()
     {
-        int num = Mathf.RoundToInt(UnityEngine.Random.value * 65535.0f);
+        int randomSeed = Mathf.RoundToInt(UnityEngine.Random.value * 65535.0f);
         bool bResend = false;
-        if (num != Client.Config.galaxySeed)
+        if (randomSeed != Client.Config.galaxySeed)
         {
             bResend = true;
-            Client.Config.galaxySeed = num;
+            Client.Config.galaxySeed = randomSeed;
         }
 
-        CallSWFMethod("FillRandomizedSeed", new object[] { num.ToString() });
+        CallSWFMethod("FillRandomizedSeed", new object[] { randomSeed.ToString() });
         if (bResend && Client.Get().IsHost())
         {
             SendConfig();
