@@ -260,8 +260,8 @@ public class TooltipGenerator
 	private TooltipData GetTooltipBeamAttack(Backend.Fleets.ShipBlueprint blueprint = null)
 	{
 		TooltipData tooltipData = new TooltipData();
-		float single = blueprint.GetEnergyWeaponChanceToHit(blueprint.GetBeamAttack(), Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_DEFENSE) * 100;
-		tooltipData.PushLine(StringEnrichment.Format(StringEnrichment.Get().GetLoc("BEAM_ATT"), (int)single, Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_DEFENSE), string.Empty);
+		float chanceToHit = blueprint.GetEnergyWeaponChanceToHit(blueprint.GetBeamAttack(), Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_DEFENSE) * 100;
+		tooltipData.PushLine(StringEnrichment.Format(StringEnrichment.Get().GetLoc("BEAM_ATT"), (int)chanceToHit, Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_DEFENSE), string.Empty);
 		return tooltipData;
 	}
 
@@ -419,9 +419,9 @@ public class TooltipGenerator
 		object[] lValue = new object[] { "<b>", StringEnrichment.Get().ToFlashColored(Localization.Format("FE_COLONY_WIDGET_TITLE", localizatedDemonyms.ToArray()), context.Owner.race.color).ToUpper(), "</b>" };
 		tooltipData.PushLine(string.Concat(lValue), string.Empty);
 		// Compares by reference (Civilization has no == overload), so only the exact same
-		// civilization instance counts as the local owner. This flag gates the lines that should
+		// civilization instance counts as the local owner. This isLocalOwner flag gates the lines that should
 		// be visible only to the owner.
-		bool flag = Backend.Core.Client.GetLocalPlayerCivilization() == context.Owner;
+		bool isLocalOwner = Backend.Core.Client.GetLocalPlayerCivilization() == context.Owner;
 		if (context.HasCapitol())
 		{
 			object[] flashIcon = new object[] { StringEnrichment.Get().ToFlashIcon("empire_capitol"), " ", Localization.Get().GetText("COLONY_STRUCTURE_CAPITOL_NAME") };
@@ -456,7 +456,7 @@ public class TooltipGenerator
 			object[] flashIcon3 = new object[] { StringEnrichment.Get().ToFlashIcon("blockade"), " ", Localization.Get().GetText("TOOLTIP_COLONY_MORALE_BLOCKADED") };
 			tooltipData.PushLine(string.Concat(flashIcon3), string.Empty);
 		}
-		if (flag && context.RequiresGravityGenerators())
+		if (isLocalOwner && context.RequiresGravityGenerators())
 		{
 			// The planet's gravity level name is used directly as a localization key. The as-cast
 			// assumes the placement is a Planet; any other placement type gives null and throws
@@ -466,18 +466,18 @@ public class TooltipGenerator
 		}
 		// A float compared exactly with zero: any event bonus, positive or negative, shows the
 		// line.
-		if (flag && context.GetPopulationGrowthMultiplierBonusFromEvents() != 0)
+		if (isLocalOwner && context.GetPopulationGrowthMultiplierBonusFromEvents() != 0)
 		{
 			tooltipData.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon("population_growth"), " ", Localization.Get().GetText("PERK_CATEGORY_POPULATION_GROWTH") }), string.Empty);
 		}
-		if (flag && context.GetPopulationGrowthETA() < 0)
+		if (isLocalOwner && context.GetPopulationGrowthETA() < 0)
 		{
 			object[] flashIcon4 = new object[] { StringEnrichment.Get().ToFlashIcon("starvation"), " ", Localization.Get().GetText("FE_PLANET_POPULATION_STARVING") };
 			tooltipData.PushLine(string.Concat(flashIcon4), string.Empty);
 		}
 		// A plague modifier of exactly 1 means no plague. Any other value, even one above 1, shows
 		// the plague line.
-		if (flag && context.GetPlagueModifier() != 1)
+		if (isLocalOwner && context.GetPlagueModifier() != 1)
 		{
 			tooltipData.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon("plague"), " ", Localization.Get().GetText("FE_PLAGUE") }), string.Empty);
 		}
@@ -523,11 +523,11 @@ public class TooltipGenerator
 	/// </summary>
 	private TooltipDataBase GetTooltipCitizenOutput(Backend.Settlements.Colony context, object[] parameters)
 	{
-		int num = int.Parse((string)parameters[0]);
-		int num1 = int.Parse((string)parameters[1]);
+		int squareType = int.Parse((string)parameters[0]);
+		int squareIndex = int.Parse((string)parameters[1]);
 		// Note the argument order: the index comes first, then the type. That is the reverse of
 		// the order in parameters.
-		Backend.Galaxy.ProductionSquare square = context.ColonizedPlanet.productionGrid.GetSquare(num1, (Backend.Galaxy.ProductionSquare.SquareType)num);
+		Backend.Galaxy.ProductionSquare square = context.ColonizedPlanet.productionGrid.GetSquare(squareIndex, (Backend.Galaxy.ProductionSquare.SquareType)squareType);
 		Backend.Settlements.Citizen occupant = square.Occupant;
 		if (occupant == null)
 		{
@@ -538,13 +538,13 @@ public class TooltipGenerator
 		}
 		// Two separate members: lowercase output is the int base shown as "tile output",
 		// capitalised Output is the float used for the final line.
-		int num2 = square.output;
+		int tileOutput = square.output;
 		float output = square.Output;
 		TooltipData tooltipData = new TooltipData();
 		tooltipData.PushLine(StringEnrichment.Get().GetLoc("CITIZEN_OUTPUT_DESCRIPTION"), string.Empty);
 		tooltipData.PushTab();
-		tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_TILE_OUTPUT"), num2.ToString());
-		float single = 0f;
+		tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_TILE_OUTPUT"), tileOutput.ToString());
+		float perkDelta = 0f;
 		if (context.universe.allowPerks)
 		{
 			string empty = string.Empty;
@@ -570,34 +570,34 @@ public class TooltipGenerator
 			}
 			// Perk delta is base × (1 + perk) − base, which is base × perk. For example, a base of
 			// 4 with a perk of 0.25 gives +1.
-			single = (num2 * (1f + (float)occupant.Race.GetRacialPerkValue(empty))) - num2;
-			if (single != 0)
+			perkDelta = (tileOutput * (1f + (float)occupant.Race.GetRacialPerkValue(empty))) - tileOutput;
+			if (perkDelta != 0)
 			{
-				tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_PERK_MODIFIER"), StringEnrichment.Get().StrColor((single > 0 ? "+" : string.Empty) + single, (single < 0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.NONE)));
+				tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_PERK_MODIFIER"), StringEnrichment.Get().StrColor((perkDelta > 0 ? "+" : string.Empty) + perkDelta, (perkDelta < 0 ? StringEnrichment.ColorKey.NEGATIVE : StringEnrichment.ColorKey.NONE)));
 			}
 		}
 		// Base plus perk delta. The gravity, assimilation and strike deltas below are all taken
 		// from this value.
-		float single1 = num2 + single;
+		float perkAdjustedOutput = tileOutput + perkDelta;
 		if (occupant.GetGravityModifier() != 1)
 		{
 			// The gravity loss is shown as a negative number. For example, 5 with a gravity
 			// modifier of 0.8 gives -(5 - 4) = -1.
-			float gravityModifier = -(single1 - (single1 * occupant.GetGravityModifier()));
+			float gravityModifier = -(perkAdjustedOutput - (perkAdjustedOutput * occupant.GetGravityModifier()));
 			tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_GRAVITY_EFFECT"), StringEnrichment.Get().StrColor(gravityModifier.ToString(), StringEnrichment.ColorKey.NEGATIVE));
 		}
 		if (occupant.GetLoyaltyModifier() != 1)
 		{
 			// The assimilation loss is measured after gravity has been applied. For example, 5
 			// with gravity 0.8 and loyalty 0.5 gives -(4 - 2) = -2.
-			float gravityModifier1 = -((single1 * occupant.GetGravityModifier()) - ((single1 * occupant.GetGravityModifier()) * occupant.GetLoyaltyModifier()));
+			float gravityModifier1 = -((perkAdjustedOutput * occupant.GetGravityModifier()) - ((perkAdjustedOutput * occupant.GetGravityModifier()) * occupant.GetLoyaltyModifier()));
 			tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_ASSIMILATION_EFFECT"), StringEnrichment.Get().StrColor(gravityModifier1.ToString(), StringEnrichment.ColorKey.NEGATIVE));
 		}
 		if (occupant.GetStrikeModifier() != 1)
 		{
 			// The strike loss is taken from the value before gravity, not chained after the other
 			// two modifiers.
-			float strikeModifier = -(single1 - (single1 * occupant.GetStrikeModifier()));
+			float strikeModifier = -(perkAdjustedOutput - (perkAdjustedOutput * occupant.GetStrikeModifier()));
 			tooltipData.PushLine(StringEnrichment.Get().GetLoc("FE_ON_STRIKE_EFFECT"), StringEnrichment.Get().StrColor(strikeModifier.ToString(), StringEnrichment.ColorKey.NEGATIVE));
 			// A strike sets the displayed final output to zero, whatever the other lines add up
 			// to.
@@ -628,11 +628,11 @@ public class TooltipGenerator
 		tooltipData.PushTab();
 		// Structures with a non-zero colony security bonus, sorted ascending, so the smallest
 		// bonuses are listed first. Negative bonuses would still be shown with a "+" prefix.
-		Backend.Settlements.ColonyStructureType[] array = context.structures.Where<Backend.Settlements.ColonyStructureType>((Backend.Settlements.ColonyStructureType structure) => structure.SecurityBonus != 0).OrderBy<Backend.Settlements.ColonyStructureType, float>((Backend.Settlements.ColonyStructureType structure) => structure.SecurityBonus).ToArray<Backend.Settlements.ColonyStructureType>();
-		for (int i = 0; i < array.Length; i++)
+		Backend.Settlements.ColonyStructureType[] securityStructures = context.structures.Where<Backend.Settlements.ColonyStructureType>((Backend.Settlements.ColonyStructureType structure) => structure.SecurityBonus != 0).OrderBy<Backend.Settlements.ColonyStructureType, float>((Backend.Settlements.ColonyStructureType structure) => structure.SecurityBonus).ToArray<Backend.Settlements.ColonyStructureType>();
+		for (int i = 0; i < securityStructures.Length; i++)
 		{
-			tooltipData.PushFullLine(array[i].GetName(), string.Empty, string.Concat("+", (array[i].SecurityBonus * 100), "%"));
-			bASESECURITYRATING = bASESECURITYRATING + array[i].SecurityBonus;
+			tooltipData.PushFullLine(securityStructures[i].GetName(), string.Empty, string.Concat("+", (securityStructures[i].SecurityBonus * 100), "%"));
+			bASESECURITYRATING = bASESECURITYRATING + securityStructures[i].SecurityBonus;
 		}
 		System.Collections.Generic.List<Backend.Settlements.ColonyStructureType> colonyStructureTypes = new System.Collections.Generic.List<Backend.Settlements.ColonyStructureType>();
 		// Every colony of this owner in the star is included, this colony too. One structure type
@@ -644,11 +644,11 @@ public class TooltipGenerator
 				where m.systemSecurityBonus != 0
 				select m);
 		}
-		array = colonyStructureTypes.ToArray();
-		for (int j = 0; j < array.Length; j++)
+		securityStructures = colonyStructureTypes.ToArray();
+		for (int j = 0; j < securityStructures.Length; j++)
 		{
-			tooltipData.PushFullLine(array[j].GetName(), string.Empty, string.Concat("+", (array[j].systemSecurityBonus * 100), "%"));
-			bASESECURITYRATING = bASESECURITYRATING + array[j].systemSecurityBonus;
+			tooltipData.PushFullLine(securityStructures[j].GetName(), string.Empty, string.Concat("+", (securityStructures[j].systemSecurityBonus * 100), "%"));
+			bASESECURITYRATING = bASESECURITYRATING + securityStructures[j].systemSecurityBonus;
 		}
 		// Assumes the owner is a MajorCivilization; any other owner type gives null here and
 		// throws.
@@ -663,38 +663,38 @@ public class TooltipGenerator
 		// The level is 0 for exactly zero, then 1 below 0.2, 2 below 0.4, 3 below 0.6, 4 below
 		// 0.8, and 5 at 0.8 and above. A negative non-zero rating falls under 0.2 and gets level
 		// 1.
-		int num = 0;
+		int securityLevel = 0;
 		float securityRating = context.GetSecurityRating();
 		if (securityRating == 0)
 		{
-			num = 0;
+			securityLevel = 0;
 		}
 		else if (securityRating < 0.2f)
 		{
-			num = 1;
+			securityLevel = 1;
 		}
 		else if (securityRating < 0.4f)
 		{
-			num = 2;
+			securityLevel = 2;
 		}
 		else if (securityRating < 0.6f)
 		{
-			num = 3;
+			securityLevel = 3;
 		}
 		else if (securityRating >= 0.8f)
 		{
-			num = 5;
+			securityLevel = 5;
 		}
 		else
 		{
-			num = 4;
+			securityLevel = 4;
 		}
 		// The value is scaled to percent and rounded to two decimals, then shown with no decimals.
 		// For example, 0.456 becomes 45.6, which shows as "46".
 		securityRating = (float)System.Math.Round((double)(securityRating * 100), 2);
 		// The raw key string is passed in for colouring and is not localized first.
 		string colored = StringEnrichment.Get().ToFlashColored("FE_TOTAL_SECURITY_BONUS", "color_security");
-		string colored1 = StringEnrichment.Get().ToFlashColored(string.Concat(new object[] { (securityRating >= 0 ? "+" : string.Empty), securityRating.ToString("0"), "% (", Localization.Get().GetText("UPPER:FE_LEVEL"), " ", num, ")" }), "color_security");
+		string colored1 = StringEnrichment.Get().ToFlashColored(string.Concat(new object[] { (securityRating >= 0 ? "+" : string.Empty), securityRating.ToString("0"), "% (", Localization.Get().GetText("UPPER:FE_LEVEL"), " ", securityLevel, ")" }), "color_security");
 		tooltipData.PushFullLine(colored, string.Empty, colored1);
 		return tooltipData;
 	}
@@ -716,7 +716,7 @@ public class TooltipGenerator
 		string empty = string.Empty;
 		string str = string.Empty;
 		float one = 0f;
-		float single = 0f;
+		float populationPollution = 0f;
 		float pollutionControl = 0f;
 		// While terraforming, every generation term stays zero, so both the generation block and
 		// its contribution to the totals disappear.
@@ -728,16 +728,16 @@ public class TooltipGenerator
 			tooltipDatum.PushFullLine(Localization.Get().GetText("INDUSTRIAL_POLLUTION"), string.Empty, one.ToString("0.##"));
 			// This is computed even when the rate is zero, and then simply comes out as zero. The
 			// check below only hides the line.
-			single = context.Population * Backend.Settlements.Colony.CITIZEN_POLLUTION_RATE * context.GetPollutionMultiplierReduction();
+			populationPollution = context.Population * Backend.Settlements.Colony.CITIZEN_POLLUTION_RATE * context.GetPollutionMultiplierReduction();
 			if (Backend.Settlements.Colony.CITIZEN_POLLUTION_RATE != 0)
 			{
-				tooltipDatum.PushFullLine(Localization.Get().GetText("POPULATION_POLLUTION"), string.Empty, single.ToString("0.##"));
+				tooltipDatum.PushFullLine(Localization.Get().GetText("POPULATION_POLLUTION"), string.Empty, populationPollution.ToString("0.##"));
 			}
 			// The perk term is the generated pollution times (control − 1). A control above 1 adds
 			// pollution and is listed here under generation. A control below 1 removes pollution
 			// and is listed under cleanup instead. For example, a generated 3 with control 0.8
 			// gives -0.6.
-			pollutionControl = (single + one) * (owner.GetPollutionControl() - 1f);
+			pollutionControl = (populationPollution + one) * (owner.GetPollutionControl() - 1f);
 			if (pollutionControl > 0)
 			{
 				tooltipDatum.PushFullLine(Localization.Get().GetText("FE_PERK_MODIFIER"), string.Empty, pollutionControl.ToString("0.##"));
@@ -746,8 +746,8 @@ public class TooltipGenerator
 			StringEnrichment stringEnrichment = StringEnrichment.Get();
 			// Generation subtotal: a negative perk term is left out here and is counted in the
 			// cleanup subtotal instead.
-			float single1 = one + (single + ((pollutionControl > 0 ? pollutionControl : 0)));
-			str = stringEnrichment.StrColor(single1.ToString("0.##"), StringEnrichment.ColorKey.POLLUTION);
+			float generationSubtotal = one + (populationPollution + ((pollutionControl > 0 ? pollutionControl : 0)));
+			str = stringEnrichment.StrColor(generationSubtotal.ToString("0.##"), StringEnrichment.ColorKey.POLLUTION);
 			tooltipDatum.PushLine(empty, str);
 			tooltipDatum.PushEmptyLine();
 			// PopTab is called only inside this branch, so a terraforming colony never pushed the
@@ -757,64 +757,64 @@ public class TooltipGenerator
 		tooltipDatum.PushLine(Localization.Get().GetText("POLLUTION_CLEANUP_TITLE"), string.Empty);
 		tooltipDatum.PushTab();
 		// The planet's absorption is negated, so cleanup amounts are shown as negative numbers.
-		float num = -(float)context.ColonizedPlanet.GetPollutionAbsorption();
+		float planetCleanup = -(float)context.ColonizedPlanet.GetPollutionAbsorption();
 		if (pollutionControl < 0)
 		{
 			tooltipDatum.PushFullLine(Localization.Get().GetText("FE_PERK_MODIFIER"), string.Empty, pollutionControl.ToString("0.##"));
 		}
-		tooltipDatum.PushFullLine(Localization.Get().GetText("PLANET_CLEANUP"), string.Empty, num.ToString("0.##"));
+		tooltipDatum.PushFullLine(Localization.Get().GetText("PLANET_CLEANUP"), string.Empty, planetCleanup.ToString("0.##"));
 		float structuresCleanupPollution = 0f;
-		Backend.Settlements.ColonyStructureType[] array = context.structures.Where<Backend.Settlements.ColonyStructureType>((Backend.Settlements.ColonyStructureType building) => building.pollutionCleaningRate != 0).ToArray<Backend.Settlements.ColonyStructureType>();
-		for (int i = 0; i < array.Length; i++)
+		Backend.Settlements.ColonyStructureType[] cleaningStructures = context.structures.Where<Backend.Settlements.ColonyStructureType>((Backend.Settlements.ColonyStructureType building) => building.pollutionCleaningRate != 0).ToArray<Backend.Settlements.ColonyStructureType>();
+		for (int i = 0; i < cleaningStructures.Length; i++)
 		{
-			Backend.Settlements.ColonyStructureType colonyStructureType = array[i];
+			Backend.Settlements.ColonyStructureType colonyStructureType = cleaningStructures[i];
 			tooltipDatum.PushFullLine(colonyStructureType.GetName(), string.Empty, (-colonyStructureType.pollutionCleaningRate).ToString("0.##"));
 			structuresCleanupPollution = structuresCleanupPollution - colonyStructureType.pollutionCleaningRate;
 		}
-		float single2 = 0f;
+		float industrialCleanup = 0f;
 		if (context.IsCleaningPollution())
 		{
 			// Industrial cleanup is shown as a positive number, even though it sits in the cleanup
 			// block among negative entries. It also adds positively to the cleanup subtotal and
 			// the net value.
-			single2 = context.GetLocalProductionPoints() * Backend.Settlements.Colony.CLEANUP_RATE;
-			tooltipDatum.PushFullLine(Localization.Get().GetText("INDUSTRIAL_POLLUTION"), string.Empty, single2.ToString("0.##"));
+			industrialCleanup = context.GetLocalProductionPoints() * Backend.Settlements.Colony.CLEANUP_RATE;
+			tooltipDatum.PushFullLine(Localization.Get().GetText("INDUSTRIAL_POLLUTION"), string.Empty, industrialCleanup.ToString("0.##"));
 		}
 		// Auto cleanup is stored as a positive amount and negated here. The line appears only when
 		// the stored amount is positive.
-		float single3 = -context.autoCleanupPollution;
-		if (single3 < 0)
+		float autoCleanup = -context.autoCleanupPollution;
+		if (autoCleanup < 0)
 		{
-			tooltipDatum.PushFullLine(Localization.Get().GetText("FE_AUTO_CLEANUP"), string.Empty, single3.ToString("0.##"));
+			tooltipDatum.PushFullLine(Localization.Get().GetText("FE_AUTO_CLEANUP"), string.Empty, autoCleanup.ToString("0.##"));
 		}
-		float num1 = 0f;
+		float leaderCleanup = 0f;
 		if (context.HasLeaderBonus(Backend.Leaders.LeaderBonus.TYPE_COLONY_POLLUTION_CLEANUP))
 		{
-			num1 = -context.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_POLLUTION_CLEANUP, 0);
-			tooltipDatum.PushFullLine(Localization.Get().GetText("LEADER_BONUS_CLEANUP"), string.Empty, num1.ToString("0.##"));
+			leaderCleanup = -context.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_POLLUTION_CLEANUP, 0);
+			tooltipDatum.PushFullLine(Localization.Get().GetText("LEADER_BONUS_CLEANUP"), string.Empty, leaderCleanup.ToString("0.##"));
 		}
 		empty = StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("POLLUTION_CLEANUP_SUBTOTAL"), StringEnrichment.ColorKey.POLLUTION);
 		StringEnrichment stringEnrichment1 = StringEnrichment.Get();
 		// The cleanup subtotal includes a negative perk term, so that term appears in exactly one
 		// of the two subtotals.
-		float single4 = num + structuresCleanupPollution + single2 + single3 + num1 + ((pollutionControl < 0 ? pollutionControl : 0));
-		str = stringEnrichment1.StrColor(single4.ToString("0.##"), StringEnrichment.ColorKey.POLLUTION);
+		float cleanupSubtotal = planetCleanup + structuresCleanupPollution + industrialCleanup + autoCleanup + leaderCleanup + ((pollutionControl < 0 ? pollutionControl : 0));
+		str = stringEnrichment1.StrColor(cleanupSubtotal.ToString("0.##"), StringEnrichment.ColorKey.POLLUTION);
 		tooltipDatum.PushLine(empty, str);
 		tooltipDatum.PopTab();
 		// The net generation keeps the perk term with its sign, so the net value at the bottom is
 		// the same whichever block listed it.
-		float pollution = one + single + pollutionControl;
-		float single5 = num + structuresCleanupPollution + single2 + single3 + num1;
+		float pollution = one + populationPollution + pollutionControl;
+		float netCleanup = planetCleanup + structuresCleanupPollution + industrialCleanup + autoCleanup + leaderCleanup;
 		float totalPollution = context.ColonizedPlanet.Pollution;
 		float pollutionCapacity = context.ColonizedPlanet.size.pollutionCapacity;
 		tooltipDatum.PushEmptyLine();
-		TooltipData lString = tooltipDatum;
+		TooltipData tooltip = tooltipDatum;
 		empty = StringEnrichment.Get().StrColor(Localization.Get().GetText("PLANET_POLLUTION"), StringEnrichment.ColorKey.POLLUTION);
 		StringEnrichment stringEnrichment2 = StringEnrichment.Get();
-		float single6 = pollution + single5;
+		float netPollutionChange = pollution + netCleanup;
 		// Formats as "current/capacity (net change)". For example, 12/50 (-1.5) means 12 pollution
 		// now, a capacity of 50, and 1.5 removed per turn.
-		lString.PushFullLine(empty, string.Empty, stringEnrichment2.StrColor(string.Concat(new object[] { string.Format("{0}/{1} (", totalPollution, pollutionCapacity), single6.ToString("0.##"), ")" }), StringEnrichment.ColorKey.POLLUTION));
+		tooltip.PushFullLine(empty, string.Empty, stringEnrichment2.StrColor(string.Concat(new object[] { string.Format("{0}/{1} (", totalPollution, pollutionCapacity), netPollutionChange.ToString("0.##"), ")" }), StringEnrichment.ColorKey.POLLUTION));
 		return tooltipDatum;
 	}
 
@@ -841,12 +841,12 @@ public class TooltipGenerator
 			tooltipDatum.PushLine(Localization.Get().GetText("TOOLTIP_SPECIAL_RESOURCE_BONUSES"), string.Empty);
 			if (key.creditsBonus != 0)
 			{
-				TooltipData lString = tooltipDatum;
+				TooltipData tooltip = tooltipDatum;
 				string empty = string.Concat("  ", StringEnrichment.Get().GetLoc("CREDITS_COLOR_CODE"));
 				// A flat bonus is multiplied by the resource count. For example, 1.5 credits with
 				// 3 units shows 4.5.
 				object[] creditsBonus = new object[] { key.creditsBonus * item };
-				lString.PushFullLine(empty, string.Empty, string.Concat(creditsBonus));
+				tooltip.PushFullLine(empty, string.Empty, string.Concat(creditsBonus));
 			}
 			if (key.researchBonus != 0)
 			{
@@ -859,10 +859,10 @@ public class TooltipGenerator
 			}
 			if (key.productionBonus != 0)
 			{
-				TooltipData lString1 = tooltipDatum;
+				TooltipData tooltip = tooltipDatum;
 				string empty1 = string.Concat("  ", StringEnrichment.Get().GetLoc("PRODUCTION_COLOR_CODE"));
 				object[] productionBonus = new object[] { key.productionBonus * item };
-				lString1.PushFullLine(empty1, string.Empty, string.Concat(productionBonus));
+				tooltip.PushFullLine(empty1, string.Empty, string.Concat(productionBonus));
 			}
 			if (key.populationGrowthPercentualBonus != 0)
 			{
@@ -875,9 +875,9 @@ public class TooltipGenerator
 				continue;
 			}
 			TooltipData tooltipDatum1 = tooltipDatum;
-			string str1 = string.Concat("  ", StringEnrichment.Get().GetLoc("FOOD_COLOR_CODE"));
+			string foodLabel = string.Concat("  ", StringEnrichment.Get().GetLoc("FOOD_COLOR_CODE"));
 			object[] foodBonus = new object[] { key.foodBonus * item };
-			tooltipDatum1.PushFullLine(str1, string.Empty, string.Concat(foodBonus));
+			tooltipDatum1.PushFullLine(foodLabel, string.Empty, string.Concat(foodBonus));
 		}
 		return tooltipDatum;
 	}
@@ -923,11 +923,11 @@ public class TooltipGenerator
 		{
 			return tooltipDatum;
 		}
-		int num = -1;
+		int itemIndex = -1;
 		// If parsing fails the index is left at 0, so the first deal item is used. An out-of-range
 		// index makes ElementAt throw.
-		int.TryParse((string)parameters[0], out num);
-		Backend.Diplomacy.DealItem dealItem = deal.GetItems().ElementAt<Backend.Diplomacy.DealItem>(num);
+		int.TryParse((string)parameters[0], out itemIndex);
+		Backend.Diplomacy.DealItem dealItem = deal.GetItems().ElementAt<Backend.Diplomacy.DealItem>(itemIndex);
 		// Both ends of the trade are cast to MajorCivilization with a direct cast, so any other
 		// civilization type throws here.
 		Backend.Civilizations.MajorCivilization civilizationByID = (Backend.Civilizations.MajorCivilization)Backend.Core.Client.GetUniverse().GetCivilizationByID(dealItem.fromID);
@@ -940,21 +940,21 @@ public class TooltipGenerator
 		{
 			Backend.Diplomacy.TechAppTrade techAppTrade = dealItem as Backend.Diplomacy.TechAppTrade;
 			Backend.Research.TechApplication techApplication = SerializedData<Backend.Research.TechApplication>.Get(techAppTrade.GetTechAppKey());
-			int num1 = -1;
+			int branchIndex = -1;
 			// Finds the technology that unlocks this application for the giving civilization. The
 			// branch index comes back through the out parameter, and -1 means the technology has
 			// no selected branch.
-			Backend.Research.Technology technologyByTechApp = Backend.Research.ResearchComponent.FindUnlockingTechnologyByTechApp(techApplication, civilizationByID, out num1);
+			Backend.Research.Technology technologyByTechApp = Backend.Research.ResearchComponent.FindUnlockingTechnologyByTechApp(techApplication, civilizationByID, out branchIndex);
 			string key = technologyByTechApp.key;
-			string str1 = techAppTrade.GetTechAppIndex().ToString();
-			string str2 = num1.ToString();
+			string techAppIndexText = techAppTrade.GetTechAppIndex().ToString();
+			string branchText = branchIndex.ToString();
 			// The position of the application within that technology's unlocks. The call takes the
 			// same branch, and the same "no branch" flag when the branch is -1, that
 			// GetTooltipResearchUnlock will pass to look it up again.
-			string str3 = technologyByTechApp.GetUnlocks(civilizationByID, num1, num1 == -1, false).ToList<Backend.Research.TechApplication>().IndexOf(techApplication).ToString();
+			string unlockIndexText = technologyByTechApp.GetUnlocks(civilizationByID, branchIndex, branchIndex == -1, false).ToList<Backend.Research.TechApplication>().IndexOf(techApplication).ToString();
 			// The parameters are built in the order technology key, unlock index, branch, which is
 			// what GetTooltipResearchUnlock expects.
-			return GetTooltipResearchUnlock(civilizationByID, new object[] { key, str3, str2 });
+			return GetTooltipResearchUnlock(civilizationByID, new object[] { key, unlockIndexText, branchText });
 		}
 		return tooltipDatum;
 	}
@@ -1003,27 +1003,27 @@ public class TooltipGenerator
 				blueprints[blueprint] = blueprints[blueprint] + 1;
 			}
 		}
-		using (System.Collections.Generic.Dictionary<Backend.Fleets.ShipBlueprint, int>.KeyCollection.Enumerator enumerator1 = shipBlueprints.Keys.GetEnumerator())
+		using (System.Collections.Generic.Dictionary<Backend.Fleets.ShipBlueprint, int>.KeyCollection.Enumerator blueprintEnumerator = shipBlueprints.Keys.GetEnumerator())
 		{
-			while (enumerator1.MoveNext())
+			while (blueprintEnumerator.MoveNext())
 			{
-				Backend.Fleets.ShipBlueprint current1 = enumerator1.Current;
+				Backend.Fleets.ShipBlueprint shipBlueprint = blueprintEnumerator.Current;
 				// The icon name is taken from the hull icon path: the last path segment containing
 				// ".png", with that extension removed. For example, "ui/hulls/frigate.png" gives
 				// "frigate". A path without ".png" gives an empty icon name.
-				string[] strArray = current1.hull.icon.Split(new char[] { '/' });
+				string[] iconSegments = shipBlueprint.hull.icon.Split(new char[] { '/' });
 				string empty = string.Empty;
-				string[] strArray1 = strArray;
-				for (int i = 0; i < strArray1.Length; i++)
+				string[] segments = iconSegments;
+				for (int i = 0; i < segments.Length; i++)
 				{
-					string text = strArray1[i];
+					string text = segments[i];
 					if (text.Contains(".png"))
 					{
 						empty = text.Replace(".png", string.Empty);
 					}
 				}
 				string icon = StringEnrichment.Get().ToFlashIcon(empty);
-				object[] name = new object[] { icon, current1.GetName(), " x", shipBlueprints[current1] };
+				object[] name = new object[] { icon, shipBlueprint.GetName(), " x", shipBlueprints[shipBlueprint] };
 				tooltipDatum.PushLine(string.Concat(name), string.Empty);
 			}
 		}
@@ -1041,7 +1041,7 @@ public class TooltipGenerator
 		int selectedBranch = civilization.research.GetSelectedBranch(technology);
 		// Compared by key rather than by reference, so a completed entry counts even when it is a
 		// different instance of the same technology.
-		bool flag = civilization.research.completedResearch.Any<Backend.Research.Technology>((Backend.Research.Technology t) => t.key == technology.key);
+		bool isResearched = civilization.research.completedResearch.Any<Backend.Research.Technology>((Backend.Research.Technology t) => t.key == technology.key);
 		object[] str = new object[] { "<b>", StringEnrichment.Get().StrColor(technology.Name, StringEnrichment.ColorKey.TECHAPP), "</b>" };
 		tooltipDatum.PushLine(string.Concat(str), string.Empty);
 		tooltipDatum.PushSeparator();
@@ -1059,19 +1059,19 @@ public class TooltipGenerator
 			{
 				foreach (Backend.Research.TechApplication baseUnlock in baseUnlocks)
 				{
-					string[] strArray = baseUnlock.icon.Split(new char[] { '/' });
+					string[] iconSegments = baseUnlock.icon.Split(new char[] { '/' });
 					string empty = string.Empty;
-					string[] strArray1 = strArray;
-					for (int i = 0; i < strArray1.Length; i++)
+					string[] segments = iconSegments;
+					for (int i = 0; i < segments.Length; i++)
 					{
-						string text = strArray1[i];
+						string text = segments[i];
 						if (text.Contains(".png"))
 						{
 							empty = text.Replace(".png", string.Empty);
 						}
 					}
 					// Here completion is tested with Contains, which uses object equality, while
-					// the flag above matched by key. The two tests can disagree for a different
+					// the isResearched flag above matched by key. The two tests can disagree for a different
 					// instance of the same technology.
 					if (!civilization.research.completedResearch.Contains(technology))
 					{
@@ -1097,15 +1097,15 @@ public class TooltipGenerator
 					for (int k = 0; k < techApplicationArray.Length; k++)
 					{
 						Backend.Research.TechApplication techApplication = techApplicationArray[k];
-						string[] strArray2 = techApplication.icon.Split(new char[] { '/' });
+						string[] iconSegments = techApplication.icon.Split(new char[] { '/' });
 						string empty1 = string.Empty;
-						string[] strArray3 = strArray2;
-						for (int l = 0; l < strArray3.Length; l++)
+						string[] segments = iconSegments;
+						for (int l = 0; l < segments.Length; l++)
 						{
-							string text1 = strArray3[l];
-							if (text1.Contains(".png"))
+							string segment = segments[l];
+							if (segment.Contains(".png"))
 							{
-								empty1 = text1.Replace(".png", string.Empty);
+								empty1 = segment.Replace(".png", string.Empty);
 							}
 						}
 						// A branch counts as completed only when this technology has an entry in
@@ -1140,18 +1140,18 @@ public class TooltipGenerator
 			for (int m = 0; m < techApplicationArray1.Length; m++)
 			{
 				Backend.Research.TechApplication techApplication1 = techApplicationArray1[m];
-				string[] strArray4 = techApplication1.icon.Split(new char[] { '/' });
+				string[] iconSegments = techApplication1.icon.Split(new char[] { '/' });
 				string empty2 = string.Empty;
-				string[] strArray5 = strArray4;
-				for (int n = 0; n < strArray5.Length; n++)
+				string[] segments = iconSegments;
+				for (int n = 0; n < segments.Length; n++)
 				{
-					string text2 = strArray5[n];
-					if (text2.Contains(".png"))
+					string segment = segments[n];
+					if (segment.Contains(".png"))
 					{
-						empty2 = text2.Replace(".png", string.Empty);
+						empty2 = segment.Replace(".png", string.Empty);
 					}
 				}
-				if (!flag)
+				if (!isResearched)
 				{
 					tooltipDatum.PushLine(string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon(empty2), Localization.Get().GetText(techApplication1.GetName()) }), string.Empty);
 				}
@@ -1174,15 +1174,15 @@ public class TooltipGenerator
 			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(string.Concat(flashIcon), StringEnrichment.ColorKey.RESEARCH), string.Empty);
 		}
 		// No ETA line once the technology has been researched.
-		if (!flag)
+		if (!isResearched)
 		{
 			int techResearchETA = civilization.GetTechResearchETA(technology);
 			if (!technology.isFutureTech)
 			{
 				// Picks the singular key for exactly one turn and the plural key otherwise,
 				// including zero and negative values.
-				string str12 = string.Format(Localization.Get().GetText((techResearchETA == 1 ? "FE_TURN" : "FE_TURNS")), techResearchETA);
-				object[] fEETA = new object[] { "<b>", Localization.Get().GetText("FE_ETA"), "</b> ", StringEnrichment.Get().ToFlashIcon("eta"), str12 };
+				string turnsText = string.Format(Localization.Get().GetText((techResearchETA == 1 ? "FE_TURN" : "FE_TURNS")), techResearchETA);
+				object[] fEETA = new object[] { "<b>", Localization.Get().GetText("FE_ETA"), "</b> ", StringEnrichment.Get().ToFlashIcon("eta"), turnsText };
 				tooltipDatum.PushLine(string.Concat(fEETA), string.Empty);
 			}
 			else
@@ -1210,10 +1210,10 @@ public class TooltipGenerator
 		else
 		{
 			Backend.Research.Technology technology = SerializedData<Backend.Research.Technology>.Get(parameters[0] as string);
-			int num = int.Parse(parameters[1] as string);
+			int unlockIndex = int.Parse(parameters[1] as string);
 			// The branch string is parsed twice, once for the branch and once for the "no branch"
 			// flag. An unlock index past the end throws.
-			Backend.Research.TechApplication unlocks = technology.GetUnlocks(civilization, int.Parse(parameters[2] as string), int.Parse(parameters[2] as string) == -1, false)[num];
+			Backend.Research.TechApplication unlocks = technology.GetUnlocks(civilization, int.Parse(parameters[2] as string), int.Parse(parameters[2] as string) == -1, false)[unlockIndex];
 			Backend.Fleets.ShipModule shipModuleFromTechApplication = unlocks.GetShipModuleFromTechApplication();
 			alternativeTooltipDatum.titleIcon = unlocks.icon;
 			alternativeTooltipDatum.title = unlocks.GetName().ToUpper();
@@ -1306,12 +1306,12 @@ public class TooltipGenerator
 					{
 						empty = "0";
 					}
-					string str1 = rawTradeableResourceProduction.ToString();
+					string productionText = rawTradeableResourceProduction.ToString();
 					if (rawTradeableResourceProduction > 0)
 					{
-						str1 = StringEnrichment.Get().StrColor(rawTradeableResourceProduction.ToString(), StringEnrichment.ColorKey.FOOD);
+						productionText = StringEnrichment.Get().StrColor(rawTradeableResourceProduction.ToString(), StringEnrichment.ColorKey.FOOD);
 					}
-					tooltipDatum.PushFullLine(str, str1, empty);
+					tooltipDatum.PushFullLine(str, productionText, empty);
 					tooltipDatum.PushSeparator();
 				}
 			}
@@ -1334,9 +1334,9 @@ public class TooltipGenerator
 		}
 		else
 		{
-			foreach (System.Collections.Generic.KeyValuePair<string, float> keyValuePair in dictionary)
+			foreach (System.Collections.Generic.KeyValuePair<string, float> reason in dictionary)
 			{
-				tooltipDatum.PushLine(string.Concat(StringEnrichment.Get().StrBinding(Localization.Get().GetText(keyValuePair.Value > 0 ? "plus" : "minus"), new string[0]), Localization.Get().GetText(keyValuePair.Key)), string.Empty);
+				tooltipDatum.PushLine(string.Concat(StringEnrichment.Get().StrBinding(Localization.Get().GetText(reason.Value > 0 ? "plus" : "minus"), new string[0]), Localization.Get().GetText(reason.Key)), string.Empty);
 				tooltipDatum.PushSeparator();
 			}
 		}
@@ -1357,13 +1357,13 @@ public class TooltipGenerator
 		tooltipDatum.PushEmptyLine();
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_RESEARCH_PRODUCED_BY_EMPIRE"), string.Empty);
 		tooltipDatum.PushTab();
-		float single = civilization.CalculateResearchPointsFromPopulationFromHeightenedIntelligence();
+		float heightenedIntelligence = civilization.CalculateResearchPointsFromPopulationFromHeightenedIntelligence();
 		// Population research without the heightened intelligence part, which gets its own line
 		// below.
-		float single1 = civilization.CalculateResearchPointsFromPopulation() - single;
-		float single2 = civilization.CalculateResearchPointsFromBuildings();
-		float single3 = civilization.CalculateResearchPointsFromDevelopments();
-		float single4 = civilization.CalculateResearchPointsFromResources();
+		float populationResearch = civilization.CalculateResearchPointsFromPopulation() - heightenedIntelligence;
+		float buildingsResearch = civilization.CalculateResearchPointsFromBuildings();
+		float developmentsResearch = civilization.CalculateResearchPointsFromDevelopments();
+		float resourcesResearch = civilization.CalculateResearchPointsFromResources();
 		float independentAllies = civilization.CalculateResearchPointsFromIndependentAllies();
 		float researchTreatyIncome = civilization.diplomacy.GetResearchTreatyIncome();
 		// The leader bonus is a percentage of the fixed empire research, rounded to two decimals.
@@ -1371,26 +1371,26 @@ public class TooltipGenerator
 		float generalLeaderBonusValue = (float)System.Math.Round((double)((civilization.CalculateFixedEmpireResearchPoints() * civilization.GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_RESEARCH, 0)) / 100), 2);
 		// Treaty income is added to the total here, because CalculateResearchPoints does not
 		// include it in this sum.
-		float single6 = (float)System.Math.Round((double)(civilization.CalculateResearchPoints() + civilization.diplomacy.GetResearchTreatyIncome()), 2);
-		if (single1 > 0)
+		float totalResearch = (float)System.Math.Round((double)(civilization.CalculateResearchPoints() + civilization.diplomacy.GetResearchTreatyIncome()), 2);
+		if (populationResearch > 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_POPULATION"), StringEnrichment.Get().StrColor(single1.ToString("0.##"), StringEnrichment.ColorKey.NONE));
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_POPULATION"), StringEnrichment.Get().StrColor(populationResearch.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (single != 0)
+		if (heightenedIntelligence != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_HEIGHTENED_INTELLIGENCE"), StringEnrichment.Get().StrColor(single.ToString("0.##"), StringEnrichment.ColorKey.NONE));
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_HEIGHTENED_INTELLIGENCE"), StringEnrichment.Get().StrColor(heightenedIntelligence.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (single2 > 0f)
+		if (buildingsResearch > 0f)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_BUILDINGS"), StringEnrichment.Get().StrColor(single2.ToString("0.##"), StringEnrichment.ColorKey.NONE));
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_BUILDINGS"), StringEnrichment.Get().StrColor(buildingsResearch.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (single3 > 0)
+		if (developmentsResearch > 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("DEVELOPMENTS"), StringEnrichment.Get().StrColor(single3.ToString("0.##"), StringEnrichment.ColorKey.NONE));
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("DEVELOPMENTS"), StringEnrichment.Get().StrColor(developmentsResearch.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
-		if (single4 > 0)
+		if (resourcesResearch > 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), StringEnrichment.Get().StrColor(single4.ToString("0.##"), StringEnrichment.ColorKey.NONE));
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), StringEnrichment.Get().StrColor(resourcesResearch.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
 		if (independentAllies > 0f)
 		{
@@ -1406,7 +1406,7 @@ public class TooltipGenerator
 		}
 		tooltipDatum.PopTab();
 		tooltipDatum.PushEmptyLine();
-		tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_RESEARCH"), StringEnrichment.ColorKey.RESEARCH), StringEnrichment.Get().StrColor(single6.ToString("0.##"), StringEnrichment.ColorKey.RESEARCH));
+		tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_RESEARCH"), StringEnrichment.ColorKey.RESEARCH), StringEnrichment.Get().StrColor(totalResearch.ToString("0.##"), StringEnrichment.ColorKey.RESEARCH));
 		float futureTechBonus = civilization.GetFutureTechBonus();
 		if (futureTechBonus != 0)
 		{
@@ -1436,14 +1436,14 @@ public class TooltipGenerator
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONIES"), string.Empty);
 			tooltipDatum.PushTab();
-			float single = civilization.CalculateIncomeFromPerk();
+			float perkIncome = civilization.CalculateIncomeFromPerk();
 			// Assigned but not read anywhere below.
-			float single1 = civilization.CalculateRawIncome() - civilization.CalculateIncomeFromDevelopments();
+			float incomeWithoutDevelopments = civilization.CalculateRawIncome() - civilization.CalculateIncomeFromDevelopments();
 			// The perk income is taken out of the tax figure, because it gets its own line below.
-			float single2 = civilization.CalculateIncomeFromTaxes() - single;
-			float single3 = civilization.CalculateIncomeFromStructures();
+			float taxIncome = civilization.CalculateIncomeFromTaxes() - perkIncome;
+			float structuresIncome = civilization.CalculateIncomeFromStructures();
 			float tradeGoods = civilization.CalculateIncomeFromTradeGoods();
-			float single4 = civilization.CalculateIncomeFromResources() + civilization.CalculateIncomeFromResourcesFromLeaderBonus();
+			float resourcesIncome = civilization.CalculateIncomeFromResources() + civilization.CalculateIncomeFromResourcesFromLeaderBonus();
 			float independentAllies = civilization.CalculateIncomeFromIndependentAllies();
 			// Colony income plus development income is the base for both the currency exchange and
 			// leader credit bonuses.
@@ -1455,24 +1455,24 @@ public class TooltipGenerator
 			// The colonies subtotal adds taxes, upkeep, logistics, structures, exchange, leader,
 			// blockade income, trade goods, resources and perk. Independent allies and blockade
 			// losses are added on the next lines.
-			float singleValue2 = ((((((((single2 + civilization.CalculateColonyUpKeep()) + civilization.CalculateColonyLogisticsCost()) + single3) + currencyExchangeModifier) + generalLeaderBonusValue) + singleValue1) + tradeGoods) + single4) + single;
+			float singleValue2 = ((((((((taxIncome + civilization.CalculateColonyUpKeep()) + civilization.CalculateColonyLogisticsCost()) + structuresIncome) + currencyExchangeModifier) + generalLeaderBonusValue) + singleValue1) + tradeGoods) + resourcesIncome) + perkIncome;
 			singleValue2 = singleValue2 + independentAllies;
 			// Blockade loss is negated so that it lowers the subtotal. The variable is reused
 			// further down for other values.
 			float singleValue3 = -civilization.CalculateLossByBlockade();
 			singleValue2 = singleValue2 + singleValue3;
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_TAXES"), single2.ToString("0.##"));
-			if (single3 != 0)
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_TAXES"), taxIncome.ToString("0.##"));
+			if (structuresIncome != 0)
 			{
-				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_STRUCTURES"), single3.ToString("0.##"));
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_STRUCTURES"), structuresIncome.ToString("0.##"));
 			}
 			if (tradeGoods != 0)
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_TRADE_GOODS"), tradeGoods.ToString("0.##"));
 			}
-			if (single4 != 0)
+			if (resourcesIncome != 0)
 			{
-				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), single4.ToString("0.##"));
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), resourcesIncome.ToString("0.##"));
 			}
 			if (independentAllies != 0)
 			{
@@ -1486,9 +1486,9 @@ public class TooltipGenerator
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_LEADER_BONUS"), generalLeaderBonusValue.ToString("0.##"));
 			}
-			if (single != 0)
+			if (perkIncome != 0)
 			{
-				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("POLLUTION_REDUCTION_PERK"), single.ToString("0.##"));
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("POLLUTION_REDUCTION_PERK"), perkIncome.ToString("0.##"));
 			}
 			if (singleValue1 > 0f)
 			{
@@ -1498,13 +1498,13 @@ public class TooltipGenerator
 			{
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_LOSS_BLOCKADE"), StringEnrichment.Get().StrColor(singleValue3.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
-			TooltipData lString = tooltipDatum;
+			TooltipData tooltip = tooltipDatum;
 			string empty = StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_STRUCTURES_UPKEEP");
 			StringEnrichment stringEnrichment = StringEnrichment.Get();
 			// The upkeep line shows upkeep plus logistics minus the unassimilated citizen cost,
 			// which gets its own line just after.
 			singleValue3 = ((civilization.CalculateColonyUpKeep() + civilization.CalculateColonyLogisticsCost()) - civilization.CalculateColonyUnAssimilatedCitizenCost());
-			lString.PushLine(empty, stringEnrichment.StrColor(singleValue3.ToString("0.##"), StringEnrichment.ColorKey.NONE));
+			tooltip.PushLine(empty, stringEnrichment.StrColor(singleValue3.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			if (civilization.CalculateColonyUnAssimilatedCitizenCost() != 0)
 			{
 				TooltipData tooltipDatum1 = tooltipDatum;
@@ -1544,7 +1544,7 @@ public class TooltipGenerator
 			float upkeep = civilization.CalculateNodeDevelopmentUpKeep(true) + civilization.CalculateStarbaseLogisticsCost(0);
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_DEVELOPMENT_OTHERS"), string.Empty);
 			tooltipDatum.PushTab();
-			float single5 = 0;
+			float developmentStructuresIncome = 0;
 			foreach (Backend.Settlements.NodeDevelopment development in civilization.developments)
 			{
 				foreach (Backend.Settlements.ColonyStructureType structure in development.structures)
@@ -1556,12 +1556,12 @@ public class TooltipGenerator
 						continue;
 					}
 					upkeep = upkeep + structure.creditIncomeBonus;
-					single5 = single5 + structure.creditIncomeBonus;
+					developmentStructuresIncome = developmentStructuresIncome + structure.creditIncomeBonus;
 				}
 			}
-			if (single5 > 0)
+			if (developmentStructuresIncome > 0)
 			{
-				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_STRUCTURES"), StringEnrichment.Get().StrColor(single5.ToString("0.##"), StringEnrichment.ColorKey.NONE));
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_STRUCTURES"), StringEnrichment.Get().StrColor(developmentStructuresIncome.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
 			float nodeDevelopmentUpKeep = civilization.CalculateNodeDevelopmentUpKeep(false);
 			if (nodeDevelopmentUpKeep != 0)
@@ -1575,8 +1575,8 @@ public class TooltipGenerator
 			float leadersUpkeep = sWF.GetLeadersUpkeep();
 			// Services subtotal. If fleet, agent and leader upkeep are all zero, the whole section
 			// is left out.
-			float single6 = (netFleetUpkeep + tAgentUpkeep) + leadersUpkeep;
-			if (single6 != 0)
+			float servicesUpkeep = (netFleetUpkeep + tAgentUpkeep) + leadersUpkeep;
+			if (servicesUpkeep != 0)
 			{
 				tooltipDatum.PushEmptyLine();
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_SERVICES"), string.Empty);
@@ -1595,7 +1595,7 @@ public class TooltipGenerator
 				}
 				// The key is coloured before it is passed to GetLoc, the reverse of the order used
 				// for the other subtotals.
-				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(StringEnrichment.Get().StrColor("TOOLTIP_EMPIRE_SERVICES_SUBTOTAL", StringEnrichment.ColorKey.CREDITS)), StringEnrichment.Get().StrColor(single6.ToString("0.##"), StringEnrichment.ColorKey.NEGATIVE));
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(StringEnrichment.Get().StrColor("TOOLTIP_EMPIRE_SERVICES_SUBTOTAL", StringEnrichment.ColorKey.CREDITS)), StringEnrichment.Get().StrColor(servicesUpkeep.ToString("0.##"), StringEnrichment.ColorKey.NEGATIVE));
 				tooltipDatum.PopTab();
 			}
 			tooltipDatum.PushEmptyLine();
@@ -1623,18 +1623,18 @@ public class TooltipGenerator
 		if (sWF != null)
 		{
 			tooltipDatum.PushTab();
-			float single = civilization.CalculateFleetSupport(true);
-			float single1 = civilization.CalculateBaseFleetSupport();
-			float single2 = civilization.CalculateFleetSupportFromAchievements();
-			float single3 = civilization.CalculateFleetSupportFromStructures();
+			float fleetSupport = civilization.CalculateFleetSupport(true);
+			float baseSupport = civilization.CalculateBaseFleetSupport();
+			float achievementSupport = civilization.CalculateFleetSupportFromAchievements();
+			float structureSupport = civilization.CalculateFleetSupportFromStructures();
 			// Base plus achievement plus structure support is the base from which the perk and
 			// leader percentages are taken.
-			float single4 = (single1 + single2) + single3;
-			if (single1 > 0)
+			float supportBase = (baseSupport + achievementSupport) + structureSupport;
+			if (baseSupport > 0)
 			{
-				tooltipDatum.PushLine(Localization.Get().GetText("TOOLTIP_COMMAND_POINTS_BASE"), StringEnrichment.Get().StrColor(single1.ToString(), StringEnrichment.ColorKey.NONE));
+				tooltipDatum.PushLine(Localization.Get().GetText("TOOLTIP_COMMAND_POINTS_BASE"), StringEnrichment.Get().StrColor(baseSupport.ToString(), StringEnrichment.ColorKey.NONE));
 			}
-			if (single3 > 0)
+			if (structureSupport > 0)
 			{
 				System.Collections.Generic.Dictionary<Backend.Settlements.ColonyStructureType, float> colonyStructureTypes = new System.Collections.Generic.Dictionary<Backend.Settlements.ColonyStructureType, float>();
 				// The dictionary is filled with every structure of every colony and development.
@@ -1649,59 +1649,59 @@ public class TooltipGenerator
 					tooltipDatum.PushLine(key.GetName(), StringEnrichment.Get().StrColor(colonyStructureTypes[key].ToString(), StringEnrichment.ColorKey.NONE));
 				}
 			}
-			if (single2 > 0)
+			if (achievementSupport > 0)
 			{
 				// Only the single best of the three communication achievements is named. Each one
 				// replaces the name only when its value is strictly higher, so on a tie the first
 				// one checked keeps the name.
 				string empty = string.Empty;
-				float single5 = 0;
+				float bestAchievementValue = 0;
 				if (civilization.HasAchievement("techachievement_hyperspace_communications"))
 				{
 					float achievementValue = civilization.GetAchievementValue("techachievement_hyperspace_communications");
-					if (achievementValue > single5)
+					if (achievementValue > bestAchievementValue)
 					{
-						single5 = achievementValue;
+						bestAchievementValue = achievementValue;
 						empty = SerializedData<Backend.Civilizations.TechAchievement>.Get("techachievement_hyperspace_communications").GetName();
 					}
 				}
 				if (civilization.HasAchievement("techachievement_subspace_communications"))
 				{
-					float single6 = civilization.GetAchievementValue("techachievement_subspace_communications");
-					if (single6 > single5)
+					float subspaceAchievementValue = civilization.GetAchievementValue("techachievement_subspace_communications");
+					if (subspaceAchievementValue > bestAchievementValue)
 					{
-						single5 = single6;
+						bestAchievementValue = subspaceAchievementValue;
 						empty = SerializedData<Backend.Civilizations.TechAchievement>.Get("techachievement_subspace_communications").GetName();
 					}
 				}
 				if (civilization.HasAchievement("techachievement_tachyon_communications"))
 				{
 					float achievementValue1 = civilization.GetAchievementValue("techachievement_tachyon_communications");
-					if (achievementValue1 > single5)
+					if (achievementValue1 > bestAchievementValue)
 					{
-						single5 = achievementValue1;
+						bestAchievementValue = achievementValue1;
 						empty = SerializedData<Backend.Civilizations.TechAchievement>.Get("techachievement_tachyon_communications").GetName();
 					}
 				}
 				// The name belongs to the best single achievement, while the amount is the full
 				// achievement support total.
-				tooltipDatum.PushLine(empty, StringEnrichment.Get().StrColor(single2.ToString(), StringEnrichment.ColorKey.NONE));
+				tooltipDatum.PushLine(empty, StringEnrichment.Get().StrColor(achievementSupport.ToString(), StringEnrichment.ColorKey.NONE));
 			}
 			// Perk bonus is the base total × the perk value. For example, 20 × 0.1 gives 2.
-			float perkBonus = single4 * (float)civilization.GetRacialPerkValue("perk_command_points_bonus");
+			float perkBonus = supportBase * (float)civilization.GetRacialPerkValue("perk_command_points_bonus");
 			if (perkBonus > 0)
 			{
 				tooltipDatum.PushLine(Localization.Get().GetText("TOOLTIP_COMMAND_POINTS_PERK"), StringEnrichment.Get().StrColor(perkBonus.ToString(), StringEnrichment.ColorKey.NONE));
 			}
 			// Leader bonus is a percentage of the same base. For example, 20 × 15 / 100 gives 3.
-			float generalLeaderBonusValue = (single4 * civilization.GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COMMAND_POINTS, 0)) / 100;
+			float generalLeaderBonusValue = (supportBase * civilization.GetGeneralLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COMMAND_POINTS, 0)) / 100;
 			if (generalLeaderBonusValue > 0)
 			{
 				tooltipDatum.PushLine(Localization.Get().GetText("GENERAL_STRING_LEADER_BONUS"), StringEnrichment.Get().StrColor(generalLeaderBonusValue.ToString(), StringEnrichment.ColorKey.NONE));
 			}
-			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_CP_PRODUCED"), StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(single.ToString(), (single != 0f ? StringEnrichment.ColorKey.TOOLTIP_WEAPON_STAT_BONUS : StringEnrichment.ColorKey.POSITIVE)));
+			tooltipDatum.PushLine(StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_CP_PRODUCED"), StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(fleetSupport.ToString(), (fleetSupport != 0f ? StringEnrichment.ColorKey.TOOLTIP_WEAPON_STAT_BONUS : StringEnrichment.ColorKey.POSITIVE)));
 			tooltipDatum.PopTab();
-			float single7 = 0;
+			float usedSupport = 0;
 			// The hull breakdown, including starbases, is built only when the civilization has at
 			// least one fleet.
 			if ((float)civilization.fleets.Count > 0)
@@ -1743,7 +1743,7 @@ public class TooltipGenerator
 						{
 							shipHullTypes1.Add(knownBlueprint.hull, shipsCountByBlueprint);
 						}
-						single7 = single7 + supportCost;
+						usedSupport = usedSupport + supportCost;
 					}
 				}
 				// Starbases are counted as developments whose built structure uses this
@@ -1757,35 +1757,35 @@ public class TooltipGenerator
 					}
 					// The lambda reads the loop variable through a local copy, so each pass of the
 					// foreach tests its own blueprint.
-					int num = civilization.developments.Count<Backend.Settlements.NodeDevelopment>((Backend.Settlements.NodeDevelopment d) => {
+					int starbaseCount = civilization.developments.Count<Backend.Settlements.NodeDevelopment>((Backend.Settlements.NodeDevelopment d) => {
 						if (d.GetBuildedStructure() == null)
 						{
 							return false;
 						}
 						return d.GetBuildedStructure().shipTemplate == shipBlueprint.template;
 					});
-					float single8 = num * shipBlueprint.GetSupportCost();
+					float starbaseSupportCost = starbaseCount * shipBlueprint.GetSupportCost();
 					if (shipHullTypes.ContainsKey(shipBlueprint.hull))
 					{
 						System.Collections.Generic.Dictionary<Backend.Fleets.ShipHullType, float> hull1 = shipHullTypes;
 						Backend.Fleets.ShipHullType hullType1 = shipBlueprint.hull;
-						hull1[hullType1] = hull1[hullType1] + single8;
+						hull1[hullType1] = hull1[hullType1] + starbaseSupportCost;
 					}
 					else
 					{
-						shipHullTypes.Add(shipBlueprint.hull, single8);
+						shipHullTypes.Add(shipBlueprint.hull, starbaseSupportCost);
 					}
 					if (shipHullTypes1.ContainsKey(shipBlueprint.hull))
 					{
 						System.Collections.Generic.Dictionary<Backend.Fleets.ShipHullType, int> shipHullTypes2 = shipHullTypes1;
 						Backend.Fleets.ShipHullType hullType2 = shipBlueprint.hull;
-						shipHullTypes2[hullType2] = shipHullTypes2[hullType2] + num;
+						shipHullTypes2[hullType2] = shipHullTypes2[hullType2] + starbaseCount;
 					}
 					else
 					{
-						shipHullTypes1.Add(shipBlueprint.hull, num);
+						shipHullTypes1.Add(shipBlueprint.hull, starbaseCount);
 					}
-					single7 = single7 + single8;
+					usedSupport = usedSupport + starbaseSupportCost;
 				}
 				foreach (Backend.Fleets.ShipHullType shipHullType1 in shipHullTypes.Keys)
 				{
@@ -1803,26 +1803,26 @@ public class TooltipGenerator
 					tooltipDatum.PushLine(string.Concat(name, empty1), StringEnrichment.Get().StrColor(shipHullTypes[shipHullType1].ToString(), StringEnrichment.ColorKey.NONE));
 				}
 			}
-			if (single7 > 0)
+			if (usedSupport > 0)
 			{
-				string str1 = StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_CP_USED");
-				tooltipDatum.PushLine(StringEnrichment.Get().StrColor(str1, StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(string.Concat("", single7.ToString()), StringEnrichment.ColorKey.SHIPS));
+				string usedLabel = StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_CP_USED");
+				tooltipDatum.PushLine(StringEnrichment.Get().StrColor(usedLabel, StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(string.Concat("", usedSupport.ToString()), StringEnrichment.ColorKey.SHIPS));
 			}
 			tooltipDatum.PopTab();
 			tooltipDatum.PushEmptyLine();
 			// Remaining supply is supply + total cost, clamped at zero. Total cost is presumably
 			// negative. The shortfall below is the same sum's negative part, made positive, and is
 			// shown with "-".
-			float single10 = System.Math.Max(0f, civilization.CalculateFleetSupport(true) + civilization.CalculateTotalFleetSupportCost());
-			float single11 = System.Math.Abs(System.Math.Min(0f, civilization.CalculateTotalFleetSupportCost() + civilization.CalculateFleetSupport(true)));
+			float remainingSupport = System.Math.Max(0f, civilization.CalculateFleetSupport(true) + civilization.CalculateTotalFleetSupportCost());
+			float supportShortfall = System.Math.Abs(System.Math.Min(0f, civilization.CalculateTotalFleetSupportCost() + civilization.CalculateFleetSupport(true)));
 			string empty2 = StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_COMMAND_POINTS_REMAINING");
-			if (single10 > 0)
+			if (remainingSupport > 0)
 			{
-				tooltipDatum.PushLine(StringEnrichment.Get().StrColor(empty2, StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(single10.ToString("0.##"), StringEnrichment.ColorKey.SHIPS));
+				tooltipDatum.PushLine(StringEnrichment.Get().StrColor(empty2, StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(remainingSupport.ToString("0.##"), StringEnrichment.ColorKey.SHIPS));
 			}
-			if (single11 > 0)
+			if (supportShortfall > 0)
 			{
-				tooltipDatum.PushLine(StringEnrichment.Get().StrColor(empty2, StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(string.Concat("-", single11.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
+				tooltipDatum.PushLine(StringEnrichment.Get().StrColor(empty2, StringEnrichment.ColorKey.SHIPS), StringEnrichment.Get().StrColor(string.Concat("-", supportShortfall.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
 			}
 		}
 		return tooltipDatum;
@@ -1898,12 +1898,12 @@ public class TooltipGenerator
 			tooltipDatum.PushFullLine(StringEnrichment.Get().GetLoc("FE_COUNTER_ESPIONAGE_SECURITY_BONUS"), string.Empty, string.Concat("+", (civilization.GetCounterEspionageBonus() * 100).ToString("0"), "%"));
 			bASEEMPIRESECURITY = bASEEMPIRESECURITY + civilization.GetCounterEspionageBonus();
 		}
-		Backend.Settlements.Colony[] array = civilization.colonies.ToArray<Backend.Settlements.Colony>();
+		Backend.Settlements.Colony[] ownedColonies = civilization.colonies.ToArray<Backend.Settlements.Colony>();
 		System.Collections.Generic.List<Backend.Settlements.ColonyStructureType> list = new System.Collections.Generic.List<Backend.Settlements.ColonyStructureType>();
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < ownedColonies.Length; i++)
 		{
 			list.AddRange(
-				from structure in array[i].structures
+				from structure in ownedColonies[i].structures
 				where structure.empireSecurityBonus != 0
 				select structure);
 		}
@@ -1916,37 +1916,37 @@ public class TooltipGenerator
 		}
 		tooltipDatum.PopTab();
 		tooltipDatum.PushEmptyLine();
-		int num = 0;
+		int securityLevel = 0;
 		float empireSecurity = civilization.GetEmpireSecurity();
 		// Same thresholds as colony security: 0 only for exactly zero, then steps of 0.2, and
 		// level 5 at 0.8 and above.
 		if (empireSecurity == 0)
 		{
-			num = 0;
+			securityLevel = 0;
 		}
 		else if (empireSecurity < 0.2f)
 		{
-			num = 1;
+			securityLevel = 1;
 		}
 		else if (empireSecurity < 0.4f)
 		{
-			num = 2;
+			securityLevel = 2;
 		}
 		else if (empireSecurity < 0.6f)
 		{
-			num = 3;
+			securityLevel = 3;
 		}
 		else if (empireSecurity >= 0.8f)
 		{
-			num = 5;
+			securityLevel = 5;
 		}
 		else
 		{
-			num = 4;
+			securityLevel = 4;
 		}
 		empireSecurity = (float)System.Math.Round((double)(empireSecurity * 100), 2);
 		string colored = StringEnrichment.Get().ToFlashColored("FE_TOTAL_SECURITY_BONUS", "color_security");
-		string colored1 = StringEnrichment.Get().ToFlashColored(string.Concat(new object[] { (empireSecurity >= 0 ? "+" : string.Empty), empireSecurity.ToString("0"), "% (", Localization.Get().GetText("UPPER:FE_LEVEL"), " ", num, ")" }), "color_security");
+		string colored1 = StringEnrichment.Get().ToFlashColored(string.Concat(new object[] { (empireSecurity >= 0 ? "+" : string.Empty), empireSecurity.ToString("0"), "% (", Localization.Get().GetText("UPPER:FE_LEVEL"), " ", securityLevel, ")" }), "color_security");
 		tooltipDatum.PushFullLine(colored, string.Empty, colored1);
 		return tooltipDatum;
 	}
@@ -1999,11 +1999,11 @@ public class TooltipGenerator
 		}
 		if (colony.GetIncomeFromTradeGoods(false) > 0)
 		{
-			TooltipData lString1 = tooltipDatum;
-			string str1 = StringEnrichment.Get().GetLoc("GENERAL_STRING_PRODUCTION");
+			TooltipData tooltip = tooltipDatum;
+			string tradeGoodsLabel = StringEnrichment.Get().GetLoc("GENERAL_STRING_PRODUCTION");
 			StringEnrichment stringEnrichment3 = StringEnrichment.Get();
 			incomeFromPopulation = colony.GetIncomeFromTradeGoods(false);
-			lString1.PushLine(str1, stringEnrichment3.StrColor(incomeFromPopulation.ToString("0.##"), StringEnrichment.ColorKey.NONE));
+			tooltip.PushLine(tradeGoodsLabel, stringEnrichment3.StrColor(incomeFromPopulation.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
 		if (colony.GetIncomeFromResources() > 0)
 		{
@@ -2015,11 +2015,11 @@ public class TooltipGenerator
 		}
 		if (colony.HasLeaderBonus(Backend.Leaders.LeaderBonus.TYPE_COLONY_CREDITS))
 		{
-			TooltipData lString2 = tooltipDatum;
-			string str2 = StringEnrichment.Get().GetLoc("GENERAL_STRING_LEADER_BONUS");
+			TooltipData tooltip = tooltipDatum;
+			string leaderBonusLabel = StringEnrichment.Get().GetLoc("GENERAL_STRING_LEADER_BONUS");
 			StringEnrichment stringEnrichment5 = StringEnrichment.Get();
 			incomeFromPopulation = colony.CalcIncomeFromLeaderBonus();
-			lString2.PushLine(str2, stringEnrichment5.StrColor(incomeFromPopulation.ToString("0.##"), StringEnrichment.ColorKey.NONE));
+			tooltip.PushLine(leaderBonusLabel, stringEnrichment5.StrColor(incomeFromPopulation.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 		}
 		float incomeFromIndependentAllies = colony.GetIncomeFromIndependentAllies();
 		if (incomeFromIndependentAllies != 0)
@@ -2032,12 +2032,12 @@ public class TooltipGenerator
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(Localization.Get().GetText(independentCivilization.race.empireName)), StringEnrichment.Get().StrColor(incomeFromIndependentAllies.ToString("0.##"), StringEnrichment.ColorKey.NONE));
 			}
 		}
-		TooltipData lString4 = tooltipDatum;
+		TooltipData subtotalTooltip = tooltipDatum;
 		// This reuses the pollution subtotal key as its label, only coloured for credits.
 		string empty4 = StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("POLLUTION_GENERATION_SUBTOTAL"), StringEnrichment.ColorKey.CREDITS);
 		StringEnrichment stringEnrichment7 = StringEnrichment.Get();
 		incomeFromPopulation = colony.GetCreditOutput(false);
-		lString4.PushLine(empty4, stringEnrichment7.StrColor(incomeFromPopulation.ToString("0.##"), StringEnrichment.ColorKey.CREDITS));
+		subtotalTooltip.PushLine(empty4, stringEnrichment7.StrColor(incomeFromPopulation.ToString("0.##"), StringEnrichment.ColorKey.CREDITS));
 		tooltipDatum.PopTab();
 		tooltipDatum.PushEmptyLine();
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_CREDITS_COSTS"), string.Empty);
@@ -2046,14 +2046,14 @@ public class TooltipGenerator
 		tooltipDatum.PushTab();
 		if (colony.GetBuildingsUpkeep() > 0)
 		{
-			TooltipData lString5 = tooltipDatum;
+			TooltipData tooltip = tooltipDatum;
 			string empty5 = StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_STRUCTURES_UPKEEP");
 			StringEnrichment stringEnrichment8 = StringEnrichment.Get();
 			incomeFromPopulation = colony.GetBuildingsUpkeep();
 			// Costs are shown as positives through a "-0.##" format string, which puts a literal
 			// minus before the number. For example, 3.5 prints as -3.5. A negative input would
 			// print with two minus signs.
-			lString5.PushLine(empty5, stringEnrichment8.StrColor(incomeFromPopulation.ToString("-0.##"), StringEnrichment.ColorKey.NONE));
+			tooltip.PushLine(empty5, stringEnrichment8.StrColor(incomeFromPopulation.ToString("-0.##"), StringEnrichment.ColorKey.NONE));
 			buildingsUpkeep = buildingsUpkeep + incomeFromPopulation;
 		}
 		if (colony.GetUnAssimilatedCitizenCost() > 0)
@@ -2102,12 +2102,12 @@ public class TooltipGenerator
 		tooltipDatum.PushEmptyLine();
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_SCIENCE_INCOME"), string.Empty);
 		tooltipDatum.PushTab();
-		float single = 0f;
+		float gravityLoss = 0f;
 		if (colony.RequiresGravityGenerators())
 		{
 			// The research lost to gravity is added back into the population line and then listed
 			// on its own as a negative.
-			single = colony.CalculateLostOutput(Backend.Galaxy.ProductionSquare.SquareType.Research);
+			gravityLoss = colony.CalculateLostOutput(Backend.Galaxy.ProductionSquare.SquareType.Research);
 		}
 		float researchFromPopulation = colony.GetResearchFromPopulation();
 		float researchFromStructures = colony.GetResearchFromStructures();
@@ -2120,7 +2120,7 @@ public class TooltipGenerator
 		float researchFromResources = colony.Owner.HasAchievement("techachievement_heightened_intelligence") ? (float)colony.Researchers * colony.Owner.GetAchievementValue("techachievement_heightened_intelligence") : 0;
 		// Population line: population research minus heightened intelligence plus the gravity
 		// loss, which shows research before gravity.
-		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_POPULATION"), StringEnrichment.Get().StrColor((researchFromPopulation - researchFromResources + single).ToString("0.##"), StringEnrichment.ColorKey.RESEARCH));
+		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_POPULATION"), StringEnrichment.Get().StrColor((researchFromPopulation - researchFromResources + gravityLoss).ToString("0.##"), StringEnrichment.ColorKey.RESEARCH));
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_BUILDINGS"), StringEnrichment.Get().StrColor(colony.GetResearchFromStructures().ToString("0.##"), StringEnrichment.ColorKey.RESEARCH));
 		if (colony.HasLeaderBonus(Backend.Leaders.LeaderBonus.TYPE_COLONY_RESEARCH))
 		{
@@ -2142,9 +2142,9 @@ public class TooltipGenerator
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_EMPIRE_ECONOMY_RESOURCES"), StringEnrichment.Get().StrColor(colony.GetResearchFromResources().ToString("0.##"), StringEnrichment.ColorKey.RESEARCH));
 		}
-		if (single != 0)
+		if (gravityLoss != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("PLANET_PROP_GRAVITY"), StringEnrichment.Get().StrColor(string.Concat("-", single.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("PLANET_PROP_GRAVITY"), StringEnrichment.Get().StrColor(string.Concat("-", gravityLoss.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
 		}
 		tooltipDatum.PopTab();
 		tooltipDatum.PushEmptyLine();
@@ -2166,13 +2166,13 @@ public class TooltipGenerator
 		tooltipDatum.PushEmptyLine();
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_FOOD_INCOME"), string.Empty);
 		tooltipDatum.PushTab();
-		float single = 0f;
+		float gravityLoss = 0f;
 		if (colony.RequiresGravityGenerators())
 		{
-			single = colony.CalculateLostOutput(Backend.Galaxy.ProductionSquare.SquareType.Food);
+			gravityLoss = colony.CalculateLostOutput(Backend.Galaxy.ProductionSquare.SquareType.Food);
 		}
 		float baseFoodProduction = colony.GetBaseFoodProduction();
-		float workerFoodProduction = colony.GetWorkerFoodProduction() + single;
+		float workerFoodProduction = colony.GetWorkerFoodProduction() + gravityLoss;
 		float plagueModifier = colony.GetPlagueModifier();
 		// The structure multiplier delta is (base + workers) × multiplier. For example, 10 × 0.2
 		// gives 2.
@@ -2193,8 +2193,8 @@ public class TooltipGenerator
 		{
 			// The plague loss comes after structures and leader. For example, (10 + 2 + 1) × (1 −
 			// 0.8) gives 2.6.
-			float single1 = ((baseFoodProduction + workerFoodProduction) + structuresFoodMultiplier + leaderBonusValue) * (1f - plagueModifier);
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_PLAGUE"), StringEnrichment.Get().StrColor(single1.ToString("0.##"), StringEnrichment.ColorKey.NEGATIVE));
+			float plagueLoss = ((baseFoodProduction + workerFoodProduction) + structuresFoodMultiplier + leaderBonusValue) * (1f - plagueModifier);
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_PLAGUE"), StringEnrichment.Get().StrColor(plagueLoss.ToString("0.##"), StringEnrichment.ColorKey.NEGATIVE));
 		}
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_CONSUMPTION"), StringEnrichment.Get().StrColor(colony.GetFoodConsumption().ToString("0.##"), StringEnrichment.ColorKey.NEGATIVE));
 		if (foodProductionFromResources != 0)
@@ -2210,9 +2210,9 @@ public class TooltipGenerator
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(Localization.Get().GetText(independentCivilization.race.empireName)), StringEnrichment.Get().StrColor(string.Concat("", foodProductionFromIndependentAllies), (foodProductionFromIndependentAllies > 0 ? StringEnrichment.ColorKey.FOOD : StringEnrichment.ColorKey.NEGATIVE)));
 			}
 		}
-		if (single != 0)
+		if (gravityLoss != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("PLANET_PROP_GRAVITY"), StringEnrichment.Get().StrColor(string.Concat("-", single.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("PLANET_PROP_GRAVITY"), StringEnrichment.Get().StrColor(string.Concat("-", gravityLoss.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
 		}
 		// Imports and exports are shown only when the system has a capitol for this owner. Food
 		// moving between colonies is shown as the gap between the turn delta and local net food.
@@ -2236,10 +2236,10 @@ public class TooltipGenerator
 		// Optional raw line, controlled by a user setting that defaults to off.
 		if (UserSettings.GetSettings(UserSettings.Type.UCP).GetBool("UIShowRawData", false))
 		{
-			TooltipData lString = tooltipDatum;
+			TooltipData tooltip = tooltipDatum;
 			string empty = Localization.Get().GetText("FE_COLONY_WIDGET_POPULATION_GROWTH");
 			string lifePoints = colony.GetAccumulatedLifePoints().ToString("0.##") + " / " + colony.GetRequiredLifePoints().ToString("0.##");
-			lString.PushLine(empty, lifePoints);
+			tooltip.PushLine(empty, lifePoints);
 			tooltipDatum.PushEmptyLine();
 		}
 		return tooltipDatum;
@@ -2260,14 +2260,14 @@ public class TooltipGenerator
 		float productionPoints = colony.GetProductionPoints();
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_PRODUCTION_INCOME"), string.Empty);
 		tooltipDatum.PushTab();
-		float single = 0f;
+		float gravityLoss = 0f;
 		if (colony.RequiresGravityGenerators())
 		{
-			single = colony.CalculateLostOutput(Backend.Galaxy.ProductionSquare.SquareType.Industry);
+			gravityLoss = colony.CalculateLostOutput(Backend.Galaxy.ProductionSquare.SquareType.Industry);
 		}
 		float productionFromResources = colony.GetProductionFromResources();
 		float productionFromIndependentAllies = colony.GetProductionFromIndependentAllies();
-		float rawIndustryProduction = colony.GetRawIndustryProduction() + single;
+		float rawIndustryProduction = colony.GetRawIndustryProduction() + gravityLoss;
 		// For example, local 22 with a 10% leader bonus gives 22 / 1.1 = 20. Taking away raw 12,
 		// resources 3 and allies 0 leaves 5 for buildings.
 		float localProductionPoints = (colony.GetLocalProductionPoints() / (1f + (colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_PRODUCTION, 0) / 100))) - colony.GetRawIndustryProduction() - productionFromResources - productionFromIndependentAllies;
@@ -2275,13 +2275,13 @@ public class TooltipGenerator
 		// 22 / 1.1 gives 2.
 		float leaderBonusValue = ((colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_PRODUCTION, 0) / 100) * productionPoints) / (1f + (colony.GetLeaderBonusValue(Backend.Leaders.LeaderBonus.TYPE_COLONY_PRODUCTION, 0) / 100));
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_POPULATION"), StringEnrichment.Get().StrColor(rawIndustryProduction.ToString("0.##"), StringEnrichment.ColorKey.PRODUCTION));
-		TooltipData lString = tooltipDatum;
+		TooltipData tooltip = tooltipDatum;
 		string empty = StringEnrichment.Get().GetLoc("GENERAL_STRING_BUILDINGS");
 		StringEnrichment stringEnrichment = StringEnrichment.Get();
 		// productionPoints is reused as a scratch variable here and is read again from the colony
 		// before the total line.
 		productionPoints = Utils.ClampDecimals(localProductionPoints, 1);
-		lString.PushLine(empty, stringEnrichment.StrColor(productionPoints.ToString("0.##"), StringEnrichment.ColorKey.PRODUCTION));
+		tooltip.PushLine(empty, stringEnrichment.StrColor(productionPoints.ToString("0.##"), StringEnrichment.ColorKey.PRODUCTION));
 		if (leaderBonusValue > 0)
 		{
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_LEADER_BONUS"), StringEnrichment.Get().StrColor(leaderBonusValue.ToString("0.##"), StringEnrichment.ColorKey.PRODUCTION));
@@ -2302,19 +2302,19 @@ public class TooltipGenerator
 				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc(Localization.Get().GetText(independentCivilization.race.empireName)), StringEnrichment.Get().StrColor(string.Concat("", productionFromIndependentAllies), (productionFromIndependentAllies > 0 ? StringEnrichment.ColorKey.PRODUCTION : StringEnrichment.ColorKey.NEGATIVE)));
 			}
 		}
-		if (single != 0)
+		if (gravityLoss != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("PLANET_PROP_GRAVITY"), StringEnrichment.Get().StrColor(string.Concat("-", single.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
+			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("PLANET_PROP_GRAVITY"), StringEnrichment.Get().StrColor(string.Concat("-", gravityLoss.ToString("0.##")), StringEnrichment.ColorKey.NEGATIVE));
 		}
 		tooltipDatum.PopTab();
-		float single1 = colony.autoCleanupPollution;
-		if (single1 > 0)
+		float autoCleanup = colony.autoCleanupPollution;
+		if (autoCleanup > 0)
 		{
 			tooltipDatum.PushEmptyLine();
-			// The division by a negated CLEANUP_RATE, with -single1 on top, turns the cleanup
+			// The division by a negated CLEANUP_RATE, with -autoCleanup on top, turns the cleanup
 			// amount back into the production it uses. For example, 2 / 0.5 gives 4, shown as a
 			// negative.
-			tooltipDatum.PushLine(string.Concat(Localization.Get().GetText("FE_AUTO_CLEANUP"), ":"), StringEnrichment.Get().StrColor((-single1 / -Backend.Settlements.Colony.CLEANUP_RATE).ToString("0.##"), StringEnrichment.ColorKey.NEGATIVE));
+			tooltipDatum.PushLine(string.Concat(Localization.Get().GetText("FE_AUTO_CLEANUP"), ":"), StringEnrichment.Get().StrColor((-autoCleanup / -Backend.Settlements.Colony.CLEANUP_RATE).ToString("0.##"), StringEnrichment.ColorKey.NEGATIVE));
 		}
 		tooltipDatum.PushEmptyLine();
 		// The total label is coloured with the morale key while the value uses the production
@@ -2343,8 +2343,8 @@ public class TooltipGenerator
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_LINE_2"), string.Empty);
 		tooltipDatum.PushEmptyLine();
 		tooltipDatum.PushEmptyLine();
-		bool flag = false;
-		bool flag1 = false;
+		bool showBonuses = false;
+		bool showPenalties = false;
 		float structuresMoraleBoost = colony.GetStructuresMoraleBoost();
 		float racialPerkValue = (float)colony.Owner.GetRacialPerkValue("perk_morale_bonus");
 		float resourcesMoraleBonus = colony.GetMoraleFromResources();
@@ -2353,13 +2353,13 @@ public class TooltipGenerator
 		// precedence makes this three alternatives joined by ||.
 		if ((int)colony.Owner.taxation > 0 && colony.HasTaxingCapacity() || colony.blockader != null || (racialPerkValue >= 0 && resourcesMoraleBonus >= 0 && colony.GetMultiRacePenatly() < 0))
 		{
-			flag1 = true;
+			showPenalties = true;
 		}
 		// Decides whether the bonuses block appears: structure boost, the VR achievement, a
 		// positive perk or positive resources.
 		if (structuresMoraleBoost > 0 || colony.Owner.HasAchievement("techachievement_virtual_reality_network") || racialPerkValue > 0 || resourcesMoraleBonus > 0)
 		{
-			flag = true;
+			showBonuses = true;
 		}
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_CALCULATION"), string.Empty);
 		tooltipDatum.PushTab();
@@ -2367,13 +2367,13 @@ public class TooltipGenerator
 		float raceBaseBonus = colony.Owner.race.moralBase * 100;
 		tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_RACE"), StringEnrichment.Get().StrColor(string.Concat(raceBaseBonus, "%"), StringEnrichment.ColorKey.BUILDINGS));
 		tooltipDatum.PopTab();
-		if (flag)
+		if (showBonuses)
 		{
 			tooltipDatum.PushTab();
 			if (colony.Owner.HasAchievement("techachievement_virtual_reality_network"))
 			{
-				float single = colony.Owner.GetAchievementValue("techachievement_virtual_reality_network") * 100;
-				tooltipDatum.PushLine(SerializedData<Backend.Civilizations.TechAchievement>.Get("techachievement_virtual_reality_network").GetName(), StringEnrichment.Get().StrColor(string.Concat(single, "%"), StringEnrichment.ColorKey.ACHIEVEMENTS));
+				float virtualRealityBonus = colony.Owner.GetAchievementValue("techachievement_virtual_reality_network") * 100;
+				tooltipDatum.PushLine(SerializedData<Backend.Civilizations.TechAchievement>.Get("techachievement_virtual_reality_network").GetName(), StringEnrichment.Get().StrColor(string.Concat(virtualRealityBonus, "%"), StringEnrichment.ColorKey.ACHIEVEMENTS));
 			}
 			if (structuresMoraleBoost > 0)
 			{
@@ -2414,10 +2414,10 @@ public class TooltipGenerator
 					{
 						continue;
 					}
-					string lString = StringEnrichment.Format(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_SYSTEM_BUILDING"), colonyStructureType.GetName());
+					string systemBuildingLabel = StringEnrichment.Format(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_SYSTEM_BUILDING"), colonyStructureType.GetName());
 					StringEnrichment stringEnrichment2 = StringEnrichment.Get();
 					float moraleMultiplierBonusSystem = colonyStructureType.moraleMultiplierBonusSystem * 100;
-					tooltipDatum.PushLine(lString, stringEnrichment2.StrColor(string.Concat(moraleMultiplierBonusSystem, "%"), StringEnrichment.ColorKey.CREDITS));
+					tooltipDatum.PushLine(systemBuildingLabel, stringEnrichment2.StrColor(string.Concat(moraleMultiplierBonusSystem, "%"), StringEnrichment.ColorKey.CREDITS));
 				}
 			}
 			if (resourcesMoraleBonus > 0)
@@ -2437,22 +2437,22 @@ public class TooltipGenerator
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("GENERAL_STRING_LEADER_BONUS"), StringEnrichment.Get().StrColor(string.Concat("+", leaderBonusValue.ToString(), "%"), StringEnrichment.ColorKey.MORALE));
 			tooltipDatum.PopTab();
 		}
-		if (flag1)
+		if (showPenalties)
 		{
 			tooltipDatum.PushTab();
 			if ((int)colony.Owner.taxation > 0 && colony.HasTaxingCapacity())
 			{
 				// Each taxation step costs 10%. For example, level 3 shows -30%.
-				object[] objArray1 = new object[] { "-", (int)colony.Owner.taxation * 10, "%" };
-				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_TAXES"), StringEnrichment.Get().StrColor(string.Concat(objArray1), StringEnrichment.ColorKey.NEGATIVE));
+				object[] taxPenaltyParts = new object[] { "-", (int)colony.Owner.taxation * 10, "%" };
+				tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_TAXES"), StringEnrichment.Get().StrColor(string.Concat(taxPenaltyParts), StringEnrichment.ColorKey.NEGATIVE));
 			}
 			if (colony.IsBlockaded)
 			{
-				TooltipData lString2 = tooltipDatum;
+				TooltipData tooltip = tooltipDatum;
 				string empty2 = StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_MORALE_BLOCKADED");
 				StringEnrichment stringEnrichment5 = StringEnrichment.Get();
 				float moralBlockadedBonus = colony.Owner.race.moralBlockadedBonus * 100;
-				lString2.PushLine(empty2, stringEnrichment5.StrColor(string.Concat(moralBlockadedBonus, "%"), StringEnrichment.ColorKey.BLOCKADE));
+				tooltip.PushLine(empty2, stringEnrichment5.StrColor(string.Concat(moralBlockadedBonus, "%"), StringEnrichment.ColorKey.BLOCKADE));
 			}
 			if (racialPerkValue < 0)
 			{
@@ -2472,11 +2472,11 @@ public class TooltipGenerator
 		// The total is shown as the colony's own Morale × 100, not as the sum of the listed lines.
 		float morale = colony.Morale;
 		tooltipDatum.PushEmptyLine();
-		TooltipData lString4 = tooltipDatum;
+		TooltipData totalTooltip = tooltipDatum;
 		string empty5 = StringEnrichment.Get().StrColor(StringEnrichment.Get().GetLoc("TOOLTIP_TOTAL_COLONY_MORALE"), StringEnrichment.ColorKey.MORALE);
 		StringEnrichment stringEnrichment9 = StringEnrichment.Get();
 		morale = morale * 100;
-		lString4.PushLine(empty5, stringEnrichment9.StrColor(string.Concat("", morale.ToString(), "%"), StringEnrichment.ColorKey.MORALE));
+		totalTooltip.PushLine(empty5, stringEnrichment9.StrColor(string.Concat("", morale.ToString(), "%"), StringEnrichment.ColorKey.MORALE));
 		// Morale at 1 or above adds the default note.
 		if (colony.Morale >= 1f)
 		{
@@ -2506,11 +2506,11 @@ public class TooltipGenerator
 		{
 			object[] marinesCapacity = new object[] { colony.MarinesCount, " / ", (int)colony.GetMarinesCapacity() };
 			tooltipDatum.PushLine(StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_DEFENCE_MARINES"), StringEnrichment.Get().StrColor(string.Concat(marinesCapacity), StringEnrichment.ColorKey.GROUND_DEFENSES));
-			TooltipData lString = tooltipDatum;
+			TooltipData tooltip = tooltipDatum;
 			string empty = StringEnrichment.Get().GetLoc("TOOLTIP_COLONY_DEFENCE_NEXT_MARINE_ETA");
 			StringEnrichment stringEnrichment = StringEnrichment.Get();
 			int nextMarineETA = colony.GetNextMarineETA();
-			lString.PushLine(empty, stringEnrichment.StrColor(nextMarineETA.ToString(), StringEnrichment.ColorKey.GROUND_DEFENSES));
+			tooltip.PushLine(empty, stringEnrichment.StrColor(nextMarineETA.ToString(), StringEnrichment.ColorKey.GROUND_DEFENSES));
 			tooltipDatum.PushEmptyLine();
 		}
 		if (colony.GetArmorCapacity() > 0)
@@ -2670,72 +2670,72 @@ public class TooltipGenerator
 		{
 			Backend.Civilizations.Civilization localPlayerCivilization = Backend.Core.Client.GetUniverse().GetLocalPlayerCivilization();
 			string str = parameters[0] as string;
-			int num = int.Parse(parameters[1] as string);
+			int blueprintId = int.Parse(parameters[1] as string);
 			System.Collections.Generic.List<Backend.Fleets.ShipBlueprint> shipBlueprints = localPlayerCivilization.knownBlueprints;
-			Backend.Fleets.ShipBlueprint shipBlueprint = shipBlueprints.Find((Backend.Fleets.ShipBlueprint p) => p.ID == num);
+			Backend.Fleets.ShipBlueprint shipBlueprint = shipBlueprints.Find((Backend.Fleets.ShipBlueprint p) => p.ID == blueprintId);
 			System.Collections.Generic.List<Backend.Fleets.WeaponSlot> weaponSlots = shipBlueprint.weapons;
 			Backend.Fleets.WeaponSlot weaponSlot = weaponSlots.Find((Backend.Fleets.WeaponSlot p) => p.module.key == str);
-			string lString = (weaponSlot.count > 1 ? string.Concat(" (x", weaponSlot.count, ")") : string.Empty);
-			alternativeTooltipDatum.title = weaponSlot.module.GetName() + lString;
+			string countSuffix = (weaponSlot.count > 1 ? string.Concat(" (x", weaponSlot.count, ")") : string.Empty);
+			alternativeTooltipDatum.title = weaponSlot.module.GetName() + countSuffix;
 			alternativeTooltipDatum.icon = weaponSlot.module.icon;
 			alternativeTooltipDatum.description = weaponSlot.module.GetDescription();
 			System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
 			// Starts as "Any". A facing value not matched by a case below keeps this text.
-			string lString1 = Localization.Get().GetText("FE_ANY");
+			string facingText = Localization.Get().GetText("FE_ANY");
 			switch (weaponSlot.facing)
 			{
 				case Backend.Tactical.TacticalShip.Side.Front:
 				{
-					lString1 = Localization.Get().GetText("FE_FRONT");
+					facingText = Localization.Get().GetText("FE_FRONT");
 					break;
 				}
 				case Backend.Tactical.TacticalShip.Side.Sides:
 				{
-					lString1 = Localization.Get().GetText("FE_SIDES");
+					facingText = Localization.Get().GetText("FE_SIDES");
 					break;
 				}
 				case Backend.Tactical.TacticalShip.Side.Rear:
 				{
-					lString1 = Localization.Get().GetText("FE_REAR");
+					facingText = Localization.Get().GetText("FE_REAR");
 					break;
 				}
 				case Backend.Tactical.TacticalShip.Side.Any:
 				{
-					lString1 = Localization.Get().GetText("FE_ANY");
+					facingText = Localization.Get().GetText("FE_ANY");
 					break;
 				}
 			}
 			float maxDamage = weaponSlot.WeaponType.maxDamage;
 			// The perk is applied as a cost multiplier: 1 plus the perk value.
 			float racialPerkValue = 1f + (float)localPlayerCivilization.GetRacialPerkValue("perk_ship_cost_modifier");
-			float single = weaponSlot.module.GetCost(shipBlueprint.hull);
+			float moduleCost = weaponSlot.module.GetCost(shipBlueprint.hull);
 			float size = (float)System.Math.Floor((double)(weaponSlot.module.GetSize(shipBlueprint.hull) * localPlayerCivilization.GetMiniaturizationSpaceModifier(weaponSlot.module)));
 			foreach (Backend.Fleets.ShipModuleModType enabledMod in weaponSlot.enabledMods)
 			{
 				// Each mod adds base × factor. For example, damage 10 with mods of 0.2 and 0.1
 				// gives 13.
 				maxDamage = maxDamage + weaponSlot.WeaponType.maxDamage * enabledMod.damageFactor;
-				single = single + weaponSlot.module.GetCost(shipBlueprint.hull) * enabledMod.costFactor;
+				moduleCost = moduleCost + weaponSlot.module.GetCost(shipBlueprint.hull) * enabledMod.costFactor;
 				// Mod size additions use the raw size, not the miniaturized size, and are not
 				// scaled by the miniaturization modifier.
 				size = size + weaponSlot.module.GetSize(shipBlueprint.hull) * enabledMod.sizeFactor;
 			}
 			// Miniaturization, resource and perk modifiers apply once to the whole cost after
 			// mods, and then it is floored.
-			single = single * localPlayerCivilization.GetMiniaturizationCostModifier(weaponSlot.module) * localPlayerCivilization.GetTradeableResourceCostModifier(weaponSlot.module) * racialPerkValue;
-			single = (float)System.Math.Floor((double)single);
+			moduleCost = moduleCost * localPlayerCivilization.GetMiniaturizationCostModifier(weaponSlot.module) * localPlayerCivilization.GetTradeableResourceCostModifier(weaponSlot.module) * racialPerkValue;
+			moduleCost = (float)System.Math.Floor((double)moduleCost);
 			size = (float)System.Math.Floor((double)size);
 			// DPS is total damage across the slot's count ÷ cooldown. For example, 13 × 2 / 4
 			// gives 6.5.
 			float damagePerSecond = (maxDamage * weaponSlot.count) / weaponSlot.WeaponType.tacticalCooldown;
-			string str1 = string.Concat(new object[] { Localization.Get().GetText("FE_DAMAGE"), " ", maxDamage * weaponSlot.count, " (", damagePerSecond, ") DPS" });
-			string str2 = string.Concat(new object[] { Localization.Get().GetText("FE_TOTAL_COST"), " ", StringEnrichment.Get().ToFlashIcon("credits"), StringEnrichment.Get().ToFlashColored((single * weaponSlot.count).ToString(), "color_credits") });
-			string lString2 = string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon("space"), StringEnrichment.Get().ToFlashColored(string.Concat((size * weaponSlot.count).ToString("0.##"), "/", shipBlueprint.GetHullTotalSpace(null).ToString("0.##")), "color_ground_defenses") });
-			string lString3 = string.Concat(Localization.Get().GetText("FE_TOTAL_SPACE_USED"), " ", lString2);
-			list.Add(lString1);
-			list.Add(str1);
-			list.Add(str2);
-			list.Add(lString3);
+			string damageLine = string.Concat(new object[] { Localization.Get().GetText("FE_DAMAGE"), " ", maxDamage * weaponSlot.count, " (", damagePerSecond, ") DPS" });
+			string costLine = string.Concat(new object[] { Localization.Get().GetText("FE_TOTAL_COST"), " ", StringEnrichment.Get().ToFlashIcon("credits"), StringEnrichment.Get().ToFlashColored((moduleCost * weaponSlot.count).ToString(), "color_credits") });
+			string spaceUsed = string.Concat(new object[] { StringEnrichment.Get().ToFlashIcon("space"), StringEnrichment.Get().ToFlashColored(string.Concat((size * weaponSlot.count).ToString("0.##"), "/", shipBlueprint.GetHullTotalSpace(null).ToString("0.##")), "color_ground_defenses") });
+			string spaceLine = string.Concat(Localization.Get().GetText("FE_TOTAL_SPACE_USED"), " ", spaceUsed);
+			list.Add(facingText);
+			list.Add(damageLine);
+			list.Add(costLine);
+			list.Add(spaceLine);
 			alternativeTooltipDatum.items = list;
 		}
 		else
@@ -2783,7 +2783,7 @@ public class TooltipGenerator
 			}
 			Backend.Fleets.ShipBlueprint object1 = Backend.Core.Client.GetUniverse().GetObject<Backend.Fleets.ShipBlueprint>(int.Parse(item));
 			string str = parameters[1] as string;
-			int num = int.Parse(parameters[2] as string);
+			int slotIndex = int.Parse(parameters[2] as string);
 			Backend.Fleets.ShipBlueprint shipBlueprint = object1;
 			if (shipBlueprint == null)
 			{
@@ -2791,7 +2791,7 @@ public class TooltipGenerator
 				UnityEngine.Debug.LogError("NULL blueprint!");
 			}
 			Backend.Fleets.ShipModule shipModule = SerializedData<Backend.Fleets.ShipModule>.Get(str);
-			Backend.Fleets.WeaponSlot weaponSlot = (num == -1 ? shipBlueprint.weapons.Find((Backend.Fleets.WeaponSlot p) => p.module.key == shipModule.key) : shipBlueprint.weapons.ElementAtOrDefault<Backend.Fleets.WeaponSlot>(num));
+			Backend.Fleets.WeaponSlot weaponSlot = (slotIndex == -1 ? shipBlueprint.weapons.Find((Backend.Fleets.WeaponSlot p) => p.module.key == shipModule.key) : shipBlueprint.weapons.ElementAtOrDefault<Backend.Fleets.WeaponSlot>(slotIndex));
 			tacticalTooltipDatum.titleIcon = shipModule.GetTechTreeIcon();
 			tacticalTooltipDatum.title = shipModule.GetName();
 			tacticalTooltipDatum.description = shipModule.GetDescription();
@@ -2814,10 +2814,10 @@ public class TooltipGenerator
 					// Bombs always report -1, whatever facing was chosen above.
 					tacticalTooltipDatum.facing = -1;
 				}
-				string str1 = (weaponSlot.count > 1 ? StringEnrichment.Format(StringEnrichment.Get().GetLoc("FE_WEAPONS"), weaponSlot.count) : StringEnrichment.Format(StringEnrichment.Get().GetLoc("FE_WEAPON"), weaponSlot.count));
+				string weaponCountText = (weaponSlot.count > 1 ? StringEnrichment.Format(StringEnrichment.Get().GetLoc("FE_WEAPONS"), weaponSlot.count) : StringEnrichment.Format(StringEnrichment.Get().GetLoc("FE_WEAPON"), weaponSlot.count));
 				if (currentStage)
 				{
-					tacticalTooltipDatum.spaceInfo.Add(str1);
+					tacticalTooltipDatum.spaceInfo.Add(weaponCountText);
 					// Space figures are shown only in the ship blueprint view.
 					tacticalTooltipDatum.spaceInfo.Add(shipBlueprint.GetSizeWithMods(weaponSlot).ToString());
 					tacticalTooltipDatum.spaceInfo.Add(shipBlueprint.GetHullTotalSpace(shipBlueprint.owner).ToString());
@@ -2826,10 +2826,10 @@ public class TooltipGenerator
 			}
 			else
 			{
-				string str2 = string.Empty;
+				string weaponCountText = string.Empty;
 				if (GameStage.Ref.CurrentStage is StageShipBlueprintView)
 				{
-					tacticalTooltipDatum.spaceInfo.Add(str2);
+					tacticalTooltipDatum.spaceInfo.Add(weaponCountText);
 					tacticalTooltipDatum.spaceInfo.Add(shipModule.GetSize(shipBlueprint.hull).ToString());
 					tacticalTooltipDatum.spaceInfo.Add(shipBlueprint.GetHullTotalSpace(shipBlueprint.owner).ToString());
 					if (shipModule.GetCost(shipBlueprint.hull) > 0)
@@ -2866,17 +2866,17 @@ public class TooltipGenerator
 			{
 				blueprint = blueprint.sugestedUpgrade;
 			}
-			int num = -1;
-			int num1 = int.Parse(parameters[0] as string);
+			int slotIndex = -1;
+			int blueprintId = int.Parse(parameters[0] as string);
 			string item = parameters[1] as string;
 			if (parameters.ElementAtOrDefault<object>(2) != null)
 			{
-				num = int.Parse(parameters[2] as string);
+				slotIndex = int.Parse(parameters[2] as string);
 			}
 			Backend.Fleets.ShipBlueprint shipBlueprint = blueprint;
 			if (shipBlueprint == null)
 			{
-				shipBlueprint = Backend.Core.Client.GetUniverse().GetObject(num1) as Backend.Fleets.ShipBlueprint;
+				shipBlueprint = Backend.Core.Client.GetUniverse().GetObject(blueprintId) as Backend.Fleets.ShipBlueprint;
 			}
 			if (shipBlueprint == null)
 			{
@@ -2888,7 +2888,7 @@ public class TooltipGenerator
 			// without a slot.
 			if (shipModule1.slot.key != "shipslot_special")
 			{
-				weaponSlot = (num != -1 ? shipBlueprint.weapons.ElementAtOrDefault<Backend.Fleets.WeaponSlot>(num) : shipBlueprint.weapons.Find((Backend.Fleets.WeaponSlot p) => p.module.key == shipModule1.key));
+				weaponSlot = (slotIndex != -1 ? shipBlueprint.weapons.ElementAtOrDefault<Backend.Fleets.WeaponSlot>(slotIndex) : shipBlueprint.weapons.Find((Backend.Fleets.WeaponSlot p) => p.module.key == shipModule1.key));
 			}
 			tacticalTooltipDatum.titleIcon = shipModule1.GetTechTreeIcon();
 			tacticalTooltipDatum.title = shipModule1.GetName();
@@ -3012,9 +3012,9 @@ public class TooltipGenerator
 		{
 			Backend.Civilizations.Civilization localPlayerCivilization = Backend.Core.Client.GetUniverse().GetLocalPlayerCivilization();
 			string str = parameters[0] as string;
-			int num = int.Parse(parameters[1] as string);
+			int blueprintId = int.Parse(parameters[1] as string);
 			System.Collections.Generic.List<Backend.Fleets.ShipBlueprint> shipBlueprints = localPlayerCivilization.knownBlueprints;
-			Backend.Fleets.ShipBlueprint shipBlueprint = shipBlueprints.Find((Backend.Fleets.ShipBlueprint p) => p.ID == num);
+			Backend.Fleets.ShipBlueprint shipBlueprint = shipBlueprints.Find((Backend.Fleets.ShipBlueprint p) => p.ID == blueprintId);
 			System.Collections.Generic.List<Backend.Fleets.ShipModule> shipModules = localPlayerCivilization.knownShipModules;
 			Backend.Fleets.ShipModule shipModule = shipModules.Find((Backend.Fleets.ShipModule p) => p.key == str);
 			System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
@@ -3027,8 +3027,8 @@ public class TooltipGenerator
 			}
 			if (shipModule.GetSize(shipBlueprint.hull) > 0)
 			{
-				string lString1 = StringEnrichment.Get().ToFlashIcon("space") + StringEnrichment.Get().ToFlashColored(string.Concat(shipModule.GetSize(shipBlueprint.hull).ToString("0.##"), "/", shipBlueprint.GetHullTotalSpace(null).ToString("0.##")), "color_ground_defenses");
-				list.Add(string.Concat(Localization.Get().GetText("FE_TOTAL_SPACE_USED"), " ", lString1));
+				string spaceUsed = StringEnrichment.Get().ToFlashIcon("space") + StringEnrichment.Get().ToFlashColored(string.Concat(shipModule.GetSize(shipBlueprint.hull).ToString("0.##"), "/", shipBlueprint.GetHullTotalSpace(null).ToString("0.##")), "color_ground_defenses");
+				list.Add(string.Concat(Localization.Get().GetText("FE_TOTAL_SPACE_USED"), " ", spaceUsed));
 			}
 			list.AddRange(shipModule.GetTacticalStats(false));
 			alternativeTooltipDatum.items = list;
@@ -3099,37 +3099,37 @@ public class TooltipGenerator
 		{
 			Backend.Tactical.TacticalShip tacticalShip = parameters.LastOrDefault<object>() as Backend.Tactical.TacticalShip;
 			Backend.Fleets.ShipModule module = SerializedData<Backend.Fleets.ShipModule>.Get(parameters[0] as string);
-			int num = int.Parse(parameters[1].ToString());
+			int buttonIndex = int.Parse(parameters[1].ToString());
 			GameInput.TacticalActions sPECIAL1 = GameInput.TacticalActions.NONE;
-			if (num == 0)
+			if (buttonIndex == 0)
 			{
 				sPECIAL1 = GameInput.TacticalActions.SPECIAL_1;
 			}
-			if (num == 1)
+			if (buttonIndex == 1)
 			{
 				sPECIAL1 = GameInput.TacticalActions.SPECIAL_2;
 			}
-			if (num == 2)
+			if (buttonIndex == 2)
 			{
 				sPECIAL1 = GameInput.TacticalActions.SPECIAL_3;
 			}
-			if (num == 3)
+			if (buttonIndex == 3)
 			{
 				sPECIAL1 = GameInput.TacticalActions.SPECIAL_4;
 			}
-			if (num == 4)
+			if (buttonIndex == 4)
 			{
 				sPECIAL1 = GameInput.TacticalActions.SPECIAL_5;
 			}
-			if (num == 5)
+			if (buttonIndex == 5)
 			{
 				sPECIAL1 = GameInput.TacticalActions.SPECIAL_6;
 			}
-			if (num == 6)
+			if (buttonIndex == 6)
 			{
 				sPECIAL1 = GameInput.TacticalActions.SPECIAL_7;
 			}
-			if (num == 7)
+			if (buttonIndex == 7)
 			{
 				sPECIAL1 = GameInput.TacticalActions.SPECIAL_8;
 			}
@@ -3198,11 +3198,11 @@ public class TooltipGenerator
 		AlternativeTooltipData alternativeTooltipDatum = new AlternativeTooltipData();
 		if (parameters != null)
 		{
-			int num = int.Parse(parameters[0].ToString());
+			int shipId = int.Parse(parameters[0].ToString());
 			string empty = string.Empty;
 			System.Collections.Generic.List<string> strs = new System.Collections.Generic.List<string>();
 			// Looks the ship up on the server universe's battlefield, not through the client.
-			Backend.Tactical.TacticalShip battlefield = Backend.Core.Server.GetUniverse().battlefield.GetObject<Backend.Tactical.TacticalShip>(num);
+			Backend.Tactical.TacticalShip battlefield = Backend.Core.Server.GetUniverse().battlefield.GetObject<Backend.Tactical.TacticalShip>(shipId);
 			Backend.Tactical.TacticalShip.WeaponState item = battlefield.weapons[int.Parse((string)parameters[1])];
 			Backend.Fleets.ShipModule module = item.Module;
 			alternativeTooltipDatum.titleIcon = module.GetIcon();
@@ -3223,10 +3223,10 @@ public class TooltipGenerator
 					empty = string.Concat(empty, strs[i]);
 				}
 			}
-			string lString = "TOOLTIP_STAT_LINKS_modifiers";
-			if (Localization.Get().HasKey(lString) && empty != string.Empty)
+			string modifiersKey = "TOOLTIP_STAT_LINKS_modifiers";
+			if (Localization.Get().HasKey(modifiersKey) && empty != string.Empty)
 			{
-				alternativeTooltipDatum.items.Add(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(lString), empty));
+				alternativeTooltipDatum.items.Add(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(modifiersKey), empty));
 			}
 			alternativeTooltipDatum.items.AddRange(item.GetTacticalStats());
 		}
@@ -3241,8 +3241,8 @@ public class TooltipGenerator
 		TooltipData tooltipDatum = new TooltipData();
 		if (parameters != null)
 		{
-			int num = int.Parse(parameters[0].ToString());
-			Backend.Fleets.ShipBlueprint object1 = Backend.Core.Client.GetUniverse().GetObject<Backend.Fleets.ShipBlueprint>(num);
+			int blueprintId = int.Parse(parameters[0].ToString());
+			Backend.Fleets.ShipBlueprint object1 = Backend.Core.Client.GetUniverse().GetObject<Backend.Fleets.ShipBlueprint>(blueprintId);
 			string str = "TOOLTIP_STAT_LINKS_combatSpeed";
 			if (Localization.Get().HasKey(str))
 			{
@@ -3273,32 +3273,32 @@ public class TooltipGenerator
 	private TooltipData GetTacticalAttackRatingStats(Backend.Fleets.ShipBlueprint bp = null)
 	{
 		TooltipData tooltipDatum = new TooltipData();
-		float single1 = 0f;
-		float single2 = 0f;
-		float single3 = 0f;
-		float single4 = 0f;
-		float single5 = 0f;
-		float single6 = 0f;
-		float single7 = 0f;
-		float single8 = 0f;
-		float single9 = 0f;
+		float energyDps = 0f;
+		float missileDps = 0f;
+		float torpedoDps = 0f;
+		float semiGuidedHitChance = 0f;
+		float plainHitChance = 0f;
+		float energyValue = 0f;
+		float specialsDps = 0f;
+		float missileValue = 0f;
+		float torpedoValue = 0f;
 		// The energy damage multiplier starts at 1 and goes up by the focus module's bonus, when
 		// that module is fitted.
-		float single10 = 1f;
+		float energyDamageMultiplier = 1f;
 		Backend.Fleets.ShipModule shipModule = bp.specials.Find((Backend.Fleets.ShipModule s) => s.key == "shipmodule_highenergy_focus");
 		if (shipModule != null)
 		{
-			single10 = single10 + shipModule.bonusEnergyDamage;
+			energyDamageMultiplier = energyDamageMultiplier + shipModule.bonusEnergyDamage;
 		}
 		System.Collections.Generic.List<Backend.Fleets.WeaponSlot> laser = bp.GetLasers();
 		// Point defense lasers are left out of the energy DPS.
 		foreach (Backend.Fleets.WeaponSlot weaponSlot in laser.FindAll((Backend.Fleets.WeaponSlot p) => !p.IsPointDefense()))
 		{
-			single1 = single1 + weaponSlot.DPS * weaponSlot.GetFacingEfficiency() * single10;
+			energyDps = energyDps + weaponSlot.DPS * weaponSlot.GetFacingEfficiency() * energyDamageMultiplier;
 		}
 		foreach (Backend.Fleets.WeaponSlot weaponSlot2 in bp.GetBeams())
 		{
-			single1 = single1 + weaponSlot2.DPS * weaponSlot2.GetFacingEfficiency() * single10;
+			energyDps = energyDps + weaponSlot2.DPS * weaponSlot2.GetFacingEfficiency() * energyDamageMultiplier;
 		}
 		foreach (Backend.Fleets.WeaponSlot fighter in bp.GetAllFighters())
 		{
@@ -3312,17 +3312,17 @@ public class TooltipGenerator
 				{
 					// Fighter DPS is weapon DPS × drones per group × slot count. For example, 2 ×
 					// 4 × 3 gives 24.
-					single1 += weapon.DPS * item.WeaponType.dronesPerGroup * item.count;
+					energyDps += weapon.DPS * item.WeaponType.dronesPerGroup * item.count;
 				}
 				if (weapon.module.subType == "shipmodulesubtype_missile" || weapon.module.subType == "shipmodulesubtype_bomb")
 				{
-					single2 += weapon.DPS * item.WeaponType.dronesPerGroup * item.count;
+					missileDps += weapon.DPS * item.WeaponType.dronesPerGroup * item.count;
 				}
 			}
 		}
 		foreach (Backend.Fleets.WeaponSlot missile in bp.GetMissiles())
 		{
-			single2 = single2 + missile.DPS * missile.GetFacingEfficiency();
+			missileDps = missileDps + missile.DPS * missile.GetFacingEfficiency();
 		}
 		foreach (Backend.Fleets.WeaponSlot torpedo in bp.GetTorpedoes())
 		{
@@ -3330,13 +3330,13 @@ public class TooltipGenerator
 			// passed to the torpedo value function.
 			if (torpedo.enabledMods.FindAll((Backend.Fleets.ShipModuleModType p) => p.isSemiGuided).Count > 0)
 			{
-				single4 = single4 + Backend.Fleets.ShipBlueprint.SHIP_DUMMY_TORPEDO_HIT_CHANCE_SG;
+				semiGuidedHitChance = semiGuidedHitChance + Backend.Fleets.ShipBlueprint.SHIP_DUMMY_TORPEDO_HIT_CHANCE_SG;
 			}
 			else
 			{
-				single5 = single5 + Backend.Fleets.ShipBlueprint.SHIP_DUMMY_TORPEDO_HIT_CHANCE;
+				plainHitChance = plainHitChance + Backend.Fleets.ShipBlueprint.SHIP_DUMMY_TORPEDO_HIT_CHANCE;
 			}
-			single3 = single3 + torpedo.DPS * torpedo.GetFacingEfficiency();
+			torpedoDps = torpedoDps + torpedo.DPS * torpedo.GetFacingEfficiency();
 		}
 		foreach (Backend.Fleets.ShipModule special in bp.specials)
 		{
@@ -3349,13 +3349,13 @@ public class TooltipGenerator
 			Backend.Fleets.WeaponSlot weaponSlot1 = new Backend.Fleets.WeaponSlot();
 			weaponSlot1.module = special;
 			weaponSlot1.CalculateFactors();
-			single7 = single7 + weaponSlot1.DPS;
+			specialsDps = specialsDps + weaponSlot1.DPS;
 		}
-		single6 = bp.GetEnergyWeaponValue(single1);
-		single8 = bp.GetMissileValue(single2);
+		energyValue = bp.GetEnergyWeaponValue(energyDps);
+		missileValue = bp.GetMissileValue(missileDps);
 		if (bp.GetTorpedoes().Count > 0)
 		{
-			single9 = bp.GetTorpedoeValue(single3, single5, single4);
+			torpedoValue = bp.GetTorpedoeValue(torpedoDps, plainHitChance, semiGuidedHitChance);
 		}
 		string str = "ATT_RATING";
 		if (Localization.Get().HasKey(str))
@@ -3364,26 +3364,26 @@ public class TooltipGenerator
 		}
 		tooltipDatum.PushLine(string.Empty, string.Empty);
 		str = "TOOLTIP_STAT_LINKS_energyWeaponsvalue";
-		if (Localization.Get().HasKey(str) && single6 != 0)
+		if (Localization.Get().HasKey(str) && energyValue != 0)
 		{
 			// This is gated on the energy value, but it shows the raw energy DPS, unlike the
 			// missile and torpedo lines, which show their values.
-			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single1.ToString("0.##")), string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), energyDps.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_missilesvalue";
-		if (Localization.Get().HasKey(str) && single8 != 0)
+		if (Localization.Get().HasKey(str) && missileValue != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single8.ToString("0.##")), string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), missileValue.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_torpedoesvalue";
-		if (Localization.Get().HasKey(str) && single9 != 0)
+		if (Localization.Get().HasKey(str) && torpedoValue != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single9.ToString("0.##")), string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), torpedoValue.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_specialsDPS";
-		if (Localization.Get().HasKey(str) && single7 != 0)
+		if (Localization.Get().HasKey(str) && specialsDps != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single7.ToString("0.##")), string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), specialsDps.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_bonusdamage";
 		if (Localization.Get().HasKey(str) && bp.GetDamageBonus() != 0)
@@ -3413,9 +3413,9 @@ public class TooltipGenerator
 			return null;
 		}
 		float defenseRating = 0f;
-		float single = 0f;
-		float single1 = 0f;
-		float single2 = 0f;
+		float scaledDefenseRating = 0f;
+		float shieldStrength = 0f;
+		float pointDefenseBonus = 0f;
 		// Hull strength is total hull ÷ max(cap, dummy penetration / resilience). For example, 100
 		// hull with a ratio of 0.5 gives 200.
 		float hullStrength = bp.GetTotalHull() * (1f / System.Math.Max(Backend.Tactical.TacticalShip.ARMOR_PENETRATION_LOWER_CAP, Backend.Fleets.ShipBlueprint.SHIP_DUMMY_ARMOR_PENETRATION / bp.GetArmorResilience()));
@@ -3423,20 +3423,20 @@ public class TooltipGenerator
 		{
 			// Shield strength is adjusted by how far absorption sits from the mean. For example,
 			// with factor 0.5, a reduction 20% above the mean adds 10%.
-			single1 = bp.GetShieldStrength() * (1f + (Backend.Fleets.ShipBlueprint.SHIELD_ABSORPTION_FACTOR * ((bp.GetShieldDamageReduction() - Backend.Fleets.ShipBlueprint.SHIELD_MEAN_VALUE) / Backend.Fleets.ShipBlueprint.SHIELD_MEAN_VALUE)));
+			shieldStrength = bp.GetShieldStrength() * (1f + (Backend.Fleets.ShipBlueprint.SHIELD_ABSORPTION_FACTOR * ((bp.GetShieldDamageReduction() - Backend.Fleets.ShipBlueprint.SHIELD_MEAN_VALUE) / Backend.Fleets.ShipBlueprint.SHIELD_MEAN_VALUE)));
 		}
-		float single3 = hullStrength * 1.1f + single1;
-		single2 = bp.GetPointDefenseEffectiveness(Backend.Fleets.ShipBlueprint.SHIP_DUMMY_MISSILE_BEAM_DEFENSE, Backend.Fleets.ShipBlueprint.SHIP_DUMMY_MISSILE_HP) * Backend.Fleets.ShipBlueprint.SHIP_DUMMY_AVERAGE_MISSILE * Backend.Fleets.ShipBlueprint.SHIP_DUMMY_MISSILE_ROUNDS;
+		float totalStrength = hullStrength * 1.1f + shieldStrength;
+		pointDefenseBonus = bp.GetPointDefenseEffectiveness(Backend.Fleets.ShipBlueprint.SHIP_DUMMY_MISSILE_BEAM_DEFENSE, Backend.Fleets.ShipBlueprint.SHIP_DUMMY_MISSILE_HP) * Backend.Fleets.ShipBlueprint.SHIP_DUMMY_AVERAGE_MISSILE * Backend.Fleets.ShipBlueprint.SHIP_DUMMY_MISSILE_ROUNDS;
 		// Survivability is divided by the hit chance, floored at 0.01 to avoid dividing by zero.
 		// Beam survivability is weighted 0.5 and missile survivability 0.25, and point defense is
 		// added on top.
-		defenseRating = (((single3) * (float)(1 / System.Math.Max(bp.GetEnergyWeaponChanceToHit(Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_ATTACK, bp.GetBeamDefense()), 0.01f))) * 0.5f + ((single3) * (float)(1 / System.Math.Max(bp.GetMissileWeaponChanceToHit(Backend.Fleets.ShipBlueprint.SHIP_DUMMY_MISSILE_ATTACK, bp.GetMissileDefense()), 0.01f))) * 0.25f) + single2;
-		single = defenseRating * Backend.Fleets.ShipBlueprint.DEFENSE_RATING_SCALE;
+		defenseRating = (((totalStrength) * (float)(1 / System.Math.Max(bp.GetEnergyWeaponChanceToHit(Backend.Fleets.ShipBlueprint.SHIP_DUMMY_BEAM_ATTACK, bp.GetBeamDefense()), 0.01f))) * 0.5f + ((totalStrength) * (float)(1 / System.Math.Max(bp.GetMissileWeaponChanceToHit(Backend.Fleets.ShipBlueprint.SHIP_DUMMY_MISSILE_ATTACK, bp.GetMissileDefense()), 0.01f))) * 0.25f) + pointDefenseBonus;
+		scaledDefenseRating = defenseRating * Backend.Fleets.ShipBlueprint.DEFENSE_RATING_SCALE;
 		// A scaled rating between 0 and 1 is raised to 1, so a ship with any defense never shows
 		// below 1.
-		if (single > 0f && single < 1f)
+		if (scaledDefenseRating > 0f && scaledDefenseRating < 1f)
 		{
-			single = 1f;
+			scaledDefenseRating = 1f;
 		}
 		string str = "DEF_RATING";
 		if (Localization.Get().HasKey(str))
@@ -3450,20 +3450,20 @@ public class TooltipGenerator
 			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), hullStrength.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_shieldStrength";
-		if (Localization.Get().HasKey(str) && single1 != 0)
+		if (Localization.Get().HasKey(str) && shieldStrength != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single1.ToString("0.##")), string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), shieldStrength.ToString("0.##")), string.Empty);
 		}
 		str = "TOOLTIP_STAT_LINKS_bonusdefense";
-		if (Localization.Get().HasKey(str) && single2 != 0)
+		if (Localization.Get().HasKey(str) && pointDefenseBonus != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single2.ToString("0.##")), string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), pointDefenseBonus.ToString("0.##")), string.Empty);
 		}
 		tooltipDatum.PushLine(string.Empty, string.Empty);
 		str = "TOOLTIP_STAT_LINKS_defenserating";
 		if (Localization.Get().HasKey(str) && defenseRating != 0)
 		{
-			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), single.ToString("0.##")), string.Empty);
+			tooltipDatum.PushLine(StringEnrichment.Get().ParseAlternative(Localization.Get().GetText(str), scaledDefenseRating.ToString("0.##")), string.Empty);
 		}
 		return tooltipDatum;
 	}
@@ -3507,9 +3507,9 @@ public class TooltipGenerator
 			else if (tacticalFormationType.key == "formation_square")
 			{
 				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText("ID_FORMATION_SQUARE"), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_2), ")"), string.Empty);
-				foreach (string str1 in tacticalFormationType.GetStats())
+				foreach (string stat in tacticalFormationType.GetStats())
 				{
-					tooltipDatum.PushLine(str1, string.Empty);
+					tooltipDatum.PushLine(stat, string.Empty);
 				}
 			}
 			else if (tacticalFormationType.key == "formation_arrow")
@@ -3523,9 +3523,9 @@ public class TooltipGenerator
 			else if (tacticalFormationType.key == "formation_line")
 			{
 				tooltipDatum.PushLine(string.Concat(Localization.Get().GetText("ID_FORMATION_LINE"), "     (", GameInput.Get().GetKeyForAction(GameInput.TacticalActions.FORMATION_4), ")"), string.Empty);
-				foreach (string str3 in tacticalFormationType.GetStats())
+				foreach (string stat in tacticalFormationType.GetStats())
 				{
-					tooltipDatum.PushLine(str3, string.Empty);
+					tooltipDatum.PushLine(stat, string.Empty);
 				}
 			}
 			else if (tacticalFormationType.key == "formation_automatic")
@@ -3546,8 +3546,8 @@ public class TooltipGenerator
 		TooltipData tooltipDatum = new TooltipData();
 		if (parameters != null)
 		{
-			int num = int.Parse(parameters[0].ToString());
-			Backend.Fleets.ShipBlueprint object1 = Backend.Core.Client.GetUniverse().GetObject<Backend.Fleets.ShipBlueprint>(num);
+			int blueprintId = int.Parse(parameters[0].ToString());
+			Backend.Fleets.ShipBlueprint object1 = Backend.Core.Client.GetUniverse().GetObject<Backend.Fleets.ShipBlueprint>(blueprintId);
 			if (object1.shield == null)
 			{
 				return null;
@@ -3815,15 +3815,15 @@ public class TooltipGenerator
 	/// </summary>
 	private float GetRangeFactor(Backend.Fleets.ShipModule module, float rangePercentage)
 	{
-		float single = 1f - (float)System.Math.Pow((double)(rangePercentage * module.weaponType.rangeDecayFactor), module.weaponType.decayRate);
-		if (single < 0)
+		float damageFactor = 1f - (float)System.Math.Pow((double)(rangePercentage * module.weaponType.rangeDecayFactor), module.weaponType.decayRate);
+		if (damageFactor < 0)
 		{
-			single = 0;
+			damageFactor = 0;
 		}
-		else if (single > 1)
+		else if (damageFactor > 1)
 		{
-			single = 1;
+			damageFactor = 1;
 		}
-		return single;
+		return damageFactor;
 	}
 }
