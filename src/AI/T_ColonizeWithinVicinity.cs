@@ -43,11 +43,11 @@ namespace AI {
 			}
 			// Sources that need 100 or more turns in total (build time plus travel) are never
 			// chosen.
-			int num = 100;
+			int fewestTurns = 100;
 			Colony colony = null;
-			using (List<Colony>.Enumerator enumerator = colonies.GetEnumerator()) {
-				while (enumerator.MoveNext()) {
-					Colony current = enumerator.Current;
+			using (List<Colony>.Enumerator colonyEnumerator = colonies.GetEnumerator()) {
+				while (colonyEnumerator.MoveNext()) {
+					Colony current = colonyEnumerator.Current;
 					int realProductionETA = current.GetRealProductionETA(ucpCivilizationProblemChildreturn);
 					// A production ETA of zero or below means the colony cannot build this design,
 					// so it is skipped.
@@ -59,10 +59,10 @@ namespace AI {
 						continue;
 					}
 					int totalTurns = realProductionETA + Fleet.GetETAatTravelSpeed(planner.player.civilization, planner.player.civilization.universe.PlotPath(current.GetCurrentNavigationNode(), destination, planner.player.civilization, false, false, true), ucpCivilizationProblemChildreturn.GetTravelSpeed());
-					if (num <= totalTurns) {
+					if (fewestTurns <= totalTurns) {
 						continue;
 					}
-					num = totalTurns;
+					fewestTurns = totalTurns;
 					colony = current;
 				}
 			}
@@ -79,7 +79,7 @@ namespace AI {
 				return;
 			}
 			ShipRaceProductionItem shipRaceProductionItem = new ShipRaceProductionItem(civilTransportBlueprint, SerializedData<RaceType>.Get(planner.player.civilization.race.key));
-			int num = 100;
+			int fewestTurns = 100;
 			Colony colony = null;
 			foreach (Colony current in planner.player.civilization.Colonies) {
 				int realProductionETA = current.GetRealProductionETA(civilTransportBlueprint);
@@ -91,10 +91,10 @@ namespace AI {
 					continue;
 				}
 				int total = realProductionETA + Fleet.GetETAatTravelSpeed(planner.player.civilization, planner.player.civilization.universe.PlotPath(current.GetCurrentNavigationNode(), destination, planner.player.civilization, false, false, true), civilTransportBlueprint.GetTravelSpeed());
-				if (num <= total) {
+				if (fewestTurns <= total) {
 					continue;
 				}
-				num = total;
+				fewestTurns = total;
 				colony = current;
 			}
 			// The request is sent even when no colony qualified, in which case colony stays null.
@@ -160,17 +160,17 @@ namespace AI {
 		}
 
 		private int GetKnownPlanetCount() {
-			int num = 0;
+			int exploredCount = 0;
 			foreach (KnownPlanetData knownPlanet in planner.player.civilization.GetKnownPlanets()) {
 				if (knownPlanet.IsExplored()) {
-					num++;
+					exploredCount++;
 				}
 			}
-			return num;
+			return exploredCount;
 		}
 
 		private void HandleColonyShips() {
-			float single;
+			float supportCostFactor;
 			HashSet<NavigationNode> navigationNodes = new HashSet<NavigationNode>();
 			Client.UCPDebugLog("T_ColonizeWithinVicinity :: HandleColonyShips() :: " + planner.player.civilization.Name, "T_ColonizeWithinVicinity");
 			ShipBlueprint colonyShipBlueprint = planner.player.awareness.GetColonyShipBlueprint();
@@ -178,19 +178,19 @@ namespace AI {
 				return;
 			}
 			List<Ship> colonyShips = planner.player.awareness.GetColonyShips();
-			int num = colonyShips.Count<Ship>((Ship m) => {
+			int freeColonyShipCount = colonyShips.Count<Ship>((Ship m) => {
 				if (m.aiship.destination == null) {
 					return true;
 				}
 				return m.aiship.destination.GetSettlement() != null;
 			});
-			bool flag = false;
+			bool assistanceRequested = false;
 			planner.player.blackboard.PlanetsToColonize = (
 				from m in planner.player.awareness.GetPlanetsToColonize(null, 0)
 				orderby m.rating descending
 				select m).ToList<PlanetEntry>();
 			List<PlanetEntry> list = planner.player.blackboard.PlanetsToColonize.Take<PlanetEntry>(3).ToList<PlanetEntry>();
-			float single1 = 0f;
+			float hullLifeSupportBonus = 0f;
 			// Adds up the life-support bonus of colonization structures on the colony hull,
 			// counting only those the civilization already knows. This bonus lets food-poor
 			// planets be settled further down.
@@ -199,32 +199,32 @@ namespace AI {
 				if (!planner.player.civilization.knownStructures.Any<ColonyStructureType>((ColonyStructureType s) => s.key == cst.key)) {
 					continue;
 				}
-				single1 += cst.baseLifeSupportBonus;
+				hullLifeSupportBonus += cst.baseLifeSupportBonus;
 			}
-			List<Colony> list1 = planner.player.civilization.Colonies.ToList<Colony>();
+			List<Colony> sourceColonies = planner.player.civilization.Colonies.ToList<Colony>();
 			Colony colony = null;
-			int num2 = colonyShips.Count<Ship>() + Enumerable.Count<KeyValuePair<int, ProductionRequest>>(
+			int colonyShipCount = colonyShips.Count<Ship>() + Enumerable.Count<KeyValuePair<int, ProductionRequest>>(
 				from p in planner.player.proMan.inProgress
 				where p.Value != null && p.Value.Item != null && p.Value.Item is ShipBlueprint && (p.Value.Item as ShipBlueprint).hull != null && (p.Value.Item as ShipBlueprint).hull == colonyShipBlueprint.hull
 				select p
 			);
 			// New colony ships are ordered only while there are fewer ships and orders than
 			// positively rated targets, and no more than 3 in total.
-			if (list != null && num2 < Enumerable.Count<PlanetEntry>(
+			if (list != null && colonyShipCount < Enumerable.Count<PlanetEntry>(
 				from p in planner.player.blackboard.PlanetsToColonize
 				where p.rating > 0f
 				select p
-			) && num2 <= MAX_COLONY_SHIPS) {
+			) && colonyShipCount <= MAX_COLONY_SHIPS) {
 				// The baseline is the average rating over every known planet, not just the
 				// candidates. Average() throws if the civilization knows no planets.
-				float single2 = (
+				float averageRating = (
 					from p in planner.player.civilization.GetKnownPlanets()
 					select this.planner.player.awareness.GetPlanetRating(p.PlanetBase, true)).Average();
 				foreach (PlanetEntry planetEntry in list) {
 					float planetRating = this.planner.player.awareness.GetPlanetRating(planetEntry.kpd.PlanetBase, true);
 					ProductionPriority productionPriority = ProductionPriority.High;
 					float count = this.planner.player.civilization.Colonies.Count;
-					float single3 = Enumerable.Count<PlanetEntry>(
+					float positiveTargetCount = Enumerable.Count<PlanetEntry>(
 						from p in planner.player.blackboard.PlanetsToColonize
 						where p.rating > 0f
 						select p
@@ -232,9 +232,9 @@ namespace AI {
 					float expansionist = (this.planner.player.civilization as MajorCivilization).personality.expansionist - 0.5f;
 					// Capped at 2 so that a single outstanding planet cannot push the curve past
 					// its normalised range.
-					float single4 = Mathf.Min(planetRating / single2, 2f);
-					float single5 = single4;
-					float single6 = 7f;
+					float relativeQuality = Mathf.Min(planetRating / averageRating, 2f);
+					float score = relativeQuality;
+					float curveSteepness = 7f;
 					// When expansionist is exactly 0.5 the curve's denominator would be zero, so
 					// the raw ratio q, which can reach 2, is used directly as the score.
 					if (expansionist != 0f) {
@@ -242,21 +242,21 @@ namespace AI {
 						// steepened by e = expansionist - 0.5, normalised so q = 2 gives 1. With e
 						// = 0.5 and q = 1: (1 - e^-1.75) / (1 - e^-3.5), about 0.84 / 0.97,
 						// roughly 0.86.
-						single5 = (1f - Mathf.Exp(-expansionist * single4 * single6 / 2f)) / (1f - Mathf.Exp(-expansionist * single6));
+						score = (1f - Mathf.Exp(-expansionist * relativeQuality * curveSteepness / 2f)) / (1f - Mathf.Exp(-expansionist * curveSteepness));
 						// Fleet support cost per colony, scaled down by 10 and clamped to 0.1..1,
 						// supplies 30% of the final score. The remaining 70% comes from the planet
 						// curve. With zero colonies the division gives infinity or NaN.
-						single = Mathf.Abs(this.planner.player.civilization.CalculateTotalFleetSupportCost() / count) / 10f;
-						single = Mathf.Min(Mathf.Max(single, 0.1f), 1f);
-						single5 = (single * 3f + single5 * 7f) / 10f;
+						supportCostFactor = Mathf.Abs(this.planner.player.civilization.CalculateTotalFleetSupportCost() / count) / 10f;
+						supportCostFactor = Mathf.Min(Mathf.Max(supportCostFactor, 0.1f), 1f);
+						score = (supportCostFactor * 3f + score * 7f) / 10f;
 					}
 					// Score thresholds: 0.9 and above is Top, 0.6 and above is High, below 0.4 is
 					// BelowNormal, and anything else is Normal.
-					if (single5 >= 0.9f) {
+					if (score >= 0.9f) {
 						productionPriority = ProductionPriority.Top;
-					} else if (single5 >= 0.6f) {
+					} else if (score >= 0.6f) {
 						productionPriority = ProductionPriority.High;
-					} else if (single5 < 0.4f) {
+					} else if (score < 0.4f) {
 						productionPriority = ProductionPriority.BelowNormal;
 					} else {
 						productionPriority = ProductionPriority.Normal;
@@ -266,24 +266,24 @@ namespace AI {
 					if (planetRating <= 0f) {
 						continue;
 					}
-					colony = this.BuildColonyShip(planetEntry.kpd.PlanetBase, list1, productionPriority);
+					colony = this.BuildColonyShip(planetEntry.kpd.PlanetBase, sourceColonies, productionPriority);
 					if (colony == null) {
 						continue;
 					}
 					// Each source colony takes at most one colony-ship order per pass, so the next
 					// target is matched to a different colony.
-					list1.Remove(colony);
+					sourceColonies.Remove(colony);
 					// The count is rebuilt from live ships plus queued orders with the colony
 					// hull, so the order just placed is included.
-					num2 = Enumerable.Count<Ship>(colonyShips);
-					num2 += Enumerable.Count<KeyValuePair<int, ProductionRequest>>(
+					colonyShipCount = Enumerable.Count<Ship>(colonyShips);
+					colonyShipCount += Enumerable.Count<KeyValuePair<int, ProductionRequest>>(
 						from p in planner.player.proMan.inProgress
 						where p.Value != null && p.Value.Item != null && p.Value.Item is ShipBlueprint && (p.Value.Item as ShipBlueprint).hull != null && (p.Value.Item as ShipBlueprint).hull == colonyShipBlueprint.hull
 						select p
 					);
 					// The cap matches the entry condition above. Between them they keep
 					// existing and queued colony ships near MAX_COLONY_SHIPS.
-					if (num2 >= MAX_COLONY_SHIPS) {
+					if (colonyShipCount >= MAX_COLONY_SHIPS) {
 						break;
 					}
 				}
@@ -299,7 +299,7 @@ namespace AI {
 			}
 			this.CheckGravityGeneratorRequest(planner.player.blackboard.PlanetsToColonize);
 			List<Ship> ships = new List<Ship>();
-			this.ucpColonizeLocal(ships, single1);
+			this.ucpColonizeLocal(ships, hullLifeSupportBonus);
 			string name = "T_ColonizeWithinVicinity :: ucpColonizeLocal() :: completed";
 			Client.UCPDebugLog(name, "T_ColonizeWithinVicinity");
 			foreach (PlanetEntry planetEntry1 in 
@@ -310,22 +310,22 @@ namespace AI {
 					continue;
 				}
 				KnownPlanetData planetBase = planetEntry1.kpd;
-				List<Ship> list2 = (
+				List<Ship> candidateShips = (
 					from m in planner.player.awareness.GetColonyShips().Except<Ship>(ships)
 					orderby m.GetFleet().AI_GetPredictedETAToNode(planetBase.PlanetBase, false)
 					select m).ToList<Ship>();
-				if (list2.Count == 0) {
+				if (candidateShips.Count == 0) {
 					break;
 				}
 				// Races whose food-consumption perk is below 1 skip planets with less than 1 food
 				// production point, unless the hull's life-support bonus reaches 1.
 				if ((float)planner.player.civilization.GetRacialPerkValue("perk_food_consumption_modifier") < 1f) {
 					float totalProductionPoints = ProductionGrid.GetTotalProductionPoints(planetEntry1.kpd.PlanetBase, ProductionSquare.SquareType.Food, planner.player.civilization);
-					if (totalProductionPoints < 1f && single1 < 1f) {
+					if (totalProductionPoints < 1f && hullLifeSupportBonus < 1f) {
 						continue;
 					}
 				}
-				foreach (Ship ship in list2) {
+				foreach (Ship ship in candidateShips) {
 					Fleet fleet = ship.GetFleet();
 					if (fleet == null) {
 						continue;
@@ -373,12 +373,12 @@ namespace AI {
 						}
 						pathHostileFirepower -= planner.player.fleetMan.GetOwnFirepowerAtNode(fleet.PredictedPosition);
 						// Help is requested only when the shortfall is positive and below 30% of
-						// the fleet rating, and only once per run, guarded by the flag.
-						if (pathHostileFirepower > 0f && pathHostileFirepower < planner.player.civilization.GetFleetMilitaryRating() * 0.3f && !flag) {
+						// the fleet rating, and only once per run, guarded by assistanceRequested.
+						if (pathHostileFirepower > 0f && pathHostileFirepower < planner.player.civilization.GetFleetMilitaryRating() * 0.3f && !assistanceRequested) {
 							planner.player.fleetMan.RequestAssistance(pathHostileFirepower, fleet.PredictedPosition, false);
 							ships.Add(ship);
 							planetEntry1.status = PlanetEntry.PlanetEntryStatus.AWAITING_ASSISTANCE;
-							flag = true;
+							assistanceRequested = true;
 							break;
 						} else {
 							planetEntry1.status = PlanetEntry.PlanetEntryStatus.REJECTED_ENEMIES_PRESENT;
@@ -393,11 +393,11 @@ namespace AI {
 			}
 			// Any ship on a colonize order that is predicted to arrive this turn is told to
 			// colonize its destination planet directly.
-			foreach (Ship list3 in (
+			foreach (Ship arrivingShip in (
 				from m in planner.player.awareness.GetColonyShips()
 				where m.aiship.destination != null && m.aiship.destination is Planet && m.aiship.moveCommand != null && m.aiship.moveCommand.type == MoveType.Colonize && m.GetFleet().AI_GetPredictedETAToNode(m.aiship.destination, false) == 0
 				select m).ToList<Ship>()) {
-				planner.player.Send(new ActionColonize(list3, list3.aiship.destination as Planet));
+				planner.player.Send(new ActionColonize(arrivingShip, arrivingShip.aiship.destination as Planet));
 			}
 		}
 
@@ -450,7 +450,7 @@ namespace AI {
 				}
 			}
 			List<Ship> civilShips = planner.player.awareness.GetCivilShips();
-			bool flag = civilShips.Any<Ship>((Ship m) => {
+			bool hasIdleCivilShip = civilShips.Any<Ship>((Ship m) => {
 				if (m.aiship.destination == null) {
 					return true;
 				}
@@ -458,7 +458,7 @@ namespace AI {
 			});
 			// A transport is built only when there are fewer civil ships than targets and no
 			// existing ship is idle or already at its destination.
-			if (colonizedPlanet != null && Enumerable.Count<Ship>(civilShips) < Enumerable.Count<KeyValuePair<ColonyEntry, ProductionPriority>>(planner.player.blackboard.ColoniesToMigrate) && !flag) {
+			if (colonizedPlanet != null && Enumerable.Count<Ship>(civilShips) < Enumerable.Count<KeyValuePair<ColonyEntry, ProductionPriority>>(planner.player.blackboard.ColoniesToMigrate) && !hasIdleCivilShip) {
 				this.BuildCivilTransport(colonizedPlanet.ColonizedPlanet, productionPriority);
 			}
 			foreach (Ship civilShip in civilShips) {
@@ -474,13 +474,13 @@ namespace AI {
 				if (list.Count == 0) {
 					current.status = ColonyEntry.ColonyEntryStatus.REJECTED_NO_CIVIL_SHIP;
 				} else {
-					bool flag1 = false;
-					int num = 0;
-					int num1 = 0;
-					using (List<Ship>.Enumerator enumerator5 = list.GetEnumerator()) {
-						while (enumerator5.MoveNext()) {
-							Ship current1 = enumerator5.Current;
-							Fleet fleet = current1.GetFleet();
+					bool handled = false;
+					int enemyBlockedCount = 0;
+					int unreachableCount = 0;
+					using (List<Ship>.Enumerator shipEnumerator = list.GetEnumerator()) {
+						while (shipEnumerator.MoveNext()) {
+							Ship ship = shipEnumerator.Current;
+							Fleet fleet = ship.GetFleet();
 							if (fleet == null) {
 								continue;
 							}
@@ -493,58 +493,58 @@ namespace AI {
 									current.status = ColonyEntry.ColonyEntryStatus.REJECTED_ENEMIES_PRESENT;
 									break;
 								}
-								bool flag2 = (planner.player.civilization.IsOmniscient() ? true : currentNavigationNode.IsInScannerRange(planner.player.civilization));
+								bool inScannerRange = (planner.player.civilization.IsOmniscient() ? true : currentNavigationNode.IsInScannerRange(planner.player.civilization));
 								// An empty path that lies outside scanner range is treated as
 								// dangerous and priced at the pirates' base firepower.
-								if (pathHostileFirepower > 0f || (pathHostileFirepower == 0f && !flag2)) {
+								if (pathHostileFirepower > 0f || (pathHostileFirepower == 0f && !inScannerRange)) {
 									if (pathHostileFirepower == 0f) {
 										pathHostileFirepower = planner.player.civilization.universe.GetPirateCivilization().GetCurrentBaseFP();
 									}
-									if (this.SendConvoy(pathHostileFirepower, current1, currentNavigationNode)) {
-										ships.Add(current1);
+									if (this.SendConvoy(pathHostileFirepower, ship, currentNavigationNode)) {
+										ships.Add(ship);
 										current.status = ColonyEntry.ColonyEntryStatus.ACCEPTED;
-										flag1 = true;
+										handled = true;
 										break;
 									} else {
 										pathHostileFirepower -= planner.player.fleetMan.GetOwnFirepowerAtNode(fleet.PredictedPosition);
 										if (pathHostileFirepower > 0f && pathHostileFirepower < planner.player.civilization.GetFleetMilitaryRating() * 0.3f) {
 											planner.player.fleetMan.RequestAssistance(pathHostileFirepower, fleet.PredictedPosition, false);
-											ships.Add(current1);
+											ships.Add(ship);
 											current.status = ColonyEntry.ColonyEntryStatus.AWAITING_ASSISTANCE;
-											flag1 = true;
+											handled = true;
 											break;
 										} else {
-											num++;
+											enemyBlockedCount++;
 										}
 									}
 								} else {
 									if (pathHostileFirepower == 0f) {
-										this.fm.Move(new ShipList(current1), currentNavigationNode, MoveType.Migrate, MoveFlags.Report, SelectFlags.None, EngageType.None, 0f);
-										ships.Add(current1);
+										this.fm.Move(new ShipList(ship), currentNavigationNode, MoveType.Migrate, MoveFlags.Report, SelectFlags.None, EngageType.None, 0f);
+										ships.Add(ship);
 										current.status = ColonyEntry.ColonyEntryStatus.ACCEPTED;
-										flag1 = true;
+										handled = true;
 										break;
 									} else {
-										num1++;
+										unreachableCount++;
 									}
 								}
 							} else if (fleet.orbiting == currentNavigationNode) {
-								planner.player.Send(new ActionUnshipPopulation(colony1, fleet, current1));
-								ships.Add(current1);
+								planner.player.Send(new ActionUnshipPopulation(colony1, fleet, ship));
+								ships.Add(ship);
 								current.status = ColonyEntry.ColonyEntryStatus.MIGRATED;
-								flag1 = true;
+								handled = true;
 								break;
 							}
 						}
 					}
-					if (flag1) {
+					if (handled) {
 						continue;
 					}
 					// Danger outcomes take precedence over unreachable ones when the status is set
 					// after no ship could be used.
-					if (num > 0) {
+					if (enemyBlockedCount > 0) {
 						current.status = ColonyEntry.ColonyEntryStatus.REJECTED_ENEMIES_PRESENT;
-					} else if (num1 > 0) {
+					} else if (unreachableCount > 0) {
 						current.status = ColonyEntry.ColonyEntryStatus.REJECTED_UNREACHABLE;
 					} else {
 						current.status = ColonyEntry.ColonyEntryStatus.NONE;
