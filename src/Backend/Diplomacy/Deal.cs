@@ -46,8 +46,8 @@ namespace Backend.Diplomacy
                     UnityEngine.Debug.LogError("Deal ctor: item " + item + " is not properly created");
                 }
                 item.SetDealParentID(this.ID);
-                DealItem item2 = GameSerializer.Clone<DealItem>(item);
-                this.items.Add(item2);
+                DealItem itemCopy = GameSerializer.Clone<DealItem>(item);
+                this.items.Add(itemCopy);
             }
         }
 
@@ -180,10 +180,10 @@ namespace Backend.Diplomacy
 
                 if (newItem is LongTermPayment)
                 {
-                    LongTermPayment item2 = this.GetItem(typeof(LongTermPayment), side) as LongTermPayment;
-                    if (item2 != null)
+                    LongTermPayment longTermPayment = this.GetItem(typeof(LongTermPayment), side) as LongTermPayment;
+                    if (longTermPayment != null)
                     {
-                        item2.perTurnValue += (newItem as LongTermPayment).perTurnValue;
+                        longTermPayment.perTurnValue += (newItem as LongTermPayment).perTurnValue;
                         return true;
                     }
                 }
@@ -295,10 +295,10 @@ namespace Backend.Diplomacy
                 return false;
             }
 
-            // num sums the sender's immediate costs, num2 the receiver's; each is compared with
+            // senderCost sums the sender's immediate costs, receiverCost the receiver's; each is compared with
             // that party's own billionCredits.
-            var num = 0f;
-            var num2 = 0f;
+            var senderCost = 0f;
+            var receiverCost = 0f;
 
             foreach (DealItem item in this.GetOffer())
             {
@@ -307,25 +307,25 @@ namespace Backend.Diplomacy
                     return false;
                 }
 
-                num += item.GetImmediateCreditCost();
+                senderCost += item.GetImmediateCreditCost();
             }
 
-            if (num > this.sender.billionCredits)
+            if (senderCost > this.sender.billionCredits)
             {
                 return false;
             }
 
-            foreach (DealItem item2 in this.GetDemand())
+            foreach (DealItem demanded in this.GetDemand())
             {
-                if (!item2.IsAvailable(this.receiver.GetRelationshipWith(this.sender)))
+                if (!demanded.IsAvailable(this.receiver.GetRelationshipWith(this.sender)))
                 {
                     return false;
                 }
 
-                num2 += item2.GetImmediateCreditCost();
+                receiverCost += demanded.GetImmediateCreditCost();
             }
 
-            if (num2 > this.receiver.billionCredits)
+            if (receiverCost > this.receiver.billionCredits)
             {
                 return false;
             }
@@ -398,11 +398,11 @@ namespace Backend.Diplomacy
             }
             if (side == ItemSide.Demand)
             {
-                foreach (DealItem item2 in this.GetDemand())
+                foreach (DealItem demandItem in this.GetDemand())
                 {
-                    if (item2.GetType() == itemType)
+                    if (demandItem.GetType() == itemType)
                     {
-                        return item2;
+                        return demandItem;
                     }
                 }
             }
@@ -413,9 +413,9 @@ namespace Backend.Diplomacy
         {
             if (side == ItemSide.Offer)
             {
-                foreach (DealItem item2 in this.GetOffer())
+                foreach (DealItem offerItem in this.GetOffer())
                 {
-                    if (item2.GetType() == item)
+                    if (offerItem.GetType() == item)
                     {
                         return true;
                     }
@@ -424,9 +424,9 @@ namespace Backend.Diplomacy
             }
             if (side == ItemSide.Demand)
             {
-                foreach (DealItem item3 in this.GetDemand())
+                foreach (DealItem demandItem in this.GetDemand())
                 {
-                    if (item3.GetType() == item)
+                    if (demandItem.GetType() == item)
                     {
                         return true;
                     }
@@ -439,20 +439,20 @@ namespace Backend.Diplomacy
         {
             if (side == ItemSide.Offer)
             {
-                foreach (DealItem item2 in this.GetOffer())
+                foreach (DealItem offerItem in this.GetOffer())
                 {
                     // Resource exchanges match only when the resource is the same; every other
                     // type matches on type alone.
-                    if ((item2.GetType() == typeof(TradeableResourceExchange)) && (item.GetType() == typeof(TradeableResourceExchange)))
+                    if ((offerItem.GetType() == typeof(TradeableResourceExchange)) && (item.GetType() == typeof(TradeableResourceExchange)))
                     {
-                        TradeableResourceExchange exchange = item2 as TradeableResourceExchange;
+                        TradeableResourceExchange exchange = offerItem as TradeableResourceExchange;
                         TradeableResourceExchange exchange2 = item as TradeableResourceExchange;
                         if (exchange.resource == exchange2.resource)
                         {
                             return true;
                         }
                     }
-                    else if (item2.GetType() == item.GetType())
+                    else if (offerItem.GetType() == item.GetType())
                     {
                         return true;
                     }
@@ -461,18 +461,18 @@ namespace Backend.Diplomacy
             }
             if (side == ItemSide.Demand)
             {
-                foreach (DealItem item3 in this.GetDemand())
+                foreach (DealItem demandItem in this.GetDemand())
                 {
-                    if ((item3.GetType() == typeof(TradeableResourceExchange)) && (item.GetType() == typeof(TradeableResourceExchange)))
+                    if ((demandItem.GetType() == typeof(TradeableResourceExchange)) && (item.GetType() == typeof(TradeableResourceExchange)))
                     {
-                        TradeableResourceExchange exchange3 = item3 as TradeableResourceExchange;
+                        TradeableResourceExchange exchange3 = demandItem as TradeableResourceExchange;
                         TradeableResourceExchange exchange4 = item as TradeableResourceExchange;
                         if (exchange3.resource == exchange4.resource)
                         {
                             return true;
                         }
                     }
-                    else if (item3.GetType() == item.GetType())
+                    else if (demandItem.GetType() == item.GetType())
                     {
                         return true;
                     }
@@ -599,13 +599,13 @@ namespace Backend.Diplomacy
         /// </summary>
         public int GetExpiredTurn()
         {
-            int num = -1;
+            int expiredTurn = -1;
 
             if (this.AllDealItemsAreExpired())
             {
                 try
                 {
-                    num = Enumerable.Max<DealItem>(this.items, m => m.turnTerminated);
+                    expiredTurn = Enumerable.Max<DealItem>(this.items, m => m.turnTerminated);
                 }
                 catch (Exception exception)
                 {
@@ -613,7 +613,7 @@ namespace Backend.Diplomacy
                 }
             }
 
-            return num;
+            return expiredTurn;
         }
 
         public int GetBrokenTurn()
@@ -699,9 +699,9 @@ namespace Backend.Diplomacy
                 }
             }
 
-            foreach (DealItem item2 in deal.GetOffer())
+            foreach (DealItem offerItem in deal.GetOffer())
             {
-                if (this.GetItem(item2.GetType(), ItemSide.Offer) == null)
+                if (this.GetItem(offerItem.GetType(), ItemSide.Offer) == null)
                 {
                     return false;
                 }
@@ -713,7 +713,7 @@ namespace Backend.Diplomacy
         public override string ToString()
         {
             string str = string.Empty;
-            string str2 = string.Empty;
+            string demandText = string.Empty;
 
             foreach (DealItem item in this.GetOffer())
             {
@@ -722,12 +722,12 @@ namespace Backend.Diplomacy
 
             foreach (DealItem item2 in this.GetDemand())
             {
-                str2 = str2 + item2.ToString() + "+";
+                demandText = demandText + item2.ToString() + "+";
             }
 
-            string str3 = "{Deal " + this.ID + ", signed on " + this.turnCreated + " has " + this.GetOffer().Count() + " offers (" + str + ") and " + this.GetDemand().Count() + " demands (" + str2 + ")}";
+            string description = "{Deal " + this.ID + ", signed on " + this.turnCreated + " has " + this.GetOffer().Count() + " offers (" + str + ") and " + this.GetDemand().Count() + " demands (" + demandText + ")}";
 
-            return "Sender: " + sender.Name + " Receiver: " + receiver.Name + " - " + str3;
+            return "Sender: " + sender.Name + " Receiver: " + receiver.Name + " - " + description;
         }
 
         public IEnumerable<DealItem> GetSymetricalDealItems()
