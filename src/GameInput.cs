@@ -348,13 +348,13 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 	private void SimulateScrollWheel()
 	{
 		Event @event = null;
-		float num = this.Wheel(true, false, true);
-		if (num != 0f)
+		float wheelDelta = this.Wheel(true, false, true);
+		if (wheelDelta != 0f)
 		{
 			@event = new Event();
 			@event.button = 0;
 			@event.type = EventType.ScrollWheel;
-			@event.delta = new Vector2(0f, num);
+			@event.delta = new Vector2(0f, wheelDelta);
 		}
 		if (@event != null)
 		{
@@ -377,7 +377,7 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 		{
 			return 0f;
 		}
-		float num = 0f;
+		float wheelValue = 0f;
 		if (this.lastControllerType == ControllerType.Joystick)
 		{
 			if (stepWithGamePad)
@@ -386,7 +386,7 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 				{
 					this.wheelPressed = true;
 					this.wheelTimer = GameInput.wheelInterationTime;
-					num = this.player.GetAxis("MOUSE_SCROLLWHEEL");
+					wheelValue = this.player.GetAxis("MOUSE_SCROLLWHEEL");
 				}
 				else if ((this.player.GetAxis("MOUSE_SCROLLWHEEL") == 0f || this.wheelTimer <= 0f) && this.wheelPressed)
 				{
@@ -394,30 +394,30 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 				}
 				else if (this.wheelPressed)
 				{
-					num = 0f;
+					wheelValue = 0f;
 				}
 			}
 			else
 			{
-				num = this.player.GetAxis("MOUSE_SCROLLWHEEL");
+				wheelValue = this.player.GetAxis("MOUSE_SCROLLWHEEL");
 			}
 		}
 		else
 		{
-			num = this.player.GetAxis("MOUSE_SCROLLWHEEL");
+			wheelValue = this.player.GetAxis("MOUSE_SCROLLWHEEL");
 		}
 		if (rounded)
 		{
-			if (num > 0f)
+			if (wheelValue > 0f)
 			{
-				num = 1f;
+				wheelValue = 1f;
 			}
-			else if (num < 0f)
+			else if (wheelValue < 0f)
 			{
-				num = -1f;
+				wheelValue = -1f;
 			}
 		}
-		return num;
+		return wheelValue;
 	}
 
 	private string GetActionByMouseBtn(int mouseBtnIndex)
@@ -596,10 +596,10 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 	{
 		get
 		{
-			int num;
-			int num2;
-			SDL.SDL_GetGlobalMouseState(out num, out num2);
-			return new Vector2(num, num2);
+			int mouseX;
+			int mouseY;
+			SDL.SDL_GetGlobalMouseState(out mouseX, out mouseY);
+			return new Vector2(mouseX, mouseY);
 		}
 	}
 
@@ -1106,10 +1106,10 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 	/// </summary>
 	private void MoveMouse(float horizontal, float vertical)
 	{
-		float num = this.tobiiSettings.GetFloat("GamepadSpeed", 50f);
-		if (num < 10f)
+		float cursorSpeed = this.tobiiSettings.GetFloat("GamepadSpeed", 50f);
+		if (cursorSpeed < 10f)
 		{
-			num = 10f;
+			cursorSpeed = 10f;
 		}
 		if (this.currentSpeedAccum.magnitude != 0f)
 		{
@@ -1117,16 +1117,16 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 			vertical += this.currentSpeedAccum.y;
 		}
 		int x;
-		int num2;
-		SDL.SDL_GetGlobalMouseState(out x, out num2);
+		int mouseY;
+		SDL.SDL_GetGlobalMouseState(out x, out mouseY);
 		// With gaze tracking on, GamepadMotionWarp scales the step.
 		if (EyeTracking.GetGazeTrackingStatus().IsTrackingEyeGaze)
 		{
-			SDL.SDL_WarpMouseGlobal(x + (int)(horizontal * num * this.gamepadMotionWarp.SpeedMultiplier * (10f * GameTime.deltaTime)), num2 - (int)(vertical * num * this.gamepadMotionWarp.SpeedMultiplier * (10f * GameTime.deltaTime)));
+			SDL.SDL_WarpMouseGlobal(x + (int)(horizontal * cursorSpeed * this.gamepadMotionWarp.SpeedMultiplier * (10f * GameTime.deltaTime)), mouseY - (int)(vertical * cursorSpeed * this.gamepadMotionWarp.SpeedMultiplier * (10f * GameTime.deltaTime)));
 		}
 		else
 		{
-			SDL.SDL_WarpMouseGlobal(x + (int)(horizontal * num * (10f * GameTime.deltaTime)), num2 - (int)(vertical * num * (10f * GameTime.deltaTime)));
+			SDL.SDL_WarpMouseGlobal(x + (int)(horizontal * cursorSpeed * (10f * GameTime.deltaTime)), mouseY - (int)(vertical * cursorSpeed * (10f * GameTime.deltaTime)));
 		}
 	}
 
@@ -1225,18 +1225,18 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 			this.mouseClick[i].ResetClick();
 		}
 		this.touch = false;
-		// flag marks the first finger going down (0 to 1). flag2 marks the last finger lifting (1
-		// to 0). flag3 is true while any finger is down.
-		bool flag = this.lastTouchCount == 0 && this.TouchCount == 1;
-		bool flag2 = this.lastTouchCount == 1 && this.TouchCount == 0;
-		bool flag3 = this.TouchCount > 0;
+		// touchStarted marks the first finger going down (0 to 1). touchEnded marks the last finger lifting (1
+		// to 0). isTouching is true while any finger is down.
+		bool touchStarted = this.lastTouchCount == 0 && this.TouchCount == 1;
+		bool touchEnded = this.lastTouchCount == 1 && this.TouchCount == 0;
+		bool isTouching = this.TouchCount > 0;
 		Vector3 inputPosition = this.GetInputPosition();
-		if (flag)
+		if (touchStarted)
 		{
 			this.lastTouch = inputPosition;
 			this.lastTimeTouch = GameTime.time;
 		}
-		else if (flag2 && Vector3.Distance(this.lastTouch, inputPosition) < this.DeadZone)
+		else if (touchEnded && Vector3.Distance(this.lastTouch, inputPosition) < this.DeadZone)
 		{
 			this.touch = true;
 		}
@@ -1304,7 +1304,7 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 		this.touchLastDragging = this.touchDragging;
 		// Touch drag is gated on waitingMouseUp, so touch dragging depends on a mouse-down having
 		// been seen in the same gesture.
-		if (flag3 && this.waitingMouseUp)
+		if (isTouching && this.waitingMouseUp)
 		{
 			if (!this.touchDragging && Vector3.Distance(this.lastTouch, inputPosition) > this.DeadZone)
 			{
@@ -1321,23 +1321,23 @@ public class GameInput : MonoBehaviour, IMessageReceiver
 			this.touchDragging = false;
 			this.touchHold = false;
 		}
-		bool flag4 = this.TouchCount == 2;
-		// flag5 is true only on the frame two-finger zoom ends. That frame resets touch drag and
+		bool isPinching = this.TouchCount == 2;
+		// zoomEnded is true only on the frame two-finger zoom ends. That frame resets touch drag and
 		// re-anchors lastTouch, so the remaining finger is not read as a drag from the old start
 		// point.
-		bool flag5 = !flag4 && this.zoomLastActive;
-		this.zoomLastActive = flag4;
+		bool zoomEnded = !isPinching && this.zoomLastActive;
+		this.zoomLastActive = isPinching;
 		// A right press sets the anchor for mouse zoom. GetZoomDistance then measures the cursor's
 		// vertical travel from it.
 		if (this.GetMouseButtonDown(1))
 		{
 			this.zoomCenter = this.GetInputPosition();
 		}
-		else if (flag4)
+		else if (isPinching)
 		{
 			this.zoomCenter = (this.touchPoint[0] + this.touchPoint[1]) * 0.5f;
 		}
-		else if (flag5)
+		else if (zoomEnded)
 		{
 			this.touchDragging = false;
 			this.touchLastDragging = false;
