@@ -82,13 +82,13 @@ public class UnconnectLine : MonoBehaviour
 			{
 				// Each pair owns 6 triangle indexes (2 triangles); copying them from index makes
 				// that quad drawn.
-				int num = i * kIdxQuadSize;
-				this.actives[num] = this.index[num];
-				this.actives[num + 1] = this.index[num + 1];
-				this.actives[num + 2] = this.index[num + 2];
-				this.actives[num + 3] = this.index[num + 3];
-				this.actives[num + 4] = this.index[num + 4];
-				this.actives[num + 5] = this.index[num + 5];
+				int firstIndex = i * kIdxQuadSize;
+				this.actives[firstIndex] = this.index[firstIndex];
+				this.actives[firstIndex + 1] = this.index[firstIndex + 1];
+				this.actives[firstIndex + 2] = this.index[firstIndex + 2];
+				this.actives[firstIndex + 3] = this.index[firstIndex + 3];
+				this.actives[firstIndex + 4] = this.index[firstIndex + 4];
+				this.actives[firstIndex + 5] = this.index[firstIndex + 5];
 				this.lines.triangles = this.actives;
 			}
 		}
@@ -117,15 +117,15 @@ public class UnconnectLine : MonoBehaviour
 			}
 			if (i != this.pairs.Count)
 			{
-				int num = i * kIdxQuadSize;
+				int firstIndex = i * kIdxQuadSize;
 				// Setting all six indexes to 0 collapses both triangles onto vertex 0, which hides
 				// the quad without changing the array length.
-				this.actives[num] = 0;
-				this.actives[num + 1] = 0;
-				this.actives[num + 2] = 0;
-				this.actives[num + 3] = 0;
-				this.actives[num + 4] = 0;
-				this.actives[num + 5] = 0;
+				this.actives[firstIndex] = 0;
+				this.actives[firstIndex + 1] = 0;
+				this.actives[firstIndex + 2] = 0;
+				this.actives[firstIndex + 3] = 0;
+				this.actives[firstIndex + 4] = 0;
+				this.actives[firstIndex + 5] = 0;
 				this.lines.triangles = this.actives;
 			}
 		}
@@ -165,81 +165,81 @@ public class UnconnectLine : MonoBehaviour
 			dst = color;
 		}
 		// Vertices 0 and 1 of each quad are at the source and 2 and 3 at the destination.
-		int num = kQuadSize * i;
-		this.colors[num] = src;
-		this.colors[num + 1] = src;
-		this.colors[num + 2] = dst;
-		this.colors[num + 3] = dst;
+		int firstVertex = kQuadSize * i;
+		this.colors[firstVertex] = src;
+		this.colors[firstVertex + 1] = src;
+		this.colors[firstVertex + 2] = dst;
+		this.colors[firstVertex + 3] = dst;
 		this.lines.colors = this.colors;
 	}
 
 	public void Build(List<ConnectionPair> pairs)
 	{
-		int num = kQuadSize * pairs.Count;
-		Vector3[] array = new Vector3[num];
-		this.colors = new Color[num];
-		Vector2[] array2 = new Vector2[num];
+		int vertexCount = kQuadSize * pairs.Count;
+		Vector3[] vertices = new Vector3[vertexCount];
+		this.colors = new Color[vertexCount];
+		Vector2[] uvs = new Vector2[vertexCount];
 		this.index = new int[kIdxQuadSize * pairs.Count];
 		this.actives = new int[kIdxQuadSize * pairs.Count];
 		int i = 0;
-		while (i < array.Length)
+		while (i < vertices.Length)
 		{
-			int num2 = i / kQuadSize;
-			UnconnectLine.ConnectionPair connectionPair = pairs[num2];
-			Vector3 vector = Utils.Vec3ToInvVector3(connectionPair.dst.Position) * Backend.Core.Universe.scale;
-			Vector3 vector2 = Utils.Vec3ToInvVector3(connectionPair.src.Position) * Backend.Core.Universe.scale;
+			int pairIndex = i / kQuadSize;
+			UnconnectLine.ConnectionPair connectionPair = pairs[pairIndex];
+			Vector3 destinationPosition = Utils.Vec3ToInvVector3(connectionPair.dst.Position) * Backend.Core.Universe.scale;
+			Vector3 sourcePosition = Utils.Vec3ToInvVector3(connectionPair.src.Position) * Backend.Core.Universe.scale;
 
 			if (isCamera)
 			{
-				vector = Utils.Vec3ToInvVector3(connectionPair.dst.Root.Position) * Backend.Core.Universe.scale;
-				vector2 = Utils.Vec3ToInvVector3(connectionPair.src.Root.Position) * Backend.Core.Universe.scale;
+				destinationPosition = Utils.Vec3ToInvVector3(connectionPair.dst.Root.Position) * Backend.Core.Universe.scale;
+				sourcePosition = Utils.Vec3ToInvVector3(connectionPair.src.Root.Position) * Backend.Core.Universe.scale;
 			}
 
-			Vector3 normalized = (vector - vector2).normalized;
+			Vector3 normalized = (destinationPosition - sourcePosition).normalized;
 			// Perpendicular to the lane in the XZ plane, scaled by width, which gives the
 			// half-width offset of the quad.
-			Vector3 vector3 = new Vector3(-normalized.z, normalized.y, normalized.x);
-			vector3 *= this.width;
-			float num3 = 0f;
+			Vector3 sideOffset = new Vector3(-normalized.z, normalized.y, normalized.x);
+			sideOffset *= this.width;
+			float advancedFactor = 0f;
 			// Assumes every source node is a Warpgate; any other node type gives null here and
 			// throws.
 			if ((connectionPair.src as Warpgate).linkType == LinkType.Advanced)
 			{
-				num3 = 1f;
-				vector3 *= 3f;
+				advancedFactor = 1f;
+				sideOffset *= 3f;
 			}
 			// Advanced lanes are three times wider and use the right half of the texture (u offset
 			// 0.5).
-			Vector2 vector4 = new Vector2(0.5f, 0f) * num3;
-			array[i] = vector2 + vector3;
-			array2[i] = Vector2.zero + vector4;
+			Vector2 uvOffset = new Vector2(0.5f, 0f) * advancedFactor;
+			vertices[i] = sourcePosition + sideOffset;
+			uvs[i] = Vector2.zero + uvOffset;
 			this.colors[i] = Color.white;
-			array[i + 1] = vector2 - vector3;
-			array2[i + 1] = new Vector2(0.5f, 0f) + vector4;
+			vertices[i + 1] = sourcePosition - sideOffset;
+			uvs[i + 1] = new Vector2(0.5f, 0f) + uvOffset;
 			this.colors[i + 1] = Color.white;
-			array[i + 2] = vector + vector3;
-			array2[i + 2] = new Vector2(0f, this.texRepeat) + vector4;
+			vertices[i + 2] = destinationPosition + sideOffset;
+			uvs[i + 2] = new Vector2(0f, this.texRepeat) + uvOffset;
 			this.colors[i + 2] = Color.white;
-			array[i + 3] = vector - vector3;
-			array2[i + 3] = new Vector2(0.5f, this.texRepeat) + vector4;
+			vertices[i + 3] = destinationPosition - sideOffset;
+			uvs[i + 3] = new Vector2(0.5f, this.texRepeat) + uvOffset;
 			this.colors[i + 3] = Color.white;
 			i += kQuadSize;
 		}
-		int num4 = 0;
+		int baseVertex = 0;
 		i = 0;
 		while (i < this.index.Length)
 		{
-			this.index[i] = 0 + num4;
-			this.index[i + 1] = 2 + num4;
-			this.index[i + 2] = 1 + num4;
-			this.index[i + 3] = 2 + num4;
-			this.index[i + 4] = 3 + num4;
-			this.index[i + 5] = 1 + num4;
-			num4 += kQuadSize;
+			this.index[i] = 0 + baseVertex;
+			this.index[i + 1] = 2 + baseVertex;
+			this.index[i + 2] = 1 + baseVertex;
+			this.index[i + 3] = 2 + baseVertex;
+			this.index[i + 4] = 3 + baseVertex;
+			this.index[i + 5] = 1 + baseVertex;
+			baseVertex += kQuadSize;
 			i += kIdxQuadSize;
 		}
-		this.lines.vertices = array;
-		this.lines.uv = array2;
+		this.lines.vertices = vertices;
+		this.lines.uv = uvs;
 		// Triangles start from actives, which is all zeros, so every line is hidden until Reveal
 		// is called.
 		this.lines.triangles = this.actives;
