@@ -346,11 +346,11 @@ namespace Backend.Settlements
             // Turns per citizen, rounded up. For example, a perk of 0.25 and a standard factor of
             // 10 gives ceil(7.5) = 8, which is then scaled by the structure and same-race
             // modifiers.
-            float num = (float)System.Math.Ceiling((double)((1f - (float)Owner.GetRacialPerkValue("perk_assimilation_power")) * Citizen.STANDARD_ASSIMILATION_FACTOR));
-            float num2 = (citizen.Race == Owner.race) ? Citizen.SAME_RACE_ASSIMILATION_FACTOR : 1f;
+            float turnsPerCitizen = (float)System.Math.Ceiling((double)((1f - (float)Owner.GetRacialPerkValue("perk_assimilation_power")) * Citizen.STANDARD_ASSIMILATION_FACTOR));
+            float raceFactor = (citizen.Race == Owner.race) ? Citizen.SAME_RACE_ASSIMILATION_FACTOR : 1f;
             // The divisor is clamped to at least 1, so the rate is at most 1 per turn, even when
             // structure modifiers push the product to 0 or below.
-            return 1f / System.Math.Max(1f, num * GetStructureAssimilationModifier() * num2);
+            return 1f / System.Math.Max(1f, turnsPerCitizen * GetStructureAssimilationModifier() * raceFactor);
         }
 
         public int GetNextAssimilationETA()
@@ -381,27 +381,27 @@ namespace Backend.Settlements
 
         public float GetUnAssimilatedCitizenCost()
         {
-            int num = 0;
+            int unassimilatedCount = 0;
             for (int i = population.Count - 1; i >= 0; i--)
             {
                 if (population[i].Loyalty != Owner)
                 {
-                    num++;
+                    unassimilatedCount++;
                 }
             }
-            return num * Citizen.UNASSIMILATED_CITIZEN_COST;
+            return unassimilatedCount * Citizen.UNASSIMILATED_CITIZEN_COST;
         }
 
         public float GetStructureAssimilationModifier()
         {
-            float num = 1f;
+            float assimilationModifier = 1f;
             foreach (ColonyStructureType colonyStructureType in structures)
             {
                 // Each structure subtracts its modifier from 1, so the result can reach 0 or go
                 // negative; GetAssimilationRate clamps it.
-                num -= colonyStructureType.assimilationRateModifier;
+                assimilationModifier -= colonyStructureType.assimilationRateModifier;
             }
-            return num;
+            return assimilationModifier;
         }
 
         private void UpdateCitizens()
@@ -475,7 +475,7 @@ namespace Backend.Settlements
 
         public int GetConsumedPopulation(Civilizations.RaceType specificRace)
         {
-            int num = 0;
+            int consumedPopulation = 0;
             for (int i = 0; i < productionQueue.Count; i++)
             {
                 // A civilian-required ship counts as one citizen whatever the race filter is,
@@ -483,14 +483,14 @@ namespace Backend.Settlements
                 // pack.
                 if (productionQueue[i].queueItem.Buildable is Fleets.ShipBlueprint && (productionQueue[i].queueItem.Buildable as Fleets.ShipBlueprint).hull.civilianRequired)
                 {
-                    num++;
+                    consumedPopulation++;
                 }
                 else if (productionQueue[i].queueItem.Buildable is ShipRaceProductionItem)
                 {
                     ShipRaceProductionItem shipRaceProductionItem = productionQueue[i].queueItem.Buildable as ShipRaceProductionItem;
                     if (shipRaceProductionItem.Blueprint.hull.civilianRequired && (specificRace == null || shipRaceProductionItem.Race == specificRace))
                     {
-                        num++;
+                        consumedPopulation++;
                     }
                 }
                 else if (productionQueue[i].queueItem.Buildable is ShipMassProductionItem)
@@ -498,16 +498,16 @@ namespace Backend.Settlements
                     ShipMassProductionItem shipMassProductionItem = productionQueue[i].queueItem.Buildable as ShipMassProductionItem;
                     if (shipMassProductionItem.Blueprint.hull.civilianRequired && (specificRace == null || shipMassProductionItem.GetPassengerRace() == specificRace))
                     {
-                        num += shipMassProductionItem.GetPackSize();
+                        consumedPopulation += shipMassProductionItem.GetPackSize();
                     }
                 }
             }
-            return num;
+            return consumedPopulation;
         }
 
         public int GetConsumedMarines()
         {
-            int num = 0;
+            int marineCount = 0;
             for (int i = 0; i < productionQueue.Count; i++)
             {
                 Fleets.ShipBlueprint blueprint = productionQueue[i].queueItem.Buildable as Fleets.ShipBlueprint;
@@ -515,7 +515,7 @@ namespace Backend.Settlements
                 {
                     // Only plain blueprints and mass items use marines; race items are not counted
                     // here.
-                    num += Owner.GetTransportInfantryCapacityBPOnly(blueprint);
+                    marineCount += Owner.GetTransportInfantryCapacityBPOnly(blueprint);
                 }
                 else if (productionQueue[i].queueItem.Buildable is ShipMassProductionItem)
                 {
@@ -523,11 +523,11 @@ namespace Backend.Settlements
                     blueprint = shipMassProductionItem.Blueprint;
                     if (blueprint.hull.marinesRequired != 0)
                     {
-                        num += shipMassProductionItem.GetPackSize() * Owner.GetTransportInfantryCapacityBPOnly(blueprint);
+                        marineCount += shipMassProductionItem.GetPackSize() * Owner.GetTransportInfantryCapacityBPOnly(blueprint);
                     }
                 }
             }
-            return num;
+            return marineCount;
         }
 
         internal int GetMaxBulkCount(Fleets.ShipBlueprint blueprint, Civilizations.RaceType passengerRace = null)
@@ -712,14 +712,14 @@ namespace Backend.Settlements
         }
         public int CS_ProductionQueue()
         {
-            int num = 0;
+            int idSum = 0;
             // A plain sum of item IDs, so it does not change when the items are reordered; the
             // count is checked separately.
             foreach (ProductionQueueItem objA in this.productionQueue)
             {
-                num += objA.ID;
+                idSum += objA.ID;
             }
-            return num;
+            return idSum;
         }
 
         public override CheckSum GetChecksumObject()
