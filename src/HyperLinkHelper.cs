@@ -11,56 +11,56 @@ public static class HyperLinkHelper
 	public static string ToHyperLink(string message, int branchIndex)
 	{
 		string text = string.Empty;
-		string text2 = string.Empty;
-		string text3 = "%TechLink";
+		string displayName = string.Empty;
+		string marker = "%TechLink";
 		// No marker means the message is returned unchanged. The closing marker is looked up after
 		// the opening one, so a message with only one marker gives a negative count and Substring
 		// throws.
-		int num = message.IndexOf(text3);
-		if (num == -1)
+		int openIndex = message.IndexOf(marker);
+		if (openIndex == -1)
 		{
 			return message;
 		}
-		int num2 = message.IndexOf(text3, num + 1);
-		string text4 = message.Substring(0, num);
-		num += text3.Length;
-		int count = num2 - num;
-		num2 += text3.Length;
-		text = message.Substring(num, count);
-		bool flag = false;
+		int closeIndex = message.IndexOf(marker, openIndex + 1);
+		string prefix = message.Substring(0, openIndex);
+		openIndex += marker.Length;
+		int count = closeIndex - openIndex;
+		closeIndex += marker.Length;
+		text = message.Substring(openIndex, count);
+		bool isTechApp = false;
 		// Keys starting with "techapp" name a tech application; the link then targets the first
 		// technology that unlocks it directly or through a branch. First throws if none does.
 		if (text.StartsWith("techapp"))
 		{
-			flag = true;
+			isTechApp = true;
 		}
-		if (flag)
+		if (isTechApp)
 		{
-			text2 = Localization.Get().GetText(SerializedData<TechApplication>.Get(text).GetName());
+			displayName = Localization.Get().GetText(SerializedData<TechApplication>.Get(text).GetName());
 		}
 		else
 		{
-			text2 = Localization.Get().GetText(SerializedData<Technology>.Get(text).Name);
+			displayName = Localization.Get().GetText(SerializedData<Technology>.Get(text).Name);
 		}
-		string arg = message.Substring(num2);
-		string[] array = new string[4];
-		array[0] = text4;
-		Technology[] array2;
-		SerializedData<Technology>.ToArray(out array2);
-		if (flag)
+		string arg = message.Substring(closeIndex);
+		string[] formatArgs = new string[4];
+		formatArgs[0] = prefix;
+		Technology[] technologies;
+		SerializedData<Technology>.ToArray(out technologies);
+		if (isTechApp)
 		{
-			array[1] = (from o in array2
+			formatArgs[1] = (from o in technologies
 			where o.unlocks.Any((TechApplication m) => m.key == text) || o.branches.Any((Technology.TechnologyBranch b) => b.unlocks.Any((TechApplication m) => m.key == text))
 			select o).First<Technology>().key;
 		}
 		else
 		{
-			array[1] = text;
+			formatArgs[1] = text;
 		}
-		array[2] = StringEnrichment.Get().StrColor(text2, StringEnrichment.ColorKey.RESEARCH);
-		array[3] = arg;
+		formatArgs[2] = StringEnrichment.Get().StrColor(displayName, StringEnrichment.ColorKey.RESEARCH);
+		formatArgs[3] = arg;
 		// Produces prefix, the link with the technology key as its event argument and the coloured
 		// display name, then the rest of the message.
-		return StringEnrichment.Format("{0}<u><a href='event:{1}'>{2}</a></u>{3}", array);
+		return StringEnrichment.Format("{0}<u><a href='event:{1}'>{2}</a></u>{3}", formatArgs);
 	}
 }
