@@ -526,8 +526,8 @@ namespace Backend.Research
                 return false;
             List<Technology> technologyList = new List<Technology>();
             technologyList.AddRange(newTech.requires);
-            int num = technologyList.Count;
-            while (num > 0)
+            int pendingCount = technologyList.Count;
+            while (pendingCount > 0)
             {
                 Technology nextTech = technologyList[0];
                 if (!this.completedResearch.Any(t => t.key == nextTech.key))
@@ -536,7 +536,7 @@ namespace Backend.Research
                 // All copies of the checked tech are removed, so a requirement shared by several
                 // parents is checked once and the loop comes to an end.
                 technologyList.RemoveAll(s => s == nextTech);
-                num = technologyList.Count;
+                pendingCount = technologyList.Count;
             }
             return true;
         }
@@ -859,10 +859,10 @@ namespace Backend.Research
 
         public float GetTotalAccumulatedResearchPoints()
         {
-            float num = 0.0f;
+            float progressSum = 0.0f;
             for (int index = 0; index < this.availableTechnologies.Count; ++index)
-                num += this.availableTechnologies[index].progress;
-            return this.GetCurrentResearchedValue() + num;
+                progressSum += this.availableTechnologies[index].progress;
+            return this.GetCurrentResearchedValue() + progressSum;
         }
 
         public int CalculateResearchTreatyCost()
@@ -873,10 +873,10 @@ namespace Backend.Research
 
         public int GetCurrentResearchedValue()
         {
-            int num = 0;
+            int completedCost = 0;
             for (int index = 0; index < this.completedResearch.Count; ++index)
-                num += (int)this.completedResearch[index].GetCost(this.owner.universe);
-            return num;
+                completedCost += (int)this.completedResearch[index].GetCost(this.owner.universe);
+            return completedCost;
         }
 
         public string ucpResearchDebug()
@@ -893,10 +893,10 @@ namespace Backend.Research
 
         public int GetAvailableResearchValue()
         {
-            int num = 0;
+            int availableCost = 0;
             for (int index = 0; index < this.availableTechnologies.Count; ++index)
-                num += (int)this.availableTechnologies[index].technology.GetCost(this.owner.universe);
-            return num;
+                availableCost += (int)this.availableTechnologies[index].technology.GetCost(this.owner.universe);
+            return availableCost;
         }
 
         public void SelectBranch(Technology tech, int branchIndex)
