@@ -35,10 +35,10 @@ namespace Backend.Tactical
         {
             var result = new List<TacticalObject>();
             float radiusSq = radius * radius;
-            foreach (var obj in objects)
+            foreach (var tacticalObject in objects)
             {
-                if (!obj.IsDeleted() && Vec3.DistanceSq(obj.position, pos) <= radiusSq && (filter == null || filter(obj)))
-                    result.Add(obj);
+                if (!tacticalObject.IsDeleted() && Vec3.DistanceSq(tacticalObject.position, pos) <= radiusSq && (filter == null || filter(tacticalObject)))
+                    result.Add(tacticalObject);
             }
             return result;
         }
@@ -63,10 +63,10 @@ namespace Backend.Tactical
 
         public TacticalObject CheckPointCollisionAgainstAllObjects(Vec3 point, Func<TacticalObject, bool> filter = null)
         {
-            foreach (var obj in objects)
+            foreach (var tacticalObject in objects)
             {
-                if (IsSolid(obj) && (filter == null || filter(obj)) && CheckPointCollisionAgainstObject(obj, point) != null)
-                    return obj;
+                if (IsSolid(tacticalObject) && (filter == null || filter(tacticalObject)) && CheckPointCollisionAgainstObject(tacticalObject, point) != null)
+                    return tacticalObject;
             }
             return null;
         }
@@ -93,16 +93,16 @@ namespace Backend.Tactical
         {
             TacticalObject hit = null;
             float best = float.MaxValue;
-            foreach (var obj in objects)
+            foreach (var tacticalObject in objects)
             {
-                if (obj == owner || !IsSolid(obj) || obj.BattlefieldSide == owner.BattlefieldSide)
+                if (tacticalObject == owner || !IsSolid(tacticalObject) || tacticalObject.BattlefieldSide == owner.BattlefieldSide)
                     continue;
 
                 float t;
-                if (SegmentEntersBox(obj, from, to, out t) && t < best)
+                if (SegmentEntersBox(tacticalObject, from, to, out t) && t < best)
                 {
                     best = t;
-                    hit = obj;
+                    hit = tacticalObject;
                 }
             }
 
