@@ -3662,36 +3662,36 @@ namespace Backend.Diplomacy
 		public TechApplication[] GetOwnerTechnologyApplicationToShare()
 		{
 			ResearchComponent researchComponent = this.owner.research;
-			Technology[] array = researchComponent.completedBranches.Keys.ToArray<Technology>();
+			Technology[] ownerTechs = researchComponent.completedBranches.Keys.ToArray<Technology>();
 			List<TechApplication> list = new List<TechApplication>();
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < ownerTechs.Length; i++)
 			{
-				if (array[i].IsBranchedNode())
+				if (ownerTechs[i].IsBranchedNode())
 				{
-					List<int> list2 = researchComponent.completedBranches[array[i]];
-					for (int j = 0; j < list2.Count; j++)
+					List<int> ownerBranches = researchComponent.completedBranches[ownerTechs[i]];
+					for (int j = 0; j < ownerBranches.Count; j++)
 					{
-						list.AddRange(array[i].GetUnlocks(this.owner, list2[j], false, false));
+						list.AddRange(ownerTechs[i].GetUnlocks(this.owner, ownerBranches[j], false, false));
 					}
 				}
 			}
 			list = list.Where((TechApplication m) => m.GetName() != string.Empty).ToList<TechApplication>();
 			ResearchComponent researchComponent2 = this.target.research;
-			Technology[] array2 = researchComponent2.completedBranches.Keys.ToArray<Technology>();
-			List<TechApplication> list3 = new List<TechApplication>();
-			for (int k = 0; k < array2.Length; k++)
+			Technology[] targetTechs = researchComponent2.completedBranches.Keys.ToArray<Technology>();
+			List<TechApplication> targetApplications = new List<TechApplication>();
+			for (int k = 0; k < targetTechs.Length; k++)
 			{
-				if (array2[k].IsBranchedNode())
+				if (targetTechs[k].IsBranchedNode())
 				{
-					List<int> list4 = researchComponent2.completedBranches[array2[k]];
-					for (int l = 0; l < list4.Count; l++)
+					List<int> targetBranches = researchComponent2.completedBranches[targetTechs[k]];
+					for (int l = 0; l < targetBranches.Count; l++)
 					{
-						list3.AddRange(array2[k].GetUnlocks(this.owner, list4[l], false, false));
+						targetApplications.AddRange(targetTechs[k].GetUnlocks(this.owner, targetBranches[l], false, false));
 					}
 				}
 			}
-			list3 = list3.Where((TechApplication m) => m.GetName() != string.Empty).ToList<TechApplication>();
-			list = list.Except(list3).ToList<TechApplication>();
+			targetApplications = targetApplications.Where((TechApplication m) => m.GetName() != string.Empty).ToList<TechApplication>();
+			list = list.Except(targetApplications).ToList<TechApplication>();
 			list = list.Distinct<TechApplication>().ToList<TechApplication>();
 			return list.ToArray();
 		}
