@@ -550,9 +550,9 @@ public class SerializedData<DataType> : ISerializedData where DataType : Seriali
 
     public static DataType[] ToArray()
     {
-        DataType[] array = new DataType[hashTable.Values.Count];
-        hashTable.Values.CopyTo(array, 0);
-        return array;
+        DataType[] entries = new DataType[hashTable.Values.Count];
+        hashTable.Values.CopyTo(entries, 0);
+        return entries;
     }
 
     public static List<string> KeysToList()
