@@ -61,7 +61,7 @@ public class SWFResearchManagement : SWFMovie
 		this.socialRecommendation = Advisor.GetResercheableRecommendation(this.civ, Advisor.ADVISOR_TYPE.SOCIAL);
 		// Clear runs on every pass, so only the block for the last root node remains when
 		// FillResearchScreen is called.
-		for (uint num = 0u; num < rootNodes.Length; num += 1u)
+		for (uint rootIndex = 0u; rootIndex < rootNodes.Length; rootIndex += 1u)
 		{
 			List<Technology> list = (from tech in this.civ.research.GetResearchableTechnologies()
 			orderby tech.y, tech.y
@@ -73,7 +73,7 @@ public class SWFResearchManagement : SWFMovie
 			FlashString.PushStruct();
 			foreach (Technology current in list)
 			{
-				if (current.GetRootTech().key == rootNodes[(int)num].key)
+				if (current.GetRootTech().key == rootNodes[(int)rootIndex].key)
 				{
 					this.SerializeNode(current);
 				}
@@ -130,7 +130,7 @@ public class SWFResearchManagement : SWFMovie
 	public void StartGuidedTutorial(bool justChooseTech)
 	{
 		string text = Localization.Get().GetText((!justChooseTech) ? "FE_GUIDED_TUT_TITLE_GO_BACK_SYSTEM" : "FE_BASIC_TUTORIAL_TITLE_STEP_11");
-		string text2 = Localization.Get().GetText((!justChooseTech) ? "FE_GUIDED_TUT_DESC_GO_BACK_SYSTEM" : "FE_BASIC_TUTORIAL_STEP_11");
+		string description = Localization.Get().GetText((!justChooseTech) ? "FE_GUIDED_TUT_DESC_GO_BACK_SYSTEM" : "FE_BASIC_TUTORIAL_STEP_11");
 		FlashString.Clear();
 		FlashString.PushStruct();
 		FlashString.Append("view");
@@ -149,7 +149,7 @@ public class SWFResearchManagement : SWFMovie
 		FlashString.Append((!justChooseTech) ? "doneBtn" : "selectTech");
 		FlashString.Append((!justChooseTech) ? 1 : 4);
 		FlashString.Append(text);
-		FlashString.Append(text2);
+		FlashString.Append(description);
 		FlashString.PopStruct();
 		// Gives the position of technode_physics among the nodes sent last, or -1 when it was not
 		// sent.
@@ -181,12 +181,12 @@ public class SWFResearchManagement : SWFMovie
 	private void SerializeNode(Technology tech)
 	{
 		ResearchComponent research = Client.GetLocalPlayerCivilization().research;
-		bool flag = tech.IsBranchedNode();
-		float num = Client.GetLocalPlayerCivilization().GetTechProjectedProgress(tech);
+		bool isBranched = tech.IsBranchedNode();
+		float projectedProgress = Client.GetLocalPlayerCivilization().GetTechProjectedProgress(tech);
 		string text = Client.GetLocalPlayerCivilization().GetTechResearchETA(tech).ToString();
 		if (tech.isFutureTech)
 		{
-			num = -1f;
+			projectedProgress = -1f;
 			text = "0";
 		}
 		this.techs.Add(tech.key);
@@ -197,14 +197,14 @@ public class SWFResearchManagement : SWFMovie
 		FlashString.Append(tech.x);
 		FlashString.Append(tech.y);
 		FlashString.Append(research.GetTechCurrentProgress(tech));
-		FlashString.Append(num);
+		FlashString.Append(projectedProgress);
 		FlashString.Append(text);
 		FlashString.Append(tech.icon);
 		FlashString.PushStruct();
 		// Plain nodes send a flat icon list, with one blank entry when there are no unlocks.
 		// Branched nodes send base unlocks flagged true, then branch unlocks flagged false, and
 		// each group marks its last entry.
-		if (!flag)
+		if (!isBranched)
 		{
 			TechApplication[] unlocks = tech.GetUnlocks(Client.GetLocalPlayerCivilization(), -1, true, false);
 			if (unlocks.Length > 0)
@@ -246,8 +246,8 @@ public class SWFResearchManagement : SWFMovie
 		FlashString.Append(string.Empty);
 		FlashString.PopStruct();
 		FlashString.Append(tech.GetCost(Client.GetUniverse()));
-		FlashString.Append(flag);
-		if (flag)
+		FlashString.Append(isBranched);
+		if (isBranched)
 		{
 			FlashString.PushStruct();
 			List<TechApplication> baseUnlocks = tech.GetBaseUnlocks(Client.GetLocalPlayerCivilization());
