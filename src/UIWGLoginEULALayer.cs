@@ -60,21 +60,21 @@ public class UIWGLoginEULALayer : UILayer
 				// per break; the loader skips those when they are empty.
 				text = text.Replace("\n", "\n" + Environment.NewLine);
 			}
-			string text2 = AssetManager.Get().Resource<string>(privacyPolicyFilePath, true);
-			if (text2 == null || text2 == string.Empty)
+			string privacyText = AssetManager.Get().Resource<string>(privacyPolicyFilePath, true);
+			if (privacyText == null || privacyText == string.Empty)
 			{
-				text2 = AssetManager.Get().Resource<string>(privacyPolicyFileMap["en"], true);
-				if (text2 == null || text2 == string.Empty)
+				privacyText = AssetManager.Get().Resource<string>(privacyPolicyFileMap["en"], true);
+				if (privacyText == null || privacyText == string.Empty)
 				{
-					text2 = string.Empty;
+					privacyText = string.Empty;
 				}
 			}
-			if (text2 != null && text2 != string.Empty)
+			if (privacyText != null && privacyText != string.Empty)
 			{
-				text2 = text2.Replace("\n", "\n" + Environment.NewLine);
+				privacyText = privacyText.Replace("\n", "\n" + Environment.NewLine);
 			}
 			eulaString = text;
-			privacyPolicyString = text2;
+			privacyPolicyString = privacyText;
 			// Split on an empty string gives one empty element, which the loader skips, so no
 			// items are created.
 			splitedEULAString = eulaString.Split('\n');
@@ -198,16 +198,16 @@ public class UIWGLoginEULALayer : UILayer
 		if (!contentData.ContainsKey(shortName))
 		{
 			string text = eulaFileMap["en"];
-			string text2 = privacyPolicyFileMap["en"];
+			string privacyPolicyPath = privacyPolicyFileMap["en"];
 			if (eulaFileMap.ContainsKey(shortName))
 			{
 				text = eulaFileMap[shortName];
 			}
 			if (privacyPolicyFileMap.ContainsKey(shortName))
 			{
-				text2 = privacyPolicyFileMap[shortName];
+				privacyPolicyPath = privacyPolicyFileMap[shortName];
 			}
-			LanguageContentData value = new LanguageContentData(text, text2);
+			LanguageContentData value = new LanguageContentData(text, privacyPolicyPath);
 			contentData.Add(shortName, value);
 		}
 		// The placeholder must be active while cloned so the copies start active; it is hidden
@@ -227,7 +227,7 @@ public class UIWGLoginEULALayer : UILayer
 		{
 			list = new List<int> { 0, 1 };
 		}
-		int num = 0;
+		int keptLineCount = 0;
 		for (int i = 0; i < eULASplitedString.Length; i++)
 		{
 			// Empty entries and lone "\n" or "\r" entries left by splitting are skipped and do not
@@ -243,13 +243,13 @@ public class UIWGLoginEULALayer : UILayer
 			gameObject.transform.localRotation = default(Quaternion);
 			Text component = gameObject.GetComponent<Text>();
 			component.text = eULASplitedString[i];
-			if (list.Contains(num))
+			if (list.Contains(keptLineCount))
 			{
 				component.resizeTextMaxSize = 24;
 				component.color = new Color(0.08627451f, 0.972549f, 0.8666667f, 1f);
 			}
 			instanciateItems.Add(gameObject);
-			num++;
+			keptLineCount++;
 		}
 		// Adds one blank item as a spacer between the two documents.
 		for (int j = 0; j < 1; j++)
@@ -265,7 +265,7 @@ public class UIWGLoginEULALayer : UILayer
 		// The privacy policy styles only its first kept line as a heading.
 		list.Clear();
 		list.Add(0);
-		num = 0;
+		keptLineCount = 0;
 		string[] privacyPolicySplitedString = contentData[shortName].GetPrivacyPolicySplitedString();
 		for (int k = 0; k < privacyPolicySplitedString.Length; k++)
 		{
@@ -280,13 +280,13 @@ public class UIWGLoginEULALayer : UILayer
 			gameObject3.transform.localRotation = default(Quaternion);
 			Text component2 = gameObject3.GetComponent<Text>();
 			component2.text = privacyPolicySplitedString[k];
-			if (list.Contains(num))
+			if (list.Contains(keptLineCount))
 			{
 				component2.resizeTextMaxSize = 24;
 				component2.color = new Color(0.08627451f, 0.972549f, 0.8666667f, 1f);
 			}
 			instanciateItems.Add(gameObject3);
-			num++;
+			keptLineCount++;
 		}
 		itemPlaceHolder.SetActive(false);
 		content.GetComponent<RectTransform>().localPosition = new Vector3(initPosition.x, 0f, initPosition.z);
@@ -367,10 +367,10 @@ public class UIWGLoginEULALayer : UILayer
 	{
 		// Items are unparented before Destroy because Destroy only takes effect at the end of the
 		// frame, and rebuilt content must not share the parent with them.
-		for (int num = instanciateItems.Count - 1; num >= 0; num--)
+		for (int itemIndex = instanciateItems.Count - 1; itemIndex >= 0; itemIndex--)
 		{
-			instanciateItems[num].transform.SetParent(null);
-			UnityEngine.Object.Destroy(instanciateItems[num]);
+			instanciateItems[itemIndex].transform.SetParent(null);
+			UnityEngine.Object.Destroy(instanciateItems[itemIndex]);
 		}
 		instanciateItems.Clear();
 	}
