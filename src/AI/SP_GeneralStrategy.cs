@@ -147,20 +147,20 @@ namespace AI
             }
             float normalizingRatingFactor = averageRating / (player.civilization.Colonies.Count());
 
-            float num2 = Math.Max(1 - myCiv.personality.expansionist, 0.01f);
-            float num3 = 0;
+            float expansionReluctance = Math.Max(1 - myCiv.personality.expansionist, 0.01f);
+            float colonizationBonus = 0;
             foreach (var entry in player.blackboard.PlanetsToColonize)
             {
                 Civilization owner = entry.kpd.HomeStar.GetDominantCivilization();
                 if (owner == null || owner.ID == player.civilization.ID)
-                    num3 += entry.rating / normalizingRatingFactor * num2; // Bigger values if I don't feel like expanding
+                    colonizationBonus += entry.rating / normalizingRatingFactor * expansionReluctance; // Bigger values if I don't feel like expanding
             }
 
-            // Worked example: opportunist 0.5, pacifist 0.5, num3 0 and OpportunityFocus 1.5 give
+            // Worked example: opportunist 0.5, pacifist 0.5, colonizationBonus 0 and OpportunityFocus 1.5 give
             // 0.4 + 0.05 + 0.5 * 3 * 0.05 / 1.5 = 0.5. A larger OpportunityFocus lowers only the
-            // pacifist term, and colonisable land adds to the bar through num3.
-            float final = 0.4f + ((1 - myCiv.personality.opportunist) / 10) + num3 + myCiv.personality.pacifist * OPPORTUNITY_THRESHOLD * ((1 - myCiv.personality.opportunist) / 10) / player.blackboard.OpportunityFocus;
-            Client.UCPDebugLog(myCiv.Name + " :: GetOpportunityThreshold() num2 = " + normalizingRatingFactor + "; num3 = " + num3 + "; final = " + final, "SP_GeneralStrategy");
+            // pacifist term, and colonisable land adds to the bar through colonizationBonus.
+            float final = 0.4f + ((1 - myCiv.personality.opportunist) / 10) + colonizationBonus + myCiv.personality.pacifist * OPPORTUNITY_THRESHOLD * ((1 - myCiv.personality.opportunist) / 10) / player.blackboard.OpportunityFocus;
+            Client.UCPDebugLog(myCiv.Name + " :: GetOpportunityThreshold() num2 = " + normalizingRatingFactor + "; num3 = " + colonizationBonus + "; final = " + final, "SP_GeneralStrategy");
             return final;
         }
 
@@ -649,9 +649,9 @@ namespace AI
         {
             // A civ below the tech-trade disposition threshold gets a negative rating and can
             // never pass a threshold of 0 or more.
-            var num = myCiv.GetRelationshipWith(civ).GetCurrentDisposition() - T_DiplomacyMajorCiv.DISPOSITION_THRESHOLD_TECH_TRADE; // Prioritize friendly civs
+            var dispositionMargin = myCiv.GetRelationshipWith(civ).GetCurrentDisposition() - T_DiplomacyMajorCiv.DISPOSITION_THRESHOLD_TECH_TRADE; // Prioritize friendly civs
             float distanceFactor = 1.0f / myCiv.GetRelationshipWith(civ).GetRacialBias().grudgeFactor;
-            return num * distanceFactor;
+            return dispositionMargin * distanceFactor;
         }
 
         public float GetTechTradeThreshold()
