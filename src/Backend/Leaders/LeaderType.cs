@@ -93,14 +93,14 @@ namespace Backend.Leaders
         /// </summary>
         internal Bonus GetBonusByIndex(int bonusIndex)
         {
-            int num = 0;
+            int index = 0;
             foreach (Bonus bonus in this.bonuses)
             {
-                if (num == bonusIndex)
+                if (index == bonusIndex)
                 {
                     return bonus;
                 }
-                num++;
+                index++;
             }
             return null;
         }
@@ -111,16 +111,16 @@ namespace Backend.Leaders
         /// </summary>
         internal int GetBonusIndex(string bonusID)
         {
-            int num = 0;
+            int index = 0;
             foreach (Bonus bonus in this.bonuses)
             {
                 if ((bonus.type != null) && (bonus.type.key == bonusID))
                 {
                     break;
                 }
-                num++;
+                index++;
             }
-            return num;
+            return index;
         }
 
         public override void DeSerializeMappingEntry(MappingEntry entry)
