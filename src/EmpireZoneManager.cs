@@ -169,15 +169,15 @@ public class EmpireZoneManager : MonoBehaviour, IMessageReceiver
 	/// <returns></returns>
 	private Vector3 VoronoiEdgeToVector3B(VoronoiEdge edge)
 	{
-		Vector3 vector3 = Utils.VoronoiVectorToVector3(edge.FixedPoint);
-		Vector3 vector4 = Utils.VoronoiVectorToVector3(edge.DirectionVector);
+		Vector3 fixedPoint = Utils.VoronoiVectorToVector3(edge.FixedPoint);
+		Vector3 direction = Utils.VoronoiVectorToVector3(edge.DirectionVector);
 		// An infinite edge has no end point, so it is drawn 100 units along its direction.
-		float num = 100f;
+		float edgeLength = 100f;
 		if (!double.IsPositiveInfinity(edge.Length))
 		{
-			num = (float)edge.Length;
+			edgeLength = (float)edge.Length;
 		}
-		return vector3 + vector4 * num;
+		return fixedPoint + direction * edgeLength;
 	}
 
 	/// <summary>
