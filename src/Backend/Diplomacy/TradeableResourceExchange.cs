@@ -50,8 +50,8 @@ namespace Backend.Diplomacy
 		public override List<string> GetUnavailableReasons(Relationship relationship)
 		{
 			List<string> result = base.GetUnavailableReasons(relationship);
-			bool flag = relationship.owner.GetAvailableTradeableResourceForTrading(resource) <= 0;
-			if (flag)
+			bool noneAvailable = relationship.owner.GetAvailableTradeableResourceForTrading(resource) <= 0;
+			if (noneAvailable)
 			{
 				result.Add(UNAVAILABLE_RESOURCE_NOT_AVAILABLE);
 			}
