@@ -25,14 +25,14 @@ public class RandomLight : MonoBehaviour
 			RandomLight.lastRandom = 0;
 			return 0;
 		}
-		int num;
+		int atmosphereIndex;
 		// Keeps drawing until the index is not the last one used; the -1 start forces at least one
 		// draw.
-		for (num = -1; num == RandomLight.lastRandom || num == -1; num = UnityEngine.Random.Range(0, this.Atmospheres.Length))
+		for (atmosphereIndex = -1; atmosphereIndex == RandomLight.lastRandom || atmosphereIndex == -1; atmosphereIndex = UnityEngine.Random.Range(0, this.Atmospheres.Length))
 		{
 		}
-		RandomLight.lastRandom = num;
-		return num;
+		RandomLight.lastRandom = atmosphereIndex;
+		return atmosphereIndex;
 	}
 
 	private void Update()
