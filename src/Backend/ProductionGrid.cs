@@ -368,14 +368,14 @@ namespace Backend
             while (--count >= 0)
             {
                squareList = this.squareListContainer[(ProductionSquare.SquareType)count];
-               int num = 0;
+               int clearedCount = 0;
                int k = squareList.Count;
                while (--k >= 0)
                {
                   square = squareList[k];
                   square.Occupant = null;
                   square.Type = ProductionSquare.SquareType.None;
-                  num++;
+                  clearedCount++;
                }
             }
          }
