@@ -277,21 +277,21 @@ public class StageGalacticCouncilView : Stage
             string shieldPath = Client.Get().ShieldResource(sortedVoters[i].race.filename);
             prefab = AssetManager.Get().Resource<GameObject>(resourcePath + shieldPath);
 
-            GameObject obj = UnityEngine.Object.Instantiate(prefab);
+            GameObject emperorObject = UnityEngine.Object.Instantiate(prefab);
             // A prefab lacking EmperorController is replaced by the placeholder, since later code
             // calls into that component unconditionally.
-            if (obj.GetComponentInChildren<EmperorController>() == null)
+            if (emperorObject.GetComponentInChildren<EmperorController>() == null)
             {
                 var NotDefinedResourcePrefabErrorMassage = "[StageGalacticCouncilView] Emperor prefab: [{0}] not contains EmperorController Component! Using Emperor Placeholder: [{1}]";
                 NotDefinedResourcePrefabErrorMassage = StringEnrichment.Format(NotDefinedResourcePrefabErrorMassage, resourcePath + shieldPath, resourcePath + placeholderPrefab);
                 Client.LogError(NotDefinedResourcePrefabErrorMassage);
-                UnityEngine.Object.DestroyImmediate(obj);
-                obj = null;
+                UnityEngine.Object.DestroyImmediate(emperorObject);
+                emperorObject = null;
                 prefab = AssetManager.Get().Resource<GameObject>(resourcePath + placeholderPrefab);
-                obj = UnityEngine.Object.Instantiate(prefab);
+                emperorObject = UnityEngine.Object.Instantiate(prefab);
             }
             
-            emperors.Add(sortedVoters[i], obj);
+            emperors.Add(sortedVoters[i], emperorObject);
             emperors[sortedVoters[i]].GetComponentInChildren<EmperorController>().Empire = sortedVoters[i];
             emperors[sortedVoters[i]].GetComponentInChildren<EmperorController>().ResetAnimator(i < sortedVoters.Count / 2);
             emperors[sortedVoters[i]].transform.parent = transform;
