@@ -22,8 +22,8 @@ public class TacticalLightningFieldVisual : TacticalProjectileVisual
         // Only TacticalLightningField uses the owner's hull class as the multiplier, and that
         // owner must be a TacticalShip. Other projectiles use 1. For example, hull class 3 with
         // visualScale 2 gives a scale of 6.
-        int num = this.Projectile is TacticalLightningField ? (this.Projectile.owner as TacticalShip).blueprint.hull.hullClass : 1;
-        this.travelingEffect.transform.localScale = Vector3.one * num * this.Projectile.WeaponType.visualScale;
+        int hullScale = this.Projectile is TacticalLightningField ? (this.Projectile.owner as TacticalShip).blueprint.hull.hullClass : 1;
+        this.travelingEffect.transform.localScale = Vector3.one * hullScale * this.Projectile.WeaponType.visualScale;
     }
 
     public override void OnUpdate()
