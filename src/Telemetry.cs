@@ -2987,13 +2987,13 @@ public class Telemetry : MonoBehaviour
 
             for (int i = 0; i < list.Count(); i++)
             {
-                var list2 = list[i].Properties().ToList();
+                var fieldProperties = list[i].Properties().ToList();
 
-                for (int j = 0; j < list2.Count(); j++)
+                for (int j = 0; j < fieldProperties.Count(); j++)
                 {
 
-                    var valueType = list2[j].Value.Type;
-                    string newType = GetValueType(list2[j].Value);
+                    var valueType = fieldProperties[j].Value.Type;
+                    string newType = GetValueType(fieldProperties[j].Value);
 
                     // Scalar fields become {"name":n,"type":t}. Map fields become
                     // {"name":n,"type":{"type":"map","values":t}}, because the JSON Object type
@@ -3001,7 +3001,7 @@ public class Telemetry : MonoBehaviour
                     if (valueType != JTokenType.Object)
                     {
                         JObject payloadType2 = new JObject();
-                        payloadType2.Add("name", list2[j].Name);
+                        payloadType2.Add("name", fieldProperties[j].Name);
                         payloadType2.Add("type", newType);
                         arrayOnlyPayload.Add(payloadType2);
                     }
@@ -3014,7 +3014,7 @@ public class Telemetry : MonoBehaviour
                         string payload_name = string.Empty;
                         string payload_value = string.Empty;
 
-                        JObject innerJObject = list2[j].Value as JObject;
+                        JObject innerJObject = fieldProperties[j].Value as JObject;
 
                         JProperty firstPayloadPropertie = innerJObject.Properties().FirstOrDefault();
 
@@ -3030,7 +3030,7 @@ public class Telemetry : MonoBehaviour
 
 
                         JObject mapType = new JObject();
-                        mapType.Add("name", list2[j].Name);
+                        mapType.Add("name", fieldProperties[j].Name);
                         mapType.Add("type", finalType);
 
                         arrayOnlyPayload.Add(mapType);
