@@ -801,12 +801,12 @@ public partial class StageTacticalView : Stage, IMessageReceiver
 
 			for(int x00 = 0;x00 < battlefield.tacticalObjects.Count;++x00)
 			{ 
-				TacticalObject		obj = battlefield.tacticalObjects[x00];
+				TacticalObject		tacticalObject = battlefield.tacticalObjects[x00];
 				TacticalObjectVisual vis;
-				if(tacticalObjectVisuals.TryGetValue(obj.ID, out vis))
+				if(tacticalObjectVisuals.TryGetValue(tacticalObject.ID, out vis))
 				{
-					vis.interpolatedPosition = Utils.Vec3ToVector3(obj.position);
-					vis.interpolatedRotation = UnityEngine.Quaternion.Euler( 0, -obj.rotation.yaw * Mathf.Rad2Deg, -obj.rotation.pitch * Mathf.Rad2Deg);
+					vis.interpolatedPosition = Utils.Vec3ToVector3(tacticalObject.position);
+					vis.interpolatedRotation = UnityEngine.Quaternion.Euler( 0, -tacticalObject.rotation.yaw * Mathf.Rad2Deg, -tacticalObject.rotation.pitch * Mathf.Rad2Deg);
 					vis.UpdateTransform();
 				}
 			}
@@ -889,38 +889,38 @@ public partial class StageTacticalView : Stage, IMessageReceiver
 		{
 			MessageTacticalObjectDestroyed realMessage = message as MessageTacticalObjectDestroyed;
 			
-			var	obj = realMessage.Obj;
+			var	destroyedObject = realMessage.Obj;
 
-			if(obj is TacticalFighter)
+			if(destroyedObject is TacticalFighter)
 			{
 				TacticalObjectVisual visual;
 
-				if( tacticalObjectVisuals.TryGetValue(obj.ID, out visual))
-					visual.OnDestroyed((obj as TacticalFighter).docking);
+				if( tacticalObjectVisuals.TryGetValue(destroyedObject.ID, out visual))
+					visual.OnDestroyed((destroyedObject as TacticalFighter).docking);
 			}
-			else if(obj is TacticalObstacle
-				 || obj is TacticalMine
+			else if(destroyedObject is TacticalObstacle
+				 || destroyedObject is TacticalMine
 				 ) {
 				TacticalObjectVisual visual;
 				
-				if( tacticalObjectVisuals.TryGetValue(obj.ID, out visual))
+				if( tacticalObjectVisuals.TryGetValue(destroyedObject.ID, out visual))
 					visual.OnDestroyed(false);
-			} else if (obj is TacticalShip) {
-				if(obj is TacticalAmoeba && (obj as TacticalAmoeba).isRoot)
+			} else if (destroyedObject is TacticalShip) {
+				if(destroyedObject is TacticalAmoeba && (destroyedObject as TacticalAmoeba).isRoot)
 				{
 					TacticalObjectVisual visual;
 					
-					if( tacticalObjectVisuals.TryGetValue(obj.ID, out visual))
+					if( tacticalObjectVisuals.TryGetValue(destroyedObject.ID, out visual))
 					{
 						((visual as TacticalShipVisual)).destroyTime = 0f;
 						((visual as TacticalShipVisual)).destroyAlphaTime = 0.01f;
 						
 						(visual as TacticalShipVisual).OnEndRetreat();
 					}
-				} else if (obj.HasState(TacticalObject.State.Retreated)) {
+				} else if (destroyedObject.HasState(TacticalObject.State.Retreated)) {
 					TacticalObjectVisual visual;
 
-					if( tacticalObjectVisuals.TryGetValue(obj.ID, out visual))
+					if( tacticalObjectVisuals.TryGetValue(destroyedObject.ID, out visual))
 					{
 						(visual as TacticalShipVisual).OnEndRetreat();
 					}
@@ -1303,7 +1303,7 @@ public partial class StageTacticalView : Stage, IMessageReceiver
 	/// </summary>
 	public TacticalObjectVisual CreateShip(TacticalShip tacticalShip)
 	{
-		TacticalShipVisual obj = null;
+		TacticalShipVisual shipVisual = null;
         string sPath = "ContentPrefabs/Tactical/{0}/{1}/{1}_{2}";
         string sCiv = tacticalShip.owner.race.filename.ToLower();
         string sModel = tacticalShip.blueprint.model;
@@ -1312,50 +1312,50 @@ public partial class StageTacticalView : Stage, IMessageReceiver
 
         if (contentSettings.GetBool("UseRetroFleets", false) && Backend.Core.Client.Get().RetroFleetsAvailable())
         {
-            obj = InstantiateShipVisual(sPath,"PixelShips", sCiv, ShipHullModel.GetModelName(tacticalShip.blueprint.hull.key, (int)ShipHullModel.ModelType.Retro) + "_pixel");
+            shipVisual = InstantiateShipVisual(sPath,"PixelShips", sCiv, ShipHullModel.GetModelName(tacticalShip.blueprint.hull.key, (int)ShipHullModel.ModelType.Retro) + "_pixel");
         }
-        if (obj == null)
+        if (shipVisual == null)
         {
-            obj = InstantiateShipVisual(sPath, "Ships", sCiv, sModel);
+            shipVisual = InstantiateShipVisual(sPath, "Ships", sCiv, sModel);
         }
-		if (obj == null) {
+		if (shipVisual == null) {
             Debug.LogError("Cannot find ShipVisual for Civ: " + sCiv + " Model: " + sModel + "  (Final path: " + sPath + ")");
-			obj = InstantiateShipVisual(sPath,"Ships", "human", sModel);
+			shipVisual = InstantiateShipVisual(sPath,"Ships", "human", sModel);
 		}
 
-		if (obj == null) {
+		if (shipVisual == null) {
             Debug.LogError("Error loading ShipVisual for Civ: " + sCiv + " Model: " + sModel + "  (Final path: " + sPath + ")");
 			return null;
 		}
 
-        obj.Initialize(tacticalShip);
-		obj.ApplyDecal();
+        shipVisual.Initialize(tacticalShip);
+		shipVisual.ApplyDecal();
 
 		if(tacticalShip is TacticalFighter)
 		{
-			obj.transform.parent = sides[(int)tacticalShip.BattlefieldSide].transform;
+			shipVisual.transform.parent = sides[(int)tacticalShip.BattlefieldSide].transform;
 		}
 
 		// A root amoeba stays invisible and inert, with renderers, colliders and the position
 		// driver off. Its destruction is handled only through retreat.
 		if(tacticalShip is TacticalAmoeba && (tacticalShip as TacticalAmoeba).isRoot)
 		{
-			obj.transform.parent = sides[(int)tacticalShip.BattlefieldSide].transform;
-            Renderer[] rends = obj.GetComponentsInChildren<Renderer>();
+			shipVisual.transform.parent = sides[(int)tacticalShip.BattlefieldSide].transform;
+            Renderer[] rends = shipVisual.GetComponentsInChildren<Renderer>();
             for (int i = 0; i < rends.Length; i++){
                 rends[i].enabled = false;
             }
-            Collider[] cols = obj.GetComponentsInChildren<Collider>();
+            Collider[] cols = shipVisual.GetComponentsInChildren<Collider>();
             for (int i = 0; i < cols.Length; i++)
             {
                 cols[i].enabled = false;
             }
-            obj.Invalidate(true);
-            obj.GetComponent<TacticalObjectVisualPos>().enabled = false;
-			obj.enabled = false;
+            shipVisual.Invalidate(true);
+            shipVisual.GetComponent<TacticalObjectVisualPos>().enabled = false;
+			shipVisual.enabled = false;
 		}
 
-		return obj;
+		return shipVisual;
 	}
 
     private TacticalShipVisual InstantiateShipVisual(string path,string container, string owner, string model)
@@ -1370,58 +1370,58 @@ public partial class StageTacticalView : Stage, IMessageReceiver
     }
     public TacticalObjectVisual CreateMine(TacticalMine tacticalMine)
     {
-        TacticalObjectVisual obj = null;
+        TacticalObjectVisual mineVisual = null;
 
         try
         {
             string path = "ContentPrefabs/Tactical/Obstacles/SpaceMines_" + UnityEngine.Random.Range(0, 0) + ".prefab";
-            obj = GameObject.Instantiate(AssetManager.Get().Resource<GameObject>(path)).GetComponent<TacticalMineVisual>();
+            mineVisual = GameObject.Instantiate(AssetManager.Get().Resource<GameObject>(path)).GetComponent<TacticalMineVisual>();
         }
         catch (Exception) { return null; }
 
-        obj.transform.parent = obstaclesVisuals;
+        mineVisual.transform.parent = obstaclesVisuals;
 
-        obj.Initialize(tacticalMine);
+        mineVisual.Initialize(tacticalMine);
 
-        return obj;
+        return mineVisual;
     }
 
     public TacticalObjectVisual CreateNebulae(TacticalNebulae tacticalNebulae)
     {
-        TacticalObjectVisual obj = null;
+        TacticalObjectVisual nebulaeVisual = null;
 
         // Nebulae are a single object anyway
         try
         {
             string path = "ContentPrefabs/Tactical/Obstacles/GasCloud_" + UnityEngine.Random.Range(0, 2) + ".prefab";
-            obj = GameObject.Instantiate(AssetManager.Get().Resource<GameObject>(path)).GetComponent<TacticalNebulaeVisual>();
+            nebulaeVisual = GameObject.Instantiate(AssetManager.Get().Resource<GameObject>(path)).GetComponent<TacticalNebulaeVisual>();
         }
         catch (Exception) { return null; }
 
-        obj.transform.parent = obstaclesVisuals;
+        nebulaeVisual.transform.parent = obstaclesVisuals;
 
-        obj.Initialize(tacticalNebulae);
+        nebulaeVisual.Initialize(tacticalNebulae);
 
-        return obj;
+        return nebulaeVisual;
     }
 
 	public TacticalObjectVisual CreateObstacle(TacticalObstacle tacticalObstacle)
 	{
         
-		TacticalObstacleVisual obj = null;
+		TacticalObstacleVisual obstacleVisual = null;
 
 		try {
 			string path = tacticalObstacle.type.models[UnityEngine.Random.Range(0, tacticalObstacle.type.models.Count)] + ".prefab";
-			obj = GameObject.Instantiate(AssetManager.Get().Resource<GameObject>(path)).GetComponent<TacticalObstacleVisual>();
+			obstacleVisual = GameObject.Instantiate(AssetManager.Get().Resource<GameObject>(path)).GetComponent<TacticalObstacleVisual>();
 		}catch (Exception) {
 			return null;
 		}
 
-		obj.transform.parent = obstaclesVisuals;
+		obstacleVisual.transform.parent = obstaclesVisuals;
 
-		obj.Initialize(tacticalObstacle);
+		obstacleVisual.Initialize(tacticalObstacle);
 
-		return obj;
+		return obstacleVisual;
     }
 	public TacticalSelectorVisual CreateSelector(TacticalShipVisual owner, WeaponSlot slot = null)
 	{
