@@ -131,11 +131,11 @@ public class TacticalCamera : MonoBehaviour
 		float deploymentWidth = this.stv.Faction.deploymentWidth;
 		// With deploymentWidth 10 this gives 100 - 27 = 73, or -83 for the attacker. The result is
 		// not used below: panPos is always set to the origin.
-		float num = 100f - deploymentWidth * 2.7f;
+		float deployPanOffset = 100f - deploymentWidth * 2.7f;
 		if (this.stv.GetPlayerSide() == Backend.Tactical.TaskForce.BattlefieldSide.Attacker)
 		{
-			num *= -1f;
-			num -= deploymentWidth;
+			deployPanOffset *= -1f;
+			deployPanOffset -= deploymentWidth;
 		}
 		Vector3 zero = new Vector3(0f, 0f, 0f);
 		this.pitchYaw.x = 90f;
@@ -191,12 +191,12 @@ public class TacticalCamera : MonoBehaviour
 		{
 			base.GetComponentInChildren<CustomCameraPostFX>().FadeInEnd += new CustomCameraPostFX.OnFadeInEnd(this.CustomDisablePostVFX);
 		}
-		float num = Time.unscaledDeltaTime;
+		float frameDelta = Time.unscaledDeltaTime;
 		// A long hitch during the intro (over 0.1 s) advances the fly-in by one nominal frame
 		// instead, so the animation is not skipped past.
 		if (this.firstTransition && Time.unscaledDeltaTime > 0.1f)
 		{
-			num = 0.016f;
+			frameDelta = 0.016f;
 		}
 		if (this.IsTransitioning())
 		{
@@ -213,8 +213,8 @@ public class TacticalCamera : MonoBehaviour
 				// First() throws when no ship of our side exists; the frame is then dropped.
 				try
 				{
-					int @int = UserSettings.GetSettings(UserSettings.Type.Gameplay).GetInt("StartCameraMode", -1);
-					this.animConfig = ((@int != 2) ? this.stv.tacticalSettings.animToTopDown : this.stv.tacticalSettings.animToIsometric);
+					int startCameraMode = UserSettings.GetSettings(UserSettings.Type.Gameplay).GetInt("StartCameraMode", -1);
+					this.animConfig = ((startCameraMode != 2) ? this.stv.tacticalSettings.animToTopDown : this.stv.tacticalSettings.animToIsometric);
 					Backend.Tactical.TaskForce.BattlefieldSide ourSide = (this.stv.Battlefield.attackerCivID != Backend.Core.Client.GetLocalCivilizationID()) ? Backend.Tactical.TaskForce.BattlefieldSide.Defender : Backend.Tactical.TaskForce.BattlefieldSide.Attacker;
 					// Starts from our largest hull class, breaking ties by the ship nearest the
 					// centre line in z.
@@ -234,44 +234,44 @@ public class TacticalCamera : MonoBehaviour
 					return;
 				}
 			}
-			this.transitionTimer += num;
+			this.transitionTimer += frameDelta;
 			// Normalised progress; a zero or negative duration jumps straight to the end, avoiding
 			// a division by zero.
-			float num2 = (this.GetAnimDuration() <= 0f) ? 1f : (this.transitionTimer / this.GetAnimDuration());
+			float progress = (this.GetAnimDuration() <= 0f) ? 1f : (this.transitionTimer / this.GetAnimDuration());
 			if (this.stv.tacticalSettings.animDebug && this.transitionTimer >= this.GetAnimDuration())
 			{
-				num2 = this.stv.tacticalSettings.animDebugRange;
+				progress = this.stv.tacticalSettings.animDebugRange;
 			}
 			// The intro blends each position and rotation axis on its own curve from the
 			// ship-relative start to the default view; later transitions use a single eased blend
 			// from the pose saved in OnBattlePaused.
 			if (this.firstTransition)
 			{
-				Vector3 vector2 = new Vector3(this.animConfig.animRotX.Evaluate(num2), this.animConfig.animRotY.Evaluate(num2), this.animConfig.animRotZ.Evaluate(num2));
-				Vector3 vector3 = new Vector3(this.animConfig.animPosX.Evaluate(num2), this.animConfig.animPosY.Evaluate(num2), this.animConfig.animPosZ.Evaluate(num2));
-				Vector3 vector4 = this.animConfig.rotation;
+				Vector3 rotationBlend = new Vector3(this.animConfig.animRotX.Evaluate(progress), this.animConfig.animRotY.Evaluate(progress), this.animConfig.animRotZ.Evaluate(progress));
+				Vector3 positionBlend = new Vector3(this.animConfig.animPosX.Evaluate(progress), this.animConfig.animPosY.Evaluate(progress), this.animConfig.animPosZ.Evaluate(progress));
+				Vector3 startRotation = this.animConfig.rotation;
 				Backend.Tactical.TaskForce.BattlefieldSide battlefieldSide = (this.stv.Battlefield.attackerCivID != Backend.Core.Client.GetLocalCivilizationID()) ? Backend.Tactical.TaskForce.BattlefieldSide.Defender : Backend.Tactical.TaskForce.BattlefieldSide.Attacker;
 				if (battlefieldSide == Backend.Tactical.TaskForce.BattlefieldSide.Defender)
 				{
-					vector4.y = -vector4.y;
+					startRotation.y = -startRotation.y;
 				}
-				Vector3 vector5 = this.GetDefaultPitchYaw();
+				Vector3 defaultPitchYaw = this.GetDefaultPitchYaw();
 				Vector3 a = this.transitionOriginalPos;
-				Vector3 vector6 = Vector3.up * (this.zoomNearFree + (this.zoomFar - this.zoomNearFree) * this.zoomCurveFree.Evaluate(this.GetDefaultZoom()));
+				Vector3 defaultZoomHeight = Vector3.up * (this.zoomNearFree + (this.zoomFar - this.zoomNearFree) * this.zoomCurveFree.Evaluate(this.GetDefaultZoom()));
 				// Camera sits back from the default pan point along its default view direction by
 				// the default zoom height, matching where UpdateCamera will place it.
-				Vector3 b = this.GetDefaultPanPos() - Quaternion.Euler(this.GetDefaultPitchYaw().x, this.GetDefaultPitchYaw().y, 0f) * Vector3.forward * vector6.y;
-				Vector3 euler = Utils.LerpAngle(vector4, vector5, vector2);
-				Vector3 position = Utils.Lerp(a, b, vector3);
+				Vector3 b = this.GetDefaultPanPos() - Quaternion.Euler(this.GetDefaultPitchYaw().x, this.GetDefaultPitchYaw().y, 0f) * Vector3.forward * defaultZoomHeight.y;
+				Vector3 euler = Utils.LerpAngle(startRotation, defaultPitchYaw, rotationBlend);
+				Vector3 position = Utils.Lerp(a, b, positionBlend);
 				base.transform.rotation = Quaternion.Euler(euler);
 				base.transform.position = position;
 			}
 			else
 			{
-				base.transform.rotation = Quaternion.Lerp(this.transitionOriginalRot, Quaternion.Euler(this.GetDefaultPitchYaw().x, this.GetDefaultPitchYaw().y, 0f), this.rotTransition.Evaluate(num2));
-				float t = Mathf.Lerp(this.zoom, this.GetDefaultZoom(), num2);
+				base.transform.rotation = Quaternion.Lerp(this.transitionOriginalRot, Quaternion.Euler(this.GetDefaultPitchYaw().x, this.GetDefaultPitchYaw().y, 0f), this.rotTransition.Evaluate(progress));
+				float t = Mathf.Lerp(this.zoom, this.GetDefaultZoom(), progress);
 				Vector3 a2 = Vector3.up * (this.zoomNearFree + (this.zoomFar - this.zoomNearFree) * this.zoomCurveFree.Evaluate(t));
-				base.transform.position = Vector3.Lerp(this.transitionOriginalPos, this.GetDefaultPanPos() - base.transform.forward * a2.y, this.panTransition.Evaluate(num2));
+				base.transform.position = Vector3.Lerp(this.transitionOriginalPos, this.GetDefaultPanPos() - base.transform.forward * a2.y, this.panTransition.Evaluate(progress));
 			}
 			// On completion, state is snapped to the defaults so free control continues from
 			// exactly where the animation ended. float.MaxValue keeps the timer past any duration.
@@ -320,15 +320,15 @@ public class TacticalCamera : MonoBehaviour
 	private void PerformCenterAtGaze()
 	{
 		GazePoint gazePoint = null;
-		bool flag = false;
+		bool centerAtGaze = false;
 		if (EyeTracking.GetGazeTrackingStatus().IsTrackingEyeGaze)
 		{
 			gazePoint = EyeTracking.GetGazePoint();
-			flag = this.tobiiSettings.GetBool("CenterAtGaze", true);
+			centerAtGaze = this.tobiiSettings.GetBool("CenterAtGaze", true);
 		}
-		// gazePoint is only non-null when tracking, and flag is only true then, so the
+		// gazePoint is only non-null when tracking, and centerAtGaze is only true then, so the
 		// short-circuit guards the dereference.
-		if (flag && gazePoint.IsValid)
+		if (centerAtGaze && gazePoint.IsValid)
 		{
 			// Centres on release of the gaze button, not on press.
 			if (!this.IsGazeButtonDown() && this.lastGazeButtonDown)
@@ -381,10 +381,10 @@ public class TacticalCamera : MonoBehaviour
 			float movement2 = this.input.GetMovement("CAMERA_MOVE_VERTICAL");
 			if (movement != 0f || movement2 != 0f)
 			{
-				float num = 0.01f;
+				float movementScale = 0.01f;
 				Vector3 b2 = Input.mousePosition;
-				b2.x += movement * num;
-				b2.y += movement2 * num;
+				b2.x += movement * movementScale;
+				b2.y += movement2 * movementScale;
 				Vector3 a2 = Input.mousePosition - b2;
 				// Any pitch input leaves top-down mode, since top-down derives pitch from zoom.
 				if (this.stv.tacticalController.cameraMode == TacticalController.CameraMode.TopDown)
@@ -545,11 +545,11 @@ public class TacticalCamera : MonoBehaviour
 			CursorManager.Instance.PushCursor(CursorManager.VelnotoCursors.NORMAL);
 		}
 		Vector3 zero = Vector3.zero;
-		Vector3 vector2 = Vector3.zero;
+		Vector3 panInput = Vector3.zero;
 		if (!this.input.GetAction("CAMERA_MODIFIER"))
 		{
-			vector2 = Quaternion.Euler(0f, this.pitchYaw.y, 0f) * new Vector3(this.input.GetMovement("CAMERA_MOVE_HORIZONTAL"), 0f, this.input.GetMovement("CAMERA_MOVE_VERTICAL"));
-			if (vector2.magnitude > 0f)
+			panInput = Quaternion.Euler(0f, this.pitchYaw.y, 0f) * new Vector3(this.input.GetMovement("CAMERA_MOVE_HORIZONTAL"), 0f, this.input.GetMovement("CAMERA_MOVE_VERTICAL"));
+			if (panInput.magnitude > 0f)
 			{
 				if (CursorManager.Instance.CurrentCursor != CursorManager.VelnotoCursors.DRAG)
 				{
@@ -563,48 +563,48 @@ public class TacticalCamera : MonoBehaviour
 				CursorManager.Instance.PushCursor(CursorManager.VelnotoCursors.NORMAL);
 			}
 		}
-		if (vector2.magnitude == 0f && this.MouseOnScreen() && !this.input.IsDragging(GameInput.MouseClickSide.LEFT) && !this.input.IsDragging(GameInput.MouseClickSide.RIGHT) && !this.input.GetAction("CAMERA_MODIFIER"))
+		if (panInput.magnitude == 0f && this.MouseOnScreen() && !this.input.IsDragging(GameInput.MouseClickSide.LEFT) && !this.input.IsDragging(GameInput.MouseClickSide.RIGHT) && !this.input.GetAction("CAMERA_MODIFIER"))
 		{
 			// Horizontal border is scaled by height/width so both edges are equally thick in
 			// pixels; e.g. 4% on a 1920×1080 screen gives 0.0225 of the width.
-			float num = this.panScreenBorder / 100f * Screen.height / Screen.width;
-			float num2 = this.panScreenBorder / 100f;
-			float num3 = Input.mousePosition.x / Screen.width;
-			float num4 = Input.mousePosition.y / Screen.height;
+			float borderX = this.panScreenBorder / 100f * Screen.height / Screen.width;
+			float borderY = this.panScreenBorder / 100f;
+			float mouseX = Input.mousePosition.x / Screen.width;
+			float mouseY = Input.mousePosition.y / Screen.height;
 			SettingsGroup settings = UserSettings.GetSettings(UserSettings.Type.Gameplay);
-			bool @bool = settings.GetBool("CameraBorderPan", false);
-			if (!Application.isEditor && Screen.fullScreen && @bool)
+			bool borderPanEnabled = settings.GetBool("CameraBorderPan", false);
+			if (!Application.isEditor && Screen.fullScreen && borderPanEnabled)
 			{
-				if (num3 <= num)
+				if (mouseX <= borderX)
 				{
 					// Strength rises from 0 at the border's inner edge to 1 at the screen edge,
 					// negative on the far side.
-					zero.x = (num - num3) / num;
+					zero.x = (borderX - mouseX) / borderX;
 				}
-				else if (num3 >= 1f - num)
+				else if (mouseX >= 1f - borderX)
 				{
-					zero.x = (1f - num - num3) / num;
+					zero.x = (1f - borderX - mouseX) / borderX;
 				}
-				if (num4 <= num2)
+				if (mouseY <= borderY)
 				{
-					zero.y = (num2 - num4) / num2;
+					zero.y = (borderY - mouseY) / borderY;
 				}
-				else if (num4 >= 1f - num2)
+				else if (mouseY >= 1f - borderY)
 				{
-					zero.y = (1f - num2 - num4) / num2;
+					zero.y = (1f - borderY - mouseY) / borderY;
 				}
 				Utils.ClampVector(ref zero, -1f, 1f);
 			}
 			// The offset is negated and rotated into world space, and its height removed so edge
 			// panning stays on the ground plane.
-			vector2 = Camera.main.transform.rotation * -zero;
-			vector2.y = 0f;
+			panInput = Camera.main.transform.rotation * -zero;
+			panInput.y = 0f;
 		}
-		if (vector2.magnitude > 0f)
+		if (panInput.magnitude > 0f)
 		{
 			// Speed ramps toward the input direction at panKeyAccel per second, capped at unit
 			// length, giving acceleration and coasting to a stop.
-			this.panKeySpeed = Vector3.MoveTowards(this.panKeySpeed, vector2.normalized * Mathf.Min(vector2.magnitude, 1f), this.panKeyAccel * GameTime.deltaTime);
+			this.panKeySpeed = Vector3.MoveTowards(this.panKeySpeed, panInput.normalized * Mathf.Min(panInput.magnitude, 1f), this.panKeyAccel * GameTime.deltaTime);
 		}
 		else
 		{
@@ -622,15 +622,15 @@ public class TacticalCamera : MonoBehaviour
 		Utils.ClampVector(ref this.wantedPanPos, -gridRadius, gridRadius);
 		// Damping is scaled to a 60 fps frame so the approach rate is frame-rate independent; e.g.
 		// at 30 fps and damping 0.1, 20% of the gap is closed per frame.
-		Vector3 vector3 = (this.wantedPanPos - this.panPos) * (GameTime.deltaTime / 0.016666668f) * this.panDamping;
+		Vector3 panStep = (this.wantedPanPos - this.panPos) * (GameTime.deltaTime / 0.016666668f) * this.panDamping;
 		// Snaps when the step is tiny so panPos ends exactly on target.
-		if (vector3.magnitude < 0.001f)
+		if (panStep.magnitude < 0.001f)
 		{
 			this.panPos = this.wantedPanPos;
 		}
 		else
 		{
-			this.panPos += vector3;
+			this.panPos += panStep;
 		}
 		this.UpdateCamera();
 	}
@@ -640,20 +640,20 @@ public class TacticalCamera : MonoBehaviour
 		this.zoomTarget -= this.input.Wheel(true, true, false) * this.zoomSpeed;
 		this.zoomTarget = Mathf.Clamp01(this.zoomTarget);
 		this.zoom += (this.zoomTarget - this.zoom) * this.zoomSmoothness * GameTime.deltaTime;
-		float num2 = this.zoomTarget - this.zoom;
+		float zoomRemaining = this.zoomTarget - this.zoom;
 		Vector3 viewportInput = this.input.GetViewportInput();
-		bool flag = false;
+		bool zoomAtGaze = false;
 		GazePoint gazePoint = null;
 		if (EyeTracking.GetGazeTrackingStatus().IsTrackingEyeGaze)
 		{
 			gazePoint = EyeTracking.GetGazePoint();
-			flag = this.tobiiSettings.GetBool("ZoomAtGaze", true);
+			zoomAtGaze = this.tobiiSettings.GetBool("ZoomAtGaze", true);
 		}
-		if (flag && gazePoint.IsValid)
+		if (zoomAtGaze && gazePoint.IsValid)
 		{
 			viewportInput = gazePoint.Viewport;
 			// Zooming out (target above current) ignores gaze and anchors at screen centre.
-			if (num2 > 0f)
+			if (zoomRemaining > 0f)
 			{
 				viewportInput = new Vector3(0.5f, 0.5f, 0f);
 			}
@@ -736,8 +736,8 @@ public class TacticalCamera : MonoBehaviour
 		this.zoom = this.zoomTarget;
 		this.zoomFar = this.battlefieldCfg.zoomFar;
 		this.panPos = (this.wantedPanPos = this.GetDefaultPanPos());
-		int @int = UserSettings.GetSettings(UserSettings.Type.Gameplay).GetInt("StartCameraMode", -1);
-		this.animConfig = ((@int != 2) ? this.stv.tacticalSettings.animToTopDown : this.stv.tacticalSettings.animToIsometric);
+		int startCameraMode = UserSettings.GetSettings(UserSettings.Type.Gameplay).GetInt("StartCameraMode", -1);
+		this.animConfig = ((startCameraMode != 2) ? this.stv.tacticalSettings.animToTopDown : this.stv.tacticalSettings.animToIsometric);
 		Backend.Tactical.TaskForce.BattlefieldSide ourSide = (this.stv.Battlefield.attackerCivID != Backend.Core.Client.GetLocalCivilizationID()) ? Backend.Tactical.TaskForce.BattlefieldSide.Defender : Backend.Tactical.TaskForce.BattlefieldSide.Attacker;
 		// Same start-point choice as the debug path in Update; First() throws when our side has no
 		// ships.
