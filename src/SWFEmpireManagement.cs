@@ -229,8 +229,8 @@ public partial class SWFEmpireManagement : SWFMovie
 		FlashString.Clear();
 		foreach (Colony c2 in orderedEnumerable)
 		{
-			bool flag = (localPlayerCivilization as MajorCivilization).flaggedColonies.Find((Colony p) => p.ID == c2.ID) != null;
-			if (!this.showOnlyFlaggedColonies || flag)
+			bool isFlagged = (localPlayerCivilization as MajorCivilization).flaggedColonies.Find((Colony p) => p.ID == c2.ID) != null;
+			if (!this.showOnlyFlaggedColonies || isFlagged)
 			{
 				// The first colony shown becomes the selection when none exists yet; line 260
 				// dereferences currentColony, so it must be set before any row is written.
@@ -291,7 +291,7 @@ public partial class SWFEmpireManagement : SWFMovie
 				FlashString.Append((value2 != null) ? value2.Ships[0].blueprint.GetIcon(localPlayerCivilization.race.filename, "holographic") : string.Empty);
 				FlashString.Append((value2 != null) ? value2.ID : -1);
 				FlashString.Append((!c2.IsBlockaded) ? string.Empty : "blocked");
-				FlashString.Append(flag);
+				FlashString.Append(isFlagged);
 				FlashString.Append(this.currentColony.ID == c2.ID);
 				FlashString.Append("assets/planet/worker/" + localPlayerCivilization.race.filename + "/1_off.png");
 				FlashString.Append(string.Format("{0}/{1}", c2.ColonizedPlanet.Pollution, c2.ColonizedPlanet.Size.pollutionCapacity));
@@ -332,8 +332,8 @@ public partial class SWFEmpireManagement : SWFMovie
 				FlashString.PushStruct();
 				// The -0.5 value only decides whether the gravity event is shown; the number
 				// itself is not sent.
-				float num = (!c2.RequiresGravityGenerators()) ? 0f : -0.5f;
-				if (num != 0f)
+				float gravityPenalty = (!c2.RequiresGravityGenerators()) ? 0f : -0.5f;
+				if (gravityPenalty != 0f)
 				{
 					FlashString.PushStruct();
 					FlashString.Append("assets/icons/gravity.png");
@@ -532,8 +532,8 @@ public partial class SWFEmpireManagement : SWFMovie
 		FlashString.Append(colony.ProductionQueue.Length > 0 && colony.CanBuy());
 		FlashString.Append((colony.ProductionQueue.Length <= 0) ? 0f : colony.GetBuyingPrice(colony.ProductionQueue[0].Buildable));
 		FlashString.PushStruct();
-		float num = (!colony.RequiresGravityGenerators()) ? 0f : -0.5f;
-		if (num != 0f)
+		float gravityPenalty = (!colony.RequiresGravityGenerators()) ? 0f : -0.5f;
+		if (gravityPenalty != 0f)
 		{
 			FlashString.PushStruct();
 			FlashString.Append("assets/icons/gravity.png");
@@ -643,18 +643,18 @@ public partial class SWFEmpireManagement : SWFMovie
 
 	public void SetBuildings()
 	{
-		ColonyStructureType[] array = SerializedData<ColonyStructureType>.ToArray();
-		ColonyProject[] array2 = SerializedData<ColonyProject>.ToArray();
-		List<IBuildable> buildables = new List<IBuildable>(array.Length + array2.Length);
-		buildables.AddRange(array);
-		buildables.AddRange(array2);
+		ColonyStructureType[] structureTypes = SerializedData<ColonyStructureType>.ToArray();
+		ColonyProject[] colonyProjects = SerializedData<ColonyProject>.ToArray();
+		List<IBuildable> buildables = new List<IBuildable>(structureTypes.Length + colonyProjects.Length);
+		buildables.AddRange(structureTypes);
+		buildables.AddRange(colonyProjects);
 		// Buildables are sorted by structure type, highest first, so equal types are adjacent and
 		// can be grouped into one struct each.
 		buildables = (from b in buildables
 		orderby b.GetStructureType(0) descending
 		select b).ToList<IBuildable>();
 		FlashString.Clear();
-		int num = -1;
+		int currentGroupType = -1;
 		int value = -1;
 		IBuildable buildable = null;
 		for (int i = 0; i < buildables.Count; i++)
@@ -663,15 +663,15 @@ public partial class SWFEmpireManagement : SWFMovie
 			value = buildable.GetStructureType(0);
 			// A new group opens whenever the structure type changes; the previous group is closed
 			// first, except before the first item.
-			if (value != num)
+			if (value != currentGroupType)
 			{
-				num = value;
+				currentGroupType = value;
 				if (i > 0)
 				{
 					FlashString.PopStruct();
 				}
 				FlashString.PushStruct();
-				FlashString.Append(num);
+				FlashString.Append(currentGroupType);
 			}
 			FlashString.PushStruct();
 			FlashString.Append(buildable.GetIdentifierAsString());
@@ -682,8 +682,8 @@ public partial class SWFEmpireManagement : SWFMovie
 			FlashString.Append(buildable.GetMaintenanceCost());
 			FlashString.Append(buildable.GetProductionCost(Client.GetUniverse()));
 			FlashString.Append((!buildable.GetWorkingStatus()) ? "no" : "yes");
-			int num2 = -1;
-			Technology technology = ResearchComponent.FindUnlockingTechnology(buildable.GetIdentifierAsString(), Client.GetLocalPlayerCivilization(), out num2);
+			int branch = -1;
+			Technology technology = ResearchComponent.FindUnlockingTechnology(buildable.GetIdentifierAsString(), Client.GetLocalPlayerCivilization(), out branch);
 			FlashString.Append((technology == null) ? string.Empty : technology.Name);
 			FlashString.PopStruct();
 		}
@@ -698,28 +698,28 @@ public partial class SWFEmpireManagement : SWFMovie
 
 	public void HideInvalidBuildables()
 	{
-		ColonyStructureType[] array = SerializedData<ColonyStructureType>.ToArray();
-		ColonyProject[] array2 = SerializedData<ColonyProject>.ToArray();
+		ColonyStructureType[] structureTypes = SerializedData<ColonyStructureType>.ToArray();
+		ColonyProject[] colonyProjects = SerializedData<ColonyProject>.ToArray();
 		FlashString.Clear();
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < structureTypes.Length; i++)
 		{
 			// Lists the buildables the selected colony cannot build, with their type, so the movie
 			// can hide them; it needs currentColony set.
-			if (!this.currentColony.IBuildableRequirementsMet(array[i]))
+			if (!this.currentColony.IBuildableRequirementsMet(structureTypes[i]))
 			{
 				FlashString.PushStruct();
-				FlashString.Append(array[i].key);
-				FlashString.Append(array[i].GetStructureType(0));
+				FlashString.Append(structureTypes[i].key);
+				FlashString.Append(structureTypes[i].GetStructureType(0));
 				FlashString.PopStruct();
 			}
 		}
-		for (int j = 0; j < array2.Length; j++)
+		for (int j = 0; j < colonyProjects.Length; j++)
 		{
-			if (!this.currentColony.IBuildableRequirementsMet(array2[j]))
+			if (!this.currentColony.IBuildableRequirementsMet(colonyProjects[j]))
 			{
 				FlashString.PushStruct();
-				FlashString.Append(array2[j].key);
-				FlashString.Append(array2[j].GetStructureType(0));
+				FlashString.Append(colonyProjects[j].key);
+				FlashString.Append(colonyProjects[j].GetStructureType(0));
 				FlashString.PopStruct();
 			}
 		}
@@ -735,13 +735,13 @@ public partial class SWFEmpireManagement : SWFMovie
 		{
 			return;
 		}
-		IBuildable[] array = this.currentColony.GetAvailableShips(false).ToArray<IBuildable>();
+		IBuildable[] availableShips = this.currentColony.GetAvailableShips(false).ToArray<IBuildable>();
 		FlashString.Clear();
-		int num = array.Length;
+		int shipCount = availableShips.Length;
 		IBuildable buildable = null;
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < shipCount; i++)
 		{
-			buildable = array[i];
+			buildable = availableShips[i];
 			// The structure type is written once, taken from the first ship, for the whole list.
 			if (i == 0)
 			{
@@ -770,34 +770,34 @@ public partial class SWFEmpireManagement : SWFMovie
 		{
 			return;
 		}
-		IBuildable[] array = this.currentColony.GetAvailableBuildables(false).ToArray();
-		array = (from b in array
+		IBuildable[] availableBuildables = this.currentColony.GetAvailableBuildables(false).ToArray();
+		availableBuildables = (from b in availableBuildables
 		orderby b.GetStructureType(0) descending
 		select b).ToArray<IBuildable>();
 		FlashString.Clear();
-		int num = -1;
-		int num2 = -1;
-		int num3 = array.Length;
+		int currentGroupType = -1;
+		int structureType = -1;
+		int buildableCount = availableBuildables.Length;
 		IBuildable buildable = null;
-		for (int i = 0; i < num3; i++)
+		for (int i = 0; i < buildableCount; i++)
 		{
-			buildable = array[i];
-			num2 = buildable.GetStructureType(0);
-			if (num2 != num)
+			buildable = availableBuildables[i];
+			structureType = buildable.GetStructureType(0);
+			if (structureType != currentGroupType)
 			{
-				num = num2;
+				currentGroupType = structureType;
 				if (i > 0)
 				{
 					FlashString.PopStruct();
 				}
 				FlashString.PushStruct();
-				FlashString.Append(num);
+				FlashString.Append(currentGroupType);
 			}
 			FlashString.Append(buildable.GetIdentifierAsString());
 		}
 		// The final group is closed only when one was opened, so an empty array sends an empty
 		// string.
-		if (array.Length > 0)
+		if (availableBuildables.Length > 0)
 		{
 			FlashString.PopStruct();
 		}
@@ -858,7 +858,7 @@ public partial class SWFEmpireManagement : SWFMovie
 	{
 		// Holding either Control key closes the screen and centres the camera on the planet; a
 		// plain click navigates to the planet's node instead.
-		bool flag = Input.GetKey(KeyCode.RightControl) || Input.GetKey(KeyCode.LeftControl);
+		bool controlHeld = Input.GetKey(KeyCode.RightControl) || Input.GetKey(KeyCode.LeftControl);
 		UIManager.Get().GetCurrentState().Blur(false, new SWFMovie[0]);
 		Civilization localPlayerCivilization = Client.GetUniverse().GetLocalPlayerCivilization();
 		// Indices below zero or above the count are rejected; an index equal to Count is still let
@@ -868,7 +868,7 @@ public partial class SWFEmpireManagement : SWFMovie
 			return;
 		}
 		Colony colony = localPlayerCivilization.Colonies[indexInColonyList];
-		if (flag)
+		if (controlHeld)
 		{
 			UIState currentState = UIManager.Get().GetCurrentState();
 			currentState.OnEscape();
