@@ -71,13 +71,13 @@ public class SWFLeaders : SWFMovie
 			FlashString.Append(currentRankInfo.icon);
 			FlashString.Append(currentRankInfo.Name);
 			FlashString.PushStruct();
-			foreach (string current2 in current.AllBonuses)
+			foreach (string bonusKey in current.AllBonuses)
 			{
-				LeaderBonus ldrBonus = SerializedData<LeaderBonus>.Get(current2);
+				LeaderBonus ldrBonus = SerializedData<LeaderBonus>.Get(bonusKey);
 				FlashString.PushStruct();
 				FlashString.Append(ldrBonus.Icon);
 				// Desc is a format string whose {0} receives the leader's value for that bonus.
-				FlashString.Append(string.Format(ldrBonus.Desc, current.GetBonusValue(current2)));
+				FlashString.Append(string.Format(ldrBonus.Desc, current.GetBonusValue(bonusKey)));
 				FlashString.Append(ldrBonus.Name);
 				FlashString.PopStruct();
 			}
@@ -98,24 +98,24 @@ public class SWFLeaders : SWFMovie
 			}
 			else
 			{
-				bool flag = false;
+				bool hasTargets = false;
 				if (current.PostTypeAllowed == Backend.Leaders.Leader.PostType.Colony)
 				{
 					// A colony leader has targets only when some colony reports it can take this
 					// leader; other leaders count any fleet as a target.
-					flag = (localPlayerCivilization.Colonies.Where((Colony p) => p.CanLeaderBeAssigned(current) == true).ToList<Colony>().Count > 0);
+					hasTargets = (localPlayerCivilization.Colonies.Where((Colony p) => p.CanLeaderBeAssigned(current) == true).ToList<Colony>().Count > 0);
 				}
 				else
 				{
-					flag = (localPlayerCivilization.fleets.Count > 0);
+					hasTargets = (localPlayerCivilization.fleets.Count > 0);
 				}
 				// With targets available, the only remaining reasons to block assignment are
 				// travel or a post that refuses reassignment, so the travelling tooltip is shown
 				// for those.
-				string text = (!flag) ? "TOOLTIP_LEADER_NO_TARGETS" : "TOOLTIP_LEADER_IS_TRAVELLING";
+				string text = (!hasTargets) ? "TOOLTIP_LEADER_NO_TARGETS" : "TOOLTIP_LEADER_IS_TRAVELLING";
 				// Assign requires not travelling, a target, and either no current post or one that
 				// allows reassignment.
-				bool enabled = !current.IsTravelling && (!current.HasPostAssigned || current.PostAssigned.CanLeaderBeReassigned()) && flag;
+				bool enabled = !current.IsTravelling && (!current.HasPostAssigned || current.PostAssigned.CanLeaderBeReassigned()) && hasTargets;
 				this.DoPushLeaderBtnAction("recall", "OnRecallClicked", current.HasPostAssigned && !current.IsTravelling, "TOOLTIP_HAS_NO_ASSIGNMENT");
 				this.DoPushLeaderBtnAction("dismiss", "OnDismissClicked", !current.IsTravelling, "TOOLTIP_LEADER_IS_TRAVELLING");
 				this.DoPushLeaderBtnAction("assign", "OnAssignClicked", enabled, text);
@@ -125,17 +125,17 @@ public class SWFLeaders : SWFMovie
 			// Exactly one of four tails follows the three flags: cost when unhired, colony
 			// icon/name/turns, ship icon/name/turns, or two blanks plus turns. Each tail is three
 			// fields except the unhired case, which is one.
-			bool flag2 = !current.Hired;
-			bool flag3 = current.HasPostAssigned && current.PostAssigned is Colony;
-			bool flag4 = current.HasPostAssigned && current.PostAssigned is Ship;
-			FlashString.Append(flag2);
-			FlashString.Append(flag3);
-			FlashString.Append(flag4);
-			if (flag2)
+			bool isUnhired = !current.Hired;
+			bool isColonyPost = current.HasPostAssigned && current.PostAssigned is Colony;
+			bool isShipPost = current.HasPostAssigned && current.PostAssigned is Ship;
+			FlashString.Append(isUnhired);
+			FlashString.Append(isColonyPost);
+			FlashString.Append(isShipPost);
+			if (isUnhired)
 			{
 				FlashString.Append(current.GetCost(localPlayerCivilization));
 			}
-			else if (flag3)
+			else if (isColonyPost)
 			{
 				Colony colony = current.PostAssigned as Colony;
 				FlashString.Append(colony.ColonizedPlanet.Biome.icon);
@@ -149,7 +149,7 @@ public class SWFLeaders : SWFMovie
 					FlashString.Append(string.Empty);
 				}
 			}
-			else if (flag4)
+			else if (isShipPost)
 			{
 				ShipInfo shipInfo = new ShipInfo(current.PostAssigned as Ship);
 				FlashString.Append(shipInfo.GetIcon());
@@ -263,37 +263,37 @@ public class SWFLeaders : SWFMovie
 		}
 		FlashString.Append(string.Empty);
 		FlashString.PopStruct();
-		Star[] array = mapViewer.ExploredStars.ToArray<Star>();
+		Star[] exploredStars = mapViewer.ExploredStars.ToArray<Star>();
 		List<Star[]> list = new List<Star[]>();
-		Star[] array2 = array;
+		Star[] array2 = exploredStars;
 		for (int i = 0; i < array2.Length; i++)
 		{
 			Star star = array2[i];
-			Star[] array3 = star.GetNaturalInterstellarConnections().ToArray<Star>();
-			for (int j = 0; j < array3.Length; j++)
+			Star[] connectedStars = star.GetNaturalInterstellarConnections().ToArray<Star>();
+			for (int j = 0; j < connectedStars.Length; j++)
 			{
 				// Lanes joining two black holes are skipped; a lane with only one black hole end
 				// is kept.
-				if (!star.IsBlackHole() || !array3[j].IsBlackHole())
+				if (!star.IsBlackHole() || !connectedStars[j].IsBlackHole())
 				{
 					// Each pair is kept once whichever end was seen first, e.g. A–B found from A
 					// hides B–A found later from B. The linear search makes this quadratic in the
 					// lane count.
-					if (!list.Any((Star[] lane) => (lane[0] == star && lane[1] == array3[j]) || (lane[0] == array3[j] && lane[1] == star)))
+					if (!list.Any((Star[] lane) => (lane[0] == star && lane[1] == connectedStars[j]) || (lane[0] == connectedStars[j] && lane[1] == star)))
 					{
 						list.Add(new Star[]
 						{
 							star,
-							array3[j]
+							connectedStars[j]
 						});
 					}
 				}
 			}
 		}
 		FlashString.PushStruct();
-		foreach (Star[] current2 in list)
+		foreach (Star[] starPair in list)
 		{
-			this.SerializeLaneData(current2[0], current2[1]);
+			this.SerializeLaneData(starPair[0], starPair[1]);
 		}
 		FlashString.Append(string.Empty);
 		FlashString.PopStruct();
@@ -317,16 +317,16 @@ public class SWFLeaders : SWFMovie
 		FlashString.Append(star.ID);
 		if (mapViewer.IsStarKnown(star))
 		{
-			bool flag = false;
-			bool flag2 = false;
-			bool flag3 = Leader.HasColonyLeadersInSystem(star, localPlayerCivilization, out flag2);
-			bool flag4 = Leader.HasShipLeadersInSystem(star, localPlayerCivilization, out flag);
+			bool hasShips = false;
+			bool hasColonies = false;
+			bool hasColonyLeaders = Leader.HasColonyLeadersInSystem(star, localPlayerCivilization, out hasColonies);
+			bool hasShipLeaders = Leader.HasShipLeadersInSystem(star, localPlayerCivilization, out hasShips);
 			// A colony leader sets the colour ahead of a fleet leader; 0 means no colour.
-			if (flag2)
+			if (hasColonies)
 			{
 				FlashString.Append(Leader.MINIMAP_COLOR_COLONY);
 			}
-			else if (flag)
+			else if (hasShips)
 			{
 				FlashString.Append(Leader.MINIMAP_COLOR_FLEET);
 			}
@@ -336,8 +336,8 @@ public class SWFLeaders : SWFMovie
 			}
 			// The first flag reports the out value of either check, the second either check's
 			// return value.
-			FlashString.Append(flag || flag2);
-			FlashString.Append(flag4 || flag3);
+			FlashString.Append(hasShips || hasColonies);
+			FlashString.Append(hasShipLeaders || hasColonyLeaders);
 		}
 		else
 		{
@@ -373,11 +373,11 @@ public class SWFLeaders : SWFMovie
 	public void OnMiniMapStarClicked(int starID)
 	{
 		Civilization localPlayerCivilization = Client.GetLocalPlayerCivilization();
-		Star @object = Client.GetUniverse().GetObject<Star>(starID);
-		this.selectedLeader = localPlayerCivilization.GetStarSystemLeader(@object);
+		Star star = Client.GetUniverse().GetObject<Star>(starID);
+		this.selectedLeader = localPlayerCivilization.GetStarSystemLeader(star);
 		if (this.selectedLeader == null)
 		{
-			this.selectedLeader = localPlayerCivilization.GetFleetLeaderInStarSystem(@object);
+			this.selectedLeader = localPlayerCivilization.GetFleetLeaderInStarSystem(star);
 			if (this.selectedLeader == null)
 			{
 				return;
