@@ -103,15 +103,15 @@ namespace Backend.Tactical
 				this.speedFactor = speedFactor.Value;
 			}
 			Vec3 vec = targetPos - position;
-			float num = vec.Length();
+			float distanceToTarget = vec.Length();
 			// Returns true once within REACH_TOLERANCE; the heading is only updated while still
 			// far enough away to define a direction.
-			bool flag = num < REACH_TOLERANCE;
-			if (!flag)
+			bool hasReached = distanceToTarget < REACH_TOLERANCE;
+			if (!hasReached)
 			{
 				objectiveRotation = new Rot2(this.targetPos - position);
 			}
-			return flag;
+			return hasReached;
 		}
 
 		public void AddShoot()

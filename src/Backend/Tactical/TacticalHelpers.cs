@@ -111,27 +111,27 @@ namespace Backend.Tactical
 		public static Vec3 GetInterceptionPoint(Vec3 fromPos, float maxSpeed, Vec3 targetPos, Vec3 targetVel)
 		{
 			Vec3 a = targetPos - fromPos;
-			float num = Vec3.Dot(targetVel, targetVel) - maxSpeed * maxSpeed;
-			float num2 = 2 * Vec3.Dot(targetVel, a);
-			float num3 = Vec3.Dot(a, a);
-			float num4 = -num2 / (2 * num);
-			float num5 = (float)Math.Sqrt(num2 * num2 - 4 * num * num3) / (2 * num);
-			float num6 = num4 - num5;
-			float num7 = num4 + num5;
+			float quadA = Vec3.Dot(targetVel, targetVel) - maxSpeed * maxSpeed;
+			float quadB = 2 * Vec3.Dot(targetVel, a);
+			float quadC = Vec3.Dot(a, a);
+			float rootCentre = -quadB / (2 * quadA);
+			float rootSpread = (float)Math.Sqrt(quadB * quadB - 4 * quadA * quadC) / (2 * quadA);
+			float root1 = rootCentre - rootSpread;
+			float root2 = rootCentre + rootSpread;
 			float t = 0;
 			// The larger root is used only when it is positive; otherwise the smaller one is,
 			// which can be negative and then places the point behind the target.
-			if (num6 > num7 && num7 > 0)
+			if (root1 > root2 && root2 > 0)
 			{
-				t = num7;
+				t = root2;
 			}
 			else
 			{
-				t = num6;
+				t = root1;
 			}
 			Vec3 vec = targetPos + targetVel * t;
-			float num8 = vec.x + vec.y + vec.z;
-			if (float.IsNaN(num8) || float.IsInfinity(num8))
+			float componentSum = vec.x + vec.y + vec.z;
+			if (float.IsNaN(componentSum) || float.IsInfinity(componentSum))
 			{
 				return targetPos;
 			}
