@@ -81,13 +81,13 @@ public class DarlokEmperorSpeechSync : MonoBehaviour
 		{
 			// Each clip is read and smoothed once, then cached by clip so repeated lines skip that
 			// cost.
-			float[] array = new float[audioClip.samples * audioClip.channels];
-			audioClip.GetData(array, 0);
+			float[] clipSamples = new float[audioClip.samples * audioClip.channels];
+			audioClip.GetData(clipSamples, 0);
 			for (int i = 0; i < this.speechSettings.smoothTimes; i++)
 			{
-				this.SmoothArray(ref array, this.speechSettings.smoothNeighbours);
+				this.SmoothArray(ref clipSamples, this.speechSettings.smoothNeighbours);
 			}
-			this.audioClipDataMap.Add(audioClip, array);
+			this.audioClipDataMap.Add(audioClip, clipSamples);
 		}
 		this.audioClipData = this.audioClipDataMap[audioClip];
 		this.currentSampleAverage = 0f;
@@ -101,26 +101,26 @@ public class DarlokEmperorSpeechSync : MonoBehaviour
 	private float GetAverage(int currentIndex, int neighBours, int maxSamples, float minTolerance, float ampFactor = 1f)
 	{
 		ampFactor = Mathf.Clamp(ampFactor, 1f, this.maxAmp);
-		int num = currentIndex - neighBours / 2;
-		num = Mathf.Clamp(num, 0, maxSamples);
-		int num2 = currentIndex + neighBours / 2;
-		num2 = Mathf.Clamp(num2, 0, maxSamples);
-		float num3 = 0f;
-		for (int i = num; i < num2; i++)
+		int windowStart = currentIndex - neighBours / 2;
+		windowStart = Mathf.Clamp(windowStart, 0, maxSamples);
+		int windowEnd = currentIndex + neighBours / 2;
+		windowEnd = Mathf.Clamp(windowEnd, 0, maxSamples);
+		float amplitudeSum = 0f;
+		for (int i = windowStart; i < windowEnd; i++)
 		{
-			float num4 = Mathf.Abs(this.audioClipData[i]);
-			if (num4 < minTolerance)
+			float amplitude = Mathf.Abs(this.audioClipData[i]);
+			if (amplitude < minTolerance)
 			{
-				num4 = 0f;
+				amplitude = 0f;
 			}
 			else
 			{
-				num4 *= ampFactor;
+				amplitude *= ampFactor;
 			}
-			num3 += num4;
+			amplitudeSum += amplitude;
 		}
 		// The divisor is one more than the window size; with 6000 neighbours that gives 6001.
-		return num3 / (num2 - num + 1);
+		return amplitudeSum / (windowEnd - windowStart + 1);
 	}
 
 	/// <summary>
@@ -130,16 +130,16 @@ public class DarlokEmperorSpeechSync : MonoBehaviour
 	{
 		for (int i = 0; i < array.Length; i++)
 		{
-			int num = i - neighBours / 2;
-			num = Mathf.Clamp(num, 0, array.Length);
-			int num2 = i + neighBours / 2;
-			num2 = Mathf.Clamp(num2, 0, array.Length);
-			float num3 = 0f;
-			for (int j = num; j < num2; j++)
+			int windowStart = i - neighBours / 2;
+			windowStart = Mathf.Clamp(windowStart, 0, array.Length);
+			int windowEnd = i + neighBours / 2;
+			windowEnd = Mathf.Clamp(windowEnd, 0, array.Length);
+			float windowSum = 0f;
+			for (int j = windowStart; j < windowEnd; j++)
 			{
-				num3 += array[j];
+				windowSum += array[j];
 			}
-			array[i] = num3 / (num2 - num);
+			array[i] = windowSum / (windowEnd - windowStart);
 		}
 	}
 
