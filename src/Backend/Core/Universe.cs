@@ -220,8 +220,8 @@ namespace Backend.Core
     [GameDataPostDeserializeCallback]
     public void PostDeserialize()
     {
-      foreach (var obj in objects.Values)
-        obj.UniversePostDeserialize();
+      foreach (var universeObject in objects.Values)
+        universeObject.UniversePostDeserialize();
     }
 
     public Player localPlayer { get { return GetPlayer(localPlayerID); } }
@@ -904,8 +904,8 @@ namespace Backend.Core
       // A copy is taken because PostInit on one object can register new objects, which would
       // change the dictionary during enumeration.
       var objs = objects.Values.ToList(); // PostInit can generate new objects
-      foreach (var obj in objs)
-        obj.PostInit();
+      foreach (var universeObject in objs)
+        universeObject.PostInit();
     }
 
     public void AddAIPlayers()
@@ -992,13 +992,13 @@ namespace Backend.Core
       if (id < 0)
         return null;
 
-      ObjectBase obj = null;
-      objects.TryGetValue(id, out obj);
+      ObjectBase universeObject = null;
+      objects.TryGetValue(id, out universeObject);
 
-      if (obj == null || obj.IsDeleted())
+      if (universeObject == null || universeObject.IsDeleted())
         return null;
 
-      return obj;
+      return universeObject;
     }
 
     public void Register(ObjectBase newObject)
@@ -1980,18 +1980,18 @@ namespace Backend.Core
     {
       CleanupFleets();
 
-      foreach (var obj in objects.Values)
-        obj.Cleanup();
+      foreach (var universeObject in objects.Values)
+        universeObject.Cleanup();
 
       var deletedObjects = new List<ObjectBase>();
-      foreach (var obj in objects.Values)
+      foreach (var universeObject in objects.Values)
       {
-        if (obj.IsDeleted())
-          deletedObjects.Add(obj);
+        if (universeObject.IsDeleted())
+          deletedObjects.Add(universeObject);
       }
 
-      foreach (var obj in deletedObjects)
-        Unregister(obj);
+      foreach (var deletedObject in deletedObjects)
+        Unregister(deletedObject);
     }
 
     public void SetMessageListener(IMessageReceiver listener)
