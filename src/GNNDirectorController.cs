@@ -2133,8 +2133,8 @@ public class GNNDirectorController : MonoBehaviour
 
         for (int i = 0; i < topCivs.Length; i++)
         {
-            KeyValuePair<int, int> keyValuePair = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().GetEconomicScore());
-            topScores.Add(keyValuePair);
+            KeyValuePair<int, int> civScore = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().GetEconomicScore());
+            topScores.Add(civScore);
         }
 
         return topScores;
@@ -2147,8 +2147,8 @@ public class GNNDirectorController : MonoBehaviour
 
         for (int i = 0; i < topCivs.Length; i++)
         {
-            KeyValuePair<int, int> keyValuePair = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().population);
-            topScores.Add(keyValuePair);
+            KeyValuePair<int, int> civScore = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().population);
+            topScores.Add(civScore);
         }
 
         return topScores;
@@ -2161,8 +2161,8 @@ public class GNNDirectorController : MonoBehaviour
 
         for (int i = 0; i < topCivs.Length; i++)
         {
-            KeyValuePair<int, int> keyValuePair = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().colonies);
-            topScores.Add(keyValuePair);
+            KeyValuePair<int, int> civScore = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().colonies);
+            topScores.Add(civScore);
         }
 
         return topScores;
@@ -2175,8 +2175,8 @@ public class GNNDirectorController : MonoBehaviour
 
         for (int i = 0; i < topCivs.Length; i++)
         {
-            KeyValuePair<int, int> keyValuePair = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().GetScientificScore());
-            topScores.Add(keyValuePair);
+            KeyValuePair<int, int> civScore = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().GetScientificScore());
+            topScores.Add(civScore);
         }
 
         return topScores;
@@ -2189,8 +2189,8 @@ public class GNNDirectorController : MonoBehaviour
 
         for (int i = 0; i < topCivs.Length; i++)
         {
-            KeyValuePair<int, int> keyValuePair = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().GetMilitaryScore());
-            topScores.Add(keyValuePair);
+            KeyValuePair<int, int> civScore = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().GetMilitaryScore());
+            topScores.Add(civScore);
         }
 
         return topScores;
@@ -2203,8 +2203,8 @@ public class GNNDirectorController : MonoBehaviour
 
         for (int i = 0; i < topCivs.Length; i++)
         {
-            KeyValuePair<int, int> keyValuePair = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().GetDiplomaticScore());
-            topScores.Add(keyValuePair);
+            KeyValuePair<int, int> civScore = new KeyValuePair<int, int>(topCivs[i].ID, topCivs[i].GetScore().GetDiplomaticScore());
+            topScores.Add(civScore);
         }
 
         return topScores;

@@ -561,10 +561,10 @@ public class SWFMovie : Movie, IUIScreen, IMessageDispatcher, IMessageReceiver
     public string[] DeSerialize(string element)
     {
         // An empty string yields a single empty element.
-        string[] array = element.Split(serializeSeparator);
-        if (array.Length > 0)
+        string[] parts = element.Split(serializeSeparator);
+        if (parts.Length > 0)
         {
-            return array;
+            return parts;
         }
         else
         {
