@@ -38,13 +38,13 @@ public class SWFResearchComplete : SWFMovie
 		// auto-upgrade and a matching blueprint exists.
 		this.shipUpgradesAvailable = false;
 		Technology technology = null;
-		int num = -1;
+		int branchIndex = -1;
 		List<string> list = null;
 		if (!string.IsNullOrEmpty(stage.lastCompletedTech))
 		{
 			technology = SerializedData<Technology>.Get(stage.lastCompletedTech);
 			FlashString.Append(technology.Name);
-			num = stage.lastCompletedTechBranchIndex;
+			branchIndex = stage.lastCompletedTechBranchIndex;
 			bool alreadyResearched = local.research.completedResearch.Contains(technology);
 			// Application keys stored on the stage take precedence over recomputing the unlocks
 			// from the technology and branch index.
@@ -54,7 +54,7 @@ public class SWFResearchComplete : SWFMovie
 			}
 			else
 			{
-				list = (from k in technology.GetUnlocks(local, num, alreadyResearched, true)
+				list = (from k in technology.GetUnlocks(local, branchIndex, alreadyResearched, true)
 				select k.key).ToList<string>();
 			}
 		}
@@ -99,9 +99,9 @@ public class SWFResearchComplete : SWFMovie
 					FlashString.PushStruct();
 					if (techApplication.GetStats(false) != null)
 					{
-						foreach (string str2 in techApplication.GetStats(false))
+						foreach (string stat in techApplication.GetStats(false))
 						{
-							FlashString.Append(str2);
+							FlashString.Append(stat);
 						}
 					}
 					FlashString.Append(string.Empty);
@@ -126,9 +126,9 @@ public class SWFResearchComplete : SWFMovie
 					FlashString.PushStruct();
 					if (techApplication2.GetStats(true) != null)
 					{
-						foreach (string str3 in techApplication2.GetStats(true))
+						foreach (string stat in techApplication2.GetStats(true))
 						{
-							FlashString.Append(str3);
+							FlashString.Append(stat);
 						}
 					}
 					FlashString.Append(string.Empty);
@@ -136,9 +136,9 @@ public class SWFResearchComplete : SWFMovie
 					FlashString.PushStruct();
 					if (techApplication2.GetStats(false) != null)
 					{
-						foreach (string str4 in techApplication2.GetStats(false))
+						foreach (string stat in techApplication2.GetStats(false))
 						{
-							FlashString.Append(str4);
+							FlashString.Append(stat);
 						}
 					}
 					FlashString.Append(string.Empty);
@@ -248,12 +248,12 @@ public class SWFResearchComplete : SWFMovie
 					}
 					else
 					{
-						string[] array = null;
+						string[] techAppKeys = null;
 						if (notificationResearchCompleted.techAppKeys != null)
 						{
-							array = notificationResearchCompleted.techAppKeys.ToArray();
+							techAppKeys = notificationResearchCompleted.techAppKeys.ToArray();
 						}
-						GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_COMPLETED, lastResearch.key, -1, ResearchComponent.NewTechOrigin.NORMAL, array);
+						GameStage.Ref.GetStage<StageResearchView>().Launch(StageResearchView.ResearchState.TECH_COMPLETED, lastResearch.key, -1, ResearchComponent.NewTechOrigin.NORMAL, techAppKeys);
 					}
 				}
 				else
