@@ -84,12 +84,12 @@ namespace AI {
             {
                 return 0f;
             }
-            float num = colony.Owner.billionCredits / -balance;
-            if (num > 100f)
+            float turnsOfCredit = colony.Owner.billionCredits / -balance;
+            if (turnsOfCredit > 100f)
             {
                 return 100f;
             }
-            return num;
+            return turnsOfCredit;
         }
 
         /// <summary>
@@ -188,27 +188,27 @@ namespace AI {
         public static Technology GetResercheableRecommendation(Civilization civilization, ADVISOR_TYPE advisor)
         {
             List<Technology> techs = civilization.research.GetResearchableTechnologies();
-            Dictionary<Technology, float> dictionary = new Dictionary<Technology, float>();
+            Dictionary<Technology, float> techValues = new Dictionary<Technology, float>();
 
             foreach (Technology tech in techs)
             {
                 // The value is the count of the tech's unlocks that match the advisor's tags, each
                 // scoring 1.
-                float num = GetTechRecommendationValue(tech, advisor);
+                float recommendation = GetTechRecommendationValue(tech, advisor);
 
                 // Techs with no matching unlocks are left out, so the ETA division only happens
                 // for candidates.
-                if (num > 0f)
+                if (recommendation > 0f)
                 {
                     // Divides value by research time so quicker techs win. Example: 2 matching
                     // unlocks over 10 turns gives 0.2.
-                    num /= civilization.GetTechResearchETAFull(tech);
-                    dictionary.Add(tech, num);
+                    recommendation /= civilization.GetTechResearchETAFull(tech);
+                    techValues.Add(tech, recommendation);
                 }
             }
             // With no candidates, FirstOrDefault on the dictionary gives a default pair whose Key
             // is null.
-            return dictionary.OrderByDescending(m => m.Value).FirstOrDefault().Key;
+            return techValues.OrderByDescending(m => m.Value).FirstOrDefault().Key;
         }
 
         public static float EvaluateTechAppMilitary(TechApplication techApp)

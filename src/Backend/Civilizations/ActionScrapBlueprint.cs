@@ -20,13 +20,13 @@ namespace Backend.Civilizations
 		public ActionScrapBlueprint(Civilization civ, int blueprintID)
 			: base(ActionType.ScrapBlueprint, civ.ID)
 		{
-			bool flag = civ == null;
-			if (flag)
+			bool isCivNull = civ == null;
+			if (isCivNull)
 			{
 				throw new NullReferenceException("The civilization argument cannot be null");
 			}
-			bool flag2 = !civ.knownBlueprints.Exists((ShipBlueprint b) => b.ID == blueprintID);
-			if (flag2)
+			bool isBlueprintUnknown = !civ.knownBlueprints.Exists((ShipBlueprint b) => b.ID == blueprintID);
+			if (isBlueprintUnknown)
 			{
 				throw new NullReferenceException("The civilization does not know the blueprint trying to scrap");
 			}
@@ -39,17 +39,17 @@ namespace Backend.Civilizations
 		/// </summary>
 		public override Telemetry.TelemetryEvent GetTelemetryClientEvent(Universe universe)
 		{
-			bool flag = universe.GetLocalPlayerID() <= 0 || targetID != universe.GetLocalCivID();
+			bool isNotLocalCiv = universe.GetLocalPlayerID() <= 0 || targetID != universe.GetLocalCivID();
 			Telemetry.TelemetryEvent result;
-			if (flag)
+			if (isNotLocalCiv)
 			{
 				result = null;
 			}
 			else
 			{
 				Telemetry.TelemetryEvent telemetryEvent = Telemetry.CreateTelemetryEvent("ScrapBlueprint");
-				bool flag2 = telemetryEvent == null;
-				if (flag2)
+				bool isEventMissing = telemetryEvent == null;
+				if (isEventMissing)
 				{
 					result = null;
 				}
