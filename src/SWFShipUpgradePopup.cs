@@ -36,7 +36,7 @@ public class SWFShipUpgradePopup : SWFMovie
 		bps = blueprints;
 		civ = Backend.Core.Client.GetLocalPlayerCivilization();
 		this.selectFleetAfterUpgrade = selectFleetAfterUpgrade;
-		float num = 0f;
+		float totalUpgradeCost = 0f;
 		FlashString.Clear();
 		string empty = string.Empty;
 		foreach (ShipBlueprint blueprint in blueprints)
@@ -51,7 +51,7 @@ public class SWFShipUpgradePopup : SWFMovie
 			// row is affordable on its own, while the total decides "upgrade all".
 			float upgradeCost = blueprint.GetUpgradeCost() * ships[blueprint.id].Count;
 			FlashString.Append(upgradeCost);
-			num += upgradeCost;
+			totalUpgradeCost += upgradeCost;
 			FlashString.Append(upgradeCost <= civ.billionCredits);
 			// First nested list: old modules and weapons. Second: their replacements. Each list
 			// ends with an empty string as a terminator.
@@ -145,7 +145,7 @@ public class SWFShipUpgradePopup : SWFMovie
 			FlashString.PopStruct();
 		}
 		FlashString.Append(string.Empty);
-		bool value = civ.billionCredits >= num;
+		bool value = civ.billionCredits >= totalUpgradeCost;
 		CallSWFMethod("SetData", FlashString.ToString(), value);
 	}
 
@@ -193,25 +193,25 @@ public class SWFShipUpgradePopup : SWFMovie
 	public void Refresh()
 	{
 		FlashString.Clear();
-		float num = 0f;
+		float remainingCost = 0f;
 		foreach (ShipBlueprint bp in bps)
 		{
 			FlashString.PushStruct();
 			FlashString.Append(bp.id);
 			// Rows already upgraded drop out of the remaining total. "Upgrade all" stays enabled
 			// only if the rest is affordable and some row is left.
-			float num2 = bp.GetUpgradeCost() * shipsDic[bp.ID].Count;
-			bool flag = upgradedBps.Contains(bp.id);
-			FlashString.Append(num2 <= civ.billionCredits && !flag);
-			if (!flag)
+			float upgradeCost = bp.GetUpgradeCost() * shipsDic[bp.ID].Count;
+			bool alreadyUpgraded = upgradedBps.Contains(bp.id);
+			FlashString.Append(upgradeCost <= civ.billionCredits && !alreadyUpgraded);
+			if (!alreadyUpgraded)
 			{
-				num += num2;
+				remainingCost += upgradeCost;
 			}
-			FlashString.Append(flag);
+			FlashString.Append(alreadyUpgraded);
 			FlashString.PopStruct();
 		}
 		FlashString.Append(string.Empty);
-		CallSWFMethod("Refresh", FlashString.ToString(), num <= civ.billionCredits && upgradedBps.Count < bps.Count, num);
+		CallSWFMethod("Refresh", FlashString.ToString(), remainingCost <= civ.billionCredits && upgradedBps.Count < bps.Count, remainingCost);
 	}
 
 	public void OnBtnBackClicked()

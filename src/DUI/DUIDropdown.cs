@@ -30,12 +30,12 @@ namespace DUI
             this.scrollButtonRect = buttonRect;
             // The list is as tall as heightInButtons rows, or fewer when there are fewer titles;
             // with 3 titles and heightInButtons 5 it is 3 rows high.
-            float num = heightInButtons;
-            if (scrollButtonsTitles.Length < num)
+            float rowCount = heightInButtons;
+            if (scrollButtonsTitles.Length < rowCount)
             {
-                num = scrollButtonsTitles.Length;
+                rowCount = scrollButtonsTitles.Length;
             }
-            Rect scrollRect = new Rect(0f, 0f, buttonRect.width, buttonRect.height * num);
+            Rect scrollRect = new Rect(0f, 0f, buttonRect.width, buttonRect.height * rowCount);
             this.canDrag = false;
             this.mainButton = new DUIButton(buttonRect, title, new DUIButton.OnButtonDelegate(this.OnButtonTitlePressed), null);
             this.mainButton.SetGUIStyle(guiStyle);
@@ -110,12 +110,12 @@ namespace DUI
                 }
                 // While open, the dropdown and its buttons are three times their captured width; a
                 // 100-wide dropdown becomes 300.
-                float num = this.originalWidth * 3f;
-                float num2 = this.originalButtonWidth * 3f;
-                if (num != 0)
+                float openWidth = this.originalWidth * 3f;
+                float openButtonWidth = this.originalButtonWidth * 3f;
+                if (openWidth != 0)
                 {
-                    this.SetWidth(num);
-                    this.mainScroll.SetWidth(num);
+                    this.SetWidth(openWidth);
+                    this.mainScroll.SetWidth(openWidth);
                     (from m in (from m in base.GetParent().GetChilds()
                                 where m != this
                                 select m)
@@ -124,12 +124,12 @@ namespace DUI
                          m.SetVisible(false);
                      });
                 }
-                if (num2 != 0)
+                if (openButtonWidth != 0)
                 {
                     (from m in this.mainScroll.GetChilds <DUIButton>(false)
                      select m).ToList<DUIButton>().ForEach(delegate(DUIButton m)
                     {
-                        m.SetWidth(num2);
+                        m.SetWidth(openButtonWidth);
                     });
                 }
             }
@@ -276,12 +276,12 @@ namespace DUI
             this.mainScroll.AddButtons(scrollButtonsTitles, buttonRect, 0f, 0f, guiStyle, new DUIButton.OnButtonDelegate(this.OnScrollButtonPressed), new DUIButton.OnButtonDelegate(this.OnScrollRightButtonPressed), buttonLabel, null);
             this.mainScroll.SetViewRectHeight(buttonRect.height * scrollButtonsTitles.Length);
             this.mainScroll.SetScrollPosition(0f, 0f);
-            float num = heightInButtons;
-            if (scrollButtonsTitles.Length < num)
+            float rowCount = heightInButtons;
+            if (scrollButtonsTitles.Length < rowCount)
             {
-                num = scrollButtonsTitles.Length;
+                rowCount = scrollButtonsTitles.Length;
             }
-            this.mainScroll.SetHeight(buttonRect.height * num);
+            this.mainScroll.SetHeight(buttonRect.height * rowCount);
             this.onButtonPressedDelegate = onButtonPressedDelegate;
             this.onRightButtonPressedDelegate = onRightButtonPressedDelegate;
         }
