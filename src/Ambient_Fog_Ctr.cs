@@ -38,14 +38,14 @@ public class Ambient_Fog_Ctr : MonoBehaviour
 		}
 		// Cosine between sun and camera directions; the division has no effect for a unit forward
 		// vector.
-		float num = Vector3.Dot(this.Sun.transform.forward, this.cam.transform.forward) / Vector3.Magnitude(this.cam.transform.forward);
-		float fCos = num * num;
-		float num2 = 1f - this.MiePhase(num, fCos, this.initScrp.m_g, this.initScrp.m_g * this.initScrp.m_g);
-		Debug.Log(num2);
+		float sunCameraCos = Vector3.Dot(this.Sun.transform.forward, this.cam.transform.forward) / Vector3.Magnitude(this.cam.transform.forward);
+		float fCos = sunCameraCos * sunCameraCos;
+		float ambientFactor = 1f - this.MiePhase(sunCameraCos, fCos, this.initScrp.m_g, this.initScrp.m_g * this.initScrp.m_g);
+		Debug.Log(ambientFactor);
 		Color color = this.Ambient;
 		// Brightness is floored at 10% so the ambient light never goes fully dark when the phase
 		// term is high.
-		color *= Mathf.Max(0.1f, num2);
+		color *= Mathf.Max(0.1f, ambientFactor);
 		if (this.OnShader && this.sky)
 		{
 			this.sky.SetColor("_RayColor", this.Fog);

@@ -204,11 +204,11 @@ public class ChannelSourceConfig : AudioSourceConfig
 	{
 		if (this.resume)
 		{
-			ChannelSourceConfig obj = null;
-			ChannelSourceConfig.pausedChannels.TryGetValue(this.key, out obj);
-			if (obj != null)
+			ChannelSourceConfig pausedSource = null;
+			ChannelSourceConfig.pausedChannels.TryGetValue(this.key, out pausedSource);
+			if (pausedSource != null)
 			{
-				UnityEngine.Object.Destroy(obj);
+				UnityEngine.Object.Destroy(pausedSource);
 			}
 			// Keeps only one paused source per key. An older paused entry is destroyed and
 			// replaced.

@@ -51,11 +51,11 @@ public class SWFEmpireSelectionPopup : SWFMovie
 		FlashString.Append(targetEmpire.race.logo);
 		FlashString.Append(targetEmpire.race.color);
 		FlashString.Append(targetEmpire.Name);
-		float num = -1f;
+		float dispositionBar = -1f;
 		// Maps disposition from -1..1 onto 0..1, floored at 0.07 so the bar never vanishes.
 		// Example: disposition 0.5 gives (1.5)*0.5 = 0.75; -1 gives 0, raised to 0.07.
-		num = Math.Max((targetEmpire.GetRelationshipWith(localCiv).GetCurrentDisposition() + 1f) * 0.5f, 0.07f);
-		FlashString.Append(num);
+		dispositionBar = Math.Max((targetEmpire.GetRelationshipWith(localCiv).GetCurrentDisposition() + 1f) * 0.5f, 0.07f);
+		FlashString.Append(dispositionBar);
 		Relationship relationshipWith = targetEmpire.GetRelationshipWith(localCiv);
 		FlashString.Append(this.GetDiplomaticStatus(targetEmpire));
 		// Each entry ends with a nested struct holding one empty string; the order of appends must
@@ -97,18 +97,18 @@ public class SWFEmpireSelectionPopup : SWFMovie
 			return Localization.Get().GetText("DIPLOMATIC_STATUS_PEACE");
 		case Relationship.DiplomaticStatus.TRUCE:
 		{
-			int num = localCiv.GetRelationshipWith(civ).CeaseFireRemainingTurns();
+			int truceTurnsLeft = localCiv.GetRelationshipWith(civ).CeaseFireRemainingTurns();
 			// One remaining turn uses a separate singular text key.
-			if (num == 1)
+			if (truceTurnsLeft == 1)
 			{
 				return Localization.Format("DIPLOMATIC_STATUS_TRUCE_SINGULAR", new object[]
 				{
-					num
+					truceTurnsLeft
 				});
 			}
 			return Localization.Format("DIPLOMATIC_STATUS_TRUCE", new object[]
 			{
-				num
+				truceTurnsLeft
 			});
 		}
 		case Relationship.DiplomaticStatus.NEUTRAL:
