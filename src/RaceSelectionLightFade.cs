@@ -20,9 +20,9 @@ public class RaceSelectionLightFade : MonoBehaviour
   {
     if (Lights.Length > 0)
     {
-      foreach (GameObject obj in Lights)
+      foreach (GameObject lightObject in Lights)
       {
-        obj.GetComponent<LightFade>().ResetLight();
+        lightObject.GetComponent<LightFade>().ResetLight();
       }
     }
 

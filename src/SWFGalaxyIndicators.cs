@@ -27,10 +27,10 @@ public class GameWorldIndicator {
 	}
 
 	virtual public void RefreshVisual() {
-		ObjectBase obj = this.trackedObj.obj;
+		ObjectBase trackedObject = this.trackedObj.obj;
 		// A missing or deleted object clears visualObj so the marker is skipped rather than drawn
 		// at a stale transform.
-		if ( obj == null || obj.IsDeleted() ) {
+		if ( trackedObject == null || trackedObject.IsDeleted() ) {
 			this.visualObj = null;
 			return;
 		}

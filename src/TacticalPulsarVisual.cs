@@ -40,8 +40,8 @@ public class TacticalPulsarVisual : TacticalProjectileVisual
         // Only TacticalPulsar uses the owner's hull class, and its owner must be a TacticalShip.
         // Other projectiles use 1. For example, hull class 5 with visualScale 1.5 gives a scale of
         // 7.5.
-        int num = this.Projectile is TacticalPulsar ? (this.Projectile.owner as TacticalShip).blueprint.hull.hullClass : 1;
-        this.travelingEffect.transform.localScale = Vector3.one * num * this.Projectile.WeaponType.visualScale;
+        int hullScale = this.Projectile is TacticalPulsar ? (this.Projectile.owner as TacticalShip).blueprint.hull.hullClass : 1;
+        this.travelingEffect.transform.localScale = Vector3.one * hullScale * this.Projectile.WeaponType.visualScale;
     }
 
     public override Vector3 GetDirection()
