@@ -118,35 +118,35 @@ public class SWFDiplomacy : SWFMovie
 				{
 					continue;
 				}
-				bool flag3 = civilization2.ID == majorCivilization.ID;
+				bool isLocalPlayer = civilization2.ID == majorCivilization.ID;
 				// The local player always counts as known.
-				bool flag4 = flag3 || GameStage.Ref.GetStage<StageDiplomacyView>().KnowMajorCivilizationInFrontEnd(civilization2);
+				bool isKnown = isLocalPlayer || GameStage.Ref.GetStage<StageDiplomacyView>().KnowMajorCivilizationInFrontEnd(civilization2);
 				// uint.MaxValue cast to int is -1, so an unknown empire keeps the same -1 marker
 				// as an empty slot.
-				knownCivs[i] = (int)(flag4 ? civilization2.race.color : uint.MaxValue);
+				knownCivs[i] = (int)(isKnown ? civilization2.race.color : uint.MaxValue);
 				// Audience is offered only for a living, known, foreign empire while the local
 				// player is not on automatic play.
-				bool val = !flag3 && civilization2.IsAlive && !Core.Client.GetLocalPlayer().automaticPlay && flag4;
+				bool val = !isLocalPlayer && civilization2.IsAlive && !Core.Client.GetLocalPlayer().automaticPlay && isKnown;
 				FlashString.PushStruct();
-				FlashString.Append(flag4 ? civilization2.Name : "RACE_TYPE_UNKNOWN");
-				FlashString.Append(flag4 ? civilization2.race.color.ToString() : "0xCCCCCC");
+				FlashString.Append(isKnown ? civilization2.Name : "RACE_TYPE_UNKNOWN");
+				FlashString.Append(isKnown ? civilization2.race.color.ToString() : "0xCCCCCC");
 				if (dictionary2.ContainsKey(civilization2.race.key))
 				{
-					FlashString.Append(flag4 ? dictionary2[civilization2.race.key].ToString() : "?");
+					FlashString.Append(isKnown ? dictionary2[civilization2.race.key].ToString() : "?");
 				}
 				else
 				{
-					FlashString.Append(flag4 ? "0" : "?");
+					FlashString.Append(isKnown ? "0" : "?");
 				}
 				if (dictionary.ContainsKey(civilization2.race.key))
 				{
-					FlashString.Append(flag4 ? dictionary[civilization2.race.key].ToString() : "?");
+					FlashString.Append(isKnown ? dictionary[civilization2.race.key].ToString() : "?");
 				}
 				else
 				{
-					FlashString.Append(flag4 ? "0" : "?");
+					FlashString.Append(isKnown ? "0" : "?");
 				}
-				if (flag4 && civilization2.IsAlive && !flag3)
+				if (isKnown && civilization2.IsAlive && !isLocalPlayer)
 				{
 					Relationship relationshipWith = civilization2.GetRelationshipWith(majorCivilization);
 					List<DealItem> localPlayerGiving = new List<DealItem>();
@@ -175,35 +175,35 @@ public class SWFDiplomacy : SWFMovie
 					// and sorts first.
 					localPlayerGiving = localPlayerGiving.OrderBy((DealItem g) => dealItems.FindIndex((DealItem a) => (object)a.GetType() == g.GetType())).ToList();
 					localPlayerReciving = localPlayerReciving.OrderBy((DealItem r) => dealItems.FindIndex((DealItem a) => (object)a.GetType() == r.GetType())).ToList();
-					List<DealItem> list3 = new List<DealItem>();
+					List<DealItem> movedItems = new List<DealItem>();
 					// Walks backwards so RemoveAt does not shift unvisited items. Items whose type
 					// has no match on the receiving side are moved to the end, so matching types
 					// line up in both columns.
-					for (int num = localPlayerGiving.Count - 1; num >= 0; num--)
+					for (int givingIndex = localPlayerGiving.Count - 1; givingIndex >= 0; givingIndex--)
 					{
-						if (!localPlayerReciving.Any((DealItem m) => (object)m.GetType() == localPlayerGiving[num].GetType()))
+						if (!localPlayerReciving.Any((DealItem m) => (object)m.GetType() == localPlayerGiving[givingIndex].GetType()))
 						{
-							DealItem item = localPlayerGiving[num];
-							localPlayerGiving.RemoveAt(num);
-							list3.Add(item);
+							DealItem item = localPlayerGiving[givingIndex];
+							localPlayerGiving.RemoveAt(givingIndex);
+							movedItems.Add(item);
 						}
 					}
 					// The moved items are appended in reverse of their sorted order, since the
 					// backward walk collects them last-first.
-					localPlayerGiving.AddRange(list3);
-					list3.Clear();
+					localPlayerGiving.AddRange(movedItems);
+					movedItems.Clear();
 					// Same pass for the receiving side, checked against the already reordered
 					// giving list.
-					for (int num2 = localPlayerReciving.Count - 1; num2 >= 0; num2--)
+					for (int receivingIndex = localPlayerReciving.Count - 1; receivingIndex >= 0; receivingIndex--)
 					{
-						if (!localPlayerGiving.Any((DealItem m) => (object)m.GetType() == localPlayerReciving[num2].GetType()))
+						if (!localPlayerGiving.Any((DealItem m) => (object)m.GetType() == localPlayerReciving[receivingIndex].GetType()))
 						{
-							DealItem item2 = localPlayerReciving[num2];
-							localPlayerReciving.RemoveAt(num2);
-							list3.Add(item2);
+							DealItem receivingItem = localPlayerReciving[receivingIndex];
+							localPlayerReciving.RemoveAt(receivingIndex);
+							movedItems.Add(receivingItem);
 						}
 					}
-					localPlayerReciving.AddRange(list3);
+					localPlayerReciving.AddRange(movedItems);
 					FlashString.PushStruct();
 					FlashString.PushStruct();
 					// An empty column still gets one empty field, so the movie always finds a
@@ -212,16 +212,16 @@ public class SWFDiplomacy : SWFMovie
 					{
 						FlashString.Append(string.Empty);
 					}
-					for (int num3 = 0; num3 < localPlayerGiving.Count; num3++)
+					for (int givingIndex = 0; givingIndex < localPlayerGiving.Count; givingIndex++)
 					{
 						FlashString.PushStruct();
-						FlashString.Append(localPlayerGiving[num3].GetDealItemName());
-						FlashString.Append(Localization.Get().GetText(localPlayerGiving[num3].GetDealItemName()));
-						FlashString.Append(localPlayerGiving[num3].GetDealItemDescription());
-						FlashString.Append(localPlayerGiving[num3].GetParameterLegend());
-						FlashString.Append(localPlayerGiving[num3].GetParameter());
+						FlashString.Append(localPlayerGiving[givingIndex].GetDealItemName());
+						FlashString.Append(Localization.Get().GetText(localPlayerGiving[givingIndex].GetDealItemName()));
+						FlashString.Append(localPlayerGiving[givingIndex].GetDealItemDescription());
+						FlashString.Append(localPlayerGiving[givingIndex].GetParameterLegend());
+						FlashString.Append(localPlayerGiving[givingIndex].GetParameter());
 						FlashString.Append(true);
-						FlashString.Append(localPlayerGiving[num3].icon);
+						FlashString.Append(localPlayerGiving[givingIndex].icon);
 						FlashString.PopStruct();
 					}
 					FlashString.Append(string.Empty);
@@ -231,16 +231,16 @@ public class SWFDiplomacy : SWFMovie
 					{
 						FlashString.Append(string.Empty);
 					}
-					for (int num4 = 0; num4 < localPlayerReciving.Count; num4++)
+					for (int receivingIndex = 0; receivingIndex < localPlayerReciving.Count; receivingIndex++)
 					{
 						FlashString.PushStruct();
-						FlashString.Append(localPlayerReciving[num4].GetDealItemName());
-						FlashString.Append(Localization.Get().GetText(localPlayerReciving[num4].GetDealItemName()));
-						FlashString.Append(localPlayerReciving[num4].GetDealItemDescription());
-						FlashString.Append(localPlayerReciving[num4].GetParameterLegend());
-						FlashString.Append(localPlayerReciving[num4].GetParameter());
+						FlashString.Append(localPlayerReciving[receivingIndex].GetDealItemName());
+						FlashString.Append(Localization.Get().GetText(localPlayerReciving[receivingIndex].GetDealItemName()));
+						FlashString.Append(localPlayerReciving[receivingIndex].GetDealItemDescription());
+						FlashString.Append(localPlayerReciving[receivingIndex].GetParameterLegend());
+						FlashString.Append(localPlayerReciving[receivingIndex].GetParameter());
 						FlashString.Append(true);
-						FlashString.Append(localPlayerReciving[num4].icon);
+						FlashString.Append(localPlayerReciving[receivingIndex].icon);
 						FlashString.PopStruct();
 					}
 					FlashString.Append(string.Empty);
@@ -262,9 +262,9 @@ public class SWFDiplomacy : SWFMovie
 					FlashString.PopStruct();
 					FlashString.PopStruct();
 				}
-				FlashString.Append(flag4 && !flag3 ? GetDiplomaticStatus(civilization2) : string.Empty);
+				FlashString.Append(isKnown && !isLocalPlayer ? GetDiplomaticStatus(civilization2) : string.Empty);
 				float value = -1f;
-				if (flag4 && !flag3 && civilization2.IsAlive)
+				if (isKnown && !isLocalPlayer && civilization2.IsAlive)
 				{
 					// Maps disposition to a fill ratio: (d + 1) * 0.5 turns -1..1 into 0..1,
 					// floored at 0.07 so a hostile bar stays visible. Example: d = -0.5 gives
@@ -279,9 +279,9 @@ public class SWFDiplomacy : SWFMovie
 				FlashString.Append(value.ToString());
 				FlashString.Append(civilization2.race.key);
 				FlashString.Append(val);
-				FlashString.Append(flag4);
+				FlashString.Append(isKnown);
 				bool val2 = false;
-				if (flag4 && civilization2.IsAlive && civilization2.GetRelationshipWith(majorCivilization) != null)
+				if (isKnown && civilization2.IsAlive && civilization2.GetRelationshipWith(majorCivilization) != null)
 				{
 					val2 = civilization2.GetRelationshipWith(majorCivilization).HasAcceptEmbassy();
 					if (!val2)
@@ -312,20 +312,20 @@ public class SWFDiplomacy : SWFMovie
 						{
 							// Stance codes sent to the movie: 1 allied, 2 neutral or other, 3 at
 							// war, 0 no relationship or one side dead.
-							int num5 = 0;
+							int stanceCode = 0;
 							if (civilization2.diplomacy.AlliedWith(civilization3))
 							{
-								num5 = 1;
+								stanceCode = 1;
 							}
 							else if (civilization2.diplomacy.AtWarWith(civilization3))
 							{
-								num5 = 3;
+								stanceCode = 3;
 							}
 							else
 							{
-								num5 = 2;
+								stanceCode = 2;
 							}
-							FlashString.Append(num5);
+							FlashString.Append(stanceCode);
 						}
 						else
 						{
@@ -346,12 +346,12 @@ public class SWFDiplomacy : SWFMovie
 				bool flag = false;
 				FlashString.Append(string.Empty);
 				FlashString.PopStruct();
-				FlashString.Append((flag4 ? civilization2.EmperorName : "RACE_TYPE_UNKNOWN"));
-				FlashString.Append((flag4 && civilization2.IsAlive && !flag3) ? ("FE_DIPLOMATIC_TONE_" + civilization2.GetRelationshipWith(majorCivilization).GetDiplomaticTone().ToString()) : string.Empty);
+				FlashString.Append((isKnown ? civilization2.EmperorName : "RACE_TYPE_UNKNOWN"));
+				FlashString.Append((isKnown && civilization2.IsAlive && !isLocalPlayer) ? ("FE_DIPLOMATIC_TONE_" + civilization2.GetRelationshipWith(majorCivilization).GetDiplomaticTone().ToString()) : string.Empty);
 				// Espionage is offered only when the empire has at least one known colony and the
 				// local player has at least one spy agent.
-				FlashString.Append(flag4 && !flag3 && civilization2.IsAlive && dictionary2.ContainsKey(civilization2.race.key) && dictionary2[civilization2.race.key] > 0 && majorCivilization.GetSpyAgents().ToArray().Length > 0);
-				FlashString.Append(flag3);
+				FlashString.Append(isKnown && !isLocalPlayer && civilization2.IsAlive && dictionary2.ContainsKey(civilization2.race.key) && dictionary2[civilization2.race.key] > 0 && majorCivilization.GetSpyAgents().ToArray().Length > 0);
+				FlashString.Append(isLocalPlayer);
 				FlashString.Append(!civilization2.IsAIControlled());
 				FlashString.Append(flag);
 				FlashString.Append(civilization2.race.logo);
@@ -360,10 +360,10 @@ public class SWFDiplomacy : SWFMovie
 				if (civilization2.universe.allowPerks)
 				{
 					// Only perks with a positive level are listed.
-					var list4 = ((IEnumerable<KeyValuePair<RacialPerk, int>>)((IEnumerable)from p in (IEnumerable<KeyValuePair<RacialPerk, int>>)civilization2.race.GetBaseRacialPerks()
+					var positivePerks = ((IEnumerable<KeyValuePair<RacialPerk, int>>)((IEnumerable)from p in (IEnumerable<KeyValuePair<RacialPerk, int>>)civilization2.race.GetBaseRacialPerks()
 																			  where p.Value > 0
 																			  select p)).ToList();
-					foreach (KeyValuePair<RacialPerk, int> perk in list4)
+					foreach (KeyValuePair<RacialPerk, int> perk in positivePerks)
 					{
 						FlashString.PushStruct();
 						FlashString.Append(perk.Key.GetLevelIcon(perk.Value));
@@ -389,33 +389,33 @@ public class SWFDiplomacy : SWFMovie
 				FlashString.PopStruct();
 				// Status code for the movie. Note PEACE is 5 and unmatched values are 4; 0 is also
 				// sent when there is no relationship.
-				int num6 = 0;
+				int statusCode = 0;
 				Relationship relationshipWith2 = civilization2.GetRelationshipWith(majorCivilization);
 				if (relationshipWith2 != null)
 				{
 					switch (relationshipWith2.GetDiplomaticStatus())
 					{
 						case Relationship.DiplomaticStatus.NEUTRAL:
-							num6 = 0;
+							statusCode = 0;
 							break;
 						case Relationship.DiplomaticStatus.ALLIED:
-							num6 = 1;
+							statusCode = 1;
 							break;
 						case Relationship.DiplomaticStatus.ATWAR:
-							num6 = 2;
+							statusCode = 2;
 							break;
 						case Relationship.DiplomaticStatus.TRUCE:
-							num6 = 3;
+							statusCode = 3;
 							break;
 						case Relationship.DiplomaticStatus.PEACE:
-							num6 = 5;
+							statusCode = 5;
 							break;
 						default:
-							num6 = 4;
+							statusCode = 4;
 							break;
 					}
 				}
-				FlashString.Append(num6);
+				FlashString.Append(statusCode);
 				FlashString.PopStruct();
 			}
 			// Trailing empty field closes the list of empire records.
@@ -553,15 +553,15 @@ public class SWFDiplomacy : SWFMovie
 				{
 					// The turn count picks the singular or plural text; only exactly 1 uses the
 					// singular.
-					int num = localPlayerCivilization.GetRelationshipWith(civ).CeaseFireRemainingTurns();
+					int ceaseFireTurns = localPlayerCivilization.GetRelationshipWith(civ).CeaseFireRemainingTurns();
 					string result;
-					if (num == 1)
+					if (ceaseFireTurns == 1)
 					{
-						result = Localization.Format("DIPLOMATIC_STATUS_TRUCE_SINGULAR", num);
+						result = Localization.Format("DIPLOMATIC_STATUS_TRUCE_SINGULAR", ceaseFireTurns);
 					}
 					else
 					{
-						result = Localization.Format("DIPLOMATIC_STATUS_TRUCE", num);
+						result = Localization.Format("DIPLOMATIC_STATUS_TRUCE", ceaseFireTurns);
 					}
 					return result;
 				}
@@ -741,9 +741,9 @@ public class SWFDiplomacy : SWFMovie
 		}
 
 		List<string> list = IndependentCivilization.CollectAllowedStructureFamilies();
-		List<string> list2 = new List<string>();
-		bool flag = false;
-		int num = 0;
+		List<string> interestedStructures = new List<string>();
+		bool hasValidColony = false;
+		int interestCount = 0;
 		MajorCivilization protector = civ.GetProtector();
 		if (protector != null)
 		{
@@ -754,11 +754,11 @@ public class SWFDiplomacy : SWFMovie
 			FlashString.Append(civ.GetProtector().race.color);
 			FlashString.PopStruct();
 			// A valid colony near the star sets the colony entry to 1 and starts the count.
-			flag = IndependentCivilization.HasValidColony(civ.CapitalColony.Placement.GetStar(), protector);
-			list2 = IndependentCivilization.CollectMinorCivsInterestedStructures(civ.CapitalColony.Placement.GetStar(), protector);
-			if (flag)
+			hasValidColony = IndependentCivilization.HasValidColony(civ.CapitalColony.Placement.GetStar(), protector);
+			interestedStructures = IndependentCivilization.CollectMinorCivsInterestedStructures(civ.CapitalColony.Placement.GetStar(), protector);
+			if (hasValidColony)
 			{
-				num = 1;
+				interestCount = 1;
 			}
 		}
 		else
@@ -773,7 +773,7 @@ public class SWFDiplomacy : SWFMovie
 		FlashString.PushStruct();
 		FlashString.Append(1);
 		FlashString.Append("FE_COLONY");
-		FlashString.Append(num);
+		FlashString.Append(interestCount);
 		FlashString.PopStruct();
 		// Every allowed structure family is listed; the ones the independent is interested in are
 		// flagged 1 and each adds one to the total.
@@ -782,48 +782,48 @@ public class SWFDiplomacy : SWFMovie
 			FlashString.PushStruct();
 			FlashString.Append(1);
 			FlashString.Append(IndependentCivilization.GetStructureFamilyName(item));
-			FlashString.Append(list2.Contains(item) ? 1 : 0);
+			FlashString.Append(interestedStructures.Contains(item) ? 1 : 0);
 			FlashString.PopStruct();
-			if (list2.Contains(item))
+			if (interestedStructures.Contains(item))
 			{
-				num++;
+				interestCount++;
 			}
 		}
 		FlashString.PushStruct();
 		FlashString.Append(2);
 		// Total sent: 1 for a valid colony plus one per wanted family. Example: colony present and
 		// 2 of 5 families wanted gives 3.
-		FlashString.Append(num);
+		FlashString.Append(interestCount);
 		FlashString.PopStruct();
 		FlashString.Append(string.Empty);
 		FlashString.PopStruct();
 		// The bonus type is chosen from the current level; its text is filled with the value for
 		// that level.
 		string text = civ.Class.GetDefaultBonusType(civ.CurrentInvestLevel);
-		string text2 = string.Empty;
-		string text3 = string.Empty;
+		string currentBonusText = string.Empty;
+		string nextBonusText = string.Empty;
 		if (IndependentCivilization.BONUSES.TryGetValue(text, out var value))
 		{
-			text2 = string.Format(value.Desc, civ.Class.GetBonusValue(civ.CurrentInvestLevel, text));
+			currentBonusText = string.Format(value.Desc, civ.Class.GetBonusValue(civ.CurrentInvestLevel, text));
 		}
 		if (civ.HasMoreInvestLevels())
 		{
-			string text4 = civ.Class.GetDefaultBonusType(civ.CurrentInvestLevel + 1);
+			string nextBonusType = civ.Class.GetDefaultBonusType(civ.CurrentInvestLevel + 1);
 			// The next-level text uses the bonus type found for the next level.
-			if (IndependentCivilization.BONUSES.TryGetValue(text4, out var value2))
+			if (IndependentCivilization.BONUSES.TryGetValue(nextBonusType, out var value2))
 			{
-				text3 = string.Format(value2.Next, civ.Class.GetBonusValue(civ.CurrentInvestLevel + 1, text4));
+				nextBonusText = string.Format(value2.Next, civ.Class.GetBonusValue(civ.CurrentInvestLevel + 1, nextBonusType));
 			}
 		}
 		else
 		{
-			text3 = "FE_NO_INVEST_AVAILABLES";
+			nextBonusText = "FE_NO_INVEST_AVAILABLES";
 		}
 		// Levels are sent one-based; the credits text names the level after that, hence + 2.
 		FlashString.Append(civ.CurrentInvestLevel + 1);
-		FlashString.Append(text2);
+		FlashString.Append(currentBonusText);
 		FlashString.Append(civ.CanInvest(localCivilization));
-		FlashString.Append(text3);
+		FlashString.Append(nextBonusText);
 		FlashString.Append(string.Format(Localization.Get().GetText("FE_INVEST_CREDITS_REQUIRED"), civ.GetInvestRequiredCredits(), civ.CurrentInvestLevel + 2));
 		FlashString.Append(civ.GetInvestRequiredCredits());
 		// Invest is enabled only when the player can afford it and the independent allows
@@ -880,11 +880,11 @@ public class SWFDiplomacy : SWFMovie
 
 	private List<Civilization> GetRelationshipCivilizations(MajorCivilization majorCivilization)
 	{
-		Relationship[] array = majorCivilization.diplomacy.relationships.Values.ToArray();
-		List<Civilization> list = new List<Civilization>(array.Length);
-		for (int i = 0; i < array.Length; i++)
+		Relationship[] relationships = majorCivilization.diplomacy.relationships.Values.ToArray();
+		List<Civilization> list = new List<Civilization>(relationships.Length);
+		for (int i = 0; i < relationships.Length; i++)
 		{
-			list.Add(array[i].target);
+			list.Add(relationships[i].target);
 		}
 		return list;
 	}
@@ -892,23 +892,23 @@ public class SWFDiplomacy : SWFMovie
 	private List<Civilization> GetKnowCivilizationsByOrder(MajorCivilization majorCivilization)
 	{
 		List<Civilization> list = Core.Client.GetUniverse().Civilizations.Where((Civilization m) => m.IsMajorCivilization()).ToList();
-		List<Civilization> list2 = new List<Civilization>(list.Count);
+		List<Civilization> orderedCivilizations = new List<Civilization>(list.Count);
 		// The local player is always first in the list.
-		list2.Insert(0, Core.Client.GetLocalPlayerCivilization());
+		orderedCivilizations.Insert(0, Core.Client.GetLocalPlayerCivilization());
 		if (majorCivilization.ID == Core.Client.GetLocalCivilizationID())
 		{
-			list2.AddRange(GameStage.Ref.GetStage<StageDiplomacyView>().GetKnowMajorCivilizationsInFrontEnd().Cast<Civilization>());
+			orderedCivilizations.AddRange(GameStage.Ref.GetStage<StageDiplomacyView>().GetKnowMajorCivilizationsInFrontEnd().Cast<Civilization>());
 		}
 		for (int i = 0; i < list.Count; i++)
 		{
 			// Adds the remaining major empires after the known ones, skipping duplicates and the
 			// local player.
-			if (!list2.Contains(list[i]) && Core.Client.GetLocalPlayerCivilization() != list[i])
+			if (!orderedCivilizations.Contains(list[i]) && Core.Client.GetLocalPlayerCivilization() != list[i])
 			{
-				list2.Add(list[i]);
+				orderedCivilizations.Add(list[i]);
 			}
 		}
-		return list2;
+		return orderedCivilizations;
 	}
 
 	public override void OnUpdate()
