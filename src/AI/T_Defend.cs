@@ -74,14 +74,14 @@ namespace AI
 		/// </summary>
 		private NavigationNode GetAlternativeRetreatLocation()
 		{
-			float num = 3.40282347E+38f;
+			float lowestHostileFP = 3.40282347E+38f;
 			Backend.Galaxy.Star star = null;
 			foreach (Backend.Galaxy.Star star2 in aw.extendedEmpire)
 			{
 				float hostilesDynamicFP = star2.aiStar.ByCiv(civ).hostilesDynamicFP;
-				if (hostilesDynamicFP < num)
+				if (hostilesDynamicFP < lowestHostileFP)
 				{
-					num = hostilesDynamicFP;
+					lowestHostileFP = hostilesDynamicFP;
 					star = star2;
 				}
 			}
@@ -90,9 +90,9 @@ namespace AI
 				foreach (Backend.Galaxy.Star star3 in aw.empireNeighbours)
 				{
 					float hostilesDynamicFP2 = star3.aiStar.ByCiv(civ).hostilesDynamicFP;
-					if (hostilesDynamicFP2 < num)
+					if (hostilesDynamicFP2 < lowestHostileFP)
 					{
-						num = hostilesDynamicFP2;
+						lowestHostileFP = hostilesDynamicFP2;
 						star = star3;
 					}
 				}
@@ -171,23 +171,23 @@ namespace AI
 			NavigationNode militaryRetreatLocation = GetMilitaryRetreatLocation();
 			// The same ship list is offered twice: once for non-military ships with the plain
 			// Retreat move, once for ships that engage or bombard with MilitaryRetreat.
-			Dictionary<NavigationNode, ShipList>.Enumerator enumerator = fm.shipsByNode.GetEnumerator();
-			while (enumerator.MoveNext())
+			Dictionary<NavigationNode, ShipList>.Enumerator retreatEnumerator = fm.shipsByNode.GetEnumerator();
+			while (retreatEnumerator.MoveNext())
 			{
-				KeyValuePair<NavigationNode, ShipList> keyValuePair = enumerator.Current;
-				RetreatToNodes(keyValuePair.Value, keyValuePair.Key, safeRetreatLocation, alternativeRetreatLocation, MoveType.Retreat, MoveFlags.Report | MoveFlags.AvoidHostiles, SelectFlags.None);
-				RetreatToNodes(keyValuePair.Value, keyValuePair.Key, militaryRetreatLocation, alternativeRetreatLocation, MoveType.MilitaryRetreat, MoveFlags.Report | MoveFlags.AvoidHostiles, SelectFlags.EngageShips | SelectFlags.Bombard);
+				KeyValuePair<NavigationNode, ShipList> nodeShips = retreatEnumerator.Current;
+				RetreatToNodes(nodeShips.Value, nodeShips.Key, safeRetreatLocation, alternativeRetreatLocation, MoveType.Retreat, MoveFlags.Report | MoveFlags.AvoidHostiles, SelectFlags.None);
+				RetreatToNodes(nodeShips.Value, nodeShips.Key, militaryRetreatLocation, alternativeRetreatLocation, MoveType.MilitaryRetreat, MoveFlags.Report | MoveFlags.AvoidHostiles, SelectFlags.EngageShips | SelectFlags.Bombard);
 			}
 			// Runs as a second pass, after warships have received their retreat orders, so
 			// GetTransportDestination can read those orders and send transports after them.
-			Dictionary<NavigationNode, ShipList>.Enumerator enumerator2 = fm.shipsByNode.GetEnumerator();
-			while (enumerator2.MoveNext())
+			Dictionary<NavigationNode, ShipList>.Enumerator transportEnumerator = fm.shipsByNode.GetEnumerator();
+			while (transportEnumerator.MoveNext())
 			{
-				KeyValuePair<NavigationNode, ShipList> keyValuePair2 = enumerator2.Current;
-				if (keyValuePair2.Value.GetReadyToInvadeShips() != 0)
+				KeyValuePair<NavigationNode, ShipList> nodeShips = transportEnumerator.Current;
+				if (nodeShips.Value.GetReadyToInvadeShips() != 0)
 				{
-					NavigationNode transportDestination = GetTransportDestination(keyValuePair2.Value);
-					RetreatToNodes(keyValuePair2.Value, keyValuePair2.Key, transportDestination, safeRetreatLocation, MoveType.MilitaryRetreat, MoveFlags.Report | MoveFlags.AvoidHostiles, SelectFlags.Invade);
+					NavigationNode transportDestination = GetTransportDestination(nodeShips.Value);
+					RetreatToNodes(nodeShips.Value, nodeShips.Key, transportDestination, safeRetreatLocation, MoveType.MilitaryRetreat, MoveFlags.Report | MoveFlags.AvoidHostiles, SelectFlags.Invade);
 				}
 			}
 		}
@@ -203,23 +203,23 @@ namespace AI
 			{
 				return false;
 			}
-			float num = 0f;
-			float num2 = 0f;
+			float firepowerHeadingHere = 0f;
+			float firepowerHeadingElsewhere = 0f;
 			foreach (Ship ship in shipList.ships)
 			{
 				if (!ship.IsDeleted() && ship.blueprint.CanAttack() && ship.aiship.HasMoved())
 				{
 					if (ship.aiship.moveCommand.destination == current)
 					{
-						num += FleetCombatHelper.GetShipMilitaryFirepower(ship, false);
+						firepowerHeadingHere += FleetCombatHelper.GetShipMilitaryFirepower(ship, false);
 					}
 					else
 					{
-						num2 += FleetCombatHelper.GetShipMilitaryFirepower(ship, false);
+						firepowerHeadingElsewhere += FleetCombatHelper.GetShipMilitaryFirepower(ship, false);
 					}
 				}
 			}
-			return num > num2;
+			return firepowerHeadingHere > firepowerHeadingElsewhere;
 		}
 
 		/// <summary>
@@ -230,16 +230,16 @@ namespace AI
 		{
 			Client.UCPDebugLog("T_Defend :: JoinBiggestFleet :: " + civ.Name, "T_Defend");
 			NavigationNode navigationNode = null;
-			float num = 0f;
-			foreach (KeyValuePair<NavigationNode, ShipList> keyValuePair in fm.shipsByNode)
+			float biggestFP = 0f;
+			foreach (KeyValuePair<NavigationNode, ShipList> nodeShips in fm.shipsByNode)
 			{
-				if (keyValuePair.Value.IsValid())
+				if (nodeShips.Value.IsValid())
 				{
-					float num2 = keyValuePair.Value.GetFP();
-					if (num2 > num)
+					float nodeFP = nodeShips.Value.GetFP();
+					if (nodeFP > biggestFP)
 					{
-						num = num2;
-						navigationNode = keyValuePair.Key;
+						biggestFP = nodeFP;
+						navigationNode = nodeShips.Key;
 					}
 				}
 			}
@@ -253,7 +253,7 @@ namespace AI
 			}
 			if (navigationNode != null)
 			{
-				foreach (KeyValuePair<NavigationNode, ShipList> keyValuePair2 in fm.shipsByNode)
+				foreach (KeyValuePair<NavigationNode, ShipList> otherNodeShips in fm.shipsByNode)
 				{
 					// If the biggest fleet has just been ordered to retreat, the others join it at
 					// its new destination rather than at its current node.
@@ -262,9 +262,9 @@ namespace AI
 					{
 						navigationNode2 = navigationNode;
 					}
-					if (keyValuePair2.Key != navigationNode2)
+					if (otherNodeShips.Key != navigationNode2)
 					{
-						fm.Move(keyValuePair2.Value, navigationNode2, MoveType.Join, MoveFlags.None, SelectFlags.EngageShips | SelectFlags.OffensiveOnly | SelectFlags.Bombard | SelectFlags.Invade, EngageType.None, 0f);
+						fm.Move(otherNodeShips.Value, navigationNode2, MoveType.Join, MoveFlags.None, SelectFlags.EngageShips | SelectFlags.OffensiveOnly | SelectFlags.Bombard | SelectFlags.Invade, EngageType.None, 0f);
 					}
 				}
 			}
@@ -284,8 +284,8 @@ namespace AI
 				return false;
 			}
 			AIStarCivInfo aistarCivInfo = aw.primaryDefensePoint.aiStar.ByCiv(index);
-			float num = Mathf.Clamp01((this.planner.player.civilization as MajorCivilization).personality.defensiveness);
-			return Mathf.Max(aw.GetPredictedHostileFirepower(aw.primaryDefensePoint, false), aistarCivInfo.hostilesDynamicFP * num) > aistarCivInfo.defensiveFP;
+			float clampedDefensiveness = Mathf.Clamp01((this.planner.player.civilization as MajorCivilization).personality.defensiveness);
+			return Mathf.Max(aw.GetPredictedHostileFirepower(aw.primaryDefensePoint, false), aistarCivInfo.hostilesDynamicFP * clampedDefensiveness) > aistarCivInfo.defensiveFP;
 		}
 
 		/// <summary>
@@ -355,12 +355,12 @@ namespace AI
 			NavigationNode destination = DestinationFilter(GetDefensivePositionInStar(star));
 			List<Fleet> fleetsCloserTo = aw.GetFleetsCloserTo(destination, false);
 			ShipList shipList = new ShipList();
-			float num = 0f;
-			using (List<Fleet>.Enumerator enumerator = fleetsCloserTo.GetEnumerator())
+			float gatheredFP = 0f;
+			using (List<Fleet>.Enumerator fleetEnumerator = fleetsCloserTo.GetEnumerator())
 			{
-				while (enumerator.MoveNext())
+				while (fleetEnumerator.MoveNext())
 				{
-					Fleet fleet = enumerator.Current;
+					Fleet fleet = fleetEnumerator.Current;
 					IOrderedEnumerable<Ship> orderedEnumerable = from m in fleet.Ships.ToList<Ship>()
 						orderby m.ID
 						select m;
@@ -375,16 +375,16 @@ namespace AI
 								{
 									continue;
 								}
-								num += shipMilitaryFirepower;
+								gatheredFP += shipMilitaryFirepower;
 								shipList.Add(ship);
-								if (num > targetFP)
+								if (gatheredFP > targetFP)
 								{
 									break;
 								}
 							}
 						}
 					}
-					if (num > targetFP)
+					if (gatheredFP > targetFP)
 					{
 						break;
 					}
@@ -447,10 +447,10 @@ namespace AI
 
 		private void KeepFleetsOnHostilesPresence()
 		{
-			int num = this.civ.index;
+			int civIndex = this.civ.index;
 			foreach (Backend.Galaxy.Star star in this.aw.extendedEmpire)
 			{
-				AIStarCivInfo aistarCivInfo = star.aiStar.ByCiv(num);
+				AIStarCivInfo aistarCivInfo = star.aiStar.ByCiv(civIndex);
 				if (aistarCivInfo == null)
 				{
 					continue;
@@ -477,7 +477,7 @@ namespace AI
 
 		private void ApplyDefenseLevelMinimal()
 		{
-			float num = Mathf.Clamp01((this.planner.player.civilization as MajorCivilization).personality.defensiveness);
+			float clampedDefensiveness = Mathf.Clamp01((this.planner.player.civilization as MajorCivilization).personality.defensiveness);
 			int index = this.civ.index;
 			foreach (Backend.Galaxy.Star star in this.aw.extendedEmpire)
 			{
@@ -490,11 +490,11 @@ namespace AI
 				{
 					// The floor of 1 keeps a positive quota here even when no hostiles are seen,
 					// so MoveToProtect does not skip this star.
-					aistarCivInfo.defenseQuota = Mathf.Max(1f, aistarCivInfo.hostilesDynamicFP * num);
+					aistarCivInfo.defenseQuota = Mathf.Max(1f, aistarCivInfo.hostilesDynamicFP * clampedDefensiveness);
 				}
 				else if (star == this.aw.secondaryDefensePoint)
 				{
-					aistarCivInfo.defenseQuota = Mathf.Max(1f, aistarCivInfo.hostilesDynamicFP * 0.1f * num);
+					aistarCivInfo.defenseQuota = Mathf.Max(1f, aistarCivInfo.hostilesDynamicFP * 0.1f * clampedDefensiveness);
 				}
 				else
 				{
@@ -661,8 +661,8 @@ namespace AI
 				Client.UCPDebugLog(aistarCivInfo.ToDebug(star, this.civ), "T_Defend");
 				// defensiveFP starts from the weakest colony's orbital defence, so orbital
 				// defences reduce how many ships are held back.
-				float num = minColonyOrbitalDefenseInSystem;
-				float num2 = 0f;
+				float defensiveFirepower = minColonyOrbitalDefenseInSystem;
+				float offensiveFirepower = 0f;
 				if (this.fm.shipsByStar.ContainsKey(star))
 				{
 					List<Ship> ships = this.fm.shipsByStar[star].ships;
@@ -678,16 +678,16 @@ namespace AI
 						{
 							ship2.aiship.SetState(AIShip.State.Defensive);
 							minColonyOrbitalDefenseInSystem += shipMilitaryFirepower;
-							num += shipMilitaryFirepower;
+							defensiveFirepower += shipMilitaryFirepower;
 						}
 						else
 						{
-							num2 += shipMilitaryFirepower;
+							offensiveFirepower += shipMilitaryFirepower;
 						}
 					}
 				}
-				star.aiStar.ByCiv(index).defensiveFP = num;
-				star.aiStar.ByCiv(index).offensiveFP = num2;
+				star.aiStar.ByCiv(index).defensiveFP = defensiveFirepower;
+				star.aiStar.ByCiv(index).offensiveFP = offensiveFirepower;
 			}
 		}
 
@@ -697,13 +697,13 @@ namespace AI
 		/// </summary>
 		private void UpdateDefenseLevel()
 		{
-			bool flag = EmpireUnderThreat();
+			bool underThreat = EmpireUnderThreat();
 			this.planner.player.blackboard.defenseLevel = DefenseLevel.Distributed;
-			if (flag)
+			if (underThreat)
 			{
 				this.planner.player.blackboard.defenseLevel = DefenseLevel.Single;
 			}
-			if (this.planner.player.blackboard.TargetEnemies.Count<MajorCivilization>() > 0 && !flag)
+			if (this.planner.player.blackboard.TargetEnemies.Count<MajorCivilization>() > 0 && !underThreat)
 			{
 				this.planner.player.blackboard.defenseLevel = DefenseLevel.Minimal;
 			}
@@ -747,16 +747,16 @@ namespace AI
 		/// </summary>
 		private bool CanBiggestFleetCanReachTargets()
 		{
-			float num = 0f;
+			float biggestFP = 0f;
 			Fleet fleet = null;
 			foreach (Fleet fleet2 in this.civ.fleets)
 			{
 				if (!fleet2.IsDeleted() && fleet2.orbiting != null)
 				{
 					float fleetMilitaryFirepower = FleetCombatHelper.GetFleetMilitaryFirepower(fleet2, false);
-					if (fleetMilitaryFirepower > num)
+					if (fleetMilitaryFirepower > biggestFP)
 					{
-						num = fleetMilitaryFirepower;
+						biggestFP = fleetMilitaryFirepower;
 						fleet = fleet2;
 					}
 				}
@@ -796,11 +796,11 @@ namespace AI
 					}
 				}
 			}
-			using (List<NavigationNode>.Enumerator enumerator = node.connections.GetEnumerator())
+			using (List<NavigationNode>.Enumerator connectionEnumerator = node.connections.GetEnumerator())
 			{
-				while (enumerator.MoveNext())
+				while (connectionEnumerator.MoveNext())
 				{
-					NavigationNode navigationNode2 = enumerator.Current;
+					NavigationNode navigationNode2 = connectionEnumerator.Current;
 					if (!(navigationNode2.GetStar() != node.GetStar()))
 					{
 						return navigationNode2;
