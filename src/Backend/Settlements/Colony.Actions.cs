@@ -29,19 +29,19 @@ namespace Backend.Settlements
 			{
 				base.Owner.CapitalColony = null;
 				List<Leader> list = new List<Leader>();
-				foreach (Leader item2 in list)
+				foreach (Leader leader in list)
 				{
-					universe.KillLeader(item2, new MessageOnLeaderKilled.CapitolLostReason(reason));
+					universe.KillLeader(leader, new MessageOnLeaderKilled.CapitolLostReason(reason));
 				}
 			}
 			if (a.key.Equals("structure_interplanetary_administration"))
 			{
 				IEnumerable<Colony> colonies = ColonizedPlanet.homeStar.GetColonies(base.Owner);
-				foreach (Colony item3 in colonies)
+				foreach (Colony systemColony in colonies)
 				{
-					if (item3.GetCurrentProductionBuildable() != null && item3.GetCurrentProductionBuildable().GetIdentifierAsString().Equals("colonyproject_export"))
+					if (systemColony.GetCurrentProductionBuildable() != null && systemColony.GetCurrentProductionBuildable().GetIdentifierAsString().Equals("colonyproject_export"))
 					{
-						item3.CancelProduction(0);
+						systemColony.CancelProduction(0);
 					}
 				}
 				base.Owner.BalanceSystemFood(ColonizedPlanet.homeStar);
@@ -108,9 +108,9 @@ namespace Backend.Settlements
 			}
 			if (a.systemSecurityBonus != 0f)
 			{
-				foreach (Colony item4 in ColonizedPlanet.GetStar().GetColonies(base.Owner))
+				foreach (Colony systemColony in ColonizedPlanet.GetStar().GetColonies(base.Owner))
 				{
-					item4.FlagAllMissionsDirty();
+					systemColony.FlagAllMissionsDirty();
 				}
 			}
 			if (a.empireSecurityBonus != 0f)
@@ -133,12 +133,12 @@ namespace Backend.Settlements
 
 		public float GetSpyGenerationRate()
 		{
-			float num = 1f;
+			float spyRate = 1f;
 			foreach (ColonyStructureType item in Enumerable.Where(structures, (ColonyStructureType s) => s.spyTrainingTimeModifier != 1f))
 			{
-				num *= item.spyTrainingTimeModifier;
+				spyRate *= item.spyTrainingTimeModifier;
 			}
-			return num;
+			return spyRate;
 		}
 
 		internal void OnRandomEvent(RandomEvents.RandomEventBase newEvent)
@@ -155,8 +155,8 @@ namespace Backend.Settlements
 				Debug.LogWarning("Completed a sabotage mission on a colony with no building, maybe we could catch this sooner");
 				return string.Empty;
 			}
-			ColonyStructureType[] array = vulnerableStructures;
-			foreach (ColonyStructureType colonyStructureType in array)
+			ColonyStructureType[] sabotageTargets = vulnerableStructures;
+			foreach (ColonyStructureType colonyStructureType in sabotageTargets)
 			{
 				dictionary.Add(colonyStructureType.key, colonyStructureType.cost * colonyStructureType.GetSabotagePriority());
 			}
@@ -236,8 +236,8 @@ namespace Backend.Settlements
 					{
 						break;
 					}
-					SetAutobuildStatus flag = action as SetAutobuildStatus;
-					autobuild = flag.newState;
+					SetAutobuildStatus autobuildAction = action as SetAutobuildStatus;
+					autobuild = autobuildAction.newState;
 					if (Autobuild)
 					{
 						Govern();
@@ -259,16 +259,16 @@ namespace Backend.Settlements
 						break;
 					}
 					QueueStructure queueStructure = action as QueueStructure;
-					bool flag2 = false;
+					bool structureAlreadyQueued = false;
 					for (int i = 0; i < productionQueue.Count; i++)
 					{
 						if (productionQueue[i].queueItem.Buildable.GetIdentifierAsString() == queueStructure.buildableItemKey)
 						{
-							flag2 = true;
+							structureAlreadyQueued = true;
 							break;
 						}
 					}
-					if (flag2)
+					if (structureAlreadyQueued)
 					{
 						Client.LogWarning("Item " + queueStructure.buildableItemKey + " is already queued at " + base.Placement.Name + " and cannot be duplicated");
 						break;
@@ -403,16 +403,16 @@ namespace Backend.Settlements
 					{
 						queueItem5 = new QueueItem(SerializedData<ColonyProject>.Get(queueProject.buildableItemKey));
 					}
-					bool flag3 = false;
+					bool projectAlreadyQueued = false;
 					for (int m = 0; m < productionQueue.Count; m++)
 					{
 						if (productionQueue[m].queueItem.Buildable.GetIdentifierAsString() == queueProject.buildableItemKey)
 						{
-							flag3 = true;
+							projectAlreadyQueued = true;
 							break;
 						}
 					}
-					if (flag3)
+					if (projectAlreadyQueued)
 					{
 						Client.LogWarning("Item " + queueProject.buildableItemKey + " is already queued at " + base.Placement.Name + " and cannot be duplicated");
 						break;
@@ -467,10 +467,10 @@ namespace Backend.Settlements
 					{
 						break;
 					}
-					int num = productionBought ? 1 : 0;
-					while (productionQueue.Count > num)
+					int firstCancelableIndex = productionBought ? 1 : 0;
+					while (productionQueue.Count > firstCancelableIndex)
 					{
-						CancelProduction(num);
+						CancelProduction(firstCancelableIndex);
 					}
 					autobuild = false;
 					universe.DispatchMessage(new MessageRefreshPlanet(ColonizedPlanet.ID, base.Owner, MessageRefreshPlanet.RefreshType.ProductionItem | MessageRefreshPlanet.RefreshType.ProductionValues));
@@ -575,18 +575,18 @@ namespace Backend.Settlements
 			{
 				return 0f;
 			}
-			float num = (CurrentProductionItem != null && item == CurrentProductionItem.queueItem.Buildable) ? (CurrentProductionItem.queueItem.Stockpile + accumProductionPoints) : (0f + accumProductionPoints);
-			if (num > productionCost)
+			float producedPoints = (CurrentProductionItem != null && item == CurrentProductionItem.queueItem.Buildable) ? (CurrentProductionItem.queueItem.Stockpile + accumProductionPoints) : (0f + accumProductionPoints);
+			if (producedPoints > productionCost)
 			{
 				return 0f;
 			}
-			float num2 = 0f;
+			float buyoutModifier = 0f;
 			foreach (ColonyStructureType structure in structures)
 			{
-				num2 += structure.buyoutCostModifier;
+				buyoutModifier += structure.buyoutCostModifier;
 			}
-			num2 -= GetLeaderBonusValue(LeaderBonus.TYPE_COLONY_BUYOUT_REDUCTION, 0f) / 100f;
-			return Mathf.Ceil(BUY_PRODUCTION_FACTOR * (productionCost - num) * (1f + num2));
+			buyoutModifier -= GetLeaderBonusValue(LeaderBonus.TYPE_COLONY_BUYOUT_REDUCTION, 0f) / 100f;
+			return Mathf.Ceil(BUY_PRODUCTION_FACTOR * (productionCost - producedPoints) * (1f + buyoutModifier));
 		}
 
 		public bool CanBuy()
@@ -670,10 +670,10 @@ namespace Backend.Settlements
 			{
 				return;
 			}
-			bool flag = false;
+			bool wasExporting = false;
 			if (IsCurrentProduction("colonyproject_export"))
 			{
-				flag = true;
+				wasExporting = true;
 			}
 			for (int i = itemIndex + 1; i < productionQueue.Count; i++)
 			{
@@ -686,7 +686,7 @@ namespace Backend.Settlements
 				}
 			}
 			productionQueue.RemoveAt(itemIndex);
-			if (flag || IsCurrentProduction("colonyproject_export"))
+			if (wasExporting || IsCurrentProduction("colonyproject_export"))
 			{
 				universe.DispatchMessage(new MessageRefreshTraffic(ColonizedPlanet.homeStar));
 			}
@@ -704,15 +704,15 @@ namespace Backend.Settlements
 				Client.LogError("Invalid reorder indexes: " + currentIndex + " -> " + newIndex + ", queue has " + productionQueue.Count + " items.");
 				return;
 			}
-			bool flag = false;
+			bool wasExporting = false;
 			if (IsExporting())
 			{
-				flag = true;
+				wasExporting = true;
 			}
 			ProductionQueueItem item = productionQueue[currentIndex];
 			productionQueue.RemoveAt(currentIndex);
 			productionQueue.Insert(newIndex, item);
-			if (flag || IsExporting())
+			if (wasExporting || IsExporting())
 			{
 				universe.DispatchMessage(new MessageRefreshTraffic(ColonizedPlanet.homeStar));
 			}

@@ -339,76 +339,76 @@ public partial class Colony : Settlement, Leader.IAssignment
 			{
 				return 1f;
 			}
-			float num = Owner.race.moralBase;
+			float morale = Owner.race.moralBase;
 			if (HasTaxingCapacity())
 			{
 				// Taxation is cast to int and divided by 10, so a taxation level of 3 removes 0.3
 				// morale.
-				num -= (float)Math.Round((double)((int)Owner.taxation / 10f), 3);
+				morale -= (float)Math.Round((double)((int)Owner.taxation / 10f), 3);
 			}
-			num += GetStructuresMoraleBoost();
-			num += Owner.GetMoraleBonus();
-			num += GetMoraleFromResources();
-			num += GetMultiRacePenatly();
+			morale += GetStructuresMoraleBoost();
+			morale += Owner.GetMoraleBonus();
+			morale += GetMoraleFromResources();
+			morale += GetMultiRacePenatly();
 			if (IsBlockaded)
 			{
-				num += Owner.race.moralBlockadedBonus;
+				morale += Owner.race.moralBlockadedBonus;
 			}
-			num += GetLeaderBonusValue(LeaderBonus.TYPE_COLONY_MORALE) / 100f;
+			morale += GetLeaderBonusValue(LeaderBonus.TYPE_COLONY_MORALE) / 100f;
 			// Result is rounded to three decimals and clamped to the range 0..1, so bonuses can
 			// never push morale above full or below zero.
-			return Math.Max(Math.Min((float)Math.Round((double)num, 3), 1f), 0f);
+			return Math.Max(Math.Min((float)Math.Round((double)morale, 3), 1f), 0f);
 		}
 	}
 
 		public float GetStructuresMoraleBoost()
 		{
-			float num = 0f;
+			float moraleBoost = 0f;
 			foreach (ColonyStructureType current in structures)
 			{
-				num += current.moraleMultiplierBonus;
+				moraleBoost += current.moraleMultiplierBonus;
 			}
-			float num2 = 0f;
+			float systemMoraleBoost = 0f;
 			// Morale structures on any colony of the same owner in the same star system add their
 			// system-wide bonus, including this colony's own structures.
-			foreach (Colony current2 in from c in this.Owner.Colonies
+			foreach (Colony systemColony in from c in this.Owner.Colonies
 				where c.ColonizedPlanet.GetStar() == this.ColonizedPlanet.GetStar()
 				select c)
 			{
-				foreach (ColonyStructureType current3 in current2.structures)
+				foreach (ColonyStructureType systemStructure in systemColony.structures)
 				{
-					num2 += current3.moraleMultiplierBonusSystem;
+					systemMoraleBoost += systemStructure.moraleMultiplierBonusSystem;
 				}
 			}
-			num += num2;
-			return num;
+			moraleBoost += systemMoraleBoost;
+			return moraleBoost;
 		}
 
 		public float GetStructuresShipCostModifier()
 		{
-			float num = 1f;
-			using (HashSet<ColonyStructureType>.Enumerator enumerator = structures.GetEnumerator())
+			float costModifier = 1f;
+			using (HashSet<ColonyStructureType>.Enumerator structureEnumerator = structures.GetEnumerator())
 			{
-				while (enumerator.MoveNext())
+				while (structureEnumerator.MoveNext())
 				{
-					ColonyStructureType current = enumerator.Current;
-					num += current.shipCostModifier;
+					ColonyStructureType current = structureEnumerator.Current;
+					costModifier += current.shipCostModifier;
 				}
-				return num;
+				return costModifier;
 			}
 		}
 
 		public float GetMoraleFromResources()
 		{
-			float num = 0f;
+			float resourceMorale = 0f;
 			IEnumerable<PlanetaryResourceType> enumerable = from pr in ColonizedPlanet.planetaryResources
 				where pr.Value > 0
 				select pr.Key;
 			foreach (PlanetaryResourceType current in enumerable)
 			{
-				num += current.moraleBonus;
+				resourceMorale += current.moraleBonus;
 			}
-			return num;
+			return resourceMorale;
 		}
 
 	public float TurnFoodDelta
@@ -431,12 +431,12 @@ public partial class Colony : Settlement, Leader.IAssignment
 
 	public void SetFoodDelta(float value, bool reportToFrontEnd = true)
 	{
-		// The change flag is taken before assignment; refresh messages go out only on a client and
+		// The change deltaChanged is taken before assignment; refresh messages go out only on a client and
 		// only when the value actually differs, while the achievement event fires on every call.
-		bool flag = turnFoodDelta != value;
+		bool deltaChanged = turnFoodDelta != value;
 		turnFoodDelta = value;
 		Owner.OnAchievementEvent(AchievementEventType.FOOD_OUTPUT_CHANGE);
-		if (reportToFrontEnd && !universe.IsServer && flag)
+		if (reportToFrontEnd && !universe.IsServer && deltaChanged)
 		{
 			universe.DispatchMessage(new MessageRefreshPlanet(ColonizedPlanet.ID, Owner, MessageRefreshPlanet.RefreshType.All));
 			universe.DispatchMessage(new MessageRefreshColony(ID, Owner.ID));
@@ -464,14 +464,14 @@ public partial class Colony : Settlement, Leader.IAssignment
 		base.Destroy(reason, destroyer, involvedFleets);
 		// Keys and mission lists are copied to arrays first because OnColonyDestroyed may remove
 		// missions from espionageMissions while iterating.
-		MajorCivilization[] array = espionageMissions.Keys.ToArray<MajorCivilization>();
-		for (int i = 0; i < array.Length; i++)
+		MajorCivilization[] spyingCivs = espionageMissions.Keys.ToArray<MajorCivilization>();
+		for (int i = 0; i < spyingCivs.Length; i++)
 		{
-			Mission[] array2 = espionageMissions[array[i]].ToArray();
+			Mission[] missions = espionageMissions[spyingCivs[i]].ToArray();
 			// Missions are notified in reverse order of their list position.
-			for (int j = array2.Length - 1; j >= 0; j--)
+			for (int j = missions.Length - 1; j >= 0; j--)
 			{
-				array2[j].OnColonyDestroyed();
+				missions[j].OnColonyDestroyed();
 			}
 		}
 		if (Owner is MajorCivilization)
