@@ -106,14 +106,14 @@ public class SWFCombatColony : SWFCombat
 		// Base step time is 0.3 s. A defender watching playback gets faster steps as the total
 		// grows: 10 steps gives max(1, 0.5) = 1, so 0.3 s; 100 steps gives 5, so 0.06 s; 400 steps
 		// caps at dropAllSpeedMultiplier 8, so 0.0375 s.
-		float num = 0.3f;
+		float baseStepTime = 0.3f;
 		if (!IsPlayerAttacker && GetStepsTotal() > 0)
 		{
-			return num / Mathf.Max(1f, Mathf.Min(GetStepsTotal() / 20f, dropAllSpeedMultiplier));
+			return baseStepTime / Mathf.Max(1f, Mathf.Min(GetStepsTotal() / 20f, dropAllSpeedMultiplier));
 		}
 		// The attacker's "drop all" divides the step time by the multiplier, so 0.3 / 8 = 0.0375 s
 		// per bomb.
-		return num / (droppingAll ? dropAllSpeedMultiplier : 1f);
+		return baseStepTime / (droppingAll ? dropAllSpeedMultiplier : 1f);
 	}
 
 	public string GetImageURL(string identifier)
@@ -124,16 +124,16 @@ public class SWFCombatColony : SWFCombat
 	public string GetEnhancedLabel(bool IsAttacker, CombatItemContainer container, CombatItem ci)
 	{
 		string headerId;
-		string text2;
+		string hitPoints;
 		if (ci.identifier == "COMBAT_RESULT_MARINES")
 		{
 			headerId = container.GetExtraInfo("MARINE_RATING");
-			text2 = container.GetExtraInfo("MARINE_HIT_POINTS");
+			hitPoints = container.GetExtraInfo("MARINE_HIT_POINTS");
 		}
 		else if (ci.identifier == "COMBAT_RESULT_ARMOR")
 		{
 			headerId = container.GetExtraInfo("ARMOR_RATING");
-			text2 = container.GetExtraInfo("ARMOR_HIT_POINTS");
+			hitPoints = container.GetExtraInfo("ARMOR_HIT_POINTS");
 		}
 		else
 		{
@@ -154,7 +154,7 @@ public class SWFCombatColony : SWFCombat
 		}
 		// The localized format takes the rating as {0} and the hit points as {1}. Shield rows
 		// return only the shield name, and other rows return an empty suffix.
-		return string.Format(Localization.Get().GetText(key), headerId, text2);
+		return string.Format(Localization.Get().GetText(key), headerId, hitPoints);
 	}
 
 	public void PushCombatData(CombatItemContainer container)
@@ -522,22 +522,22 @@ public class SWFCombatColony : SWFCombat
 		FlashString.PopStruct();
 		FlashString.PushStruct();
 		FlashString.Append("COMBAT_RESULT_MARINES");
-		bool flag;
+		bool invadeEnabled;
 		if (IsPlayerAttacker && Colony != null && Colony.IsShieldBlockingInvasion() && hasShield)
 		{
-			flag = false;
+			invadeEnabled = false;
 		}
 		else if (combatResult.attackColonyResult.troopTransports > 0 && Colony != null && !(Colony.Owner is PirateCivilization) && !(Colony.Owner is IndependentCivilization) && GetStepsRemaining() == 0)
 		{
 			// Invasion stays offered only after playback finishes and while fewer transports are
 			// queued than are available. Pirate and independent owners never offer invasion.
-			flag = colonyAttackSequence.Count((ColonyAttackType s) => (ColonyAttackType.TroopTransport & s) != 0) < combatResult.attackColonyResult.troopTransports;
+			invadeEnabled = colonyAttackSequence.Count((ColonyAttackType s) => (ColonyAttackType.TroopTransport & s) != 0) < combatResult.attackColonyResult.troopTransports;
 		}
 		else
 		{
-			flag = false;
+			invadeEnabled = false;
 		}
-		FlashString.Append(flag);
+		FlashString.Append(invadeEnabled);
 		FlashString.PopStruct();
 		FlashString.PushStruct();
 		FlashString.Append("COMBAT_PLANET_DESTROY");
@@ -545,20 +545,20 @@ public class SWFCombatColony : SWFCombat
 		FlashString.PopStruct();
 		FlashString.PushStruct();
 		FlashString.Append("COMBAT_MIND_CONTROL");
-		bool flag2;
+		bool mindControlEnabled;
 		if (IsPlayerAttacker && Colony != null && Colony.IsShieldBlockingInvasion() && hasShield)
 		{
-			flag2 = false;
+			mindControlEnabled = false;
 		}
 		else if (IsPlayerAttacker && CanMindControl())
 		{
-			flag2 = Colony != null && !(Colony.Owner is PirateCivilization) && !(Colony.Owner is IndependentCivilization);
+			mindControlEnabled = Colony != null && !(Colony.Owner is PirateCivilization) && !(Colony.Owner is IndependentCivilization);
 		}
 		else
 		{
-			flag2 = false;
+			mindControlEnabled = false;
 		}
-		FlashString.Append(flag2);
+		FlashString.Append(mindControlEnabled);
 		FlashString.PopStruct();
 		if (IsPlayerAttacker)
 		{
@@ -615,17 +615,17 @@ public class SWFCombatColony : SWFCombat
 			combatResult.events = colonyAttackResult.destroyedSequence;
 			combatResult.attackerWon = colonyAttackResult.colonyDestroyed || colonyAttackResult.colonyInvaded;
 			combatResult.combatEnded = colonyAttackResult.colonyDestroyed || colonyAttackResult.colonyInvaded || (colonyAttackResult.nuclearBombs.Count == 0 && colonyAttackResult.biologicalBombs.Count == 0 && colonyAttackResult.troopTransports == 0 && !colonyAttackResult.canMindAttack);
-			bool flag = false;
+			bool weaponExhausted = false;
 			// hasShield is taken from the simulated final shield, so invasion and mind-control
 			// rows reopen once bombing has brought the shield down.
 			hasShield = combatResult.attackColonyResult.finalShieldPoints > 0;
-			flag |= attackingWith == ColonyAttackType.NuclearBomb && colonyAttackResult.nuclearBombs.Count == 0;
-			flag |= attackingWith == ColonyAttackType.BiologicalBomb && colonyAttackResult.biologicalBombs.Count == 0;
-			flag |= attackingWith == ColonyAttackType.TroopTransport && colonyAttackResult.troopTransports == 0;
-			flag |= attackingWith == ColonyAttackType.MindAttack && !colonyAttackResult.canMindAttack;
+			weaponExhausted |= attackingWith == ColonyAttackType.NuclearBomb && colonyAttackResult.nuclearBombs.Count == 0;
+			weaponExhausted |= attackingWith == ColonyAttackType.BiologicalBomb && colonyAttackResult.biologicalBombs.Count == 0;
+			weaponExhausted |= attackingWith == ColonyAttackType.TroopTransport && colonyAttackResult.troopTransports == 0;
+			weaponExhausted |= attackingWith == ColonyAttackType.MindAttack && !colonyAttackResult.canMindAttack;
 			// An automatic run stops when its weapon has nothing left or the simulated combat has
 			// ended. Otherwise OnStepTick would keep appending steps that have no effect.
-			if (flag || combatResult.combatEnded)
+			if (weaponExhausted || combatResult.combatEnded)
 			{
 				OnBombardStopClick();
 			}
@@ -641,10 +641,10 @@ public class SWFCombatColony : SWFCombat
 		string title = Localization.Get().GetText("FE_WARNING_REPULSIVE_ACTION_TITLE");
 		string message = Localization.Format("FE_WARNING_REPULSIVE_ACTION_MESSAGE", DefenderCiv.Name);
 		string text = Localization.Get().GetText("FE_OK");
-		string text2 = Localization.Get().GetText("FE_BACK");
+		string backLabel = Localization.Get().GetText("FE_BACK");
 		List<ButtonData> list = new List<ButtonData>();
 		list.Add(new ButtonData(text, "Ok", OnSWFPopupButton, onActionOK));
-		list.Add(new ButtonData(text2, "Back", OnSWFPopupButton, onActionBack, escapeDefault: true));
+		list.Add(new ButtonData(backLabel, "Back", OnSWFPopupButton, onActionBack, escapeDefault: true));
 		UIManager.Get().ShowPopup(title, message, list.ToArray());
 	}
 
@@ -663,11 +663,11 @@ public class SWFCombatColony : SWFCombat
 		{
 			message = Localization.Format("FE_ATTACK_WARNING_DEFENSIVE_PACT", DefenderCiv.Name);
 		}
-		string text2 = Localization.Get().GetText("FE_OK");
-		string text3 = Localization.Get().GetText("FE_BACK");
+		string okLabel = Localization.Get().GetText("FE_OK");
+		string backLabel = Localization.Get().GetText("FE_BACK");
 		List<ButtonData> list = new List<ButtonData>();
-		list.Add(new ButtonData(text2, "Ok", OnSWFPopupButton, actionOk));
-		list.Add(new ButtonData(text3, "Back", OnSWFPopupButton, actionBack, escapeDefault: true));
+		list.Add(new ButtonData(okLabel, "Ok", OnSWFPopupButton, actionOk));
+		list.Add(new ButtonData(backLabel, "Back", OnSWFPopupButton, actionBack, escapeDefault: true));
 		UIManager.Get().ShowPopup(title, message, list.ToArray());
 	}
 
@@ -681,18 +681,18 @@ public class SWFCombatColony : SWFCombat
 			return;
 		}
 		string title = Localization.Get().GetText("FE_POPUP_TITLE_HOSTILE_ACTION");
-		string text2 = Localization.Format("FE_ATTACK_WARNING", DefenderCiv.Name);
+		string warningMessage = Localization.Format("FE_ATTACK_WARNING", DefenderCiv.Name);
 		if (relationship.HasTruce())
 		{
-			text2 = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_ON_TRUCE_MESSAGE");
+			warningMessage = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_ON_TRUCE_MESSAGE");
 		}
 		else if (relationship.HasNonAggressionPact())
 		{
 			title = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_NON_AGGRESSION_TITLE");
-			text2 = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_NON_AGGRESSION_MESSAGE");
+			warningMessage = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_NON_AGGRESSION_MESSAGE");
 		}
 		ButtonData button = new ButtonData(Localization.Get().GetText("FE_BACK"), "Back", OnSWFPopupButton, onActionBack, escapeDefault: true);
-		UIManager.Get().ShowPopup(title, text2, button);
+		UIManager.Get().ShowPopup(title, warningMessage, button);
 	}
 
 	private void ShowSWFPopup(Action onActionOK, Action onActionBack = null)
@@ -724,23 +724,23 @@ public class SWFCombatColony : SWFCombat
 		}
 		List<ButtonData> list = new List<ButtonData>();
 		string title = Localization.Get().GetText("FE_POPUP_TITLE_HOSTILE_ACTION");
-		string text2 = Localization.Format("FE_ATTACK_WARNING", DefenderCiv.Name);
+		string warningMessage = Localization.Format("FE_ATTACK_WARNING", DefenderCiv.Name);
 		// Under a truce or a non-aggression pact only a Back button is added, so the action cannot
 		// be confirmed.
 		if (relationship.HasTruce())
 		{
-			text2 = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_ON_TRUCE_MESSAGE");
+			warningMessage = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_ON_TRUCE_MESSAGE");
 		}
 		else if (relationship.HasNonAggressionPact())
 		{
 			title = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_NON_AGGRESSION_TITLE");
-			text2 = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_NON_AGGRESSION_MESSAGE");
+			warningMessage = Localization.Get().GetText("FE_POPUP_TITLE_ATTACK_NON_AGGRESSION_MESSAGE");
 		}
 		else
 		{
 			if (relationship.HasDefensivePact())
 			{
-				text2 = Localization.Format("FE_ATTACK_WARNING_DEFENSIVE_PACT", DefenderCiv.Name);
+				warningMessage = Localization.Format("FE_ATTACK_WARNING_DEFENSIVE_PACT", DefenderCiv.Name);
 			}
 			list.Add(new ButtonData(Localization.Get().GetText("FE_OK"), "Ok", OnSWFPopupButton, onActionOK));
 		}
@@ -749,7 +749,7 @@ public class SWFCombatColony : SWFCombat
 		// directly, even under a truce or pact.
 		if (relationship.GetInverseRelationship().AttackImpliesWarDeclaration(Settlement))
 		{
-			UIManager.Get().ShowPopup(title, text2, list.ToArray());
+			UIManager.Get().ShowPopup(title, warningMessage, list.ToArray());
 		}
 		else
 		{

@@ -71,15 +71,15 @@ namespace Backend.Tutorials
 				{
 					DontShowAgain(tutorial.key);
 				}
-				bool flag = !tutorialHistory.Contains(tutorialKey);
-				if (flag)
+				bool notInHistory = !tutorialHistory.Contains(tutorialKey);
+				if (notInHistory)
 				{
 					tutorialHistory.Add(tutorialKey);
 				}
 				// The per-screen history keeps duplicates, while tutorialHistory stores each key
 				// only once.
-				bool flag2 = historyPerStage.ContainsKey(tutorial.targetScreen);
-				if (flag2)
+				bool hasStageHistory = historyPerStage.ContainsKey(tutorial.targetScreen);
+				if (hasStageHistory)
 				{
 					historyPerStage[tutorial.targetScreen].Add(tutorialKey);
 				}
@@ -121,9 +121,9 @@ namespace Backend.Tutorials
 		/// </summary>
 		public bool ShouldShowAgain(string tutorialKey)
 		{
-			bool flag = Client.GetLocalPlayer().automaticPlay;
+			bool isAutomaticPlay = Client.GetLocalPlayer().automaticPlay;
 			bool result;
-			if (flag)
+			if (isAutomaticPlay)
 			{
 				result = false;
 			}
@@ -140,16 +140,16 @@ namespace Backend.Tutorials
 						return false;
 					}
 				}
-				bool flag2 = !showAgainDictionary.ContainsKey(tutorialKey);
-				result = (flag2 || showAgainDictionary[tutorialKey]);
+				bool isUnseenKey = !showAgainDictionary.ContainsKey(tutorialKey);
+				result = (isUnseenKey || showAgainDictionary[tutorialKey]);
 			}
 			return result;
 		}
 
 		public void DontShowAgain(string tutorialKey)
 		{
-			bool flag = !showAgainDictionary.ContainsKey(tutorialKey);
-			if (flag)
+			bool isUnseenKey = !showAgainDictionary.ContainsKey(tutorialKey);
+			if (isUnseenKey)
 			{
 				showAgainDictionary.Add(tutorialKey, false);
 			}
@@ -164,11 +164,11 @@ namespace Backend.Tutorials
 		/// </summary>
 		public void Dequeue(string tutorialKey)
 		{
-			int num = queuedTutorials.FindIndex((QueuedTutorial t) => t.tutorialKey == tutorialKey);
-			bool flag = num != -1;
-			if (flag)
+			int queuedIndex = queuedTutorials.FindIndex((QueuedTutorial t) => t.tutorialKey == tutorialKey);
+			bool isQueued = queuedIndex != -1;
+			if (isQueued)
 			{
-				queuedTutorials.RemoveAt(num);
+				queuedTutorials.RemoveAt(queuedIndex);
 			}
 		}
 
@@ -183,8 +183,8 @@ namespace Backend.Tutorials
 		public int TutorialsForStageCount(Tutorial.TargetScreen screen)
 		{
 			int result = 0;
-			bool flag = historyPerStage.ContainsKey(screen);
-			if (flag)
+			bool hasStageHistory = historyPerStage.ContainsKey(screen);
+			if (hasStageHistory)
 			{
 				result = historyPerStage[screen].Count;
 			}
@@ -196,10 +196,10 @@ namespace Backend.Tutorials
 		/// </summary>
 		public string GetTutorialForStageAtIndex(Tutorial.TargetScreen screen, int index)
 		{
-			int num = TutorialsForStageCount(screen);
-			bool flag = num > 0 && index < num;
+			int stageCount = TutorialsForStageCount(screen);
+			bool inRange = stageCount > 0 && index < stageCount;
 			string result;
-			if (flag)
+			if (inRange)
 			{
 				result = historyPerStage[screen][index];
 			}
@@ -215,9 +215,9 @@ namespace Backend.Tutorials
 		/// </summary>
 		public int GetTutorialIndex(Tutorial.TargetScreen screen, string key)
 		{
-			bool flag = historyPerStage.ContainsKey(screen);
+			bool hasStageHistory = historyPerStage.ContainsKey(screen);
 			int result;
-			if (flag)
+			if (hasStageHistory)
 			{
 				result = historyPerStage[screen].FindLastIndex((string t) => t == key);
 			}
