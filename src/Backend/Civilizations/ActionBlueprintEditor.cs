@@ -27,8 +27,8 @@ namespace Backend.Civilizations
 		public ActionBlueprintEditor(Civilization civ, ShipBlueprintData blueprintData, ActionBlueprintEditor.EditorAction editorAction)
 			: base(ActionType.BlueprintEditor, civ.ID)
 		{
-			bool flag = civ == null;
-			if (flag)
+			bool civIsNull = civ == null;
+			if (civIsNull)
 			{
 				throw new NullReferenceException("The civilization argument cannot be null");
 			}
@@ -42,9 +42,9 @@ namespace Backend.Civilizations
 		/// </summary>
 		public override Telemetry.TelemetryEvent GetTelemetryClientEvent(Universe universe)
 		{
-			bool flag = universe.GetLocalPlayerID() <= 0 || targetID != universe.GetLocalCivID();
+			bool skipReport = universe.GetLocalPlayerID() <= 0 || targetID != universe.GetLocalCivID();
 			Telemetry.TelemetryEvent result;
-			if (flag)
+			if (skipReport)
 			{
 				result = null;
 			}
@@ -58,8 +58,8 @@ namespace Backend.Civilizations
 					eventname = "EditShipBlueprint";
 				}
 				telemetryEvent = Telemetry.CreateTelemetryEvent(eventname);
-				bool flag2 = telemetryEvent == null;
-				if (flag2)
+				bool eventMissing = telemetryEvent == null;
+				if (eventMissing)
 				{
 					result = null;
 				}
@@ -137,8 +137,8 @@ namespace Backend.Civilizations
 			}
 			for (int i = 0; i < blueprint.specials.Count; i++)
 			{
-				bool flag = dictionary.ContainsKey(blueprint.specials[i].key);
-				if (flag)
+				bool specialCounted = dictionary.ContainsKey(blueprint.specials[i].key);
+				if (specialCounted)
 				{
 					int specials = dictionary[blueprint.specials[i].key];
 					dictionary[blueprint.specials[i].key] = specials + 1;
@@ -150,8 +150,8 @@ namespace Backend.Civilizations
 			}
 			for (int j = 0; j < blueprint.weapons.Count; j++)
 			{
-				bool flag2 = dictionary.ContainsKey(blueprint.weapons[j].module.key);
-				if (flag2)
+				bool weaponCounted = dictionary.ContainsKey(blueprint.weapons[j].module.key);
+				if (weaponCounted)
 				{
 					dictionary[blueprint.weapons[j].module.key] += blueprint.weapons[j].count;
 				}
@@ -172,11 +172,11 @@ namespace Backend.Civilizations
 			Dictionary<string, int> dictionary = new Dictionary<string, int>();
 			for (int i = 0; i < blueprint.modules.Count; i++)
 			{
-				bool flag = dictionary.ContainsKey(blueprint.modules[i].key);
-				if (flag)
+				bool moduleCounted = dictionary.ContainsKey(blueprint.modules[i].key);
+				if (moduleCounted)
 				{
-					int num = dictionary[blueprint.modules[i].key];
-					dictionary[blueprint.modules[i].key] = num + 1;
+					int moduleCount = dictionary[blueprint.modules[i].key];
+					dictionary[blueprint.modules[i].key] = moduleCount + 1;
 				}
 				else
 				{
@@ -185,8 +185,8 @@ namespace Backend.Civilizations
 			}
 			for (int j = 0; j < blueprint.weapons.Count; j++)
 			{
-				bool flag2 = dictionary.ContainsKey(blueprint.weapons[j].module.key);
-				if (flag2)
+				bool weaponCounted = dictionary.ContainsKey(blueprint.weapons[j].module.key);
+				if (weaponCounted)
 				{
 					dictionary[blueprint.weapons[j].module.key] += blueprint.weapons[j].count;
 				}

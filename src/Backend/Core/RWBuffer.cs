@@ -28,18 +28,18 @@ namespace Backend.Core
 		{
 			if (this.writepos + size > this.data.Length)
 			{
-				int num = this.writepos + size;
+				int requiredSize = this.writepos + size;
 				// Grows by half, or to exactly what is needed if more: 16 bytes holding 10, plus
 				// 20 more, becomes 30.
-				int num2 = Math.Max(this.data.Length + this.data.Length / 2, num);
+				int newSize = Math.Max(this.data.Length + this.data.Length / 2, requiredSize);
 				Console.WriteLine(string.Concat(new object[]
 				{
 					"resizing ",
 					this.data.Length,
 					" to ",
-					num2
+					newSize
 				}));
-				Array.Resize(ref this.data, num2);
+				Array.Resize(ref this.data, newSize);
 			}
 			Array.Copy(src, 0, this.data, this.writepos, size);
 			this.writepos += size;
@@ -48,13 +48,13 @@ namespace Backend.Core
 		public int Read(byte[] dest, int size)
 		{
 			// Reads at most what is buffered and returns how many bytes were copied, 0 when empty.
-			int num = Math.Min(size, this.writepos - this.readpos);
-			if (num > 0)
+			int bytesRead = Math.Min(size, this.writepos - this.readpos);
+			if (bytesRead > 0)
 			{
-				Array.Copy(this.data, this.readpos, dest, 0, num);
-				this.readpos += num;
+				Array.Copy(this.data, this.readpos, dest, 0, bytesRead);
+				this.readpos += bytesRead;
 			}
-			return num;
+			return bytesRead;
 		}
 
 		public byte ReadByte()
@@ -70,8 +70,8 @@ namespace Backend.Core
 
 		public void RemoveReadData()
 		{
-			int num = this.writepos - this.readpos;
-			Array.Copy(this.data, this.readpos, this.data, 0, num);
+			int unreadCount = this.writepos - this.readpos;
+			Array.Copy(this.data, this.readpos, this.data, 0, unreadCount);
 			this.writepos -= this.readpos;
 			this.readpos = 0;
 		}
