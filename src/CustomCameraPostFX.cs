@@ -91,10 +91,10 @@ public class CustomCameraPostFX : MonoBehaviour
   {
     int width = Screen.width;
     int height = Screen.height;
-    float num = (float) width / height;
+    float aspectRatio = (float) width / height;
     // Threshold is 16:9. 2560x1080 gives 2.37 and counts as ultra-wide. 1920x1080 gives exactly
     // this value and does not.
-    if ((double) num > 1.7777777910232544)
+    if ((double) aspectRatio > 1.7777777910232544)
       this.ultraWideMode = true;
     else
       this.ultraWideMode = false;
@@ -184,27 +184,27 @@ public class CustomCameraPostFX : MonoBehaviour
       Graphics.Blit(source, this.accumTexture);
     }
     Color color;
-    float num1;
-    float num2;
+    float toneBlend;
+    float desaturation;
     // Tone and desaturation apply only while isOnTurn is set and the UI state is not
     // UIStateCombat. Otherwise the target is black with blend 1 and no desaturation.
     if (this.isOnTurn && (UIManager.Get().GetCurrentState().GetType() != typeof (UIStateCombat)))
     {
-      num1 = this.blendTone;
+      toneBlend = this.blendTone;
       color = this.toneColor;
-      num2 = this.desaturate;
+      desaturation = this.desaturate;
     }
     else
     {
-      num1 = 1f;
+      toneBlend = 1f;
       color = Color.black;
-      num2 = 0.0f;
+      desaturation = 0.0f;
     }
-    this.effect.SetFloat("_Desat", num2);
+    this.effect.SetFloat("_Desat", desaturation);
     // Eases toward the target tone by fadeSpeed * deltaTime per frame instead of switching at
     // once.
     this.effect.SetColor("_ToneMap", Color.Lerp(this.effect.GetColor("_ToneMap"), color, this.fadeSpeed * Time.deltaTime));
-    this.effect.SetFloat("_TBlend", num1);
+    this.effect.SetFloat("_TBlend", toneBlend);
     this.effect.SetTexture("_MainTex", this.accumTexture);
     this.effect.SetTexture("_BlurTex", temporary1);
     this.effect.SetFloat("_Accum", this.blurMotionStep);
@@ -255,8 +255,8 @@ public class CustomCameraPostFX : MonoBehaviour
   public void FourTapCone(RenderTexture source, RenderTexture dest, int iteration)
   {
     // The tap offset grows by blurSpread per pass. With the defaults it is 0.5, 1.1 and 1.7.
-    float num = 0.5f + iteration * this.blurSpread;
-    Graphics.BlitMultiTap(source, dest, this.materialBlur, new Vector2(-num, -num), new Vector2(-num, num), new Vector2(num, num), new Vector2(num, -num));
+    float tapOffset = 0.5f + iteration * this.blurSpread;
+    Graphics.BlitMultiTap(source, dest, this.materialBlur, new Vector2(-tapOffset, -tapOffset), new Vector2(-tapOffset, tapOffset), new Vector2(tapOffset, tapOffset), new Vector2(tapOffset, -tapOffset));
   }
 
   protected Material materialBlur
@@ -287,8 +287,8 @@ public class CustomCameraPostFX : MonoBehaviour
 
   private void DownSample4x(RenderTexture source, RenderTexture dest)
   {
-    float num = 1f;
-    Graphics.BlitMultiTap(source, dest, this.materialBlur, new Vector2(-num, -num), new Vector2(-num, num), new Vector2(num, num), new Vector2(num, -num));
+    float tapOffset = 1f;
+    Graphics.BlitMultiTap(source, dest, this.materialBlur, new Vector2(-tapOffset, -tapOffset), new Vector2(-tapOffset, tapOffset), new Vector2(tapOffset, tapOffset), new Vector2(tapOffset, -tapOffset));
   }
 
   private void UpdateFadeIn(float length)

@@ -104,16 +104,16 @@ public class SWFSaveLoad : SWFMovie
 		// in this order, and so is the warning index.
 		saves = saves.OrderByDescending((Savegame s) => DateTime.FromFileTime(s.lastTimePlayed)).ToList();
 		CultureInfo culture = Localization.Get().GetCurrentLanguage().CultureInfo;
-		int num = 0;
+		int rowNumber = 0;
 		foreach (Savegame save in saves)
 		{
 			// Counted before the try block so a row that throws or is skipped still uses up its
 			// index.
-			num++;
+			rowNumber++;
 			bool structOpen = false;
 			try
 			{
-				int num2 = save.config.GetMajorCivilizationsCount(false);
+				int majorCivCount = save.config.GetMajorCivilizationsCount(false);
 				string value = DateTime.FromFileTime(save.lastTimePlayed).ToString(culture);
 				// playTime is taken as whole seconds, e.g. 3725 shows as 01:02:05.
 				TimeSpan timeSpan = new TimeSpan(0, 0, 0, save.lastTurnStats.playTime);
@@ -165,14 +165,14 @@ public class SWFSaveLoad : SWFMovie
 					localRaceKey = save.config.GetCustomRace(localRaceKey).stereotypeKey;
 				}
 				RaceType raceByKey = Client.GetUniverse().GetRaceByKey(localRaceKey);
-				RaceType[] array2;
-				SerializedData<RaceType>.ToArray(out array2);
+				RaceType[] allRaceTypes;
+				SerializedData<RaceType>.ToArray(out allRaceTypes);
 				// The field order here must match what the movie's FillSaveGames reads. Reordering
 				// or removing any Append shifts every field after it.
 				FlashString.PushStruct();
 				structOpen = true;
 				FlashString.Append(dictFilename[save]);
-				FlashString.Append(num2.ToString());
+				FlashString.Append(majorCivCount.ToString());
 				FlashString.Append(Localization.Get().GetText(galaxySize));
 				FlashString.Append(Localization.Get().GetText(galaxyAge));
 				FlashString.Append(save.config.spawnEarlyGamePlanets ? "FE_ON" : "FE_OFF");
@@ -208,7 +208,7 @@ public class SWFSaveLoad : SWFMovie
 				{
 					FlashString.PopStruct();
 				}
-				Client.LogWarning("Cannot open savefile index: " + num);
+				Client.LogWarning("Cannot open savefile index: " + rowNumber);
 			}
 		}
 		CallSWFMethod("FillSaveGames", FlashString.ToString());

@@ -91,9 +91,9 @@ public class SystemTraffic : MonoBehaviour
                 foreach (KeyValuePair<Backend.Civilizations.Civilization, Dictionary<Planet, GameObject>> item in traffic)
                 {
                     Dictionary<Planet, GameObject> value2 = item.Value;
-                    foreach (KeyValuePair<Planet, GameObject> item2 in value2)
+                    foreach (KeyValuePair<Planet, GameObject> planetLine in value2)
                     {
-                        GameObject value3 = item2.Value;
+                        GameObject value3 = planetLine.Value;
                         if (value3 != null)
                         {
                             LineRenderer component = value3.GetComponent<LineRenderer>();
@@ -187,29 +187,29 @@ public class SystemTraffic : MonoBehaviour
         LineRenderer lineRenderer = gameObject.AddComponent<LineRenderer>();
         lineRenderer.material = material;
         List<Vector3> list = new List<Vector3>();
-        Vector3 vector = Utils.Vec3ToInvVector3(p.position) * Universe.scale;
-        Vector3 vector2 = Utils.Vec3ToInvVector3(c.ColonizedPlanet.position) * Universe.scale;
-        float value = Vector3.Distance(vector2, vector);
-        float num = width * radio;
+        Vector3 planetPos = Utils.Vec3ToInvVector3(p.position) * Universe.scale;
+        Vector3 capitalPos = Utils.Vec3ToInvVector3(c.ColonizedPlanet.position) * Universe.scale;
+        float value = Vector3.Distance(capitalPos, planetPos);
+        float lineWidth = width * radio;
         // These values are written to the shared material, so the last created line sets them for
         // all lines using it.
         material.SetFloat("_Dist", value);
-        material.SetFloat("_Radio", num);
-        Vector3 vector3 = (vector2 - vector).normalized * curveMultiply;
+        material.SetFloat("_Radio", lineWidth);
+        Vector3 routeDirection = (capitalPos - planetPos).normalized * curveMultiply;
         // A horizontal perpendicular to the route; it bows the curve sideways on the map plane.
-        Vector3 vector4 = new Vector3(0f - vector3.z, 0f, vector3.x);
-        if (vector2.x > vector.x || Physics.Raycast(vector, (vector2 - vector).normalized))
+        Vector3 bowOffset = new Vector3(0f - routeDirection.z, 0f, routeDirection.x);
+        if (capitalPos.x > planetPos.x || Physics.Raycast(planetPos, (capitalPos - planetPos).normalized))
         {
             // Flip and double the bow when the capital lies to +x, or when something is hit along
             // the route direction, so the curve clears it.
-            vector4 = -vector4 * 2f;
+            bowOffset = -bowOffset * 2f;
         }
-        Vector3 vec = (vector2 + vector) * 0.5f + vector4;
+        Vector3 vec = (capitalPos + planetPos) * 0.5f + bowOffset;
         // Cubic Bezier through the two planets, with controls around the bowed midpoint, sampled
         // into 20 segments.
-        Bezier.BuildCubic(list, vector, vector2, vec - vector3, vec + vector3, 20);
+        Bezier.BuildCubic(list, planetPos, capitalPos, vec - routeDirection, vec + routeDirection, 20);
         lineRenderer.SetVertexCount(list.Count);
-        lineRenderer.SetWidth(num, num);
+        lineRenderer.SetWidth(lineWidth, lineWidth);
         for (int i = 0; i < list.Count; i++)
         {
             lineRenderer.SetPosition(i, list[i]);

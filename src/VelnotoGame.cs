@@ -253,16 +253,16 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 	public void RefreshSettings()
 	{
 		SettingsGroup settings = UserSettings.GetSettings(UserSettings.Type.Sound);
-		string[] array = new string[]
+		string[] volumeChannels = new string[]
 		{
 			"Master",
 			"SFX",
 			"VO",
 			"Music"
 		};
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < volumeChannels.Length; i++)
 		{
-			string text = array[i];
+			string text = volumeChannels[i];
 			// Settings hold volumes as 0 to 100, so 80 becomes 0.8. A missing key gives -1, which
 			// becomes -0.01.
 			AudioManager.Ref.SetVolume(text, settings.GetInt(text, -1) / 100f);
@@ -325,13 +325,13 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 			if (this.ExceptionMessage == null)
 			{
 				this.ExceptionMessage = message;
-				string[] array = trace.Split(new char[]
+				string[] traceLines = trace.Split(new char[]
 				{
 					'\n'
 				});
-				if (array.Length > 0)
+				if (traceLines.Length > 0)
 				{
-					this.ExceptionMessage = this.ExceptionMessage + "\n" + array[0];
+					this.ExceptionMessage = this.ExceptionMessage + "\n" + traceLines[0];
 				}
 			}
 		}
@@ -1365,16 +1365,16 @@ public class VelnotoGame : MonoBehaviour, BaseGame, IMessageReceiver
 	{
 		// The 250 by 100 box is centered on screen, the label is shadowed 1 px offset, and a Close
 		// button of half height sits just below.
-		float num = 250f;
-		float num2 = 100f;
+		float boxWidth = 250f;
+		float boxHeight = 100f;
 		GUI.color = new Color(0f, 0f, 0f, 0.5f);
-		GUI.DrawTexture(new Rect((Screen.width - num) / 2f, (Screen.height - num2) / 2f, num, num2), VelnotoGame.GetBlankTexture());
+		GUI.DrawTexture(new Rect((Screen.width - boxWidth) / 2f, (Screen.height - boxHeight) / 2f, boxWidth, boxHeight), VelnotoGame.GetBlankTexture());
 
 		GUI.color = Color.black;
-		GUI.Label(new Rect((Screen.width - num) / 2f + 1f, (Screen.height - num2) / 2f + 1f, num, num2), text, this.loadingStyle);
+		GUI.Label(new Rect((Screen.width - boxWidth) / 2f + 1f, (Screen.height - boxHeight) / 2f + 1f, boxWidth, boxHeight), text, this.loadingStyle);
 		GUI.color = Color.white;
-		GUI.Label(new Rect((Screen.width - num) / 2f, (Screen.height - num2) / 2f, num, num2), text, this.loadingStyle);
-		if (GUI.Button(new Rect((Screen.width - num) / 2f, (Screen.height - num2) / 2f + num2, num, num2 * 0.5f), "Close"))
+		GUI.Label(new Rect((Screen.width - boxWidth) / 2f, (Screen.height - boxHeight) / 2f, boxWidth, boxHeight), text, this.loadingStyle);
+		if (GUI.Button(new Rect((Screen.width - boxWidth) / 2f, (Screen.height - boxHeight) / 2f + boxHeight, boxWidth, boxHeight * 0.5f), "Close"))
 		{
 			this.GoToMainMenu();
 		}

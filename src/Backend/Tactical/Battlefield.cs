@@ -344,8 +344,8 @@ namespace Backend.Tactical
 
             var sorted = tf.forces[0];
 
-            int num = tf.side == TaskForce.BattlefieldSide.Attacker ? -1 : 1;
-            this.x = sorted.deployOffset.x * num;
+            int sideSign = tf.side == TaskForce.BattlefieldSide.Attacker ? -1 : 1;
+            this.x = sorted.deployOffset.x * sideSign;
         }
 
         List<TacticalSquadron> CreateSquadronWithShips(TacticalFaction tf, Dictionary<int, List<TacticalShip>> shipsByHullClass)
@@ -996,12 +996,12 @@ namespace Backend.Tactical
 
         public T GetObject<T>(int id) where T : TacticalObjectBase
         {
-            TacticalObjectBase obj;
-            if (!objects.TryGetValue(id, out obj))
+            TacticalObjectBase foundObject;
+            if (!objects.TryGetValue(id, out foundObject))
             {
                 return null;
             }
-            return obj as T;
+            return foundObject as T;
         }
 
         private void ProcessUserOrder(ActionTacticalUserOrder action, TaskForce tf)
