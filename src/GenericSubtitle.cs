@@ -82,20 +82,20 @@ public class GenericSubtitle : SerializedData<GenericSubtitle>
 					{
 					case "line":
 					{
-						string text3 = ((Scalar)entry2.Value).Text;
-						key = text3;
+						string lineKey = ((Scalar)entry2.Value).Text;
+						key = lineKey;
 						break;
 					}
 					case "start":
 					{
-						string text2 = ((Scalar)entry2.Value).Text;
-						start = Utils.ParseFloat(text2);
+						string startText = ((Scalar)entry2.Value).Text;
+						start = Utils.ParseFloat(startText);
 						break;
 					}
 					case "end":
 					{
-						string text4 = ((Scalar)entry2.Value).Text;
-						end = Utils.ParseFloat(text4);
+						string endText = ((Scalar)entry2.Value).Text;
+						end = Utils.ParseFloat(endText);
 						break;
 					}
 					}

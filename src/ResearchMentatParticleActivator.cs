@@ -22,17 +22,17 @@ public class ResearchMentatParticleActivator : MonoBehaviour
 
     void OnBecameVisible()
     {
-        foreach (GameObject obj in objToHide)
+        foreach (GameObject toggledObject in objToHide)
         {
             // The editor scene camera also counts as seeing the renderer.
-            obj.SetActive(true);
+            toggledObject.SetActive(true);
         }
     }
     void OnBecameInvisible()
     {
-        foreach (GameObject obj in objToHide)
+        foreach (GameObject toggledObject in objToHide)
         {
-            obj.SetActive(false);
+            toggledObject.SetActive(false);
         }
     }
 

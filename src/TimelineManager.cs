@@ -1086,13 +1086,13 @@ public class TimelineManager
 	/// </summary>
 	static int CompareHallOfFameScore(string Score1, string Score2)
 	{
-		string[] list1 = Score1.Split('|');
-		string[] list2 = Score2.Split('|');
-		if (list1.Length != 4 || list2.Length != 4)
+		string[] fields1 = Score1.Split('|');
+		string[] fields2 = Score2.Split('|');
+		if (fields1.Length != 4 || fields2.Length != 4)
 			return 0;
 
-		int val1 = Utils.ParseInt(list1[3], 0);
-		int val2 = Utils.ParseInt(list2[3], 0);
+		int val1 = Utils.ParseInt(fields1[3], 0);
+		int val2 = Utils.ParseInt(fields2[3], 0);
 
 		if (val1 < val2)
 			return -1;

@@ -20,8 +20,8 @@ namespace Backend.Civilizations
 		/// </summary>
 		public ActionScrapShip(Civilization civ, int fleetID, int bpID, int quantity) : base(ActionType.ScrapShip, civ.ID)
 		{
-			bool flag = civ == null;
-			if (flag)
+			bool civIsNull = civ == null;
+			if (civIsNull)
 			{
 				throw new NullReferenceException("The civilization argument cannot be null");
 			}
@@ -36,17 +36,17 @@ namespace Backend.Civilizations
 		/// </summary>
 		public override Telemetry.TelemetryEvent GetTelemetryClientEvent(Universe universe)
 		{
-			bool flag = universe.GetLocalPlayerID() <= 0 || targetID != universe.GetLocalCivID();
+			bool skipReport = universe.GetLocalPlayerID() <= 0 || targetID != universe.GetLocalCivID();
 			Telemetry.TelemetryEvent result;
-			if (flag)
+			if (skipReport)
 			{
 				result = null;
 			}
 			else
 			{
 				Telemetry.TelemetryEvent telemetryEvent = Telemetry.CreateTelemetryEvent("ScrapShips");
-				bool flag2 = telemetryEvent == null;
-				if (flag2)
+				bool eventMissing = telemetryEvent == null;
+				if (eventMissing)
 				{
 					result = null;
 				}

@@ -202,14 +202,14 @@ namespace Backend.Tactical
 					int index3 = 2 - index2 - 1;
 					TacticalCombatResult.Result result3 = this.results[index2];
 					TacticalCombatResult.Result result4 = this.results[index3];
-					string text2 = damageResult.weaponSlot.module.key + ((!damageResult.weaponSlot.isPointDefense) ? string.Empty : "_PD");
+					string weaponKey = damageResult.weaponSlot.module.key + ((!damageResult.weaponSlot.isPointDefense) ? string.Empty : "_PD");
 					if (damageResult.attacker is TacticalFighter)
 					{
-						text2 = (damageResult.attacker as TacticalFighter).weapon.Module.key + (((damageResult.attacker as TacticalFighter).weapon.weaponSlot.isPointDefense) ? "_PD" : string.Empty);
+						weaponKey = (damageResult.attacker as TacticalFighter).weapon.Module.key + (((damageResult.attacker as TacticalFighter).weapon.weaponSlot.isPointDefense) ? "_PD" : string.Empty);
 					}
 					// The indexer throws if no projectile created this key in the first pass, so
 					// that pass must run first and use the same key rule.
-					TacticalCombatResult.Result.WeaponResult weaponResult2 = result3.damageDealtByWeapon[text2];
+					TacticalCombatResult.Result.WeaponResult weaponResult2 = result3.damageDealtByWeapon[weaponKey];
 					weaponResult2.damageDealt += damageResult.incomingDamage;
 					// The counter is decremented when the shot hit, subtracting nothing on a
 					// miss.
@@ -499,13 +499,13 @@ namespace Backend.Tactical
 
 			private float CalculateAccuracy(List<TacticalCombatResult.Result.WeaponResult> weaponResults)
 			{
-				float num = (from w in weaponResults
+				float totalShots = (from w in weaponResults
 				select w.total).Sum();
-				float num2 = (from w in weaponResults
+				float totalMisses = (from w in weaponResults
 				select w.misses).Sum();
 				// Hits divided by shots; for example, 10 shots with 3 misses gives 0.7. No shots
 				// gives NaN.
-				return ((num - num2) / num);
+				return ((totalShots - totalMisses) / totalShots);
 			}
 
 			public int ownerID;
