@@ -280,17 +280,17 @@ public class GalaxyTargeteable : MonoBehaviour
         {
             // Example: base 0.1, radius 1, multiplier 0.2, zoom 2, factor 0.5 gives 0.1 + 0.2 * 2
             // = 0.5, then capped at markerScaleMax.
-            float num = visualSetup.markerBaseSize + planetRadius * visualSetup.markerPlanetMultiplier * (1f + cameraController.zoom * visualSetup.markerZoomFactor);
+            float markerScale = visualSetup.markerBaseSize + planetRadius * visualSetup.markerPlanetMultiplier * (1f + cameraController.zoom * visualSetup.markerZoomFactor);
             // In galaxy view stars always use the maximum size; all other cases are clamped to it.
-            num = ((!cameraController.IsZoomShowingGalaxy() || !(Body is Star)) ? Mathf.Min(visualSetup.markerScaleMax, num) : visualSetup.markerScaleMax);
+            markerScale = ((!cameraController.IsZoomShowingGalaxy() || !(Body is Star)) ? Mathf.Min(visualSetup.markerScaleMax, markerScale) : visualSetup.markerScaleMax);
             // Dividing by the parent's local scale keeps the marker's world size independent of
             // the object's scale.
-            Vector3 vector = Utils.DivideVector3(Vector3.one * num, base.transform.localScale);
+            Vector3 markerLocalScale = Utils.DivideVector3(Vector3.one * markerScale, base.transform.localScale);
             // The scale is written only on change, to avoid redundant transform updates.
-            if (vector != lastScaleSet)
+            if (markerLocalScale != lastScaleSet)
             {
-                lastScaleSet = vector;
-                selectionIcon.transform.localScale = vector;
+                lastScaleSet = markerLocalScale;
+                selectionIcon.transform.localScale = markerLocalScale;
             }
             if (!selectionIcon.activeSelf)
             {

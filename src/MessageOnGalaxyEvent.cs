@@ -81,13 +81,13 @@ public class MessageOnGalaxyEvent : MessageQueueable
     public Vector2 GetPos(int objectID)
     {
         StageGalaxyView stage = GameStage.Ref.GetStage<StageGalaxyView>();
-        NavigationNode obj = Client.GetUniverse().GetObject<NavigationNode>(objectID);
+        NavigationNode navigationNode = Client.GetUniverse().GetObject<NavigationNode>(objectID);
         Vector3 worldPos = Vector3.zero;
         // Lookup order: the star at galaxy zoom, then the node for contextA (not objectID), then
         // the fleet icon. If none is found the position stays at the world origin.
-        if (stage.galaxyCameraController.IsZoomShowingGalaxy() && obj != null && stage.stars.ContainsKey(obj.Root.ID))
+        if (stage.galaxyCameraController.IsZoomShowingGalaxy() && navigationNode != null && stage.stars.ContainsKey(navigationNode.Root.ID))
         {
-            worldPos = stage.stars[obj.Root.ID].transform.position;
+            worldPos = stage.stars[navigationNode.Root.ID].transform.position;
         }
         else if (stage.nodes.ContainsKey(this.contextA))
         {

@@ -61,8 +61,8 @@ public class PrefabInstantiator : MonoBehaviour
         {
             // Placed at the world origin before parenting, so its local position depends on this
             // transform.
-            GameObject obj = (GameObject)GameObject.Instantiate(prefab.Get(), Vector3.zero, Quaternion.identity);
-            obj.transform.parent = transform;
+            GameObject instance = (GameObject)GameObject.Instantiate(prefab.Get(), Vector3.zero, Quaternion.identity);
+            instance.transform.parent = transform;
         }
         // Only the component is destroyed; the spawned child stays.
         Destroy(this);

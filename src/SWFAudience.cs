@@ -1789,16 +1789,16 @@ public class SWFAudience : SWFMovie
 
 	public override void OnShowTooltip(string tooltip, params object[] additionalData)
 	{
-		ObjectBase obj = null;
+		ObjectBase tooltipObject = null;
 		if (tooltip == "ID_DIPLOMATIC_DISPOSITION" || tooltip == "ID_AUDIENCE_DEAL")
 		{
-			obj = GetRelationship();
+			tooltipObject = GetRelationship();
 		}
 		else if (tooltip == "ID_AUDIENCE_DEAL_TRADE_TABLE")
 		{
-			obj = currentDeal;
+			tooltipObject = currentDeal;
 		}
-		UIManager.Get().ShowTooltip(TooltipGenerator.Get().GetTooltip(tooltip, obj, additionalData), this);
+		UIManager.Get().ShowTooltip(TooltipGenerator.Get().GetTooltip(tooltip, tooltipObject, additionalData), this);
 	}
 
 	public void BlurAudience(string value)

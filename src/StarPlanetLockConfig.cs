@@ -50,12 +50,12 @@ public class StarPlanetLockConfig : MonoBehaviour
 				{
 					// Next() can return a negative value in C#, which would make this modulo index
 					// negative.
-					var obj = randomPrefabs[i].objs[rand.Next()%randomPrefabs[i].objs.Length];
-					if(obj == null)
+					var chosenPrefab = randomPrefabs[i].objs[rand.Next()%randomPrefabs[i].objs.Length];
+					if(chosenPrefab == null)
 						continue;
 					// Spawned at the parent's position, then reparented under the base object so
 					// they move with it.
-					var newObj = (GameObject)Instantiate(obj, pi.baseObject.transform.parent.position, Quaternion.identity);
+					var newObj = (GameObject)Instantiate(chosenPrefab, pi.baseObject.transform.parent.position, Quaternion.identity);
 					newObj.transform.parent = pi.baseObject.transform;
 					createdObjects.Add(newObj);
 				}

@@ -734,11 +734,11 @@ public class UIManager : SFCamera, IMessageDispatcher, IMessageReceiver
             }
         }
 
-        GameObject obj = Object.Instantiate(AssetManager.Get().Resource<GameObject>(screenPrefabPath));
-        T swf = obj.GetComponent<T>();
-        obj.transform.SetParent(VelnotoGame.Get().UICanvas.transform);
-        obj.transform.localPosition = Vector3.zero;
-        obj.transform.localScale = new Vector3(1f, 1f, 1f);
+        GameObject screenObject = Object.Instantiate(AssetManager.Get().Resource<GameObject>(screenPrefabPath));
+        T swf = screenObject.GetComponent<T>();
+        screenObject.transform.SetParent(VelnotoGame.Get().UICanvas.transform);
+        screenObject.transform.localPosition = Vector3.zero;
+        screenObject.transform.localScale = new Vector3(1f, 1f, 1f);
         UIScreens.Add(swf);
 
         return swf;

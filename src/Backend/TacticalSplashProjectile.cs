@@ -53,13 +53,13 @@ namespace Backend
 				else
 					newImpacts = battlefield.grid.GetEnemyShipsOnRadio(owner, distance);
 
-				foreach (var obj in newImpacts)
+				foreach (var hitObject in newImpacts)
 				{
 					// Each object is hit once, when the ring first reaches it.
-					if (!impactedObjects.Contains(obj))
+					if (!impactedObjects.Contains(hitObject))
 					{
-						impactedObjects.Add(obj);
-                        var projectile = TacticalHelpers.InstantiateTacticalProjectile(owner, CreateImpact(obj), obj);
+						impactedObjects.Add(hitObject);
+                        var projectile = TacticalHelpers.InstantiateTacticalProjectile(owner, CreateImpact(hitObject), hitObject);
                         projectile.isSplashCluster = true;
 					}
 				}

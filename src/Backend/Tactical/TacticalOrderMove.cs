@@ -68,26 +68,26 @@ namespace Backend.Tactical
 			{
 				squadron.taskforce.admiral.RemoveFromCoordinatedList(squadron);
 			}
-			float num = 0;
+			float maxRadius = 0;
 			if (squadron.battlefield.battleSize == Battlefield.BattleSize.Small)
 			{
-				num = Battlefield.TACTICAL_GRID_RADIO_SMALL;
+				maxRadius = Battlefield.TACTICAL_GRID_RADIO_SMALL;
 			}
 			else if (squadron.battlefield.battleSize == Battlefield.BattleSize.Medium)
 			{
-				num = Battlefield.TACTICAL_GRID_RADIO_MEDIUM;
+				maxRadius = Battlefield.TACTICAL_GRID_RADIO_MEDIUM;
 			}
 			else
 			{
-				num = Battlefield.TACTICAL_GRID_RADIO_BIG;
+				maxRadius = Battlefield.TACTICAL_GRID_RADIO_BIG;
 			}
 			// Destinations are clamped to the grid radius plus a 12.5 margin; e.g. a small-grid
 			// radius of 100 allows points up to 112.5 from the origin, and farther ones are pulled
 			// back along the same direction.
-			num += 12.5f;
-			if (destiny.Length() > num)
+			maxRadius += 12.5f;
+			if (destiny.Length() > maxRadius)
 			{
-				destiny = destiny.Normal() * num;
+				destiny = destiny.Normal() * maxRadius;
 			}
 		}
 
