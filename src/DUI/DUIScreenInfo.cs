@@ -18,12 +18,8 @@ namespace DUI
         public static Vector2 bottomRight = new Vector2(screenSize.x, screenSize.y);
 
         public static Vector2 center = new Vector2(screenSize.x * 0.5f, screenSize.y * 0.5f);
-        /// <summary>
-        /// leftMid holds the right edge's x and rightMid holds x = 0; callers get these values as
-        /// written.
-        /// </summary>
-        public static Vector2 leftMid = new Vector2(screenSize.x, screenSize.y * 0.5f);
-        public static Vector2 rightMid = new Vector2(0, screenSize.y * 0.5f);
+        public static Vector2 leftMid = new Vector2(0, screenSize.y * 0.5f);
+        public static Vector2 rightMid = new Vector2(screenSize.x, screenSize.y * 0.5f);
 
         /// <summary>
         /// Takes the actual screenSize Vecor and converts it to the 1024x748 (WWS ISO size) Vector
