@@ -49,9 +49,10 @@ public class UIStatePopup : UIState
     /// </summary>
     public void Fill(string title, string message, string headerPath, string audioKey, params ButtonData[] buttons)
     {
-        // Hyperlinks are inserted before localisation, so the localised text keeps them.
-        message = HyperLinkHelper.ToHyperLink(message, -1);
-		message = StringEnrichment.Get().GetLoc(message);
+        // Hyperlinks are inserted into the localised text before it is parsed, as the parse would
+        // take the link markers for icon keys.
+        message = HyperLinkHelper.ToHyperLink(Localization.Get().GetText(message), -1);
+		message = StringEnrichment.Get().Parse(message);
         swfPopup.Fill(title, message, headerPath, audioKey, buttons);
     }
 
