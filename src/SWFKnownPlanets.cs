@@ -96,22 +96,19 @@ public class SWFKnownPlanets : SWFMovie
 				string	resourceText1 = string.Empty; //For Resource Description
 				string	resourceText2 = string.Empty;
 
-				// Each pass overwrites the previous values, so only the last resource reaches the
-				// struct below; a planet with several resources shows one.
 				for(int j = 0; j < planet.PlanetaryResources.Count; j++)
 				{
 					resourceIcon = planet.PlanetaryResources.ElementAt(j).Key.icon;
 					resourceCount = planet.PlanetaryResources.ElementAt(j).Value;
 					resourceText1 = planet.PlanetaryResources.ElementAt(j).Key.description;
 					resourceText2 = planet.PlanetaryResources.ElementAt(j).Key.name;
+					FlashString.PushStruct();
+					FlashString.Append(resourceIcon);
+					FlashString.Append(resourceCount);
+					FlashString.Append(resourceText1);
+					FlashString.Append(resourceText2);
+					FlashString.PopStruct();
 				}
-
-				FlashString.PushStruct();
-				FlashString.Append(resourceIcon);
-				FlashString.Append(resourceCount);
-				FlashString.Append(resourceText1);
-				FlashString.Append(resourceText2);
-				FlashString.PopStruct();
 			}
 
 			if (planet.PlanetBase.HasMoon()) 

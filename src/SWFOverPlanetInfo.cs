@@ -400,7 +400,7 @@ public class SWFOverPlanetInfo : SWFMovie
 
 					FlashString.Append("assets/racial_traits/gravity_" + knownPlanet.GravityLevel.ToString().ToLower() + ".png");
 				
-					// The outer struct holds the colony-trait entries: at most one resource, an
+					// The outer struct holds the colony-trait entries: one per resource, an
 					// optional moon, and a trailing empty string.
 					FlashString.PushStruct();
 					if (knownPlanet.PlanetaryResources.Count > 0)
@@ -417,13 +417,13 @@ public class SWFOverPlanetInfo : SWFMovie
 							resourceQuantity = knownPlanet.PlanetaryResources.ElementAt(i).Value;
 							resourceKey = knownPlanet.PlanetaryResources.ElementAt(i).Key.description;
 							resourceName = knownPlanet.PlanetaryResources.ElementAt(i).Key.name;
+							FlashString.PushStruct();
+							FlashString.Append(resourceIcon);
+							FlashString.Append(resourceQuantity);
+							FlashString.Append(resourceKey);
+							FlashString.Append(Localization.Get().GetText("UPPER:"+resourceName));
+							FlashString.PopStruct();
 						}
-						FlashString.PushStruct();
-						FlashString.Append(resourceIcon);
-						FlashString.Append(resourceQuantity);
-						FlashString.Append(resourceKey);
-						FlashString.Append(Localization.Get().GetText("UPPER:"+resourceName));
-						FlashString.PopStruct();
 					}		
 
 					if (planet.HasMoon())

@@ -324,6 +324,27 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Back();
 	}
 
+	// An explored planet with two resources (gold and gems) shows both on the known planets' screen and on the map's hover info.
+	[Fact]
+	public void KnownPlanetShowsEachOfItsResources()
+	{
+		Galaxy();
+		Planet planet = PlayerMatch.Universe.stars.SelectMany(s => s.planets).Where(p => p.Colony == null && !p.IsAsteroidField() && !p.IsAntaranRelic() && p.WasExploredBy(Civ) && p.Biome.icon != null)
+			.OrderBy(p => (p.GetStar().position - Civ.homeStar.position).Length()).First();
+		string[] icons = { "resource_gold", "resource_gem" };
+		PlayerMatch.InBoth(u => { Dictionary<PlanetaryResourceType, int> res = u.GetObject<Planet>(planet.ID).planetaryResources; res.Clear(); res.Add(PlanetaryResourceType.Get(PlanetaryResourceType.GOLD), 1); res.Add(PlanetaryResourceType.Get(PlanetaryResourceType.GEM), 1); });
+		SWFOverPlanetInfo over = FrontEnd.Screen<SWFOverPlanetInfo>();
+		over.ShowHoveringInfo(planet);
+		System.Threading.Thread.Sleep(600);
+		over.ShowHoveringInfo(planet);
+		Assert.All(icons, i => Assert.Contains(i, (string)FrontEnd.Calls(over, "SetFocusedPlanet").Last()[0]));
+		FrontEnd.Screen<SWFEmpireTopBar>().OnPlanetsClick();
+		SWFKnownPlanets known = FrontEnd.Open<SWFKnownPlanets>(() => FrontEnd.Top is UIStateKnownPlanets);
+		string row = ((string)FrontEnd.Calls(known, "FillColonizablePlanetsScreen").Last()[0]).Split('|').Single(r => r.StartsWith(planet.Name + "^"));
+		Assert.All(icons, i => Assert.Contains(i, row));
+		Back();
+	}
+
 	// The guided tutorial's last message (GuidedTutorial, as it ends: a default one that lifts its locks) while a free
 	// planet's screen is up: the screen takes it and stays open.
 	[Fact]
