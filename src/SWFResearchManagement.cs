@@ -59,14 +59,12 @@ public class SWFResearchManagement : SWFMovie
 		this.productionRecommendation = Advisor.GetResercheableRecommendation(this.civ, Advisor.ADVISOR_TYPE.ECONOMIC);
 		this.scientificRecommendation = Advisor.GetResercheableRecommendation(this.civ, Advisor.ADVISOR_TYPE.SCIENTIFIC);
 		this.socialRecommendation = Advisor.GetResercheableRecommendation(this.civ, Advisor.ADVISOR_TYPE.SOCIAL);
-		// Clear runs on every pass, so only the block for the last root node remains when
-		// FillResearchScreen is called.
+		FlashString.Clear();
 		for (uint rootIndex = 0u; rootIndex < rootNodes.Length; rootIndex += 1u)
 		{
 			List<Technology> list = (from tech in this.civ.research.GetResearchableTechnologies()
 			orderby tech.y, tech.y
 			select tech).ToList<Technology>();
-			FlashString.Clear();
 			// True when research is already under way or nothing is researchable.
 			FlashString.Append(this.civ.research.CurrentResearch != null || this.civ.research.GetResearchableTechnologies().Count == 0);
 			FlashString.Append(GameStage.Ref.GetStage<StageResearchView>().HasRecentDiscovery());

@@ -165,6 +165,8 @@ public class ResearchAndDiplomacyJobTests : IClassFixture<FrontEndMatch>, IDispo
 		PlayerMatch.FocusOnResearch();
 		ShowSubtitles(true);
 		SWFResearchManagement screen = ResearchScreen();
+		// every tech open to research is offered on the screen
+		Assert.All(research.GetResearchableTechnologies(), t => Assert.Contains(t.key, (string)FrontEnd.Calls(screen, "FillResearchScreen").Last()[0]));
 		StageResearchView stage = GameStage.Ref.GetStage<StageResearchView>();
 		MentatVisual advisor = stage.Container.GetComponentInChildren<MentatVisual>();
 		UnityEngine.UI.Text subtitle = stage.GetComponentsInChildren<UnityEngine.UI.Text>(true).Single(t => t.name == "SubtitlesText");
