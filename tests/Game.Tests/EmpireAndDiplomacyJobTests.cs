@@ -1,4 +1,5 @@
 using System.Linq;
+using Backend.Achievements;
 using Backend.Civilizations;
 using Backend.Core;
 using Backend.Diplomacy;
@@ -56,6 +57,16 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>
 		// against no output at all (the Orion civilization researches nothing), nothing
 		Civilization orion = PlayerMatch.Universe.civilizations.OfType<OrionCivilization>().Single();
 		Assert.Equal(0f, new ResearchTreaty().CalculateResearchOutput(civ, orion));
+	}
+
+	// Two technologies shared with minor civilizations unlock the tech-sharing achievement, not the credit demand's.
+	[Fact]
+	public void SharingTechsWithMinorCivilizationsUnlocksItsAchievement()
+	{
+		PlayerMatch.Civ.OnAchievementEvent(AchievementEventType.SHARE_TECH_TO_MINOR_CIV);
+		PlayerMatch.Civ.OnAchievementEvent(AchievementEventType.SHARE_TECH_TO_MINOR_CIV);
+		Assert.True(Client.Get().GetAchievement(AchievementType.ACH_MID_SHARE_TECHS));
+		Assert.False(Client.Get().GetAchievement(AchievementType.ACH_MID_250_CREDITS));
 	}
 
 	[Fact]

@@ -209,7 +209,7 @@ namespace Backend.Achievements
                 case AchievementEventType.SHARE_TECH_TO_MINOR_CIV:
                     if (Count(AchievementEventType.SHARE_TECH_TO_MINOR_CIV) >= ACH_MID_SHARE_TECHS_QUANTITY)
                     {
-                        Unlock(AchievementType.ACH_MID_250_CREDITS);
+                        Unlock(AchievementType.ACH_MID_SHARE_TECHS);
                     }
                     break;
 
