@@ -69,6 +69,17 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>
 		Assert.False(Client.Get().GetAchievement(AchievementType.ACH_MID_250_CREDITS));
 	}
 
+	// A minor civilization destroyed (as the loss of its last colony destroys it, in both universes) loses its planet's
+	// colony in the player's universe too.
+	[Fact]
+	public void DestroyedMinorCivilizationLosesItsColony()
+	{
+		IndependentCivilization minor = PlayerMatch.Universe.IndependentCivilizations.Last();
+		PlayerMatch.InBoth(u => u.GetCivilizationByID(minor.ID).Destroy(u.GetCivilizationByID(PlayerMatch.Civ.ID), Settlement.LostReason.Bombarded));
+		Assert.Empty(minor.colonies);
+		Assert.Null(minor.homePlanet.Settlement);
+	}
+
 	[Fact]
 	public void AgentIsSentOnAMissionRecalledPutToSleepAndDismissed()
 	{

@@ -389,11 +389,9 @@ namespace Backend
                         Client.GetUniverse().DispatchMessage(message);
                     }
 
-                    if (Client.GetLocalPlayer().civilizationID != this.ID)
+                    if (Client.GetLocalPlayer().civilizationID != this.ID && this.IsMajorCivilization())
                     {
                         // If the civilization that has been defeated is a Major Civilization and it's not your own
-                        if (!this.IsMajorCivilization())
-                            return;
                         if (attacker != null && attacker.ID != Client.GetLocalPlayer().civilizationID)
                         {
                             // Factory for dispatching GNN Events
