@@ -69,6 +69,16 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>
 		Assert.False(Client.Get().GetAchievement(AchievementType.ACH_MID_250_CREDITS));
 	}
 
+	// A fleet attacked by an empire its owner has not met yet: no relationship's disposition to change.
+	[Fact]
+	public void FleetAttackedByAnEmpireNotYetMetIsReported()
+	{
+		var majors = PlayerMatch.Universe.MajorCivilizations.ToList();
+		MajorCivilization attacker = majors.First(a => majors.Any(d => d != a && !d.HasRelationshipWith(a)));
+		MajorCivilization defender = majors.First(d => d != attacker && !d.HasRelationshipWith(attacker));
+		FleetCombatHelper.ReportAttack(attacker.fleets[0], defender.fleets[0], null);
+	}
+
 	// A minor civilization destroyed (as the loss of its last colony destroys it, in both universes) loses its planet's
 	// colony in the player's universe too.
 	[Fact]

@@ -298,11 +298,11 @@ namespace Backend
 
             public virtual void OnFleetBeingAttacked(Civilization attacker, bool OnOurSystem)
             {
-                // Unlike OnSettlementAttacked, the relationship is not null-checked here, so two
-                // majors that do not know each other would throw.
+                // As in OnSettlementAttacked, two majors that do not know each other yet have no
+                // relationship to affect.
                 if (this.IsMajorCivilization() && attacker.IsMajorCivilization())
                 {
-                    this.GetRelationshipWith(attacker).AffectDisposition(
+                    this.GetRelationshipWith(attacker)?.AffectDisposition(
                         OnOurSystem ? Diplomacy.Relationship.DispositionChangeReason.FLEET_ATTACKED_IN_MY_SYSTEM : Diplomacy.Relationship.DispositionChangeReason.FLEET_ATTACKED_IN_OTHER_SYSTEM, 1f, 0, true);
                 }
             }
