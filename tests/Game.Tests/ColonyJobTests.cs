@@ -6,6 +6,7 @@ using Backend.Civilizations;
 using Backend.Core;
 using Backend.Fleets;
 using Backend.Galaxy;
+using Backend.Leaders;
 using Backend.Notifications;
 using Backend.Settlements;
 using Xunit;
@@ -428,5 +429,33 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Assert.All(Civ.homePlanet.planetaryResources.Keys, r => Assert.Contains("~PLANETARY_RESOURCE~" + Localization.Get().GetText("UPPER:" + r.name), values));
 		Back();
 		Assert.Empty(FrontEnd.Errors);
+	}
+	// a leader hired from the pool (a set-up in both universes: offered to the player, hired as the leaders screen's
+	// hire sends it) waits at the capital without a post; a bombardment that takes the capitol kills it (as
+	// Fleet.Bombard demolishes the structure, in both universes)
+	[Fact]
+	public void LeaderWaitingAtTheCapitolIsKilledWhenTheCapitolFalls()
+	{
+		Galaxy();
+		System.Reflection.FieldInfo field = typeof(Universe).GetField("leadersPool", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+		int id = ((List<Leader>)field.GetValue(PlayerMatch.Universe)).First().ID;
+		PlayerMatch.InBoth(u => { Leader l = ((List<Leader>)field.GetValue(u)).Single(x => x.ID == id); ((List<Leader>)field.GetValue(u)).Remove(l); u.GetCivilizationByID(Civ.ID).contactedLeaders.Add(l); });
+		Leader leader = Civ.contactedLeaders.Single(l => l.ID == id);
+		PlayerMatch.Send(new Backend.Cheats.CheatCredits(Civ.ID), () => Civ.billionCredits >= leader.GetCost(Civ));
+		PlayerMatch.Send(new ActionLeaderBase(Civ, leader, ActionType.LeaderHire), () => leader.Hired);
+		Killed killed = new Killed();
+		Client.Get().RegisterMessageObserver<MessageOnLeaderKilled>(killed);
+		int enemy = PlayerMatch.Universe.MajorCivilizations.First(c => c != Civ).ID;
+		PlayerMatch.InBoth(u => u.GetObject<Colony>(Home.ID).DemolishStructure("structure_capitol", Settlement.LostReason.Bombarded, u.GetCivilizationByID(enemy)));
+		bool dead = FrontEnd.RunUntil(() => killed.leaders.Contains(leader), 10);
+		Client.Get().UnregisterMessageObserver<MessageOnLeaderKilled>(killed);
+		Assert.True(dead, "the leader at the capitol lives on");
+		Assert.Null(Civ.CapitalColony);
+	}
+
+	class Killed : IMessageReceiver
+	{
+		public readonly List<Leader> leaders = new List<Leader>();
+		public void OnMessage(Message message) { leaders.Add(((MessageOnLeaderKilled)message).Leader); }
 	}
 }

@@ -28,7 +28,7 @@ namespace Backend.Settlements
 			if (a.key.Equals("structure_capitol"))
 			{
 				base.Owner.CapitalColony = null;
-				List<Leader> list = new List<Leader>();
+				List<Leader> list = base.Owner.Leaders.Where(l => !l.HasPostAssigned).ToList();
 				foreach (Leader leader in list)
 				{
 					universe.KillLeader(leader, new MessageOnLeaderKilled.CapitolLostReason(reason));
