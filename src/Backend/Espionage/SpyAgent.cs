@@ -538,7 +538,7 @@ namespace Backend.Espionage
 
         public bool CanRetreat()
         {
-            return CanReceiveOrders() && (currentEmpireLocation != GetRetreatTarget());
+            return CanReceiveOrders() && (GetLocationOwner() != GetRetreatTarget());
         }
 
         public bool CanSleep()
