@@ -1941,9 +1941,7 @@ namespace Backend.Galaxy
             {
                 return null;
             }
-            // Advanced navigation is always treated as missing here, so any advanced warpgate pair
-            // on the path is reported as the blocking node regardless of achievements.
-            bool advancedNavigation = false;
+            bool advancedNavigation = traveler.GetOwner().HasAchievement("techachievement_advanced_navigation");
             for (int i = 0; i < path.Count - 1; i++)
             {
                 // Same first-step rule as VerifyPathForFleet, but evaluated on real blocker data
