@@ -29,9 +29,9 @@ public class StarGraph : IGraph
     }
 
     /// <summary>
-    /// Returns the squared distance. For example, offsets of 3 and 4 give 25, not 5. Every edge
-    /// costs 1.
+    /// Every edge costs 1 (a jump), so the estimate is the one jump still needed until the
+    /// target is reached; a distance would overestimate it, as lanes are longer than 1.
     /// </summary>
     public float GetHeuristic(ICell from, ICell to) =>
-        ((float) (((to as NavigationNode).position - (from as NavigationNode).position).LengthSq()));
+        (from.Equals(to) ? 0f : 1f);
 }

@@ -295,4 +295,24 @@ public class FleetJobTests : IClassFixture<FrontEndMatch>
 		Until(() => !VelnotoGame.Get().synchronizator.HasPendingMessages(), "the sequencer waits on");
 		Assert.Empty(FrontEnd.Errors);
 	}
+
+	// The jumps between two stars that the AIs plan with (the universe's star separation) are the fewest: those of a
+	// breadth-first walk of the lanes from the home star.
+	[Fact]
+	public void StarSeparationIsTheFewestJumps()
+	{
+		Star home = Civ.homePlanet.GetStar();
+		Dictionary<Star, int> jumps = new Dictionary<Star, int> { { home, 0 } };
+		Queue<Star> next = new Queue<Star>(jumps.Keys);
+		while (next.Count > 0)
+		{
+			Star star = next.Dequeue();
+			foreach (Star n in star.GetNeighbouringStars().Where(n => !jumps.ContainsKey(n)))
+			{
+				jumps[n] = jumps[star] + 1;
+				next.Enqueue(n);
+			}
+		}
+		Assert.All(jumps.Keys, s => Assert.Equal(jumps[s], PlayerMatch.Universe.GetStarSeparationLevels(home, s)));
+	}
 }
