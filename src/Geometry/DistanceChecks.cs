@@ -223,9 +223,9 @@ namespace Geometry
         #region Depricate
         public static float CircleToSegment(Segment2d segment, Circle circle)
         {
-            // Subtracts a radius from a squared distance, so the result mixes units unless the
-            // radius is also squared.
-            return PointToSegmentSq(circle.center, segment) - circle.radius;
+            // The squared distance is rooted before the radius is taken off, as in
+            // PointToCirclePerimeter; e.g. distance 3 and radius 1 give 2.
+            return (float)Math.Sqrt(PointToSegmentSq(circle.center, segment)) - circle.radius;
         }
 
         public static float PointToCirclePerimeter(Vec2 point, Circle circle)
