@@ -450,6 +450,7 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		bool dead = FrontEnd.RunUntil(() => killed.leaders.Contains(leader), 10);
 		Client.Get().UnregisterMessageObserver<MessageOnLeaderKilled>(killed);
 		Assert.True(dead, "the leader at the capitol lives on");
+		Assert.DoesNotContain(leader, Civ.Leaders);
 		Assert.Null(Civ.CapitalColony);
 	}
 

@@ -1500,17 +1500,14 @@ namespace Backend.Core
 
     public void KillLeader(Leader leader, MessageOnLeaderKilled.LostReason reason)
     {
-      // Unhired leaders cannot be killed. A hired leader without a post is not deleted, but the
-      // message is still sent.
+      // Unhired leaders cannot be killed. A hired leader without a post is deleted as well.
       if (!leader.Hired)
         return;
 
       if (leader.HasPostAssigned)
-      {
         leader.PostAssigned.OnLeaderRemoved();
-        leader.Owner.OnLeaderLost(leader);
-        leader.Delete();
-      }
+      leader.Owner.OnLeaderLost(leader);
+      leader.Delete();
 
       DispatchMessage(new MessageOnLeaderKilled(leader, reason));
     }
