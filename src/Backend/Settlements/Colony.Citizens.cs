@@ -724,8 +724,8 @@ namespace Backend.Settlements
 
         public override CheckSum GetChecksumObject()
         {
-            // The method list is built once and stored in a static field, bound to whichever
-            // colony instance calls this first.
+            // The method list is built once and stored in a static field; it holds no colony, so
+            // every colony shares it.
             if (Colony.checksum == null)
             {
                 Colony.checksum = new CheckSum();
