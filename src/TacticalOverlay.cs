@@ -199,13 +199,14 @@ public class TacticalOverlay : MonoBehaviour {
 		{
 			DestroyAll();
 			Init();
+			currentGridLineIndexes = 0;
 			mustRefreshGrid = true;
 		}
 	}
 
 	/// <summary>
-	/// Grid lines use their own index, reset only when the camera moves, so a still camera keeps
-	/// the grid drawn last time without rebuilding it.
+	/// Grid lines use their own index, reset only when the camera moves or a forced refresh
+	/// rebuilds the pool, so a still camera keeps the grid drawn last time without rebuilding it.
 	/// </summary>
 	VectorLine GetGridLine() {
 		var lineIdx = currentGridLineIndexes++;

@@ -169,6 +169,18 @@ public class CombatJobTests : IClassFixture<FrontEndMatch>
 		hud.OnChangeRole("sniper");
 		FleetJobTests.Until(() => squadron.currentProfile == TacticalSquadron.Profile.sniper, "the order was not taken");
 
+		// the battle's options (it pauses): the grid turned rectangular, then circular again, each drawn while the camera rests
+		hud.OnOptionButtonClicked();
+		FrontEnd.Open<SWFInGameOptions>(() => FrontEnd.Top is UIStateInGameOptions).OnOptionClicked(3);
+		SWFOptions options = FrontEnd.Open<SWFOptions>(() => FrontEnd.Top is UIStateOptions);
+		foreach (bool circle in new[] { false, true })
+		{
+			options.OnTacticalGridOptionClicked(circle);
+			EngineHost.RunFrame();
+		}
+		options.OnBackClicked();
+		FleetJobTests.Until(() => { if (!(FrontEnd.Top is UIStateTactical)) FrontEnd.Top.OnEscape(); return FrontEnd.Top is UIStateTactical; }, "the options do not close");
+
 		FoughtOut(stage, ends, endsShown);
 		Assert.True(FrontEnd.Errors.Count == 0, string.Join("\n", FrontEnd.Errors));
 	}
