@@ -2246,9 +2246,9 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
     public void OnNodeDiscovered(VisualNodeData nodeData)
     {
         NavNodeVisual visual = this.Get<NavNodeVisual>(nodeData.ID);
-        visual.gameObject.SetActive(true);
         if (visual != null)
         {
+            visual.gameObject.SetActive(true);
             visual.OnDiscovered(nodeData);
         }
 
@@ -2285,9 +2285,9 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
     public void OnNodeUndiscovered(VisualNodeData changedNode)
     {
         NavNodeVisual visual = this.Get<NavNodeVisual>(changedNode.ID);
-        visual.gameObject.SetActive(false);
         if (visual != null)
         {
+            visual.gameObject.SetActive(false);
             visual.OnUndiscovered();
         }
 
