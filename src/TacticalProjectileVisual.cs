@@ -230,11 +230,11 @@ public class TacticalProjectileVisual : TacticalObjectVisual
     public virtual void OnFrontendImpacted(RaycastHit hit)
     {
         this.frontendImpacted = true;
-        OnDestroyed(hit);
         // A hit that is not real gives the impact the projectile's own position instead of the
         // origin.
         if (!Unity3dExt.IsHit(hit))
             hit.point = TacticalObjectPosition;
+        OnDestroyed(hit);
         if (ImpactedObjectVisual == null)
             return;
 
