@@ -30,8 +30,10 @@ public class AntaranPortalAnimationController : MonoBehaviour
 
     public ParticleSystem particleSystemTriggerEnd;
 
+    [SerializeField]
     private ParticleSystem[] openAnimationParticleSystems;
 
+    [SerializeField]
     private ParticleSystem[] closeAnimationParticleSystems;
 
     private GameObject enterParticles;
@@ -42,8 +44,8 @@ public class AntaranPortalAnimationController : MonoBehaviour
     {
         if (particleSystemTriggerEnd == null && base.gameObject.name == "Antarans_portal_A")
         {
-            // Runs before any array assignment shown here, so openAnimationParticleSystems must
-            // already be set or this throws.
+            // The serialized arrays are filled from the object's data before Awake; an unset one
+            // is empty, so the lookup finds nothing.
             particleSystemTriggerEnd = openAnimationParticleSystems.FirstOrDefault((ParticleSystem m) => m.gameObject.name == "Wave_distort_start");
         }
         if (particleSystemTriggerEnd == null)
