@@ -74,15 +74,13 @@ public class AntaranPortalAnimationController : MonoBehaviour
                 if (CheckAnimationEnd())
                 {
                     elapsedTime = 0f;
+                    currentState = STATE.STOP;
                     if (onAnimationEndCallback != null)
                     {
-                        // Reset the timer before the callback, so a callback that starts a new
-                        // animation is not cut short.
+                        // Reset the timer and stop before the callback, so a callback that starts
+                        // a new animation is not cut short.
                         onAnimationEndCallback();
                     }
-                    // Stop is set after the callback, so a Play call made inside the callback is
-                    // overwritten back to STOP.
-                    currentState = STATE.STOP;
                 }
                 break;
         }
