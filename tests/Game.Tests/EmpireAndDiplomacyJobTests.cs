@@ -63,6 +63,12 @@ public class EmpireAndDiplomacyJobTests : IClassFixture<PlayerMatch>
 	[Fact]
 	public void SharingTechsWithMinorCivilizationsUnlocksItsAchievement()
 	{
+		// a client an earlier class left shuts the network down in its finalizer: the player signs in again, as at the start
+		System.GC.Collect();
+		System.GC.WaitForPendingFinalizers();
+		if (!NetworkLayer.Get().IsLoggedOn())
+			NetworkLayer.Get().GetNetwork().Init();
+		Assert.True(PlayerMatch.RunUntil(() => NetworkLayer.Get().IsLoggedOn() && NetworkLayer.Get().GetNetwork().CanSetAchievementsAndStats()));
 		PlayerMatch.Civ.OnAchievementEvent(AchievementEventType.SHARE_TECH_TO_MINOR_CIV);
 		PlayerMatch.Civ.OnAchievementEvent(AchievementEventType.SHARE_TECH_TO_MINOR_CIV);
 		Assert.True(Client.Get().GetAchievement(AchievementType.ACH_MID_SHARE_TECHS));
