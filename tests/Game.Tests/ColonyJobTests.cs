@@ -430,6 +430,7 @@ public class ColonyJobTests : IClassFixture<FrontEndMatch>
 		Back();
 		Assert.Empty(FrontEnd.Errors);
 	}
+
 	// a leader hired from the pool (a set-up in both universes: offered to the player, hired as the leaders screen's
 	// hire sends it) waits at the capital without a post; a bombardment that takes the capitol kills it (as
 	// Fleet.Bombard demolishes the structure, in both universes)
