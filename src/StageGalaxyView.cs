@@ -266,9 +266,15 @@ public class StageGalaxyView : Stage, IGalaxyManagerListener, IMessageReceiver
         VelnotoGame.Get().MsgSink.UnregisterObserver<MessageOnShipBlueprintUpgraded>(this);
         VelnotoGame.Get().MsgSink.UnregisterObserver<MessagePlayerVictorius>(this);
         VelnotoGame.Get().MsgSink.UnregisterObserver<MessageGuidedTutorial>(this);
-        VelnotoGame.Get().MsgSink.UnregisterObserver<MessageRefreshTraffic>(this);
-        // These two are registered with Client in BuildUniverse, not with MsgSink.
-        VelnotoGame.Get().MsgSink.UnregisterObserver<MessageRemoveTraffic>(this);
+        // These are registered with Client in BuildUniverse, not with MsgSink.
+        Client.Get().UnregisterMessageObserver<MessageOnPlayerTurnEnded>(this);
+        Client.Get().UnregisterMessageObserver<MessageRefreshPlanet>(this);
+        Client.Get().UnregisterMessageObserver<MessageGoToObject>(this);
+        Client.Get().UnregisterMessageObserver<MessageOnFleetAction>(this);
+        Client.Get().UnregisterMessageObserver<MessageOnFleetActionDestroyPlanet>(this);
+        Client.Get().UnregisterMessageObserver<MessageOnTransitionEnded>(this);
+        Client.Get().UnregisterMessageObserver<MessageRefreshTraffic>(this);
+        Client.Get().UnregisterMessageObserver<MessageRemoveTraffic>(this);
 
         this.uuiGalaxy.OnUnloaded();
 
