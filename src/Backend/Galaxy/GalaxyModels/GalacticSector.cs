@@ -24,6 +24,7 @@ namespace Backend.Galaxy.GalaxyModels
         private int relicCount;
         private List<Neighbourhood> localNeighbourhoods;
         private List<SolarSystem> blackHoles = new List<SolarSystem>();
+        private List<SolarSystem> minorCivSystems = new List<SolarSystem>();
         private List<Planet> populatedPlanets = new List<Planet>();
         private bool useTravelNeighbourhoods = true;
 
@@ -857,6 +858,7 @@ namespace Backend.Galaxy.GalaxyModels
             {
                 SolarSystem pick = suitableNeighbours.OrderByDescending(system => system.GetBestPlanetRating()).First();
                 pick.spawnMinorCiv = true;
+                minorCivSystems.Add(pick);
                 availableSystems.Remove(pick);
                 suitableNeighbours.Remove(pick);
                 SolarSystem[] adyacents = pick.GetNeighbours();
@@ -889,6 +891,7 @@ namespace Backend.Galaxy.GalaxyModels
                     if (pick.star.GetColonizablePlanets().Length <= 1)
                         SolarSystemGenerator.SpawnCivHomeworld(localMinorCivilizations[i], pick, localRNG.Next());
                     pick.spawnMinorCiv = true;
+                    minorCivSystems.Add(pick);
                     availableSystems.Remove(pick);
                 }
 
@@ -1009,13 +1012,13 @@ namespace Backend.Galaxy.GalaxyModels
             GameRandom localRNGMinor = new GameRandom(localRNG.Next());
             if (localMinorCivilizations != null)
             {
-                List<SolarSystem> minorCivTargets = galaxyMap.solarSystems.Where(m => m.sector == this && m.spawnMinorCiv).ToList();
+                List<SolarSystem> minorCivTargets = galaxyMap.solarSystems.Where(m => m.sector == this && m.spawnMinorCiv).OrderBy(m => minorCivSystems.IndexOf(m)).ToList();
                 if (minorCivTargets.Count < localMinorCivilizations.Count)
                 {
                     throw new Exception("We have less suitable systems than minor civilizations");
                 }
-                // The front target is used and then removed, so minor civ i takes the i-th flagged
-                // system in list order.
+                // The front target is used and then removed, so minor civ i takes the i-th system
+                // chosen, the one whose homeworld was spawned for it.
                 for (int i = 0; i < localMinorCivilizations.Count; i++)
                 {
                     // localRNG feeds the filling here, and the separate localRNGMinor stream feeds
