@@ -342,6 +342,8 @@ public class TacticalOverlay : MonoBehaviour {
 	}
 
 	void OnGUI () {
+		// Nothing refreshes the move markers in cinematic mode, so none are drawn then.
+		if(inited && stv.tacticalController.cameraMode == TacticalController.CameraMode.Cinematic) return;
 		var savedColor = GUI.color;
 		var s = lineWidth * moveDotScale;
 
