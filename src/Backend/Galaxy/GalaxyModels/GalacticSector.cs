@@ -1012,7 +1012,7 @@ namespace Backend.Galaxy.GalaxyModels
             GameRandom localRNGMinor = new GameRandom(localRNG.Next());
             if (localMinorCivilizations != null)
             {
-                List<SolarSystem> minorCivTargets = galaxyMap.solarSystems.Where(m => m.sector == this && m.spawnMinorCiv).OrderBy(m => minorCivSystems.IndexOf(m)).ToList();
+                List<SolarSystem> minorCivTargets = new List<SolarSystem>(minorCivSystems);
                 if (minorCivTargets.Count < localMinorCivilizations.Count)
                 {
                     throw new Exception("We have less suitable systems than minor civilizations");
